@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace AlraNix.Agent.Service.Modules
+{
+    public class ModuleHelpers
+    {
+        public static void LoadModules()
+        {
+            // Assemblies loaded here go into a separate domain, so they never appear in
+            // CurrentDomain.GetAssemblies and are not seen by GetAllInterfaceImplementations.
+            var newDomain = AppDomain.CreateDomain("modules");
+            var root = new DirectoryInfo(newDomain.BaseDirectory);
+            // Files whose manifest module name matches an already loaded assembly are skipped, so
+            // each library is loaded at most once.
+            var loadedDll = AppDomain.CurrentDomain.GetAssemblies().Select(dll => dll.ManifestModule.Name).ToArray();
+
+            // GetAssemblyName throws on a file that is not a managed assembly, which aborts the
+            // whole load.
+            var dllsToLoad = root.GetFiles()
+                                .Where(f => f.Extension.ToLowerInvariant() == ".dll"
+                                            && !loadedDll.Contains(f.Name))
+                                .ToArray()
+                                .Select(f => f.FullName)
+                                .Select(AssemblyName.GetAssemblyName);
+
+            foreach (var dllToLoad in dllsToLoad)
+            {
+                newDomain.Load(dllToLoad);
+            }
+        }
+
+        public static IEnumerable<IModule> GetAllInterfaceImplementations()
+        {
+            var result = new List<IModule>();
+
+            // Types are grouped by simple name only, so same-named modules in different namespaces
+            // collide.
+            var modules = AppDomain.CurrentDomain.GetAssemblies()
+                                    .SelectMany(assembly => assembly.GetTypes())
+                                    .Where(t => t.GetInterfaces().Contains(typeof(IModule))
+                                                && t.GetConstructor(System.Type.EmptyTypes) != null)
+                                    .Select(t => Activator.CreateInstance(t) as IModule)
+                                    .GroupBy(x => x.GetType().Name);
+
+            foreach (var module in modules)
+            {
+                // With duplicates, the first one outside this executable wins; if every duplicate
+                // is built in, none is returned.
+                if (module.Count() > 1)
+                {
+                    var definedInExternalModule = module.FirstOrDefault(d => d.GetType().Assembly != Assembly.GetExecutingAssembly());
+                    if (definedInExternalModule != null)
+                    {
+                        result.Add(definedInExternalModule);
+                    }
+                }
+                else
+                {
+                    result.Add(module.First());
+                }
+            }
+
+            return result;
+        }
+
+        public static Dictionary<string, System.DateTime> InitModulesStartDate()
+        {
+            var res = new Dictionary<string, System.DateTime>();
+            var modules = GetAllInterfaceImplementations().ToArray();
+            if (!modules.Any())
+            {
+                return res;
+            }
+
+            // Modules come back unique by name, so the ContainsKey branch only matters if that
+            // changes.
+            foreach (var module in modules.Select(m => m.GetType().Name))
+            {
+                if (res.ContainsKey(module))
+                {
+                    res[module] = System.DateTime.Now;
+                }
+                else
+                {
+                    res.Add(module, System.DateTime.Now);
+                }
+            }
+            return res;
+        }
+    }
+}

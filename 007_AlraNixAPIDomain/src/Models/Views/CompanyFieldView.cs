@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+#nullable enable
+
+namespace AlraNix.API.Domain.Models.Views
+{
+    public class CompanyFieldView
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public int FieldTypeId { get; set; }
+        public bool IsRequired { get; set; }
+        public string? Hint { get; set; }
+        public List<string>? FieldSelectValues { get; set; }
+    }
+}

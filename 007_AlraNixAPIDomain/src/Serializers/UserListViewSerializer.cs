@@ -1,0 +1,72 @@
+using AlraNix.API.Domain.Models.Views;
+using System.Runtime.Serialization;
+using System.Xml;
+
+namespace AlraNix.API.Domain.Serializers
+{
+    /// <summary>
+    /// Класс служат для сериализации объекта UserListView в XML-представление
+    /// </summary>
+    public class UserListViewSerializer : XmlObjectSerializer
+    {
+        /// <summary>
+        /// Метод используется для записи начального элемента объекта
+        /// </summary>
+        /// <param name="writer">Экземпляр для создания XML-файла</param>
+        /// <param name="graph">Граф объекта</param>
+        public override void WriteStartObject(XmlDictionaryWriter writer, object graph)
+        {
+            writer.WriteStartElement("UserList");
+        }
+
+        /// <summary>
+        /// Метод используется для записи содержимого объекта
+        /// </summary>
+        /// <param name="writer">Экземпляр для создания XML-файла</param>
+        /// <param name="graph">Граф объекта</param>
+        public override void WriteObjectContent(XmlDictionaryWriter writer, object graph)
+        {
+            // A direct cast throws for any other type; a null graph leaves an empty UserList
+            // element.
+            var concreteGraph = (UserListView)graph;
+            if (concreteGraph == null) { return; }
+
+            // Unlike the other list views there is no Count check, so an empty Users element is
+            // still written.
+            XmlSerializerHelper.WriteDynamicCollectionProperties(writer, concreteGraph.Users, "Users", "User");
+
+            // Paginator is always written.
+            XmlSerializerHelper.WritePaginator(writer, concreteGraph.Paginator);
+        }
+
+        /// <summary>
+        /// Метод используется для записи конечного элемента объекта
+        /// </summary>
+        /// <param name="writer">Экземпляр для создания XML-файла</param>
+        public override void WriteEndObject(XmlDictionaryWriter writer)
+        {
+            writer.WriteEndElement();
+        }
+
+        /// <summary>
+        /// Метод используется для декорирования объекта данными
+        /// </summary>
+        /// <param name="reader">Экземпляр для чтения XML-файла</param>
+        /// <param name="verifyObjectName">Флаг, указывающий на проверку имени элемента</param>
+        /// <exception cref="System.NotSupportedException"></exception>
+        public override object ReadObject(XmlDictionaryReader reader, bool verifyObjectName)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        /// <summary>
+        /// Метод используется для проверки текущего элемента
+        /// </summary>
+        /// <param name="reader">Экземпляр для чтения XML-файла</param>
+        /// <exception cref="System.NotSupportedException"></exception>
+        public override bool IsStartObject(XmlDictionaryReader reader)
+        {
+            throw new System.NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using AlraNix.API.Domain.Models.Views;
+using AlraNix.Domain.Models;
+using AlraNix.Security;
+
+namespace AlraNix.API.Domain.Services;
+
+/// <summary>
+/// Обьекты задачи: Исполнители
+/// </summary>
+public interface ITaskCoordinatorService
+{
+    /// <summary>
+    /// Получить все хозяйственные группы <see cref="Element{DepartmentElement}"/>для задачи
+    /// </summary>
+    /// <param name="dc">Модель, представляющая сущности в базе данных.</param>
+    /// <param name="principal">Usеr making the request</param>
+    /// <param name="workflowid">WorkFlowId</param>
+    /// <param name="statusid">StatusId</param>
+    /// <param name="serviceid">ServiceID</param>
+    /// <param name="creatorid">CreatorID</param>
+    /// <param name="fields">Поля в выходной модели</param>
+    /// <param name="search">Поисковый запрос</param>
+    /// <param name="pagesize">Количество записей на страницу</param>
+    /// <param name="page">Страница</param>
+    /// <returns>Список пользователей с учётом фильтра</returns>
+    UserListView GetAll(AlraNixDataContext dc, IAlraNixPrincipal principal, int workflowid, int statusid, int serviceid, int creatorid, string fields, string search, int pagesize, int page);
+}

@@ -1,0 +1,24 @@
+using AlraNix.API.Domain.Models.Views;
+using AlraNix.Domain.Models;
+using AlraNix.Security;
+
+namespace AlraNix.API.Domain.Services;
+
+/// <summary>
+/// Объекты задачи: Наблюдатели
+/// </summary>
+public interface ITaskObserverService
+{
+	/// <summary>
+	/// Получить всех <see cref="User"/>-наблюдателей на задачей
+	/// </summary>
+    /// <param name="dc">Модель, представляющая сущности в базе данных.</param>
+	/// <param name="principal">Usеr making the request</param>
+	/// <param name="serviceid">ServiceID</param>
+	/// <param name="fields">Поля в выходной модели</param>
+	/// <param name="search">Поисковый запрос</param>
+	/// <param name="pagesize">Количество записей на страницу</param>
+	/// <param name="page">Страница</param>
+	/// <returns>Список хозяйственных групп с учётом фильтра</returns>
+	UserListView GetAll(AlraNixDataContext dc, IAlraNixPrincipal principal, int serviceid, string fields, string search, int pagesize, int page);
+}

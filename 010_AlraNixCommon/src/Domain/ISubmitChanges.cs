@@ -1,0 +1,8 @@
+namespace AlraNix.Common.Domain
+{
+	public interface ISubmitChanges
+	{
+		void SubmitChanges();
+		void SubmitIfChanged();
+	}
+}

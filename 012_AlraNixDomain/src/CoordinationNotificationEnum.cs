@@ -1,0 +1,13 @@
+namespace AlraNix.Domain
+{
+    /// <summary>
+    /// Вид Уведомления при согласовании задачи
+    /// </summary>
+    public enum CoordinationNotificationEnum
+    {
+        /// <summary> Первое уведомление на согласование. </summary>
+        FirstNotification = 1,
+        /// <summary> Второе уведомление на согласование. </summary>
+        SecondNotification = 2
+    }
+}

@@ -1,0 +1,44 @@
+using AlraNix.Domain.Models.FunctonalRoles;
+using AlraNix.Helpers;
+
+namespace AlraNix.Domain.Models.FunctonalRoles
+{
+    /// <summary>
+    /// Deputy service heads: substitute owners of the task's service; the creator is not used.
+    /// </summary>
+    public class ViceServiceHeadFunctionalRole : IFunctionalRole
+    {
+        public string Name => ResourceHelper.GeneralResource("FunctionalRole.ViceServiceHead");
+
+        public string RoleDescription => ResourceHelper.GeneralResource("FunctionalRole.ViceServiceHeadDescription");
+
+        public List<int> UsersInRole(AlraNixDataContext dc, Task task, User creator)
+        {
+            // Unlike the department role, no company filter applies, so substitutes from any
+            // company are returned.
+            var users = dc.ServiceOwners.Where(so =>
+                    so.ServiceId == task.ServiceId && so.IsSubstitute)
+                .Select(so => so.User.Id)
+                .ToList();
+            return users;
+        }
+
+        public IQueryable<User> UsersInRoleQuery(AlraNixDataContext dc, Task task, User creator)
+        {
+            var users = dc.ServiceOwners.Where(so =>
+                    so.ServiceId == task.ServiceId && so.IsSubstitute)
+                .Select(so=>so.User);
+            return users;
+        }
+
+        /// <summary>
+        /// checkInServiceUser has no effect here; ownership of the service is always required.
+        /// </summary>
+        public bool IsUserInRole(AlraNixDataContext dc, int userId, Task task, User creator, bool checkInServiceUser = true)
+        {
+            var res = dc.ServiceOwners.Any(so =>
+                so.ServiceId == task.ServiceId && so.IsSubstitute && so.UserId == userId);
+            return res;
+        }
+    }
+}

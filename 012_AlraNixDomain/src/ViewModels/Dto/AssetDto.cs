@@ -1,0 +1,7 @@
+namespace AlraNix.Domain.ViewModels.Dto
+{
+    public class AssetDto : IdName
+    {
+        public string AssetTypeImage16 { get; set; }
+    }
+}

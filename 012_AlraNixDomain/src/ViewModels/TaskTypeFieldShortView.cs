@@ -1,0 +1,7 @@
+namespace AlraNix.Domain.ViewModels;
+
+public class TaskTypeFieldShortView
+{
+    public int Id { get; set; }
+    public string Name { get; set; }
+}

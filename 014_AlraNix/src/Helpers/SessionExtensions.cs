@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.SessionState;
+
+namespace AlraNix.Helpers
+{
+    public static class SessionExtensions
+    {
+        /// <summary>
+        /// Returns true only when the key name exists, even if its stored value is null.
+        /// </summary>
+        public static bool HasSessionKey(
+          this HttpSessionState session,
+          string key)
+        {
+            // Matches with ordinal, case-sensitive string equality over the key names the session
+            // enumerates.
+            return ((IEnumerable<string>)((IEnumerable<string>)session.Cast<string>())
+              .ToArray<string>()).Any<string>((Func<string, bool>)(k => k == key));
+        }
+    }
+}

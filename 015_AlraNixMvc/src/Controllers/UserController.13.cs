@@ -1,0 +1,6 @@
+namespace AlraNix.Mvc.Controllers
+{
+    public partial class UserController
+    {
+    }
+}

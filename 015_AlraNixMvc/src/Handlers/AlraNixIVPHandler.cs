@@ -1,0 +1,87 @@
+using System;
+using System.Data.SqlClient;
+using System.Threading.Tasks;
+using AlraNix.Common.DatabaseService;
+using AlraNix.Domain.Models;
+using AlraNix.Web.Infrastructure;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using AlraNix.Shared.Enums;
+using Microsoft.Extensions.Configuration;
+
+namespace AlraNix.Mvc.Handlers
+{
+    /// <summary>
+    /// Runs the base request processing, logs SQL Server deadlocks to the event log, then rethrows.
+    /// </summary>
+    public sealed class AlraNixIVPHandler : IVPHandler
+    {
+        public AlraNixIVPHandler(RequestDelegate next)
+        {
+            
+        }
+
+        public async Task Invoke(HttpContext context)
+        {
+            // Synchronous processing moves to the thread pool.
+            await Task.Run(() => ProcessRequest(context));
+        }
+
+        private String GenerateResponse(HttpContext context)
+        {
+            String title = (string)context.Request.Query["title"];
+
+            return String.Format("Title of the report: {0}", title);
+        }
+
+        private String GetContentType()
+        {
+            return "text/plain";
+        }
+
+        public override void ProcessRequest(HttpContext context)
+        {
+            try
+            {
+                base.ProcessRequest(context);
+            }
+            catch (Exception ex)
+            {
+                // Only the exception itself or its direct inner exception is checked. Deeper
+                // nesting goes unlogged.
+                var sqlex = ex as SqlException ?? ex.InnerException as SqlException;
+                if (sqlex is not null)
+                {
+                    // 1205 is SQL Server's deadlock-victim error.
+                    if (sqlex.Number == 1205)
+                    {
+                        // A fresh context, so the entry shares no state with the failed request.
+                        using var db = new AlraNixDataContext();
+                        db.EventLog.Add(new EventLog
+                        {
+                            Date            = DateTime.Now
+                            , TypeId        = 13
+                            , Name_EN       = "Deadlock"
+                            , Name_RU       = "Deadlock"
+                            , Description_EN = $"{sqlex.Message}. {sqlex.StackTrace}"
+                            , Description_RU = $"{sqlex.Message}. {sqlex.StackTrace}"
+                            
+                            
+                        });
+                        db.SubmitChanges();
+                    }
+                }
+
+                // A bare throw keeps the original stack trace, and the caller still sees the
+                // failure.
+                throw;
+            }
+        }
+
+        public static IApplicationBuilder UseIVPHandler(IApplicationBuilder builder)
+        {
+
+            return builder.UseMiddleware<AlraNixIVPHandler>();
+        }
+    }
+}

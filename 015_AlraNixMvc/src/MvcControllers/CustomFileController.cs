@@ -1,0 +1,36 @@
+namespace AlraNix.Mvc.MvcControllers
+{
+    using System.IO;
+    using System.Text;
+    using System.Web.Mvc;
+    using System.Configuration;
+    using Common.Exceptions;
+
+    /// <summary>
+    /// Serves the push-notification worker script with its placeholders filled from app settings.
+    /// </summary>
+    public class CustomFileController : Controller
+    {
+        [HttpGet]
+        public FileContentResult Get()
+        {
+            var path = Server.MapPath("~/Scripts/firebase-messaging-sw.js");
+            // A missing template yields a 404 rather than an empty script.
+            if (!System.IO.File.Exists(path))
+            {
+                throw new AlraNixWebException(404);
+            }
+
+            var text = System.IO.File.ReadAllText(path);
+            // An absent setting replaces its placeholder with an empty string, so the script is
+            // still served.
+            text = text.Replace("{apiKey}", ConfigurationManager.AppSettings["ApiKey"]);
+            text = text.Replace("{projectId}", ConfigurationManager.AppSettings["ProjectId"]);
+            text = text.Replace("{storageBucket}", ConfigurationManager.AppSettings["StorageBucket"]);
+            text = text.Replace("{messagingSenderId}", ConfigurationManager.AppSettings["MessagingSenderId"]);
+            text = text.Replace("{appId}", ConfigurationManager.AppSettings["AppId"]);
+            // Sent as UTF-8 JavaScript so the browser accepts it as a worker script.
+            return File(Encoding.UTF8.GetBytes(text), "application/javascript; charset=utf-8");
+        }
+    }
+}

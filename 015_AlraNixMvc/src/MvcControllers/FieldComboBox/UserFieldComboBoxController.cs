@@ -1,0 +1,7 @@
+using AlraNix.Domain.Models;
+
+namespace AlraNix.Mvc.MvcControllers.FieldComboBox;
+
+public class UserFieldComboBoxController : FieldComboboxBaseController<UserFieldComboBox>
+{
+}

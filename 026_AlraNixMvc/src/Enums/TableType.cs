@@ -1,0 +1,12 @@
+namespace AlraNix.Mvc.Enums
+{
+    /// <summary>
+    /// GetTableType returns only these three values.
+    /// </summary>
+    public enum TableType
+    {
+        KPIInRows = 0,
+        Period = 1,
+        GroupsInRows = 2,
+    }
+}
