@@ -1,4 +1,7 @@
-using System.ServiceProcess;
+using AlraNix.Helpers;
+
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace AlraNix.Agent.Service
 {
@@ -6,10 +9,14 @@ namespace AlraNix.Agent.Service
     {
         private static void Main(string[] args)
         {
-            // Registers the single service instance; ServiceBase.Run blocks until the service
-            // control manager stops it.
-            var servicesToRun = new ServiceBase[] { new AlraNixAgentService() };
-            ServiceBase.Run(servicesToRun);
+            // Runs the workers on the generic host until it is stopped, with the web program's
+            // connection string and settings (appsettings.json).
+            var builder = Host.CreateApplicationBuilder(args);
+            ConfigurationHelper.Init(builder.Configuration, "AlraNixAgent", "/");
+            builder.Services.AddMemoryCache();
+            var host = builder.Build();
+            AppServicesHelper.Services = host.Services;
+            host.Run();
         }
     }
 }
