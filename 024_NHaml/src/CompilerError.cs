@@ -15,5 +15,7 @@ namespace NHaml
         /// Compilation error description
         /// </summary>
         public string Description { get; set; }
+
+        public override string ToString() => "Line " + Line + ": " + Description;
     }
 }
