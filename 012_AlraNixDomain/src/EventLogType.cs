@@ -56,6 +56,11 @@ namespace AlraNix.Domain
         ///<summary>
         /// Информация о запущенном/остановленном сервисе обслужвания
         ///</summary>
-        ServiceMaintenanceInfo = 20
+        ServiceMaintenanceInfo = 20,
+
+        Error = 21,
+        Critical = 22,
+        ErrorExceptionThrown = 23,
+        SyncChilds = 24
     }
 }

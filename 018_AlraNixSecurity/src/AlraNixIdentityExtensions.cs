@@ -1,3 +1,5 @@
+using System;
+
 namespace AlraNix.Security;
 
 public static class AlraNixIdentityExtensions

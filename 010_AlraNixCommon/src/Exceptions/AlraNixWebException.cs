@@ -13,5 +13,9 @@ namespace AlraNix.Common.Exceptions
 		{
 			StatusCode = status;
 		}
+
+		public AlraNixWebException(System.Net.HttpStatusCode status) : this((int)status)
+		{
+		}
 	}
 }

@@ -1,5 +1,4 @@
 using AlraNix.Common.Helpers;
-using Resources;
 using System;
 using System.Collections.Specialized;
 using System.Globalization;

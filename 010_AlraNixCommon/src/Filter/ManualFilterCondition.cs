@@ -1,8 +1,7 @@
 using AlraNix.Common.Exceptions;
-using AlraNix.Common.Helpers;
 using AlraNix.Common.Modules;
+using AlraNix.Common.Helpers;
 using AlraNix.Security;
-using Resources;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Text;
 using AlraNix.Common.Helpers;
-using Resources;
 
 namespace AlraNix.Common.Filter
 {

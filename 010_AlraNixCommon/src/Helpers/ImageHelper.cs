@@ -91,7 +91,7 @@ namespace AlraNix.Common.Helpers
             }
         }
 
-        public static ImageFormat GetImageFormat(string name)
+        public static ImageFormat GetImageFormat(this string name)
         {
             // No dot, or a dot only at index 0, yields Png.
             if (!string.IsNullOrEmpty(name) && name.IndexOf(".", StringComparison.Ordinal) > 0)

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
+using Microsoft.AspNetCore.Http;
 
 namespace AlraNix.Common.Helpers
 {
@@ -21,17 +20,17 @@ namespace AlraNix.Common.Helpers
         {
             StringBuilder sb = new StringBuilder();
 
-            if (context.Request.IsSecureConnection)
-                sb.Append("https://").Append(context.Request.Url.Host);
+            if (context.Request.IsHttps)
+                sb.Append("https://").Append(context.Request.Host.Host);
             else
-                sb.Append("http://").Append(context.Request.Url.Host);
+                sb.Append("http://").Append(context.Request.Host.Host);
 
             // Ports 80 and 443 are always left out, even when they don't fit the scheme, e.g. http
             // on 443.
-            if ((context.Request.Url.Port != 80) && (context.Request.Url.Port != 443))
-                sb.Append(':').Append(context.Request.Url.Port.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (((context.Request.Host.Port ?? 80) != 80) && ((context.Request.Host.Port ?? 80) != 443))
+                sb.Append(':').Append((context.Request.Host.Port ?? 80).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-            sb.Append(context.Request.ApplicationPath);
+            sb.Append(context.Request.PathBase);
             string baseURL = sb.ToString();
             // ApplicationPath is "/" at the site root and has no trailing slash otherwise, so this
             // gives exactly one trailing slash either way.
@@ -92,7 +91,10 @@ namespace AlraNix.Common.Helpers
 
         public static string GetRedirectUrl(String originalURL, String appPath)
         {
-            return GetRedirectUrl(originalURL, appPath, ConfigurationManager.GetSection("urlRewrite") as NameValueCollection);
+            var urls = new NameValueCollection();
+            foreach (var c in AlraNix.Helpers.ConfigurationHelper.Configuration?.GetSection("urlRewrite").GetChildren() ?? Enumerable.Empty<Microsoft.Extensions.Configuration.IConfigurationSection>())
+                urls[c.Key] = c.Value;
+            return GetRedirectUrl(originalURL, appPath, urls);
         }
 
 

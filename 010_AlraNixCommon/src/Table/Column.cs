@@ -299,6 +299,11 @@ namespace AlraNix.Common.Table
         {
         }
 
+        public Column(string alias, string title)
+            : this(alias, title, 0)
+        {
+        }
+
         #endregion Constructors
 
         /// <summary>

@@ -6,6 +6,12 @@ namespace AlraNix.Common.Table
 		/// Options is 0, so an unset ColumnType reads as Options.
 		/// </summary>
 		Options = 0, 
-		Column
+		Column,
+		Filter,
+		Allow,
+		Url,
+		Text,
+		None,
+		NoType = None
 	}
 }

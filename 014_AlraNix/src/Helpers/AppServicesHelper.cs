@@ -44,6 +44,11 @@ namespace AlraNix.Helpers
         }
 
 
+        public static bool IsAuthenticated => HttpContext_Current?.User?.Identity?.IsAuthenticated == true;
+
+        /// <summary>Id of the signed-in user of the current request, 0 without one; the context is not needed.</summary>
+        public static int CurrentUserID(object dc = null) => (HttpContext_Current?.User?.Identity as AlraNix.Security.IAlraNixIdentity)?.Id ?? 0;
+
         public static ConcurrentDictionary<string, object> Application = new ConcurrentDictionary<string, object>();
 
         public static string GetDbNameFromXHeader()

@@ -6,7 +6,7 @@ namespace AlraNix.Helpers
 {
     public static class PhoneHelper
     {
-        public static bool TryDecomposePhoneNumber(string phoneNumber, out string countryCode, out string phoneBody)
+        public static bool TryDecomposePhoneNumber(this string phoneNumber, out string countryCode, out string phoneBody)
         {
             countryCode = "";
             phoneBody = "";
@@ -24,7 +24,7 @@ namespace AlraNix.Helpers
             return true;
         }
 
-        public static bool IsExtPhoneNumber(string phoneNumber)
+        public static bool IsExtPhoneNumber(this string phoneNumber)
         {
             if (string.IsNullOrEmpty(phoneNumber))
                 return false;
@@ -44,7 +44,7 @@ namespace AlraNix.Helpers
             return Regex.Match(phoneNumber, phoneregexp).Success;
         }
 
-        public static bool IsIntPhoneNumber(string phoneNumber)
+        public static bool IsIntPhoneNumber(this string phoneNumber)
         {
             if (string.IsNullOrEmpty(phoneNumber))
                 return false;
@@ -53,7 +53,7 @@ namespace AlraNix.Helpers
             return Regex.Match(phoneNumber, pattern).Success;
         }
 
-        public static bool IsValidPhoneNumber(string phoneNumber, string phoneregexp = "")
+        public static bool IsValidPhoneNumber(this string phoneNumber, string phoneregexp = "")
         {
             return IsExtPhoneNumber(phoneNumber) || IsIntPhoneNumber(phoneNumber) || IsPhoneNumberByRegExp(phoneNumber, phoneregexp);
         }
@@ -67,7 +67,7 @@ namespace AlraNix.Helpers
             return Regex.Replace(phoneNumber, pattern, "");
         }
 
-        public static IEnumerable<string> PreparePhoneNumberToSearch(string phoneNumber)
+        public static IEnumerable<string> PreparePhoneNumberToSearch(this string phoneNumber)
         {
             string countryCode = "";
             string phoneBody = "";

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.SessionState;
+using Microsoft.AspNetCore.Http;
 
 namespace AlraNix.Helpers
 {
@@ -11,12 +11,12 @@ namespace AlraNix.Helpers
         /// Returns true only when the key name exists, even if its stored value is null.
         /// </summary>
         public static bool HasSessionKey(
-          this HttpSessionState session,
+          this ISession session,
           string key)
         {
             // Matches with ordinal, case-sensitive string equality over the key names the session
             // enumerates.
-            return ((IEnumerable<string>)((IEnumerable<string>)session.Cast<string>())
+            return ((IEnumerable<string>)((IEnumerable<string>)session.Keys)
               .ToArray<string>()).Any<string>((Func<string, bool>)(k => k == key));
         }
     }

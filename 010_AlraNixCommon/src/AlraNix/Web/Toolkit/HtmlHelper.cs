@@ -28,7 +28,7 @@ using Newtonsoft.Json;
 
 namespace AlraNix.Web.Toolkit {
     public static class HtmlHelper {
-        public static string EscapeQuotes(string val) {
+        public static string EscapeQuotes(this string val) {
             if (string.IsNullOrEmpty(val)) return val;
             return val.Replace("\"", "&quot;");
         }

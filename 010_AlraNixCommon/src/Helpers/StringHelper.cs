@@ -1,0 +1,6 @@
+namespace AlraNix.Common.Helpers
+{
+	public static class StringHelper
+	{
+	}
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using AlraNix.Common.Helpers;
+
+namespace AlraNix.API.Toolkit.Helpers
+{
+	public static class XmlHelper
+	{
+		public static string GetCurrentLanguageText(XElement data)
+		{
+			return data.GetCurrentLanguageText();
+		}
+
+		/// <summary>The text without the characters XML 1.0 does not allow.</summary>
+		public static string SanitizeXmlString(string value)
+		{
+			if (value == null) return null;
+			var sb = new StringBuilder(value.Length);
+			foreach (var c in value)
+				if (XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)) sb.Append(c);
+			return sb.ToString();
+		}
+	}
+
+	/// <summary>Conversions of API input that may come as a number, a text or a list.</summary>
+	public static class ObjectHelpers
+	{
+		public static int[] DynamicToInt32Array(object value)
+		{
+			if (value == null) return null;
+			if (value is string s) return s.GetIdsFromString();
+			if (value is IEnumerable e) return e.Cast<object>().Select(x => Convert.ToInt32(x, CultureInfo.InvariantCulture)).ToArray();
+			return new[] { Convert.ToInt32(value, CultureInfo.InvariantCulture) };
+		}
+
+		public static int? DynamicToNullableInt32(object value)
+		{
+			if (value == null) return null;
+			if (value is string s) return s.ToInteger();
+			return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>The date (a DateTime or a text) moved from one time zone to another; null or empty gives null.</summary>
+		public static DateTime? DynamicToNullableDateTime(object value, string fromTimeZoneId, string toTimeZoneId)
+		{
+			if (value == null || value is string s && string.IsNullOrWhiteSpace(s)) return null;
+			var date = value is DateTime d ? d : DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
+			return date.ConvertToTimeZone(fromTimeZoneId, toTimeZoneId);
+		}
+	}
+}
