@@ -252,7 +252,7 @@ WITH p AS (
   UNION SELECT seg."ServiceId", g."UserId" FROM public."ServiceExecutorGroup" seg
         JOIN (SELECT "ExecutorGroupId", "UserId" FROM public."ExecutorGroupExecutor"
               UNION SELECT "ExecutorGroupId", "UserId" FROM public."ExecutorGroupObserver") g ON g."ExecutorGroupId" = seg."ExecutorGroupId")
-SELECT p."ServiceId", p."UserId", COALESCE(su."RoleId", u."RoleId") AS "RoleId", COALESCE(r."TypeId", 0) AS "RoleType",
+SELECT COALESCE(su."Id", 0) AS "Id", p."ServiceId", p."UserId", COALESCE(su."RoleId", u."RoleId") AS "RoleId", COALESCE(r."TypeId", 0) AS "RoleType",
        COALESCE(su."IsDeleted", false) AS "IsDeleted", u."Name" AS "UserName", u."IsArchive", u."CompanyId", s."IsArchive" AS "ServiceIsArchive"
 FROM p JOIN public."User" u ON u."Id" = p."UserId" JOIN public."Service" s ON s."Id" = p."ServiceId"
 LEFT JOIN public."ServiceUser" su ON su."ServiceId" = p."ServiceId" AND su."UserId" = p."UserId"
@@ -311,7 +311,7 @@ BEGIN
   END LOOP;
 END $$;
 
--- trees: ParentId + materialised Path "|1|5|9|" (the row's own id last); Task also keeps RootId (id of the root task)
+-- trees: ParentId + materialised Path "|1|5|9|" (the row's own id last); Task and Service also keep RootId (id of the root row)
 CREATE OR REPLACE FUNCTION public.tr_set_path() RETURNS trigger LANGUAGE plpgsql AS $$
 DECLARE pp text; pr integer;
 BEGIN
@@ -321,8 +321,8 @@ BEGIN
     EXECUTE format('SELECT "Path" FROM %I.%I WHERE "Id" = $1', TG_TABLE_SCHEMA, TG_TABLE_NAME) INTO pp USING NEW."ParentId";
     NEW."Path" := COALESCE(pp, '|' || NEW."ParentId" || '|') || NEW."Id" || '|';
   END IF;
-  IF TG_TABLE_NAME = 'Task' THEN
-    IF NEW."ParentId" IS NOT NULL THEN SELECT "RootId" INTO pr FROM public."Task" WHERE "Id" = NEW."ParentId"; END IF;
+  IF TG_TABLE_NAME IN ('Task', 'Service') THEN
+    IF NEW."ParentId" IS NOT NULL THEN EXECUTE format('SELECT "RootId" FROM %I.%I WHERE "Id" = $1', TG_TABLE_SCHEMA, TG_TABLE_NAME) INTO pr USING NEW."ParentId"; END IF;
     NEW."RootId" := COALESCE(NULLIF(pr, 0), NEW."ParentId", NEW."Id");
   END IF;
   RETURN NEW;

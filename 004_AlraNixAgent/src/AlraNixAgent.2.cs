@@ -1,6 +1,3 @@
-using AlraNix.Common.Assets;
-using AlraNix.Common.Maps;
-using AlraNix.Security.Password;
 using System;
 using System.Data;
 using System.IO;
@@ -33,7 +30,7 @@ namespace AlraNix.Agent
                 if ((dayDifference < dayDifferenceMin) && !manual)
                     continue;
 
-                Log("Zabbix синхронизация запущена", "Zabbix synchronization is started", "Zabbix синхронизация запущена", "Zabbix synchronization is started", Domain.EventLogType.UserNotificationTask, _connectionString);
+                Log("Zabbix синхронизация запущена", "Zabbix synchronization is started", "Zabbix синхронизация запущена", "Zabbix synchronization is started", Domain.EventLogType.ZabbixSyncWarning, _connectionString);
                 try
                 {
                     // Order matters: asset types, then their fields, then assets, then software,
@@ -115,13 +112,13 @@ namespace AlraNix.Agent
                         _logger.LogError(exc, exc.Message);
                     }
                 }
-                Log("Zabbix синхронизация завершена", "Zabbix synchronization is finished", "Zabbix синхронизация завершена", "Zabbix synchronization is finished", Domain.EventLogType.UserNotificationTask, _connectionString);
+                Log("Zabbix синхронизация завершена", "Zabbix synchronization is finished", "Zabbix синхронизация завершена", "Zabbix synchronization is finished", Domain.EventLogType.ZabbixSyncWarning, _connectionString);
             }
         }
 
         private void LogZabbixError(string nameRU, string nameEN, string descriptionRU, string descriptionEN)
         {
-            Log(nameRU, nameEN, descriptionRU, descriptionEN, Domain.EventLogType.SystemError, _connectionString);
+            Log(nameRU, nameEN, descriptionRU, descriptionEN, Domain.EventLogType.ZabbixSyncError, _connectionString);
         }
 
         /// <summary>
@@ -141,10 +138,10 @@ namespace AlraNix.Agent
             // Tickets that are resolved (IsFixed) but not yet closed (IsFinal).
             var tasks = _context.Tasks.Where(t => t.Status.IsFixed && !t.Status.IsFinal);
 
-            var templateEmail = _context.NotificationTemplates.FirstOrDefault(nt => nt.TypeId == (int)Domain.Notifications.NotificationEvent.StatusChanging);
+            var templateEmail = _context.NotificationTemplates.FirstOrDefault(nt => nt.TypeId == (int)Domain.Models.TemplateType.TaskMustBeClosed);
             if (templateEmail == null)
             {
-                Log("Ошибка в модуле SendNotificationsOfClosedTask", "Error in module \"SendNotificationsOfClosedTask\"", $"Отсутствует шаблон уведомления", "NotificationTemplate is null", Domain.EventLogType.AgentError, _connectionString);
+                Log("Ошибка в модуле SendNotificationsOfClosedTask", "Error in module \"SendNotificationsOfClosedTask\"", $"Отсутствует шаблон уведомления", "NotificationTemplate is null", Domain.EventLogType.NotificationOfClosedTaskError, _connectionString);
                 return;
             }
 
@@ -163,7 +160,7 @@ namespace AlraNix.Agent
                     // Only the creator is notified, not the executors.
                     var users = new Domain.Models.User[] { task.Creator };
                     Domain.Notifications.NotificationSender.ProcessNotification(_context, task, "", 
-                        Domain.Notifications.NotificationEvent.StatusChanging, Domain.Notifications.UpdatedColumns.Status, 
+                        Domain.Notifications.NotificationEvent.StatusChanged, Domain.Notifications.UpdatedColumns.None, 
                         users, templateEmail, true);
                     await _context.SubmitChangesAsync();
                     // Detaching after each save keeps the shared context from growing while all
@@ -172,7 +169,7 @@ namespace AlraNix.Agent
                 }
                 catch (Exception exc)
                 {
-                    Log("Ошибка в модуле SendNotificationsOfClosedTask", "Error in module \"SendNotificationsOfClosedTask\"", $"Ошибка генерации уведомления SendNotificationsOfClosedTask, заявка №{task.Id}: {exc.Message}", $"Error generating notification about SendNotificationsOfClosedTask for ticket №{task.Id}: {exc.Message}", Domain.EventLogType.AgentError, _connectionString);
+                    Log("Ошибка в модуле SendNotificationsOfClosedTask", "Error in module \"SendNotificationsOfClosedTask\"", $"Ошибка генерации уведомления SendNotificationsOfClosedTask, заявка №{task.Id}: {exc.Message}", $"Error generating notification about SendNotificationsOfClosedTask for ticket №{task.Id}: {exc.Message}", Domain.EventLogType.NotificationOfClosedTaskError, _connectionString);
                 }
             }
         }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -49,7 +52,7 @@ public partial class AlraNixAgent : IDisposable
             List<IdIdDate> datesTasks_1;
             switch (transition.AutoTransitionType)
             {
-                case (int)AutomaticTransitionType.OnEntireTime:
+                case (int)AutoTransitionType.Status:
                     // An OnEntireTime task qualifies when its last status change is at or before
                     // the cut-off; tasks never changed are skipped.
                     datesTasks_1 = await tasks.Where(t => t.LastStatusChangedDate.HasValue &&
@@ -59,7 +62,7 @@ public partial class AlraNixAgent : IDisposable
                             Id = s.Id, Id_1 = s.ServiceId, Date_1 = s.LastStatusChangedDate
                         }).ToListAsync();
                     break;
-                case (int)AutomaticTransitionType.BeforeDeadline:
+                case (int)AutoTransitionType.Deadline:
                     // A BeforeDeadline task qualifies only once its deadline is at or before the
                     // cut-off, and tasks without a deadline never qualify.
                     datesTasks_1 = await tasks.Where(t => t.Deadline.HasValue && t.Deadline.Value <= dateTransaction)

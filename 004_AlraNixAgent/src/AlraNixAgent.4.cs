@@ -45,7 +45,7 @@ namespace AlraNix.Agent
                         task.SetWorkflowAndServiceLevelChanged(_context);
                         task.CreateByAgent = true;
                         await _context.SubmitChangesAsync();
-                        NotificationSender.ProcessNotification(_context, task, "", NotificationEvent.ResolutionOverdue, UpdatedColumns.ResolutionOverdue);
+                        NotificationSender.ProcessNotification(_context, task, "", NotificationEvent.DeadlineReached, UpdatedColumns.DeadlineChanged);
                         // Detaching keeps the saved ticket out of later SubmitChangesAsync calls,
                         // so a failure on the next ticket does not save it again.
                         _context.Entry(task).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
@@ -83,7 +83,7 @@ namespace AlraNix.Agent
                         task.SetWorkflowAndServiceLevelChanged(_context);
                         task.CreateByAgent = true;
                         await _context.SubmitChangesAsync();
-                        NotificationSender.ProcessNotification(_context, task, "", NotificationEvent.ReactionOverdue, UpdatedColumns.ReactionOverdue);
+                        NotificationSender.ProcessNotification(_context, task, "", NotificationEvent.ReactionReached, UpdatedColumns.ReactionChanged);
                         _context.Entry(task).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
 
                     }

@@ -9,12 +9,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MimeTypes;
-using System.Data.SqlClient;
 using LinqKit;
 using System.Web;
 using Microsoft.EntityFrameworkCore;
-using Zabbix.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 using NPOI.Util;
 using Microsoft.Extensions.Configuration;
@@ -243,6 +240,7 @@ namespace AlraNix.Agent
             return result;
         }
 
+#if LEGACY_WORKFLOW_MATRIX // never called; written against another data model (workflow_matrix, WorkflowRulesView)
         /// <summary>
         /// Maps task id to workflow id. It uses only unconditional workflow_matrix entries (group
         /// 3, with no user, group, precondition or approver), and only where a matching
@@ -303,5 +301,6 @@ namespace AlraNix.Agent
             }
             return workflowIds;
         }
+#endif
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Dynamic;
 using System.Globalization;
 using System.Linq;
@@ -17,41 +16,15 @@ using System.Threading.Tasks;
 using System.Web;
 using FirebaseAdmin.Auth;
 using AlraNix.Common.Domain;
-using AlraNix.Common.Entities;
-using AlraNix.Common.Entities.Note;
 using AlraNix.Common.Enums;
-using AlraNix.Common.Interface;
-using AlraNix.Common.Models.Zabbix.Action;
-using AlraNix.Common.Models.Zabbix.Event;
-using AlraNix.Common.Models.Zabbix.EventAcknowledges;
-using AlraNix.Common.Models.Zabbix.Escalation;
-using AlraNix.Common.Models.Zabbix.Host;
-using AlraNix.Common.Models.Zabbix.HostGroup;
-using AlraNix.Common.Models.Zabbix.Trigger;
-using AlraNix.Common.Models.Zabbix.User;
-using AlraNix.Common.Zabbix.Action;
-using AlraNix.Common.Zabbix.Event;
-using AlraNix.Common.Zabbix.EventAcknowledges;
-using AlraNix.Common.Zabbix.Host;
 using AlraNix.Domain;
-using AlraNix.Domain.BusinessProcess;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Helpers;
-using AlraNix.Domain.InfraRest;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Notifications;
-using AlraNix.Domain.Resources;
 using AlraNix.Domain.Services;
-using AlraNix.Domain.Services.Events;
-using AlraNix.Domain.Services.Extensions;
-using AlraNix.Domain.Services.Observium;
-using AlraNix.Domain.Services.Servicedesk;
-using AlraNix.Domain.Workflow;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.Settings.RegistrationWizard;
 using AlraNix.Helpers;
-using AlraNix.Helpers.Ldap;
-using AlraNix.Helpers.Zabbix;
 using AlraNix.Security;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
@@ -61,21 +34,10 @@ using Novell.Directory.Ldap;
 using NPOI.HSSF.Util;
 using NPOI.XSSF.UserModel;
 using PushSharp.Apple;
-using AlraNix.Domain.Services.Graphs;
-using AlraNix.Domain.Services.Mobile;
-using AlraNix.Domain.Services.ObjectRelations;
-using AlraNix.Domain.Services.TasksByObject;
-using AlraNix.Helpers.FileStorages;
 using Microsoft.Graph;
 using AlraNix.Agent.Services;
-using AnyChangeLog = AlraNix.Domain.Models.AnyChangeLog;
-using Balance = AlraNix.Domain.Models.Balance;
-using Setting = AlraNix.Domain.Models.Setting;
-using TaskCoordinateId = AlraNix.Domain.Models.TaskCoordinateId;
-using PreparationStatusTimerRequest = AlraNix.Domain.ViewModels.PreparationStatusTimerRequest;
 using Task = System.Threading.Tasks.Task;
 using Status = AlraNix.Domain.Models.Status;
-using AlraNix.Domain.Services.Telegram;
 
 namespace AlraNix.Agent
 {
@@ -144,7 +106,7 @@ namespace AlraNix.Agent
                 _settingsService = new AgentSettingsService(_context);
                 _taskFileService = new TaskFileService();
                 _taskAutoAssignService = new TaskAutoAssignService();
-                _taskService = new TaskService(_settingsService, null, _taskAutoAssignService);
+                _taskService = new TaskService(_settingsService, null, _taskAutoAssignService, null);
 
         }
 
@@ -254,9 +216,9 @@ namespace AlraNix.Agent
                 // Если в статусе разрешена переадресация, меняем сервис при автоматической переадресации
                 if (serviceStatusRule != null)
                 {
-                    bool removeExecutorsOnInitialStatus = Convert.ToBoolean(SettingsHelper.GetCurrentSetting(_context, SettingsKeys.RemoveExecutorsOnInitialStatus, task.TypeId, task.TaskType).GetPlainValue(true));
+                    bool removeExecutorsOnInitialStatus = SettingsHelper.GetCurrentBoolSetting(_context, SettingsKeys.RemoveExecutorsOnInitialStatus, task.TypeId, task.TaskType);
 
-                    bool removeParticipantsOnInitialStatus = Convert.ToBoolean(SettingsHelper.GetCurrentSetting(_context, SettingsKeys.RemoveParticipantsOnInitialStatus, task.TypeId, task.TaskType).GetPlainValue(true));
+                    bool removeParticipantsOnInitialStatus = SettingsHelper.GetCurrentBoolSetting(_context, SettingsKeys.RemoveParticipantsOnInitialStatus, task.TypeId, task.TaskType);
 
                     service = serviceStatusRule.Service;
                     // меняем сервис только в том случае если текущий сервис и сервис, на который будет меняться сервис — не равны
@@ -329,7 +291,7 @@ namespace AlraNix.Agent
             taskIds = (from t in _context.Tasks
                        join st in _context.Statuses on t.StatusId equals st.Id
                        where !st.IsFinal
-                             && (t.ServiceLevelId == null || t.ReactionDuration == null || t.ResolutionDuration == null || t.DeadlineDate == null)
+                             && (t.ServiceLevelId == null || t.ReactionDuration == null || t.ResolutionDuration == null || t.Deadline == null)
                              && !st.IsExternal
                        select t.Id).ToList();
 
@@ -404,8 +366,8 @@ namespace AlraNix.Agent
                 command.CommandType = CommandType.StoredProcedure;
                 // The ids are passed as one comma-separated string, for example [5, 12] becomes
                 // "5,12".
-                command.Parameters.Add(new SqlParameter("@tasks", string.Join(",", taskIds)));
-                command.Parameters.Add(new SqlParameter("@rule", Convert.ToInt32(currentSetting.Value)));
+                command.Parameters.Add(new Npgsql.NpgsqlParameter("tasks", string.Join(",", taskIds)));
+                command.Parameters.Add(new Npgsql.NpgsqlParameter("rule", Convert.ToInt32(currentSetting.Value)));
 
                 dc.TryOpenConnection();
                 var result = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
@@ -477,7 +439,7 @@ namespace AlraNix.Agent
 
             var notificationEvent = task.ChangesObserver.NotificationEvent;
 
-            notificationEvent |= NotificationEvent.StatusIsChanged; // Заявка сменила статус исполнителем
+            notificationEvent |= NotificationEvent.StatusChanged; // Заявка сменила статус исполнителем
 
             if (defaultEval != null && task.EvaluationId == null && toStatus.IsFinal)
             {
@@ -492,11 +454,11 @@ namespace AlraNix.Agent
                     task.ServiceId, serviceStatusRule.DeleteObservers, removeParticipantsOnInitialStatus, ref notificationEvent, task.Creator.Company.Id);
                 _taskAutoAssignService.UpdateExecutorGroupOnChangeStatus(_context, task, toStatus, task.ServiceId,
                     serviceStatusRule.DeleteExecutors, removeExecutorsOnInitialStatus, ref notificationEvent);
-                if ((notificationEvent & NotificationEvent.ExecutorIsChanged)== NotificationEvent.ExecutorIsChanged)
+                if ((notificationEvent & NotificationEvent.ExecutorsChanged)== NotificationEvent.ExecutorsChanged)
                 {
                     TaskCacheHelper.CacheExecutors(task, _context);
                 }
-                if ((notificationEvent & NotificationEvent.ObserverIsChanged) == NotificationEvent.ObserverIsChanged)
+                if ((notificationEvent & NotificationEvent.ParticipantsChanged) == NotificationEvent.ParticipantsChanged)
                 {
                     TaskCacheHelper.CacheParticipants(task, _context);
                 }
@@ -547,8 +509,8 @@ namespace AlraNix.Agent
                     
                     // The flag is set both on the local copy and on the observer. The local copy
                     // is written back at line 510 and also feeds the history flags.
-                    notificationEvent |= NotificationEvent.CoordinatorIsChanged;
-                    task.ChangesObserver.NotificationEvent |= NotificationEvent.CoordinatorIsChanged;
+                    notificationEvent |= NotificationEvent.CoordinatorsChanged;
+                    task.ChangesObserver.NotificationEvent |= NotificationEvent.CoordinatorsChanged;
                 }
             }
 
@@ -574,16 +536,16 @@ namespace AlraNix.Agent
             task.Comment = comment;
            
             var clf = ChangesForLifetime.None;
-            var ne = NotificationEvent.StatusIsChanged;
+            var ne = NotificationEvent.StatusChanged;
             ne |= notificationEvent;
 
             task.CreateByAgent = true;
 
-            _taskService.AddLifetime(_context, task, status, null, comment, false, ref clf, ref ne, files: task.Files);
+            _taskService.AddLifetime(_context, task, status, null, comment, false, ref clf, ref ne, oldFiles: task.Files);
 
-            if (clf.HasFlag(ChangesForLifetime.Creator) || ne.HasFlag(NotificationEvent.ExecutorIsChanged) ||
-                ne.HasFlag(NotificationEvent.ObserverIsChanged) || ne.HasFlag(NotificationEvent.CoordinatorIsChanged) ||
-                ne.HasFlag(NotificationEvent.ExecutorGroupIsChanged))
+            if (clf.HasFlag(ChangesForLifetime.CreatorChanged) || ne.HasFlag(NotificationEvent.ExecutorsChanged) ||
+                ne.HasFlag(NotificationEvent.ParticipantsChanged) || ne.HasFlag(NotificationEvent.CoordinatorsChanged) ||
+                ne.HasFlag(NotificationEvent.ExecutorGroupChanged))
             {
                 // The old participants are read from the database before this change is saved.
                 // Moving this after the save would record the new values as the old ones.
@@ -599,19 +561,19 @@ namespace AlraNix.Agent
                     }).FirstOrDefault();
                 // The last history entry is the one filled with the old values below.
                 var lt = task.TaskLifetimes.Last();
-                if (clf.HasFlag(ChangesForLifetime.Creator))
+                if (clf.HasFlag(ChangesForLifetime.CreatorChanged))
                 {
                     lt.OldCreatorId = oldvalues.OldCreatorId.ToString(CultureInfo.InvariantCulture);
                 }
-                if (ne.HasFlag(NotificationEvent.ExecutorIsChanged))
+                if (ne.HasFlag(NotificationEvent.ExecutorsChanged))
                 {
                     lt.OldExecutorsIds = string.Join(", ", oldvalues.OldExecutors.ToXElement().GetUsers().Select(u => u.Id));
                 }
-                if (ne.HasFlag(NotificationEvent.ObserverIsChanged))
+                if (ne.HasFlag(NotificationEvent.ParticipantsChanged))
                 {
                     lt.OldParticipantsIds = string.Join(", ", oldvalues.OldObservers.ToXElement().GetUsers().Select(u => u.Id));
                 }
-                if (ne.HasFlag(NotificationEvent.CoordinatorIsChanged))
+                if (ne.HasFlag(NotificationEvent.CoordinatorsChanged))
                 {
                     lt.OldCoordinatorsIds = string.Join(", ", oldvalues.OldCoordinators.ToXElement().GetUsers().Select(u => u.Id));
                     if (toStatus.IsConcurrence)
@@ -619,7 +581,7 @@ namespace AlraNix.Agent
                         lt.CoordinationList = task.ActiveCoordinationList;
                     }
                 }
-                if (ne.HasFlag(NotificationEvent.ExecutorGroupIsChanged))
+                if (ne.HasFlag(NotificationEvent.ExecutorGroupChanged))
                 {
                     // Executor group members and operators may be null, and then the old ids are
                     // left unset.

@@ -6,15 +6,14 @@ using System.IO;
 using MimeKit;
 using System.Threading.Tasks;
 using AlraNix.Domain.ViewModels;
+using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using MailKit;
 using MailKit.Search;
 using System.Globalization;
-using MimeTypes;
 using AlraNix.Helpers;
 using System.Text.RegularExpressions;
 using Microsoft.Identity.Client;
-using Microsoft.Graph;
 using AlraNix.Domain.Mail;
 using AlraNix.Agent.Services;
 
@@ -47,11 +46,8 @@ namespace AlraNix.Agent
 
             string token = result.AccessToken;
 
-            GraphServiceClient graphServiceClient = new(new DelegateAuthenticationProvider(
-                   async (requestMessage) =>
-                   {
-                       requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                   }));
+            using var graphServiceClient = new System.Net.Http.HttpClient();
+            graphServiceClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
             List<string> mailIds = await MsGraphMailIdsAsync(graphServiceClient, officeUser, date, maxEmailsInBundle);
 
@@ -63,32 +59,32 @@ namespace AlraNix.Agent
             {
                 // Attachments are expanded so FileAttachment.ContentBytes is filled in one
                 // request. Item and reference attachments are dropped by the OfType filter below.
-                var xMail = await graphServiceClient.Users[officeUser].Messages[xMailId].Request().Expand("attachments").GetAsync();
+                var xMail = Newtonsoft.Json.Linq.JObject.Parse(await graphServiceClient.GetStringAsync($"{GraphUrl}/users/{officeUser}/messages/{xMailId}?$expand=attachments"));
 
                 var message = new MimeMessage();
 
                 var body = new BodyBuilder();
                 // Only the HTML content is carried over. A plain-text Graph body is still placed
                 // in HtmlBody, so TextBody stays empty on these messages.
-                body.HtmlBody = xMail.Body.Content;
+                body.HtmlBody = (string)xMail["body"]?["content"];
 
-                message.Subject = xMail.Subject;
-                message.From.Add(new MailboxAddress(xMail.From.EmailAddress.Name, xMail.From.EmailAddress.Address));
+                message.Subject = (string)xMail["subject"];
+                message.From.Add(new MailboxAddress((string)xMail["from"]?["emailAddress"]?["name"], (string)xMail["from"]?["emailAddress"]?["address"]));
 
-                if (xMail.CcRecipients != null && xMail.CcRecipients.Any())
+                if (xMail["ccRecipients"] is Newtonsoft.Json.Linq.JArray ccRecipients && ccRecipients.Any())
                 {
-                    foreach (var cc in xMail.CcRecipients)
+                    foreach (var cc in ccRecipients)
                     {
-                        message.Cc.Add(new MailboxAddress(cc.EmailAddress.Name, cc.EmailAddress.Address));
+                        message.Cc.Add(new MailboxAddress((string)cc["emailAddress"]?["name"], (string)cc["emailAddress"]?["address"]));
                     }
                 }
 
-                var xmailAttachments = xMail.Attachments.OfType<FileAttachment>().ToList();
+                var xmailAttachments = (xMail["attachments"] as Newtonsoft.Json.Linq.JArray ?? new()).Where(a => (string)a["@odata.type"] == "#microsoft.graph.fileAttachment").ToList();
                 if (xmailAttachments.Any())
                 {
                     foreach (var file in xmailAttachments)
                     {
-                        body.Attachments.Add(file.Name, file.ContentBytes);
+                        body.Attachments.Add((string)file["name"], Convert.FromBase64String((string)file["contentBytes"] ?? ""));
                     }
                 }
 
@@ -104,34 +100,24 @@ namespace AlraNix.Agent
             return mailResults;
         }
 
-        private async Task<List<string>> MsGraphMailIdsAsync(GraphServiceClient graphServiceClient, string officeUser, string date, int maxEmailsInBundle)
-        {
-            var dateQuery = "ReceivedDateTime ge " + date;
-            List<HeaderOption> headerOptions = new()
-                                     {
-                                         new HeaderOption ("Prefer", "IdType=\"ImmutableId\"")
-                                     };
+        private const string GraphUrl = "https://graph.microsoft.com/v1.0";
 
+        private async Task<List<string>> MsGraphMailIdsAsync(System.Net.Http.HttpClient graphServiceClient, string officeUser, string date, int maxEmailsInBundle)
+        {
             List<string> res = new();
 
-            // Top only sets the page size. The page iterator below follows every next link, so
-            // more than maxEmailsInBundle ids can come back when the filter matches more messages.
-            var messages = await graphServiceClient.Users[officeUser].MailFolders.Inbox.Messages.Request(headerOptions).Filter(dateQuery).Select(s => s.Id).Top(maxEmailsInBundle).GetAsync();
-
-            await PageIterator<Message>
-               .CreatePageIterator(
-                   graphServiceClient,
-                   messages,
-                   m =>
-                   {
-                       res.Add(m.Id);
-                       return true;
-                   },
-                  (req) =>
-                  {
-                      return req;
-                  })
-                   .IterateAsync();
+            // Top only sets the page size. Every next link is followed, so more than
+            // maxEmailsInBundle ids can come back when the filter matches more messages.
+            var url = $"{GraphUrl}/users/{officeUser}/mailFolders/inbox/messages?$filter=ReceivedDateTime ge {date}&$select=id&$top={maxEmailsInBundle}";
+            while (url != null)
+            {
+                using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
+                request.Headers.TryAddWithoutValidation("Prefer", "IdType=\"ImmutableId\"");
+                using var response = await graphServiceClient.SendAsync(request);
+                var page = Newtonsoft.Json.Linq.JObject.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+                res.AddRange(page["value"].Select(m => (string)m["id"]));
+                url = (string)page["@odata.nextLink"];
+            }
 
             return res;
         }
@@ -142,7 +128,7 @@ namespace AlraNix.Agent
 
             // Microsoft OAuth accounts open no IMAP connection, so _imap stays null for them. Only
             // the Graph methods may be used on such an instance.
-            if (_account.TypeId == (int)Enumerators.ImportMailType.MicrosoftOAuth)
+            if (_account.TypeId == (int)MailConnectType.MSGraph)
             {
                 _tenantId = account.TenantId;
                 _clientId = account.ClientId;
@@ -228,7 +214,7 @@ namespace AlraNix.Agent
 
             string[] existentEmails;
 
-            if (_account.TypeId == (int)Enumerators.ImportMailType.MicrosoftOAuth)
+            if (_account.TypeId == (int)MailConnectType.MSGraph)
             {
                 existentEmails = dc.ImportMails.
                  Where(m => (m.Processed ?? false) && m.MailAccountId == _account.Id
@@ -241,13 +227,13 @@ namespace AlraNix.Agent
                                     && (_imap != null && m.ImapMailId != null) && m.Date != null && m.Date.Value >= date1.Date).Select(m => _imap != null ? m.ImapMailId : m.Serial).ToArray();
             }
 
-            if (_account.TypeId == (int)Enumerators.ImportMailType.MicrosoftOAuth)
+            if (_account.TypeId == (int)MailConnectType.MSGraph)
             {
                 var datestr = date.ToString("yyyy-MM-dd");
                 var emailMsg = GetEmailBundleMSGraph(100, existentEmails, datestr);
                 // Waits synchronously on the async Graph call. Any failure surfaces as an
                 // AggregateException instead of the inner exception.
-                Task.WaitAll(emailMsg);
+                System.Threading.Tasks.Task.WaitAll(emailMsg);
                 foreach (var item in emailMsg.Result)
                 {
                     result.Queue.Enqueue(item);
@@ -376,7 +362,7 @@ namespace AlraNix.Agent
                     if (fileContentType == "application/octet-stream" && !String.IsNullOrWhiteSpace(part.FileName))
                     {
                         string extension = Path.GetExtension(part.FileName);
-                        fileContentType = !String.IsNullOrWhiteSpace(Path.GetExtension(part.FileName)) ? MimeTypeMap.GetMimeType(extension) : fileContentType;
+                        fileContentType = !String.IsNullOrWhiteSpace(Path.GetExtension(part.FileName)) ? MimeTypes.GetMimeType(extension) : fileContentType;
                     }
                     // The random name is built from the part's declared type, not from the type
                     // guessed from the extension.
@@ -438,7 +424,7 @@ namespace AlraNix.Agent
             {
                 // GetExtension with the second argument true can throw for an unknown type. In
                 // that case the name is left without an extension.
-                var fileExtension = MimeTypeMap.GetExtension(contentType, true);
+                MimeTypes.TryGetExtension(contentType, out var fileExtension);
                 if (!string.IsNullOrWhiteSpace(fileExtension))
                 {
                     filename = filename + fileExtension;
@@ -448,14 +434,7 @@ namespace AlraNix.Agent
             return filename;
         }
 
-        public static bool IsOAuthByType(int typeId)
-        {
-            return
-                typeId == (int)Enumerators.ImportMailType.Gmail ||
-                typeId == (int)Enumerators.ImportMailType.GmailOAuth ||
-                typeId == (int)Enumerators.ImportMailType.Hotmail ||
-                typeId == (int)Enumerators.ImportMailType.HotmailOAuth;
-        }
+        public static bool IsOAuthByType(int typeId) => ElvetixImapClient.IsOAuthByType(typeId);
 
         private static string ParseHtmlBody(string taskBody)
         {

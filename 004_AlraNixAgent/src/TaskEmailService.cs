@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -467,8 +466,8 @@ namespace AlraNix.Agent
                     if (taskFile != null)
                     {
                         task.AddTaskFile(taskFile);
-                        updateColumns |= UpdatedColumns.Files;
-                        notificationEvent |= NotificationEvent.FilesChanged;
+                        updateColumns |= UpdatedColumns.FileListChanged;
+                        notificationEvent |= NotificationEvent.TaskChanged;
                     }
                     else
                     {
@@ -531,7 +530,7 @@ namespace AlraNix.Agent
                     }
 
                     task.ActiveCoordinationList = nc;
-                    notificationEvent |= NotificationEvent.CoordinatorsListChanged;
+                    notificationEvent |= NotificationEvent.CoordinatorsChanged;
                     TaskCacheHelper.CacheCoordinators(task);
                 }
             }
@@ -583,7 +582,7 @@ namespace AlraNix.Agent
             {
                 if (task.TaskExecutors.UpdateEntitySet("UserId", executorIds.Where(e => e != 0).ToArray(), dc))
                 {
-                    notificationEvent |= NotificationEvent.TaskExecutorsChanged;
+                    notificationEvent |= NotificationEvent.ExecutorsChanged;
 
                     var appendedExecutorIds = task.TaskExecutors.Where(x => x.User == null).Select(te => te.UserId).ToArray();
                     var users = dc.Users.Where(u => appendedExecutorIds.Contains(u.Id)).ToList();
@@ -837,7 +836,7 @@ namespace AlraNix.Agent
             UpdatedColumns updatedColumns = 0;
 
             var oldFiles = task.Files;
-            notificationEvent |= NotificationEvent.CommentAdded;
+            notificationEvent |= NotificationEvent.NewComments;
             (updatedColumns, notificationEvent) = await AddFilesToTask(_context, task, user, email, emailReader, result, updatedColumns, notificationEvent, true);
             task.EditorId = user.Id;
             task.Editor = user;
@@ -909,9 +908,9 @@ namespace AlraNix.Agent
                     await dc2.SubmitChangesAsync();
                 }
             }
-            catch (SqlException sqlException)
+            catch (Npgsql.NpgsqlException sqlException)
             {
-                if (sqlException.Number == SqlTimeoutException)
+                if (sqlException.InnerException is TimeoutException)
                 {
                     using (var dc2 = new AlraNixDataContext(_connectionString))
                     {
@@ -1390,9 +1389,9 @@ namespace AlraNix.Agent
                     await dc2.SubmitChangesAsync();
                 }
             }
-            catch (SqlException sqlException)
+            catch (Npgsql.NpgsqlException sqlException)
             {
-                if (sqlException.Number == SqlTimeoutException)
+                if (sqlException.InnerException is TimeoutException)
                 {
                     using (var dc2 = new AlraNixDataContext(_connectionString))
                     {

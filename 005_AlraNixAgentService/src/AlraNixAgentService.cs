@@ -21,6 +21,7 @@ using System.Threading;
 
 using Logger = Serilog.Core.Logger;
 using Task = System.Threading.Tasks.Task;
+using EventLog = System.Diagnostics.EventLog;
 
 namespace AlraNix.Agent.Service {
     public class AlraNixAgentService : ServiceBase {

@@ -1,6 +1,8 @@
 using AlraNix.Domain.Binders;
 using AlraNix.Domain.Enums;
-using AlraNix.Domain.Filters.Base;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;

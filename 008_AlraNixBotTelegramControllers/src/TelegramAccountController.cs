@@ -1,5 +1,7 @@
 using AlraNix.Domain.Binders;
-using AlraNix.Domain.Filters.Base;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;

@@ -1,3 +1,6 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.Helpers;
 using Microsoft.AspNetCore.Mvc;

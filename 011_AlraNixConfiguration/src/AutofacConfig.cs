@@ -4,27 +4,7 @@ using AlraNix.Domain.Models;
 using AlraNix.Domain.Security;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.Agreement;
-using AlraNix.Domain.ViewModels.Cabinet;
-using AlraNix.Domain.ViewModels.Category;
-using AlraNix.Domain.ViewModels.Chat;
-using AlraNix.Domain.ViewModels.Client;
-using AlraNix.Domain.ViewModels.Configuration;
-using AlraNix.Domain.ViewModels.ContactLists;
-using AlraNix.Domain.ViewModels.Distribution;
-using AlraNix.Domain.ViewModels.ExecutorGroup;
-using AlraNix.Domain.ViewModels.Executors;
-using AlraNix.Domain.ViewModels.Login;
-using AlraNix.Domain.ViewModels.Role;
-using AlraNix.Domain.ViewModels.Service;
-using AlraNix.Domain.ViewModels.SmtpConfiguration;
-using AlraNix.Domain.ViewModels.TablesUtils;
-using AlraNix.Domain.ViewModels.Task;
-using AlraNix.Domain.ViewModels.Task.TaskFilter;
-using AlraNix.Domain.ViewModels.Task.TaskList;
-using AlraNix.Domain.ViewModels.TelegramBot;
 using AlraNix.Security;
-using AlraNix.Domain.Interops;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
@@ -97,7 +77,7 @@ namespace AlraNix.Configuration
 
             services.AddScoped<ExecutorGroupService, ExecutorGroupService>();
 
-            services.AddScoped<IExcelService, ExcelService>();
+            services.AddScoped<IExcelService, NewExcelService>();
 
             services.AddScoped<ICoordinationListService, CoordinationListService>();
 

@@ -19,13 +19,13 @@ namespace AlraNix.Configuration
             services.AddScoped<IAssetService>(c =>
             {
                 return new API.Domain.Services.AssetService(c.GetService<Domain.Services.IAssetService>(),
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             // The wrapped TaskService is created by hand rather than resolved, so changing what
             // the container returns for a domain task service has no effect here.
             services.AddScoped<ICategoryService>(c => {
                 return new API.Domain.Services.CategoryService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<IFilterService, FilterService>();
             // Several factories below resolve this domain settings service from the same scope, so
@@ -35,7 +35,7 @@ namespace AlraNix.Configuration
             // order does not matter because resolution happens at request time.
             services.AddScoped<INewTaskService>(c => {
                 return new NewTaskService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()),c.GetService<ITaskTypeService>());
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()),c.GetService<ITaskTypeService>());
             });
             services.AddScoped<ITaskExpensesService, TaskExpensesService>();
             services.AddScoped<ICompanyService, CompanyService>();
@@ -47,20 +47,20 @@ namespace AlraNix.Configuration
             services.AddScoped<API.Domain.Services.ISettingsService, SettingsService>();
             services.AddScoped<ITaskCreatorService>(c => {
                 return new TaskCreatorService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<ITaskExecutorService>(c => {
                 return new TaskExecutorService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<ITaskCoordinatorService, TaskCoordinatorService>();
             services.AddScoped<ITaskExecutorGroupService>(c => {
                 return new TaskExecutorGroupService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<ITaskObserverService>(c => {
                 return new TaskObserverService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<ITokenService, TokenService>();
             services.AddScoped<IPushService, PushService>();
@@ -68,7 +68,7 @@ namespace AlraNix.Configuration
             services.AddScoped<IServiceCompanyService, ServiceCompanyService>();
             services.AddScoped<ITaskFileService>(c => {
                 return new TaskFileService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<Domain.Services.ISettingsService>());
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<Domain.Services.ISettingsService>());
             });
             services.AddScoped<ICompanyDocumentFileService>(c => {
                 return new CompanyDocumentFileService(c.GetService<Domain.Services.ISettingsService>());
@@ -81,13 +81,13 @@ namespace AlraNix.Configuration
             // passed directly; both come from the same scope, so they are the same instance.
             services.AddScoped<ITaskRightsService>(c => {
                 return new TaskRightsService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<Domain.Services.ITaskAutoAssignService>());
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<Domain.Services.ITaskAutoAssignService>());
             });
             // This registration builds both a domain TaskService and a MeetingTaskService, and
             // both receive the same four dependencies.
             services.AddScoped<ITaskService>(c => {
                 return new TaskService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<IUserService>(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<ITaskTypeService>(), new MeetingTaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<IUserService>(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<ITaskTypeService>(), new MeetingTaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<ITaskStatusService, TaskStatusService>();
             services.AddScoped<ITaskTypeService, TaskTypeService>();
@@ -100,14 +100,14 @@ namespace AlraNix.Configuration
             services.AddScoped<ISearchHintService>(c =>
             {
                 return new SearchHintService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()),
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()),
                     new TaskService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<IUserService>(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<ITaskTypeService>(), new MeetingTaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()))
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()), c.GetService<IUserService>(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<ITaskTypeService>(), new MeetingTaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()))
                 );
             });
             services.AddScoped<IExpensesExecutorsService>(c => {
                 return new ExpensesExecutorsService(
-                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new TaskUploadFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
+                        new Domain.Services.TaskService(c.GetService<Domain.Services.ISettingsService>(), new Domain.Services.TaskFileService(), c.GetService<Domain.Services.ITaskAutoAssignService>(), c.GetService<IMapper>()));
             });
             services.AddScoped<IAsteriskService, AsteriskService>();
             services.AddScoped<IUserFieldsService, UserFieldsService>();

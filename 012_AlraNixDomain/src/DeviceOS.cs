@@ -3,6 +3,7 @@ namespace AlraNix.Domain
     /// <summary> Устройство Android, IOS и т.д. </summary>
     public enum DeviceOS
     {
+        Default = 0,
         IOS = 1,
         Android = 2,
         WindowsPhone = 3,

@@ -2,6 +2,7 @@ namespace AlraNix.Domain
 {
     public enum TariffPlan
     {
+        Default = 0,
         /// <summary>
         /// Numbers are stored; Free is 7.
         /// </summary>
@@ -11,6 +12,8 @@ namespace AlraNix.Domain
         FreeLance = 4,
         SaaSPlus = 5,
         Standart = 6,
-        Free = 7
+        Free = 7,
+        Basic_911 = 8,
+        SuperLite = 9
     }
 }

@@ -28,6 +28,9 @@ namespace AlraNix.Domain
         /// <summary>
         /// Issuer is 18, the last assigned value.
         /// </summary>
-        Issuer = 18
+        Issuer = 18,
+        EvaluationId = 19,
+        Checkbox = 20,
+        Reason = 21
     }
 }

@@ -2,7 +2,6 @@ using AlraNix.API.Domain.Services;
 using AlraNix.Domain;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.API;
 using AlraNix.Helpers;
 using AlraNix.Web.API.Controllers.Base;
 
@@ -26,8 +25,6 @@ namespace AlraNix.Web.API.Controllers
     public class AsteriskController : BaseController<IAsteriskService>
     {
         private const string callAddrTemplate = "{0}/api/c2c.php?operator={1}&client={2}";
-
-        protected string mediaType = "plain";
 
 
         public AsteriskController(IAsteriskService service, AlraNixDataContext dc) : base(service, dc)
@@ -68,32 +65,32 @@ namespace AlraNix.Web.API.Controllers
 
         [Authorize(Roles = "editsettings")]
         [HttpGet("phonecall")]
-        public HttpResponseMessage PhoneCall(string client, string ext, string id)
+        public IActionResult PhoneCall(string client, string ext, string id)
         {
             if (DataContext.SystemFields.Any(x => x.Key == "IncludeAsteriskAPI" && x.Value == "True"))
             {
                 var result = Service.IncomingCall(DataContext, client, ext, id);
                 return result
-                    ? new HttpResponseMessage(HttpStatusCode.OK)
-                    : new HttpResponseMessage(HttpStatusCode.BadRequest);
+                    ? Ok()
+                    : BadRequest();
             }
 
-            return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            return StatusCode(403);
         }
 
         [Authorize(Roles = "editsettings")]
         [HttpGet("whoanswered")]
-        public HttpResponseMessage WhoAnswered(string @operator, string client, string id)
+        public IActionResult WhoAnswered(string @operator, string client, string id)
         {
             if (DataContext.SystemFields.Any(x => x.Key == "IncludeAsteriskAPI" && x.Value == "True"))
             {
                 var result = Service.CallAccepted(DataContext, client, id, @operator);
                 return result
-                    ? new HttpResponseMessage(HttpStatusCode.OK)
-                    : new HttpResponseMessage(HttpStatusCode.BadRequest);
+                    ? Ok()
+                    : BadRequest();
             }
 
-            return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            return StatusCode(403);
         }
 
         [HttpPost("call")]
@@ -371,7 +368,7 @@ namespace AlraNix.Web.API.Controllers
                 if (currentStatus == null)
                 {
                     // A user who has never set a status is reported as Idle.
-                    return Ok(OperatorStatusEnum.Idle);
+                    return Ok(OperatorStatusEnum.Stop);
                 }
 
                 return Ok(currentStatus.Status);

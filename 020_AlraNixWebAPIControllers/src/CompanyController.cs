@@ -129,7 +129,7 @@ namespace AlraNix.Web.API.Controllers
                 // object is built, which works because headers are written when the result
                 // executes.
                 Response.Headers["Location"] = new Uri(Url.Link("api",
-                                                                   new { company.Id }) ?? "~").ToString();
+                                                                   new { company.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                 return response;
             }
 

@@ -104,7 +104,7 @@ namespace AlraNix.Web.API.Controllers
                 // Url.Link returns null when no route named "api" matches; the "~" fallback then
                 // reaches new Uri, which throws on a relative string, so the 201 response is never
                 // sent even though the document is already created.
-                Response.Headers.Location = new StringValues(new Uri(Url.Link("api", new { id = newCompanyDocument.Id }) ?? "~").ToString());
+                Response.Headers.Location = new StringValues(new Uri(Url.Link("api", new { id = newCompanyDocument.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString());
                 return response;
             }
             else if (companyDocumentEdit == null)

@@ -19,7 +19,7 @@ namespace AlraNix.Web.API.Controllers
         public PushController(IPushService service, AlraNixDataContext dc) : base(service, dc) { }
 
         [HttpPost]
-        public IActionResult Post(UserDeviceEdit model)
+        public IActionResult Post([FromBody] UserDeviceEdit model)
         {
             try
             {

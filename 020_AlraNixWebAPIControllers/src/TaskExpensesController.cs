@@ -92,7 +92,7 @@ namespace AlraNix.Web.API.Controllers
 					var response = CreateResponse(HttpStatusCode.Created, result);
 					// If the "api" route cannot be resolved, Url.Link returns null and "~" is used
 					// as the Location instead.
-					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~").ToString();
+					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
 					return response;
 				}
 				catch (Exception ex)
@@ -135,7 +135,7 @@ namespace AlraNix.Web.API.Controllers
 					expenseEdit.Id = id;
 					var result = Service.Update(DataContext, principal, id, expenseEdit);
 					var response = CreateResponse(HttpStatusCode.OK, result);
-					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~").ToString();
+					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
 					return response;
 				}
 				catch (Exception ex)

@@ -14,7 +14,7 @@ namespace AlraNix.Web.API.Controllers
         public TokenController(ITokenService service, AlraNixDataContext dc) : base(service, dc) {}
 
         [HttpPost]
-        public IActionResult Post(UserDeviceEdit model)
+        public IActionResult Post([FromBody] UserDeviceEdit model)
         {
             try
             {

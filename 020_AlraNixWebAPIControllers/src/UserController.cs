@@ -1,5 +1,3 @@
-using AlraNix.API.Common;
-using AlraNix.API.Domain.Data.Query;
 using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.API.Domain.Models.Views;
@@ -147,7 +145,7 @@ namespace AlraNix.Web.API.Controllers
                 ObjectResult message = CreateResponse(HttpStatusCode.Created, item);
                 // Falls back to "~" when the "api" route yields no link, which keeps the Uri
                 // constructor from getting null.
-                Response.Headers.Location = new System.Uri(Url.Link("api", new { id = item.Id }) ?? "~").ToString();
+                Response.Headers.Location = new System.Uri(Url.Link("api", new { id = item.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                 return message;
             }
             else

@@ -23,13 +23,13 @@ namespace AlraNix.Web.Infrastructure
 			// Only user photo URLs may be cached by the browser; every other response is marked
 			// uncacheable.
 			if (pureUrl.ToLower().Contains("user.ivp/photo/"))
-				context.Response.Headers.Add("Cache-Control", "max-age=6000");
+				context.Response.Headers["Cache-Control"] = "max-age=6000";
 			else
-				context.Response.Headers.Add("Cache-Control", "no-cache, no-store");
+				context.Response.Headers["Cache-Control"] = "no-cache, no-store";
 
 			if (pureUrl.ToLower().EndsWith("~/login"))
 			{
-				context.Response.Redirect("/Login/LogOn", true);
+				context.Response.Redirect(context.Request.PathBase + "/Login/LogOn");
 				return;
 			}
 
@@ -104,14 +104,14 @@ namespace AlraNix.Web.Infrastructure
 					// Anonymous page requests are sent to login and remember the URL; repeating
 					// the same remembered URL clears it, so a second failed attempt does not keep
 					// looping back. AJAX calls get 403 instead of a redirect.
-					if (context.Request.Headers["HTTP_X_REQUESTED_WITH"] != "XMLHttpRequest")
+					if (context.Request.Headers["X-Requested-With"] != "XMLHttpRequest")
 					{
 						if (Convert.ToString(context.Session.GetString("RedirectAfterLogin"), CultureInfo.InvariantCulture) == pureUrl)
 							context.Session.Remove("RedirectAfterLogin");
 						else
 							context.Session.SetString("RedirectAfterLogin", pureUrl);
 
-						context.Response.Redirect("/login/logon", true);
+						context.Response.Redirect(context.Request.PathBase + "/login/logon");
 						return;
 					}
 					else
@@ -173,7 +173,7 @@ namespace AlraNix.Web.Infrastructure
 			{
 				StreamReader reader = new(path, Encoding.UTF8);
 				content = reader.ReadToEnd();
-				content = content.Replace("%MainPageUrl%", Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request) + "Task?reset=true");
+				content = content.Replace("%MainPageUrl%", $"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}/Task?reset=true");
 				reader.Close();
 			}
 			ShowError(context, errorCode, content, redirectAfterLoginUrl);
@@ -190,9 +190,9 @@ namespace AlraNix.Web.Infrastructure
 
 		/// <summary>
 		/// Path is relative to the content root, with leading "~", "/" and "\" removed and slashes
-		/// turned into backslashes.
+		/// turned into the platform separator.
 		/// </summary>
 		public static string MapPath(string filePath) =>
-			Path.Combine(AppServicesHelper.HostingEnvironment.ContentRootPath, (filePath ?? "").TrimStart('~').TrimStart('/').TrimStart('\\').Replace("/", "\\"));
+			Path.Combine(AppServicesHelper.HostingEnvironment.ContentRootPath, (filePath ?? "").TrimStart('~').TrimStart('/').TrimStart('\\').Replace('/', Path.DirectorySeparatorChar));
 	}
 }

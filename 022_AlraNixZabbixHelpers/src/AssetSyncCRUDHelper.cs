@@ -1,4 +1,3 @@
-using AlraNix.Common.LinqToSql;
 using AlraNix.Domain.Models;
 using AlraNix.Zabbix.ZabbixAPI;
 using System;

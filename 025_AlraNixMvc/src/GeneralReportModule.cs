@@ -1,6 +1,5 @@
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Web.Infrastructure.Extensions.MvcHelpers;
 using Microsoft.AspNetCore.Http;
 
 namespace AlraNix.Mvc

@@ -16,6 +16,7 @@ using AlraNix.Common.Helpers;
 
 namespace AlraNix.Mvc.CustomControllers
 {
+    using Fields = AlraNix.Mvc.Models.Fields;
     public class DriversController : TaskController
     {
         public DriversController(

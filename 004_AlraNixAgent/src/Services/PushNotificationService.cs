@@ -1,9 +1,12 @@
-using System.Data.SqlClient;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Net;
 using Npgsql;
 using PushSharp;
 using System.Text.Json;
-using AlraNix.Common.Extensions;
 using FirebaseAdmin.Messaging;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
@@ -15,6 +18,8 @@ using FirebaseApp = FirebaseAdmin.FirebaseApp;
 using System.Collections.Concurrent;
 using PushSharp.Apple;
 using static ApnsService;
+using Notification = FirebaseAdmin.Messaging.Notification;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Agent.Services
 {
@@ -157,7 +162,7 @@ namespace AlraNix.Agent.Services
                             // that keep status 1, so the task is not marked sent below and the
                             // rest go out on later runs.
                             var taskGcmNoties = await gcmNoties.Where(x => x.Status == 1 && 
-                                        x.UserDevice.IsInvalid == null && x.UserDevice.Token != "" && x.UserDevice.Token != null && x.UserDevice.UserDeviceType == (Byte)UserDeviceTypeEnum.Apple)
+                                        x.UserDevice.IsInvalid == null && x.UserDevice.Token != "" && x.UserDevice.Token != null && x.UserDevice.UserDeviceType == (Byte)UserDeviceTypeEnum.IOS)
                                 .Take(1000).ToListAsync();
 
                             foreach (var gcmNoty in taskGcmNoties)
@@ -436,12 +441,12 @@ namespace AlraNix.Agent.Services
         {
             // The short text holds only the base exception. The detailed text adds the message,
             // the full exception and the stack trace. Both are written with the Ошибка event type.
-            await WriteToLogHelper.LogAsync("Ошибка при формировании пушей", "Ошибка при формировании пушей", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.GetBaseException()}", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.Message}\n----------\n {ex}\n----------\n {ex.StackTrace}", EventLogType.Ошибка, _connectionString);
+            await WriteToLogHelper.LogAsync("Ошибка при формировании пушей", "Ошибка при формировании пушей", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.GetBaseException()}", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.Message}\n----------\n {ex}\n----------\n {ex.StackTrace}", EventLogType.Error, _connectionString);
         }
 
         private void Log(System.Exception ex)
         {
-            WriteToLogHelper.Log("Ошибка при формировании пушей", "Ошибка при формировании пушей", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.GetBaseException()}", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.Message}\n----------\n {ex}\n----------\n {ex.StackTrace}", EventLogType.Ошибка, _connectionString);
+            WriteToLogHelper.Log("Ошибка при формировании пушей", "Ошибка при формировании пушей", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.GetBaseException()}", $"-----Ошибка при формировании пушей: {DateTime.Now.ToString("G")}-----:\n {ex.Message}\n----------\n {ex}\n----------\n {ex.StackTrace}", EventLogType.Error, _connectionString);
         }
 
         // удаляет Tasks со статусом 1, оставшиеся в _dc.PushNotifications дольше _pushTaskDeleteDelay минут

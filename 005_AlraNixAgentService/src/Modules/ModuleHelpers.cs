@@ -10,10 +10,7 @@ namespace AlraNix.Agent.Service.Modules
     {
         public static void LoadModules()
         {
-            // Assemblies loaded here go into a separate domain, so they never appear in
-            // CurrentDomain.GetAssemblies and are not seen by GetAllInterfaceImplementations.
-            var newDomain = AppDomain.CreateDomain("modules");
-            var root = new DirectoryInfo(newDomain.BaseDirectory);
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
             // Files whose manifest module name matches an already loaded assembly are skipped, so
             // each library is loaded at most once.
             var loadedDll = AppDomain.CurrentDomain.GetAssemblies().Select(dll => dll.ManifestModule.Name).ToArray();
@@ -29,7 +26,7 @@ namespace AlraNix.Agent.Service.Modules
 
             foreach (var dllToLoad in dllsToLoad)
             {
-                newDomain.Load(dllToLoad);
+                System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(root.FullName, dllToLoad.Name + ".dll"));
             }
         }
 
@@ -40,7 +37,7 @@ namespace AlraNix.Agent.Service.Modules
             // Types are grouped by simple name only, so same-named modules in different namespaces
             // collide.
             var modules = AppDomain.CurrentDomain.GetAssemblies()
-                                    .SelectMany(assembly => assembly.GetTypes())
+                                    .SelectMany(assembly => { try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                                     .Where(t => t.GetInterfaces().Contains(typeof(IModule))
                                                 && t.GetConstructor(System.Type.EmptyTypes) != null)
                                     .Select(t => Activator.CreateInstance(t) as IModule)

@@ -129,7 +129,7 @@ namespace AlraNix.Agent.Service.Workers
                                         // The returned value is not awaited, so the timestamp
                                         // below is set whether or not the purge completes.
                                         alraNixAgent.StartClearTableProcedure(ClearTable.Notification, olderThenDayNotification, ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
-                                        alraNixAgent.StartClearTableProcedure(ClearTable.ReceivedMessage, olderThenDayNotification, ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
+                                        alraNixAgent.StartClearTableProcedure(ClearTable.PushNotification, olderThenDayNotification, ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
 
                                         lastDates[connectionStringIndex].LastClearNotificationTime = DateTime.Now;
                                     }
@@ -143,7 +143,7 @@ namespace AlraNix.Agent.Service.Workers
                                 {
                                     if ((DateTime.Now - lastDates[connectionStringIndex].LastClearLogTime).TotalDays >= Convert.ToInt32(_appSettings["ClearLogTime"]))
                                     {
-                                        alraNixAgent.StartClearTableProcedure(ClearTable.Log, Convert.ToInt32(_appSettings["ClearLogOlder"]), ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
+                                        alraNixAgent.StartClearTableProcedure(ClearTable.EventLog, Convert.ToInt32(_appSettings["ClearLogOlder"]), ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
 
                                         lastDates[connectionStringIndex].LastClearLogTime = DateTime.Now;
                                     }
@@ -155,7 +155,7 @@ namespace AlraNix.Agent.Service.Workers
                                 {
                                     if ((DateTime.Now - lastDates[connectionStringIndex].LastClearImportMailsTime).TotalDays >= Convert.ToInt32(_appSettings["ClearImportMailsTime"]))
                                     {
-                                        alraNixAgent.StartClearTableProcedure(ClearTable.ImpCoreMail, Convert.ToInt32(_appSettings["ClearImportMailsOlder"]), ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
+                                        alraNixAgent.StartClearTableProcedure(ClearTable.ImportMail, Convert.ToInt32(_appSettings["ClearImportMailsOlder"]), ConnectionString: ConnectionString, ConnectionTimeout: connectionTimeout);
 
                                         lastDates[connectionStringIndex].LastClearImportMailsTime = DateTime.Now;
                                     }

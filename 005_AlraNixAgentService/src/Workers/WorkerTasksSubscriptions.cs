@@ -140,7 +140,7 @@ namespace AlraNix.Agent.Service.Workers
                                             Description_EN = $"{this.GetType().Name}\nDatabase: {connectionString} \n error:{ex.Message},\n stack:{ex.StackTrace}",
                                             Name_RU = "Тест работы " + this.GetType().Name + ", ошибка",
                                             Name_EN = "Тест работы  " + this.GetType().Name + ", ошибка",
-                                            TypeId = (int)Domain.Models.EventLogTypes.ERROR
+                                            TypeId = (int)Domain.EventLogType.InternalError
                                         });
                                         await logDc.SubmitChangesAsync();
                                     }
@@ -165,7 +165,7 @@ namespace AlraNix.Agent.Service.Workers
                                     Description_EN = $"{this.GetType().Name}\nDatabase: {connectionString} \n error:{exception.Message},\n stack:{exception.StackTrace}",
                                     Name_RU = "Тест работы " + this.GetType().Name + ", ошибка",
                                     Name_EN = "Тест работы  " + this.GetType().Name + ", ошибка",
-                                    TypeId = (int)Domain.Models.EventLogTypes.ERROR
+                                    TypeId = (int)Domain.EventLogType.InternalError
                                 });
 
                                 await logDc.SubmitChangesAsync();

@@ -18,12 +18,12 @@ namespace AlraNix.API.Domain.Hubs
         private AsteriskConnectionStorage _connections = AsteriskConnectionStorage.Instance;
 
         /// <summary>
-        /// Returns the caller's own user id; a caller whose identity is not IIntraServiceIdentity
+        /// Returns the caller's own user id; a caller whose identity is not IAlraNixIdentity
         /// gets an exception.
         /// </summary>
         public async Task<int> whoAmI()
         {
-            return (this.Context.User.Identity as IIntraServiceIdentity).Id;
+            return (this.Context.User.Identity as IAlraNixIdentity).Id;
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace AlraNix.API.Domain.Hubs
         /// </summary>
         public override Task OnConnectedAsync()
         {
-            var active = this.Context.User.Identity as IIntraServiceIdentity;
+            var active = this.Context.User.Identity as IAlraNixIdentity;
             this._connections.AddConnection(active.Id, Context.ConnectionId);
             return base.OnConnectedAsync();
         }

@@ -11,6 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using AlraNix.Domain.Services;
 using System.Security.Principal;
+using AlraNix.Common.Helpers;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.API.Domain.Security
 {
@@ -28,6 +30,7 @@ namespace AlraNix.API.Domain.Security
         {
             if (context?.User is AlraNixPrincipal)
             {
+                await _next.Invoke(context);
                 return;
             }
 
@@ -53,7 +56,9 @@ namespace AlraNix.API.Domain.Security
             await _next.Invoke(context);
             if (context.Response.StatusCode == 302)
             {
-                context.Response.StatusCode = 401;
+                // A signed-in caller was refused a role (forbid), anyone else needs to sign in.
+                context.Response.StatusCode = context.User is AlraNixPrincipal ? 403 : 401;
+                context.Response.Headers.Remove("Location");
                 context.Response.Headers
                     .Add("WWW-Authenticate",
                         $"Basic realm=\"{Realm}\"");
@@ -81,7 +86,7 @@ namespace AlraNix.API.Domain.Security
                     var password = credentials.Substring(separator + 1)
                         .Trim();
                     
-                    var passwordEncoded = AuthHelper.MD5Encode(password);
+                    var passwordEncoded = RequestHelper.MD5Encode(password);
                     user = db.Users
                         .FirstOrDefault(
                             u => u.Login.ToLower() == name

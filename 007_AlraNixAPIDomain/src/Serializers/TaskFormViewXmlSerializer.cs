@@ -8,6 +8,10 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml;
+using ServiceView = AlraNix.API.Domain.Models.Views.ServiceView;
+using TaskTypeFieldView = AlraNix.API.Domain.Models.Views.TaskTypeFieldView;
+using TaskTypeView = AlraNix.API.Domain.Models.Views.TaskTypeView;
+using UserView = AlraNix.API.Domain.Models.Views.UserView;
 
 namespace AlraNix.API.Domain.Serializers
 {

@@ -1,3 +1,4 @@
+using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Models;
@@ -90,7 +91,7 @@ namespace AlraNix.API.Domain.Services
             var identity = principal.Identity;
             // Read before the null check below, so this conversion runs even when the request has
             // no usable ids.
-            int[] CompanyIds = arcCompanyEdit.Ids;
+            int[] CompanyIds = ObjectHelpers.DynamicToInt32Array(arcCompanyEdit.Ids);
             bool isArchive = arcCompanyEdit.IsArchive ?? true;
 
             System.Data.Common.DbCommand cmd = alraNixDataContext.Database.GetDbConnection().CreateCommand();
@@ -149,7 +150,7 @@ namespace AlraNix.API.Domain.Services
             var identity = principal.Identity;
             // Read before the null check below, so this conversion runs even when the request has
             // no usable ids.
-            int[] ServiceIds = arcServiceEdit.Ids;
+            int[] ServiceIds = ObjectHelpers.DynamicToInt32Array(arcServiceEdit.Ids);
             bool isArchive = arcServiceEdit.IsArchive ?? true;
 
             System.Data.Common.DbCommand cmd = alraNixDataContext.Database.GetDbConnection().CreateCommand();
@@ -205,7 +206,7 @@ namespace AlraNix.API.Domain.Services
             var identity = principal.Identity;
             // Read before the null check below, so this conversion runs even when the request has
             // no usable ids.
-            int[] AssetIds = arcAssetEdit.Ids;
+            int[] AssetIds = ObjectHelpers.DynamicToInt32Array(arcAssetEdit.Ids);
             bool isArchive = arcAssetEdit.IsArchive ?? true;
 
             System.Data.Common.DbCommand cmd = alraNixDataContext.Database.GetDbConnection().CreateCommand();

@@ -252,8 +252,8 @@ namespace AlraNix.API.Domain.Services
                         new XElement("field",
                             new XAttribute("id", f.Id),
                             new XText(!assetTypeFieldValues.ContainsKey(f.Id) ? "" :
-                                f.FieldType == FieldType.DateTime ? FormatHelper.ToServerTimeZone(assetTypeFieldValues[f.Id], identity.TimeZoneId, TimeZoneInfo.Local.Id) :
-                                    f.FieldType == FieldType.Integer ? FormatHelper.ToInvariantNumberOrEmptyString(assetTypeFieldValues[f.Id]) : assetTypeFieldValues[f.Id])))),
+                                f.FieldType == FieldType.Date ? FormatHelper.ToServerTimeZone(assetTypeFieldValues[f.Id], identity.TimeZoneId, TimeZoneInfo.Local.Id) :
+                                    f.FieldType == FieldType.Numeric ? FormatHelper.ToInvariantNumberOrEmptyString(assetTypeFieldValues[f.Id]) : assetTypeFieldValues[f.Id])))),
                 Comment = assetEdit.Comment,
                 AssetType = assetType
             };
@@ -281,6 +281,7 @@ namespace AlraNix.API.Domain.Services
                 // Reload pulls back values set by the database on insert before the view is built
                 // from the stored row.
                 dc.Entry(asset).Reload();
+                dc.Entry(asset).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
 
                 return Get(dc, principal, asset.Id);
             }
@@ -393,9 +394,9 @@ namespace AlraNix.API.Domain.Services
                             new XElement("field",
                                 new XAttribute("id", f.Id),
                                 new XText(!assetTypeFieldValues.ContainsKey(f.Id) ? "" :
-                                    f.FieldType == FieldType.DateTime
+                                    f.FieldType == FieldType.Date
                                         ? FormatHelper.ToServerTimeZone(assetTypeFieldValues[f.Id], identity.TimeZoneId, TimeZoneInfo.Local.Id)
-                                        : f.FieldType == FieldType.Integer ? FormatHelper.ToInvariantNumberOrEmptyString(assetTypeFieldValues[f.Id]) : assetTypeFieldValues[f.Id])
+                                        : f.FieldType == FieldType.Numeric ? FormatHelper.ToInvariantNumberOrEmptyString(assetTypeFieldValues[f.Id]) : assetTypeFieldValues[f.Id])
                                     )));
                 }
                 else
@@ -414,7 +415,7 @@ namespace AlraNix.API.Domain.Services
 
                         // A Bool field is stored as "True" only for exactly that text; any other
                         // value, including "true", clears it to empty.
-                        var value = atf.FieldType == FieldType.DateTime ? FormatHelper.ToServerTimeZone(newProp.Value, identity.TimeZoneId, TimeZoneInfo.Local.Id) : atf.FieldType == FieldType.Integer ? FormatHelper.ToInvariantNumberOrEmptyString(newProp.Value) :
+                        var value = atf.FieldType == FieldType.Date ? FormatHelper.ToServerTimeZone(newProp.Value, identity.TimeZoneId, TimeZoneInfo.Local.Id) : atf.FieldType == FieldType.Numeric ? FormatHelper.ToInvariantNumberOrEmptyString(newProp.Value) :
                             atf.FieldType == FieldType.Bool && newProp.Value != "True" ? "" : newProp.Value;
 
                         var element = newData.Elements("field")

@@ -402,7 +402,7 @@ namespace AlraNix.API.Domain.Services
                 .Select(p => p.UserId);
             id = id.AlphaNumeric();
             //send message to all signalr connections with user ids
-            _hubContext.Clients.All.SendAsync("callAccepted", id, userIds);
+            _hubContext.Clients.All.SendAsync("callAccepted", id, userIds.ToList());
 
             return true;
         }

@@ -1,7 +1,6 @@
 using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Security.Enums;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
@@ -16,9 +15,9 @@ namespace AlraNix.API.Domain.Services
 {
     public class CategoryService : BaseService, ICategoryService
     {
-        private readonly ITaskService _alraNixTaskService;
+        private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 
-        public CategoryService(ITaskService alraNixTaskService)
+        public CategoryService(AlraNix.Domain.Services.ITaskService alraNixTaskService)
         {
             _alraNixTaskService = alraNixTaskService;
         }

@@ -1,5 +1,4 @@
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Models.Query;
 using AlraNix.API.Domain.Models;
 using AlraNix.Domain.Models;
 using AlraNix.Helpers;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Security.Enums;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Helpers;
@@ -15,11 +14,11 @@ namespace AlraNix.API.Domain.Services
 {
     public class CompanyDocumentFileService : BaseService, ICompanyDocumentFileService, IFileService
     {
-        private readonly ISettingsService _settingsService;
+        private readonly AlraNix.Domain.Services.ISettingsService _settingsService;
 
         private IAlraNixIdentity Identity { get; set; }
 
-        public CompanyDocumentFileService(ISettingsService settingsService)
+        public CompanyDocumentFileService(AlraNix.Domain.Services.ISettingsService settingsService)
         {
             _settingsService = settingsService;
             // The identity is taken once, from the HTTP context current when the service is built.

@@ -1,10 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Common.Helpers;
-using AlraNix.Data.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Helpers;
 using AlraNix.Security;
@@ -234,7 +235,7 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
             CountOnPage = CountOnPage
         };
 
-        return new CompanyDocumentListView { CompanyDocuments = (IEnumerable<dynamic?>)ret.CompanyDocuments, Paginator = paginator };
+        return new CompanyDocumentListView { CompanyDocuments = ret.CompanyDocuments, Paginator = paginator };
     }
     [Authorize(Roles = "viewusers,editusers")]
     public CompanyDocumentView? Get(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, int id)
@@ -315,7 +316,7 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
         if (file == null)
             throw new ArgumentException("Указанный документ не существует");
         var name = file.Name;
-        var nameFromUser = documentEdit.NameFromUser == null || string.IsNullOrEmpty(documentEdit.NameFromUser) ? name : documentEdit.NameFromUser;
+        var nameFromUser = documentEdit.NameFromUser == null || string.IsNullOrEmpty((string)documentEdit.NameFromUser) ? name : documentEdit.NameFromUser;
         var now = DateTime.Now;
         var document = new CompanyDocument
         {
@@ -337,6 +338,8 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
         dc.SubmitChanges();
         if (document.Id > 0)
         {
+            // Read back as a lazy-loading proxy: the new instance has no navigations loaded.
+            dc.Entry(document).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
             return Get(dc, principal, document.Id);
         }
         throw new Exception("it wasn't succeeded to create the company document");

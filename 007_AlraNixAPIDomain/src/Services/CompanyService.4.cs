@@ -1,5 +1,4 @@
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Models.XmlObjects;
 using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Common;
 using AlraNix.Domain.Models;
@@ -15,12 +14,11 @@ using Microsoft.EntityFrameworkCore;
 using AlraNix.API.Toolkit;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Mvc;
-using AlraNix.API.Domain.Models.FormObjects;
-using AlraNix.API.Domain.Services.Communications;
+using Settings = AlraNix.Domain.Models.Settings;
 
 namespace AlraNix.API.Domain.Services
 {
-    public class CompanyService : BaseService, ICompanyService
+    public partial class CompanyService : BaseService, ICompanyService
     {
 		/// <summary>
 		/// Callers need the "editusers" role.

@@ -1,11 +1,7 @@
 using AlraNix.API.Domain.Models;
-using AlraNix.API.Domain.Resources;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
-using AlraNix.Services;
-using AlraNix.Services.Helpers;
-using AlraNix.Transport;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Xml.XPath;

@@ -5,11 +5,9 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.API.Domain.Models;
-using AlraNix.API.Domain.Models.Responses;
 using AlraNix.API.Domain.Models.Views;
 using System;
 using System.Linq;
-using AlraNix.API.Toolkit.Exceptions;
 
 namespace AlraNix.API.Domain.Services
 {
@@ -31,7 +29,7 @@ namespace AlraNix.API.Domain.Services
                 // Rows with no type never match once type ids are given; the same holds for parent
                 // and contact person below.
                 if (filter.ArrayOfTypeIds != null && filter.ArrayOfTypeIds.Length > 0)
-                    companylist = companylist.Where(x => x.TypeId.HasValue && filter.ArrayOfTypeIds.Contains(x.TypeId.Value));
+                    companylist = companylist.Where(x => filter.ArrayOfTypeIds.Contains(x.TypeId));
                 if (filter.ArrayOfParentIds != null && filter.ArrayOfParentIds.Length > 0)
                     companylist = companylist.Where(x => x.ParentId.HasValue && filter.ArrayOfParentIds.Contains(x.ParentId.Value));
                 if (filter.ArrayOfContactPersonIds != null && filter.ArrayOfContactPersonIds.Length > 0)

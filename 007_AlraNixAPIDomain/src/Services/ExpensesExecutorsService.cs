@@ -1,8 +1,6 @@
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
-using AlraNix.Services;
-using AlraNix.Services.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,14 +32,14 @@ namespace AlraNix.API.Domain.Services
             
             if (task == null)
             {
-                throw new Exception(AlraNix.Services.Helpers.ResourceHelper.GeneralResource("Task.TicketNotFound"));
+                throw new Exception(AlraNix.ResourceHelper.GeneralResource("Task.TicketNotFound"));
             }
 
             // Executors and rates are only listed for tickets the caller may view; otherwise an
             // exception is thrown and nothing is returned.
             if (!task.CanView(dc, identity))
             {
-                throw new Exception(AlraNix.Services.Helpers.ResourceHelper.GeneralResource("Task.NotHaveRightViewTask"));
+                throw new Exception(AlraNix.ResourceHelper.GeneralResource("Task.NotHaveRightViewTask"));
             }
 
             var searchResult = _taskService.FindExpensesExecutors(dc, searchstring, taskid, principal, identity);

@@ -13,21 +13,21 @@ namespace AlraNix.API.Domain.Services
         /// <summary>
         /// Апдейт информации о пользователе
         /// </summary>
-        bool UpdateUsers(IntraServiceDataContext intraServiceDataContext, IIntraServicePrincipal principal, object arcUserEdit);
+        bool UpdateUsers(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, object arcUserEdit);
 
         /// <summary>
         /// Апдейт информации о компаниях
         /// </summary>
-        bool UpdateCompanies(IntraServiceDataContext intraServiceDataContext, IIntraServicePrincipal principal, object arcCompanyEdit);
+        bool UpdateCompanies(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, object arcCompanyEdit);
 
         /// <summary>
         /// Апдейт информации о сервисах
         /// </summary>
-        bool UpdateServices(IntraServiceDataContext intraServiceDataContext, IIntraServicePrincipal principal, object arcServiceEdit);
+        bool UpdateServices(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, object arcServiceEdit);
 
         /// <summary>
         /// Апдейт информации об активах
         /// </summary>
-        bool UpdateAssets(IntraServiceDataContext intraServiceDataContext, IIntraServicePrincipal principal, object arcAssetEdit);
+        bool UpdateAssets(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, object arcAssetEdit);
     }
 }

@@ -10,8 +10,8 @@ namespace AlraNix.API.Domain.Services
     /// </summary>
     public interface IAssetLinkTypeService
     {
-        List<AssetLinkTypeView> GetAll(IntraServiceDataContext dc);
+        List<AssetLinkTypeView> GetAll(AlraNixDataContext dc);
 
-        AssetLinkTypeView Create(IntraServiceDataContext dc, IIntraServicePrincipal principal, object edit);
+        AssetLinkTypeView Create(AlraNixDataContext dc, IAlraNixPrincipal principal, object edit);
     }
 }

@@ -1,4 +1,5 @@
 using AlraNix.API.Domain.Models.Views;
+using AlraNix.Domain.Models;
 using AlraNix.Security;
 
 namespace AlraNix.API.Domain.Services;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;
 using Microsoft.AspNetCore.Http;

@@ -21,5 +21,5 @@ public interface INewTaskService
     /// <param name="tasktypeid">Tasktype id</param>
     /// <param name="include">param include</param>
     /// <returns>Task views</returns>
-    Task<TaskFormView> Get(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, int serviceid, int tasktypeid, string include);
+    System.Threading.Tasks.Task<TaskFormView> Get(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, int serviceid, int tasktypeid, string include);
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;
@@ -68,7 +69,7 @@ public interface ITaskService
 	/// <param name="newServiceId">If there is a new service ID, add it here</param>
 	/// <returns>Список Доступных задач в шаблоне <see cref="Task"/></returns>
 	/// <returns><see cref="Task"/></returns>
-	Task<TaskFormView> Get(AlraNixDataContext dc, IAlraNixPrincipal principal,
+	System.Threading.Tasks.Task<TaskFormView> Get(AlraNixDataContext dc, IAlraNixPrincipal principal,
 		ITaskRightsService taskRightsService, int id, string include, int? newTaskTypeId = null, int? newServiceId = null);
 
 	/// <summary>
@@ -97,7 +98,7 @@ public interface ITaskService
 	/// <param name="taskRightsService">TaskRights Service</param>
     /// <param name="taskEdit">Данные для создания задачи <see cref="TaskEdit"/></param>
 	/// <returns><see cref="Task"/></returns>
-	Task<TaskFormView> Create(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit);
+	System.Threading.Tasks.Task<TaskFormView> Create(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit);
 
 	/// <summary>
 	/// Редактировать <see cref="Task"/>
@@ -107,5 +108,5 @@ public interface ITaskService
 	/// <param name="taskRightsService">TaskRights Service</param>
     /// <param name="taskEdit">Данные <see cref="Task"/> для редактирования</param>
 	/// <returns>Обновленный <see cref="Task"/></returns>
-	Task<TaskFormView> Update(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit);
+	System.Threading.Tasks.Task<TaskFormView> Update(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit);
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;

@@ -11,5 +11,5 @@ public interface ITwoFactorAuthService
     /// <summary>
     /// Need2Fa is awaited, while Check2FaKey returns its bool synchronously.
     /// </summary>
-    Task<bool> Need2Fa(IAlraNixIdentity identity, AlraNixDataContext dc);
+    System.Threading.Tasks.Task<bool> Need2Fa(IAlraNixIdentity identity, AlraNixDataContext dc);
 }

@@ -14,6 +14,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Threading.Tasks;
+using ServiceView = AlraNix.API.Domain.Models.Views.ServiceView;
+using TaskTypeFieldView = AlraNix.API.Domain.Models.Views.TaskTypeFieldView;
+using TaskTypeView = AlraNix.API.Domain.Models.Views.TaskTypeView;
 
 namespace AlraNix.API.Domain.Services
 {
@@ -272,7 +275,7 @@ namespace AlraNix.API.Domain.Services
                             Unit = f.Unit,
                             ContainerId = f.ContainerId
                         };
-                        if (f.FieldType == FieldType.CheckBox)
+                        if (f.FieldType == FieldType.Bool)
                         {
                             // For check boxes any stored default, even an empty one, means
                             // checked.

@@ -1,6 +1,5 @@
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.Domain.Models;
-using AlraNix.Helpers.DevelopResources;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
@@ -23,7 +22,7 @@ namespace AlraNix.API.Domain.Services
             var attachments = new Dictionary<string, byte[]>();
             // Each file is read once and its bytes are shared by every recipient's attachments.
             // Two files with the same name make Add throw, before anything is queued.
-            foreach (var file in notificationEdit.Files)
+            foreach (var file in notificationEdit.Files ?? new FormFileCollection())
             {
                 // Null or zero-length uploads are skipped rather than rejected.
                 if (file != null && file.Length > 0)

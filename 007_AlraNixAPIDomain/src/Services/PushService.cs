@@ -1,7 +1,6 @@
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
-using AlraNix.Helpers.DevelopResources;
 using System;
 using System.Linq;
 

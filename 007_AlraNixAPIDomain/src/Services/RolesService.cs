@@ -1,6 +1,5 @@
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;
-using AlraNix.Helpers.DevelopResources;
 using System.Collections.Generic;
 using System.Linq;
 

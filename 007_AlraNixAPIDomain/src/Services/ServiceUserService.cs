@@ -6,7 +6,6 @@ using AlraNix.Domain.Models;
 using AlraNix.API.Domain.Models.Edits;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Security;
-using AlraNix.Common.Extensions;
 
 namespace AlraNix.API.Domain.Services;
 

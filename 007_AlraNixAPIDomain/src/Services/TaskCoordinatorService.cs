@@ -97,7 +97,7 @@ public class TaskCoordinatorService : UserBaseService, ITaskCoordinatorService
         if (allappointedusers.Count == 0)
         {
             // No matching rows means an empty result, not every user.
-            return (new List<User>()).AsQueryable();
+            return dc.Users.Where(u => false);
         }
 
         IQueryable<User> appointedUsers = null;

@@ -10,9 +10,9 @@ namespace AlraNix.API.Domain.Services;
 
 public class TaskCreatorService : UserBaseService, ITaskCreatorService
 {
-    private readonly ITaskService _alraNixTaskService;
+    private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 
-    public TaskCreatorService(ITaskService alraNixTaskService)
+    public TaskCreatorService(AlraNix.Domain.Services.ITaskService alraNixTaskService)
     {
         _alraNixTaskService = alraNixTaskService;
     }

@@ -1,8 +1,11 @@
+using System.Collections.Generic;
 using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
+using AlraNix.Domain.ViewModels;
+using System.Linq;
 using AlraNix.Security;
 using System.Dynamic;
 using System.Linq.Expressions;
@@ -12,9 +15,9 @@ namespace AlraNix.API.Domain.Services
 {
     public class TaskExecutorGroupService : BaseService, ITaskExecutorGroupService
     {
-        private readonly ITaskService _alraNixTaskService;
+        private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 
-        public TaskExecutorGroupService(ITaskService alraNixTaskService)
+        public TaskExecutorGroupService(AlraNix.Domain.Services.ITaskService alraNixTaskService)
         {
             _alraNixTaskService = alraNixTaskService;
         }

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using System.Security.Principal;
-using AlraNix.API.Domain.Extensions;
 using AlraNix.API.Domain.Models;
-using AlraNix.API.Domain.Models.Attributes;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
@@ -15,9 +13,9 @@ namespace AlraNix.API.Domain.Services
 {
     public class TaskExecutorService : UserBaseService, ITaskExecutorService
     {
-        private readonly ITaskService _alraNixTaskService;
+        private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 
-        public TaskExecutorService(ITaskService alraNixTaskService)
+        public TaskExecutorService(AlraNix.Domain.Services.ITaskService alraNixTaskService)
         {
             _alraNixTaskService = alraNixTaskService;
         }

@@ -231,11 +231,11 @@ namespace AlraNix.API.Domain.Services
             else if(userId != identity.Id)
             {
                 var serviceUserById = dc.ServiceUserSimplyViews.FirstOrDefault(x => x.ServiceId == task.ServiceId && x.UserId == userId && !x.IsArchive && !x.IsDeleted);
-                expense.Rate = serviceUserById != null ? serviceUserById.Role.Rate : serviceUser.Role.Rate;
+                expense.Rate = (serviceUserById != null ? serviceUserById.Role.Rate : serviceUser.Role.Rate) ?? 0;
             }
             else
             {
-                expense.Rate = serviceUser.Role.Rate;
+                expense.Rate = serviceUser.Role.Rate ?? 0;
             }
 
             expense.Comments = expenseCreate.Comments;
@@ -258,6 +258,7 @@ namespace AlraNix.API.Domain.Services
             {
                 // Reading back through Get re-applies the view permissions. A caller who may add
                 // but not view gets an error even though the record was saved.
+                dc.Entry(expense).State = EntityState.Detached;
                 return Get(dc, principal, expense.Id);
             }
             catch (Exception ex)

@@ -21,12 +21,12 @@ namespace AlraNix.API.Domain.Services
     public class TaskFileService : BaseService, ITaskFileService, IFileService
     {
 
-        private readonly ITaskService _taskService;
-        private readonly ISettingsService _settingsService;
+        private readonly AlraNix.Domain.Services.ITaskService _taskService;
+        private readonly AlraNix.Domain.Services.ISettingsService _settingsService;
         private IAlraNixIdentity Identity { get; set; }
 
-        public TaskFileService( ITaskService taskService,
-            ISettingsService settingsService)
+        public TaskFileService( AlraNix.Domain.Services.ITaskService taskService,
+            AlraNix.Domain.Services.ISettingsService settingsService)
         {
             _taskService = taskService;
             _settingsService = settingsService;

@@ -7,9 +7,9 @@ public partial class TaskLifetimeService: BaseService, ITaskLifetimeService
     /// <summary>
     /// Settings store received at construction; not read in this file.
     /// </summary>
-    private readonly ISettingsService _settingsService;
+    private readonly AlraNix.Domain.Services.ISettingsService _settingsService;
     
-    public TaskLifetimeService(ISettingsService settingsService)
+    public TaskLifetimeService(AlraNix.Domain.Services.ISettingsService settingsService)
     {
         _settingsService = settingsService;
     }

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlraNix.API.Domain.Models;
-using AlraNix.API.Domain.Models.Params;
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Services.Interfaces;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Helpers;
-using AlraNix.Helpers.Models;
 using AlraNix.Security;
 
 namespace AlraNix.API.Domain.Services
@@ -18,9 +15,9 @@ namespace AlraNix.API.Domain.Services
 	/// </summary>
 	public class TaskObserverService : UserBaseService, ITaskObserverService
 	{
-		private readonly ITaskService _alraNixTaskService;
+		private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 
-		public TaskObserverService(ITaskService alraNixTaskService)
+		public TaskObserverService(AlraNix.Domain.Services.ITaskService alraNixTaskService)
 		{
 			_alraNixTaskService = alraNixTaskService;
 		}

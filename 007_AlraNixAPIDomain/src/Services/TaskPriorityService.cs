@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Services.Interfaces;
-using AlraNix.Common.Constants;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Services.Models;
 using AlraNix.API.Toolkit.Helpers;
 
 

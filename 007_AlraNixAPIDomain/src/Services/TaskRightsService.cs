@@ -17,10 +17,10 @@ namespace AlraNix.API.Domain.Services
 	/// </summary>
 	public class TaskRightsService : BaseService, ITaskRightsService
 	{
-		private readonly ITaskService _alraNixTaskService;
+		private readonly AlraNix.Domain.Services.ITaskService _alraNixTaskService;
 		private readonly ITaskAutoAssignService _taskAutoAssignService;
 
-		public TaskRightsService(ITaskService alraNixTaskService, ITaskAutoAssignService taskAutoAssignService)
+		public TaskRightsService(AlraNix.Domain.Services.ITaskService alraNixTaskService, ITaskAutoAssignService taskAutoAssignService)
 		{
 			_alraNixTaskService = alraNixTaskService;
 			_taskAutoAssignService = taskAutoAssignService;
@@ -179,7 +179,7 @@ namespace AlraNix.API.Domain.Services
 				service.GetCategories(alraNixDataContext).Select(c => getAutoAssignsTaskCreate(c))
 				.Where(x => x.ExecutorGroupId != null || x.ExecutorIds != null || x.ObserverIds != null)
 				.ToList(),
-				ChangeCreator = t.Creator.DisplayType == FieldDisplayType.Editable,
+				ChangeCreator = t.Creator.DisplayType == FieldDisplayType.Edit,
 				ChangeService = t.ChangeService,
 				Comment = (int)t.Comment.DisplayType + (t.Comment.Required ? 4 : 0),
 				CompletionStatus = (int)t.CompletionStatus.DisplayType + (t.CompletionStatus.Required ? 4 : 0),
@@ -188,7 +188,7 @@ namespace AlraNix.API.Domain.Services
 				EditOthersExpenses = t.Expenses.EditOthersExpenses,
 				Files = (int)t.Files.DisplayType + (t.Files.Required ? 4 : 0),
 				Hours = (int)t.Expenses.DisplayType + (t.Expenses.Required ? 4 : 0),
-				Name = (int)t.Name.DisplayType + (t.Name.Required || t.Name.DisplayType != FieldDisplayType.Invisibility ? 4 : 0),
+				Name = (int)t.Name.DisplayType + (t.Name.Required || t.Name.DisplayType != FieldDisplayType.None ? 4 : 0),
 				Priority = (int)t.Priority.DisplayType + (t.Priority.Required ? 4 : 0),
 				Rate = (int)t.Expenses.Rate + (t.Expenses.Required ? 4 : 0),
 				RemoveCoordinators = t.Coordinators.Remove,
@@ -217,12 +217,12 @@ namespace AlraNix.API.Domain.Services
 
 				CurrentUserId = identity.Id,
 				HasExecutorGroup = taskViewModel.HasExecutorGroups,
-				ViewExecutorGroup = taskViewModel.HasExecutorGroups && t.ExecutorGroup.DisplayType != FieldDisplayType.Invisibility,
-				ViewObservers = t.Observers.DisplayType != FieldDisplayType.Invisibility,
-				ViewExecutors = t.Executors.DisplayType != FieldDisplayType.Invisibility,
-				ViewCreator = t.Creator.DisplayType != FieldDisplayType.Invisibility,
-				ViewLifetime = t.TaskLifetime.DisplayType != FieldDisplayType.Invisibility,
-				ViewExpenses = t.Expenses.DisplayType == FieldDisplayType.Editable || t.Expenses.DisplayType == FieldDisplayType.Viewing
+				ViewExecutorGroup = taskViewModel.HasExecutorGroups && t.ExecutorGroup.DisplayType != FieldDisplayType.None,
+				ViewObservers = t.Observers.DisplayType != FieldDisplayType.None,
+				ViewExecutors = t.Executors.DisplayType != FieldDisplayType.None,
+				ViewCreator = t.Creator.DisplayType != FieldDisplayType.None,
+				ViewLifetime = t.TaskLifetime.DisplayType != FieldDisplayType.None,
+				ViewExpenses = t.Expenses.DisplayType == FieldDisplayType.Edit || t.Expenses.DisplayType == FieldDisplayType.View
 			};
 
 			var fieldIds = alraNixDataContext.TaskTypeFields.Where(s => s.TypeId == taskViewModel.TypeId)

@@ -3,14 +3,10 @@ using AlraNix.API.Toolkit;
 using AlraNix.Common;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Helpers;
-using AlraNix.Domain.Helpers.Notification;
-using AlraNix.Domain.Helpers.NotifierData;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.API;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Helpers;
-using AlraNix.Helpers.Json;
 using AlraNix.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -19,37 +15,20 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 
 namespace AlraNix.API.Domain.Services
 {
     public partial class TaskService : BaseService, ITaskService
     {
-        private readonly global::AlraNix.Domain.Services.ITaskService _alraNixTaskService;
-
         /// <summary>
-        /// Builds the full ticket form for ticket id and, for each status in it, sets IsCancel from
-        /// taskRightsService.CanApplyStatus. Returns null when the domain service finds no ticket.
+        /// Builds the full ticket form for ticket id (GetTaskFormAsync); typeId and serviceId redraw it
+        /// for a pending type or service change. Returns null when no ticket has this id.
         /// </summary>
-        public async Task<TaskFormView?> Get(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, int id, string include, int? newTaskTypeId = null, int? newServiceId = null)
+        public Task<TaskFormView?> Get(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, int id, string embeddedFields, int? typeId = null, int? serviceId = null)
         {
-            var taskRights = await taskRightsService.Get(id);
-            // Includes are lower-cased and empty entries dropped, so "" or a trailing comma yields
-            // no extra include names.
-            var includes = include.ToLower().Split(',').Where(x => x != "").ToArray();
-            var cacheManager = new HybridCacheManager();
-            var logger = LoggerHelper.GetDefaultLogger("AlraNix.API.Domain.TaskService.Get", GlobalConfiguration.Config);
-            var tasksService = new global::AlraNix.Domain.Services.TaskService(dc, principal.Identity, cacheManager, logger);
-            var taskView = tasksService.Get(id, taskRights, includes);
-            if (taskView == null) return null;
-            TaskFormView taskFormView = taskView;
-            // Rights are checked one status at a time, awaiting each call in turn, so cost grows
-            // with the number of statuses on the form.
-            foreach (var statusView in taskFormView.Statuses)
-            {
-                statusView.IsCancel = await taskRightsService.CanApplyStatus(id, statusView.Id);
-            }
-            return taskFormView;
+            return GetTaskFormAsync(dc, id, (ClaimsPrincipal)principal, embeddedFields, typeId, serviceId, taskRightsService);
         }
 
         /// <summary>
@@ -121,29 +100,11 @@ namespace AlraNix.API.Domain.Services
         }
 
         /// <summary>
-        /// Creates the ticket as the standard type through the Api channel, then sets IsCancel on
-        /// each returned status for the new ticket id.
+        /// Creates the ticket from the posted fields (the dynamic Create of this class).
         /// </summary>
-        public async Task<TaskFormView?> Create(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit)
+        public Task<TaskFormView?> Create(AlraNixDataContext dc, IAlraNixPrincipal principal, ITaskRightsService taskRightsService, object taskEdit)
         {
-            var cacheManager = new HybridCacheManager();
-            var logger = LoggerHelper.GetDefaultLogger("AlraNix.API.Domain.TaskService.Create", GlobalConfiguration.Config);
-            // May be null when no standard type exists; the null is passed to the domain Create
-            // unchanged.
-            var taskTypeId = GetStandartTypeId(dc);
-            var tasksService = new global::AlraNix.Domain.Services.TaskService(dc, principal.Identity, cacheManager, logger);
-            var taskIView = await tasksService.Create(taskEdit, taskTypeId, SettingsMonitoringTypeSystemEnum.Api, true)
-                ?? throw new ServerAPIException(StatusCodes.InternalError, "Не удалось создать заявку.");
-            TaskFormView taskFormView = taskIView.Item1;
-            var taskView = taskIView.Item2;
-            var taskId = taskView.Id;
-
-            foreach (var statusView in taskFormView.Statuses)
-            {
-                statusView.IsCancel = await taskRightsService.CanApplyStatus(taskId, statusView.Id);
-            }
-
-            return taskFormView;
+            return Create(dc, taskRightsService, principal, taskEdit);
         }
 
         private int? GetStandartTypeId(AlraNixDataContext dc)

@@ -1,12 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Models;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Toolkit.Helpers;
-using AlraNix.API.Toolkit.Services;
-using AlraNix.Domain.Constants;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
@@ -20,7 +16,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using AlraNix.Security;
-using AlraNix.API.Toolkit.Exceptions;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Task = System.Threading.Tasks.Task;
 

@@ -1,23 +1,14 @@
-using AlraNix.API.Domain.Actions.Task;
-using AlraNix.API.Domain.Files;
-using AlraNix.API.Domain.Integrations.Task;
 using AlraNix.API.Domain.Models;
-using AlraNix.API.Domain.Models.Task;
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Utils;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.QueryFilter;
 using AlraNix.Common.Table;
 using AlraNix.Domain;
 using AlraNix.Domain.Enums;
-using AlraNix.Domain.Managers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.QueryFilter;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Table;
 using AlraNix.Helpers;
 using AlraNix.Security;
-using AlraNix.SupportSimulate;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -27,7 +18,7 @@ using System.Dynamic;
 using System.Globalization;
 using System.Linq;
 using System.Web;
-using TaskStatus = AlraNix.Domain.Enums.TaskStatus;
+using TaskTypeView = AlraNix.API.Domain.Models.Views.TaskTypeView;
 
 namespace AlraNix.API.Domain.Services
 {
@@ -55,7 +46,7 @@ namespace AlraNix.API.Domain.Services
                     TaskCustomColumn field = new TaskCustomColumn($"field{ftt.Id}", ftt.Name, (int)ColumnType.Text, tt.Id);
                     field.GroupName = tt.Name;
                     field.TaskTypeFieldId = ftt.Id;
-                    field.FieldType = ftt.FieldType;
+                    field.FieldType = (FieldType)ftt.FieldTypeId;
 
                     // Key is the trimmed name with its first character upper-cased, so "status"
                     // and "Status" from different types fall into one bucket. A name that is empty
@@ -103,7 +94,7 @@ namespace AlraNix.API.Domain.Services
                         // One merged column is added per field that shares the name, so a name
                         // shared by three types yields three columns with the same Id, each
                         // carrying its own type's group name, CSS class and field type.
-                        TaskCustomColumn mergedColumn = new TaskCustomColumn($"_merged_column['{taskCustomColumn.Key}']", taskCustomColumn.Key, (int)ColumnType.Text);
+                        TaskCustomColumn mergedColumn = new TaskCustomColumn($"_merged_column['{taskCustomColumn.Key}']", taskCustomColumn.Key, (int)ColumnType.Text, 0);
                         // Spaces are removed so the sort alias is a single token, e.g. "Due date"
                         // gives "mergedfieldDuedate".
                         mergedColumn.SortAlias = $"mergedfield{taskCustomColumn.Key.Replace(" ", string.Empty)}";
@@ -357,7 +348,7 @@ namespace AlraNix.API.Domain.Services
 
             // Siblings are ordered by container order, then group order, then field order. A field
             // whose Id is also its own ContainerId would recurse without end.
-            foreach (var typeField in taskTypeFields.Where(tf => tf.ContainerId == containerId).OrderBy(tf => tf.OrderNumContainer("Вторая", 0)).ThenBy(tf => tf.OrderNumGroup).ThenBy(tf => tf.OrderNumField).ToList())
+            foreach (var typeField in taskTypeFields.Where(tf => tf.ContainerId == containerId).OrderBy(tf => tf.OrderNumContainer).ThenBy(tf => tf.OrderNumGroup).ThenBy(tf => tf.OrderNumField).ToList())
             {
                 typeFieldList.Add(typeField);
                 typeFieldList.AddRange(GetTaskTypeFieldFlatList(taskTypeFields, typeField.Id));

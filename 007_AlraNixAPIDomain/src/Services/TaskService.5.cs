@@ -1,11 +1,9 @@
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Domain.Models.Edits;
-using AlraNix.API.Domain.Services.Base;
 using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.OverModels;
 using AlraNix.Domain.Security;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
@@ -20,7 +18,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
-using AlraNix.Domain.Interfaces;
+using UserView = AlraNix.API.Domain.Models.Views.UserView;
 
 namespace AlraNix.API.Domain.Services
 {

@@ -1,8 +1,7 @@
-using AlraNix.API.Domain.Interfaces.Repositories;
-using AlraNix.API.Domain.Interfaces.Services;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Toolkit.Helpers;
 using AlraNix.Common.Helpers;
+using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
@@ -19,6 +18,10 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using ServiceView = AlraNix.API.Domain.Models.Views.ServiceView;
+using TaskTypeFieldView = AlraNix.API.Domain.Models.Views.TaskTypeFieldView;
+using TaskTypeView = AlraNix.API.Domain.Models.Views.TaskTypeView;
+using UserView = AlraNix.API.Domain.Models.Views.UserView;
 
 namespace AlraNix.API.Domain.Services
 {
@@ -30,7 +33,7 @@ namespace AlraNix.API.Domain.Services
         /// user-facing message, so callers must treat null as "not found" and exceptions as "not
         /// allowed".
         /// </summary>
-        public async Task<TaskFormView> GetTaskFormAsync(AlraNixDataContext dc, int id, ClaimsPrincipal principal, string include, int? newTaskTypeId, int? newServiceId)
+        public async Task<TaskFormView> GetTaskFormAsync(AlraNixDataContext dc, int id, ClaimsPrincipal principal, string include, int? newTaskTypeId, int? newServiceId, ITaskRightsService taskRightsService)
         {
             var dbTask = dc.Tasks.FirstOrDefault(x => x.Id == id);
 
@@ -76,7 +79,7 @@ namespace AlraNix.API.Domain.Services
             // The trailing 5, 5 and false are passed through unchanged; their meaning is defined
             // by GetTaskViewModelAsync.
             var taskViewModel = await _alraNixTaskService.GetTaskViewModelAsync(dc,
-                dbTask, null, taskSubmitModel, principal, false, 5, 5);
+                dbTask, null, taskSubmitModel, (IAlraNixPrincipal)principal, false, 5, 5);
 
             // The view result Info codes are checked before the redirect codes, so a request that
             // fails both reports the view error. Any unrecognised non-empty code is thrown as-is.
@@ -257,7 +260,7 @@ namespace AlraNix.API.Domain.Services
                     {
                         ((IDictionary<string, object>)task)[propName] = DateTime.TryParse(field.Value, out DateTime date) ? date.ConvertToTimeZone(identity.TimeZoneId) : string.Empty;
                     }
-                    else if (taskTypeField != null && taskTypeField.FieldTypeId == (int)FieldType.Flag)
+                    else if (taskTypeField != null && taskTypeField.FieldTypeId == (int)FieldType.Bool)
                     {
                         ((IDictionary<string, object>)task)[propName] = !string.IsNullOrEmpty(field.Value);
                     }
@@ -448,7 +451,7 @@ namespace AlraNix.API.Domain.Services
 
                     // A flag's default is sent as "True" whenever any default value is stored at
                     // all, and as "False" otherwise.
-                    if (f.FieldType == FieldType.Flag)
+                    if (f.FieldType == FieldType.Bool)
                         taskTypeFieldView.DefaultValue = f.DefaultValue != null ? Boolean.TrueString : Boolean.FalseString;
                     else
                         taskTypeFieldView.DefaultValue = f.DefaultValue;

@@ -3,10 +3,8 @@ using System.Data.Common;
 
 using Newtonsoft.Json;
 
-using AlraNix.API.Toolkit.Exceptions;
 
 using AlraNix.Domain;
-using AlraNix.Domain.Entity;
 
 namespace AlraNix.API.Domain.Services {
     public partial class TaskService : BaseService, ITaskService {

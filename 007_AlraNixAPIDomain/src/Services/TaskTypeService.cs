@@ -2,7 +2,6 @@ using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.API.Domain.Security;
 using AlraNix.API.Toolkit.Helpers;
-using AlraNix.API.Toolkit.Security;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
@@ -13,6 +12,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using TaskTypeFieldView = AlraNix.API.Domain.Models.Views.TaskTypeFieldView;
+using TaskTypeView = AlraNix.API.Domain.Models.Views.TaskTypeView;
 
 namespace AlraNix.API.Domain.Services
 {
@@ -242,7 +243,7 @@ namespace AlraNix.API.Domain.Services
 
                 // For a checkbox, any stored non-null default becomes "True" and a null default
                 // becomes "False".
-                if (field.FieldType == FieldType.CheckBox)
+                if (field.FieldType == FieldType.Bool)
                     fieldView.DefaultValue = field.DefaultValue == null ? bool.FalseString : bool.TrueString;
                 else fieldView.DefaultValue = field.DefaultValue;
 

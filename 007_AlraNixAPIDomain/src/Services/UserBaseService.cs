@@ -76,7 +76,8 @@ namespace AlraNix.API.Domain.Services
                 .SelectDynamic(wantedFields)
                 .Cast<dynamic>()
                 .Skip((Page - 1) * PageSize)
-                .Take(PageSize);
+                .Take(PageSize)
+                .ToList();
 
             var usersT = new List<dynamic>();
 

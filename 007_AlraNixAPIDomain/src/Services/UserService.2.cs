@@ -1,11 +1,8 @@
-using AlraNix.API.Domain.Interfaces.Services;
+using AlraNix.API.Domain.Models;
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Toolkit.DataWorker;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Interfaces;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Toolkit.Security;
 using AlraNix.Helpers;
 using AlraNix.Security;
 using Microsoft.AspNetCore.Authorization;

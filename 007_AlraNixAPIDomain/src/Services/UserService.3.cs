@@ -4,7 +4,6 @@ using AlraNix.Common.Helpers;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.SearchModels;
 using AlraNix.Security;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +12,7 @@ using System.Linq;
 
 namespace AlraNix.API.Domain.Services
 {
-  public class UserService : BaseService, IUserService
+  public partial class UserService : BaseService, IUserService
   {
     [Authorize(Roles = "viewusers,editusers,editmyaccount")]
     public UserView Get(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, int id, int? taskId = null)
@@ -128,7 +127,7 @@ namespace AlraNix.API.Domain.Services
       user.RoleId = userEdit.RoleId;
       user.TimeZone = userEdit.TimeZone;      
       user.ManagerId = userEdit.ManagerId;
-      user.DetectManagerRule = userEdit.DetectManagerRule > 0 ? userEdit.DetectManagerRule.Value : (userEdit.ManagerId > 0 ? (int)Code.Manual : (int)Code.Disabled);
+      user.DetectManagerRule = userEdit.DetectManagerRule > 0 ? userEdit.DetectManagerRule.Value : (userEdit.ManagerId > 0 ? (int)DetectUserManagerRule.ManuallySet : (int)DetectUserManagerRule.NotSet);
 
       userEdit.Phones = userEdit.Phones ?? new object[] { };
 

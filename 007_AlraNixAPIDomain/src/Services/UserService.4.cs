@@ -3,22 +3,18 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Security.Claims;
-using AlraNix.API.Domain.Services.Contracts;
-using AlraNix.Common.CommonContainers;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
 using AlraNix.Common.Helpers;
-using AlraNix.Security.Identity;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore.Proxies.Internal;
 using System.Security.Principal;
 using AlraNix.Domain.Helpers;
-using AlraNix.SDL;
 using Microsoft.AspNetCore.SignalR;
 
 namespace AlraNix.API.Domain.Services
 {
-    public class UserService : BaseService, IUserService
+    public partial class UserService : BaseService, IUserService
     {
         [Authorize(Roles = "editusers,editmyaccount")]
         public bool Update(AlraNixDataContext alraNixDataContext, IAlraNixPrincipal principal, dynamic userEdit)

@@ -1,14 +1,7 @@
 using System.Linq;
-using AlraNix.API.Domain.Constants;
-using AlraNix.API.Domain.DTO;
 using AlraNix.API.Domain.Models.Views;
-using AlraNix.API.Domain.Specifications;
-using AlraNix.API.Toolkit.Exceptions;
 using AlraNix.API.Toolkit.Helpers;
-using AlraNix.Dal;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Enums;
-using AlraNix.Domain.Models.ModelFilters;
 using AlraNix.Domain.Specifications;
 using AlraNix.Security;
 using Microsoft.EntityFrameworkCore;

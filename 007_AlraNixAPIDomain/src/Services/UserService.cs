@@ -3,19 +3,14 @@ using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.Domain.Models;
-using AlraNix.API.Toolkit.Attributes;
-using AlraNix.API.Domain.Models.Views.Common;
 using System.Linq.Expressions;
 using AlraNix.API.Domain.Models.Views;
 using AlraNix.Domain;
-using AlraNix.Domain.Models.Enums;
 using Microsoft.AspNetCore.SignalR;
 using AlraNix.API.Domain.Hubs;
 using AlraNix.API.Domain.Models;
-using AlraNix.Security.AD;
 using Microsoft.Extensions.Configuration;
 using System.Runtime.Versioning;
-using AD = AlraNix.Security.AD;
 using System.Data;
 using Microsoft.EntityFrameworkCore.Query;
 using AlraNix.Common.Helpers;
@@ -29,7 +24,7 @@ namespace AlraNix.API.Domain.Services
         /// unset or empty field adds no condition. Returns the query unexecuted, so the caller
         /// still controls paging and materialization.
         /// </summary>
-        private IQueryable<User> FilterUserList(Security.IAlraNixIdentity identity, IQueryable<User> userlist, UserFilter filter)
+        private IQueryable<User> FilterUserList(AlraNix.Security.IAlraNixIdentity identity, IQueryable<User> userlist, UserFilter filter)
         {
             // A null filter returns the query unchanged, i.e. every user passed in.
             if (filter != null)

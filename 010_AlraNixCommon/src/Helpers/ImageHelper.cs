@@ -61,7 +61,7 @@ namespace AlraNix.Common.Helpers
             return image.Clone(s => s.Resize(newWidth, newHeight));
         }
 
-        public static Image ScaleImage(Stream filestream, int maxWidth, int? maxHeight)
+        public static Image ScaleImage(this Stream filestream, int maxWidth, int? maxHeight)
         {
             return ScaleImage(Image.Load(filestream), maxWidth, maxHeight);
         }

@@ -1,3 +1,7 @@
+using System.IO;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using AlraNix.Common.Enums;
 using AlraNix.Common.Helpers;

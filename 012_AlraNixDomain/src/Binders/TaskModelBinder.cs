@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using AlraNix.Domain.ViewModels;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 

@@ -1,3 +1,4 @@
+using System;
 namespace AlraNix.Domain.Binders
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Common.Helpers;
 using AlraNix.Domain.Models;
 
 namespace AlraNix.Domain.Filters

@@ -1,5 +1,4 @@
 using AlraNix.Common;
-using AlraNix.Common.Constants;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;

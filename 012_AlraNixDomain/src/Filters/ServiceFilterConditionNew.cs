@@ -106,12 +106,12 @@ public class ServiceFilterConditionNew<TEntity> : BaseFilterCondition,IFilterCon
                 {
                     // Starting from an always-false specification and OR-ing one prefix match per
                     // entry gives a predicate that matches nothing when no entry matches.
-                    var specs = new Specification<TEntity>(p => false);
+                    ISpecification<TEntity> specs = new Specification<TEntity>(p => false);
                     foreach (var id in ids)
                         specs = specs.Or(new Specification<TEntity>(p => p.Service != null && p.Service.Path.StartsWith(id)));
                     return list.Where(specs.Predicate);
                 }
-                var spec = new Specification<Service>(p => false);
+                ISpecification<Service> spec = new Specification<Service>(p => false);
                 foreach (var id in ids)
                     spec = spec.Or(new Specification<Service>(p => p.Path.StartsWith(id)));
                 // The matching service ids are loaded into memory here so the task query gets a
@@ -214,7 +214,7 @@ public class ServiceFilterConditionNew<TEntity> : BaseFilterCondition,IFilterCon
             if (ids.Length == 0)
                 return;
 
-            var spec = new Specification<Service>(p => false);
+            ISpecification<Service> spec = new Specification<Service>(p => false);
             foreach (var id in ids)            
                 spec = spec.Or(new Specification<Service>(p => p.Path.StartsWith(id)));
             
@@ -253,7 +253,7 @@ public class ServiceFilterConditionNew<TEntity> : BaseFilterCondition,IFilterCon
         switch (_type)
         {
             case 1:
-                var spec = new Specification<Service>(p => false);
+                ISpecification<Service> spec = new Specification<Service>(p => false);
                 foreach (var id in ids)
                     spec = spec.Or(new Specification<Service>(p => p.Path.StartsWith(id)));
                 return await dc.Services.Where(spec.Predicate).Select(s => s.Id).ToListAsync();                

@@ -2,7 +2,6 @@ using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using System.Linq;
 using System.Linq.Expressions;
-using AlraNix.Domain.Dictionaries;
 using AlraNix.Common.Filter;
 using System.Collections.Specialized;
 using System;

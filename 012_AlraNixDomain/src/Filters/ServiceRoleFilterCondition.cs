@@ -1,6 +1,5 @@
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Dictionaries;
 using AlraNix.Domain.Models;
 using AlraNix.Web.Toolkit;
 using System;

@@ -205,7 +205,7 @@ namespace AlraNix.Domain.Filters
 
             // This cast throws unless the dictionary passed in is an
             // IQueryable<ServiceEscalationRules>.
-            var ds = (IQueryable<ServiceEscalationRules>)_dictionary;
+            var ds = (IQueryable<ServiceEscalationRule>)_dictionary;
 
             // The rule list is hidden for types 3 and 4 because they take no rule selection.
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><div {2}><select id=\"flt{0}\" name=\"flt{0}\" multiple=\"multiple\" title=\"{1}\" class=\"fltselect multipleselect\">",

@@ -303,21 +303,21 @@ namespace AlraNix.Domain.Filters
             {
                 case 7:
                     return list.Where(x =>
-                        x.DetectManagerRule != (int)Common.Keys.DetectManagerRule.None &&
-                        ((x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyManager ||
-                          x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.UserManager) && x.ManagerId.HasValue ||
-                          x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyAndUserManager && x.Company.CompanyManagers.Any(m => !m.IsSubstitute))
+                        x.DetectManagerRule != (int)DetectUserManagerRule.NotSet &&
+                        ((x.DetectManagerRule == (int)DetectUserManagerRule.SynchronizeWithAD ||
+                          x.DetectManagerRule == (int)DetectUserManagerRule.ManuallySet) && x.ManagerId.HasValue ||
+                          x.DetectManagerRule == (int)DetectUserManagerRule.InheritFromDepartment && x.Company.CompanyManagers.Any(m => !m.IsSubstitute))
                         );
                 case 8:
                     return list.Where(x =>
-                        x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.None ||
-                        ((x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyManager ||
-                          x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.UserManager) && !x.ManagerId.HasValue || 
-                          x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyAndUserManager && x.Company.CompanyManagers.All(m => m.IsSubstitute))
+                        x.DetectManagerRule == (int)DetectUserManagerRule.NotSet ||
+                        ((x.DetectManagerRule == (int)DetectUserManagerRule.SynchronizeWithAD ||
+                          x.DetectManagerRule == (int)DetectUserManagerRule.ManuallySet) && !x.ManagerId.HasValue || 
+                          x.DetectManagerRule == (int)DetectUserManagerRule.InheritFromDepartment && x.Company.CompanyManagers.All(m => m.IsSubstitute))
                     );
             }
 
-            list = list.Where(x => x.DetectManagerRule != (int)Common.Keys.DetectManagerRule.None);
+            list = list.Where(x => x.DetectManagerRule != (int)DetectUserManagerRule.NotSet);
             
             var managerIds = RequestHelper.GetIdsFromString(_value);
             if (managerIds != null && managerIds.Length > 0)
@@ -332,10 +332,10 @@ namespace AlraNix.Domain.Filters
                 {
                     case 1:
                         return list.Where(x =>
-                            x.DetectManagerRule != (int)Common.Keys.DetectManagerRule.None &&
-                            ((x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyManager ||
-                              x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.UserManager) && x.ManagerId.HasValue && userIds.Contains(x.ManagerId.Value) ||
-                              x.DetectManagerRule == (int)Common.Keys.DetectManagerRule.CompanyAndUserManager && x.Company.CompanyManagers.Any(m=>!m.IsSubstitute && userIds.Contains(m.UserId)))
+                            x.DetectManagerRule != (int)DetectUserManagerRule.NotSet &&
+                            ((x.DetectManagerRule == (int)DetectUserManagerRule.SynchronizeWithAD ||
+                              x.DetectManagerRule == (int)DetectUserManagerRule.ManuallySet) && x.ManagerId.HasValue && userIds.Contains(x.ManagerId.Value) ||
+                              x.DetectManagerRule == (int)DetectUserManagerRule.InheritFromDepartment && x.Company.CompanyManagers.Any(m=>!m.IsSubstitute && userIds.Contains(m.UserId)))
                         );
                 }
             }

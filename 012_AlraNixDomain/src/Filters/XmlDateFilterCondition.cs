@@ -105,9 +105,9 @@ namespace AlraNix.Domain.Filters
                     // but not including, 6 March 00:00.
                     return (from task in list.Select(l => new
                                                               {
-                                                                  task,
+                                                                  task = l,
                                                                   par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                                                              }) where task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
+                                                              }) where task.task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
                 case 2:
                     // Equal bounds are treated like "equal", even in exclusive mode. Otherwise the
                     // exclusive range would be empty.
@@ -117,9 +117,9 @@ namespace AlraNix.Domain.Filters
                             list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) == _date1);
                         return (from task in list.Select(l => new
                         {
-                            task,
+                            task = l,
                             par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                        }) where task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
+                        }) where task.task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
                     }
 
                     // One bound may be left empty (MinValue). The range is then open on that side.
@@ -136,17 +136,17 @@ namespace AlraNix.Domain.Filters
                     if (date1IsTime || date2IsTime)
                         return (from task in list.Select(l => new
                         {
-                            task,
+                            task = l,
                             par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                        }) where task.TypeId == _taskTypeId && task.par >= _date1 && task.par <= _date2 select task.task);
+                        }) where task.task.TypeId == _taskTypeId && task.par >= _date1 && task.par <= _date2 select task.task);
                     // For date-only bounds, adding one day to _date2 makes the upper day
                     // inclusive. For 1–3 March, the range is 1 March 00:00 up to, but not
                     // including, 4 March 00:00.
                     return (from task in list.Select(l => new
                     {
-                        task,
+                        task = l,
                         par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                    }) where task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date2.AddDays(1) select task.task);
+                    }) where task.task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date2.AddDays(1) select task.task);
 
                 case 3:
                     if (_date1 == _date2)
@@ -154,9 +154,9 @@ namespace AlraNix.Domain.Filters
                         if (date1IsTime) return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) == _date1);
                         return (from task in list.Select(l => new
                         {
-                            task,
+                            task = l,
                             par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                        }) where task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
+                        }) where task.task.TypeId == _taskTypeId && task.par >= _date1 && task.par < _date1.AddDays(1) select task.task);
                     }
                     if (_date1 == DateTime.MinValue && _date2 != DateTime.MinValue)
                     {
@@ -171,17 +171,17 @@ namespace AlraNix.Domain.Filters
                     if (date1IsTime || date2IsTime)
                         return (from task in list.Select(l => new
                         {
-                            task,
+                            task = l,
                             par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                        }) where task.TypeId == _taskTypeId && task.par > _date1 && task.par < _date2 select task.task);
+                        }) where task.task.TypeId == _taskTypeId && task.par > _date1 && task.par < _date2 select task.task);
                     // For date-only bounds, both end days are excluded. For 1–4 March, the range
                     // runs from 2 March 00:00 up to, but not including, 4 March 00:00, so only the
                     // 2nd and 3rd match.
                     return (from task in list.Select(l => new
                     {
-                        task,
+                        task = l,
                         par = _dc.uf_GetDateTaskAttribute(l.Id, _fieldId)
-                    }) where task.TypeId == _taskTypeId && task.par >= _date1.AddDays(1) && task.par < _date2 select task.task);
+                    }) where task.task.TypeId == _taskTypeId && task.par >= _date1.AddDays(1) && task.par < _date2 select task.task);
 
                 default: return list;
             }

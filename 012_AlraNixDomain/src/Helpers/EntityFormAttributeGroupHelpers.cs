@@ -70,15 +70,15 @@ namespace AlraNix.Domain.Helpers
 
         public static string GetFieldTypeName(int fieldTypeId)
         {
-            switch (fieldTypeId)
+            switch ((FieldType)fieldTypeId)
             {
                 case FieldType.Date:
                     return ResourceHelper.GeneralResource("Asset.Date");
-                case FieldType.Checkbox:
+                case FieldType.Bool:
                     return ResourceHelper.GeneralResource("Asset.Checkbox");
-                case FieldType.Number:
+                case FieldType.Numeric:
                     return ResourceHelper.GeneralResource("Asset.Number");
-                case FieldType.Dropdown:
+                case FieldType.Select:
                     return ResourceHelper.GeneralResource("Asset.Dropdown");
                 case FieldType.String:
                     return ResourceHelper.GeneralResource("Asset.String");

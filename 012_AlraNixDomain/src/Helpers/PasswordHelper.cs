@@ -10,7 +10,7 @@ namespace AlraNix.Domain.Helpers
 	/// </summary>
 	public static class PasswordHelper
 	{
-		const PasswordPolicyEnum ethalonWeight = PasswordPolicyEnum.minlength | PasswordPolicyEnum.hasNumber | PasswordPolicyEnum.hasLowercase | PasswordPolicyEnum.hasUppercase | PasswordPolicyEnum.hasSpecialChars;
+		const PasswordPolicyEnum ethalonWeight = PasswordPolicyEnum.Length | PasswordPolicyEnum.Digits | PasswordPolicyEnum.Letters | PasswordPolicyEnum.Caps | PasswordPolicyEnum.Special;
 		/// <summary>
 		/// Проверка пароля на сложность
 		/// </summary>

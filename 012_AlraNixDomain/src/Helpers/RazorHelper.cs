@@ -2,13 +2,19 @@ using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System.Linq;
 using System.Web;
-using AlraNix.Mvc.Infrastructure.Html;
 using AlraNix.Domain.ViewModels;
 
 namespace AlraNix.Domain.Helpers
 {
 	public static class RazorHelper
     {
+        private static string ToHtmlString(this IHtmlContent content)
+        {
+            using var writer = new System.IO.StringWriter();
+            content.WriteTo(writer, System.Text.Encodings.Web.HtmlEncoder.Default);
+            return writer.ToString();
+        }
+
         /// <summary>
         /// Renders a task and, recursively, its children as indented divs; the current task gets no
         /// link and no id.

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using AlraNix.Common.Domain;
 using AlraNix.Domain.Extensions;
-using AlraNix.Domain.AlraNixModels;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Specifications;
 using AlraNix.Security;

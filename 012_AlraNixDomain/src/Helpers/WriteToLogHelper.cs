@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using AlraNix.Domain.Models;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Helpers
 {

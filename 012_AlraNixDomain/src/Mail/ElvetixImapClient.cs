@@ -1,5 +1,4 @@
 using AlraNix.Common;
-using AlraNix.Common.Extensions;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -8,6 +7,7 @@ using System;
 using System.Net.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Mail;
 
@@ -36,19 +36,19 @@ public class ElvetixImapClient : ImapClient
             var secureSocketOptions = SecureSocketOptions.SslOnConnect;
             if (IsOAuthByType(account.TypeId))
             {
-                account.AuthorizationMode = (int)AuthorizationModes.OAuth;
+                account.AuthorizationMode = (int)SmtpAuthorizationMode.TLS1;
             }
 
             switch (account.AuthorizationMode)
             {
-                case (int)AuthorizationModes.OAuth:
+                case (int)SmtpAuthorizationMode.TLS1:
                     SslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13;
                     break;
-                case (int)AuthorizationModes.StartTls:
+                case (int)SmtpAuthorizationMode.STARTTLS:
                     secureSocketOptions = SecureSocketOptions.StartTls;
                     SslProtocols = System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13;
                     break;
-                case (int)AuthorizationModes.Normal:
+                case (int)SmtpAuthorizationMode.None:
                     secureSocketOptions = SecureSocketOptions.None;
                     SslProtocols = System.Security.Authentication.SslProtocols.None;
                     break;
@@ -130,10 +130,10 @@ public class ElvetixImapClient : ImapClient
         doneTokenSource?.Cancel();
     }
 
-    public static bool IsOAuthByType(int typeId) => typeId == (int)MailTypes.MailByGmailOAuth
-        || typeId == (int)MailTypes.MailByYandexOAuth
-        || typeId == (int)MailTypes.MailByMailRuOAuth
-        || typeId == (int)MailTypes.MailByOutlookOAuth;
+    public static bool IsOAuthByType(int typeId) => typeId == (int)MailConnectType.Google
+        || typeId == (int)MailConnectType.Yandex
+        || typeId == (int)MailConnectType.MailRu
+        || typeId == (int)MailConnectType.Microsoft365;
 
     public bool IsDisposed { get; set; }
     protected override void Dispose(bool disposing)

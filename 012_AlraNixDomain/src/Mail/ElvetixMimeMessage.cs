@@ -1,4 +1,3 @@
-using AlraNix.Common.Extensions;
 using MimeKit;
 using System;
 using System.Collections.Generic;

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using LZMA;
 using System.IO;
 using System.Text;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Mail;
 

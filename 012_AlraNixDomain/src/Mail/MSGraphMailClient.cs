@@ -1,14 +1,15 @@
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Utilites;
 using AlraNix.Domain.Models;
 using AlraNix.Mvc.Infrastructure;
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
 using Microsoft.Identity.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Mail
 {
@@ -68,27 +69,24 @@ namespace AlraNix.Domain.Mail
                 .Build().AcquireTokenForClient(scopes).ExecuteAsync().ConfigureAwait(false);
             string token = result.AccessToken;
 
-            GraphServiceClient graphServiceClient = new GraphServiceClient(new DelegateAuthenticationProvider(async requestMessage =>
-            {
-                requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            }));
+            GraphServiceClient graphServiceClient = new GraphServiceClient(new BearerTokenProvider(token));
 
-            var messageAttachments = new MessageAttachmentsCollectionPage();
+            var messageAttachments = new List<Attachment>();
 
             if (notificationAttachments != null)
             {
                 foreach (var attachment in notificationAttachments)
                 {
-                    messageAttachments.Add(new Microsoft.Graph.FileAttachment()
+                    messageAttachments.Add(new FileAttachment()
                     {
-                        ODataType = "#microsoft.graph.fileAttachment",
+                        OdataType = "#microsoft.graph.fileAttachment",
                         ContentBytes = attachment.Data,
                         Name = attachment.FileName
                     });
                 }
             }
 
-            var message = new Microsoft.Graph.Message
+            var message = new Message
             {
                 Subject = FormatHelper.GetFirstSubstring(notification.Subject, 249),
                 Body = new ItemBody
@@ -110,10 +108,7 @@ namespace AlraNix.Domain.Mail
                 Attachments = messageAttachments.Any() ? messageAttachments : null
             };
 
-            await graphServiceClient.Users[emailFrom]
-            .SendMail(message)
-            .Request()
-            .PostAsync();
+            await graphServiceClient.Users[emailFrom].SendMail.PostAsync(new Microsoft.Graph.Users.Item.SendMail.SendMailPostRequestBody { Message = message });
         }
 
         // Extracts the email address from a recipient string.
@@ -132,12 +127,9 @@ namespace AlraNix.Domain.Mail
         {
             var token = await GetTokenAsync();
 
-            GraphServiceClient graphClient = new GraphServiceClient(new DelegateAuthenticationProvider(async requestMessage =>
-            {
-                requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            }));
+            GraphServiceClient graphClient = new GraphServiceClient(new BearerTokenProvider(token));
 
-            var message = new Microsoft.Graph.Message
+            var message = new Message
             {
                 Subject = remind.Subject,
                 Body = new ItemBody
@@ -158,10 +150,7 @@ namespace AlraNix.Domain.Mail
     }
             };
 
-            await graphClient.Users[emailFrom]
-            .SendMail(message)
-            .Request()
-            .PostAsync();
+            await graphClient.Users[emailFrom].SendMail.PostAsync(new Microsoft.Graph.Users.Item.SendMail.SendMailPostRequestBody { Message = message });
         }
 
         public async Task<int> ValidateMSGraphConnection(string mail)
@@ -173,10 +162,7 @@ namespace AlraNix.Domain.Mail
                 .Build().AcquireTokenForClient(scopes).ExecuteAsync().ConfigureAwait(false);
             var token = result.AccessToken;
 
-            GraphServiceClient graphServiceClient = new GraphServiceClient(new DelegateAuthenticationProvider(async requestMessage =>
-            {
-                requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            }));
+            GraphServiceClient graphServiceClient = new GraphServiceClient(new BearerTokenProvider(token));
 
             var count = await mailsAsyncCount(graphServiceClient, mail);
 
@@ -186,13 +172,10 @@ namespace AlraNix.Domain.Mail
         {
             var count = 0;
 
-            var messagePage = await graphServiceClient.Users[mail].MailFolders.Inbox.Messages
-                .Request()
-                .Select("InternetMessageId")
-                .Top(333)
-                .GetAsync();
+            var messagePage = await graphServiceClient.Users[mail].MailFolders["inbox"].Messages
+                .GetAsync(r => { r.QueryParameters.Select = new[] { "internetMessageId" }; r.QueryParameters.Top = 333; });
 
-            var iterator = PageIterator<Message>.CreatePageIterator(
+            var iterator = PageIterator<Message, MessageCollectionResponse>.CreatePageIterator(
               graphServiceClient,
               messagePage, // this is the first page
               item =>
@@ -208,6 +191,19 @@ namespace AlraNix.Domain.Mail
 
             await iterator.IterateAsync();
             return count;
+        }
+
+        private class BearerTokenProvider : Microsoft.Kiota.Abstractions.Authentication.IAuthenticationProvider
+        {
+            private readonly string _token;
+
+            public BearerTokenProvider(string token) => _token = token;
+
+            public Task AuthenticateRequestAsync(Microsoft.Kiota.Abstractions.RequestInformation request, Dictionary<string, object> additionalAuthenticationContext = null, System.Threading.CancellationToken cancellationToken = default)
+            {
+                request.Headers.Add("Authorization", "Bearer " + _token);
+                return Task.CompletedTask;
+            }
         }
     }
 }

@@ -17,6 +17,14 @@ namespace AlraNix.Domain.Models
             ADSyncUserFields = new HashSet<ADSyncUserField>();
         }
 
+        /// <summary>
+        /// Шаги мастера синхронизации (Step)
+        /// </summary>
+        public enum ADSyncSteps
+        {
+            SyncUsersPhoto = 5
+        }
+
         [Key]
         public int Id { get; set; }
 

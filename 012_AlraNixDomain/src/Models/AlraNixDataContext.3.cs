@@ -1,15 +1,10 @@
 #region Using Directives
 
 using AlraNix.Common.Domain;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Models;
-using AlraNix.Common.Security;
-using AlraNix.Common.ServiceContract;
-using AlraNix.Domain.Extensions;
 using AlraNix.Helpers;
 using Microsoft.EntityFrameworkCore;
-using Expr = AlraNix.Helpers.ExprGenerator<AlraNix.Domain.Models.AlraNixDataContext>;
+using System.Linq;
 
 #endregion
 

@@ -1,7 +1,5 @@
 using AlraNix.Common.Domain;
-using AlraNix.Common.Models;
 using AlraNix.Domain.Filters;
-using AlraNix.Domain.KnowledgeBase;
 using AlraNix.Domain.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;

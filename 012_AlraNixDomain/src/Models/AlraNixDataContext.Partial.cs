@@ -1,6 +1,5 @@
 using System.Linq;
 using AlraNix.Common.Domain;
-using AlraNix.Domain.Models.ViewModels;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 

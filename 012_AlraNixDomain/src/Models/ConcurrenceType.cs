@@ -7,6 +7,8 @@ namespace AlraNix.Domain.Models
         /// </summary>
         AtLeastOne = 0,
         All = 1,
-        OneFromGroup = 2
+        OneFromGroup = 2,
+        SequentialWithReturn = 3,
+        Serial = 4
     }
 }

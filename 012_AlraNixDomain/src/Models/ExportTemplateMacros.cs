@@ -291,7 +291,7 @@ namespace AlraNix.Domain.Models
                 },
 
                 {
-                    "assetcreateddate", asset.Created.HasValue
+                    "assetcreateddate", asset.Created != default
                         ? FormatHelper.ConvertToTimeZone(asset.Created, userTimeZoneId).ToString()
                         : ""
                 },
@@ -343,8 +343,8 @@ namespace AlraNix.Domain.Models
                 var l = asset.AssetLinks.Select(link => new
                     {
                         FullName = Regex.Replace(link.FirstAsset.GenerateFullName(), "<[^>]+>", "").Trim(),
-                        LinkTypeTypeId = link.AssetLinkType.TypeId == (byte)AssetLinkTypes.TypeAsset ? ResourceHelper.GeneralResource("Asset.TypeAssetShort") : 
-                            link.AssetLinkType.TypeId == (byte)AssetLinkTypes.TypeDepartment ? ResourceHelper.GeneralResource("Asset.TypeDepartmentShort") : ResourceHelper.GeneralResource("Asset.TypeUserShort"),
+                        LinkTypeTypeId = link.AssetLinkType.TypeId == (byte)AssetLinkTypeEnum.AssetAsset ? ResourceHelper.GeneralResource("Asset.TypeAssetShort") : 
+                            link.AssetLinkType.TypeId == (byte)AssetLinkTypeEnum.AssetDepartment ? ResourceHelper.GeneralResource("Asset.TypeDepartmentShort") : ResourceHelper.GeneralResource("Asset.TypeUserShort"),
                         LinkTypeName = link.AssetLinkType.Name,
                         SecondObjectTypeName = link.SecondAsset != null
                             ? link.SecondAsset.AssetType.Name
@@ -361,8 +361,8 @@ namespace AlraNix.Domain.Models
                 l.AddRange(asset.SecondAssetLinks.Select(link => new
                     {
                         FullName = Regex.Replace(link.FirstAsset.GenerateFullName(), "<[^>]+>", "").Trim(),
-                        LinkTypeTypeId = link.AssetLinkType.TypeId == (byte)AssetLinkTypes.TypeAsset ? ResourceHelper.GeneralResource("Asset.TypeAssetShort") : 
-                            link.AssetLinkType.TypeId == (byte)AssetLinkTypes.TypeDepartment ? ResourceHelper.GeneralResource("Asset.TypeDepartmentShort") : ResourceHelper.GeneralResource("Asset.TypeUserShort"),
+                        LinkTypeTypeId = link.AssetLinkType.TypeId == (byte)AssetLinkTypeEnum.AssetAsset ? ResourceHelper.GeneralResource("Asset.TypeAssetShort") : 
+                            link.AssetLinkType.TypeId == (byte)AssetLinkTypeEnum.AssetDepartment ? ResourceHelper.GeneralResource("Asset.TypeDepartmentShort") : ResourceHelper.GeneralResource("Asset.TypeUserShort"),
                         LinkTypeName = link.AssetLinkType.Name,
                         SecondObjectTypeName = link.SecondAsset != null
                             ? link.SecondAsset.AssetType.Name
@@ -499,7 +499,7 @@ namespace AlraNix.Domain.Models
             // Client-type roles see only the newest public comment, while other roles see the
             // newest comment of any kind. The query is ordered newest first, so FirstOrDefault
             // picks the latest one.
-            var lastLifetime = serviceUser.Role.TypeId == (Byte)RoleTypes.TypeClient
+            var lastLifetime = serviceUser.Role.TypeId == (Byte)Enums.RoleType.Client
                 ? lastLifetimeWithComment.FirstOrDefault(lt => lt.IsPublic)
                 : lastLifetimeWithComment.FirstOrDefault();
 

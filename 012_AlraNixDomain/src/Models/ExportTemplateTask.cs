@@ -8,7 +8,6 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using AlraNix.Common;
 using AlraNix.Common.Domain;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Security;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models.Base;
 using Microsoft.AspNetCore.Http;

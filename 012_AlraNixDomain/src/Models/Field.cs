@@ -1,7 +1,6 @@
 using AlraNix.Common;
 using AlraNix.Common.Domain;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.ViewModels;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Newtonsoft.Json;
 using System.Collections.Generic;

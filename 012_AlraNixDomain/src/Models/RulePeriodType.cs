@@ -10,6 +10,9 @@ namespace AlraNix.Domain.Models
         /// </summary>
         Month = 1,
         Quarter = 2,
-        Year = 3
+        Year = 3,
+        MonthNumber = 4,
+        QuarterlyNumber = 5,
+        Whole = 6
     }
 }

@@ -1,3 +1,4 @@
+using AlraNix.Common.Domain;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.CompilerServices;
@@ -9,7 +10,7 @@ namespace AlraNix.Domain.Models
     /// Settings for one outgoing SMS gateway; rows with Disabled set stay stored.
     /// </summary>
     [Table("SmsGateway")]
-    public class SmsGateway : EntityBase
+    public class SmsGateway : EntityBase, IEntity
     {
 
         /// <summary>
@@ -54,5 +55,9 @@ namespace AlraNix.Domain.Models
         public string SiteURL { get; set; }
 
         public bool Disabled { get; set; }
+
+        [NotMapped] public string Sender { get => FromPhone; set => FromPhone = value; }
+        [NotMapped] public string Login { get => UserName; set => UserName = value; }
+        [NotMapped] public string Uri { get => GatewayURL; set => GatewayURL = value; }
     }
 }

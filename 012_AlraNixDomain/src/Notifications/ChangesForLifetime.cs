@@ -8,6 +8,8 @@ namespace AlraNix.Domain.Notifications
     [Flags]
     public enum ChangesForLifetime
     {
+        None = 0,
+        Status = 0b_0001,
         CreatorChanged = 0b_0010
     }
 }

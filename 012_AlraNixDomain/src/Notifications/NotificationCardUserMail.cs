@@ -1,13 +1,8 @@
 using AlraNix.Common;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Actions;
-using AlraNix.Domain.ActionRules.Task;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Validation;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Infrastructure;
-using AlraNix.Mvc.Infrastructure.Models;
-using AlraNix.Security.Diagnostics;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Http.Features;

@@ -9,6 +9,7 @@ namespace AlraNix.Domain.Notifications
     [Flags]
     public enum NotificationEvent
     {
+        None = 0,
         ManualNotification = 0b_0000_0010,
         AssignToTask = 0b_0000_0100,
         TaskChanged = 0b_0000_1000,

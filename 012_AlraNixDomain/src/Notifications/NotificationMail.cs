@@ -14,7 +14,6 @@ using LinqKit;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Net;
-using AlraNix.Domain.Helpers.ExtendedFields;
 using static AlraNix.Domain.Helpers.TaskHelper;
 
 namespace AlraNix.Domain.Notifications

@@ -1,14 +1,14 @@
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Helpers;
-using AlraNix.Domain.Helpers.TaskHelper;
+using static AlraNix.Domain.Helpers.TaskHelper;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using TaskStatus = AlraNix.Domain.Models.TaskStatus;
+using TaskStatus = AlraNix.Domain.Models.Status;
 
 namespace AlraNix.Domain.Notifications
 {
@@ -1016,7 +1016,7 @@ namespace AlraNix.Domain.Notifications
                     };
                     foreach (var device in user.UserDevices.Where(x => x.IsInvalid == null || !x.IsInvalid.Value))
                     {
-                        if (device.UserDeviceType == (int) UserDeviceType.Web)
+                        if (device.UserDeviceType == (int) UserDeviceTypeEnum.Web)
                         {
                             WebNotification webNotification = new WebNotification();
                             try

@@ -8,6 +8,7 @@ namespace AlraNix.Domain.Notifications
     [Flags]
     public enum RoleInEvent
     {
+        None = 0,
         Opener = 0b_0000_0010,
         Executor = 0b_0000_0100,
         ExecutorsGroup = 0b_0000_1000,

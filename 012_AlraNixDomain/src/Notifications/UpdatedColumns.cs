@@ -9,6 +9,7 @@ namespace AlraNix.Domain.Notifications
     [Flags]
     public enum UpdatedColumns
     {
+        None = 0,
         PriorityChanged = 0b_0000_0000_0000_0010,
         NameChanged = 0b_0000_0000_0000_0100,
         DescriptionChanged = 0b_0000_0000_0000_1000,

@@ -6,12 +6,8 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 using System.Xml.Linq;
 using AlraNix.Mvc.Infrastructure;
-using AlraNix.Mvc.Infrastructure.Models;
 using AlraNix.Domain.Models;
-using AlraNix.Mvc.Extentions;
-using AlraNix.Mvc.Extentions.Interfaces;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.ActionRules.Task;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.Helpers;
 using System.ComponentModel;
@@ -20,7 +16,6 @@ using Microsoft.AspNetCore.Http;
 using System.Xml;
 using AlraNix.Helpers;
 using AlraNix.Common;
-using AlraNix.Security.Cryptography;
 using System.Net.Http;
 
 namespace AlraNix.Domain.ReportModels

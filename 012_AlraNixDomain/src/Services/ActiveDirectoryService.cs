@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -7,6 +11,8 @@ using Novell.Directory.Ldap.Controls;
 using SixLabors.ImageSharp;
 using System.Text.RegularExpressions;
 using ImageFormat = AlraNix.Common.Enums.ImageFormat;
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Services
 {
@@ -394,13 +400,13 @@ namespace AlraNix.Domain.Services
             // If exactly one department is left, it becomes the root. Otherwise the entry matching
             // the base DN (case-insensitively) is the root. If there is no such entry, an unnamed
             // holder wraps every remaining department.
-            var destination = result.Count == 1 ? result.Select(s => s.Value).First() : result.Where(s => s.Key.ToLower() == baseDn.ToLower()).Select(s => s.Value).FirstOrDefault();
+            ADDepartment destination = result.Count == 1 ? result.Select(s => s.Value).First() : result.Where(s => s.Key.ToLower() == baseDn.ToLower()).Select(s => s.Value).FirstOrDefault();
             // одна группа - нужная (удаляем OU-root и переносим избранную в корень)
             if (destination == null) //нет главной группы - делаем инфо-холдер (данную отдем для синхронизации)
             {
                 destination = new ADDepartment
                 {
-                    Children = result.Select(s => s.Value).ToList()
+                    Children = result.Select(s => s.Value).ToList<ADDepartment>()
                 };
             }
             return destination;

@@ -1,12 +1,8 @@
-using AlraNix.Common.Extensions.Common;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
 using AlraNix.Domain.Enums;
-using AlraNix.Domain.EqualityComparers;
-using AlraNix.Domain.Interfaces.Repository;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ReportModels;
-using AlraNix.Domain.ReportModels.Table;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Table;
 using AlraNix.Security;
@@ -98,7 +94,7 @@ namespace AlraNix.Domain.Services
 
                     // The text holds up to five task numbers as a sample, not the full list.
                     return Tuple.Create(innerQuery.Count() as object, string.Join(", ",
-                                        await innerQuery.Select(x => x.TaskNumber).Take(5).ToListAsync()).ToString());
+                                        await innerQuery.Select(x => x.Id).Take(5).ToListAsync()).ToString());
 
                 case "ClearResolutionTimeFact":
                     var time = decimal.Round((decimal)
@@ -246,30 +242,24 @@ namespace AlraNix.Domain.Services
                 case "Hours":
                     decimal hoursWork = GetIndicatorQueryByName(dc, indicatorName, tasks, interval)
                         .SelectMany(s => s.TaskExpenses).Where(s => s.Date >= interval.Min && s.Date <= interval.Max)
-                        .DefaultIfEmpty().Sum(s => s == null ? 0 : s.WorkingHours * (100 / s.WorkPercent));
+                        .DefaultIfEmpty().Sum(s => s == null ? 0 : s.Minutes / 60m);
                     return Tuple.Create((object)hoursWork, string.Concat(hoursWork, " ч."));
                 case "Budget":
-                    // Only the newest rate per currency is kept. All rates are loaded into memory
-                    // to group them.
-                    var cuurencies = dc.CurrencyRates.ToList().GroupBy(s => s.CurrencyId)
-                        .Select(s => new { CurrencyId = s.Key, Rate = s.OrderByDescending(cr => cr.Date).FirstOrDefault()?.Rate ?? new decimal(1) }).ToList();
+                    // Each expense costs its hours times its hourly rate.
                     var expences = GetIndicatorQueryByName(dc, indicatorName, tasks, interval)
-                             .SelectMany(s => s.TaskExpenses).Where(s => s.Date >= interval.Min && s.Date <= interval.Max).Select(s => new { s.Payroll, cost = s.CostPerHour == null ? 0 : s.CostPerHour * (100 / s.WorkPercent), s.WorkingHours, s.Currency }).AsEnumerable();
+                             .SelectMany(s => s.TaskExpenses).Where(s => s.Date >= interval.Min && s.Date <= interval.Max).Select(s => new { cost = s.Minutes / 60m * s.Rate }).AsEnumerable();
 
-                    // Each expense currency must have a rate row, otherwise First throws. Payroll
-                    // is added unconverted, while only the hourly cost is multiplied by the rate.
                     // The total is rounded to whole units.
-                    decimal budget = decimal.Round(expences.Select(e => new { e.Payroll, cost = e.cost == null ? 0 : e.cost * cuurencies.First(c => c.CurrencyId == e.Currency.Id).Rate })
-                        .DefaultIfEmpty().Sum(s => s == null ? 0 : s.Payroll + s.cost), 0);
+                    decimal budget = decimal.Round(expences.DefaultIfEmpty().Sum(s => s == null ? 0 : s.cost), 0);
                     return Tuple.Create((object)budget, string.Concat(budget, " руб."));
                 case "AverageEvaluation":
                     // Only tasks with an evaluation are included by the pre-filter, and an empty
                     // set averages to 0.
-                    decimal average = decimal.Round((decimal?)GetIndicatorQueryByName(dc, indicatorName, tasks, interval).DefaultIfEmpty().Average(t => t == null ? 0 : t.Evaluation) ?? 0, 1);
+                    decimal average = decimal.Round((decimal?)GetIndicatorQueryByName(dc, indicatorName, tasks, interval).DefaultIfEmpty().Average(t => t == null || t.Evaluation == null ? 0 : t.Evaluation.Number) ?? 0, 1);
                     return Tuple.Create((object)average, string.Concat(average, " ", ResourceHelper.GeneralResource("Reports.MarkTheProvision")));
                 case "CompletedImmediately":
                     var immediatelyTarget = await dc.Indicators.Where(i => i.Keyword == "CompleteImmediately")
-                         .Select(i => i.Target).FirstOrDefaultAsync();
+                         .Select(i => (decimal?)i.Target).FirstOrDefaultAsync();
 
                     // This must run before the query below is built, because the
                     // CompletedImmediately filter reads this field. A missing or null target

@@ -40,7 +40,7 @@ namespace AlraNix.Domain.Services
                 })
             }).ToList();
 
-            return _taskService.GetTaskFilter(dc, render, taskTypesView, principal);
+            return _taskService.GetTaskFilter(dc, null, taskTypesView, principal, render);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace AlraNix.Domain.Services
         {
             var regionalData = vm.TableData;
             // The table's Total row is passed separately so the export includes the totals line.
-            return await _excelService.ExportTable(regionalData.Data,
+            return _excelService.ExportTable(regionalData.Data,
                 regionalData.Data.Columns.OfType<DataColumn>().Select(s => new Common.Table.Column(s.ColumnName, s.Caption, 120)).ToArray(),
                 regionalData.Total);
         }

@@ -2,14 +2,12 @@ using AlraNix.Domain.Enums;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.TaskSla;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using AlraNix.Domain.ExcelExport;
 using Task = AlraNix.Domain.Models.Task;
 
 
@@ -22,7 +20,7 @@ namespace AlraNix.Domain.Services
         /// the ids of the tasks it counted. Unknown names throw InvalidOperationException.
         /// </summary>
         public async Task<Tuple<object, string>>
-            GetExecutionTime(DataContext dc, IQueryable<Task> tasks, string indicatorName,
+            GetExecutionTime(AlraNixDataContext dc, IQueryable<Task> tasks, string indicatorName,
                 Interval<DateTime> interval, int itemId)
         {
             // Hours, Budget and AverageEvaluation append to this with a leading comma, so their id
@@ -58,20 +56,20 @@ namespace AlraNix.Domain.Services
                     // The helper sets taskIds through ref. timeType selects which duration is
                     // summed: 1 clear resolution, 2 client reaction, 0 full resolution.
                     return Tuple.Create<object, string>(
-                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isUnion: false,
-                        taskIds: ref taskIds, timeType: 1), taskIds);
+                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isAverage: false,
+                        taskIds: ref taskIds, condition: 1), taskIds);
 
                 case "ClientReactionTimeFact":
                     tasks = GetIndicatorQueryByName(dc, indicatorName, tasks, interval);
                     return Tuple.Create<object, string>(
-                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isUnion: false,
-                        taskIds: ref taskIds, timeType: 2), taskIds);
+                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isAverage: false,
+                        taskIds: ref taskIds, condition: 2), taskIds);
 
                 case "ResolutionTimeFact":
                     tasks = GetIndicatorQueryByName(dc, indicatorName, tasks, interval);
                     return Tuple.Create<object, string>(
-                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isUnion: false,
-                        taskIds: ref taskIds, timeType: 0), taskIds);
+                        TaskTimeHelper.GetResultTimeByTaskHistories(dc, tasks, interval, isAverage: false,
+                        taskIds: ref taskIds, condition: 0), taskIds);
 
                 case "AverageTimeFact":
                     // The total time is summed over PreFilterData's ClearResolutionTimeFact set
@@ -81,8 +79,8 @@ namespace AlraNix.Domain.Services
 
                     var whole = Convert.ToDouble(
                         TaskTimeHelper.GetResultTimeByTaskHistories(dc, completedOnTimeTasks, interval,
-                            isUnion: false,
-                        taskIds: ref taskIds, timeType: 1));
+                            isAverage: false,
+                        taskIds: ref taskIds, condition: 1));
 
                     // This overwrites the ids the helper wrote through ref, so only the divisor's
                     // tasks are reported.

@@ -21,7 +21,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
     /// that group. Tasks stays deferred and runs only when the caller enumerates it. Unknown group
     /// fields yield an empty sequence.
     /// </summary>
-    public async Task<IQueryable> BuildAnalyticalQueryIQNew(AnalyticalReportParam param, ListViewModel<AnalyticalReportParam> vm, ClaimsPrincipal principal, AlraNixDataContext dc, IQueryable<Models.Task> query)
+    public async Task<IQueryable> BuildAnalyticalQueryIQNew(AnalyticalReportParam param, ReportViewModel<AnalyticalReportParam> vm, ClaimsPrincipal principal, AlraNixDataContext dc, IQueryable<Models.Task> query)
     {
         var groupField = vm.Param.GroupField;
         var currenttimezone = (principal.Identity as IAlraNixIdentity).GetTimeZoneInfo();
@@ -45,7 +45,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
 
             // This throws if the visible columns have no "IndicatorsGroup" column. Its Id selects
             // which indicator the date interval applies to.
-            query = GetIndicatorQueryByName(dc, vm.TableData.TableState.VisibleColumns.FirstOrDefault(x => x.Name == "IndicatorsGroup")!.Id, query, interval);
+            query = GetIndicatorQueryByName(dc, vm.TableData.TableState.VisibleColumns.FirstOrDefault(x => x.GroupName == "IndicatorsGroup")!.Id, query, interval);
         }
         #endregion
         #region Группировка

@@ -243,7 +243,7 @@ namespace AlraNix.Domain.Services
                             if (entities != null)
                             {
                                 // The table title is taken from the group field's resource name.
-                                await OnProgressing(tableTitle: ResourceHelper.GeneralResource("Reports", p.GroupField.ToString()), isReady: false);
+                                await OnProgressing(Value: ResourceHelper.GeneralResource("Reports", p.GroupField.ToString()), Success: false);
 
                                 var RowPos = 0;
 
@@ -390,14 +390,14 @@ namespace AlraNix.Domain.Services
 
                 // The final message marks the table ready. Download is offered only for an Excel
                 // build.
-                await OnProgressing(isReady: true, canDownload: _isExcel);
+                await OnProgressing(Success: true, IsExcel: _isExcel);
             }
             catch (Exception e)
             {
                 // Errors are stored on the view model and streamed to the client instead of being
                 // rethrown.
                 vm.Exception = e;
-                await OnProgressing(message: e.Message, exception: e);
+                await OnProgressing(Message: e.Message, exception: e);
             }
         }
 
@@ -430,7 +430,7 @@ namespace AlraNix.Domain.Services
 
             if (vm.Param.ReportType == 2)
             {
-                return await ReportType2ToResult(dc, vm, query, principal);
+                return await BuildAnalyticalQueryIQNew(vm.Param, vm, (System.Security.Claims.ClaimsPrincipal)principal, dc, query);
             }
 
             // Any other report type returns the task query unchanged.

@@ -15,7 +15,6 @@ using System.Linq;
 using OfficeOpenXml;
 using System.Text;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Models.ViewModels;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using System.Xml.Linq;
@@ -23,6 +22,7 @@ using OfficeOpenXml.Style;
 using Microsoft.AspNetCore.Mvc.Routing;
 using AlraNix.Security;
 using EFCore.BulkExtensions;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Services
 {
@@ -74,7 +74,6 @@ namespace AlraNix.Domain.Services
             var assetTypeFields = await dc.AssetTypeFields.Where(x => x.TypeId == id && x.FieldTypeId != (int)FieldType.File).OrderBy(s => s.Id).ToListAsync();
             MemoryStream ms = new MemoryStream();
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var pck = new OfficeOpenXml.ExcelPackage())
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add("assets");
@@ -99,7 +98,7 @@ namespace AlraNix.Domain.Services
 
                 // Every column is at least 30 wide. A header-only sheet would otherwise autofit to
                 // the length of the header text alone.
-                foreach (var column in ws.Columns)
+                foreach (var column in Enumerable.Range(1, ws.Dimension.End.Column).Select(ws.Column))
                 {
                     column.AutoFit();
                     if (column.Width < 30)
@@ -186,7 +185,6 @@ namespace AlraNix.Domain.Services
                                         .ToListAsync();
 
                     #region Заливка данных в Details
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
                     using (var pck = new ExcelPackage(stream))
                     {
                         var ws = pck.Workbook.Worksheets.FirstOrDefault();

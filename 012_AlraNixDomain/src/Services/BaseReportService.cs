@@ -21,6 +21,7 @@ using AlraNix.Domain.ViewModels.Table;
 using AlraNix.Helpers;
 using AlraNix.Security;
 using DataColumn = System.Data.DataColumn;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Services
 {
@@ -505,7 +506,7 @@ namespace AlraNix.Domain.Services
                     if (column != null)
                     {
                         column.SortOrder = sortOrder++;
-                        column.SortDirection = desc ? SortDirection.Desc : SortDirection.Asc;
+                        column.SortDirection = desc ? SortDirection.Descending : SortDirection.Ascending;
                     }
                 }
             }

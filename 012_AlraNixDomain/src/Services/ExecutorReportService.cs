@@ -6,7 +6,6 @@ using AlraNix.Common.Table;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Properties;
 using AlraNix.Domain.ReportModels;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Table;

@@ -4,7 +4,6 @@ using AlraNix.Common.Filter;
 using AlraNix.Common.Table;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.Tasks;
 using AlraNix.Security;
 using Microsoft.Extensions.Primitives;
 using System;

@@ -7,7 +7,6 @@ using AlraNix.Domain.Notifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using File = AlraNix.Domain.Models.File;
 using Task = AlraNix.Domain.Models.Task;
 
 namespace AlraNix.Domain.Services
@@ -154,6 +153,7 @@ namespace AlraNix.Domain.Services
 		/// </summary>
 		void SetDeadlineAndReactionDuration(AlraNixDataContext dc, Task task, ServiceLevel serviceLevel, bool statusChanged,
 			bool serviceChanged, bool deadlineChanged, bool reactionChanged, bool isExecutor, bool resetReactionResolutionOnInitialStatus, int resetReactionResolutionOnServiceChange, Status oldStatus, bool typeChange = false);
+		void SetDeadlineAndReactionDuration(AlraNixDataContext dc, Task task, ServiceLevel serviceLevel);
 
 		/// <summary>
 		/// Async overload that resolves rights from the view model and the principal.

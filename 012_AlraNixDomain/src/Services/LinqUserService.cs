@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using AlraNix.Domain.Interfaces;
 using Newtonsoft.Json;
 using AlraNix.Domain.Models;
 using AlraNix.Common.Helpers;

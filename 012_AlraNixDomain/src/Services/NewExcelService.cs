@@ -43,9 +43,6 @@ namespace AlraNix.Domain.Services
         {
             var caption = "Page1";
             var stream = new MemoryStream();
-            // LicenseContext is static in EPPlus and must be set before any ExcelPackage is
-            // created.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             var grouping = dt.Columns.Contains("grouptext");
 
             // Number of sheet columns. Group rows are merged across this many columns.

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using AlraNix.Common;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
@@ -11,6 +14,7 @@ using AlraNix.Security;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Linq.Dynamic.Core;
+using System.Threading.Tasks;
 
 namespace AlraNix.Domain.Services
 {

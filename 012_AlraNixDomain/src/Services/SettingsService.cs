@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using AlraNix.Common;
-using AlraNix.Data;
 using AlraNix.Domain;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;

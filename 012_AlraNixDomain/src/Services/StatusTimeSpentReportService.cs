@@ -125,7 +125,7 @@ namespace AlraNix.Domain.Services
                 var errorMessage = ex.Message;
                 // The error is pushed to the progress stream before rethrowing, so the streaming
                 // client sees the failure.
-                OnProgressing(exceptionMessage: errorMessage, exception: ex).GetAwaiter().GetResult();
+                OnProgressing(Message: errorMessage, exception: ex).GetAwaiter().GetResult();
                 throw;
             }
 
@@ -254,7 +254,7 @@ namespace AlraNix.Domain.Services
                 }).ToList(),
             }).ToList();
 
-            _taskFilter = _taskService.GetTaskFilter(dc, null, taskTypes, principal, useColumnSellect: true);
+            _taskFilter = _taskService.GetTaskFilter(dc, null, taskTypes, principal, true);
             return new Filter<User>();
         }
 
@@ -326,10 +326,10 @@ namespace AlraNix.Domain.Services
                         if (!_isExcel)
                         {
                             await OnProgressing(
-                                rowPos: groupRowPos,
-                                columnPos: 1,
-                                result: $"<div class=\"nobr\"><a class=\"expand\" href=\"#\" onclick=\"return expandReportGroup(this,{groupId});\"><img src=\"img/tree/plus.gif\" class=\"expandico\">{WebUtility.HtmlEncode(r.Name)}</a></div>",
-                                dataRow: new { CssClass = "group-title" });
+                                RowPos: groupRowPos,
+                                ColPos: 1,
+                                Value: $"<div class=\"nobr\"><a class=\"expand\" href=\"#\" onclick=\"return expandReportGroup(this,{groupId});\"><img src=\"img/tree/plus.gif\" class=\"expandico\">{WebUtility.HtmlEncode(r.Name)}</a></div>",
+                                Data: new { CssClass = "group-title" });
 
                         }
 
@@ -360,10 +360,10 @@ namespace AlraNix.Domain.Services
                                         if (!_isExcel)
                                         {
                                             await OnProgressing(
-                                                rowPos: dt.Rows.Count + 1,
-                                                columnPos: i + 1,
-                                                result: $"<a class=\"mleft15\" href=\"/task/view/{gr.Key}\" target=\"_blank\">{gr.Key}</a>",
-                                                dataRow: new { CssClass = $"hidden group{groupId}" });
+                                                RowPos: dt.Rows.Count + 1,
+                                                ColPos: i + 1,
+                                                Value: $"<a class=\"mleft15\" href=\"/task/view/{gr.Key}\" target=\"_blank\">{gr.Key}</a>",
+                                                Data: new { CssClass = $"hidden group{groupId}" });
                                         }
                                     }
                                     if (col.Id.StartsWith("Status"))
@@ -424,15 +424,15 @@ namespace AlraNix.Domain.Services
                                         if (!_isExcel)
                                         {
                                             await OnProgressing(
-                                    rowPos: dt.Rows.Count + 1,
-                                    columnPos: i + 1,
-                                    result: TimeFormatter(taskDuration),
-                                    dataRow: null);
+                                    RowPos: dt.Rows.Count + 1,
+                                    ColPos: i + 1,
+                                    Value: TimeFormatter(taskDuration),
+                                    Data: null);
                                             await OnProgressing(
-                                                rowPos: groupRowPos,
-                                                columnPos: i + 1,
-                                                result: TimeFormatter(drGroupData.Value),
-                                                dataRow: null);
+                                                RowPos: groupRowPos,
+                                                ColPos: i + 1,
+                                                Value: TimeFormatter(drGroupData.Value),
+                                                Data: null);
                                         }
                                     }
 
@@ -463,9 +463,9 @@ namespace AlraNix.Domain.Services
 
                 // Completion is sent even when there are no rows, so the client stops waiting.
                 await OnProgressing(
-                    isComplete: true,
-                    isExcel: _isExcel,
-                    dataRow: new
+                    Success: true,
+                    IsExcel: _isExcel,
+                    Data: new
                     {
                         vm.TableData.Count,
                         vm.TableData.Page,
@@ -477,7 +477,7 @@ namespace AlraNix.Domain.Services
             {
                 // Errors are stored on the view model and streamed rather than rethrown.
                 vm.Exception = ex;
-                await OnProgressing(exceptionMessage: ex.Message, exception: ex);
+                await OnProgressing(Message: ex.Message, exception: ex);
             }
         }
 

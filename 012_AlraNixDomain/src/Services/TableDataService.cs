@@ -65,7 +65,7 @@ namespace AlraNix.Domain.Services
           var replacedValue = LINQHelper.ParseFormat(value, entity, props);
 					// HTML cleanup applies only to on-screen output, never to Excel.
 					if(col != null && col.IsReplaceHtml && !excel) {
-						replacedValue = ReplaceBr(replacedValue);
+						replacedValue = replacedValue.ReplaceBr();
 						replacedValue = replacedValue.Replace("&nbsp;", "");
 					}
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Helpers;

@@ -1,9 +1,6 @@
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Mapping;
-using AlraNix.Common.Sorting;
 using AlraNix.Common.Table;
-using AlraNix.Common.Table.Converter;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -29,7 +26,7 @@ namespace AlraNix.Domain.Services
         /// Select-field options cached per task type id for the life of this service instance, so
         /// each type's options are queried at most once per report.
         /// </summary>
-        private Dictionary<int, List<TaskTypeComboboxViewModel>> TaskTypeComboBoxes;
+        private Dictionary<int, List<TaskTypeComboboxViewModel>> TaskTypeComboBoxes = new();
 
         private async Task GenerateExtendedFields(AlraNixDataContext dc, TaskDetails entity, string userTimeZoneId, DataRow dr)
         {
@@ -193,27 +190,8 @@ namespace AlraNix.Domain.Services
         {
             // Only history entries that changed status or time are loaded, since these are the
             // ones that affect time spent.
-            var histories = await dc.TaskHistories.Where(x => x.TaskId == taskId && (x.IsStatusModified || x.IsTimeModified)).Select(x => new TaskHistoryReportViewModel
-            {
-                TypeId = x.TypeId,
-                Time = x.Time,
-                OldStatusId = x.OldStatusId,
-                StatusId = x.StatusId,
-                OldPriorityId = x.OldPriorityId,
-                PriorityId = x.PriorityId,
-                ServiceId = x.ServiceId,
-                OldServiceId = x.OldServiceId,
-                OldStatusName = x.OldStatus.NameXmlMapped,
-                StatusName = x.Status.NameXmlMapped,
-                OldServiceName = x.OldService != null ? x.OldService.NameXmlMapped : x.OldServiceId.ToString(),
-                ServiceName = x.Service != null ? x.Service.NameXmlMapped : x.ServiceId.ToString(),
-                UserTime = x.UserTime,
-            }).ToListAsync();
-
-
-            // Hands the loaded histories to the overload that does the calculation, passing null
-            // for its first two arguments.
-            return await GetResultTimeByTaskHistories(null, null, histories, taskId, condition, isAverage);
+            string ids = "";
+            return TaskTimeHelper.GetResultTimeByTaskHistories(dc, dc.Tasks.Where(x => x.Id == taskId), new Interval<DateTime>(DateTime.MinValue, DateTime.MaxValue), isAverage, ref ids, condition);
         }
 
         private static TimeSpan GetStatusDuration(Interval<DateTime> interval, Schedule schedule, Interval<DateTime> statusDuration)

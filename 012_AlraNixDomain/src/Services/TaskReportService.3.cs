@@ -1,31 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Filter;
-using AlraNix.Common.ExMessage;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Filters;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Common.DataSourceExtensions;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.ReportModels;
 using System.Linq.Dynamic.Core;
 using AlraNix.Common.Helpers;
+using System.Threading.Tasks;
 
 namespace AlraNix.Domain.Services;
 
 public partial class TaskReportService : BaseReportService<Models.Task, TaskReportParam>
 {
-    protected override async Task<string> GetGroupValueAsync(TaskReportViewModel task, string groupName,
-        IQueryable<Models.Task> fullQuery, TaskReportVm vm)
+    protected async Task<string> GetGroupValueAsync(AlraNixDataContext dc, TaskReportViewModel task, string groupName,
+        IQueryable<Models.Task> fullQuery, ReportViewModel<TaskReportParam> vm)
     {
         DateTime startPeriod;
         DateTime finishPeriod;
         if (task != null)
         {
-            var servicePath = services.FirstOrDefault(s => s.Id == task.GroupId).Path;
+            var servicePath = task.GroupPath;
             List<int> companyIds;
             switch (vm.Param.GroupField)
             {

@@ -3,9 +3,7 @@ using System.Linq;
 using AlraNix.Common;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.Models;
-using AlraNix.Common.Models;
 using AlraNix.Domain.ReportModels;
-using AlraNix.Domain.Core;
 
 namespace AlraNix.Domain.Services
 {

@@ -15,49 +15,49 @@ namespace AlraNix.Domain.Services
 {
     public partial class TaskReportService : BaseReportService<Models.Task, TaskReportParam>
     {
-        protected override async Task<IQueryable> PrepareQuery(AlraNixDataContext dc)
+        protected async Task<IQueryable> PrepareQuery(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IQueryable<Models.Task> tasks, AlraNix.Security.IAlraNixPrincipal principal)
         {
             _statuses = dc.GetStatuses();
             IQueryable<TaskReportViewModel> query = null;
             switch (vm.Param.GroupField)
             {
                 case TaskReportParam.GroupFieldEnum.Priority:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupId = s.Priority.SortOrder,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Status:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupId = s.Status.SortOrder,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Deadline:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupDate = s.Deadline,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Changed:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupDate = s.Changed,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Closed:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupDate = s.Closed,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Service:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupPath = s.Service.Path,GroupId = s.Service.OrderNumber,
                         Task = s
@@ -67,7 +67,7 @@ namespace AlraNix.Domain.Services
                     // DefaultIfEmpty makes this a left join. A task with three coordinators gives
                     // three rows, one per group. A task with none still gives one row, with a null
                     // GroupId.
-                    query = this.query.SelectMany(s => s.TaskCoordinators.DefaultIfEmpty(), (t, te) => 
+                    query = tasks.SelectMany(s => s.TaskCoordinators.DefaultIfEmpty(), (t, te) => 
                         new TaskReportViewModel()
                         {                            
                             GroupId = te.UserId,
@@ -78,7 +78,7 @@ namespace AlraNix.Domain.Services
                 case TaskReportParam.GroupFieldEnum.Executors:
                     // Same fan-out as for coordinators: one row per executor, or one row with a
                     // null GroupId for a task without executors.
-                    query = this.query.SelectMany(s => s.TaskExecutors.DefaultIfEmpty(), (t, te) =>
+                    query = tasks.SelectMany(s => s.TaskExecutors.DefaultIfEmpty(), (t, te) =>
                         new TaskReportViewModel()
                         {
                             GroupId = te.UserId,
@@ -96,7 +96,7 @@ namespace AlraNix.Domain.Services
                             .SingleOrDefault(c => c.Column == "UserId" && c.Active && c is TaskExecutorFilterCondition) as TaskExecutorFilterCondition;
                         if (userIdsCondition != null)
                         {
-                            var ids = await userIdsCondition.GetUserIds(dc, principal.Identity as Security.IAlraNixIdentity);
+                            var ids = await userIdsCondition.GetUserIds(dc, principal.Identity as AlraNix.Security.IAlraNixIdentity);
                             // A null or empty id list leaves the rows unrestricted.
                             if (ids != null && ids.Count > 0)
                             {
@@ -108,21 +108,21 @@ namespace AlraNix.Domain.Services
                     }
                     break;
                 case TaskReportParam.GroupFieldEnum.TaskType:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupId = s.TypeId,                  
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Evaluation:
-                    query = this.query.OrderBy(s => s.EvaluationId != null ? s.Evaluation.Number : 0).Select(s => new TaskReportViewModel()
+                    query = tasks.OrderBy(s => s.EvaluationId != null ? s.Evaluation.Number : 0).Select(s => new TaskReportViewModel()
                     {
                            GroupId = s.EvaluationId,
                            Task = s
                     });;
                     break;
                 case TaskReportParam.GroupFieldEnum.CreatorCompany:
-                    query = this.query.OrderBy(s => s.Creator.Company.FullName).Select(s => new TaskReportViewModel()
+                    query = tasks.OrderBy(s => s.Creator.Company.FullName).Select(s => new TaskReportViewModel()
                     {
                         GroupPath = s.Creator.Company.Path,
                         GroupId = s.Creator.CompanyId,
@@ -131,7 +131,7 @@ namespace AlraNix.Domain.Services
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Creator:
-                    query = this.query.OrderBy(s => s.Creator.Name).Select(s => new TaskReportViewModel()
+                    query = tasks.OrderBy(s => s.Creator.Name).Select(s => new TaskReportViewModel()
                     {
                         GroupId = s.CreatorId,
                         GroupNameXml = s.Creator.Name,
@@ -139,7 +139,7 @@ namespace AlraNix.Domain.Services
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Editor:
-                    query = this.query.OrderBy(s => s.EditorId!=null? s.Editor.Name:"").Select(s => new TaskReportViewModel()
+                    query = tasks.OrderBy(s => s.EditorId!=null? s.Editor.Name:"").Select(s => new TaskReportViewModel()
                     {
                         GroupId = s.EditorId,
                         GroupNameXml = s.EditorId != null ? s.Editor.Name : "",
@@ -147,14 +147,14 @@ namespace AlraNix.Domain.Services
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.Created:
-                    query = this.query.OrderBy(s => s.Created).Select(s => new TaskReportViewModel()
+                    query = tasks.OrderBy(s => s.Created).Select(s => new TaskReportViewModel()
                     {
                         GroupDate = s.Created,
                         Task = s
                     });
                     break;
                 case TaskReportParam.GroupFieldEnum.ReactionDate:
-                    query = this.query.Select(s => new TaskReportViewModel()
+                    query = tasks.Select(s => new TaskReportViewModel()
                     {
                         GroupDate = s.ReactionDate,
                         Task = s
@@ -163,7 +163,7 @@ namespace AlraNix.Domain.Services
                 case TaskReportParam.GroupFieldEnum.Category:
                     // One row per category, or one row with a null category for a task with none.
                     // The name is also copied to GroupPath, which the sort below uses.
-                    query = this.query.SelectMany(s => s.TaskCategories.DefaultIfEmpty(), (t, te) =>
+                    query = tasks.SelectMany(s => s.TaskCategories.DefaultIfEmpty(), (t, te) =>
                         new TaskReportViewModel()
                         {
                             GroupId = te.CategoryId,
@@ -177,7 +177,7 @@ namespace AlraNix.Domain.Services
                     // put the task under that company once. The company name comes from a
                     // correlated subquery, since the projected pair has no navigation to the
                     // company.
-                    query = this.query.SelectMany(s => s.TaskExecutors.Select(ss=> new {TaskId = ss.TaskId, CompanyId = ss.User.CompanyId}).Distinct().DefaultIfEmpty(), 
+                    query = tasks.SelectMany(s => s.TaskExecutors.Select(ss=> new {TaskId = ss.TaskId, CompanyId = ss.User.CompanyId}).Distinct().DefaultIfEmpty(), 
                         (t, te) =>
                         new TaskReportViewModel()
                         {
@@ -185,6 +185,9 @@ namespace AlraNix.Domain.Services
                             GroupNameXml = dc.Companies.Where(s=>s.Id == te.CompanyId).Select(s=>s.FullName).FirstOrDefault(),
                             Task = t
                         });
+                    break;
+                default:
+                    query = tasks.Select(s => new TaskReportViewModel() { GroupId = null, Task = s });
                     break;
             }
 
@@ -196,6 +199,7 @@ namespace AlraNix.Domain.Services
             // primary sort, which keeps each group's rows contiguous.
             switch (vm.Param.GroupField)
             {
+                case TaskReportParam.GroupFieldEnum.None:
                 case TaskReportParam.GroupFieldEnum.Priority:
                 case TaskReportParam.GroupFieldEnum.Status:
                 case TaskReportParam.GroupFieldEnum.Service:
@@ -262,8 +266,6 @@ namespace AlraNix.Domain.Services
                 GroupDate = t.GroupDate,
                 GroupNameXml = t.GroupNameXml,
                 GroupPath = t.GroupPath,
-                Task = new TaskDetails()
-                {
                     Id = t.Task.Id,
                     PriorityId = t.Task.PriorityId,
                     StatusId = t.Task.StatusId,
@@ -312,7 +314,6 @@ namespace AlraNix.Domain.Services
                     ReactionTimePlan = t.Task.ReactionTime != null? t.Task.ReactionTime.ToString() : null,
                     ReactionTimeFact = t.Task.ReactionTimeFact != null? t.Task.ReactionTimeFact.ToString() : null,
                     ExecutorGroup = t.Task.ExecutorGroup != null? t.Task.ExecutorGroup.Name : ""
-                }
             });
         }
 

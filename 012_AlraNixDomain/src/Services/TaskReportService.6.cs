@@ -23,7 +23,7 @@ namespace AlraNix.Domain.Services {
         private async Task<TaskReportViewModel> FillRowAsync(TaskReportViewModel t, IAlraNixPrincipal principal, AlraNixDataContext dc, List<IdNameParentId> services, List<Priority> priorities, ReportViewModel<TaskReportParam> vm, string deskPath) {
             var identity = principal.Identity as IAlraNixIdentity;
             StatusView status = _statuses.FirstOrDefault(s => s.Id == t.StatusId);
-            TaskTypeView type = dc.GetTaskTypes().FirstOrDefault(s => s.Id == t.TaskTypeId);
+            TaskTypeView type = dc.GetTaskTypes().FirstOrDefault(s => s.Id == t.TypeId);
             var service = services.FirstOrDefault(s => s.Id == t.ServiceId);
             Priority priority = priorities.FirstOrDefault(s => s.Id == t.PriorityId);
 

@@ -8,21 +8,14 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
-using AlraNix.Data;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.ProjectManager;
 using AlraNix.Domain.ReportModels;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.ProjectManagerModels;
 using AlraNix.Domain.ViewModels.Table;
-using AlraNix.Domain.Mapper;
-using AlraNix.Mvc.Infrastructure.Option;
 using AlraNix.Security;
-using AlraNix.Shared.Resources;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -38,12 +31,12 @@ namespace AlraNix.Domain.Services
         /// one formatted row per task, then a closing total row. Any exception is stored on vm and
         /// streamed to the client instead of being thrown.
         /// </summary>
-        public override async Task FormatData(ReportViewModel<Models.Task, TaskReportParam> vm, ClaimsPrincipal principal, Func<object, TableState, bool, NameValueCollection> FormatRow = null)
+        protected override async Task FillDataTable(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, IQueryable query)
         {
             if (FormatRow == null)
                 FormatRow = _tableDataService.FormatRow;
 
-            UserFields = await _repository.UserFields.ToListAsync();
+            UserFields = await dc.UserFields.ToListAsync();
             var dt = vm.TableData.Data ?? new DataTable();
             vm.TableData.Data = dt;
             Column[] visibleColumns = vm.TableData.TableState.VisibleColumns;
@@ -54,31 +47,31 @@ namespace AlraNix.Domain.Services
 
             try
             {
-                var priorities = await _repository.Priorities.ToListAsync();
-                var services = (await _repository.Services.Select(s => new { s.Id, s.NameXmlMapped, s.Path }).ToListAsync()).Select(s => new IdNameParentId { Id = s.Id, Name = s.NameXmlMapped?.GetCurrentLanguageText(), Path = s.Path }).ToList();
+                var priorities = await dc.Priorities.ToListAsync();
+                var services = (await dc.Services.Select(s => new { s.Id, s.NameXmlMapped, s.Path }).ToListAsync()).Select(s => new IdNameParentId { Id = s.Id, Name = s.NameXmlMapped?.GetCurrentLanguageText(), Path = s.Path }).ToList();
 
                 if (query is not null)
                 {
                     string lastDetails = null;
                     ///Получаем свойства детали для защиты при форматировании
                     var taskDetailsFormat = typeof(TaskDetails).GetProperties();
-                    var user = await _repository.Users.FirstOrDefaultAsync(s => s.Id == identity.Id);
+                    var user = await dc.Users.FirstOrDefaultAsync(s => s.Id == identity.Id);
                     // The service desk path is only needed for Excel output, where it is read with
                     // any trailing slash removed.
                     var serviceDeskPath = _isExcel ? user.GetServiceDeskPath().TrimEnd('/') : "";
-                    var mainFields = await _repository.TaskTypeMainFields.Where(p => p.MainField == TaskMainFieldsEnum.Assets).Select(s => new { s.TaskTypeId, FiedlRolePermision = s.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == user.RoleId) }).ToListAsync();
-                    foreach (var q in query)
+                    var mainFields = await dc.TaskTypeMainFields.Where(p => p.MainField == (int)TaskMainFieldsEnum.Assets).Select(s => new { s.TaskTypeId, FiedlRolePermision = s.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == user.RoleId) }).ToListAsync();
+                    foreach (var q in query.Cast<TaskReportViewModel>().ToList())
                     {
                         ///Формируем деталь
                         var detailsVm = q;
                         var groupColumn = vm.TableData.Data.NewRow();
 
-                        var details = await ConvertToTaskDetails(_repository, vm, detailsVm, serviceDeskPath, priorities, services, principal);
+                        var details = await FillRowAsync(detailsVm, principal, dc, services, priorities, vm, serviceDeskPath);
 
                         // Assets are blanked unless the user's role has view permission on the
                         // Assets main field for this task type; the empty string then also keeps
                         // the next block from refilling them.
-                        details.Assets = IsCanViewAssets(mainFields.FirstOrDefault(c => c.TaskTypeId == details.TaskTypeId)?.FiedlRolePermision) ? details.Assets : "";
+                        details.Assets = IsCanViewAssets(mainFields.FirstOrDefault(c => c.TaskTypeId == details.TypeId)?.FiedlRolePermision) ? details.Assets : "";
 
                         if (vm.TableData.Data.Columns.Contains("Assets") && detailsVm.ActualAssets is not null && details.Assets != "")
                         {
@@ -88,9 +81,9 @@ namespace AlraNix.Domain.Services
                             groupColumn["Assets"] = new ElvetixTableColumnData { Value = details.Assets };
                         }
 
-                        var groupname = GetGroupName(details: details, param: vm.Param, priorities: priorities, services: services, principal: principal);
+                        var groupname = GetGroupName(td: details, param: vm.Param, priorities: priorities, services: services, principal: principal);
 
-                        if (groupname is not null)
+                        if (groupname is not null && vm.Param.GroupField != TaskReportParam.GroupFieldEnum.None)
                         {
                             // Rows are expected to arrive already ordered by group, because a
                             // header is emitted only when the name differs from the previous
@@ -100,7 +93,7 @@ namespace AlraNix.Domain.Services
                                 lastDetails = groupname;
                                 // The header text is replaced by the summary text computed for the
                                 // group.
-                                var calcSum = await CalculateSummaryText(repository: _repository, details: details, vm: vm, priorities: priorities, services: services, principal: principal, groupname);
+                                var calcSum = await GetGroupValueAsync(dc, details, groupname, fullQuery, vm);
                                 groupname = calcSum;
                                 if (!_isExcel)
                                     await OnProgressing(vm.TableData.Data.Rows.Count + 1, 1, groupname, false, false, true);
@@ -143,16 +136,16 @@ namespace AlraNix.Domain.Services
 
                             k++;
                             if (!_isExcel)
-                                await OnProgressing(rowCount: vm.TableData.Data.Rows.Count + 1, colCount: k, value: displayValue);
+                                await OnProgressing(RowPos: vm.TableData.Data.Rows.Count + 1, ColPos: k, Value: displayValue);
 
                         }
 
                         vm.TableData.Data.Rows.Add(groupColumn);
-                        await RowAdded(_repository, vm, principal, details, groupColumn);
+                        await RowAdded(dc, vm, principal, details, groupColumn);
                         // k is reset so the second pass counts column positions from the start
                         // again.
                         k = 0;
-                        var columnForDrop = new string[] { nameof(TaskDetails.hours), nameof(TaskDetails.price), nameof(TaskDetails.hoursminutes), nameof(TaskDetails.expensesdate), nameof(TaskDetails.Lifetime), nameof(TaskDetails.ExecutorCompany), nameof(TaskDetails.ClientReactionTimeFact), nameof(TaskDetails.ClearResolutionTimeFact), nameof(TaskDetails.ResolutionTimeFact) };
+                        var columnForDrop = new string[] { "hours", "price", "hoursminutes", "expensesdate", nameof(TaskDetails.Lifetime), nameof(TaskDetails.ExecutorCompany), nameof(TaskDetails.ClientReactionTimeFact), nameof(TaskDetails.ClearResolutionTimeFact), nameof(TaskDetails.ResolutionTimeFact) };
                         foreach (Column column in visibleColumns)
                         {
                             k++;
@@ -162,7 +155,7 @@ namespace AlraNix.Domain.Services
                             if (column is not TaskCustomColumn && !columnForDrop.Contains(column.Id) || _isExcel)
                                 continue;
 
-                            await OnProgressing(rowCount: vm.TableData.Data.Rows.Count, colCount: k, value: (groupColumn[column.Id] as ElvetixTableColumnData)?.Value);
+                            await OnProgressing(RowPos: vm.TableData.Data.Rows.Count, ColPos: k, Value: (groupColumn[column.Id] as ElvetixTableColumnData)?.Value);
                         }
                     }
 
@@ -170,8 +163,7 @@ namespace AlraNix.Domain.Services
 
                 // Passing null details yields the summary over the whole report rather than one
                 // group.
-                var totalText = await CalculateSummaryText(repository: _repository, details: null, vm: vm, priorities: priorities, services: services, principal: principal,
-                                                            text: _isExcel ? ResourceHelper.GeneralResource("Reports.TotalExcel") : ResourceHelper.GeneralResource("Reports.TotalBig"));
+                var totalText = await GetGroupValueAsync(dc, null, _isExcel ? ResourceHelper.GeneralResource("Reports.TotalExcel") : ResourceHelper.GeneralResource("Reports.TotalBig"), fullQuery, vm);
 
                 var tr = vm.TableData.Data.NewRow();
                 // The total row is added before its cell is set; DataRow keeps the reference, so
@@ -181,12 +173,12 @@ namespace AlraNix.Domain.Services
                 var tableData = vm.TableData;
                 // The final progress call signals completion and carries the total text plus
                 // paging data for the client.
-                await OnProgressing(null, null, null, true, _isExcel, tableData: new { TableData = totalText, tableData.Count, tableData.Page, tableData.PageSize, tableData.PageCount });
+                await OnProgressing(null, null, null, true, _isExcel, Data: new { TableData = totalText, tableData.Count, tableData.Page, tableData.PageSize, tableData.PageCount });
             }
             catch (Exception ex)
             {
                 vm.Exception = ex;
-                await OnProgressing(errorMessage: ex.Message, ex: ex);
+                await OnProgressing(Message: ex.Message, exception: ex);
             }
 
         }

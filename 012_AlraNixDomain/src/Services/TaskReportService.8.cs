@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using System.Threading.Tasks;
 
 namespace AlraNix.Domain.Services;
 

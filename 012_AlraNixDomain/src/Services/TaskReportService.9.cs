@@ -20,7 +20,7 @@ namespace AlraNix.Domain.Services
     /// </summary>
     public partial class TaskReportService : BaseReportService<Task, TaskReportParam>
     {
-        protected override async System.Threading.Tasks.Task AddExtendColumnDataAsync(PostgresContext dc, object _entity, ReportViewModel vm, IPrincipal principal, DataRow dr)
+        protected override async System.Threading.Tasks.Task RowAdded(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, object _entity, DataRow dr)
         {
             var entity = (TaskDetails)_entity;
             var tableState = vm.TableData.TableState;

@@ -20,10 +20,9 @@ using Task = AlraNix.Domain.Models.Task;
 
 namespace AlraNix.Domain.Services
 {
-    public class TaskReportService : BaseReportService<Task, TaskReportParam>
+    public partial class TaskReportService : BaseReportService<Task, TaskReportParam>
     {
         private readonly ITaskService _taskService;
-        Dictionary<int, List<TaskTypeComboboxViewModel>> TaskTypeComboBoxes = new();
 
         // Полный запрос передаётся в FillDataTable для определения номера строки
         private IQueryable<Task> fullQuery;
@@ -170,10 +169,12 @@ namespace AlraNix.Domain.Services
 
         public async override Task<IQueryable> ConvertQueryToResult(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IQueryable<Task> query, IAlraNixPrincipal principal)
         {
-            var tasks = await base.ConvertQueryToResult(dc, vm, query, principal);
+            var tasks = await PrepareQuery(dc, vm, query, principal);
             return tasks;
         }
 
+        // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; parts .5/.6/.3/.7/.9 fill the rows.
+#if TASKREPORT_OTHER_MODEL
         protected async override System.Threading.Tasks.Task FillDataTable(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, IQueryable query)
         {
             currUser = dc.GetCurrentUser(principal);
@@ -293,6 +294,7 @@ namespace AlraNix.Domain.Services
             }
             return t;
         }
+#endif
 
         private bool IsCanViewAssets(TaskTypeMainFieldPermission taskMainFieldsPermission)
         {
@@ -385,6 +387,7 @@ namespace AlraNix.Domain.Services
             return res;
         }
 
+#if TASKREPORT_OTHER_MODEL
         private async Task<string> CalculateSummaryText(AlraNixDataContext dc, TaskReportViewModel task, ReportViewModel<TaskReportParam> vm, List<Priority> priorities, List<IdNameParentId> services, IAlraNixPrincipal principal, string groupName)
         {
             // The summary lines are joined with "<br>". When nothing applies, the result is an
@@ -452,6 +455,7 @@ namespace AlraNix.Domain.Services
 
             return string.Join("<br>", dayCountsText);
         }
+#endif
 
         protected override void AddCustomColumns(AlraNixDataContext dc, TableState tableState)
         {
@@ -544,7 +548,7 @@ namespace AlraNix.Domain.Services
                 {
                     var columns2 = cols.Select(s => s.ExcelDataType).Distinct().ToList();
 
-                    foreach (var col in cols)
+                    foreach (var col in cols.Take(1))
                     {
                         var mergedCol = new TaskCustomColumn(string.Format("_merged_column['{0}']", group.Key), group.Key, 5, 0)
                         {
@@ -613,6 +617,7 @@ namespace AlraNix.Domain.Services
             return column;
         }
 
+#if TASKREPORT_OTHER_MODEL
         protected async override System.Threading.Tasks.Task RowAdded(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, object _entity, DataRow dr)
         {
             // только для формата Excel
@@ -620,7 +625,7 @@ namespace AlraNix.Domain.Services
                 return;
 
             var entity = (TaskReportViewModel)_entity;
-            var taskTypeId = entity.TaskTypeId;
+            var taskTypeId = entity.TypeId;
             // When the task has a type, the fields already loaded on the row are reused. Otherwise
             // the full task model is loaded.
             var task = taskTypeId > 0 ? new TaskViewModel() { ListOfTaskTypeFields = entity.ListOfTaskTypeFields } : await _taskService.GetTaskModel(dc, entity.Id, principal, null, null);
@@ -781,5 +786,6 @@ namespace AlraNix.Domain.Services
 
 
         }
+#endif
     }
 }

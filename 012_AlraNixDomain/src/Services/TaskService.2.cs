@@ -1,24 +1,10 @@
 using AlraNix.Common.Domain;
-using AlraNix.Common.Extension;
 using AlraNix.Common.Filter;
-using AlraNix.Common.Models;
-using AlraNix.Common.Validator;
-using AlraNix.Core.Utils;
-using AlraNix.Domain.Abstract;
-using AlraNix.Domain.Adapters;
-using AlraNix.Domain.Builder;
-using AlraNix.Domain.CoordinatedTask;
-using AlraNix.Domain.CoordinatedTask.Operational;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Notification;
-using AlraNix.Domain.Querys.TaskQuerys;
-using AlraNix.Domain.Repository;
-using AlraNix.Domain.Resources;
 using AlraNix.Domain.Specifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Events;
-using AlraNix.Events.Args;
 using AlraNix.Security;
 using Newtonsoft.Json;
 using System;
@@ -26,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
-using TaskStatusChange = AlraNix.Common.Models.TaskStatus;
 
 namespace AlraNix.Domain.Services
 {
@@ -43,7 +28,7 @@ namespace AlraNix.Domain.Services
 			// A null service is replaced by an empty one, so serviceId becomes the default id and
 			// every "serviceId > 0" branch below takes the all-services path.
 			service = service ?? new Service();
-			var identity = principal.Identity;
+			var identity = (IAlraNixIdentity)principal.Identity;
 			var timeZoneInfo = identity.GetTimeZoneInfo();
 			var serviceId = service.Id;
 

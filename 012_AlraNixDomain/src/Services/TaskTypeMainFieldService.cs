@@ -4,7 +4,6 @@ using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.OrgViewModels;
 using AlraNix.Security;
 using System;
 using System.Collections.Generic;

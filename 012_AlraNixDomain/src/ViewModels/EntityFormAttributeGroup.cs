@@ -1,4 +1,3 @@
-using AlraNix.Domain.Report;
 using System.Collections.Generic;
 using AlraNix.Domain.Models;
 namespace AlraNix.Domain.ViewModels

@@ -7,6 +7,8 @@ namespace AlraNix.Domain.ViewModels
 {
 	public class EvaluationView : IEntity
 	{
+		public EvaluationView(Models.Evaluation e) { Id = e.Id; NameXml = e.NameXml; }
+
 		public int Id { get; set; }
 		/// <summary>
 		/// Throws when NameXml is null; NameXml is kept out of JSON and only this text is sent.

@@ -1,4 +1,3 @@
-using AlraNix.Domain.RequestModels;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace AlraNix.Domain.ViewModels;
 
 /// <summary>

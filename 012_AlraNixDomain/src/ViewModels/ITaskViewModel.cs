@@ -1,4 +1,5 @@
-using AlraNix.Domain.Iterations;
+using System;
+using System.Collections.Generic;
 using AlraNix.Domain.Services;
 using EvalAttribute = AlraNix.Domain.Models.Evaluation;
 

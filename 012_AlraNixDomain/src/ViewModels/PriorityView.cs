@@ -39,9 +39,9 @@ namespace AlraNix.Domain.ViewModels
 		public static List<MailPriorityView> MailPriorities()
         {
 			return new List<MailPriorityView> {
-				new MailPriorityView { text = AlraNix.Helpers.ResourceHelper.GeneralResource("Priority.LowPriority"), value = 0 },
-				new MailPriorityView { text = AlraNix.Helpers.ResourceHelper.GeneralResource("Priority.NormalPriority"), value = 1 },
-				new MailPriorityView { text = AlraNix.Helpers.ResourceHelper.GeneralResource("Priority.HighPriority"), value = 2 }};
+				new MailPriorityView { text = AlraNix.ResourceHelper.GeneralResource("Priority.LowPriority"), value = 0 },
+				new MailPriorityView { text = AlraNix.ResourceHelper.GeneralResource("Priority.NormalPriority"), value = 1 },
+				new MailPriorityView { text = AlraNix.ResourceHelper.GeneralResource("Priority.HighPriority"), value = 2 }};
 		}
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using AlraNix.Common.Extension;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Notifications;

@@ -105,7 +105,7 @@ public class TaskFieldValueView
 
         // Hidden fields return the field id with an empty value, so nothing of the stored value
         // reaches the page.
-        if (displayType == FieldDisplayType.Hidden)
+        if (displayType == FieldDisplayType.None)
         {
             return idValue;
         }

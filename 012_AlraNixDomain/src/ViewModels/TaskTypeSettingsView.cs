@@ -34,13 +34,13 @@ namespace AlraNix.Domain.ViewModels
                 // Any field type other than Boolean or Integer yields an empty list.
                 switch (FieldTypeId)
                 {
-                    case (int)SettingsFieldType.Boolean:
+                    case (int)Models.TypeSettings.FieldType.CheckBox:
                         // Exactly one of the two items is selected, driven only by BitValue; the
                         // values are the literal strings "True" and "False".
                         values.Add(new SelectListItem() { Text = ResourceHelper.GeneralResource("Common.True"), Value = "True", Selected = BitValue });
                         values.Add(new SelectListItem() { Text = ResourceHelper.GeneralResource("Common.False"), Value = "False", Selected = !BitValue });
                         break;
-                    case (int)SettingsFieldType.Integer:
+                    case (int)Models.TypeSettings.FieldType.ComboBox:
                         // The helper may return a different list instance, so its result replaces
                         // the local one.
                         values = SettingsHelper.GetListOfValuesForSetting(values, Key, IntValue);

@@ -1,5 +1,4 @@
 using AlraNix.Common.Helpers;
-using AlraNix.Mvc.Infrastructure.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System.Collections.Generic;
 using System.Xml.Linq;

@@ -1,10 +1,6 @@
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Services.TimeZone;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Rules;
 using AlraNix.Domain.Services;
-using AlraNix.Events.DataBase.Events;
-using AlraNix.Mvc.Infrastructure.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System;
 using System.Collections.Generic;

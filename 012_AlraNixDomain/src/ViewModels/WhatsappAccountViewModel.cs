@@ -7,7 +7,7 @@ namespace AlraNix.Domain.ViewModels
     /// Account settings for a messenger bot, with lookup lists for roles, priorities, statuses and
     /// task types that the edit form fills its dropdowns from.
     /// </summary>
-    public class WhatsappAccountViewModel : IWhatsappAccount
+    public class WhatsappAccountViewModel : IBotAccount, IEntity
     {
         public int Id { get; set; }
         public string Name { get; set; }

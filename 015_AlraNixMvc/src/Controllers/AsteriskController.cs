@@ -5,7 +5,6 @@ using AlraNix.Security;
 using AlraNix.Mvc.Infrastructure;
 using AlraNix.Domain.Models;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Mvc;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -216,7 +216,7 @@ namespace AlraNix.Mvc.Controllers
                 }
 
                 var clientexecutors = executorusers
-                    .Where(u => u.Role.TypeId != (int)RoleType.Executor)
+                    .Where(u => u.Role.TypeId != (int)Domain.Enums.RoleType.Executor)
                     .Select(u => u.Name);
 
                 if (clientexecutors.Count() > 0)
@@ -257,7 +257,7 @@ namespace AlraNix.Mvc.Controllers
                 }
 
                 var clientexecutors = executorgroups.Select(g => g.ExecutorGroupExecutors)
-                .SelectMany(u => u).Where(e => e.User.Role.TypeId != (int)RoleType.Executor)
+                .SelectMany(u => u).Where(e => e.User.Role.TypeId != (int)Domain.Enums.RoleType.Executor)
                 .Select(e => e.User.Name);
 
                 if (clientexecutors.Count() > 0)

@@ -26,13 +26,13 @@ namespace AlraNix.Mvc.Controllers
 			var cat = entity;
 			int pid;
 
-			if (cat.Id == 0 && !string.IsNullOrEmpty(Request["parentid"]) && int.TryParse(Request["parentid"], out pid))
+			if (cat.Id == 0 && !string.IsNullOrEmpty(Request.QueryForm("parentid")) && int.TryParse(Request.QueryForm("parentid"), out pid))
 			{
 				cat.ParentId = pid; 
 				cat.Parent = dc.Categories.Single(c => c.Id == pid);
 			}
 
-			if (!string.IsNullOrEmpty(Request["backtoparent"]))
+			if (!string.IsNullOrEmpty(Request.QueryForm("backtoparent")))
 				ViewData["backtoparent"] = true;
 
 			if (cat.Id > 0)
@@ -85,7 +85,7 @@ namespace AlraNix.Mvc.Controllers
 			});
 			RegisterStylesheet("category/select.css"); 
 			ActionKey = Action;
-			if (string.IsNullOrEmpty(Request["nolayout"]))
+			if (string.IsNullOrEmpty(Request.QueryForm("nolayout")))
 			{	// fullscreen
 				LayoutPath = "~/views/layouts/popup.haml";
 				TemplatePath = "~/views/category/select.haml";
@@ -218,7 +218,7 @@ namespace AlraNix.Mvc.Controllers
 					var newRows = FormatRow(childCategory);
 					for(int i = 0; i < VisibleColumns.Length; i++)
 					{
-						newRow[i] = newRows[i].ParseFormat(childCategory);
+						newRow[i] = LINQHelper.ParseFormat(newRows[i], childCategory);
 					}
 					table.Rows.Add(newRow);
 				}
@@ -231,7 +231,7 @@ namespace AlraNix.Mvc.Controllers
 			entity.NameXml = entity.Name.RemoveTags().SetCurrentLanguageText(entity.NameXml);
 			entity.DescriptionXml = entity.Description.RemoveTags().SetCurrentLanguageText(entity.DescriptionXml);
 
-			if (string.IsNullOrEmpty(Request["parentid"]))
+			if (string.IsNullOrEmpty(Request.QueryForm("parentid")))
 			{
 				entity.Parent = null;
 				entity.ParentId = null;
@@ -239,7 +239,7 @@ namespace AlraNix.Mvc.Controllers
 			else
 			{
 				int pid;
-				int.TryParse(Request["parentid"], out pid);
+				int.TryParse(Request.QueryForm("parentid"), out pid);
 
 				if (pid != entity.ParentId)
 				{

@@ -5,13 +5,10 @@ using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
-using AlraNix.Common.Configuration;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
 using AlraNix.Common.Table;
-using AlraNix.Common.Table.Tokens;
-using AlraNix.Domain.DataConnectors;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
@@ -19,11 +16,6 @@ using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
 using AlraNix.Security;
 using AlraNix.Web.Toolkit;
-using AlraNix.Web.Toolkit.Haml;
-using AlraNix.Web.Toolkit.MVC;
-using AlraNix.Web.Toolkit.MVC.Filter;
-using AlraNix.Web.Toolkit.MVC.Reports;
-using AlraNix.Web.Toolkit.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -398,7 +390,7 @@ namespace AlraNix.Mvc.Controllers
 		protected override void CustomInit(AlraNixDataContext dc)
 		{
 			var filterSettings = Request.Cookies["tb_taskfiltersetting"];
-			Filter.SetCurrentSetting(dc, ViewData, filterSettings != null, filterSettings != null ? filterSettings : string.Empty, Identity.Id, true);
+			Domain.Models.Filter.SetCurrentSetting(dc, ViewData, filterSettings != null, filterSettings != null ? filterSettings : string.Empty, Identity.Id, true);
 		}
 
 		public override void List()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Globalization;
 using System.Linq;
 using System.Linq.Dynamic.Core;
@@ -29,7 +29,6 @@ using AlraNix.Domain.Models.Base;
 using AlraNix.Domain.Specifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.Filters;
-using AlraNix.Mvc.ActionResult;
 using AlraNix.Mvc.ViewHelpers;
 using AlraNix.Security;
 using AlraNix.Specifications;
@@ -596,19 +595,19 @@ namespace AlraNix.Mvc.Controllers
                         else
                             Filter.Conditions.Add(new XmlBoolFilterCompanyCondition(dc, "Data_" + f.Id, f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.Int:
+                    case FieldType.Numeric:
                         if (Company.IsBetaCfv)
                             Filter.Conditions.Add(new CompanyFieldNumericFilterCondition(dc, "Data_" + f.Id, f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         else
                             Filter.Conditions.Add(new XmlNumericFilterCompanyCondition(dc, "Data_" + f.Id, f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.DateTime:
+                    case FieldType.Date:
                         if (Company.IsBetaCfv)
                             Filter.Conditions.Add(new CompanyFieldDateFilterCondition(dc, "Data_" + f.Id, f.Name, Identity.GetTimeZoneInfo(), "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         else
                             Filter.Conditions.Add(new XmlDateFilterCompanyCondition(dc, "Data_" + f.Id, f.Name, Identity.GetTimeZoneInfo(), "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.ComboBox:
+                    case FieldType.Select:
                         var ttf = dc.CompanyFields.FirstOrDefault(x => x.Id == f.Id);
                         if (ttf != null)
                         {
@@ -618,7 +617,7 @@ namespace AlraNix.Mvc.Controllers
                                 Filter.Conditions.Add(new CompanyComboBoxFilterCondition(dc, "Data_" + f.Id, f.Name, cfcblist.Where(p => p.FieldId == f.Id).ToDictionary(p => p.Id, p => p.Name), "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         }
                         break;
-                    case FieldType.OrganizationType:
+                    case FieldType.Text:
                     case FieldType.String:
                         if (Company.IsBetaCfv)
                             Filter.Conditions.Add(new CompanyFieldStringFilterCondition(dc, "Data_" + f.Id, f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
@@ -897,7 +896,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (ViewData["Action"].ToString() != "select" || !company.IsArchiveCompany())
             {
-                TableRowFormatHelper.AddLinksToCell(row, VisibleColumns.Where(c => c.Id != "WEB").ToArray(), ViewData, "", "onclick=\"return addSelectedCompanies({0})\"");
+                ViewHelpers.TableRowFormatHelper.AddLinksToCell(row, VisibleColumns.Where(c => c.Id != "WEB").ToArray(), ViewData, "", "onclick=\"return addSelectedCompanies({0})\"");
             }
 
             return row;
@@ -1757,7 +1756,7 @@ namespace AlraNix.Mvc.Controllers
                     Width = width,
                     CountTotal = false,
                     Format = "",
-                    CssClass = f.FieldType == FieldType.Int ? "numeric" : "",
+                    CssClass = f.FieldType == FieldType.Numeric ? "numeric" : "",
                     ExcelDataType = "",
                     ExcelWidth = 50
                 };

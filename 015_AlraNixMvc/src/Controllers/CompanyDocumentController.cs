@@ -93,7 +93,7 @@ namespace AlraNix.Mvc.Controllers
                         IsDefault = !string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "isdefault")),
                         Action = string.Format("list?id={0}",
                             exludeUserTaskId == 0 ? CompanyId.ToString(CultureInfo.InvariantCulture) : exludeUserTaskId.ToString(CultureInfo.InvariantCulture)),
-                        NameXml = filterName.SetCurrentLanguageText()
+                        NameXml = filterName.SetCurrentLanguageText(null)
                     };
 
                     if (!saveFromPopup)

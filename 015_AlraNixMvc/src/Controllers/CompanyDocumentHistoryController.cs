@@ -3,7 +3,6 @@ using System.Linq;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Attributes;
 using AlraNix.Web.Infrastructure.Controller;
 using LZMA;
 using Microsoft.Extensions.Primitives;

@@ -6,7 +6,6 @@ using System.Linq;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Attributes;
 using AlraNix.Web.Infrastructure.Controller;
 
 namespace AlraNix.Mvc.Controllers;
@@ -165,7 +164,7 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         ViewData["entityViewModel"] = entityViewModel;
 
         Role role = dc.Users.First(u => u.Id == Identity.Id).Role;
-        ViewData["Readonlyform"] = !role.HasPermissionCache(Permissions.EditUsers);
+        ViewData["Readonlyform"] = !role.HasPermissionCache("editusers");
 
         base.EntityLoaded(dc, entity);
     }

@@ -55,7 +55,7 @@ namespace AlraNix.Mvc.Controllers
             }
             NameValueCollection options = CompanyField.Options;
             // Option "10" is offered only when the field is already a checklist.
-            if(entity.FieldType != FieldType.Checklist)
+            if(entity.FieldType != FieldType.ElementGroup)
             {
                 options.Remove("10");
             }
@@ -74,7 +74,7 @@ namespace AlraNix.Mvc.Controllers
         
         protected override void BeforeSubmit(AlraNixDataContext dc, CompanyField entity)
         {
-            if (entity.FieldType == FieldType.ComboBoxValue)
+            if (entity.FieldType == FieldType.Select)
             {
                 var cbvalues = RequestHelper.QueryForm(Request, "parametersSelect");
                 if (!string.IsNullOrEmpty(cbvalues))

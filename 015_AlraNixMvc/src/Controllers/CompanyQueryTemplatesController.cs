@@ -32,7 +32,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     return;
                 }
-                List<CompanyQueryTemplates> templates = dc.CompanyQueryTemplates.Where(ct => ct.CompanyId == company.Id).ToList();
+                List<CompanyQueryTemplate> templates = dc.CompanyQueryTemplates.Where(ct => ct.CompanyId == company.Id).ToList();
                 ViewData["templates"] = templates;
                 if (!String.IsNullOrEmpty(RequestHelper.QueryForm(Request, "popup")))
                 {
@@ -54,7 +54,7 @@ namespace AlraNix.Mvc.Controllers
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
                 int[] exids = dc.CompanyQueryTemplates.Where(cqt => cqt.CompanyId == cid).Select(cqt => cqt.TemplateId).ToArray();
-                ViewData["templates"] = dc.NotificationTemplates.Where(nt => !exids.Contains(nt.Id) && nt.TypeId == (int) NotificationTypeItems.QueryForm).ToList();
+                ViewData["templates"] = dc.NotificationTemplates.Where(nt => !exids.Contains(nt.Id) && nt.TypeId == (int) Domain.Notifications.NotificationType.QueryForm).ToList();
                 TemplatePath = "~/views/company/availabletemplates.haml";
                 LayoutPath = "none";
                 RenderView();
@@ -83,7 +83,7 @@ namespace AlraNix.Mvc.Controllers
                 }
                 foreach (int templateId in templateIds)
                 {
-                    CompanyQueryTemplates newTemplate = new CompanyQueryTemplates()
+                    CompanyQueryTemplate newTemplate = new CompanyQueryTemplate()
                     {
                         CompanyId = companyid,
                         TemplateId = templateId

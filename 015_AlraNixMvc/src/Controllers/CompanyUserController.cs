@@ -12,7 +12,7 @@ using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.EntityFrameworkCore;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -424,7 +424,7 @@ namespace AlraNix.Mvc.Controllers
         protected override void CustomInit(AlraNixDataContext dc)
         {
             string settingsCookie = Request.Cookies["tb_taskfiltersetting"];
-            Filter.SetCurrentSetting(dc, ViewData, settingsCookie != null, settingsCookie ?? string.Empty, Identity.Id, true);
+            Domain.Models.Filter.SetCurrentSetting(dc, ViewData, settingsCookie != null, settingsCookie ?? string.Empty, Identity.Id, true);
         }
 
         /// <summary>

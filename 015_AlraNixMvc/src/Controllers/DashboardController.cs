@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using AlraNix.Security;
 using AlraNix.Domain.Models;
 using AlraNix.Common.Table;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Domain.Models.ViewConstructor;
 using AlraNix.Mvc.ViewHelpers;
 using System.IO;
 using AlraNix.Common.Helpers;
@@ -55,7 +54,7 @@ namespace AlraNix.Mvc.Controllers
             // A saved request filter cookie, when present, is handed on as the current setting.
             // Otherwise an empty string is passed.
             var filtersetting = Request.Cookies["tb_taskfiltersetting"];
-            Filter.SetCurrentSetting(dc, ViewData, filtersetting != null, filtersetting != null ? filtersetting : string.Empty, Identity.Id, true);
+            Domain.Models.Filter.SetCurrentSetting(dc, ViewData, filtersetting != null, filtersetting != null ? filtersetting : string.Empty, Identity.Id, true);
         }
         public void Default()
         {

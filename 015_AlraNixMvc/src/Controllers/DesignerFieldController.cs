@@ -2,21 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
-using AlraNix.Common.CookieStorage;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
-using AlraNix.Mvc.ActionFilter;
-using AlraNix.Mvc.ModelBinder;
 using AlraNix.Mvc.ViewHelpers;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.EntityFrameworkCore;
@@ -110,7 +107,7 @@ namespace AlraNix.Mvc.Controllers
 
         protected override void BeforeSubmit(AlraNixDataContext dc, TField field)
         {
-            if (field.FieldType == FieldType.Combobox)
+            if (field.FieldType == FieldType.Select)
             {
                 string parameters = RequestHelper.QueryForm(Request, "parametersSelect");
                 // Leading commas, left by an empty first list entry, are stripped before the
@@ -127,7 +124,7 @@ namespace AlraNix.Mvc.Controllers
                     field.Parameters = sb.ToString();
                 }
             }
-            else if (field.FieldType == FieldType.PlainHtml)
+            else if (field.FieldType == FieldType.CustomHtml)
             {
                 string parameters = RequestHelper.QueryForm(Request, "parametersHtml");
                 if (!string.IsNullOrEmpty(parameters))
@@ -445,7 +442,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     // Plain HTML fields carry no data of their own, so a reset deletes them
                     // instead of renumbering them.
-                    if (field.FieldTypeId == (int)FieldType.PlainHtml)
+                    if (field.FieldTypeId == (int)FieldType.CustomHtml)
                     {
                         del.Add(field.Id);
                         continue;

@@ -6,9 +6,6 @@ using System.Collections.Generic;
 
 using AlraNix.Common;
 using AlraNix.Common.Filter;
-using AlraNix.Common.DataAccess;
-using AlraNix.Common.Web;
-using AlraNix.Common.Configuration;
 
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
@@ -30,7 +27,6 @@ using AlraNix.Web.Toolkit;
 
 namespace AlraNix.Mvc.Controllers
 {
-	using Action = AlraNix.Common.Action;
 
 	/// <summary>
 	/// Контроллер управления журналом событий

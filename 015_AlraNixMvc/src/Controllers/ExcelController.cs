@@ -6,13 +6,8 @@ using System.Data;
 using System.IO;
 
 using AlraNix.Common;
-using AlraNix.Common.Adapters;
-using AlraNix.Common.Sql;
 using AlraNix.Common.Table;
 using AlraNix.Common.Filter;
-using AlraNix.Common.Configuration;
-using AlraNix.Common.DataAccess;
-using AlraNix.Common.Web;
 
 using AlraNix.Common.Helpers;
 
@@ -136,7 +131,6 @@ namespace AlraNix.Mvc.Controllers
         public void ExportRowToChart()
         {
 			// EPPlus 5 and later refuse to run until a license context is set.
-			OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
             var ep = new ExcelPackage();
 

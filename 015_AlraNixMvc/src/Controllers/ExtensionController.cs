@@ -1,21 +1,17 @@
+using AlraNix.Common.Helpers;
 namespace AlraNix.Mvc.Controllers
 {
     using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
-    using System.Web.Mvc;
     using Common;
     using Common.ActionResult;
     using Common.Helpers;
-    using Common.Trans;
-    using Common.Utilities;
-    using Domain.Plugins;
     using Domain.Models;
     using Domain.Services;
     using AlraNix.Web.Infrastructure.Controller;
     using Security;
-    using Shared.LabelValueOptions;
 
     [AllowedRole("editsettings")]
     public class ExtensionController : EntityListController<Extension, AlraNixDataContext>
@@ -42,7 +38,7 @@ namespace AlraNix.Mvc.Controllers
         /// </summary>
         public void SaveOrder()
         {
-            var ids = RequestHelper.GetIdsFromString(Request["ids[]"]);
+            var ids = RequestHelper.GetIdsFromString(Request.QueryForm("ids[]"));
 
             var i = 1;
 
@@ -110,8 +106,8 @@ namespace AlraNix.Mvc.Controllers
             {
                 // Each field is posted as "ext_" plus its data id; empty input clears it, and text
                 // that is not valid XML makes Parse throw.
-                ed.Data = !string.IsNullOrEmpty(Request["ext_" + ed.Id])
-                          ? System.Xml.Linq.XElement.Parse(Request["ext_" + ed.Id])
+                ed.Data = !string.IsNullOrEmpty(Request.QueryForm("ext_" + ed.Id))
+                          ? System.Xml.Linq.XElement.Parse(Request.QueryForm("ext_" + ed.Id)).ToString()
                           : null;
             }
         }
@@ -130,7 +126,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (!extension.System && !string.IsNullOrEmpty(extension.Controller))
             {
-                RedirectToAction(extension.Controller.ToLowerInvariant(), Action, extension.Id.ToString(CultureInfo.InvariantCulture));
+                RedirectToAction(extension.Controller.ToLowerInvariant(), Action, new[] { extension.Id.ToString(CultureInfo.InvariantCulture) });
             }
         }
 

@@ -7,7 +7,6 @@ using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Common;
 using AlraNix.Common.Helpers;
-using AlraNix.Helpers.DataSource;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -1,3 +1,4 @@
+using System.Linq;
 using AlraNix.Common;
 using AlraNix.Domain.Models;
 using AlraNix.Security;

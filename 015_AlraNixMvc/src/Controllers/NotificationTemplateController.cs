@@ -11,6 +11,7 @@ using AlraNix.Helpers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Newtonsoft.Json;
+using TemplateType = AlraNix.Domain.Notifications.NotificationType;
 
 namespace AlraNix.Mvc.Controllers;
 
@@ -33,8 +34,7 @@ public class NotificationTemplateController : EntityListController<NotificationT
                     templateType == TemplateType.Email || 
                     templateType == TemplateType.Telegram || 
                     (templateType == TemplateType.EmailRequest &&
-                        ((TariffPlan)AppServicesHelper.Application["tariff"] == TariffPlan.Trial ||  
-                            (TariffPlan)AppServicesHelper.Application["tariff"] == TariffPlan.Profi ||  
+                        ((TariffPlan)AppServicesHelper.Application["tariff"] == TariffPlan.Professional ||  
                             (TariffPlan)AppServicesHelper.Application["tariff"] == TariffPlan.Enterprise)) 
                 select new { Key = (int)templateType, Value = ResourceHelper.GeneralResource($"Notificationrule.{templateType}") };
         // Only new templates get a type preset from the chosen group; existing ones keep theirs.

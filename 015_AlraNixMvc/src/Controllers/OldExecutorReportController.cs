@@ -10,8 +10,6 @@ using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
 using AlraNix.Common.Table;
-using AlraNix.Common.Table.Excel;
-using AlraNix.Common.Table.Pdf;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
@@ -517,7 +515,7 @@ namespace AlraNix.Mvc.Controllers
 
             var _controllerName = this.GetReportName();
 
-            int userId = Principal.Identity.Id;
+            int userId = Identity.Id;
 
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
@@ -587,7 +585,7 @@ namespace AlraNix.Mvc.Controllers
 
                     if (TableState.SaveFromPopup)
                     {
-                        SaveState(saveFromPopup: TableState.SaveFromPopup);
+                        SaveState(false, TableState.SaveFromPopup);
                     }
 
                     ViewData["StateId"] = TableState.StateId;

@@ -11,6 +11,7 @@ using AlraNix.Domain.Models;
 using AlraNix.Domain.Notifications;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.AspNetCore.Http;
+using Settings = AlraNix.Common.Settings;
 using Task = AlraNix.Domain.Models.Task;
 
 namespace AlraNix.Mvc.Controllers
@@ -268,7 +269,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 entity.ExecutorGroupId = defGr.Id;
                 entity.ExecutorGroup = defGr;
-                NotificationEvent |= NotificationEvent.AddExecutor;
+                NotificationEvent |= NotificationEvent.ExecutorGroupChanged;
             }
 
             var observers = Task.AddDefaultServiceObservers(dc, entity);
@@ -278,15 +279,12 @@ namespace AlraNix.Mvc.Controllers
                     p.UserId != o)).Select(o => new TaskParticipant { UserId = o }));
             }
 
-            UpdatedColumns |= UpdatedColumns.Impact
-                | UpdatedColumns.Urgency
-                | UpdatedColumns.Status
-                | UpdatedColumns.TimeSpent;
+            UpdatedColumns |= UpdatedColumns.PriorityChanged | UpdatedColumns.TaskExpensesChanged;
             if (entity.Deadline != null)
             {
-                UpdatedColumns |= UpdatedColumns.Deadline;
+                UpdatedColumns |= UpdatedColumns.DeadlineChanged;
             }
-            NotificationEvent |= NotificationEvent.Create | NotificationEvent.AddComment;
+            NotificationEvent |= NotificationEvent.AssignToTask | NotificationEvent.NewComments;
             ChangesForLifetime |= Domain.Notifications.ChangesForLifetime.Status;
 
             User creator = dc.Users.FirstOrDefault(x => x.Id == entity.CreatorId);
@@ -300,7 +298,7 @@ namespace AlraNix.Mvc.Controllers
         {
             try
             {
-                NotificationSender.ProcessNotification(dc, entity, "", NotificationEvent.Create, UpdatedColumns);
+                NotificationSender.ProcessNotification(dc, entity, "", NotificationEvent.AssignToTask, UpdatedColumns);
             }
             catch
             {
@@ -350,7 +348,7 @@ namespace AlraNix.Mvc.Controllers
                         task.AddTaskFile(taskFile);
                     }
                 }
-                UpdatedColumns |= UpdatedColumns.Files;
+                UpdatedColumns |= UpdatedColumns.FileListChanged;
                 CacheFiles(task);
             }
         }
@@ -412,7 +410,7 @@ namespace AlraNix.Mvc.Controllers
 
                     if (task.TaskExecutors.UpdateEntitySet("UserId", userIds, dc))
                     {
-                        NotificationEvent |= NotificationEvent.SetExecutor;
+                        NotificationEvent |= NotificationEvent.ExecutorsChanged;
                     }
                 }
 
@@ -426,15 +424,15 @@ namespace AlraNix.Mvc.Controllers
                     {
                         task.ExecutorGroup = defGr.ExecutorGroup;
                         task.ExecutorGroupId = defGr.ExecutorGroupId;
-                        NotificationEvent |= NotificationEvent.AddExecutor;
+                        NotificationEvent |= NotificationEvent.ExecutorGroupChanged;
                     }
                 }
             }
 
             if (task.TaskCategories.UpdateEntitySet("CategoryId", cids, dc))
             {
-                UpdatedColumns |= UpdatedColumns.Category;
-                NotificationEvent |= NotificationEvent.PropertyCategory;
+                UpdatedColumns |= UpdatedColumns.CategoriesChanged;
+                NotificationEvent |= NotificationEvent.TaskChanged;
             }
 
             CacheCategories(dc, task, user);
@@ -513,7 +511,7 @@ namespace AlraNix.Mvc.Controllers
 
                     if (task.TaskExecutors.UpdateEntitySet("UserId", userIds, dc))
                     {
-                        NotificationEvent |= NotificationEvent.SetExecutor;
+                        NotificationEvent |= NotificationEvent.ExecutorsChanged;
                     }
                 }
                 if (task.ExecutorGroupId == null)
@@ -525,7 +523,7 @@ namespace AlraNix.Mvc.Controllers
                     {
                         task.ExecutorGroup = defGr.ExecutorGroup;
                         task.ExecutorGroupId = defGr.ExecutorGroupId;
-                        NotificationEvent |= NotificationEvent.AddExecutor;
+                        NotificationEvent |= NotificationEvent.ExecutorGroupChanged;
                     }
                 }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 
@@ -15,7 +15,6 @@ using AlraNix.Common.ActionResult;
 
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Attributes;
 
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Extensions;

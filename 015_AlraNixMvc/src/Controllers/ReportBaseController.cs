@@ -19,7 +19,6 @@ using AlraNix.Domain.Models;
 using AlraNix.Common.Filter;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Helpers;
-using AlraNix.Common.Table.State;
 using AlraNix.Security;
 using AlraNix.Common.Helpers;
 
@@ -200,7 +199,7 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
             ResourceHelper.GeneralResource("Task.Actives"), (render ? dc.Assets.OrderBy(a => a.Name) : null), Identity.Id, "asset.ivp/findassets", "assettable.ivp/select"));
         // The manual condition carries the free-form expression that AppendManualConditions writes
         // into the URL.
-        filter.Conditions.Add(new ReportsManualFilter<Task>("manual", ResourceHelper.GeneralResource("Task.More"), "", EntityTypes.SINGLE));
+        filter.Conditions.Add(new ReportsManualFilter<Task>("manual", ResourceHelper.GeneralResource("Task.More"), "", EntityTypes.Task));
     }
 
     /// <summary>

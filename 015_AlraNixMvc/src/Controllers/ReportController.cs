@@ -1,19 +1,13 @@
 using System;
 using DocumentFormat.OpenXml;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Extensions;
 using AlraNix.Common.Table;
-using AlraNix.Infrastructure;
 using AlraNix.Security;
-using AlraNix.Shared;
 using AlraNix.Web.Infrastructure;
-using AlraNix.Mvc.Models.Extensions;
 using System.Linq.Expressions;
 using System.Linq.Dynamic.Core.Exceptions;
-using AlraNix.Common.Infrastructure;
 using AlraNix.Common;
 using AlraNix.Common.Domain;
 

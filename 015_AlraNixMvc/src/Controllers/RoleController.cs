@@ -1,14 +1,11 @@
 using System;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Helpers.ViewData;
 using AlraNix.Security;
-using AlraNix.Web.Helpers;
 using AlraNix.Web.Infrastructure.Controller;
 
 namespace AlraNix.Mvc.Controllers
@@ -221,7 +218,7 @@ namespace AlraNix.Mvc.Controllers
 			// The list is sorted in memory after loading, so the order follows .NET string
 			// comparison rather than the database collation.
 			ViewData["roles"] = dc.Roles.Select(r => r).ToList().OrderBy(x => x.Name).ToList();
-			ViewData["permissions"] = dc.RolePermissions.Where(up => up.RoleId == role.Id).OrderBy(up => up.Permission.GroupId).ThenBy(up => up.PermissionId).Select(up => up.PermissionId).ToArray();
+			ViewData["permissions"] = dc.RolePermissions.Where(up => up.RoleId == role.Id).OrderBy(up => up.Permission.PermissionGroupId).ThenBy(up => up.PermissionId).Select(up => up.PermissionId).ToArray();
 			ViewData["groups"] = dc.PermissionGroups.OrderBy(g => g.Id).ToList();
 			ViewData["AntiForgeryToken"] = CreateAntiForgeryToken(Session.Id);
 		}

@@ -8,12 +8,10 @@ using System.Xml.Linq;
 using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
 using AlraNix.Domain;
-using AlraNix.Domain.ControllerStateClasses;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
@@ -21,7 +19,6 @@ using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 
 #endregion

@@ -9,7 +9,7 @@ using AlraNix.Domain.Notifications;
 using AlraNix.Mvc.Infrastructure;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Extensions;
+using Microsoft.AspNetCore.Http;
 using NLog;
 using System;
 using System.Collections.Generic;

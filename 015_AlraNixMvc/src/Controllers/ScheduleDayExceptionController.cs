@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Globalization;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.ActionResult.Export;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Security;
 using AlraNix.Domain.Helpers;
@@ -253,7 +252,7 @@ namespace AlraNix.Mvc.Controllers
                     if (dc.GetChangeSet().Deletes.Count > 0 || dc.GetChangeSet().Updates.Count > 0)
                         dc.SubmitChanges();
                 }
-                catch (System.Data.SqlClient.SqlException ex)
+                catch (System.Data.Common.DbException ex)
                 {
                     var exn = SqlExceptionHelper.WrapException(ex);
                     if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "json")))

@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.Linq;
+using Microsoft.AspNetCore.Http;
 using AlraNix.Common;
 using AlraNix.Domain.Models;
 using AlraNix.Web.Infrastructure.Controller;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -21,20 +23,22 @@ namespace AlraNix.Mvc.Controllers
 
 		public void UploadImage()
 		{
-			if (Request.ServerVariables["HTTP_TYPE"] != "screenshot")
+			if (Request.Headers["TYPE"].ToString() != "screenshot")
 				return;
 
-			var name = Request.ServerVariables["HTTP_NAME"];
-			var data = Request.BinaryRead(Request.TotalBytes);
+			var name = Request.Headers["NAME"].ToString();
+			var ms = new System.IO.MemoryStream();
+			Request.Body.CopyToAsync(ms).Wait();
+			var data = ms.ToArray();
 
 			int maxFileSize;
 			int.TryParse(Settings.GetFromDatabase("maxfilesize"), out maxFileSize);
 
-			if (maxFileSize > 0 && Request.TotalBytes > maxFileSize*1000)
+			if (maxFileSize > 0 && data.Length > maxFileSize*1000)
 			{
-				Response.Write(string.Format(CultureInfo.InvariantCulture,
+				Response.WriteAsync(string.Format(CultureInfo.InvariantCulture,
 				                             ResourceHelper.GeneralResource("Screenshot.MaximumFileUpload"),
-				                             maxFileSize));
+				                             maxFileSize)).Wait();
 				return;
 			}
 
@@ -51,7 +55,7 @@ namespace AlraNix.Mvc.Controllers
 				dc.SubmitChanges();
 			}
 
-			Response.Write(entity.Id);
+			Response.WriteAsync(entity.Id.ToString()).Wait();
 		}
 
 		public void View(string id)
@@ -66,15 +70,11 @@ namespace AlraNix.Mvc.Controllers
 			}
 
 			Response.ContentType = "application/octet-stream";
-			Response.AppendHeader("Content-Disposition", "attachment;filename=" + entity.Name);
-			Response.HeaderEncoding = System.Text.Encoding.GetEncoding("windows-1251");
-			Response.ContentEncoding = System.Text.Encoding.GetEncoding("windows-1251");
+			Response.Headers["Content-Disposition"] = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment") { FileNameStar = entity.Name }.ToString();
 
 			var content = entity.Image.ToArray();
 
-			Response.BinaryWrite(content);
-			Response.Flush();
-			Response.End();
+			Response.Body.WriteAsync(content).AsTask().Wait();
 		}
 
 		public void Remove(string id)
@@ -95,11 +95,11 @@ namespace AlraNix.Mvc.Controllers
 				}
 				catch (System.Exception ex)
 				{
-					RenderJson(new ActionResult.AJAXResult(ex));
+					RenderJson(new Common.ActionResult.AJAXResult(ex));
 					return;
 				}
 
-				var result = new ActionResult.AJAXResult { Id = id, IsOK = true };
+				var result = new Common.ActionResult.AJAXResult { Id = id, IsOK = true };
 				RenderJson(result);
 			}
 		}

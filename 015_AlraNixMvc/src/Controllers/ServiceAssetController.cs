@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace AlraNix.Mvc.Controllers
 {
-    [AllowedRole(RoleName.editservices)]
+    [AllowedRole("editservices")]
     public class ServiceAssetController : TableController<AlraNixDataContext, Asset>
     {
         protected int ServiceId;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
-using AlraNix.Mvc.Infrastructure.Controller;
 using AlraNix.Security;
 using AlraNix.Helpers;
 using AlraNix.Common.Helpers;
@@ -90,10 +89,10 @@ namespace AlraNix.Mvc.Controllers
                 // Types other than external contractor and client get no suffix.
                 switch (company.TypeId)
                 {
-                    case (int)CompanyTypeEnum.ExternalContractor:
+                    case (int)Domain.CompanyType.ExternalContractors:
                         type = $" ({ResourceHelper.GeneralResource("Company.ExternalContractors")})";
                         break;
-                    case (int)CompanyTypeEnum.Client:
+                    case (int)Domain.CompanyType.Clients:
                         type = $" ({ResourceHelper.GeneralResource("Company.Clients")})";
                         break;
                 }

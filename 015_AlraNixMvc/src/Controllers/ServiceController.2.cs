@@ -1,6 +1,5 @@
 namespace AlraNix.Mvc.Controllers
 {
-    using AlraNix.Web.Infrastructure.Caching;
     using System;
     using System.Data;
     using System.IO;
@@ -15,16 +14,9 @@ namespace AlraNix.Mvc.Controllers
     using AlraNix.Domain.Models;
     using AlraNix.Domain.Specifications;
     using AlraNix.Domain.ViewModels;
-    using AlraNix.Domain.XmlModels;
-    using AlraNix.Mvc.Infrastructure.AccessManagement;
-    using AlraNix.Mvc.Infrastructure.Workflow;
-    using AlraNix.Mvc.Models;
-    using AlraNix.Mvc.View.ViewModels;
     using AlraNix.Security;
-    using AlraNix.Shared.ViewModels;
     using AlraNix.Web.Infrastructure.Controller;
     using AlraNix.Web.Toolkit;
-    using AlraNix.Web.Toolkit.KendoUI;
     using AngleSharp;
     using AngleSharp.Html.Dom;
     using AngleSharp.Html.Parser;

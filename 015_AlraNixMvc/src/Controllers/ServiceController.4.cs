@@ -3,28 +3,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Resources;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using TableController = AlraNix.Web.Infrastructure.Controller.TableController<AlraNix.Domain.Models.AlraNixDataContext, AlraNix.Domain.Models.Service>;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Code.Wrappers;
 using AlraNix.Domain.ViewModels;
 using DC = AlraNix.Domain.Models.AlraNixDataContext;
 using AlraNix.Common.ActionResult;
-using AlraNix.Domain.Code;
-using AlraNix.Domain.Code.Extensions;
 using AlraNix.Domain.Helpers;
-using AlraNix.Mvc.Extensions;
 using AlraNix.Common.Exceptions;
-using AlraNix.Web.Infrastructure.ViewHelpers;
 
 
 #endregion
 
 namespace AlraNix.Mvc.Controllers
 {
-    public partial class ServiceController : TableController
+    public partial class ServiceController : TableController<AlraNixDataContext, Domain.Models.Service>
     {
         #region Get User
 
@@ -51,7 +45,7 @@ namespace AlraNix.Mvc.Controllers
                 var setting =
                     db.Settings.SingleOrDefault(
                         m => m.Key == "WorkflowDefinitionRule");
-                var isSingleWorkflow = Models.Service.IsServiceSettingOnly(setting);
+                var isSingleWorkflow = Domain.Models.Service.IsServiceSettingOnly(setting);
                 List<Workflow> workflows;
                 if (isSingleWorkflow)
                 {
@@ -95,13 +89,13 @@ namespace AlraNix.Mvc.Controllers
             {
                 foreach (var serviceId in serviceIds)
                 {
-                    Models.Service service = GetEntity(db, serviceId);
+                    Domain.Models.Service service = GetEntity(db, serviceId);
                     if (service != null)
                     {
                         var setting =
                             db.Settings.SingleOrDefault(
                                 m => m.Key == "WorkflowDefinitionRule");
-                        var isSingleWorkflow = Models.Service.IsServiceSettingOnly(setting);
+                        var isSingleWorkflow = Domain.Models.Service.IsServiceSettingOnly(setting);
                         List<Workflow> workflows;
                         if (isSingleWorkflow)
                         {

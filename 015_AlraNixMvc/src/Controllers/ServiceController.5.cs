@@ -2,12 +2,7 @@ using AlraNix.Common;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Contracts;
-using AlraNix.Domain.Contracts.Managers;
-using AlraNix.Domain.DataTables.HelperModels;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Predicates;
-using AlraNix.Mvc.Controllers.ControllerNames;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.AspNetCore.Http;
@@ -256,7 +251,7 @@ namespace AlraNix.Mvc.Controllers
 
 						ServiceUser serviceUser = iDC.ServiceUsers.SingleOrDefault(su => su.ServiceId == sid && su.UserId == uid);
 						int roleTypeId = serviceUser == null ? user.Role.TypeId : serviceUser.Role.TypeId;
-						ViewData["isClient"] = roleTypeId == (int)RoleTypeEnum.Client;
+						ViewData["isClient"] = roleTypeId == (int)Domain.Enums.RoleType.Client;
 						ViewData["serviceId"] = id;
 
 						TemplatePath = "~/views/service/usernotificationtableelement.haml";

@@ -9,7 +9,6 @@ using AlraNix.Domain.Models;
 using AlraNix.Mvc.Infrastructure;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 

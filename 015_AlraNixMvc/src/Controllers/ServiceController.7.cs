@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using System.Web;
@@ -13,9 +13,7 @@ using AlraNix.Common.Table;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.Specifications;
-using AlraNix.Domain.Validators;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Mvc.Models;
 using AlraNix.Mvc.ViewHelpers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
@@ -196,7 +194,7 @@ namespace AlraNix.Mvc.Controllers {
 			// Загрузка фильтра
 			string filterSetting = Request.Cookies["tb_taskfiltersetting"];
 
-			Filter.SetCurrentSetting(dc, ViewData, filterSetting != null, filterSetting ?? string.Empty, Identity.Id, true);
+			Domain.Models.Filter.SetCurrentSetting(dc, ViewData, filterSetting != null, filterSetting ?? string.Empty, Identity.Id, true);
 
 
 			// Для выбора служб
@@ -309,11 +307,11 @@ namespace AlraNix.Mvc.Controllers {
 			// RedirectToAction does not return, so execution goes on; a later redirect in this
 			// method may replace this one.
 			if (string.IsNullOrEmpty(newName))
-				RedirectToAction("view", id.ToString());
+				RedirectToAction("view", new[] { id.ToString() });
 
 			string newCode = RequestHelper.QueryForm(Request, "newcode");
 			if (string.IsNullOrEmpty(newCode))
-				RedirectToAction("view", id.ToString());
+				RedirectToAction("view", new[] { id.ToString() });
 
 			// The "copysettings" flag decides here whether the child is built by copying the
 			// parent. Any value other than true/false makes Convert.ToBoolean throw.
@@ -332,14 +330,14 @@ namespace AlraNix.Mvc.Controllers {
 				{
 					// A failed copy redirects back with an error flag but does not stop the
 					// method, so the steps below still run with newId still 0.
-					RedirectToAction("view", string.Format("{0}?errorchildname=true", id));
+					RedirectToAction("view", new[] { string.Format("{0}?errorchildname=true", id) });
 				}
 
 				if (ViewData.Exceptions.Count > 0)
 					return;
 
 				if (isMoveTasks == false)
-					RedirectToAction("view", newId.ToString());
+					RedirectToAction("view", new[] { newId.ToString() });
 			}
 
 			if (isMoveTasks)
@@ -347,14 +345,14 @@ namespace AlraNix.Mvc.Controllers {
 				// newId is 0 when no settings were copied, so tasks have no new service to move
 				// to.
 				if (newId == 0)
-					RedirectToAction("view", id.ToString());
+					RedirectToAction("view", new[] { id.ToString() });
 
 				MoveTasks(newId, id);
 
 				if (ViewData.Exceptions.Count > 0)
 					return;
 
-				RedirectToAction("view", newId.ToString());
+				RedirectToAction("view", new[] { newId.ToString() });
 			}
 
 			// Переход на создание службы.
@@ -373,11 +371,11 @@ namespace AlraNix.Mvc.Controllers {
 
 			string newName = RequestHelper.QueryForm(Request, "newname");
 			if (string.IsNullOrEmpty(newName))
-				RedirectToAction("view", id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				RedirectToAction("view", new[] { id.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 
 			string newCode = RequestHelper.QueryForm(Request, "newcode");
 			if (string.IsNullOrEmpty(newCode))
-				RedirectToAction("view", id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				RedirectToAction("view", new[] { id.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 
 			bool isCopySettings = !string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "copysettings")) && Convert.ToBoolean(RequestHelper.QueryForm(Request, "copysettings"));
 			bool isMoveTasks = !string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "movetasks")) && Convert.ToBoolean(RequestHelper.QueryForm(Request, "movetasks"));
@@ -392,20 +390,20 @@ namespace AlraNix.Mvc.Controllers {
 					return;
 				
 				if (isMoveTasks == false)
-					RedirectToAction("view", newId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+					RedirectToAction("view", new[] { newId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 			}
 
 			if (isMoveTasks)
 			{
 				if (newId == 0)
-					RedirectToAction("view", id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+					RedirectToAction("view", new[] { id.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 
 				MoveTasks(newId, id);
 
 				if (ViewData.Exceptions.Count > 0)
 					return;
 
-				RedirectToAction("view", newId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				RedirectToAction("view", new[] { newId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 			}
 
 			// Перенаправляем на создание службы.
@@ -449,7 +447,7 @@ namespace AlraNix.Mvc.Controllers {
 					// Set before the redirect so the view can show the result message.
 					ViewData["InheritProcessOk"] = ResourceHelper.GeneralResource("Service.InheritProcessOk");
 
-					RedirectToAction("view", originalId.ToString());
+					RedirectToAction("view", new[] { originalId.ToString() });
 				}
 				catch (SqlException sqlEx)
 				{

@@ -1,27 +1,16 @@
+using System.Linq;
+using System;
 using DocumentFormat.OpenXml.Drawing.Charts;
 using DocumentFormat.OpenXml.ExtendedProperties;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.RawModels;
-using AlraNix.Mvc.ActionResult;
-using AlraNix.Mvc.Helpers;
-using AlraNix.Mvc.Infrastructure.Models;
-using AlraNix.Mvc.Providers;
-using AlraNix.Mvc.ReportProducts.Category;
-using AlraNix.Mvc.ReportProducts.Categoty;
-using AlraNix.Mvc.ReportProducts.DescriptionSettingsSmtp;
-using AlraNix.Mvc.ReportProducts.ExecutorAppointments;
-using AlraNix.Mvc.ReportProducts.ExecutorSetting;
-using AlraNix.Mvc.ReportProducts.StatusesByExecutor;
-using AlraNix.Mvc.ReportProducts.Users;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Result;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq.Dynamic.Core;
 using System.Transactions;
 
@@ -241,7 +230,7 @@ namespace AlraNix.Mvc.Controllers
 			var rank = 0;
 			foreach (var r in parent.ServiceEscalationRules)
 			{
-				var newRule = LINQHelper.CopyObject<ServiceEscalationRules>(r);
+				var newRule = LINQHelper.CopyObject<ServiceEscalationRule>(r);
 				child.ServiceEscalationRules.Add(newRule);
 
 				// These are the child's own active users, which exist because CopyUsers ran
@@ -264,7 +253,7 @@ namespace AlraNix.Mvc.Controllers
 						if (!users.Contains(e.UserId.Value))
 							continue;
 					}
-					newRule.ServiceEscalationRuleUsers.Add(LINQHelper.CopyObject<ServiceEscalationRuleUsers>(e));
+					newRule.ServiceEscalationRuleUsers.Add(LINQHelper.CopyObject<ServiceEscalationRuleUser>(e));
 				}
 			}
 		}
@@ -336,7 +325,7 @@ namespace AlraNix.Mvc.Controllers
 				if (!string.IsNullOrEmpty(name))
 				{
 					copy.Name = name;
-					copy.NameXml = copy.Name.SetCurrentLanguageText();
+					copy.NameXml = copy.Name.SetCurrentLanguageText(null);
 				}
 				//иначе "Service - Date"
 				else
@@ -344,7 +333,7 @@ namespace AlraNix.Mvc.Controllers
 					// With no name given, a copy gets the current time as a suffix and a move gets
 					// the "newname" form value. For example, "Mail" becomes "Mail-<time>".
 					copy.Name = string.Format("{0}-{1}", copy.Name, isCopy ? Convert.ToString(DateTime.Now) : RequestHelper.QueryForm(Request, "newname"));
-					copy.NameXml = copy.Name.SetCurrentLanguageText();
+					copy.NameXml = copy.Name.SetCurrentLanguageText(null);
 				}
 
 				// The name must be unique among the children of the original service in the user's

@@ -205,7 +205,7 @@ namespace AlraNix.Mvc.Controllers
                 string emailFrom = RequestHelper.QueryForm(Request, "eMail");
 
                 // An invalid address is ignored silently, leaving the stored value unchanged.
-                if (!Validator.ValidateEmail(emailFrom))
+                if (!Domain.Mail.ElvetixSmtpClient.ValidateEmail(emailFrom))
                 {
                     return;
                 }

@@ -9,7 +9,6 @@ using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Text;
-using AlraNix.Domain.Core;
 using System.Collections.Generic;
 
 namespace AlraNix.Mvc.Controllers

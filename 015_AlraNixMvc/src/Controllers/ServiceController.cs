@@ -13,23 +13,15 @@ using Microsoft.AspNetCore.Http;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Models;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Specifications;
 using AlraNix.Helpers;
-using AlraNix.Mvc.Infrastructure.Helpers;
 using AlraNix.Security;
-using AlraNix.Mvc.Models;
-using AlraNix.Services.Models.Mvc;
-using AlraNix.Services.Models.Share;
-using AlraNix.Services.Models.Service;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.ModelBinder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Primitives;
 using NPOI.SS.Formula.Functions;
-using DelMapper = AlraNix.Mvc.Models.DelMapper;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -292,7 +284,7 @@ namespace AlraNix.Mvc.Controllers
                             throw;
                         }
                     }
-                    catch (System.Data.SqlClient.SqlException e)
+                    catch (System.Data.Common.DbException e)
                     {
                         var e2 = SqlExceptionHelper.WrapException(e);
                         if (!string.IsNullOrEmpty(RequestHelper.QueryForm(this.Request, "json")))

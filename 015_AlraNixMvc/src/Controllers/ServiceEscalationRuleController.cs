@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Task;
+using static AlraNix.Domain.Models.Task;
+using AlraNix.Domain.Notifications;
 using AlraNix.Common.Helpers;
 using System.Collections.Specialized;
 using AlraNix.Domain.Models.Base;
@@ -100,7 +101,7 @@ namespace AlraNix.Mvc.Controllers
                 ViewData["AllRulesFunctionalRoles"] = dc.ServiceEscalationRuleUsers
                     .Where(x => serviceEscalationRules.Select(r => r.Id).Contains(x.EscalationRuleId) && x.FunctionalRoleId.HasValue)
                     .ToList();
-                ViewData["EscalationFuncRole"] = ServiceEscalationRuleUsers.GetEscalationFunctionalRoles();
+                ViewData["EscalationFuncRole"] = ServiceEscalationRuleUser.GetEscalationFunctionalRoles();
                 ViewData["emailtemplate"] = GetNameValueCollection(dc.NotificationTemplates.Where(nt => nt.TypeId == (int)NotificationType.Email).ToArray());
                 ViewData["smstemplate"] = GetNameValueCollection(dc.NotificationTemplates.Where(nt => nt.TypeId == (int)NotificationType.Sms).ToArray());
                 ViewData["typeonefields"] = typeOnefields;
@@ -231,13 +232,13 @@ namespace AlraNix.Mvc.Controllers
 
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
-                ServiceEscalationRules escalationrule = dc.ServiceEscalationRules.FirstOrDefault(ser => ser.Id == id);
+                ServiceEscalationRule escalationrule = dc.ServiceEscalationRules.FirstOrDefault(ser => ser.Id == id);
                 ViewData["escalationrule"] = escalationrule;
                 List<ServiceEscalationRuleMemberGroup> membersgroups = GetEscalationRuleMembersGroups(dc, id);
 
                 ViewData["membersgroups"] = membersgroups;
                 ViewData["priorities"] = dc.Priorities.OrderBy(x => x.SortOrder).ToList();
-                ViewData["functionalRolesDictionaryNames"] = ServiceEscalationRuleUsers.GetEscalationFunctionalRoles();
+                ViewData["functionalRolesDictionaryNames"] = ServiceEscalationRuleUser.GetEscalationFunctionalRoles();
                 ViewData["uids"] = dc.ServiceEscalationRuleUsers.Where(seru => seru.EscalationRuleId == id && seru.UserId != null).Select(seru => seru.UserId.ToString()).ToArray();
                 ViewData["rids"] = dc.ServiceEscalationRuleUsers.Where(seru => seru.EscalationRuleId == id && seru.RoleId != null).Select(seru => seru.RoleId.ToString()).ToArray();
                 ViewData["emailtemplate"] = GetNameValueCollection(dc.NotificationTemplates.Where(nt => nt.TypeId == (int)NotificationType.Email).ToArray());
@@ -305,11 +306,11 @@ namespace AlraNix.Mvc.Controllers
 
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
-                ServiceEscalationRules escalationRule;
+                ServiceEscalationRule escalationRule;
 
                 if (id == 0)
                 {
-                    escalationRule = new ServiceEscalationRules() { Name = name, ServiceId = serviceid, Created = DateTime.Now };
+                    escalationRule = new ServiceEscalationRule() { Name = name, ServiceId = serviceid, Created = DateTime.Now };
                     dc.ServiceEscalationRules.Add(escalationRule);
                 }
                 else
@@ -391,14 +392,14 @@ namespace AlraNix.Mvc.Controllers
             return result;
         }
 
-        private void SaveTemplateforEscalationRule(AlraNixDataContext dc, ServiceEscalationRules rule)
+        private void SaveTemplateforEscalationRule(AlraNixDataContext dc, ServiceEscalationRule rule)
         {
             int templateId;
             rule.MailTemplateId = int.TryParse(RequestHelper.QueryForm(Request, "emailtemplateid"), out templateId) ? (int?)templateId : null;
             rule.SMSTemplateId = int.TryParse(RequestHelper.QueryForm(Request, "smstemplateid"), out templateId) ? (int?)templateId : null;
         }
 
-        private void SaveRecepientOfEscalationRule(AlraNixDataContext dc, ServiceEscalationRules rule)
+        private void SaveRecepientOfEscalationRule(AlraNixDataContext dc, ServiceEscalationRule rule)
         {
             dc.ServiceEscalationRuleUsers.RemoveRange(dc.ServiceEscalationRuleUsers.Where(u => u.EscalationRuleId == rule.Id));
             int[] uids = RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "escalationuids"));
@@ -411,7 +412,7 @@ namespace AlraNix.Mvc.Controllers
 
             foreach (int uid in uids)
             {
-                var escalationRuleUser = new ServiceEscalationRuleUsers();
+                var escalationRuleUser = new ServiceEscalationRuleUser();
                 escalationRuleUser.UserId = uid;
                 if (userExecutors.Contains(uid))
                     escalationRuleUser.IsExecutor = true;
@@ -423,7 +424,7 @@ namespace AlraNix.Mvc.Controllers
 
             foreach (int frid in frids)
             {
-                var escalationRuleFunctionalRole = new ServiceEscalationRuleUsers();
+                var escalationRuleFunctionalRole = new ServiceEscalationRuleUser();
                 escalationRuleFunctionalRole.FunctionalRoleId = frid;
                 escalationRuleFunctionalRole.IsExecutor = false;
                 rule.ServiceEscalationRuleUsers.Add(escalationRuleFunctionalRole);
@@ -433,7 +434,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 foreach (int rid in rids)
                 {
-                    var escalationRuleRole = new ServiceEscalationRuleUsers();
+                    var escalationRuleRole = new ServiceEscalationRuleUser();
                     escalationRuleRole.RoleId = rid;
                     if (roleExecutors.Contains(rid))
                         escalationRuleRole.IsExecutor = true;
@@ -445,7 +446,7 @@ namespace AlraNix.Mvc.Controllers
 
                 foreach (int trid in trids)
                 {
-                    var escalationRuleRole = new ServiceEscalationRuleUsers();
+                    var escalationRuleRole = new ServiceEscalationRuleUser();
                     escalationRuleRole.RoleOnTaskId = trid;
                     escalationRuleRole.IsExecutor = false;
                     rule.ServiceEscalationRuleUsers.Add(escalationRuleRole);

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Collections.Generic;
 using System.Text.Encodings.Web;
-using AlraNix.IO;
 using AlraNix.Security;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.ActionResult;

@@ -13,6 +13,7 @@ namespace AlraNix.Mvc.Controllers
     using AlraNix.Web.Infrastructure.Controller;
     using Microsoft.AspNetCore.Http;
     using Microsoft.EntityFrameworkCore;
+    using Settings = AlraNix.Domain.Models.Settings;
 
     /// <summary>
     /// Every action needs the "editservicelevels" role, including the rule check and the user

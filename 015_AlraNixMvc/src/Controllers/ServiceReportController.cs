@@ -3,34 +3,24 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Security.Principal;
 using System.Web;
-using System.Web.Mvc;
 using AlraNix.Common;
-using AlraNix.Common.Common;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
+using AlraNix.Helpers;
+using Microsoft.Extensions.DependencyInjection;
 using AlraNix.Common.State;
 using AlraNix.Common.Table;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Filter;
 using AlraNix.Domain.Services;
-using AlraNix.Domain.Services.TableState;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Mvc.Controllers.Filter;
-using AlraNix.Mvc.Infrastructure.Services;
 using AlraNix.Security;
-using AlraNix.Security.Service;
-using AlraNix.Web.Infrastructure.ExceptionHandling.Logging;
 using AlraNix.Web.Toolkit;
 using AngleSharp.Common;
 using AlraNix.Domain;
-using AlraNix.Domain.Filters.Tasks;
-using AlraNix.Mvc.Infrastructure.Models;
-using AlraNix.Security.Mvc;
-using AlraNix.Web.Infrastructure.ExceptionHandling.Logging.Entries;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -66,7 +56,7 @@ namespace AlraNix.Mvc.Controllers
 			SettingsService = new SettingsService();
 			TaskFileService = new TaskFileService();
 			TaskAutoAssignService = new TaskAutoAssignService();
-			TaskService = new TaskService(SettingsService, TaskFileService, TaskAutoAssignService);
+			TaskService = new TaskService(SettingsService, TaskFileService, TaskAutoAssignService, AppServicesHelper.Services.GetService<AutoMapper.IMapper>());
 			FilterTemplatePath = "~/views/servicereport/filter.haml";
 		}
 
@@ -445,7 +435,7 @@ namespace AlraNix.Mvc.Controllers
 		protected override void CustomInit(AlraNixDataContext dc)
 		{
 			var tb_taskfiltersetting = Request.Cookies["tb_taskfiltersetting"];
-			Domain.Models.Filter.SetCurrentSetting(dc, ViewData, tb_taskfiltersetting != null, (tb_taskfiltersetting != null) ? tb_taskfiltersetting.Value : string.Empty, Identity.Id, true);
+			Domain.Models.Filter.SetCurrentSetting(dc, ViewData, tb_taskfiltersetting != null, (tb_taskfiltersetting != null) ? tb_taskfiltersetting : string.Empty, Identity.Id, true);
 		}
 
 		public override void List()
@@ -497,7 +487,7 @@ namespace AlraNix.Mvc.Controllers
 
 				LayoutPath = "none";
 
-				var stateIdStr = Request["stateid"];
+				var stateIdStr = Request.QueryForm("stateid");
 				int stateId = 0;
 				int.TryParse(stateIdStr, out stateId);
 

@@ -163,7 +163,7 @@ namespace AlraNix.Mvc.Controllers
 			{
 				// Returns the warning text when any request of this service still uses one of the
 				// types. Otherwise it returns false, so the client can confirm before deleting.
-				if (ic.Tasks.Any(t => t.ServiceId == serviceid && t.TypeId != null && ids.Contains(t.TypeId.Value)))
+				if (ic.Tasks.Any(t => t.ServiceId == serviceid && ids.Contains(t.TypeId)))
 				{
 					RenderJson(new AJAXResult { Result = ResourceHelper.GeneralResource("Service.TypeWithTask") });
 					return;

@@ -4,7 +4,6 @@ using AlraNix.Common.Exceptions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain;
-using AlraNix.Domain.Attributes;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
@@ -606,7 +605,7 @@ namespace AlraNix.Mvc.Controllers
                         ViewData.Exceptions.Add(new Exception(ResourceHelper.GeneralResource("Service", "LinkedCompanyOrUserGroupDeleted")));
                 }
             }
-            catch (System.Data.SqlClient.SqlException ex)
+            catch (System.Data.Common.DbException ex)
             {
                 var wex = Common.Helpers.SqlExceptionHelper.WrapException(ex);
                 ViewData.Exceptions.Add(wex);
@@ -656,7 +655,7 @@ namespace AlraNix.Mvc.Controllers
                     dc.SubmitChanges();
                 }
             }
-            catch (System.Data.SqlClient.SqlException ex)
+            catch (System.Data.Common.DbException ex)
             {
                 var wex = Common.Helpers.SqlExceptionHelper.WrapException(ex);
                 ViewData.Exceptions.Add(wex);
@@ -705,7 +704,7 @@ namespace AlraNix.Mvc.Controllers
                     dc.SubmitChanges();
                 }
             }
-            catch (System.Data.SqlClient.SqlException ex)
+            catch (System.Data.Common.DbException ex)
             {
                 result = new AJAXResult(Common.Helpers.SqlExceptionHelper.WrapException(ex));
             }

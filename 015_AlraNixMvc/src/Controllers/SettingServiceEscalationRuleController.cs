@@ -7,17 +7,13 @@ using System.Transactions;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.Common.Enums;
 using AlraNix.Common.Helpers;
-using AlraNix.Configurations;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Workflow.Enums;
 using AlraNix.Mvc;
-using AlraNix.Mvc.Infrastructure.Services;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Web.Toolkit;
-using ExecutorType = AlraNix.Web.Toolkit.ExecutorType;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq;
 using System.Text.RegularExpressions;
 using AlraNix.Common.ActionResult;
@@ -8,7 +8,7 @@ using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Helpers;
-using AlraNix.Domain.Helpers.TaskHelper;
+using static AlraNix.Domain.Helpers.TaskHelper;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
 using AlraNix.Helpers;

@@ -27,7 +27,7 @@ namespace AlraNix.Mvc.Controllers
 		{
 			RegisterScript("smtp/smtp.js");
 
-			if (!string.IsNullOrEmpty(Request["readmore"]) && Convert.ToBoolean(Request["readmore"]))
+			if (!string.IsNullOrEmpty(Request.QueryForm("readmore")) && Convert.ToBoolean(Request.QueryForm("readmore")))
 			{
 				ViewData["readmore"] = true;
 			}
@@ -49,20 +49,20 @@ namespace AlraNix.Mvc.Controllers
 
 		public void VerifyEmailServer()
 		{
-			var server = Request["server"];
-			var port = Request["port"];
-			var authorizationMode = Request["authorizationmode"];
-			var account = Request["account"];
-			var password = Request["password"];
-			var emailFrom = Request["emailfrom"];
-			var emailTo = Request["emailto"];
+			var server = Request.QueryForm("server");
+			var port = Request.QueryForm("port");
+			var authorizationMode = Request.QueryForm("authorizationmode");
+			var account = Request.QueryForm("account");
+			var password = Request.QueryForm("password");
+			var emailFrom = Request.QueryForm("emailfrom");
+			var emailTo = Request.QueryForm("emailto");
 			var authorizationModeInt = 0;
 
 
-			string authentificationMode = Request["authentificationMode"];
-			string clientId = Request["clientId"];
-			string clientSecret = Request["clientSecret"];
-			string tenantId = Request["tenantId"];
+			string authentificationMode = Request.QueryForm("authentificationMode");
+			string clientId = Request.QueryForm("clientId");
+			string clientSecret = Request.QueryForm("clientSecret");
+			string tenantId = Request.QueryForm("tenantId");
 			
 			try
 			{
@@ -95,12 +95,12 @@ namespace AlraNix.Mvc.Controllers
 						notification.Body = HtmlHelper.Resource("Smtp.Subject");
 
 						MSGraphMailClient msGraphMailClient = new MSGraphMailClient(tenantId, clientId, clientSecret);
-						Task<bool> graphTask = msGraphMailClient.SendMSGraphMessage(notification, null, emailFrom, emailTo);
+						var graphTask = msGraphMailClient.SendMSGraphMessage(notification, null, emailFrom, emailTo);
 						graphTask.GetAwaiter().GetResult();
 					}
 					catch (Exception e)
 					{
-						RenderJson(new ActionResult.AJAXResult(new Exception(e.Message)));
+						RenderJson(new Common.ActionResult.AJAXResult(new Exception(e.Message)));
 						return;
 					}
 				}
@@ -120,10 +120,10 @@ namespace AlraNix.Mvc.Controllers
 						}
 					}
 
-					if (!Validator.ValidateEmail(emailFrom))
+					if (!Domain.Mail.ElvetixSmtpClient.ValidateEmail(emailFrom))
 						throw new ArgumentException(string.Format(ResourceHelper.GeneralResource("Smtp.WrongEmail"), emailFrom));
 
-					if (!Validator.ValidateEmail(emailTo))
+					if (!Domain.Mail.ElvetixSmtpClient.ValidateEmail(emailTo))
 						throw new ArgumentException(string.Format(ResourceHelper.GeneralResource("Smtp.WrongEmail"), emailTo));
 
 					server = !string.IsNullOrEmpty(server) ? server.ClearXXS() : server;
@@ -176,13 +176,13 @@ namespace AlraNix.Mvc.Controllers
 							}
 							catch (Exception ex)
 							{
-								RenderJson(new ActionResult.AJAXResult(new Exception(ex.Message)));
+								RenderJson(new Common.ActionResult.AJAXResult(new Exception(ex.Message)));
 								return;
 							}
 						}
 						else
 						{
-							RenderJson(new ActionResult.AJAXResult(new Exception(e.Message)));
+							RenderJson(new Common.ActionResult.AJAXResult(new Exception(e.Message)));
 							return;
 						}
 					}
@@ -206,7 +206,7 @@ namespace AlraNix.Mvc.Controllers
 			}
 			catch (Exception e)
 			{
-				RenderJson(new ActionResult.AJAXResult(new Exception(e.Message)));
+				RenderJson(new Common.ActionResult.AJAXResult(new Exception(e.Message)));
 				return;
 			}
 			RenderJson(emailTo);
@@ -227,9 +227,9 @@ namespace AlraNix.Mvc.Controllers
 
 			if (entity.AuthentificationMode == 1)
 			{
-				string clientId = Request["clientId"];
-				string clientSecret = Request["clientSecret"];
-				string tenantId = Request["tenantId"];
+				string clientId = Request.QueryForm("clientId");
+				string clientSecret = Request.QueryForm("clientSecret");
+				string tenantId = Request.QueryForm("tenantId");
 
 				entity.Account = clientId;
 				entity.TenantId = tenantId;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Web;
-using System.Web.Routing;
+using Microsoft.AspNetCore.Routing;
 using AlraNix.Web.Infrastructure.Controller;
 
 namespace AlraNix.Mvc.Controllers
@@ -13,9 +13,9 @@ namespace AlraNix.Mvc.Controllers
             var parameters = new RouteValueDictionary();
             // A key repeated in the query string comes back as one comma-joined value, so
             // "?a=1&a=2" is forwarded as a single "a=1%2c2".
-            foreach (var quesryKey in Request.QueryString.AllKeys)
+            foreach (var quesryKey in Request.Query.Keys)
             {
-                parameters.Add(quesryKey, Request.QueryString[quesryKey]);
+                parameters.Add(quesryKey, Request.Query[quesryKey].ToString());
             }
             RedirectToActionMvc("Task", "Index", parameters);
         }
@@ -27,13 +27,13 @@ namespace AlraNix.Mvc.Controllers
 
         public void View(string id)
         {
-            Response.Redirect(string.Format("~/Task/View/{0}", id));
+            Response.Redirect(string.Format("{0}/Task/View/{1}", Request.PathBase, id));
         }
 
         private void RedirectToActionMvc(string controllerName, string actionName, RouteValueDictionary parameters)
         {
             // Response.Redirect resolves the leading "~/" against the application root.
-            var virtualPath = "~/" + controllerName + "/" + actionName;
+            var virtualPath = Request.PathBase + "/" + controllerName + "/" + actionName;
             if (parameters != null && parameters.Any())
             {
                 // Keys and values are URL-encoded again because QueryString has already decoded

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using AlraNix.Common;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
@@ -6,9 +8,7 @@ using AlraNix.Domain.Models;
 using AlraNix.Domain.Security;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Attribute;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Exceptions;
 using AlraNix.Web.Toolkit;
 using System.Globalization;
 using System.Security.Principal;

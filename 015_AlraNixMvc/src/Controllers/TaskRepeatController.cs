@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Models;
@@ -14,7 +13,7 @@ using AlraNix.Helpers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.Extensions.DependencyInjection;
-using static AlraNix.Common.Helpers.ResourceHelper;
+using static AlraNix.ResourceHelper;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using System.Data;
@@ -8,6 +10,7 @@ using System.Xml;
 using System.Xml.Linq;
 using AlraNix.Common.Filter;
 using AlraNix.Domain.Filters;
+using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
@@ -16,17 +19,14 @@ using AlraNix.Common.Helpers;
 using System.Collections.Specialized;
 using System.Linq.Expressions;
 using AlraNix.Common.Table;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using AlraNix.Shared;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
 using AlraNix.Domain.Filters.UserFilter;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Attributes;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Shared.DTOs;
 using LinqKit;
 
 namespace AlraNix.Mvc.Controllers
@@ -89,7 +89,7 @@ namespace AlraNix.Mvc.Controllers
                         Filter.Conditions.Add(new XmlBoolFilterUserCondition(dc, "Data_" + userField.Id, userField.Name,
                             "additional filtertype"){GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields")});
                         break;
-                    case FieldType.Int:
+                    case FieldType.Numeric:
                         Filter.Conditions.Add(new XmlNumericFilterUserCondition(dc, "Data_" + userField.Id,
                             userField.Name, "additional filtertype")
                             {GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields")});
@@ -98,7 +98,7 @@ namespace AlraNix.Mvc.Controllers
                         Filter.Conditions.Add(new XmlDateFilterUserCondition(dc, "Data_" + userField.Id, userField.Name, Identity.GetTimeZoneInfo(),
                             "additional filtertype"){GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields")});
                         break;
-                    case FieldType.ComboBox:
+                    case FieldType.Select:
                         if (dc.UserFields.FirstOrDefault(ttf => ttf.Id == userField.Id) != null)
                         {
                             Filter.Conditions.Add(new UserComboBoxFolterCondition(dc, "Data_" + userField.Id, userField.Name,
@@ -108,8 +108,8 @@ namespace AlraNix.Mvc.Controllers
                         }
 
                         break;
+                    case FieldType.String:
                     case FieldType.Text:
-                    case FieldType.Memo:
                         Filter.Conditions.Add(new XmlStringFilterUserCondition(dc, "Data_" + userField.Id, userField.Name,
                             "additional filtertype"){GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields")});
                         break;
@@ -497,7 +497,7 @@ namespace AlraNix.Mvc.Controllers
                     Width = 3,
                     CountTotal = false,
                     Format = "",
-                    CssClass = field.FieldType == FieldType.Int ? "numeric" : "",
+                    CssClass = field.FieldType == FieldType.Numeric ? "numeric" : "",
                     ExcelDataType = "",
                     ExcelWidth = 50
                 };

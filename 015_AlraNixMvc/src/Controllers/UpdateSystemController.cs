@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +7,6 @@ using System.Xml.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
-using AlraNix.Web.Helpers;
 using AlraNix.Web.Infrastructure.Controller;
 using MailBee;
 using MailBee.Mime;
@@ -87,7 +87,7 @@ namespace AlraNix.Mvc.Controllers
             if (!Int32.TryParse(curentSubversion, out subversion))
                 subversion = 0;
 
-            var stages = XDocument.Load(Server.MapPath("~/xml/updatestages.xml")).Root;
+            var stages = XDocument.Load(MapPath("~/xml/updatestages.xml")).Root;
 
             //Пробегаемся по версиям больше текущей, у которых номер подверсии больше текущей
             if (stages != null)
@@ -217,10 +217,10 @@ namespace AlraNix.Mvc.Controllers
                     var key = string.Format("WorkflowRule_{0}_{1}", item, (int)value);
                     // A missing field gives null, which passes this check, but then int.TryParse
                     // fails, so the field is skipped either way.
-                    if (Request[key] != string.Empty)
+                    if (Request.QueryForm(key) != string.Empty)
                     {
                         int nrId;
-                        if (int.TryParse(Request[key], out nrId))
+                        if (int.TryParse(Request.QueryForm(key), out nrId))
                         {
                             // The rule Id is looked up only among the rules of this kind that were
                             // loaded earlier. An Id that belongs to another kind of rule, or to no
@@ -257,10 +257,10 @@ namespace AlraNix.Mvc.Controllers
                     // fields: ServiceRule_{serviceId}_{roleOnTask} holds the Id of the source
                     // rule.
                     var key = string.Format("ServiceRule_{0}_{1}", item, (int)value);
-                    if (Request[key] != string.Empty)
+                    if (Request.QueryForm(key) != string.Empty)
                     {
                         int nrId;
-                        if (int.TryParse(Request[key], out nrId))
+                        if (int.TryParse(Request.QueryForm(key), out nrId))
                         {
                             var nr = serviceRules.FirstOrDefault(nr2 => nr2.Id == nrId);
 
@@ -408,7 +408,7 @@ namespace AlraNix.Mvc.Controllers
             smtp.To.Add("information@vendor.example");
             smtp.Message.From = new EmailAddress(email.EmailFrom);
             smtp.Message.To = new EmailAddressCollection("information@vendor.example");
-            string url = Request.Url.Host + Request.ApplicationPath;
+            string url = Request.Host.Host + Request.PathBase;
             smtp.Subject = "Обновление правил уведомления. " + url;
             var body = new StringBuilder();
 
@@ -780,7 +780,7 @@ namespace AlraNix.Mvc.Controllers
         {
             using (var dc = new AlraNixDataContext())
             {
-                Response.Write(Common_ConvertDatesToInvariantFormat(dc) ? "All saved filters has been recalculated successfully." : "Failed to recalculate saved filters.");
+                Response.WriteAsync(Common_ConvertDatesToInvariantFormat(dc) ? "All saved filters has been recalculated successfully." : "Failed to recalculate saved filters.").Wait();
             }
         }
 
@@ -839,9 +839,9 @@ namespace AlraNix.Mvc.Controllers
                 {
                     RecalculateColumnsInFinters(dc);
                 }
-                Response.Write("Columns has been recalculated successfully.");
+                Response.WriteAsync("Columns has been recalculated successfully.").Wait();
             }
-            catch (Exception ex) { Response.Write(string.Format("Error: {0}", ex.Message)); }
+            catch (Exception ex) { Response.WriteAsync(string.Format("Error: {0}", ex.Message)).Wait(); }
         }
         
         /// <summary>
@@ -944,9 +944,9 @@ namespace AlraNix.Mvc.Controllers
                     }
                     dc.SubmitChanges();
                 }
-                Response.Write("Filter names has been recalculated successfully.");
+                Response.WriteAsync("Filter names has been recalculated successfully.").Wait();
             }
-            catch (Exception ex) { Response.Write(string.Format("Error: {0}", ex.Message)); }
+            catch (Exception ex) { Response.WriteAsync(string.Format("Error: {0}", ex.Message)).Wait(); }
         }
 
     }

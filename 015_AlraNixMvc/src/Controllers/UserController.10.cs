@@ -7,19 +7,15 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 
 using AlraNix.Common;
-using AlraNix.Common.SQL;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.Converters;
 using AlraNix.Helpers;
-using AlraNix.Mvc.ModelBinders;
 using AlraNix.Resources;
 using AlraNix.Security;
-using AlraNix.Shared;
 using AlraNix.Web.Infrastructure.Controller;
 
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
@@ -33,11 +29,8 @@ using LZMA;
 namespace AlraNix.Mvc.Controllers
 {
     using HttpRequest = Microsoft.AspNetCore.Http.HttpRequest;
-
-    [Security]
-    public class UserController : TableController<AlraNixDataContext, User>
+    public partial class UserController : TableController<AlraNixDataContext, User>
     {
-        private Dictionary<int, bool?> ExecutorsIsAvailableDictionary;
 
         #region ActionMethods
 
@@ -154,7 +147,7 @@ namespace AlraNix.Mvc.Controllers
                     url2 = url2 + "popup=true&closeaftersave=true";
                 }
 
-                RedirectToAction("view", url2);
+                RedirectToAction("view", new[] { url2 });
             }
             else
             {
@@ -164,7 +157,7 @@ namespace AlraNix.Mvc.Controllers
                     url += "?from=company";
                 }
 
-                RedirectToAction("error", url);
+                RedirectToAction("error", new[] { url });
             }
         }
 
@@ -242,7 +235,7 @@ namespace AlraNix.Mvc.Controllers
                 });
                 dc.SubmitChanges();
 
-                RedirectToAction("schedule", "UserSchedule", $"{userid}");
+                RedirectToAction("schedule", "UserSchedule", new[] { $"{userid}" });
             }
         }
 
@@ -349,7 +342,7 @@ namespace AlraNix.Mvc.Controllers
                     Width = 3,
                     CountTotal = false,
                     Format = "",
-                    CssClass = field.FieldType == FieldType.Number ? "numeric" : "",
+                    CssClass = field.FieldType == FieldType.Numeric ? "numeric" : "",
                     ExcelDataType = "",
                     ExcelWidth = 50
                 };

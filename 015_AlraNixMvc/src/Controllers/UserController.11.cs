@@ -1,7 +1,8 @@
+using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Text;
@@ -11,21 +12,19 @@ using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Specification;
 using AlraNix.Common.Table;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Properties;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.Specifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Mvc.Extensions;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Settings = AlraNix.Common.Settings;
 
 
 namespace AlraNix.Mvc.Controllers
@@ -86,7 +85,7 @@ namespace AlraNix.Mvc.Controllers
                         .ToList();
                         foreach (var task in type)
                         {
-                            var executor = taskMainFieldsPermissionViewList.First(x => x.Field == TaskMainFieldsEnum.Executor);
+                            var executor = taskMainFieldsPermissionViewList.First(x => x.Field == TaskMainFieldsEnum.Executors);
                             // The executor field decides edit rights: true when the role has no
                             // permission row for it, or when that row has CanEdit set (either
                             // value); false only when a row exists with CanEdit null. First()

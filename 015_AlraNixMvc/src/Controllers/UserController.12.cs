@@ -9,25 +9,17 @@ namespace AlraNix.Mvc.Controllers
 
     using AlraNix.Common;
     using AlraNix.Common.ActionResult;
-    using AlraNix.Common.Conventions;
     using AlraNix.Common.Exceptions;
-    using AlraNix.Common.Extensions;
     using AlraNix.Common.Helpers;
-    using AlraNix.Common.HtmlSanitizer;
     using AlraNix.Common.Table;
     using AlraNix.Domain;
     using AlraNix.Domain.Helpers;
-    using AlraNix.Domain.Lexer;
     using AlraNix.Domain.Models;
     using AlraNix.Domain.Notifications;
-    using AlraNix.Domain.Resources;
-    using AlraNix.Domain.Task;
-    using AlraNix.Domain.User;
     using AlraNix.Domain.ViewModels;
     using AlraNix.Helpers;
     using AlraNix.Mvc.Infrastructure;
     using AlraNix.Security;
-    using AlraNix.Shared.SQLParser;
     using AlraNix.Web.Infrastructure.Controller;
 
     using LinqKit;

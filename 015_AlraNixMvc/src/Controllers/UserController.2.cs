@@ -11,10 +11,8 @@ using System;
 
 namespace AlraNix.Mvc.Controllers
 {
-	[Security]
-	public class UserController : TableController<AlraNixDataContext, User>
+	public partial class UserController : TableController<AlraNixDataContext, User>
 	{
-		private Dictionary<int, bool?> ExecutorsIsAvailableDictionary;
 
 		protected override IQueryable ConvertQueryToResult(AlraNixDataContext dc, IQueryable<User> query)
 		{

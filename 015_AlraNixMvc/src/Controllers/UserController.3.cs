@@ -1,11 +1,9 @@
 using AlraNix.Common;
 using AlraNix.Common.Exceptions;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Mvc.Infrastructure.ServiceView;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
@@ -19,6 +17,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Web;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -142,7 +141,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 entity.CompanyId = companyid;
             }
-            else if (curentUserRole.TypeId == (int)UserTypes.Company && entity.Id == 0 && curentUserRole.HasPermissionCache("editowncompanyusers") && IsVisibleAdmin)
+            else if (curentUserRole.TypeId == (int)Domain.Enums.RoleType.Client && entity.Id == 0 && curentUserRole.HasPermissionCache("editowncompanyusers") && IsVisibleAdmin)
             {
                 entity.CompanyId = usr.CompanyId;
                 ViewData["company"] = usr.Company;
@@ -156,7 +155,7 @@ namespace AlraNix.Mvc.Controllers
                 ViewData["Readonlyform"] = true;
             }
 
-            ViewData["clientCreateOwndUsers"] = (curentUserRole.TypeId == (int)UserTypes.Company) && curentUserRole.HasPermissionCache("editowncompanyusers") && IsVisibleAdmin;
+            ViewData["clientCreateOwndUsers"] = (curentUserRole.TypeId == (int)Domain.Enums.RoleType.Client) && curentUserRole.HasPermissionCache("editowncompanyusers") && IsVisibleAdmin;
             ViewData["readonlyfield"] = entity.Id != 0 && !user;
 
             // Roles

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -16,18 +16,15 @@ using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
     /// <summary>
     ///     Операции с пользователями
     /// </summary>
-    [Security]
-    public class UserController : TableController<AlraNixDataContext, User>
+    public partial class UserController : TableController<AlraNixDataContext, User>
     {
-
-        private string formAdGuid;
-        private string bdLogin;
 
         protected override void BeforeEntityInitialized(AlraNixDataContext dc, User entity)
         {
@@ -70,7 +67,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     throw new Exception(ResourceHelper.GeneralResource("User.WrongCompany"));
                 }
-                if (!dc.Roles.Where(r => r.TypeId == (int)TypeRole.client).Select(r => r.Id).Contains(user.RoleId))
+                if (!dc.Roles.Where(r => r.TypeId == (int)Domain.Enums.RoleType.Client).Select(r => r.Id).Contains(user.RoleId))
                 {
                     throw new Exception(ResourceHelper.GeneralResource("User.WrongRole"));
                 }
@@ -102,7 +99,7 @@ namespace AlraNix.Mvc.Controllers
             user.Role = dc.Roles.Single(r => r.Id == user.RoleId);
 
             bool nologin = false;
-            if (user.Role.TypeId == (int)TypeRole.client &&
+            if (user.Role.TypeId == (int)Domain.Enums.RoleType.Client &&
                 Settings.GetFromDatabase("SupportForExternalClients").ToUpperInvariant() == "TRUE")
             {
                 if (string.IsNullOrEmpty(user.Login))
@@ -156,7 +153,7 @@ namespace AlraNix.Mvc.Controllers
                     Stream stream = file.OpenReadStream();
 
                     // Автоподстройка ротации изображения, не применяется к *.gif *.ico *.png
-                    if (file.FileName.GetImageFormat() == ImageFormat.jpeg) stream = stream.ResetImageOrientation();
+                    if (file.FileName.GetImageFormat() == ImageFormat.Jpeg) stream = ImageHelper.ResetImageOrientation(stream);
 
                     var resizeImage = stream.ScaleImage(140, 140);
 
@@ -211,10 +208,10 @@ namespace AlraNix.Mvc.Controllers
                     f => new XElement("field",
                         new XAttribute("id", f.Id),
                             new XText(
-                        f.FieldType == FieldType.date && RequestHelper.QueryForm(Request, "field" + f.Id) != null
+                        f.FieldType == FieldType.Date && RequestHelper.QueryForm(Request, "field" + f.Id) != null
                             ? FormatHelper.ToServerTimeZone(RequestHelper.QueryForm(Request, "field" + f.Id),
                                 Identity.TimeZoneId, TimeZoneInfo.Local.Id)
-                            : f.FieldType == FieldType.decimalnumber &&
+                            : f.FieldType == FieldType.Numeric &&
                               RequestHelper.QueryForm(Request, "field" + f.Id) != null
                                 ? FormatHelper.ToInvariantNumber(RequestHelper.QueryForm(Request, "field" + f.Id))
                                 : RequestHelper.QueryForm(Request, "field" + f.Id) ?? ""))));
@@ -256,7 +253,7 @@ namespace AlraNix.Mvc.Controllers
                         RoleName = su.Role.Name,
                         ServiceName = su.Service.Name,
                         ServiceFullName = su.Service.BreadCrumbs,
-                        IsExecutor = su.Role.TypeId == (int)TypeRole.executor
+                        IsExecutor = su.Role.TypeId == (int)Domain.Enums.RoleType.Executor
                     });
                 ViewData["serviceusers"] = users.ToList();
                 if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "popup")))

@@ -1,17 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using AlraNix.Mvc.Properties;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
 using AlraNix.Domain.Models.Base;
 using AlraNix.Common.Exceptions;
 using System.Transactions;
-using AlraNix.Domain.Models.Collections;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Specifications;
@@ -21,6 +19,7 @@ using AlraNix.Common;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.ActionResult;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -33,7 +32,7 @@ namespace AlraNix.Mvc.Controllers
 
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "from")))
 			{
-				LayoutPath = this.AbsolutePath("~/Views/Layouts/popup.haml");
+				LayoutPath = "~/Views/Layouts/popup.haml";
 				ViewData["from"] = RequestHelper.QueryForm(Request, "from");
 			}
 
@@ -439,7 +438,7 @@ namespace AlraNix.Mvc.Controllers
 
 				if (string.IsNullOrEmpty(LayoutPath))
 				{
-					LayoutPath = this.AbsolutePath("~/Views/Layouts/Page.haml");
+					LayoutPath = "~/Views/Layouts/Page.haml";
 				}
 
 				if (entity != null)
@@ -461,7 +460,7 @@ namespace AlraNix.Mvc.Controllers
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "popup")))
 			{
 				ViewData["popup"] = true;
-				LayoutPath = this.AbsolutePath("~/Views/Layouts/popup.haml");
+				LayoutPath = "~/Views/Layouts/popup.haml";
 			}
 
 			base.Save();
@@ -518,7 +517,7 @@ namespace AlraNix.Mvc.Controllers
 			var mode = State["tb_mode"]?.ToUpperInvariant();
 
 			var b64taskfilteruserssetting = Request.Cookies["tb_taskfiltersetting"];
-			Filter.SetCurrentSetting(dc, ViewData, b64taskfilteruserssetting != null, b64taskfilteruserssetting ?? string.Empty,
+			Domain.Models.Filter.SetCurrentSetting(dc, ViewData, b64taskfilteruserssetting != null, b64taskfilteruserssetting ?? string.Empty,
 				Identity.Id, true);
 		}
 	}

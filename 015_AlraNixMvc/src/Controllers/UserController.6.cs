@@ -4,22 +4,19 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 
 using global::AlraNix.Domain.Models;
-using global::AlraNix.Common.Infrastructure;
 using global::AlraNix.Web.Infrastructure.Controller;
 using global::AlraNix.Common.Helpers;
 using global::AlraNix.Common;
 
 using global::AlraNix.Security;
 
-using global::AlraNix.Domain.Models.Filters;
 using Newtonsoft.Json;
 using System.Text.Json;
 
 
 namespace AlraNix.Mvc.Controllers
 {
-	[Security]
-	public class UserController : TableController<AlraNixDataContext, User>
+	public partial class UserController : TableController<AlraNixDataContext, User>
 	{
 		
 		

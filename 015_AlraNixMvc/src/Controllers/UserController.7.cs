@@ -20,8 +20,7 @@ using System.Linq;
 
 namespace AlraNix.Mvc.Controllers
 {
-    [Security]
-    public class UserController : TableController<AlraNixDataContext, User>
+    public partial class UserController : TableController<AlraNixDataContext, User>
     {
         protected override NameValueCollection FormatRow(object _entity)
         {
@@ -71,9 +70,9 @@ namespace AlraNix.Mvc.Controllers
             // In select mode, the IsAvailable cell gets no link so that clicking its icon opens
             // the schedule instead of selecting the user.
             if (ViewData["Action"].ToString() == "select")
-                TableRowFormatHelper.AddLinksToCell(res, VisibleColumns, ViewData, new List<string> { "IsAvailable"}, "", "onclick=\"return addSelectedUsers({0})\"");
+                ViewHelpers.TableRowFormatHelper.AddLinksToCell(res, VisibleColumns, ViewData, new List<string> { "IsAvailable"}, "", "onclick=\"return addSelectedUsers({0})\"");
             else
-                res = TableRowFormatHelper.AddLinksToCell(res, VisibleColumns, ViewData);
+                res = ViewHelpers.TableRowFormatHelper.AddLinksToCell(res, VisibleColumns, ViewData);
             return res;
         }
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -11,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using DocumentFormat.OpenXml;
 
 using AlraNix.Common.ActionResult;
-using AlraNix.Common.CustomConventions;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Helpers;
@@ -19,11 +19,11 @@ using AlraNix.Domain.Models;
 using AlraNix.Domain.Notifications;
 using AlraNix.Domain.Specifications;
 using AlraNix.Security;
-using AlraNix.Web.Controls;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Common;
 using System.Security.Cryptography;
 using SixLabors.ImageSharp.Memory;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Data;
 using System.Linq.Dynamic.Core;
 using AlraNix.Common.ActionResult;
@@ -12,9 +14,7 @@ using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 
 namespace AlraNix.Mvc.Controllers;
-
-[Security]
-public class UserController : TableController<AlraNixDataContext, User>
+public partial class UserController : TableController<AlraNixDataContext, User>
 {
     [AllowedRole("editusers", "editmyaccount", "editowncompanyusers")]
     public void DeletePhone()

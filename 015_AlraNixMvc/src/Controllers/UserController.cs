@@ -10,21 +10,15 @@ using System.Reflection.Metadata;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using AlraNix.Common.Filter;
-using AlraNix.Common.Sort;
 using AlraNix.Domain;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Filters.UserFilter;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Queue;
 using AlraNix.Domain.Services;
 using AlraNix.Helpers;
-using AlraNix.Mvc.Helpers;
-using AlraNix.Mvc.Providers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.ResponseResult;
 using AlraNix.Web.Infrastructure.State;
-using AlraNix.Web.Infrastructure.Table;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.SignalR;
@@ -108,7 +102,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 Filter.Conditions.Add(new UserManagerFilterCondition("ManagerId",
                     ResourceHelper.GeneralResource("Company.Director"),
-                    dc.Users.OrderBy(u => u.Name), Identity.Id, "service.ivp/findparticipants/0", "user.ivp/select?reset=true&tb_mode=all", "Id", "Name"));
+                    dc.Users.OrderBy(u => u.Name), Identity.Id, "service.ivp/findparticipants/0", "user.ivp/select?reset=true&tb_mode=all", "Id", "Name", ""));
             }
 
             Filter.Conditions.Add(new UserPhoneFilterCondition("MainPhone",
@@ -120,7 +114,7 @@ namespace AlraNix.Mvc.Controllers
                 ResourceHelper.GeneralResource("User.Position")));
             Filter.Conditions.Add(new BoolFilterCondition<User>("IsArchive",
                 ResourceHelper.GeneralResource("User.IsArchive")));
-            Filter.Conditions.Add(new UserBlockedBoolFilterCondition(ResourceHelper.GeneralResource("User.IsBlocked")));
+            Filter.Conditions.Add(new UserBlockedBoolFilterCondition(ResourceHelper.GeneralResource("User.IsBlocked"), ""));
 
             Filter.Conditions.Add(
                 new UserExecutorRoleFilterCondition(ResourceHelper.GeneralResource("User.ExecutorRole")));
@@ -141,7 +135,7 @@ namespace AlraNix.Mvc.Controllers
                         Filter.Conditions.Add(new XmlBoolFilterUserCondition(dc,
                             "Data_" + f.Id.ToString(), f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.Number:
+                    case FieldType.Numeric:
                         Filter.Conditions.Add(new XmlNumericFilterUserCondition(dc,
                             "Data_" + f.Id.ToString(), f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
@@ -149,7 +143,7 @@ namespace AlraNix.Mvc.Controllers
                         Filter.Conditions.Add(new XmlDateFilterUserCondition(dc,
                             "Data_" + f.Id.ToString(), f.Name, Identity.GetTimeZoneInfo(), "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.List:
+                    case FieldType.Select:
                         // Each list field gets only its own combo box values, keyed by value id.
                         if (dc.UserFields.FirstOrDefault(ttf => ttf.Id == f.Id) != null)
                         {
@@ -161,7 +155,7 @@ namespace AlraNix.Mvc.Controllers
                         Filter.Conditions.Add(new XmlStringFilterUserCondition(dc,
                             "Data_" + f.Id.ToString(), f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;
-                    case FieldType.Html:
+                    case FieldType.CustomHtml:
                         Filter.Conditions.Add(new XmlStringFilterUserCondition(dc,
                             "Data_" + f.Id.ToString(), f.Name, "additional filtertype") { GroupName = ResourceHelper.GeneralResource("Common.AdditionalFields") });
                         break;

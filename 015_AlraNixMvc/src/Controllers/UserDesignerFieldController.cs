@@ -3,7 +3,6 @@ using AlraNix.Mvc.Controllers;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Mvc.Infrastructure.Action;
 using AlraNix.Common.Helpers;
 
 namespace AlraNix.Mvc.Controllers

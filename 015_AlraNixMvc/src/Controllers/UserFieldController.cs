@@ -56,7 +56,7 @@ namespace AlraNix.Mvc.Controllers
             }
 
             var options = UserField.Options;
-            if (entity.FieldType != FieldType.Table)
+            if (entity.FieldType != FieldType.ElementGroup)
             {
                 // Option "10" is removed for every field whose type is not Table, so only table
                 // fields keep it.
@@ -80,7 +80,7 @@ namespace AlraNix.Mvc.Controllers
         protected override void BeforeSubmit(AlraNixDataContext dc, UserField entity)
         {
 
-            if (entity.FieldType == FieldType.Dropdown)
+            if (entity.FieldType == FieldType.Select)
             {
                 string parameters = this.Request.QueryForm("parametersSelect");
                 // A leading comma run is cut off, e.g. ",,a,b" becomes "a,b"; later commas are
@@ -97,7 +97,7 @@ namespace AlraNix.Mvc.Controllers
                     entity.Parameters = resultingParameters.ToString();
                 }
             }
-            else if (entity.FieldType == FieldType.Html)
+            else if (entity.FieldType == FieldType.CustomHtml)
             {
                 string parameters = this.Request.QueryForm("parametersHtml");
                 // An empty HTML value keeps the stored parameters rather than clearing them.

@@ -7,13 +7,9 @@ using System.Collections.Specialized;
 using AlraNix.Domain.Models;
 using System.Linq.Expressions;
 using AlraNix.Common.Helpers;
-using System.Data.SqlClient;
 using System.Data;
-using AlraNix.Web.Infrastructure.ViewHelpers;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Mvc.ViewHelpers;
-using AlraNix.Mvc.Models;
-using TableHelper = AlraNix.Mvc.ViewHelpers.TableHelper;
 
 
 

@@ -1,12 +1,11 @@
 using System;
-using System.Data.SqlClient;
+using Npgsql;
 using System.Threading.Tasks;
-using AlraNix.Common.DatabaseService;
+using Task = System.Threading.Tasks.Task;
 using AlraNix.Domain.Models;
 using AlraNix.Web.Infrastructure;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using AlraNix.Shared.Enums;
 using Microsoft.Extensions.Configuration;
 
 namespace AlraNix.Mvc.Handlers
@@ -49,11 +48,11 @@ namespace AlraNix.Mvc.Handlers
             {
                 // Only the exception itself or its direct inner exception is checked. Deeper
                 // nesting goes unlogged.
-                var sqlex = ex as SqlException ?? ex.InnerException as SqlException;
+                var sqlex = ex as PostgresException ?? ex.InnerException as PostgresException;
                 if (sqlex is not null)
                 {
-                    // 1205 is SQL Server's deadlock-victim error.
-                    if (sqlex.Number == 1205)
+                    // 40P01 is PostgreSQL's deadlock_detected.
+                    if (sqlex.SqlState == PostgresErrorCodes.DeadlockDetected)
                     {
                         // A fresh context, so the entry shares no state with the failed request.
                         using var db = new AlraNixDataContext();

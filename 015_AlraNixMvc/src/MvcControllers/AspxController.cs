@@ -28,7 +28,6 @@ using System.Security.Cryptography;
 
 using Microsoft.IdentityModel.Tokens;
 using System.IdentityModel.Tokens.Jwt;
-using AlraNix.Shared;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using SixLabors.ImageSharp;
@@ -36,7 +35,6 @@ using System.Threading.Tasks;
 using AlraNix.Domain.Services;
 using Microsoft.Extensions.Primitives;
 using AngleSharp.Common;
-using AlraNix.Mvc.Filters;
 
 namespace AlraNix.Mvc.MvcControllers
 {
@@ -95,12 +93,12 @@ namespace AlraNix.Mvc.MvcControllers
                         var tariff = (TariffPlan)Enum.Parse(typeof(TariffPlan), ConfigurationHelper.AppSettings["tariffplan"], true);
                         var field = await dc.SystemFields.FirstOrDefaultAsync(x => x.Key.ToLower() == "maxexecutors");
                         string maxExecutorsField = field == null ? "" : field.Value;
-                        string maxExecutors = tariff == TariffPlan.Noname || tariff == TariffPlan.PT ? ResourceHelper.GeneralResource("SystemInfo.NoLimits") :
+                        string maxExecutors = tariff == TariffPlan.Enterprise || tariff == TariffPlan.Professional ? ResourceHelper.GeneralResource("SystemInfo.NoLimits") :
                                !string.IsNullOrEmpty(maxExecutorsField) ? maxExecutorsField :
-                               tariff == TariffPlan.Lite ? "1" :
-                               tariff == TariffPlan.Light ? "3" :
-                               tariff == TariffPlan.Basic ? "5" :
-                               tariff == TariffPlan.Advanced ? "50" : "";
+                               tariff == TariffPlan.FreeLance ? "1" :
+                               tariff == TariffPlan.Free ? "3" :
+                               tariff == TariffPlan.SaaS ? "5" :
+                               tariff == TariffPlan.SaaSPlus ? "50" : "";
                         statusString = $"{(string.IsNullOrEmpty(statusString) ? "" : statusString + "|")}APIInclude:{isApiInclude}|Tariff:{tariff}|MaxExecutors:{maxExecutors}|2FA:{await Need2Fa(dc, validUser)}|";
                     }
 

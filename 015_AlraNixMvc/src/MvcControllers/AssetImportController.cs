@@ -121,7 +121,7 @@ namespace AlraNix.Mvc.MvcControllers
                     var ms = new MemoryStream();
                     await Request.Form.Files[0].OpenReadStream().CopyToAsync(ms);
                     ms.Position = 0;
-                    Task.Run(async () =>
+                    System.Threading.Tasks.Task.Run(async () =>
                     {
                         await _service.ParseExcel(ms, connString, details, principal);
                     });

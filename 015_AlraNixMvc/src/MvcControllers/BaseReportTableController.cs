@@ -47,7 +47,7 @@ namespace AlraNix.Mvc.MvcControllers
 			{ 
 				if (_tableService.BreakByToken(vm.TokenData))
 				{
-					await Task.Delay(1000);
+					await System.Threading.Tasks.Task.Delay(1000);
 					_tableService.ClearViewModelCache(vm.TokenData);
 				}
 			}
@@ -68,7 +68,7 @@ namespace AlraNix.Mvc.MvcControllers
 			{
 				if (_tableService.BreakByToken(vm.TokenData))
 				{
-					await Task.Delay(1000);
+					await System.Threading.Tasks.Task.Delay(1000);
 					_tableService.ClearViewModelCache(vm.TokenData);
 				}
 			}

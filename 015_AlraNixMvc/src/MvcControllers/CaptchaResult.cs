@@ -4,8 +4,11 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
-using System.Web;
-using System.Web.Mvc;
+using System.Threading.Tasks;
+using AlraNix.Helpers;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using SixLaborsCaptcha.Core;
 
 namespace AlraNix.Mvc.MvcControllers
 {
@@ -47,8 +50,8 @@ namespace AlraNix.Mvc.MvcControllers
         private readonly Random _random;
         public static bool ValidateCaptchaText(string captchaText)
         {
-            var storedCaptchaText = HttpContext.Current.Session["CaptchaValidationText_"] as string;
-            HttpContext.Current.Session["CaptchaValidationText_"] = null;
+            var storedCaptchaText = AppServicesHelper.HttpContext_Current.Session.GetString("CaptchaValidationText_");
+            AppServicesHelper.HttpContext_Current.Session.Remove("CaptchaValidationText_");
             return !String.IsNullOrEmpty(storedCaptchaText) &&
                    storedCaptchaText.Equals(captchaText, StringComparison.OrdinalIgnoreCase);
         }
@@ -82,26 +85,16 @@ namespace AlraNix.Mvc.MvcControllers
         ///  cref="T:System.Web.Mvc.ActionResult" /> class.
         /// </summary>
         /// <param name="context">The context within which the result is executed.</param>
-        public override void ExecuteResult(ControllerContext context)
+        public override async Task ExecuteResultAsync(ActionContext context)
         {
             // Prepare text for captcha
             var text = GenerateText();
-            HttpContext.Current.Session["CaptchaValidationText_"] = text;
+            context.HttpContext.Session.SetString("CaptchaValidationText_", text);
 
-            // Prepare image
-            using (var image = new Bitmap(_width, _height, PixelFormat.Format32bppArgb))
-            using (var graphics = Graphics.FromImage(image))
-            {
-                graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                graphics.FillRectangle(Brushes.White, new Rectangle(0, 0, _width, _height));
-
-                AddText(graphics, text);
-                AddNoise(graphics);
-
-                // Rendering image.
-                context.HttpContext.Response.ContentType = "image/gif";
-                image.Save(context.HttpContext.Response.OutputStream, ImageFormat.Gif);
-            }
+            // Rendering image: GDI+ is Windows-only, so the image comes from the ImageSharp captcha module.
+            var image = new SixLaborsCaptchaModule(new SixLaborsCaptchaOptions { Width = _width, Height = _height }).Generate(text);
+            context.HttpContext.Response.ContentType = "image/png";
+            await context.HttpContext.Response.Body.WriteAsync(image);
         }
 
         /// <summary>

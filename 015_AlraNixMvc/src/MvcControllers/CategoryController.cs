@@ -10,14 +10,11 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Models.Interfaces;
-using AlraNix.Domain.Types;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Exceptions;
-using AlraNix.Shared.Types;
 using System.Web;
 using AlraNix.Mvc.Infrastructure.Attributes;
 using AlraNix.Helpers;
@@ -344,7 +341,7 @@ namespace AlraNix.Mvc.MvcControllers
         /// Writes one "FullName|Path" line per match as plain text. A missing or empty q writes an
         /// empty response.
         /// </summary>
-        public async Task Search(int? serviceId, IAlraNixIdentity identity)
+        public async System.Threading.Tasks.Task Search(int? serviceId, IAlraNixIdentity identity)
         {
             if (!string.IsNullOrEmpty(RequestHelper.QueryForm(this.Request, "q")))
             {
@@ -415,7 +412,7 @@ namespace AlraNix.Mvc.MvcControllers
         /// <summary>
         /// Same as Search, but each line carries the category Id instead of its Path.
         /// </summary>
-        public async Task SearchIdName(IAlraNixIdentity identity, int? serviceId)
+        public async System.Threading.Tasks.Task SearchIdName(IAlraNixIdentity identity, int? serviceId)
         {
             if (!string.IsNullOrEmpty(RequestHelper.QueryForm(this.Request, "q")))
             {

@@ -195,7 +195,7 @@ namespace AlraNix.Mvc.MvcControllers {
                     canCreate = dc.TaskTypeMainFields
                             .Where(p => p.TaskTypeId == taskTypeId)
                             .Select(p => new { Field = p.MainField, FiedlRolePermision = p.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == suv.RoleId) })
-                            .FirstOrDefault(x => x.Field == TaskMainFieldsEnum.Executor)?.FiedlRolePermision?.CanCreate ?? true;
+                            .FirstOrDefault(x => x.Field == (int)TaskMainFieldsEnum.Executors)?.FiedlRolePermision?.CanCreate ?? true;
                 }
 
                 return Json(new { CanCreate = canCreate }); 
@@ -208,8 +208,8 @@ namespace AlraNix.Mvc.MvcControllers {
         /// <param name="taskTypeId">Тип задачи</param>
         public JsonResult CheckTaskTypeRequiredFields(int taskTypeId, IAlraNixIdentity identity) {
             List<int> roles = new List<int>() {
-                (int)RoleEnum.Creator,
-                (int)RoleEnum.Executor
+                (int)TaskMainFieldsEnum.Creator,
+                (int)TaskMainFieldsEnum.Executors
             };
 
             var data = _taskTypeListService.CheckTaskTypeRequiredFields(taskTypeId, true, true, identity, roles);

@@ -2,8 +2,9 @@ namespace AlraNix.Mvc.MvcControllers
 {
     using System.IO;
     using System.Text;
-    using System.Web.Mvc;
-    using System.Configuration;
+    using Microsoft.AspNetCore.Hosting;
+    using Microsoft.AspNetCore.Mvc;
+    using ConfigurationManager = AlraNix.Helpers.ConfigurationHelper;
     using Common.Exceptions;
 
     /// <summary>
@@ -12,9 +13,9 @@ namespace AlraNix.Mvc.MvcControllers
     public class CustomFileController : Controller
     {
         [HttpGet]
-        public FileContentResult Get()
+        public FileContentResult Get([FromServices] IWebHostEnvironment env)
         {
-            var path = Server.MapPath("~/Scripts/firebase-messaging-sw.js");
+            var path = Path.Combine(env.WebRootPath, "Scripts/firebase-messaging-sw.js");
             // A missing template yields a 404 rather than an empty script.
             if (!System.IO.File.Exists(path))
             {

@@ -1,25 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using AlraNix.Domain.Models;
-using AlraNix.Mvc.Infrastructure.Notice;
 using System.Linq;
 using AlraNix.Security;
-using AlraNix.Shared.Models.Departments;
-using AlraNix.Shared.Models.EquipmentKinds;
-using AlraNix.Shared.Models.Diagnotics;
-using AlraNix.Shared.Models.DiagnoticsRecords;
-using AlraNix.Shared.Models.DiagnoticsRecordStatuses;
-using AlraNix.Shared.Models.DiagnoticsStorages;
-using AlraNix.Shared.Models.Documents;
-using AlraNix.Shared.Models.Enums;
-using AlraNix.Shared.Models.Equipment;
-using AlraNix.Shared.Models.Nomenclatures;
-using AlraNix.Shared.Models.Organizations;
-using AlraNix.Shared.Models.Positions;
-using AlraNix.Shared.Models.ServiceRequests;
-using AlraNix.Shared.Models.ServiceRequestStatuses;
-using AlraNix.Shared.Models.Storages;
-using AlraNix.Shared.Models.Users;
-using AlraNix.Shared.Models.WriteOffReasons;
 using System.Linq.Expressions;
 using LinqKit;
 

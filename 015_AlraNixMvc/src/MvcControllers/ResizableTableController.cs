@@ -7,7 +7,7 @@ using AlraNix.Security;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
-using System.Data.SqlClient;
+using SqlException = Npgsql.NpgsqlException;
 using System.Threading.Tasks;
 using AlraNix.Common.Helpers;
 

@@ -12,7 +12,6 @@ using Microsoft.Extensions.Caching.Memory;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using AlraNix.Common.Controllers;
 using AlraNix.Common.Helpers;
 using AlraNix.Security;
 

@@ -1,11 +1,10 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
-using System.Drawing;
+using Npgsql;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Web;
-using System.Web.Mvc;
+using AlraNix.Common.Exceptions;
+using Microsoft.AspNetCore.Mvc;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
@@ -37,14 +36,14 @@ namespace AlraNix.Mvc.MvcControllers
         [NonAction]
         public DataTable GetTable(string query)
         {
-            using (var connection = new SqlConnection(DataBaseHelper.GetConnectionString()))
+            using (var connection = new NpgsqlConnection(DataBaseHelper.GetConnectionString()))
             {
                 var table = new DataTable();
                 connection.Open();
                 using (var transaction = connection.BeginTransaction())
                 {
-                    var command = new SqlCommand(query, connection, transaction);
-                    SqlDataAdapter adapter = new SqlDataAdapter(command);
+                    var command = new NpgsqlCommand(query, connection, transaction);
+                    NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(command);
                     adapter.Fill(table);
                     transaction.Rollback();
                 }
@@ -56,10 +55,9 @@ namespace AlraNix.Mvc.MvcControllers
         [HttpPost]
         public ActionResult Index(string query)
         {
-            if (Request.Form["excelbutton"] != null && !Regex.IsMatch(query, ForbiddenStatementsPattern, RegexOptions.IgnoreCase))
+            if (Request.Form.ContainsKey("excelbutton") && !Regex.IsMatch(query, ForbiddenStatementsPattern, RegexOptions.IgnoreCase))
             {
-                ExportToExcel(query);
-                return View("Index");
+                return ExportToExcel(query);
             }
             var table = new SqleditorView();
             var validation = Regex.Match(query, ForbiddenStatementsPattern, RegexOptions.IgnoreCase);
@@ -81,7 +79,7 @@ namespace AlraNix.Mvc.MvcControllers
             return View(table);
         }
         [NonAction]
-        public void ExportToExcel(string text)
+        public FileContentResult ExportToExcel(string text)
         {
             var controller = new SqleditorController();
             var table = controller.GetTable(text);
@@ -100,13 +98,11 @@ namespace AlraNix.Mvc.MvcControllers
 
                 using (var range = sheet.Cells)
                 {
-                    range.Style.Font.SetFromFont(new Font("Tahoma", 10));
+                    range.Style.Font.Name = "Tahoma";
+                    range.Style.Font.Size = 10;
                 }
                 package.Workbook.Properties.Title = "Title";
-                Response.ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
-                Response.AddHeader("content-disposition", "attachment;  filename=Alranix.xlsx");
-                Response.BinaryWrite(package.GetAsByteArray());
-                Response.End();
+                return File(package.GetAsByteArray(), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Alranix.xlsx");
             }
         }
     }

@@ -4,8 +4,6 @@ using AlraNix.Domain.Models;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Helpers;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Mvc.MvcControllers.ViewModels.SystemInfo;
-using AlraNix.Web.Infrastructure.CustomMvcHost;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
@@ -73,12 +71,12 @@ namespace AlraNix.Mvc.MvcControllers
             string maxExecutorsValue = maxExecutorsKey?.Value;
             // Unlimited and Individual ignore a stored override. For other plans a non-empty
             // stored value wins over the plan default, and an unlisted plan shows an empty string.
-            ViewBag.MaxExecutors = tariffPlan == TariffPlan.Unlimited || tariffPlan == TariffPlan.Individual ? ResourceHelper.GeneralResource("SystemInfo.NoLimits")
+            ViewBag.MaxExecutors = tariffPlan == TariffPlan.Enterprise || tariffPlan == TariffPlan.Professional ? ResourceHelper.GeneralResource("SystemInfo.NoLimits")
                 : !string.IsNullOrEmpty(maxExecutorsValue) ? maxExecutorsValue
-                : tariffPlan == TariffPlan.Starter ? "5"
-                : tariffPlan == TariffPlan.Standard ? "1"
-                : tariffPlan == TariffPlan.Premium ? "50"
-                : tariffPlan == TariffPlan.Novice ? "3"
+                : tariffPlan == TariffPlan.SaaS ? "5"
+                : tariffPlan == TariffPlan.FreeLance ? "1"
+                : tariffPlan == TariffPlan.SaaSPlus ? "50"
+                : tariffPlan == TariffPlan.Free ? "3"
                 : "";
 
             ViewData["Applicationtariff"] = tariffPlan;

@@ -7,16 +7,14 @@ using System.Threading.Tasks;
 using AlraNix.Common;
 using AlraNix.Common.Exceptions;
 using AlraNix.Domain;
+using AlraNix.Domain.Enums;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.Specifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Mvc.Extensions;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Mvc.Reports;
-using AlraNix.Mvc.ViewModels;
 using AlraNix.Security;
 using AlraNix.Specifications;
 using Microsoft.AspNetCore.Mvc;
@@ -31,7 +29,7 @@ namespace AlraNix.Mvc.MvcControllers
 		public async Task<ActionResult> Copy(int id)
 		{
 			var oldTask = _dc.Tasks.First(t => t.Id == id);
-			var oldTaskViewModel = await _taskService.GetTaskViewModelAsync(_dc, oldTask, null, null);
+			var oldTaskViewModel = await _taskService.GetTaskViewModelAsync(_dc, oldTask, null, null, User as IAlraNixPrincipal);
 			var copyTask = oldTask.Copy(_dc);
 			copyTask.Log = new List<TaskLogMessage>();
 			_dc.Tasks.Add(copyTask);
@@ -73,7 +71,7 @@ namespace AlraNix.Mvc.MvcControllers
 					submitModel,
 					principal: principal,
 					maxExecutors: maxExecutors,
-					maxParticipants: maxParticipants
+					maxObservers: maxParticipants
 				);
 				return GetTaskActionResult(viewModel, m => View("TaskView", m));
 			}
@@ -92,9 +90,9 @@ namespace AlraNix.Mvc.MvcControllers
 			bool create = false
 		){
 			var identity = principal.Identity as IAlraNixIdentity;
-			var tariffEnum = TariffPlan.basic;
+			var tariffEnum = TariffPlan.Default;
 			Enum.TryParse(ConfigurationHelper.AppSettings["tariffplan"], true, out tariffEnum);
-			bool creatorOnForm = (new TariffPlan[] { TariffPlan.large, TariffPlan.enterprise, TariffPlan.extended }).Contains(tariffEnum);
+			bool creatorOnForm = (new TariffPlan[] { TariffPlan.Professional, TariffPlan.Enterprise }).Contains(tariffEnum);
 			if (serviceId > 0 && create && _dc.ServiceUserSimplyViews.Any(
 					ServiceUserViewSpecifications.ServiceOnCreateTask(identity.Id, serviceId.Value, creatorOnForm).Predicate)
 				)

@@ -7,24 +7,17 @@ using System.Linq;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Helpers;
 using AlraNix.Domain.Specifications;
 using AlraNix.Common.Helpers;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Security.Identity;
 using AutoMapper;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Enums;
 using AlraNix.Specifications;
 using System.Net.Mail;
-using AlraNix.Mvc.Infrastructure.Tools;
-using AlraNix.Domain.Api.ElvetixMail.Models;
-using AlraNix.Domain.Api.ElvetixMail;
 using AlraNix.Common;
 using AlraNix.Mvc.Infrastructure;
-using AlraNix.Common.Extensions;
-using AlraNix.Exceptions;
 using System.Net.Mime;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
@@ -263,7 +256,7 @@ namespace AlraNix.Mvc.MvcControllers
 
         [HttpPost]
         public JsonResult ValidateTaskTimeField
-            (int taskId, int serviceId, [ToLocalTimeZone]DateTime? date, string field, [FromServices] IAlraNixPrincipal principal)
+            (int taskId, int serviceId, [ToLocalDateTimeZone]DateTime? date, string field, [FromServices] IAlraNixPrincipal principal)
         {
             // The date arrives already converted to server-local time by ToLocalTimeZone. The
             // returned message is passed through as is.
@@ -272,9 +265,9 @@ namespace AlraNix.Mvc.MvcControllers
         }
 
         [HttpPost]
-        public JsonResult GetTaskTimeInfo(int taskId, int serviceId, int statusId, [ToLocalTimeZone]DateTime? reactionPlan,
-            [ToLocalTimeZone]DateTime? reactionFact, [ToLocalTimeZone]DateTime? deadline, 
-            [ToLocalTimeZone]DateTime? deadlineFact, [FromServices] IAlraNixPrincipal principal)
+        public JsonResult GetTaskTimeInfo(int taskId, int serviceId, int statusId, [ToLocalDateTimeZone]DateTime? reactionPlan,
+            [ToLocalDateTimeZone]DateTime? reactionFact, [ToLocalDateTimeZone]DateTime? deadline, 
+            [ToLocalDateTimeZone]DateTime? deadlineFact, [FromServices] IAlraNixPrincipal principal)
         {
             // All date inputs are shifted to server-local time by ToLocalTimeZone before the
             // calculation. Durations are formatted as time strings.
@@ -296,8 +289,8 @@ namespace AlraNix.Mvc.MvcControllers
         }
 
         [HttpPost]
-        public JsonResult RecalculateReactionResolution(int taskId,int statusId, int serviceId, [ToLocalTimeZone]DateTime? recalculateDate, [ToLocalTimeZone]DateTime? reactionFact,
-            [ToLocalTimeZone]DateTime? deadlineFact, [FromServices] IAlraNixPrincipal principal)
+        public JsonResult RecalculateReactionResolution(int taskId,int statusId, int serviceId, [ToLocalDateTimeZone]DateTime? recalculateDate, [ToLocalDateTimeZone]DateTime? reactionFact,
+            [ToLocalDateTimeZone]DateTime? deadlineFact, [FromServices] IAlraNixPrincipal principal)
         {
             // The identity is only needed to convert the returned dates back to the user's time
             // zone.

@@ -19,39 +19,27 @@ using Microsoft.Extensions.Configuration;
 namespace AlraNix.Mvc.MvcControllers
 {
     using Common.Exceptions;
-    using Domain.Models.Extensions;
     using Common.Enums;
     using Common.Helpers;
     using Domain.Services;
-    using Domain.Services.TaskChanges;
     using Domain.ViewModels;
     using Helpers;
     using Microsoft.IdentityModel.Tokens;
     using System;
     using System.Linq;
     using System.Security.Principal;
-    using Domain.Tasks.Infrastructure;
-    using Domain.Tasks.Access;
-    using Mvc.Models;
     using LinqKit;
-    using Securities;
     using System.Threading.Tasks;
     using AngleSharp.Common;
-    using Domain.Models.Settings;
     using Microsoft.AspNetCore.Mvc.Rendering;
     using Newtonsoft.Json;
-    using AlraNix.Domain.Resources;
     using System.Security.Claims;
     using Microsoft.Extensions.Caching.Memory;
     using System.Xml.Linq;
 
     [PermissionAuthorize]
-    public class TaskController : Controller
+    public partial class TaskController : Controller
     {
-        private readonly AlraNixDataContext _dc;
-        protected readonly ITaskService _taskService;
-        private readonly ISettingsService _settingsService;
-        private readonly IHubContext<TaskFormHub> _hub;
 
         [HttpGet]
         public JsonResult GetCurrenUserData(IAlraNixIdentity identity)
@@ -218,7 +206,7 @@ namespace AlraNix.Mvc.MvcControllers
             };
             // When the settings are absent, at most five executors and five participants are
             // loaded.
-            var message = await _taskService.GetTaskViewModelAsync(_dc, model, null, submitModel, principal, maxExecutors: _settingsService.GetFromConfiguration<int?>("maxExecutors")??5, maxParticipants: _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5);
+            var message = await _taskService.GetTaskViewModelAsync(_dc, model, null, submitModel, principal, maxExecutors: _settingsService.GetFromConfiguration<int?>("maxExecutors")??5, maxObservers: _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5);
 
             return View("TaskChildren", message);
         }
@@ -238,7 +226,7 @@ namespace AlraNix.Mvc.MvcControllers
                 Id = id
             };
             
-            var message = await _taskService.GetTaskViewModelAsync(_dc, model, null, submitModel, principal, maxExecutors: _settingsService.GetFromConfiguration<int?>("maxExecutors")??5, maxParticipants: _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5);
+            var message = await _taskService.GetTaskViewModelAsync(_dc, model, null, submitModel, principal, maxExecutors: _settingsService.GetFromConfiguration<int?>("maxExecutors")??5, maxObservers: _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5);
 
             return View("ParentChild", message);
         }

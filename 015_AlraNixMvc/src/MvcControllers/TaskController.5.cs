@@ -221,7 +221,7 @@ namespace AlraNix.Mvc.MvcControllers
                         Tuple<string, bool, List<int>> taskTypeInfo;
                         if (!(canEditTaskTypes.TryGetValue(taskType.Id, out taskTypeInfo)))
                         {
-                            bool canEdite = taskType.TaskTypeMainFields.FirstOrDefault(p => p.MainField == (int)TaskMainFieldsEnum.CategoryId)
+                            bool canEdite = taskType.TaskTypeMainFields.FirstOrDefault(p => p.MainField == (int)TaskMainFieldsEnum.Categories)
                                                       ?.TaskTypeMainFieldPermissions.FirstOrDefault(p => p.RoleId == identity.RoleId)
                                                       ?.CanEdit == true;
                             taskTypeInfo = Tuple.Create(taskType.Name, canEdite, new List<int>());

@@ -6,7 +6,6 @@ using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
 using AlraNix.Common.Exceptions;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
@@ -16,8 +15,6 @@ using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Dto;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Mvc.JsonResults;
-using AlraNix.Mvc.ViewModels;
 using AlraNix.Resources;
 using AlraNix.Security;
 using Microsoft.AspNetCore.Authorization;
@@ -43,7 +40,7 @@ namespace AlraNix.Mvc.MvcControllers
             // When a service is given and the user lacks CanAddCategoryToService on it,
             // suggestions come only from that service's non-archived categories. Otherwise every
             // category is searched.
-            if (serviceId > 0 && !identity.HasPermissionOnService(_dc, Privilegies.CanAddCategoryToService, serviceId.Value))
+            if (serviceId > 0 && !identity.HasPermissionOnService(Privilegies.CanAddCategoryToService, _dc, serviceId.Value))
             {
                 var q_p = _dc.ServiceCategories.Where(p => p.ServiceId == serviceId && !p.IsArchive);
                 if (!string.IsNullOrEmpty(fs.FindQ))
@@ -329,7 +326,7 @@ namespace AlraNix.Mvc.MvcControllers
             // The model is serialized with DerivedClassContractResolver, which is configured for
             // Task, instead of the default resolver. This is why the method returns a string
             // rather than a JsonResult.
-            return JsonConvert.SerializeObject(model, new JsonSerializerSettings { ContractResolver = new DerivedClassContractResolver(typeof(Task), false) });
+            return JsonConvert.SerializeObject(model, new JsonSerializerSettings { ContractResolver = new DerivedClassContractResolver(typeof(AlraNix.Domain.Models.Task), false) });
         }
 
         public async Task<JsonResult> GetServiceLevel(int id, [FromServices] IAlraNixPrincipal principal)

@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -20,13 +20,8 @@ using System.Threading.Tasks;
 namespace AlraNix.Mvc.MvcControllers
 {
     [PermissionAuthorize]
-    public class TaskController : Controller
+    public partial class TaskController : Controller
     {
-        protected readonly ITaskService _taskService;
-        private readonly AlraNixDataContext _dc;
-        private readonly ITableStateService _tableStateService;
-        private readonly ITaskTableService _taskTableService;
-        private readonly IUserPersister _userPersister;
 
         [HttpGet]
         [ResponseCache(CacheProfileName = "NoStore")]
@@ -59,7 +54,7 @@ namespace AlraNix.Mvc.MvcControllers
                 _userPersister.SetPrincipal(principal as AlraNixPrincipal, true);
             }
 
-            var taskIndexView = await _taskTableService.GetTaskIndexViewModelAsync(_dc, tableState, principal);
+            var taskIndexView = await _taskTableService.GetTaskIndexViewModelAsync(_dc, tableState, principal, true);
 
             return View("Index", taskIndexView);
         }
@@ -576,7 +571,7 @@ namespace AlraNix.Mvc.MvcControllers
                 // bound, and the error for that task is returned.
                 foreach (var id in ids)
                 {
-					_taskService.BindTask(id, parentId, _dc, principal);
+					_taskService.BindTask(id, parentId, _dc, principal, true);
                 }
 
 				return Json(new JsonMessage(true));

@@ -7,16 +7,13 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Properties;
 using AlraNix.Domain;
 using AlraNix.Domain.Binders;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
-using AlraNix.Domain.System.Helpers;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Mvc.Infrastructure.Attributes;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
@@ -31,7 +28,7 @@ namespace AlraNix.Mvc.MvcControllers
         {
             try
             {
-                var serviceId = _dc.Tasks.Where(s => s.Id == id).Select(s => s.ServiceId).FirstOrDefault().GetValueOrDefault();
+                var serviceId = _dc.Tasks.Where(s => s.Id == id).Select(s => s.ServiceId).FirstOrDefault();
                 
                 var serviceuser = _dc.ServiceUserSimplyViews.FirstOrDefault(su => 
                     su.ServiceId == serviceId && 

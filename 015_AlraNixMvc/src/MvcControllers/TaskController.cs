@@ -8,7 +8,6 @@ namespace AlraNix.Mvc.MvcControllers
     using AlraNix.Common;
     using AlraNix.Common.Exceptions;
     using AlraNix.Common.Helpers;
-    using AlraNix.Common.Resources;
     using AlraNix.Domain;
     using AlraNix.Domain.Enums;
     using AlraNix.Domain.Exceptions;
@@ -90,7 +89,7 @@ namespace AlraNix.Mvc.MvcControllers
         {
             try
             {
-                var vm = this._taskService.GetAssignCoordinationDialogViewModel(this._dc, taskId, creatorId, statusId, workflowId, serviceId, principal);
+                var vm = this._taskService.GetAssignCoordinationDialogViewModel(this._dc, taskId, creatorId, statusId, workflowId, serviceId, principal, null);
                 return View("TaskAssignCoordinatorsDialog", vm);
             }
             catch (Exception ex)
@@ -183,7 +182,7 @@ namespace AlraNix.Mvc.MvcControllers
                 var possibleCoordinators = this._taskService.GetPossibleCoordinators(this._dc, task, currentUser, statusId, workflowId).ToArray();
 
                 var flow = _dc.WorkflowStatusMatrixes.First(wsm => wsm.WorkflowId == workflowId && statusId == wsm.FromStatusId && wsm.IsConcurrence == true);
-                var status = _dc.Status.FirstOrDefault(s => s.Id == flow.ToStatusId.GetValueOrDefault(0));
+                var status = _dc.Status.FirstOrDefault(s => s.Id == flow.ToStatusId);
                 var template = string.Format(ResourceHelper.GeneralResource("Task.NotAutoCoordinatorsNextStatus"), status.Name);
 
                 return this.Json(new { Success = possibleCoordinators.Any(), Error = template });
@@ -235,7 +234,7 @@ namespace AlraNix.Mvc.MvcControllers
             int maxExecutors = _settingsService.GetFromConfiguration<int?>("maxExecutors") ?? 5;
             int maxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5; 
 
-            var model = await _taskService.GetTaskViewModelAsync(_dc, task, null, nestedTaskParameter, principal, anonymous: false, maxExecutors: maxExecutors, maxParticipants: maxParticipants);
+            var model = await _taskService.GetTaskViewModelAsync(_dc, task, null, nestedTaskParameter, principal, error: false, maxExecutors: maxExecutors, maxObservers: maxParticipants);
 
             if (LifeTimeId != null && model.TaskLifetimeView != null)
             {
@@ -297,7 +296,7 @@ namespace AlraNix.Mvc.MvcControllers
             bool oldBrowser = this.Request.Cookies["oldBrowser"] != null;
 
             bool isNewTask = id <= 0;
-            var task = (isNewTask) ? _dc.CreateProxy(new Task()) : await _dc.Tasks.FirstAsync(x => x.Id == id);
+            var task = (isNewTask) ? _dc.CreateProxy<Task>() : await _dc.Tasks.FirstAsync(x => x.Id == id);
             var StatusIdBeforeError = task.StatusId;
             int NewStatusId = 0;
 
@@ -329,7 +328,7 @@ namespace AlraNix.Mvc.MvcControllers
                 TaskFormHub.LockTaskFormByUser(_hub, task.Id, RequestHelper.QueryForm(Request, "taskFormConnectionId"), identity);
 
                 NewStatusId = submitModel.StatusId;
-                var result = await this._taskService.UpdateTask(this._dc, task, TaskSubmitEnums.SubmitFrom.Portal, submitModel, principal, oldBrowser, disableNotifyAssignedUsers: false);
+                var result = await this._taskService.UpdateTask(this._dc, task, TaskSubmitEnums.SubmitFrom.Portal, submitModel, principal, oldBrowser);
                 try
                 {
                     TempData["ComplexOrderExceptions"] = result.ComplexOrderExceptions;
@@ -363,7 +362,7 @@ namespace AlraNix.Mvc.MvcControllers
                     }
                 }
 
-                var createVm2 = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, anonymous: true, maxExecutors: maxExecutors, maxParticipants: maxParticipants);
+                var createVm2 = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, error: true, maxExecutors: maxExecutors, maxObservers: maxParticipants);
                 if (ResourceHelper.GeneralResource("Task.DeadlineChangeLimitExceeded") == ex.Message)
                     createVm2.Deadline = _dc.TaskHistories.Where(tsk => tsk.TaskId == task.Id).OrderByDescending(x => x.Id).First().Deadline;
 
@@ -421,7 +420,7 @@ namespace AlraNix.Mvc.MvcControllers
             try
             {
                 
-                var createVm = await _taskService.GetTaskViewModelAsync(_dc, new Task(), copyTaskId, nestedTaskParameter, principal, anonymous: false, maxExecutors: maxExecutors, maxParticipants: maxParticipants);
+                var createVm = await _taskService.GetTaskViewModelAsync(_dc, new Task(), copyTaskId, nestedTaskParameter, principal, error: false, maxExecutors: maxExecutors, maxObservers: maxParticipants);
                 if (pushedTaskViewModel != null)
                 {
                     pushedTaskViewModel.MergeValues(createVm);

@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Shared;
 
 namespace AlraNix.Mvc.ViewHelpers
 {

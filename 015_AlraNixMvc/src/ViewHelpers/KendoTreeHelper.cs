@@ -6,7 +6,7 @@ using System.Net;
 using System.Text;
 using AlraNix.Common;
 using AlraNix.Domain.Models;
-using AlraNix.Shared;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.ViewHelpers
 {

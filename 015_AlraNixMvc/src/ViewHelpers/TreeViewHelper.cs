@@ -6,6 +6,7 @@ using System.Text;
 using AlraNix.Common;
 using AlraNix.Domain.Models;
 using AlraNix.Web.Toolkit;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.ViewHelpers
 {

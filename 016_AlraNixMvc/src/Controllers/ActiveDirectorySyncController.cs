@@ -22,7 +22,7 @@ namespace AlraNix.Mvc.Controllers
 	{
 		public override void Create()
 		{
-			RedirectToAction("view", "0");
+			RedirectToAction("view", new[] { "0" });
 		}
 
 		protected override void EntityLoaded(AlraNixDataContext dc, ADSyncProfile entity)

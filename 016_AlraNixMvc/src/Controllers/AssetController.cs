@@ -2,7 +2,6 @@ using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.ResourcesManager;
 using AlraNix.Common.Table;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -10,11 +9,13 @@ using AlraNix.Domain.Services;
 using AlraNix.Domain.Specifications;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Helpers.Excel;
+using AlraNix.Mvc.ViewModels;
+using Microsoft.AspNetCore.Http;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Zabbix.Helpers;
+using AlraNix.Zabbix.ZabbixAPI;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
@@ -56,7 +57,7 @@ namespace AlraNix.Mvc.Controllers
         public void Tree()
         {
             if (!Principal.IsInRole("browseallassets"))
-                RedirectToAction("assettable", "list");
+                RedirectToAction("assettable", "list", null);
 
             LayoutPath = "~/views/layouts/page.haml";
             TemplatePath = "~/views/asset/tree.haml";
@@ -584,7 +585,7 @@ namespace AlraNix.Mvc.Controllers
 
                 if (type.ExternalId != null)
                 {
-                    var hosts = profile.GetTemplateById(type.ExternalId.Value).GetHosts(profile).ToArray();
+                    var hosts = ZabbixModelHelper.GetTemplateById(profile, type.ExternalId.Value).GetHosts(profile).ToArray();
 
                     if (!hosts.Any())
                         return;

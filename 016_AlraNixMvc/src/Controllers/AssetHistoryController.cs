@@ -14,7 +14,7 @@ using AlraNix.Web.Infrastructure.Controller;
 using System.Linq.Expressions;
 using System;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Filters;
+using Settings = AlraNix.Common.Settings;
 
 #endregion
 
@@ -130,7 +130,7 @@ namespace AlraNix.Mvc.Controllers
                 // The name "field{Id}" must match the key built in RowAdded. SortAlias is null
                 // because these columns are computed after the query and cannot be sorted in the
                 // database.
-                var column = new Column(string.Format("field{0}", field.Id), field.Name, DataViewType.Text) { SortAlias = null };
+                var column = new Column(string.Format("field{0}", field.Id), field.Name) { SortAlias = null };
                 Columns.Add(column);
             }
         }

@@ -8,6 +8,7 @@ namespace AlraNix.Mvc.Controllers
 	using DataTable = System.Data.DataTable;
 	using AlraNix.Common;
 	using AlraNix.Common.Helpers;
+	using AlraNix.Domain;
 	using AlraNix.Domain.Models;
 	using AlraNix.Security;
 	using AlraNix.Web.Infrastructure;
@@ -88,7 +89,7 @@ namespace AlraNix.Mvc.Controllers
 					var ncol = 3;
 					// Photo fields are left out of the template, as the import also skips them;
 					// columns follow field Id order.
-					foreach (var item in assetType.AssetTypeFields.Where(x => x.FieldTypeId != (int)FieldType.Photo).OrderBy(s => s.Id).ToList())
+					foreach (var item in assetType.AssetTypeFields.Where(x => x.FieldTypeId != (int)FieldType.File).OrderBy(s => s.Id).ToList())
 					{
 						var cell = row1.CreateCell(ncol);
 						cell.CellStyle = styles.Default;
@@ -241,7 +242,7 @@ namespace AlraNix.Mvc.Controllers
 
 							// Данные актива
 							var elements = new List<System.Xml.Linq.XElement>();
-							foreach (var f in assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.Photo))
+							foreach (var f in assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.File))
 							{
 								var el = new System.Xml.Linq.XElement("field");
 								el.SetAttributeValue("id", f.Id);
@@ -253,12 +254,12 @@ namespace AlraNix.Mvc.Controllers
 										// zone, using the server's zone for both sides.
 										el.SetValue(r[f.Name].ToString()?.ToServerTimeZone(TimeZoneInfo.Local.Id, TimeZoneInfo.Local.Id) ?? "");
 										break;
-									case FieldType.Number:
+									case FieldType.Numeric:
 										// A decimal comma is normalised to a point, so "12,5" is
 										// stored as "12.5".
 										el.SetValue(r[f.Name].ToString()?.Replace(",", ".") ?? "");
 										break;
-									case FieldType.ComboBox:
+									case FieldType.Select:
 										// Combo values are matched case-insensitively after
 										// trimming against non-archived options of this type; an
 										// unmatched text is stored as raw text instead of an

@@ -8,10 +8,8 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using AlraNix.Helpers;
 using AlraNix.Security;
-using AlraNix.Web.Infrastructure.Filters;
 using Microsoft.AspNetCore.Mvc;
 
-using DataViewType = AlraNix.Common.Table.DataViewType;
 using AlraNix.Domain.ViewModels;
 using DataTable = System.Data.DataTable;
 

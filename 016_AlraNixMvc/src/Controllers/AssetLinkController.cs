@@ -12,12 +12,9 @@ using Microsoft.EntityFrameworkCore;
 
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
-using AlraNix.Common.FilesIconStore;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Log;
 using AlraNix.Common.Table;
-using AlraNix.Common.Validation;
 
 using AlraNix.Domain;
 using AlraNix.Domain.Filters;
@@ -30,7 +27,7 @@ using AlraNix.Mvc.ViewHelpers;
 using AlraNix.Security;
 
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Routes;
+using Settings = AlraNix.Common.Settings;
 
 
 namespace AlraNix.Mvc.Controllers
@@ -575,7 +572,7 @@ namespace AlraNix.Mvc.Controllers
                                 dr["SecondObject"] = entity.SecondObject;
                                 break;
 
-                            case SecondObjectType.Company:
+                            case SecondObjectType.Department:
                                 dr["SecondObject"] = entity.SecondObject;
                                 break;
                         }
@@ -600,7 +597,7 @@ namespace AlraNix.Mvc.Controllers
                                 dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"assetlink.ivp/view/{2}\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
                                 break;
 
-                            case SecondObjectType.Company:
+                            case SecondObjectType.Department:
                                 dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\"><span class=\"aslink\" onclick=\"return companyDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
                                 break;
                         }
@@ -639,7 +636,7 @@ namespace AlraNix.Mvc.Controllers
                             dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
                             break;
 
-                        case SecondObjectType.Company:
+                        case SecondObjectType.Department:
                             dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return companyDetailsHash('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
                             break;
                     }
@@ -773,7 +770,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (!String.IsNullOrEmpty(RequestHelper.QueryForm(Request, "resumeaftersave")))
             {
-                RedirectToAction("Create", $"?oldlinkid={entity.Id}");
+                RedirectToAction("Create", new[] { $"?oldlinkid={entity.Id}" });
             }
         }
 

@@ -156,14 +156,14 @@ namespace AlraNix.Mvc.Controllers
             {
                 switch (entity.LinkType)
                 {
-                    case (int)AssetLinkTypeEnum.FirstAssetToAsset:
+                    case (int)AssetLinkTypeEnum.AssetAsset:
                         dr["LinkType"] = renderExcel ? ResourceHelper.GeneralResource("Asset.TypeAssetShort") : 
                             $"<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {entity.Id})\"><span >{ResourceHelper.GeneralResource("Asset.TypeAssetShort")}</span></a>";
                         break;
-                    case (int)AssetLinkTypeEnum.FirstAssetToUser:
+                    case (int)AssetLinkTypeEnum.AssetUser:
                         dr["LinkType"] = renderExcel ? ResourceHelper.GeneralResource("Asset.TypeUserShort") : $"<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {entity.Id})\"><span >{ResourceHelper.GeneralResource("Asset.TypeUserShort")}</span></a>";
                         break;
-                    case (int)AssetLinkTypeEnum.FirstAssetToDepartment:
+                    case (int)AssetLinkTypeEnum.AssetDepartment:
                         dr["LinkType"] = renderExcel ? ResourceHelper.GeneralResource("Asset.TypeDepartmentShort") : $"<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {entity.Id})\"><span >{ResourceHelper.GeneralResource("Asset.TypeDepartmentShort")}</span></a>";
                         break;
                 }

@@ -16,7 +16,6 @@ using AlraNix.Common.Exceptions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
-using AlraNix.Domain.AccessControl;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
@@ -232,14 +231,14 @@ namespace AlraNix.Mvc.Controllers
                     "FullName", ""));
 
             Filter.Conditions.Add(
-                new AssetFilter.AssetHasTasksFilterCondition("assettasks", ResourceHelper.GeneralResource("Asset.AssetHasTasks")));
+                new Domain.Filters.AssetFilter.AssetHasTasksFilterCondition("assettasks", ResourceHelper.GeneralResource("Asset.AssetHasTasks")));
 
             Filter.Conditions.Add(new StringFilterCondition<Domain.Models.Asset>("Comment", ResourceHelper.GeneralResource("Asset.Comment") /*"Комментарий"*/));
 
             Filter.Conditions.Add(new BoolFilterCondition<Domain.Models.Asset>("IsArchive", ResourceHelper.GeneralResource("Asset.IsArchive")/*"В архиве"*/));
 
             Filter.Conditions.Add(new ManualFilterCondition<Domain.Models.Asset>(string.Format("manual"), ResourceHelper.GeneralResource("Task.More"), "additional",
-                EntityTypes.Services));
+                EntityTypes.Asset));
 
             var assetTypeFieldComboBoxes = dc.AssetTypeFieldComboBoxes.Where(p => p.IsArchive == false).ToList();
             foreach (var assetTypeGroup in AssetTypes)
@@ -248,28 +247,28 @@ namespace AlraNix.Mvc.Controllers
                 {
                     switch ((FieldType)field.FieldTypeId)
                     {
-                        case FieldType.BOOL:
+                        case FieldType.Bool:
                             Filter.Conditions.Add(new AssetFieldBoolFilterCondition(dc,
                                 "Data_" + field.AssetType.Id + "_" + field.Id, field.Name, "additional assettype")
                             {
                                 GroupName = assetTypeGroup.Name
                             });
                             break;
-                        case FieldType.NUMERIC:
+                        case FieldType.Numeric:
                             Filter.Conditions.Add(new AssetFieldNumericFilterCondition(dc,
                                 "Data_" + field.AssetType.Id + "_" + field.Id, field.Name, "additional assettype")
                             {
                                 GroupName = assetTypeGroup.Name
                         });
                             break;
-                        case FieldType.DATETIME:
+                        case FieldType.Date:
                             Filter.Conditions.Add(new AssetFieldDateFilterCondition(dc,
                                 "Data_" + field.AssetType.Id + "_" + field.Id, field.Name, timeZone, "additional assettype")
                             {
                                 GroupName = assetTypeGroup.Name
                         });
                             break;
-                        case FieldType.COMBOBOX:
+                        case FieldType.Select:
                             if (dc.AssetTypeFields.FirstOrDefault(ttf => ttf.Id == field.Id) != null)
                             {
                                 Filter.Conditions.Add(new AssetFieldComboBoxFilterCondition(dc,
@@ -281,8 +280,8 @@ namespace AlraNix.Mvc.Controllers
                                 });
                             }
                     break;
-                        case FieldType.LINE:
-                        case FieldType.TEXT:
+                        case FieldType.String:
+                        case FieldType.Text:
                             Filter.Conditions.Add(new AssetFieldStringFilterCondition(dc,
                                 "Data_" + field.AssetType.Id + "_" + field.Id, field.Name, "additional assettype")
                             {
@@ -371,7 +370,7 @@ namespace AlraNix.Mvc.Controllers
                     }
                     else
                     {
-                        if (f.FieldTypeId == (int)FieldType.TEXT)
+                        if (f.FieldTypeId == (int)FieldType.Text)
                         { 
                             fieldValueString = Domain.Helpers.EntityFormAttributeGroupHelpers.ReplaceBr(fieldValueString); 
                         }
@@ -405,7 +404,7 @@ namespace AlraNix.Mvc.Controllers
                 if (assetTypes == null)
                 {
                     var dbc = new AlraNixDataContext();
-                    assetTypes = dbc.AssetTypes.Include(s => s.AssetTypeFields).OrderBy(at => at.SortOrder).Where(at => at.AssetTypeFields.Count > 0 && at.AssetTypeFields.Any(atf => atf.FieldTypeId != (int)FieldType.ACTION)).ToList();
+                    assetTypes = dbc.AssetTypes.Include(s => s.AssetTypeFields).OrderBy(at => at.SortOrder).Where(at => at.AssetTypeFields.Count > 0 && at.AssetTypeFields.Any(atf => atf.FieldTypeId != (int)FieldType.CustomHtml)).ToList();
                 }
                 return assetTypes;
             }
@@ -422,12 +421,12 @@ namespace AlraNix.Mvc.Controllers
 
             foreach (var assetType in AssetTypes)
             {
-                foreach (var atf in assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.ACTION))
+                foreach (var atf in assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.CustomHtml))
                 {
                     var name = string.IsNullOrEmpty(atf.ShortName) ? atf.Name : atf.ShortName;
 
                     var column = new Column(string.Format("field{0}", atf.Id), name, 5);
-                    if (atf.FieldTypeId == (int)FieldType.TEXT)
+                    if (atf.FieldTypeId == (int)FieldType.Text)
                     {
                         column.SortAlias = null;
                         column.ExcelDataType = "wrap";
@@ -436,10 +435,10 @@ namespace AlraNix.Mvc.Controllers
 
                     switch ((FieldType)atf.FieldTypeId)
                     {
-                        case FieldType.NUMERIC:
+                        case FieldType.Numeric:
                             column.ExcelDataType = "NUMERIC";
                             break;
-                        case FieldType.DATETIME:
+                        case FieldType.Date:
                             {
                                 column.ExcelDataType = "DATETIME";
                                 column.ExcelWidth = 50;
@@ -529,11 +528,11 @@ namespace AlraNix.Mvc.Controllers
 
             if (!(ViewData["Action"].ToString() == "userasset") && !(ViewData["Action"].ToString() == "companyasset") && ViewData["Action"].ToString() != "select")
             {
-                return TableRowFormatHelper.AddLinksToCell(result, VisibleColumns, ViewData);
+                return ViewHelpers.TableRowFormatHelper.AddLinksToCell(result, VisibleColumns, ViewData);
             }
             if (ViewData["Action"].ToString() == "select")
             {
-                return TableRowFormatHelper.AddLinksToCell(result, VisibleColumns, ViewData, "",
+                return ViewHelpers.TableRowFormatHelper.AddLinksToCell(result, VisibleColumns, ViewData, "",
                     "onclick=\"return addSelectedAssets({0})\"");
             }
             return result;
@@ -982,7 +981,7 @@ namespace AlraNix.Mvc.Controllers
 
                             if (field != null)
                             {
-                                if (field.FieldTypeId == (int)FieldType.NUMERIC)
+                                if (field.FieldTypeId == (int)FieldType.Numeric)
                                 {
                                     Expression<Func<Domain.Models.Asset, float?>> keyExpr = a => dc.uf_GetNumericAssetAttribute(a.Id, fieldid);
 
@@ -1013,7 +1012,7 @@ namespace AlraNix.Mvc.Controllers
                         var fields = dc.AssetTypeFields.Where(f => fieldIds.Contains(f.Id)).ToArray();
                         var xml = GetXmlMergedColumnsForAssets(fields.Select(e => new KeyValuePair<int, Dictionary<int, FieldType>>(e.TypeId, new Dictionary<int, FieldType> { { e.Id, e.FieldType } })).ToDictionary(e => e.Key, e => e.Value)).ToString();
 
-                        if (fields.All(e => e.FieldType == FieldType.NUMERIC))
+                        if (fields.All(e => e.FieldType == FieldType.Numeric))
                         {
                             Expression<Func<Domain.Models.Asset, decimal?>> keyExpr = e => dc.uf_TryConvertToNumeric(dc.uf_GetAssetAttributeForMergedFields(e.Id, e.TypeId, xml));
 
@@ -1275,13 +1274,13 @@ namespace AlraNix.Mvc.Controllers
                             //преобразуем дату в часовой пояс системы
                             switch (field.FieldType)
                             {
-                                case FieldType.DATETIME:
+                                case FieldType.Date:
                                     {
                                         additionalFieldValue = FormatHelper.ToServerTimeZone(additionalFieldValue, Identity.TimeZoneId,
                                             TimeZoneInfo.Local.Id);
                                         break;
                                     }
-                                case FieldType.NUMERIC:
+                                case FieldType.Numeric:
                                     {
                                         additionalFieldValue = FormatHelper.ToInvariantNumberOrEmptyString(additionalFieldValue);
                                         break;

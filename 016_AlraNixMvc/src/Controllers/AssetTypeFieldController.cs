@@ -1,14 +1,11 @@
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain;
-using AlraNix.Domain.Enterprise;
 using AlraNix.Domain.Models;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Helpers;
-using AlraNix.Mvc.Infrastructure.ActionResult;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -19,9 +16,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using AlraNix.Domain.Models.Services;
 using NLog;
-using Permission = AlraNix.Security.Permission;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -160,7 +155,7 @@ namespace AlraNix.Mvc.Controllers
 
         protected override void BeforeSubmit(AlraNixDataContext dc, AssetTypeField entity)
         {
-            if (entity.FieldType == FieldType.Combobox)
+            if (entity.FieldType == FieldType.Select)
             {
                 //парсим строки параметров
                 string parametersSelect = RequestHelper.QueryForm(Request, "parametersSelect");
@@ -177,7 +172,7 @@ namespace AlraNix.Mvc.Controllers
                     entity.Parameters = bootstrapParams.ToString();
                  }
             }
-            else if(entity.FieldType == FieldType.Html)
+            else if(entity.FieldType == FieldType.CustomHtml)
             {
                 string parametersHtml = RequestHelper.QueryForm(Request, "parametersHtml");
                 if (!string.IsNullOrEmpty(parametersHtml)) {

@@ -2,7 +2,8 @@ namespace AlraNix.Mvc.Controllers
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Data.Linq.SqlClient;
+	using Microsoft.AspNetCore.Http;
+	using Microsoft.EntityFrameworkCore;
 	using System.Globalization;
 	using System.Linq;
 	using System.Text;
@@ -10,7 +11,6 @@ namespace AlraNix.Mvc.Controllers
 	using AlraNix.Common;
 	using AlraNix.Common.ActionResult;
 	using AlraNix.Common.Helpers;
-	using AlraNix.Common.Sorting;
 	using AlraNix.Domain.Models;
 	using AlraNix.Security;
 	using AlraNix.Web.Infrastructure.Controller;
@@ -85,7 +85,7 @@ namespace AlraNix.Mvc.Controllers
 		{
 			// The hint is shown once. It is taken from the session and removed, so a later reload
 			// of the page does not show it again.
-			this.ViewData["manualHint"] = this.Session["hint"];
+			this.ViewData["manualHint"] = this.Session.GetString("hint");
 			this.Session.Remove("hint");
 			base.View(entityid);
 		}
@@ -99,15 +99,15 @@ namespace AlraNix.Mvc.Controllers
 		{
 			// The hint is set only for an already saved profile that needs a manual sync, and only
 			// when the form posts showhint as "true" in any letter case.
-			if (entity.Id != 0 && entity.ManualSyncRequired && !string.IsNullOrEmpty(this.Request["showhint"]) && this.Request["showhint"].ToLower() == "true")
-				this.Session["hint"] = ResourceHelper.GeneralResource("Asset.ManualHint");
+			if (entity.Id != 0 && entity.ManualSyncRequired && !string.IsNullOrEmpty(this.Request.QueryForm("showhint")) && this.Request.QueryForm("showhint").ToLower() == "true")
+				this.Session.SetString("hint", ResourceHelper.GeneralResource("Asset.ManualHint"));
 			// Runs before the update-flag loop below, so that loop works on the template set as
 			// saved here.
 			this.SaveSelectedTemplates(dc, entity);
 			this.SaveInventoryNumber(dc, entity);
 			// Field updating is on unless dontsynchronizefields is exactly "True". Any other
 			// value, including a missing one, turns it on for every template of the profile.
-			var updateFields = string.IsNullOrEmpty(this.Request["dontsynchronizefields"]) || this.Request["dontsynchronizefields"] != "True";
+			var updateFields = string.IsNullOrEmpty(this.Request.QueryForm("dontsynchronizefields")) || this.Request.QueryForm("dontsynchronizefields") != "True";
 			foreach (var e in entity.AssetZabbixProfileTemplates.Where(e=> e.UpdateFields != updateFields))
 			{
 				e.UpdateFields = updateFields;
@@ -120,7 +120,7 @@ namespace AlraNix.Mvc.Controllers
 		/// <param name="entity">Сущность</param>
 		private void SaveSelectedTemplates(AlraNixDataContext dc, AssetZabbixProfile entity)
 		{
-			var ids = AlraNix.Common.Helpers.RequestHelper.GetIdsFromString(this.Request["templatesids"]);
+			var ids = AlraNix.Common.Helpers.RequestHelper.GetIdsFromString(this.Request.QueryForm("templatesids"));
 
 			entity.AssetZabbixProfileTemplates.UpdateEntitySet<AssetZabbixProfileTemplate, AlraNixDataContext>(
 				"TemplateId", ids, dc);
@@ -133,10 +133,10 @@ namespace AlraNix.Mvc.Controllers
 		public void UseInSync()
 		{
 			int profileId, id;
-			string name = this.Request["name"];
-			string action = this.Request["action"];
-			int.TryParse(this.Request["id"], out profileId);
-			int.TryParse(this.Request["dbid"], out id);
+			string name = this.Request.QueryForm("name");
+			string action = this.Request.QueryForm("action");
+			int.TryParse(this.Request.QueryForm("id"), out profileId);
+			int.TryParse(this.Request.QueryForm("dbid"), out id);
 			if (profileId == 0)
 				return;
 
@@ -182,7 +182,7 @@ namespace AlraNix.Mvc.Controllers
 		public void LoadAttachDialog()
 		{
 			int profileId;
-			int.TryParse(this.Request["id"], out profileId);
+			int.TryParse(this.Request.QueryForm("id"), out profileId);
 			if (profileId == 0)
 				return;
 			using (var dc = new AlraNixDataContext())
@@ -205,13 +205,13 @@ namespace AlraNix.Mvc.Controllers
 		public void Attach()
 		{
 			int profileId;
-			int.TryParse(this.Request["id"], out profileId);
+			int.TryParse(this.Request.QueryForm("id"), out profileId);
 			if (profileId == 0)
 				return;
-			string name = this.Request["name"];
+			string name = this.Request.QueryForm("name");
 			if (string.IsNullOrEmpty(name))
 				return;
-			string[] sids = string.IsNullOrEmpty(this.Request["sids"]) ? new string[0] : this.Request["sids"].Split(',');
+			string[] sids = string.IsNullOrEmpty(this.Request.QueryForm("sids")) ? new string[0] : this.Request.QueryForm("sids").Split(',');
 			if (!sids.Any())
 				return;
 			using (var dc = new AlraNixDataContext())
@@ -273,9 +273,9 @@ namespace AlraNix.Mvc.Controllers
 		public void RenderSoftware()
 		{
 			int profileId;
-			int.TryParse(this.Request["id"], out profileId);
+			int.TryParse(this.Request.QueryForm("id"), out profileId);
 			int page;
-			int.TryParse(this.Request["page"], out page);
+			int.TryParse(this.Request.QueryForm("page"), out page);
 			if (profileId == 0)
 				return;
 
@@ -334,22 +334,22 @@ namespace AlraNix.Mvc.Controllers
 			int.TryParse(id, out profileId);
 			if (profileId == 0) return;
 
-			if (string.IsNullOrEmpty(this.Request["q"]))
+			if (string.IsNullOrEmpty(this.Request.QueryForm("q")))
 				return;
 
 			// Spaces become wildcards, so "office 2010" matches as "%office%2010%".
-			string search = string.Format("%{0}%", this.Request["q"].Replace(' ', '%'));
+			string search = string.Format("%{0}%", this.Request.QueryForm("q").Replace(' ', '%'));
 
 			using (var dc = new AlraNixDataContext())
 			{
 				var sb = new StringBuilder();
-				var softs = dc.AssetZabbixProfileSoftwares.Where(s => s.ProfileId == profileId && s.IsGroup && SqlMethods.Like(s.Name, search));
+				var softs = dc.AssetZabbixProfileSoftwares.Where(s => s.ProfileId == profileId && s.IsGroup && EF.Functions.Like(s.Name, search));
 				foreach (var row in softs)
 				{
 					// Each line is "name|name", HTML-encoded, for the autocomplete.
 					sb.AppendLine(string.Format("{0}|{0}", HttpUtility.HtmlEncode(row.Name)));
 				}
-				this.Response.Write(sb.ToString());
+				this.Response.WriteAsync(sb.ToString()).Wait();
 			}
 		}
 
@@ -359,14 +359,14 @@ namespace AlraNix.Mvc.Controllers
 		public void Dettach()
 		{
 			int profileId;
-			int.TryParse(this.Request["id"], out profileId);
+			int.TryParse(this.Request.QueryForm("id"), out profileId);
 			if (profileId == 0)
 				return;
-			string[] sids = string.IsNullOrEmpty(this.Request["sids"]) ? new string[0] : this.Request["sids"].Split(',');
+			string[] sids = string.IsNullOrEmpty(this.Request.QueryForm("sids")) ? new string[0] : this.Request.QueryForm("sids").Split(',');
 			if (!sids.Any())
 				return;
 			bool remove;
-			bool.TryParse(this.Request["remove"], out remove);
+			bool.TryParse(this.Request.QueryForm("remove"), out remove);
 
 			using (var dc = new AlraNixDataContext())
 			{
@@ -401,7 +401,7 @@ namespace AlraNix.Mvc.Controllers
 
 		public void SaveInventoryNumber(AlraNixDataContext dc, AssetZabbixProfile profile)
 		{
-			foreach (var key in this.Request.Params.AllKeys.Where(key => key.StartsWith("inventory")))
+			foreach (var key in this.Request.AllKeys().Where(key => key.StartsWith("inventory")))
 			{
 				int templateId;
 				// A key such as "inventory12" maps to template 12. A key whose suffix does not
@@ -409,7 +409,7 @@ namespace AlraNix.Mvc.Controllers
 				int.TryParse(key.Replace("inventory", ""), out templateId);
 				if (templateId == 0)
 					return;
-				var inventoryNumber = this.Request[key];
+				var inventoryNumber = this.Request.QueryForm(key);
 				if(profile == null)
 					return;
 				var template = profile.AssetZabbixProfileTemplates.FirstOrDefault(ti => ti.TemplateId == templateId);

@@ -5,7 +5,6 @@ using AlraNix.Domain;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Mvc;
-using AlraNix.Mvc.Models.ImportMail;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using Microsoft.AspNetCore.Http;
@@ -88,7 +87,7 @@ namespace AlraNix.Mvc.Controllers
 					name = ResourceHelper.GeneralResource(string.Format("{0}.{1}", new object[]
 					{
 						ResourceKey,
-						MailContextType.AnyContextId.ToString()
+						MailContextType.SubjectOrContent.ToString()
 					})),
 					id = 0
 				},
@@ -97,7 +96,7 @@ namespace AlraNix.Mvc.Controllers
 					name = ResourceHelper.GeneralResource(string.Format("{0}.{1}", new object[]
 					{
 						ResourceKey,
-						MailContextType.Task.ToString()
+						MailContextType.Subject.ToString()
 					})),
 					id = 1
 				},
@@ -106,7 +105,7 @@ namespace AlraNix.Mvc.Controllers
 					name = ResourceHelper.GeneralResource(string.Format("{0}.{1}", new object[]
 					{
 						ResourceKey,
-						MailContextType.KnowledgeBaseArticle.ToString()
+						MailContextType.Content.ToString()
 					})),
 					id = 2
 				}

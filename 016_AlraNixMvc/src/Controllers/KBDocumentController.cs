@@ -20,6 +20,7 @@ using AlraNix.Domain.ViewModels;
 using AlraNix.Specifications;
 using Ganss.Xss;
 using Microsoft.AspNetCore.Http;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -131,7 +132,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (string.IsNullOrWhiteSpace(description))
             {
-                description = entity.Description.ReproduceTags(EnumCommonHelper.AllHtmlSymbol & ~HtmlSymbol.Ampersand);
+                description = entity.Description.ReproduceTags(EnumCommonHelper.AllHtmlSymbol & ~HtmlSymbol.Amp);
             }
 
             description = sanitizer.Sanitize(description);

@@ -4,10 +4,8 @@ using AlraNix.Common.Helpers;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Sms;
-using AlraNix.Mvc.Infrastructure.Controller;
 using AlraNix.Security;
 using AlraNix.Common.ActionResult;
-using AlraNix.Shared;
 using AlraNix.Web.Infrastructure.Controller;
 
 namespace AlraNix.Mvc.Controllers

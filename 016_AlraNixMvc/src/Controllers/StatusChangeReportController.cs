@@ -28,7 +28,6 @@ using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Web.Infrastructure.State;
-using AlraNix.Web.Infrastructure.ViewData;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
@@ -113,7 +112,7 @@ namespace AlraNix.Mvc.Controllers
             }
             _taskFilter.Conditions.Add(new ServiceFilterConditionNew<Task>("Service.Path", HtmlHelper.Resource("Task.Service"), services));
             _taskFilter.Conditions.Add(new ServiceOwnerFilterCondition<Task, User>("Service.ServiceOwners", "UserId", "ServiceId", HtmlHelper.Resource("Filter.ServiceOwner"), dc.Users.OrderBy(u => u.Name), Identity.Id));
-            _taskFilter.Conditions.Add(new ServiceOwnerDeputiesFilterCondition<Task, User>("Service.ServiceOwners", "UserId", "ServiceId", HtmlHelper.Resource("Filter.ServiceOwnerDeputies"), dc.Users.OrderBy(u => u.Name), Identity.Id));
+            _taskFilter.Conditions.Add(new ServiceOwnerDeputiesFilterCondition<Task, User>("Service.ServiceOwners", "UserId", "ServiceId", HtmlHelper.Resource("Filter.ServiceOwnerDeputies"), dc.Users.OrderBy(u => u.Name), Identity.Id, "user.ivp/findusers/", "user.ivp/select?reset=true&tb_mode=all&tb_serviceid=0"));
 
             var taskTypes = dc.TaskTypes.OrderBy(tt => tt.SortOrder);
             // The task type filter is offered only when there is more than one type to choose
@@ -127,14 +126,14 @@ namespace AlraNix.Mvc.Controllers
             _taskFilter.Conditions.Add(new UserRelationFilterCondition<Task, User>("TaskExecutors", "UserId", "TaskId", HtmlHelper.Resource("Task.Executors"), dc.Users.OrderBy(u => u.Name), Identity.Id,
                 "service.ivp/findexecutors/0", "user.ivp/select?reset=true&tb_mode=executorsfilter&tb_serviceid=0", false));
             _taskFilter.Conditions.Add(new SelectFilterCondition<Task>("executorgroupid", HtmlHelper.Resource("Task.ExecutorGroup"), dc.ExecutorGroups.OrderByDescending(s => s.Name)));
-            _taskFilter.Conditions.Add(new UserRelationCoordinationFilterCondition("TaskCoordinators", "UserId", "TaskId", HtmlHelper.Resource("Task.NeedCoordination"), dc.Users.OrderBy(u => u.Name), Identity.Id));
+            _taskFilter.Conditions.Add(new UserRelationCoordinationFilterCondition("TaskCoordinators", "UserId", "TaskId", HtmlHelper.Resource("Task.NeedCoordination"), dc.Users.OrderBy(u => u.Name), Identity.Id, "service.ivp/findcoordinatorsjson/0", "user.ivp/select?reset=true&tb_mode=coordinatorsfilter&tb_serviceid=0"));
             _taskFilter.Conditions.Add(new UserSelectFilterCondition<Task, User>("creatorid", HtmlHelper.Resource("Task.Opener"), dc.Users.OrderBy(u => u.Name), Identity.Id));
             _taskFilter.Conditions.Add(new NumericFilterCondition<Task>("hours", HtmlHelper.Resource("Task.Hours"), true));
             _taskFilter.Conditions.Add(new DateFilterCondition<Task>("created", HtmlHelper.Resource("Task.CreatedDate"), tzi, false));
             _taskFilter.Conditions.Add(new DateFilterCondition<Task>("changed", HtmlHelper.Resource("Task.DateChange"), tzi, true));
             _taskFilter.Conditions.Add(new BoolFilterCondition<Task>("ResolutionOverdue", HtmlHelper.Resource("Task.ResolutionOverdue")));
             _taskFilter.Conditions.Add(new TaskAssetFilterCondition<Task>("TaskAssets", "AssetId", "TaskId", ResourceHelper.GeneralResource("Task.Actives"),
-                render ? dc.Assets.OrderBy(a => a.Name) : null, Identity.Id));
+                render ? dc.Assets.OrderBy(a => a.Name) : null, Identity.Id, "asset.ivp/findassetsjson", "assettable.ivp/select"));
             _taskFilter.Conditions.Add(new DateFilterCondition<Task>("closed", HtmlHelper.Resource("Task.ClosedDate"), Identity.GetTimeZoneInfo(), true, "additional"));
             var companies = dc.Companies.OrderBy(c => c.FullName);
 
@@ -143,14 +142,14 @@ namespace AlraNix.Mvc.Controllers
             // filter.
             if (Principal.IsInRole("showusersall"))
             {
-                _taskFilter.Conditions.Add(new TaskExecutorCompanyFilterCondition("TaskExecutorCompany", HtmlHelper.Resource("Task.DivisionExecutive"), companies, additionGroupName: "additional"));
+                _taskFilter.Conditions.Add(new TaskExecutorCompanyFilterCondition("TaskExecutorCompany", HtmlHelper.Resource("Task.DivisionExecutive"), companies, classes: "additional"));
 
                 _taskFilter.Conditions.Add(new TreeFilterCondition<Task>("Creator.Company.Path", HtmlHelper.Resource("Task.UnitApplicant"),
-                    dc.Companies.OrderBy(c => c.FullName).Select(c => new PathEntity { Id = c.Id, Path = c.Path, FullName = c.FullName }), additionGroupName: "additional"));
+                    dc.Companies.OrderBy(c => c.FullName).Select(c => new PathEntity { Id = c.Id, Path = c.Path, FullName = c.FullName }), classes: "additional"));
             }
             else
             {
-                _taskFilter.Conditions.Add(new TaskExecutorCompanyFilterCondition("TaskExecutorCompany", HtmlHelper.Resource("Task.DivisionExecutive"), companies, additionGroupName: "additional", aclMode: true));
+                _taskFilter.Conditions.Add(new TaskExecutorCompanyFilterCondition("TaskExecutorCompany", HtmlHelper.Resource("Task.DivisionExecutive"), companies, "Path", "FullName", "additional", true));
 
                 var user = dc.Users.FirstOrDefault(u => u.Id == Identity.Id);
 
@@ -158,20 +157,20 @@ namespace AlraNix.Mvc.Controllers
                 {
                     _taskFilter.Conditions.Add(new TreeFilterCondition<Task>("Creator.Company.Path", HtmlHelper.Resource("Task.UnitApplicant"),
                         dc.Companies.Where(c => c.Path.StartsWith(user.Company.Path)).OrderBy(c => c.FullName).Select(
-                            c => new PathEntity { Id = c.Id, Path = c.Path, FullName = c.FullName }), additionGroupName: "additional"));
+                            c => new PathEntity { Id = c.Id, Path = c.Path, FullName = c.FullName }), classes: "additional"));
                 }
             }
 
             _taskFilter.Conditions.Add(new UserRelationTaskCoordinatorsFilterCondition("TaskCoordinators", "UserId", "TaskId", HtmlHelper.Resource("Task.Coordinators"),
-                dc.Users.OrderBy(u => u.Name), Identity.Id, additionGroupName: "additional"));
+                dc.Users.OrderBy(u => u.Name), Identity.Id, "service.ivp/findcoordinatorsjson/0", "user.ivp/select?reset=true&tb_mode=coordinatorsfilter&tb_serviceid=0", "additional"));
             _taskFilter.Conditions.Add(new UserRelationFilterCondition<Task, User>("TaskParticipants", "UserId", "TaskId", HtmlHelper.Resource("Task.Observers"), dc.Users.OrderBy(u => u.Name), Identity.Id,
                 "service.ivp/findparticipants/0", "user.ivp/select?reset=true&tb_mode=participantsfilter&tb_serviceid=0", "additional", false));
-            _taskFilter.Conditions.Add(new NumericFilterCondition<Task>("price", HtmlHelper.Resource("Task.Price"), true, additionGroupName: "additional"));
-            _taskFilter.Conditions.Add(new TaskExpensesDateFilterCondition("expensesdate", HtmlHelper.Resource("Task.DateLabor"), additionGroupName: "additional"));
-            _taskFilter.Conditions.Add(new NumericFilterCondition<Task>("CompletionStatus", HtmlHelper.Resource("Task.Done") + ", %", additionGroupName: "additional"));
-            _taskFilter.Conditions.Add(new ExistsFilterCondition<Task>("TaskFiles", "TaskId", HtmlHelper.Resource("Task.Attachments"), additionGroupName: "additional"));
+            _taskFilter.Conditions.Add(new NumericFilterCondition<Task>("price", HtmlHelper.Resource("Task.Price"), true, classes: "additional"));
+            _taskFilter.Conditions.Add(new TaskExpensesDateFilterCondition("expensesdate", HtmlHelper.Resource("Task.DateLabor"), classes: "additional"));
+            _taskFilter.Conditions.Add(new NumericFilterCondition<Task>("CompletionStatus", HtmlHelper.Resource("Task.Done") + ", %", classes: "additional"));
+            _taskFilter.Conditions.Add(new ExistsFilterCondition<Task>("TaskFiles", "TaskId", HtmlHelper.Resource("Task.Attachments"), classes: "additional"));
             _taskFilter.Conditions.Add(new DateFilterCondition<Task>("LastStatusChangedDate", HtmlHelper.Resource("Task.LastStatusChangedDate"), Identity.GetTimeZoneInfo(), true, "additional"));
-            _taskFilter.Conditions.Add(new BoolFilterCondition<Task>("Escalated", HtmlHelper.Resource("Task.WasEscalate"), additionGroupName: "additional"));
+            _taskFilter.Conditions.Add(new BoolFilterCondition<Task>("Escalated", HtmlHelper.Resource("Task.WasEscalate"), classes: "additional"));
             _taskFilter.Conditions.Add(new SelectFilterCondition<Task>("evaluationid", HtmlHelper.Resource("Task.Evaluation"), dc.Evaluations.Where(e => !e.isArchive).OrderBy(e => e.Number), "additional"));
             _taskFilter.Conditions.Add(new TaskViewFilterCondition("taskview", HtmlHelper.Resource("Task.TaskView"), Identity.Id, "additional"));
             _taskFilter.Conditions.Add(new DateFilterCondition<Task>("reactiondate", HtmlHelper.Resource("Task.ReactionDatePlan"), Identity.GetTimeZoneInfo(), true, "additional"));
@@ -189,7 +188,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     switch (field.FieldType)
                     {
-                        case FieldType.Boolean:
+                        case FieldType.Bool:
                             {
                                 if (isMaintenanceTaskFields)
                                     _taskFilter.Conditions.Add(new TaskFieldBoolFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name });
@@ -197,7 +196,7 @@ namespace AlraNix.Mvc.Controllers
                                     _taskFilter.Conditions.Add(new XmlBoolFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name });
                             }
                             break;
-                        case FieldType.Number:
+                        case FieldType.Numeric:
                             {
                                 if (isMaintenanceTaskFields)
                                     _taskFilter.Conditions.Add(new TaskFieldNumericFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name });
@@ -205,7 +204,7 @@ namespace AlraNix.Mvc.Controllers
                                     _taskFilter.Conditions.Add(new XmlNumericFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name });
                             }
                             break;
-                        case FieldType.DateTime:
+                        case FieldType.Date:
                             {
                                 if (isMaintenanceTaskFields)
                                     _taskFilter.Conditions.Add(new TaskFieldDateFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, Identity.GetTimeZoneInfo(), "additional filtertype") { GroupName = taskType.Name });
@@ -213,7 +212,7 @@ namespace AlraNix.Mvc.Controllers
                                     _taskFilter.Conditions.Add(new XmlDateFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, Identity.GetTimeZoneInfo(), "additional filtertype") { GroupName = taskType.Name });
                             }
                             break;
-                        case FieldType.DropDownList:
+                        case FieldType.Select:
                             {
                                 if (isMaintenanceTaskFields)
                                     _taskFilter.Conditions.Add(new TaskFieldComboBoxFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, TaskTypeComboBox.GetActuals(dc).Where(x => x.TaskTypeFieldId == field.Id && x.ParentId == null), "additional filtertype") { GroupName = taskType.Name });
@@ -222,7 +221,6 @@ namespace AlraNix.Mvc.Controllers
                             }
                             break;
                         case FieldType.String:
-                        case FieldType.String255:
                             {
                                 if (isMaintenanceTaskFields)
                                     _taskFilter.Conditions.Add(new TaskFieldStringFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name });

@@ -13,18 +13,15 @@ using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
 using AlraNix.Common.Table;
-using AlraNix.Common.Web;
 using AlraNix.Domain;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.TaskGroupReport;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Filters;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Enums;
 using AlraNix.Mvc.ViewModels;
-using AlraNix.Properties;
 using AlraNix.Security;
 using AlraNix.Web.Toolkit;
 using AlraNix.Web.Infrastructure;
@@ -36,9 +33,9 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using NLog;
-using NLog.Fluent;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
+using HorizontalAlignment = NPOI.SS.UserModel.HorizontalAlignment;
 using AlraNix.Mvc.Controllers;
 
 namespace AlraNix.Mvc.Controllers
@@ -788,7 +785,7 @@ namespace AlraNix.Mvc.Controllers
 		{
 			// Several intervals collapse to one range from the earliest start to the latest end.
 			var intervals =
-				new ReportDesignerPeriod(State) { Type = ReportPeriodType.Simple }.GetCurrentIntervals().ToArray();
+				new ReportDesignerPeriod(State) { Type = ReportPeriodType.Period }.GetCurrentIntervals().ToArray();
 
 			dateStart = intervals.Min(iv => iv.Min);
 			dateEnd = intervals.Max(iv => iv.Max);
@@ -871,7 +868,7 @@ namespace AlraNix.Mvc.Controllers
         protected override void CustomInit(AlraNixDataContext dc)
         {
             var settingSerialized = Request.Cookies["tb_taskfiltersetting"];
-            Filter.SetCurrentSetting(dc, ViewData, settingSerialized != null, settingSerialized ?? string.Empty, Identity.Id);
+            Domain.Models.Filter.SetCurrentSetting(dc, ViewData, settingSerialized != null, settingSerialized ?? string.Empty, Identity.Id);
         }
 
         /// <summary>
@@ -1004,12 +1001,12 @@ namespace AlraNix.Mvc.Controllers
 			    {
 			        switch (field.FieldType)
 			        {
-                        case FieldType.Boolean: _taskFilter.Conditions.Add(new XmlBoolFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
+                        case FieldType.Bool: _taskFilter.Conditions.Add(new XmlBoolFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
                         case FieldType.Numeric: _taskFilter.Conditions.Add(new XmlNumericFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
                         case FieldType.Date: _taskFilter.Conditions.Add(new XmlDateFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, timeZoneInfo, "additional filtertype") { GroupName = taskType.Name }); break;
-                        case FieldType.List: _taskFilter.Conditions.Add(new XmlSelectTreeFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, TaskTypeComboBox.GetActuals(dc).Where(x => x.TaskTypeFieldId == field.Id && x.ParentId == null), "additional filtertype") { GroupName = taskType.Name }); break;
+                        case FieldType.Select: _taskFilter.Conditions.Add(new XmlSelectTreeFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, TaskTypeComboBox.GetActuals(dc).Where(x => x.TaskTypeFieldId == field.Id && x.ParentId == null), "additional filtertype") { GroupName = taskType.Name }); break;
                         case FieldType.String: _taskFilter.Conditions.Add(new XmlStringFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
-						case FieldType.Texteditor: _taskFilter.Conditions.Add(new XmlStringFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
+						case FieldType.Text: _taskFilter.Conditions.Add(new XmlStringFilterCondition(dc, "Data_" + taskType.Id + "_" + field.Id, field.Name, "additional filtertype") { GroupName = taskType.Name }); break;
 			        }
 			    }
 			}
@@ -1240,7 +1237,7 @@ namespace AlraNix.Mvc.Controllers
 			var stream = new MemoryStream();
 			hssfworkbook.Write(stream);
 
-			RenderExcel(stream);
+			RenderExcel(stream, null);
 
 			stream.Close();
 		}

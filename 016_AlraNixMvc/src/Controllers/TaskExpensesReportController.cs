@@ -15,16 +15,11 @@ namespace AlraNix.Mvc.Controllers
     using System.Xml.Linq;
 
     using AlraNix.Common;
-    using AlraNix.Common.AssistantRegistration;
     using AlraNix.Common.Domain;
     using AlraNix.Common.Filter;
     using AlraNix.Common.Helpers;
-    using AlraNix.Common.Login;
-    using AlraNix.Common.PropertyForAPI;
     using AlraNix.Common.State;
-    using AlraNix.Common.TaskAccess;
     using AlraNix.Common.Table;
-    using AlraNix.Common.UserGroup;
     using AlraNix.Domain.Filters;
     using AlraNix.Domain.Helpers;
     using AlraNix.Domain.Models;
@@ -34,16 +29,9 @@ namespace AlraNix.Mvc.Controllers
     using AlraNix.Mvc.FilterConditions;
     using AlraNix.Mvc.ViewModels;
     using AlraNix.Security;
-    using AlraNix.Security.Authorization;
-    using AlraNix.Security.Authorization.Email;
-    using AlraNix.Security.Principal;
-    using AlraNix.Shared;
     using AlraNix.Web.Infrastructure;
     using AlraNix.Web.Infrastructure.Controller;
     using AlraNix.Web.Infrastructure.State;
-    using AlraNix.Web.Modeling;
-    using AlraNix.Web.Resources;
-    using AlraNix.Web.Routing;
     using AlraNix.Web.Toolkit;
 
     using Microsoft.EntityFrameworkCore;
@@ -51,6 +39,7 @@ namespace AlraNix.Mvc.Controllers
 
     using NPOI.HSSF.UserModel;
     using NPOI.SS.UserModel;
+    using Settings = AlraNix.Common.Settings;
 
     [AllowedRole("viewreports")]
     public sealed class TaskExpensesReportController : ReportBaseController<AlraNixDataContext, Task>
@@ -103,7 +92,7 @@ namespace AlraNix.Mvc.Controllers
     
                 SettingsService = new SettingsService();
                 TaskFileService = new TaskFileService();
-                TaskService = new TaskService(SettingsService, TaskFileService, new TaskAutoAssignService(), Helpers.AppServicesHelper.Services.GetService<AutoMapper.IMapper>());
+                TaskService = new TaskService(SettingsService, TaskFileService, new TaskAutoAssignService(), AlraNix.Helpers.AppServicesHelper.Services.GetService<AutoMapper.IMapper>());
                 using (var dc = new AlraNixDataContext())
                 {
                     TaskTypes = dc.TaskTypes.ToList();
@@ -984,7 +973,7 @@ namespace AlraNix.Mvc.Controllers
                                     case "TIME":
                                         var num = FormatHelper.ToExcelSerialNumber(v);
                                         cell.CellStyle = cellStyles.TimeOnly;
-                                        cell.SetCellValue(num);
+                                        cell.SetCellValue(Convert.ToDouble(num));
                                         break;
                                     case "LINK":
                                         if (string.IsNullOrEmpty(v))

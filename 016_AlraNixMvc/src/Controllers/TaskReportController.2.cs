@@ -7,7 +7,6 @@ using AlraNix.Domain;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using AlraNix.Mvc.Controllers;
-using AlraNix.Mvc.Models;
 using AlraNix.Security;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
@@ -16,12 +15,8 @@ using static AlraNix.ResourceHelper;
 
 namespace AlraNix.Mvc.Controllers
 {
-    [AllowedRole(new[] { "viewreports" })]
-    class TaskReportController : ReportController<AlraNixDataContext, Task>
+    partial class TaskReportController : ReportController<AlraNixDataContext, Task>
     {
-        IEnumerable<TaskType> TaskTypes { get; set; }
-
-        protected IEnumerable<TaskTypeComboBox> TaskTypeComboBoxes { get; set; }
 
         // This method rebuilds Filter from scratch on every call. The order of the Add calls is
         // the order in which the conditions appear. When render is false, the option queries that
@@ -203,7 +198,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     switch ((FieldType)taskTypeField.FieldTypeId)
                     {
-                        case FieldType.CheckBox:
+                        case FieldType.Bool:
                             if (isBetaTfv)
                             {
                                 // Condition keys follow the pattern Data_{taskTypeId}_{fieldId};
@@ -262,7 +257,7 @@ namespace AlraNix.Mvc.Controllers
                                 });
                             }
                             break;
-                        case FieldType.ComboBox:
+                        case FieldType.Select:
                             // The field is copied to a local variable because the option queries
                             // below capture it in a lambda.
                             var field = taskTypeField;
@@ -289,7 +284,7 @@ namespace AlraNix.Mvc.Controllers
                             }
                             break;
                         // Memo and String fields share the same string condition.
-                        case FieldType.Memo:
+                        case FieldType.Text:
                         case FieldType.String:
                             if (isBetaTfv)
                             {

@@ -5,11 +5,7 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Utils;
 using AlraNix.Web.Infrastructure;
-using Report.Designer;
-using Report.Designer.Exports;
-using Report.Designer.Model;
 using AlraNix.Helpers;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
@@ -20,10 +16,9 @@ using AlraNix.Common.Helpers;
 using AlraNix.Security;
 using AlraNix.Domain;
 using AlraNix.Domain.TaskGroupReport;
+using GroupResult = AlraNix.Domain.TaskGroupReport.GroupResult;
 using System.Web;
-using AlraNix.Web.Infrastructure.Helpers;
 using NPOI.SS.Formula.Functions;
-using AlraNix.Infrastructure;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -183,7 +178,6 @@ namespace AlraNix.Mvc.Controllers
             }
             else
             {
-                Fields.UseCheckboxes = false;
                 Page = 1;
                 PageCount = 1;
                 // Export shows everything on one page, capped at 65500 rows.

@@ -10,15 +10,12 @@ using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.TaskGroupReport;
+using GroupResult = AlraNix.Domain.TaskGroupReport.GroupResult;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Enterprise.Extensions;
 using AlraNix.Mvc.Helpers;
 using AlraNix.Mvc.Infrastructure;
-using AlraNix.Mvc.Infrastructure.Other;
 using AlraNix.Security;
-using AlraNix.Services.Abstractions;
 using AlraNix.Web.Toolkit;
-using AlraNix.Web.Toolkit.ExtensionResult;
 using LZMA;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
@@ -28,6 +25,7 @@ using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Web;
+using Settings = AlraNix.Common.Settings;
 using RAContext = AlraNix.Domain.Models.AlraNixDataContext;
 using RAEntity = AlraNix.Domain.ViewModels.TaskDetails;
 
@@ -92,8 +90,8 @@ namespace AlraNix.Mvc.Controllers
                     string mergedColumnKey = $"_merged_column['{field.Name}']";
                     if (dr.Table.Columns.Contains(columnKey) || dr.Table.Columns.Contains(mergedColumnKey))
                     {
-                        string value = field.FieldType == FieldType.ComboBox ? field.GetDictionaryComboboxValues(TaskTypeComboBoxes).FirstOrDefault(x => x.Key == entity.GetAttribute(field.Id)).Value : entity.GetAttribute(field.Id);
-                        if (field.FieldType == FieldType.Charfield || field.FieldType == FieldType.TextArea)
+                        string value = field.FieldType == FieldType.Select ? field.GetDictionaryComboboxValues(TaskTypeComboBoxes).FirstOrDefault(x => x.Key == entity.GetAttribute(field.Id)).Value : entity.GetAttribute(field.Id);
+                        if (field.FieldType == FieldType.String || field.FieldType == FieldType.Text)
                             value = HtmlHelper.EscapeHtml(value);
                         if (!ViewData.ContainsKey("excel"))
                         {
@@ -227,7 +225,7 @@ namespace AlraNix.Mvc.Controllers
 
         private IEnumerable<GroupResult> GroupQuery(IEnumerable<Task> query)
         {
-            var groupResult = query.GroupByMany(_groupColumn.GroupAlias);
+            var groupResult = LinqHelper.GroupByMany(query, _groupColumn.GroupAlias);
             if (groupResult == null)
                 return new List<GroupResult>();
             return groupResult;

@@ -3,17 +3,13 @@ using AlraNix.Common.ActionResult;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
 using AlraNix.Domain;
-using AlraNix.Domain.FileStorage;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Report;
 using AlraNix.Domain.TaskGroupReport;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Mvc.Resources;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
 using AlraNix.Web.Infrastructure.State;
-using AlraNix.Web.Infrastructure.State.Models;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections;
@@ -25,18 +21,8 @@ using System.Linq;
 
 namespace AlraNix.Mvc.Controllers
 {
-    [AllowedRole(new[] { "viewreports" })]
-    internal class TaskReportController : ReportController<AlraNixDataContext, Task>
+    internal partial class TaskReportController : ReportController<AlraNixDataContext, Task>
     {
-        private List<GroupColumn> _groupColumns;
-
-        private IEnumerable<TaskType> TaskTypes { get; set; }
-
-        private IEnumerable<UserField> UserFields { get; set; }
-
-        protected IEnumerable<TaskTypeComboBox> TaskTypeComboBoxes { get; set; }
-
-        private IEnumerable<Status> _statuses;
 
         private IEnumerable<GroupResult> ConvertQueryToResult(IEnumerable<GroupResult> groups)
         {
@@ -65,7 +51,7 @@ namespace AlraNix.Mvc.Controllers
 				// Each task's TypeId must match exactly one ServicePath main-field row, or Single
 				// throws. When the role has no permission row, FiedlRolePermision is null.
 				var mfs = dc.TaskTypeMainFields
-                           .Where(p => (int)p.MainField == (int)TaskMainFieldsEnum.ServicePath)
+                           .Where(p => (int)p.MainField == (int)TaskMainFieldsEnum.Assets)
                            .Select(s => new
                                         {
                                             s.TaskTypeId,
@@ -192,9 +178,9 @@ namespace AlraNix.Mvc.Controllers
         {
             // Each history-based duration comes back in minutes and is formatted as hours and
             // minutes for display.
-            taskDetails.ClientReactionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, TaskTimeTypeEnum.ClientReactionTime).MinutesToHoursMinutes();
-            taskDetails.ClearResolutionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, TaskTimeTypeEnum.ClearResolutionTime).MinutesToHoursMinutes();
-            taskDetails.ResolutionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, TaskTimeTypeEnum.ResolutionTime).MinutesToHoursMinutes();
+            taskDetails.ClientReactionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, (int)TaskTimeTypeEnum.ClientReactionTime).MinutesToHoursMinutes();
+            taskDetails.ClearResolutionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, (int)TaskTimeTypeEnum.ClearResolutionTime).MinutesToHoursMinutes();
+            taskDetails.ResolutionTimeFact = TaskTimeHelper.GetResultTimeByTaskHistories(dc, task, (int)TaskTimeTypeEnum.ResolutionTime).MinutesToHoursMinutes();
         }
 
         public override void Excel()

@@ -5,9 +5,7 @@ using AlraNix.Common.Table;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.TaskGroupReport;
-using AlraNix.Domain.Services.Catalog.Task;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Mvc.ViewModels.Shared;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure;
 using Microsoft.EntityFrameworkCore;
@@ -23,7 +21,6 @@ using System.Linq.Dynamic.Core;
 using System.Text.RegularExpressions;
 using System.Web;
 using static AlraNix.ResourceHelper;
-using Condition = AlraNix.Common.Filter.Literal;
 using AlraNix.Mvc.Controllers;
 
 namespace AlraNix.Mvc.Controllers

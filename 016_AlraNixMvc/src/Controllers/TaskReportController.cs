@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Web;
 using System.Xml;
 using AlraNix.Common.Table;
-using AlraNix.Domain.Export;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.TaskGroupReport;
@@ -94,20 +93,20 @@ namespace AlraNix.Mvc.Controllers {
             foreach (var field in UserFields) {
                 var column = new Column(String.Format("userfield{0}", field.Id), field.Name);
                 switch ((FieldType)field.FieldTypeId) {
-                    case FieldType.Boolean:
+                    case FieldType.Bool:
                         column.ExcelDataType = "boolean";
                         break;
-                    case FieldType.Decimal:
+                    case FieldType.Numeric:
                         column.ExcelDataType = "numeric";
                         break;
-                    case FieldType.DateTime:
+                    case FieldType.Date:
                         column.ExcelDataType = "datetime";
                         column.ExcelWidth = 50;
                         break;
                 }
 
                 // Matrix fields cannot be sorted, so their sort alias is cleared.
-                if (field.FieldTypeId == (int)FieldType.Matrix) {
+                if (field.FieldTypeId == (int)FieldType.ElementGroup) {
                     column.SortAlias = null;
                 }
 
@@ -127,19 +126,19 @@ namespace AlraNix.Mvc.Controllers {
                 foreach (var field in type.TaskTypeFields) {
                     var column = new Column(String.Format("field{0}", field.Id), field.Name);
                     switch ((FieldType)field.FieldTypeId) {
-                        case FieldType.Boolean:
+                        case FieldType.Bool:
                             column.ExcelDataType = "boolean";
                             break;
-                        case FieldType.Decimal:
+                        case FieldType.Numeric:
                             column.ExcelDataType = "numeric";
                             break;
-                        case FieldType.DateTime:
+                        case FieldType.Date:
                             column.ExcelDataType = "datetime";
                             column.ExcelWidth = 50;
                             break;
                     }
 
-                    if (field.FieldTypeId == (int)FieldType.Matrix) {
+                    if (field.FieldTypeId == (int)FieldType.ElementGroup) {
                         column.SortAlias = null;
                     }
 
@@ -243,7 +242,7 @@ namespace AlraNix.Mvc.Controllers {
                 // Users with this role see only the tasks TaskService allows for them, over all
                 // date types; other users with report access get the query unchanged.
                 if (Principal.IsInRole("browsedatawithrightsinreports")) {
-                    query = TaskService.FilterTasksByUser(dc, query, Identity, FilterDateType.All);
+                    query = TaskService.FilterTasksByUser(dc, query, Identity);
                 }
 
                 var groupField = State["tb_group_field"];

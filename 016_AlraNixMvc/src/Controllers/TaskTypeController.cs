@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Mvc.Infrastructure.Controller;
 using AlraNix.Security;
 using AlraNix.Common.ActionResult;
 using AlraNix.Helpers;
-using AlraNix.Shared;
 using AlraNix.Web.Infrastructure.Controller;
-using AlraNix.Web.Infrastructure.Filters;
 using Microsoft.AspNetCore.Routing;
 
 namespace AlraNix.Mvc.Controllers

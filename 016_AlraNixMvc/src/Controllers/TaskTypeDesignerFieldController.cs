@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Mvc.Infrastructure.Controller;
 using AlraNix.Security;
 using AlraNix.Helpers;
-using AlraNix.Shared;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 

@@ -8,11 +8,10 @@ using AlraNix.Common.Helpers;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Models.Base;
-using AlraNix.Domain.Models.Data;
 using AlraNix.Mvc;
 using AlraNix.Security;
-using AlraNix.Web.Helpers;
 using AlraNix.Web.Infrastructure.Controller;
+using Settings = AlraNix.Common.Settings;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -131,7 +130,7 @@ namespace AlraNix.Mvc.Controllers
 			}
 
 			// Преобразуем значение к локальному формату
-			if (entity.FieldType == FieldType.Number && !string.IsNullOrEmpty(entity.DefaultValue))
+			if (entity.FieldType == FieldType.Numeric && !string.IsNullOrEmpty(entity.DefaultValue))
 			{
 				entity.DefaultValue = FormatHelper.ToLocalNumber(entity.DefaultValue);
 			}
@@ -154,7 +153,7 @@ namespace AlraNix.Mvc.Controllers
 		/// </summary>
 		protected override void BeforeSubmit(AlraNixDataContext dc, TaskTypeField entity)
 		{
-			if (entity.FieldType == FieldType.DateTime)
+			if (entity.FieldType == FieldType.Date)
 			{
 				entity.DefaultValue = FormatHelper.ToServerTimeZone(entity.DefaultValue, Identity.TimeZoneId, TimeZoneInfo.Local.Id);
 			}
@@ -175,12 +174,12 @@ namespace AlraNix.Mvc.Controllers
 				entity.DefaultValueXml = LINQHelper.SetCurrentLanguageText(entity.DefaultValue, entity.DefaultValueXml);
 			}
 
-			if (entity.FieldType == FieldType.Number)
+			if (entity.FieldType == FieldType.Numeric)
 			{
 				entity.DefaultValue = FormatHelper.ToInvariantNumberOrEmptyString(RequestHelper.QueryForm(Request, "defaultvalue"));
 			}
 
-			if (entity.FieldType == FieldType.Checkbox)
+			if (entity.FieldType == FieldType.Bool)
 			{
 				entity.DefaultValue = RequestHelper.QueryForm(Request, "defaultvalue");
 			}
@@ -217,7 +216,7 @@ namespace AlraNix.Mvc.Controllers
 				}
 			}
 
-			if (entity.FieldType != FieldType.Dropdown && entity.TaskTypeComboBoxes.Any())
+			if (entity.FieldType != FieldType.Select && entity.TaskTypeComboBoxes.Any())
 				entity.TaskTypeComboBoxes.Clear();
 
 			if (entity.Id == 0)
@@ -279,13 +278,13 @@ namespace AlraNix.Mvc.Controllers
 		{
 			switch (fieldTypeId)
 			{
-				case (int)FieldType.DateTime:
+				case (int)FieldType.Date:
 					return ResourceHelper.GeneralResource("Task.Date");
-				case (int)FieldType.Checkbox:
+				case (int)FieldType.Bool:
 					return ResourceHelper.GeneralResource("Task.Checkbox");
-				case (int)FieldType.Number:
+				case (int)FieldType.Numeric:
 					return ResourceHelper.GeneralResource("Common.Number");
-				case (int)FieldType.Dropdown:
+				case (int)FieldType.Select:
 					return ResourceHelper.GeneralResource("Task.Dropdown");
 				case (int)FieldType.String:
 					return ResourceHelper.GeneralResource("Task.String");
@@ -293,7 +292,7 @@ namespace AlraNix.Mvc.Controllers
 					return ResourceHelper.GeneralResource("Task.Text");
 				case (int)FieldType.File:
 					return ResourceHelper.GeneralResource("Task.File");
-				case (int)FieldType.CustomHTML:
+				case (int)FieldType.CustomHtml:
 					return ResourceHelper.GeneralResource("Task.CustomHtml");
 				default:
 					return "";

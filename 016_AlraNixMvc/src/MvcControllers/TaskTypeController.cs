@@ -12,7 +12,6 @@ using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.Specifications;
-using AlraNix.Domain.TasksManager;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Infrastructure;

@@ -1,6 +1,5 @@
 #region
 
-using AlraNix.Common.Report;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ReportModels;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Domain.Binders
 {
@@ -66,10 +67,10 @@ namespace AlraNix.Domain.Binders
 
             // Проверка объекта User
             if (
-                bindingContext.HttpContext.User is Security.IAlraNixPrincipal principal)
+                bindingContext.HttpContext.User is AlraNix.Security.IAlraNixPrincipal principal)
             {
                 // Получить пользователя
-                Security.IAlraNixIdentity identity = (Security.IAlraNixIdentity)principal.Identity;
+                AlraNix.Security.IAlraNixIdentity identity = (AlraNix.Security.IAlraNixIdentity)principal.Identity;
 
                 // Имя контроллера                
                 string controllerName = bindingContext.ActionContext.RouteData.Values["controller"]

@@ -16,6 +16,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 
 
@@ -114,7 +115,7 @@ namespace AlraNix.Domain.Services
         {
             _isExcel = isExcel;
             var identity = principal.Identity as IAlraNixIdentity;
-            var savedStates = _tableStateService.GetSavedStates<AlraNixDataContext>(_dc, tableState.ControllerName, identity.Id);
+            var savedStates = _tableStateService.GetSavedStates<AlraNixDataContext>(_dc, tableState.ControllerName, identity.Id, identity.RoleId);
 
             _reportViewModel = _service.GetViewModel(_dc, tableState, savedStates, principal, isExcel);
 

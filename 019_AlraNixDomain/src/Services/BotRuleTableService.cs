@@ -1,14 +1,10 @@
 using AutoMapper;
-using AlraNix.Automation.DotNetCore.Helpers;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.ValidationAttributes;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Mvc.Infrastructure.Models;
 using AlraNix.Security;
-using AlraNix.Security.ClaimsAuthorization;
 using System;
 using System.Collections.Specialized;
 using System.Linq;

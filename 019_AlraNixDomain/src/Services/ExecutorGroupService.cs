@@ -66,7 +66,7 @@ namespace AlraNix.Domain.Services
             var data = TableDataService.FormatRow(entity, tableState, excel);
 
             if (tableState.ActionName == "select")
-                data.AddLinksToCell(tableState, cellQSOptions: "onclick=\"return addSelectedGroups({0})\"");
+                data.AddLinksToCell(tableState, property: "onclick=\"return addSelectedGroups({0})\"");
             else
                 data = data.AddLinksToCell(tableState);
 

@@ -1,4 +1,3 @@
-using AlraNix.Common.Builder;
 using AlraNix.Common.Filter;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
@@ -28,7 +27,7 @@ namespace AlraNix.Domain.Services
             int serviceId, 
             int? categoryId,
 			string categoryName,
-            Security.IAlraNixIdentity identity,
+            AlraNix.Security.IAlraNixIdentity identity,
 			bool isFromTask = true);
 
         /// <summary>
@@ -45,7 +44,7 @@ namespace AlraNix.Domain.Services
         /// <param name="parentid">Идентификатор родительской записи, для которой нужно создавать категорию запись</param>
         /// <param name="identity">Сущность идентификации текущего пользователя</param>
         /// <returns>Представление категории</returns>
-        CategoryViewModel CreateWithParent(int parentid, Security.IAlraNixIdentity identity);
+        CategoryViewModel CreateWithParent(int parentid, AlraNix.Security.IAlraNixIdentity identity);
 
         /// <summary>
         /// Получить услуги

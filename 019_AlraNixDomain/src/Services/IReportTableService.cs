@@ -1,11 +1,8 @@
 using AlraNix.Common.Domain;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
-using AlraNix.Domain.Factories;
-using AlraNix.Domain.Filter;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Tables;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,7 +33,7 @@ namespace AlraNix.Domain.Services
         /// <param name="isExcel">Выгрузить в excel</param>
         /// <returns>Представление отчета</returns>
         ReportViewModel<TReportParam> GetViewModel(
-        TableState tableState, Security.IAlraNixPrincipal principal, bool isExcel = false);
+        TableState tableState, AlraNix.Security.IAlraNixPrincipal principal, bool isExcel = false);
 
 
         /// <summary>
@@ -46,7 +43,7 @@ namespace AlraNix.Domain.Services
         /// <param name="principal">Объект аутентификации и авторизации пользователя</param>
         /// <param name="isExcel">формируем данные таблицы для Excel</param>
         /// <returns>Данные таблицы</returns>
-        Task<TableData> Table(TableState tableState, Security.IAlraNixPrincipal principal, bool isExcel = false);
+        Task<TableData> Table(TableState tableState, AlraNix.Security.IAlraNixPrincipal principal, bool isExcel = false);
 
         /// <summary>
         /// Сформировать excel
@@ -54,7 +51,7 @@ namespace AlraNix.Domain.Services
         /// <param name="token">Токен</param>
         /// <param name="principal">Объект аутентификации и авторизации пользователя</param>
         /// <returns>Создает поток с поведением Excel</returns>
-        Task<System.IO.MemoryStream> Excel(string token, Security.IAlraNixPrincipal principal);
+        Task<System.IO.MemoryStream> Excel(string token, AlraNix.Security.IAlraNixPrincipal principal);
 
         /// <summary>
         /// Проверить если отчет для токена зафиксировал, что запрос должен быть прерван
@@ -90,7 +87,7 @@ namespace AlraNix.Domain.Services
         /// <param name="principal">Объект аутентификации и авторизации пользователя</param>
         /// <param name="isEmpty">Признак, что в фильтре могут быть записи</param>
         /// <returns>Фильтр</returns>
-        Task<Common.Filter.Filter<TEntity>> GetInitFilter(TableState tableState, Security.IAlraNixPrincipal principal, bool isEmpty = false);
+        Task<Common.Filter.Filter<TEntity>> GetInitFilter(TableState tableState, AlraNix.Security.IAlraNixPrincipal principal, bool isEmpty = false);
 
         /// <summary>
         /// Фильтрация данных по свойству task_list.task_id
@@ -110,6 +107,6 @@ namespace AlraNix.Domain.Services
         /// <param name="principal">Объект аутентификации и авторизации пользователя</param>
         /// <param name="additionalkey">Имя секции которая содержит json дополнительного фильтра [tb_1 + tb_2] в конфигураторе для таблицы и действия в таблице TableState</param>
         /// <returns>Фильтр</returns>
-        List<Common.Filter.IFilterCondition> GetAditionalFilterByName(AlraNixDataContext dc, TableState tableState, Security.IAlraNixPrincipal principal, string additionalkey);
+        List<Common.Filter.IFilterCondition> GetAditionalFilterByName(AlraNixDataContext dc, TableState tableState, AlraNix.Security.IAlraNixPrincipal principal, string additionalkey);
     }
 }

@@ -1,9 +1,7 @@
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
-using AlraNix.Common.ViewModels;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.AccessManager;
 using AlraNix.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

@@ -1,12 +1,9 @@
-using AlraNix.Common.Domain.AdapterSystems;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
-using AlraNix.Domain.Filter;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Domain.ViewModels.Task;
 using AlraNix.Helpers;
 using AlraNix.Security;
 using Microsoft.Extensions.DependencyInjection;

@@ -43,11 +43,11 @@ namespace AlraNix.Domain.Services
             {
                 if(tableState.ActionName=="select")
                 {
-                    TableRowFormatHelper.AddLinksToCell(dataRow, tableState, openScript: "onclick=\"return addSelectedSmtps({0})\"");
+                    TableRowFormatHelper.AddLinksToCell(dataRow, tableState, property: "onclick=\"return addSelectedSmtps({0})\"");
                 }
                 else
                 {
-                    TableRowFormatHelper.AddLinksToCell(dataRow, tableState, openScript: "onclick=\"return addSmtp({0})\"");
+                    TableRowFormatHelper.AddLinksToCell(dataRow, tableState, property: "onclick=\"return addSmtp({0})\"");
                 }
             }
             return dataRow;
@@ -122,7 +122,7 @@ namespace AlraNix.Domain.Services
                     model.ExpiresToken=null;
                     model.RefreshToken=null;
                     break;
-                case SmtpTypeEnum.BasicAuthentication:
+                case SmtpTypeEnum.MSGraph:
                     model.Server="";
                     model.AccessToken=null;
                     model.ExpiresToken=null;
@@ -131,7 +131,7 @@ namespace AlraNix.Domain.Services
                     // does not require entering it again.
                     model.Password=!string.IsNullOrWhiteSpace(submitModel.Password)?submitModel.Password:model.Password;
                     break;
-                case SmtpTypeEnum.CustomOAuth:
+                case SmtpTypeEnum.Custom:
                     model.ClientId=null;
                     model.TenantId=null;
                     model.AccessToken=null;

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;
@@ -6,7 +9,6 @@ using System.Security.Principal;
 using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.Table;
-using AlraNix.Common.UserSettings;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Helpers;
@@ -18,6 +20,7 @@ using LinqKit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Task = AlraNix.Domain.Models.Task;
+using System.Threading.Tasks;
 
 namespace AlraNix.Domain.Services;
 

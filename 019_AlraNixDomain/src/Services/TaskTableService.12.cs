@@ -1,6 +1,4 @@
 using AutoMapper;
-using AlraNix.Common.Classes;
-using AlraNix.Common.Services;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;

@@ -7,14 +7,12 @@ using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Table;
-using AlraNix.Domain.Initializers.TaskType;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Table;
 using AlraNix.Security;
 using Microsoft.EntityFrameworkCore;
 using Task = AlraNix.Domain.Models.Task;
-using static AlraNix.Domain.Services.TaskListService;
 
 namespace AlraNix.Domain.Services
 {
@@ -25,7 +23,7 @@ namespace AlraNix.Domain.Services
         /// across task types into one "_merged_column['Title']" column.
         /// </summary>
         private void AddCustomColumns(IList<Column> columns, List<string> lstMerged,
-            IEnumerable<TaskTypeView> taskTypes, bool excel)
+            IEnumerable<TaskTypeView> taskTypes, bool excel = false)
         {
             Dictionary<string, List<TaskCustomColumn>> lstRt = new Dictionary<string, List<TaskCustomColumn>>();
             // Saved names are lower-cased, so the key is lower-cased before comparing.
@@ -143,13 +141,13 @@ namespace AlraNix.Domain.Services
                     case FieldType.Text:
                         column.CssClass = "text";
                         break;
-                    case FieldType.DatePicker:
+                    case FieldType.Date:
                         column.ExcelDataType = "DATETIME";
                         break;
-                    case FieldType.Number:
+                    case FieldType.Numeric:
                         column.ExcelDataType = "NUMERIC";
                         break;
-                    case FieldType.Checkbox:
+                    case FieldType.Bool:
                         column.ExcelDataType = "BOOLEAN";
                         break;
                 }

@@ -14,7 +14,6 @@ using AlraNix.Common.Table;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Hubs;
 using AlraNix.Domain.Models;
-using AlraNix.Domain.Repositories;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Domain.ViewModels.Table;
 using AlraNix.Security;
@@ -168,7 +167,7 @@ namespace AlraNix.Domain.Services
                 {
                     Id = t.Id,
                     NameXml = t.NameXmlMapped.ToXElement(),
-                    TaskTypeFields = tasktypefields.Where(td => td.TaskTypeId == t.Id).Select(ttf =>
+                    TaskTypeFields = tasktypefields.Where(td => td.TypeId == t.Id).Select(ttf =>
                         new TaskTypeFieldView
                         {
                             Id = ttf.Id,
@@ -354,7 +353,7 @@ namespace AlraNix.Domain.Services
                     value = value != null ? value : "";
 
                     string s = value;
-                    if (field.FieldType == FieldType.CheckBox)
+                    if (field.FieldType == FieldType.Bool)
                     {
                         // A checkbox shows Yes only for "true" in any case; empty or any other
                         // text shows No.
@@ -363,7 +362,7 @@ namespace AlraNix.Domain.Services
                             : ResourceHelper.GeneralResource("Common.No");
                     }
 
-                    if (field.FieldType == FieldType.Text || field.FieldType == FieldType.TextBox)
+                    if (field.FieldType == FieldType.Text || field.FieldType == FieldType.String)
                     {
                         // Free text is HTML-encoded before it is placed inside the link markup
                         // built below.
@@ -372,7 +371,7 @@ namespace AlraNix.Domain.Services
 
                     if (!excel)
                     {
-                        if (field.FieldType == FieldType.DateTime && !string.IsNullOrWhiteSpace(s) &&
+                        if (field.FieldType == FieldType.Date && !string.IsNullOrWhiteSpace(s) &&
                             DateTime.TryParse(s, out DateTime d))
                         {
                             s = FormatHelper.ConvertToTimeZone(d, userTimeZoneId).ToSmartDateString();
@@ -411,7 +410,7 @@ namespace AlraNix.Domain.Services
                     }
                     else
                     {
-                        if (field.FieldType == FieldType.DateTime && !string.IsNullOrWhiteSpace(s) &&
+                        if (field.FieldType == FieldType.Date && !string.IsNullOrWhiteSpace(s) &&
                             DateTime.TryParse(s, out DateTime d))
                         {
                             // Minimum and maximum dates are treated as having no value and export

@@ -20,7 +20,7 @@ namespace AlraNix.Domain.Services
 {
     public partial class TaskTableService : ITaskTableService
     {
-        private void RowAdded(AlraNixDataContext dc, object rawEntity, Filter<Task> filter, int[] viewableIds, TableState tableState, int serviceId, bool excel, bool tree, string userTimeZoneId, Security.IAlraNixIdentity identity, User user, ref DataRow dr)
+        private void RowAdded(AlraNixDataContext dc, object rawEntity, Filter<Task> filter, int[] viewableIds, TableState tableState, int serviceId, bool excel, bool tree, string userTimeZoneId, AlraNix.Security.IAlraNixIdentity identity, User user, ref DataRow dr)
         {
             var entity = (TaskDetails)rawEntity;
             var dt = dr.Table;
@@ -39,7 +39,7 @@ namespace AlraNix.Domain.Services
             if (entity.HasChildren && tree)
             {
                 var properties = entity.GetType().GetProperties();
-                var childTask = ConvertQueryToResultAsync(dc, dc.Tasks.Where(t => t.RootId == entity.Id && t.ParentId != null).OrderBy(x => x.Path), tableState, serviceId: serviceId, identity: identity,
+                var childTask = ConvertQueryToResultAsync(dc, dc.Tasks.Where(t => t.RootId == entity.Id && t.ParentId != null).OrderBy(x => x.Path), tableState, taskTableData: null, serviceId: serviceId, identity: identity,
                     userTimeZoneId: userTimeZoneId, excel: excel, tree: true);
                 childTask.Wait();
                 foreach (var child in childTask.Result)

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using AutoMapper;
 using LinqKit;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -1,7 +1,5 @@
 using AutoMapper;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.Interfaces;
-using AlraNix.Common.Resources;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;

@@ -4,14 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper;
-using AlraNix.Common.Extensions;
 using AlraNix.Common.Filter;
-using AlraNix.Common.Text;
 using AlraNix.Domain.Extensions;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
-using AlraNix.Sid;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
@@ -140,7 +137,7 @@ namespace AlraNix.Domain.Services
                 IAlraNixIdentity identity = (IAlraNixIdentity)principal.Identity;
                 // GetServiceId resolves the "tb_serviceid" state value; 0 or less means no
                 // concrete service and a stub Service with Id 0 is used.
-                int serviceId = GetServiceId(dc, tableState.State["tb_serviceid"]);
+                int serviceId = GetServiceId(dc, tableState.State["tb_serviceid"], false, identity);
                 Service service = null;
                 if (serviceId > 0)
                 {
@@ -183,21 +180,13 @@ namespace AlraNix.Domain.Services
                 string[] permissions = await dc.RolePermissions.Where(x => x.RoleId == role.Id).Select(x => x.Permission.Alias.ToLower()).ToArrayAsync();
                 var data = await GetTaskTableDataAsync(dc, tableState, identity.TimeZoneId, service, role, permissions, principal, true);
 
-                MemoryStream res = null;
+                MemoryStream res = _excelService.ExportTable(data.Data, tableState.VisibleColumns, data.Total);
                 if (tokenModel != null)
                 {
-                    res = await _excelService.ExporttoAsync(tableState.Columns.ToArray(), _taskListService.GetItem<AlraNixDataContext>,
-                         data.Filter, data.ConnFilters.ToFilterValues(), data.OrConnFilters.ToFilterValues(),
-                         identity.TimeZoneId, MvcApplication.GetResource, principal, OnExcelProgress, tokenModel);
                     // Success is flagged only after the export finishes; if the export throws,
                     // this line is not reached and IsSuccess stays false.
+                    tokenModel.Stream = res;
                     tokenModel.IsSuccess = true;
-                }
-                else
-                {
-                    res = await _excelService.ExporttoAsync(tableState.Columns.ToArray(), _taskListService.GetItem<AlraNixDataContext>,
-                         data.Filter, data.ConnFilters.ToFilterValues(), data.OrConnFilters.ToFilterValues(),
-                         identity.TimeZoneId, MvcApplication.GetResource, principal);
                 }
                 return res;
             }
@@ -348,7 +337,7 @@ namespace AlraNix.Domain.Services
             // listing services.
             var tariffHasTypes = TariffPlan switch
             {
-                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.Lite or Domain.TariffPlan.SuperLite => true,
+                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.FreeLance or Domain.TariffPlan.SuperLite => true,
                 _ => false,
             };
             // Mass incidents and services load in parallel while the table model is built on this
@@ -403,7 +392,7 @@ namespace AlraNix.Domain.Services
             Enum.TryParse<TariffPlan>(ConfigurationHelper.AppSettings["tariffplan"], true, out TariffPlan);
             var tariffHasTypes = TariffPlan switch
             {
-                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.Lite or Domain.TariffPlan.SuperLite => true,
+                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.FreeLance or Domain.TariffPlan.SuperLite => true,
                 _ => false,
             };
 
@@ -419,7 +408,7 @@ namespace AlraNix.Domain.Services
             Enum.TryParse<TariffPlan>(ConfigurationHelper.AppSettings["tariffplan"], true, out TariffPlan);
             var tariffHasTypes = TariffPlan switch
             {
-                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.Lite or Domain.TariffPlan.SuperLite => true,
+                Domain.TariffPlan.Basic_911 or Domain.TariffPlan.FreeLance or Domain.TariffPlan.SuperLite => true,
                 _ => false,
             };
             return GetListSearchService(serviceId, identity.Id, searchText, tariffHasTypes);

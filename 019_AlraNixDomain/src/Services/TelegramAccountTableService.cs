@@ -59,7 +59,7 @@ namespace AlraNix.Domain.Services
         protected override IQueryable<BotAccount> Filter(TableState tableState, IQueryable<BotAccount> query)
         {
             // Accounts of other bot types share this table and are never listed here.
-            query = query.Where(s => s.BotType == BotTypeEnum.TELEGRAM_BOT);
+            query = query.Where(s => s.BotType == Enums.BotTypeEnum.Telegram);
             return base.Filter(tableState, query);
         }
 

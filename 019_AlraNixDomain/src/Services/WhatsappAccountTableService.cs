@@ -51,11 +51,11 @@ namespace AlraNix.Domain.Services
                 // the account editor.
                 if (tableState.ActionName == "select")
                 {
-                    row.AddLinksToCell(tableState, onclick: "onclick=\"return addSelected({0})\"");
+                    row.AddLinksToCell(tableState, property: "onclick=\"return addSelected({0})\"");
                 }
                 else
                 {
-                    row.AddLinksToCell(tableState, onclick: "onclick=\"return addWhatsappAccount({0})\"");
+                    row.AddLinksToCell(tableState, property: "onclick=\"return addWhatsappAccount({0})\"");
                 }
             }
 
@@ -72,7 +72,7 @@ namespace AlraNix.Domain.Services
         {
             // Restricts the shared table to WhatsApp accounts before the base filters run, so
             // other messengers never appear here.
-            query = query.Where(s => s.BotType == Enums.BotTypeEnum.WhatsApp);
+            query = query.Where(s => s.BotType == Enums.BotTypeEnum.Whatsapp);
 
             return base.Filter(tableState, query);
         }
@@ -167,9 +167,9 @@ namespace AlraNix.Domain.Services
             var res = await base.Update(submitModel, identity);
             var model = await _dc.BotAccounts.FirstOrDefaultAsync(s => s.Id == res);
             var hasChanged = false;
-            if(model?.BotType != Enums.BotTypeEnum.WhatsApp)
+            if(model?.BotType != Enums.BotTypeEnum.Whatsapp)
             {
-                model.BotType = Enums.BotTypeEnum.WhatsApp;
+                model.BotType = Enums.BotTypeEnum.Whatsapp;
                 hasChanged = true;
             }
             // A disabled account loses its webhook, unregistered with the token held before the

@@ -7,5 +7,7 @@ namespace AlraNix.Web.API.Controllers.Base
     {
         public string Message { get; set; }
 
+        public string MessageDetail { get; set; }
+
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using AlraNix.Common.Filter;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -118,7 +118,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                 if (Language.ToUpper() != "EN")
                 {
                     string validateScript = string.Format("jquery.validate.messages-{0}.js", Language.ToLower());
-                    if (!File.Exists(Path.Combine(AppServicesHelper.HostingEnvironment.ContentRootPath, "wwwroot",@"js\" + validateScript)))
+                    if (File.Exists(Path.Combine(AppServicesHelper.HostingEnvironment.ContentRootPath, "wwwroot", "js", validateScript)))
                         RegisterScript(validateScript);
                 }
                 RenderView();
@@ -207,7 +207,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                 if (c != null)
                 {
                     c.SortOrder = order++;
-                    c.SortDirection = desc ? SortDirection.Desc : SortDirection.Asc;
+                    c.SortDirection = desc ? SortDirection.Descending : SortDirection.Ascending;
                 }
             }
             ViewData["columns"] = Columns;
@@ -391,7 +391,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             {
                 if (dc.Database.GetDbConnection().State != ConnectionState.Open) dc.Database.GetDbConnection().Open();
                 DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
-                cmd.CommandText = "SELECT Filter FROM Filter WHERE Id = @Id AND Page = @Page AND (UserId IS NULL OR UserId = @UserId)";
+                cmd.CommandText = @"SELECT ""Filter"" FROM ""Filter"" WHERE ""Id"" = @Id AND ""Page"" = @Page AND (""UserId"" IS NULL OR ""UserId"" = @UserId)";
                 cmd.Parameters.AddWithValue("@Page", Name);
                 cmd.Parameters.AddWithValue("@UserId", Identity == null ? 0 : Identity.Id);
                 cmd.Parameters.AddWithValue("@Id", filterid);
@@ -414,14 +414,14 @@ namespace AlraNix.Web.Infrastructure.Controller
             try
             {
                 if (dc.Database.GetDbConnection().State != ConnectionState.Open) dc.Database.GetDbConnection().Open();
-                SqlCommand cmd = (SqlCommand)dc.Database.GetDbConnection().CreateCommand();
-                cmd.CommandText = "SELECT Id,Name,UserId,IsDefault FROM Filter WHERE Page = @Page AND (UserId IS NULL OR UserId = @UserId) ORDER BY UserId DESC, Name";
+                DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
+                cmd.CommandText = @"SELECT ""Id"",""Name"",""UserId"",""IsDefault"" FROM ""Filter"" WHERE ""Page"" = @Page AND (""UserId"" IS NULL OR ""UserId"" = @UserId) ORDER BY ""UserId"" DESC NULLS LAST, ""Name""";
                 cmd.Parameters.AddWithValue("@Page", Name);
                 cmd.Parameters.AddWithValue("@UserId", Identity == null ? 0 : Identity.Id);
                 NameValueCollection myf = new NameValueCollection();
                 NameValueCollection comf = new NameValueCollection();
                 NameValueCollection all = new NameValueCollection();
-                using (SqlDataReader rd = cmd.ExecuteReader())
+                using (DbDataReader rd = cmd.ExecuteReader())
                 {
                     while (rd.Read())
                     {
@@ -454,7 +454,7 @@ namespace AlraNix.Web.Infrastructure.Controller
 
                 if (!string.IsNullOrEmpty(Request.QueryForm("oldfilterid"))) int.TryParse(Request.QueryForm("oldfilterid"), out fid);
                 string f = Convert.ToString(Session.GetString(Name + "_filter"), CultureInfo.InvariantCulture);
-                SqlCommand cmd = (SqlCommand)dc.Database.GetDbConnection().CreateCommand();
+                DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
                 cmd.Parameters.AddWithValue("@Page", Name);
                 if (string.IsNullOrEmpty(Request.QueryForm("commonfilter")))
                 {
@@ -470,11 +470,11 @@ namespace AlraNix.Web.Infrastructure.Controller
                 cmd.Parameters.AddWithValue("@Filter", f);
                 if (fid == 0)
                 {
-                    cmd.CommandText = "INSERT INTO Filter (Name, UserId, Page, Filter, IsDefault) VALUES(@Name,@UserId,@Page,@Filter,@IsDefault) SELECT SCOPE_IDENTITY()";
+                    cmd.CommandText = @"INSERT INTO ""Filter"" (""Name"", ""UserId"", ""Page"", ""Filter"", ""IsDefault"") VALUES(@Name,@UserId,@Page,@Filter,@IsDefault) RETURNING ""Id""";
                 }
                 else
                 {
-                    cmd.CommandText = "UPDATE Filter SET Name=@Name, Filter=@Filter,IsDefault=@IsDefault WHERE Id=@Id AND Page=@Page SELECT @Id";
+                    cmd.CommandText = @"UPDATE ""Filter"" SET ""Name""=@Name, ""Filter""=@Filter,""IsDefault""=@IsDefault WHERE ""Id""=@Id AND ""Page""=@Page RETURNING ""Id""";
                     cmd.Parameters.AddWithValue("@Id", fid);
                 }
                 int filterId = Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
@@ -523,8 +523,8 @@ namespace AlraNix.Web.Infrastructure.Controller
                 try
                 {
                     dc.Database.GetDbConnection().Open();
-                    SqlCommand cmd = (SqlCommand)dc.Database.GetDbConnection().CreateCommand();
-                    cmd.CommandText = "UPDATE Filter SET IsDefault = @IsDefault WHERE Id = @Id AND Page = @Page AND UserId = @UserId";
+                    DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
+                    cmd.CommandText = @"UPDATE ""Filter"" SET ""IsDefault"" = @IsDefault WHERE ""Id"" = @Id AND ""Page"" = @Page AND ""UserId"" = @UserId";
                     cmd.Parameters.AddWithValue("@Id", fid);
                     cmd.Parameters.AddWithValue("@Page", Name);
                     cmd.Parameters.AddWithValue("@UserId", Identity.Id);
@@ -557,8 +557,8 @@ namespace AlraNix.Web.Infrastructure.Controller
                 try
                 {
                     dc.Database.GetDbConnection().Open();
-                    SqlCommand cmd = (SqlCommand)dc.Database.GetDbConnection().CreateCommand();
-                    cmd.CommandText = "DELETE FROM Filter WHERE Id = @Id AND Page = @Page";
+                    DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
+                    cmd.CommandText = @"DELETE FROM ""Filter"" WHERE ""Id"" = @Id AND ""Page"" = @Page";
                     cmd.Parameters.AddWithValue("@Id", fid);
                     cmd.Parameters.AddWithValue("@Page", Name);
                     cmd.ExecuteNonQuery();

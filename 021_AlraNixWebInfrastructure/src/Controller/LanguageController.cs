@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using AlraNix.Helpers;
 using Microsoft.AspNetCore.Http;
@@ -8,7 +9,7 @@ public class LanguageController : ControllerBase
 {
 	public virtual void Change(string lang)
 	{
-		Change(lang, "~/");
+		Change(lang, Request.PathBase + "/");
 	}
 
 	public void Change(string lang, string returnURL)

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
 using System.Globalization;
 using AlraNix.Common.ActionResult;
 using AlraNix.Common.Domain;

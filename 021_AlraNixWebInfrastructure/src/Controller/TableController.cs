@@ -4,7 +4,7 @@ using System.Collections.Specialized;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
+using SqlException = System.Data.Common.DbException;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -32,9 +32,7 @@ using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Helpers;
 using AlraNix.Security;
-using AlraNix.Shared;
 using AlraNix.Web.Infrastructure.State;
-using AlraNix.Web.Mvc.Extensions;
 using AlraNix.Web.Toolkit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
@@ -827,7 +825,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                                 case "TIME":
                                     var tmpT = FormatHelper.ToExcelSerialNumber(rowValue);
                                     cell.CellStyle = styles.TimeOnly;
-                                    cell.SetCellValue(tmpT);
+                                    cell.SetCellValue(Convert.ToDouble(tmpT));
                                     break;
 
                                 case "LINK":
@@ -1434,11 +1432,11 @@ namespace AlraNix.Web.Infrastructure.Controller
                 {
                     dc.Database.GetDbConnection().Open();
                 }
-                var cmd = (SqlCommand)dc.Database.GetDbConnection().CreateCommand();
+                var cmd = dc.Database.GetDbConnection().CreateCommand();
                 cmd.Parameters.AddWithValue("@Page", Name);
                 cmd.Parameters.AddWithValue("@UserId", (Identity != null ? Identity.Id : 0));
                 cmd.Parameters.AddWithValue("@Id", stateid);
-                cmd.CommandText = @"SELECT TOP 1 Filter.Id,Filter,Name FROM Filter left join FilterNotificationRule on Filter.Id = FilterNotificationRule.FilterId  WHERE (@Id=0 OR @Id=Filter.Id) AND (ISNULL(Filter.UserId,@UserId)=@UserId or (@UserId=FilterNotificationRule.UserId and FilterNotificationRule.FilterId=@Id)) AND Page=@Page AND (@Id>0 OR IsDefault=1) ORDER BY Filter.UserId DESC";
+                cmd.CommandText = @"SELECT f.""Id"",f.""Filter"",f.""Name"" FROM ""Filter"" f left join ""FilterNotificationRule"" r on f.""Id"" = r.""FilterId"" WHERE (@Id=0 OR @Id=f.""Id"") AND (COALESCE(f.""UserId"",@UserId)=@UserId or (@UserId=r.""UserId"" and r.""FilterId""=@Id)) AND f.""Page""=@Page AND (@Id>0 OR f.""IsDefault"") ORDER BY f.""UserId"" DESC NULLS LAST LIMIT 1";
                 using (var reader = cmd.ExecuteReader())
                 {
                     if (reader.HasRows)

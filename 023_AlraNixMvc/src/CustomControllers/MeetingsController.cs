@@ -1,7 +1,6 @@
 using AutoMapper;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Binders;
-using AlraNix.Domain.DashboardResponses;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Mvc.MvcControllers;

@@ -12,8 +12,6 @@ using AlraNix.Common.Table;
 using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
-using AlraNix.Helpers.Json;
-using AlraNix.ServiceDesk.Controllers;
 using AlraNix.Web.Toolkit;
 using AlraNix.Security;
 using NLog;
@@ -172,7 +170,6 @@ namespace AlraNix.Mvc.Controllers
 
                 InitStateForEdit(dc);
 
-                ConfigureHtmlHelper(dc);
 
                 this.CreateColumns(dc);
                 this.InitColumns();
@@ -197,7 +194,7 @@ namespace AlraNix.Mvc.Controllers
                 this.TableState.Page = page;
                 this.TableState.PageSize = pageSize;
                 this.TableState.Count = count;
-                this.InitPaging(dc);
+                this.InitPaging();
 
                 this.RenderView();
             }
@@ -232,23 +229,8 @@ namespace AlraNix.Mvc.Controllers
         {
             base.CreateColumns(dc);
 
-            int momentId;
-
-            if (this.HistoryMoment != HistoryMoment.Current && this.HistoryMoment != HistoryMoment.UnVersioned)
-            {
-                using (var connect = new DbConnect())
-                {
-                    momentId = connect.GetHistoryMomentId(this.HistoryMoment);
-                }
-            }
-            else
-            {
-                // When no historical moment is chosen, int.MaxValue is passed as the moment id to
-                // Versioned.
-                momentId = int.MaxValue;
-            }
-
-            var questionnaire = dc.Questionnaires.Versioned(momentId).FirstOrDefault(x => x.Id == _questionnaireId);
+            // Questionnaires carry no history here: the report reads the current version.
+            var questionnaire = dc.Questionnaires.FirstOrDefault(x => x.Id == _questionnaireId);
 
             if (questionnaire == null)
                 return;
@@ -316,7 +298,6 @@ namespace AlraNix.Mvc.Controllers
                 int stateId = 0;
                 Int32.TryParse(strStateId, out stateId);
 
-                ConfigureHtmlHelper(dc);
                 CreateFilterConditions(dc, true);
 
                 var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId);
@@ -406,7 +387,7 @@ namespace AlraNix.Mvc.Controllers
             this._taskFilter.Conditions.Add(new TaskAssetFilterCondition<Task>("TaskAssets", "AssetId", "TaskId"
                 , ResourceHelper.GeneralResource("Task.Actives"), taskAssetsQuery
                 , this.Identity.Id, "asset.ivp/findassets", "assettable.ivp/select"));
-            this._taskFilter.Conditions.Add(new ManualFilterCondition<Task>("manual", ResourceHelper.GeneralResource("Task.More")));
+            this._taskFilter.Conditions.Add(new ManualFilterCondition<Task>("manual", ResourceHelper.GeneralResource("Task.More"), ""));
         }
 
         #endregion

@@ -466,11 +466,11 @@ public class QuestionnaireTaskReportController : ReportBaseController<AlraNixDat
 
 		// Часов
 		Filter.Conditions.Add(new NumericFilterCondition<Domain.Models.Task>(
-			"hours", ResourceHelper.GeneralResource("Reports.Hours"), isFloat: true));
+			"hours", ResourceHelper.GeneralResource("Reports.Hours")));
 
 		// Стоимость
 		Filter.Conditions.Add(new NumericFilterCondition<Domain.Models.Task>(
-			"price", ResourceHelper.GeneralResource("Reports.Price"), isFloat: true));
+			"price", ResourceHelper.GeneralResource("Reports.Price")));
 
 		// Есть файл
 		Filter.Conditions.Add(new ExistsFilterCondition<Domain.Models.Task>(

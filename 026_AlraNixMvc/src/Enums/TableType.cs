@@ -8,5 +8,6 @@ namespace AlraNix.Mvc.Enums
         KPIInRows = 0,
         Period = 1,
         GroupsInRows = 2,
+        Common = 3, TwoColumns = 4, TwoColumnsNew = 5,
     }
 }

@@ -20,7 +20,7 @@ namespace AlraNix.Mvc.Helpers
         {
             if (reportDesignerGroup == null) return null;
             // A name set directly wins over the localized text held in NameXml.
-            return reportDesignerGroup.Name ?? reportDesignerGroup.NameXml.ToXml().GetCurrentLanguageText();
+            return reportDesignerGroup.Name ?? XElementExtensions.ToXml(reportDesignerGroup.NameXml).GetCurrentLanguageText();
         }
 
         /// <summary>

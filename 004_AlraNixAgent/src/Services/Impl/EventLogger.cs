@@ -46,7 +46,7 @@ namespace AlraNix.Agent.Services.Impl
 
                         using (var cmd = con.CreateCommand())
                         {
-                            cmd.CommandText = "insert into  \"EventLog\"(\"Date\",\"Name_RU\",\"Name_EN\",\"Description_RU\", \"Description_EN\",\"TypeID\") values(@Date,@Name_RU,@Name_EN,@Description_RU,@Description_EN,@TypeID)";
+                            cmd.CommandText = "insert into  \"EventLog\"(\"Date\",\"Name_RU\",\"Name_EN\",\"Description_RU\", \"Description_EN\",\"TypeId\") values(@Date,@Name_RU,@Name_EN,@Description_RU,@Description_EN,@TypeID)";
                             cmd.Parameters.AddWithValue("@Date", DateTime.Now);
                             cmd.Parameters.AddWithValue("@Name_RU", nameRU);
                             cmd.Parameters.AddWithValue("@Name_EN", nameEN);

@@ -1,5 +1,4 @@
 using AlraNix.Common.Helpers;
-using AlraNix.Domain.Models.File;
 using AlraNix.Domain.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -2,7 +2,6 @@ using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Mvc.Infrastructure.Identities;
 using AlraNix.Mvc.MvcControllers;
 using AlraNix.Security;
 using Microsoft.AspNetCore.Mvc;

@@ -2,7 +2,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
 using System.Web;
-using AlraNix.Domain.Filters.ContactFilter;
 using AlraNix.Domain.Models;
 using AlraNix.Common.Filter;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Text;
 using AlraNix.Common.Helpers;
-using AlraNix.Common.XmlTypes;
 using AlraNix.Domain.Models;
 using FormatHelper = AlraNix.Common.Helpers.FormatHelper;
 

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Text;
 using AlraNix.Common.Filter;
 using AlraNix.Domain.Models;
-using AlraNix.Common.Resources;
 using AlraNix.Domain.Models;
 
 namespace AlraNix.Domain.Filters.UserFilter

@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
-using AlraNix.Common.Resources;
 using AlraNix.Domain.Models;
 
 namespace AlraNix.Domain.Filters.UserFilter

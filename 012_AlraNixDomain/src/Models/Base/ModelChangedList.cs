@@ -1,4 +1,5 @@
 using AlraNix.Domain.Enums;
+using System.Collections.Generic;
 
 namespace AlraNix.Domain.Models.Base;
 

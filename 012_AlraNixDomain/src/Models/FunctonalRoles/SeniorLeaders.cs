@@ -1,7 +1,6 @@
 #nullable disable
 using System.Collections.Generic;
 using System.Linq;
-using AlraNix.Common.Resource;
 
 namespace AlraNix.Domain.Models.FunctonalRoles
 {

@@ -1,5 +1,7 @@
 using AlraNix.Domain.Models.FunctonalRoles;
 using AlraNix.Helpers;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace AlraNix.Domain.Models.FunctonalRoles
 {

@@ -20,5 +20,30 @@ namespace AlraNix.Domain.ViewModels.Dto
             => FormatHelper.EncodeRsa(Id.ToString(CultureInfo.InvariantCulture));
 
         public int CoordinatorStatus { get; set; }
+
+        /// <summary>
+        /// The coordinator; setting it fills Id, UserName and Position.
+        /// </summary>
+        [JsonIgnore]
+        public UserView User
+        {
+            get => _user;
+            set
+            {
+                _user = value;
+                Id = value?.Id ?? 0;
+                UserName = value?.Name;
+                Position = value?.Position;
+            }
+        }
+
+        private UserView _user;
+
+        [JsonIgnore]
+        public TaskCoordinatorStatus Status
+        {
+            get => (TaskCoordinatorStatus)CoordinatorStatus;
+            set => CoordinatorStatus = (int)value;
+        }
     }
 }

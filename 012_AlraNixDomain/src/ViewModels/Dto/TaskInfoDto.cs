@@ -1,4 +1,3 @@
-using AlraNix.Common.Interfaces;
 using AlraNix.Domain.Models;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using AlraNix.Domain.Models;
 using AlraNix.Helpers;
 using AlraNix.Mvc.Infrastructure.Attributes;
-using AlraNix.Shared.Enums;
 using LinqKit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -1,12 +1,14 @@
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
+using AlraNix.Mvc.Infrastructure.Attributes;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace AlraNix.Mvc.MvcControllers.Notifications;
 
+[PermissionAuthorize]
 [AllowedRole("editsettings", "editservices", "editnotifications")]
 public class NotificationRuleController : Controller
 {

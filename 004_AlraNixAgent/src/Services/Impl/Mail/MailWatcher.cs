@@ -9,7 +9,7 @@ using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Mail;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Services;
-using AlraNix.Domain.Helpers.TaskHelper;
+using static AlraNix.Domain.Helpers.TaskHelper;
 using AlraNix.Domain.Exceptions;
 using System.Threading;
 using AlraNix.Common.Helpers;
@@ -110,7 +110,7 @@ namespace AlraNix.Agent.Services.Impl.Mail
 
                         // IDLE is used only when the account enables it and its type is IMAP or
                         // OAuth.
-                        isIdleImap = account.IsIdleImap && (account.TypeId == (int)MailProvider.IMAP || EmailReader.IsOAuthByType(account.TypeId));
+                        isIdleImap = account.IsIdleImap && (account.TypeId == (int)MailConnectType.IMAP || EmailReader.IsOAuthByType(account.TypeId));
 
                         var stopList = new List<string>();
                         var stopListLastDate = DateTime.MinValue;
@@ -197,7 +197,7 @@ namespace AlraNix.Agent.Services.Impl.Mail
                                 try
                                 {
                                     var taskService = new TaskService(new AgentSettingsService(dc), null,
-                                        new TaskAutoAssignService());
+                                        new TaskAutoAssignService(), null);
                                     using var taskEmailService =
                                         new TaskEmailService(dc, _connectionString, account, useMsg, taskService);
 

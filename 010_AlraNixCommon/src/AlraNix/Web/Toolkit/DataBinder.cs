@@ -20,7 +20,7 @@ namespace AlraNix.Web.Toolkit
 		}
 
 		/// <summary>A table whose column 0 (named valueField) holds the values and column 1 (named textField) the texts.</summary>
-		public static DataTable EvalDataSource(object dataSource, string textField, string valueField)
+		public static DataTable EvalDataSource(this object dataSource, string textField, string valueField)
 		{
 			return EvalDataSourceForTreeView(dataSource, textField, valueField, null);
 		}

@@ -1,0 +1,8 @@
+namespace AlraNix.API.Domain.Services;
+
+/// <summary>
+/// Файлы документов организации
+/// </summary>
+public interface ICompanyDocumentFileService : IFileService
+{
+}

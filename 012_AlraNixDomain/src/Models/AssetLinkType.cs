@@ -1,0 +1,21 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using AlraNix.Common.Domain;
+using AlraNix.Domain.Models.Base;
+
+namespace AlraNix.Domain.Models;
+
+[Table("AssetLinkType")]
+public class AssetLinkType : EntityBase, IEntity
+{
+    [Key]
+    public int Id { get; set; }
+    public int TypeId { get; set; }
+    public string Name { get; set; }
+    public string Description { get; set; }
+    public string Image16 { get; set; }
+    public int SortOrder { get; set; }
+    public bool IsArchive { get; set; }
+    public bool IsLocked { get; set; }
+    public int LinkKeyId { get; set; }
+}

@@ -1,0 +1,16 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using AlraNix.Common.Domain;
+using AlraNix.Domain.Models.Base;
+
+namespace AlraNix.Domain.Models;
+
+[Table("ImportMailMessageFile")]
+public class ImportMailMessageFile : EntityBase, IEntity
+{
+    [Key]
+    public int Id { get; set; }
+    public string Name { get; set; }
+    public string Ext { get; set; }
+    public byte[] Content { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace AlraNix.Domain
+{
+    public static class Privilegies
+    {
+        public const string CanAddCategoryToService = "canaddcategorytoservice";
+    }
+
+    public class SearchFilters
+    {
+        public SearchFilters(string q) { FindQ = q?.Trim(); }
+        public string FindQ { get; }
+    }
+}
