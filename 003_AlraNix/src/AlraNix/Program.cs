@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using AlraNix.API.Domain.Security;
 using AlraNix.API.Domain.Serializers;
+using AlraNix.Bot.Telegram.Controllers;
 using AlraNix.Common.Exceptions;
 using AlraNix.Configuration;
 using AlraNix.Domain.Binders;
@@ -61,6 +62,7 @@ var viewLocations = new[]
 services.AddControllersWithViews(o =>
     {
         o.ModelBinderProviders.Insert(0, new ModelBinderProvider());
+        o.InputFormatters.Insert(0, new TelegramUpdateInputFormatter());
         o.Filters.Add(new HandleErrorFilterAttribute());
         o.Filters.Add(new PermissionAuthorizeAttribute());
         o.CacheProfiles.Add("NoStore", new CacheProfile { NoStore = true, Location = ResponseCacheLocation.None });

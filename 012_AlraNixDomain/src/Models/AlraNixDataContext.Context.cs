@@ -6,6 +6,7 @@ using AlraNix.Helpers;
 using AlraNix.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -57,7 +58,7 @@ namespace AlraNix.Domain.Models
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             if (!optionsBuilder.IsConfigured)
-                optionsBuilder.UseNpgsql(_connectionString, o => { if (_enableRetryOnFailure) o.EnableRetryOnFailure(); });
+                optionsBuilder.UseNpgsql(_connectionString, o => { if (_enableRetryOnFailure) o.EnableRetryOnFailure(); else o.ExecutionStrategy(d => new BufferingExecutionStrategy(d)); });
             optionsBuilder.UseLazyLoadingProxies().AddInterceptors(LoadedInterceptor.Instance);
         }
 
@@ -74,6 +75,18 @@ namespace AlraNix.Domain.Models
             foreach (var m in ctx.GetMethods().Where(m => m.DeclaringType == ctx && (m.Name.StartsWith("uf_") || m.Name.StartsWith("tf_") || m.Name.StartsWith("SDF_"))
                                                      && m.GetParameters().Length > 0))
                 modelBuilder.HasDbFunction(m).HasName(m.Name).HasSchema("public");
+        }
+
+        /// <summary>
+        /// Never retries, but makes EF read each result set whole before it is used: PostgreSQL has
+        /// one open command per connection, and lazy loads happen while a query is being read.
+        /// </summary>
+        private sealed class BufferingExecutionStrategy : ExecutionStrategy
+        {
+            public BufferingExecutionStrategy(ExecutionStrategyDependencies dependencies) : base(dependencies, 0, TimeSpan.Zero) { }
+            public override bool RetriesOnFailure => true;
+            protected override void OnFirstExecution() { }
+            protected override bool ShouldRetryOn(Exception exception) => false;
         }
 
         /// <summary>Calls OnLoaded on every entity read from the database.</summary>
