@@ -1,21 +1,22 @@
+using System.Net;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
 namespace AlraNix.Tests
 {
-    public class StartTests : IClassFixture<WebApplicationFactory<Program>>
+    [Collection("web")]
+    public class StartTests
     {
-        private readonly WebApplicationFactory<Program> factory;
+        private readonly WebFixture web;
 
-        public StartTests(WebApplicationFactory<Program> factory) => this.factory = factory;
+        public StartTests(WebFixture web) => this.web = web;
 
         [Fact]
-        public async Task WebProgramStartsAndAnswersHttp()
+        public async Task EmptyPathShowsTheLogOnForm()
         {
-            var client = factory.CreateClient();
-            var response = await client.GetAsync("/");
-            Assert.NotEqual(System.Net.HttpStatusCode.InternalServerError, response.StatusCode);
+            var response = await web.Client().GetAsync("/");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("name=\"Password\"", await response.Content.ReadAsStringAsync());
         }
     }
 }
