@@ -385,7 +385,7 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
         {
             document.IsActive = documentEdit.IsActive;
         }
-        if (documentEdit.NameFromUser != null && !string.IsNullOrEmpty(documentEdit.NameFromUser))
+        if (documentEdit.NameFromUser != null && !string.IsNullOrEmpty((string)documentEdit.NameFromUser))
         {
             document.NameFromUser = documentEdit.NameFromUser;
         }
@@ -419,7 +419,7 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
                 var file = dc.ApiTempFiles.FirstOrDefault(x => x.Id == fileId);
                 if (file != null)
                 {
-                    if (documentEdit.NameFromUser == null || string.IsNullOrEmpty(documentEdit.NameFromUser))
+                    if (documentEdit.NameFromUser == null || string.IsNullOrEmpty((string)documentEdit.NameFromUser))
                     {
                         document.NameFromUser = file.Name;
                     }

@@ -1084,7 +1084,8 @@ namespace AlraNix.Domain.Notifications
                             {
                                 // The token encrypts the current time and the file ids, so the
                                 // download link carries both.
-                                string tokenAccess = FormatHelper.EncodeRsa($"{DateTime.Now}||{fileName}");
+                                var names = files.Select(f => f.Item1).ToList();
+                                string tokenAccess = FormatHelper.EncodeRsa($"{DateTime.Now}||{string.Join(",", dc.TaskFiles.Where(f => f.TaskId == notificationMail.TaskId && !f.IsDeleted && names.Contains(f.Name)).Select(f => f.Id))}");
                                 attachmentUrl = $"{systemPath.TrimEnd('/')}/api/WhatsappFiles?token={tokenAccess}";
                             }
                         }

@@ -89,6 +89,8 @@ namespace AlraNix.Domain.Services
 				: GetWorkflowStatuses(dc, dbTask.Id, vm.Workflow?.Id ?? 0, dbTask.ServiceId, principal);
 			vm.Priorities = GetPossiblePriorities(dc, dbTask.Id, principal).Priorities;
 			vm.Evaluation = dc.Evaluations.Where(e => !e.isArchive).OrderBy(e => e.Number).ToArray();
+			vm.TaskRights = GetTaskRights(vm, create, identity.Id);
+			vm.TaskConfigutation = new TaskViewConfiguration { WorkflowDefinitionRule = _settingsService.GetFromDatabase("WorkflowDefinitionRule") ?? "", ServiceLevelDefinitionRule = _settingsService.GetFromDatabase("ServiceLevelDefinitionRule") ?? "" };
 			if (!create)
 			{
 				vm.TaskLifetimeView = GetLifetimeShortView(dc, dbTask.Id, vm.CanEdit, dbTask.ServiceId, principal);

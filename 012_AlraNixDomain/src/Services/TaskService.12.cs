@@ -262,7 +262,7 @@ namespace AlraNix.Domain.Services
 			var model = TaskSearchHelper.GetQueryModel(dc, q, queryType, principal);
 			if (model?.Query == null) return new List<object>();
 			var category = string.IsNullOrEmpty(model.ResourceName) ? queryType : ResourceHelper.GeneralResource(model.ResourceName);
-			return model.Query.Take(top).ToList().Select(r => (object)new { value = r.Name, data = new { id = r.Id, type = r.Type, category, queryType, priority = model.PriorityId } }).ToList();
+			return model.Query.Take(top).ToList().Select(r => (object)new SuggestionView { value = r.Name, data = new SuggestionSearchData { id = Convert.ToString(r.Id), idvalue = Convert.ToString(r.Id), tagname = r.Name, type = queryType, tagresource = category } }).ToList();
 		}
 
 		public TasksChooseCategoryResult SetCategories(AlraNixDataContext dc, List<int> tids, List<int> cids, IAlraNixIdentity identity, bool submit = false) =>
@@ -322,7 +322,7 @@ namespace AlraNix.Domain.Services
 			var mayOthers = identity.HasPermissionOnService("editothersexpenses", dc, serviceId);
 			return FindExecutorQuery(dc, q, serviceId, 0, principal).Where(u => mayOthers || u.Id == identity.Id).OrderBy(u => u.Name).Take(20)
 				.Select(u => new { u.Id, u.Name, u.Rate }).ToList()
-				.Select(u => new SuggestionView { value = u.Name, data = new { id = u.Id, rate = u.Rate } }).ToList();
+				.Select(u => new SuggestionView { value = u.Name, data = new ExpensesSuggestionData { id = u.Id, rate = u.Rate ?? 0 } }).ToList();
 		}
 
 		public List<SuggestionView> FindAssets(AlraNixDataContext dc, string searchString, int serviceid, IAlraNixIdentity identity, bool isFromApi = false)
@@ -332,14 +332,14 @@ namespace AlraNix.Domain.Services
 			if (!string.IsNullOrWhiteSpace(searchString))
 				query = query.Where(a => EF.Functions.ILike(a.Name, "%" + searchString + "%") || EF.Functions.ILike(a.InventoryNumber, "%" + searchString + "%"));
 			return query.OrderBy(a => a.Name).Take(isFromApi ? 100 : 20).Select(a => new { a.Id, a.Name, a.InventoryNumber }).ToList()
-				.Select(a => new SuggestionView { value = string.IsNullOrEmpty(a.InventoryNumber) ? a.Name : $"{a.Name} ({a.InventoryNumber})", data = a.Id }).ToList();
+				.Select(a => new SuggestionView { value = string.IsNullOrEmpty(a.InventoryNumber) ? a.Name : $"{a.Name} ({a.InventoryNumber})", data = new SuggestionBaseData { id = a.Id } }).ToList();
 		}
 
 		public List<SuggestionView> FindCategories(AlraNixDataContext dc, string searchString, int serviceId, IAlraNixIdentity identity, bool isFromApi = false)
 		{
 			var categories = dc.ServiceCategories.Where(sc => sc.ServiceId == serviceId && !sc.IsArchive).Select(sc => sc.Category).ToList();
 			return categories.Where(c => string.IsNullOrWhiteSpace(searchString) || (c.Name ?? string.Empty).Contains(searchString, StringComparison.OrdinalIgnoreCase))
-				.OrderBy(c => c.Name).Take(isFromApi ? 100 : 20).Select(c => new SuggestionView { value = c.Name, data = c.Id }).ToList();
+				.OrderBy(c => c.Name).Take(isFromApi ? 100 : 20).Select(c => new SuggestionView { value = c.Name, data = new SuggestionCategoryData { cid = c.Id } }).ToList();
 		}
 
 		public RemindOnTask GetRemindModel(AlraNixDataContext dc, int taskId, IAlraNixIdentity identity)

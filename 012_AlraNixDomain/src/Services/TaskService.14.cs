@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using AlraNix.Domain.Enums;
+using AlraNix.Domain.Models;
+using AlraNix.Domain.ViewModels;
+
+namespace AlraNix.Domain.Services
+{
+	public partial class TaskService
+	{
+		/// <summary>The rights on the card's fields from the type's main-field permissions of the service role and its permission aliases.</summary>
+		private static TaskRights GetTaskRights(TaskViewModel vm, bool create, int userId)
+		{
+			bool has(string p) => vm.Permissions.Contains(p);
+			T field<T>(TaskMainFieldsEnum f) where T : TaskFieldRights, new()
+			{
+				var m = vm.TaskMainFieldsPermissions.FirstOrDefault(x => x.Field == f);
+				var p = m?.FiedlRolePermision;
+				return new T
+				{
+					DisplayType = vm.ReadOnly ? FieldDisplayType.View : p == null || (create ? p.CanCreate : p.CanEdit == true) ? FieldDisplayType.Edit : p.CanEdit == false || !create ? FieldDisplayType.View : FieldDisplayType.None,
+					Required = p?.IsRequired ?? false, HasCustomName = !string.IsNullOrEmpty(m?.Name), CustomName = m?.Name,
+					HasDefaultValue = create && !string.IsNullOrEmpty(m?.DefaultValue), DefaultValue = m?.DefaultValue
+				};
+			}
+			TaskFieldRights f(TaskMainFieldsEnum e) => field<TaskFieldRights>(e);
+			var executors = field<ExecutorsRights>(TaskMainFieldsEnum.Executors);
+			executors.Add = has("assignotherexecutors"); executors.AssignSelfExecutor = has("assignselfexecutor"); executors.ReassignExecutors = has("assignotherexecutors");
+			executors.Remove = (vm.ExecutorIds ?? new int[0]).ToDictionary(id => id, id => has("assignotherexecutors"));
+			var observers = field<ObserversRights>(TaskMainFieldsEnum.Participants);
+			observers.Add = observers.Remove = has("assignotherparticipants"); observers.AssignSelfObserver = has("assignselfparticipant");
+			var group = field<ExecutorGroupRights>(TaskMainFieldsEnum.ExecutorGroups);
+			group.Add = group.Remove = has("assignotherexecutors");
+			var expenses = field<ExpensesRights>(TaskMainFieldsEnum.Expenses);
+			expenses.Rate = has("editrate") ? FieldDisplayType.Edit : has("viewrate") ? FieldDisplayType.View : FieldDisplayType.None;
+			expenses.EditOthersExpenses = has("editothersexpenses");
+			expenses.CanEditExpense = (vm.TaskExpenses ?? new List<TaskExpenseView>()).ToDictionary(e => e.Id, e => expenses.EditOthersExpenses || e.UserId == userId);
+			return new TaskRights
+			{
+				Name = f(TaskMainFieldsEnum.Name), Description = f(TaskMainFieldsEnum.Description), Status = f(TaskMainFieldsEnum.Status), Priority = f(TaskMainFieldsEnum.Priority),
+				Deadline = f(TaskMainFieldsEnum.Deadline), Categories = f(TaskMainFieldsEnum.Categories), Files = f(TaskMainFieldsEnum.Files), ScreenShots = f(TaskMainFieldsEnum.Files),
+				Assets = f(TaskMainFieldsEnum.Assets), Comment = f(TaskMainFieldsEnum.Comment), PrivateComment = f(TaskMainFieldsEnum.IsCommentHiddenForClient),
+				TaskLifetime = f(TaskMainFieldsEnum.Lifetime), Creator = f(TaskMainFieldsEnum.Creator), SystemFields = f(TaskMainFieldsEnum.SystemFields),
+				CompletionStatus = f(TaskMainFieldsEnum.Checkbox), Issuer = f(TaskMainFieldsEnum.Issuer), MassIncident = new TaskFieldRights(),
+				Executors = executors, Observers = observers, ExecutorGroup = group, Expenses = expenses,
+				Coordinators = new CoordinatorsRights { Add = has("assignotherexecutors"), Remove = has("assignotherexecutors") },
+				ChangeService = !vm.ReadOnly, ViewHistory = true, CanBeExecutor = has("execute"),
+				TaskTypeFields = (vm.TaskTypeFields ?? new List<TaskTypeField>()).ToDictionary(t => t.Id, t => new TaskFieldRights { DisplayType = vm.ReadOnly ? FieldDisplayType.View : FieldDisplayType.Edit })
+			};
+		}
+	}
+}
