@@ -182,8 +182,13 @@ namespace AlraNix.Tests
         [Fact]
         public async Task SavedFiltersAndServiceMembers()
         {
-            Assert.Equal(JsonValueKind.Array, (await Read(await api.GetAsync("/api/Filter?resource=task"))).ValueKind);
             var (uid, _) = await NewUser();
+            using (var db = new AlraNixDataContext())
+            {
+                db.Filter.AddRange(new Filter { Name = "F" + u, Page = "p" + u, UserId = 1 }, new Filter { Name = "G" + u, Page = "p" + u, UserId = uid });
+                db.SaveChanges();
+            }
+            Assert.Equal(new[] { "F" + u }, (await Read(await api.GetAsync("/api/Filter?resource=p" + u))).EnumerateArray().Select(f => f.GetProperty("Name").GetString()));
             var cid = (await Read(await api.PostAsync("/api/Company", Json(new { Name = "Sc " + u, TypeId = 1 })), HttpStatusCode.Created)).GetProperty("Id").GetInt32();
             await Read(await api.PostAsync("/api/ServiceUser", Json(new { ServiceId = 1, AddUsers = new[] { new { UserId = uid, RoleId = 3 } } })), HttpStatusCode.Created);
             await Read(await api.PostAsync("/api/ServiceCompany", Json(new { ServiceId = 1, CompanyIds = cid.ToString() })), HttpStatusCode.Created);
