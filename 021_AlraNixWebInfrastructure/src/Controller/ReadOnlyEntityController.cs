@@ -25,6 +25,8 @@ public class ReadOnlyEntityController<TEntity, TDataContext> : ControllerBase
 	{
 	}
 
+	public virtual void Default() => List();
+
 	public virtual void List()
 	{
 		if (string.IsNullOrEmpty(TemplatePath))

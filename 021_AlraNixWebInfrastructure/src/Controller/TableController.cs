@@ -173,7 +173,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             _tableStateService = new TableStateService();
         }
 
-        public virtual void Default()
+        public override void Default()
         {
             List();
         }
