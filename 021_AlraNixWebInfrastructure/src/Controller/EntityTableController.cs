@@ -342,7 +342,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             }
 
             Count = list.Count();
-            if (Count > PageSize) PageCount = (int)Math.Ceiling((double)Count / PageSize);
+            if (PageSize > 0 && Count > PageSize) PageCount = (int)Math.Ceiling((double)Count / PageSize);
             if (Page > PageCount || Page <= 0) Page = 1;
             ViewData["page"] = Page;
             ViewData["pagesize"] = PageSize;
