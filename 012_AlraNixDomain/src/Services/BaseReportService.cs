@@ -515,7 +515,7 @@ namespace AlraNix.Domain.Services
         private System.Xml.XmlDocument GetTableConfigurator(string controllerName)
         {
             var configurator = new System.Xml.XmlDocument();
-            var controllerPath = string.Format("/xml/{0}.xml", controllerName);
+            var controllerPath = string.Format("/wwwroot/xml/{0}.xml", controllerName);
             var path = (AppServicesHelper.HostingEnvironment?.ContentRootPath
                         ?? ConfigurationHelper.ApplicationVirtualPath ?? "") + controllerPath;
             if (System.IO.File.Exists(path))

@@ -58,6 +58,9 @@ namespace AlraNix.Domain.Services
 			}
 			if (identity != null)
 				StateInitializer.SetState(key, tableState.State, identity.Id);
+			tableState.Page = int.TryParse(tableState.State["tb_page"], out int page) && page > 0 ? page : 1;
+			if (int.TryParse(tableState.State["tb_pagesize"], out int pageSize))
+				tableState.PageSize = pageSize;
 			return tableState;
 		}
 

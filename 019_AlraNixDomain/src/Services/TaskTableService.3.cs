@@ -78,7 +78,7 @@ namespace AlraNix.Domain.Services
                 // becomes int.MaxValue, the skip stays 0 for page 1.
                 tableData.Page = 1;
                 tableData.PageCount = 1;
-                tableData.PageSize = int.MaxValue;
+                tableData.PageSize = int.MaxValue - 1; // +1 row below must not overflow
             }
 
             if (tree)
