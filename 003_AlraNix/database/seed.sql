@@ -132,6 +132,9 @@ SELECT 1, NULL, 1, "Id", false FROM "Role"
 UNION ALL SELECT 1, f, t, r, false FROM (VALUES (1, 2), (1, 4), (1, 6), (2, 4), (2, 6), (2, 1), (4, 5), (4, 2), (5, 2), (6, 2)) v(f, t)
   CROSS JOIN (VALUES (1), (2)) r(r)
 UNION ALL SELECT 1, f, t, 3, false FROM (VALUES (4, 5), (4, 2), (1, 6)) v(f, t);
+-- coordination: in progress -> coordination -> resolved / in progress
+INSERT INTO "WorkflowStatusMatrix" ("WorkflowId", "FromStatusId", "ToStatusId", "RoleId", "IsConcurrence")
+SELECT 1, f, t, r, false FROM (VALUES (2, 3), (3, 4), (3, 2)) v(f, t) CROSS JOIN (VALUES (1), (2)) r(r);
 INSERT INTO "WorkflowRule" ("IsDefault", "WorkflowId", "Weight") VALUES (true, 1, 0);
 
 -- a service level (minutes per priority) applying to everything, and the service with the administrator as executor

@@ -132,7 +132,7 @@ namespace AlraNix.Domain.Services
 			vm.TaskFiles = task.Id == 0 ? new List<TaskFileView>() : dc.TaskFiles.Where(f => f.TaskId == task.Id && !f.IsDeleted)
 				.Select(f => new TaskFileView { Id = f.Id, Name = f.Name, Created = f.Created, FieldId = f.FieldId, UserName = f.User.Name }).ToList();
 			vm.TaskExpenses = task.TaskExpenses.Select(e => new TaskExpenseView { Id = e.Id, UserId = e.UserId, Date = e.Date, Minutes = e.Minutes, Rate = e.Rate, Comments = e.Comments, UserName = e.User?.Name }).ToList();
-			vm.TimeZoneId = identity.TimeZoneId;
+			vm.TimeZoneId = identity.TimeZoneId; vm.identityId = identity.Id;
 			vm.ServiceRole = dc.ServiceUserSimplyViews.Where(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && !su.IsDeleted).Select(su => su.Role).FirstOrDefault();
 			vm.Permissions = vm.ServiceRole != null ? dc.GetPermissionsByRole(vm.ServiceRole.Id) : new string[0];
 			vm.IsExecutor = vm.ExecutorIds.Contains(identity.Id);
@@ -147,6 +147,23 @@ namespace AlraNix.Domain.Services
 			vm.TaskTypeFields = dc.TaskTypeFields.Where(f => f.TypeId == task.TypeId).ToList();
 			vm.TaskMainFieldsPermissions = vm.ServiceRole != null ? dc.GetTaskTypeMainFieldPermissions(task.TypeId, vm.ServiceRole.Id) : new List<TaskMainFieldsPermissionView>();
 			vm.TaskTree = task.Id == 0 ? new List<TaskTreeView>() : GetTaskTreeView(task.Id, true, dc, identity);
+			var ts = vm.TypeSettingsValues;
+			bool B(string key) => _settingsService.GetFromDatabase<bool>(key);
+			vm.TaskConfigutation = new TaskViewConfiguration
+			{
+				TaskHasChild = task.Id > 0 && dc.Tasks.Any(t => t.ParentId == task.Id),
+				TaskHasSibling = task.ParentId.HasValue && dc.Tasks.Any(t => t.ParentId == task.ParentId && t.Id != task.Id),
+				IsMassIncedentEnabled = ts.MassIncident, LastCommentsOnTop = B("LastCommentsOnTop"), IsFullLifeCycle = B("FullInfoInLifeCycle"),
+				ChangeStatusWhenAssignExecutor = _settingsService.GetFromDatabase("ChangeStatusWhenAssignExecutor"),
+				OneCategoryOnTicket = ts.OneCategoryOnTicket, OneExecutorOnTicket = ts.OneExecutorOnTicket, ExecutorsFromExecutorGroup = ts.ExecutorsFromExecutorGroup,
+				ExecutorWithoutRightOfRefusal = ts.ExecutorWithoutRightOfRefusal, CommentAboveLifeTime = B("CommentAboveLifeTime"), ExpendituresRequired = ts.ExpendituresRequired,
+				MaxExecutors = _settingsService.GetFromConfiguration<int?>("maxExecutors") ?? 5, MaxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5,
+				ChangeListOfCoordinatorsInCoordinationProcess = B("ChangeListOfCoordinatorsInCoordinationProcess"), BlockTaskCreate = B("BlockTaskCreate"),
+				WorkflowDefinitionRule = _settingsService.GetFromDatabase("WorkflowDefinitionRule") ?? "", ServiceLevelDefinitionRule = _settingsService.GetFromDatabase("ServiceLevelDefinitionRule") ?? "",
+				HideComplete = !B("ShowCompleteFieldFromTaskForm"), HasCategories = vm.HasCategories
+			};
+			TaskFieldRights R(TaskMainFieldsEnum f) => GetTaskFileRights(vm.TaskMainFieldsPermissions.FirstOrDefault(p => p.Field == f), task.Id == 0, vm.CanEdit, false);
+			vm.TaskRights = new TaskRights { Name = R(TaskMainFieldsEnum.Name), Description = R(TaskMainFieldsEnum.Description) };
 		}
 
 		public bool CanView(AlraNixDataContext dc, int taskId, User dbUser, string[] permissions, bool massIncidents)
@@ -283,7 +300,7 @@ namespace AlraNix.Domain.Services
 		public TaskTimeInfo RecalculateReactionResolution(int taskId, int statusId, int serviceId, DateTime? recalculateDate, DateTime? reactionFact, DateTime? deadlineFact,
 			AlraNixDataContext dc, IAlraNixPrincipal principal)
 		{
-			var task = dc.Tasks.Find(taskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var task = dc.Tasks.Find(taskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			var start = recalculateDate ?? DateTime.Now;
 			var schedule = GetSchedule(dc, serviceId);
 			var norm = task.GetServiceLevel(dc)?.ServiceLevelPriorities.FirstOrDefault(p => p.PriorityId == task.PriorityId);

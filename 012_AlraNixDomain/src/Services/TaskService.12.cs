@@ -185,8 +185,8 @@ namespace AlraNix.Domain.Services
 		public void BindTask(int currentTaskId, int selectedTaskId, AlraNixDataContext dc, IAlraNixPrincipal principal, bool isBindToParent)
 		{
 			var identity = (IAlraNixIdentity)principal.Identity;
-			var child = dc.Tasks.Find(isBindToParent ? currentTaskId : selectedTaskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
-			var parent = dc.Tasks.Find(isBindToParent ? selectedTaskId : currentTaskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var child = dc.Tasks.Find(isBindToParent ? currentTaskId : selectedTaskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
+			var parent = dc.Tasks.Find(isBindToParent ? selectedTaskId : currentTaskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			if (!child.CanView(dc, identity) || !parent.CanView(dc, identity)) throw new AlraNixWebException(403);
 			for (var p = parent; p != null; p = p.ParentId.HasValue ? dc.Tasks.Find(p.ParentId.Value) : null)
 				if (p.Id == child.Id) throw new ArgumentException(ResourceHelper.GeneralResource("Task.CyclicBinding"));
@@ -199,7 +199,7 @@ namespace AlraNix.Domain.Services
 		public void UnbindTaskFromParent(int id, AlraNixDataContext dc, IAlraNixPrincipal principal)
 		{
 			var identity = (IAlraNixIdentity)principal.Identity;
-			var task = dc.Tasks.Find(id) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var task = dc.Tasks.Find(id) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			if (!task.CanView(dc, identity)) throw new AlraNixWebException(403);
 			task.ParentId = null;
 			task.EditorId = identity.Id;
@@ -215,7 +215,7 @@ namespace AlraNix.Domain.Services
 		{
 			var identity = (IAlraNixIdentity)principal.Identity;
 			var user = dc.Users.Find(identity.Id);
-			var parent = dc.Tasks.Find(parentId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var parent = dc.Tasks.Find(parentId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			foreach (var id in mergedTaskIds.Where(i => i != parentId))
 			{
 				var task = dc.Tasks.Find(id);
@@ -322,7 +322,7 @@ namespace AlraNix.Domain.Services
 			var mayOthers = identity.HasPermissionOnService("editothersexpenses", dc, serviceId);
 			return FindExecutorQuery(dc, q, serviceId, 0, principal).Where(u => mayOthers || u.Id == identity.Id).OrderBy(u => u.Name).Take(20)
 				.Select(u => new { u.Id, u.Name, u.Rate }).ToList()
-				.Select(u => new SuggestionView { value = u.Name, data = new { id = u.Id, rate = u.Rate } }).ToList();
+				.Select(u => new SuggestionView { value = u.Name, data = new ExpensesSuggestionData { id = u.Id, rate = u.Rate ?? 0 } }).ToList();
 		}
 
 		public List<SuggestionView> FindAssets(AlraNixDataContext dc, string searchString, int serviceid, IAlraNixIdentity identity, bool isFromApi = false)

@@ -243,7 +243,7 @@ namespace AlraNix.Domain.Services
 
 		public Status ChangeTaskStatus(int taskId, int statusId, string comment, AlraNixDataContext dc, IAlraNixIdentity identity)
 		{
-			var task = dc.Tasks.Find(taskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var task = dc.Tasks.Find(taskId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			var user = dc.Users.Find(identity.Id);
 			if (!CanEdit(dc, identity, taskId, task.CreatorId, task.ExecutorGroupId, task.ServiceId, user, false)) throw new AlraNixWebException(403);
 			var status = dc.Status.Find(statusId) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.Status"));
@@ -372,7 +372,7 @@ namespace AlraNix.Domain.Services
 		public JsonMessage EditLastComment(AlraNixDataContext dc, IAlraNixIdentity identity, int taskId, string comment, DateTime changed, int version, bool madeInTime = false)
 		{
 			var task = dc.Tasks.Find(taskId);
-			if (task == null) return new JsonMessage(false) { Description = ResourceHelper.GeneralResource("Task.NotFound") };
+			if (task == null) return new JsonMessage(false) { Description = ResourceHelper.GeneralResource("Task.TicketNotFound") };
 			if (!madeInTime && (task.Version != version && version > 0 || task.Changed.HasValue && Math.Abs((task.Changed.Value - changed).TotalSeconds) > 1))
 				return new JsonMessage(false) { Description = string.Format(ResourceHelper.GeneralResource("Task.ConcurrentTaskException"), task.Editor?.Name, task.Changed.ToDateString()) };
 			var timeout = dc.ServiceUserSimplyViews.Where(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id).Select(su => su.Role.CommentEditTimeout).FirstOrDefault() ?? 0;
@@ -461,7 +461,7 @@ namespace AlraNix.Domain.Services
 		public DateTime? RemoveExpenses(int id, DateTime changed, AlraNixDataContext dc, IAlraNixPrincipal principal)
 		{
 			var identity = (IAlraNixIdentity)principal.Identity;
-			var expense = dc.TaskExpenses.Find(id) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.NotFound"));
+			var expense = dc.TaskExpenses.Find(id) ?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.TicketNotFound"));
 			var task = dc.Tasks.Find(expense.TaskId);
 			if (expense.UserId != identity.Id && !identity.HasPermissionOnService("editothersexpenses", dc, task.ServiceId)) throw new AlraNixWebException(403);
 			if (task.Changed.HasValue && Math.Abs((task.Changed.Value - changed).TotalSeconds) > 1)
