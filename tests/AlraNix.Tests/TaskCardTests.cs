@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using AlraNix.Domain.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using DbTask = AlraNix.Domain.Models.Task;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The task card (Task/Create, Save, View and its actions) as a signed-in administrator uses it.</summary>
+    [Collection("web")]
+    public class TaskCardTests
+    {
+        private readonly WebFixture web;
+        public TaskCardTests(WebFixture web) => this.web = web;
+
+        private static string Val(string html, string name) =>
+            WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + Regex.Escape(name) + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
+
+        private T Db<T>(Func<AlraNixDataContext, T> read)
+        {
+            using var scope = web.Services.CreateScope();
+            return read(scope.ServiceProvider.GetRequiredService<AlraNixDataContext>());
+        }
+
+        /// <summary>Posts the card's form of task id (0: a new one) with the given fields over its current values.</summary>
+        private static async Task<HttpResponseMessage> Save(HttpClient c, int id, Dictionary<string, string> fields, string file = null)
+        {
+            var html = await c.GetStringAsync(id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}");
+            var status = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value;
+            var d = new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Val(html, "__RequestVerificationToken"), ["Id"] = id.ToString(), ["ServiceId"] = "1", ["TypeId"] = "1",
+                ["CreatorId"] = "1", ["FileTokens"] = "0", ["Changed"] = Val(html, "Changed"), ["Name"] = Val(html, "Name"), ["Description"] = "text",
+                ["StatusId"] = status, ["PriorityId"] = "2", ["Deadline"] = Val(html, "Deadline"), ["deadlinesystem"] = Val(html, "Deadline"),
+                ["ExecutorIds"] = "1", ["ParticipantIds"] = "1"
+            };
+            foreach (var f in fields) d[f.Key] = f.Value;
+            var content = new MultipartFormDataContent();
+            foreach (var f in d) content.Add(new StringContent(f.Value ?? ""), f.Key);
+            if (file != null) content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(file)), "file", "note.txt");
+            return await c.PostAsync($"/Task/Save/{id}", content);
+        }
+
+        private static async Task<int> Create(HttpClient c, string name, string comment = null, string file = null)
+        {
+            var r = await Save(c, 0, new() { ["Name"] = name, ["CurrentComment"] = comment }, file);
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CreatedTaskShowsItsExecutorObserverCommentAndFileThatDownloads()
+        {
+            var c = await web.SignedIn();
+            var name = "card " + Guid.NewGuid();
+            var id = await Create(c, name, "first words", "hello file");
+            var html = await c.GetStringAsync($"/Task/View/{id}");
+            Assert.Contains(name, html);
+            Assert.Contains("first words", html);
+            Assert.True(Db(dc => dc.TaskExecutors.Any(e => e.TaskId == id && e.UserId == 1) && dc.TaskParticipants.Any(p => p.TaskId == id && p.UserId == 1)));
+            var link = Regex.Match(html, @"/Task/ViewFile/\d+\?save=True").Value;
+            Assert.Equal("hello file", await c.GetStringAsync(link));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task EditMovesStatusByTheMatrixAddsAndRemovesAnExpenseAndRefusesATransitionOutsideIt()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "edit " + Guid.NewGuid());
+            var r = await Save(c, id, new() { ["Name"] = "edited", ["StatusId"] = "2", ["AddExpenses.UserId"] = "1", ["AddExpenses.Minutes"] = "45", ["AddExpenses.Date"] = "2026-01-05" });
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            var t = Db(dc => dc.Tasks.AsNoTracking().Include(x => x.TaskExpenses).First(x => x.Id == id));
+            Assert.Equal(("edited", 2, (decimal?)0.75m, 45), (t.Name, t.StatusId, t.Hours, t.TaskExpenses.Single().Minutes));
+
+            r = await Save(c, id, new() { ["StatusId"] = "5" });
+            Assert.Contains("The transition to the status &quot;Closed&quot; is not allowed", await r.Content.ReadAsStringAsync());
+            Assert.Equal(2, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
+
+            var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
+            r = await c.PostAsync("/Task/RemoveExpenses", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = t.TaskExpenses.Single().Id.ToString(), ["changed"] = changed }));
+            Assert.Contains("\"success\":true", await r.Content.ReadAsStringAsync());
+            Assert.False(Db(dc => dc.TaskExpenses.Any(e => e.TaskId == id)));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task StatusThatRequiresACommentIsRefusedWithoutOne()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "comment " + Guid.NewGuid());
+            var (status, ws, m) = Db(dc =>
+            {
+                var s = new Status { NameXml = XElement.Parse("<Language><Ru>Нужен комментарий</Ru><En>Needs comment</En></Language>"), IsCommentRequired = true, SortOrder = 99 };
+                var w = new WorkflowStatus { WorkflowId = 1, Status = s };
+                var x = new WorkflowStatusMatrix { WorkflowId = 1, FromStatusId = 1, ToStatus = s, RoleId = 1 };
+                dc.AddRange(s, w, x);
+                dc.SaveChanges();
+                return (s.Id, w, x.Id);
+            });
+            try
+            {
+                var r = await Save(c, id, new() { ["StatusId"] = status.ToString() });
+                Assert.Contains("A comment is required for the status &quot;Needs comment&quot;", await r.Content.ReadAsStringAsync());
+                Assert.Equal(1, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
+            }
+            finally
+            {
+                Db(dc => dc.Database.ExecuteSql($"DELETE FROM \"WorkflowStatusMatrix\" WHERE \"Id\" = {m}; DELETE FROM \"WorkflowStatus\" WHERE \"StatusId\" = {status}; DELETE FROM \"Status\" WHERE \"Id\" = {status}"));
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CoordinationStatusOpensAListThatTheCoordinatorAgrees()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "coord " + Guid.NewGuid());
+            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "2" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" })).StatusCode);
+            Assert.Contains("/Task/CoordinateTaskFromMail/" + id, await c.GetStringAsync($"/Task/View/{id}"));
+            await c.GetAsync($"/Task/CoordinateTaskFromMail/{id}");
+            var list = Db(dc => dc.CoordinationLists.Include(l => l.Coordinators).Single(l => l.TaskId == id));
+            Assert.True(list.Closed.HasValue && list.Coordinators.Single().UserId == 1 && list.Coordinators.Single().IsCoordinated);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task EvaluationAndReminderAreKeptOnTheTask()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "eval " + Guid.NewGuid());
+            var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
+            var r = await c.PostAsync("/Task/EvaluateTask", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = id.ToString(), ["evaluateId"] = "3", ["comment"] = "well done", ["changed"] = changed }));
+            Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
+            Assert.Equal(3, Db(dc => dc.Tasks.First(x => x.Id == id).EvaluationId));
+            Assert.Contains("well done", await c.GetStringAsync($"/Task/View/{id}"));
+
+            await c.PostAsync("/Task/SaveRemindOnTask", new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["taskId"] = id.ToString(), ["remindId"] = "0", ["subject"] = "call back", ["message"] = "m", ["planDate"] = "2030-01-02", ["remindTime"] = "10:30" }));
+            var form = await c.GetStringAsync($"/Task/RemindOnTask?taskId={id}");
+            Assert.Equal(("call back", "2030-01-02", "10:30"), (Val(form, "subject"), Val(form, "planDate"), Val(form, "remindTime")));
+            await c.PostAsync("/Task/RemoveRemindOnTask", new FormUrlEncodedContent(new Dictionary<string, string> { ["remindId"] = Val(form, "remindId") }));
+            Assert.False(Db(dc => dc.TaskRemind.Any(x => x.TaskId == id)));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ApiBuildsTheNewTaskFormAndExpensesExecutorsFromTheCardService()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "api " + Guid.NewGuid());
+            var api = web.Api();
+            var form = await api.GetAsync("/api/NewTask?serviceid=1&tasktypeid=1");
+            Assert.Equal(HttpStatusCode.OK, form.StatusCode);
+            Assert.Contains("\"FieryFields\":\"Priority\"", await form.Content.ReadAsStringAsync());
+            Assert.Contains("{\"Id\":1,\"Name\":\"Administrator\"", await api.GetStringAsync($"/api/ExpensesExecutors?taskid={id}"));
+        }
+
+        [Fact]
+        public void TaskWithExecutorAndCommentIsWrittenAndReadBackThroughTheDataContext()
+        {
+            var now = DateTime.Now;
+            var id = Db(dc =>
+            {
+                var t = new DbTask { Name = "dc " + Guid.NewGuid(), CreatorId = 1, PriorityId = 2, StatusId = 1, ServiceId = 1, TypeId = 1, Created = now };
+                t.TaskExecutors.Add(new TaskExecutor { Task = t, UserId = 1 });
+                dc.TaskLifetimes.Add(new TaskLifetime { Task = t, Date = now, EditorId = 1, StatusId = 1, Comments = "stored comment" });
+                dc.Tasks.Add(t);
+                dc.SubmitChanges();
+                return t.Id;
+            });
+            var back = Db(dc => dc.Tasks.AsNoTracking().Include(t => t.TaskExecutors).Include(t => t.TaskLifetimes).First(t => t.Id == id));
+            Assert.Equal(1, back.TaskExecutors.Single().UserId);
+            Assert.Equal("stored comment", back.TaskLifetimes.Single().Comments);
+        }
+    }
+}
