@@ -135,6 +135,8 @@ UNION ALL SELECT 1, f, t, 3, false FROM (VALUES (4, 5), (4, 2), (1, 6)) v(f, t);
 -- coordination: in progress -> coordination -> resolved / in progress
 INSERT INTO "WorkflowStatusMatrix" ("WorkflowId", "FromStatusId", "ToStatusId", "RoleId", "IsConcurrence")
 SELECT 1, f, t, r, false FROM (VALUES (2, 3), (3, 4), (3, 2)) v(f, t) CROSS JOIN (VALUES (1), (2)) r(r);
+-- administrators and executors may edit their last comment for 15 minutes
+UPDATE "Role" SET "CommentEditTimeout" = 15 WHERE "Id" IN (1, 2);
 INSERT INTO "WorkflowRule" ("IsDefault", "WorkflowId", "Weight") VALUES (true, 1, 0);
 
 -- a service level (minutes per priority) applying to everything, and the service with the administrator as executor

@@ -24,6 +24,8 @@ namespace AlraNix.Tests
         private static string Val(string html, string name) =>
             WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + Regex.Escape(name) + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
 
+        private static FormUrlEncodedContent Form(params (string, object)[] f) => new(f.ToDictionary(x => x.Item1, x => x.Item2.ToString()));
+
         private T Db<T>(Func<AlraNixDataContext, T> read)
         {
             using var scope = web.Services.CreateScope();
@@ -57,7 +59,7 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task CreatedTaskShowsItsExecutorObserverCommentAndFileThatDownloads()
+        public async System.Threading.Tasks.Task CreatedTaskShowsItsExecutorObserverCommentAndFileThatDownloadsAndItsCommentIsEdited()
         {
             var c = await web.SignedIn();
             var name = "card " + Guid.NewGuid();
@@ -68,6 +70,9 @@ namespace AlraNix.Tests
             Assert.True(Db(dc => dc.TaskExecutors.Any(e => e.TaskId == id && e.UserId == 1) && dc.TaskParticipants.Any(p => p.TaskId == id && p.UserId == 1)));
             var link = Regex.Match(html, @"/Task/ViewFile/\d+\?save=True").Value;
             Assert.Equal("hello file", await c.GetStringAsync(link));
+            var r = await c.PostAsync("/Task/EditComment", Form(("id", id), ("comment", "second words"), ("changed", Val(html, "Changed")), ("version", 0), ("managedInTime", false)));
+            Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
+            Assert.Equal("second words", Db(dc => dc.TaskLifetimes.Single(l => l.TaskId == id && l.Comments != null).Comments));
         }
 
         [Fact]
@@ -85,7 +90,7 @@ namespace AlraNix.Tests
             Assert.Equal(2, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
 
             var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
-            r = await c.PostAsync("/Task/RemoveExpenses", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = t.TaskExpenses.Single().Id.ToString(), ["changed"] = changed }));
+            r = await c.PostAsync("/Task/RemoveExpenses", Form(("id", t.TaskExpenses.Single().Id), ("changed", changed)));
             Assert.Contains("\"success\":true", await r.Content.ReadAsStringAsync());
             Assert.False(Db(dc => dc.TaskExpenses.Any(e => e.TaskId == id)));
         }
@@ -135,16 +140,15 @@ namespace AlraNix.Tests
             var c = await web.SignedIn();
             var id = await Create(c, "eval " + Guid.NewGuid());
             var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
-            var r = await c.PostAsync("/Task/EvaluateTask", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = id.ToString(), ["evaluateId"] = "3", ["comment"] = "well done", ["changed"] = changed }));
+            var r = await c.PostAsync("/Task/EvaluateTask", Form(("id", id), ("evaluateId", 3), ("comment", "well done"), ("changed", changed)));
             Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
             Assert.Equal(3, Db(dc => dc.Tasks.First(x => x.Id == id).EvaluationId));
             Assert.Contains("well done", await c.GetStringAsync($"/Task/View/{id}"));
 
-            await c.PostAsync("/Task/SaveRemindOnTask", new FormUrlEncodedContent(new Dictionary<string, string>
-                { ["taskId"] = id.ToString(), ["remindId"] = "0", ["subject"] = "call back", ["message"] = "m", ["planDate"] = "2030-01-02", ["remindTime"] = "10:30" }));
+            await c.PostAsync("/Task/SaveRemindOnTask", Form(("taskId", id), ("remindId", 0), ("subject", "call back"), ("message", "m"), ("planDate", "2030-01-02"), ("remindTime", "10:30")));
             var form = await c.GetStringAsync($"/Task/RemindOnTask?taskId={id}");
             Assert.Equal(("call back", "2030-01-02", "10:30"), (Val(form, "subject"), Val(form, "planDate"), Val(form, "remindTime")));
-            await c.PostAsync("/Task/RemoveRemindOnTask", new FormUrlEncodedContent(new Dictionary<string, string> { ["remindId"] = Val(form, "remindId") }));
+            await c.PostAsync("/Task/RemoveRemindOnTask", Form(("remindId", Val(form, "remindId"))));
             Assert.False(Db(dc => dc.TaskRemind.Any(x => x.TaskId == id)));
         }
 
