@@ -160,7 +160,7 @@ namespace AlraNix.Tests
             var api = web.Api();
             var form = await api.GetAsync("/api/NewTask?serviceid=1&tasktypeid=1");
             Assert.Equal(HttpStatusCode.OK, form.StatusCode);
-            Assert.Contains("\"FieryFields\":\"Priority\"", await form.Content.ReadAsStringAsync());
+            Assert.Contains("\"ServiceId\":1,", await form.Content.ReadAsStringAsync());
             Assert.Contains("{\"Id\":1,\"Name\":\"Administrator\"", await api.GetStringAsync($"/api/ExpensesExecutors?taskid={id}"));
         }
 
