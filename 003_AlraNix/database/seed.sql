@@ -132,6 +132,11 @@ SELECT 1, NULL, 1, "Id", false FROM "Role"
 UNION ALL SELECT 1, f, t, r, false FROM (VALUES (1, 2), (1, 4), (1, 6), (2, 4), (2, 6), (2, 1), (4, 5), (4, 2), (5, 2), (6, 2)) v(f, t)
   CROSS JOIN (VALUES (1), (2)) r(r)
 UNION ALL SELECT 1, f, t, 3, false FROM (VALUES (4, 5), (4, 2), (1, 6)) v(f, t);
+-- coordination: in progress -> coordination -> resolved / in progress
+INSERT INTO "WorkflowStatusMatrix" ("WorkflowId", "FromStatusId", "ToStatusId", "RoleId", "IsConcurrence")
+SELECT 1, f, t, r, false FROM (VALUES (2, 3), (3, 4), (3, 2)) v(f, t) CROSS JOIN (VALUES (1), (2)) r(r);
+-- administrators and executors may edit their last comment for 15 minutes
+UPDATE "Role" SET "CommentEditTimeout" = 15 WHERE "Id" IN (1, 2);
 INSERT INTO "WorkflowRule" ("IsDefault", "WorkflowId", "Weight") VALUES (true, 1, 0);
 
 -- a service level (minutes per priority) applying to everything, and the service with the administrator as executor
@@ -173,6 +178,10 @@ INSERT INTO "KBPermission" ("Id", "NameRU", "NameEN", "Alias", "CanView", "CanCr
  (2, 'Автор', 'Author', 'author', true, true, false, false, false, false),
  (3, 'Редактор', 'Editor', 'editor', true, true, true, true, false, false),
  (4, 'Администратор', 'Administrator', 'admin', true, true, true, true, true, true);
+
+-- knowledge base: root folder (KBDocument.ivp/List/1)
+INSERT INTO "KBFolder" ("Id", "ParentId", "Name", "Path", "SortOrder") VALUES (1, NULL, 'База знаний', '1|', 0);
+
 INSERT INTO "ExportTemplateType" ("Id", "Name") VALUES (1, 'Tasks'), (2, 'Assets'), (3, 'Users'), (4, 'Companies');
 INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Contract');
 
