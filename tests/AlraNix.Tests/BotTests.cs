@@ -120,15 +120,7 @@ namespace AlraNix.Tests
         {
             using var stub = new Stub(18183, "stubs/hosts/whatsapp_stub.py");
             using var relay = new Relay(web.Client());
-            var config = web.Services.GetRequiredService<IConfiguration>();
-            config["AppSettings:WhatsappApiUrl"] = "http://127.0.0.1:18183";
-            if (string.IsNullOrEmpty(config["AppSettings:privateRSAKey"]))
-            {
-                // The key pair of the file links (an installation's own settings).
-                using var rsa = System.Security.Cryptography.RSA.Create(1024);
-                config["AppSettings:privateRSAKey"] = Convert.ToBase64String(Encoding.Latin1.GetBytes(rsa.ToXmlString(true)));
-                config["AppSettings:publicRSAKey"] = Convert.ToBase64String(Encoding.Latin1.GetBytes(rsa.ToXmlString(false)));
-            }
+            web.Services.GetRequiredService<IConfiguration>()["AppSettings:WhatsappApiUrl"] = "http://127.0.0.1:18183";
             var token = "w" + u;
             var chat = "7902" + Random.Shared.Next(1000000, 9999999);
             var account = await Account("WhatsappAccount", token, "+" + chat);

@@ -90,7 +90,6 @@ namespace AlraNix.Domain.Services
 			vm.Priorities = GetPossiblePriorities(dc, dbTask.Id, principal).Priorities;
 			vm.Evaluation = dc.Evaluations.Where(e => !e.isArchive).OrderBy(e => e.Number).ToArray();
 			vm.TaskRights = GetTaskRights(vm, create, identity.Id);
-			vm.TaskConfigutation = new TaskViewConfiguration { WorkflowDefinitionRule = _settingsService.GetFromDatabase("WorkflowDefinitionRule") ?? "", ServiceLevelDefinitionRule = _settingsService.GetFromDatabase("ServiceLevelDefinitionRule") ?? "" };
 			if (!create)
 			{
 				vm.TaskLifetimeView = GetLifetimeShortView(dc, dbTask.Id, vm.CanEdit, dbTask.ServiceId, principal);

@@ -8,20 +8,14 @@ namespace AlraNix.Domain.Services
 {
 	public partial class TaskService
 	{
-		/// <summary>The rights on the card's fields from the type's main-field permissions of the service role and its permission aliases.</summary>
-		private static TaskRights GetTaskRights(TaskViewModel vm, bool create, int userId)
+		/// <summary>The rights on the card's fields (GetTaskFileRights of the main-field permissions) and the service role's permission aliases, as the API reads them.</summary>
+		private TaskRights GetTaskRights(TaskViewModel vm, bool create, int userId)
 		{
 			bool has(string p) => vm.Permissions.Contains(p);
 			T field<T>(TaskMainFieldsEnum f) where T : TaskFieldRights, new()
 			{
-				var m = vm.TaskMainFieldsPermissions.FirstOrDefault(x => x.Field == f);
-				var p = m?.FiedlRolePermision;
-				return new T
-				{
-					DisplayType = vm.ReadOnly ? FieldDisplayType.View : p == null || (create ? p.CanCreate : p.CanEdit == true) ? FieldDisplayType.Edit : p.CanEdit == false || !create ? FieldDisplayType.View : FieldDisplayType.None,
-					Required = p?.IsRequired ?? false, HasCustomName = !string.IsNullOrEmpty(m?.Name), CustomName = m?.Name,
-					HasDefaultValue = create && !string.IsNullOrEmpty(m?.DefaultValue), DefaultValue = m?.DefaultValue
-				};
+				var r = GetTaskFileRights(vm.TaskMainFieldsPermissions.FirstOrDefault(x => x.Field == f), create, !vm.ReadOnly, false);
+				return new T { DisplayType = r.DisplayType, Required = r.Required, HasCustomName = r.HasCustomName, CustomName = r.CustomName, HasDefaultValue = r.HasDefaultValue, DefaultValue = r.DefaultValue };
 			}
 			TaskFieldRights f(TaskMainFieldsEnum e) => field<TaskFieldRights>(e);
 			var executors = field<ExecutorsRights>(TaskMainFieldsEnum.Executors);
