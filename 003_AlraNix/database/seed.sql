@@ -87,6 +87,8 @@ INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 2, "Id" FROM "Per
   'edittaskassets', 'createtaskassets', 'viewreports', 'browsedatawithrightsinreports', 'editfilters', 'viewrate');
 INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 3, "Id" FROM "Permission" WHERE "Alias" IN
  ('createtask', 'assignselfparticipant', 'editmyaccount', 'browseownassets', 'createtaskassets');
+-- executor-type roles never hold editowncompanyusers (RoleController strips it; with it UserController lets only client roles be given)
+DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" = 'editowncompanyusers');
 
 -- the own company and the administrator
 INSERT INTO "Company" ("Id", "Name", "FullName", "Level", "TypeId", "IsArchive", "NotifyDirectorOnRegistration", "DefaultRoleId")

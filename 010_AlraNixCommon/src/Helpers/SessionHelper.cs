@@ -1,5 +1,8 @@
 using Microsoft.AspNetCore.Http;
+using System.Reflection;
+using AlraNix.Common.Domain;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace AlraNix.Common.Helpers
 {
@@ -8,8 +11,22 @@ namespace AlraNix.Common.Helpers
 		private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
 		{
 			ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-			TypeNameHandling = TypeNameHandling.Auto
+			TypeNameHandling = TypeNameHandling.Auto,
+			Error = (s, e) => e.ErrorContext.Handled = true,
+			ContractResolver = new NoNavigations()
 		};
+
+		/// <summary>Entities go in without their navigation properties (a lazy proxy would pull in the whole database).</summary>
+		private class NoNavigations : DefaultContractResolver
+		{
+			protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+			{
+				var p = base.CreateProperty(member, memberSerialization);
+				var t = p.PropertyType.IsGenericType ? p.PropertyType.GetGenericArguments()[0] : p.PropertyType;
+				if (typeof(IEntity).IsAssignableFrom(t)) p.ShouldSerialize = _ => false;
+				return p;
+			}
+		}
 
 		/// <summary>Stores the object in the session as JSON.</summary>
 		public static void SetObject(this ISession session, string key, object value)
