@@ -87,8 +87,9 @@ INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 2, "Id" FROM "Per
   'edittaskassets', 'createtaskassets', 'viewreports', 'browsedatawithrightsinreports', 'editfilters', 'viewrate');
 INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 3, "Id" FROM "Permission" WHERE "Alias" IN
  ('createtask', 'assignselfparticipant', 'editmyaccount', 'browseownassets', 'createtaskassets');
--- executor-type roles never hold editowncompanyusers (RoleController strips it; with it UserController lets only client roles be given)
-DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" = 'editowncompanyusers');
+-- the administrator holds no narrowing "own" rights: with editowncompanyusers (which RoleController strips from executor roles)
+-- UserController lets only client roles be given, with editownservices ServiceController opens only services the admin owns
+DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" IN ('editowncompanyusers', 'editownservices'));
 
 -- the own company and the administrator
 INSERT INTO "Company" ("Id", "Name", "FullName", "Level", "TypeId", "IsArchive", "NotifyDirectorOnRegistration", "DefaultRoleId")
