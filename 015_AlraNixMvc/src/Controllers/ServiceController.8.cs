@@ -36,7 +36,7 @@ namespace AlraNix.Mvc.Controllers
 
 			foreach (var c in parent.ServiceCompanies)
 			{
-				child.ServiceCompanies.Add(LINQHelper.CopyObject<ServiceCompany>(c));
+				{ var n = LINQHelper.CopyObject<ServiceCompany>(c); n.ServiceId = child.Id; child.ServiceCompanies.Add(n); }
 			}
 		}
 
@@ -91,7 +91,7 @@ namespace AlraNix.Mvc.Controllers
 
 			foreach (var g in parent.ServiceExecutorGroups)
 			{
-				child.ServiceExecutorGroups.Add(LINQHelper.CopyObject<ServiceExecutorGroup>(g));
+				{ var n = LINQHelper.CopyObject<ServiceExecutorGroup>(g); n.ServiceId = child.Id; child.ServiceExecutorGroups.Add(n); }
 			}
 		}
 
@@ -112,7 +112,7 @@ namespace AlraNix.Mvc.Controllers
 			}
 			foreach (var a in parent.ServiceAssets)
 			{
-				child.ServiceAssets.Add(LINQHelper.CopyObject<ServiceAsset>(a));
+				{ var n = LINQHelper.CopyObject<ServiceAsset>(a); n.ServiceId = child.Id; child.ServiceAssets.Add(n); }
 			}
 		}
 
