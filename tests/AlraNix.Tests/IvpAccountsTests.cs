@@ -112,5 +112,25 @@ namespace AlraNix.Tests
             foreach (var s in new[] { "/role.ivp/list", "/service.ivp/list", "/status.ivp/list", "/user.ivp/create" })
                 Assert.Equal(HttpStatusCode.Forbidden, (await u.GetAsync(s)).StatusCode);
         }
+        [Fact]
+        public async Task Service_is_created_under_another_given_user_group_and_type_and_copied()
+        {
+            var c = await web.SignedIn();
+            var n = "S" + U();
+            var parent = IdFrom(await Post(c, "/service.ivp/save", ("Name", n), ("Code", n), ("Enabled", "true")));
+            var r = await Post(c, "/service.ivp/save", ("Name", n + "c"), ("Code", n + "c"), ("Enabled", "true"), ("ParentId", parent.ToString()));
+            var id = IdFrom(r).ToString();
+            Assert.Contains(n + " / " + n + "c", await c.GetStringAsync("/service.ivp/view/" + id));
+            Assert.Contains("\"IsOK\":true", await (await Post(c, "/serviceuser.ivp/addusers", ("uids", "1"), ("serviceid", id))).Content.ReadAsStringAsync());
+            var g = Regex.Match(await (await Post(c, "/workflowexecutorgroup.ivp/save", ("json", "1"), ("Name", "G" + n))).Content.ReadAsStringAsync(), "\"Id\":(\\d+)").Groups[1].Value;
+            Assert.Contains("G" + n, await (await Post(c, "/serviceexecutorgroup.ivp/addgroups", ("groupsids", g), ("serviceid", id))).Content.ReadAsStringAsync());
+            Assert.Contains("value=\"1\"", await (await Post(c, "/servicetasktype.ivp/addselectedtasktypes", ("ids[]", "1"), ("serviceid", id))).Content.ReadAsStringAsync());
+
+            var copy = await Post(c, "/service.ivp/copyservice", ("id", id), ("newname", n + "k"), ("newcode", n + "k"), ("copysettings", "true"));
+            Assert.Equal(HttpStatusCode.Redirect, copy.StatusCode);
+            var cid = IdFrom(copy).ToString();
+            Assert.NotEqual(id, cid);
+            Assert.Contains("G" + n, await c.GetStringAsync("/serviceexecutorgroup.ivp/list/" + cid));
+        }
     }
 }
