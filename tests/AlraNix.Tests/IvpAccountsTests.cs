@@ -124,6 +124,7 @@ namespace AlraNix.Tests
             Assert.Contains("\"IsOK\":true", await (await Post(c, "/serviceuser.ivp/addusers", ("uids", "1"), ("serviceid", id))).Content.ReadAsStringAsync());
             var g = Regex.Match(await (await Post(c, "/workflowexecutorgroup.ivp/save", ("json", "1"), ("Name", "G" + n))).Content.ReadAsStringAsync(), "\"Id\":(\\d+)").Groups[1].Value;
             Assert.Contains("G" + n, await (await Post(c, "/serviceexecutorgroup.ivp/addgroups", ("groupsids", g), ("serviceid", id))).Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/servicetasktype.ivp/list/" + parent)).StatusCode);
             Assert.Contains("value=\"1\"", await (await Post(c, "/servicetasktype.ivp/addselectedtasktypes", ("ids[]", "1"), ("serviceid", id))).Content.ReadAsStringAsync());
 
             var copy = await Post(c, "/service.ivp/copyservice", ("id", id), ("newname", n + "k"), ("newcode", n + "k"), ("copysettings", "true"));
