@@ -102,8 +102,10 @@ namespace AlraNix.Tests
             var form = await c.GetStringAsync("/role.ivp/create");
             var pid = Regex.Match(form, "value=\"(\\d+)\" />\\s*viewusers\\s").Groups[1].Value;
             var t = Regex.Match(form, "name=\"AntiForgeryToken\" value=\"([^\"]*)\"").Groups[1].Value;
-            var r = await Post(c, "/role.ivp/save", ("AntiForgeryToken", t), ("Name", "R" + U()), ("TypeId", "2"), ("pid", pid));
+            var rn = "R" + U();
+            var r = await Post(c, "/role.ivp/save", ("AntiForgeryToken", t), ("Name", rn), ("TypeId", "2"), ("pid", pid));
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains(rn, await c.GetStringAsync("/user.ivp/roles"));
             var login = "ru" + U();
             Assert.Equal(HttpStatusCode.Redirect, (await SaveUser(c, login, IdFrom(r))).StatusCode);
 

@@ -17,7 +17,7 @@ namespace AlraNix.Common.Helpers
 		};
 
 		/// <summary>Entities go in without their navigation properties (a lazy proxy would pull in the whole database).</summary>
-		private class NoNavigations : DefaultContractResolver
+		public class NoNavigations : DefaultContractResolver
 		{
 			protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
 			{

@@ -160,9 +160,12 @@ namespace AlraNix.Web.Infrastructure.Controller
 			}
 			catch
 			{
-				result = JsonConvert.SerializeObject(obj, new JsonSerializerSettings {
+				var settings = new JsonSerializerSettings {
 						MaxDepth = 10
-				});
+				};
+				// A lazy proxy that loops back (role -> permissions -> role) goes out without its navigations.
+				try { result = JsonConvert.SerializeObject(obj, settings); }
+				catch (JsonSerializationException) { settings.ContractResolver = new SessionHelper.NoNavigations(); result = JsonConvert.SerializeObject(obj, settings); }
 			}
 
 			Response.WriteAsync(result).Wait();
