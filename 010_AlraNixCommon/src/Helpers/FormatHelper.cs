@@ -119,7 +119,7 @@ namespace AlraNix.Common.Helpers
 		/// <summary>Parses an invariant (MM/dd/yyyy) date text.</summary>
 		public static DateTime ToDateTime(string value)
 		{
-			return DateTime.Parse(value, CultureInfo.InvariantCulture);
+			return DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(value, CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>Parses a Russian (dd.MM.yyyy) date text.</summary>

@@ -145,6 +145,7 @@ namespace AlraNix.Domain.Services
 			vm.ServiceLevel = task.ServiceLevel ?? task.GetServiceLevel(dc);
 			vm.TypeSettingsValues = new TaskTypeCommonSettigs(dc, task.TypeId);
 			vm.TaskTypeFields = dc.TaskTypeFields.Where(f => f.TypeId == task.TypeId).ToList();
+			vm.TaskTypeComboBoxes = TaskTypeComboBox.GetActuals(dc).Where(c => c.TaskTypeField.TypeId == task.TypeId).ToList();
 			vm.TaskMainFieldsPermissions = vm.ServiceRole != null ? dc.GetTaskTypeMainFieldPermissions(task.TypeId, vm.ServiceRole.Id) : new List<TaskMainFieldsPermissionView>();
 			vm.TaskTree = task.Id == 0 ? new List<TaskTreeView>() : GetTaskTreeView(task.Id, true, dc, identity);
 		}

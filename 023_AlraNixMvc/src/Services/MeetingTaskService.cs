@@ -272,7 +272,7 @@ namespace AlraNix.Mvc.Services {
 			var tasksDescription = new List<SheduleTaskDescription>();
 			var sheduleDetails = new List<SheduleDetails>();
 
-			var taskType = dc.TaskTypes.First(tt => tt.ControllerName == controllerName);
+			var taskType = dc.TaskTypes.First(tt => tt.ControllerName.ToLower() == controllerName.ToLower());
 			var allMeetings = GetAllNoArchiveMeetings(dc, taskType.Id);
 
 			var allTasks = dc.Tasks.Where(t => t.TypeId == taskType.Id).ToArray();
