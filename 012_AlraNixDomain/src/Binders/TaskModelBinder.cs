@@ -132,7 +132,7 @@ namespace AlraNix.Domain.Binders {
 		{
 			// Only new tasks (Id zero or less) record the creator IP. Edits keep the stored value.
 			if (model.Id <= 0)
-				model.CreatorIP = bindingContext.HttpContext?.Connection?.RemoteIpAddress.ToString();
+				model.CreatorIP = bindingContext.HttpContext?.Connection?.RemoteIpAddress?.ToString();
 		}
 
 		public Task BindModelAsync(ModelBindingContext bindingContext)

@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
+using System.Xml.Linq;
+using AlraNix.Domain.Models;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The MVC screens beside the task card (issue 12), through the web program.</summary>
+    [Collection("web")]
+    public class MvcScreensTests
+    {
+        private readonly WebFixture web;
+
+        public MvcScreensTests(WebFixture web) => this.web = web;
+
+        private static string U() => Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private static FormUrlEncodedContent F(params string[] kv) =>
+            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
+
+        private static int IdFrom(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/', '?')[^1]);
+
+        /// <summary>The fields of the page's first form (inputs with a value, selected options), with overrides.</summary>
+        private static FormUrlEncodedContent FormOf(string html, params string[] kv)
+        {
+            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
+            var over = Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
+            var fields = Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
+                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)))
+                .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2));
+            return new FormUrlEncodedContent(fields.Concat(over));
+        }
+
+        /// <summary>The custom task type served by <paramref name="controller"/>: a copy of the standard type through the
+        /// task type screen, with the custom fields (id, field type) its controller expects and the given combobox options.</summary>
+        private async Task<int> CustomType(HttpClient c, string controller, (int cf, int type)[] fields, params (int cf, string name)[] options)
+        {
+            using (var dc = new AlraNixDataContext())
+            {
+                var existing = dc.TaskTypes.Where(t => t.ControllerName == controller).Select(t => t.Id).FirstOrDefault();
+                if (existing > 0) return existing;
+            }
+            var r = await c.PostAsync("/TaskType/Copy", F("TypeId", "1", "Name", controller, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"));
+            var id = IdFrom(r);
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.TaskTypes.Find(id)!.ControllerName = controller;
+                var made = fields.Select(f => new TaskTypeField { TypeId = id, CustomFieldId = f.cf, FieldTypeId = f.type, NameXml = new XElement("Language", new XElement("En", "F" + f.cf)) }).ToList();
+                dc.TaskTypeFields.AddRange(made);
+                dc.SaveChanges();
+                foreach (var o in options)
+                    dc.TaskTypeComboBoxes.Add(new TaskTypeComboBox { TaskTypeFieldId = made.First(f => f.CustomFieldId == o.cf).Id, SortOrder = 1, NameXml = new XElement("Language", new XElement("En", o.name)) });
+                dc.SaveChanges();
+            }
+            return id;
+        }
+
+        /// <summary>A Drivers task made through its own form; returns its id.</summary>
+        private async Task<int> DriversTask(HttpClient c, string passenger)
+        {
+            var type = await CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var page = await (await c.GetAsync($"/Drivers/Create?serviceId=1&typeId={type}")).Content.ReadAsStringAsync();
+            Assert.Contains(">Volvo</option>", page);
+            var r = await c.PostAsync("/Drivers/Save/0", FormOf(page, "customfield7", "2026-12-20T10:00", "customfield8", passenger, "customfield11", "Airport"));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains("/Drivers/View/", r.Headers.Location!.ToString());
+            return IdFrom(r);
+        }
+
+        [Fact]
+        public async Task CategoryTreeIsBuiltAndMerged()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var root = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Root" + n)));
+            var child = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Child" + n, "ParentId", root.ToString())));
+            var other = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Other" + n)));
+            Assert.Contains($"Root{n} / Child{n}", await c.GetStringAsync("/Category/List?tb_search=" + n));
+            var merged = await c.PostAsync("/Category/MergeCategories", F("maincategoryId", root.ToString(), "categoryids", other.ToString(), "isUnbindChilds", "false"));
+            Assert.Contains("true", await merged.Content.ReadAsStringAsync());
+            using var dc = new AlraNixDataContext();
+            Assert.Null(dc.Categories.Find(other));
+            Assert.Equal(root, dc.Categories.Find(child)!.ParentId);
+        }
+
+        [Fact]
+        public async Task ExecutorGroupIsMadeAndAttachedToAService()
+        {
+            var c = await web.SignedIn();
+            var r = await c.PostAsync("/ExecutorGroup/Save", F("Id", "0", "Name", "Group" + U(), "eids", "1", "groupleader", "1"));
+            var id = IdFrom(r);
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/ExecutorGroup/AddServices", F("id", id.ToString(), "serviceIds", "1"))).StatusCode);
+            Assert.Contains("value=\"1\" /> General support", await c.GetStringAsync($"/ExecutorGroup/Services/{id}"));
+            using var dc = new AlraNixDataContext();
+            Assert.True(dc.ServiceExecutorGroups.Any(s => s.ExecutorGroupId == id && s.ServiceId == 1));
+        }
+
+        [Fact]
+        public async Task TaskTypeMainFieldIsSet()
+        {
+            var c = await web.SignedIn();
+            var type = IdFrom(await c.PostAsync("/TaskType/Copy", F("TypeId", "1", "Name", "Type" + U(), "IsCopyTypeMainFieldPermissions", "true")));
+            int field;
+            using (var dc = new AlraNixDataContext())
+                field = dc.TaskTypeMainFields.Single(f => f.TaskTypeId == type && f.MainField == 5).Id;
+            var page = await c.GetStringAsync($"/TaskTypeMainField/View/{field}?typeid={type}");
+            var saved = await c.PostAsync("/TaskTypeMainField/Save", FormOf(page, "Name", "Due date", "MainFieldPermissions[0].IsRequired", "true"));
+            Assert.Contains("\"IsOk\":true", await saved.Content.ReadAsStringAsync());
+            using (var dc = new AlraNixDataContext())
+            {
+                var perms = dc.TaskTypeMainFieldPermissions.Where(p => p.TaskTypeMainFieldId == field && p.RoleId == 1).ToList();
+                Assert.True(Assert.Single(perms).IsRequired);
+            }
+            Assert.Contains("value=\"Due date\"", await c.GetStringAsync($"/TaskTypeMainField/View/{field}?typeid={type}"));
+        }
+
+        private static string SheetText(byte[] xlsx)
+        {
+            using var zip = new ZipArchive(new MemoryStream(xlsx));
+            return string.Concat(zip.Entries.Where(e => e.FullName.StartsWith("xl/")).Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        }
+
+        [Fact]
+        public async Task ReportsOpenAndExportToExcel()
+        {
+            var c = await web.SignedIn();
+            var passenger = "P" + U();
+            await DriversTask(c, passenger);
+            foreach (var report in new[] { "TaskReport", "ServiceReport", "ExecutorReport", "StatusTimeSpentReport", "AnalyticalReport" })
+            {
+                var token = Guid.NewGuid().ToString();
+                Assert.Contains("<table", await c.GetStringAsync($"/{report}/Index?tokenreport={token}"));
+                Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/{report}/ExcelToken?tokenreport={token}")).StatusCode);
+                HttpResponseMessage excel = null;
+                for (var i = 0; i < 50 && excel?.StatusCode != HttpStatusCode.OK; i++, await Task.Delay(200))
+                    excel = await c.GetAsync($"/{report}/Excel?tokenreport={token}");
+                Assert.Equal(HttpStatusCode.OK, excel!.StatusCode);
+                var text = SheetText(await excel.Content.ReadAsByteArrayAsync());
+                Assert.Contains(report == "TaskReport" ? passenger : "<worksheet", text);
+            }
+        }
+
+        [Fact]
+        public async Task SqlEditorRunsASelectOnlyWhenItsExtensionAllowsIt()
+        {
+            var c = await web.SignedIn();
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
+            var ext = new Extension { Name = "SQL editor", Controller = "Sqleditor" };
+            using (var dc = new AlraNixDataContext()) { dc.Extensions.Add(ext); dc.SaveChanges(); }
+            try
+            {
+                Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
+                Assert.Contains("<td>42</td>", await (await c.PostAsync("/Sqleditor/Index", F("query", "select 40+2 as answer"))).Content.ReadAsStringAsync());
+                Assert.Contains("Only SELECT", await (await c.PostAsync("/Sqleditor/Index", F("query", "delete from \"Asset\""))).Content.ReadAsStringAsync());
+                var xlsx = await c.PostAsync("/Sqleditor/Index", F("query", "select 'x" + ext.Id + "' as v", "excelbutton", "1"));
+                Assert.Contains("x" + ext.Id, SheetText(await xlsx.Content.ReadAsByteArrayAsync()));
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext();
+                dc.Extensions.Remove(dc.Extensions.Find(ext.Id)!);
+                dc.SaveChanges();
+            }
+        }
+
+        [Fact]
+        public async Task SystemInfoSiteCheckAndNotificationRule()
+        {
+            var c = await web.SignedIn();
+            Assert.Matches("Database size</th><td>\\d+", await c.GetStringAsync("/SystemInfo/Index"));
+            Assert.StartsWith("Status: OK", await c.GetStringAsync("/CheckSite.aspx"));
+            int last;
+            using (var dc = new AlraNixDataContext()) last = dc.NotificationRules.Select(r => r.Id).DefaultIfEmpty().Max();
+            var json = "{\"Id\":0,\"RoleId\":2,\"ServiceId\":1,\"NewComments\":true,\"NotificationRuleTemplates\":[{\"Event\":\"3\",\"TemplateId\":1}]}";
+            var r = await c.PostAsync("/NotificationRule/Edit", new StringContent(json, Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            using (var dc = new AlraNixDataContext())
+            {
+                var rule = dc.NotificationRules.Single(x => x.Id > last);
+                Assert.True(rule.NewComments);
+                Assert.Equal(1, dc.NotificationRuleTemplates.Single(t => t.RuleId == rule.Id).TemplateId);
+            }
+        }
+
+        [Fact]
+        public async Task AssetFileIsImported()
+        {
+            var c = await web.SignedIn();
+            var number = "INV" + U();
+            var type = new AssetType { Name = "Type" + number };
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.SaveChanges(); }
+            var template = await c.GetByteArrayAsync($"/AssetImport/GetTemplate/{type.Id}");
+            var file = new MemoryStream();
+            file.Write(template);
+            using (var zip = new ZipArchive(file, ZipArchiveMode.Update, true))
+            {
+                var sheet = zip.GetEntry("xl/worksheets/sheet1.xml")!;
+                string xml;
+                using (var rd = new StreamReader(sheet.Open())) xml = rd.ReadToEnd();
+                xml = xml.Replace("</row></sheetData>",
+                    $"</row><row r=\"2\"><c r=\"A2\" t=\"inlineStr\"><is><t>{number}</t></is></c></row></sheetData>");
+                sheet.Delete();
+                using var w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open());
+                w.Write(xml);
+            }
+            var form = new MultipartFormDataContent { { new StringContent(type.Id.ToString()), "typeid" }, { new ByteArrayContent(file.ToArray()), "file", "assets.xlsx" } };
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/AssetImport/ImportFromExcel", form)).StatusCode);
+            var status = "";
+            for (var i = 0; i < 50 && !status.Contains("Inserted 1"); i++, await Task.Delay(200))
+                status = await c.GetStringAsync("/AssetImport/ResultStatuses");
+            Assert.Contains(number, status);
+            await c.GetAsync("/AssetImport/Index?reset=true");
+            using (var dc = new AlraNixDataContext())
+                Assert.True(dc.Assets.Any(a => a.InventoryNumber == number && a.TypeId == type.Id));
+        }
+
+        [Fact]
+        public async Task DriversTaskIsCreatedThroughItsForm()
+        {
+            var c = await web.SignedIn();
+            var passenger = "P" + U();
+            var id = await DriversTask(c, passenger);
+            using var dc = new AlraNixDataContext();
+            var task = dc.Tasks.Find(id)!;
+            Assert.EndsWith(passenger, task.Name);
+            Assert.Contains("Airport", task.Description);
+        }
+
+        [Fact]
+        public async Task MeetingsTaskIsCreatedAndShownInTheSchedule()
+        {
+            var c = await web.SignedIn();
+            var type = await CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"));
+            var page = await (await c.GetAsync($"/Meetings/Create?serviceId=1&typeId={type}")).Content.ReadAsStringAsync();
+            var room = Regex.Match(page, "<option value=\"(\\d+)\">Blue room").Groups[1].Value;
+            var requester = "R" + U();
+            var r = await c.PostAsync("/Meetings/Save/0", FormOf(page, "customfield3", room, "customfield1", "2026-12-21T10:00", "customfield2", "01:30", "customfield4", requester, "customfield5", "Planning"));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains("/Meetings/View/", r.Headers.Location!.ToString());
+            var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", "2026-12-21"))).Content.ReadAsStringAsync();
+            Assert.Contains($"<td>11:30</td>", schedule);
+            Assert.Contains($"<td>{requester}</td>", schedule);
+        }
+    }
+}
