@@ -155,10 +155,12 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
-            var ext = new Extension { Name = "SQL editor", Controller = "Sqleditor" };
+            var ext = new Extension { Name = "SQL editor", Controller = "Sqleditor", System = true };
             using (var dc = new AlraNixDataContext()) { dc.Extensions.Add(ext); dc.SaveChanges(); }
             try
             {
+                Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
+                using (var dc = new AlraNixDataContext()) { dc.Extensions.Find(ext.Id)!.System = false; dc.SaveChanges(); }
                 Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
                 Assert.Contains("<td>42</td>", await (await c.PostAsync("/Sqleditor/Index", F("query", "select 40+2 as answer"))).Content.ReadAsStringAsync());
                 Assert.Contains("Only SELECT", await (await c.PostAsync("/Sqleditor/Index", F("query", "delete from \"Asset\""))).Content.ReadAsStringAsync());
@@ -244,10 +246,13 @@ namespace AlraNix.Tests
             var page = await (await c.GetAsync($"/Meetings/Create?serviceId=1&typeId={type}")).Content.ReadAsStringAsync();
             var room = Regex.Match(page, "<option value=\"(\\d+)\">Blue room").Groups[1].Value;
             var requester = "R" + U();
-            var r = await c.PostAsync("/Meetings/Save/0", FormOf(page, "customfield3", room, "customfield1", "2026-12-21T10:00", "customfield2", "01:30", "customfield4", requester, "customfield5", "Planning"));
+            var day = new DateTime(2030, 1, 1).AddDays(Random.Shared.Next(3000)).ToString("yyyy-MM-dd");
+            FormUrlEncodedContent Booking() => FormOf(page, "customfield3", room, "customfield1", day + "T10:00", "customfield2", "01:30", "customfield4", requester, "customfield5", "Planning");
+            var r = await c.PostAsync("/Meetings/Save/0", Booking());
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains(requester + ", 10:00, 11:30", await (await c.PostAsync("/Meetings/Save/0", Booking())).Content.ReadAsStringAsync()); // the room is taken
             Assert.Contains("/Meetings/View/", r.Headers.Location!.ToString());
-            var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", "2026-12-21"))).Content.ReadAsStringAsync();
+            var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
             Assert.Contains($"<td>11:30</td>", schedule);
             Assert.Contains($"<td>{requester}</td>", schedule);
         }
