@@ -151,6 +151,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ApiLogOpensOnlyOnTheHostingSite()
+        {
+            var c = await web.SignedIn();
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync("/ApiLogging/Index")).StatusCode);
+            var config = (Microsoft.Extensions.Configuration.IConfiguration)web.Services.GetService(typeof(Microsoft.Extensions.Configuration.IConfiguration))!;
+            var user = "api" + U();
+            using (var dc = new AlraNixDataContext()) { dc.ApiLogging.Add(new ApiLogging { Date = DateTime.Now, UserName = user, StatusCode = "200", Query = "/api/task" }); dc.SaveChanges(); }
+            config["appSettings:apiRateLimit:sitePrefix"] = "last";
+            config["appSettings:apiRateLimit:logConnectionString"] = AlraNixDataContext.ConnectionString;
+            try
+            {
+                Assert.Contains(user, await c.GetStringAsync("/ApiLogging/Index?groupBy=All&days=1"));
+            }
+            finally
+            {
+                config["appSettings:apiRateLimit:sitePrefix"] = null;
+                config["appSettings:apiRateLimit:logConnectionString"] = null;
+            }
+        }
+
+        [Fact]
         public async Task SqlEditorRunsASelectOnlyWhenItsExtensionAllowsIt()
         {
             var c = await web.SignedIn();
