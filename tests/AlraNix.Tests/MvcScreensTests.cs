@@ -216,6 +216,37 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task SmtpSettingsAreSavedAndTheOAuthCallbackForwards()
+        {
+            var c = await web.SignedIn();
+            var name = "Mail" + U();
+            var page = await c.GetStringAsync("/Smtp/Create");
+            Assert.Contains("\"error\":", await (await c.PostAsync("/Smtp/Save", FormOf(page, "Name", name, "SmtpTypeId", "0"))).Content.ReadAsStringAsync());
+            var saved = await c.PostAsync("/Smtp/Save", FormOf(page, "Name", name, "SmtpTypeId", "2", "Server", "127.0.0.1", "Port", "2525", "EmailFrom", "desk@example.com"));
+            Assert.Contains("\"success\":true", await saved.Content.ReadAsStringAsync());
+            Assert.Contains(name, await c.GetStringAsync("/Smtp/List?tb_search=" + name));
+            var back = await web.Client().GetAsync("/Smtp/OAuthToken?state=4_http://desk.example/&code=abc");
+            Assert.Equal("http://desk.example/smtp/GetOAuthToken?code=abc&typeid=4", back.Headers.Location!.ToString());
+        }
+
+        [Fact]
+        public async Task FieldComboBoxOptionsAreAddedAndRemovedWithTheirChildren()
+        {
+            var c = await web.SignedIn();
+            var field = new UserField { FieldTypeId = 5 };
+            using (var dc = new AlraNixDataContext()) { dc.Set<UserField>().Add(field); dc.SaveChanges(); }
+            async Task<string> Edit(int parent, string name) => Regex.Match(await (await c.PostAsync("/UserFieldComboBox/EditCombo",
+                F("id", "0", "fieldId", field.Id.ToString(), "parentId", parent.ToString(), "name", name))).Content.ReadAsStringAsync(), "\"id\":(\\d+)").Groups[1].Value;
+            var parent = int.Parse(await Edit(0, "Parent"));
+            await Edit(parent, "Child");
+            using (var dc = new AlraNixDataContext())
+                Assert.Equal(parent, dc.Set<UserFieldComboBox>().Single(x => x.FieldId == field.Id && x.ParentId != null).ParentId);
+            await c.PostAsync("/UserFieldComboBox/RemoveComboValue", F("id", parent.ToString(), "fieldId", field.Id.ToString()));
+            using (var dc = new AlraNixDataContext())
+                Assert.False(dc.Set<UserFieldComboBox>().Any(x => x.FieldId == field.Id));
+        }
+
+        [Fact]
         public async Task AssetFileIsImported()
         {
             var c = await web.SignedIn();
