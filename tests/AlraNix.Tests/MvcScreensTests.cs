@@ -306,7 +306,7 @@ namespace AlraNix.Tests
             Assert.Contains("/Meetings/View/", r.Headers.Location!.ToString());
             var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
             Assert.Contains($"<td>11:30</td>", schedule);
-            Assert.Contains($"<td>{requester}</td>", schedule);
+            Assert.Contains($"Blue room</a></td><td>{requester}</td>", schedule);
         }
     }
 }
