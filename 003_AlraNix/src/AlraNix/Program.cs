@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -82,10 +81,6 @@ services.AddControllersWithViews(o =>
     .AddNewtonsoftJson(o => o.SerializerSettings.ContractResolver = new DefaultContractResolver())
     .AddMvcOptions(o => o.OutputFormatters.Add(new XmlSerializersOutputFormatter()));
 
-// The language of a request: the LANG_ cookie (LanguageHelper), else AppSettings:defaultLanguage.
-CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture =
-    CultureInfo.CreateSpecificCulture(ConfigurationHelper.AppSettings["defaultLanguage"] ?? "ru");
-
 var app = builder.Build();
 AppServicesHelper.Services = app.Services;
 ReinitUserPermission.InitSettings();
@@ -104,7 +99,6 @@ foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { t
 app.UseStaticFiles();
 app.UseRouting();
 app.UseSession();
-app.Use((context, next) => { LanguageHelper.Localization(context); return next(context); });
 HttpExceptionMiddleware.UseHttpException(app);
 app.UseAuthentication();
 app.UseWhen(c => c.Request.Path.StartsWithSegments("/api") || c.Request.Path.StartsWithSegments("/asterisk"), api =>
