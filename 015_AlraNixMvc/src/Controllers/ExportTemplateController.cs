@@ -37,7 +37,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     ViewData["templateTypes"] = exportTemplateTypes;
                     ViewData["activeTemplateType"] = exportTemplateTypes.FirstOrDefault(model=>model.Id==_typeId);
-                    ViewData["IdsDefault"] = dc.ExportTemplates.Where(temp => temp.IsDefault == true).Select(t => t.Id).Aggregate("", (current, etId) => current + (etId + "|"));
+                    ViewData["IdsDefault"] = dc.ExportTemplates.Where(temp => temp.IsDefault == true).Select(t => t.Id).AsEnumerable().Aggregate("", (current, etId) => current + (etId + "|"));
                 }
                 
                 ViewData["extensions"] = dc.Extensions.Where(e => e.System == false).ToArray();
@@ -51,7 +51,7 @@ namespace AlraNix.Mvc.Controllers
         [AllowedRole("editfilters")]
         public override void List()
         {
-            var type = Request.Form["templateTypeId"];
+            var type = Request.HasFormContentType ? Request.Form["templateTypeId"] : default;
             RegisterStylesheet(new[] { "exporttemplate/list.css" });
             int.TryParse(type, out _typeId);
             if (_typeId == 0)
@@ -69,7 +69,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     ViewData["templateTypes"] = exportTemplateTypes;
                     ViewData["activeTemplateType"] = exportTemplateTypes.FirstOrDefault(model => model.Id == _typeId);
-                    ViewData["IdsDefault"] = dc.ExportTemplates.Where(temp => temp.IsDefault == true).Select(t=>t.Id).Aggregate("", (current, etId) => current + (etId + "|"));
+                    ViewData["IdsDefault"] = dc.ExportTemplates.Where(temp => temp.IsDefault == true).Select(t=>t.Id).AsEnumerable().Aggregate("", (current, etId) => current + (etId + "|"));
                 }
                 
                 ViewData["extensions"] = dc.Extensions.Where(e => e.System == false).ToArray();

@@ -70,7 +70,7 @@ public class NotificationTemplateController : EntityListController<NotificationT
             WriteToLogHelper.Log("Ошибка чтения config_macros.json", "Error reading config_macros.json", ex.Message, ex.Message);
         }
         
-        ViewData["notificationType"] = notificationsList.ToDictionary(s=>s.Key,s=>s.Value);
+        ViewData["notificationType"] = notificationsList.Distinct().ToDictionary(s=>s.Key,s=>s.Value);
     }
 
     public override void Delete(){

@@ -441,7 +441,7 @@ namespace AlraNix.Mvc.Controllers
         private void CacheCategories(AlraNixDataContext dc, Task task, User user)
         {
             string categories = String.Join(", ", (dc.Categories
-                .Where(c => task.TaskCategories.Select(tc => tc.CategoryId).ToArray().Contains(c.Id))
+                .Where(c => task.TaskCategories.Select(tc => tc.CategoryId).ToArray().Contains(c.Id)).AsEnumerable()
                 .OrderBy(c => c.Name)
                 .Select(c => c.Name)).ToArray());
 

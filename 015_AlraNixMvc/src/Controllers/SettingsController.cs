@@ -155,13 +155,18 @@ public class SettingsController : EntityListController<Settings, AlraNixDataCont
         AppServicesHelper.Application.TryRemove("dbsettings" + AppServicesHelper.GetDbNameFromXHeader(), out _);
         AppServicesHelper.Application.TryRemove("configsettings", out _);
 
-        ReinitUserPermission.ReadSettings(dc);
-
         settings.Changed = DateTime.Now;
         settings.EditorId = Identity.Id;
     }
 
 
+
+    protected override void AfterSubmit(AlraNixDataContext dc, Settings settings)
+    {
+        base.AfterSubmit(dc, settings);
+        AppServicesHelper.Application.TryRemove("dbsettings" + AppServicesHelper.GetDbNameFromXHeader(), out _);
+        ReinitUserPermission.ReadSettings(dc);
+    }
 
     // Overrides the base save so a setting marked IsDisable keeps its stored fields: the request
     // is not copied onto it and BeforeSubmit is skipped.

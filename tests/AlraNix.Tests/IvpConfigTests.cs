@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using AlraNix.Domain.Models;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    [Collection("web")]
+    public class IvpConfigTests
+    {
+        private readonly WebFixture web;
+
+        public IvpConfigTests(WebFixture web) => this.web = web;
+
+        private static FormUrlEncodedContent Form(params string[] kv) =>
+            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
+
+        /// <summary>Posts a form to {screen}.ivp/save and returns the id of the saved record from the redirect to view/{id}.</summary>
+        private static async Task<int> Save(HttpClient c, string screen, HttpContent form)
+        {
+            var r = await c.PostAsync($"/{screen}.ivp/save", form);
+            Assert.True(r.StatusCode == HttpStatusCode.Redirect, screen + ": " + await r.Content.ReadAsStringAsync());
+            return int.Parse(r.Headers.Location!.ToString().Split('/').Last());
+        }
+
+        private static MultipartFormDataContent WithImage(string file, params string[] kv)
+        {
+            var m = new MultipartFormDataContent();
+            for (int i = 0; i < kv.Length; i += 2) m.Add(new StringContent(kv[i + 1]), kv[i]);
+            // 1x1 PNG
+            m.Add(new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC")), file, "i.png");
+            return m;
+        }
+
+        private static string Key() => Guid.NewGuid().ToString("N")[..8];
+
+        /// <summary>Registers a task through the public page with the token of an outside site.</summary>
+        private async Task<int> RegisterPublicTask(string name)
+        {
+            var admin = await web.SignedIn();
+            using (var dc = new AlraNixDataContext())
+                if (!dc.Settings.Any(s => s.Key == "TokenKey"))
+                    await Save(admin, "settings", Form("id", "", "Key", "TokenKey", "Value", "v9key", "SortOrder", "1"));
+            string key;
+            using (var dc = new AlraNixDataContext()) key = dc.Settings.Single(s => s.Key == "TokenKey").Value;
+            var email = Key() + "@example.com";
+            var token = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("Visitor" + email + key))).ToLowerInvariant();
+            return await Save(web.Client(), "registertask", Form("name", "Visitor", "email", email, "token", token, "serviceid", "1",
+                "companyid", "1", "roleid", "1", "taskname", name, "description", "help"));
+        }
+
+        [Fact]
+        public async Task RequestConfigurationIsCreatedAndUsedByReports()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var status = await Save(c, "status", WithImage("file16", "id", "", "Name", "St" + k, "SortOrder", "90", "Color", "#ff0000"));
+            var priority = await Save(c, "priority", WithImage("file16", "id", "", "Name", "Pr" + k, "SortOrder", "90"));
+            var category = await Save(c, "category", Form("id", "", "Name", "Ca" + k));
+            var evaluation = await Save(c, "evaluation", Form("id", "", "Name", "Ev" + k, "Number", "7"));
+            using (var dc = new AlraNixDataContext())
+            {
+                Assert.NotNull(dc.Status.Single(s => s.Id == status).Image16);
+                Assert.NotNull(dc.Priorities.Single(s => s.Id == priority).Image16);
+                Assert.True(dc.Categories.Any(s => s.Id == category) && dc.Evaluations.Any(s => s.Id == evaluation));
+            }
+            foreach (var (screen, name) in new[] { ("status", "St"), ("priority", "Pr"), ("category", "Ca"), ("evaluation", "Ev") })
+                Assert.Contains(name + k, await c.GetStringAsync($"/{screen}.ivp/list"));
+            // A new status becomes a column of the category report.
+            Assert.Contains("St" + k, await c.GetStringAsync("/categoryreport.ivp/list"));
+            // A new status needs its icon.
+            var noIcon = await c.PostAsync("/status.ivp/save", Form("id", "", "Name", "X" + k));
+            Assert.Equal(HttpStatusCode.OK, noIcon.StatusCode);
+            using (var dc = new AlraNixDataContext()) Assert.Equal(0, dc.Status.Count(s => s.Id > status));
+        }
+
+        [Fact]
+        public async Task NotificationTemplateIsEdited()
+        {
+            var c = await web.SignedIn();
+            var id = await Save(c, "notificationtemplate", Form("id", "", "TypeId", "1", "SortOrder", "50", "Name", "Nt", "Subject", "S", "Message", "M"));
+            var k = Key();
+            Assert.Equal(id, await Save(c, "notificationtemplate", Form("id", id.ToString(), "TypeId", "1", "SortOrder", "50", "Name", "Nt", "Subject", "Subj" + k, "Message", "M")));
+            Assert.Contains("Subj" + k, await c.GetStringAsync($"/notificationtemplate.ivp/view/{id}"));
+        }
+
+        [Fact]
+        public async Task ScheduleWithDayExceptionIsSaved()
+        {
+            var c = await web.SignedIn();
+            var id = await Save(c, "schedule", Form("id", "", "Name", "Sch" + Key(), "Description", "d"));
+            var r = await c.PostAsync("/scheduledayexception.ivp/save",
+                Form("id", "", "ScheduleId", id.ToString(), "Date", "2030-01-15", "TimeStart", "2030-01-15 10:00", "TimeEnd", "2030-01-15 15:00"));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            using var dc = new AlraNixDataContext();
+            var ex = dc.ScheduleDayExceptions.Single(e => e.ScheduleId == id);
+            Assert.Equal(new DateTime(2030, 1, 15, 10, 0, 0), ex.TimeStart);
+            // Only one end of the working time is an error.
+            await c.PostAsync("/scheduledayexception.ivp/save", Form("id", "", "ScheduleId", id.ToString(), "Date", "2030-01-16", "TimeStart", "2030-01-16 10:00"));
+            Assert.Equal(1, dc.ScheduleDayExceptions.Count(e => e.ScheduleId == id));
+        }
+
+        [Fact]
+        public async Task SmtpSettingsAreSavedAndTestMailArrives()
+        {
+            var root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "hosts"))) root = Path.GetDirectoryName(root)!;
+            var dir = Path.Combine(Path.GetTempPath(), "ivpconfig-mail");
+            void Host(string cmd)
+            {
+                var p = new ProcessStartInfo("sh", $"{root}/stubs/hosts/mailhost.sh {cmd}");
+                p.Environment["MAILHOST_DIR"] = dir; p.Environment["SMTP_PORT"] = "2591"; p.Environment["IMAP_PORT"] = "1591";
+                Process.Start(p)!.WaitForExit();
+            }
+            Host("start");
+            try
+            {
+                var c = await web.SignedIn();
+                var id = await Save(c, "smtp", Form("id", "", "Name", "Local", "Server", "127.0.0.1", "Port", "2591", "EmailFrom", "desk@example.com", "AuthorizationMode", "0"));
+                using (var dc = new AlraNixDataContext()) Assert.Equal(2591, dc.Smtps.Single(s => s.Id == id).Port);
+                var answer = await (await c.PostAsync("/smtp.ivp/verifyemailserver", Form("server", "127.0.0.1", "port", "2591", "authorizationmode", "0",
+                    "account", "", "password", "x", "emailfrom", "desk@example.com", "emailto", "agent@example.com"))).Content.ReadAsStringAsync();
+                Assert.Equal("\"agent@example.com\"", answer);
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(dir, "maildir", "agent", "new")));
+                // A wrong address is refused before connecting.
+                Assert.Contains("IsOK\":false", await (await c.PostAsync("/smtp.ivp/verifyemailserver", Form("server", "127.0.0.1", "port", "2591",
+                    "authorizationmode", "0", "password", "x", "emailfrom", "desk", "emailto", "agent@example.com"))).Content.ReadAsStringAsync());
+            }
+            finally { Host("stop"); }
+        }
+
+        [Fact]
+        public async Task AnonymousVisitorRegistersTaskOnPublicPage()
+        {
+            var id = await RegisterPublicTask("Public " + Key());
+            using (var dc = new AlraNixDataContext())
+            {
+                var task = dc.Tasks.Single(t => t.Id == id);
+                Assert.Equal(1, task.ServiceId);
+                Assert.Equal("Visitor", dc.Users.Single(u => u.Id == task.CreatorId).Name);
+            }
+            var anon = web.Client();
+            Assert.Contains("name=\"captcha\"", await anon.GetStringAsync("/registertask.ivp"));
+            // A wrong token or a wrong captcha registers nothing.
+            foreach (var f in new[] { Form("name", "V", "email", "v@example.com", "token", "bad", "serviceid", "1", "taskname", "T"),
+                                      Form("serviceid", "1", "taskname", "T", "description", "d", "captcha", "nope") })
+            {
+                var r = await anon.PostAsync("/registertask.ivp/save", f);
+                Assert.NotEqual(HttpStatusCode.Redirect, r.StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task ReportsOpenAndExportToExcel()
+        {
+            var c = await web.SignedIn();
+            foreach (var report in new[] { "categoryreport", "creatorreport", "oldexecutorreport", "servicereport", "oldservicereport", "statuschangereport",
+                                           "statustimespentreport", "taskexpensesreport", "questionnairegeneralreport", "questionnairetaskreport" })
+            {
+                Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/{report}.ivp/list")).StatusCode);
+                var x = await c.GetAsync($"/{report}.ivp/excel");
+                Assert.Equal("application/vnd.ms-excel", x.Content.Headers.ContentType?.MediaType);
+                Assert.Equal(0xD0, (await x.Content.ReadAsByteArrayAsync())[0]);
+            }
+        }
+
+        [Fact]
+        public async Task DashboardCountsTasksByServiceAndStatus()
+        {
+            var c = await web.SignedIn();
+            int Count(string page) => int.Parse(System.Text.RegularExpressions.Regex.Match(page, @"General support\s*</td>\s*<td[^>]*>\s*(\d+)").Groups[1].Value);
+            var before = Count(await c.GetStringAsync("/dashboard.ivp"));
+            await RegisterPublicTask("Dash " + Key());
+            Assert.Equal(before + 1, Count(await c.GetStringAsync("/dashboard.ivp")));
+        }
+    }
+}
