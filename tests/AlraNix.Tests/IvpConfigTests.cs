@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using Task = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
 using AlraNix.Domain.Models;
 using Xunit;
@@ -176,7 +177,7 @@ namespace AlraNix.Tests
         public async Task DashboardCountsTasksByServiceAndStatus()
         {
             var c = await web.SignedIn();
-            int Count(string page) => int.Parse(System.Text.RegularExpressions.Regex.Match(page, @"General support\s*</td>\s*<td[^>]*>\s*(\d+)").Groups[1].Value);
+            int Count(string page) => int.TryParse(System.Text.RegularExpressions.Regex.Match(page, @"General support</a>\s*</td>\s*<td[^>]*>\s*(\d+)").Groups[1].Value, out var n) ? n : 0;
             var before = Count(await c.GetStringAsync("/dashboard.ivp"));
             await RegisterPublicTask("Dash " + Key());
             Assert.Equal(before + 1, Count(await c.GetStringAsync("/dashboard.ivp")));
