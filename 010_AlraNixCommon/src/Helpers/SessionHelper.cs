@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
-using System.Reflection;
 
 namespace AlraNix.Common.Helpers
 {
@@ -10,21 +8,8 @@ namespace AlraNix.Common.Helpers
 		private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
 		{
 			ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-			TypeNameHandling = TypeNameHandling.Auto,
-			ContractResolver = new NoNavigationResolver()
+			TypeNameHandling = TypeNameHandling.Auto
 		};
-
-		// Virtual reference properties are entity navigations; serializing a lazy-loading proxy through them walks the whole database.
-		private class NoNavigationResolver : DefaultContractResolver
-		{
-			protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
-			{
-				var p = base.CreateProperty(member, memberSerialization);
-				if (member is PropertyInfo pi && pi.GetMethod?.IsVirtual == true && !pi.GetMethod.IsFinal && !pi.PropertyType.IsValueType && pi.PropertyType != typeof(string))
-					p.ShouldSerialize = _ => false;
-				return p;
-			}
-		}
 
 		/// <summary>Stores the object in the session as JSON.</summary>
 		public static void SetObject(this ISession session, string key, object value)
