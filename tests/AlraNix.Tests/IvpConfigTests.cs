@@ -84,6 +84,38 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task FieldLanguagesOfANameAreSaved()
+        {
+            var c = await web.SignedIn();
+            var id = await Save(c, "category", Form("id", "", "Name", "Fl" + Key()));
+            Assert.Contains("name=\"lang_En\"", await c.GetStringAsync($"/fieldlanguage.ivp/load?table=Categories&field=NameXml&id={id}"));
+            var k = Key();
+            await c.PostAsync("/fieldlanguage.ivp/save", Form("table", "Categories", "field", "NameXml", "id", id.ToString(), "lang_En", "En" + k, "lang_De", "De" + k));
+            using var dc = new AlraNixDataContext();
+            var xml = dc.Categories.Single(x => x.Id == id).NameXml;
+            Assert.Equal(("En" + k, "De" + k), (xml.Element("En")?.Value, xml.Element("De")?.Value));
+        }
+
+        [Fact]
+        public async Task SavedFilterIsStoredRenamedAndMadeDefault()
+        {
+            var c = await web.SignedIn();
+            var name = "F" + Key();
+            await c.PostAsync("/Task/SaveState", Form("FilterName", name, "CommonFilter", "true", "fltname", "hello", "fttname", "1"));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.Filter.Single(f => f.Name == name).Id;
+            Assert.Contains(name, await c.GetStringAsync("/savedfilter.ivp/filterslist"));
+            await c.PostAsync("/savedfilter.ivp/rename", Form("id", id.ToString(), "name", name + "x"));
+            await c.PostAsync("/savedfilter.ivp/setdefault", Form("id", id.ToString()));
+            using (var dc = new AlraNixDataContext())
+            {
+                var f = dc.Filter.Single(x => x.Id == id);
+                Assert.Equal((name + "x", true, (int?)null), (f.Name, f.IsDefault, f.UserId));
+                Assert.Contains("fltname=hello", f.SerializeFilter);
+            }
+        }
+
+        [Fact]
         public async Task NotificationTemplateIsEdited()
         {
             var c = await web.SignedIn();

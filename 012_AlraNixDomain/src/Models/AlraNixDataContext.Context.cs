@@ -254,7 +254,8 @@ namespace AlraNix.Domain.Models
         public IQueryable GetTableByName(string name)
         {
             var et = Model.GetEntityTypes().FirstOrDefault(t => !t.IsOwned() && t.ClrType.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-                     ?? Model.GetEntityTypes().FirstOrDefault(t => string.Equals(t.GetTableName(), name, StringComparison.OrdinalIgnoreCase));
+                     ?? Model.GetEntityTypes().FirstOrDefault(t => string.Equals(t.GetTableName(), name, StringComparison.OrdinalIgnoreCase))
+                     ?? Model.FindEntityType(GetType().GetProperty(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase)?.PropertyType.GenericTypeArguments.FirstOrDefault() ?? typeof(object));
             return et == null ? null : GetTable(et.ClrType);
         }
 
