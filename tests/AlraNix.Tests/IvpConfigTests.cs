@@ -192,14 +192,18 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task ReportsOpenAndExportToExcel()
+        public async Task ReportsOpenWithTasksAndExportToExcel()
         {
+            await RegisterPublicTask("Report " + Key());
             var c = await web.SignedIn();
+            const string run = "?generateReport=true&fltstatusid=1&fttstatusid=1";
+            Assert.Contains("General support", await c.GetStringAsync("/servicereport.ivp/list" + run));
+            Assert.Contains("Visitor", await c.GetStringAsync("/creatorreport.ivp/list" + run));
             foreach (var report in new[] { "categoryreport", "creatorreport", "oldexecutorreport", "servicereport", "oldservicereport", "statuschangereport",
                                            "statustimespentreport", "taskexpensesreport", "questionnairegeneralreport", "questionnairetaskreport" })
             {
                 Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/{report}.ivp/list")).StatusCode);
-                var x = await c.GetAsync($"/{report}.ivp/excel");
+                var x = await c.GetAsync($"/{report}.ivp/excel" + run);
                 Assert.Equal("application/vnd.ms-excel", x.Content.Headers.ContentType?.MediaType);
                 Assert.Equal(0xD0, (await x.Content.ReadAsByteArrayAsync())[0]);
             }
