@@ -55,7 +55,7 @@ namespace AlraNix.Tests
             var email = Key() + "@example.com";
             var token = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("Visitor" + email + key))).ToLowerInvariant();
             return await Save(web.Client(), "registertask", Form("name", "Visitor", "email", email, "token", token, "serviceid", "1",
-                "companyid", "1", "roleid", "1", "taskname", name, "description", "help"));
+                "companyid", "1", "roleid", "3", "taskname", name, "description", "help"));
         }
 
         [Fact]
