@@ -192,6 +192,33 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task QuestionnaireIsFilledInByTheCreatorOnceAndLowMarkIsReported()
+        {
+            var tid = await RegisterPublicTask("Q " + Key());
+            var q = new Questionnaire { Name = "Q", NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "Q")), MinimalMark = 3, Emails = "Boss@Example.com" };
+            var qq = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "How?")) };
+            QuestionnaireAnswer Answer(int mark) => new() { QuestionnaireQuestion = qq, Mark = mark, AnswerXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "m" + mark)) };
+            var (good, bad) = (Answer(5), Answer(1));
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.QuestionnaireAnswers.AddRange(good, bad);
+                dc.Tasks.Single(t => t.Id == tid).CreatorId = 1;
+                dc.SaveChanges();
+            }
+            var c = await web.SignedIn();
+            var page = await c.GetStringAsync("/questionnaire.ivp/questionnaire/" + AlraNix.Common.Helpers.FormatHelper.EncodeRsa($"{tid}|{q.Id}"));
+            Assert.Contains($"name=\"a{qq.Id}\" value=\"{bad.Id}\"", page);
+            var form = Form("id", tid.ToString(), "a" + qq.Id, bad.Id.ToString());
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/questionnaire.ivp/saveform", form)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await c.PostAsync("/questionnaire.ivp/saveform", form)).StatusCode);
+            using (var dc = new AlraNixDataContext())
+            {
+                Assert.Equal(bad.Id, dc.TaskQuestionnaireAnswers.Single(a => a.TaskId == tid).AnswerId);
+                Assert.Equal("boss@example.com", dc.Notifications.Single(n => n.TaskId == tid).Recipient);
+            }
+        }
+
+        [Fact]
         public async Task ReportsOpenWithTasksAndExportToExcel()
         {
             await RegisterPublicTask("Report " + Key());
