@@ -1,3 +1,4 @@
+using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Zabbix.ZabbixAPI;
 using System;
@@ -110,6 +111,7 @@ namespace AlraNix.Zabbix.Helpers
 								{
 									elvetixTypeField.FieldTypeId = GetFieldTypeByItemType(tempItem);
 									elvetixTypeField.Name = tempItem.name;
+									elvetixTypeField.NameXml = tempItem.name.SetCurrentLanguageText(elvetixTypeField.NameXml);
 								}
 							}
 						}
@@ -223,7 +225,7 @@ namespace AlraNix.Zabbix.Helpers
 				ExternalId = item.itemid,
 				ShowInList = false,
 				FieldTypeId = GetFieldTypeByItemType(item),
-				Name = item.name,
+				Name = item.name, NameXml = item.name.SetCurrentLanguageText(null),
 				SortOrder = sortOrder
 			};
 			return field;

@@ -1,3 +1,4 @@
+using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using System.Linq;
 using System.Collections.Generic;
@@ -70,7 +71,7 @@ namespace AlraNix.Zabbix.Helpers
 					{
 						ShowInList = true,
 						FieldTypeId = 1,
-						Name = "Name",
+						Name = "Name", NameXml = "Name".SetCurrentLanguageText(null),
 						SortOrder = AssetTypeFieldsCRUDHelper.GetSortOrder(newType)
 					});
 
@@ -122,7 +123,7 @@ namespace AlraNix.Zabbix.Helpers
 						{
 							ShowInList = true,
 							FieldTypeId = 1,
-							Name = "Name",
+							Name = "Name", NameXml = "Name".SetCurrentLanguageText(null),
 							SortOrder = AssetTypeFieldsCRUDHelper.GetSortOrder(elvetixType)
 						});
 					}

@@ -45,7 +45,7 @@ objectClass: extensibleObject
 ou: IT
 name: IT
 distinguishedName: ou=IT,$BASE
-objectGUID:: $(guid 'IT-department-001')
+objectGUID:: $(guid 'IT-departmen-001')
 
 dn: ou=Sales,$BASE
 objectClass: organizationalUnit
@@ -53,7 +53,7 @@ objectClass: extensibleObject
 ou: Sales
 name: Sales
 distinguishedName: ou=Sales,$BASE
-objectGUID:: $(guid 'Sales-departm-002')
+objectGUID:: $(guid 'Sales-depart-002')
 LDIF
   for u in "ivanov:Ivan Ivanov:IT:ivanov-user-0001" "petrov:Petr Petrov:IT:petrov-user-0002" "sidorov:Sidor Sidorov:Sales:sidorov-user-003"; do
     login=${u%%:*}; rest=${u#*:}; name=${rest%%:*}; rest=${rest#*:}; ou=${rest%%:*}; g=${rest#*:}

@@ -1,0 +1,294 @@
+using System;
+using Process = System.Diagnostics.Process;
+using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AlraNix.Agent;
+using AlraNix.Agent.Services.Impl;
+using AlraNix.Agent.Services.Impl.Mail;
+using AlraNix.Domain;
+using AlraNix.Domain.Models;
+using AlraNix.Helpers;
+using MailKit.Net.Smtp;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using MimeKit;
+using Xunit;
+using DomainTask = AlraNix.Domain.Models.Task;
+using Task = System.Threading.Tasks.Task;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The agent's jobs, run once each as its workers run them, against the test database and the hosts of stubs/hosts.</summary>
+    [Collection("web")]
+    public class AgentTests
+    {
+        private static readonly string Hosts = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts"));
+        private readonly string cs;
+
+        public AgentTests(WebFixture web)
+        {
+            _ = web.Services;
+            cs = DataBaseHelper.GetConnectionString();
+        }
+
+        private static void Run(string script, string arg)
+        {
+            using var p = Process.Start(new ProcessStartInfo("sh", $"{Path.Combine(Hosts, script)} {arg}") { RedirectStandardOutput = true, RedirectStandardError = true });
+            p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+        }
+
+        private static Process Python(string script, string env, string value)
+        {
+            var info = new ProcessStartInfo("python3", Path.Combine(Hosts, script)) { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.Environment[env] = value;
+            var p = Process.Start(info);
+            Thread.Sleep(1000);
+            return p;
+        }
+
+        private async Task<AlraNixAgent> Agent()
+        {
+            var agent = new AlraNixAgent(cs, NullLogger.Instance);
+            await agent.InitAsync();
+            return agent;
+        }
+
+        private DomainTask NewTask(AlraNixDataContext dc, string name)
+        {
+            var task = new DomainTask
+            {
+                Name = name, Description = name, CreatorId = 1, Created = DateTime.Now,
+                PriorityId = dc.Priorities.First().Id, ServiceId = dc.Services.First().Id, TypeId = dc.TaskTypes.First().Id,
+                StatusId = dc.Status.First(s => !s.IsFinal && !s.IsFixed && !s.IsDeadlineAccountingPaused).Id
+            };
+            dc.Tasks.Add(task);
+            dc.SaveChanges();
+            return task;
+        }
+
+        private static string[] Maildir() =>
+            Directory.GetFiles("/tmp/alranix-mail/maildir/agent", "*", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
+
+        private static void Send(string subject, string body, string from = "client@alranix.test")
+        {
+            var m = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = body } };
+            m.From.Add(MailboxAddress.Parse(from));
+            m.To.Add(MailboxAddress.Parse("agent@localhost"));
+            using var c = new SmtpClient();
+            c.Connect("127.0.0.1", 2525, MailKit.Security.SecureSocketOptions.None);
+            c.Send(m);
+            c.Disconnect(true);
+        }
+
+        [Fact]
+        public async Task SlaOverdueMarksTheTaskPastItsDeadline()
+        {
+            int id;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "sla " + Guid.NewGuid());
+                t.Deadline = DateTime.Now.AddHours(-1);
+                dc.SaveChanges();
+                id = t.Id;
+            }
+            using (var agent = await Agent()) await agent.CheckReactionResolutionDate();
+            using var check = new AlraNixDataContext(cs);
+            Assert.True(check.Tasks.First(t => t.Id == id).ResolutionOverdue);
+        }
+
+        [Fact]
+        public async Task EscalationRuleFiresOnceForAnOverdueTask()
+        {
+            int id, ruleId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "esc " + Guid.NewGuid());
+                t.ResolutionOverdue = true;
+                var rule = new ServiceEscalationRule { ServiceId = t.ServiceId, Name = "esc", Created = DateTime.Now, Enable = true };
+                rule.ServiceEscalationRuleUsers.Add(new ServiceEscalationRuleUser { UserId = 1, IsExecutor = true });
+                dc.ServiceEscalationRules.Add(rule);
+                dc.SaveChanges();
+                (id, ruleId) = (t.Id, rule.Id);
+            }
+            using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
+            using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(1, check.TaskEscalations.Count(e => e.TaskId == id && e.ServiceEscalationRuleId == ruleId));
+            Assert.True(check.Tasks.First(t => t.Id == id).Escalated);
+            Assert.Contains(check.TaskExecutors, e => e.TaskId == id && e.UserId == 1);
+        }
+
+        [Fact]
+        public async Task RepeatRuleMakesItsTask()
+        {
+            int ruleId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "repeat " + Guid.NewGuid());
+                var rule = new TaskRepeatRule { TemplateTaskId = t.Id, PeriodicityType = 1, PeriodicityValue = "1", RepeatTime = "00:00", StartDate = DateTime.Today.AddDays(-1), Active = true, NextCreateDate = DateTime.Now.AddMinutes(-1), CopyDetails = true, TimeZone = TimeZoneInfo.Local.Id };
+                dc.TaskRepeatRule.Add(rule);
+                dc.SaveChanges();
+                ruleId = rule.Id;
+            }
+            using (var agent = await Agent()) agent.GenerateRepeatedTasks();
+            using var check = new AlraNixDataContext(cs);
+            Assert.True(check.Tasks.Count(t => t.TaskRepeatRuleId == ruleId) >= 1);
+            Assert.True(check.TaskRepeatRule.First(r => r.Id == ruleId).NextCreateDate > DateTime.Now);
+        }
+
+        [Fact]
+        public async Task NotificationAndReminderMailsReachTheMaildir()
+        {
+            Run("mailhost.sh", "start");
+            try
+            {
+                var subject = "notify " + Guid.NewGuid();
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    if (!dc.Smtps.Any(s => s.Server == "127.0.0.1" && s.Port == 2525))
+                        dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
+                    var t = NewTask(dc, subject);
+                    dc.Notifications.Add(new Notification { Recipient = "agent@alranix.test", Subject = subject, Title = subject, Body = "body", InsertDate = DateTime.Now, TaskId = t.Id });
+                    var u = new User { Name = subject, Login = subject, Email = "remind@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id };
+                    dc.Users.Add(u);
+                    dc.SaveChanges();
+                    dc.TaskRemind.Add(new TaskRemind { TaskId = t.Id, UserId = u.Id, Date = DateTime.Now.AddMinutes(-1), Subject = "remind " + subject, Massage = "remind" });
+                    dc.SaveChanges();
+                }
+                using (var agent = await Agent()) Assert.True(await agent.SendNotificationAndRemind(3, null, true));
+                var mails = Maildir();
+                Assert.Contains(mails, m => m.Contains("Subject: " + subject));
+                Assert.Contains(mails, m => m.Contains("Subject: remind " + subject));
+            }
+            finally { Run("mailhost.sh", "stop"); }
+        }
+
+        [Fact]
+        public async Task MailBecomesATaskAndItsReplyAComment()
+        {
+            Run("mailhost.sh", "start");
+            try
+            {
+                var subject = "import " + Guid.NewGuid();
+                int accountId;
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    var a = new ImportMailAccount { Name = subject, TypeId = (int)MailConnectType.IMAP, AuthenticationMode = (int)MailAuthenticationMethods.All, Server = "127.0.0.1", Port = 1143, Account = "agent", Password = "agent", CreateTask = true, CreateTaskCommentFromReply = true, CreateFromUnregUsers = true, DefaultUserId = 1 };
+                    dc.ImportMailAccounts.Add(a);
+                    dc.SaveChanges();
+                    accountId = a.Id;
+                }
+                Send(subject, "first mail");
+                var id = await Import(accountId, dc => dc.Tasks.Where(t => t.Name == subject).Select(t => t.Id).FirstOrDefault());
+                Assert.NotEqual(0, id);
+                Send($"RE: #{id} {subject}", "reply text");
+                Assert.NotEqual(0, await Import(accountId, dc => dc.TaskLifetimes.Count(c => c.TaskId == id && c.Comments.Contains("reply text"))));
+                using var check = new AlraNixDataContext(cs);
+                check.ImportMailAccounts.Where(a => a.Id == accountId).ExecuteUpdate(s => s.SetProperty(a => a.Disable, true));
+            }
+            finally { Run("mailhost.sh", "stop"); }
+        }
+
+        private async Task<int> Import(int accountId, Func<AlraNixDataContext, int> found)
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using var watcher = new MailWatcher(cs, NullLogger.Instance, new EventLogger(cs, false), ConfigurationHelper.AppSettings, cts.Token);
+            var run = watcher.StartWatching(accountId, false);
+            var result = 0;
+            while (!cts.IsCancellationRequested && result == 0)
+            {
+                await Task.Delay(1000);
+                using var dc = new AlraNixDataContext(cs);
+                result = found(dc);
+            }
+            cts.Cancel();
+            try { await run; } catch (OperationCanceledException) { }
+            return result;
+        }
+
+        [Fact]
+        public async Task SmsReachesTheGateway()
+        {
+            var log = Path.GetTempFileName();
+            using var stub = Python("sms_stub.py", "SMS_STUB_LOG", log);
+            try
+            {
+                var body = "sms " + Guid.NewGuid();
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    dc.SmsGateways.Where(g => !g.Disabled).ExecuteUpdate(s => s.SetProperty(g => g.Disabled, true));
+                    dc.SmsGateways.Add(new SmsGateway { Name = "MTC", GatewayURL = "http://127.0.0.1:18081/", SiteURL = "", FromPhone = "desk", Password = "x", UserName = "x" });
+                    dc.Notifications.Add(new Notification { Recipient = "+79990001122", Subject = "s", Title = "s", Body = body, IsSms = true, InsertDate = DateTime.Now });
+                    dc.SaveChanges();
+                }
+                using (var agent = await Agent()) Assert.True(agent.SendSmsNotification(3));
+                Assert.Contains(body, File.ReadAllText(log));
+                using var check = new AlraNixDataContext(cs);
+                Assert.True(check.Notifications.First(n => n.Body == body).IsSent);
+            }
+            finally { stub.Kill(); File.Delete(log); }
+        }
+
+        [Fact]
+        public async Task AdSyncImportsTheDirectoryUsers()
+        {
+            Run("ldaphost.sh", "start");
+            try
+            {
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    dc.ADSyncProfiles.Add(new ADSyncProfile { Name = "test", Enabled = true, LDAPPath = "127.0.0.1:3890/dc=alranix,dc=test", UserRoleId = dc.Roles.First().Id,
+                        UserLogin = "{sAMAccountName}", UserName = "{displayName}", UserEmail = "{mail}", SyncUserName = "cn=admin,dc=alranix,dc=test", SyncPassword = "admin", ManualSyncRequired = true });
+                    dc.SaveChanges();
+                }
+                using (var agent = await Agent()) agent.SynchronizeWithActiveDirectory(false);
+                using var check = new AlraNixDataContext(cs);
+                var user = check.Users.Include(u => u.Company).FirstOrDefault(u => u.Login == "ivanov");
+                Assert.Equal("ivanov@alranix.test", user?.Email);
+                Assert.Equal("IT", user.Company.Name);
+                Assert.Contains(check.Users, u => u.Login == "sidorov");
+            }
+            finally { Run("ldaphost.sh", "stop"); }
+        }
+
+        [Fact]
+        public async Task ZabbixSyncImportsHostsAsAssets()
+        {
+            using var stub = Python("zabbix_stub.py", "ZABBIX_STUB_PORT", "18080");
+            try
+            {
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    var p = new AssetZabbixProfile { Name = "test", Server = "127.0.0.1:18080", Login = "Admin", Password = "zabbix", Enabled = true, ManualSyncRequired = true, ScheduleTime = DateTime.Today };
+                    p.AssetZabbixProfileTemplates.Add(new AssetZabbixProfileTemplate { TemplateId = 10001, UpdateFields = true });
+                    dc.AssetZabbixProfiles.Add(p);
+                    dc.SaveChanges();
+                }
+                using (var agent = await Agent()) agent.ZabbixSync(false);
+                using var check = new AlraNixDataContext(cs);
+                Assert.Contains(check.Assets, a => a.Name == "web01");
+                Assert.Contains(check.Assets, a => a.Name == "db01");
+            }
+            finally { stub.Kill(); }
+        }
+
+        [Fact]
+        public async Task PurgeRemovesOnlyOldRows()
+        {
+            var name = "purge " + Guid.NewGuid();
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                dc.EventLog.Add(new EventLog { Date = DateTime.Now.AddDays(-100), Name_RU = name, Name_EN = "old", TypeId = (int)EventLogType.InternalError });
+                dc.EventLog.Add(new EventLog { Date = DateTime.Now, Name_RU = name, Name_EN = "new", TypeId = (int)EventLogType.InternalError });
+                dc.SaveChanges();
+            }
+            using (var agent = await Agent()) Assert.True(await agent.StartClearTableProcedure(ClearTable.EventLog, 90, cs, 60) >= 1);
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(new[] { "new" }, check.EventLog.Where(l => l.Name_RU == name).Select(l => l.Name_EN).ToArray());
+        }
+    }
+}
