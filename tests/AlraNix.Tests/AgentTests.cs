@@ -178,6 +178,7 @@ namespace AlraNix.Tests
                 using (var dc = new AlraNixDataContext(cs))
                 {
                     var a = new ImportMailAccount { Name = subject, TypeId = (int)MailConnectType.IMAP, AuthenticationMode = (int)MailAuthenticationMethods.All, Server = "127.0.0.1", Port = 1143, Account = "agent", Password = "agent", CreateTask = true, CreateTaskCommentFromReply = true, CreateFromUnregUsers = true, DefaultUserId = 1 };
+                    a.IMAccountRules.Add(new IMAccountRule { ServiceId = dc.Services.First().Id, TaskTypeId = dc.TaskTypes.First().Id, PriorityId = dc.Priorities.First().Id, StatusId = dc.Status.First(s => !s.IsFinal).Id });
                     dc.ImportMailAccounts.Add(a);
                     dc.SaveChanges();
                     accountId = a.Id;
