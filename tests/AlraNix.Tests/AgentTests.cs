@@ -278,6 +278,50 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task PushReachesTheApnsStandIn()
+        {
+            var token = "ios-" + Guid.NewGuid();
+            int deviceId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "push " + token);
+                var device = new UserDevice { UserId = 1, Token = token, UserDeviceType = (byte)UserDeviceTypeEnum.IOS };
+                var push = new PushNotification { Message = "push " + token, TaskId = t.Id, InsertDate = DateTime.Now, Status = 1 };
+                dc.PushNotificationDevices.Add(new PushNotificationDevice { PushNotification = push, UserDevice = device, Status = 1 });
+                dc.SaveChanges();
+                deviceId = device.Id;
+            }
+            using (var agent = await Agent()) await agent.SendPushNotifications(25, null, null, null, null);
+            Assert.Contains(ApnsService.Sent, s => s.Token == token);
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(2, check.PushNotificationDevices.First(d => d.UserDeviceId == deviceId).Status);
+        }
+
+        [Fact]
+        public async Task ResolvedTaskCreatorIsAskedToCloseIt()
+        {
+            var name = "resolved " + Guid.NewGuid();
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                if (!dc.Smtps.Any()) dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
+                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id };
+                dc.Users.Add(u);
+                dc.SaveChanges();
+                var t = NewTask(dc, name);
+                t.CreatorId = u.Id;
+                t.StatusId = dc.Status.First(s => s.IsFixed && !s.IsFinal).Id;
+                dc.SaveChanges();
+            }
+            using (var agent = await Agent())
+            {
+                agent.SendNotificationOfClosedTaskTime = 0;
+                await agent.SendNotificationsOfClosedTaskAsync();
+            }
+            using var check = new AlraNixDataContext(cs);
+            Assert.Contains(check.Notifications, n => n.Recipient.Contains("creator@alranix.test") && n.Body.Contains(name));
+        }
+
+        [Fact]
         public async Task PurgeRemovesOnlyOldRows()
         {
             var name = "purge " + Guid.NewGuid();

@@ -30,10 +30,10 @@ namespace AlraNix.Domain.Services
             try
             {
                 var objName = typeof(ITaskEventService);
-                string fileDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string fileDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (!string.IsNullOrWhiteSpace(fileDir))
                 {
-                    fileDir = Path.Combine(fileDir.ToLower().Replace("file:\\", ""), "AlraNix.Events.Custom.dll");
+                    fileDir = Path.Combine(fileDir, "AlraNix.Events.Custom.dll");
                     if (File.Exists(fileDir))
                     {
                         var type = Assembly.LoadFile(fileDir).GetTypes().FirstOrDefault(objName.IsAssignableFrom);
