@@ -367,7 +367,7 @@ namespace AlraNix.Agent
                 // The ids are passed as one comma-separated string, for example [5, 12] becomes
                 // "5,12".
                 command.Parameters.Add(new Npgsql.NpgsqlParameter("tasks", string.Join(",", taskIds)));
-                command.Parameters.Add(new Npgsql.NpgsqlParameter("rule", Convert.ToInt32(currentSetting.Value)));
+                command.Parameters.Add(new Npgsql.NpgsqlParameter("rule", int.TryParse(currentSetting?.Value, out var rule) ? rule : 0));
 
                 dc.TryOpenConnection();
                 var result = await command.ExecuteNonQueryAsync().ConfigureAwait(false);

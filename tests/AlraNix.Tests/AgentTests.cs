@@ -322,6 +322,28 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TimedTransitionChangesTheStatus()
+        {
+            int id, toId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var from = new Status { NameXmlMapped = "<Language><En>from</En></Language>" };
+                var to = new Status { NameXmlMapped = "<Language><En>to</En></Language>" };
+                dc.Status.AddRange(from, to);
+                dc.SaveChanges();
+                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)AutoTransitionType.Status, Time = 1 });
+                var t = NewTask(dc, "transition " + Guid.NewGuid());
+                t.StatusId = from.Id;
+                t.LastStatusChangedDate = DateTime.Now.AddMinutes(-10);
+                dc.SaveChanges();
+                (id, toId) = (t.Id, to.Id);
+            }
+            using (var agent = await Agent()) await agent.UpdateTransactions();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+        }
+
+        [Fact]
         public async Task PurgeRemovesOnlyOldRows()
         {
             var name = "purge " + Guid.NewGuid();
