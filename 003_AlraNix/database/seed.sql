@@ -167,11 +167,6 @@ INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMess
  (17, 1, true, false, false, 0, pg_temp.l('Код входа', 'Sign-in code'), pg_temp.l('Код входа', 'Sign-in code'),
      pg_temp.l('%username%, ваш код: %code%', '%username%, your code: %code%'));
 
--- agent: reminder to close a resolved task (TemplateType.TaskMustBeClosed = 11)
-INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMessage", "SetAttachment", "AttachmentType", "NameXml", "SubjectXml", "MessageXml") VALUES
- (11, 1, true, false, false, 0, pg_temp.l('Закройте заявку', 'Close the task'), pg_temp.l('Заявка %id% решена: закройте её', 'Task %id% is resolved: please close it'),
-     pg_temp.l('Заявка %id% «%name%» решена, но не закрыта. %systempath%', 'Task %id% "%name%" is resolved but not closed. %systempath%'));
-
 -- knowledge base permissions, export template types, company document types
 INSERT INTO "KBPermission" ("Id", "NameRU", "NameEN", "Alias", "CanView", "CanCreate", "CanEdit", "CanPublicate", "CanEditRights", "IsAdmin") VALUES
  (1, 'Чтение', 'Read', 'read', true, false, false, false, false, false),

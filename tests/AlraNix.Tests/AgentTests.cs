@@ -303,6 +303,9 @@ namespace AlraNix.Tests
             var name = "resolved " + Guid.NewGuid();
             using (var dc = new AlraNixDataContext(cs))
             {
+                if (!dc.NotificationTemplates.Any(n => n.TypeId == (int)TemplateType.TaskMustBeClosed))
+                    dc.NotificationTemplates.Add(new NotificationTemplate { TypeId = (int)TemplateType.TaskMustBeClosed, NameXmlMapped = "<Language><En>close</En></Language>",
+                        SubjectXmlMapped = "<Language><Ru>Close %id%</Ru><En>Close %id%</En></Language>", MessageXmlMapped = "<Language><Ru>Task %id% %name%</Ru><En>Task %id% %name% is resolved</En></Language>" });
                 if (!dc.Smtps.Any()) dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
                 var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id };
                 dc.Users.Add(u);
@@ -341,6 +344,22 @@ namespace AlraNix.Tests
             using (var agent = await Agent()) await agent.UpdateTransactions();
             using var check = new AlraNixDataContext(cs);
             Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+        }
+
+        [Fact]
+        public async Task HourlyFilterSubscriptionIsMailed()
+        {
+            var name = "subscriber " + Guid.NewGuid();
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var u = new User { Name = name, Login = name, Email = "subscriber@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
+                var f = new Filter { Name = name, Page = "task", Action = "list?", SerializeFilter = "", User = u };
+                dc.FilterNotificationRule.Add(new FilterNotificationRule { Filter = f, User = u, PeriodId = (int)SubscribePeriod.Hour, SendEmpty = true });
+                dc.SaveChanges();
+            }
+            using (var agent = await Agent()) await agent.GenerateSubscribeNotifications("09:00", false, null, null, null, false);
+            using var check = new AlraNixDataContext(cs);
+            Assert.Contains(check.Notifications, n => n.Recipient.Contains("subscriber@alranix.test"));
         }
 
         [Fact]
