@@ -170,6 +170,7 @@ namespace AlraNix.Tests
         [Fact]
         public async Task MailBecomesATaskAndItsReplyAComment()
         {
+            if (Directory.Exists("/tmp/alranix-mail/maildir")) Directory.Delete("/tmp/alranix-mail/maildir", true);
             Run("mailhost.sh", "start");
             try
             {
@@ -216,22 +217,26 @@ namespace AlraNix.Tests
         {
             var log = Path.GetTempFileName();
             using var stub = Python("sms_stub.py", "SMS_STUB_LOG", log);
+            using var dc = new AlraNixDataContext(cs);
+            var enabled = dc.SmsGateways.Where(g => !g.Disabled).Select(g => g.Id).ToList();
             try
             {
                 var body = "sms " + Guid.NewGuid();
-                using (var dc = new AlraNixDataContext(cs))
-                {
-                    dc.SmsGateways.Where(g => !g.Disabled).ExecuteUpdate(s => s.SetProperty(g => g.Disabled, true));
-                    dc.SmsGateways.Add(new SmsGateway { Name = "MTC", GatewayURL = "http://127.0.0.1:18081/", SiteURL = "", FromPhone = "desk", Password = "x", UserName = "x" });
-                    dc.Notifications.Add(new Notification { Recipient = "+79990001122", Subject = "s", Title = "s", Body = body, IsSms = true, InsertDate = DateTime.Now });
-                    dc.SaveChanges();
-                }
+                dc.SmsGateways.Where(g => enabled.Contains(g.Id)).ExecuteUpdate(s => s.SetProperty(g => g.Disabled, true));
+                dc.SmsGateways.Add(new SmsGateway { Name = "MTC", GatewayURL = "http://127.0.0.1:18081/", SiteURL = "", FromPhone = "desk", Password = "x", UserName = "x" });
+                dc.Notifications.Add(new Notification { Recipient = "+79990001122", Subject = "s", Title = "s", Body = body, IsSms = true, InsertDate = DateTime.Now });
+                dc.SaveChanges();
                 using (var agent = await Agent()) Assert.True(agent.SendSmsNotification(3));
                 Assert.Contains(body, File.ReadAllText(log));
                 using var check = new AlraNixDataContext(cs);
                 Assert.True(check.Notifications.First(n => n.Body == body).IsSent);
             }
-            finally { stub.Kill(); File.Delete(log); }
+            finally
+            {
+                stub.Kill();
+                File.Delete(log);
+                dc.SmsGateways.ExecuteUpdate(s => s.SetProperty(g => g.Disabled, g => !enabled.Contains(g.Id)));
+            }
         }
 
         [Fact]
@@ -315,12 +320,17 @@ namespace AlraNix.Tests
                 t.StatusId = dc.Status.First(s => s.IsFixed && !s.IsFinal).Id;
                 dc.SaveChanges();
             }
-            using (var agent = await Agent())
+            // The job takes the first SMTP and stops if it is archived: other tests' archived ones stay out of the way meanwhile.
+            using var check = new AlraNixDataContext(cs);
+            var archived = check.Smtps.Where(s => s.IsArchive).Select(s => s.Id).ToList();
+            check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, false));
+            try
             {
+                using var agent = await Agent();
                 agent.SendNotificationOfClosedTaskTime = 0;
                 await agent.SendNotificationsOfClosedTaskAsync();
             }
-            using var check = new AlraNixDataContext(cs);
+            finally { check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, true)); }
             Assert.Contains(check.Notifications, n => n.Recipient.Contains("creator@alranix.test") && n.Body.Contains(name));
         }
 
