@@ -348,3 +348,18 @@ BEGIN
     EXECUTE format('CREATE OR REPLACE TRIGGER tr_children_path AFTER UPDATE ON public.%I FOR EACH ROW EXECUTE FUNCTION public.tr_children_path()', t);
   END LOOP;
 END $$;
+
+-- assets: each new or changed asset leaves a copy in "AssetHistory" (AssetHistory.ivp/List/<assetId>)
+CREATE OR REPLACE FUNCTION public.tr_asset_history() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  IF TG_OP = 'UPDATE' AND (OLD."TypeId", OLD."ParentId", OLD."Name", OLD."InventoryNumber", OLD."Comment", OLD."IsArchive", OLD."OwnerId", OLD."Data"::text)
+     IS NOT DISTINCT FROM (NEW."TypeId", NEW."ParentId", NEW."Name", NEW."InventoryNumber", NEW."Comment", NEW."IsArchive", NEW."OwnerId", NEW."Data"::text) THEN
+    RETURN NULL;
+  END IF;
+  INSERT INTO public."AssetHistory" ("AssetId", "TypeId", "ParentId", "Name", "InventoryNumber", "Comment", "IsArchive", "Created", "Changed",
+                                     "LastSyncDate", "CreatorId", "EditorId", "OwnerId", "Data")
+  VALUES (NEW."Id", NEW."TypeId", COALESCE(NEW."ParentId", 0), NEW."Name", NEW."InventoryNumber", NEW."Comment", NEW."IsArchive", NEW."Created",
+          COALESCE(NEW."Changed", now()), NEW."LastSyncDate", NEW."CreatorId", NEW."EditorId", NEW."OwnerId", NEW."Data");
+  RETURN NULL;
+END $$;
+CREATE OR REPLACE TRIGGER tr_asset_history AFTER INSERT OR UPDATE ON public."Asset" FOR EACH ROW EXECUTE FUNCTION public.tr_asset_history();

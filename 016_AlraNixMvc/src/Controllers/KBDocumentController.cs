@@ -747,6 +747,7 @@ namespace AlraNix.Mvc.Controllers
                         if (tag == null)
                         {
                             tag = new KBTag();
+                            tag.Value = value;
                             tag.ValueXml = value.SetCurrentLanguageText(tag.ValueXml);
                             dc.KBTags.Add(tag);
                         }

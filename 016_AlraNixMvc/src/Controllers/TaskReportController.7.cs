@@ -99,7 +99,8 @@ namespace AlraNix.Mvc.Controllers
 				// above it, merged across all visible columns. Example: title at row 0, header at
 				// row 1, five columns gives merge row 0, columns 0 to 4.
 				NPOI.SS.Util.CellRangeAddress region = new NPOI.SS.Util.CellRangeAddress(id - 1, id - 1, 0, VisibleColumns.Count() - 1);
-				sheet.AddMergedRegion(region);
+				if (VisibleColumns.Count() > 1)
+					sheet.AddMergedRegion(region);
 				sheet.GetRow(id-1).GetCell(0).CellStyle = CellStyle.BoldAlegnmentLeft;
 			}
 
