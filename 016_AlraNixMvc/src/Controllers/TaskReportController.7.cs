@@ -95,12 +95,13 @@ namespace AlraNix.Mvc.Controllers
 			
 			foreach (var id in HeaderRowIds)
 			{
+				if (VisibleColumns.Count() < 2)
+					continue;
 				// HeaderRowIds holds each column-header row, so id - 1 is the group title row
 				// above it, merged across all visible columns. Example: title at row 0, header at
 				// row 1, five columns gives merge row 0, columns 0 to 4.
 				NPOI.SS.Util.CellRangeAddress region = new NPOI.SS.Util.CellRangeAddress(id - 1, id - 1, 0, VisibleColumns.Count() - 1);
-				if (VisibleColumns.Count() > 1)
-					sheet.AddMergedRegion(region);
+				sheet.AddMergedRegion(region);
 				sheet.GetRow(id-1).GetCell(0).CellStyle = CellStyle.BoldAlegnmentLeft;
 			}
 

@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+using AlraNix.Domain.Models;
+using Task = System.Threading.Tasks.Task;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The .ivp screens of assets, knowledge base, mail import, task type fields, reports and the AD sync wizard.</summary>
+    [Collection("web")]
+    public class IvpAssetsTests
+    {
+        private readonly WebFixture web;
+        private static readonly string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC";
+
+        public IvpAssetsTests(WebFixture web) => this.web = web;
+
+        private static async Task<JsonElement> Save(HttpClient c, string url, params (string, string)[] form)
+        {
+            var r = await c.PostAsync(url, new FormUrlEncodedContent(form.Append(("json", "1")).Select(p => new KeyValuePair<string, string>(p.Item1, p.Item2))));
+            var body = await r.Content.ReadAsStringAsync();
+            Assert.True(r.StatusCode == HttpStatusCode.OK && body.StartsWith("{"), url + ": " + body);
+            var json = JsonDocument.Parse(body).RootElement;
+            Assert.False(json.TryGetProperty("IsOK", out var ok) && !ok.GetBoolean(), url + ": " + body);
+            return json;
+        }
+
+        private static async Task<JsonElement> SaveWithIcon(HttpClient c, string url, params (string, string)[] form)
+        {
+            var content = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String(Png)), "file16", "t10.png" }, { new StringContent("1"), "json" } };
+            foreach (var (k, v) in form) content.Add(new StringContent(v), k);
+            var body = await (await c.PostAsync(url, content)).Content.ReadAsStringAsync();
+            Assert.StartsWith("{\"Id\":", body);
+            return JsonDocument.Parse(body).RootElement;
+        }
+
+        private static async Task<string> Page(HttpClient c, string url)
+        {
+            var r = await c.GetAsync(url);
+            Assert.True(r.StatusCode == HttpStatusCode.OK, url + ": " + (int)r.StatusCode);
+            return await r.Content.ReadAsStringAsync();
+        }
+
+        private static Process Start(string file, string args, params (string, string)[] env)
+        {
+            var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var (k, v) in env) psi.Environment[k] = v;
+            return Process.Start(psi);
+        }
+
+        private static string Root => System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../"));
+
+        [Fact]
+        public async Task AssetTypeWithFieldAssetLinksAndHistory()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = (await SaveWithIcon(c, "/AssetType.ivp/Save", ("Name", "Printer " + tag))).GetProperty("Id").GetInt32();
+            var field = (await Save(c, "/AssetTypeDesignerField.ivp/Save?typeid=" + type, ("TypeId", type + ""), ("Name", "Serial"), ("FieldTypeId", "1"), ("SortOrder", "1|0"), ("ShowInList", "true"))).GetProperty("Id").GetInt32();
+            Assert.Contains("Serial", await Page(c, "/Asset.ivp/Create?typeid=" + type));
+            var linkType = (await SaveWithIcon(c, "/AssetLinkType.ivp/Save", ("TypeId", "1"), ("Name", "Cable " + tag))).GetProperty("Id").GetInt32();
+            int NewAsset(JsonElement j) => j.GetProperty("Id").GetInt32();
+            var a = NewAsset(await Save(c, "/Asset.ivp/Save", ("TypeId", type + ""), ("field" + field, "A-" + tag), ("OwnerId", "1")));
+            var b = NewAsset(await Save(c, "/Asset.ivp/Save", ("TypeId", type + ""), ("field" + field, "B-" + tag), ("OwnerId", "1")));
+            Assert.Contains("A-" + tag, await Page(c, "/Asset.ivp/View/" + a));
+            var toAsset = await Save(c, "/AssetLink.ivp/Save", ("FirstAssetId", a + ""), ("LinkTypeId", linkType + ""), ("secondobject", b + "|1"));
+            var toUser = await Save(c, "/AssetLink.ivp/Save", ("FirstAssetId", a + ""), ("LinkTypeId", linkType + ""), ("secondobject", "1|2"));
+            Assert.Equal(b, toAsset.GetProperty("SecondAssetId").GetInt32());
+            Assert.Equal(1, toUser.GetProperty("SecondUserId").GetInt32());
+            await Save(c, "/Asset.ivp/Save", ("id", a + ""), ("TypeId", type + ""), ("field" + field, "C-" + tag), ("OwnerId", "1"));
+            var history = await Page(c, "/AssetHistory.ivp/List/" + a);
+            Assert.Contains("A-" + tag, history);
+            Assert.Contains("C-" + tag, history);
+            Assert.DoesNotContain("B-" + tag, history);
+        }
+
+        [Fact]
+        public async Task KnowledgeBaseDocumentWithTagIsFoundAgain()
+        {
+            var c = await web.SignedIn();
+            var (tag, name) = ("tag" + Guid.NewGuid().ToString("N")[..8], "Toner " + Guid.NewGuid().ToString("N")[..8]);
+            await Save(c, "/KBFolderPermission.ivp/Save", ("FolderId", "1"), ("PermissionId", "4"), ("UserId", "1"));
+            var doc = await Save(c, "/KBDocument.ivp/Save", ("ParentId", "1"), ("Name", name), ("Description", "<p>Replace the cartridge</p>"), ("tid[]", tag));
+            var id = doc.GetProperty("Id").GetInt32();
+            Assert.Contains(name, await Page(c, "/KBDocument.ivp/Search?searchstring=" + Uri.EscapeDataString(name)));
+            Assert.Contains("kbdocument.ivp/view/" + id + "\"", await Page(c, "/KBDocument.ivp/Search?searchstring=" + tag.ToUpper()));
+            using var dc = new AlraNixDataContext();
+            var tagId = dc.KBTags.Single(t => t.Value == tag).Id;
+            Assert.Contains(name, await Page(c, "/KBDocument.ivp/Search?tid=" + tagId));
+            Assert.Contains(name, await Page(c, "/KBDocument.ivp/List/1"));
+            await Save(c, "/KBDocument.ivp/Save", ("ParentId", "1"), ("Name", "Drum " + name), ("Description", "<p>x</p>"), ("tid[]", tag));
+            Assert.Equal(1, dc.KBTags.Count(t => t.Value == tag));
+        }
+
+        [Fact]
+        public async Task MailImportAccountRuleAndSchedule()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var account = new ImportMailAccount { Name = "box " + Guid.NewGuid().ToString("N")[..8], TypeId = 1, Server = "127.0.0.1", Account = "a@alranix.test", CreateTask = true };
+            dc.ImportMailAccounts.Add(account);
+            dc.SaveChanges();
+            var schedule = (await Save(c, "/ImportMailAccountRuleSchedule.ivp/Save", ("TimeZone", "UTC"))).GetProperty("Id").GetInt32();
+            var rule = await Save(c, "/ImportMailAccountRule.ivp/Save", ("importmailaccountid", account.Id + ""), ("ServicePath", "1"), ("ContextId", "1"), ("Weight", "7"), ("ScheduleId", schedule + ""));
+            Assert.Equal(account.Id, rule.GetProperty("ImportMailAccountId").GetInt32());
+            Assert.Equal(schedule, rule.GetProperty("ScheduleId").GetInt32());
+            Assert.Equal(1, dc.IMAccountRules.Count(r => r.ImportMailAccountId == account.Id && r.ServiceId == 1 && r.Weight == 7));
+        }
+
+        [Fact]
+        public async Task TaskTypeFieldIsShownOnTheTaskCard()
+        {
+            var c = await web.SignedIn();
+            var name = "Inventory " + Guid.NewGuid().ToString("N")[..8];
+            await Save(c, "/TaskTypeField.ivp/Save", ("TypeId", "1"), ("Name", name), ("FieldTypeId", "1"), ("SortOrder", "90|0"));
+            Assert.Contains(name, await Page(c, "/Task/Create?serviceId=1&typeId=1"));
+        }
+
+        [Theory]
+        [InlineData("StatusChangeReport"), InlineData("StatusTimeSpentReport"), InlineData("TaskExpensesReport"), InlineData("TaskReport"),
+         InlineData("QuestionnaireGeneralReport"), InlineData("QuestionnaireTaskReport")]
+        public async Task ReportOpensAndExportsToExcel(string report)
+        {
+            var c = await web.SignedIn();
+            Assert.Contains("<table", await Page(c, "/" + report + ".ivp/List"));
+            var excel = await c.GetAsync("/" + report + ".ivp/Excel");
+            Assert.Equal(HttpStatusCode.OK, excel.StatusCode);
+            Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, (await excel.Content.ReadAsByteArrayAsync())[..4]);
+        }
+
+        [Fact]
+        public async Task ZabbixProfileReadsTemplatesFromTheServer()
+        {
+            using var zabbix = Start("python3", Root + "stubs/hosts/zabbix_stub.py", ("ZABBIX_STUB_PORT", "18091"));
+            try
+            {
+                var c = await web.SignedIn();
+                await Task.Delay(1000);
+                var id = (await Save(c, "/AssetZabbixProfile.ivp/Save", ("Name", "Zabbix"), ("Server", "127.0.0.1:18091"), ("Login", "Admin"), ("Password", "zabbix"), ("templatesids", "10001"))).GetProperty("Id").GetInt32();
+                var page = await Page(c, "/AssetZabbixProfile.ivp/View/" + id);
+                Assert.Contains("value=\"10001\" checked=\"checked\"", page);
+                Assert.Contains("Template OS Linux", page);
+            }
+            finally { zabbix.Kill(); }
+        }
+
+        [Fact]
+        public async Task AdSyncWizardReadsTheDirectoryAndOffersFreePlanRoles()
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alranix-ldap-ivp10");
+            var env = new[] { ("LDAPHOST_DIR", dir), ("LDAP_PORT", "3891") };
+            using (var s = Start("sh", Root + "stubs/hosts/ldaphost.sh start", env)) s.WaitForExit();
+            try
+            {
+                var c = await web.SignedIn();
+                var r = await c.PostAsync("/ActiveDirectorySync.ivp/Save", new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["Name"] = "Test directory", ["Enabled"] = "true", ["Step"] = "2", ["UseOU"] = "true",
+                    ["LDAPPath"] = "127.0.0.1:3891/dc=alranix,dc=test", ["SyncUserName"] = "cn=admin,dc=alranix,dc=test", ["SyncPassword"] = "admin",
+                    ["UserLogin"] = "{sAMAccountName}", ["UserName"] = "{displayName}", ["UserEmail"] = "{mail}"
+                }));
+                var step2 = await r.Content.ReadAsStringAsync();
+                Assert.Contains("(IT, Sales)", step2);
+                using var dc = new AlraNixDataContext();
+                var profile = dc.ADSyncProfiles.OrderByDescending(p => p.Id).First(p => p.LDAPPath.StartsWith("127.0.0.1:3891"));
+                var links = System.Text.RegularExpressions.Regex.Matches(step2, "loadadusers/([0-9a-f-]{36})").Select(m => m.Groups[1].Value).ToList();
+                var users = string.Join("", await Task.WhenAll(links.Select(g => Page(c, $"/ActiveDirectorySync.ivp/LoadADUsers/{g}?profileid={profile.Id}"))));
+                Assert.Contains("ivanov@alranix.test", users);
+                profile.Step = 4;
+                dc.SaveChanges();
+                var step4 = await Page(c, "/ActiveDirectorySync.ivp/View/" + profile.Id);
+                var offered = System.Text.RegularExpressions.Regex.Matches(step4.Substring(step4.IndexOf("name=\"UserRoleId\"")).Split("</select>")[0], "<option value=\"(\\d+)\"").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+                Assert.NotEmpty(offered);
+                Assert.All(offered, id => Assert.Equal(2, dc.Roles.Single(x => x.Id == id).TypeId));
+            }
+            finally { using var s = Start("sh", Root + "stubs/hosts/ldaphost.sh stop", env); s.WaitForExit(); }
+        }
+    }
+}
