@@ -78,6 +78,7 @@ namespace AlraNix.Tests
             Assert.Contains("A-" + tag, history);
             Assert.Contains("C-" + tag, history);
             Assert.DoesNotContain("B-" + tag, history);
+            Assert.Contains("C-" + tag, await Page(c, "/Asset.ivp/Node"));
         }
 
         [Fact]
@@ -120,6 +121,7 @@ namespace AlraNix.Tests
             var name = "Inventory " + Guid.NewGuid().ToString("N")[..8];
             await Save(c, "/TaskTypeField.ivp/Save", ("TypeId", "1"), ("Name", name), ("FieldTypeId", "1"), ("SortOrder", "90|0"));
             Assert.Contains(name, await Page(c, "/Task/Create?serviceId=1&typeId=1"));
+            Assert.Equal("/TaskType/", (await c.GetAsync("/TaskType.ivp/List")).Headers.Location?.OriginalString);
         }
 
         [Theory]

@@ -26,12 +26,12 @@ namespace AlraNix.Mvc.Controllers
 
         public void View(string id)
         {
-            Response.Redirect($"~/TaskType/View/{id}");
+            Response.Redirect($"{Request.PathBase}/TaskType/View/{id}");
         }
 
         private void RedirectToActionMvc(string controllerName, string actionName, RouteValueDictionary parameters)
         {
-            var redirectUrl = "~/" + controllerName + "/" + actionName;
+            var redirectUrl = Request.PathBase + "/" + controllerName + "/" + actionName;
 
             if (parameters != null && parameters.Any())
             {
