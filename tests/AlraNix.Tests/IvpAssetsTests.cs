@@ -79,6 +79,17 @@ namespace AlraNix.Tests
             Assert.Contains("C-" + tag, history);
             Assert.DoesNotContain("B-" + tag, history);
             Assert.Contains("C-" + tag, await Page(c, "/Asset.ivp/Node"));
+            var book = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/AssetImport.ivp/GenerateTemplate/" + type));
+            var head = book.GetSheetAt(0).GetRow(0).Cells.Select(x => x.StringCellValue).ToList();
+            var row = book.GetSheetAt(0).CreateRow(1);
+            foreach (var (h, v) in new[] { ("InventoryNumber", "INV-" + tag), ("Owner", "Administrator"), ("Serial", "I-" + tag) })
+                row.CreateCell(head.IndexOf(h)).SetCellValue(v);
+            var xls = new System.IO.MemoryStream();
+            book.Write(xls);
+            var upload = new MultipartFormDataContent { { new ByteArrayContent(xls.ToArray()), "file", "assets.xls" }, { new StringContent(type + ""), "typeid" } };
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/AssetImport.ivp/Import", upload)).StatusCode);
+            using var dc = new AlraNixDataContext();
+            Assert.Contains("I-" + tag, dc.Assets.Single(x => x.InventoryNumber == "INV-" + tag && x.TypeId == type).DataMapped);
         }
 
         [Fact]
