@@ -108,6 +108,7 @@ namespace AlraNix.Tests
             Assert.Contains(name, await Page(c, "/KBDocument.ivp/List/1"));
             await Save(c, "/KBDocument.ivp/Save", ("ParentId", "1"), ("Name", "Drum " + name), ("Description", "<p>x</p>"), ("tid[]", tag));
             Assert.Equal(1, dc.KBTags.Count(t => t.Value == tag));
+            Assert.Contains(tag, await Page(c, "/KBTag.ivp/List?tb_search=" + tag));
         }
 
         [Fact]
