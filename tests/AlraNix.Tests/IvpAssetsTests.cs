@@ -119,7 +119,9 @@ namespace AlraNix.Tests
             var account = new ImportMailAccount { Name = "box " + Guid.NewGuid().ToString("N")[..8], TypeId = 1, Server = "127.0.0.1", Account = "a@alranix.test", CreateTask = true };
             dc.ImportMailAccounts.Add(account);
             dc.SaveChanges();
-            var schedule = (await Save(c, "/ImportMailAccountRuleSchedule.ivp/Save", ("TimeZone", "UTC"))).GetProperty("Id").GetInt32();
+            var name = "Mail hours " + account.Name;
+            var schedule = (await Save(c, "/Schedule.ivp/Save", ("Name", name))).GetProperty("Id").GetInt32();
+            Assert.Equal(name + "|" + schedule, (await Page(c, "/ImportMailAccountRuleSchedule.ivp/Search?q=" + Uri.EscapeDataString(name.ToUpper()))).Trim());
             var rule = await Save(c, "/ImportMailAccountRule.ivp/Save", ("importmailaccountid", account.Id + ""), ("ServicePath", "1"), ("ContextId", "1"), ("Weight", "7"), ("ScheduleId", schedule + ""));
             Assert.Equal(account.Id, rule.GetProperty("ImportMailAccountId").GetInt32());
             Assert.Equal(schedule, rule.GetProperty("ScheduleId").GetInt32());

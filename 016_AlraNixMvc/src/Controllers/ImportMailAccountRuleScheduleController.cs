@@ -60,7 +60,7 @@ namespace AlraNix.Mvc.Controllers
 			{
 				IQueryable<Schedule> query = this.GenerateQuery(dc);
 				string search = LINQHelper.GenerateSearchString(typeof(Schedule), null);
-				search += "||Convert.ToString(NameXmlMapped).Contains(@0)||Convert.ToString(DescriptionXmlMapped).Contains(@0)";
+				search += "||Convert.ToString(NameXmlMapped).ToLower().Contains(@0)||Convert.ToString(DescriptionXmlMapped).ToLower().Contains(@0)";
 				foreach (Schedule type in query.Where(search, new object[]
 				{
 					text
