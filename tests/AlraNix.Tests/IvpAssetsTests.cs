@@ -194,6 +194,8 @@ namespace AlraNix.Tests
                 var offered = System.Text.RegularExpressions.Regex.Matches(step4.Substring(step4.IndexOf("name=\"UserRoleId\"")).Split("</select>")[0], "<option value=\"(\\d+)\"").Select(m => int.Parse(m.Groups[1].Value)).ToList();
                 Assert.NotEmpty(offered);
                 Assert.All(offered, id => Assert.Equal(2, dc.Roles.Single(x => x.Id == id).TypeId));
+                profile.Enabled = false;
+                dc.SaveChanges();
             }
             finally { using var s = Start("sh", Root + "stubs/hosts/ldaphost.sh stop", env); s.WaitForExit(); }
         }
