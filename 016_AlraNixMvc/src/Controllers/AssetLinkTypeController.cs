@@ -68,7 +68,6 @@ namespace AlraNix.Mvc.Controllers
                 if (!LINQHelper.CheckExtentionValid(fileName, allowedExtentions))
                     throw new ArgumentException(String.Format(ResourceHelper.GeneralResource("Common.WrongFileExtention"), string.Join(", ", allowedExtentions)));
                 var path_16 = MapPath($"~/img/horizontallinks/{fileName}");
-                Directory.CreateDirectory(Path.GetDirectoryName(path_16));
 
                 entity.Image16 = fileName;
                 // The upload is scaled to 16 by 16 before saving, whatever size was sent.

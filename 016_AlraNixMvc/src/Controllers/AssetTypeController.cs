@@ -68,7 +68,6 @@ namespace AlraNix.Mvc.Controllers
 				// The stored name is the uploaded file name as given, so two types uploading the
 				// same name share one file on disk and the later upload replaces it.
 				var serverPath = MapPath($"~/img/assets/{fileName}");
-				Directory.CreateDirectory(Path.GetDirectoryName(serverPath));
 				assettype.Image16 = fileName;
 
 				// The upload is scaled to a 16 by 16 icon before saving, whatever its original
