@@ -95,6 +95,8 @@ namespace AlraNix.Mvc.Controllers
 			
 			foreach (var id in HeaderRowIds)
 			{
+				if (VisibleColumns.Count() < 2)
+					continue;
 				// HeaderRowIds holds each column-header row, so id - 1 is the group title row
 				// above it, merged across all visible columns. Example: title at row 0, header at
 				// row 1, five columns gives merge row 0, columns 0 to 4.
