@@ -119,7 +119,7 @@ namespace AlraNix.Domain.Models
         public IEnumerable<Status> GetListStatuses(AlraNixDataContext dc, IEnumerable<Workflow> workflows)
         {
             var ids = workflows.Where(w => w != null).Select(w => w.Id).ToList();
-            return dc.WorkflowStatus.Where(ws => ids.Contains(ws.WorkflowId)).Select(ws => ws.Status).Distinct().OrderBy(s => s.SortOrder).ToList();
+            return dc.Status.Where(s => dc.WorkflowStatus.Any(ws => ws.StatusId == s.Id && ids.Contains(ws.WorkflowId))).OrderBy(s => s.SortOrder).ToList();
         }
 
         /// <summary>Service levels whose rules name this service.</summary>

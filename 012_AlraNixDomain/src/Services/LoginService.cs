@@ -478,6 +478,7 @@ namespace AlraNix.Domain.Services
                     var dbu = await dc.Users.FirstOrDefaultAsync(s => s.Id == identityId);
                     user2Fa = dc.SetUser2Fa(dbu, rememberMe);
                     var notification_message = dc.NotificationTemplates.FirstOrDefault(p => p.TypeId == 17);
+                    notification_message?.InitTextForCurrentLanguage();
                     if (notification_message != null && !string.IsNullOrEmpty(dbu.Email))
                     {
                         var path = dc.Settings.Where(s => s.Key == "SystemPath").Select(s => s.Value).FirstOrDefault() ?? "";

@@ -223,7 +223,7 @@ namespace AlraNix.Domain.Services
 				task.ParentId = parent.Id;
 				var comment = $"[SYSTEM]{string.Format(ResourceHelper.GeneralResource("Task.MergedTo"), parent.Id)}[/SYSTEM]";
 				var workflowId = task.GetWorkflow(dc)?.Id ?? 0;
-				var final = dc.WorkflowStatus.Where(w => w.WorkflowId == workflowId && w.Status.IsFinal).Select(w => w.Status).FirstOrDefault();
+				var final = dc.WorkflowStatus.Where(w => w.WorkflowId == workflowId && w.Status.IsFinal && dc.WorkflowStatusMatrixes.Any(m => m.WorkflowId == workflowId && (m.FromStatusId == task.StatusId || m.FromStatusId == null) && m.ToStatusId == w.StatusId)).Select(w => w.Status).FirstOrDefault();
 				if (final != null && task.StatusId != final.Id) ChangeStatus(dc, task, final, user, identity, comment);
 				else
 				{

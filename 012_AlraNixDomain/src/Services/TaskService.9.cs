@@ -366,7 +366,7 @@ namespace AlraNix.Domain.Services
 			}
 			dc.SubmitChanges();
 			if (deleted.Count > 0 && _taskCallEventService.Enabled) _taskCallEventService.OnTaskDeleted(deleted.ToArray());
-			return deleted.ToArray();
+			return taskIds.Except(deleted).ToArray();
 		}
 
 		public JsonMessage EditLastComment(AlraNixDataContext dc, IAlraNixIdentity identity, int taskId, string comment, DateTime changed, int version, bool madeInTime = false)
