@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using AlraNixDataContext = AlraNix.Domain.Models.AlraNixDataContext;
+using Category = AlraNix.Domain.Models.Category;
+using ServiceCategory = AlraNix.Domain.Models.ServiceCategory;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using DTask = AlraNix.Domain.Models.Task;
+
+namespace AlraNix.Tests
+{
+    [Collection("web")]
+    public class TaskListTests
+    {
+        private readonly WebFixture web;
+
+        public TaskListTests(WebFixture web) => this.web = web;
+
+        private AlraNixDataContext Dc() => web.Services.CreateScope().ServiceProvider.GetRequiredService<AlraNixDataContext>();
+
+        /// <summary>Tasks of the seeded administrator on the first service, in the initial status, named tag + suffix.</summary>
+        private int[] NewTasks(string tag, params string[] suffixes)
+        {
+            using var dc = Dc();
+            var admin = dc.Users.Single(u => u.Login == "admin");
+            var tasks = suffixes.Select(s => new DTask
+            {
+                Name = tag + s, CreatorId = admin.Id, PriorityId = dc.Priorities.Min(p => p.Id), StatusId = dc.Status.Single(x => x.IsInitial).Id,
+                ServiceId = dc.Services.Min(x => x.Id), TypeId = dc.TaskTypes.Min(x => x.Id), Created = DateTime.Now, Version = 1
+            }).ToList();
+            dc.Tasks.AddRange(tasks);
+            dc.SaveChanges();
+            return tasks.Select(t => t.Id).ToArray();
+        }
+
+        private static FormUrlEncodedContent Form(params (string, string)[] values) =>
+            new(values.Select(v => new KeyValuePair<string, string>(v.Item1, v.Item2)));
+
+        private static async Task<string> Ok(Task<HttpResponseMessage> request)
+        {
+            var response = await request;
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            return body;
+        }
+
+        [Fact]
+        public async Task ListSortsAndPages()
+        {
+            var tag = "vtl" + Guid.NewGuid().ToString("N")[..8];
+            NewTasks(tag, "a", "b", "c");
+            var client = await web.SignedIn();
+            var desc = await Ok(client.GetAsync("/Task/List?reset=true&tb_orderby=Name%20DESC&tb_pagesize=200"));
+            Assert.True(desc.IndexOf(tag + "c") < desc.IndexOf(tag + "b") && desc.IndexOf(tag + "b") < desc.IndexOf(tag + "a"));
+            var page1 = await Ok(client.GetAsync("/Task/List?reset=true&tb_pagesize=2"));
+            Assert.Contains(tag + "c", page1);
+            Assert.DoesNotContain(tag + "a", page1);
+            Assert.Contains("tb_page=2", page1);
+            Assert.Contains(tag + "a", await Ok(client.GetAsync("/Task/List?tb_page=2")));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task PagesAroundTheListRender()
+        {
+            var client = await web.SignedIn();
+            foreach (var url in new[] { "/Task/Index", "/Task/Report", "/Task/ReprotList", "/Task/List?tb_mode=tree" })
+                await Ok(client.GetAsync(url));
+            Assert.Contains("<form", await Ok(client.PostAsync("/Task/LoadFilter", Form())));
+            var excel = await client.GetAsync("/Task/Excel");
+            Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", excel.Content.Headers.ContentType?.MediaType);
+            Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await excel.Content.ReadAsByteArrayAsync())[..2]));
+        }
+
+        [Fact]
+        public async Task SavedFilterIsStoredListedAppliedAndDeleted()
+        {
+            var name = "vtf" + Guid.NewGuid().ToString("N")[..8];
+            var client = await web.SignedIn();
+            await Ok(client.PostAsync("/Task/SaveState", Form(("FilterName", name), ("tb_orderby", "Name ASC"))));
+            using var dc = Dc();
+            var filter = dc.Filter.Single(f => f.Name == name);
+            Assert.Equal("task", filter.Page);
+            Assert.Contains("tb_orderby=Name ASC", filter.SerializeFilter);
+            Assert.Contains(name, await Ok(client.PostAsync("/Task/LoadSavedStates", Form())));
+            await Ok(client.GetAsync("/Task/List?stateid=" + filter.Id));
+            await Ok(client.PostAsync("/Task/DeleteState", Form(("id", filter.Id.ToString()))));
+            Assert.False(dc.Filter.Any(f => f.Id == filter.Id));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task MassActionsChangeTheCheckedTasks()
+        {
+            var ids = NewTasks("vtm", "1", "2");
+            var client = await web.SignedIn();
+            using var dc = Dc();
+            var priority = dc.Priorities.Max(p => p.Id);
+            var initial = dc.Status.Single(s => s.IsInitial).Id;
+            var status = dc.WorkflowStatusMatrixes.First(m => m.FromStatusId == initial && m.ToStatusId != initial).ToStatusId;
+            var taskIds = ids.Select(i => ("taskIds", i.ToString())).ToArray();
+            Assert.Contains("\"IsOk\":true", await Ok(client.PutAsync("/Task/ChangePriority", Form(taskIds.Append(("priorityId", priority.ToString())).ToArray()))));
+            Assert.Contains("\"IsOk\":true", await Ok(client.PutAsync("/Task/ChangeTasksStatuses", Form(("taskIds", ids[0].ToString()), ("statusId", status.ToString()), ("comment", "vtm status")))));
+            await Ok(client.PutAsync("/Task/AddComentTaskList", Form(taskIds.Append(("comment", "vtm mass")).ToArray())));
+            await Ok(client.PutAsync("/Task/MarkTasksAsRead", Form(taskIds)));
+            var tasks = dc.Tasks.AsNoTracking().Where(t => ids.Contains(t.Id)).OrderBy(t => t.Id).ToList();
+            Assert.All(tasks, t => Assert.Equal(priority, t.PriorityId));
+            Assert.Equal(status, tasks[0].StatusId);
+            Assert.Equal(2, dc.TaskLifetimes.Count(l => ids.Contains(l.TaskId) && l.Comments == "vtm mass"));
+        }
+
+        [Fact]
+        public async Task SetParentMergeAndDelete()
+        {
+            var ids = NewTasks("vtp", "parent", "child", "merged", "deleted");
+            var client = await web.SignedIn();
+            Assert.Contains("\"IsOk\":true", await Ok(client.PostAsync("/Task/SetParent", Form(("ids", ids[1].ToString()), ("parentId", ids[0].ToString())))));
+            Assert.Contains("\"IsOk\":true", await Ok(client.PostAsync("/Task/Merge", Form(("ids", ids[2].ToString()), ("parentId", ids[0].ToString())))));
+            Assert.Contains("\"IsOk\":true", await Ok(client.PostAsync("/Task/Delete", Form(("ids", ids[3].ToString())))));
+            using var dc = Dc();
+            var tasks = dc.Tasks.AsNoTracking().Include(t => t.Status).Where(t => ids.Contains(t.Id)).OrderBy(t => t.Id).ToList();
+            Assert.Equal(3, tasks.Count);
+            Assert.Equal(ids[0], tasks[1].ParentId);
+            Assert.Equal(ids[0], tasks[1].RootId);
+            Assert.Equal(ids[0], tasks[2].ParentId);
+            Assert.True(tasks[2].Status.IsFinal);
+            Assert.Contains(dc.TaskLifetimes.Where(l => l.TaskId == ids[2]).Select(l => l.Comments).ToList(), c => c.Contains("#" + ids[0]));
+            Assert.Contains("vtpchild", await Ok(client.GetAsync("/Task/List?reset=true&tb_mode=tree")));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task CategoriesAreSetAndRemoved()
+        {
+            var ids = NewTasks("vtc", "1", "2");
+            using var dc = Dc();
+            var category = new Category { NameXmlMapped = "<Language><Iv>vtc</Iv></Language>", Path = "" };
+            dc.Categories.Add(category);
+            dc.SaveChanges();
+            dc.ServiceCategories.Add(new ServiceCategory { ServiceId = dc.Services.Min(s => s.Id), CategoryId = category.Id, UsageDate = DateTime.Now });
+            dc.SaveChanges();
+            var client = await web.SignedIn();
+            var tids = ids.Select(i => ("tids", i.ToString()));
+            await Ok(client.PostAsync("/Task/TasksSetCategoriesDialog", Form(ids.Select(i => ("taskIds", i.ToString())).ToArray())));
+            await Ok(client.PostAsync("/Task/TasksSetCategories", Form(tids.Append(("cids", category.Id.ToString())).ToArray())));
+            Assert.Equal(2, dc.TaskCategories.Count(c => c.CategoryId == category.Id));
+            await Ok(client.PostAsync("/Task/TasksUnsetCategories", Form(("tids", ids[0].ToString()), ("cids", category.Id.ToString()))));
+            Assert.Equal(ids[1], dc.TaskCategories.Single(c => c.CategoryId == category.Id).TaskId);
+        }
+    }
+}
