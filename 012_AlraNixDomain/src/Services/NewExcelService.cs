@@ -104,7 +104,7 @@ namespace AlraNix.Domain.Services
                                     cell.Style.Numberformat.Format = "#0.#";
                                     if (value.Contains('.'))
                                         value = value.Replace('.', ',');
-                                    cell.Value = !string.IsNullOrEmpty(value) ? Convert.ToDouble(value) : Convert.ToDouble(0);
+                                    cell.Value = !string.IsNullOrEmpty(value) ? Convert.ToDouble(value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) : Convert.ToDouble(0);
                                     break;
 
                                 case "ID":
@@ -266,7 +266,7 @@ namespace AlraNix.Domain.Services
                                     cell.Style.Numberformat.Format = "#0.0#";
                                     if (val.Contains('.'))
                                         val = val.Replace('.', ',');
-                                    cell.Value = !string.IsNullOrEmpty(val) ? Convert.ToDouble(val) : Convert.ToDouble(0);
+                                    cell.Value = !string.IsNullOrEmpty(val) ? Convert.ToDouble(val.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) : Convert.ToDouble(0);
                                     break;
 
                                 case "ID":

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.Linq;
+using AlraNix.Common.Exceptions;
+using AlraNix.Common.Table;
+using AlraNix.Domain.Models;
+using AlraNix.Domain.Enums;
+using AlraNix.Domain.Security;
+using AlraNix.Domain.Services;
+using AlraNix.Domain.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using OfficeOpenXml;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The services the web start registers (AutofacConfig), resolved from the program's container.</summary>
+    [Collection("web")]
+    public class DomainServicesTests
+    {
+        private readonly WebFixture web;
+        public DomainServicesTests(WebFixture web) => this.web = web;
+
+        private void InScope(Action<IServiceProvider, AlraNixDataContext, AlraNixPrincipal> act)
+        {
+            using var scope = web.Services.CreateScope();
+            var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
+            act(scope.ServiceProvider, dc, new AlraNixPrincipal(new AlraNixIdentity(dc.Users.Single(u => u.Login == "admin"), dc), new[] { "editfilters" }));
+        }
+
+        [Fact]
+        public void TableStateReadsItsColumnsSavesAFilterThatTheTaskFilterServiceReadsAndDeletesIt()
+        {
+            InScope((sp, dc, p) =>
+            {
+                var states = sp.GetRequiredService<ITableStateService>();
+                var state = states.GetConfiguredTableState("~/xml/task.xml", "task", "list");
+                Assert.Equal("Id", state.PrimaryKey);
+                state.State["tb_columns"] = "Name,StatusName";
+                state.State["tb_orderby"] = "Name desc";
+                states.InitColumns(state.Columns, state.State);
+                var name = state.Columns.Single(c => c.Id == "Name");
+                Assert.True(name.Visible && name.Order < state.Columns.Single(c => c.Id == "StatusName").Order);
+                Assert.Equal(SortDirection.Descending, name.SortDirection);
+                var title = "state " + Guid.NewGuid();
+                states.SaveState(dc, new SaveStateFilterView { FilterName = title, CommonFilter = true }, state, p);
+                int id = state.StateId.Value;
+                Assert.Contains(states.GetSavedStates(dc, "task", ((AlraNixIdentity)p.Identity).Id, 0), s => s.Id == id && s.Public);
+                var filters = sp.GetRequiredService<ITaskFilterService>();
+                Assert.Equal(title, filters.GetFilterName(dc, id));
+                Assert.Contains("Name desc", filters.GetFilter(dc, id));
+                Assert.Throws<ArgumentException>(() => states.SaveState(dc, new SaveStateFilterView(), state, p));
+                states.DeleteState(dc, id, "task");
+                Assert.Equal("", filters.GetFilterName(dc, id));
+            });
+        }
+
+        [Fact]
+        public void ExcelServiceWritesTitlesValuesAndTypedCells()
+        {
+            InScope((sp, dc, p) =>
+            {
+                var dt = new DataTable();
+                dt.Columns.Add("Name");
+                dt.Columns.Add("Cost");
+                dt.Rows.Add("a &amp; b", "2.5");
+                var cols = new[] { new Column { Id = "Name", Title = "<b>Name</b>" }, new Column { Id = "Cost", Title = "Cost", ExcelDataType = "NUMERIC", CountTotal = true } };
+                using var xls = new ExcelPackage(sp.GetRequiredService<IExcelService>().ExportTable(dt, cols, new Dictionary<string, decimal> { ["Cost"] = 7.25m }));
+                var ws = xls.Workbook.Worksheets.First();
+                Assert.Equal("Name", ws.Cells[1, 1].Text);
+                Assert.Equal("a & b", ws.Cells[2, 1].Value);
+                Assert.Equal(2.5, ws.Cells[2, 2].Value);
+                Assert.Equal(7.25, ws.Cells[3, 2].Value);
+            });
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ExecutorGroupServiceSavesItsExecutorsFindsUsersAndDeletes()
+        {
+            using var scope = web.Services.CreateScope();
+            var sp = scope.ServiceProvider;
+            var dc = sp.GetRequiredService<AlraNixDataContext>();
+            var identity = new AlraNixIdentity(dc.Users.Single(u => u.Login == "admin"), dc);
+            var groups = sp.GetRequiredService<ExecutorGroupService>();
+            int id = await groups.Update(new ExecutorGroupSubmitModel { Name = "group " + Guid.NewGuid(), eids = new[] { identity.Id }, oids = new int[0], cids = new int[0], groupoperators = new int[0] }, identity);
+            Assert.Equal(new[] { identity.Id }, groups.GetExecutors(id).Select(e => e.UserId));
+            Assert.Contains("|" + identity.Id + "|", groups.FindUsers("admin"));
+            Assert.Equal("", groups.FindUsers(""));
+            groups.Delete(new[] { id });
+            Assert.False(sp.GetRequiredService<AlraNixDataContext>().ExecutorGroups.Any(g => g.Id == id));
+        }
+
+        [Fact]
+        public void CategoryCoordinationLoginSettingsAndDeviceServicesDoTheirWork()
+        {
+            InScope((sp, dc, p) =>
+            {
+                Assert.Equal(5, sp.GetRequiredService<ICategoryService>().CreateWithParent(5, (AlraNixIdentity)p.Identity).ParentId);
+                Assert.NotNull(sp.GetRequiredService<ServiceCategoryService>());
+                Assert.Equal(404, Assert.Throws<AlraNixWebException>(() => sp.GetRequiredService<ICoordinationListService>().GetPrintViewModel(dc, int.MaxValue, p)).StatusCode);
+                var login = sp.GetRequiredService<ILoginService>();
+                Assert.Equal(LoginStringType.Email, login.GetLoginStringType("a.b@example.com"));
+                Assert.Equal(LoginStringType.Phone, login.GetLoginStringType("+79001234567"));
+                Assert.Equal(((AlraNixIdentity)p.Identity).Id, dc.Users.Single(login.GetUserWhere("ADMIN", null)).Id);
+                Assert.Equal(10240, sp.GetRequiredService<ISettingsService>().GetFromDatabase<int>("maxfilesize"));
+                Assert.Null(sp.GetRequiredService<IDetectDeviceOSService>().GetDeviceOS());
+            });
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using NHaml;
+using NHaml.Exceptions;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The .ivp framework (handler, controller factory, views) and the NHaml engine as the web program uses them.</summary>
+    [Collection("web")]
+    public class IvpEngineTests
+    {
+        private readonly WebFixture web;
+        public IvpEngineTests(WebFixture web) => this.web = web;
+
+        [Fact]
+        public async Task StatusListShowsSeededStatusesSortedAndPaged()
+        {
+            var c = await web.SignedIn();
+            var html = await c.GetStringAsync("/status.ivp/list?sort=SortOrder&dir=desc");
+            Assert.Contains("<table", html);
+            Assert.True(html.IndexOf(">Closed<") < html.IndexOf(">In progress<") && html.IndexOf(">In progress<") < html.IndexOf(">New<"));
+            html = await c.GetStringAsync("/status.ivp/list?sort=SortOrder&pagesize=2&page=2");
+            Assert.Contains(">Coordination<", html);
+            Assert.DoesNotContain(">New<", html);
+            Assert.Contains("<b>2</b>", html);
+        }
+
+        [Fact]
+        public async Task HandlerDispatchesIvpPathsOnlyAndAnswers404Or403OrLogOn()
+        {
+            var c = await web.SignedIn();
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/nosuchscreen.ivp/list")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/status.ivp/list/1/2/3")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/status.ivp")).StatusCode);
+            // The .ivp classes are no MVC controllers.
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Status/List")).StatusCode);
+            var anon = await web.Client().GetAsync("/status.ivp/list");
+            Assert.Equal(HttpStatusCode.Redirect, anon.StatusCode);
+            Assert.EndsWith("/login/logon", anon.Headers.Location.ToString(), StringComparison.OrdinalIgnoreCase);
+            var ajax = new HttpRequestMessage(HttpMethod.Get, "/status.ivp/list");
+            ajax.Headers.Add("X-Requested-With", "XMLHttpRequest");
+            Assert.Equal(HttpStatusCode.Forbidden, (await web.Client().SendAsync(ajax)).StatusCode);
+        }
+
+        [Fact]
+        public async Task SavedEntityShowsEncodedInItsListAndAMissingRequiredFileIsRefused()
+        {
+            var c = await web.SignedIn();
+            var name = "<b>ev&" + Guid.NewGuid().ToString("N")[..8] + "</b>";
+            var r = await c.PostAsync("/evaluation.ivp/save", new MultipartFormDataContent { { new StringContent("0"), "id" }, { new StringContent(name), "Name" } });
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Matches(@"evaluation\.ivp/view/\d+$", r.Headers.Location.ToString());
+            var list = await c.GetStringAsync("/evaluation.ivp/list");
+            Assert.Contains(WebUtility.HtmlEncode(name), list);
+            Assert.DoesNotContain(name, list);
+            var html = await (await c.PostAsync("/status.ivp/save", new MultipartFormDataContent { { new StringContent("0"), "id" }, { new StringContent("no icon"), "Name" } })).Content.ReadAsStringAsync();
+            Assert.Contains("Image file not specified", html);
+        }
+
+        private static string Render(string dir, string template, string layout = null)
+        {
+            var t = new TemplateEngine().Compile(Path.Combine(dir, template), layout == null ? null : Path.Combine(dir, layout), dir, typeof(AlraNix.Web.Infrastructure.View.Template));
+            var view = (AlraNix.Web.Infrastructure.View.Template)t.CreateInstance();
+            view.ViewData["x"] = "<i>&";
+            var w = new StringWriter();
+            view.Render(w);
+            return w.ToString();
+        }
+
+        [Fact]
+        public void EngineRendersLayoutPartialsAttributesEncodingAndReportsTheBrokenLine()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "haml" + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "layout.haml"), "!!!\n%html\n  %body\n    _\n");
+                File.WriteAllText(Path.Combine(dir, "_row.haml"), "%td!= ViewData[\"x\"]\n");
+                File.WriteAllText(Path.Combine(dir, "Page.haml"),
+                    "%h1#top.title{@class = \"big\", title = ViewData[\"x\"], hidden = false} Hi #{ViewData[\"x\"]}\n%br\n- for (int i = 0; i < 2; i++)\n  - if (i == 0)\n    %p= ViewData[\"x\"]\n  - else\n    %tr\n      _ row\n-# silent\n/ note\n");
+                var html = Render(dir, "page.haml", "LAYOUT.haml");
+                Assert.Equal("<!DOCTYPE html>\n<html>\n<body>\n<h1 class=\"title big\" id=\"top\" title=\"&lt;i&gt;&amp;\">Hi &lt;i&gt;&amp;</h1>\n<br />\n"
+                    + "<p>&lt;i&gt;&amp;</p>\n<tr>\n<td><i>&</td>\n</tr>\n<!-- note -->\n</body>\n</html>\n", html);
+                File.WriteAllText(Path.Combine(dir, "broken.haml"), "%p ok\n\n- int n = \"text\";\n");
+                var ex = Assert.Throws<TemplateCompilationException>(() => Render(dir, "broken.haml"));
+                Assert.Contains(ex.CompilerResults.Errors, e => e.Line == 3 && e.Description.Contains("broken.haml"));
+                File.WriteAllText(Path.Combine(dir, "nopartial.haml"), "%p\n  _ missing\n");
+                Assert.Equal(2, Assert.Throws<TemplateCompilationException>(() => Render(dir, "nopartial.haml")).CompilerResults.Errors[0].Line);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}
