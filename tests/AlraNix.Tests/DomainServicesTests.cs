@@ -10,6 +10,8 @@ using AlraNix.Domain.Enums;
 using AlraNix.Domain.Security;
 using AlraNix.Domain.Services;
 using AlraNix.Domain.ViewModels;
+using AlraNix.Domain.Notifications;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using OfficeOpenXml;
 using Xunit;
@@ -105,6 +107,41 @@ namespace AlraNix.Tests
                 Assert.Equal(LoginStringType.Phone, login.GetLoginStringType("+79001234567"));
                 Assert.Equal(((AlraNixIdentity)p.Identity).Id, dc.Users.Single(login.GetUserWhere("ADMIN", null)).Id);
                 Assert.Equal(10240, sp.GetRequiredService<ISettingsService>().GetFromDatabase<int>("maxfilesize"));
+            });
+        }
+            [Fact]
+        public void TaskFileServiceStoresAFieldFileLzmaCompressedAndTheDeviceServiceReadsTheAgent()
+        {
+            InScope((sp, dc, p) =>
+            {
+                var http = sp.GetRequiredService<IHttpContextAccessor>();
+                var field = new TaskTypeField { TypeId = 1, FieldTypeId = 6 };
+                dc.TaskTypeFields.Add(field);
+                dc.SubmitChanges();
+                try
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("field file ", 50)));
+                    var ctx = new DefaultHttpContext();
+                    ctx.Request.Headers.UserAgent = "Mozilla/5.0 (Linux; Android 11; Pixel)";
+                    ctx.Request.ContentType = "multipart/form-data; boundary=x";
+                    ctx.Request.Form = new FormCollection(null, new FormFileCollection { new FormFile(new System.IO.MemoryStream(data), 0, data.Length, "field" + field.Id, "note.txt") });
+                    http.HttpContext = ctx;
+                    Assert.Equal(Domain.DeviceOS.Android, sp.GetRequiredService<IDetectDeviceOSService>().GetDeviceOS());
+                    Assert.Equal("11", sp.GetRequiredService<IDetectDeviceOSService>().GetDeviceOSVersion());
+                    var task = new Domain.Models.Task { TypeId = 1 };
+                    var ev = NotificationEvent.None; var cols = UpdatedColumns.None;
+                    new TaskFileService().UploadFiles(dc, task, 10240, ref ev, ref cols, (AlraNixIdentity)p.Identity, new int[0]);
+                    var file = task.TaskFiles.Single(f => f.FieldId == field.Id);
+                    Assert.True(file.Data.Length < data.Length);
+                    Assert.Equal(data, LZMA.Extractor.ExtractBytes(file.Data));
+                    Assert.Contains(field.Id + "|note.txt", task.AdditionalFiles);
+                }
+                finally
+                {
+                    http.HttpContext = null;
+                    dc.TaskTypeFields.Remove(field);
+                    dc.SubmitChanges();
+                }
                 Assert.Null(sp.GetRequiredService<IDetectDeviceOSService>().GetDeviceOS());
             });
         }

@@ -3,7 +3,9 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
+using AlraNix.Domain.Models;
+using Microsoft.Extensions.DependencyInjection;
 using NHaml;
 using NHaml.Exceptions;
 using Xunit;
@@ -60,6 +62,27 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(name, list);
             var html = await (await c.PostAsync("/status.ivp/save", new MultipartFormDataContent { { new StringContent("0"), "id" }, { new StringContent("no icon"), "Name" } })).Content.ReadAsStringAsync();
             Assert.Contains("Image file not specified", html);
+        }
+
+        [Fact]
+        public async Task TableScreenSearchesSortsPagesAndKeepsItsStateUntilReset()
+        {
+            var token = "tbl" + Guid.NewGuid().ToString("N")[..8];
+            using (var scope = web.Services.CreateScope())
+            {
+                var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
+                foreach (var n in new[] { "a", "c", "b" })
+                    dc.EventLog.Add(new EventLog { Date = DateTime.Now, TypeId = 13, Name_EN = token + n, Name_RU = token + n, Description_EN = "", Description_RU = "" });
+                dc.SubmitChanges();
+            }
+            var c = await web.SignedIn();
+            var html = await c.GetStringAsync($"/eventlog.ivp/list?reset=true&tb_search={token}&tb_orderby=Name_EN%20desc&tb_pagesize=1&tb_page=2");
+            Assert.Contains("Records: 3", html);
+            Assert.Contains(">" + token + "b<", html);
+            Assert.DoesNotContain(">" + token + "c<", html);
+            Assert.Contains(">" + token + "a<", await c.GetStringAsync("/eventlog.ivp/list?tb_page=3"));
+            Assert.Contains("No property or field", await c.GetStringAsync("/eventlog.ivp/list?tb_orderby=NoSuchField"));
+            Assert.DoesNotContain("value=\"" + token, await c.GetStringAsync("/eventlog.ivp/list?reset=true"));
         }
 
         private static string Render(string dir, string template, string layout = null)
