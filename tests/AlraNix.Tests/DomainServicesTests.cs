@@ -95,12 +95,34 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task ServiceCategoryServiceLinksListsArchivesAndUnlinksACategory()
+        {
+            using var scope = web.Services.CreateScope();
+            var sp = scope.ServiceProvider;
+            var dc = sp.GetRequiredService<AlraNixDataContext>();
+            var p = new AlraNixPrincipal(new AlraNixIdentity(dc.Users.Single(u => u.Login == "admin"), dc), new string[0]);
+            var name = "cat" + Guid.NewGuid().ToString("N");
+            int id = await sp.GetRequiredService<CategoryService>().Update(new CategorySubmitModel { Name = name }, (AlraNixIdentity)p.Identity);
+            var links = sp.GetRequiredService<ServiceCategoryService>();
+            Assert.Equal("{ success = True }", links.AddCategories(1, new[] { id }, p).ToString());
+            var state = sp.GetRequiredService<ITableStateService>().GetConfiguredTableState(null, "servicecategory", "list");
+            state.SearchString = name;
+            Assert.Equal(1, links.TableWithService(1, state).Data.Rows.Count);
+            links.SetCategoriesArchive(1, new[] { id }, true, false, p);
+            links.SetCategoryDefault(1, id, true, p);
+            var read = sp.GetRequiredService<AlraNixDataContext>();
+            Assert.True(read.ServiceCategories.Any(sc => sc.ServiceId == 1 && sc.CategoryId == id && sc.IsArchive && sc.IsDefault));
+            links.DeleteCategories(1, new[] { id });
+            Assert.False(read.ServiceCategories.Any(sc => sc.CategoryId == id));
+            sp.GetRequiredService<CategoryService>().Delete(new[] { id });
+        }
+
+        [Fact]
         public void CategoryCoordinationLoginSettingsAndDeviceServicesDoTheirWork()
         {
             InScope((sp, dc, p) =>
             {
                 Assert.Equal(5, sp.GetRequiredService<ICategoryService>().CreateWithParent(5, (AlraNixIdentity)p.Identity).ParentId);
-                Assert.NotNull(sp.GetRequiredService<ServiceCategoryService>());
                 Assert.Equal(404, Assert.Throws<AlraNixWebException>(() => sp.GetRequiredService<ICoordinationListService>().GetPrintViewModel(dc, int.MaxValue, p)).StatusCode);
                 var login = sp.GetRequiredService<ILoginService>();
                 Assert.Equal(LoginStringType.Email, login.GetLoginStringType("a.b@example.com"));

@@ -41,9 +41,12 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/status.ivp")).StatusCode);
             // The .ivp classes are no MVC controllers.
             Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Status/List")).StatusCode);
-            var anon = await web.Client().GetAsync("/status.ivp/list");
+            var a = web.Client();
+            var anon = await a.GetAsync("/status.ivp/list?from=anon");
             Assert.Equal(HttpStatusCode.Redirect, anon.StatusCode);
             Assert.EndsWith("/login/logon", anon.Headers.Location.ToString(), StringComparison.OrdinalIgnoreCase);
+            var back = await a.PostAsync("/Login/LogOn", new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["Login"] = "admin", ["Password"] = "admin" }));
+            Assert.EndsWith("/status.ivp/list?from=anon", back.Headers.Location.ToString());
             var ajax = new HttpRequestMessage(HttpMethod.Get, "/status.ivp/list");
             ajax.Headers.Add("X-Requested-With", "XMLHttpRequest");
             Assert.Equal(HttpStatusCode.Forbidden, (await web.Client().SendAsync(ajax)).StatusCode);
