@@ -231,7 +231,9 @@ namespace NHaml
                     while (p < s.Length && char.IsWhiteSpace(s[p])) p++;
                     if (p < s.Length && (s[p] == '"' || s[p] == '\''))
                     {
-                        int e = EndQuote(s, p);
+                        int e = p;
+                        while (++e < s.Length && s[e] != s[p])
+                            if (s[e] == '#' && e + 1 < s.Length && s[e + 1] == '{') e = Match(s, e + 1, no);
                         value = "string.Concat(" + string.Join(", ", Parts(s.Substring(p + 1, e - p - 1), no).Select(x => x.Code ? "(" + x.S + ")" : Quote(x.S)).DefaultIfEmpty("\"\"")) + ")";
                         p = e + 1;
                     }

@@ -107,10 +107,12 @@ namespace AlraNix.Tests
                 File.WriteAllText(Path.Combine(dir, "layout.haml"), "!!!\n%html\n  %body\n    _\n");
                 File.WriteAllText(Path.Combine(dir, "_row.haml"), "%td!= ViewData[\"x\"]\n");
                 File.WriteAllText(Path.Combine(dir, "Page.haml"),
-                    "%h1#top.title{@class = \"big\", title = ViewData[\"x\"], hidden = false} Hi #{ViewData[\"x\"]}\n%br\n- for (int i = 0; i < 2; i++)\n  - if (i == 0)\n    %p= ViewData[\"x\"]\n  - else\n    %tr\n      _ row\n-# silent\n/ note\n");
+                    "%h1#top.title{@class = \"big\", title = ViewData[\"x\"], hidden = false} Hi #{ViewData[\"x\"]}\n%br\n- for (int i = 0; i < 2; i++)\n  - if (i == 0)\n    %p= ViewData[\"x\"]\n  - else\n    %tr\n      _ row\n-# silent\n/ note\n%a(href=\"u?q=#{ViewData[\"x\"]}\" checked)/\n:javascript\n  var a = \"#{1 + 1}\";\n");
                 var html = Render(dir, "page.haml", "LAYOUT.haml");
                 Assert.Equal("<!DOCTYPE html>\n<html>\n<body>\n<h1 class=\"title big\" id=\"top\" title=\"&lt;i&gt;&amp;\">Hi &lt;i&gt;&amp;</h1>\n<br />\n"
-                    + "<p>&lt;i&gt;&amp;</p>\n<tr>\n<td><i>&</td>\n</tr>\n<!-- note -->\n</body>\n</html>\n", html);
+                    + "<p>&lt;i&gt;&amp;</p>\n<tr>\n<td><i>&</td>\n</tr>\n<!-- note -->\n<a href=\"u?q=&lt;i&gt;&amp;\" checked=\"checked\" />\n<script>\nvar a = \"2\";\n</script>\n</body>\n</html>\n", html);
+                File.WriteAllText(Path.Combine(dir, "_row.haml"), "%td= ViewData[\"x\"]\n");
+                Assert.Contains("<td>&lt;i&gt;&amp;</td>", Render(dir, "page.haml", "LAYOUT.haml"));
                 File.WriteAllText(Path.Combine(dir, "broken.haml"), "%p ok\n\n- int n = \"text\";\n");
                 var ex = Assert.Throws<TemplateCompilationException>(() => Render(dir, "broken.haml"));
                 Assert.Contains(ex.CompilerResults.Errors, e => e.Line == 3 && e.Description.Contains("broken.haml"));
