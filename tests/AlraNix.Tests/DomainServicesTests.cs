@@ -50,6 +50,11 @@ namespace AlraNix.Tests
                 states.SaveState(dc, new SaveStateFilterView { FilterName = title, CommonFilter = true }, state, p);
                 int id = state.StateId.Value;
                 Assert.Contains(states.GetSavedStates(dc, "task", ((AlraNixIdentity)p.Identity).Id, 0), s => s.Id == id && s.Public);
+                var http = sp.GetRequiredService<IHttpContextAccessor>();
+                http.HttpContext = new DefaultHttpContext();
+                var applied = states.GetTableState(null, dc, "task", "vengine", (AlraNixIdentity)p.Identity, id);
+                http.HttpContext = null;
+                Assert.Equal(("Name desc", id.ToString()), (applied.State["tb_orderby"], applied.State["tb_stateid"]));
                 var filters = sp.GetRequiredService<ITaskFilterService>();
                 Assert.Equal(title, filters.GetFilterName(dc, id));
                 Assert.Contains("Name desc", filters.GetFilter(dc, id));
@@ -128,6 +133,7 @@ namespace AlraNix.Tests
                 Assert.Equal(LoginStringType.Email, login.GetLoginStringType("a.b@example.com"));
                 Assert.Equal(LoginStringType.Phone, login.GetLoginStringType("+79001234567"));
                 Assert.Equal(((AlraNixIdentity)p.Identity).Id, dc.Users.Single(login.GetUserWhere("ADMIN", null)).Id);
+                Assert.False(login.Need2Fa(((AlraNixIdentity)p.Identity).Id, false, dc).Result);
                 Assert.Equal(10240, sp.GetRequiredService<ISettingsService>().GetFromDatabase<int>("maxfilesize"));
             });
         }
