@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -23,12 +24,12 @@ namespace AlraNix.Tests
         public async Task StatusListShowsSeededStatusesSortedAndPaged()
         {
             var c = await web.SignedIn();
-            var html = await c.GetStringAsync("/status.ivp/list?sort=SortOrder&dir=desc");
+            var html = await c.GetStringAsync("/status.ivp/list?sort=SortOrder&dir=desc&pagesize=500");
             Assert.Contains("<table", html);
             Assert.True(html.IndexOf(">Closed<") < html.IndexOf(">In progress<") && html.IndexOf(">In progress<") < html.IndexOf(">New<"));
+            var ids = Regex.Matches(await c.GetStringAsync("/status.ivp/list?sort=SortOrder&pagesize=500"), @"status\.ivp/view/(\d+)").Select(m => m.Groups[1].Value).ToList();
             html = await c.GetStringAsync("/status.ivp/list?sort=SortOrder&pagesize=2&page=2");
-            Assert.Contains(">Coordination<", html);
-            Assert.DoesNotContain(">New<", html);
+            Assert.Equal(ids.Skip(2).Take(2), Regex.Matches(html, @"status\.ivp/view/(\d+)").Select(m => m.Groups[1].Value));
             Assert.Contains("<b>2</b>", html);
         }
 
@@ -60,7 +61,7 @@ namespace AlraNix.Tests
             var r = await c.PostAsync("/evaluation.ivp/save", new MultipartFormDataContent { { new StringContent("0"), "id" }, { new StringContent(name), "Name" } });
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             Assert.Matches(@"evaluation\.ivp/view/\d+$", r.Headers.Location.ToString());
-            var list = await c.GetStringAsync("/evaluation.ivp/list");
+            var list = await c.GetStringAsync("/evaluation.ivp/list?pagesize=500");
             Assert.Contains(WebUtility.HtmlEncode(name), list);
             Assert.DoesNotContain(name, list);
             var html = await (await c.PostAsync("/status.ivp/save", new MultipartFormDataContent { { new StringContent("0"), "id" }, { new StringContent("no icon"), "Name" } })).Content.ReadAsStringAsync();
