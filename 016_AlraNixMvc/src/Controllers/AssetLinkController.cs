@@ -48,7 +48,7 @@ namespace AlraNix.Mvc.Controllers
                 Filter.Conditions.Add(new SelectFilterCondition<AssetLink>("AssetLinkType.TypeId", ResourceHelper.GeneralResource("Asset.LinkType"),
                     Enum.GetValues(typeof(AssetLinkTypeEnum))
                         .Cast<AssetLinkTypeEnum>()
-                        .Select(x => new { Key = (int)x, Value = ResourceHelper.GeneralResource($"Asset.{x}") })
+                        .Select(x => new { Id = (int)x, Name = ResourceHelper.GeneralResource($"Asset.{x}") })
                         .AsQueryable()));
 
                 Filter.Conditions.Add(new SelectFilterCondition<AssetLink>("AssetLinkType.Id", ResourceHelper.GeneralResource("Asset.LinkTypeName"),
