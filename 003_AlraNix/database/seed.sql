@@ -188,6 +188,9 @@ INSERT INTO "KBFolder" ("Id", "ParentId", "Name", "Path", "SortOrder") VALUES (1
 INSERT INTO "ExportTemplateType" ("Id", "Name") VALUES (1, 'Tasks'), (2, 'Assets'), (3, 'Users'), (4, 'Companies');
 INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Contract');
 
+-- SMS gateway: the settings screen picks and fills a stored gateway (none enabled until saved)
+INSERT INTO "SmsGateway" ("Name", "FromPhone", "UserName", "Password", "GatewayURL", "SiteURL", "Disabled") VALUES ('MTC', '', '', '', '', '', true);
+
 -- identity sequences past the ids given above
 DO $$
 DECLARE r record;
