@@ -70,6 +70,21 @@ namespace AlraNix.Tests
             return task;
         }
 
+        // Test users take no executor seat of the Free plan.
+        private static int Client(AlraNixDataContext dc) => dc.Roles.First(r => r.TypeId == 2).Id;
+
+        // Starts the mail host again while a just stopped one still holds its ports.
+        private static void StartMail()
+        {
+            Run("mailhost.sh", "start");
+            for (var i = 1; i < 50 && !(Open(2525) && Open(1143)); i++) { Thread.Sleep(200); if (i % 10 == 0) Run("mailhost.sh", "start"); }
+        }
+
+        private static bool Open(int port)
+        {
+            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; } catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
         private static string[] Maildir() =>
             Directory.GetFiles("/tmp/alranix-mail/maildir/agent", "*", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
 
@@ -143,17 +158,20 @@ namespace AlraNix.Tests
         [Fact]
         public async Task NotificationAndReminderMailsReachTheMaildir()
         {
-            Run("mailhost.sh", "start");
+            StartMail();
+            var defaults = new System.Collections.Generic.List<int>();
             try
             {
                 var subject = "notify " + Guid.NewGuid();
                 using (var dc = new AlraNixDataContext(cs))
                 {
-                    if (!dc.Smtps.Any(s => s.Server == "127.0.0.1" && s.Port == 2525))
-                        dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
+                    // The job mails through the default SMTP: other tests' defaults stand aside meanwhile.
+                    defaults = dc.Smtps.Where(s => s.IsDefault).Select(s => s.Id).ToList();
+                    dc.Smtps.Where(s => s.IsDefault).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, false));
+                    dc.Smtps.Add(new Smtp { Name = subject, Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
                     var t = NewTask(dc, subject);
                     dc.Notifications.Add(new Notification { Recipient = "agent@alranix.test", Subject = subject, Title = subject, Body = "body", InsertDate = DateTime.Now, TaskId = t.Id });
-                    var u = new User { Name = subject, Login = subject, Email = "remind@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id };
+                    var u = new User { Name = subject, Login = subject, Email = "remind@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
                     dc.Users.Add(u);
                     dc.SaveChanges();
                     dc.TaskRemind.Add(new TaskRemind { TaskId = t.Id, UserId = u.Id, Date = DateTime.Now.AddMinutes(-1), Subject = "remind " + subject, Massage = "remind" });
@@ -164,14 +182,20 @@ namespace AlraNix.Tests
                 Assert.Contains(mails, m => m.Contains("Subject: " + subject));
                 Assert.Contains(mails, m => m.Contains("Subject: remind " + subject));
             }
-            finally { Run("mailhost.sh", "stop"); }
+            finally
+            {
+                Run("mailhost.sh", "stop");
+                using var dc = new AlraNixDataContext(cs);
+                dc.Smtps.Where(s => s.IsDefault).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, false));
+                dc.Smtps.Where(s => defaults.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, true));
+            }
         }
 
         [Fact]
         public async Task MailBecomesATaskAndItsReplyAComment()
         {
             if (Directory.Exists("/tmp/alranix-mail/maildir")) Directory.Delete("/tmp/alranix-mail/maildir", true);
-            Run("mailhost.sh", "start");
+            StartMail();
             try
             {
                 var subject = "import " + Guid.NewGuid();
@@ -247,7 +271,7 @@ namespace AlraNix.Tests
             {
                 using (var dc = new AlraNixDataContext(cs))
                 {
-                    dc.ADSyncProfiles.Add(new ADSyncProfile { Name = "test", Enabled = true, LDAPPath = "127.0.0.1:3890/dc=alranix,dc=test", UserRoleId = dc.Roles.First().Id,
+                    dc.ADSyncProfiles.Add(new ADSyncProfile { Name = "test", Enabled = true, LDAPPath = "127.0.0.1:3890/dc=alranix,dc=test", UserRoleId = Client(dc),
                         UserLogin = "{sAMAccountName}", UserName = "{displayName}", UserEmail = "{mail}", SyncUserName = "cn=admin,dc=alranix,dc=test", SyncPassword = "admin", ManualSyncRequired = true });
                     dc.SaveChanges();
                 }
@@ -312,7 +336,7 @@ namespace AlraNix.Tests
                     dc.NotificationTemplates.Add(new NotificationTemplate { TypeId = (int)TemplateType.TaskMustBeClosed, NameXmlMapped = "<Language><En>close</En></Language>",
                         SubjectXmlMapped = "<Language><Ru>Close %id%</Ru><En>Close %id%</En></Language>", MessageXmlMapped = "<Language><Ru>Task %id% %name%</Ru><En>Task %id% %name% is resolved</En></Language>" });
                 if (!dc.Smtps.Any()) dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
-                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id };
+                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
                 dc.Users.Add(u);
                 dc.SaveChanges();
                 var t = NewTask(dc, name);
@@ -362,7 +386,7 @@ namespace AlraNix.Tests
             var name = "subscriber " + Guid.NewGuid();
             using (var dc = new AlraNixDataContext(cs))
             {
-                var u = new User { Name = name, Login = name, Email = "subscriber@alranix.test", RoleId = dc.Roles.First().Id, CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
+                var u = new User { Name = name, Login = name, Email = "subscriber@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
                 var f = new Filter { Name = name, Page = "task", Action = "list?", SerializeFilter = "", User = u };
                 dc.FilterNotificationRule.Add(new FilterNotificationRule { Filter = f, User = u, PeriodId = (int)SubscribePeriod.Hour, SendEmpty = true });
                 dc.SaveChanges();

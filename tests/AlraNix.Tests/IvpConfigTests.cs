@@ -73,8 +73,9 @@ namespace AlraNix.Tests
                 Assert.NotNull(dc.Priorities.Single(s => s.Id == priority).Image16);
                 Assert.True(dc.Categories.Any(s => s.Id == category) && dc.Evaluations.Any(s => s.Id == evaluation));
             }
+            // An empty tb_search clears a search kept in the administrator's list state (the MVC screens of the same name share it).
             foreach (var (screen, name) in new[] { ("status", "St"), ("priority", "Pr"), ("category", "Ca"), ("evaluation", "Ev") })
-                Assert.Contains(name + k, await c.GetStringAsync($"/{screen}.ivp/list"));
+                Assert.Contains(name + k, await c.GetStringAsync($"/{screen}.ivp/list?tb_search="));
             // A new status becomes a column of the category report.
             Assert.Contains("St" + k, await c.GetStringAsync("/categoryreport.ivp/list"));
             // A new status needs its icon.

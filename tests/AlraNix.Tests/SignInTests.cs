@@ -31,7 +31,7 @@ namespace AlraNix.Tests
         private User NewUser(AlraNixDataContext dc, string login, string password, Action<User> set = null)
         {
             var admin = dc.Users.Single(u => u.Login == "admin");
-            var user = new User { Name = login, Login = login, Password = RequestHelper.MD5Encode(password), CompanyId = admin.CompanyId, RoleId = admin.RoleId };
+            var user = new User { Name = login, Login = login, Password = RequestHelper.MD5Encode(password), CompanyId = admin.CompanyId, RoleId = dc.Roles.First(r => r.TypeId == 2).Id };
             set?.Invoke(user);
             dc.Users.Add(user);
             dc.SaveChanges();
@@ -103,7 +103,7 @@ namespace AlraNix.Tests
                 var mail = Directory.GetFiles(Path.Combine(dir, "maildir/agent/new")).Select(File.ReadAllText).Single(m => m.Contains(login + "@alranix.test"));
                 var body = mail.Substring(mail.IndexOf("\n\n", StringComparison.Ordinal)).Trim();
                 var text = body.Contains(' ') ? body : System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body));
-                var code = Regex.Match(text, @"\d{6}").Value;
+                var code = Regex.Match(text.Replace(login, ""), @"\d{6}").Value;
                 Assert.Contains(login, text);
 
                 var wrong = await client.PostAsync("/Login/LogOnAuthenticator", new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code == "000000" ? "111111" : "000000" }));
