@@ -41,12 +41,12 @@ namespace AlraNix.Tests
             p.WaitForExit();
         }
 
-        private static Process Python(string script, string env, string value)
+        private static Process Python(string script, string env, string value, int port)
         {
             var info = new ProcessStartInfo("python3", Path.Combine(Hosts, script)) { RedirectStandardOutput = true, RedirectStandardError = true };
             info.Environment[env] = value;
             var p = Process.Start(info);
-            Thread.Sleep(1000);
+            for (var i = 0; i < 50 && !Open(port); i++) Thread.Sleep(200);
             return p;
         }
 
@@ -240,7 +240,7 @@ namespace AlraNix.Tests
         public async Task SmsReachesTheGateway()
         {
             var log = Path.GetTempFileName();
-            using var stub = Python("sms_stub.py", "SMS_STUB_LOG", log);
+            using var stub = Python("sms_stub.py", "SMS_STUB_LOG", log, 18081);
             using var dc = new AlraNixDataContext(cs);
             var enabled = dc.SmsGateways.Where(g => !g.Disabled).Select(g => g.Id).ToList();
             try
@@ -288,7 +288,7 @@ namespace AlraNix.Tests
         [Fact]
         public async Task ZabbixSyncImportsHostsAsAssets()
         {
-            using var stub = Python("zabbix_stub.py", "ZABBIX_STUB_PORT", "18080");
+            using var stub = Python("zabbix_stub.py", "ZABBIX_STUB_PORT", "18080", 18080);
             try
             {
                 using (var dc = new AlraNixDataContext(cs))
