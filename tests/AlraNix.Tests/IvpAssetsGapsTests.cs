@@ -93,7 +93,7 @@ namespace AlraNix.Tests
             var root = Co(null);
             var dept = Co(root);
             var other = Co(null);
-            var role = new Role { TypeId = 1, NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "R" + u)) };
+            var role = new Role { TypeId = 2, NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "R" + u)) };
             dc.AddRange(root, dept, other, role);
             dc.SaveChanges();
             foreach (var p in dc.Permissions.Where(p => p.Alias == "viewassets" || p.Alias == "browseowncompanyassets").ToList())

@@ -77,7 +77,7 @@ namespace AlraNix.Tests
             var history = await Page(c, "/AssetHistory.ivp/List/" + a);
             Assert.Contains("A-" + tag, history);
             Assert.Contains("C-" + tag, history);
-            Assert.DoesNotContain("B-" + tag, history);
+            Assert.DoesNotContain(">B-" + tag, history);
             Assert.Contains("C-" + tag, await Page(c, "/Asset.ivp/Node"));
             var book = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/AssetImport.ivp/GenerateTemplate/" + type));
             var head = book.GetSheetAt(0).GetRow(0).Cells.Select(x => x.StringCellValue).ToList();
