@@ -72,7 +72,7 @@ namespace AlraNix.Mvc.Controllers {
         }
 
         protected override IQueryable ConvertQueryToResult(AlraNixDataContext dc, IQueryable<Task> query) {
-            return query;
+            return ConvertQueryToResult(new[] { new GroupResult { Items = query.ToList() } }).SelectMany(g => g.Items.Cast<TaskDetails>()).AsQueryable();
         }
 
         protected override void CreateColumns(AlraNixDataContext dc) {
