@@ -188,6 +188,10 @@ INSERT INTO "KBFolder" ("Id", "ParentId", "Name", "Path", "SortOrder") VALUES (1
 INSERT INTO "ExportTemplateType" ("Id", "Name") VALUES (1, 'Tasks'), (2, 'Assets'), (3, 'Users'), (4, 'Companies');
 INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Contract');
 
+-- SMS gateway offered on the settings screen (disabled until chosen)
+INSERT INTO public."SmsGateway" ("Id", "Name", "FromPhone", "UserName", "Password", "GatewayURL", "SiteURL", "Disabled") VALUES
+  (1, 'MTC', '', '', '', 'http://127.0.0.1:18081/', '', true);
+
 -- identity sequences past the ids given above
 DO $$
 DECLARE r record;

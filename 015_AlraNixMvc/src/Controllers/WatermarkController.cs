@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using AlraNix.Common.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
@@ -15,6 +16,13 @@ namespace AlraNix.Mvc.Controllers
         protected override void EntityLoaded(AlraNixDataContext dc, Watermark entity)
         {
             ViewData["locations"] = dc.WatermarkLocations.Select(l => l).ToList();
+        }
+
+        protected override void BeforeSubmit(AlraNixDataContext dc, Watermark entity)
+        {
+            var file = Request.HasFormContentType ? Request.Form.Files.FirstOrDefault() : null;
+            if (file != null)
+                entity.Image = LZMA.Compressor.CompressBytes(RequestHelper.GetPostedFileContent(file, 0));
         }
 
         /// <summary>
