@@ -34,7 +34,8 @@ namespace AlraNix.Agent.Service
         {
             // Runs the workers on the generic host until it is stopped, with the web program's
             // connection string and settings (appsettings.json).
-            var builder = Host.CreateApplicationBuilder(args);
+            // The settings file (the web program's appsettings.json) is copied beside the program.
+            var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Configuration.Sources.Insert(0, new MemoryConfigurationSource { InitialData = Defaults.ToDictionary(d => "AppSettings:" + d.Key, d => (string?)d.Value) });
             ConfigurationHelper.Init(builder.Configuration, "AlraNixAgent", "/");
             builder.Services.AddMemoryCache();
