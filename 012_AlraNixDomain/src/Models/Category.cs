@@ -15,39 +15,12 @@ namespace AlraNix.Domain.Models
     /// Категория заявок (дерево; Path вида "|1|5|9|" ведёт база)
     /// </summary>
     [Table("Category")]
-    public class Category : EntityBase, INamedEntity, ICategory
+    public class Category : LocalizedEntityBase, INamedEntity, ICategory
     {
         [Key]
         public int Id { get; set; }
         public int? ParentId { get; set; }
         public string Path { get; set; }
-
-        [NotMapped]
-        public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-
-        [Column("NameXml", TypeName = "xml")]
-        public string NameXmlMapped { get; set; }
-
-        [NotMapped]
-        public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-
-        [Column("DescriptionXml", TypeName = "xml")]
-        public string DescriptionXmlMapped { get; set; }
-
-        /// <summary>
-        /// Filled by OnLoaded; saved through NameXml.
-        /// </summary>
-        [NotMapped]
-        public string Name { get; set; }
-
-        [NotMapped]
-        public string Description { get; set; }
-
-        public override void OnLoaded()
-        {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
-        }
 
         public DateTime Created { get; set; } = DateTime.Now;
         public int? CreatorId { get; set; }

@@ -12,37 +12,10 @@ namespace AlraNix.Domain.Models
     /// Приоритет заявки
     /// </summary>
     [Table("Priority")]
-    public class Priority : EntityBase, INamedEntity
+    public class Priority : LocalizedEntityBase, INamedEntity
     {
         [Key]
         public int Id { get; set; }
-
-        [NotMapped]
-        public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-
-        [Column("NameXml", TypeName = "xml")]
-        public string NameXmlMapped { get; set; }
-
-        [NotMapped]
-        public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-
-        [Column("DescriptionXml", TypeName = "xml")]
-        public string DescriptionXmlMapped { get; set; }
-
-        /// <summary>
-        /// Filled by OnLoaded from NameXml.
-        /// </summary>
-        [NotMapped]
-        public string Name { get; set; }
-
-        [NotMapped]
-        public string Description { get; set; }
-
-        public override void OnLoaded()
-        {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
-        }
 
         /// <summary>
         /// Путь к картинке 16

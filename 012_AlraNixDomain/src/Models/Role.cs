@@ -12,7 +12,7 @@ using AlraNix.Common.Domain;
 namespace AlraNix.Domain.Models
 {
     [Table("Role")]
-    public class Role : EntityBase, INamedEntity
+    public class Role : LocalizedEntityBase, INamedEntity
     {
         [Key] public int Id { get; set; }
         public enum Code { editusers, viewusers, showusersall }
@@ -26,12 +26,6 @@ namespace AlraNix.Domain.Models
         public string AvailableRolesForDelete { get; set; }
         public DateTime? Changed { get; set; }
         public int? EditorId { get; set; }
-        [NotMapped] public string Name { get; set; }
-        [NotMapped] public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-        [Column("NameXml", TypeName = "xml")] public string NameXmlMapped { get; set; }
-        [NotMapped] public string Description { get; set; }
-        [NotMapped] public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-        [Column("DescriptionXml", TypeName = "xml")] public string DescriptionXmlMapped { get; set; }
         [NotMapped] public string Acronym { get; set; }
         [NotMapped] public XElement AcronymXml { get => AcronymXmlMapped.ToXml(); set => AcronymXmlMapped = value?.ToString(); }
         [Column("AcronymXml", TypeName = "xml")] public string AcronymXmlMapped { get; set; }
@@ -42,8 +36,7 @@ namespace AlraNix.Domain.Models
         [InverseProperty("Role")] public virtual ICollection<TaskTypeMainFieldPermission> TaskTypeMainFieldPermissions { get; set; } = new HashSet<TaskTypeMainFieldPermission>();
         public override void OnLoaded()
         {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
+            base.OnLoaded();
             Acronym = AcronymXml.GetCurrentLanguageText();
         }
         /// <summary>True if the role holds the permission alias (read from the database).</summary>

@@ -12,25 +12,13 @@ using AlraNix.Common.Domain;
 namespace AlraNix.Domain.Models
 {
     [Table("Schedule")]
-    public class Schedule : EntityBase, INamedEntity
+    public class Schedule : LocalizedEntityBase, INamedEntity
     {
         [Key] public int Id { get; set; }
         public string TimeZone { get; set; }
-        [NotMapped] public string Name { get; set; }
-        [NotMapped] public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-        [Column("NameXml", TypeName = "xml")] public string NameXmlMapped { get; set; }
-        [NotMapped] public string Description { get; set; }
-        [NotMapped] public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-        [Column("DescriptionXml", TypeName = "xml")] public string DescriptionXmlMapped { get; set; }
         [InverseProperty("Schedule")] public virtual ICollection<SchedulePeriod> SchedulePeriods { get; set; } = new HashSet<SchedulePeriod>();
         [InverseProperty("Schedule")] public virtual ICollection<ScheduleDayException> ScheduleDayExceptions { get; set; } = new HashSet<ScheduleDayException>();
         [InverseProperty("Schedule")] public virtual ICollection<UserSchedule> UserSchedules { get; set; } = new HashSet<UserSchedule>();
-
-        public override void OnLoaded()
-        {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
-        }
 
         /// <summary>A new schedule with the same periods, days and exceptions.</summary>
         public Schedule CopyObject()

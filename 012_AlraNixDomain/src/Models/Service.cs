@@ -15,7 +15,7 @@ using AlraNix.Domain.Specifications;
 namespace AlraNix.Domain.Models
 {
     [Table("Service")]
-    public class Service : EntityBase, INamedEntity
+    public class Service : LocalizedEntityBase, INamedEntity
     {
         [Key] public int Id { get; set; }
         public int? ParentId { get; set; }
@@ -38,12 +38,6 @@ namespace AlraNix.Domain.Models
         public int? DeadlineChangeLimit { get; set; }
         public DateTime? Changed { get; set; }
         public int? EditorId { get; set; }
-        [NotMapped] public string Name { get; set; }
-        [NotMapped] public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-        [Column("NameXml", TypeName = "xml")] public string NameXmlMapped { get; set; }
-        [NotMapped] public string Description { get; set; }
-        [NotMapped] public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-        [Column("DescriptionXml", TypeName = "xml")] public string DescriptionXmlMapped { get; set; }
         /// <summary>Set by the service form when the parent was changed.</summary>
         [NotMapped] public bool ParentServiceChanged { get; set; }
         [NotMapped] public bool HasChildren => Services.Any();
@@ -70,12 +64,6 @@ namespace AlraNix.Domain.Models
         [InverseProperty("Service")] public virtual ICollection<ExportTemplateTask> ExportTemplateTasks { get; set; } = new HashSet<ExportTemplateTask>();
         [InverseProperty("Service")] public virtual ICollection<KBFolderPermission> KBFolderPermissions { get; set; } = new HashSet<KBFolderPermission>();
         [InverseProperty("Service")] public virtual ICollection<NotificationRule> NotificationRules { get; set; } = new HashSet<NotificationRule>();
-
-        public override void OnLoaded()
-        {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
-        }
 
         /// <summary>Level, FullName and BreadCrumbs follow the parent; Path is kept by the database.</summary>
         public override void OnSaving(ChangeAction action, AlraNixDataContext dc)

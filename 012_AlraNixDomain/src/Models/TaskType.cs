@@ -16,7 +16,7 @@ namespace AlraNix.Domain.Models
     /// Тип заявки
     /// </summary>
     [Table("TaskType")]
-    public class TaskType : EntityBase, INamedEntity, ITaskType
+    public class TaskType : LocalizedEntityBase, INamedEntity, ITaskType
     {
         public TaskType()
         {
@@ -31,33 +31,6 @@ namespace AlraNix.Domain.Models
 
         [Key]
         public int Id { get; set; }
-
-        [NotMapped]
-        public XElement NameXml { get => NameXmlMapped.ToXml(); set => NameXmlMapped = value?.ToString(); }
-
-        [Column("NameXml", TypeName = "xml")]
-        public string NameXmlMapped { get; set; }
-
-        [NotMapped]
-        public XElement DescriptionXml { get => DescriptionXmlMapped.ToXml(); set => DescriptionXmlMapped = value?.ToString(); }
-
-        [Column("DescriptionXml", TypeName = "xml")]
-        public string DescriptionXmlMapped { get; set; }
-
-        /// <summary>
-        /// Filled by OnLoaded from NameXml.
-        /// </summary>
-        [NotMapped]
-        public string Name { get; set; }
-
-        [NotMapped]
-        public string Description { get; set; }
-
-        public override void OnLoaded()
-        {
-            Name = NameXml.GetCurrentLanguageText();
-            Description = DescriptionXml.GetCurrentLanguageText();
-        }
 
         public string Image16 { get; set; }
         public int? SortOrder { get; set; }
