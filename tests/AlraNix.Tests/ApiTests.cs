@@ -253,10 +253,70 @@ namespace AlraNix.Tests
             {
                 dc.Settings.Where(s => s.Key == "twofactorauth").ExecuteUpdate(s => s.SetProperty(x => x.Value, "false"));
                 AppServicesHelper.Application.TryRemove("dbsettings" + AppServicesHelper.GetDbNameFromXHeader(), out _);
+                // The settings read in the try are still tracked with "true"; read them afresh.
+                dc.ChangeTracker.Clear();
                 ReinitUserPermission.ReadSettings(dc);
                 dc.Smtps.Where(s => s.Id == smtp.Id).ExecuteUpdate(s => s.SetProperty(x => x.IsDefault, false).SetProperty(x => x.IsArchive, true));
                 dc.Smtps.Where(s => defaults.Contains(s.Id)).ExecuteUpdate(s => s.SetProperty(x => x.IsDefault, true));
             }
+        }
+
+        [Fact]
+        public async Task TaskIsCreatedFromTheNewTaskFormReadChangedAndShownOnTheCard()
+        {
+            // The Task of the form /api/NewTask gives, its filled fields as they are.
+            var form = (await Read(await api.GetAsync("/api/NewTask?serviceid=1"))).GetProperty("Task").EnumerateObject()
+                .Where(p => p.Value.ValueKind != JsonValueKind.Null).ToDictionary(p => p.Name, p => (object)p.Value);
+            var refused = await api.PostAsync("/api/Task", Json(form));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.StartsWith("Возникла ошибка при создании заявки. Причина: ", await refused.Content.ReadAsStringAsync());
+            form["Name"] = "Api " + u;
+            var id = (await Read(await api.PostAsync("/api/Task", Json(form)), HttpStatusCode.Created)).GetProperty("Task").GetProperty("Id").GetInt32();
+            Assert.Equal("Api " + u, (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("Name").GetString());
+            var xml = new HttpRequestMessage(HttpMethod.Get, $"/api/Task/{id}");
+            xml.Headers.Accept.ParseAdd("application/xml");
+            Assert.Contains($"<Name>Api {u}</Name>", await (await api.SendAsync(xml)).Content.ReadAsStringAsync());
+            await Read(await api.PutAsync($"/api/Task/{id}", Json(new { Name = "Put " + u })));
+            Assert.Contains("Put " + u, await (await web.SignedIn()).GetStringAsync($"/Task/View/{id}"));
+            var (_, login) = await NewUser();
+            Assert.Equal(HttpStatusCode.Forbidden, (await web.Api(login, "p1").GetAsync($"/api/Task/{id}")).StatusCode);
+        }
+
+        [Fact]
+        public async Task TaskFileIsPostedToATaskAndReadBack()
+        {
+            var id = await NewTask("File " + u);
+            var bare = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(u)), "f", "noextension" } };
+            Assert.Equal("File must have extention: noextension", (await Read(await api.PostAsync("/api/TaskFile", bare), HttpStatusCode.BadRequest)).GetProperty("MessageDetail").GetString());
+            var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("file " + u)), "f", "f.txt" } };
+            var token = (await Read(await api.PostAsync("/api/TaskFile", form))).GetProperty("Data").GetString();
+            var fileId = (await Read(await api.PutAsync($"/api/Task/{id}", Json(new { FileTokens = token })))).GetProperty("Task").GetProperty("FileIds").GetString();
+            Assert.Equal("file " + u, await api.GetStringAsync($"/api/TaskFile/{fileId}"));
+        }
+
+        /// <summary>A row saved through the .ivp screen's form (the administrator); its id from the redirect to view/{id}.</summary>
+        private async Task<int> SaveOnScreen(string screen, params (string, string)[] form)
+        {
+            var r = await (await web.SignedIn()).PostAsync($"/{screen}.ivp/save", new FormUrlEncodedContent(form.Select(f => new System.Collections.Generic.KeyValuePair<string, string>(f.Item1, f.Item2))));
+            return int.Parse(System.Text.RegularExpressions.Regex.Match(r.Headers.Location!.ToString(), @"view/(\d+)").Groups[1].Value);
+        }
+
+        [Fact]
+        public async Task CategoriesListTheirOwnRows()
+        {
+            var id = await SaveOnScreen("category", ("id", ""), ("Name", "Ca" + u));
+            Assert.Contains((await Read(await api.GetAsync($"/api/Category?search=Ca{u}"))).GetProperty("Categories").EnumerateArray(), c => c.GetProperty("Id").GetInt32() == id && c.GetProperty("Name").GetString() == "Ca" + u);
+            Assert.Equal("Ca" + u, (await Read(await api.GetAsync($"/api/Category/{id}"))).GetProperty("Name").GetString());
+        }
+
+        [Fact]
+        public async Task ServicesListTheirOwnRows()
+        {
+            var id = await SaveOnScreen("service", ("Name", "Se" + u), ("Code", "Se" + u), ("Enabled", "true"));
+            var all = await Read(await api.GetAsync("/api/Service?pagesize=100000"));
+            Assert.Contains(all.GetProperty("Services").EnumerateArray(), s => s.GetProperty("Id").GetInt32() == id && s.GetProperty("Name").GetString() == "Se" + u);
+            var (_, login) = await NewUser();
+            Assert.Empty((await Read(await web.Api(login, "p1").GetAsync("/api/Service"))).GetProperty("Services").EnumerateArray());
         }
 
         [Fact]

@@ -24,6 +24,16 @@ namespace AlraNix.Domain.Services
             var request = AppServicesHelper.HttpContext_Current.Request;
             var utcNow = DateTime.Now;
             var nextBatchNumber = TaskHelper.GetNextBatchNumber(dc, task);
+            // The tokens are the ids of files uploaded beforehand through the API (api/TaskFile).
+            var tempFiles = dc.ApiTempFiles.Where(x => tokens.Contains(x.Id)).ToList();
+            foreach (var tempFile in tempFiles)
+            {
+                task.AddTaskFile(new TaskFile { Data = tempFile.Data, Created = utcNow, CreatorId = user.Id, Name = tempFile.Name, Batch = nextBatchNumber, FieldId = tempFile.TaskTypeFieldId });
+                dc.ApiTempFiles.Remove(tempFile);
+                updatedColumns |= UpdatedColumns.FileListChanged;
+                notificationEvent |= NotificationEvent.TaskChanged;
+                TaskCacheHelper.CacheFiles(task, dc);
+            }
             if (!(request.HasFormContentType && request.Form != null))
             {
                 return;
