@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Models;
@@ -16,7 +18,8 @@ using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Tests
 {
-    /// <summary>Asset link filter, asset history columns, SMS gateway screen, asset visibility by company, coordination print.</summary>
+    /// <summary>Asset link filter, asset history columns, SMS gateway screen, asset visibility by company, coordination print;
+    /// asset and link types, Zabbix profile, knowledge base, mail rules, task type fields, task report Excel, AD wizard, site check.</summary>
     [Collection("web")]
     public class IvpAssetsGapsTests
     {
@@ -26,6 +29,30 @@ namespace AlraNix.Tests
         public IvpAssetsGapsTests(WebFixture web) => this.web = web;
 
         private static FormUrlEncodedContent Form(params (string, string)[] f) => new(f.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
+
+        private static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value;
+
+        /// <summary>Posts the page's first form as the browser does: its inputs with their values (checked boxes only), the selected
+        /// options and text areas, with the given fields over them (a name given twice posts both) and the given files.</summary>
+        private static async System.Threading.Tasks.Task<HttpResponseMessage> Submit(HttpClient c, string html, (string name, string file, byte[] data)[] files, params (string, string)[] over)
+        {
+            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
+            var fields = Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("type=\"file\"") && (!i.Contains("checkbox") || i.Contains("checked")))
+                .Select(i => (Attr(i, "name"), WebUtility.HtmlDecode(Attr(i, "value"))))
+                .Concat(Regex.Matches(form, "<select[^>]*\\bname=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)
+                    .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Select(o => o.Groups[1].Value)
+                        .DefaultIfEmpty(m.Value.Contains("multiple") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, v))))
+                .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
+                .Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over);
+            var content = new MultipartFormDataContent();
+            foreach (var (k, v) in fields) content.Add(new StringContent(v), k);
+            foreach (var (name, file, data) in files) content.Add(new ByteArrayContent(data), name, file);
+            return await c.PostAsync("/" + Attr(form, "action"), content);
+        }
+
+        private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+
+        private static int ViewId(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location?.ToString() ?? "", @"view/(\d+)").Groups[1].Value);
 
         [Fact]
         public async Task AssetLinkFilterListsTheLinkKinds()
@@ -133,6 +160,119 @@ namespace AlraNix.Tests
                 Assert.Contains("<td>Coordinated</td>", html);
                 Assert.Contains("<td>Waiting for coordination</td>", html);
             }
+        }
+
+        [Fact]
+        public async Task AssetTypeWithItsIconAndALinkTypeAreCreatedFromTheirForms()
+        {
+            var c = await web.SignedIn();
+            var u = U();
+            var type = ViewId(await Submit(c, await c.GetStringAsync("/AssetType.ivp/Create"), [("file16", "type.png", Png)], ("Name", "Printer " + u)));
+            var link = ViewId(await Submit(c, await c.GetStringAsync("/AssetLinkType.ivp/Create"), [("file16", "link.png", Png)], ("Name", "Cable " + u), ("TypeId", "1")));
+            using var dc = new AlraNixDataContext();
+            Assert.Equal("type.png", dc.AssetTypes.Single(t => t.Id == type).Image16);
+            Assert.EndsWith(".png", dc.AssetLinkTypes.Single(t => t.Id == link && t.Name == "Cable " + u).Image16);
+        }
+
+        [Fact]
+        public async Task ZabbixProfileSavedWithItsPasswordReadsTheTemplates()
+        {
+            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
+            psi.Environment["ZABBIX_STUB_PORT"] = "18096";
+            using var stub = Process.Start(psi);
+            try
+            {
+                var c = await web.SignedIn();
+                Thread.Sleep(1000);
+                var form = await c.GetStringAsync("/AssetZabbixProfile.ivp/Create");
+                var id = ViewId(await Submit(c, form, [], ("Name", "Zabbix " + U()), ("Server", "127.0.0.1:18096"), ("Login", "Admin"), ("Password", "zabbix")));
+                Assert.Contains("Template OS Linux", await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id));
+            }
+            finally { stub.Kill(); }
+        }
+
+        [Fact]
+        public async Task KnowledgeBaseDocumentWithAFileIsCreatedInANewFolder()
+        {
+            var c = await web.SignedIn();
+            var u = U();
+            var root = await c.GetStringAsync("/KBDocument.ivp/List/1");
+            var folder = ViewId(await Submit(c, await c.GetStringAsync("/" + Regex.Match(root, "kbfolder.ivp/create[^\"]*").Value), [], ("Name", "Printers " + u)));
+            Assert.Contains($"kbdocument.ivp/list/{folder}\">Printers {u}<", await c.GetStringAsync("/KBDocument.ivp/List/1"));
+            await Submit(c, await c.GetStringAsync("/" + Regex.Match(root, "kbfolderpermission.ivp/create").Value), [], ("FolderId", folder + ""), ("PermissionId", "4"), ("UserId", "1"));
+            var list = await c.GetStringAsync("/KBDocument.ivp/List/" + folder);
+            var form = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "kbdocument.ivp/create[^\"]*").Value));
+            var saved = await (await Submit(c, form, [("file", "toner.txt", System.Text.Encoding.UTF8.GetBytes("replace the toner"))], ("Name", "Toner " + u), ("Description", "<p>Steps</p>"))).Content.ReadAsStringAsync();
+            var view = await c.GetStringAsync("/KBDocument.ivp/View/" + Attr(Regex.Match(saved, "<input type=\"hidden\" name=\"id\"[^>]*>").Value, "value"));
+            Assert.Equal("replace the toner", await c.GetStringAsync("/" + Regex.Match(view, "kbdocument.ivp/viewfile/\\d+(?=\">toner.txt<)").Value));
+            var back = Regex.Match(view, "href=\"([^\"]+)\">Back to list").Groups[1].Value;
+            Assert.Equal("kbdocument.ivp/list/" + folder, back);
+            Assert.Contains("Toner " + u, await c.GetStringAsync("/" + back));
+        }
+
+        [Fact]
+        public async Task MailRuleStoresEachTagAndShowsItsOptionLabels()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = "r@alranix.test", CreateTask = true };
+            dc.ImportMailAccounts.Add(account);
+            dc.SaveChanges();
+            var form = await c.GetStringAsync("/ImportMailAccountRule.ivp/Create?importmailaccountid=" + account.Id);
+            foreach (var label in new[] { ">Subject or content<", ">Subject<", ">Content<" })
+                Assert.Contains(label, form);
+            var boxes = Regex.Matches(form, "name=\"tid\\[\\]\"").Count;
+            await Submit(c, form, [], boxes > 1 ? [("tid[]", "printer"), ("tid[]", "toner")] : [("tid[]", "printer, toner")]);
+            Assert.Equal(["printer", "toner"], dc.IMAccountRules.Where(r => r.ImportMailAccountId == account.Id).SelectMany(r => r.IMAccountRuleTags).Select(t => t.IMTag.Value).OrderBy(v => v).ToList());
+        }
+
+        [Fact]
+        public async Task TaskTypeFieldListShowsTheTypesFields()
+        {
+            var c = await web.SignedIn();
+            var names = new[] { "Room " + U(), "Floor " + U() };
+            foreach (var name in names)
+                await Submit(c, await c.GetStringAsync("/TaskTypeField.ivp/Create/1"), [], ("Name", name));
+            var list = await c.GetStringAsync("/TaskTypeField.ivp/List?tb_tasktypeid=1");
+            Assert.All(names, n => Assert.Matches(">" + n + "</a>", list));
+        }
+
+        [Fact]
+        public async Task TaskReportExcelHoldsTheRowsOnTheScreen()
+        {
+            var c = await web.SignedIn();
+            var name = "report " + U();
+            using (var scope = web.Services.CreateScope())
+            {
+                var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
+                var admin = dc.Users.First(x => x.Id == 1);
+                await scope.ServiceProvider.GetRequiredService<Domain.Services.ITaskService>().UpdateTask(dc, new Domain.Models.Task(), TaskSubmitEnums.SubmitFrom.Mail, new TaskSubmitModel
+                {
+                    Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
+                }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
+            }
+            Assert.Contains(name, await c.GetStringAsync("/TaskReport.ivp/List?generateReport=1"));
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/TaskReport.ivp/Excel?generateReport=1")).GetSheetAt(0);
+            var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Select(x => x.ToString()).ToList();
+            Assert.Contains(cells, x => x.Contains(name));
+        }
+
+        [Fact]
+        public async Task AdSyncWizardOpensAtItsFirstStepFromItsCreateLink()
+        {
+            var c = await web.SignedIn();
+            var r = await c.GetAsync("/ActiveDirectorySync.ivp/Create");
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            var wizard = await c.GetStringAsync(r.Headers.Location);
+            Assert.Contains("<input type=\"hidden\" name=\"Step\" value=\"1\" />", wizard);
+        }
+
+        [Fact]
+        public async Task SiteCheckAnswersItsStatusLineWithoutASession()
+        {
+            var r = await web.Client().GetAsync("/CheckSite.aspx?login=admin&password=21232f297a57a5a743894a0e4a801fc3");
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            Assert.StartsWith("Status: OK", await r.Content.ReadAsStringAsync());
         }
     }
 }

@@ -47,6 +47,7 @@ namespace AlraNix.Mvc.MvcControllers
             _loginService = loginService;
         }
 
+        [Microsoft.AspNetCore.Authorization.AllowAnonymous]
         public async System.Threading.Tasks.Task CheckSite()
         {
             bool isHttps = this.Request.IsHttps;

@@ -167,7 +167,7 @@ namespace AlraNix.Mvc.Controllers
 				var profile = dc.ADSyncProfiles.FirstOrDefault(p => p.Id == profileId);
 				if (profile == null)
 				{
-					Create();
+					base.Create();
 					return;
 				}
 				else
