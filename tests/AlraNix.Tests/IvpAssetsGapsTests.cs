@@ -251,8 +251,10 @@ namespace AlraNix.Tests
                     Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
                 }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
             }
-            Assert.Contains(name, await c.GetStringAsync("/TaskReport.ivp/List?generateReport=1"));
-            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/TaskReport.ivp/Excel?generateReport=1")).GetSheetAt(0);
+            var page = await c.GetStringAsync("/TaskReport.ivp/List?generateReport=1");
+            page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id[^\"]*").Value));
+            Assert.Contains(name, page);
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
             var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Select(x => x.ToString()).ToList();
             Assert.Contains(cells, x => x.Contains(name));
         }

@@ -55,7 +55,7 @@ namespace AlraNix.Mvc.Controllers
 			IEnumerable<TaskReportTree> groups =
 				ViewData.Contains("ExcelTree")
 				? (ViewData["ExcelTree"] as IEnumerable<TaskReportTree>)
-				: new List<TaskReportTree>();
+				: new List<TaskReportTree> { new TaskReportTree { Data = new KeyValuePair<string, DataTable>(GetReportName(), table), Children = new List<TaskReportTree>() } };
 
 			string info =
 				ViewData.Contains("GroupSummary")
