@@ -191,6 +191,13 @@ INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Co
 -- SMS gateway: the settings screen picks and fills a stored gateway (none enabled until saved)
 INSERT INTO "SmsGateway" ("Name", "FromPhone", "UserName", "Password", "GatewayURL", "SiteURL", "Disabled") VALUES ('MTC', '', '', '', '', '', true);
 
+-- the global dashboard gauges that GaugeController computes (each user's dashboard copies them); Name is a resource key
+INSERT INTO "Gauge" ("Name", "Action", "Suffix", "TargetValue", "MaxValue", "Ticks", "GreenRangeStart", "GreenRangeEnd", "YellowRangeStart", "YellowRangeEnd",
+                     "RedRangeStart", "RedRangeEnd", "ShowOnDashBoard", "ShowOrder") VALUES
+ ('Reports.AverageEvaluation', 'gauge.ivp/averageevaluation', '', 3, 4, 5, 3, 4, 2, 3, 0, 2, true, 1),
+ ('Reports.CompletedOnTimePercent', 'gauge.ivp/ticketsintime', '%', 90, 100, 11, 90, 100, 70, 90, 0, 70, true, 2),
+ ('Reports.ReactionInTimePercent', 'gauge.ivp/reactionintime', '%', 90, 100, 11, 90, 100, 70, 90, 0, 70, true, 3);
+
 -- identity sequences past the ids given above
 DO $$
 DECLARE r record;
