@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Task = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
 using AlraNix.Domain.Models;
@@ -245,6 +246,119 @@ namespace AlraNix.Tests
             var before = Count(await c.GetStringAsync("/dashboard.ivp"));
             await RegisterPublicTask("Dash " + Key());
             Assert.Equal(before + 1, Count(await c.GetStringAsync("/dashboard.ivp")));
+        }
+
+        /// <summary>The fields of the page's first form as a browser posts them: named inputs (radios and checkboxes when checked, no files) and textareas.</summary>
+        private static Dictionary<string, string> FormFields(string html)
+        {
+            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
+            var fields = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(form, "<input[^>]*>"))
+            {
+                var name = Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value;
+                if (name.Length > 0 && !m.Value.Contains("type=\"file\"") && (!Regex.IsMatch(m.Value, "type=\"(radio|checkbox)\"") || m.Value.Contains("checked")))
+                    fields[name] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            }
+            foreach (Match m in Regex.Matches(form, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>([^<]*)</textarea>"))
+                fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            return fields;
+        }
+
+        /// <summary>Posts the page's form with the given values put in the fields it offers (each must be one of them).</summary>
+        private static async Task<HttpResponseMessage> Submit(HttpClient c, string page, string action, params string[] kv)
+        {
+            var fields = FormFields(await c.GetStringAsync(page));
+            for (int i = 0; i < kv.Length; i += 2)
+            {
+                Assert.True(fields.ContainsKey(kv[i]), page + " offers no " + kv[i]);
+                fields[kv[i]] = kv[i + 1];
+            }
+            return await c.PostAsync(action, new FormUrlEncodedContent(fields));
+        }
+
+        [Fact]
+        public async Task SavedFilterListOpensWithASubscription()
+        {
+            var c = await web.SignedIn();
+            var name = "Sub" + Key();
+            await c.PostAsync("/Task/SaveState", Form("FilterName", name, "CommonFilter", "true", "fltname", "hello", "fttname", "1"));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.Filter.Single(f => f.Name == name).Id;
+            var r = await Submit(c, "/filternotification.ivp/create", "/filternotification.ivp/save", "FilterId", id.ToString(), "UserId", "1", "PeriodId", "3");
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            var list = await c.GetStringAsync("/savedfilter.ivp/filterslist");
+            Assert.Matches(name + "</td>(?s:.)*?: weekly</a>", list);
+        }
+
+        [Fact]
+        public async Task DashboardShowsTheThreeGaugesWithFigures()
+        {
+            var tid = await RegisterPublicTask("Gauge " + Key());
+            using (var dc = new AlraNixDataContext())
+            {
+                var task = dc.Tasks.Single(t => t.Id == tid);
+                task.StatusId = 5;
+                task.Closed = DateTime.Now;
+                task.EvaluationId = 4;
+                dc.SaveChanges();
+            }
+            var c = await web.SignedIn();
+            var links = Regex.Matches(await c.GetStringAsync("/dashboard.ivp"), "<a href=\"(gauge\\.ivp/[a-z]+)\">").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(new[] { "gauge.ivp/averageevaluation", "gauge.ivp/ticketsintime", "gauge.ivp/reactionintime" }, links);
+            foreach (var link in links)
+            {
+                var figure = System.Text.Json.JsonDocument.Parse(await c.GetStringAsync("/" + link)).RootElement.EnumerateObject().Single().Value.GetDouble();
+                Assert.True(figure > 0, link + ": " + figure);
+            }
+        }
+
+        [Fact]
+        public async Task QuestionnaireWithTwoQuestionsIsMadeFromItsForm()
+        {
+            var c = await web.SignedIn();
+            var name = "Qn" + Key();
+            var r = await Submit(c, "/questionnaire.ivp/create", "/questionnaire.ivp/save", "Name", name, "MinimalMark", "3", "q1", "Fast?", "aq1_a1", "Yes", "mq1_a1", "5");
+            var id = int.Parse(r.Headers.Location!.ToString().Split('/').Last());
+            var page = await c.GetStringAsync($"/questionnaire.ivp/view/{id}");
+            var add = Regex.Match(page, "href=\"([^\"]+add=question)\"").Groups[1].Value;
+            await Submit(c, "/" + add, "/questionnaire.ivp/save", "q0", "Kind?", "aq0_a1", "Yes", "mq0_a1", "5");
+            using var dc = new AlraNixDataContext();
+            var questions = dc.QuestionnaireQuestions.Where(q => q.QuestionnaireId == id).OrderBy(q => q.Id).ToList();
+            Assert.Equal(new[] { "Fast?", "Kind?" }, questions.Select(q => q.Question));
+            Assert.All(questions, q => Assert.Equal(5, q.QuestionnaireAnswers.Single(a => a.IsDefault).Mark));
+        }
+
+        [Fact]
+        public async Task WatermarkImageAndExtensionAreSaved()
+        {
+            var c = await web.SignedIn();
+            var page = await c.GetStringAsync("/watermark.ivp/create");
+            var file = Regex.Match(page, "type=\"file\" name=\"([^\"]+)\"");
+            Assert.True(file.Success, "no image input");
+            var form = WithImage(file.Groups[1].Value);
+            foreach (var f in FormFields(page)) form.Add(new StringContent(f.Value), f.Key);
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/watermark.ivp/save", form)).StatusCode);
+            Assert.Equal(0x89, (await c.GetByteArrayAsync("/watermark.ivp/viewfile"))[0]);
+            var name = "Ext" + Key();
+            Assert.Equal(HttpStatusCode.Redirect, (await Submit(c, "/extension.ivp/create", "/extension.ivp/save", "Name", name)).StatusCode);
+            using var dc = new AlraNixDataContext();
+            Assert.False(dc.Extensions.Single(e => e.Name == name).System);
+        }
+
+        [Fact]
+        public async Task EveryReportOnTheReportsPageOpensByItsLink()
+        {
+            var c = await web.SignedIn();
+            var page = await c.GetStringAsync("/choosereport.ivp/list");
+            var links = Regex.Matches(page[page.IndexOf("<h1>")..], "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Contains("questionnairegeneralreport.ivp/list", links);
+            Assert.Contains("questionnairetaskreport.ivp/list", links);
+            foreach (var link in links)
+            {
+                var r = await c.GetAsync("/" + link);
+                Assert.True(r.StatusCode == HttpStatusCode.OK, link + ": " + (int)r.StatusCode);
+            }
+            Assert.Contains("Number of requests in status &quot;New&quot;.", await c.GetStringAsync("/servicereport.ivp/list"));
         }
     }
 }
