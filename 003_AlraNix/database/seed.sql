@@ -46,9 +46,9 @@ INSERT INTO "RuleOption" ("Name", "EntityTypes") VALUES
  ('Service', 'Workflow,ServiceLevel'), ('TaskType', 'Workflow,ServiceLevel'), ('AssetType', 'Workflow,ServiceLevel'),
  ('Category', 'Workflow,ServiceLevel'), ('User', 'ServiceLevel'), ('Company', 'ServiceLevel');
 
--- task type settings: every key TaskTypeCommonSettigs and SettingsHelper read (FieldTypeId 4 bool, 2 number)
+-- task type settings: every key TaskTypeCommonSettigs and SettingsHelper read (FieldTypeId 2 bool, 3 list of values)
 INSERT INTO "TaskTypeSettings" ("FieldTypeId", "Key", "Value", "NameXml", "SortOrder", "BitValue", "IntValue")
-SELECT CASE WHEN k IN ('ResetReactionResolutionOnServiceChange', 'CanChangeStatusOtherThanInitial') THEN 2 ELSE 4 END, k,
+SELECT CASE WHEN k IN ('ResetReactionResolutionOnServiceChange', 'CanChangeStatusOtherThanInitial') THEN 3 ELSE 2 END, k,
        CASE WHEN k IN ('ResetReactionResolutionOnServiceChange', 'CanChangeStatusOtherThanInitial') THEN '0' ELSE 'false' END,
        pg_temp.l(k, k), n::integer, false, 0
 FROM unnest(ARRAY['ParentAutoDeadline', 'RemoveExecutorsOnServiceChange', 'StatusChildDependOnStatusParent', 'StatusParentDependOnStatusChilds',

@@ -31,14 +31,16 @@ namespace AlraNix.Tests
         private static int IdFrom(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/', '?')[^1]);
 
         /// <summary>The fields of the page's first form (inputs with a value, selected options), with overrides.</summary>
-        private static FormUrlEncodedContent FormOf(string html, params string[] kv)
+        private static FormUrlEncodedContent FormOf(string html, params string[] kv) => new(FieldsOf(html, kv));
+
+        private static IEnumerable<KeyValuePair<string, string>> FieldsOf(string html, params string[] kv)
         {
             var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
             var over = Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
             var fields = Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
                 .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)))
                 .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2));
-            return new FormUrlEncodedContent(fields.Concat(over));
+            return fields.Concat(over);
         }
 
         /// <summary>The custom task type served by <paramref name="controller"/>: a copy of the standard type through the
@@ -307,6 +309,132 @@ namespace AlraNix.Tests
             var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
             Assert.Contains($"<td>11:30</td>", schedule);
             Assert.Contains($"Blue room</a></td><td>{requester}</td>", schedule);
+        }
+
+        private static List<string> Links(string html) => Regex.Matches(html, "href=\"/?([^\"#]+)\"").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+
+        [Fact]
+        public async Task MenusLinkEveryMvcScreen()
+        {
+            var c = await web.SignedIn();
+            var ext = new Extension { Name = "SQL editor", Controller = "Sqleditor", System = false };
+            using (var dc = new AlraNixDataContext()) { dc.Extensions.Add(ext); dc.SaveChanges(); }
+            try
+            {
+                var links = new List<string>();
+                foreach (var page in new[] { "/settings.ivp/list", "/Task/Index", "/choosereport.ivp/list", "/role.ivp/view/3", "/service.ivp/view/1" })
+                    links.AddRange(Links(await c.GetStringAsync(page)));
+                Assert.Contains("ApiLogging/Index", links);
+                foreach (var screen in new[] { "Category/List", "ExecutorGroup/List", "TaskType/Index", "TaskReport/Index", "ServiceReport/Index", "ExecutorReport/Index",
+                    "StatusTimeSpentReport/Index", "AnalyticalReport/Index", "Smtp/List", "SystemInfo/Index", "NotificationRule/Edit?roleId=3", "AssetImport/Index",
+                    "Sqleditor/Index", "TelegramAccount/List", "WhatsappAccount/List", "BotRule/List", "ServiceCategory/List?serviceid=1" })
+                {
+                    Assert.Contains(screen, links);
+                    Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/" + screen)).StatusCode);
+                }
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext();
+                dc.Extensions.Remove(dc.Extensions.Find(ext.Id)!);
+                dc.SaveChanges();
+            }
+        }
+
+        [Fact]
+        public async Task ServiceCategoriesAreAddedSetDefaultAndArchived()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var ids = new List<int>();
+            foreach (var name in new[] { "Def" + n, "Arc" + n })
+                ids.Add(IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", name))));
+            var list = "/ServiceCategory/List?serviceid=1&tb_search=" + n;
+            foreach (var id in ids)
+            {
+                var adding = await c.GetStringAsync(list);
+                Assert.Contains("\"success\":true", await (await c.PostAsync("/ServiceCategory/AddCategories", FormOf(adding[adding.LastIndexOf("<form")..], "ids", id.ToString()))).Content.ReadAsStringAsync());
+            }
+            var page = await c.GetStringAsync(list);
+            Assert.Contains("function setCategoryDefault(a, id)", page);
+            var isDefault = Regex.Match(page, $"setCategoryDefault\\(this, {ids[0]}\\); return false;\" data-value=\"(\\w+)\"").Groups[1].Value;
+            Assert.Contains("\"success\":true", await (await c.PostAsync("/ServiceCategory/SetCategoryDefault", F("serviceid", "1", "categoryid", ids[0].ToString(), "isdefault", isDefault))).Content.ReadAsStringAsync());
+            Assert.Contains($"type=\"checkbox\" name=\"id\" value=\"{ids[1]}\"", page);
+            var archive = WebUtility.HtmlDecode(Regex.Match(page, "formaction=\"([^\"]+issetarchive=true[^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value);
+            Assert.Contains("\"success\":true", await (await c.PostAsync(archive, FormOf(page, "ids", ids[1].ToString()))).Content.ReadAsStringAsync());
+            page = await c.GetStringAsync(list);
+            Assert.Contains("Def" + n, page);
+            Assert.Contains("Arc" + n, page);
+            using var dc = new AlraNixDataContext();
+            Assert.True(dc.ServiceCategories.Single(x => x.ServiceId == 1 && x.CategoryId == ids[0]).IsDefault);
+            Assert.True(dc.ServiceCategories.Single(x => x.ServiceId == 1 && x.CategoryId == ids[1]).IsArchive);
+        }
+
+        [Fact]
+        public async Task TaskTypeIsCreatedWithItsIconAndABooleanSetting()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var form = new MultipartFormDataContent();
+            foreach (var f in FieldsOf(await c.GetStringAsync("/TaskType/Create"), "Name", "Type" + n))
+                form.Add(new StringContent(f.Value), f.Key);
+            form.Add(new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC")), "file16", $"t{n}.png");
+            var view = (await c.PostAsync("/TaskType/Save/0", form)).Headers.Location!.ToString();
+            var page = await c.GetStringAsync(view);
+            Assert.Contains($"img/tasktypes/t{n}.png", page);
+            var setting = page[page.IndexOf("value=\"OneExecutorOnTicket\"")..];
+            var posted = await c.PostAsync("/TaskType/ChangeSettingValue", FormOf(page[page.LastIndexOf("<form", page.Length - setting.Length)..], "settingValue", "True"));
+            Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+            page = await c.GetStringAsync(view);
+            setting = page[page.IndexOf("value=\"OneExecutorOnTicket\"")..];
+            Assert.Contains("<option value=\"True\" selected", setting[..setting.IndexOf("</form>")]);
+            var passenger = "P" + U();
+            var task = await DriversTask(c, passenger);
+            using (var dc = new AlraNixDataContext())
+            {
+                var type = dc.TaskTypes.Single(t => t.Image16 == $"t{n}.png").Id;
+                Assert.True(new AlraNix.Domain.ViewModels.TaskTypeCommonSettigs(dc, type).OneExecutorOnTicket);
+                dc.Tasks.Find(task)!.TypeId = type;
+                dc.SaveChanges();
+            }
+            Assert.Contains(passenger, await c.GetStringAsync("/TaskReport.ivp/list?reset=true&generateReport=1&tb_search=" + passenger));
+        }
+
+        [Fact]
+        public async Task SmtpServerIsOpenedFromItsListRowAndEdited()
+        {
+            var c = await web.SignedIn();
+            var name = "Smtp" + U();
+            await c.PostAsync("/Smtp/Save", FormOf(await c.GetStringAsync("/Smtp/Create"), "Name", name, "SmtpTypeId", "2", "Server", "127.0.0.1", "Port", "2525", "EmailFrom", "desk@example.com"));
+            var list = await c.GetStringAsync("/Smtp/List?tb_search=" + name);
+            var id = Regex.Match(list, "addSmtp\\((\\d+)\\)").Groups[1].Value;
+            Assert.Contains("function addSmtp(id)", list);
+            var page = await c.GetStringAsync("/Smtp/View/" + id);
+            Assert.Contains("\"success\":true", await (await c.PostAsync("/Smtp/Save", FormOf(page, "Port", "2526"))).Content.ReadAsStringAsync());
+            using var dc = new AlraNixDataContext();
+            Assert.Equal(2526, dc.Smtps.Find(int.Parse(id))!.Port);
+        }
+
+        [Fact]
+        public async Task BotListsShowTheirRowsAndOpenThem()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var rule = new BotRule { Weight = 7, ServiceId = 1, StatusId = 1 };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.BotAccounts.Add(new BotAccount { Name = "Tg" + n, BotType = AlraNix.Domain.Enums.BotTypeEnum.Telegram, Token = "t" + n });
+                dc.BotAccounts.Add(new BotAccount { Name = "Wa" + n, BotType = AlraNix.Domain.Enums.BotTypeEnum.Whatsapp, Token = "w" + n });
+                dc.BotRules.Add(rule);
+                dc.SaveChanges();
+            }
+            foreach (var (screen, kind, search, shows) in new[] { ("TelegramAccount", "addTelegramAccount", "Tg" + n, "Tg" + n), ("WhatsappAccount", "addWhatsappAccount", "Wa" + n, "Wa" + n), ("BotRule", "addBotRule", "", "value=\"7\"") })
+            {
+                var list = await c.GetStringAsync($"/{screen}/List?tb_pagesize=1000");
+                var id = screen == "BotRule" ? rule.Id.ToString() : Regex.Match(list, $"return {kind}\\((\\d+)\\)\"><span id=\"\\d+\">&nbsp;{search}").Groups[1].Value;
+                Assert.Contains($"return {kind}({id})", list);
+                Assert.Contains(shows, await c.GetStringAsync($"/{screen}/View?id={id}"));
+            }
         }
     }
 }

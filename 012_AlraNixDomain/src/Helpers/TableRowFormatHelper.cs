@@ -84,8 +84,8 @@ namespace AlraNix.Domain.Helpers
                         else
                         {
                             // With only property given, href is "#" so the link relies on the
-                            // extra attributes, e.g. an action handler.
-                            link = $"<a class=\"openlink\" href=\"#\" " + property + $"><span id=\"{"{@Id}"}\">&nbsp;{format[column.Id] ?? ("{@" + column.Id + "}")}</span></a>";
+                            // extra attributes, e.g. an action handler; {0} in them is the row id.
+                            link = $"<a class=\"openlink\" href=\"#\" " + string.Format(property, "{@Id}") + $"><span id=\"{"{@Id}"}\">&nbsp;{format[column.Id] ?? ("{@" + column.Id + "}")}</span></a>";
                         }
                     }
                     else
@@ -98,7 +98,7 @@ namespace AlraNix.Domain.Helpers
                         }
                         else
                         {
-                            link = $"<a class=\"openlink\" href=\"{href}{"{@Id}"}\" " + property + $"><span id=\"{"{@Id}"}\">&nbsp;{format[column.Id] ?? ("{@" + column.Id + "}")}</span></a>";
+                            link = $"<a class=\"openlink\" href=\"{href}{"{@Id}"}\" " + string.Format(property, "{@Id}") + $"><span id=\"{"{@Id}"}\">&nbsp;{format[column.Id] ?? ("{@" + column.Id + "}")}</span></a>";
                         }
                     }
                 }

@@ -87,7 +87,7 @@ namespace AlraNix.Domain.Services
                                 (categoryService.IsArchive) ?
                                 AlraNix.ResourceHelper.GeneralResource("Common", "Yes", "Да") :
                                 AlraNix.ResourceHelper.GeneralResource("Common", "No", "Нет")) :
-                                string.Format("<a href=\"#\" class=\"customlink\" onclick=\"setCategoryArchive($(this), {0}); return false;\" data-value=\"{1}\">{2}</a>", categoryService.Id, categoryService.IsArchive,
+                                string.Format("<a href=\"#\" class=\"customlink\" onclick=\"setCategoryArchive(this, {0}); return false;\" data-value=\"{1}\">{2}</a>", categoryService.Id, categoryService.IsArchive,
                                 !categoryService.IsArchive ? ResourceHelper.GeneralResource("Category.SetArchive") : ResourceHelper.GeneralResource("Category.SetNotArchive"));
 
                             break;
@@ -97,7 +97,7 @@ namespace AlraNix.Domain.Services
                                 (categoryService.IsDefault) ?
                                 AlraNix.ResourceHelper.GeneralResource("Common", "Yes", "Да") :
                                 AlraNix.ResourceHelper.GeneralResource("Common", "No", "Нет")) :
-                                string.Format("<a href=\"#\" class=\"customlink\" onclick=\"setCategoryDefault($(this), {0}); return false;\" data-value=\"{1}\">{2}</a>", categoryService.Id, categoryService.IsDefault,
+                                string.Format("<a href=\"#\" class=\"customlink\" onclick=\"setCategoryDefault(this, {0}); return false;\" data-value=\"{1}\">{2}</a>", categoryService.Id, categoryService.IsDefault,
                                 categoryService.IsDefault ? ResourceHelper.GeneralResource("Common.Yes") : ResourceHelper.GeneralResource("Common.No"));
 
                             break;
