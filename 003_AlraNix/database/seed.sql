@@ -191,6 +191,9 @@ INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Co
 -- SMS gateway: the settings screen picks and fills a stored gateway (none enabled until saved)
 INSERT INTO "SmsGateway" ("Name", "FromPhone", "UserName", "Password", "GatewayURL", "SiteURL", "Disabled") VALUES ('MTC', '', '', '', '', '', true);
 
+-- targets of the analytical report's ITIL and quality-of-service indicators, in hours (the report reads them by keyword)
+INSERT INTO "Indicator" ("Keyword", "Target") VALUES ('ITIL', 8), ('QualityOfService', 8);
+
 -- identity sequences past the ids given above
 DO $$
 DECLARE r record;

@@ -329,6 +329,9 @@ namespace AlraNix.Common.Table
             if (xe.HasAttribute("td-id"))
                 TdId = xe.GetAttribute("td-id");
 
+            if (xe.HasAttribute("group"))
+                GroupName = xe.GetAttribute("group");
+
             if (xe.HasAttribute("min-width"))
                 MinWidth = Convert.ToInt32(xe.GetAttribute("min-width"), System.Globalization.CultureInfo.InvariantCulture);
 

@@ -296,7 +296,7 @@ namespace AlraNix.Domain.Services
                                         if (userExpenses[userExpenses.Length - 1] == ')') userExpenses = userExpenses.Substring(0, userExpenses.Length - 1);
 
                                         val2 = await dc.TaskExpenses
-                                            .Where(x => exIds.Contains(x.TaskId) && x.UserId == entity.Id)
+                                            .Where(x => exIds.Contains(x.TaskId))
                                             .Where(userExpenses)
                                             .SumAsync(e => (decimal?)e.Minutes / 60);
                                     }
@@ -305,7 +305,6 @@ namespace AlraNix.Domain.Services
                                         var dateIds = tasks.Select(s => s.Id).ToList();
 
                                         val2 = await expenseDateFilter.FilterExpenses(dc.TaskExpenses.Where(x => dateIds.Contains(x.TaskId)))
-                                            .Where(x => x.UserId == entity.Id)
                                             .SumAsync(e => (decimal?)e.Minutes / 60);
                                     }
                                     else
@@ -313,7 +312,7 @@ namespace AlraNix.Domain.Services
                                         var hourIds = tasks.Where(x => x.Hours.HasValue).Select(s => s.Id).ToList();
 
                                         val2 = await dc.TaskExpenses
-                                            .Where(x => hourIds.Contains(x.TaskId) && x.UserId == entity.Id)
+                                            .Where(x => hourIds.Contains(x.TaskId))
                                             .SumAsync(x => (decimal?)x.Minutes / 60);
                                     }
 
@@ -336,7 +335,7 @@ namespace AlraNix.Domain.Services
                                         if (userExpenses[userExpenses.Length - 1] == ')') userExpenses = userExpenses.Substring(0, userExpenses.Length - 1);
 
                                         val3 = await dc.TaskExpenses
-                                            .Where(x => TaskIds.Contains(x.TaskId) && x.UserId == entity.Id)
+                                            .Where(x => TaskIds.Contains(x.TaskId))
                                             .Where(userExpenses)
                                             .SumAsync(e => (decimal?)e.Minutes * e.Rate / 60);
                                     }
@@ -345,7 +344,6 @@ namespace AlraNix.Domain.Services
                                         var dateIds = tasks.Select(s => s.Id).ToList();
 
                                         val3 = await expenseDateFilter2.FilterExpenses(dc.TaskExpenses.Where(x => dateIds.Contains(x.TaskId)))
-                                            .Where(x => x.UserId == entity.Id)
                                             .SumAsync(e => (decimal?)e.Minutes * e.Rate / 60);
                                     }
                                     else
@@ -353,7 +351,7 @@ namespace AlraNix.Domain.Services
                                         var hourIds = tasks.Where(x => x.Hours.HasValue).Select(s => s.Id).ToList();
 
                                         val3 = await dc.TaskExpenses
-                                            .Where(x => hourIds.Contains(x.TaskId) && x.UserId == entity.Id)
+                                            .Where(x => hourIds.Contains(x.TaskId))
                                             .SumAsync(x => (decimal?)x.Minutes * x.Rate / 60);
                                     }
 
@@ -549,12 +547,10 @@ namespace AlraNix.Domain.Services
         {
             var statusId = Convert.ToInt32(columnName.Substring(6));
             string qd;
-            var filter = entity.Id == 0 ? string.Format("(!TaskExecutors.Any(){0}{1}&tb_serviceid=0",
-                                                           _useExecutorsFromExpenses ? "||!TaskExpenses.Any())" : ")",
-                                                 !string.IsNullOrEmpty(_linqStringIntrval) ? "%26%26" + _linqStringIntrval : "") :
-                                  string.Format("(TaskExecutors.Any(UserId=={0}){1}{2}&tb_serviceid=0",
-                                                entity.Id, _useExecutorsFromExpenses ? "||TaskExpenses.Any(UserId==" + entity.Id + "))" : ")",
-                                                !string.IsNullOrEmpty(_linqStringIntrval) ? "%26%26" + _linqStringIntrval : "");
+            var service = "(" + string.Join("||", entity.ServiceIds.Select(s => $"ServiceId=={s}")) + ")";
+            var filter = string.Format("{0}{1}&tb_serviceid=0",
+                                        service,
+                                        !string.IsNullOrEmpty(_linqStringIntrval) ? "%26%26" + _linqStringIntrval : "");
             filter = filter.Replace("&&", "%26%26");
 
             var flt2 = _taskFilter.SerializeFilterColumns("manual");

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Task = System.Threading.Tasks.Task;
+using AlraNix.Domain.Models;
+using OfficeOpenXml;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The MVC executor, service and analytical reports (issue 20) on three tasks of one new service.</summary>
+    [Collection("web")]
+    public class MvcReportsTests
+    {
+        private readonly WebFixture web;
+
+        public MvcReportsTests(WebFixture web) => this.web = web;
+
+        /// <summary>The fields of the page's first form (inputs with a value, selected options), with overrides.</summary>
+        private static List<KeyValuePair<string, string>> FormOf(string html, params string[] kv)
+        {
+            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
+            var over = Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
+            return Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
+                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)))
+                .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Concat(over).ToList();
+        }
+
+        /// <summary>A new service with the standard task type and three tasks in it (two New, one In progress with 1:30 of
+        /// expenses at rate 100), made through the task card; returns the service and the tasks' common name part.</summary>
+        private async Task<(Service service, string mark)> ThreeTasks(HttpClient c)
+        {
+            var mark = "rep" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var service = new Service { NameXml = new XElement("Language", new XElement("En", "Service " + mark)), FullName = "Service " + mark, BreadCrumbs = "", IsPublic = true, DefaultPriorityId = 2 };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.Services.Add(service);
+                dc.SaveChanges();
+                dc.ServiceTaskTypes.Add(new ServiceTaskType { ServiceId = service.Id, TaskTypeId = 1 });
+                dc.ServiceCompanies.Add(new ServiceCompany { ServiceId = service.Id, CompanyId = 1 });
+                dc.SaveChanges();
+            }
+            var ids = new List<int>();
+            for (var i = 0; i < 3; i++)
+            {
+                var r = await Card(c, 0, service.Id, "Name", mark + " " + i);
+                Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+                ids.Add(int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"View/(\d+)").Groups[1].Value));
+            }
+            var today = DateTime.Today.ToString("yyyy-MM-dd");
+            await Card(c, ids[2], service.Id, "StatusId", "2", "AddExpenses.UserId", "1", "AddExpenses.Minutes", "90", "AddExpenses.Rate", "100", "AddExpenses.Date", today);
+            using (var dc = new AlraNixDataContext())
+                Assert.Equal(2, dc.Tasks.Find(ids[2])!.StatusId);
+            return (service, mark);
+        }
+
+        /// <summary>Posts the task card of task id (0: a new one) in the service with its current values and the given fields.</summary>
+        private static async Task<HttpResponseMessage> Card(HttpClient c, int id, int serviceId, params string[] kv)
+        {
+            var html = await c.GetStringAsync(id == 0 ? $"/Task/Create?serviceId={serviceId}&typeId=1" : $"/Task/View/{id}");
+            string Val(string name) => WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + name + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
+            var d = new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Val("__RequestVerificationToken"), ["Id"] = id.ToString(), ["ServiceId"] = serviceId.ToString(), ["TypeId"] = "1",
+                ["CreatorId"] = "1", ["FileTokens"] = "0", ["Changed"] = Val("Changed"), ["Name"] = Val("Name"), ["Description"] = "text",
+                ["StatusId"] = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value, ["PriorityId"] = "2",
+                ["Deadline"] = Val("Deadline"), ["deadlinesystem"] = Val("Deadline"), ["ExecutorIds"] = "1", ["ParticipantIds"] = "1"
+            };
+            for (var i = 0; i < kv.Length; i += 2)
+                d[kv[i]] = kv[i + 1];
+            var content = new MultipartFormDataContent();
+            foreach (var f in d)
+                content.Add(new StringContent(f.Value ?? ""), f.Key);
+            return await c.PostAsync($"/Task/Save/{id}", content);
+        }
+
+        /// <summary>Opens the report page, sends its form (with the overrides) to the Excel button and returns the sheet's rows.</summary>
+        private static async Task<List<string[]>> Excel(HttpClient c, string report, params string[] kv)
+        {
+            var page = await c.GetStringAsync($"/{report}/Index");
+            var form = FormOf(page, kv);
+            var query = string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? "")));
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/{report}/ExcelToken?{query}")).StatusCode);
+            var token = form.Single(f => f.Key == "tokenreport").Value;
+            HttpResponseMessage excel = null;
+            for (var i = 0; i < 50 && excel?.StatusCode != HttpStatusCode.OK; i++, await Task.Delay(200))
+                excel = await c.GetAsync($"/{report}/Excel?tokenreport={token}");
+            using var xls = new ExcelPackage(new MemoryStream(await excel!.Content.ReadAsByteArrayAsync()));
+            var ws = xls.Workbook.Worksheets.First();
+            return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col].Text).ToArray()).ToList();
+        }
+
+        /// <summary>The row that holds the given name, as header title → cell text (a drill-down cell ends in its count
+        /// after its link: "{site}/redirect.htm?page={task list link} {count}").</summary>
+        private static Dictionary<string, string> Row(List<string[]> rows, string name)
+        {
+            var row = rows.Single(r => r.Any(x => x.Trim() == name));
+            return rows[0].Select((h, i) => (h, i)).GroupBy(x => x.h).ToDictionary(g => g.Key, g => row[g.First().i]);
+        }
+
+        private static string Count(string cell) => cell.Split(' ')[^1];
+
+        [Fact]
+        public async Task ExecutorServiceAndAnalyticalReportsShowTheirNamesAndIndicators()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var executor = Row(await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark), "Administrator");
+            Assert.Equal(("2", "1", "3"), (Count(executor["New"]), Count(executor["In progress"]), Count(executor["Total big"])));
+            var byService = Row(await Excel(c, "ServiceReport", "fttname", "1", "fltname", mark), "Service " + mark);
+            Assert.Equal(("2", "1", "3"), (Count(byService["New"]), Count(byService["In progress"]), Count(byService["Total big"])));
+
+            var page = await c.GetStringAsync("/AnalyticalReport/Index");
+            Assert.Contains("<option value=\"Executors\">", page);
+            Assert.Contains("<option value=\"Days\">", page);
+            var indicators = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1");
+            Assert.Equal(4, indicators[0].Length); // the indicator and three days
+            Assert.Equal("3", Row(indicators, "New tasks")[indicators[0][3]]);
+            var byExecutor = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Executors");
+            Assert.Equal("3", Row(byExecutor, "Administrator")[byExecutor[0][3]]);
+        }
+
+        [Fact]
+        public async Task ServiceReportSumsTheServiceExpensesAndLinksToItsTasks()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var rows = await Excel(c, "ServiceReport", "fttname", "1", "fltname", mark);
+            var row = Row(rows, "Service " + mark);
+            Assert.Equal(("01:30", "150"), (row["Hours"], row["Budget"]));
+            Assert.Equal("2", Count(row["New"]));
+            Assert.Contains($"fltmanual%3D%28ServiceId%3D%3D{service.Id}%29", row["New"]); // the drill-down link lists the service's tasks
+        }
+    }
+}
