@@ -198,6 +198,9 @@ INSERT INTO "Gauge" ("Name", "Action", "Suffix", "TargetValue", "MaxValue", "Tic
  ('Reports.CompletedOnTimePercent', 'gauge.ivp/ticketsintime', '%', 90, 100, 11, 90, 100, 70, 90, 0, 70, true, 2),
  ('Reports.ReactionInTimePercent', 'gauge.ivp/reactionintime', '%', 90, 100, 11, 90, 100, 70, 90, 0, 70, true, 3);
 
+-- targets of the analytical report's ITIL and quality-of-service indicators, in hours (the report reads them by keyword)
+INSERT INTO "Indicator" ("Keyword", "Target") VALUES ('ITIL', 8), ('QualityOfService', 8);
+
 -- identity sequences past the ids given above
 DO $$
 DECLARE r record;
