@@ -655,6 +655,10 @@ namespace AlraNix.Mvc.Controllers
             {
                 company.TypeId = typeid;
             }
+            else if (company.Id == 0)
+            {
+                company.TypeId = Convert.ToInt32(CompanyTypeId);
+            }
             ViewData["typeid"] = company.TypeId;
 
             if (!string.IsNullOrEmpty(AlraNix.Common.Helpers.RequestHelper.QueryForm(Request, "tab")))
