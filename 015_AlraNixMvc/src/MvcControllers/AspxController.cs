@@ -18,6 +18,7 @@ using AlraNix.Domain.Models;
 using AlraNix.Web.Infrastructure;
 using AlraNix.Mvc.Infrastructure;
 
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 
@@ -114,6 +115,16 @@ namespace AlraNix.Mvc.MvcControllers
                 Response.WriteAsync($"Status: {ex.Message} {Environment.NewLine}HTTPS:{isHttps}").Wait();
             }
 
+        }
+
+        /// <summary>
+        /// The captcha image of the public forms (was Captcha.aspx); its text is kept in the session.
+        /// </summary>
+        [AllowAnonymous]
+        [Route("Captcha")]
+        public ActionResult Captcha()
+        {
+            return new CaptchaResult();
         }
 
         private async Task<bool> Need2Fa(AlraNixDataContext dc, User user)
