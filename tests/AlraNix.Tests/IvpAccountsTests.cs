@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace AlraNix.Tests
@@ -33,6 +37,58 @@ namespace AlraNix.Tests
             var f = new List<(string, string)> { ("AntiForgeryToken", await Token(c, "/user.ivp/create")), ("Name", "U " + login),
                 ("Login", login), ("Email", login + "@x.io"), ("CompanyId", companyId.ToString()), ("RoleId", roleId.ToString()), ("password", "Pw12345678") };
             return await Post(c, "/user.ivp/save", f.ToArray());
+        }
+
+        /// <summary>What a browser posts from the page's form with the given action: the inputs with their values, checked
+        /// boxes, each select's chosen (else first) option; then the fields the user fills in.</summary>
+        private static FormUrlEncodedContent FormOf(string html, string action, params (string, string)[] filled)
+        {
+            var start = html.IndexOf("action=\"" + action + "\"");
+            var form = html.Substring(start, html.IndexOf("</form>", start) - start);
+            var fields = Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("\"checkbox\"") || i.Contains("checked"))
+                .Select(i => (Regex.Match(i, "name=\"([^\"]*)\"").Groups[1].Value, WebUtility.HtmlDecode(Regex.Match(i, "value=\"([^\"]*)\"").Groups[1].Value)))
+                .Concat(Regex.Matches(form, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Select(m => (m.Groups[1].Value,
+                    WebUtility.HtmlDecode((Regex.Match(m.Groups[2].Value, "value=\"([^\"]*)\" selected") is { Success: true } o ? o : Regex.Match(m.Groups[2].Value, "value=\"([^\"]*)\"")).Groups[1].Value))))
+                .Where(f => f.Item1 != "" && !filled.Any(x => x.Item1 == f.Item1)).Concat(filled);
+            return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
+        }
+
+        /// <summary>Reads the captcha image as a visitor does: per letter place, the ink of its most frequent colour is
+        /// matched against the letters A-Z of the image's 5x7 block font, turned and shifted within the drawn range.</summary>
+        private static string ReadCaptcha(byte[] png, int letters = 6)
+        {
+            using var img = Image.Load<Rgba32>(png);
+            var font = (string)typeof(SixLaborsCaptcha.Core.SixLaborsCaptchaModule).GetField("Glyphs", BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
+            var glyph = Enumerable.Range(0, 36).Select(g => Enumerable.Range(0, 35).Select(k => (Convert.ToInt32(font.Substring(g * 14 + k / 5 * 2, 2), 16) & (0x10 >> k % 5)) != 0).ToArray()).ToArray();
+            var px = Enumerable.Range(0, img.Width * img.Height).Select(i => (x: i % img.Width, y: i / img.Width, c: img[i % img.Width, i / img.Width])).ToList();
+            var paper = px.GroupBy(p => p.c).OrderByDescending(g => g.Count()).First().Key;
+            float s = Math.Min(img.Height * 0.6f / 7, img.Width / (letters * 6.5f)), w = img.Width / (float)letters, dh = (img.Height - 7 * s) / 4;
+            var text = "";
+            for (var i = 0; i < letters; i++)
+            {
+                var near = px.Where(p => p.c != paper && Math.Abs(p.x + 0.5f - w * (i + 0.5f)) < 4.5f * s).ToList();
+                var color = near.GroupBy(p => p.c).OrderByDescending(g => g.Count()).First().Key;
+                var ink = near.Where(p => p.c == color).ToList();
+                var best = (score: double.MinValue, letter: '?');
+                for (var a = -0.3; a <= 0.3; a += 0.025)
+                    for (var cy = img.Height / 2f - dh; cy <= img.Height / 2f + dh; cy += 1)
+                    {
+                        var at = ink.Select(p =>
+                        {
+                            double dx = p.x + 0.5 - w * (i + 0.5f), dy = p.y + 0.5 - cy;
+                            int col = (int)Math.Floor((dx * Math.Cos(a) + dy * Math.Sin(a)) / s + 2.5), row = (int)Math.Floor((dy * Math.Cos(a) - dx * Math.Sin(a)) / s + 3.5);
+                            return col >= 0 && col < 5 && row >= 0 && row < 7 ? row * 5 + col : -1;
+                        }).ToList();
+                        for (var g = 10; g < 36; g++)
+                        {
+                            var hit = at.Where(k => k >= 0 && glyph[g][k]).ToList();
+                            var score = 2 * hit.Count - at.Count - (glyph[g].Count(b => b) - hit.Distinct().Count()) * s * s;
+                            if (score > best.score) best = (score, (char)('A' + g - 10));
+                        }
+                    }
+                text += best.letter;
+            }
+            return text;
         }
 
         private static int IdFrom(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"view/(\d+)").Groups[1].Value);
@@ -134,6 +190,78 @@ namespace AlraNix.Tests
             var cid = IdFrom(copy).ToString();
             Assert.NotEqual(id, cid);
             Assert.Contains("G" + n, await c.GetStringAsync("/serviceexecutorgroup.ivp/list/" + cid));
+        }
+
+        [Fact]
+        public async Task Company_made_from_the_create_form_is_in_the_list()
+        {
+            var c = await web.SignedIn();
+            var n = "Co" + U();
+            Assert.Contains("href=\"company.ivp/create\"", await c.GetStringAsync("/company.ivp/list"));
+            var r = await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/create"), "company.ivp/save", ("Name", n)));
+            Assert.Contains("company.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync("/company.ivp/list?tb_search=" + n));
+            await c.GetStringAsync("/company.ivp/list?tb_search=");
+        }
+
+        [Fact]
+        public async Task Company_field_is_designed_in_a_group_and_listed()
+        {
+            var c = await web.SignedIn();
+            var n = "Cf" + U();
+            Assert.Contains("href=\"companydesignerfield.ivp/create\"", await c.GetStringAsync("/companydesignerfield.ivp/list"));
+            await c.PostAsync("/companydesignerfield.ivp/save", FormOf(await c.GetStringAsync("/companydesignerfield.ivp/create"), "companydesignerfield.ivp/save", ("Name", n + "g"), ("FieldTypeId", "10")));
+            var gid = Regex.Match(await c.GetStringAsync("/companydesignerfield.ivp/list"), "view/(\\d+)\">Edit</a>\\s*</td>\\s*<td>[^<]*</td>\\s*<td>" + n + "g<").Groups[1].Value;
+            await c.PostAsync("/companydesignerfield.ivp/save", FormOf(await c.GetStringAsync("/companydesignerfield.ivp/ajaxcreate"), "companydesignerfield.ivp/save", ("Name", n), ("ContainerId", gid)));
+            Assert.Contains("<td>" + n + "</td>", await c.GetStringAsync("/companydesignerfield.ivp/groupeditor/" + gid));
+            var fields = await c.GetStringAsync("/companyfield.ivp/list");
+            Assert.Contains("<td>" + n + "g</td>", fields);
+            Assert.Contains("<td>" + n + "</td>", fields);
+        }
+
+        [Fact]
+        public async Task Visitor_sends_a_request_with_the_captcha_read_off_its_image()
+        {
+            var v = web.Client();
+            var page = await v.GetStringAsync("/registertask.ivp");
+            Assert.Contains("<img src=\"Captcha\"", page);
+            var n = "Pub" + U();
+            HttpResponseMessage r = null;
+            // A visitor who misreads the image asks for another, as a user would.
+            for (var i = 0; i < 3 && r?.StatusCode != HttpStatusCode.Redirect; i++)
+                r = await v.PostAsync("/registertask.ivp/save", FormOf(page, "registertask.ivp/save", ("Name", n), ("description", "help"), ("captcha", ReadCaptcha(await v.GetByteArrayAsync("/Captcha")))));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            using var dc = new AlraNix.Domain.Models.AlraNixDataContext();
+            Assert.True(dc.Tasks.Any(t => t.Name == n));
+        }
+
+        [Fact]
+        public async Task Visitor_registers_with_the_company_key_and_signs_in()
+        {
+            var c = await web.SignedIn();
+            var key = "K" + U();
+            var co = await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/create"), "company.ivp/save", ("Name", "Co" + key), ("CustomerKey", key), ("DefaultRoleId", "3")));
+            Assert.Equal(HttpStatusCode.Redirect, co.StatusCode);
+            var v = web.Client();
+            var page = await v.GetStringAsync("/registeruser.ivp");
+            Assert.Equal("Name Login Email Password customerkey captcha", string.Join(" ", Regex.Matches(page[page.IndexOf("action=\"registeruser.ivp/save\"")..], "name=\"([^\"]+)\"").Select(m => m.Groups[1].Value)));
+            var login = "rg" + U();
+            HttpResponseMessage r = null;
+            for (var i = 0; i < 3 && r?.StatusCode != HttpStatusCode.Redirect; i++)
+                r = await v.PostAsync("/registeruser.ivp/save", FormOf(page, "registeruser.ivp/save", ("Name", "R " + login), ("Login", login), ("Email", login + "@x.io"),
+                    ("Password", "Pw12345678"), ("customerkey", key), ("captcha", ReadCaptcha(await v.GetByteArrayAsync("/Captcha")))));
+            Assert.EndsWith("registeruser.ivp/success", r.Headers.Location!.ToString());
+            await web.SignedIn(login, "Pw12345678");
+        }
+
+        [Fact]
+        public async Task Repeat_rule_is_saved_in_the_users_own_time_zone()
+        {
+            var c = await web.SignedIn();
+            var form = await c.GetStringAsync("/taskrepeat.ivp/create");
+            Assert.Contains("<option value=\"" + TimeZoneInfo.Local.Id + "\" selected", form);
+            var r = await c.PostAsync("/taskrepeat.ivp/save", FormOf(form, "taskrepeat.ivp/save"));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains("taskrepeat.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync("/taskrepeat.ivp/list"));
         }
     }
 }
