@@ -222,6 +222,7 @@ namespace AlraNix.Tests
         public async Task Visitor_sends_a_request_with_the_captcha_read_off_its_image()
         {
             var v = web.Client();
+            Assert.Contains("href=\"registertask.ivp\"", await v.GetStringAsync("/Login/LogOn"));
             var page = await v.GetStringAsync("/registertask.ivp");
             Assert.Contains("<img src=\"Captcha\"", page);
             var n = "Pub" + U();
@@ -242,6 +243,7 @@ namespace AlraNix.Tests
             var co = await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/create"), "company.ivp/save", ("Name", "Co" + key), ("CustomerKey", key), ("DefaultRoleId", "3")));
             Assert.Equal(HttpStatusCode.Redirect, co.StatusCode);
             var v = web.Client();
+            Assert.Contains("href=\"registeruser.ivp\"", await v.GetStringAsync("/Login/LogOn"));
             var page = await v.GetStringAsync("/registeruser.ivp");
             Assert.Equal("Name Login Email Password customerkey captcha", string.Join(" ", Regex.Matches(page[page.IndexOf("action=\"registeruser.ivp/save\"")..], "name=\"([^\"]+)\"").Select(m => m.Groups[1].Value)));
             var login = "rg" + U();
