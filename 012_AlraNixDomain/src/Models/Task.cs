@@ -143,8 +143,8 @@ namespace AlraNix.Domain.Models
 
         [NotMapped] public Service Service1 { get => Service; set => Service = value; }
 
-        /// <summary>Additional fields are read from TaskFieldValues rather than Data.</summary>
-        public static bool IsBetaTfv { get; set; }
+        /// <summary>Additional fields are read from TaskFieldValues rather than Data: the card saves them there.</summary>
+        public static bool IsBetaTfv { get; set; } = true;
 
         #endregion
 

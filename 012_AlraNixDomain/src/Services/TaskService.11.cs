@@ -112,7 +112,7 @@ namespace AlraNix.Domain.Services
 			vm.Path = task.Path; vm.Hours = task.Hours; vm.Price = task.Price; vm.Changed = task.Changed; vm.Created = task.Created; vm.RootId = task.RootId;
 			vm.EditorId = task.EditorId; vm.ResolutionOverdue = task.ResolutionOverdue; vm.ReactionOverdue = task.ReactionOverdue; vm.Comment = task.Comment;
 			vm.ReactionTimeFact = task.ReactionTimeFact; vm.ResolutionTime = task.ResolutionTime; vm.ResolutionTimeFact = task.ResolutionTimeFact; vm.Closed = task.Closed;
-			vm.Data = task.Data; vm.TaskRepeatRuleId = task.TaskRepeatRuleId; vm.TaskRepeatRule = task.TaskRepeatRule;
+			vm.Data = task.Data; vm.TaskFieldValues = task.TaskFieldValues.Where(v => !v.IsDeleted).Select(v => (TaskFieldValueView)v).ToList(); vm.TaskRepeatRuleId = task.TaskRepeatRuleId; vm.TaskRepeatRule = task.TaskRepeatRule;
 			vm.Creator = task.Creator ?? dc.Users.Find(task.CreatorId);
 			vm.Editor = task.EditorId.HasValue ? task.Editor ?? dc.Users.Find(task.EditorId.Value) : null;
 			vm.Service = task.Service ?? dc.Services.Find(task.ServiceId);

@@ -18,6 +18,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace AlraNix.Mvc.Controllers
 {
@@ -137,7 +138,10 @@ namespace AlraNix.Mvc.Controllers
                             CreatorEmail = task.Creator.Email,
                             EditorName = task.EditorId > 0 ? task.Editor.Name : "AlraNix",
                             Lifetime = "",
-                            Data = task.DataMapped,
+                            // The fields' values are read where the card saves them (Task.IsBetaTfv).
+                            Data = Task.IsBetaTfv
+                                        ? new XElement("data", task.TaskFieldValues.Where(v => !v.IsDeleted).Select(v => new XElement("field", new XAttribute("id", v.FieldId), task.GetAttribute(v.FieldId)))).ToString()
+                                        : task.DataMapped,
 
                             EvaluationName = task.EvaluationId.HasValue
                                                 ? task.Evaluation.Name

@@ -166,7 +166,8 @@ namespace AlraNix.Domain.Services
                 Page = tableState.Page,
                 SearchString = tableState.SearchString,
                 TableState = tableState,
-                TotalCount = tableState.TotalCount,
+                // Without a count handed back by the page, Paginate counts the tasks the filter finds.
+                TotalCount = tableState.TotalCount || tableState.Count == 0,
                 Count = tableState.Count
             };
             var identity = (IAlraNixIdentity)principal.Identity;

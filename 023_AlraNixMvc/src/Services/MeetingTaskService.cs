@@ -106,7 +106,7 @@ namespace AlraNix.Mvc.Services {
 				var crew = checkBoxesId.Select(c => new XElement("field", new XAttribute("id",
 						c.Key), new XText(string.IsNullOrEmpty(c.Value) ? " " : c.Value)));
 
-				task.Data.Add("", crew);
+				task.Data = new XElement("data", task.Data?.Elements(), crew);
 			}
 
 			// Excludes the booking itself so that editing it never clashes with its own stored
