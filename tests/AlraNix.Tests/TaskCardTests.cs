@@ -33,9 +33,9 @@ namespace AlraNix.Tests
         }
 
         /// <summary>Posts the card's form of task id (0: a new one) with the given fields over its current values.</summary>
-        private static async Task<HttpResponseMessage> Save(HttpClient c, int id, Dictionary<string, string> fields, string file = null)
+        private static async Task<HttpResponseMessage> Save(HttpClient c, int id, Dictionary<string, string> fields, string file = null, string page = null)
         {
-            var html = await c.GetStringAsync(id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}");
+            var html = await c.GetStringAsync(page ?? (id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}"));
             var status = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value;
             var d = new Dictionary<string, string>
             {
@@ -54,8 +54,41 @@ namespace AlraNix.Tests
         private static async Task<int> Create(HttpClient c, string name, string comment = null, string file = null)
         {
             var r = await Save(c, 0, new() { ["Name"] = name, ["CurrentComment"] = comment }, file);
+            return IdOf(r);
+        }
+
+        private static int IdOf(HttpResponseMessage r)
+        {
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
-            return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value);
+            return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"(?:View/|parentId=)(\d+)").Groups[1].Value);
+        }
+
+        /// <summary>The fields of the page's first form (inputs with a value, checked boxes, selected options), with the given ones over them.</summary>
+        private static FormUrlEncodedContent FormOf(string html, params (string, string)[] over)
+        {
+            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
+            var fields = Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
+                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)));
+            return new FormUrlEncodedContent(fields.Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
+        }
+
+        /// <summary>The custom task type of the controller (a copy of the standard one) with its custom fields (id, field type) and combobox options.</summary>
+        private async Task<int> CustomType(HttpClient c, string controller, (int cf, int type)[] fields, params (int cf, string name)[] options)
+        {
+            var id = Db(dc => dc.TaskTypes.Where(t => t.ControllerName == controller).Select(t => t.Id).FirstOrDefault());
+            if (id == 0)
+                id = int.Parse((await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", controller), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true)))).Headers.Location.ToString().Split('/', '?')[^1]);
+            Db(dc =>
+            {
+                dc.TaskTypes.Find(id).ControllerName = controller;
+                foreach (var f in fields.Where(f => !dc.TaskTypeFields.Any(x => x.TypeId == id && x.CustomFieldId == f.cf)))
+                    dc.TaskTypeFields.Add(new TaskTypeField { TypeId = id, CustomFieldId = f.cf, FieldTypeId = f.type, NameXml = new XElement("Language", new XElement("En", "F" + f.cf)) });
+                dc.SaveChanges();
+                foreach (var o in options.Where(o => !dc.TaskTypeComboBoxes.Any(x => x.TaskTypeField.TypeId == id && x.TaskTypeField.CustomFieldId == o.cf)))
+                    dc.TaskTypeComboBoxes.Add(new TaskTypeComboBox { TaskTypeFieldId = dc.TaskTypeFields.First(f => f.TypeId == id && f.CustomFieldId == o.cf).Id, SortOrder = 1, NameXml = new XElement("Language", new XElement("En", o.name)) });
+                return dc.SaveChanges();
+            });
+            return id;
         }
 
         [Fact]
@@ -132,6 +165,85 @@ namespace AlraNix.Tests
             await c.GetAsync($"/Task/CoordinateTaskFromMail/{id}");
             var list = Db(dc => dc.CoordinationLists.Include(l => l.Coordinators).Single(l => l.TaskId == id));
             Assert.True(list.Closed.HasValue && list.Coordinators.Single().UserId == 1 && list.Coordinators.Single().IsCoordinated);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TaskIsCreatedUnderAChildServicePickedByItsName()
+        {
+            var c = await web.SignedIn();
+            var n = "svc" + Guid.NewGuid().ToString("N")[..8];
+            int Service(string name, string parent) => int.Parse(Regex.Match(c.PostAsync("/service.ivp/save", Form(("Name", name), ("Code", name), ("Enabled", true), ("ParentId", parent))).Result.Headers.Location.ToString(), @"\d+$").Value);
+            var parentId = Service(n, "");
+            var childId = Service(n + "c", parentId.ToString());
+            foreach (var s in new[] { parentId, childId })
+                Assert.True((await web.Api().PostAsync("/api/ServiceUser", new StringContent($"{{\"ServiceId\":{s},\"AddUsers\":[{{\"UserId\":1,\"RoleId\":1}}]}}", System.Text.Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            var list = await c.GetStringAsync("/Task/SelectService?create=True");
+            var link = WebUtility.HtmlDecode(Regex.Match(list, "<a href=\"([^\"]+)\">" + n + " / " + n + "c</a>").Groups[1].Value);
+            var create = (await c.GetAsync(link)).Headers.Location.ToString();
+            var id = IdOf(await Save(c, 0, new() { ["Name"] = n, ["ServiceId"] = childId.ToString() }, null, create));
+            Assert.Equal(childId, Db(dc => dc.Tasks.Find(id).ServiceId));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TaskLeavesCoordinationAndItsListShowsAsEnded()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "leave " + Guid.NewGuid());
+            await Save(c, id, new() { ["StatusId"] = "2" });
+            await Save(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" });
+            Assert.Contains("Waiting for coordination", await c.GetStringAsync($"/Task/PrintCoordinationsList/{id}"));
+            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "2" })).StatusCode);
+            Assert.Null(Db(dc => dc.Tasks.Find(id).ActiveCoordinationListId));
+            var print = await c.GetStringAsync($"/Task/PrintCoordinationsList/{id}");
+            Assert.Contains("(aborted)", print);
+            Assert.DoesNotContain("Waiting for coordination", print);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task DriversAndCustomTextFieldValuesShowOnTheirViewPagesAndInTheTaskReport()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var type = await CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var page = await c.GetStringAsync($"/Drivers/Create?serviceId=1&typeId={type}");
+            var driver = IdOf(await c.PostAsync("/Drivers/Save/0", FormOf(page, ("customfield7", "2026-12-20T10:00"), ("customfield8", "P" + n), ("customfield10", "From" + n), ("customfield11", "Airport"))));
+            Assert.Contains($"value=\"From{n}\"", await c.GetStringAsync($"/Drivers/View/{driver}"));
+
+            var plain = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Plain" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var field = Db(dc =>
+            {
+                var f = new TaskTypeField { TypeId = plain, FieldTypeId = 1, NameXml = new XElement("Language", new XElement("En", "Note" + n)) };
+                dc.TaskTypeFields.Add(f);
+                dc.SaveChanges();
+                return f.Id;
+            });
+            var task = IdOf(await Save(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = plain.ToString(), ["field" + field] = "Note text " + n }, null, $"/Task/Create?serviceId=1&typeId={plain}"));
+            Assert.Contains($"value=\"Note text {n}\"", await c.GetStringAsync($"/Task/View/{task}"));
+
+            var from = Db(dc => dc.TaskTypeFields.First(f => f.TypeId == type && f.CustomFieldId == 10).Id);
+            Assert.Contains("From" + n, await c.GetStringAsync($"/TaskReport.ivp/List?reset=true&generateReport=1&tb_search=P{n}&tb_columns=Id,Name,field{from}"));
+            Assert.Contains("Note text " + n, await c.GetStringAsync($"/TaskReport.ivp/List?reset=true&generateReport=1&tb_search=T{n}&tb_columns=Id,Name,field{field}"));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task MeetingIsBookedWithEquipmentAndShowsIt()
+        {
+            var c = await web.SignedIn();
+            var type = await CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"), (6, "Projector"));
+            AlraNix.Common.Settings.DBSettings["hwserviceid"] = "1";
+            try
+            {
+                var page = await c.GetStringAsync($"/Meetings/Create?serviceId=1&typeId={type}");
+                Assert.Contains("name=\"cb_1\"", page);
+                var day = new DateTime(2040, 1, 1).AddDays(Random.Shared.Next(3000)).ToString("yyyy-MM-dd");
+                var room = Regex.Match(page, "<option value=\"(\\d+)\"[^>]*>Blue room").Groups[1].Value;
+                var id = IdOf(await c.PostAsync("/Meetings/Save/0", FormOf(page, ("customfield3", room), ("customfield1", day + "T09:00"), ("customfield2", "00:30"), ("customfield4", "R"), ("customfield5", "Demo"), ("cb_1", "1"))));
+                Assert.Matches("name=\"cb_1\" value=\"1\" checked", await c.GetStringAsync($"/Meetings/View/{id}"));
+            }
+            finally
+            {
+                AlraNix.Common.Settings.DBSettings.Remove("hwserviceid");
+            }
         }
 
         [Fact]

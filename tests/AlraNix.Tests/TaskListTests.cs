@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AlraNixDataContext = AlraNix.Domain.Models.AlraNixDataContext;
 using Category = AlraNix.Domain.Models.Category;
@@ -62,6 +63,31 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(tag + "a", page1);
             Assert.Contains("tb_page=2", page1);
             Assert.Contains(tag + "a", await Ok(client.GetAsync("/Task/List?tb_page=2")));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task ListShowsOnlyTheColumnsChosen()
+        {
+            NewTasks("vtk", "1");
+            var client = await web.SignedIn();
+            var offered = Regex.Matches(await Ok(client.GetAsync("/Task/Index?reset=true")), "name=\"tb_columns\" value=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Contains("PriorityName", offered);
+            await Ok(client.GetAsync("/Task?" + string.Join("&", offered.Where(c => c == "Id" || c == "StatusName").Select(c => "tb_columns=" + c))));
+            var header = Regex.Match(await Ok(client.GetAsync("/Task/List")), "<tr><th></th>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
+            Assert.Equal(new[] { "No.", "Status" }, Regex.Matches(header, "<th>(.*?)</th>", RegexOptions.Singleline).Select(m => Regex.Replace(m.Groups[1].Value, "<[^>]+>|[▲▼]", "").Trim()));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task CountLineGivesTheTasksTheFilterFinds()
+        {
+            NewTasks("vtn", "1", "2", "3");
+            var client = await web.SignedIn();
+            static int Count(string html) => int.Parse(Regex.Match(html, @"<p>(\d+) tasks</p>").Groups[1].Value);
+            var all = await Ok(client.GetAsync("/Task/List?reset=true&tb_pagesize=200"));
+            Assert.Equal(Math.Min(Count(all), 200), Regex.Matches(all, "name=\"taskIds\"").Count);
+            Assert.Equal(Count(all), Count(await Ok(client.GetAsync("/Task/List?reset=true&tb_pagesize=2"))));
             await Ok(client.GetAsync("/Task/List?reset=true"));
         }
 

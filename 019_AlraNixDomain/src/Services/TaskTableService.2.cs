@@ -85,7 +85,8 @@ namespace AlraNix.Domain.Services
                             GroupName = t.GroupName,
                             MergedFields = cols.GroupBy(x => x.TaskTypeId).ToDictionary(x => x.Key,
                                 x => x.ToDictionary(c => c.TaskTypeFieldId, c => c.FieldType)),
-                            FieldType = t.FieldType
+                            FieldType = t.FieldType,
+                            Type = ColumnType.Filter
                         };
                         columns.Add(merged);
                         // The Excel type is set only when every merged field agrees. Mixed types
@@ -131,7 +132,9 @@ namespace AlraNix.Domain.Services
             {
                 GroupName = groupName,
                 TaskTypeFieldId = field.Id,
-                FieldType = field.FieldType
+                FieldType = field.FieldType,
+                // Shown until the Columns form chooses others, as the filter columns of task.xml.
+                Type = ColumnType.Filter
             };
             // Excel hints are set only for export. Unlisted field types keep the defaults.
             if (excel)
