@@ -207,7 +207,9 @@ namespace AlraNix.Tests
             var type = await CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
             var page = await c.GetStringAsync($"/Drivers/Create?serviceId=1&typeId={type}");
             var driver = IdOf(await c.PostAsync("/Drivers/Save/0", FormOf(page, ("customfield7", "2026-12-20T10:00"), ("customfield8", "P" + n), ("customfield10", "From" + n), ("customfield11", "Airport"))));
-            Assert.Contains($"value=\"From{n}\"", await c.GetStringAsync($"/Drivers/View/{driver}"));
+            var view = await c.GetStringAsync($"/Drivers/View/{driver}");
+            Assert.Contains($"value=\"From{n}\"", view);
+            Assert.Contains("value=\"2026-12-20T10:00\"", view);
 
             var plain = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Plain" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
             var field = Db(dc =>

@@ -84,8 +84,8 @@ namespace AlraNix.Mvc.Services
             // user's zone; unparsable values give an empty string.
             var timeReserveDef = DateTime.TryParse(model.TaskTypeFields.First(x => x.Id == datetimerequestId).DefaultValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out var timeReserveDefValue) ? timeReserveDefValue.ConvertToTimeZone(TimeZoneInfo.Local.Id, identity.TimeZoneId).ToDateString() : "";
             // An unparsable or missing reservation time becomes DateTime.MinValue instead of
-            // failing.
-            var timeReserve = DateTime.TryParse(model.GetAttribute(taskTypeFields[(int)Models.Fields.Datetimerequest]), CultureInfo.CurrentCulture, DateTimeStyles.None, out var timeReserveVal) ? timeReserveVal.ConvertToTimeZone(TimeZoneInfo.Local.Id, identity.TimeZoneId) : DateTime.MinValue;
+            // failing. The card gives dates as dd.MM.yyyy HH:mm, read as the meetings read theirs.
+            var timeReserve = DateTime.TryParse(model.GetAttribute(taskTypeFields[(int)Models.Fields.Datetimerequest]), new CultureInfo("ru-ru"), DateTimeStyles.None, out var timeReserveVal) ? timeReserveVal.ConvertToTimeZone(TimeZoneInfo.Local.Id, identity.TimeZoneId) : DateTime.MinValue;
             var user = dc.Users.First(u => u.Id == identity.Id);
             driverModel.Payer = model.GetAttribute(taskTypeFields[(int)Models.Fields.Payer]);
             driverModel.Car = model.GetAttribute(taskTypeFields[(int)Models.Fields.Car]);
