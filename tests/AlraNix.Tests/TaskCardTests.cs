@@ -232,11 +232,16 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var type = await CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"), (6, "Projector"));
+            var start = Db(dc => dc.TaskTypeFields.First(f => f.TypeId == type && f.CustomFieldId == 1).Id);
+            var field = await c.GetStringAsync($"/tasktypefield.ivp/view/{start}");
+            await c.PostAsync("/tasktypefield.ivp/save", FormOf(field));
+            Assert.True(Db(dc => dc.TaskTypeFieldPermissions.Single(p => p.FieldId == start && p.RoleId == 1).CanInput));
             AlraNix.Common.Settings.DBSettings["hwserviceid"] = "1";
             try
             {
                 var page = await c.GetStringAsync($"/Meetings/Create?serviceId=1&typeId={type}");
                 Assert.Contains("name=\"cb_1\"", page);
+                Assert.Contains("/Meetings/GetShedule", page);
                 var day = new DateTime(2040, 1, 1).AddDays(Random.Shared.Next(3000)).ToString("yyyy-MM-dd");
                 var room = Regex.Match(page, "<option value=\"(\\d+)\"[^>]*>Blue room").Groups[1].Value;
                 var id = IdOf(await c.PostAsync("/Meetings/Save/0", FormOf(page, ("customfield3", room), ("customfield1", day + "T09:00"), ("customfield2", "00:30"), ("customfield4", "R"), ("customfield5", "Demo"), ("cb_1", "1"))));
