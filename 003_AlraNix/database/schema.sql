@@ -1745,7 +1745,6 @@ CREATE TABLE public."NotificationRule" (
     "ExecutorsChanged" boolean NOT NULL,
     "ExecutorGroupChanged" boolean NOT NULL,
     CONSTRAINT "PK_NotificationRule" PRIMARY KEY ("Id"),
-    CONSTRAINT "FK_NotificationRule_Role_RoleId" FOREIGN KEY ("RoleId") REFERENCES public."Role" ("Id") ON DELETE CASCADE,
     CONSTRAINT "FK_NotificationRule_Service_ServiceId" FOREIGN KEY ("ServiceId") REFERENCES public."Service" ("Id"),
     CONSTRAINT "FK_NotificationRule_User_UserId" FOREIGN KEY ("UserId") REFERENCES public."User" ("Id"),
     CONSTRAINT "FK_NotificationRule_Workflow_WorkflowId" FOREIGN KEY ("WorkflowId") REFERENCES public."Workflow" ("Id")

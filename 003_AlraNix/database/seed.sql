@@ -88,8 +88,10 @@ INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 2, "Id" FROM "Per
 INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 3, "Id" FROM "Permission" WHERE "Alias" IN
  ('createtask', 'assignselfparticipant', 'editmyaccount', 'browseownassets', 'createtaskassets');
 -- the administrator holds no narrowing "own" rights: with editowncompanyusers (which RoleController strips from executor roles)
--- UserController lets only client roles be given, with editownservices ServiceController opens only services the admin owns
-DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" IN ('editowncompanyusers', 'editownservices'));
+-- UserController lets only client roles be given, with editownservices ServiceController opens only services the admin owns,
+-- with the browseown*assets rights AssetSpecification lists only assets whose owner is in the admin's company (none synced from Zabbix)
+DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" IN ('editowncompanyusers', 'editownservices',
+ 'browseownassets', 'browseowncompanyassets', 'browseowndepartmentassets'));
 
 -- the own company and the administrator
 INSERT INTO "Company" ("Id", "Name", "FullName", "Level", "TypeId", "IsArchive", "NotifyDirectorOnRegistration", "DefaultRoleId")
@@ -154,23 +156,26 @@ INSERT INTO "ServiceCompany" ("ServiceId", "CompanyId") VALUES (1, 1);
 INSERT INTO "ServiceUser" ("ServiceId", "UserId", "RoleId", "IsDeleted", "DirectLink") VALUES (1, 1, 1, false, true);
 UPDATE "User" SET "DefaultServiceId" = 1 WHERE "Id" = 1;
 
--- notification templates: one default per type; 6-10 (NotificationType) and 17 (two-factor code) are read with First()
+-- notification templates, numbered as TemplateType: one default per type; 2, 4, 9, 12 and 17 (two-factor code) are read with First(), 8 and 11 by the agent
 INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMessage", "SetAttachment", "AttachmentType", "NameXml", "SubjectXml", "MessageXml") VALUES
  (1, 1, true, false, false, 0, pg_temp.l('Уведомление по заявке', 'Task notification'), pg_temp.l('Заявка %id%: %name%', 'Task %id%: %name%'),
      pg_temp.l('Заявка %id% «%name%»: статус %status%, приоритет %priority%, срок %deadline%, исполнители %executors%. %lastcomments% %systempath%',
                'Task %id% "%name%": status %status%, priority %priority%, deadline %deadline%, executors %executors%. %lastcomments% %systempath%')),
- (2, 1, true, false, false, 0, pg_temp.l('SMS', 'SMS'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
- (3, 1, true, false, false, 0, pg_temp.l('Push', 'Push'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
- (6, 1, true, false, false, 0, pg_temp.l('Новый пользователь', 'New user'), pg_temp.l('Регистрация', 'Registration'),
+ (7, 1, true, false, false, 0, pg_temp.l('SMS', 'SMS'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
+ (2, 1, true, false, false, 0, pg_temp.l('Новый пользователь', 'New user'), pg_temp.l('Регистрация', 'Registration'),
      pg_temp.l('Адрес: %path%, логин: %user%, пароль: %password%', 'Address: %path%, login: %user%, password: %password%')),
- (7, 1, true, false, false, 0, pg_temp.l('Профиль пользователя', 'User profile'), pg_temp.l('Профиль %username%', 'Profile of %username%'),
+ (4, 1, true, false, false, 0, pg_temp.l('Профиль пользователя', 'User profile'), pg_temp.l('Профиль %username%', 'Profile of %username%'),
      pg_temp.l('%username%, %email%, %phone%, %position%, %company%, %systemrole%', '%username%, %email%, %phone%, %position%, %company%, %systemrole%')),
- (8, 1, true, false, false, 0, pg_temp.l('Смена владельца актива', 'Asset owner change'), pg_temp.l('Актив %inventorynumber%', 'Asset %inventorynumber%'),
+ (16, 1, true, false, false, 0, pg_temp.l('Смена владельца актива', 'Asset owner change'), pg_temp.l('Актив %inventorynumber%', 'Asset %inventorynumber%'),
      pg_temp.l('Владелец: %oldowner% -> %owner%. %comment%', 'Owner: %oldowner% -> %owner%. %comment%')),
  (9, 1, true, false, false, 0, pg_temp.l('Низкая оценка', 'Low evaluation'), pg_temp.l('Низкая оценка', 'Low evaluation'),
      pg_temp.l('Оценка %lowquestionnairemark%: %comments%', 'Evaluation %lowquestionnairemark%: %comments%')),
- (10, 1, true, false, false, 0, pg_temp.l('Подтверждение расписания', 'Schedule confirmation'), pg_temp.l('Изменение расписания', 'Schedule change'),
+ (12, 1, true, false, false, 0, pg_temp.l('Подтверждение расписания', 'Schedule confirmation'), pg_temp.l('Изменение расписания', 'Schedule change'),
      pg_temp.l('%username%: расписание изменено', '%username%: the schedule has changed')),
+ (8, 1, true, false, false, 0, pg_temp.l('Подписка на фильтр', 'Filter subscription'), pg_temp.l('%pagename%: %filtername%', '%pagename%: %filtername%'),
+     pg_temp.l('%user%, по подписке на фильтр «%filtername%»: %path%', '%user%, your subscription to the filter "%filtername%": %path%')),
+ (11, 1, true, false, false, 0, pg_temp.l('Заявку нужно закрыть', 'Task must be closed'), pg_temp.l('Закройте заявку %id%', 'Please close task %id%'),
+     pg_temp.l('Заявка %id% «%name%» решена. Закройте её, если всё в порядке: %systempath%', 'Task %id% "%name%" is resolved. Please close it if all is well: %systempath%')),
  (13, 1, true, false, false, 0, pg_temp.l('Push-уведомление', 'Push notification'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
  (17, 1, true, false, false, 0, pg_temp.l('Код входа', 'Sign-in code'), pg_temp.l('Код входа', 'Sign-in code'),
      pg_temp.l('%username%, ваш код: %code%', '%username%, your code: %code%'));

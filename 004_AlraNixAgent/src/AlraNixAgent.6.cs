@@ -242,11 +242,13 @@ namespace AlraNix.Agent
             var template = await _context.NotificationTemplates.FirstOrDefaultAsync(t => t.TypeId == (int)TemplateType.TaskNotification);
             foreach (var rule in rules)
             {
-                var tasks = await _context.Tasks.Where(t => t.ServiceId == rule.ServiceId && !t.Status.IsFinal
+                // Ids only: each task is loaded in its turn, as DetachAll below detaches whatever the context holds.
+                var taskIds = await _context.Tasks.Where(t => t.ServiceId == rule.ServiceId && !t.Status.IsFinal
                         && (t.ResolutionOverdue == true || t.ReactionOverdue == true)
-                        && !t.TaskEscalations.Any(e => e.ServiceEscalationRuleId == rule.Id)).Take(200).ToListAsync();
-                foreach (var task in tasks)
+                        && !t.TaskEscalations.Any(e => e.ServiceEscalationRuleId == rule.Id)).Select(t => t.Id).Take(200).ToListAsync();
+                foreach (var taskId in taskIds)
                 {
+                    var task = await _context.Tasks.FirstAsync(t => t.Id == taskId);
                     try
                     {
                         var users = new List<User>();

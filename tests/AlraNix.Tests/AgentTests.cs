@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using Process = System.Diagnostics.Process;
 using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.IO;
@@ -10,6 +14,7 @@ using AlraNix.Agent.Services.Impl;
 using AlraNix.Agent.Services.Impl.Mail;
 using AlraNix.Domain;
 using AlraNix.Domain.Models;
+using AlraNix.Domain.Notifications;
 using AlraNix.Helpers;
 using MailKit.Net.Smtp;
 using Microsoft.EntityFrameworkCore;
@@ -27,9 +32,11 @@ namespace AlraNix.Tests
     {
         private static readonly string Hosts = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts"));
         private readonly string cs;
+        private readonly WebFixture web;
 
         public AgentTests(WebFixture web)
         {
+            this.web = web;
             _ = web.Services;
             cs = DataBaseHelper.GetConnectionString();
         }
@@ -116,25 +123,29 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task EscalationRuleFiresOnceForAnOverdueTask()
+        public async Task EscalationRuleFiresOnceForEachOverdueTask()
         {
-            int id, ruleId;
+            int[] ids;
+            int ruleId;
             using (var dc = new AlraNixDataContext(cs))
             {
-                var t = NewTask(dc, "esc " + Guid.NewGuid());
-                t.ResolutionOverdue = true;
-                var rule = new ServiceEscalationRule { ServiceId = t.ServiceId, Name = "esc", Created = DateTime.Now, Enable = true };
+                var tasks = new[] { NewTask(dc, "esc " + Guid.NewGuid()), NewTask(dc, "esc " + Guid.NewGuid()) };
+                foreach (var t in tasks) t.ResolutionOverdue = true;
+                var rule = new ServiceEscalationRule { ServiceId = tasks[0].ServiceId, Name = "esc", Created = DateTime.Now, Enable = true };
                 rule.ServiceEscalationRuleUsers.Add(new ServiceEscalationRuleUser { UserId = 1, IsExecutor = true });
                 dc.ServiceEscalationRules.Add(rule);
                 dc.SaveChanges();
-                (id, ruleId) = (t.Id, rule.Id);
+                (ids, ruleId) = (tasks.Select(t => t.Id).ToArray(), rule.Id);
             }
             using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
             using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
             using var check = new AlraNixDataContext(cs);
-            Assert.Equal(1, check.TaskEscalations.Count(e => e.TaskId == id && e.ServiceEscalationRuleId == ruleId));
-            Assert.True(check.Tasks.First(t => t.Id == id).Escalated);
-            Assert.Contains(check.TaskExecutors, e => e.TaskId == id && e.UserId == 1);
+            foreach (var id in ids)
+            {
+                Assert.Equal(1, check.TaskEscalations.Count(e => e.TaskId == id && e.ServiceEscalationRuleId == ruleId));
+                Assert.True(check.Tasks.First(t => t.Id == id).Escalated);
+                Assert.Contains(check.TaskExecutors, e => e.TaskId == id && e.UserId == 1);
+            }
         }
 
         [Fact]
@@ -155,32 +166,23 @@ namespace AlraNix.Tests
             Assert.True(check.TaskRepeatRule.First(r => r.Id == ruleId).NextCreateDate > DateTime.Now);
         }
 
-        [Fact]
-        public async Task NotificationAndReminderMailsReachTheMaildir()
+        /// <summary>Sends what is queued, as the agent's mail job does, through the mail host; returns the maildir's mails.</summary>
+        private async Task<string[]> SendQueued()
         {
             StartMail();
-            var defaults = new System.Collections.Generic.List<int>();
+            var defaults = new List<int>();
             try
             {
-                var subject = "notify " + Guid.NewGuid();
                 using (var dc = new AlraNixDataContext(cs))
                 {
                     // The job mails through the default SMTP: other tests' defaults stand aside meanwhile.
                     defaults = dc.Smtps.Where(s => s.IsDefault).Select(s => s.Id).ToList();
                     dc.Smtps.Where(s => s.IsDefault).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, false));
-                    dc.Smtps.Add(new Smtp { Name = subject, Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
-                    var t = NewTask(dc, subject);
-                    dc.Notifications.Add(new Notification { Recipient = "agent@alranix.test", Subject = subject, Title = subject, Body = "body", InsertDate = DateTime.Now, TaskId = t.Id });
-                    var u = new User { Name = subject, Login = subject, Email = "remind@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
-                    dc.Users.Add(u);
-                    dc.SaveChanges();
-                    dc.TaskRemind.Add(new TaskRemind { TaskId = t.Id, UserId = u.Id, Date = DateTime.Now.AddMinutes(-1), Subject = "remind " + subject, Massage = "remind" });
+                    dc.Smtps.Add(new Smtp { Name = "maildir " + Guid.NewGuid(), Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
                     dc.SaveChanges();
                 }
                 using (var agent = await Agent()) Assert.True(await agent.SendNotificationAndRemind(3, null, true));
-                var mails = Maildir();
-                Assert.Contains(mails, m => m.Contains("Subject: " + subject));
-                Assert.Contains(mails, m => m.Contains("Subject: remind " + subject));
+                return Maildir();
             }
             finally
             {
@@ -188,6 +190,105 @@ namespace AlraNix.Tests
                 using var dc = new AlraNixDataContext(cs);
                 dc.Smtps.Where(s => s.IsDefault).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, false));
                 dc.Smtps.Where(s => defaults.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsDefault, true));
+            }
+        }
+
+        [Fact]
+        public async Task NotificationAndReminderMailsReachTheMaildir()
+        {
+            var subject = "notify " + Guid.NewGuid();
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, subject);
+                dc.Notifications.Add(new Notification { Recipient = "agent@alranix.test", Subject = subject, Title = subject, Body = "body", InsertDate = DateTime.Now, TaskId = t.Id });
+                var u = new User { Name = subject, Login = subject, Email = "remind@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
+                dc.Users.Add(u);
+                dc.SaveChanges();
+                dc.TaskRemind.Add(new TaskRemind { TaskId = t.Id, UserId = u.Id, Date = DateTime.Now.AddMinutes(-1), Subject = "remind " + subject, Massage = "remind" });
+                dc.SaveChanges();
+            }
+            var mails = await SendQueued();
+            Assert.Contains(mails, m => m.Contains("Subject: " + subject));
+            Assert.Contains(mails, m => m.Contains("Subject: remind " + subject));
+        }
+
+        private static string Val(string html, string name) =>
+            WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + name + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
+
+        /// <summary>Posts the task card of id (0: a new task) with the fields it holds, the administrator as executor, and a comment.</summary>
+        private static async Task<int> Card(HttpClient c, int id, string name, string comment)
+        {
+            var html = await c.GetStringAsync(id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}");
+            var form = new MultipartFormDataContent();
+            foreach (var f in new[] { "__RequestVerificationToken", "Changed", "Deadline" }) form.Add(new StringContent(Val(html, f)), f);
+            var fields = new Dictionary<string, string> { ["Id"] = id + "", ["ServiceId"] = "1", ["TypeId"] = "1", ["CreatorId"] = "1", ["FileTokens"] = "0", ["Name"] = name, ["Description"] = name,
+                ["StatusId"] = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value, ["PriorityId"] = "2", ["ExecutorIds"] = "1", ["CurrentComment"] = comment, ["deadlinesystem"] = Val(html, "Deadline") };
+            foreach (var f in fields) form.Add(new StringContent(f.Value ?? ""), f.Key);
+            var r = await c.PostAsync($"/Task/Save/{id}", form);
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value);
+        }
+
+        /// <summary>Posts the rule page's form as its script does; the event named is ticked and given the template offered.</summary>
+        private static async Task PostRule(HttpClient c, string url, string tick, int templateId)
+        {
+            var html = await c.GetStringAsync(url);
+            var data = Regex.Match(html, "<form id=\"rule\"([^>]*)>").Groups[1].Value;
+            int? D(string n) => int.TryParse(Regex.Match(data, "data-" + n + "=\"([^\"]*)\"").Groups[1].Value, out var v) ? v : null;
+            var rule = new Dictionary<string, object> { ["Id"] = D("id"), ["RoleId"] = D("role"), ["ServiceId"] = D("service"), ["WorkflowId"] = D("workflow"), ["UserId"] = D("user") };
+            var templates = new List<Dictionary<string, object>>();
+            foreach (Match row in Regex.Matches(html, "<tr data-(event|status)=\"(\\d+)\">(.*?)</tr>", RegexOptions.Singleline))
+            {
+                var box = Regex.Match(row.Groups[3].Value, "<input type=\"checkbox\" name=\"(\\w+)\"([^>]*)>");
+                var ticked = box.Groups[1].Value == tick;
+                if (box.Success) rule[box.Groups[1].Value] = ticked || box.Groups[2].Value.Contains("checked");
+                var t = new Dictionary<string, object> { ["RuleId"] = rule["Id"], ["Event"] = row.Groups[1].Value == "event" ? row.Groups[2].Value : null, ["NotificationStatusId"] = row.Groups[1].Value == "status" ? int.Parse(row.Groups[2].Value) : null };
+                foreach (Match select in Regex.Matches(row.Groups[3].Value, "<select name=\"(\\w+)\">(.*?)</select>", RegexOptions.Singleline))
+                {
+                    var chosen = Regex.Match(select.Groups[2].Value, "<option value=\"(\\d+)\" selected").Groups[1].Value;
+                    if (ticked && select.Groups[1].Value == "TemplateId" && select.Groups[2].Value.Contains($"<option value=\"{templateId}\"")) chosen = templateId + "";
+                    if (chosen != "") t[select.Groups[1].Value] = int.Parse(chosen);
+                }
+                if (t.Count > 3) templates.Add(t);
+            }
+            rule["NotificationRuleTemplates"] = templates;
+            var r = await c.PostAsync("/NotificationRule/Edit", new StringContent(System.Text.Json.JsonSerializer.Serialize(rule), System.Text.Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        }
+
+        [Fact]
+        public async Task ExecutorRuleSavedAndEditedOnItsPageMailsACommentToTheExecutor()
+        {
+            var c = await web.SignedIn();
+            var comments = ((int)NotificationEvent.NewComments).ToString();
+            int templateId, ruleId;
+            using (var dc = new AlraNixDataContext(cs)) templateId = dc.NotificationTemplates.First(t => t.TypeId == (int)TemplateType.TaskNotification && t.isDefault).Id;
+            await PostRule(c, "/NotificationRule/Edit?roleId=" + (int)DomainTask.UserRoleOnTask.Executor + "&serviceId=1", "NewComments", templateId);
+            using (var dc = new AlraNixDataContext(cs)) ruleId = dc.NotificationRules.Where(r => r.RoleId == (int)DomainTask.UserRoleOnTask.Executor && r.ServiceId == 1 && r.NewComments).Max(r => r.Id);
+            await PostRule(c, "/NotificationRule/Edit?id=" + ruleId, null, 0);
+            using (var dc = new AlraNixDataContext(cs)) Assert.Contains(dc.NotificationRuleTemplates, t => t.RuleId == ruleId && t.Event == comments && t.TemplateId == templateId);
+            var name = "cm" + Guid.NewGuid().ToString("N")[..8];
+            // The administrator is the executor; his seeded address is no mail address the job sends to.
+            using (var dc = new AlraNixDataContext(cs)) dc.Users.Where(u => u.Id == 1).ExecuteUpdate(x => x.SetProperty(u => u.Email, "executor@alranix.test"));
+            int id;
+            try
+            {
+                id = await Card(c, 0, name, null);
+                await Card(c, id, name, "comment " + name);
+                for (var i = 0; i < 60 && !Queued(); i++) await Task.Delay(500);
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext(cs);
+                dc.Users.Where(u => u.Id == 1).ExecuteUpdate(x => x.SetProperty(u => u.Email, "admin@localhost"));
+            }
+            Assert.True(Queued());
+            Assert.Contains(await SendQueued(), m => m.Contains($"Subject: Task {id}: {name}"));
+
+            bool Queued()
+            {
+                using var dc = new AlraNixDataContext(cs);
+                return dc.Notifications.Any(n => n.TaskId == id && n.Recipient.Contains("executor@alranix.test") && n.Body.Contains("comment " + name));
             }
         }
 
@@ -299,9 +400,9 @@ namespace AlraNix.Tests
                     dc.SaveChanges();
                 }
                 using (var agent = await Agent()) agent.ZabbixSync(false);
-                using var check = new AlraNixDataContext(cs);
-                Assert.Contains(check.Assets, a => a.Name == "web01");
-                Assert.Contains(check.Assets, a => a.Name == "db01");
+                var list = await (await web.SignedIn()).GetStringAsync("/assettable.ivp/list");
+                Assert.Contains("web01", list);
+                Assert.Contains("db01", list);
             }
             finally { stub.Kill(); }
         }
@@ -332,11 +433,8 @@ namespace AlraNix.Tests
             var name = "resolved " + Guid.NewGuid();
             using (var dc = new AlraNixDataContext(cs))
             {
-                if (!dc.NotificationTemplates.Any(n => n.TypeId == (int)TemplateType.TaskMustBeClosed))
-                    dc.NotificationTemplates.Add(new NotificationTemplate { TypeId = (int)TemplateType.TaskMustBeClosed, NameXmlMapped = "<Language><En>close</En></Language>",
-                        SubjectXmlMapped = "<Language><Ru>Close %id%</Ru><En>Close %id%</En></Language>", MessageXmlMapped = "<Language><Ru>Task %id% %name%</Ru><En>Task %id% %name% is resolved</En></Language>" });
                 if (!dc.Smtps.Any()) dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
-                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
+                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
                 dc.Users.Add(u);
                 dc.SaveChanges();
                 var t = NewTask(dc, name);
@@ -355,7 +453,8 @@ namespace AlraNix.Tests
                 await agent.SendNotificationsOfClosedTaskAsync();
             }
             finally { check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, true)); }
-            Assert.Contains(check.Notifications, n => n.Recipient.Contains("creator@alranix.test") && n.Body.Contains(name));
+            // The seeded template's text.
+            Assert.Contains(check.Notifications, n => n.Recipient.Contains("creator@alranix.test") && n.Body.Contains(name) && n.Body.Contains("is resolved"));
         }
 
         [Fact]
@@ -393,7 +492,8 @@ namespace AlraNix.Tests
             }
             using (var agent = await Agent()) await agent.GenerateSubscribeNotifications("09:00", false, null, null, null, false);
             using var check = new AlraNixDataContext(cs);
-            Assert.Contains(check.Notifications, n => n.Recipient.Contains("subscriber@alranix.test"));
+            // The seeded subscription template names the filter.
+            Assert.Contains(check.Notifications, n => n.Recipient.Contains("subscriber@alranix.test") && n.Subject.Contains(name) && n.Body.Contains(name));
         }
 
         [Fact]

@@ -1,22 +1,24 @@
+using AlraNix.Domain.Models;
+
 namespace AlraNix.Domain.Notifications
 {
     /// <summary>
-    /// NotificationTemplate.TypeId values; the first five match NotificationTemplateType.
+    /// NotificationTemplate.TypeId values, numbered as TemplateType; Telegram and Whatsapp, which TemplateType has not, take their own numbers.
     /// </summary>
     public enum NotificationType
     {
-        Email = 1,
-        Sms = 2,
-        Push = 3,
-        Telegram = 4,
-        Whatsapp = 5,
-        NewUser = 6,
-        UserProfile = 7,
-        ChangeOwner = 8,
-        LowQuestionnaireMark = 9,
-        NewScheduleChangeConfirm = 10,
+        Email = (int)TemplateType.TaskNotification,
+        Sms = (int)TemplateType.SMS,
+        Push = (int)TemplateType.Push,
+        Telegram = 18,
+        Whatsapp = 19,
+        NewUser = (int)TemplateType.NewUser,
+        UserProfile = (int)TemplateType.UserCard,
+        ChangeOwner = (int)TemplateType.AssetNotification,
+        LowQuestionnaireMark = (int)TemplateType.LowQuestionnaireMark,
+        NewScheduleChangeConfirm = (int)TemplateType.ScheduleConfirmed,
         /// <summary>Request form sent by mail; the only type the editor creates that companies can pick as query templates.</summary>
-        EmailRequest = 11,
+        EmailRequest = (int)TemplateType.ExternalCompany,
         QueryForm = EmailRequest,
         NotificationMessage = Email,
         SmsMessage = Sms

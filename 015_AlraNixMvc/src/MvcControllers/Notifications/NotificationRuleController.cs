@@ -87,7 +87,8 @@ public class NotificationRuleController : Controller
         model.ExecutorsChanged = submitModel.ExecutorsChanged;
         model.ExecutorGroupChanged = submitModel.ExecutorGroupChanged;
 
-        _dc.NotificationRuleTemplates.RemoveRange(model.NotificationRuleTemplates);
+        // Templates the form no longer sends are removed; the ones it sends again are found below and updated.
+        _dc.NotificationRuleTemplates.RemoveRange(model.NotificationRuleTemplates.Where(t => !submitModel.NotificationRuleTemplates.Any(s => s.Event == t.Event && s.NotificationStatusId == t.NotificationStatusId)).ToList());
         foreach (var notificationRuleTemplate in submitModel.NotificationRuleTemplates)
         {
             var ruleTemplate = _dc.NotificationRuleTemplates.FirstOrDefault(e =>
