@@ -13,6 +13,7 @@ public class NotificationRule : EntityBase, IEntity
 {
     [Key]
     public int Id { get; set; }
+    /// <summary>The role on the task (Task.UserRoleOnTask: opener -1, executor -2, ...), not a Role row.</summary>
     public int RoleId { get; set; }
     public int? ServiceId { get; set; }
     public int? WorkflowId { get; set; }
@@ -29,8 +30,6 @@ public class NotificationRule : EntityBase, IEntity
     public bool CoordinatorsChanged { get; set; }
     public bool ExecutorsChanged { get; set; }
     public bool ExecutorGroupChanged { get; set; }
-    [ForeignKey("RoleId")]
-    public virtual Role Role { get; set; }
     [ForeignKey("ServiceId")]
     [InverseProperty("NotificationRules")]
     public virtual Service Service { get; set; }
