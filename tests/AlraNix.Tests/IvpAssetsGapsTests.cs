@@ -252,7 +252,10 @@ namespace AlraNix.Tests
                 }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
             }
             var page = await c.GetStringAsync("/TaskReport.ivp/List?generateReport=1");
-            page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id[^\"]*").Value));
+            // Newest first: the sort link offers "Id desc" unless the kept sort is that already.
+            var newest = Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id%20desc[^\"]*");
+            if (newest.Success)
+                page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(newest.Value));
             Assert.Contains(name, page);
             var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
             var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Select(x => x.ToString()).ToList();

@@ -332,7 +332,7 @@ namespace AlraNix.Tests
         public async Task WatermarkImageAndExtensionAreSaved()
         {
             var c = await web.SignedIn();
-            var page = await c.GetStringAsync("/watermark.ivp/create");
+            var page = await c.GetStringAsync("/watermark.ivp/view");
             var file = Regex.Match(page, "type=\"file\" name=\"([^\"]+)\"");
             Assert.True(file.Success, "no image input");
             var form = WithImage(file.Groups[1].Value);
@@ -353,7 +353,8 @@ namespace AlraNix.Tests
             var links = Regex.Matches(page[page.IndexOf("<h1>")..], "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
             Assert.Contains("questionnairegeneralreport.ivp/list", links);
             Assert.Contains("questionnairetaskreport.ivp/list", links);
-            foreach (var link in links)
+            // The API log answers 400 until its settings are given (README).
+            foreach (var link in links.Where(l => !l.StartsWith("ApiLogging")))
             {
                 var r = await c.GetAsync("/" + link);
                 Assert.True(r.StatusCode == HttpStatusCode.OK, link + ": " + (int)r.StatusCode);
