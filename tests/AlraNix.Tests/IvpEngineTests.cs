@@ -100,6 +100,39 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task EachScreenIsLinkedFromTheMenuOrFromAPageTheMenuOpens()
+        {
+            var c = await web.SignedIn();
+            var pages = new System.Collections.Generic.List<string>();
+            var menu = Regex.Match(await c.GetStringAsync("/status.ivp/list"), "<ul class=\"menu\">(.*?)</ul>", RegexOptions.Singleline).Groups[1].Value;
+            foreach (Match m in Regex.Matches(menu, "href=\"([^\"]+)\""))
+                pages.Add(await Open(c, m.Groups[1].Value));
+            // A new service's form (Services, Create, Save) links the service's parts.
+            Assert.Contains(pages, p => p.Contains("href=\"service.ivp/create\""));
+            var n = "menu" + Guid.NewGuid().ToString("N")[..8];
+            var saved = await c.PostAsync("/service.ivp/save", new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["id"] = "0", ["Name"] = n, ["Code"] = n }));
+            pages.Add(await Open(c, saved.Headers.Location.ToString()));
+            var links = pages.SelectMany(p => Regex.Matches(p, "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value.Replace("&amp;", "&").TrimStart('/'))).Distinct().ToList();
+            foreach (var screen in new[] { "dashboard.ivp/default", "savedfilter.ivp/filterslist", "taskrepeat.ivp/list", "questionnaire.ivp/list", "exporttemplate.ivp/list",
+                "tasktypefield.ivp/list", "tasktypedesignerfield.ivp/list?typeid=", "companydesignerfield.ivp/list", "userdesignerfield.ivp/list", "servicelevel.ivp/list",
+                "servicelevelrule.ivp/list", "assettype.ivp/list", "assetlinktype.ivp/list", "assetzabbixprofile.ivp/list", "importmailaccountrule.ivp/list",
+                "activedirectorysync.ivp/list", "smsgateway.ivp/view", "asteriskroute.ivp/list", "watermark.ivp/view", "extension.ivp/list", "updatesystem.ivp/view",
+                "servicecompany.ivp/list?serviceid=", "serviceasset.ivp/list/", "serviceescalationrule.ivp/list/", "workflowworkflowrule.ivp/list/", "recommendedaction.ivp/list?tb_workflowid=" })
+            {
+                var link = links.FirstOrDefault(l => l.StartsWith(screen, StringComparison.OrdinalIgnoreCase));
+                Assert.True(link != null, screen + " is linked from no page the menu opens");
+                await Open(c, link);
+            }
+        }
+
+        private static async System.Threading.Tasks.Task<string> Open(HttpClient c, string href)
+        {
+            var r = await c.GetAsync(href.StartsWith("http") ? href : "/" + href.TrimStart('/'));
+            Assert.True(r.StatusCode == HttpStatusCode.OK, href + " answers " + r.StatusCode);
+            return await r.Content.ReadAsStringAsync();
+        }
+
+        [Fact]
         public void EngineRendersLayoutPartialsAttributesEncodingAndReportsTheBrokenLine()
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "haml" + Guid.NewGuid().ToString("N"))).FullName;
