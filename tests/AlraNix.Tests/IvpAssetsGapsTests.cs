@@ -251,7 +251,7 @@ namespace AlraNix.Tests
                     Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
                 }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
             }
-            var page = await c.GetStringAsync("/TaskReport.ivp/List?generateReport=1");
+            var page = await c.GetStringAsync("/TaskReport.ivp/List?reset=true&generateReport=1");
             // Newest first: the sort link offers "Id desc" unless the kept sort is that already.
             var newest = Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id%20desc[^\"]*");
             if (newest.Success)

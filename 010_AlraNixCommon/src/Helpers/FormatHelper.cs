@@ -116,9 +116,11 @@ namespace AlraNix.Common.Helpers
 			return date.ToString("HH:mm", CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>Parses an invariant (MM/dd/yyyy) date text.</summary>
+		/// <summary>Parses an invariant (MM/dd/yyyy) date text; an empty text is no date (MinValue).</summary>
 		public static DateTime ToDateTime(string value)
 		{
+			if (string.IsNullOrEmpty(value))
+				return DateTime.MinValue;
 			return DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(value, CultureInfo.InvariantCulture);
 		}
 
