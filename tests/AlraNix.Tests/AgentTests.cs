@@ -263,9 +263,13 @@ namespace AlraNix.Tests
             var comments = ((int)NotificationEvent.NewComments).ToString();
             int templateId, ruleId;
             using (var dc = new AlraNixDataContext(cs)) templateId = dc.NotificationTemplates.First(t => t.TypeId == (int)TemplateType.TaskNotification && t.isDefault).Id;
-            await PostRule(c, "/NotificationRule/Edit?roleId=" + (int)DomainTask.UserRoleOnTask.Executor + "&serviceId=1", "NewComments", templateId);
-            using (var dc = new AlraNixDataContext(cs)) ruleId = dc.NotificationRules.Where(r => r.RoleId == (int)DomainTask.UserRoleOnTask.Executor && r.ServiceId == 1 && r.NewComments).Max(r => r.Id);
-            await PostRule(c, "/NotificationRule/Edit?id=" + ruleId, null, 0);
+            // The service page links the executor's rule: a new one for the role and service, or the one it has.
+            async Task<string> RuleLink() => "/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "href=\"/?(NotificationRule/Edit[^\"]*)\">Notification rule: Executor<").Groups[1].Value);
+            await PostRule(c, await RuleLink(), "NewComments", templateId);
+            var link = await RuleLink();
+            ruleId = int.Parse(Regex.Match(link, @"^/NotificationRule/Edit\?id=(\d+)$").Groups[1].Value);
+            using (var dc = new AlraNixDataContext(cs)) Assert.Equal((int)DomainTask.UserRoleOnTask.Executor, dc.NotificationRules.Single(r => r.Id == ruleId && r.ServiceId == 1 && r.NewComments).RoleId);
+            await PostRule(c, link, null, 0);
             using (var dc = new AlraNixDataContext(cs)) Assert.Contains(dc.NotificationRuleTemplates, t => t.RuleId == ruleId && t.Event == comments && t.TemplateId == templateId);
             var name = "cm" + Guid.NewGuid().ToString("N")[..8];
             // The administrator is the executor; his seeded address is no mail address the job sends to.

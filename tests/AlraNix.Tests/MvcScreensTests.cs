@@ -322,11 +322,11 @@ namespace AlraNix.Tests
             try
             {
                 var links = new List<string>();
-                foreach (var page in new[] { "/settings.ivp/list", "/Task/Index", "/choosereport.ivp/list", "/role.ivp/view/3", "/service.ivp/view/1" })
+                foreach (var page in new[] { "/settings.ivp/list", "/Task/Index", "/choosereport.ivp/list", "/service.ivp/view/1" })
                     links.AddRange(Links(await c.GetStringAsync(page)));
                 Assert.Contains("ApiLogging/Index", links);
                 foreach (var screen in new[] { "Category/List", "ExecutorGroup/List", "TaskType/Index", "TaskReport/Index", "ServiceReport/Index", "ExecutorReport/Index",
-                    "StatusTimeSpentReport/Index", "AnalyticalReport/Index", "Smtp/List", "SystemInfo/Index", "NotificationRule/Edit?roleId=3", "AssetImport/Index",
+                    "StatusTimeSpentReport/Index", "AnalyticalReport/Index", "Smtp/List", "SystemInfo/Index", "NotificationRule/Edit?roleId=-3&serviceId=1", "AssetImport/Index",
                     "Sqleditor/Index", "TelegramAccount/List", "WhatsappAccount/List", "BotRule/List", "ServiceCategory/List?serviceid=1" })
                 {
                     Assert.Contains(screen, links);
