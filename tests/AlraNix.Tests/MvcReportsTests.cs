@@ -117,11 +117,13 @@ namespace AlraNix.Tests
             Assert.Equal(("2", "1", "3"), (Count(byService["New"]), Count(byService["In progress"]), Count(byService["Total big"])));
 
             var page = await c.GetStringAsync("/AnalyticalReport/Index");
-            Assert.Contains("<option value=\"Executors\">", page);
-            Assert.Contains("<option value=\"Days\">", page);
+            Assert.Contains("<option value=\"Executors\"", page);
+            Assert.Contains("<option value=\"Days\"", page);
             var indicators = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1");
             Assert.Equal(4, indicators[0].Length); // the indicator and three days
             Assert.Equal("3", Row(indicators, "New tasks")[indicators[0][3]]);
+            var screen = await c.GetStringAsync("/AnalyticalReport/Index?" + string.Join("&", FormOf(page, "tb_period_type", "Days", "tb_report_type", "1").Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
+            Assert.Equal(indicators[0], Regex.Matches(screen, "<th>(.*?)</th>").Select(m => m.Groups[1].Value).Take(4)); // the screen's header, too: the indicator, then the three days
             var byExecutor = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Executors");
             Assert.Equal("3", Row(byExecutor, "Administrator")[byExecutor[0][3]]);
         }
