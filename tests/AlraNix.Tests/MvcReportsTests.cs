@@ -126,6 +126,8 @@ namespace AlraNix.Tests
             Assert.Equal(indicators[0], Regex.Matches(screen, "<th>(.*?)</th>").Select(m => m.Groups[1].Value).Take(4)); // the screen's header, too: the indicator, then the three days
             var byExecutor = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Executors");
             Assert.Equal("3", Row(byExecutor, "Administrator")[byExecutor[0][3]]);
+            var byServiceTree = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Services");
+            Assert.Equal("3", Row(byServiceTree, "Service " + mark)[byServiceTree[0][3]]); // service paths are "|1|5|"
         }
 
         [Fact]

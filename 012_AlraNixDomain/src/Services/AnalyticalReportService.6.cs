@@ -64,11 +64,10 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         //это нужно воизбежании: Чтобы дерево категорий на клиенте отрисовывалось, каждая категория должно иметь всех своих предков, включительно до корневой.
                         var ids = await query.SelectMany(x => x.TaskCategories.Select(z => z.CategoryId)).Distinct().ToListAsync();
                         var filteredCategories = await dc.Categories.Where(x => ids.Contains(x.Id)).Select(x => x.Path).ToListAsync();
-                        // Path holds ancestor ids joined by '|', so splitting it brings back every
-                        // ancestor up to the root. For example, "1|5|12" adds 1 and 5 alongside
-                        // 12. Without them the client cannot draw the category tree. A non-numeric
-                        // segment, including an empty one, makes int.Parse throw.
-                        ids = filteredCategories.SelectMany(x => x.Split('|').Select(int.Parse)).ToList();
+                        // Path holds ancestor ids between '|', so splitting it brings back every
+                        // ancestor up to the root. For example, "|1|5|12|" adds 1 and 5 alongside
+                        // 12. Without them the client cannot draw the category tree.
+                        ids = filteredCategories.SelectMany(x => x.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)).ToList();
                         idsQ = idsQ.Where(x => ids.Contains(x.Id));
 
                     }
@@ -237,7 +236,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         var filteredDepartments = await dc.Companies.Where(x => ids.Contains(x.Id)).Select(x => x.Path).ToListAsync();
                         // The same ancestor expansion as for categories applies here. The company
                         // tree needs every ancestor of each creator's company.
-                        ids = filteredDepartments.SelectMany(x => x.Split('|').Select(int.Parse)).Distinct().ToList();
+                        ids = filteredDepartments.SelectMany(x => x.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)).Distinct().ToList();
                         idsD = idsD.Where(s => ids.Contains(s.Id));
 
                     }
@@ -307,7 +306,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         var assetPaths = await dc.Assets.Where(s => taskAssetIds.Contains(s.Id)).Select(s => s.Path).ToListAsync();
                         // Ancestor ids are added so that each used asset keeps its full chain up
                         // to the root.
-                        taskAssetIds = assetPaths.SelectMany(x => x.Split('|').Select(int.Parse)).ToList();
+                        taskAssetIds = assetPaths.SelectMany(x => x.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)).ToList();
                         idsQas = idsQas.Where(s => taskAssetIds.Contains(s.Id));
                     }
                     else
@@ -403,7 +402,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         var nodes = await dc.Services.Where(s => ids.Contains(s.Id)).Select(s => s.Path).ToListAsync();
                         // Ancestor ids are added, as for categories, so the service tree stays
                         // connected up to the root.
-                        ids = (nodes).SelectMany(x => x.Split('|').Select(int.Parse)).ToList();
+                        ids = (nodes).SelectMany(x => x.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)).ToList();
                         idsS = idsS.Where(s => ids.Contains(s.Id));
                     }
                     else
