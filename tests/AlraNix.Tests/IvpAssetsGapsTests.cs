@@ -252,10 +252,9 @@ namespace AlraNix.Tests
                 }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
             }
             var page = await c.GetStringAsync("/TaskReport.ivp/List?reset=true&generateReport=1");
-            // Newest first: the sort link offers "Id desc" unless the kept sort is that already.
-            var newest = Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id%20desc[^\"]*");
-            if (newest.Success)
-                page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(newest.Value));
+            // The report lists rows once a sort is chosen: the Id sort link, followed until the newest task shows.
+            for (var i = 0; i < 2 && !page.Contains(name); i++)
+                page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id[^\"]*").Value));
             Assert.Contains(name, page);
             var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
             var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Select(x => x.ToString()).ToList();
