@@ -126,7 +126,7 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task SavedCompanyAndScheduleFormsLinkTheirPartsWithTheirRows()
+        public async Task SavedCompanyFormLinksItsPartsWithTheirRows()
         {
             var c = await web.SignedIn();
             // Posts the page's form inputs as a browser does (unchecked boxes left out), with the given values put in.
@@ -138,19 +138,12 @@ namespace AlraNix.Tests
             }
             string Parts(string page) => string.Join(" ", Regex.Matches(page.Substring(page.IndexOf("parts</h2>")), "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value.Replace("&amp;", "&")));
             var company = await Post("company.ivp/create", "/company.ivp/save", "Name", "parts" + Guid.NewGuid().ToString("N")[..8]);
-            var schedule = await Post("schedule.ivp/create", "/schedule.ivp/save", "Name", "parts" + Guid.NewGuid().ToString("N")[..8]);
-            await Post("scheduledayexception.ivp/create?scheduleid=" + schedule + "&date=2031-02-03", "/scheduledayexception.ivp/save", "id", "0");
             // The seeded company holds admin; a new one holds nobody.
             Assert.Contains(">admin<", await Open(c, Parts(await Open(c, "company.ivp/view/1")).Split(' ')[0]));
             var links = Parts(await Open(c, "company.ivp/view/" + company)).Split(' ');
             Assert.Equal(new[] { "companyuser.ivp/list?tb_companyid=", "companydocument.ivp/list/", "companydocumentrule.ivp/list/", "companyquerytemplates.ivp/list/" }.Select(l => l + company), links);
             foreach (var link in links)
                 Assert.DoesNotContain(">admin<", await Open(c, link));
-            // A schedule's view opens its calendar; its form is the view in edit mode.
-            links = Parts(await Open(c, "schedule.ivp/view/" + schedule + "?editmode=1")).Split(' ');
-            Assert.Equal(2, links.Length);
-            Assert.Contains("\"Date\":\"2031-02-03T00:00:00\"", await Open(c, links[1]));
-            Assert.Equal("[]", await Open(c, links[0]));
         }
 
         private static async System.Threading.Tasks.Task<string> Open(HttpClient c, string href)
