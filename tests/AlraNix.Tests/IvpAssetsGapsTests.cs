@@ -128,7 +128,7 @@ namespace AlraNix.Tests
             User Usr(Company co) => new() { Name = "U" + u, Login = "U" + U(), RoleId = role.Id, Company = co };
             var me = Usr(dept);
             var type = new AssetType { Name = "V" + u };
-            Asset As(Company co) => new() { Name = "V" + u, AssetType = type, Owner = Usr(co), InventoryNumber = "V" + u, Created = DateTime.Now };
+            Asset As(Company co) => new() { Name = "V" + u, Breadcrumbs = "V" + u, AssetType = type, Owner = Usr(co), InventoryNumber = "V" + u, Created = DateTime.Now };
             dc.AddRange(me, As(root), As(other));
             dc.SaveChanges();
             var seen = dc.Assets.Where(a => a.InventoryNumber == "V" + u).Where(AssetSpecification.AssetByUser(dc, me.Id).Predicate).Select(a => a.Owner.CompanyId).ToList();
