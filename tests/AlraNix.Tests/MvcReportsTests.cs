@@ -22,16 +22,6 @@ namespace AlraNix.Tests
 
         public MvcReportsTests(WebFixture web) => this.web = web;
 
-        /// <summary>The fields of the page's first form (inputs with a value, selected options), with overrides.</summary>
-        private static List<KeyValuePair<string, string>> FormOf(string html, params string[] kv)
-        {
-            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
-            var over = Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
-            return Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
-                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)))
-                .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Concat(over).ToList();
-        }
-
         /// <summary>A new service with the standard task type and three tasks in it (two New, one In progress with 1:30 of
         /// expenses at rate 100), made through the task card; returns the service and the tasks' common name part.</summary>
         private async Task<(Service service, string mark)> ThreeTasks(HttpClient c)
@@ -84,7 +74,7 @@ namespace AlraNix.Tests
         private static async Task<List<string[]>> Excel(HttpClient c, string report, params string[] kv)
         {
             var page = await c.GetStringAsync($"/{report}/Index");
-            var form = FormOf(page, kv);
+            var form = PageForms.FieldsOf(page, kv);
             var query = string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? "")));
             Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/{report}/ExcelToken?{query}")).StatusCode);
             var token = form.Single(f => f.Key == "tokenreport").Value;
@@ -122,7 +112,7 @@ namespace AlraNix.Tests
             var indicators = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1");
             Assert.Equal(4, indicators[0].Length); // the indicator and three days
             Assert.Equal("3", Row(indicators, "New tasks")[indicators[0][3]]);
-            var screen = await c.GetStringAsync("/AnalyticalReport/Index?" + string.Join("&", FormOf(page, "tb_period_type", "Days", "tb_report_type", "1").Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
+            var screen = await c.GetStringAsync("/AnalyticalReport/Index?" + string.Join("&", PageForms.FieldsOf(page, "tb_period_type", "Days", "tb_report_type", "1").Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
             Assert.Equal(indicators[0], Regex.Matches(screen, "<th>(.*?)</th>").Select(m => m.Groups[1].Value).Take(4)); // the screen's header, too: the indicator, then the three days
             var byExecutor = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Executors");
             Assert.Equal("3", Row(byExecutor, "Administrator")[byExecutor[0][3]]);

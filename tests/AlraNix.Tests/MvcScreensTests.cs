@@ -30,47 +30,12 @@ namespace AlraNix.Tests
 
         private static int IdFrom(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/', '?')[^1]);
 
-        /// <summary>The fields of the page's first form (inputs with a value, selected options), with overrides.</summary>
-        private static FormUrlEncodedContent FormOf(string html, params string[] kv) => new(FieldsOf(html, kv));
-
-        private static IEnumerable<KeyValuePair<string, string>> FieldsOf(string html, params string[] kv)
-        {
-            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
-            var over = Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
-            var fields = Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
-                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)))
-                .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2));
-            return fields.Concat(over);
-        }
-
-        /// <summary>The custom task type served by <paramref name="controller"/>: a copy of the standard type through the
-        /// task type screen, with the custom fields (id, field type) its controller expects and the given combobox options.</summary>
-        private async Task<int> CustomType(HttpClient c, string controller, (int cf, int type)[] fields, params (int cf, string name)[] options)
-        {
-            using (var dc = new AlraNixDataContext())
-            {
-                var existing = dc.TaskTypes.Where(t => t.ControllerName == controller).Select(t => t.Id).FirstOrDefault();
-                if (existing > 0) return existing;
-            }
-            var r = await c.PostAsync("/TaskType/Copy", F("TypeId", "1", "Name", controller, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"));
-            var id = IdFrom(r);
-            using (var dc = new AlraNixDataContext())
-            {
-                dc.TaskTypes.Find(id)!.ControllerName = controller;
-                var made = fields.Select(f => new TaskTypeField { TypeId = id, CustomFieldId = f.cf, FieldTypeId = f.type, NameXml = new XElement("Language", new XElement("En", "F" + f.cf)) }).ToList();
-                dc.TaskTypeFields.AddRange(made);
-                dc.SaveChanges();
-                foreach (var o in options)
-                    dc.TaskTypeComboBoxes.Add(new TaskTypeComboBox { TaskTypeFieldId = made.First(f => f.CustomFieldId == o.cf).Id, SortOrder = 1, NameXml = new XElement("Language", new XElement("En", o.name)) });
-                dc.SaveChanges();
-            }
-            return id;
-        }
+        private static FormUrlEncodedContent FormOf(string html, params string[] kv) => new(PageForms.FieldsOf(html, kv));
 
         /// <summary>A Drivers task made through its own form; returns its id.</summary>
         private async Task<int> DriversTask(HttpClient c, string passenger)
         {
-            var type = await CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var type = await PageForms.CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
             var page = await (await c.GetAsync($"/Drivers/Create?serviceId=1&typeId={type}")).Content.ReadAsStringAsync();
             Assert.Contains(">Volvo</option>", page);
             var r = await c.PostAsync("/Drivers/Save/0", FormOf(page, "customfield7", "2026-12-20T10:00", "customfield8", passenger, "customfield11", "Airport"));
@@ -296,7 +261,7 @@ namespace AlraNix.Tests
         public async Task MeetingsTaskIsCreatedAndShownInTheSchedule()
         {
             var c = await web.SignedIn();
-            var type = await CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"));
+            var type = await PageForms.CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"));
             var page = await (await c.GetAsync($"/Meetings/Create?serviceId=1&typeId={type}")).Content.ReadAsStringAsync();
             var room = Regex.Match(page, "<option value=\"(\\d+)\">Blue room").Groups[1].Value;
             var requester = "R" + U();
@@ -376,7 +341,7 @@ namespace AlraNix.Tests
             var c = await web.SignedIn();
             var n = U();
             var form = new MultipartFormDataContent();
-            foreach (var f in FieldsOf(await c.GetStringAsync("/TaskType/Create"), "Name", "Type" + n))
+            foreach (var f in PageForms.FieldsOf(await c.GetStringAsync("/TaskType/Create"), "Name", "Type" + n))
                 form.Add(new StringContent(f.Value), f.Key);
             form.Add(new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC")), "file16", $"t{n}.png");
             var view = (await c.PostAsync("/TaskType/Save/0", form)).Headers.Location!.ToString();

@@ -63,33 +63,8 @@ namespace AlraNix.Tests
             return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"(?:View/|parentId=)(\d+)").Groups[1].Value);
         }
 
-        /// <summary>The fields of the page's first form (inputs with a value, checked boxes, selected options), with the given ones over them.</summary>
-        private static FormUrlEncodedContent FormOf(string html, params (string, string)[] over)
-        {
-            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
-            var fields = Regex.Matches(form, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox") || m.Value.Contains("checked")).Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value)))
-                .Concat(Regex.Matches(form, "<select name=\"([^\"]+)\"[^>]*>.*?(?:<option value=\"([^\"]*)\" selected|</select>)", RegexOptions.Singleline).Select(m => (m.Groups[1].Value, m.Groups[2].Value)));
-            return new FormUrlEncodedContent(fields.Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
-        }
-
-        /// <summary>The custom task type of the controller (a copy of the standard one) with its custom fields (id, field type) and combobox options.</summary>
-        private async Task<int> CustomType(HttpClient c, string controller, (int cf, int type)[] fields, params (int cf, string name)[] options)
-        {
-            var id = Db(dc => dc.TaskTypes.Where(t => t.ControllerName == controller).Select(t => t.Id).FirstOrDefault());
-            if (id == 0)
-                id = int.Parse((await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", controller), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true)))).Headers.Location.ToString().Split('/', '?')[^1]);
-            Db(dc =>
-            {
-                dc.TaskTypes.Find(id).ControllerName = controller;
-                foreach (var f in fields.Where(f => !dc.TaskTypeFields.Any(x => x.TypeId == id && x.CustomFieldId == f.cf)))
-                    dc.TaskTypeFields.Add(new TaskTypeField { TypeId = id, CustomFieldId = f.cf, FieldTypeId = f.type, NameXml = new XElement("Language", new XElement("En", "F" + f.cf)) });
-                dc.SaveChanges();
-                foreach (var o in options.Where(o => !dc.TaskTypeComboBoxes.Any(x => x.TaskTypeField.TypeId == id && x.TaskTypeField.CustomFieldId == o.cf)))
-                    dc.TaskTypeComboBoxes.Add(new TaskTypeComboBox { TaskTypeFieldId = dc.TaskTypeFields.First(f => f.TypeId == id && f.CustomFieldId == o.cf).Id, SortOrder = 1, NameXml = new XElement("Language", new XElement("En", o.name)) });
-                return dc.SaveChanges();
-            });
-            return id;
-        }
+        private static FormUrlEncodedContent FormOf(string html, params (string, string)[] over) =>
+            new(PageForms.FieldsOf(html, over.SelectMany(o => new[] { o.Item1, o.Item2 }).ToArray()));
 
         [Fact]
         public async System.Threading.Tasks.Task CreatedTaskShowsItsExecutorObserverCommentAndFileThatDownloadsAndItsCommentIsEdited()
@@ -204,7 +179,7 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
-            var type = await CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var type = await PageForms.CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
             var page = await c.GetStringAsync($"/Drivers/Create?serviceId=1&typeId={type}");
             var driver = IdOf(await c.PostAsync("/Drivers/Save/0", FormOf(page, ("customfield7", "2026-12-20T10:00"), ("customfield8", "P" + n), ("customfield10", "From" + n), ("customfield11", "Airport"))));
             var view = await c.GetStringAsync($"/Drivers/View/{driver}");
@@ -231,7 +206,7 @@ namespace AlraNix.Tests
         public async System.Threading.Tasks.Task MeetingIsBookedWithEquipmentAndShowsIt()
         {
             var c = await web.SignedIn();
-            var type = await CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"), (6, "Projector"));
+            var type = await PageForms.CustomType(c, "Meetings", new[] { (1, 3), (2, 2), (3, 5), (4, 1), (5, 7), (6, 5) }, (3, "Blue room"), (6, "Projector"));
             var start = Db(dc => dc.TaskTypeFields.First(f => f.TypeId == type && f.CustomFieldId == 1).Id);
             var field = await c.GetStringAsync($"/tasktypefield.ivp/view/{start}");
             await c.PostAsync("/tasktypefield.ivp/save", FormOf(field));
