@@ -43,13 +43,7 @@ namespace AlraNix.Tests
         /// boxes, each select's chosen (else first) option; then the fields the user fills in.</summary>
         private static FormUrlEncodedContent FormOf(string html, string action, params (string, string)[] filled)
         {
-            var start = html.IndexOf("action=\"" + action + "\"");
-            var form = html.Substring(start, html.IndexOf("</form>", start) - start);
-            var fields = Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("\"checkbox\"") || i.Contains("checked"))
-                .Select(i => (Regex.Match(i, "name=\"([^\"]*)\"").Groups[1].Value, WebUtility.HtmlDecode(Regex.Match(i, "value=\"([^\"]*)\"").Groups[1].Value)))
-                .Concat(Regex.Matches(form, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Select(m => (m.Groups[1].Value,
-                    WebUtility.HtmlDecode((Regex.Match(m.Groups[2].Value, "value=\"([^\"]*)\" selected") is { Success: true } o ? o : Regex.Match(m.Groups[2].Value, "value=\"([^\"]*)\"")).Groups[1].Value))))
-                .Where(f => f.Item1 != "" && !filled.Any(x => x.Item1 == f.Item1)).Concat(filled);
+            var fields = PageForms.BrowserFields(html, action).Where(f => !filled.Any(x => x.Item1 == f.Item1)).Concat(filled);
             return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
         }
 

@@ -30,24 +30,15 @@ namespace AlraNix.Tests
 
         private static FormUrlEncodedContent Form(params (string, string)[] f) => new(f.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
 
-        private static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value;
-
-        /// <summary>Posts the page's first form as the browser does: its inputs with their values (checked boxes only), the selected
-        /// options and text areas, with the given fields over them (a name given twice posts both) and the given files.</summary>
+        /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields), with the given fields over them
+        /// (a name given twice posts both) and the given files.</summary>
         private static async System.Threading.Tasks.Task<HttpResponseMessage> Submit(HttpClient c, string html, (string name, string file, byte[] data)[] files, params (string, string)[] over)
         {
-            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
-            var fields = Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("type=\"file\"") && (!i.Contains("checkbox") || i.Contains("checked")))
-                .Select(i => (Attr(i, "name"), WebUtility.HtmlDecode(Attr(i, "value"))))
-                .Concat(Regex.Matches(form, "<select[^>]*\\bname=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)
-                    .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Select(o => o.Groups[1].Value)
-                        .DefaultIfEmpty(m.Value.Contains("multiple") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, v))))
-                .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
-                .Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over);
+            var fields = PageForms.BrowserFields(html).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over);
             var content = new MultipartFormDataContent();
             foreach (var (k, v) in fields) content.Add(new StringContent(v), k);
             foreach (var (name, file, data) in files) content.Add(new ByteArrayContent(data), name, file);
-            return await c.PostAsync("/" + Attr(form, "action"), content);
+            return await c.PostAsync("/" + PageForms.Attr(html.Substring(html.IndexOf("<form")), "action"), content);
         }
 
         private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
@@ -203,7 +194,7 @@ namespace AlraNix.Tests
             var list = await c.GetStringAsync("/KBDocument.ivp/List/" + folder);
             var form = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "kbdocument.ivp/create[^\"]*").Value));
             var saved = await (await Submit(c, form, [("file", "toner.txt", System.Text.Encoding.UTF8.GetBytes("replace the toner"))], ("Name", "Toner " + u), ("Description", "<p>Steps</p>"))).Content.ReadAsStringAsync();
-            var view = await c.GetStringAsync("/KBDocument.ivp/View/" + Attr(Regex.Match(saved, "<input type=\"hidden\" name=\"id\"[^>]*>").Value, "value"));
+            var view = await c.GetStringAsync("/KBDocument.ivp/View/" + PageForms.Attr(Regex.Match(saved, "<input type=\"hidden\" name=\"id\"[^>]*>").Value, "value"));
             Assert.Equal("replace the toner", await c.GetStringAsync("/" + Regex.Match(view, "kbdocument.ivp/viewfile/\\d+(?=\">toner.txt<)").Value));
             var back = Regex.Match(view, "href=\"([^\"]+)\">Back to list").Groups[1].Value;
             Assert.Equal("kbdocument.ivp/list/" + folder, back);

@@ -248,19 +248,12 @@ namespace AlraNix.Tests
             Assert.Equal(before + 1, Count(await c.GetStringAsync("/dashboard.ivp")));
         }
 
-        /// <summary>The fields of the page's first form as a browser posts them: named inputs (radios and checkboxes when checked, no files) and textareas.</summary>
+        /// <summary>The fields of the page's first form as a browser posts them (PageForms.BrowserFields), one value a name.</summary>
         private static Dictionary<string, string> FormFields(string html)
         {
-            var form = html.Substring(html.IndexOf("<form"), html.IndexOf("</form>") - html.IndexOf("<form"));
             var fields = new Dictionary<string, string>();
-            foreach (Match m in Regex.Matches(form, "<input[^>]*>"))
-            {
-                var name = Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value;
-                if (name.Length > 0 && !m.Value.Contains("type=\"file\"") && (!Regex.IsMatch(m.Value, "type=\"(radio|checkbox)\"") || m.Value.Contains("checked")))
-                    fields[name] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-            }
-            foreach (Match m in Regex.Matches(form, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>([^<]*)</textarea>"))
-                fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (var (name, value) in PageForms.BrowserFields(html))
+                fields[name] = value;
             return fields;
         }
 

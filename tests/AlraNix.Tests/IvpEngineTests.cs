@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -129,15 +130,10 @@ namespace AlraNix.Tests
         public async Task SavedCompanyFormLinksItsPartsWithTheirRows()
         {
             var c = await web.SignedIn();
-            // Posts the page's form inputs as a browser does (unchecked boxes left out), with the given values put in.
-            async System.Threading.Tasks.Task<string> Post(string page, string action, string key, string value)
-            {
-                var f = Regex.Matches(await Open(c, page), "<input[^>]*name=\"(\\w+)\"[^>]*value=\"([^\"]*)\"[^>]*>").Where(m => !m.Value.Contains("checkbox")).ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
-                f[key] = value;
-                return (await c.PostAsync(action, new FormUrlEncodedContent(f))).Headers.Location?.ToString().Split('/').Last();
-            }
             string Parts(string page) => string.Join(" ", Regex.Matches(page.Substring(page.IndexOf("parts</h2>")), "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value.Replace("&amp;", "&")));
-            var company = await Post("company.ivp/create", "/company.ivp/save", "Name", "parts" + Guid.NewGuid().ToString("N")[..8]);
+            var fields = PageForms.BrowserFields(await Open(c, "company.ivp/create"), "company.ivp/save").Where(f => f.Item1 != "Name").Append(("Name", "parts" + Guid.NewGuid().ToString("N")[..8]));
+            var saved = await c.PostAsync("/company.ivp/save", new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))));
+            var company = saved.Headers.Location?.ToString().Split('/').Last();
             // The seeded company holds admin; a new one holds nobody.
             Assert.Contains(">admin<", await Open(c, Parts(await Open(c, "company.ivp/view/1")).Split(' ')[0]));
             var links = Parts(await Open(c, "company.ivp/view/" + company)).Split(' ');

@@ -23,6 +23,25 @@ namespace AlraNix.Tests
                 .Where(f => !over.ContainsKey(f.Item1)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Concat(over).ToList();
         }
 
+        /// <summary>The fields of the page's form with the given action (else its first form) as a browser posts them: named
+        /// inputs with their values (checkboxes and radios when checked, no files), each select's selected options (else
+        /// its first option, but for a multiple select) and the text areas.</summary>
+        public static List<(string, string)> BrowserFields(string html, string action = null)
+        {
+            var start = action == null ? html.IndexOf("<form") : html.IndexOf("action=\"" + action + "\"");
+            var form = html.Substring(start, html.IndexOf("</form>", start) - start);
+            return Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("type=\"file\"") && (!Regex.IsMatch(i, "type=\"(radio|checkbox)\"") || i.Contains("checked")))
+                .Select(i => (Attr(i, "name"), WebUtility.HtmlDecode(Attr(i, "value"))))
+                .Concat(Regex.Matches(form, "<select[^>]*\\bname=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)
+                    .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Select(o => o.Groups[1].Value)
+                        .DefaultIfEmpty(m.Value.Contains("multiple") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, WebUtility.HtmlDecode(v)))))
+                .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
+                .Where(f => f.Item1 != "").ToList();
+        }
+
+        /// <summary>The value of a tag's attribute, empty when it has none.</summary>
+        public static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value;
+
         /// <summary>The custom task type served by <paramref name="controller"/>: a copy of the standard type through the
         /// task type screen, with the custom fields (id, field type) its controller expects and the given combobox options
         /// (those it lacks are added to a type made before).</summary>
