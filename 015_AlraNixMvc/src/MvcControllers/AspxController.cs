@@ -48,7 +48,7 @@ namespace AlraNix.Mvc.MvcControllers
             _loginService = loginService;
         }
 
-        [Microsoft.AspNetCore.Authorization.AllowAnonymous]
+        [AllowAnonymous]
         public async System.Threading.Tasks.Task CheckSite()
         {
             bool isHttps = this.Request.IsHttps;
