@@ -50,24 +50,13 @@ namespace AlraNix.Tests
             return (service, mark);
         }
 
-        /// <summary>Posts the task card of task id (0: a new one) in the service with its current values and the given fields.</summary>
-        private static async Task<HttpResponseMessage> Card(HttpClient c, int id, int serviceId, params string[] kv)
+        /// <summary>Saves the task card of task id (0: a new one of the service) with the given fields.</summary>
+        private static Task<HttpResponseMessage> Card(HttpClient c, int id, int serviceId, params string[] kv)
         {
-            var html = await c.GetStringAsync(id == 0 ? $"/Task/Create?serviceId={serviceId}&typeId=1" : $"/Task/View/{id}");
-            string Val(string name) => WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + name + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
-            var d = new Dictionary<string, string>
-            {
-                ["__RequestVerificationToken"] = Val("__RequestVerificationToken"), ["Id"] = id.ToString(), ["ServiceId"] = serviceId.ToString(), ["TypeId"] = "1",
-                ["CreatorId"] = "1", ["FileTokens"] = "0", ["Changed"] = Val("Changed"), ["Name"] = Val("Name"), ["Description"] = "text",
-                ["StatusId"] = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value, ["PriorityId"] = "2",
-                ["Deadline"] = Val("Deadline"), ["deadlinesystem"] = Val("Deadline"), ["ExecutorIds"] = "1", ["ParticipantIds"] = "1"
-            };
+            var fields = new Dictionary<string, string> { ["ServiceId"] = serviceId.ToString() };
             for (var i = 0; i < kv.Length; i += 2)
-                d[kv[i]] = kv[i + 1];
-            var content = new MultipartFormDataContent();
-            foreach (var f in d)
-                content.Add(new StringContent(f.Value ?? ""), f.Key);
-            return await c.PostAsync($"/Task/Save/{id}", content);
+                fields[kv[i]] = kv[i + 1];
+            return PageForms.SaveTask(c, id, fields, null, id == 0 ? $"/Task/Create?serviceId={serviceId}&typeId=1" : null);
         }
 
         /// <summary>Opens the report page, sends its form (with the overrides) to the Excel button and returns the sheet's rows.</summary>

@@ -9,7 +9,7 @@ using AlraNix.Domain.Models;
 
 namespace AlraNix.Tests
 {
-    /// <summary>What the MVC screen tests share: a page's form as it is posted, and the custom task types.</summary>
+    /// <summary>What the screen tests share: a page's form as it is posted, the task card's save, and the custom task types.</summary>
     internal static class PageForms
     {
         /// <summary>The fields of the page's first form (inputs with a value, checked boxes, selected options), with the
@@ -41,6 +41,30 @@ namespace AlraNix.Tests
 
         /// <summary>The value of a tag's attribute, empty when it has none.</summary>
         public static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value;
+
+        /// <summary>The value of the page's input with the given name.</summary>
+        public static string Val(string html, string name) =>
+            WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + Regex.Escape(name) + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
+
+        /// <summary>Posts the card's form of task id (0: a new one, of service 1 unless a page or ServiceId is given) with the
+        /// given fields over its current values.</summary>
+        public static async Task<HttpResponseMessage> SaveTask(HttpClient c, int id, Dictionary<string, string> fields, string file = null, string page = null)
+        {
+            var html = await c.GetStringAsync(page ?? (id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}"));
+            var status = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value;
+            var d = new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Val(html, "__RequestVerificationToken"), ["Id"] = id.ToString(), ["ServiceId"] = "1", ["TypeId"] = "1",
+                ["CreatorId"] = "1", ["FileTokens"] = "0", ["Changed"] = Val(html, "Changed"), ["Name"] = Val(html, "Name"), ["Description"] = "text",
+                ["StatusId"] = status, ["PriorityId"] = "2", ["Deadline"] = Val(html, "Deadline"), ["deadlinesystem"] = Val(html, "Deadline"),
+                ["ExecutorIds"] = "1", ["ParticipantIds"] = "1"
+            };
+            foreach (var f in fields) d[f.Key] = f.Value;
+            var content = new MultipartFormDataContent();
+            foreach (var f in d) content.Add(new StringContent(f.Value ?? ""), f.Key);
+            if (file != null) content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(file)), "file", "note.txt");
+            return await c.PostAsync($"/Task/Save/{id}", content);
+        }
 
         /// <summary>The custom task type served by <paramref name="controller"/>: a copy of the standard type through the
         /// task type screen, with the custom fields (id, field type) its controller expects and the given combobox options

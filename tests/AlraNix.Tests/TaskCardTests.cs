@@ -21,9 +21,6 @@ namespace AlraNix.Tests
         private readonly WebFixture web;
         public TaskCardTests(WebFixture web) => this.web = web;
 
-        private static string Val(string html, string name) =>
-            WebUtility.HtmlDecode(Regex.Match(html, "name=\"" + Regex.Escape(name) + "\"[^>]*?value=\"([^\"]*)\"").Groups[1].Value);
-
         private static FormUrlEncodedContent Form(params (string, object)[] f) => new(f.ToDictionary(x => x.Item1, x => x.Item2.ToString()));
 
         private T Db<T>(Func<AlraNixDataContext, T> read)
@@ -32,28 +29,9 @@ namespace AlraNix.Tests
             return read(scope.ServiceProvider.GetRequiredService<AlraNixDataContext>());
         }
 
-        /// <summary>Posts the card's form of task id (0: a new one) with the given fields over its current values.</summary>
-        private static async Task<HttpResponseMessage> Save(HttpClient c, int id, Dictionary<string, string> fields, string file = null, string page = null)
-        {
-            var html = await c.GetStringAsync(page ?? (id == 0 ? "/Task/Create?serviceId=1&typeId=1" : $"/Task/View/{id}"));
-            var status = Regex.Match(html, "<option value=\"(\\d+)\" selected=\"selected\">").Groups[1].Value;
-            var d = new Dictionary<string, string>
-            {
-                ["__RequestVerificationToken"] = Val(html, "__RequestVerificationToken"), ["Id"] = id.ToString(), ["ServiceId"] = "1", ["TypeId"] = "1",
-                ["CreatorId"] = "1", ["FileTokens"] = "0", ["Changed"] = Val(html, "Changed"), ["Name"] = Val(html, "Name"), ["Description"] = "text",
-                ["StatusId"] = status, ["PriorityId"] = "2", ["Deadline"] = Val(html, "Deadline"), ["deadlinesystem"] = Val(html, "Deadline"),
-                ["ExecutorIds"] = "1", ["ParticipantIds"] = "1"
-            };
-            foreach (var f in fields) d[f.Key] = f.Value;
-            var content = new MultipartFormDataContent();
-            foreach (var f in d) content.Add(new StringContent(f.Value ?? ""), f.Key);
-            if (file != null) content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(file)), "file", "note.txt");
-            return await c.PostAsync($"/Task/Save/{id}", content);
-        }
-
         private static async Task<int> Create(HttpClient c, string name, string comment = null, string file = null)
         {
-            var r = await Save(c, 0, new() { ["Name"] = name, ["CurrentComment"] = comment }, file);
+            var r = await PageForms.SaveTask(c, 0, new() { ["Name"] = name, ["CurrentComment"] = comment }, file);
             return IdOf(r);
         }
 
@@ -78,7 +56,7 @@ namespace AlraNix.Tests
             Assert.True(Db(dc => dc.TaskExecutors.Any(e => e.TaskId == id && e.UserId == 1) && dc.TaskParticipants.Any(p => p.TaskId == id && p.UserId == 1)));
             var link = Regex.Match(html, @"/Task/ViewFile/\d+\?save=True").Value;
             Assert.Equal("hello file", await c.GetStringAsync(link));
-            var r = await c.PostAsync("/Task/EditComment", Form(("id", id), ("comment", "second words"), ("changed", Val(html, "Changed")), ("version", 0), ("managedInTime", false)));
+            var r = await c.PostAsync("/Task/EditComment", Form(("id", id), ("comment", "second words"), ("changed", PageForms.Val(html, "Changed")), ("version", 0), ("managedInTime", false)));
             Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
             Assert.Equal("second words", Db(dc => dc.TaskLifetimes.Single(l => l.TaskId == id && l.Comments != null).Comments));
         }
@@ -88,16 +66,16 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var id = await Create(c, "edit " + Guid.NewGuid());
-            var r = await Save(c, id, new() { ["Name"] = "edited", ["StatusId"] = "2", ["AddExpenses.UserId"] = "1", ["AddExpenses.Minutes"] = "45", ["AddExpenses.Date"] = "2026-01-05" });
+            var r = await PageForms.SaveTask(c, id, new() { ["Name"] = "edited", ["StatusId"] = "2", ["AddExpenses.UserId"] = "1", ["AddExpenses.Minutes"] = "45", ["AddExpenses.Date"] = "2026-01-05" });
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             var t = Db(dc => dc.Tasks.AsNoTracking().Include(x => x.TaskExpenses).First(x => x.Id == id));
             Assert.Equal(("edited", 2, (decimal?)0.75m, 45), (t.Name, t.StatusId, t.Hours, t.TaskExpenses.Single().Minutes));
 
-            r = await Save(c, id, new() { ["StatusId"] = "5" });
+            r = await PageForms.SaveTask(c, id, new() { ["StatusId"] = "5" });
             Assert.Contains("The transition to the status &quot;Closed&quot; is not allowed", await r.Content.ReadAsStringAsync());
             Assert.Equal(2, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
 
-            var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
+            var changed = PageForms.Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
             r = await c.PostAsync("/Task/RemoveExpenses", Form(("id", t.TaskExpenses.Single().Id), ("changed", changed)));
             Assert.Contains("\"success\":true", await r.Content.ReadAsStringAsync());
             Assert.False(Db(dc => dc.TaskExpenses.Any(e => e.TaskId == id)));
@@ -119,7 +97,7 @@ namespace AlraNix.Tests
             });
             try
             {
-                var r = await Save(c, id, new() { ["StatusId"] = status.ToString() });
+                var r = await PageForms.SaveTask(c, id, new() { ["StatusId"] = status.ToString() });
                 Assert.Contains("A comment is required for the status &quot;Needs comment&quot;", await r.Content.ReadAsStringAsync());
                 Assert.Equal(1, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
             }
@@ -134,8 +112,8 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var id = await Create(c, "coord " + Guid.NewGuid());
-            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "2" })).StatusCode);
-            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["StatusId"] = "2" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" })).StatusCode);
             Assert.Contains("/Task/CoordinateTaskFromMail/" + id, await c.GetStringAsync($"/Task/View/{id}"));
             await c.GetAsync($"/Task/CoordinateTaskFromMail/{id}");
             var list = Db(dc => dc.CoordinationLists.Include(l => l.Coordinators).Single(l => l.TaskId == id));
@@ -155,7 +133,7 @@ namespace AlraNix.Tests
             var list = await c.GetStringAsync("/Task/SelectService?create=True");
             var link = WebUtility.HtmlDecode(Regex.Match(list, "<a href=\"([^\"]+)\">" + n + " / " + n + "c</a>").Groups[1].Value);
             var create = (await c.GetAsync(link)).Headers.Location.ToString();
-            var id = IdOf(await Save(c, 0, new() { ["Name"] = n, ["ServiceId"] = childId.ToString() }, null, create));
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = n, ["ServiceId"] = childId.ToString() }, null, create));
             Assert.Equal(childId, Db(dc => dc.Tasks.Find(id).ServiceId));
         }
 
@@ -164,10 +142,10 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var id = await Create(c, "leave " + Guid.NewGuid());
-            await Save(c, id, new() { ["StatusId"] = "2" });
-            await Save(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" });
+            await PageForms.SaveTask(c, id, new() { ["StatusId"] = "2" });
+            await PageForms.SaveTask(c, id, new() { ["StatusId"] = "3", ["CoordinatorIds"] = "1" });
             Assert.Contains("Waiting for coordination", await c.GetStringAsync($"/Task/PrintCoordinationsList/{id}"));
-            Assert.Equal(HttpStatusCode.Redirect, (await Save(c, id, new() { ["StatusId"] = "2" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["StatusId"] = "2" })).StatusCode);
             Assert.Null(Db(dc => dc.Tasks.Find(id).ActiveCoordinationListId));
             var print = await c.GetStringAsync($"/Task/PrintCoordinationsList/{id}");
             Assert.Contains("(aborted)", print);
@@ -194,7 +172,7 @@ namespace AlraNix.Tests
                 dc.SaveChanges();
                 return f.Id;
             });
-            var task = IdOf(await Save(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = plain.ToString(), ["field" + field] = "Note text " + n }, null, $"/Task/Create?serviceId=1&typeId={plain}"));
+            var task = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = plain.ToString(), ["field" + field] = "Note text " + n }, null, $"/Task/Create?serviceId=1&typeId={plain}"));
             Assert.Contains($"value=\"Note text {n}\"", await c.GetStringAsync($"/Task/View/{task}"));
 
             var from = Db(dc => dc.TaskTypeFields.First(f => f.TypeId == type && f.CustomFieldId == 10).Id);
@@ -233,7 +211,7 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var id = await Create(c, "eval " + Guid.NewGuid());
-            var changed = Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
+            var changed = PageForms.Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
             var r = await c.PostAsync("/Task/EvaluateTask", Form(("id", id), ("evaluateId", 3), ("comment", "well done"), ("changed", changed)));
             Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
             Assert.Equal(3, Db(dc => dc.Tasks.First(x => x.Id == id).EvaluationId));
@@ -241,8 +219,8 @@ namespace AlraNix.Tests
 
             await c.PostAsync("/Task/SaveRemindOnTask", Form(("taskId", id), ("remindId", 0), ("subject", "call back"), ("message", "m"), ("planDate", "2030-01-02"), ("remindTime", "10:30")));
             var form = await c.GetStringAsync($"/Task/RemindOnTask?taskId={id}");
-            Assert.Equal(("call back", "2030-01-02", "10:30"), (Val(form, "subject"), Val(form, "planDate"), Val(form, "remindTime")));
-            await c.PostAsync("/Task/RemoveRemindOnTask", Form(("remindId", Val(form, "remindId"))));
+            Assert.Equal(("call back", "2030-01-02", "10:30"), (PageForms.Val(form, "subject"), PageForms.Val(form, "planDate"), PageForms.Val(form, "remindTime")));
+            await c.PostAsync("/Task/RemoveRemindOnTask", Form(("remindId", PageForms.Val(form, "remindId"))));
             Assert.False(Db(dc => dc.TaskRemind.Any(x => x.TaskId == id)));
         }
 
