@@ -15,6 +15,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Task = System.Threading.Tasks.Task;
+using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
@@ -27,8 +28,6 @@ namespace AlraNix.Tests
         private static string U() => Guid.NewGuid().ToString("N")[..8];
 
         public IvpAssetsGapsTests(WebFixture web) => this.web = web;
-
-        private static FormUrlEncodedContent Form(params (string, string)[] f) => new(f.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
 
         /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields), with the given fields over them
         /// (a name given twice posts both) and the given files.</summary>

@@ -12,6 +12,7 @@ using Task = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
 using AlraNix.Domain.Models;
 using Xunit;
+using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
@@ -21,9 +22,6 @@ namespace AlraNix.Tests
         private readonly WebFixture web;
 
         public IvpConfigTests(WebFixture web) => this.web = web;
-
-        private static FormUrlEncodedContent Form(params string[] kv) =>
-            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
 
         /// <summary>Posts a form to {screen}.ivp/save and returns the id of the saved record from the redirect to view/{id}.</summary>
         private static async Task<int> Save(HttpClient c, string screen, HttpContent form)

@@ -14,6 +14,7 @@ using AlraNix.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Task = System.Threading.Tasks.Task;
+using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
@@ -24,9 +25,6 @@ namespace AlraNix.Tests
         private readonly WebFixture web;
 
         public IvpSettingsTests(WebFixture web) => this.web = web;
-
-        private static FormUrlEncodedContent Form(params string[] kv) =>
-            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
 
         private static async Task<JsonElement> Json(HttpResponseMessage r) => JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
 

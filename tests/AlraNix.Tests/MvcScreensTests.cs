@@ -12,6 +12,7 @@ using Task = System.Threading.Tasks.Task;
 using System.Xml.Linq;
 using AlraNix.Domain.Models;
 using Xunit;
+using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
@@ -24,9 +25,6 @@ namespace AlraNix.Tests
         public MvcScreensTests(WebFixture web) => this.web = web;
 
         private static string U() => Guid.NewGuid().ToString("N").Substring(0, 8);
-
-        private static FormUrlEncodedContent F(params string[] kv) =>
-            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
 
         private static int IdFrom(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/', '?')[^1]);
 
@@ -49,11 +47,11 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = U();
-            var root = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Root" + n)));
-            var child = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Child" + n, "ParentId", root.ToString())));
-            var other = IdFrom(await c.PostAsync("/Category/Save", F("Id", "0", "Name", "Other" + n)));
+            var root = IdFrom(await c.PostAsync("/Category/Save", Form("Id", "0", "Name", "Root" + n)));
+            var child = IdFrom(await c.PostAsync("/Category/Save", Form("Id", "0", "Name", "Child" + n, "ParentId", root.ToString())));
+            var other = IdFrom(await c.PostAsync("/Category/Save", Form("Id", "0", "Name", "Other" + n)));
             Assert.Contains($"Root{n} / Child{n}", await c.GetStringAsync("/Category/List?tb_search=" + n));
-            var merged = await c.PostAsync("/Category/MergeCategories", F("maincategoryId", root.ToString(), "categoryids", other.ToString(), "isUnbindChilds", "false"));
+            var merged = await c.PostAsync("/Category/MergeCategories", Form("maincategoryId", root.ToString(), "categoryids", other.ToString(), "isUnbindChilds", "false"));
             Assert.Contains("true", await merged.Content.ReadAsStringAsync());
             using var dc = new AlraNixDataContext();
             Assert.Null(dc.Categories.Find(other));
@@ -64,9 +62,9 @@ namespace AlraNix.Tests
         public async Task ExecutorGroupIsMadeAndAttachedToAService()
         {
             var c = await web.SignedIn();
-            var r = await c.PostAsync("/ExecutorGroup/Save", F("Id", "0", "Name", "Group" + U(), "eids", "1", "groupleader", "1"));
+            var r = await c.PostAsync("/ExecutorGroup/Save", Form("Id", "0", "Name", "Group" + U(), "eids", "1", "groupleader", "1"));
             var id = IdFrom(r);
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/ExecutorGroup/AddServices", F("id", id.ToString(), "serviceIds", "1"))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/ExecutorGroup/AddServices", Form("id", id.ToString(), "serviceIds", "1"))).StatusCode);
             Assert.Contains("value=\"1\" /> General support", await c.GetStringAsync($"/ExecutorGroup/Services/{id}"));
             using var dc = new AlraNixDataContext();
             Assert.True(dc.ServiceExecutorGroups.Any(s => s.ExecutorGroupId == id && s.ServiceId == 1));
@@ -76,7 +74,7 @@ namespace AlraNix.Tests
         public async Task TaskTypeMainFieldIsSet()
         {
             var c = await web.SignedIn();
-            var type = IdFrom(await c.PostAsync("/TaskType/Copy", F("TypeId", "1", "Name", "Type" + U(), "IsCopyTypeMainFieldPermissions", "true")));
+            var type = IdFrom(await c.PostAsync("/TaskType/Copy", Form("TypeId", "1", "Name", "Type" + U(), "IsCopyTypeMainFieldPermissions", "true")));
             int field;
             using (var dc = new AlraNixDataContext())
                 field = dc.TaskTypeMainFields.Single(f => f.TaskTypeId == type && f.MainField == 5).Id;
@@ -150,9 +148,9 @@ namespace AlraNix.Tests
                 Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
                 using (var dc = new AlraNixDataContext()) { dc.Extensions.Find(ext.Id)!.System = false; dc.SaveChanges(); }
                 Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/Sqleditor/Index")).StatusCode);
-                Assert.Contains("<td>42</td>", await (await c.PostAsync("/Sqleditor/Index", F("query", "select 40+2 as answer"))).Content.ReadAsStringAsync());
-                Assert.Contains("Only SELECT", await (await c.PostAsync("/Sqleditor/Index", F("query", "delete from \"Asset\""))).Content.ReadAsStringAsync());
-                var xlsx = await c.PostAsync("/Sqleditor/Index", F("query", "select 'x" + ext.Id + "' as v", "excelbutton", "1"));
+                Assert.Contains("<td>42</td>", await (await c.PostAsync("/Sqleditor/Index", Form("query", "select 40+2 as answer"))).Content.ReadAsStringAsync());
+                Assert.Contains("Only SELECT", await (await c.PostAsync("/Sqleditor/Index", Form("query", "delete from \"Asset\""))).Content.ReadAsStringAsync());
+                var xlsx = await c.PostAsync("/Sqleditor/Index", Form("query", "select 'x" + ext.Id + "' as v", "excelbutton", "1"));
                 Assert.Contains("x" + ext.Id, SheetText(await xlsx.Content.ReadAsByteArrayAsync()));
             }
             finally
@@ -203,12 +201,12 @@ namespace AlraNix.Tests
             var field = new UserField { FieldTypeId = 5, SortOrder = "1" };
             using (var dc = new AlraNixDataContext()) { dc.Set<UserField>().Add(field); dc.SaveChanges(); }
             async Task<string> Edit(int parent, string name) => Regex.Match(await (await c.PostAsync("/UserFieldComboBox/EditCombo",
-                F("id", "0", "fieldId", field.Id.ToString(), "parentId", parent.ToString(), "name", name))).Content.ReadAsStringAsync(), "\"id\":(\\d+)").Groups[1].Value;
+                Form("id", "0", "fieldId", field.Id.ToString(), "parentId", parent.ToString(), "name", name))).Content.ReadAsStringAsync(), "\"id\":(\\d+)").Groups[1].Value;
             var parent = int.Parse(await Edit(0, "Parent"));
             await Edit(parent, "Child");
             using (var dc = new AlraNixDataContext())
                 Assert.Equal(parent, dc.Set<UserFieldComboBox>().Single(x => x.FieldId == field.Id && x.ParentId != null).ParentId);
-            await c.PostAsync("/UserFieldComboBox/RemoveComboValue", F("id", parent.ToString(), "fieldId", field.Id.ToString()));
+            await c.PostAsync("/UserFieldComboBox/RemoveComboValue", Form("id", parent.ToString(), "fieldId", field.Id.ToString()));
             using (var dc = new AlraNixDataContext())
                 Assert.False(dc.Set<UserFieldComboBox>().Any(x => x.FieldId == field.Id));
         }
@@ -271,7 +269,7 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             Assert.Contains(requester + ", 10:00, 11:30", await (await c.PostAsync("/Meetings/Save/0", Booking())).Content.ReadAsStringAsync()); // the room is taken
             Assert.Contains("/Meetings/View/", r.Headers.Location!.ToString());
-            var schedule = await (await c.PostAsync("/Meetings/GetShedule", F("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
+            var schedule = await (await c.PostAsync("/Meetings/GetShedule", Form("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
             Assert.Contains($"<td>11:30</td>", schedule);
             Assert.Contains($"Blue room</a></td><td>{requester}</td>", schedule);
         }
@@ -323,7 +321,7 @@ namespace AlraNix.Tests
             var page = await c.GetStringAsync(list);
             Assert.Contains("function setCategoryDefault(a, id)", page);
             var isDefault = Regex.Match(page, $"setCategoryDefault\\(this, {ids[0]}\\); return false;\" data-value=\"(\\w+)\"").Groups[1].Value;
-            Assert.Contains("\"success\":true", await (await c.PostAsync("/ServiceCategory/SetCategoryDefault", F("serviceid", "1", "categoryid", ids[0].ToString(), "isdefault", isDefault))).Content.ReadAsStringAsync());
+            Assert.Contains("\"success\":true", await (await c.PostAsync("/ServiceCategory/SetCategoryDefault", Form("serviceid", "1", "categoryid", ids[0].ToString(), "isdefault", isDefault))).Content.ReadAsStringAsync());
             Assert.Contains($"type=\"checkbox\" name=\"id\" value=\"{ids[1]}\"", page);
             var archive = WebUtility.HtmlDecode(Regex.Match(page, "formaction=\"([^\"]+issetarchive=true[^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value);
             Assert.Contains("\"success\":true", await (await c.PostAsync(archive, FormOf(page, "ids", ids[1].ToString()))).Content.ReadAsStringAsync());

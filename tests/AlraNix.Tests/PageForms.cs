@@ -12,6 +12,13 @@ namespace AlraNix.Tests
     /// <summary>What the screen tests share: a page's form as it is posted, the task card's save, and the custom task types.</summary>
     internal static class PageForms
     {
+        /// <summary>A posted form of the given name/value pairs.</summary>
+        public static FormUrlEncodedContent Form(params string[] kv) =>
+            new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));
+
+        /// <summary>A posted form of the given fields (a name given twice posts both).</summary>
+        public static FormUrlEncodedContent Form(params (string, string)[] f) => new(f.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
+
         /// <summary>The fields of the page's first form (inputs with a value, checked boxes, selected options), with the
         /// given name/value pairs over them.</summary>
         public static List<KeyValuePair<string, string>> FieldsOf(string html, params string[] kv)

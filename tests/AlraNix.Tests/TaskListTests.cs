@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using DTask = AlraNix.Domain.Models.Task;
+using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
@@ -38,9 +39,6 @@ namespace AlraNix.Tests
             dc.SaveChanges();
             return tasks.Select(t => t.Id).ToArray();
         }
-
-        private static FormUrlEncodedContent Form(params (string, string)[] values) =>
-            new(values.Select(v => new KeyValuePair<string, string>(v.Item1, v.Item2)));
 
         private static async Task<string> Ok(Task<HttpResponseMessage> request)
         {
@@ -97,7 +95,7 @@ namespace AlraNix.Tests
             var client = await web.SignedIn();
             foreach (var url in new[] { "/Task/Index", "/Task/Report", "/Task/ReprotList", "/Task/List?tb_mode=tree" })
                 await Ok(client.GetAsync(url));
-            Assert.Contains("<form", await Ok(client.PostAsync("/Task/LoadFilter", Form())));
+            Assert.Contains("<form", await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0]))));
             var excel = await client.GetAsync("/Task/Excel");
             Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", excel.Content.Headers.ContentType?.MediaType);
             Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await excel.Content.ReadAsByteArrayAsync())[..2]));
@@ -113,7 +111,7 @@ namespace AlraNix.Tests
             var filter = dc.Filter.Single(f => f.Name == name);
             Assert.Equal("task", filter.Page);
             Assert.Contains("tb_orderby=Name ASC", filter.SerializeFilter);
-            Assert.Contains(name, await Ok(client.PostAsync("/Task/LoadSavedStates", Form())));
+            Assert.Contains(name, await Ok(client.PostAsync("/Task/LoadSavedStates", Form(new string[0]))));
             await Ok(client.GetAsync("/Task/List?stateid=" + filter.Id));
             await Ok(client.PostAsync("/Task/DeleteState", Form(("id", filter.Id.ToString()))));
             Assert.False(dc.Filter.Any(f => f.Id == filter.Id));
