@@ -268,5 +268,33 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
             Assert.StartsWith("Status: OK", await r.Content.ReadAsStringAsync());
         }
+
+        [Fact]
+        public async Task ZabbixTemplatesChosenOnAProfileStayChosenWhenItIsSavedAgain()
+        {
+            var data = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(data, "{\"templates\": [{\"templateid\": \"10001\", \"host\": \"Linux\", \"name\": \"Linux\"}, {\"templateid\": \"10002\", \"host\": \"Windows\", \"name\": \"Windows\"}], \"hosts\": [], \"items\": [], \"history\": []}");
+            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
+            psi.Environment["ZABBIX_STUB_PORT"] = "18097";
+            psi.Environment["ZABBIX_STUB_DATA"] = data;
+            using var stub = Process.Start(psi);
+            try
+            {
+                var c = await web.SignedIn();
+                Thread.Sleep(1000);
+                var list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/status.ivp/list"), "assetzabbixprofile.ivp/list").Value);
+                var id = ViewId(await Submit(c, await c.GetStringAsync("/" + Regex.Match(list, "assetzabbixprofile.ivp/create").Value), [], ("Name", "Zabbix " + U()), ("Server", "127.0.0.1:18097"), ("Login", "Admin"), ("Password", "zabbix")));
+                // Both templates ticked, then the profile saved again as its page stands; the password is typed each time.
+                var page = await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id);
+                await Submit(c, page.Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), [], ("Password", "zabbix"));
+                await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id), [], ("Password", "zabbix"));
+                Assert.Equal(["10001", "10002"], PageForms.BrowserFields(await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Where(f => f.Item1 == "templatesids").Select(f => f.Item2).OrderBy(v => v).ToList());
+            }
+            finally
+            {
+                stub.Kill();
+                System.IO.File.Delete(data);
+            }
+        }
     }
 }
