@@ -296,5 +296,25 @@ namespace AlraNix.Tests
                 System.IO.File.Delete(data);
             }
         }
+
+        [Fact]
+        public async Task KnowledgeBaseArticlesInTheRootFolderAndInANewSubfolderAreListedAndFound()
+        {
+            var c = await web.SignedIn();
+            var u = U();
+            var rootUrl = Regex.Match(await c.GetStringAsync("/status.ivp/list"), "kbdocument.ivp/list/\\d+").Value;
+            var root = await c.GetStringAsync("/" + rootUrl);
+            var folder = ViewId(await Submit(c, await c.GetStringAsync("/" + Regex.Match(root, "kbfolder.ivp/create[^\"]*").Value), [], ("Name", "Scanners " + u)));
+            foreach (var url in new[] { rootUrl, "kbdocument.ivp/list/" + folder })
+            {
+                var name = "Jam " + u + " " + url.Split('/')[^1];
+                var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/" + url), "kbdocument.ivp/create[^\"]*").Value);
+                await Submit(c, form, [], ("Name", name), ("Description", "<p>Open the cover</p>"));
+                var listed = await c.GetStringAsync("/" + url);
+                Assert.Contains(name, await c.GetStringAsync("/" + Regex.Match(listed, "kbdocument.ivp/view/\\d+(?=\">" + name + "<)").Value));
+                // The search form of the article's page, as its Search button sends it.
+                Assert.Contains(">" + name + "<", await c.GetStringAsync("/kbdocument.ivp/search?" + string.Join("&", PageForms.BrowserFields(form, "kbdocument.ivp/search").Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2 == "" ? name : f.Item2)))));
+            }
+        }
     }
 }

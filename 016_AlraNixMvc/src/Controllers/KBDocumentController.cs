@@ -334,9 +334,8 @@ namespace AlraNix.Mvc.Controllers
                }).ToList();
         }
 
-        private bool CanViewDocument(User user, KBDocument doc, KBFolderUserView[] folders)
+        private bool CanViewDocument(User user, KBDocument doc, KBPermission folder)
         {
-            var folder = folders.FirstOrDefault(x => x.Id == doc.ParentId);
             if (folder == null)
                 return false;
 
@@ -451,9 +450,8 @@ namespace AlraNix.Mvc.Controllers
         }
         protected override IQueryable<KBDocument> CustomFilter(AlraNixDataContext dc, IQueryable<KBDocument> query)
         {
-            var folders = dc.KBFolderUserViews.Where(v => v.UserId == Identity.Id && v.PermissionId != null).ToArray();
             var user = dc.Users.FirstOrDefault(u => u.Id == Identity.Id);
-            return query.Where(q => q.ParentId == ParentId).ToList().Where(q => CanViewDocument(user, q, folders)).AsQueryable();
+            return query.Where(q => q.ParentId == ParentId).ToList().Where(q => CanViewDocument(user, q, q.GetUserPermissions(dc, user.Id))).AsQueryable();
         }
 
         public void Search()
@@ -522,11 +520,10 @@ namespace AlraNix.Mvc.Controllers
                 CreateFilterConditions(dc, true);
                 InitState();
                 InitFilter();
-                var folders = dc.KBFolderUserViews.Where(v => v.UserId == Identity.Id).ToArray();
                 var user = dc.Users.FirstOrDefault(u => u.Id == Identity.Id);
                 query = FilterRows(dc, query).OrderByDescending(q => q.Rating);
                 ViewData["AllCount"] = query.Count();
-                query = query.ToList().Where(q => CanViewDocument(user, q, folders)).AsQueryable();
+                query = query.ToList().Where(q => CanViewDocument(user, q, q.GetUserPermissions(dc, user.Id))).AsQueryable();
                 var count = query.Count();
                 if (count > pageSize)
                     pages = (int)Math.Ceiling(count / (double)pageSize);
