@@ -514,5 +514,39 @@ namespace AlraNix.Tests
             using var check = new AlraNixDataContext(cs);
             Assert.Equal(new[] { "new" }, check.EventLog.Where(l => l.Name_RU == name).Select(l => l.Name_EN).ToArray());
         }
+
+        [Fact]
+        public async Task MailAccountAndRuleMadeFromThePagesImportAMailIntoATaskUnderTheRule()
+        {
+            var c = await web.SignedIn();
+            async Task<HttpResponseMessage> Post(string html, params (string, string)[] over) =>
+                await c.PostAsync("/" + PageForms.Attr(html.Substring(html.IndexOf("<form")), "action"), PageForms.Form(PageForms.BrowserFields(html).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over).ToArray()));
+            var subject = "printer jam " + Guid.NewGuid();
+            var accounts = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/status.ivp/list"), "href=\"([^\"]+)\">Mail import accounts<").Groups[1].Value);
+            var saved = await Post(await c.GetStringAsync("/" + Regex.Match(accounts, "importmailaccount.ivp/create").Value), ("Name", subject), ("TypeId", (int)MailConnectType.IMAP + ""), ("Server", "127.0.0.1"), ("Port", "1143"),
+                ("Account", "agent"), ("Password", "agent"), ("AuthenticationMode", (int)MailAuthenticationMethods.All + ""), ("CreateTask", "true"), ("CreateFromUnregUsers", "true"), ("DefaultUserId", "1"));
+            var account = await c.GetStringAsync(saved.Headers.Location);
+            var accountId = int.Parse(saved.Headers.Location!.ToString().Split('/')[^1]);
+            var rules = await c.GetStringAsync("/" + Regex.Match(account, "importmailaccountrule.ivp/list[^\"]*").Value);
+            var form = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(rules, "importmailaccountrule.ivp/create[^\"]*").Value));
+            string[] Options(string select) => Regex.Matches(Regex.Match(form, "name=\"" + select + "\".*?</select>", RegexOptions.Singleline).Value, "<option value=\"(\\d+)\"").Select(m => m.Groups[1].Value).ToArray();
+            var priority = Options("PriorityId").Last();
+            Assert.Matches("class=\"errors\">\\s*<li>abc is not", await (await Post(form, ("Weight", "abc"))).Content.ReadAsStringAsync());
+            using (var dc = new AlraNixDataContext(cs)) Assert.False(dc.IMAccountRules.Any(r => r.ImportMailAccountId == accountId));
+            await Post(form, ("Weight", "5"), ("tid[]", "printer"), ("ServicePath", "1"), ("StatusId", Options("StatusId")[0]), ("PriorityId", priority));
+            if (Directory.Exists("/tmp/alranix-mail/maildir")) Directory.Delete("/tmp/alranix-mail/maildir", true);
+            StartMail();
+            try
+            {
+                Send(subject, "the tray is stuck");
+                var id = await Import(accountId, dc => dc.Tasks.Where(t => t.Name == subject).Select(t => t.Id).FirstOrDefault());
+                using var check = new AlraNixDataContext(cs);
+                var task = check.Tasks.Single(t => t.Id == id);
+                Assert.Equal(1, task.ServiceId);
+                Assert.Equal(int.Parse(priority), task.PriorityId);
+                check.ImportMailAccounts.Where(a => a.Id == accountId).ExecuteUpdate(s => s.SetProperty(a => a.Disable, true));
+            }
+            finally { Run("mailhost.sh", "stop"); }
+        }
     }
 }

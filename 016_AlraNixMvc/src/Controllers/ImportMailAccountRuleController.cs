@@ -230,7 +230,7 @@ namespace AlraNix.Mvc.Controllers
 			{
 				try
 				{
-					string idss = (base.Request.Form.Keys.Contains("ids")) ? RequestHelper.QueryForm(base.Request, "ids") : RequestHelper.QueryForm(base.Request, "ids[]");
+					string idss = (base.Request.Form.Keys.Contains("ids")) ? RequestHelper.QueryForm(base.Request, "ids") : RequestHelper.QueryForm(base.Request, "ids[]") ?? RequestHelper.QueryForm(base.Request, "id");
 					if (!string.IsNullOrEmpty(idss))
 					{
 						int[] ids = RequestHelper.GetIdsFromString(idss);
