@@ -259,5 +259,37 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             Assert.Contains("taskrepeat.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync("/taskrepeat.ivp/list"));
         }
+
+        /// <summary>The page's last link with the given text (past the menu), as the browser asks for it (no fragment).</summary>
+        private static string Link(string html, string text) =>
+            "/" + WebUtility.HtmlDecode(Regex.Matches(html, "href=\"([^\"]*)\"[^>]*>" + text + "</a>").Last().Groups[1].Value).Split('#')[0];
+
+        /// <summary>A company made from the company form; returns its page.</summary>
+        private async Task<(HttpClient c, int id, string page)> CompanyPage()
+        {
+            var c = await web.SignedIn();
+            var id = IdFrom(await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/create"), "company.ivp/save", ("Name", "Co" + U()))));
+            return (c, id, await c.GetStringAsync("/company.ivp/view/" + id));
+        }
+
+        [Fact]
+        public async Task Users_Create_of_company_and_service_opens_the_forms_that_keep_the_user_rules()
+        {
+            var (c, id, page) = await CompanyPage();
+            var users = Link(page, "Users");
+            var form = await c.GetStringAsync(Link(await c.GetStringAsync(users), "Create"));
+            Assert.Equal(id.ToString(), PageForms.Val(form, "CompanyId"));
+            var dup = await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "Dup"), ("Login", "admin"), ("Email", "d" + U() + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678")));
+            Assert.Contains("Unique login", await dup.Content.ReadAsStringAsync());
+            var login = "cu" + U();
+            var uid = IdFrom(await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "U " + login), ("Login", login), ("Email", login + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678"))));
+            Assert.Contains(login, await c.GetStringAsync(users));
+
+            var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
+            var add = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Create"));
+            Assert.Contains("\"IsOK\":true", await (await c.PostAsync("/serviceuser.ivp/addusers", FormOf(add, "serviceuser.ivp/addusers", ("uids", uid.ToString())))).Content.ReadAsStringAsync());
+            Assert.Contains(login, await c.GetStringAsync(members));
+        }
+
     }
 }
