@@ -291,5 +291,22 @@ namespace AlraNix.Tests
             Assert.Contains(login, await c.GetStringAsync(members));
         }
 
+        [Fact]
+        public async Task Company_document_is_uploaded_with_its_file_and_read_back()
+        {
+            var (c, id, page) = await CompanyPage();
+            var form = await c.GetStringAsync(Link(await c.GetStringAsync(Link(page, "Documents")), "Create"));
+            var file = Regex.Match(form, "<input[^>]*type=\"file\"[^>]*>").Value;
+            var post = new MultipartFormDataContent();
+            foreach (var (k, v) in PageForms.BrowserFields(form, "companydocument.ivp/save").Where(f => f.Item1 != "NameFromUser").Append(("NameFromUser", "Contract")))
+                post.Add(new StringContent(v), k);
+            post.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("signed text")), PageForms.Attr(file, "name"), "contract.txt");
+            var r = await c.PostAsync("/companydocument.ivp/save", post);
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains("companydocument.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync(Link(page, "Documents")));
+            var view = await c.GetStringAsync("/companydocument.ivp/view/" + IdFrom(r));
+            Assert.Equal("signed text", await c.GetStringAsync(Link(view, "contract.txt")));
+        }
+
     }
 }
