@@ -308,5 +308,33 @@ namespace AlraNix.Tests
             Assert.Equal("signed text", await c.GetStringAsync(Link(view, "contract.txt")));
         }
 
+        [Fact]
+        public async Task Company_document_rule_is_saved_with_its_services_and_task_types()
+        {
+            var (c, id, page) = await CompanyPage();
+            var rules = Link(page, "Document rules");
+            var create = Link(await c.GetStringAsync(rules), "Create");
+            var none = await c.GetStringAsync(create);
+            Assert.Contains("Validation document error", await (await c.PostAsync("/companydocumentrule.ivp/save", FormOf(none, "companydocumentrule.ivp/save"))).Content.ReadAsStringAsync());
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.CompanyDocuments.Add(new AlraNix.Domain.Models.CompanyDocument { CompanyId = id, CompanyDocumentTypeId = 2, Name = "c.txt", NameFromUser = "Contract", IsActive = true, CreatorId = 1, EditorId = 1,
+                    Created = DateTime.Now, Changed = DateTime.Now, CompanyDocumentFile = new AlraNix.Domain.Models.CompanyDocumentFile { File = new byte[] { 1 } } });
+                dc.SaveChanges();
+            }
+            var form = await c.GetStringAsync(create);
+            var row = await c.GetStringAsync("/" + Regex.Match(form, "fetch\\(&#39;([^&]*)&#39;").Groups[1].Value + "0");
+            var fields = PageForms.BrowserFields(form, "companydocumentrule.ivp/save").Concat(PageForms.BrowserFields("<form>" + row + "</form>"))
+                .Where(f => !new[] { "IsAllService", "IsAllTaskType", "details[0].IsUnlimited", "details[0].Count", "details[0].TaskTypeId", "details[0].PeriodTypeId" }.Contains(f.Item1))
+                .Concat(new[] { ("ServiceIds", "1"), ("details[0].TaskTypeId", "1"), ("details[0].Count", "5"), ("details[0].PeriodTypeId", "4") });
+            var r = await c.PostAsync("/companydocumentrule.ivp/save", PageForms.Form(fields.ToArray()));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            var view = await c.GetStringAsync(r.Headers.Location!.PathAndQuery);
+            Assert.Matches("<option value=\"1\" selected=\"selected\">General support</option>", view);
+            Assert.Contains("name=\"details[0].Count\" value=\"5\"", view);
+            Assert.Matches("name=\"details\\[1\\].TaskTypeId\">\\s*<option value=\"0\" selected", view);
+            Assert.DoesNotContain("name=\"details[2]", view);
+        }
+
     }
 }

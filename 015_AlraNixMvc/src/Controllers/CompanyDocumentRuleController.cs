@@ -159,6 +159,8 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
 
         if (!string.IsNullOrEmpty(Request.QueryForm("companyId")))
             CompanyId = Convert.ToInt32(Request.QueryForm("companyId"));
+        else if (entity.CompanyDocument != null)
+            CompanyId = entity.CompanyDocument.CompanyId;
 
         var entityViewModel = new CompanyDocumentRuleViewModel(dc, entity, CompanyId, GetPeriods());
         ViewData["entityViewModel"] = entityViewModel;
@@ -178,6 +180,13 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
 
         var vm = new CompanyDocumentRuleViewModel();
         Request.InitializeFromRequest(vm);
+        vm.ServiceIds = Request.QueryForm("ServiceIds").GetIdsFromString();
+        vm.AllTaskTypeDetails = new CompanyDocumentRuleDetails
+        {
+            Count = Request.QueryFormIgnoreCase("AllTaskTypeDetails.Count")?.ToInteger() ?? default,
+            IsUnlimited = Request.QueryFormIgnoreCase("AllTaskTypeDetails.IsUnlimited")?.ToBoolean() ?? default,
+            PeriodTypeId = Request.QueryFormIgnoreCase("AllTaskTypeDetails.PeriodTypeId")?.ToInteger() ?? default
+        };
 
         entity.SetServices(vm.IsAllService, vm.ServiceIds);
 
