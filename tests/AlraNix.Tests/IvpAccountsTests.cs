@@ -336,5 +336,21 @@ namespace AlraNix.Tests
             Assert.DoesNotContain("name=\"details[2]", view);
         }
 
+        [Fact]
+        public async Task Query_template_is_added_to_a_company_and_removed()
+        {
+            var (c, id, page) = await CompanyPage();
+            var n = "Q" + U();
+            await c.PostAsync("/notificationtemplate.ivp/save", FormOf(await c.GetStringAsync("/notificationtemplate.ivp/create"), "notificationtemplate.ivp/save", ("Name", n), ("TypeId", "6"), ("Subject", n), ("Message", n)));
+            var list = await c.GetStringAsync(Link(page, "Query templates"));
+            var add = await c.GetStringAsync(Link(list, "Add templates"));
+            var tid = Regex.Match(add, "<option value=\"(\\d+)\">" + n + "<").Groups[1].Value;
+            list = await (await c.PostAsync("/companyquerytemplates.ivp/addselectedtemplates", FormOf(add, "companyquerytemplates.ivp/addselectedtemplates", ("ids[]", tid)))).Content.ReadAsStringAsync();
+            var row = Regex.Match(list, "value=\"(\\d+)\" />\\s*" + n).Groups[1].Value;
+            Assert.NotEqual("", row);
+            list = await (await c.PostAsync("/companyquerytemplates.ivp/deletetemplates", FormOf(list, "companyquerytemplates.ivp/deletetemplates", ("ids[]", row)))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain(n, list);
+            Assert.Contains(n, await c.GetStringAsync(Link(list, "Add templates")));
+        }
     }
 }
