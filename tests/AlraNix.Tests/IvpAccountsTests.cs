@@ -283,12 +283,12 @@ namespace AlraNix.Tests
             Assert.Contains("Unique login", await dup.Content.ReadAsStringAsync());
             var login = "cu" + U();
             var uid = IdFrom(await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "U " + login), ("Login", login), ("Email", login + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678"))));
-            Assert.Contains(login, await c.GetStringAsync(users));
+            Assert.Contains("href=\"user.ivp/view/" + uid + "\"", await c.GetStringAsync(users));
 
             var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
             var add = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Create"));
             Assert.Contains("\"IsOK\":true", await (await c.PostAsync("/serviceuser.ivp/addusers", FormOf(add, "serviceuser.ivp/addusers", ("uids", uid.ToString())))).Content.ReadAsStringAsync());
-            Assert.Contains(login, await c.GetStringAsync(members));
+            Assert.Contains("href=\"user.ivp/view/" + uid + "\"", await c.GetStringAsync(members));
         }
 
         [Fact]
