@@ -284,6 +284,9 @@ namespace AlraNix.Tests
             var login = "cu" + U();
             var uid = IdFrom(await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "U " + login), ("Login", login), ("Email", login + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678"))));
             Assert.Contains("href=\"user.ivp/view/" + uid + "\"", await c.GetStringAsync(users));
+            var mine = await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/1"), "Users"));
+            Assert.Contains("name=\"id\" value=\"1\"", mine);
+            Assert.Contains("Cannot delete yourself", await (await c.PostAsync("/user.ivp/delete", FormOf(mine, "user.ivp/delete", ("id", "1")))).Content.ReadAsStringAsync());
 
             var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
             var add = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Create"));
