@@ -259,5 +259,101 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             Assert.Contains("taskrepeat.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync("/taskrepeat.ivp/list"));
         }
+
+        /// <summary>The page's last link with the given text (past the menu), as the browser asks for it (no fragment).</summary>
+        private static string Link(string html, string text) =>
+            "/" + WebUtility.HtmlDecode(Regex.Matches(html, "href=\"([^\"]*)\"[^>]*>" + text + "</a>").Last().Groups[1].Value).Split('#')[0];
+
+        /// <summary>A company made from the company form; returns its page.</summary>
+        private async Task<(HttpClient c, int id, string page)> CompanyPage()
+        {
+            var c = await web.SignedIn();
+            var id = IdFrom(await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/create"), "company.ivp/save", ("Name", "Co" + U()))));
+            return (c, id, await c.GetStringAsync("/company.ivp/view/" + id));
+        }
+
+        [Fact]
+        public async Task Users_Create_of_company_and_service_opens_the_forms_that_keep_the_user_rules()
+        {
+            var (c, id, page) = await CompanyPage();
+            var users = Link(page, "Users");
+            var form = await c.GetStringAsync(Link(await c.GetStringAsync(users), "Create"));
+            Assert.Equal(id.ToString(), PageForms.Val(form, "CompanyId"));
+            var dup = await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "Dup"), ("Login", "admin"), ("Email", "d" + U() + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678")));
+            Assert.Contains("Unique login", await dup.Content.ReadAsStringAsync());
+            var login = "cu" + U();
+            var uid = IdFrom(await c.PostAsync("/user.ivp/save", FormOf(form, "user.ivp/save", ("Name", "U " + login), ("Login", login), ("Email", login + "@x.io"), ("RoleId", "3"), ("password", "Pw12345678"))));
+            Assert.Contains("href=\"user.ivp/view/" + uid + "\"", await c.GetStringAsync(users));
+            var mine = await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/1"), "Users"));
+            Assert.Contains("name=\"id\" value=\"1\"", mine);
+            Assert.Contains("Cannot delete yourself", await (await c.PostAsync("/user.ivp/delete", FormOf(mine, "user.ivp/delete", ("id", "1")))).Content.ReadAsStringAsync());
+
+            var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
+            var add = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Create"));
+            Assert.Contains("\"IsOK\":true", await (await c.PostAsync("/serviceuser.ivp/addusers", FormOf(add, "serviceuser.ivp/addusers", ("uids", uid.ToString())))).Content.ReadAsStringAsync());
+            Assert.Contains("href=\"user.ivp/view/" + uid + "\"", await c.GetStringAsync(members));
+        }
+
+        [Fact]
+        public async Task Company_document_is_uploaded_with_its_file_and_read_back()
+        {
+            var (c, id, page) = await CompanyPage();
+            var form = await c.GetStringAsync(Link(await c.GetStringAsync(Link(page, "Documents")), "Create"));
+            var file = Regex.Match(form, "<input[^>]*type=\"file\"[^>]*>").Value;
+            var post = new MultipartFormDataContent();
+            foreach (var (k, v) in PageForms.BrowserFields(form, "companydocument.ivp/save").Where(f => f.Item1 != "NameFromUser").Append(("NameFromUser", "Contract")))
+                post.Add(new StringContent(v), k);
+            post.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("signed text")), PageForms.Attr(file, "name"), "contract.txt");
+            var r = await c.PostAsync("/companydocument.ivp/save", post);
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Contains("companydocument.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync(Link(page, "Documents")));
+            var view = await c.GetStringAsync("/companydocument.ivp/view/" + IdFrom(r));
+            Assert.Equal("signed text", await c.GetStringAsync(Link(view, "contract.txt")));
+        }
+
+        [Fact]
+        public async Task Company_document_rule_is_saved_with_its_services_and_task_types()
+        {
+            var (c, id, page) = await CompanyPage();
+            var rules = Link(page, "Document rules");
+            var create = Link(await c.GetStringAsync(rules), "Create");
+            var none = await c.GetStringAsync(create);
+            Assert.Contains("Validation document error", await (await c.PostAsync("/companydocumentrule.ivp/save", FormOf(none, "companydocumentrule.ivp/save"))).Content.ReadAsStringAsync());
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.CompanyDocuments.Add(new AlraNix.Domain.Models.CompanyDocument { CompanyId = id, CompanyDocumentTypeId = 2, Name = "c.txt", NameFromUser = "Contract", IsActive = true, CreatorId = 1, EditorId = 1,
+                    Created = DateTime.Now, Changed = DateTime.Now, CompanyDocumentFile = new AlraNix.Domain.Models.CompanyDocumentFile { File = new byte[] { 1 } } });
+                dc.SaveChanges();
+            }
+            var form = await c.GetStringAsync(create);
+            var row = await c.GetStringAsync("/" + Regex.Match(form, "fetch\\(&#39;([^&]*)&#39;").Groups[1].Value + "0");
+            var fields = PageForms.BrowserFields(form, "companydocumentrule.ivp/save").Concat(PageForms.BrowserFields("<form>" + row + "</form>"))
+                .Where(f => !new[] { "IsAllService", "IsAllTaskType", "details[0].IsUnlimited", "details[0].Count", "details[0].TaskTypeId", "details[0].PeriodTypeId" }.Contains(f.Item1))
+                .Concat(new[] { ("ServiceIds", "1"), ("details[0].TaskTypeId", "1"), ("details[0].Count", "5"), ("details[0].PeriodTypeId", "4") });
+            var r = await c.PostAsync("/companydocumentrule.ivp/save", PageForms.Form(fields.ToArray()));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            var view = await c.GetStringAsync(r.Headers.Location!.PathAndQuery);
+            Assert.Matches("<option value=\"1\" selected=\"selected\">General support</option>", view);
+            Assert.Contains("name=\"details[0].Count\" value=\"5\"", view);
+            Assert.Matches("name=\"details\\[1\\].TaskTypeId\">\\s*<option value=\"0\" selected", view);
+            Assert.DoesNotContain("name=\"details[2]", view);
+        }
+
+        [Fact]
+        public async Task Query_template_is_added_to_a_company_and_removed()
+        {
+            var (c, id, page) = await CompanyPage();
+            var n = "Q" + U();
+            await c.PostAsync("/notificationtemplate.ivp/save", FormOf(await c.GetStringAsync("/notificationtemplate.ivp/create"), "notificationtemplate.ivp/save", ("Name", n), ("TypeId", "6"), ("Subject", n), ("Message", n)));
+            var list = await c.GetStringAsync(Link(page, "Query templates"));
+            var add = await c.GetStringAsync(Link(list, "Add templates"));
+            var tid = Regex.Match(add, "<option value=\"(\\d+)\">" + n + "<").Groups[1].Value;
+            list = await (await c.PostAsync("/companyquerytemplates.ivp/addselectedtemplates", FormOf(add, "companyquerytemplates.ivp/addselectedtemplates", ("ids[]", tid)))).Content.ReadAsStringAsync();
+            var row = Regex.Match(list, "value=\"(\\d+)\" />\\s*" + n).Groups[1].Value;
+            Assert.NotEqual("", row);
+            list = await (await c.PostAsync("/companyquerytemplates.ivp/deletetemplates", FormOf(list, "companyquerytemplates.ivp/deletetemplates", ("ids[]", row)))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain(n, list);
+            Assert.Contains(n, await c.GetStringAsync(Link(list, "Add templates")));
+        }
     }
 }
