@@ -352,5 +352,20 @@ namespace AlraNix.Tests
             }
             Assert.Contains("Number of requests in status &quot;New&quot;.", await c.GetStringAsync("/servicereport.ivp/list"));
         }
+
+        [Fact]
+        public async Task AssetIsAddedToAServiceFromItsAssetsPart()
+        {
+            var c = await web.SignedIn();
+            var asset = new Asset { Name = "Sa" + Key(), AssetType = new AssetType { Name = "T" + Key() }, Created = DateTime.Now };
+            using (var dc = new AlraNixDataContext()) { dc.Assets.Add(asset); dc.SaveChanges(); }
+            var part = Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "href=\"(serviceasset\\.ivp/[^\"]+)\"").Groups[1].Value;
+            var page = await c.GetStringAsync("/" + part);
+            Assert.Contains($"<option value=\"{asset.Id}\">{asset.Name}</option>", page);
+            var fields = BrowserFields(page, "serviceasset.ivp/addasset").Append(("assetid", asset.Id.ToString()));
+            page = await (await c.PostAsync("/serviceasset.ivp/addasset", Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains($"name=\"ids[]\" value=\"{asset.Id}\"", page);
+            using (var dc = new AlraNixDataContext()) Assert.True(dc.ServiceAssets.Any(s => s.ServiceId == 1 && s.AssetId == asset.Id));
+        }
     }
 }
