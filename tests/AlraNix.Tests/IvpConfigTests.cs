@@ -367,5 +367,25 @@ namespace AlraNix.Tests
             Assert.Contains($"name=\"ids[]\" value=\"{asset.Id}\"", page);
             using (var dc = new AlraNixDataContext()) Assert.True(dc.ServiceAssets.Any(s => s.ServiceId == 1 && s.AssetId == asset.Id));
         }
+
+        [Fact]
+        public async Task ExportTemplateIsSavedWithItsFileAndReadBack()
+        {
+            var c = await web.SignedIn();
+            var list = await c.GetStringAsync("/exporttemplate.ivp/list/2");
+            var page = await c.GetStringAsync("/" + Regex.Match(list, "href=\"(exporttemplate\\.ivp/create)\"").Groups[1].Value);
+            var name = "Et" + Key();
+            var form = new MultipartFormDataContent();
+            foreach (var (k, v) in BrowserFields(page))
+                form.Add(new StringContent(k == "Description" ? name : k == "ExportTemplateTypeId" ? "2" : v), k);
+            var bytes = Encoding.UTF8.GetBytes("template " + name);
+            form.Add(new ByteArrayContent(bytes), Regex.Match(page, "type=\"file\" name=\"([^\"]+)\"").Groups[1].Value, "card.docx");
+            var saved = await c.PostAsync("/exporttemplate.ivp/save", form);
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+            var view = await c.GetStringAsync(saved.Headers.Location);
+            Assert.Contains("<option value=\"2\" selected=\"selected\">", view);
+            var file = Regex.Match(view, "href=\"(exporttemplate\\.ivp/viewfile/\\d+)\">card.docx<").Groups[1].Value;
+            Assert.Equal(bytes, await c.GetByteArrayAsync("/" + file));
+        }
     }
 }
