@@ -387,5 +387,29 @@ namespace AlraNix.Tests
             var file = Regex.Match(view, "href=\"(exporttemplate\\.ivp/viewfile/\\d+)\">card.docx<").Groups[1].Value;
             Assert.Equal(bytes, await c.GetByteArrayAsync("/" + file));
         }
+
+        [Fact]
+        public async Task PeriodAndDayExceptionAreAddedFromTheSchedulePageAndShownThere()
+        {
+            var c = await web.SignedIn();
+            var name = "Sch" + Key();
+            var id = await Save(c, "schedule", Form("id", "", "Name", name, "Description", "d"));
+            // The schedule's view opens its calendar.
+            async Task<string> Calendar() => await c.GetStringAsync((await c.GetAsync($"/schedule.ivp/view/{id}")).Headers.Location);
+            string Link(string html, string text) => "/" + WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value);
+            var calendar = await Calendar();
+            var page = await c.GetStringAsync(Link(calendar, "Add period"));
+            Assert.Contains("type=\"checkbox\" name=\"day0\"", page);
+            var period = FormFields(page);
+            (period["Name"], period["day0"], period["timestart0"], period["timeend0"]) = ("Week " + name, "true", "09:00", "18:00");
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/scheduleperiod.ivp/save", new FormUrlEncodedContent(period))).StatusCode);
+            var day = "/" + WebUtility.HtmlDecode(Regex.Match(calendar, "<td>\\s*<a href=\"(schedule\\.ivp/daydetails/[^\"]+)\"").Groups[1].Value);
+            var r = await Submit(c, Link(await c.GetStringAsync(day), "Add day exception"), "/scheduledayexception.ivp/save", "TimeStart", "10:00", "TimeEnd", "15:00");
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            calendar = await Calendar();
+            Assert.Contains(">Week " + name + ", ", calendar);
+            Assert.Matches(">[^<]+ 10:00-15:00</a>", calendar);
+            Assert.Contains("<p>Day exception: 10:00-15:00</p>", await c.GetStringAsync(day));
+        }
     }
 }
