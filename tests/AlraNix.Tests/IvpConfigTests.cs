@@ -411,5 +411,19 @@ namespace AlraNix.Tests
             Assert.Matches(">[^<]+ 10:00-15:00</a>", calendar);
             Assert.Contains("<p>Day exception: 10:00-15:00</p>", await c.GetStringAsync(day));
         }
+
+        [Fact]
+        public async Task RenamedParentCompanyNameShowsInTheFullNamesBelowIt()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            static int Id(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/').Last());
+            var parent = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "P" + k));
+            var child = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "C" + k, "ParentId", parent.ToString()));
+            var grandchild = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "G" + k, "ParentId", child.ToString()));
+            await Submit(c, $"/company.ivp/view/{parent}", "/company.ivp/save", "Name", "R" + k);
+            Assert.Equal($"R{k} / C{k}", Val(await c.GetStringAsync($"/company.ivp/view/{child}"), "FullName"));
+            Assert.Equal($"R{k} / C{k} / G{k}", Val(await c.GetStringAsync($"/company.ivp/view/{grandchild}"), "FullName"));
+        }
     }
 }

@@ -71,6 +71,8 @@ namespace AlraNix.Domain.Models
             FullName = parent == null ? Name : parent.FullName + " / " + Name;
             SearchStringMainFields = string.Join(" ", new[] { Name, FullName, Phone, WEB, Domain }.Where(s => !string.IsNullOrEmpty(s))).ToLower();
             SearchString = GenerateSearchString(dc);
+            foreach (var child in dc.Companies.Where(c => c.ParentId == Id).ToList())
+                child.OnSaving(action, dc);
         }
 
         /// <summary>Value of a custom field as stored in Data; a list field gives the item's name.</summary>
