@@ -396,7 +396,8 @@ namespace AlraNix.Tests
             var id = await Save(c, "schedule", Form("id", "", "Name", name, "Description", "d"));
             // The schedule's view opens its calendar.
             async Task<string> Calendar() => await c.GetStringAsync((await c.GetAsync($"/schedule.ivp/view/{id}")).Headers.Location);
-            string Link(string html, string text) => "/" + WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value);
+            // A link as a browser follows it: relative to the site root (the pages' base).
+            string Link(string html, string text) => new Uri(c.BaseAddress!, WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value)).ToString();
             var calendar = await Calendar();
             var page = await c.GetStringAsync(Link(calendar, "Add period"));
             Assert.Contains("type=\"checkbox\" name=\"day0\"", page);
