@@ -352,5 +352,79 @@ namespace AlraNix.Tests
             }
             Assert.Contains("Number of requests in status &quot;New&quot;.", await c.GetStringAsync("/servicereport.ivp/list"));
         }
+
+        [Fact]
+        public async Task AssetIsAddedToAServiceFromItsAssetsPart()
+        {
+            var c = await web.SignedIn();
+            var asset = new Asset { Name = "Sa" + Key(), AssetType = new AssetType { Name = "T" + Key() }, Created = DateTime.Now };
+            using (var dc = new AlraNixDataContext()) { dc.Assets.Add(asset); dc.SaveChanges(); }
+            var part = Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "href=\"(serviceasset\\.ivp/[^\"]+)\"").Groups[1].Value;
+            var page = await c.GetStringAsync("/" + part);
+            Assert.Contains($"<option value=\"{asset.Id}\">{asset.Name}</option>", page);
+            var fields = BrowserFields(page, "serviceasset.ivp/addasset").Append(("assetid", asset.Id.ToString()));
+            page = await (await c.PostAsync("/serviceasset.ivp/addasset", Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains($"name=\"ids[]\" value=\"{asset.Id}\"", page);
+            using (var dc = new AlraNixDataContext()) Assert.True(dc.ServiceAssets.Any(s => s.ServiceId == 1 && s.AssetId == asset.Id));
+        }
+
+        [Fact]
+        public async Task ExportTemplateIsSavedWithItsFileAndReadBack()
+        {
+            var c = await web.SignedIn();
+            var list = await c.GetStringAsync("/exporttemplate.ivp/list/2");
+            var page = await c.GetStringAsync("/" + Regex.Match(list, "href=\"(exporttemplate\\.ivp/create)\"").Groups[1].Value);
+            var name = "Et" + Key();
+            var form = new MultipartFormDataContent();
+            foreach (var (k, v) in BrowserFields(page))
+                form.Add(new StringContent(k == "Description" ? name : k == "ExportTemplateTypeId" ? "2" : v), k);
+            var bytes = Encoding.UTF8.GetBytes("template " + name);
+            form.Add(new ByteArrayContent(bytes), Regex.Match(page, "type=\"file\" name=\"([^\"]+)\"").Groups[1].Value, "card.docx");
+            var saved = await c.PostAsync("/exporttemplate.ivp/save", form);
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+            var view = await c.GetStringAsync(saved.Headers.Location);
+            Assert.Contains("<option value=\"2\" selected=\"selected\">", view);
+            var file = Regex.Match(view, "href=\"(exporttemplate\\.ivp/viewfile/\\d+)\">card.docx<").Groups[1].Value;
+            Assert.Equal(bytes, await c.GetByteArrayAsync("/" + file));
+        }
+
+        [Fact]
+        public async Task PeriodAndDayExceptionAreAddedFromTheSchedulePageAndShownThere()
+        {
+            var c = await web.SignedIn();
+            var name = "Sch" + Key();
+            var id = await Save(c, "schedule", Form("id", "", "Name", name, "Description", "d"));
+            // The schedule's view opens its calendar.
+            async Task<string> Calendar() => await c.GetStringAsync((await c.GetAsync($"/schedule.ivp/view/{id}")).Headers.Location);
+            // A link as a browser follows it: relative to the site root (the pages' base).
+            string Link(string html, string text) => new Uri(c.BaseAddress!, WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value)).ToString();
+            var calendar = await Calendar();
+            var page = await c.GetStringAsync(Link(calendar, "Add period"));
+            Assert.Contains("type=\"checkbox\" name=\"day0\"", page);
+            var period = FormFields(page);
+            (period["Name"], period["day0"], period["timestart0"], period["timeend0"]) = ("Week " + name, "true", "09:00", "18:00");
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/scheduleperiod.ivp/save", new FormUrlEncodedContent(period))).StatusCode);
+            var day = "/" + WebUtility.HtmlDecode(Regex.Match(calendar, "<td>\\s*<a href=\"(schedule\\.ivp/daydetails/[^\"]+)\"").Groups[1].Value);
+            var r = await Submit(c, Link(await c.GetStringAsync(day), "Add day exception"), "/scheduledayexception.ivp/save", "TimeStart", "10:00", "TimeEnd", "15:00");
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            calendar = await Calendar();
+            Assert.Contains(">Week " + name + ", ", calendar);
+            Assert.Matches(">[^<]+ 10:00-15:00</a>", calendar);
+            Assert.Contains("<p>Day exception: 10:00-15:00</p>", await c.GetStringAsync(day));
+        }
+
+        [Fact]
+        public async Task RenamedParentCompanyNameShowsInTheFullNamesBelowIt()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            static int Id(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/').Last());
+            var parent = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "P" + k));
+            var child = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "C" + k, "ParentId", parent.ToString()));
+            var grandchild = Id(await Submit(c, "/company.ivp/create", "/company.ivp/save", "Name", "G" + k, "ParentId", child.ToString()));
+            await Submit(c, $"/company.ivp/view/{parent}", "/company.ivp/save", "Name", "R" + k);
+            Assert.Equal($"R{k} / C{k}", Val(await c.GetStringAsync($"/company.ivp/view/{child}"), "FullName"));
+            Assert.Equal($"R{k} / C{k} / G{k}", Val(await c.GetStringAsync($"/company.ivp/view/{grandchild}"), "FullName"));
+        }
     }
 }
