@@ -32,7 +32,7 @@ namespace AlraNix.Tests
 
         /// <summary>The fields of the page's form with the given action (else its first form) as a browser posts them: named
         /// inputs with their values (checkboxes and radios when checked, no files), each select's selected options (else
-        /// its first option, but for a multiple select) and the text areas.</summary>
+        /// its first option, but for a multiple or an empty select) and the text areas.</summary>
         public static List<(string, string)> BrowserFields(string html, string action = null)
         {
             var start = action == null ? html.IndexOf("<form") : html.IndexOf("action=\"" + action + "\"");
@@ -41,7 +41,7 @@ namespace AlraNix.Tests
                 .Select(i => (Attr(i, "name"), WebUtility.HtmlDecode(Attr(i, "value"))))
                 .Concat(Regex.Matches(form, "<select[^>]*\\bname=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)
                     .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Select(o => o.Groups[1].Value)
-                        .DefaultIfEmpty(m.Value.Contains("multiple") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, WebUtility.HtmlDecode(v)))))
+                        .DefaultIfEmpty(m.Value.Contains("multiple") || !m.Groups[2].Value.Contains("<option") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, WebUtility.HtmlDecode(v)))))
                 .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
                 .Where(f => f.Item1 != "").ToList();
         }

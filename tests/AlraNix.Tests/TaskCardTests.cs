@@ -253,5 +253,22 @@ namespace AlraNix.Tests
             Assert.Equal(1, back.TaskExecutors.Single().UserId);
             Assert.Equal("stored comment", back.TaskLifetimes.Single().Comments);
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TaskMovesToAnotherServiceFromItsCard()
+        {
+            var c = await web.SignedIn();
+            var n = "move" + Guid.NewGuid().ToString("N")[..8];
+            var service = int.Parse(Regex.Match((await c.PostAsync("/service.ivp/save", Form(("Name", n), ("Code", n), ("Enabled", true), ("ParentId", "")))).Headers.Location.ToString(), @"\d+$").Value);
+            Assert.True((await web.Api().PostAsync("/api/ServiceUser", new StringContent($"{{\"ServiceId\":{service},\"AddUsers\":[{{\"UserId\":1,\"RoleId\":1}}]}}", System.Text.Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            var id = await Create(c, n);
+            var link = WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync($"/Task/View/{id}"), "href=\"(/Task/SelectService/[^\"]+)\"").Groups[1].Value);
+            var select = PageForms.BrowserFields(await c.GetStringAsync(link), "/Task/ChangeTaskService").Where(f => f.Item1 != "ServiceId").Append(("ServiceId", service.ToString())).ToArray();
+            var card = await (await c.PostAsync("/Task/ChangeTaskService", PageForms.Form(select))).Content.ReadAsStringAsync();
+            Assert.Contains("Service: " + n, card);
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(PageForms.BrowserFields(card, $"/Task/Save/{id}").ToArray()))).StatusCode);
+            Assert.Equal(service, Db(dc => dc.Tasks.Find(id).ServiceId));
+            Assert.Contains("Service: " + n, await c.GetStringAsync($"/Task/View/{id}"));
+        }
     }
 }

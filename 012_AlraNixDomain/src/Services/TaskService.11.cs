@@ -68,6 +68,12 @@ namespace AlraNix.Domain.Services
 				dbTask.Deadline ??= dbTask.GetDeadlineByPriority(level);
 				dbTask.ReactionDate ??= dbTask.GetReactionDateByPriority(level);
 			}
+			else if (submitModel != null && submitModel.ServiceOrTaskTypeChanged)
+			{
+				// Change service: the card shows the chosen service and type, which its save then keeps.
+				if (submitModel.ServiceId > 0) dbTask.ServiceId = submitModel.ServiceId;
+				if (submitModel.TypeId > 0) dbTask.TypeId = submitModel.TypeId;
+			}
 			FillTaskViewModel(dc, vm, source, identity);
 			if (error && submitModel != null)
 			{
