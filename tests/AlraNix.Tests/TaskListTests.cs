@@ -176,5 +176,24 @@ namespace AlraNix.Tests
             await Ok(client.PostAsync("/Task/TasksUnsetCategories", Form(("tids", ids[0].ToString()), ("cids", category.Id.ToString()))));
             Assert.Equal(ids[1], dc.TaskCategories.Single(c => c.CategoryId == category.Id).TaskId);
         }
+
+        [Fact]
+        public async Task ListReportAndExcelOpenWithTwoTypesSharingAFieldName()
+        {
+            var client = await web.SignedIn();
+            var field = "Serial " + Guid.NewGuid().ToString("N")[..8];
+            foreach (var type in new[] { "One", "Two" })
+            {
+                var copy = BrowserFields(await Ok(client.GetAsync("/TaskType/ShowCopyDialog?typeId=1")), "/TaskType/Copy").Where(f => f.Item1 != "Name").Append(("Name", type + field)).Append(("IsBindToTypeServices", "true")).ToArray();
+                var id = (await client.PostAsync("/TaskType/Copy", Form(copy))).Headers.Location!.ToString().Split('/')[^1];
+                var list = await Ok(client.GetAsync(WebUtility.HtmlDecode(Regex.Match(await Ok(client.GetAsync("/TaskType/Index")), "href=\"(/?tasktypedesignerfield.ivp/list\\?typeid=" + id + ")\"").Groups[1].Value)));
+                var create = await Ok(client.GetAsync(Regex.Match(list, "href=\"([^\"]+/create[^\"]*)\"").Groups[1].Value));
+                await Ok(client.PostAsync("/tasktypedesignerfield.ivp/save", Form(BrowserFields(create).Where(f => f.Item1 != "Name").Append(("Name", field)).ToArray())));
+            }
+            var header = Regex.Match(await Ok(client.GetAsync("/Task/List?reset=true")), "<tr><th></th>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
+            Assert.Single(Regex.Matches(header, field));
+            await Ok(client.GetAsync("/Task/Report"));
+            Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await client.GetByteArrayAsync("/Task/Excel"))[..2]));
+        }
     }
 }

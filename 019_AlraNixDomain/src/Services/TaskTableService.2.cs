@@ -72,11 +72,9 @@ namespace AlraNix.Domain.Services
                 if (cols.Count > 1 || chekMerged(column.Key))
                 {
                     var typeData = cols.Select(s => s.ExcelDataType).Distinct().ToList();
-                    foreach (var t in cols)
+                    foreach (var t in cols.Take(1))
                     {
-                        // One merged column is added per source field, so the list holds duplicate
-                        // ids. Callers that need unique columns, such as Paginate's argument,
-                        // apply DistinctBy on Id.
+                        // One merged column stands for all the source fields of that name.
                         var merged = new TaskCustomColumn(string.Format("_merged_column['{0}']", column.Key), column.Key,
                             5, 0)
                         {
