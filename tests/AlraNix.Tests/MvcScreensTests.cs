@@ -399,5 +399,22 @@ namespace AlraNix.Tests
                 Assert.Contains(shows, await c.GetStringAsync($"/{screen}/View?id={id}"));
             }
         }
+
+        /// <summary>A copy of the standard task type made through its copy form; returns its id.</summary>
+        private static async Task<int> CopiedType(HttpClient c, string name) =>
+            IdFrom(await c.PostAsync("/TaskType/Copy", Form(BrowserFields(await c.GetStringAsync("/TaskType/ShowCopyDialog?typeId=1"), "/TaskType/Copy").Where(f => f.Item1 != "Name").Append(("Name", name)).ToArray())));
+
+        [Fact]
+        public async Task TypeGivenTheDriversControllerOnItsFormOpensTheDriversFormAtOnce()
+        {
+            var c = await web.SignedIn();
+            var type = await CopiedType(c, "Ctl" + U());
+            async Task<HttpResponseMessage> SaveWith(string controller) =>
+                await c.PostAsync($"/TaskType/Save/{type}", Form(BrowserFields(await c.GetStringAsync($"/TaskType/View/{type}"), $"/TaskType/Save/{type}").Where(f => f.Item1 != "ControllerName").Append(("ControllerName", controller)).ToArray()));
+            Assert.Equal(HttpStatusCode.Redirect, (await SaveWith("Drivers")).StatusCode);
+            Assert.StartsWith("/Drivers/Create", (await c.GetAsync($"/Task/Create?serviceId=1&typeId={type}")).Headers.Location!.ToString());
+            Assert.Equal(HttpStatusCode.Redirect, (await SaveWith("")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/Task/Create?serviceId=1&typeId={type}")).StatusCode);
+        }
     }
 }

@@ -85,6 +85,10 @@ namespace AlraNix.Mvc.MvcControllers
                 var redirectResult = AfterSaveTask(_dc, taskType, id <= 0, principal);
                 _dc.ClearCacheTaskTypes();
                 _dc.ClearCacheTaskMainFieldsPermissions();
+                // The type-to-controller map that Task/Create and View read, as Copy rebuilds it.
+                ((ConcurrentDictionary<string, object>)AppServicesHelper.Application)
+                    ["customControllerDictionary" + AppServicesHelper.GetDbNameFromXHeader()] = _dc.TaskTypes
+                    .Where(x => x.ControllerName != null).ToDictionary(x => x.Id, x => x.ControllerName);
                 if (redirectResult != null) return redirectResult;
             }
             catch(Exception ex)
