@@ -416,5 +416,18 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.Redirect, (await SaveWith("")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/Task/Create?serviceId=1&typeId={type}")).StatusCode);
         }
+
+        [Fact]
+        public async Task TaskTypeSettingsShowTheirStoredValues()
+        {
+            var c = await web.SignedIn();
+            var type = await CopiedType(c, "Set" + U());
+            var page = await c.GetStringAsync($"/TaskType/View/{type}");
+            Assert.All(Regex.Matches(page, "<select name=\"settingValue\">.*?</select>", RegexOptions.Singleline), m => Assert.Contains("selected", m.Value));
+            var form = page[page.LastIndexOf("<form", page.IndexOf("value=\"OneExecutorOnTicket\""))..];
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/TaskType/ChangeSettingValue", Form(BrowserFields(form).ToArray()))).StatusCode);
+            using var dc = new AlraNixDataContext();
+            Assert.False(new AlraNix.Domain.ViewModels.TaskTypeCommonSettigs(dc, type).OneExecutorOnTicket);
+        }
     }
 }
