@@ -115,7 +115,7 @@ namespace AlraNix.Tests
             pages.Add(await Open(c, saved.Headers.Location.ToString()));
             var links = pages.SelectMany(p => Regex.Matches(p, "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value.Replace("&amp;", "&").TrimStart('/'))).Distinct().ToList();
             foreach (var screen in new[] { "dashboard.ivp/default", "savedfilter.ivp/filterslist", "taskrepeat.ivp/list", "questionnaire.ivp/list", "exporttemplate.ivp/list",
-                "tasktypefield.ivp/list", "tasktypedesignerfield.ivp/list?typeid=", "companydesignerfield.ivp/list", "userdesignerfield.ivp/list", "servicelevel.ivp/list",
+                "tasktypedesignerfield.ivp/list?typeid=", "companydesignerfield.ivp/list", "userdesignerfield.ivp/list", "servicelevel.ivp/list",
                 "servicelevelrule.ivp/list", "asset.ivp/tree", "assettype.ivp/list", "assetlinktype.ivp/list", "assetzabbixprofile.ivp/list", "importmailaccountrule.ivp/list",
                 "activedirectorysync.ivp/list", "smsgateway.ivp/view", "asteriskroute.ivp/list", "watermark.ivp/view", "extension.ivp/list", "updatesystem.ivp/view",
                 "servicecompany.ivp/list?serviceid=", "serviceasset.ivp/list/", "serviceescalationrule.ivp/list/", "workflowworkflowrule.ivp/list/", "recommendedaction.ivp/list?tb_workflowid=" })

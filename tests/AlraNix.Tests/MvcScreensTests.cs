@@ -429,5 +429,20 @@ namespace AlraNix.Tests
             using var dc = new AlraNixDataContext();
             Assert.False(new AlraNix.Domain.ViewModels.TaskTypeCommonSettigs(dc, type).OneExecutorOnTicket);
         }
+
+        [Fact]
+        public async Task DesignerBackLinkListsThatTypesFields()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var type = await CopiedType(c, "Fld" + n);
+            var types = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/status.ivp/list"), "href=\"([^\"]+)\">Task type fields<").Groups[1].Value);
+            var list = await c.GetStringAsync(Regex.Match(types, $"href=\"(/?tasktypedesignerfield.ivp/list\\?typeid={type})\"").Groups[1].Value);
+            var create = await c.GetStringAsync(Regex.Match(list, "href=\"([^\"]+/create[^\"]*)\"").Groups[1].Value);
+            var saved = await (await c.PostAsync("/tasktypedesignerfield.ivp/save", Form(BrowserFields(create).Where(f => f.Item1 != "Name").Append(("Name", "Field" + n)).ToArray()))).Content.ReadAsStringAsync();
+            var back = await c.GetAsync(Regex.Match(saved, "href=\"([^\"]+)\">Back to list<").Groups[1].Value);
+            Assert.Equal(HttpStatusCode.OK, back.StatusCode);
+            Assert.Contains("Field" + n, await back.Content.ReadAsStringAsync());
+        }
     }
 }
