@@ -444,5 +444,28 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.OK, back.StatusCode);
             Assert.Contains("Field" + n, await back.Content.ReadAsStringAsync());
         }
+
+        [Fact]
+        public async Task OneOfTwoSmtpServersAndExecutorGroupsIsDeletedFromTheirLists()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            foreach (var name in new[] { "A" + n, "B" + n })
+            {
+                await c.PostAsync("/Smtp/Save", FormOf(await c.GetStringAsync("/Smtp/Create"), "Name", name, "SmtpTypeId", "2", "Server", "127.0.0.1", "Port", "2525", "EmailFrom", "desk@example.com"));
+                await c.PostAsync("/ExecutorGroup/Save", Form(BrowserFields(await c.GetStringAsync("/ExecutorGroup/Create"), "/ExecutorGroup/Save").Where(f => f.Item1 != "Name").Append(("Name", name)).Append(("eids", "1")).Append(("groupleader", "1")).ToArray()));
+            }
+            foreach (var screen in new[] { "Smtp", "ExecutorGroup" })
+            {
+                var list = await c.GetStringAsync($"/{screen}/List?tb_pagesize=1000");
+                var id = Regex.Match(list, $"name=\"id\" value=\"(\\d+)\"[^\n]*?&nbsp;A{n}<").Groups[1].Value;
+                var delete = Regex.Match(list, "formaction=\"([^\"]+)\" data-ids=\"(\\w+)\"");
+                var r = await c.PostAsync(delete.Groups[1].Value, Form(("__RequestVerificationToken", Val(list, "__RequestVerificationToken")), (delete.Groups[2].Value, id)));
+                Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
+                list = await c.GetStringAsync($"/{screen}/List?tb_pagesize=1000");
+                Assert.DoesNotContain($"&nbsp;A{n}<", list);
+                Assert.Contains($"&nbsp;B{n}<", list);
+            }
+        }
     }
 }
