@@ -399,5 +399,73 @@ namespace AlraNix.Tests
                 Assert.Contains(shows, await c.GetStringAsync($"/{screen}/View?id={id}"));
             }
         }
+
+        /// <summary>A copy of the standard task type made through its copy form; returns its id.</summary>
+        private static async Task<int> CopiedType(HttpClient c, string name) =>
+            IdFrom(await c.PostAsync("/TaskType/Copy", Form(BrowserFields(await c.GetStringAsync("/TaskType/ShowCopyDialog?typeId=1"), "/TaskType/Copy").Where(f => f.Item1 != "Name").Append(("Name", name)).ToArray())));
+
+        [Fact]
+        public async Task TypeGivenTheDriversControllerOnItsFormOpensTheDriversFormAtOnce()
+        {
+            var c = await web.SignedIn();
+            var type = await CopiedType(c, "Ctl" + U());
+            async Task<HttpResponseMessage> SaveWith(string controller) =>
+                await c.PostAsync($"/TaskType/Save/{type}", Form(BrowserFields(await c.GetStringAsync($"/TaskType/View/{type}"), $"/TaskType/Save/{type}").Where(f => f.Item1 != "ControllerName").Append(("ControllerName", controller)).ToArray()));
+            Assert.Equal(HttpStatusCode.Redirect, (await SaveWith("Drivers")).StatusCode);
+            Assert.StartsWith("/Drivers/Create", (await c.GetAsync($"/Task/Create?serviceId=1&typeId={type}")).Headers.Location!.ToString());
+            Assert.Equal(HttpStatusCode.Redirect, (await SaveWith("")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/Task/Create?serviceId=1&typeId={type}")).StatusCode);
+        }
+
+        [Fact]
+        public async Task TaskTypeSettingsShowTheirStoredValues()
+        {
+            var c = await web.SignedIn();
+            var type = await CopiedType(c, "Set" + U());
+            var page = await c.GetStringAsync($"/TaskType/View/{type}");
+            Assert.All(Regex.Matches(page, "<select name=\"settingValue\">.*?</select>", RegexOptions.Singleline), m => Assert.Contains("selected", m.Value));
+            var form = page[page.LastIndexOf("<form", page.IndexOf("value=\"OneExecutorOnTicket\""))..];
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/TaskType/ChangeSettingValue", Form(BrowserFields(form).ToArray()))).StatusCode);
+            using var dc = new AlraNixDataContext();
+            Assert.False(new AlraNix.Domain.ViewModels.TaskTypeCommonSettigs(dc, type).OneExecutorOnTicket);
+        }
+
+        [Fact]
+        public async Task DesignerBackLinkListsThatTypesFields()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var type = await CopiedType(c, "Fld" + n);
+            var types = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/status.ivp/list"), "href=\"([^\"]+)\">Task type fields<").Groups[1].Value);
+            var list = await c.GetStringAsync(Regex.Match(types, $"href=\"(/?tasktypedesignerfield.ivp/list\\?typeid={type})\"").Groups[1].Value);
+            var create = await c.GetStringAsync(Regex.Match(list, "href=\"([^\"]+/create[^\"]*)\"").Groups[1].Value);
+            var saved = await (await c.PostAsync("/tasktypedesignerfield.ivp/save", Form(BrowserFields(create).Where(f => f.Item1 != "Name").Append(("Name", "Field" + n)).ToArray()))).Content.ReadAsStringAsync();
+            var back = await c.GetAsync(Regex.Match(saved, "href=\"([^\"]+)\">Back to list<").Groups[1].Value);
+            Assert.Equal(HttpStatusCode.OK, back.StatusCode);
+            Assert.Contains("Field" + n, await back.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task OneOfTwoSmtpServersAndExecutorGroupsIsDeletedFromTheirLists()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            foreach (var name in new[] { "A" + n, "B" + n })
+            {
+                await c.PostAsync("/Smtp/Save", FormOf(await c.GetStringAsync("/Smtp/Create"), "Name", name, "SmtpTypeId", "2", "Server", "127.0.0.1", "Port", "2525", "EmailFrom", "desk@example.com"));
+                await c.PostAsync("/ExecutorGroup/Save", Form(BrowserFields(await c.GetStringAsync("/ExecutorGroup/Create"), "/ExecutorGroup/Save").Where(f => f.Item1 != "Name").Append(("Name", name)).Append(("eids", "1")).Append(("groupleader", "1")).ToArray()));
+            }
+            foreach (var screen in new[] { "Smtp", "ExecutorGroup" })
+            {
+                var list = await c.GetStringAsync($"/{screen}/List?tb_pagesize=1000");
+                var id = Regex.Match(list, $"name=\"id\" value=\"(\\d+)\"[^\n]*?&nbsp;A{n}<").Groups[1].Value;
+                var delete = Regex.Match(list, "formaction=\"([^\"]+)\" data-ids=\"(\\w+)\"");
+                var r = await c.PostAsync(delete.Groups[1].Value, Form(("__RequestVerificationToken", Val(list, "__RequestVerificationToken")), (delete.Groups[2].Value, id)));
+                Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
+                list = await c.GetStringAsync($"/{screen}/List?tb_pagesize=1000");
+                Assert.DoesNotContain($"&nbsp;A{n}<", list);
+                Assert.Contains($"&nbsp;B{n}<", list);
+            }
+        }
     }
 }
