@@ -357,7 +357,8 @@ namespace AlraNix.Tests
         public async Task AssetIsAddedToAServiceFromItsAssetsPart()
         {
             var c = await web.SignedIn();
-            var asset = new Asset { Name = "Sa" + Key(), AssetType = new AssetType { Name = "T" + Key() }, Created = DateTime.Now };
+            var k = Key();
+            var asset = new Asset { Name = "Sa" + k, Breadcrumbs = "Sa" + k, InventoryNumber = "Sa" + k, AssetType = new AssetType { Name = "T" + k }, Created = DateTime.Now };
             using (var dc = new AlraNixDataContext()) { dc.Assets.Add(asset); dc.SaveChanges(); }
             var part = Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "href=\"(serviceasset\\.ivp/[^\"]+)\"").Groups[1].Value;
             var page = await c.GetStringAsync("/" + part);
@@ -366,6 +367,10 @@ namespace AlraNix.Tests
             page = await (await c.PostAsync("/serviceasset.ivp/addasset", Form(fields.ToArray()))).Content.ReadAsStringAsync();
             Assert.Contains($"name=\"ids[]\" value=\"{asset.Id}\"", page);
             using (var dc = new AlraNixDataContext()) Assert.True(dc.ServiceAssets.Any(s => s.ServiceId == 1 && s.AssetId == asset.Id));
+            // Taken off again from the same page, so that service 1 stays open to every asset.
+            fields = BrowserFields(page, "serviceasset.ivp/deleteassets").Append(("ids[]", asset.Id.ToString()));
+            await c.PostAsync("/serviceasset.ivp/deleteassets", Form(fields.ToArray()));
+            using (var dc = new AlraNixDataContext()) Assert.False(dc.ServiceAssets.Any(s => s.ServiceId == 1));
         }
 
         [Fact]
