@@ -350,5 +350,32 @@ namespace AlraNix.Tests
             Assert.Contains(calls.EnumerateArray(), c => c.GetProperty("operator").GetString() == ext[3..] && c.GetProperty("client").GetString().EndsWith("79005550011")
                 && c.GetProperty("authorization").GetString() == "Basic cGJ4OnNlY3JldA==");
         }
+
+        /// <summary>The Task of the form /api/NewTask gives, named, with the given fields over it.</summary>
+        private async Task<System.Collections.Generic.Dictionary<string, object>> NewTaskForm(params (string, object)[] fields)
+        {
+            var form = (await Read(await api.GetAsync("/api/NewTask?serviceid=1"))).GetProperty("Task").EnumerateObject()
+                .Where(p => p.Value.ValueKind != JsonValueKind.Null).ToDictionary(p => p.Name, p => (object)p.Value);
+            form["Name"] = "Api " + u;
+            foreach (var f in fields) form[f.Item1] = f.Item2;
+            return form;
+        }
+
+        [Fact]
+        public async Task TaskKeepsTheFilesAndCategoriesSentAsText()
+        {
+            var files = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("a " + u)), "f", "a.txt" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("b " + u)), "g", "b.txt" } };
+            var tokens = (await Read(await api.PostAsync("/api/TaskFile", files))).GetProperty("Data").GetString();
+            var categories = $"{await SaveOnScreen("category", ("id", ""), ("Name", "Ca" + u))}, {await SaveOnScreen("category", ("id", ""), ("Name", "Cb" + u))}";
+            var form = await NewTaskForm(("FileTokens", tokens), ("CategoryIds", categories));
+            var task = (await Read(await api.PostAsync("/api/Task", Json(form)), HttpStatusCode.Created)).GetProperty("Task");
+            var id = task.GetProperty("Id").GetInt32();
+            Assert.Equal(new[] { "a " + u, "b " + u }, await Task.WhenAll(task.GetProperty("FileIds").GetString().Split(',').Select(f => api.GetStringAsync($"/api/TaskFile/{f.Trim()}"))));
+            // The categories as the task list gives them, sent back with another change.
+            var listed = (await Read(await api.GetAsync($"/api/Task?search=Api {u}"))).GetProperty("Tasks")[0].GetProperty("CategoryIds").GetString();
+            await Read(await api.PutAsync($"/api/Task/{id}", Json(new { Name = "Put " + u, CategoryIds = listed })));
+            Assert.Equal($"Ca{u}||Cb{u}", (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("Categories").GetString());
+        }
+
     }
 }

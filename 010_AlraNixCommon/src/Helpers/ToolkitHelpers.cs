@@ -32,6 +32,8 @@ namespace AlraNix.API.Toolkit.Helpers
 	{
 		public static int[] DynamicToInt32Array(object value)
 		{
+			// A JSON text or number of a dynamic body is a JValue, a list of no children: take its value.
+			if (value is Newtonsoft.Json.Linq.JValue j) value = j.Value;
 			if (value == null) return null;
 			if (value is string s) return s.GetIdsFromString();
 			if (value is IEnumerable e) return e.Cast<object>().Select(x => Convert.ToInt32(x, CultureInfo.InvariantCulture)).ToArray();
