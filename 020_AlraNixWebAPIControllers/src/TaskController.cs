@@ -106,7 +106,7 @@ namespace AlraNix.Web.API.Controllers
                 {
                     TaskFormView created = await Service.Create(DataContext, principal, _taskRightsService, taskEdit);
                     var response = CreateResponse(HttpStatusCode.Created, created);
-                    Response.Headers.Location = new Uri(Url.Link("api", new { id = ((dynamic)created.Task).Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+                    Response.Headers.Location = new Uri(Url.Link(null, new { action = "Get", id = ((dynamic)created.Task).Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                     return response;
                 }
                 catch (AlraNixWebException)

@@ -377,5 +377,12 @@ namespace AlraNix.Tests
             Assert.Equal($"Ca{u}||Cb{u}", (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("Categories").GetString());
         }
 
+        [Fact]
+        public async Task CreatedTaskLocationGivesThatTask()
+        {
+            var created = await api.PostAsync("/api/Task", Json(await NewTaskForm()));
+            var id = (await Read(created, HttpStatusCode.Created)).GetProperty("Task").GetProperty("Id").GetInt32();
+            Assert.Equal(id, (await Read(await api.GetAsync(created.Headers.Location))).GetProperty("Task").GetProperty("Id").GetInt32());
+        }
     }
 }
