@@ -435,28 +435,9 @@ namespace AlraNix.Tests
         public async Task ResolvedTaskCreatorIsAskedToCloseIt()
         {
             var name = "resolved " + Guid.NewGuid();
-            using (var dc = new AlraNixDataContext(cs))
-            {
-                if (!dc.Smtps.Any()) dc.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
-                var u = new User { Name = name, Login = name, Email = "creator@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
-                dc.Users.Add(u);
-                dc.SaveChanges();
-                var t = NewTask(dc, name);
-                t.CreatorId = u.Id;
-                t.StatusId = dc.Status.First(s => s.IsFixed && !s.IsFinal).Id;
-                dc.SaveChanges();
-            }
-            // The job takes the first SMTP and stops if it is archived: other tests' archived ones stay out of the way meanwhile.
+            ResolvedTaskOf(name, "creator@alranix.test", "en");
+            await AskToCloseResolved();
             using var check = new AlraNixDataContext(cs);
-            var archived = check.Smtps.Where(s => s.IsArchive).Select(s => s.Id).ToList();
-            check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, false));
-            try
-            {
-                using var agent = await Agent();
-                agent.SendNotificationOfClosedTaskTime = 0;
-                await agent.SendNotificationsOfClosedTaskAsync();
-            }
-            finally { check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, true)); }
             // The seeded template's text.
             Assert.Contains(check.Notifications, n => n.Recipient.Contains("creator@alranix.test") && n.Body.Contains(name) && n.Body.Contains("is resolved"));
         }
@@ -513,6 +494,72 @@ namespace AlraNix.Tests
             using (var agent = await Agent()) Assert.True(await agent.StartClearTableProcedure(ClearTable.EventLog, 90, cs, 60) >= 1);
             using var check = new AlraNixDataContext(cs);
             Assert.Equal(new[] { "new" }, check.EventLog.Where(l => l.Name_RU == name).Select(l => l.Name_EN).ToArray());
+        }
+
+        /// <summary>A resolved, not closed task of a new client who reads mail in the given language; its id.</summary>
+        private int ResolvedTaskOf(string name, string email, string language)
+        {
+            using var dc = new AlraNixDataContext(cs);
+            var u = new User { Name = name, Login = name, Email = email, RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = language };
+            dc.Users.Add(u);
+            dc.SaveChanges();
+            var t = NewTask(dc, name);
+            t.CreatorId = u.Id;
+            t.StatusId = dc.Status.First(s => s.IsFixed && !s.IsFinal).Id;
+            dc.SaveChanges();
+            return t.Id;
+        }
+
+        /// <summary>The agent's job that asks the creators of resolved tasks to close them.</summary>
+        private async Task AskToCloseResolved()
+        {
+            using var check = new AlraNixDataContext(cs);
+            if (!check.Smtps.Any()) check.Smtps.Add(new Smtp { Name = "test", Server = "127.0.0.1", Port = 2525, EmailFrom = "desk@alranix.test", IsDefault = true });
+            check.SaveChanges();
+            // The job takes the first SMTP and stops if it is archived: other tests' archived ones stay out of the way meanwhile.
+            var archived = check.Smtps.Where(s => s.IsArchive).Select(s => s.Id).ToList();
+            check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, false));
+            try
+            {
+                using var agent = await Agent();
+                agent.SendNotificationOfClosedTaskTime = 0;
+                await agent.SendNotificationsOfClosedTaskAsync();
+            }
+            finally { check.Smtps.Where(s => archived.Contains(s.Id)).ExecuteUpdate(x => x.SetProperty(s => s.IsArchive, true)); }
+        }
+
+        [Fact]
+        public async Task TemplateSubjectSavedOnItsScreenReachesTheMailsOfItsLanguage()
+        {
+            var k = Guid.NewGuid().ToString("N")[..8];
+            var c = await web.SignedIn();
+            // The screen's list opens the template of the "resolved, not closed" mails.
+            var view = "/" + Regex.Match(await c.GetStringAsync("/notificationtemplate.ivp/list"), "href=\"(notificationtemplate.ivp/view/\\d+)\">Open</a>\\s*</td>\\s*<td>\\d+</td>\\s*<td>Task must be closed<").Groups[1].Value;
+            async Task<string> Save(string subject)
+            {
+                var page = await c.GetStringAsync(view);
+                var form = PageForms.BrowserFields(page, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Subject" ? (f.Item1, subject) : f).ToArray();
+                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/notificationtemplate.ivp/save", PageForms.Form(form))).StatusCode);
+                return page;
+            }
+            var english = await Save("Close task %id%, " + k);
+            // The page's language link, followed from the template's page, sets the language and leads back to it, now in Russian.
+            async Task Language(string lang)
+            {
+                var change = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(english, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                change.Headers.Referrer = new Uri(c.BaseAddress, view);
+                Assert.Equal(change.Headers.Referrer, (await c.SendAsync(change)).Headers.Location);
+            }
+            await Language("ru");
+            Assert.StartsWith("Закройте заявку %id%", PageForms.Val(await Save("Закройте заявку %id%, " + k), "Subject"));
+            // The link also keeps the administrator's own language: back to English.
+            await Language("en");
+            var en = ResolvedTaskOf("en " + k, "en" + k + "@alranix.test", "en");
+            var ru = ResolvedTaskOf("ru " + k, "ru" + k + "@alranix.test", "ru");
+            await AskToCloseResolved();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal($"Close task {en}, {k}", check.Notifications.Single(n => n.TaskId == en).Subject);
+            Assert.Equal($"Закройте заявку {ru}, {k}", check.Notifications.Single(n => n.TaskId == ru).Subject);
         }
     }
 }

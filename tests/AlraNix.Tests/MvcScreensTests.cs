@@ -270,7 +270,7 @@ namespace AlraNix.Tests
             Assert.Contains(requester + ", 10:00, 11:30", await (await c.PostAsync("/Meetings/Save/0", Booking())).Content.ReadAsStringAsync()); // the room is taken
             Assert.Contains("/Meetings/View/", r.Headers.Location!.ToString());
             var schedule = await (await c.PostAsync("/Meetings/GetShedule", Form("serviceId", "1", "date", day))).Content.ReadAsStringAsync();
-            Assert.Contains($"<td>11:30</td>", schedule);
+            Assert.Matches("<td>11:30[^<]*AM</td>", schedule); // the end time in the request's language (en-US)
             Assert.Contains($"Blue room</a></td><td>{requester}</td>", schedule);
         }
 

@@ -163,7 +163,7 @@ namespace AlraNix.Tests
         {
             var ids = NewTasks("vtc", "1", "2");
             using var dc = Dc();
-            var category = new Category { NameXmlMapped = "<Language><Iv>vtc</Iv></Language>", Path = "" };
+            var category = new Category { NameXmlMapped = "<Language><En>vtc</En></Language>", Path = "" };
             dc.Categories.Add(category);
             dc.SaveChanges();
             dc.ServiceCategories.Add(new ServiceCategory { ServiceId = dc.Services.Min(s => s.Id), CategoryId = category.Id, UsageDate = DateTime.Now });

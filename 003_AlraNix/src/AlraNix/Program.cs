@@ -99,6 +99,7 @@ foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { t
 app.UseStaticFiles();
 app.UseRouting();
 app.UseSession();
+app.Use((c, next) => { LanguageHelper.Localization(c); return next(); });
 HttpExceptionMiddleware.UseHttpException(app);
 app.UseAuthentication();
 app.UseWhen(c => c.Request.Path.StartsWithSegments("/api") || c.Request.Path.StartsWithSegments("/asterisk"), api =>

@@ -10,9 +10,9 @@ namespace AlraNix.Helpers
     {
         public static string Localization(HttpContext context)
         {
-            string culture = string.Empty;
             var cookieName = string.Format(CultureInfo.InvariantCulture, "LANG_{0}", context.Request.Host.ToString().Replace(":", "_"));
             string defaultLanguage = AppSettings["defaultLanguage"] ?? "ru";
+            string culture = defaultLanguage;
 
             if (context.Request.Cookies[cookieName] != null)
             {
@@ -28,14 +28,14 @@ namespace AlraNix.Helpers
 
                 if (string.IsNullOrEmpty(culture))
                 {
-                    return defaultLanguage;
+                    culture = defaultLanguage;
                 }
-
-                CultureInfo info = CultureInfo.CreateSpecificCulture(culture);
-                Thread.CurrentThread.CurrentCulture = info;
-                Thread.CurrentThread.CurrentUICulture = info;
-
             }
+
+            // Without the cookie the request runs in the default language.
+            CultureInfo info = CultureInfo.CreateSpecificCulture(culture);
+            Thread.CurrentThread.CurrentCulture = info;
+            Thread.CurrentThread.CurrentUICulture = info;
 
             return culture;
         }
