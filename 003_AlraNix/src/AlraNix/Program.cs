@@ -100,6 +100,8 @@ app.UseStaticFiles();
 app.UseRouting();
 app.UseSession();
 app.Use((c, next) => { LanguageHelper.Localization(c); return next(); });
+// The language switch is an .ivp controller: /Language/Change?lang=xx reaches it as language.ivp/change/xx.
+app.Use((c, next) => { if (c.Request.Path.Equals("/Language/Change", StringComparison.OrdinalIgnoreCase)) c.Request.Path = "/language.ivp/change/" + c.Request.Query["lang"]; return next(); });
 HttpExceptionMiddleware.UseHttpException(app);
 app.UseAuthentication();
 app.UseWhen(c => c.Request.Path.StartsWithSegments("/api") || c.Request.Path.StartsWithSegments("/asterisk"), api =>
