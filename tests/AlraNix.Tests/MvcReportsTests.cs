@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -85,6 +86,30 @@ namespace AlraNix.Tests
 
         private static string Count(string cell) => cell.Split(' ')[^1];
 
+        /// <summary>Opens the report page, sends its form (with the overrides) and returns the page and the cells that then
+        /// arrive over the page's /pushnotify hub for the form's token (SignalR long polling), as the page's script gets them.</summary>
+        private static async Task<(string page, List<string> cells)> Screen(HttpClient c, string report, params string[] kv)
+        {
+            var page = await c.GetStringAsync($"/{report}/Index");
+            var form = PageForms.FieldsOf(page, kv);
+            var token = form.Single(f => f.Key == "tokenreport").Value;
+            await c.GetStringAsync($"/{report}/Index?" + string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
+            var negotiate = await (await c.PostAsync($"/pushnotify/negotiate?tokenreport={token}&negotiateVersion=1", null)).Content.ReadAsStringAsync();
+            var hub = $"/pushnotify?tokenreport={token}&id=" + Uri.EscapeDataString(JsonDocument.Parse(negotiate).RootElement.GetProperty("connectionToken").GetString()!);
+            await c.PostAsync(hub, new StringContent("{\"protocol\":\"json\",\"version\":1}\u001e"));
+            await c.GetStringAsync(hub);
+            await c.GetStringAsync($"/{report}/ContinueByToken?tokenreport={token}");
+            var cells = new List<string>();
+            for (var i = 0; i < 100 && !cells.Contains(null); i++)
+                foreach (var m in (await c.GetStringAsync(hub)).Split('\u001e', StringSplitOptions.RemoveEmptyEntries).Select(m => JsonDocument.Parse(m).RootElement).Where(m => m.TryGetProperty("target", out var t) && t.GetString() == "updatetabledata"))
+                {
+                    var a = m.GetProperty("arguments")[0];
+                    Assert.Equal(JsonValueKind.Null, a.GetProperty("message").ValueKind);
+                    cells.Add(a.GetProperty("success").GetBoolean() ? null : a.GetProperty("value").ToString());
+                }
+            return (page, cells);
+        }
+
         [Fact]
         public async Task ExecutorServiceAndAnalyticalReportsShowTheirNamesAndIndicators()
         {
@@ -119,6 +144,39 @@ namespace AlraNix.Tests
             Assert.Equal(("01:30", "150"), (row["Hours"], row["Budget"]));
             Assert.Equal("2", Count(row["New"]));
             Assert.Contains($"fltmanual%3D%28ServiceId%3D%3D{service.Id}%29", row["New"]); // the drill-down link lists the service's tasks
+        }
+
+        [Fact]
+        public async Task ACountInEachMvcReportListsExactlyItsTasks()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            foreach (var report in new[] { new[] { "ExecutorReport" }, new[] { "ServiceReport" }, new[] { "AnalyticalReport", "tb_period_type", "Days", "tb_report_type", "1" } })
+            {
+                var (page, cells) = await Screen(c, report[0], new[] { "fttname", "1", "fltname", mark }.Concat(report.Skip(1)).ToArray());
+                // A count's link calls getReportDetalization, which puts the ids input after it into the page's detalization form.
+                Assert.Contains("function getReportDetalization(a)", page);
+                var count = cells.Select(v => Regex.Match(v ?? "", "getReportDetalization\\(this\\); return false;\">(\\d+)</a><input class=\"ids\" type=\"hidden\" value=[\"']([^\"']*)")).First(m => m.Success);
+                var form = Regex.Match(page, "<form id=\"detalization\"[^>]*>.*?</form>").Value;
+                var fields = PageForms.BrowserFields(form).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, count.Groups[2].Value) : f).ToArray();
+                var list = await (await c.PostAsync(PageForms.Attr(form, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+                var listed = Regex.Matches(list, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct().OrderBy(x => x).ToList();
+                Assert.Equal(count.Groups[2].Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().OrderBy(x => x), listed);
+                Assert.Equal(int.Parse(count.Groups[1].Value), listed.Count);
+                using var dc = new AlraNixDataContext();
+                Assert.All(listed, id => Assert.Equal(service.Id, dc.Tasks.Find(int.Parse(id))!.ServiceId));
+            }
+        }
+
+        [Fact]
+        public async Task StatusColumnHeadersReadTheStatusNameInQuotes()
+        {
+            var c = await web.SignedIn();
+            foreach (var report in new[] { "ExecutorReport", "ServiceReport" })
+            {
+                var headers = Regex.Matches(await c.GetStringAsync($"/{report}/Index"), "<th>(.*?)</th>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value));
+                Assert.Contains("Number of requests in status \"New\".", headers);
+            }
         }
     }
 }
