@@ -178,5 +178,22 @@ namespace AlraNix.Tests
                 Assert.Contains("Number of requests in status \"New\".", headers);
             }
         }
+
+        [Fact]
+        public async Task TheReportsCoverTheDatesAndPeriodsChosenOnTheirForm()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            string Day(int d) => DateTime.Today.AddDays(d).ToString("yyyy-MM-dd");
+            foreach (var report in new[] { "AnalyticalReport", "ExecutorReport" })
+                Assert.Superset(new HashSet<string> { "tb_period_type", "tb_startdate", "tb_enddate", "tb_quantity", "tb_startreportdate" }, PageForms.FieldsOf(await c.GetStringAsync($"/{report}/Index")).Select(f => f.Key).ToHashSet());
+            var days = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1", "tb_quantity", "5", "tb_startreportdate", Day(1));
+            Assert.Equal(6, days[0].Length); // the indicator and the five days up to tomorrow
+            Assert.Equal(("3", "0"), (Row(days, "New tasks")[days[0][4]], Row(days, "New tasks")[days[0][5]])); // today's tasks, none tomorrow
+            var period = await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark, "tb_period_type", "Period", "tb_startdate", Day(-1), "tb_enddate", Day(0));
+            Assert.Equal("3", Count(Row(period, "Administrator")["Total big"]));
+            var before = await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark, "tb_period_type", "Period", "tb_startdate", Day(-3), "tb_enddate", Day(-1));
+            Assert.DoesNotContain(before, r => r.Any(x => x.Trim() == "Administrator") && Count(Row(before, "Administrator")["Total big"]) == "3");
+        }
     }
 }
