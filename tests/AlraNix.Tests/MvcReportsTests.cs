@@ -195,5 +195,36 @@ namespace AlraNix.Tests
             var before = await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark, "tb_period_type", "Period", "tb_startdate", Day(-3), "tb_enddate", Day(-1));
             Assert.DoesNotContain(before, r => r.Any(x => x.Trim() == "Administrator") && Count(Row(before, "Administrator")["Total big"]) == "3");
         }
+
+        /// <summary>The .ivp report reached from the reports menu, listed by its Filter page's Apply with "Name contains mark".</summary>
+        private static async Task<string> IvpReport(HttpClient c, string report, string mark)
+        {
+            var menu = await c.GetStringAsync("/choosereport.ivp/list");
+            var page = await c.GetStringAsync("/" + Regex.Match(menu, $"href=\"({report}.ivp/list)\"").Groups[1].Value);
+            var filter = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadfilter)\"").Groups[1].Value);
+            var action = $"{report}.ivp/list";
+            var fields = PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f);
+            return await c.GetStringAsync("/" + action + "?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2 ?? ""))));
+        }
+
+        [Fact]
+        public async Task IvpReportsListTheirRowsFromTheirFilterAndARowOpensItsTask()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var tasks = await IvpReport(c, "taskreport", mark);
+            var open = Regex.Matches(tasks, "href=\"(taskreport.ivp/view/\\d+)\">Open</a>").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(3, open.Count);
+            var r = await c.GetAsync("/" + open[0]);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Matches("/Task/View/\\d+$", r.RequestMessage!.RequestUri!.AbsolutePath);
+            var task = await r.Content.ReadAsStringAsync();
+            Assert.Contains(Regex.Match(tasks, Regex.Escape(open[0]) + "\">Open</a>.*?<td>(" + mark + " \\d)</td>", RegexOptions.Singleline).Groups[1].Value, task);
+            Assert.DoesNotContain("Create</a>", tasks);
+            var expenses = await IvpReport(c, "taskexpensesreport", mark);
+            Assert.Contains($"<td>{mark} 2</td>", expenses);
+            Assert.Contains("<td>1:30</td>", expenses);
+        }
     }
 }

@@ -58,7 +58,8 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
 
 
     /// <summary>
-    /// Reports are read-only, so create, view, save and delete all answer 404.
+    /// Reports are read-only, so create, save and delete all answer 404; view opens the entity a
+    /// row shows.
     /// </summary>
     public override void Create()
     {
@@ -69,6 +70,8 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
     protected override void InitState(string[] excludeList = null)
     {
         base.InitState();
+        // The search and filter forms of a report page send generateReport, which runs the report.
+        ViewData["GenerateReport"] = true;
         using (var dc = new AlraNixDataContext())
         {
             Evalutions = dc.Evaluations.ToDictionary(x => x.Id, x => (decimal)x.Number);
@@ -78,7 +81,7 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
 
     public override void View(string entityid)
     {
-        throw new HttpException(404, "Not found");
+        Response.Redirect(string.Format("{0}/{1}.ivp/view/{2}", Request.PathBase, typeof(TEntity).Name.ToLower(), entityid));
     }
 
     public override void Save()
