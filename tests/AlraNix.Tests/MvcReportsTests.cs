@@ -226,5 +226,18 @@ namespace AlraNix.Tests
             Assert.Contains($"<td>{mark} 2</td>", expenses);
             Assert.Contains("<td>1:30</td>", expenses);
         }
+
+        [Fact]
+        public async Task TaskReportExcelHoldsTheStatusPriorityAndServiceNames()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var page = await IvpReport(c, "taskreport", mark);
+            var screen = Regex.Matches(Regex.Match(page, $"<tr>(?:(?!</tr>).)*<td>{mark} 2</td>.*?</tr>", RegexOptions.Singleline).Value, "<td>([^<]*)</td>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
+            var row = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).Select(r => r.Cells.Select(x => x.ToString()).ToList()).Single(r => r.Any(x => x.EndsWith(mark + " 2")));
+            Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
+            Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
+        }
     }
 }
