@@ -89,8 +89,8 @@ namespace AlraNix.Domain.Services
                     columns.Add(new()
                     {
                         Id = $"Status{status.Id}",
-                        Title = ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + status.Name + "\".",
-                        ShortTitle = $"<img src='{"img/statuses/" + status.Image16}' title='{ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + status.Name + "\"."}' />",
+                        Title = ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + status.Name + "&quot;.",
+                        ShortTitle = $"<img src='{"img/statuses/" + status.Image16}' title='{ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + status.Name + "&quot;."}' />",
                         SortAlias = null,
                         Width = 1,
                         CountTotal = true,

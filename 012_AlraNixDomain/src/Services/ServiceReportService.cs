@@ -47,7 +47,7 @@ namespace AlraNix.Domain.Services
             else
             {
                 foreach (var s in dc.Status.ToList())
-                    cs.Add(new Column { Id = "Status" + s.Id, Title = ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + s.Name + "\".", ShortTitle = string.Format("<img src='{0}' title='{1}' />", "img/statuses/" + s.Image16, ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + s.Name + "\"."), Width = 1, CountTotal = true, Format = "", CssClass = "numeric2", HeaderClass = "task-status-img" });
+                    cs.Add(new Column { Id = "Status" + s.Id, Title = ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + s.Name + "&quot;.", ShortTitle = string.Format("<img src='{0}' title='{1}' />", "img/statuses/" + s.Image16, ResourceHelper.GeneralResource("Reports.NumberOfRequestsInStatus") + s.Name + "&quot;."), Width = 1, CountTotal = true, Format = "", CssClass = "numeric2", HeaderClass = "task-status-img" });
             }
 
             cs.Add(new Column { Id = "Status-1", Title = ResourceHelper.GeneralResource("Reports.TotalBig"), Width = 2, CountTotal = true, Format = "", CssClass = "numeric2", ExcelDataType = "linkid", ExcelWidth = 50 });
