@@ -222,9 +222,18 @@ namespace AlraNix.Tests
             var task = await r.Content.ReadAsStringAsync();
             Assert.Contains(Regex.Match(tasks, Regex.Escape(open[0]) + "\">Open</a>.*?<td>(" + mark + " \\d)</td>", RegexOptions.Singleline).Groups[1].Value, task);
             Assert.DoesNotContain("Create</a>", tasks);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
             var expenses = await IvpReport(c, "taskexpensesreport", mark);
-            Assert.Contains($"<td>{mark} 2</td>", expenses);
-            Assert.Contains("<td>1:30</td>", expenses);
+            Assert.Matches($"<td>{mark} 2</td>\\s*<td>Administrator</td>\\s*<td>[^<]*</td>\\s*<td>1:30</td>", expenses);
+            r = await c.GetAsync("/" + Regex.Match(expenses, "href=\"(taskexpensesreport.ivp/view/[^\"]*)\">Open</a>").Groups[1].Value);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.EndsWith($"/Task/View/{id}", r.RequestMessage!.RequestUri!.AbsolutePath);
+            var spent = await IvpReport(c, "statustimespentreport", mark);
+            Assert.Contains("Administrator</a></td>", spent); // the executor's row, then its task's
+            Assert.Contains($"<td><a id='taskid_{id}' href='Task/View/{id}'>{id}</a></td>", spent);
         }
 
         [Fact]
