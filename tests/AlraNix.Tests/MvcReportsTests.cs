@@ -234,6 +234,19 @@ namespace AlraNix.Tests
             var spent = await IvpReport(c, "statustimespentreport", mark);
             Assert.Contains("Administrator</a></td>", spent); // the executor's row, then its task's
             Assert.Contains($"<td><a id='taskid_{id}' href='Task/View/{id}'>{id}</a></td>", spent);
+            using (var dc = new AlraNixDataContext())
+            {
+                var category = dc.Categories.Add(new Category { NameXml = new XElement("Language", new XElement("En", "Category " + mark)) }).Entity;
+                dc.SaveChanges();
+                category.Path = $"|{category.Id}|";
+                dc.TaskCategories.Add(new TaskCategory { TaskId = id, CategoryId = category.Id });
+                dc.SaveChanges();
+            }
+            var categories = await IvpReport(c, "categoryreport", mark);
+            r = await c.GetAsync("/" + Regex.Match(categories, "href=\"(categoryreport.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Contains("Category " + mark, await r.Content.ReadAsStringAsync());
         }
 
         [Fact]
