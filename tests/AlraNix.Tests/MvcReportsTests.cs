@@ -247,6 +247,31 @@ namespace AlraNix.Tests
             while (r.StatusCode == HttpStatusCode.Redirect)
                 r = await c.GetAsync(r.Headers.Location);
             Assert.Contains("Category " + mark, await r.Content.ReadAsStringAsync());
+
+            var q = new Questionnaire { NameXml = new XElement("Language", new XElement("En", "Questionnaire " + mark)), MinimalMark = 0 };
+            var answer = new QuestionnaireAnswer { Mark = 5, AnswerXml = new XElement("Language", new XElement("En", "Good")), QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new XElement("Language", new XElement("En", "Question " + mark)) } };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.QuestionnaireAnswers.Add(answer);
+                dc.SaveChanges();
+                dc.TaskQuestionnaireAnswers.Add(new TaskQuestionnaireAnswer { TaskId = id, AnswerId = answer.Id });
+                dc.SaveChanges();
+            }
+            foreach (var (report, shows, opens) in new[] { ("questionnairetaskreport", $"<td>{mark} 2</td>", mark + " 2"), ("questionnairegeneralreport", $"<td>Question {mark}</td>", "Question " + mark) })
+            {
+                // The report's page links to its questionnaire choice, whose form runs the report for the chosen questionnaire.
+                var page = await c.GetStringAsync("/" + report + ".ivp/list");
+                var choice = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadquestionnaire)\"").Groups[1].Value);
+                Assert.Contains($"<option value=\"{q.Id}\"", choice);
+                var fields = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
+                await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                var rows = await IvpReport(c, report, mark);
+                Assert.Contains(shows, rows);
+                r = await c.GetAsync("/" + Regex.Match(rows, $"href=\"({report}.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
+                while (r.StatusCode == HttpStatusCode.Redirect)
+                    r = await c.GetAsync(r.Headers.Location);
+                Assert.Contains(opens, await r.Content.ReadAsStringAsync()); // the task, or the question's questionnaire
+            }
         }
 
         [Fact]

@@ -86,6 +86,19 @@ namespace AlraNix.Mvc.Controllers
             base.List();
         }
 
+        /// <summary>
+        /// A row is a question: its Open link opens the question's questionnaire.
+        /// </summary>
+        public override void View(string entityid)
+        {
+            using (AlraNixDataContext dc = new AlraNixDataContext())
+            {
+                int questionId = Convert.ToInt32(entityid);
+                int questionnaireId = dc.QuestionnaireQuestions.Where(x => x.Id == questionId).Select(x => x.QuestionnaireId).FirstOrDefault();
+                this.Response.Redirect(String.Format("{0}/questionnaire.ivp/view/{1}", this.Request.PathBase, questionnaireId));
+            }
+        }
+
         protected override void InitState(string[] excludeList = null)
         {
             base.InitState();
