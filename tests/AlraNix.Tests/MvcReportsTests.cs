@@ -248,6 +248,22 @@ namespace AlraNix.Tests
                 r = await c.GetAsync(r.Headers.Location);
             Assert.Contains("Category " + mark, await r.Content.ReadAsStringAsync());
 
+            // Status changes count on services with an executor, when made by a substitute of the service (the administrator here).
+            using (var dc = new AlraNixDataContext())
+            {
+                var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
+                dc.SaveChanges();
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 2, RoleId = 1, DirectLink = true });
+                dc.SaveChanges();
+            }
+            // Its Columns page offers the grouping and the period, and its Apply runs the report.
+            var changesPage = await c.GetStringAsync("/statuschangereport.ivp/list");
+            var columns = await c.GetStringAsync("/" + Regex.Match(changesPage, "href=\"(statuschangereport.ivp/loadcolumns)\"").Groups[1].Value);
+            await c.GetStringAsync("/statuschangereport.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            var changes = await IvpReport(c, "statuschangereport", mark);
+            Assert.Matches($"<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a><input class=\"ids\" type=\"hidden\" value=',{id}'", changes);
+
             var q = new Questionnaire { NameXml = new XElement("Language", new XElement("En", "Questionnaire " + mark)), MinimalMark = 0 };
             var answer = new QuestionnaireAnswer { Mark = 5, AnswerXml = new XElement("Language", new XElement("En", "Good")), QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new XElement("Language", new XElement("En", "Question " + mark)) } };
             using (var dc = new AlraNixDataContext())
