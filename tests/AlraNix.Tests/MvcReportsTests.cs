@@ -263,6 +263,12 @@ namespace AlraNix.Tests
             await c.GetStringAsync("/statuschangereport.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
             var changes = await IvpReport(c, "statuschangereport", mark);
             Assert.Matches($"<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a><input class=\"ids\" type=\"hidden\" value=',{id}'", changes);
+            // Its count lists its task through the page's getReportDetalization form, as in the MVC reports.
+            Assert.Contains("function getReportDetalization(a)", changes);
+            var detalization = Regex.Match(changes, "<form id=\"detalization\"[^>]*>.*?</form>", RegexOptions.Singleline).Value;
+            var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + id) : f).ToArray();
+            var listed = await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+            Assert.Equal(new[] { id.ToString() }, Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct());
 
             var q = new Questionnaire { NameXml = new XElement("Language", new XElement("En", "Questionnaire " + mark)), MinimalMark = 0 };
             var answer = new QuestionnaireAnswer { Mark = 5, AnswerXml = new XElement("Language", new XElement("En", "Good")), QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new XElement("Language", new XElement("En", "Question " + mark)) } };
@@ -279,8 +285,8 @@ namespace AlraNix.Tests
                 var page = await c.GetStringAsync("/" + report + ".ivp/list");
                 var choice = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadquestionnaire)\"").Groups[1].Value);
                 Assert.Contains($"<option value=\"{q.Id}\"", choice);
-                var fields = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
-                await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                var chosen = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
+                await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", chosen.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
                 var rows = await IvpReport(c, report, mark);
                 Assert.Contains(shows, rows);
                 r = await c.GetAsync("/" + Regex.Match(rows, $"href=\"({report}.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
