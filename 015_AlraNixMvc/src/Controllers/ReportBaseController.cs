@@ -70,7 +70,7 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
     protected override void InitState(string[] excludeList = null)
     {
         base.InitState();
-        // The search and filter forms of a report page send generateReport, which runs the report.
+        // The search, filter and columns forms of a report page send generateReport, which runs the report.
         ViewData["GenerateReport"] = true;
         using (var dc = new AlraNixDataContext())
         {
