@@ -196,16 +196,29 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(before, r => r.Any(x => x.Trim() == "Administrator") && Count(Row(before, "Administrator")["Total big"]) == "3");
         }
 
-        /// <summary>The .ivp report reached from the reports menu, listed by its Filter page's Apply with "Name contains mark".</summary>
-        private static async Task<string> IvpReport(HttpClient c, string report, string mark)
+        /// <summary>The .ivp report reached from the reports menu: its Filter page's Reset link, then the page's choices (if
+        /// any), then the Filter page's Apply with "Name contains mark".</summary>
+        private static async Task<string> IvpReport(HttpClient c, string report, string mark, Func<string, Task> choose = null)
         {
             var menu = await c.GetStringAsync("/choosereport.ivp/list");
             var page = await c.GetStringAsync("/" + Regex.Match(menu, $"href=\"({report}.ivp/list)\"").Groups[1].Value);
-            var filter = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadfilter)\"").Groups[1].Value);
+            var filterUrl = "/" + Regex.Match(page, $"href=\"({report}.ivp/loadfilter)\"").Groups[1].Value;
+            page = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync(filterUrl), $"href=\"({report}.ivp/list\\?reset=true)\"").Groups[1].Value);
+            if (choose != null)
+                await choose(page);
+            var filter = await c.GetStringAsync(filterUrl);
             var action = $"{report}.ivp/list";
             var fields = PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f);
             return await c.GetStringAsync("/" + action + "?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2 ?? ""))));
         }
+
+        /// <summary>Sends the report's Columns page form as it is (the status change and status time spent reports choose
+        /// their grouping and period there).</summary>
+        private static Func<string, Task> ApplyColumns(HttpClient c, string report) => async page =>
+        {
+            var columns = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadcolumns)\"").Groups[1].Value);
+            await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+        };
 
         [Fact]
         public async Task IvpReportsListTheirRowsFromTheirFilterAndARowOpensItsTask()
@@ -231,7 +244,7 @@ namespace AlraNix.Tests
             while (r.StatusCode == HttpStatusCode.Redirect)
                 r = await c.GetAsync(r.Headers.Location);
             Assert.EndsWith($"/Task/View/{id}", r.RequestMessage!.RequestUri!.AbsolutePath);
-            var spent = await IvpReport(c, "statustimespentreport", mark);
+            var spent = await IvpReport(c, "statustimespentreport", mark, ApplyColumns(c, "statustimespentreport"));
             Assert.Contains("Administrator</a></td>", spent); // the executor's row, then its task's
             Assert.Contains($"<td><a id='taskid_{id}' href='Task/View/{id}'>{id}</a></td>", spent);
             using (var dc = new AlraNixDataContext())
@@ -257,11 +270,7 @@ namespace AlraNix.Tests
                 dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 2, RoleId = 1, DirectLink = true });
                 dc.SaveChanges();
             }
-            // Its Columns page offers the grouping and the period, and its Apply runs the report.
-            var changesPage = await c.GetStringAsync("/statuschangereport.ivp/list");
-            var columns = await c.GetStringAsync("/" + Regex.Match(changesPage, "href=\"(statuschangereport.ivp/loadcolumns)\"").Groups[1].Value);
-            await c.GetStringAsync("/statuschangereport.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
-            var changes = await IvpReport(c, "statuschangereport", mark);
+            var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
             Assert.Matches($"<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a><input class=\"ids\" type=\"hidden\" value=',{id}'", changes);
             // Its count lists its task through the page's getReportDetalization form, as in the MVC reports.
             Assert.Contains("function getReportDetalization(a)", changes);
@@ -282,12 +291,13 @@ namespace AlraNix.Tests
             foreach (var (report, shows, opens) in new[] { ("questionnairetaskreport", $"<td>{mark} 2</td>", mark + " 2"), ("questionnairegeneralreport", $"<td>Question {mark}</td>", "Question " + mark) })
             {
                 // The report's page links to its questionnaire choice, whose form runs the report for the chosen questionnaire.
-                var page = await c.GetStringAsync("/" + report + ".ivp/list");
-                var choice = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadquestionnaire)\"").Groups[1].Value);
-                Assert.Contains($"<option value=\"{q.Id}\"", choice);
-                var chosen = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
-                await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", chosen.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
-                var rows = await IvpReport(c, report, mark);
+                var rows = await IvpReport(c, report, mark, async page =>
+                {
+                    var choice = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadquestionnaire)\"").Groups[1].Value);
+                    Assert.Contains($"<option value=\"{q.Id}\"", choice);
+                    var chosen = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
+                    await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", chosen.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                });
                 Assert.Contains(shows, rows);
                 r = await c.GetAsync("/" + Regex.Match(rows, $"href=\"({report}.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
                 while (r.StatusCode == HttpStatusCode.Redirect)
