@@ -107,6 +107,8 @@ namespace AlraNix.Tests
                     Assert.Equal(JsonValueKind.Null, a.GetProperty("message").ValueKind);
                     cells.Add(a.GetProperty("success").GetBoolean() ? null : a.GetProperty("value").ToString());
                 }
+            // The page's Reset link clears the filter the report saved (its .ivp page reads the same state).
+            await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"]*)\">Reset</a>").Groups[1].Value));
             return (page, cells);
         }
 
