@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -85,6 +86,32 @@ namespace AlraNix.Tests
 
         private static string Count(string cell) => cell.Split(' ')[^1];
 
+        /// <summary>Opens the report page, sends its form (with the overrides) and returns the page and the cells that then
+        /// arrive over the page's /pushnotify hub for the form's token (SignalR long polling), as the page's script gets them.</summary>
+        private static async Task<(string page, List<string> cells)> Screen(HttpClient c, string report, params string[] kv)
+        {
+            var page = await c.GetStringAsync($"/{report}/Index");
+            var form = PageForms.FieldsOf(page, kv);
+            var token = form.Single(f => f.Key == "tokenreport").Value;
+            await c.GetStringAsync($"/{report}/Index?" + string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
+            var negotiate = await (await c.PostAsync($"/pushnotify/negotiate?tokenreport={token}&negotiateVersion=1", null)).Content.ReadAsStringAsync();
+            var hub = $"/pushnotify?tokenreport={token}&id=" + Uri.EscapeDataString(JsonDocument.Parse(negotiate).RootElement.GetProperty("connectionToken").GetString()!);
+            await c.PostAsync(hub, new StringContent("{\"protocol\":\"json\",\"version\":1}\u001e"));
+            await c.GetStringAsync(hub);
+            await c.GetStringAsync($"/{report}/ContinueByToken?tokenreport={token}");
+            var cells = new List<string>();
+            for (var i = 0; i < 100 && !cells.Contains(null); i++)
+                foreach (var m in (await c.GetStringAsync(hub)).Split('\u001e', StringSplitOptions.RemoveEmptyEntries).Select(m => JsonDocument.Parse(m).RootElement).Where(m => m.TryGetProperty("target", out var t) && t.GetString() == "updatetabledata"))
+                {
+                    var a = m.GetProperty("arguments")[0];
+                    Assert.Equal(JsonValueKind.Null, a.GetProperty("message").ValueKind);
+                    cells.Add(a.GetProperty("success").GetBoolean() ? null : a.GetProperty("value").ToString());
+                }
+            // The page's Reset link clears the filter the report saved (its .ivp page reads the same state).
+            await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"]*)\">Reset</a>").Groups[1].Value));
+            return (page, cells);
+        }
+
         [Fact]
         public async Task ExecutorServiceAndAnalyticalReportsShowTheirNamesAndIndicators()
         {
@@ -119,6 +146,179 @@ namespace AlraNix.Tests
             Assert.Equal(("01:30", "150"), (row["Hours"], row["Budget"]));
             Assert.Equal("2", Count(row["New"]));
             Assert.Contains($"fltmanual%3D%28ServiceId%3D%3D{service.Id}%29", row["New"]); // the drill-down link lists the service's tasks
+        }
+
+        [Fact]
+        public async Task ACountInEachMvcReportListsExactlyItsTasks()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            foreach (var report in new[] { new[] { "ExecutorReport" }, new[] { "ServiceReport" }, new[] { "AnalyticalReport", "tb_period_type", "Days", "tb_report_type", "1" } })
+            {
+                var (page, cells) = await Screen(c, report[0], new[] { "fttname", "1", "fltname", mark }.Concat(report.Skip(1)).ToArray());
+                // A count's link calls getReportDetalization, which puts the ids input after it into the page's detalization form.
+                Assert.Contains("function getReportDetalization(a)", page);
+                var count = cells.Select(v => Regex.Match(v ?? "", "getReportDetalization\\(this\\); return false;\">(\\d+)</a><input class=\"ids\" type=\"hidden\" value=[\"']([^\"']*)")).First(m => m.Success);
+                var form = Regex.Match(page, "<form id=\"detalization\"[^>]*>.*?</form>").Value;
+                var fields = PageForms.BrowserFields(form).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, count.Groups[2].Value) : f).ToArray();
+                var list = await (await c.PostAsync(PageForms.Attr(form, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+                var listed = Regex.Matches(list, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct().OrderBy(x => x).ToList();
+                Assert.Equal(count.Groups[2].Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().OrderBy(x => x), listed);
+                Assert.Equal(int.Parse(count.Groups[1].Value), listed.Count);
+                using var dc = new AlraNixDataContext();
+                Assert.All(listed, id => Assert.Equal(service.Id, dc.Tasks.Find(int.Parse(id))!.ServiceId));
+            }
+        }
+
+        [Fact]
+        public async Task StatusColumnHeadersReadTheStatusNameInQuotes()
+        {
+            var c = await web.SignedIn();
+            foreach (var report in new[] { "ExecutorReport", "ServiceReport" })
+            {
+                var headers = Regex.Matches(await c.GetStringAsync($"/{report}/Index"), "<th>(.*?)</th>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value));
+                Assert.Contains("Number of requests in status \"New\".", headers);
+            }
+        }
+
+        [Fact]
+        public async Task TheReportsCoverTheDatesAndPeriodsChosenOnTheirForm()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            string Day(int d) => DateTime.Today.AddDays(d).ToString("yyyy-MM-dd");
+            foreach (var report in new[] { "AnalyticalReport", "ExecutorReport" })
+                Assert.Superset(new HashSet<string> { "tb_period_type", "tb_startdate", "tb_enddate", "tb_quantity", "tb_startreportdate" }, PageForms.FieldsOf(await c.GetStringAsync($"/{report}/Index")).Select(f => f.Key).ToHashSet());
+            var days = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1", "tb_quantity", "5", "tb_startreportdate", Day(1));
+            Assert.Equal(6, days[0].Length); // the indicator and the five days up to tomorrow
+            Assert.Equal(("3", "0"), (Row(days, "New tasks")[days[0][4]], Row(days, "New tasks")[days[0][5]])); // today's tasks, none tomorrow
+            var period = await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark, "tb_period_type", "Period", "tb_startdate", Day(-1), "tb_enddate", Day(0));
+            Assert.Equal("3", Count(Row(period, "Administrator")["Total big"]));
+            var before = await Excel(c, "ExecutorReport", "fttname", "1", "fltname", mark, "tb_period_type", "Period", "tb_startdate", Day(-3), "tb_enddate", Day(-1));
+            Assert.DoesNotContain(before, r => r.Any(x => x.Trim() == "Administrator") && Count(Row(before, "Administrator")["Total big"]) == "3");
+        }
+
+        /// <summary>The .ivp report reached from the reports menu: its Filter page's Reset link, then the page's choices (if
+        /// any), then the Filter page's Apply with "Name contains mark".</summary>
+        private static async Task<string> IvpReport(HttpClient c, string report, string mark, Func<string, Task> choose = null)
+        {
+            var menu = await c.GetStringAsync("/choosereport.ivp/list");
+            var page = await c.GetStringAsync("/" + Regex.Match(menu, $"href=\"({report}.ivp/list)\"").Groups[1].Value);
+            var filterUrl = "/" + Regex.Match(page, $"href=\"({report}.ivp/loadfilter)\"").Groups[1].Value;
+            page = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync(filterUrl), $"href=\"({report}.ivp/list\\?reset=true)\"").Groups[1].Value);
+            if (choose != null)
+                await choose(page);
+            var filter = await c.GetStringAsync(filterUrl);
+            var action = $"{report}.ivp/list";
+            var fields = PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f);
+            return await c.GetStringAsync("/" + action + "?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2 ?? ""))));
+        }
+
+        /// <summary>Sends the report's Columns page form as it is (the status change and status time spent reports choose
+        /// their grouping and period there).</summary>
+        private static Func<string, Task> ApplyColumns(HttpClient c, string report) => async page =>
+        {
+            var columns = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadcolumns)\"").Groups[1].Value);
+            await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+        };
+
+        [Fact]
+        public async Task IvpReportsListTheirRowsFromTheirFilterAndARowOpensItsTask()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var tasks = await IvpReport(c, "taskreport", mark);
+            var open = Regex.Matches(tasks, "href=\"(taskreport.ivp/view/\\d+)\">Open</a>").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(3, open.Count);
+            var r = await c.GetAsync("/" + open[0]);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Matches("/Task/View/\\d+$", r.RequestMessage!.RequestUri!.AbsolutePath);
+            var task = await r.Content.ReadAsStringAsync();
+            Assert.Contains(Regex.Match(tasks, Regex.Escape(open[0]) + "\">Open</a>.*?<td>(" + mark + " \\d)</td>", RegexOptions.Singleline).Groups[1].Value, task);
+            Assert.DoesNotContain("Create</a>", tasks);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
+            var expenses = await IvpReport(c, "taskexpensesreport", mark);
+            Assert.Matches($"<td>{mark} 2</td>\\s*<td>Administrator</td>\\s*<td>[^<]*</td>\\s*<td>1:30</td>", expenses);
+            r = await c.GetAsync("/" + Regex.Match(expenses, "href=\"(taskexpensesreport.ivp/view/[^\"]*)\">Open</a>").Groups[1].Value);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.EndsWith($"/Task/View/{id}", r.RequestMessage!.RequestUri!.AbsolutePath);
+            var spent = await IvpReport(c, "statustimespentreport", mark, ApplyColumns(c, "statustimespentreport"));
+            Assert.Contains("Administrator</a></td>", spent); // the executor's row, then its task's
+            Assert.Contains($"<td><a id='taskid_{id}' href='Task/View/{id}'>{id}</a></td>", spent);
+            using (var dc = new AlraNixDataContext())
+            {
+                var category = dc.Categories.Add(new Category { NameXml = new XElement("Language", new XElement("En", "Category " + mark)) }).Entity;
+                dc.SaveChanges();
+                category.Path = $"|{category.Id}|";
+                dc.TaskCategories.Add(new TaskCategory { TaskId = id, CategoryId = category.Id });
+                dc.SaveChanges();
+            }
+            var categories = await IvpReport(c, "categoryreport", mark);
+            r = await c.GetAsync("/" + Regex.Match(categories, "href=\"(categoryreport.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Contains("Category " + mark, await r.Content.ReadAsStringAsync());
+
+            // Status changes count on services with an executor, when made by a substitute of the service (the administrator here).
+            using (var dc = new AlraNixDataContext())
+            {
+                var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
+                dc.SaveChanges();
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 2, RoleId = 1, DirectLink = true });
+                dc.SaveChanges();
+            }
+            var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
+            Assert.Matches($"<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a><input class=\"ids\" type=\"hidden\" value=',{id}'", changes);
+            // Its count lists its task through the page's getReportDetalization form, as in the MVC reports.
+            Assert.Contains("function getReportDetalization(a)", changes);
+            var detalization = Regex.Match(changes, "<form id=\"detalization\"[^>]*>.*?</form>", RegexOptions.Singleline).Value;
+            var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + id) : f).ToArray();
+            var listed = await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+            Assert.Equal(new[] { id.ToString() }, Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct());
+
+            var q = new Questionnaire { NameXml = new XElement("Language", new XElement("En", "Questionnaire " + mark)), MinimalMark = 0 };
+            var answer = new QuestionnaireAnswer { Mark = 5, AnswerXml = new XElement("Language", new XElement("En", "Good")), QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new XElement("Language", new XElement("En", "Question " + mark)) } };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.QuestionnaireAnswers.Add(answer);
+                dc.SaveChanges();
+                dc.TaskQuestionnaireAnswers.Add(new TaskQuestionnaireAnswer { TaskId = id, AnswerId = answer.Id });
+                dc.SaveChanges();
+            }
+            foreach (var (report, shows, opens) in new[] { ("questionnairetaskreport", $"<td>{mark} 2</td>", mark + " 2"), ("questionnairegeneralreport", $"<td>Question {mark}</td>", "Question " + mark) })
+            {
+                // The report's page links to its questionnaire choice, whose form runs the report for the chosen questionnaire.
+                var rows = await IvpReport(c, report, mark, async page =>
+                {
+                    var choice = await c.GetStringAsync("/" + Regex.Match(page, $"href=\"({report}.ivp/loadquestionnaire)\"").Groups[1].Value);
+                    Assert.Contains($"<option value=\"{q.Id}\"", choice);
+                    var chosen = PageForms.BrowserFields(choice).Select(f => f.Item1 == "tb_questionnaire_field" ? (f.Item1, q.Id.ToString()) : f);
+                    await c.GetStringAsync($"/{report}.ivp/list?" + string.Join("&", chosen.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                });
+                Assert.Contains(shows, rows);
+                r = await c.GetAsync("/" + Regex.Match(rows, $"href=\"({report}.ivp/view/\\d+)\">Open</a>").Groups[1].Value);
+                while (r.StatusCode == HttpStatusCode.Redirect)
+                    r = await c.GetAsync(r.Headers.Location);
+                Assert.Contains(opens, await r.Content.ReadAsStringAsync()); // the task, or the question's questionnaire
+            }
+        }
+
+        [Fact]
+        public async Task TaskReportExcelHoldsTheStatusPriorityAndServiceNames()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var page = await IvpReport(c, "taskreport", mark);
+            var screen = Regex.Matches(Regex.Match(page, $"<tr>(?:(?!</tr>).)*<td>{mark} 2</td>.*?</tr>", RegexOptions.Singleline).Value, "<td>([^<]*)</td>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
+            var row = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).Select(r => r.Cells.Select(x => x.ToString()).ToList()).Single(r => r.Any(x => x.EndsWith(mark + " 2")));
+            Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
+            Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
         }
     }
 }
