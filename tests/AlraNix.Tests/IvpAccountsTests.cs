@@ -337,6 +337,10 @@ namespace AlraNix.Tests
             Assert.Contains("name=\"details[0].Count\" value=\"5\"", view);
             Assert.Matches("name=\"details\\[1\\].TaskTypeId\">\\s*<option value=\"0\" selected", view);
             Assert.DoesNotContain("name=\"details[2]", view);
+            // The rule list's Delete selected takes the rule off.
+            var ruleId = int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"view/(\d+)").Groups[1].Value);
+            await c.PostAsync("/companydocumentrule.ivp/delete", PageForms.Form(PageForms.BrowserFields(await c.GetStringAsync(rules), "companydocumentrule.ivp/delete").Append(("id", ruleId.ToString())).ToArray()));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext()) Assert.False(dc.CompanyDocumentRules.Any(x => x.Id == ruleId));
         }
 
         [Fact]

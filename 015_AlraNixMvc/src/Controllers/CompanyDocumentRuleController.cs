@@ -225,7 +225,7 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         {
             try
             {
-                string serealizedIds = Request.Form.Keys.Contains("ids") ? Request.QueryForm("ids") : Request.QueryForm("ids[]");
+                string serealizedIds = Request.Form.Keys.Contains("ids") ? Request.QueryForm("ids") : Request.QueryForm("ids[]") ?? Request.QueryForm("id");
                 if (string.IsNullOrEmpty(serealizedIds))
                 {
                     return;
