@@ -284,10 +284,11 @@ namespace AlraNix.Tests
                 Thread.Sleep(1000);
                 var list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/status.ivp/list"), "assetzabbixprofile.ivp/list").Value);
                 var id = ViewId(await Submit(c, await c.GetStringAsync("/" + Regex.Match(list, "assetzabbixprofile.ivp/create").Value), [], ("Name", "Zabbix " + U()), ("Server", "127.0.0.1:18097"), ("Login", "Admin"), ("Password", "zabbix")));
-                // Both templates ticked, then the profile saved again as its page stands; the password is typed each time.
+                // Both templates ticked, then the profile saved twice again as its page stands (the password box keeps the stored one).
                 var page = await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id);
-                await Submit(c, page.Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), [], ("Password", "zabbix"));
-                await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id), [], ("Password", "zabbix"));
+                await Submit(c, page.Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), []);
+                await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id), []);
+                await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id), []);
                 Assert.Equal(["10001", "10002"], PageForms.BrowserFields(await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Where(f => f.Item1 == "templatesids").Select(f => f.Item2).OrderBy(v => v).ToList());
             }
             finally
