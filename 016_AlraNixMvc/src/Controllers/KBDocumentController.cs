@@ -334,17 +334,6 @@ namespace AlraNix.Mvc.Controllers
                }).ToList();
         }
 
-        private bool CanViewDocument(User user, KBDocument doc, KBPermission folder)
-        {
-            if (folder == null)
-                return false;
-
-            if (folder.IsAdmin || (folder.CanEdit && doc.CreatorId == user.Id) || (folder.CanCreate && doc.CreatorId == user.Id))
-                return true;
-
-            return folder.CanView && (doc.IsPublished || doc.CreatorId == user.Id);
-        }
-
         public void GetFolderPermissions()
         {
             using (AlraNixDataContext dc = new AlraNixDataContext())
@@ -450,8 +439,7 @@ namespace AlraNix.Mvc.Controllers
         }
         protected override IQueryable<KBDocument> CustomFilter(AlraNixDataContext dc, IQueryable<KBDocument> query)
         {
-            var user = dc.Users.FirstOrDefault(u => u.Id == Identity.Id);
-            return query.Where(q => q.ParentId == ParentId).ToList().Where(q => CanViewDocument(user, q, q.GetUserPermissions(dc, user.Id))).AsQueryable();
+            return query.Where(q => q.ParentId == ParentId).ToList().Where(q => q.CanUserView(dc, Identity.Id)).AsQueryable();
         }
 
         public void Search()
@@ -520,10 +508,9 @@ namespace AlraNix.Mvc.Controllers
                 CreateFilterConditions(dc, true);
                 InitState();
                 InitFilter();
-                var user = dc.Users.FirstOrDefault(u => u.Id == Identity.Id);
                 query = FilterRows(dc, query).OrderByDescending(q => q.Rating);
                 ViewData["AllCount"] = query.Count();
-                query = query.ToList().Where(q => CanViewDocument(user, q, q.GetUserPermissions(dc, user.Id))).AsQueryable();
+                query = query.ToList().Where(q => q.CanUserView(dc, Identity.Id)).AsQueryable();
                 var count = query.Count();
                 if (count > pageSize)
                     pages = (int)Math.Ceiling(count / (double)pageSize);
