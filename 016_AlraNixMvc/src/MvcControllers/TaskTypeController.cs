@@ -86,9 +86,7 @@ namespace AlraNix.Mvc.MvcControllers
                 _dc.ClearCacheTaskTypes();
                 _dc.ClearCacheTaskMainFieldsPermissions();
                 // The type-to-controller map that Task/Create and View read, as Copy rebuilds it.
-                ((ConcurrentDictionary<string, object>)AppServicesHelper.Application)
-                    ["customControllerDictionary" + AppServicesHelper.GetDbNameFromXHeader()] = _dc.TaskTypes
-                    .Where(x => x.ControllerName != null).ToDictionary(x => x.Id, x => x.ControllerName);
+                ResetCustomControllerDictionary(_dc);
                 if (redirectResult != null) return redirectResult;
             }
             catch(Exception ex)
@@ -130,17 +128,24 @@ namespace AlraNix.Mvc.MvcControllers
             _dc.ClearCacheTaskMainFieldsPermissions();
             _dc.ClearCacheTaskTypeFieldPermissions();
             _dc.GetTaskTypeFieldPermissions(new int[] { 1 });
-            // This rebuilds the per-database map from type Id to ControllerName, keyed by the
-            // database name taken from the header. Only types with a non-null ControllerName go
-            // in. A separate context reads the rows from the database.
+            // A separate context reads the rows from the database.
             using (var localDc = new AlraNixDataContext())
             {
-                ((ConcurrentDictionary<string, object>)AppServicesHelper.Application)
-                    ["customControllerDictionary" + AppServicesHelper.GetDbNameFromXHeader()] = localDc.TaskTypes
-                    .Where(x => x.ControllerName != null).ToDictionary(x => x.Id, x => x.ControllerName);
+                ResetCustomControllerDictionary(localDc);
             }
 
             return RedirectToAction("View", new { id = result.Id });
+        }
+
+        /// <summary>
+        /// Rebuilds the per-database map from type Id to ControllerName, keyed by the database name
+        /// taken from the header. Only types with a non-null ControllerName go in.
+        /// </summary>
+        private static void ResetCustomControllerDictionary(AlraNixDataContext dc)
+        {
+            ((ConcurrentDictionary<string, object>)AppServicesHelper.Application)
+                ["customControllerDictionary" + AppServicesHelper.GetDbNameFromXHeader()] = dc.TaskTypes
+                .Where(x => x.ControllerName != null).ToDictionary(x => x.Id, x => x.ControllerName);
         }
 
 
