@@ -467,5 +467,25 @@ namespace AlraNix.Tests
                 Assert.Contains($"&nbsp;B{n}<", list);
             }
         }
+
+        [Fact]
+        public async Task ImagesOfTheCategoryTreeAndTheServiceMembersAreServed()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var root = IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Root" + n)));
+            await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Child" + n, "ParentId", root.ToString()));
+            var service = new Uri(c.BaseAddress!, "/service.ivp/view/1");
+            var html = await c.GetStringAsync(service);
+            var members = new Uri(new Uri(service, Attr(Regex.Match(html, "<base[^>]*>").Value, "href")), Regex.Match(html, "href=\"(serviceuser.ivp/list[^\"]*)\"").Groups[1].Value);
+            foreach (var page in new[] { new Uri(c.BaseAddress!, "/Category/Tree?tb_search=Child" + n), members })
+            {
+                html = await c.GetStringAsync(page);
+                var images = Regex.Matches(html, "<img[^>]*>").Select(m => new Uri(new Uri(page, Attr(Regex.Match(html, "<base[^>]*>").Value, "href")), Attr(m.Value, "src"))).ToList();
+                Assert.NotEmpty(images);
+                foreach (var image in images)
+                    Assert.Equal(HttpStatusCode.OK, (await c.GetAsync(image)).StatusCode);
+            }
+        }
     }
 }
