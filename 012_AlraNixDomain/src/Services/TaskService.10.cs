@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -100,7 +101,7 @@ namespace AlraNix.Domain.Services
 			var wanted = new HashSet<string>(columns ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase)
 			{
 				"Id", "StatusId", "PriorityId", "ServiceId", "TypeId", "ParentId", "Created", "Deadline", "ResolutionTimeLeft", "StatusIsFinal", "StatusIsPaused",
-				"ResolutionOverdue", "ReactionOverdue", "Files", "AdditionalFiles"
+				"ResolutionOverdue", "ReactionOverdue", "Files", "AdditionalFiles", "CreatorId", "EditorId"
 			};
 			var bindings = TaskDetails.TaskToTaskDetailsBindings.Where(b => wanted.Contains(b.Key)).Select(b => b.Value).ToList();
 			var parameter = (ParameterExpression)((InvocationExpression)((MemberAssignment)TaskDetails.TaskToTaskDetailsBindings["Id"]).Expression).Arguments[0];
@@ -112,7 +113,7 @@ namespace AlraNix.Domain.Services
 			var ids = rows.Select(r => r.Id).ToList();
 			var visited = dc.VisitedTasks.Where(v => v.UserId == identity.Id && ids.Contains(v.TaskId)).Select(v => new { v.TaskId, v.NewComments }).ToList();
 			var executors = wanted.Contains("Executors") || wanted.Contains("NoExecutors") || wanted.Contains("CacheExecutors")
-				? dc.TaskExecutors.Where(e => ids.Contains(e.TaskId)).Select(e => new { e.TaskId, e.User.Name }).ToList().ToLookup(e => e.TaskId, e => e.Name)
+				? dc.TaskExecutors.Where(e => ids.Contains(e.TaskId)).Select(e => new { e.TaskId, e.UserId, e.User.Name }).ToList().ToLookup(e => e.TaskId)
 				: null;
 			foreach (var r in rows)
 			{
@@ -120,7 +121,8 @@ namespace AlraNix.Domain.Services
 				r.Visited = v != null && !v.NewComments;
 				if (executors != null)
 				{
-					r.Executors = string.Join(", ", executors[r.Id].OrderBy(n => n));
+					// As uf_GetTaskExecutors gives them: <r><u Id=".." Name=".."/></r>, which the list's executor links read; empty when none.
+					r.Executors = !executors[r.Id].Any() ? string.Empty : new XElement("r", executors[r.Id].OrderBy(e => e.Name).Select(e => new XElement("u", new XAttribute("Id", e.UserId), new XAttribute("Name", e.Name)))).ToString();
 					r.NoExecutors = !executors[r.Id].Any();
 				}
 				r.HasAttachment = !string.IsNullOrEmpty(r.Files);
