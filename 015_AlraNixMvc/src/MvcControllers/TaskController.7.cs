@@ -375,11 +375,19 @@ namespace AlraNix.Mvc.MvcControllers
 
         #region [ Сохранение конфигурации ]
         [HttpPost]
-        public ActionResult SaveState([TableStateModelBinder(ActionKey = "list")] TableState tableState,
+        public async Task<ActionResult> SaveState([TableStateModelBinder(ActionKey = "list")] TableState tableState,
             SaveStateFilterView model, [FromServices] IAlraNixPrincipal principal)
         {
-            _tableStateService.SaveState(_dc, model, tableState, principal);
-            return new EmptyResult();
+            try
+            {
+                _tableStateService.SaveState(_dc, model, tableState, principal);
+            }
+            catch (Exception ex)
+            {
+                ModelState.AddModelError("Global", ex.Message);
+            }
+            // The list is shown again with its saved filters, or with the message why the filter was not saved.
+            return View("Index", await _taskTableService.GetTaskIndexViewModelAsync(_dc, tableState, principal, true));
         }
         [HttpPost]
         public ActionResult LoadSavedStates([TableStateModelBinder(ActionKey = "list")] TableState tableState, IAlraNixPrincipal principal)
