@@ -270,5 +270,24 @@ namespace AlraNix.Tests
             Assert.Equal(service, Db(dc => dc.Tasks.Find(id).ServiceId));
             Assert.Contains("Service: " + n, await c.GetStringAsync($"/Task/View/{id}"));
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TaskGetsAParentLosesItAndIsMergedFromItsCard()
+        {
+            var c = await web.SignedIn();
+            var parent = await Create(c, "parent " + Guid.NewGuid());
+            var id = await Create(c, "child " + Guid.NewGuid());
+            var card = await c.GetStringAsync($"/Task/View/{id}");
+            var dialog = await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(card, "href=\"(/Task/ChooseParentDialog/[^\"]+)\"").Groups[1].Value));
+            var set = PageForms.BrowserFields(dialog, "/Task/BindToParent").Where(f => f.Item1 != "parentId").Append(("parentId", parent.ToString())).ToArray();
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/Task/BindToParent", PageForms.Form(set))).StatusCode);
+            Assert.Equal((int?)parent, Db(dc => dc.Tasks.Find(id).ParentId));
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/Task/UnbindTaskFromParent", PageForms.Form(PageForms.BrowserFields(dialog, "/Task/UnbindTaskFromParent").ToArray()))).StatusCode);
+            Assert.Null(Db(dc => dc.Tasks.Find(id).ParentId));
+            var merge = await c.GetStringAsync(Regex.Match(card, "href=\"(/Task/MergeTicketDialog/[^\"]+)\"").Groups[1].Value);
+            var r = await c.PostAsync("/Task/MergeToParent", PageForms.Form(PageForms.BrowserFields(merge, "/Task/MergeToParent").Where(f => f.Item1 != "parentId").Append(("parentId", parent.ToString())).ToArray()));
+            Assert.Equal($"/Task/View/{parent}", r.Headers.Location.ToString());
+            Assert.Equal((int?)parent, Db(dc => dc.Tasks.Find(id).ParentId));
+        }
     }
 }

@@ -195,5 +195,31 @@ namespace AlraNix.Tests
             await Ok(client.GetAsync("/Task/Report"));
             Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await client.GetByteArrayAsync("/Task/Excel"))[..2]));
         }
+
+        [Fact]
+        public async Task CreatorAndExecutorLinksOpenThoseUsers()
+        {
+            var client = await web.SignedIn();
+            var r = await SaveTask(client, 0, new() { ["Name"] = "vtu" + Guid.NewGuid().ToString("N")[..8] });
+            var id = Regex.Match(r.Headers.Location!.ToString(), @"\d+$").Value;
+            var row = Regex.Match(await Ok(client.GetAsync("/Task/List?reset=true")), "value=\"" + id + "\".*?</tr>", RegexOptions.Singleline).Value;
+            var links = Regex.Matches(row, "href=\"(user\\.ivp/viewhash/[^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(2, links.Count);
+            foreach (var link in links)
+                Assert.Contains("name=\"Login\" value=\"admin\"", await Ok(client.GetAsync("/" + link)));
+        }
+
+        [Fact]
+        public async Task SaveFilterKeepsTheListAndShowsWhyAFilterWithoutNameIsNotSaved()
+        {
+            var name = "vts" + Guid.NewGuid().ToString("N")[..8];
+            var client = await web.SignedIn();
+            var fields = BrowserFields(await Ok(client.GetAsync("/Task/Index?reset=true")), "/Task/SaveState");
+            var page = await Ok(client.PostAsync("/Task/SaveState", Form(fields.Where(f => f.Item1 != "FilterName").Append(("FilterName", name)).ToArray())));
+            Assert.Contains("<h1>Tasks</h1>", page);
+            Assert.Contains(">" + name + "</a>", page);
+            Assert.Contains("No name", await Ok(client.PostAsync("/Task/SaveState", Form(fields.ToArray()))));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
     }
 }
