@@ -405,11 +405,11 @@ namespace AlraNix.Mvc.MvcControllers
         }
 
         [HttpPost]
-        public ActionResult DeleteState(int id, [FromServices] IAlraNixPrincipal principal)
+        public async Task<ActionResult> DeleteState(int id, [TableStateModelBinder(ActionKey = "list")] TableState tableState, [FromServices] IAlraNixPrincipal principal)
         {
             // Deletion is limited to states of the "task" table by this key.
             _tableStateService.DeleteState(_dc, id, "task");
-            return new EmptyResult();
+            return View("Index", await _taskTableService.GetTaskIndexViewModelAsync(_dc, tableState, principal, true));
         }
         #endregion [ Сохранение конфигурации ]
 
