@@ -270,5 +270,33 @@ namespace AlraNix.Tests
             Assert.Equal(service, Db(dc => dc.Tasks.Find(id).ServiceId));
             Assert.Contains("Service: " + n, await c.GetStringAsync($"/Task/View/{id}"));
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task FileFieldAndAttachmentAreAddedOpenedAndRemovedFromTheCard()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Files" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var designer = await c.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
+            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "FieldTypeId" && f.Item1 != "Name").Append(("FieldTypeId", "6")).Append(("Name", "Scan" + n));
+            await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()));
+            var page = await c.GetStringAsync($"/Task/Create?serviceId=1&typeId={type}");
+            var field = Regex.Match(page, "type=\"file\" name=\"(field\\d+)\"").Groups[1].Value;
+            var form = new MultipartFormDataContent();
+            foreach (var f in PageForms.BrowserFields(page, "/Task/Save/0").Where(f => f.Item1 != "Name").Append(("Name", "T" + n))) form.Add(new StringContent(f.Item2), f.Item1);
+            form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("scanned text")), field, "scan.txt");
+            form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("attached text")), "file", "note.txt");
+            var id = IdOf(await c.PostAsync("/Task/Save/0", form));
+
+            var card = await c.GetStringAsync($"/Task/View/{id}");
+            var scan = Regex.Match(card, "name=\"" + field + "\"[^<]*</label></p>\\s*<ul>\\s*<li><a href=\"([^\"]+)\">scan.txt</a>").Groups[1].Value;
+            Assert.Equal("scanned text", await c.GetStringAsync(WebUtility.HtmlDecode(scan)));
+            Assert.Contains(">note.txt</a>", card);
+            var boxes = Regex.Matches(card, "name=\"DeletedFiles\" value=\"(\\d+)\"").Select(m => ("DeletedFiles", m.Groups[1].Value));
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(PageForms.BrowserFields(card, $"/Task/Save/{id}").Concat(boxes).ToArray()))).StatusCode);
+            card = await c.GetStringAsync($"/Task/View/{id}");
+            Assert.DoesNotContain(">scan.txt</a>", card);
+            Assert.DoesNotContain(">note.txt</a>", card);
+        }
     }
 }

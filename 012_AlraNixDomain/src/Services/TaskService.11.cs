@@ -138,6 +138,9 @@ namespace AlraNix.Domain.Services
 			vm.HasAssets = vm.AssetIds.Length > 0;
 			vm.TaskFiles = task.Id == 0 ? new List<TaskFileView>() : dc.TaskFiles.Where(f => f.TaskId == task.Id && !f.IsDeleted)
 				.Select(f => new TaskFileView { Id = f.Id, Name = f.Name, Created = f.Created, FieldId = f.FieldId, UserName = f.User.Name }).ToList();
+			// The files of the type's File fields are listed by their field, not among the task's attachments.
+			vm.TaskTypeFieldFiles = vm.TaskFiles.Where(f => f.FieldId != null).ToList();
+			vm.TaskFiles = vm.TaskFiles.Where(f => f.FieldId == null).ToList();
 			vm.TaskExpenses = task.TaskExpenses.Select(e => new TaskExpenseView { Id = e.Id, UserId = e.UserId, Date = e.Date, Minutes = e.Minutes, Rate = e.Rate, Comments = e.Comments, UserName = e.User?.Name }).ToList();
 			vm.TimeZoneId = identity.TimeZoneId; vm.identityId = identity.Id;
 			vm.ServiceRole = dc.ServiceUserSimplyViews.Where(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && !su.IsDeleted).Select(su => su.Role).FirstOrDefault();
@@ -414,7 +417,21 @@ namespace AlraNix.Domain.Services
 		{
 			var file = dc.TaskFiles.Include(f => f.Task).FirstOrDefault(f => f.Id == fileId) ?? throw new AlraNixWebException(404);
 			if (!file.Task.CanView(dc, (IAlraNixIdentity)principal.Identity)) throw new AlraNixWebException(403);
-			return Tuple.Create(file.Name, (Stream)new MemoryStream(file.Data ?? new byte[0]));
+			return Tuple.Create(file.Name, (Stream)new MemoryStream(FileData(file)));
+		}
+
+		/// <summary>The file's content: a File field's upload is stored LZMA-packed (TaskFileService.UploadFiles), one sent through the API as it came.</summary>
+		private static byte[] FileData(TaskFile file)
+		{
+			if (file.FieldId == null || file.Data == null) return file.Data ?? new byte[0];
+			try
+			{
+				return LZMA.Extractor.ExtractBytes(file.Data);
+			}
+			catch
+			{
+				return file.Data;
+			}
 		}
 
 		public Stream GetAllTaskFiles(AlraNixDataContext dc, int taskId, IAlraNixPrincipal principal)
@@ -430,7 +447,7 @@ namespace AlraNix.Domain.Services
 					var name = f.Name;
 					for (var i = 1; !names.Add(name); i++) name = Path.GetFileNameWithoutExtension(f.Name) + $" ({i})" + Path.GetExtension(f.Name);
 					using var s = zip.CreateEntry(name).Open();
-					s.Write(f.Data ?? new byte[0]);
+					s.Write(FileData(f));
 				}
 			}
 			ms.Position = 0;

@@ -167,7 +167,8 @@ namespace AlraNix.Domain.Services
 			{
 				var value = values[f.Id];
 				var old = task.TaskFieldValues.FirstOrDefault(v => v.FieldId == f.Id && !v.IsDeleted);
-				if (old?.Value == value || old == null && string.IsNullOrEmpty(value)) continue;
+				// A File field's input posts an empty value when no file is chosen: the field keeps the names of its files.
+				if (old?.Value == value || (old == null || f.FieldType == FieldType.File) && string.IsNullOrEmpty(value)) continue;
 				if (old != null) { old.IsDeleted = true; old.DeleteDate = DateTime.Now; }
 				var nv = new TaskFieldValues { Task = task, FieldId = f.Id, Value = value };
 				if (decimal.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) nv.NumericValue = d;

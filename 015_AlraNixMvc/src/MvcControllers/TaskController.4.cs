@@ -545,6 +545,8 @@ namespace AlraNix.Mvc.MvcControllers
             // Form values are bound onto the given model; the data context parameter is not used
             // here.
             await TryUpdateModelAsync(submitModel);
+            // Each checked file posts its id as DeletedFiles; the binder keeps only the first, the service reads them joined by commas.
+            submitModel.DeletedFiles = Request.Form["DeletedFiles"].ToString();
 
             return submitModel;
         }
