@@ -305,17 +305,20 @@ namespace AlraNix.Tests
             foreach (var f in PageForms.BrowserFields(page, "/Task/Save/0").Where(f => f.Item1 != "Name").Append(("Name", "T" + n))) form.Add(new StringContent(f.Item2), f.Item1);
             form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("scanned text")), field, "scan.txt");
             form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("attached text")), "file", "note.txt");
+            form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("more text")), "file", "more.txt");
             var id = IdOf(await c.PostAsync("/Task/Save/0", form));
 
             var card = await c.GetStringAsync($"/Task/View/{id}");
             var scan = Regex.Match(card, "name=\"" + field + "\"[^<]*</label></p>\\s*<ul>\\s*<li><a href=\"([^\"]+)\">scan.txt</a>").Groups[1].Value;
             Assert.Equal("scanned text", await c.GetStringAsync(WebUtility.HtmlDecode(scan)));
             Assert.Contains(">note.txt</a>", card);
+            Assert.Contains(">more.txt</a>", card);
             var boxes = Regex.Matches(card, "name=\"DeletedFiles\" value=\"(\\d+)\"").Select(m => ("DeletedFiles", m.Groups[1].Value));
             Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(PageForms.BrowserFields(card, $"/Task/Save/{id}").Concat(boxes).ToArray()))).StatusCode);
             card = await c.GetStringAsync($"/Task/View/{id}");
             Assert.DoesNotContain(">scan.txt</a>", card);
             Assert.DoesNotContain(">note.txt</a>", card);
+            Assert.DoesNotContain(">more.txt</a>", card);
         }
     }
 }

@@ -57,9 +57,8 @@ namespace AlraNix.Domain.Services
                     }
                     else
                     {
-                        foreach (var key in request.Form.Files.Select(s => s.Name).Where(k => k.StartsWith("file")))
+                        foreach (var postedFile in request.Form.Files.Where(s => s.Name.StartsWith("file")))
                         {
-                            var postedFile = request.Form.Files[key];
                             if (postedFile == null || string.IsNullOrEmpty(postedFile.FileName))
                             {
                                 continue;
