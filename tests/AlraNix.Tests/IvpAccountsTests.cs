@@ -359,5 +359,15 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(n, list);
             Assert.Contains(n, await c.GetStringAsync(Link(list, "Add templates")));
         }
+
+        [Fact]
+        public async Task Service_members_sorted_by_their_Role_header_keep_their_rows()
+        {
+            var c = await web.SignedIn();
+            var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
+            var asc = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Role"));
+            Assert.Contains("href=\"user.ivp/view/1\"", asc);
+            Assert.Contains("href=\"user.ivp/view/1\"", await c.GetStringAsync(Link(asc, "Role")));
+        }
     }
 }
