@@ -361,7 +361,7 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task Service_members_sorted_by_their_Role_header_keep_their_rows()
+        public async Task ServiceMembersSortedByTheirRoleHeaderKeepTheirRows()
         {
             var c = await web.SignedIn();
             var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
