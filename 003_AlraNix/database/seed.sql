@@ -74,6 +74,8 @@ SELECT a, a, a, g FROM (VALUES
  ('browseowndepartmentassets', 4), ('editallassets', 4), ('editownassets', 4), ('editowncompanyassets', 4),
  ('editowndepartmentassets', 4), ('edittaskassets', 4), ('createtaskassets', 4),
  ('viewreports', 5), ('browsealldatainreports', 5), ('browsedatawithrightsinreports', 5)) v(a, g);
+-- the ids that the code names (ServiceUserViewSpecifications.Executors, TaskUserController, UserController): 101 createtask, 401 execute, 402 assignselfexecutor
+UPDATE "Permission" SET "Id" = CASE "Alias" WHEN 'createtask' THEN 101 WHEN 'execute' THEN 401 ELSE 402 END WHERE "Alias" IN ('createtask', 'execute', 'assignselfexecutor');
 
 INSERT INTO "Role" ("Id", "TypeId", "SortOrder", "NameXml", "DescriptionXml", "AcronymXml") VALUES
  (1, 1, 1, pg_temp.l('Администратор', 'Administrator'), pg_temp.l('Все права', 'All permissions'), pg_temp.l('Адм', 'Adm')),

@@ -361,13 +361,20 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task ServiceMembersSortedByTheirRoleHeaderKeepTheirRows()
+        public async Task Service_members_sorted_by_their_Role_header_keep_their_rows()
         {
             var c = await web.SignedIn();
             var members = Link(await c.GetStringAsync("/service.ivp/view/1"), "Users");
             var asc = await c.GetStringAsync(Link(await c.GetStringAsync(members), "Role"));
             Assert.Contains("href=\"user.ivp/view/1\"", asc);
             Assert.Contains("href=\"user.ivp/view/1\"", await c.GetStringAsync(Link(asc, "Role")));
+        }
+
+        [Fact]
+        public async Task Service_executors_are_offered_by_the_execute_permission_the_code_names_by_id()
+        {
+            var c = await web.SignedIn();
+            Assert.Contains("Administrator", await c.GetStringAsync("/complexorderexecutor.ivp/selectlist?tb_serviceid=1"));
         }
     }
 }
