@@ -678,6 +678,15 @@ namespace AlraNix.Mvc.Controllers
             }
 
             ViewData["roles"] = dc.Roles;
+            // The manager and deputy selects offer the users that FindUsers finds, and the company's current managers.
+            var managerIds = company.CompanyManagers.Select(m => m.UserId).ToList();
+            var managerUsers = dc.Users.Where(u => !u.IsArchive || managerIds.Contains(u.Id));
+            if (!Principal.IsInRole("showusersall"))
+            {
+                var userPath = dc.Users.Single(u => u.Id == Identity.Id).Company.Path;
+                managerUsers = managerUsers.Where(u => u.Company.Path.StartsWith(userPath));
+            }
+            ViewData["managerusers"] = managerUsers.OrderBy(u => u.Name).ToList();
             ViewData["timezones"] = TimeZoneInfo.GetSystemTimeZones();
 
             ViewData["languages"] = Enum.GetValues(typeof(LanguageEnum)).Cast<LanguageEnum>()
@@ -1146,7 +1155,9 @@ namespace AlraNix.Mvc.Controllers
             }
             else if (manager != null && manager.UserId != managerid)
             {
-                manager.UserId = managerid;
+                // UserId is part of the key: the old manager's row goes and the new manager's row is added.
+                dc.CompanyManagers.Remove(manager);
+                company.CompanyManagers.Add(new CompanyManager { UserId = managerid, IsSubstitute = false });
             }
             else if (managerid > 0 && manager == null)
             {
