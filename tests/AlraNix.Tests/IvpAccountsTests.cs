@@ -359,5 +359,21 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(n, list);
             Assert.Contains(n, await c.GetStringAsync(Link(list, "Add templates")));
         }
+
+        [Fact]
+        public async Task Company_form_sets_its_manager_and_deputy_and_keeps_them()
+        {
+            var (c, id, page) = await CompanyPage();
+            var login = "dep" + U();
+            await SaveUser(c, login, 3);
+            page = await c.GetStringAsync("/company.ivp/view/" + id);
+            var deputy = Regex.Match(page, "<option value=\"(\\d+)\">U " + login + "<").Groups[1].Value;
+            await c.PostAsync("/company.ivp/save", FormOf(page, "company.ivp/save", ("managerid", "1"), ("substitutesids", deputy)));
+            // The deputy becomes the manager and the manager the deputy; the form then shows them and a save keeps them.
+            await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/view/" + id), "company.ivp/save", ("managerid", deputy), ("substitutesids", "1")));
+            await c.PostAsync("/company.ivp/save", FormOf(await c.GetStringAsync("/company.ivp/view/" + id), "company.ivp/save"));
+            using var dc = new AlraNix.Domain.Models.AlraNixDataContext();
+            Assert.Equal(new[] { (int.Parse(deputy), false), (1, true) }, dc.CompanyManagers.Where(m => m.CompanyId == id).OrderBy(m => m.IsSubstitute).AsEnumerable().Select(m => (m.UserId, m.IsSubstitute)));
+        }
     }
 }

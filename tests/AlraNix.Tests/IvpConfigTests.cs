@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -430,6 +431,52 @@ namespace AlraNix.Tests
             await Submit(c, $"/company.ivp/view/{parent}", "/company.ivp/save", "Name", "R" + k);
             Assert.Equal($"R{k} / C{k}", Val(await c.GetStringAsync($"/company.ivp/view/{child}"), "FullName"));
             Assert.Equal($"R{k} / C{k} / G{k}", Val(await c.GetStringAsync($"/company.ivp/view/{grandchild}"), "FullName"));
+        }
+
+        [Fact]
+        public async Task TaskUserCompanyAndAssetAreExportedThroughATemplateFromTheirPages()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var asset = new Asset { Name = "Ea" + k, Breadcrumbs = "Ea" + k, InventoryNumber = "Ea" + k, AssetType = new AssetType { Name = "T" + k }, Created = DateTime.Now };
+            string user, company;
+            using (var dc = new AlraNixDataContext()) { dc.Assets.Add(asset); dc.SaveChanges(); (user, company) = (dc.Users.Single(u => u.Id == 1).Name, dc.Companies.Single(x => x.Id == 1).Name); }
+            var task = (await SaveTask(c, 0, new Dictionary<string, string> { ["Name"] = "Et" + k })).Headers.Location!.ToString();
+            foreach (var (type, macro, page, value) in new[] { (1, "taskname", task, "Et" + k), (2, "assetname", "/assettable.ivp/view/" + asset.Id, asset.Name), (3, "username", "/user.ivp/view/1", user), (4, "companyname", "/company.ivp/view/1", company) })
+            {
+                // A template of the page's type, saved from the export template form with a document that holds the macro.
+                var docx = new MemoryStream();
+                using (var zip = new ZipArchive(docx, ZipArchiveMode.Create, true))
+                    foreach (var (n, x) in new[] { ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+                        ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
+                        ("word/document.xml", "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Value: %" + macro + "%</w:t></w:r></w:p></w:body></w:document>") })
+                        using (var w = new StreamWriter(zip.CreateEntry(n).Open())) w.Write(x);
+                var form = new MultipartFormDataContent();
+                foreach (var (n, v) in BrowserFields(await c.GetStringAsync("/exporttemplate.ivp/create"), "exporttemplate.ivp/save"))
+                    form.Add(new StringContent(n == "Description" ? macro + k : n == "ExportTemplateTypeId" ? type.ToString() : v), n);
+                form.Add(new ByteArrayContent(docx.ToArray()), "file", macro + ".docx");
+                await Save(c, "exporttemplate", form);
+                // The page links the template; the link answers the document filled with the page's entity.
+                var link = WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(page), "href=\"([^\"]+)\">" + macro + k + "<").Groups[1].Value);
+                using var filled = new ZipArchive(new MemoryStream(await c.GetByteArrayAsync("/" + link)));
+                Assert.Contains("Value: " + value + "<", new StreamReader(filled.GetEntry("word/document.xml")!.Open()).ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public async Task NotificationTemplateIsMadeAndEditedFromTheMenuAndOfferedAsACompanyQueryTemplate()
+        {
+            var c = await web.SignedIn();
+            string Link(string html, string text) => "/" + WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value);
+            var list = Link(await c.GetStringAsync("/status.ivp/list"), "Notification templates");
+            var name = "Qt" + Key();
+            var create = await c.GetStringAsync(Link(await c.GetStringAsync(list), "Create"));
+            var id = await Save(c, "notificationtemplate", Form(BrowserFields(create, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Name" ? (f.Item1, name) : f.Item1 == "TypeId" ? (f.Item1, "6") : f).ToArray()));
+            // Opened from the list and saved again under another name.
+            var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync(list), $"href=\"(notificationtemplate\\.ivp/view/{id})\">Open<").Groups[1].Value);
+            await Save(c, "notificationtemplate", Form(BrowserFields(form, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Name" ? (f.Item1, name + " edited") : f).ToArray()));
+            var add = await c.GetStringAsync(Link(await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/1"), "Query templates")), "Add templates"));
+            Assert.Contains($"<option value=\"{id}\">{name} edited<", add);
         }
     }
 }
