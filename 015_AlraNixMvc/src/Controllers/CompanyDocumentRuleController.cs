@@ -147,6 +147,15 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         return query.Where(x => x.CompanyDocument != null && x.CompanyDocument.CompanyId == CompanyId);
     }
 
+    protected override IQueryable<CompanyDocumentRule> Search(IQueryable<CompanyDocumentRule> query, Microsoft.EntityFrameworkCore.DbContext dc)
+    {
+        // A rule holds no text of its own, so the search matches its document's name.
+        if (string.IsNullOrEmpty(State["tb_search"]))
+            return query;
+        string search = State["tb_search"].ToLower().Trim();
+        return query.Where(x => x.CompanyDocument.NameFromUser.ToLower().Contains(search));
+    }
+
     protected override void EntityLoaded(AlraNixDataContext dc, CompanyDocumentRule entity)
     {
         LayoutPath = "none";
@@ -226,17 +235,15 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
             try
             {
                 string serealizedIds = Request.Form.Keys.Contains("ids") ? Request.QueryForm("ids") : Request.QueryForm("ids[]") ?? Request.QueryForm("id");
-                if (string.IsNullOrEmpty(serealizedIds))
+                if (!string.IsNullOrEmpty(serealizedIds))
                 {
-                    return;
-                }
+                    int[] ids = serealizedIds.GetIdsFromString();
+                    dc.CompanyDocumentRules.RemoveRange(dc.CompanyDocumentRules.Where(m => ids.Contains(m.Id)));
 
-                int[] ids = serealizedIds.GetIdsFromString();
-                dc.CompanyDocumentRules.RemoveRange(dc.CompanyDocumentRules.Where(m => ids.Contains(m.Id)));
-
-                if (dc.GetChangeSet().Deletes.Count > 0)
-                {
-                    dc.SubmitChanges();
+                    if (dc.GetChangeSet().Deletes.Count > 0)
+                    {
+                        dc.SubmitChanges();
+                    }
                 }
             }
             catch (Exception ex)
@@ -244,6 +251,7 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
                 ViewData.Exceptions.Add(ex);
             }
         }
+        List(Request.QueryForm("companyId"));
     }
 
     public void AddDetails()

@@ -23,8 +23,14 @@ namespace AlraNix.Mvc.Controllers
 
 		public override void List()
 		{
-			if (int.TryParse(RequestHelper.QueryForm(base.Request, "id"), out _importMailAccountId))
+			this.List(RequestHelper.QueryForm(base.Request, "id"));
+		}
+
+		public void List(string id)
+		{
+			if (int.TryParse(id, out _importMailAccountId))
 			{
+				base.ViewData["ImportMailAccountId"] = _importMailAccountId;
 				base.LayoutPath = "none";
 				base.TemplatePath = "~/views/importmailaccountrule/list.haml";
 				base.List();
@@ -36,6 +42,17 @@ namespace AlraNix.Mvc.Controllers
 			if (_importMailAccountId != 0)
 			{
 				query = query.Where(wr => wr.ImportMailAccountId == _importMailAccountId);
+			}
+			return query;
+		}
+
+		protected override IQueryable<IMAccountRule> Search(IQueryable<IMAccountRule> query, Microsoft.EntityFrameworkCore.DbContext dc)
+		{
+			// A rule holds no text of its own, so the search matches its tags.
+			if (!string.IsNullOrEmpty(base.State["tb_search"]))
+			{
+				string search = base.State["tb_search"].ToLower().Trim();
+				query = query.Where(m => m.IMAccountRuleTags.Any(t => t.IMTag.Value.ToLower().Contains(search)));
 			}
 			return query;
 		}
@@ -248,6 +265,7 @@ namespace AlraNix.Mvc.Controllers
 					base.ViewData.Exceptions.Add(e);
 				}
 			}
+			this.List(RequestHelper.QueryForm(base.Request, "importmailaccountid"));
 		}
 
 		protected override void RowAdded(AlraNixDataContext dc, object entity, ref DataRow dr)
