@@ -46,7 +46,7 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
     {
         DataTable dt = dr.Table;
         string[] relations = new string[] { "Document", "Services", "TaskTypes", "Count", "Period" };
-        string link = "<a class='openlink' href='#' onclick='viewRule({0}); return false;'>{1}</a>";
+        string link = "<a class='openlink' href='companydocumentrule.ivp/view/{0}'>{1}</a>";
         foreach (var relation in relations.Where(relation => dt.Columns.Contains(relation)))
         {
             dr[relation] = GetLinksToEntity(dc, entity, relation, link, periods);
