@@ -126,7 +126,8 @@ namespace AlraNix.Mvc.Controllers
 
             if (!extension.System && !string.IsNullOrEmpty(extension.Controller))
             {
-                RedirectToAction(extension.Controller.ToLowerInvariant(), Action, new[] { extension.Id.ToString(CultureInfo.InvariantCulture) });
+                // An extension is an MVC controller (Sqleditor/{action}), so its page is its Index.
+                Response.Redirect(ViewData["Base"] + extension.Controller + "/Index");
             }
         }
 
