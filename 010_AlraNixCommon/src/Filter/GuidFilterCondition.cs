@@ -78,21 +78,21 @@ namespace AlraNix.Common.Filter
 
         public IQueryable<TEntity> Filter(IQueryable<TEntity> list)
         {
-            string nullableOp = _nullable ? ".Value.ToString()" : ".ToString()";
+            string nullableOp = _nullable ? ".Value" : "";
 
             if (_type == (int)GuidFilterTypes.Defined)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nullableOp));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             }
 
             if (_type == (int)GuidFilterTypes.Undefined)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nullableOp));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             }
             
             if (_type == (int)GuidFilterTypes.Equal)
             {
-               return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0.ToString()", _column, nullableOp), _value1);
+               return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nullableOp), _value1);
             }
 
             return list;
