@@ -339,7 +339,11 @@ namespace AlraNix.Tests
             Assert.DoesNotContain("name=\"details[2]", view);
             // The rule list's Delete selected takes the rule off.
             var ruleId = int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"view/(\d+)").Groups[1].Value);
-            await c.PostAsync("/companydocumentrule.ivp/delete", PageForms.Form(PageForms.BrowserFields(await c.GetStringAsync(rules), "companydocumentrule.ivp/delete").Append(("id", ruleId.ToString())).ToArray()));
+            var list = await c.GetStringAsync(rules);
+            var delete = WebUtility.HtmlDecode(Regex.Match(list, "action=\"(companydocumentrule.ivp/delete[^\"]*)\"").Groups[1].Value);
+            var left = await (await c.PostAsync("/" + delete, PageForms.Form(PageForms.BrowserFields(list, delete).Append(("id", ruleId.ToString())).ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains("action=\"companydocumentrule.ivp/list/" + id + "\"", left);
+            Assert.DoesNotContain("name=\"id\" value=\"" + ruleId + "\"", left);
             using (var dc = new AlraNix.Domain.Models.AlraNixDataContext()) Assert.False(dc.CompanyDocumentRules.Any(x => x.Id == ruleId));
         }
 
@@ -358,6 +362,44 @@ namespace AlraNix.Tests
             list = await (await c.PostAsync("/companyquerytemplates.ivp/deletetemplates", FormOf(list, "companyquerytemplates.ivp/deletetemplates", ("ids[]", row)))).Content.ReadAsStringAsync();
             Assert.DoesNotContain(n, list);
             Assert.Contains(n, await c.GetStringAsync(Link(list, "Add templates")));
+        }
+
+        [Fact]
+        public async Task Company_document_rule_list_shows_the_rules_document_services_and_counts()
+        {
+            var (c, id, page) = await CompanyPage();
+            var doc = "Contract " + U();
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.CompanyDocuments.Add(new AlraNix.Domain.Models.CompanyDocument { CompanyId = id, CompanyDocumentTypeId = 2, Name = "c.txt", NameFromUser = doc, IsActive = true, CreatorId = 1, EditorId = 1,
+                    Created = DateTime.Now, Changed = DateTime.Now, CompanyDocumentFile = new AlraNix.Domain.Models.CompanyDocumentFile { File = new byte[] { 1 } } });
+                dc.SaveChanges();
+            }
+            var rules = Link(page, "Document rules");
+            var form = await c.GetStringAsync(Link(await c.GetStringAsync(rules), "Create"));
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/companydocumentrule.ivp/save", FormOf(form, "companydocumentrule.ivp/save"))).StatusCode);
+            var list = await c.GetStringAsync(rules);
+            Assert.Matches(">" + doc + "</a></td>\\s*<td><a[^>]*>All</a></td>\\s*<td><a[^>]*>All types<br/></a></td>\\s*<td><a[^>]*>Unlimited<br/></a></td>", list);
+            Assert.Contains("value=\"TaskTypes\"", await c.GetStringAsync(Link(list, "Columns")));
+        }
+
+        [Fact]
+        public async Task User_list_Ad_guid_filter_lists_the_users_it_matches()
+        {
+            var c = await web.SignedIn();
+            var uid = IdFrom(await SaveUser(c, "ad" + U(), 3));
+            var guid = Guid.NewGuid().ToString();
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.Users.Find(uid)!.ADGuid = Guid.Parse(guid);
+                dc.SaveChanges();
+            }
+            var filter = await c.GetStringAsync(Link(await c.GetStringAsync("/user.ivp/list"), "Filter"));
+            var fields = PageForms.BrowserFields(filter, "user.ivp/list").Where(f => f.Item1 != "fttADGuid" && f.Item1 != "fltADGuid").Append(("fttADGuid", "1")).Append(("fltADGuid", guid));
+            var list = await c.GetStringAsync("/user.ivp/list?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            await c.GetStringAsync(Link(filter, "Reset"));
+            Assert.Single(Regex.Matches(list, "name=\"id\" value="));
+            Assert.Contains("name=\"id\" value=\"" + uid + "\"", list);
         }
     }
 }

@@ -317,5 +317,40 @@ namespace AlraNix.Tests
                 Assert.Contains(">" + name + "<", await c.GetStringAsync("/kbdocument.ivp/search?" + string.Join("&", PageForms.BrowserFields(form, "kbdocument.ivp/search").Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2 == "" ? name : f.Item2)))));
             }
         }
+
+        [Fact]
+        public async Task MailRuleListSearchesAndDeletesOnItsAccountsList()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = "r@alranix.test", CreateTask = true };
+            dc.ImportMailAccounts.Add(account);
+            dc.SaveChanges();
+            var rules = "/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value;
+            var tags = new[] { "printer" + U(), "toner" + U() };
+            foreach (var tag in tags)
+                await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(rules), "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag));
+            var ids = dc.IMAccountRules.Where(r => r.ImportMailAccountId == account.Id).OrderBy(r => r.Id).Select(r => "name=\"id\" value=\"" + r.Id + "\"").ToList();
+            var search = "/" + Regex.Match(await c.GetStringAsync(rules), "class=\"search\" method=\"get\" action=\"([^\"]+)\"").Groups[1].Value + "?tb_search=";
+            var found = await c.GetStringAsync(search + tags[1]);
+            Assert.True(found.Contains(ids[1]) && !found.Contains(ids[0]), found);
+            var list = await c.GetStringAsync(search);
+            var delete = WebUtility.HtmlDecode(Regex.Match(list, "<form method=\"post\" action=\"([^\"]+)\"").Groups[1].Value);
+            var left = await (await c.PostAsync("/" + delete, Form(BrowserFields(list, delete).Append(("id", Regex.Match(ids[1], "\\d+").Value)).ToArray()))).Content.ReadAsStringAsync();
+            Assert.True(left.Contains(ids[0]) && !left.Contains(ids[1]), left);
+        }
+
+        [Fact]
+        public async Task TaskTypeFieldEditOpensWithoutAnError()
+        {
+            var c = await web.SignedIn();
+            var list = "/tasktypedesignerfield.ivp/list?typeid=1";
+            var name = "Desk " + U();
+            await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(list), "href=\"([^\"]+)\">Create field<").Groups[1].Value)), [], ("Name", name));
+            var edit = Regex.Match(await c.GetStringAsync(list), "href=\"([^\"]+)\">Edit</a>\\s*</td>\\s*<td>[^<]*</td>\\s*<td>" + name + "<").Groups[1].Value;
+            var page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(edit));
+            Assert.Contains("value=\"" + name + "\"", page);
+            Assert.DoesNotContain("<ul class=\"errors\">", page);
+        }
     }
 }

@@ -161,5 +161,25 @@ namespace AlraNix.Tests
             Assert.Equal("application/vnd.ms-excel", r.Content.Headers.ContentType?.MediaType);
             Assert.Equal((byte)'P', (await r.Content.ReadAsByteArrayAsync())[0]);
         }
+
+        [Fact]
+        public async Task ExtensionOpensAndSavesOntoItsOwnPage()
+        {
+            var c = await web.SignedIn();
+            var name = "Sql " + Guid.NewGuid().ToString("N")[..8];
+            var list = await c.GetStringAsync("/extension.ivp/list");
+            var form = await c.GetStringAsync("/" + System.Text.RegularExpressions.Regex.Match(list, "href=\"([^\"]+)\">Create<").Groups[1].Value);
+            var r = await c.PostAsync("/extension.ivp/save", Form(BrowserFields(form, "extension.ivp/save").Where(f => f.Item1 != "Name" && f.Item1 != "Controller").Append(("Name", name)).Append(("Controller", "Sqleditor")).ToArray()));
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Contains("name=\"query\"", await r.Content.ReadAsStringAsync());
+            list = await c.GetStringAsync("/extension.ivp/list");
+            var row = System.Text.RegularExpressions.Regex.Match(list, "value=\"(\\d+)\" />\\s*<a href=\"([^\"]+)\">Open</a>\\s*</td>\\s*<td>\\d+</td>\\s*<td>" + name + "<");
+            r = await c.GetAsync("/" + row.Groups[2].Value);
+            while (r.StatusCode == HttpStatusCode.Redirect)
+                r = await c.GetAsync(r.Headers.Location);
+            Assert.Contains("name=\"query\"", await r.Content.ReadAsStringAsync());
+            await c.PostAsync("/extension.ivp/delete", Form(BrowserFields(list, "extension.ivp/delete").Append(("id", row.Groups[1].Value)).ToArray()));
+        }
     }
 }
