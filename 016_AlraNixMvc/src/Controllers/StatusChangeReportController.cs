@@ -1049,13 +1049,13 @@ namespace AlraNix.Mvc.Controllers
             var tb_startdate = State["tb_startdate"] ?? DateTime.Now.Date.AddDays(-10).ToDateStringInvariant();
             // With "from today" on, the end date is always today, whatever end date was saved.
             var tb_enddate = tb_fromtoday ? DateTime.Now.Date.ToDateStringInvariant() : State["tb_enddate"] ?? DateTime.Now.Date.ToDateStringInvariant();
-            ViewData["tb_startdate"] = DateTime.Parse(tb_startdate).ToDateString();
+            ViewData["tb_startdate"] = FormatHelper.ToDateTime(tb_startdate).ToDateString();
             ViewData["tb_startdateInvariant"] = tb_startdate;
-            ViewData["tb_enddate"] = DateTime.Parse(tb_enddate).ToDateString();
+            ViewData["tb_enddate"] = FormatHelper.ToDateTime(tb_enddate).ToDateString();
             ViewData["tb_enddateInvariant"] = tb_enddate;
             //REPORT
             var tb_startreportdate = tb_fromtoday ? DateTime.Now.Date.ToDateStringInvariant() : State["tb_startreportdate"] ?? DateTime.Now.Date.ToDateStringInvariant();
-            ViewData["tb_startreportdate"] = DateTime.Parse(tb_startreportdate).ToDateString();
+            ViewData["tb_startreportdate"] = FormatHelper.ToDateTime(tb_startreportdate).ToDateString();
             ViewData["tb_startreportdateInvariant"] = tb_startreportdate;
 
             ViewData["tb_selectedIndicator"] = VisibleColumns.Where(x => x.Id != "Name").Select(x => x.Id).FirstOrDefault();

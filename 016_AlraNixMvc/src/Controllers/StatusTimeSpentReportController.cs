@@ -689,9 +689,9 @@ namespace AlraNix.Mvc.Controllers
 			// is used, falling back to today. The start date defaults to three months back.
 			var endDateValue = tb_fromtoday ? DateTime.Now.Date.ToDateStringInvariant() : (State["tb_enddate"] ?? DateTime.Now.Date.ToDateStringInvariant());
 
-		    ViewData["tb_startdate"] = DateTime.Parse(startDate).ToDateString();
+		    ViewData["tb_startdate"] = FormatHelper.ToDateTime(startDate).ToDateString();
 			ViewData["tb_startdateInvariant"] = startDate;
-			ViewData["tb_enddate"] = DateTime.Parse(endDateValue).ToDateString();
+			ViewData["tb_enddate"] = FormatHelper.ToDateTime(endDateValue).ToDateString();
 			ViewData["tb_enddateInvariant"] = endDateValue;
 			
 			base.EditColumns();
@@ -1418,9 +1418,9 @@ namespace AlraNix.Mvc.Controllers
 			var endDateValue = tb_fromtoday ? DateTime.Now.Date.ToDateStringInvariant() :
 				(State["tb_enddate"] ?? DateTime.Now.Date.ToDateStringInvariant());
 
-		    ViewData["tb_startdate"] = DateTime.Parse(startDate).ToDateString();
+		    ViewData["tb_startdate"] = FormatHelper.ToDateTime(startDate).ToDateString();
 			ViewData["tb_startdateInvariant"] = startDate;
-			ViewData["tb_enddate"] = DateTime.Parse(endDateValue).ToDateString();
+			ViewData["tb_enddate"] = FormatHelper.ToDateTime(endDateValue).ToDateString();
 			ViewData["tb_enddateInvariant"] = endDateValue;
 			
 			base.LoadColumns();

@@ -4,6 +4,7 @@ using AlraNix.Mvc.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
 
 namespace AlraNix.Mvc.ViewModels
@@ -37,12 +38,12 @@ namespace AlraNix.Mvc.ViewModels
             // This default of 3 holds when tb_quantity is missing or not a whole number.
             Quantity = 3;
 
-            if (DateTime.TryParse(state["tb_startdate"], out var startDate))
+            if (DateTime.TryParse(state["tb_startdate"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var startDate))
             {
                 StartDate = startDate.Date;
             }
 
-            if (DateTime.TryParse(state["tb_enddate"], out var endDate))
+            if (DateTime.TryParse(state["tb_enddate"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var endDate))
             {
                 EndDate = endDate.Date;
             }
@@ -57,7 +58,7 @@ namespace AlraNix.Mvc.ViewModels
                 Quantity = quantity;
             }
 
-            if (DateTime.TryParse(state["tb_startreportdate"], out var _reportPeriodStartDate))
+            if (DateTime.TryParse(state["tb_startreportdate"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var _reportPeriodStartDate))
             {
                 // Only the date part is kept, so the time of day in the submitted value is
                 // dropped.
