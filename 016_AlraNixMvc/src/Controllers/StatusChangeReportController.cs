@@ -722,6 +722,19 @@ namespace AlraNix.Mvc.Controllers
             //root row
             CalculateRootParameters(rows);
 
+            // A period column's header (tb_orderby "Interval0 asc") sorts the executors, and the
+            // transitions under each, by their count in that period.
+            var order = (State["tb_orderby"] ?? "").Trim().Split(' ');
+            int orderInterval;
+            if (order[0].StartsWith("Interval") && int.TryParse(order[0].Substring("Interval".Length), out orderInterval) && orderInterval < intervals.Length)
+            {
+                Func<IEnumerable<ReportTableGroupingRow>, List<ReportTableGroupingRow>> sort = list => (order.Length > 1 && order[1] == "desc"
+                    ? list.OrderByDescending(r => Convert.ToDecimal(r.Cells[orderInterval + 1].RawValue))
+                    : list.OrderBy(r => Convert.ToDecimal(r.Cells[orderInterval + 1].RawValue))).ToList();
+                rows = sort(rows);
+                rows.ForEach(r => r.ChildRows = sort(r.ChildRows));
+            }
+
             return rows.AsQueryable();
         }
 
@@ -844,6 +857,15 @@ namespace AlraNix.Mvc.Controllers
             }
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The transitions are left unsorted, because the rows are sorted once they are built in
+        /// ConvertQueryToResult.
+        /// </summary>
+        protected override IQueryable<TransitionViewModel> Order(AlraNixDataContext dc, IQueryable<TransitionViewModel> query)
+        {
+            return query;
         }
 
         protected override void InitPaging()

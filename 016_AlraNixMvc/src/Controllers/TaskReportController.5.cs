@@ -218,9 +218,32 @@ namespace AlraNix.Mvc.Controllers
                         dir == "asc" ? query.OrderBy_(groupColumnAlias).ThenBy_(column) : query.OrderBy_(groupColumnAlias).ThenByDescending_(column);
                 }
             }
-            else
+            else if (OrderField == null)
                 query = base.Order(dc, query);
             return query;
+        }
+
+        /// <summary>
+        /// The task or user field column (field5, userfield1) that tb_orderby names, else null. Its
+        /// values are made per row in RowAdded, so the rows are sorted on them in PrepareDataTable.
+        /// </summary>
+        private string OrderField
+        {
+            get
+            {
+                var column = (State["tb_orderby"] ?? "").Trim().Split(' ')[0];
+                return column.StartsWith("field") || column.StartsWith("userfield") ? column : null;
+            }
+        }
+
+        protected override void PrepareDataTable(RAContext dc, ref DataTable dt)
+        {
+            base.PrepareDataTable(dc, ref dt);
+            if (OrderField != null && dt.Columns.Contains(OrderField))
+            {
+                dt.DefaultView.Sort = State["tb_orderby"];
+                dt = dt.DefaultView.ToTable();
+            }
         }
 
         private IEnumerable<GroupResult> GroupQuery(IEnumerable<Task> query)
