@@ -357,14 +357,15 @@ namespace AlraNix.Domain.Services
             if (tableState.ActionName == "reprotlist" && !string.IsNullOrWhiteSpace(taskIds))
             {
                 // Empty entries are skipped, but a non-numeric entry makes int.Parse throw.
-                // Duplicates are removed before Contains.
+                // Duplicates are removed before Contains. A count's ids are its whole list, so the
+                // filter an earlier drill-down left in the state does not narrow them.
                 int[] reportTaskIds = taskIds
                     .Split(',')
                     .Where(x => !string.IsNullOrWhiteSpace(x))
                     .Select(int.Parse)
                     .Distinct()
                     .ToArray();
-                query = query.Where(s => reportTaskIds.Contains(s.Id));
+                query = dc.Tasks.Where(s => reportTaskIds.Contains(s.Id));
             }
 
             // Users with both report roles see all tasks in the service, or all tasks when
