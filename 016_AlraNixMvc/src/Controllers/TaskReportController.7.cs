@@ -223,7 +223,7 @@ namespace AlraNix.Mvc.Controllers
 								cell_value.CellStyle = CellStyle.Boolean;
 								break;
 							case "DATETIME":
-								DateTime dt_val = FormatHelper.ToDateTime(val);
+								DateTime dt_val = DateTime.TryParse(val, out var dt_parsed) ? dt_parsed : FormatHelper.ToDateTime(val);
 								// A MinValue result means no date. A single space is written so
 								// the cell stays blank text.
 								if (dt_val > DateTime.MinValue)
