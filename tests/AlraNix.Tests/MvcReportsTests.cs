@@ -320,5 +320,103 @@ namespace AlraNix.Tests
             Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
             Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
         }
+
+        [Fact]
+        public async Task ApplyOnTheColumnsAndQuestionnairePagesShowsTheReport()
+        {
+            var c = await web.SignedIn();
+            foreach (var url in new[] { "/statuschangereport.ivp/loadcolumns", "/statustimespentreport.ivp/loadcolumns", "/questionnairegeneralreport.ivp/loadquestionnaire", "/questionnairetaskreport.ivp/loadquestionnaire" })
+            {
+                var page = await c.GetStringAsync(url);
+                // The form's action as a browser resolves it: against the page's base, else the page's own URL.
+                var pageBase = new Uri(c.BaseAddress!, Regex.Match(page, "<base href=\"([^\"]*)\"").Groups[1].Value is var b && b.Length > 0 ? b : url);
+                var action = new Uri(pageBase, PageForms.Attr(Regex.Match(page, "<form[^>]*>").Value, "action"));
+                var r = await c.GetAsync(action + "?" + string.Join("&", PageForms.BrowserFields(page).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                Assert.Contains("Records: ", await r.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
+        public async Task PeriodAndFieldColumnHeadersSortTheRows()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            // A text field on a copy of the standard type, given on three more tasks.
+            var type = int.Parse((await c.PostAsync("/TaskType/Copy", PageForms.Form("TypeId", "1", "Name", "Type " + mark, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"))).Headers.Location!.ToString().Split('/', '?')[^1]);
+            var field = new TaskTypeField { TypeId = type, FieldTypeId = 1, NameXml = new XElement("Language", new XElement("En", "Note " + mark)) };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.TaskTypeFields.Add(field);
+                var executor = dc.Users.FirstOrDefault(u => u.Id != 1) ?? dc.Users.Add(new User { Name = "E" + mark, Login = "e" + mark, Email = mark + "@example.com", RoleId = 3, CompanyId = 1 }).Entity;
+                var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
+                dc.SaveChanges();
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, User = executor, RoleId = 1, DirectLink = true });
+                dc.SaveChanges();
+            }
+            foreach (var v in new[] { "c", "a", "b" })
+                await PageForms.SaveTask(c, 0, new() { ["Name"] = mark + " f" + v, ["TypeId"] = type.ToString(), ["field" + field.Id] = v }, null, $"/Task/Create?serviceId=1&typeId={type}");
+            var tasks = await IvpReport(c, "taskreport", mark, async page =>
+            {
+                var columns = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadcolumns)\"").Groups[1].Value);
+                Assert.Contains($"value=\"field{field.Id}\"", columns); // the field's box, ticked below
+                await c.GetStringAsync("/taskreport.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Append(("tb_columns", "field" + field.Id)).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            });
+            var byField = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(tasks, $"href=\"(taskreport.ivp/list\\?[^\"]*tb_orderby=field{field.Id}%20asc)\"").Groups[1].Value));
+            Assert.Equal(new[] { "a", "b", "c" }, Regex.Matches(byField, $"<td>{mark} f(\\w)</td>").Select(m => m.Groups[1].Value));
+            var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
+            var byPeriod = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(changes, "href=\"(statuschangereport.ivp/list\\?[^\"]*tb_orderby=Interval9%20asc)\"").Groups[1].Value));
+            Assert.Matches("<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a>", byPeriod);
+        }
+
+        [Fact]
+        public async Task PeriodReportsColumnsPagesOpenAndApplyInRussian()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
+            // The menu's language links, as a browser follows them from the reports page.
+            var menu = await c.GetStringAsync("/choosereport.ivp/list");
+            async Task Language(string lang)
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
+                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+            }
+            await Language("ru");
+            try
+            {
+                // Both Columns pages offer today's date (a day above 12) and their Apply reads it as given.
+                var spent = await IvpReport(c, "statustimespentreport", mark, ApplyColumns(c, "statustimespentreport"));
+                Assert.Contains($"<td><a id='taskid_{id}' href='Task/View/{id}'>{id}</a></td>", spent);
+                var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
+                Assert.Contains(">" + DateTime.Today.ToString("dd MMMM yyyy", new System.Globalization.CultureInfo("ru-RU")) + "</a>", changes); // the last period
+            }
+            finally
+            {
+                await Language("en");
+            }
+        }
+
+        [Fact]
+        public async Task ACountListsExactlyItsTasksAfterAnEarlierDrillDown()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
+            // An earlier drill-down: the creator report's count of the New tasks opens the reference list with that filter.
+            var link = WebUtility.HtmlDecode(Regex.Match(await IvpReport(c, "creatorreport", mark), "href=\"(task/report\\?[^\"]*fltstatusid=1)\">2<").Groups[1].Value);
+            Assert.Equal(2, Regex.Matches(await c.GetStringAsync("/" + link), "href=\"Task/view/(\\d+)\"").Select(m => m.Value).Distinct().Count());
+            // Then a count of an .ivp report page posts its ids (the In progress task) through the page's detalization form.
+            var detalization = Regex.Match(await c.GetStringAsync("/statuschangereport.ivp/list"), "<form id=\"detalization\"[^>]*>.*?</form>", RegexOptions.Singleline).Value;
+            var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + id) : f).ToArray();
+            var listed = await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+            Assert.Equal(new[] { id.ToString() }, Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct());
+        }
     }
 }
