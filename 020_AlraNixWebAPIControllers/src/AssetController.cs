@@ -69,8 +69,8 @@ namespace AlraNix.Web.API.Controllers
                     AssetView created = Service.Create(DataContext, principal, assetEdit);
                     var response = CreateResponse(HttpStatusCode.Created, created);
 
-                    // The Location header points at the new asset through the route named "api".
-                    Response.Headers.Location = new Uri(Url.Link("api", new { id = created.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+                    // The Location header points at the new asset through its Get action.
+                    Response.Headers.Location = new Uri(Url.Link(null, new { action = "Get", id = created.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                     return response;
                 }
                 catch(Exception e)
@@ -117,7 +117,7 @@ namespace AlraNix.Web.API.Controllers
 
                     var response = CreateResponse(HttpStatusCode.OK, updated);
 
-                    Response.Headers.Location = new Uri(Url.Link("api", new { id = updated.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+                    Response.Headers.Location = new Uri(Url.Link(null, new { action = "Get", id = updated.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
 
                     return response;
                 }

@@ -124,12 +124,12 @@ namespace AlraNix.Web.API.Controllers
                 }
 
                 var response = CreateResponse(HttpStatusCode.Created, company);
-                // Url.Link can return null when no route named "api" matches; "~" keeps the Uri
+                // Url.Link can return null when no route reaches the Get action; "~" keeps the Uri
                 // constructor from receiving null. The header is set on Response after the result
                 // object is built, which works because headers are written when the result
                 // executes.
-                Response.Headers["Location"] = new Uri(Url.Link("api",
-                                                                   new { company.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+                Response.Headers["Location"] = new Uri(Url.Link(null,
+                                                                   new { action = "Get", company.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                 return response;
             }
 

@@ -101,10 +101,10 @@ namespace AlraNix.Web.API.Controllers
                     return HttpResponseMessage(HttpStatusCode.BadRequest, "Company document was not created. The reason: " + x.Message);
                 }
                 var response = CreateResponse(HttpStatusCode.Created, newCompanyDocument);
-                // Url.Link returns null when no route named "api" matches; the "~" fallback then
+                // Url.Link returns null when no route reaches the Get action; the "~" fallback then
                 // reaches new Uri, which throws on a relative string, so the 201 response is never
                 // sent even though the document is already created.
-                Response.Headers.Location = new StringValues(new Uri(Url.Link("api", new { id = newCompanyDocument.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString());
+                Response.Headers.Location = new StringValues(new Uri(Url.Link(null, new { action = "Get", id = newCompanyDocument.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString());
                 return response;
             }
             else if (companyDocumentEdit == null)

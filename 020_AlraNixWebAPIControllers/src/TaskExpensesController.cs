@@ -90,9 +90,9 @@ namespace AlraNix.Web.API.Controllers
 				{
 					var result = Service.Create(DataContext, principal, expenseEdit);
 					var response = CreateResponse(HttpStatusCode.Created, result);
-					// If the "api" route cannot be resolved, Url.Link returns null and "~" is used
+					// If the Get action cannot be reached, Url.Link returns null and "~" is used
 					// as the Location instead.
-					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+					Response.Headers.Location = new Uri(Url.Link(null, new { action = "Get", id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
 					return response;
 				}
 				catch (Exception ex)
@@ -135,7 +135,7 @@ namespace AlraNix.Web.API.Controllers
 					expenseEdit.Id = id;
 					var result = Service.Update(DataContext, principal, id, expenseEdit);
 					var response = CreateResponse(HttpStatusCode.OK, result);
-					Response.Headers.Location = new Uri(Url.Link("api", new { id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+					Response.Headers.Location = new Uri(Url.Link(null, new { action = "Get", id = result.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
 					return response;
 				}
 				catch (Exception ex)

@@ -143,9 +143,9 @@ namespace AlraNix.Web.API.Controllers
                 }
 
                 ObjectResult message = CreateResponse(HttpStatusCode.Created, item);
-                // Falls back to "~" when the "api" route yields no link, which keeps the Uri
+                // Falls back to "~" when the Get action yields no link, which keeps the Uri
                 // constructor from getting null.
-                Response.Headers.Location = new System.Uri(Url.Link("api", new { id = item.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
+                Response.Headers.Location = new System.Uri(Url.Link(null, new { action = "Get", id = item.Id }) ?? "~", UriKind.RelativeOrAbsolute).ToString();
                 return message;
             }
             else

@@ -384,5 +384,30 @@ namespace AlraNix.Tests
             var id = (await Read(created, HttpStatusCode.Created)).GetProperty("Task").GetProperty("Id").GetInt32();
             Assert.Equal(id, (await Read(await api.GetAsync(created.Headers.Location))).GetProperty("Task").GetProperty("Id").GetInt32());
         }
+
+        [Fact]
+        public async Task CreatedAndUpdatedEntitiesLocationsGiveThem()
+        {
+            async Task<int> Located(Task<HttpResponseMessage> sent, HttpStatusCode code = HttpStatusCode.Created)
+            {
+                var r = await sent;
+                var id = (await Read(r, code)).GetProperty("Id").GetInt32();
+                Assert.Equal(id, (await Read(await api.GetAsync(r.Headers.Location))).GetProperty("Id").GetInt32());
+                return id;
+            }
+            var type = new AssetType { Name = "T" + u };
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.SaveChanges(); }
+            var asset = await Located(api.PostAsync("/api/Asset", Json(new { InventoryNumber = "I" + u, TypeId = type.Id })));
+            await Located(api.PutAsync($"/api/Asset/{asset}", Json(new { InventoryNumber = "J" + u, TypeId = type.Id })), HttpStatusCode.OK);
+            var company = await Located(api.PostAsync("/api/Company", Json(new { Name = "Lo " + u, TypeId = 1 })));
+            var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("doc " + u)), "f", "f.txt" }, { new StringContent("contract"), "fName" } };
+            var file = int.Parse((await Read(await api.PostAsync("/api/CompanyDocumentFile", form))).GetProperty("Data").GetString());
+            await Located(api.PostAsync("/api/CompanyDocument", Json(new { CompanyId = company, FileId = file, TypeId = 1 })));
+            var task = await NewTask("Located " + u);
+            var expense = await Located(api.PostAsync("/api/TaskExpenses", Json(new { TaskId = task, Minutes = 30, Comments = u })));
+            await Located(api.PutAsync($"/api/TaskExpenses/{expense}", Json(new { Id = expense, Minutes = 45, Comments = u })), HttpStatusCode.OK);
+            var login = "loc" + u;
+            await Located(api.PostAsync("/api/User", Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })));
+        }
     }
 }
