@@ -1552,8 +1552,8 @@ namespace AlraNix.Agent
                     messageEN = $"Not set up correctly rules for creating tickets from mail. Specified ticket type '{(taskType != null ? taskType.Name : "")}' not related with service '{service.Name}'";
                     break;
                 case "BM_NO_RULE_STATUS_IN_WORKFLOW":
-                    messageRU = $"Неправильно настроены правила создания заявок из письма. Указанный статус '{(rule != null ? rule.Status.Name : "")}' не привязан к бизнес-процессу ";
-                    messageEN = $"Not set up correctly rules for creating tickets from mail. Specified status '{(rule != null ? rule.Status.Name : "")}' not related with workflow ";
+                    messageRU = $"Неправильно настроены правила создания заявок из письма. Указанный статус '{(rule != null && rule.Status != null ? rule.Status.Name : "")}' не привязан к бизнес-процессу ";
+                    messageEN = $"Not set up correctly rules for creating tickets from mail. Specified status '{(rule != null && rule.Status != null ? rule.Status.Name : "")}' not related with workflow ";
                     break;
                 case "BM_CANT_CREATE_TASK_OF_THIS_TYPE":
                     messageRU = $"Роль пользователя \"{user.Name}\" не имеет полномочий создавать типа \"{(taskType != null ? taskType.Name : "")}\"";

@@ -530,6 +530,35 @@ namespace AlraNix.Tests
             finally { Run("mailhost.sh", "stop"); }
         }
 
+        [Fact]
+        public async Task MailUnderARuleWithoutAStatusBringsTheSenderTheErrorMail()
+        {
+            var c = await web.SignedIn();
+            var subject = "no status " + Guid.NewGuid();
+            int accountId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var a = new ImportMailAccount { Name = subject, TypeId = (int)MailConnectType.IMAP, AuthenticationMode = (int)MailAuthenticationMethods.All, Server = "127.0.0.1", Port = 1143, Account = "agent", Password = "agent", CreateTask = true, CreateFromUnregUsers = true, DefaultUserId = 1 };
+                dc.ImportMailAccounts.Add(a);
+                dc.SaveChanges();
+                accountId = a.Id;
+            }
+            var rules = await c.GetStringAsync($"/importmailaccountrule.ivp/list?id={accountId}");
+            var form = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(rules, "importmailaccountrule.ivp/create[^\"]*").Value));
+            await c.PostAsync("/" + PageForms.Attr(form.Substring(form.IndexOf("<form")), "action"), PageForms.Form(PageForms.BrowserFields(form).ToArray()));
+            using (var dc = new AlraNixDataContext(cs)) Assert.Null(dc.IMAccountRules.Single(r => r.ImportMailAccountId == accountId).StatusId);
+            if (Directory.Exists("/tmp/alranix-mail/maildir")) Directory.Delete("/tmp/alranix-mail/maildir", true);
+            StartMail();
+            try
+            {
+                Send(subject, "no status");
+                Assert.NotEqual(0, await Import(accountId, dc => dc.Notifications.Count(n => n.Recipient == "client@alranix.test" && n.Subject == "Re: " + subject)));
+                using var check = new AlraNixDataContext(cs);
+                check.ImportMailAccounts.Where(a => a.Id == accountId).ExecuteUpdate(s => s.SetProperty(a => a.Disable, true));
+            }
+            finally { Run("mailhost.sh", "stop"); }
+        }
+
         /// <summary>A resolved, not closed task of a new client who reads mail in the given language; its id.</summary>
         private int ResolvedTaskOf(string name, string email, string language)
         {
