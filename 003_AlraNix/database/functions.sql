@@ -311,15 +311,18 @@ BEGIN
   END LOOP;
 END $$;
 
--- trees: ParentId + materialised Path "|1|5|9|" (the row's own id last); Task and Service also keep RootId (id of the root row)
+-- trees: ParentId + materialised Path "1|5|9|" (the row's own id last), Task's "1/5/9" (its readers split by '/'); Task and Service also keep RootId (id of the root row)
 CREATE OR REPLACE FUNCTION public.tr_set_path() RETURNS trigger LANGUAGE plpgsql AS $$
 DECLARE pp text; pr integer;
 BEGIN
   IF NEW."ParentId" IS NULL THEN
-    NEW."Path" := '|' || NEW."Id" || '|';
+    NEW."Path" := NEW."Id" || '|';
   ELSE
     EXECUTE format('SELECT "Path" FROM %I.%I WHERE "Id" = $1', TG_TABLE_SCHEMA, TG_TABLE_NAME) INTO pp USING NEW."ParentId";
-    NEW."Path" := COALESCE(pp, '|' || NEW."ParentId" || '|') || NEW."Id" || '|';
+    NEW."Path" := COALESCE(pp, NEW."ParentId" || '|') || NEW."Id" || '|';
+  END IF;
+  IF TG_TABLE_NAME = 'Task' THEN
+    NEW."Path" := COALESCE(pp || '/', NEW."ParentId" || '/', '') || NEW."Id";
   END IF;
   IF TG_TABLE_NAME IN ('Task', 'Service') THEN
     IF NEW."ParentId" IS NOT NULL THEN EXECUTE format('SELECT "RootId" FROM %I.%I WHERE "Id" = $1', TG_TABLE_SCHEMA, TG_TABLE_NAME) INTO pr USING NEW."ParentId"; END IF;

@@ -188,7 +188,7 @@ INSERT INTO "KBPermission" ("Id", "NameRU", "NameEN", "Alias", "CanView", "CanCr
  (4, 'Администратор', 'Administrator', 'admin', true, true, true, true, true, true);
 
 -- knowledge base: root folder (KBDocument.ivp/List/1), administered by the administrator (its subfolders take its permissions)
-INSERT INTO "KBFolder" ("Id", "ParentId", "Name", "Path", "SortOrder") VALUES (1, NULL, 'База знаний', '|1|', 0);
+INSERT INTO "KBFolder" ("Id", "ParentId", "Name", "Path", "SortOrder") VALUES (1, NULL, 'База знаний', '1|', 0);
 INSERT INTO "KBFolderPermission" ("FolderId", "PermissionId", "UserId") VALUES (1, 4, 1);
 
 INSERT INTO "ExportTemplateType" ("Id", "Name") VALUES (1, 'Tasks'), (2, 'Assets'), (3, 'Users'), (4, 'Companies');

@@ -324,6 +324,35 @@ namespace AlraNix.Tests
             finally { Run("mailhost.sh", "stop"); }
         }
 
+        [Fact]
+        public async Task SubCompanyUserRepliesWithAStatusAndTheTaskTakesTheCommentAndTheStatus()
+        {
+            if (Directory.Exists("/tmp/alranix-mail/maildir")) Directory.Delete("/tmp/alranix-mail/maildir", true);
+            StartMail();
+            try
+            {
+                var name = "sub" + Guid.NewGuid().ToString("N")[..8];
+                int id, to, accountId;
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    var user = new User { Name = name, Login = name, Email = name + "@alranix.test", RoleId = Client(dc), Company = new Company { Name = name, TypeId = 1, ParentId = dc.Companies.First().Id } };
+                    var a = new ImportMailAccount { Name = name, TypeId = (int)MailConnectType.IMAP, AuthenticationMode = (int)MailAuthenticationMethods.All, Server = "127.0.0.1", Port = 1143, Account = "agent", Password = "agent", CreateTaskCommentFromReply = true };
+                    var task = NewTask(dc, name);
+                    task.Creator = user;
+                    dc.AddRange(a, new ServiceCompany { ServiceId = task.ServiceId, Company = user.Company });
+                    dc.SaveChanges();
+                    (id, accountId) = (task.Id, a.Id);
+                    to = dc.WorkflowStatusMatrixes.OrderBy(w => w.Id).First(w => w.RoleId == user.RoleId && w.FromStatusId == task.StatusId).ToStatusId;
+                }
+                Send($"RE: #{id} {name} ||{to}", "reply text", name + "@alranix.test");
+                Assert.NotEqual(0, await Import(accountId, dc => dc.TaskLifetimes.Count(c => c.TaskId == id && c.Comments.Contains("reply text"))));
+                using var check = new AlraNixDataContext(cs);
+                Assert.Equal(to, check.Tasks.Single(t => t.Id == id).StatusId);
+                check.ImportMailAccounts.Where(a => a.Id == accountId).ExecuteUpdate(s => s.SetProperty(a => a.Disable, true));
+            }
+            finally { Run("mailhost.sh", "stop"); }
+        }
+
         private async Task<int> Import(int accountId, Func<AlraNixDataContext, int> found)
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));

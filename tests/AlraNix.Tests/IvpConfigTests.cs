@@ -431,5 +431,24 @@ namespace AlraNix.Tests
             Assert.Equal($"R{k} / C{k}", Val(await c.GetStringAsync($"/company.ivp/view/{child}"), "FullName"));
             Assert.Equal($"R{k} / C{k} / G{k}", Val(await c.GetStringAsync($"/company.ivp/view/{grandchild}"), "FullName"));
         }
+
+        [Fact]
+        public async Task CategorySelectListsTheServiceCategoriesUnderTheirRoot()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var root = await Save(c, "category", Form("id", "", "Name", "Cr" + k));
+            var form = await c.GetStringAsync($"/category.ivp/create?parentid={root}&backtoparent=true");
+            var child = await Save(c, "category", Form(BrowserFields(form).Where(f => f.Item1 != "Name").Append(("Name", "Cc" + k)).ToArray()));
+            var service = await Save(c, "service", Form("Name", "Sc" + k, "Code", "Sc" + k, "Enabled", "true"));
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.ServiceCategories.Add(new ServiceCategory { ServiceId = service, CategoryId = child, UsageDate = DateTime.Now });
+                dc.SaveChanges();
+            }
+            var select = await c.GetStringAsync($"/category.ivp/select?tb_serviceid={service}");
+            Assert.Contains("Cr" + k, select);
+            Assert.Contains("Cc" + k, select);
+        }
     }
 }

@@ -133,7 +133,7 @@ namespace AlraNix.Tests
             var byExecutor = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Executors");
             Assert.Equal("3", Row(byExecutor, "Administrator")[byExecutor[0][3]]);
             var byServiceTree = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "2", "tb_groupfield", "Services");
-            Assert.Equal("3", Row(byServiceTree, "Service " + mark)[byServiceTree[0][3]]); // service paths are "|1|5|"
+            Assert.Equal("3", Row(byServiceTree, "Service " + mark)[byServiceTree[0][3]]); // service paths are "1|5|"
         }
 
         [Fact]
@@ -253,7 +253,7 @@ namespace AlraNix.Tests
             {
                 var category = dc.Categories.Add(new Category { NameXml = new XElement("Language", new XElement("En", "Category " + mark)) }).Entity;
                 dc.SaveChanges();
-                category.Path = $"|{category.Id}|";
+                category.Path = $"{category.Id}|";
                 dc.TaskCategories.Add(new TaskCategory { TaskId = id, CategoryId = category.Id });
                 dc.SaveChanges();
             }

@@ -270,5 +270,35 @@ namespace AlraNix.Tests
             Assert.Equal(service, Db(dc => dc.Tasks.Find(id).ServiceId));
             Assert.Contains("Service: " + n, await c.GetStringAsync($"/Task/View/{id}"));
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ManagerOfTheCreatorsParentCompanyMovesTheTaskByTheSeniorLeadersTransition()
+        {
+            var name = "senior " + Guid.NewGuid();
+            var (id, m) = Db(dc =>
+            {
+                var parent = new Company { Name = "P " + name, TypeId = 1 };
+                dc.Companies.Add(parent);
+                dc.SaveChanges();
+                var creator = new User { Name = name, Login = name, RoleId = 3, Company = new Company { Name = "S " + name, TypeId = 1, ParentId = parent.Id } };
+                var x = new WorkflowStatusMatrix { WorkflowId = 1, FromStatusId = 1, ToStatusId = 5, FunctionalRoleClassName = "SeniorLeaders" };
+                var t = new DbTask { Name = name, Description = name, Creator = creator, Created = DateTime.Now, PriorityId = 2, ServiceId = 1, TypeId = 1, StatusId = 1 };
+                dc.AddRange(new CompanyManager { CompanyId = parent.Id, UserId = 1 }, x, t);
+                dc.SaveChanges();
+                return (t.Id, x.Id);
+            });
+            try
+            {
+                var c = await web.SignedIn();
+                Assert.Contains("<option value=\"5\"", Regex.Match(await c.GetStringAsync($"/Task/View/{id}"), "name=\"StatusId\".*?</select>", RegexOptions.Singleline).Value);
+                var creator = Db(dc => dc.Tasks.First(x => x.Id == id).CreatorId).ToString();
+                Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["StatusId"] = "5", ["CreatorId"] = creator })).StatusCode);
+                Assert.Equal(5, Db(dc => dc.Tasks.First(x => x.Id == id).StatusId));
+            }
+            finally
+            {
+                Db(dc => dc.Database.ExecuteSql($"DELETE FROM \"WorkflowStatusMatrix\" WHERE \"Id\" = {m}"));
+            }
+        }
     }
 }

@@ -97,7 +97,7 @@ namespace AlraNix.Common.Helpers
 		}
 
 		/// <summary>
-		/// A list of tree paths such as "|1|5|9|,|2|7|" gives the last id of each path: [9,7].
+		/// A list of tree paths such as "1|5|9|,2|7|" gives the last id of each path: [9,7].
 		/// </summary>
 		public static int[] GetIdsFromListPath(this string paths)
 		{

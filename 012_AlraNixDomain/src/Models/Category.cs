@@ -12,7 +12,7 @@ using System.Xml.Linq;
 namespace AlraNix.Domain.Models
 {
     /// <summary>
-    /// Категория заявок (дерево; Path вида "|1|5|9|" ведёт база)
+    /// Категория заявок (дерево; Path вида "1|5|9|" ведёт база)
     /// </summary>
     [Table("Category")]
     public class Category : LocalizedEntityBase, INamedEntity, ICategory

@@ -36,7 +36,7 @@ namespace AlraNix.Domain.Models
         public static int GetTasksCount(AlraNixDataContext dc, IEnumerable<int> serviceIds, int? taskTypeId, int periodTypeId, int companyId)
         {
             var ids = serviceIds.ToList();
-            var path = dc.Companies.Where(c => c.Id == companyId).Select(c => c.Path).FirstOrDefault() ?? "|" + companyId + "|";
+            var path = dc.Companies.Where(c => c.Id == companyId).Select(c => c.Path).FirstOrDefault() ?? companyId + "|";
             var query = dc.Tasks.Where(t => ids.Contains(t.ServiceId) && t.Creator.Company.Path.StartsWith(path));
             if (taskTypeId == null) query = query.Where(t => t.TypeId == null);
             else if (taskTypeId != 0) query = query.Where(t => t.TypeId == taskTypeId);

@@ -49,7 +49,7 @@ namespace AlraNix.Domain.Models
 
         [Required] public string Name { get => _name; set => S(ref _name, value); }
         public string Description { get => _description; set => S(ref _description, value); }
-        /// <summary>Path of parent ids, "|1|5|".</summary>
+        /// <summary>Path of parent ids and its own, "1/5/9".</summary>
         public string Path { get => _path; set => S(ref _path, value); }
         public int CreatorId { get => _creatorId; set => S(ref _creatorId, value); }
         public int? EditorId { get => _editorId; set => S(ref _editorId, value); }

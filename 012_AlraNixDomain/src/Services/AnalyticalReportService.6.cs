@@ -65,7 +65,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         var ids = await query.SelectMany(x => x.TaskCategories.Select(z => z.CategoryId)).Distinct().ToListAsync();
                         var filteredCategories = await dc.Categories.Where(x => ids.Contains(x.Id)).Select(x => x.Path).ToListAsync();
                         // Path holds ancestor ids between '|', so splitting it brings back every
-                        // ancestor up to the root. For example, "|1|5|12|" adds 1 and 5 alongside
+                        // ancestor up to the root. For example, "1|5|12|" adds 1 and 5 alongside
                         // 12. Without them the client cannot draw the category tree.
                         ids = filteredCategories.SelectMany(x => x.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)).ToList();
                         idsQ = idsQ.Where(x => ids.Contains(x.Id));

@@ -113,10 +113,10 @@ namespace AlraNix.Domain.Specifications
             // the company-wide filter.
             if (userPermissions.Contains("browseowncompanyassets"))
             {
-                // This takes the first path segment with its separators. For example, path "|12|40|"
-                // gives "|12|", which matches every company under root 12. Keeping the trailing "|"
-                // stops "|12|" from matching "|120|".
-                var rootCompany = "|" + companyPath.Split('|')[1] + "|";
+                // This takes the first path segment plus the separator. For example, path "12|40|"
+                // gives "12|", which matches every company under root 12. Keeping the trailing "|"
+                // stops "12|" from matching "120|".
+                var rootCompany = (companyPath.Split('|')[0]) + "|";
                 return new Specification<Asset>(a => a.Owner.Company.Path.StartsWith(rootCompany));
             }
 

@@ -31,7 +31,7 @@ namespace AlraNix.Domain.ViewModels
         public bool HasChildren { get; set; }
 
         /// <summary>
-        /// Counts '|' separators in Path minus one, so "|1|" gives 1 and "|1|5|" gives 2; throws if
+        /// Counts '|' separators in Path minus one, so "1|" gives 0 and "1|5|" gives 1; throws if
         /// Path is null.
         /// </summary>
         public int Level
