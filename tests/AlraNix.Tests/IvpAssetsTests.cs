@@ -210,6 +210,7 @@ namespace AlraNix.Tests
             var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "Name" && f.Item1 != "TypeId").Concat(new[] { ("Name", "R" + u), ("TypeId", "2"), ("pid", Pid("viewassets")), ("pid", Pid("browseowncompanyassets")) });
             var saved = await admin.PostAsync("/role.ivp/save", PageForms.Form(fields.ToArray()));
             var role = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+            Asset own, other;
             using (var dc = new AlraNixDataContext())
             {
                 var root = new Company { Name = "R" + u, TypeId = 1 };
@@ -217,12 +218,13 @@ namespace AlraNix.Tests
                 dc.SaveChanges();
                 User Usr(Company co, string login) => new() { Name = login, Login = login, Password = AlraNix.Common.Helpers.RequestHelper.MD5Encode("p1"), RoleId = role, Company = co };
                 Asset As(string name, Company co) => new() { Name = name, Breadcrumbs = name, InventoryNumber = name, AssetType = new AssetType { Name = "T" + u }, Owner = Usr(co, name), Created = DateTime.Now };
-                dc.AddRange(Usr(new Company { Name = "D" + u, TypeId = 1, ParentId = root.Id }, "me" + u), As("own" + u, root), As("other" + u, new Company { Name = "O" + u, TypeId = 1 }));
+                (own, other) = (As("own" + u, root), As("other" + u, new Company { Name = "O" + u, TypeId = 1 }));
+                dc.AddRange(Usr(new Company { Name = "D" + u, TypeId = 1, ParentId = root.Id }, "me" + u), own, other);
                 dc.SaveChanges();
             }
             var list = await Page(await web.SignedIn("me" + u, "p1"), "/assettable.ivp/list");
-            Assert.Contains("own" + u, list);
-            Assert.DoesNotContain("other" + u, list);
+            Assert.Contains($"assettable.ivp/view/{own.Id}\"", list);
+            Assert.DoesNotContain($"assettable.ivp/view/{other.Id}\"", list);
         }
     }
 }
