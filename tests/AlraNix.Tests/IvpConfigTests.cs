@@ -478,5 +478,24 @@ namespace AlraNix.Tests
             var add = await c.GetStringAsync(Link(await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/1"), "Query templates")), "Add templates"));
             Assert.Contains($"<option value=\"{id}\">{name} edited<", add);
         }
+
+        [Fact]
+        public async Task CategorySelectListsTheServiceCategoriesUnderTheirRoot()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var root = await Save(c, "category", Form("id", "", "Name", "Cr" + k));
+            var form = await c.GetStringAsync($"/category.ivp/create?parentid={root}&backtoparent=true");
+            var child = await Save(c, "category", Form(BrowserFields(form).Where(f => f.Item1 != "Name").Append(("Name", "Cc" + k)).ToArray()));
+            var service = await Save(c, "service", Form("Name", "Sc" + k, "Code", "Sc" + k, "Enabled", "true"));
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.ServiceCategories.Add(new ServiceCategory { ServiceId = service, CategoryId = child, UsageDate = DateTime.Now });
+                dc.SaveChanges();
+            }
+            var select = await c.GetStringAsync($"/category.ivp/select?tb_serviceid={service}");
+            Assert.Contains("Cr" + k, select);
+            Assert.Contains("Cc" + k, select);
+        }
     }
 }
