@@ -14,6 +14,7 @@ using AlraNix.Web.Infrastructure.Controller;
 using System.Linq.Expressions;
 using System;
 using AlraNix.Security;
+using Microsoft.AspNetCore.Http;
 using Settings = AlraNix.Common.Settings;
 
 #endregion
@@ -33,8 +34,8 @@ namespace AlraNix.Mvc.Controllers
 
         public void List(string assetId)
         {
-            // A missing or non-numeric id leaves AssetId at 0, so the filter matches no history
-            // rows and CustomInit puts a null asset into ViewData.
+            // A missing or non-numeric id leaves AssetId at 0, and CustomInit then takes the asset
+            // last listed from the session.
             int.TryParse(assetId, out AssetId);
             RegisterScript("assethistory/assethistory.js");
             RegisterStylesheet("history.css");
@@ -46,6 +47,11 @@ namespace AlraNix.Mvc.Controllers
 
         protected override void CustomInit(AlraNixDataContext dc)
         {
+            // The table's own links (sort, search, Columns, Filter, Excel) carry no asset id, so the
+            // asset of the list is kept in the session for them.
+            if (AssetId == 0)
+                int.TryParse(Session.GetString("tb_assethistoryid"), out AssetId);
+            Session.SetString("tb_assethistoryid", AssetId.ToString());
             // SingleOrDefault yields null for an unknown id, so the view must cope with a missing
             // asset.
             var assset = dc.Assets.SingleOrDefault(t => t.Id == AssetId);
