@@ -47,6 +47,20 @@ namespace AlraNix.Tests
             return await r.Content.ReadAsStringAsync();
         }
 
+        /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields, with an icon in its file16 input),
+        /// with the given fields over them.</summary>
+        private static async Task<HttpResponseMessage> Submit(HttpClient c, string html, params (string, string)[] over)
+        {
+            var content = new MultipartFormDataContent();
+            if (html.Contains("name=\"file16\""))
+                content.Add(new ByteArrayContent(Convert.FromBase64String(Png)), "file16", "t10.png");
+            foreach (var (k, v) in PageForms.BrowserFields(html).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over)) content.Add(new StringContent(v), k);
+            return await c.PostAsync("/" + PageForms.Attr(html.Substring(html.IndexOf("<form")), "action"), content);
+        }
+
+        /// <summary>The address of the page's link with the given text.</summary>
+        private static string Link(string html, string text) => System.Text.RegularExpressions.Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value.Replace("&amp;", "&");
+
         private static Process Start(string file, string args, params (string, string)[] env)
         {
             var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -90,6 +104,40 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/AssetImport.ivp/Import", upload)).StatusCode);
             using var dc = new AlraNixDataContext();
             Assert.Contains("I-" + tag, dc.Assets.Single(x => x.InventoryNumber == "INV-" + tag && x.TypeId == type).DataMapped);
+        }
+
+        [Fact]
+        public async Task AssetTypeFieldAndAssetAreMadeFromThePagesAndOpened()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = await Page(c, (await Submit(c, await Page(c, "/" + Link(await Page(c, "/assettype.ivp/list"), "Create")), ("Name", "Printer " + tag))).Headers.Location.PathAndQuery);
+            var fields = await Page(c, "/" + Link(type, "Edit fields"));
+            await Submit(c, await Page(c, "/" + Link(fields, "Create field")), ("Name", "Serial"), ("ShowInList", "true"));
+            var create = await Page(c, "/" + Link(await Page(c, "/" + Link(await Page(c, "/assettable.ivp/list"), "Create")), "Printer " + tag));
+            var field = System.Text.RegularExpressions.Regex.Match(create, "name=\"(field\\d+)\"").Groups[1].Value;
+            var saved = await (await Submit(c, create, (field, "A-" + tag), ("OwnerId", "1"))).Content.ReadAsStringAsync();
+            var asset = await Page(c, "/asset.ivp/view/" + PageForms.Val(saved, "id"));
+            Assert.Contains("A-" + tag, asset);
+            await Submit(c, asset, (field, "B-" + tag));
+            var history = await Page(c, "/" + Link(asset, "History"));
+            Assert.Contains("A-" + tag, history);
+            Assert.Contains("B-" + tag, history);
+        }
+
+        [Fact]
+        public async Task AssetHistorySortHeaderAndColumnsKeepTheAsset()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = new AssetType { Name = "History " + tag };
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.SaveChanges(); }
+            var saved = await (await Submit(c, await Page(c, "/asset.ivp/create?typeid=" + type.Id), ("InventoryNumber", "INV-" + tag), ("OwnerId", "1"))).Content.ReadAsStringAsync();
+            var history = await Page(c, "/assethistory.ivp/list/" + PageForms.Val(saved, "id"));
+            Assert.Contains("INV-" + tag, await Page(c, "/" + Link(history, "Changed")));
+            var columns = await Page(c, "/" + Link(history, "Columns"));
+            var apply = PageForms.Attr(columns.Substring(columns.IndexOf("<form")), "action") + "?" + string.Join("&", PageForms.BrowserFields(columns).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)));
+            Assert.Contains("INV-" + tag, await Page(c, "/" + apply));
         }
 
         [Fact]
