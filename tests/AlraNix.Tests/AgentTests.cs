@@ -69,7 +69,7 @@ namespace AlraNix.Tests
             var task = new DomainTask
             {
                 Name = name, Description = name, CreatorId = 1, Created = DateTime.Now,
-                PriorityId = dc.Priorities.First().Id, ServiceId = dc.Services.First().Id, TypeId = dc.TaskTypes.First().Id,
+                PriorityId = dc.Priorities.First().Id, ServiceId = 1, TypeId = 1,
                 StatusId = dc.Status.First(s => !s.IsFinal && !s.IsFixed && !s.IsDeadlineAccountingPaused).Id
             };
             dc.Tasks.Add(task);
@@ -308,7 +308,7 @@ namespace AlraNix.Tests
                 using (var dc = new AlraNixDataContext(cs))
                 {
                     var a = new ImportMailAccount { Name = subject, TypeId = (int)MailConnectType.IMAP, AuthenticationMode = (int)MailAuthenticationMethods.All, Server = "127.0.0.1", Port = 1143, Account = "agent", Password = "agent", CreateTask = true, CreateTaskCommentFromReply = true, CreateFromUnregUsers = true, DefaultUserId = 1 };
-                    a.IMAccountRules.Add(new IMAccountRule { ServiceId = dc.Services.First().Id, TaskTypeId = dc.TaskTypes.First().Id, PriorityId = dc.Priorities.First().Id, StatusId = dc.Status.First(s => !s.IsFinal).Id });
+                    a.IMAccountRules.Add(new IMAccountRule { ServiceId = 1, TaskTypeId = 1, PriorityId = dc.Priorities.First().Id, StatusId = 1 });
                     dc.ImportMailAccounts.Add(a);
                     dc.SaveChanges();
                     accountId = a.Id;

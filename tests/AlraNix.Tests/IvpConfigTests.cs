@@ -225,6 +225,9 @@ namespace AlraNix.Tests
             await RegisterPublicTask("Report " + Key());
             var c = await web.SignedIn();
             const string run = "?generateReport=true&fltstatusid=1&fttstatusid=1";
+            // The reports start from their Reset link, as another test may have left a filter saved.
+            await c.GetStringAsync("/servicereport.ivp/list?reset=true");
+            await c.GetStringAsync("/creatorreport.ivp/list?reset=true");
             Assert.Contains("General support", await c.GetStringAsync("/servicereport.ivp/list" + run));
             Assert.Contains("Visitor", await c.GetStringAsync("/creatorreport.ivp/list" + run));
             foreach (var report in new[] { "categoryreport", "creatorreport", "oldexecutorreport", "servicereport", "oldservicereport", "statuschangereport",
