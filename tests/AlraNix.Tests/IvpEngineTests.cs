@@ -172,5 +172,19 @@ namespace AlraNix.Tests
             }
             finally { Directory.Delete(dir, true); }
         }
+
+        [Fact]
+        public async Task ColumnsPageApplyKeepsOnlyTheTickedColumnsOfTheList()
+        {
+            var c = await web.SignedIn();
+            var columns = await Open(c, Regex.Match(await Open(c, "user.ivp/list?reset=true"), "href=\"([^\"]+)\">Columns<").Groups[1].Value);
+            var apply = Regex.Match(columns, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+            var ticked = PageForms.BrowserFields(columns, apply).Where(f => f.Item2 != "Login");
+            var list = await Open(c, apply + "?" + string.Join("&", ticked.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            var again = await Open(c, "user.ivp/list");
+            await Open(c, "user.ivp/list?reset=true");
+            Assert.True(list.Contains(">Email</a>") && !list.Contains(">Login</a>"), list);
+            Assert.DoesNotContain(">Login</a>", again);
+        }
     }
 }

@@ -81,7 +81,7 @@ namespace AlraNix.Domain.Services
 				return;
 			if (!string.IsNullOrEmpty(state["tb_columns"]))
 			{
-				foreach (Column column in columns.Where(x => x.Type == ColumnType.Filter))
+				foreach (Column column in columns)
 					column.Visible = false;
 				List<string> fromClient = state["tb_columns"].ToLower().Split(',').Select(x => x.Trim()).ToList();
 				// A column the configurator always shows stays visible even when the saved list lacks it.
