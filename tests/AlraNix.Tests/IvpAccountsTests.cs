@@ -434,5 +434,15 @@ namespace AlraNix.Tests
             Assert.Single(Regex.Matches(list, "name=\"id\" value="));
             Assert.Contains("name=\"id\" value=\"" + uid + "\"", list);
         }
+
+        [Fact]
+        public async Task Company_document_rule_list_Columns_Apply_ends_on_the_company_list()
+        {
+            var (c, id, page) = await CompanyPage();
+            var columns = await c.GetStringAsync(Link(await c.GetStringAsync(Link(page, "Document rules")), "Columns"));
+            var apply = Regex.Match(columns, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+            var list = await c.GetStringAsync("/" + apply + "?" + string.Join("&", PageForms.BrowserFields(columns, apply).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            Assert.Contains("action=\"companydocumentrule.ivp/list/" + id + "\"", list);
+        }
     }
 }

@@ -36,6 +36,12 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         base.List();
     }
 
+    public override void LoadColumns()
+    {
+        ViewData["listurl"] = "companydocumentrule.ivp/list/" + Request.QueryForm("companyId");
+        base.LoadColumns();
+    }
+
     protected override void RowAdded(AlraNixDataContext dc, object rawEntity, ref DataRow dr)
     {
         CompanyDocumentRule entity = (CompanyDocumentRule)rawEntity;
