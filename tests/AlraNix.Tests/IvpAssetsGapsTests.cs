@@ -352,5 +352,26 @@ namespace AlraNix.Tests
             Assert.Contains("value=\"" + name + "\"", page);
             Assert.DoesNotContain("<ul class=\"errors\">", page);
         }
+
+        [Fact]
+        public async Task MailRuleListShowsTheColumnsItsRowsFillAndAppliesItsColumnsOnItsAccountsList()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = "r@alranix.test", CreateTask = true };
+            dc.ImportMailAccounts.Add(account);
+            dc.SaveChanges();
+            var rules = "/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value;
+            var tag = "scanner" + U();
+            await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(rules), "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag));
+            var list = await c.GetStringAsync(rules + "&reset=true");
+            Assert.Matches(">" + tag + "</a></td>\\s*<td><a[^>]*>Subject or content</a></td>\\s*<td><a[^>]*>100</a></td>\\s*<td><a[^>]*>General support</a></td>\\s*<td><a[^>]*>Not specified</a></td>\\s*<td><a[^>]*>Not specified</a></td>", list);
+            var columns = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Columns<").Groups[1].Value));
+            var apply = Regex.Match(columns, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+            var applied = await c.GetStringAsync("/" + apply + "?" + string.Join("&", BrowserFields(columns, apply).Where(f => f.Item2 == "IMTag").Select(f => f.Item1 + "=" + f.Item2)));
+            await c.GetStringAsync(rules + "&reset=true");
+            Assert.Matches("<th>\\s*Tags\\s*</th>\\s*</tr>", applied);
+            Assert.Contains(">" + tag + "</a></td>", applied);
+        }
     }
 }

@@ -37,6 +37,12 @@ namespace AlraNix.Mvc.Controllers
 			}
 		}
 
+		public override void LoadColumns()
+		{
+			base.ViewData["listurl"] = "importmailaccountrule.ivp/list/" + RequestHelper.QueryForm(base.Request, "importmailaccountid");
+			base.LoadColumns();
+		}
+
 		protected override IQueryable<IMAccountRule> CustomFilter(AlraNixDataContext dc, IQueryable<IMAccountRule> query)
 		{
 			if (_importMailAccountId != 0)
@@ -271,7 +277,7 @@ namespace AlraNix.Mvc.Controllers
 		protected override void RowAdded(AlraNixDataContext dc, object entity, ref DataRow dr)
 		{
 			IMAccountRule importMailRule = (IMAccountRule)entity;
-			string link = "<a class=\"openlink\" href=\"#\" onclick=\"viewRule(" + importMailRule.Id + "); return false;\">";
+			string link = "<a class=\"openlink\" href=\"importmailaccountrule.ivp/view/" + importMailRule.Id + "\">";
 			link += "{0}</a>";
 			foreach (global::AlraNix.Common.Table.Column column in base.VisibleColumns)
 			{
@@ -309,7 +315,7 @@ namespace AlraNix.Mvc.Controllers
 					case 'S':
 						if (columnName == "Status")
 						{
-							result = account.Status.Name;
+							result = ((account.Status != null) ? account.Status.Name : ResourceHelper.GeneralResource("ImportMailAccountRule.NotSpecified"));
 						}
 						break;
 					case 'W':
