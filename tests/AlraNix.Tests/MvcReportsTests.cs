@@ -320,5 +320,21 @@ namespace AlraNix.Tests
             Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
             Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
         }
+
+        [Fact]
+        public async Task AnExcelCountsLinkOpensItsTasksThroughTheRedirectPage()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var link = Row(await Excel(c, "ServiceReport", "fttname", "1", "fltname", mark), "Service " + mark)["New"].Split(' ')[0];
+            var redirect = await c.GetAsync(link);
+            Assert.Equal(HttpStatusCode.OK, redirect.StatusCode);
+            // The page's script opens its page parameter (HTML-decoded), resolved against the page itself.
+            var list = await c.GetStringAsync(new Uri(redirect.RequestMessage!.RequestUri!, WebUtility.HtmlDecode(Uri.UnescapeDataString(link.Split("page=")[1]))));
+            var listed = Regex.Matches(list, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
+            using var dc = new AlraNixDataContext();
+            Assert.Equal(2, listed.Count);
+            Assert.All(listed, id => Assert.Equal(service.Id, dc.Tasks.Find(int.Parse(id))!.ServiceId));
+        }
     }
 }

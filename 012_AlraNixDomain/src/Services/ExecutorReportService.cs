@@ -313,7 +313,7 @@ namespace AlraNix.Domain.Services
 
                 _tasks = _tasks.Where(t => t.Created >= interval.Min && t.Created <= interval.Max ||
                                           (t.Closed != null && t.Closed.Value >= interval.Min && t.Closed.Value <= interval.Max));
-                _linqStringIntrval = $"(Created>=&quot;{interval.Min:yyyy-MM-dd}&quot;%26%26Created<=&quot;{interval.Max:yyyy-MM-dd}&quot;||Closed!=null%26%26Closed.Value>=&quot;{interval.Min:yyyy-MM-dd}&quot;%26%26Closed.Value<=&quot;{interval.Max:yyyy-MM-dd}&quot;)";
+                _linqStringIntrval = $"(Created>=&quot;{interval.Min:yyyy-MM-dd}&quot;%26%26Created<=&quot;{interval.Max:yyyy-MM-dd HH:mm:ss}&quot;||Closed!=null%26%26Closed.Value>=&quot;{interval.Min:yyyy-MM-dd}&quot;%26%26Closed.Value<=&quot;{interval.Max:yyyy-MM-dd HH:mm:ss}&quot;)";
             }
 
             var userIds = _tasks.SelectMany(t => t.TaskExecutors.Select(te => te.UserId));

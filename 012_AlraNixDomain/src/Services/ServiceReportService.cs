@@ -118,7 +118,7 @@ namespace AlraNix.Domain.Services
 
                 _tasks = _tasks.Where(t => t.Created >= itv.Min && t.Created <= itv.Max || t.Closed != null && t.Closed.Value >= itv.Min && t.Closed.Value <= itv.Max);
 
-                _linqStringIntrval = $"(Created>=&quot;{itv.Min.ToString("yyyy-MM-dd")}&quot;%26%26Created<=&quot;{itv.Max.ToString("yyyy-MM-dd")}&quot;||Closed!=null%26%26Closed.Value>=&quot;{itv.Min.ToString("yyyy-MM-dd")}&quot;%26%26Closed.Value<=&quot;{itv.Max.ToString("yyyy-MM-dd")}&quot;)";
+                _linqStringIntrval = $"(Created>=&quot;{itv.Min.ToString("yyyy-MM-dd")}&quot;%26%26Created<=&quot;{itv.Max.ToString("yyyy-MM-dd HH:mm:ss")}&quot;||Closed!=null%26%26Closed.Value>=&quot;{itv.Min.ToString("yyyy-MM-dd")}&quot;%26%26Closed.Value<=&quot;{itv.Max.ToString("yyyy-MM-dd HH:mm:ss")}&quot;)";
             }
             var sids = _tasks.Select(x => x.ServiceId).Distinct().ToList();
             var rootServices = query.Where(s => sids.Contains(s.Id)).SelectMany(s => dc.SDF_SplitString(s.Path, '|').Select(p => Convert.ToInt32(p.part))).Distinct().ToList();
