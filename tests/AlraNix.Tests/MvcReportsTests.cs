@@ -332,6 +332,7 @@ namespace AlraNix.Tests
             // The page's script opens its page parameter (HTML-decoded), resolved against the page itself.
             var list = await c.GetStringAsync(new Uri(redirect.RequestMessage!.RequestUri!, WebUtility.HtmlDecode(Uri.UnescapeDataString(link.Split("page=")[1]))));
             var listed = Regex.Matches(list, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
+            await c.GetStringAsync("/Task/Report?reset=true"); // the reference list keeps the link's filter until reset
             using var dc = new AlraNixDataContext();
             Assert.Equal(2, listed.Count);
             Assert.All(listed, id => Assert.Equal(service.Id, dc.Tasks.Find(int.Parse(id))!.ServiceId));
