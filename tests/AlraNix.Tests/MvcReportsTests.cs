@@ -269,7 +269,7 @@ namespace AlraNix.Tests
                 var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
                 dc.SaveChanges();
                 dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
-                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 2, RoleId = 1, DirectLink = true });
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, User = new User { Name = "Executor " + mark, Login = mark, RoleId = 3, CompanyId = 1 }, RoleId = 1, DirectLink = true });
                 dc.SaveChanges();
             }
             var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
