@@ -269,7 +269,7 @@ namespace AlraNix.Tests
                 var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
                 dc.SaveChanges();
                 dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
-                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, User = new User { Name = "Executor " + mark, Login = mark, RoleId = 3, CompanyId = 1 }, RoleId = 1, DirectLink = true });
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, User = dc.Users.OrderBy(u => u.Id).FirstOrDefault(u => u.Id != 1) ?? new User { Name = "E" + mark, Login = "e" + mark, RoleId = 3, CompanyId = 1 }, RoleId = 1, DirectLink = true });
                 dc.SaveChanges();
             }
             var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
@@ -348,7 +348,7 @@ namespace AlraNix.Tests
             using (var dc = new AlraNixDataContext())
             {
                 dc.TaskTypeFields.Add(field);
-                var executor = dc.Users.FirstOrDefault(u => u.Id != 1) ?? dc.Users.Add(new User { Name = "E" + mark, Login = "e" + mark, Email = mark + "@example.com", RoleId = 3, CompanyId = 1 }).Entity;
+                var executor = dc.Users.OrderBy(u => u.Id).FirstOrDefault(u => u.Id != 1) ?? dc.Users.Add(new User { Name = "E" + mark, Login = "e" + mark, Email = mark + "@example.com", RoleId = 3, CompanyId = 1 }).Entity;
                 var substitute = dc.Roles.FirstOrDefault(x => x.TypeId == 4) ?? dc.Roles.Add(new Role { TypeId = 4, SortOrder = 9, NameXml = new XElement("Language", new XElement("En", "Substitute")) }).Entity;
                 dc.SaveChanges();
                 dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = substitute.Id, DirectLink = true });
