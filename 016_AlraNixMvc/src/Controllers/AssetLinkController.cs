@@ -86,7 +86,7 @@ namespace AlraNix.Mvc.Controllers
 
             string searchExpression = LINQHelper.GenerateSearchString(typeof(AssetLink));
             searchExpression += "||";
-            searchExpression += LINQHelper.GenerateSearchString(typeof(Asset), new[] { "Convert.ToString(FirstAsset.Data)" }, "FirstAsset");
+            searchExpression += LINQHelper.GenerateSearchString(typeof(Asset), "FirstAsset");
             searchExpression += "||(FirstAsset.Owner.Company!=null&&(FirstAsset.Owner.Company.Name.Contains(@0)||FirstAsset.Owner.Name.Contains(@0)))";
             string[] search = State["tb_search"].ToLower().Trim().Replace("\"", "").Split(' ');
             var parameters = new List<object> { State["tb_search"] };
@@ -100,7 +100,7 @@ namespace AlraNix.Mvc.Controllers
             }
 
             searchExpression += "||SecondAssetId.HasValue && (";
-            searchExpression += LINQHelper.GenerateSearchString(typeof(Asset), new[] { "Convert.ToString(SecondAsset.Data)" }, "SecondAsset");
+            searchExpression += LINQHelper.GenerateSearchString(typeof(Asset), "SecondAsset");
             searchExpression += "||(SecondAsset.Owner.Company!=null&&(SecondAsset.Owner.Company.Name.ToLower().Contains(@0)||SecondAsset.Owner.Name.ToLower().Contains(@0)))";
 
             if (search.Length > 1)
@@ -171,7 +171,7 @@ namespace AlraNix.Mvc.Controllers
             LayoutPath = "none";
 
             if (TemplatePath != "~/views/_table/rightfilter.haml")
-                TemplatePath = "~/views/_table/table.haml";
+                TemplatePath = "~/views/assetlink/assetlist.haml";
 
             RegisterScript("table.js", "jquery.multipleselect.js");
             RegisterStylesheet("user/select.css");
