@@ -274,5 +274,29 @@ namespace AlraNix.Tests
             Assert.Contains($"assettable.ivp/view/{own.Id}\"", list);
             Assert.DoesNotContain($"assettable.ivp/view/{other.Id}\"", list);
         }
+
+        [Fact]
+        public async Task AssetAndCompanyPagesListTheirLinksToOpenSortAndDelete()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var asset = new Asset { Name = "L" + tag, Breadcrumbs = "L" + tag, InventoryNumber = "L" + tag, AssetType = new AssetType { Name = "T" + tag }, Created = DateTime.Now };
+            var company = new Company { Name = "C" + tag, TypeId = 1 };
+            using (var dc = new AlraNixDataContext()) { dc.AddRange(asset, company); dc.SaveChanges(); }
+            var kind = (await SaveWithIcon(c, "/AssetLinkType.ivp/Save", ("TypeId", "3"), ("Name", "Kept by " + tag))).GetProperty("Id").GetInt32();
+            var page = await Page(c, "/assettable.ivp/view/" + asset.Id);
+            await Submit(c, await Page(c, "/" + Link(page, "Add link")), ("LinkTypeId", kind + ""), ("secondobject", company.Id + "|3"), ("Description", "D" + tag));
+            // The asset's list of department links, served without a layout, carries the base its links resolve against.
+            var list = await Page(c, "/" + Link(page, "Asset to department"));
+            Assert.Contains("<base href=", list);
+            var open = Link(list, "Open");
+            Assert.Contains("D" + tag, await Page(c, "/" + open));
+            Assert.Contains(open + "\"", await Page(c, "/" + Link(list, "Description")));
+            Assert.Contains(open + "\"", await Page(c, "/" + Link(await Page(c, "/company.ivp/view/" + company.Id), "Asset links")));
+            var delete = System.Text.RegularExpressions.Regex.Match(list, "<form method=\"post\" action=\"([^\"]+)\"").Groups[1].Value;
+            var after = await (await c.PostAsync("/" + delete, PageForms.Form(PageForms.BrowserFields(list, delete).Append(("id", open.Split('/').Last())).ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains("<base href=", after);
+            Assert.DoesNotContain(open + "\"", after);
+        }
     }
 }

@@ -350,5 +350,20 @@ namespace AlraNix.Tests
                 Db(dc => dc.Database.ExecuteSql($"DELETE FROM \"WorkflowStatusMatrix\" WHERE \"Id\" = {m}"));
             }
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task DriversCardLinksItsExportTemplates()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var type = await PageForms.CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var page = await c.GetStringAsync($"/Drivers/Create?serviceId=1&typeId={type}");
+            var driver = IdOf(await c.PostAsync("/Drivers/Save/0", FormOf(page, ("customfield7", "2026-12-20T10:00"), ("customfield8", "P" + n))));
+            Db(dc => { dc.ExportTemplates.Add(new ExportTemplate { ExportTemplateTypeId = 1, Description = "Trip " + n, FileName = "trip.txt", ContentType = "text/plain", BlobData = System.Text.Encoding.UTF8.GetBytes("trip " + n) }); return dc.SaveChanges(); });
+            // The card links the template with the task's id encoded; the link answers the template's file.
+            var link = WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync($"/Drivers/View/{driver}"), "href=\"([^\"]+)\">Trip " + n + "<").Groups[1].Value);
+            Assert.Equal(driver.ToString(), AlraNix.Common.Helpers.FormatHelper.DecodeRsa(link.Split("entityid=")[1]));
+            Assert.Equal("trip " + n, await c.GetStringAsync("/" + link));
+        }
     }
 }
