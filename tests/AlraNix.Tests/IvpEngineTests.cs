@@ -137,7 +137,7 @@ namespace AlraNix.Tests
             // The seeded company holds admin; a new one holds nobody.
             Assert.Contains(">admin<", await Open(c, Parts(await Open(c, "company.ivp/view/1")).Split(' ')[0]));
             var links = Parts(await Open(c, "company.ivp/view/" + company)).Split(' ');
-            Assert.Equal(new[] { "companyuser.ivp/list?tb_companyid=", "companydocument.ivp/list/", "companydocumentrule.ivp/list/", "companyquerytemplates.ivp/list/" }.Select(l => l + company), links);
+            Assert.Equal(new[] { "companyuser.ivp/list?tb_companyid=", "companydocument.ivp/list/", "companydocumentrule.ivp/list/", "companyquerytemplates.ivp/list/", "assetlink.ivp/companylink?tb_companyid=" }.Select(l => l + company), links);
             foreach (var link in links)
                 Assert.DoesNotContain(">admin<", await Open(c, link));
         }
