@@ -444,5 +444,30 @@ namespace AlraNix.Tests
             var list = await c.GetStringAsync("/" + apply + "?" + string.Join("&", PageForms.BrowserFields(columns, apply).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
             Assert.Contains("action=\"companydocumentrule.ivp/list/" + id + "\"", list);
         }
+
+        [Fact]
+        public async Task Company_document_rule_list_Filter_Apply_and_Excel_keep_the_company()
+        {
+            var (c, id, page) = await CompanyPage();
+            var other = (await CompanyPage()).id;
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                foreach (var co in new[] { id, other })
+                    dc.CompanyDocuments.Add(new AlraNix.Domain.Models.CompanyDocument { CompanyId = co, CompanyDocumentTypeId = 2, Name = "c.txt", NameFromUser = "Contract " + co, IsActive = true, CreatorId = 1, EditorId = 1,
+                        Created = DateTime.Now, Changed = DateTime.Now, CompanyDocumentFile = new AlraNix.Domain.Models.CompanyDocumentFile { File = new byte[] { 1 } } });
+                dc.SaveChanges();
+            }
+            foreach (var co in new[] { id, other })
+                await c.PostAsync("/companydocumentrule.ivp/save", FormOf(await c.GetStringAsync(Link(await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/" + co), "Document rules")), "Create")), "companydocumentrule.ivp/save"));
+            var list = await c.GetStringAsync(Link(page, "Document rules"));
+            var filter = await c.GetStringAsync(Link(list, "Filter"));
+            var apply = Regex.Match(filter, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+            var applied = await c.GetStringAsync("/" + apply + "?" + string.Join("&", PageForms.BrowserFields(filter, apply).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            Assert.Contains(">Contract " + id + "</a>", applied);
+            Assert.DoesNotContain(">Contract " + other + "</a>", applied);
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync(Link(list, "Excel"))).GetSheetAt(0);
+            Assert.Equal(1, sheet.LastRowNum);
+            Assert.Contains(">Contract " + id + "</a>", sheet.GetRow(1).GetCell(0).StringCellValue);
+        }
     }
 }

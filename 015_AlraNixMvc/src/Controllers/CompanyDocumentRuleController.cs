@@ -42,6 +42,18 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         base.LoadColumns();
     }
 
+    public override void LoadFilter()
+    {
+        ViewData["listurl"] = "companydocumentrule.ivp/list/" + Request.QueryForm("companyId");
+        base.LoadFilter();
+    }
+
+    public override void Excel()
+    {
+        int.TryParse(Request.QueryForm("companyId"), out CompanyId);
+        base.Excel();
+    }
+
     protected override void RowAdded(AlraNixDataContext dc, object rawEntity, ref DataRow dr)
     {
         CompanyDocumentRule entity = (CompanyDocumentRule)rawEntity;
