@@ -373,5 +373,30 @@ namespace AlraNix.Tests
             Assert.Matches("<th>\\s*Tags\\s*</th>\\s*</tr>", applied);
             Assert.Contains(">" + tag + "</a></td>", applied);
         }
+
+        [Fact]
+        public async Task MailRuleListFilterApplyAndExcelKeepTheAccount()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var accounts = new[] { "a", "b" }.Select(n => new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = n + "@alranix.test", CreateTask = true }).ToList();
+            dc.ImportMailAccounts.AddRange(accounts);
+            dc.SaveChanges();
+            var tag = "filter" + U();
+            var list = "";
+            foreach (var account in accounts)
+            {
+                list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value);
+                await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag + account.Id));
+            }
+            var filter = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Filter<").Groups[1].Value));
+            var apply = Regex.Match(filter, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+            var applied = await c.GetStringAsync("/" + apply + "?" + string.Join("&", BrowserFields(filter, apply).Select(f => f.Item1 + "=" + f.Item2)));
+            Assert.Contains(">" + tag + accounts[1].Id + "</a></td>", applied);
+            Assert.DoesNotContain(tag + accounts[0].Id, applied);
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Excel<").Groups[1].Value))).GetSheetAt(0);
+            Assert.Equal(1, sheet.LastRowNum);
+            Assert.Contains(">" + tag + accounts[1].Id + "</a>", sheet.GetRow(1).GetCell(1).StringCellValue);
+        }
     }
 }

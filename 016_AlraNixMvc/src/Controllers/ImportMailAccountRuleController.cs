@@ -43,6 +43,12 @@ namespace AlraNix.Mvc.Controllers
 			base.LoadColumns();
 		}
 
+		public override void LoadFilter()
+		{
+			base.ViewData["listurl"] = "importmailaccountrule.ivp/list/" + RequestHelper.QueryForm(base.Request, "importmailaccountid");
+			base.LoadFilter();
+		}
+
 		protected override IQueryable<IMAccountRule> CustomFilter(AlraNixDataContext dc, IQueryable<IMAccountRule> query)
 		{
 			if (_importMailAccountId != 0)
