@@ -280,9 +280,9 @@ namespace AlraNix.Tests
             var card = await c.GetStringAsync($"/Task/View/{id}");
             var dialog = await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(card, "href=\"(/Task/ChooseParentDialog/[^\"]+)\"").Groups[1].Value));
             var set = PageForms.BrowserFields(dialog, "/Task/BindToParent").Where(f => f.Item1 != "parentId").Append(("parentId", parent.ToString())).ToArray();
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/Task/BindToParent", PageForms.Form(set))).StatusCode);
+            Assert.Equal($"/Task/View/{id}", (await c.PostAsync("/Task/BindToParent", PageForms.Form(set))).Headers.Location.ToString());
             Assert.Equal((int?)parent, Db(dc => dc.Tasks.Find(id).ParentId));
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/Task/UnbindTaskFromParent", PageForms.Form(PageForms.BrowserFields(dialog, "/Task/UnbindTaskFromParent").ToArray()))).StatusCode);
+            Assert.Equal($"/Task/View/{id}", (await c.PostAsync("/Task/UnbindTaskFromParent", PageForms.Form(PageForms.BrowserFields(dialog, "/Task/UnbindTaskFromParent").ToArray()))).Headers.Location.ToString());
             Assert.Null(Db(dc => dc.Tasks.Find(id).ParentId));
             var merge = await c.GetStringAsync(Regex.Match(card, "href=\"(/Task/MergeTicketDialog/[^\"]+)\"").Groups[1].Value);
             var r = await c.PostAsync("/Task/MergeToParent", PageForms.Form(PageForms.BrowserFields(merge, "/Task/MergeToParent").Where(f => f.Item1 != "parentId").Append(("parentId", parent.ToString())).ToArray()));

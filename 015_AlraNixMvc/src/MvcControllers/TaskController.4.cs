@@ -232,7 +232,7 @@ namespace AlraNix.Mvc.MvcControllers
         }
         
         [HttpPost]
-        public JsonResult BindToParent(int parentId, int id, DateTime changed, [FromServices] IAlraNixPrincipal principal)
+        public ActionResult BindToParent(int parentId, int id, DateTime changed, [FromServices] IAlraNixPrincipal principal)
         {
             var identity = principal.Identity as IAlraNixIdentity;
             var uiChanged = changed;
@@ -250,11 +250,17 @@ namespace AlraNix.Mvc.MvcControllers
             // timestamp written by the bind.
             var lastChanged = Math.Abs((oldTaskChanged.Value - uiChanged).TotalSeconds) > 1 ? oldTaskChanged : dbChanged;
 
+            // A plain form post (the Set parent page) goes back to the task, as Merge does.
+            if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
+            {
+                return RedirectToAction("View", new { id });
+            }
+
             return Json(new { changed = FormatHelper.ConvertToTimeZone(lastChanged.Value, identity.TimeZoneId).ToString("G") });
         }
 
         [HttpPost]
-        public JsonResult UnbindTaskFromParent(int id, DateTime changed, [FromServices] IAlraNixPrincipal principal)
+        public ActionResult UnbindTaskFromParent(int id, DateTime changed, [FromServices] IAlraNixPrincipal principal)
         {
             var identity = principal.Identity as IAlraNixIdentity;
 
@@ -270,6 +276,12 @@ namespace AlraNix.Mvc.MvcControllers
             // stored one keeps the old value, otherwise the post-unbind timestamp goes back to the
             // client.
             var lastChanged = Math.Abs((oldTaskChanged.Value - uiChanged).TotalSeconds) > 1 ? oldTaskChanged : dbChanged;
+
+            // A plain form post (the Set parent page) goes back to the task, as Merge does.
+            if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
+            {
+                return RedirectToAction("View", new { id });
+            }
 
             return Json(new { changed = FormatHelper.ConvertToTimeZone(lastChanged.Value, identity.TimeZoneId).ToString("G") });
         }
