@@ -352,7 +352,12 @@ namespace AlraNix.Tests
         {
             var (c, id, page) = await CompanyPage();
             var n = "Q" + U();
-            await c.PostAsync("/notificationtemplate.ivp/save", FormOf(await c.GetStringAsync("/notificationtemplate.ivp/create"), "notificationtemplate.ivp/save", ("Name", n), ("TypeId", "6"), ("Subject", n), ("Message", n)));
+            // A query form template (type 6), which the template form offers on the Professional and Enterprise plans only.
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.NotificationTemplates.Add(new AlraNix.Domain.Models.NotificationTemplate { TypeId = 6, NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", n)), SubjectXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", n)), MessageXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", n)) });
+                dc.SaveChanges();
+            }
             var list = await c.GetStringAsync(Link(page, "Query templates"));
             var add = await c.GetStringAsync(Link(list, "Add templates"));
             var tid = Regex.Match(add, "<option value=\"(\\d+)\">" + n + "<").Groups[1].Value;

@@ -467,19 +467,21 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public async Task NotificationTemplateIsMadeAndEditedFromTheMenuAndOfferedAsACompanyQueryTemplate()
+        public async Task NotificationTemplateIsMadeAndEditedFromTheMenuAndTheFreePlanOffersNoQueryForm()
         {
             var c = await web.SignedIn();
             string Link(string html, string text) => "/" + WebUtility.HtmlDecode(Regex.Match(html, "href=\"([^\"]+)\">" + text + "<").Groups[1].Value);
             var list = Link(await c.GetStringAsync("/status.ivp/list"), "Notification templates");
             var name = "Qt" + Key();
             var create = await c.GetStringAsync(Link(await c.GetStringAsync(list), "Create"));
-            var id = await Save(c, "notificationtemplate", Form(BrowserFields(create, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Name" ? (f.Item1, name) : f.Item1 == "TypeId" ? (f.Item1, "6") : f).ToArray()));
+            // The query form (type 6) that companies take as query templates is offered on the Professional and Enterprise plans only.
+            Assert.Contains("<option value=\"7\"", create);
+            Assert.DoesNotContain("<option value=\"6\"", create);
+            var id = await Save(c, "notificationtemplate", Form(BrowserFields(create, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Name" ? (f.Item1, name) : f).ToArray()));
             // Opened from the list and saved again under another name.
             var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync(list), $"href=\"(notificationtemplate\\.ivp/view/{id})\">Open<").Groups[1].Value);
             await Save(c, "notificationtemplate", Form(BrowserFields(form, "notificationtemplate.ivp/save").Select(f => f.Item1 == "Name" ? (f.Item1, name + " edited") : f).ToArray()));
-            var add = await c.GetStringAsync(Link(await c.GetStringAsync(Link(await c.GetStringAsync("/company.ivp/view/1"), "Query templates")), "Add templates"));
-            Assert.Contains($"<option value=\"{id}\">{name} edited<", add);
+            Assert.Contains(name + " edited", await c.GetStringAsync(list));
         }
 
         [Fact]
