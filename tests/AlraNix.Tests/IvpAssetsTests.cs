@@ -298,5 +298,32 @@ namespace AlraNix.Tests
             Assert.Contains("<base href=", after);
             Assert.DoesNotContain(open + "\"", after);
         }
+
+        [Fact]
+        public async Task AssetLinkListColumnsFilterAndResetEndOnTheAssetsList()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var kind = new AssetLinkType { TypeId = 3, Name = "Kept by " + tag };
+            var type = new AssetType { Name = "T" + tag };
+            var (own, other) = (new Asset { Name = "L" + tag, Breadcrumbs = "L" + tag, AssetType = type, Created = DateTime.Now }, new Asset { Name = "M" + tag, Breadcrumbs = "M" + tag, AssetType = type, Created = DateTime.Now });
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.AddRange(new AssetLink { FirstAsset = own, AssetLinkType = kind, SecondDepartmentId = 1, Description = "Own" + tag, Created = DateTime.Now },
+                    new AssetLink { FirstAsset = other, AssetLinkType = kind, SecondDepartmentId = 1, Description = "Other" + tag, Created = DateTime.Now });
+                dc.SaveChanges();
+            }
+            var list = await Page(c, "/" + Link(await Page(c, "/assettable.ivp/view/" + own.Id), "Asset to department"));
+            var filter = await Page(c, "/" + Link(list, "Filter"));
+            foreach (var form in new[] { await Page(c, "/" + Link(list, "Columns")), filter })
+            {
+                // A browser's GET form sends its fields in place of the action's own query.
+                var action = System.Text.RegularExpressions.Regex.Match(form, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
+                var applied = await Page(c, "/" + action.Replace("&amp;", "&").Split('?')[0] + "?" + string.Join("&", PageForms.BrowserFields(form, action).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+                Assert.True(applied.Contains("Own" + tag) && !applied.Contains("Other" + tag), applied);
+            }
+            var reset = await Page(c, "/" + Link(filter, "Reset"));
+            Assert.True(reset.Contains("Own" + tag) && !reset.Contains("Other" + tag), reset);
+        }
     }
 }

@@ -434,6 +434,8 @@ namespace AlraNix.Mvc.Controllers
         {
             int.TryParse(State["tb_asset_id"], out _assetId);
             int.TryParse(State["tb_link_type"], out _linkTypeId);
+            // The Columns and Filter pages end on the list they were opened from, with its asset, user or company.
+            ViewData["listurl"] = "assetlink.ivp/" + ActionKey + "?" + string.Join("&", new[] { "tb_asset_id", "tb_link_type", "tb_userid", "tb_companyid" }.Where(k => State[k] != null).Select(k => k + "=" + State[k]));
 
             var cookie = Request.Cookies["tb_taskfiltersetting"];
             Domain.Models.Filter.SetCurrentSetting(dc, ViewData, (cookie != null), cookie ?? string.Empty, Identity.Id);
