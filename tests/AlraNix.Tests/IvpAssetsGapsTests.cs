@@ -44,6 +44,22 @@ namespace AlraNix.Tests
 
         private static int ViewId(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location?.ToString() ?? "", @"view/(\d+)").Groups[1].Value);
 
+        /// <summary>A mail import account of the given address, with a rule of each tag made from the Create form of its Rules
+        /// list (the account page's link); the account's id and the list's address.</summary>
+        private async System.Threading.Tasks.Task<(int account, string rules)> MailAccountRules(HttpClient c, string address, params string[] tags)
+        {
+            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = address, CreateTask = true };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.ImportMailAccounts.Add(account);
+                dc.SaveChanges();
+            }
+            var rules = "/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value;
+            foreach (var tag in tags)
+                await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(rules), "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag));
+            return (account.Id, rules);
+        }
+
         [Fact]
         public async Task AssetLinkFilterListsTheLinkKinds()
         {
@@ -322,15 +338,10 @@ namespace AlraNix.Tests
         public async Task MailRuleListSearchesAndDeletesOnItsAccountsList()
         {
             var c = await web.SignedIn();
-            using var dc = new AlraNixDataContext();
-            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = "r@alranix.test", CreateTask = true };
-            dc.ImportMailAccounts.Add(account);
-            dc.SaveChanges();
-            var rules = "/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value;
             var tags = new[] { "printer" + U(), "toner" + U() };
-            foreach (var tag in tags)
-                await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(rules), "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag));
-            var ids = dc.IMAccountRules.Where(r => r.ImportMailAccountId == account.Id).OrderBy(r => r.Id).Select(r => "name=\"id\" value=\"" + r.Id + "\"").ToList();
+            var (account, rules) = await MailAccountRules(c, "r@alranix.test", tags);
+            using var dc = new AlraNixDataContext();
+            var ids = dc.IMAccountRules.Where(r => r.ImportMailAccountId == account).OrderBy(r => r.Id).Select(r => "name=\"id\" value=\"" + r.Id + "\"").ToList();
             var search = "/" + Regex.Match(await c.GetStringAsync(rules), "class=\"search\" method=\"get\" action=\"([^\"]+)\"").Groups[1].Value + "?tb_search=";
             var found = await c.GetStringAsync(search + tags[1]);
             Assert.True(found.Contains(ids[1]) && !found.Contains(ids[0]), found);
@@ -357,13 +368,8 @@ namespace AlraNix.Tests
         public async Task MailRuleListShowsTheColumnsItsRowsFillAndAppliesItsColumnsOnItsAccountsList()
         {
             var c = await web.SignedIn();
-            using var dc = new AlraNixDataContext();
-            var account = new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = "r@alranix.test", CreateTask = true };
-            dc.ImportMailAccounts.Add(account);
-            dc.SaveChanges();
-            var rules = "/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value;
             var tag = "scanner" + U();
-            await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync(rules), "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag));
+            var (_, rules) = await MailAccountRules(c, "r@alranix.test", tag);
             var list = await c.GetStringAsync(rules + "&reset=true");
             Assert.Matches(">" + tag + "</a></td>\\s*<td><a[^>]*>Subject or content</a></td>\\s*<td><a[^>]*>100</a></td>\\s*<td><a[^>]*>General support</a></td>\\s*<td><a[^>]*>Not specified</a></td>\\s*<td><a[^>]*>Not specified</a></td>", list);
             var columns = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Columns<").Groups[1].Value));
@@ -378,25 +384,17 @@ namespace AlraNix.Tests
         public async Task MailRuleListFilterApplyAndExcelKeepTheAccount()
         {
             var c = await web.SignedIn();
-            using var dc = new AlraNixDataContext();
-            var accounts = new[] { "a", "b" }.Select(n => new ImportMailAccount { Name = "box " + U(), TypeId = 1, Server = "127.0.0.1", Account = n + "@alranix.test", CreateTask = true }).ToList();
-            dc.ImportMailAccounts.AddRange(accounts);
-            dc.SaveChanges();
-            var tag = "filter" + U();
-            var list = "";
-            foreach (var account in accounts)
-            {
-                list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/importmailaccount.ivp/view/" + account.Id), "importmailaccountrule.ivp/list[^\"]*").Value);
-                await Submit(c, await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "importmailaccountrule.ivp/create[^\"]*").Value)), [], ("tid[]", tag + account.Id));
-            }
+            var tags = new[] { "filter" + U(), "filter" + U() };
+            await MailAccountRules(c, "a@alranix.test", tags[0]);
+            var list = await c.GetStringAsync((await MailAccountRules(c, "b@alranix.test", tags[1])).rules);
             var filter = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Filter<").Groups[1].Value));
             var apply = Regex.Match(filter, "<form method=\"get\" action=\"([^\"]+)\"").Groups[1].Value;
             var applied = await c.GetStringAsync("/" + apply + "?" + string.Join("&", BrowserFields(filter, apply).Select(f => f.Item1 + "=" + f.Item2)));
-            Assert.Contains(">" + tag + accounts[1].Id + "</a></td>", applied);
-            Assert.DoesNotContain(tag + accounts[0].Id, applied);
+            Assert.Contains(">" + tags[1] + "</a></td>", applied);
+            Assert.DoesNotContain(tags[0], applied);
             var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + WebUtility.HtmlDecode(Regex.Match(list, "href=\"([^\"]+)\">Excel<").Groups[1].Value))).GetSheetAt(0);
             Assert.Equal(1, sheet.LastRowNum);
-            Assert.Contains(">" + tag + accounts[1].Id + "</a>", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Contains(">" + tags[1] + "</a>", sheet.GetRow(1).GetCell(1).StringCellValue);
         }
     }
 }
