@@ -149,6 +149,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task EscalationRuleMadeOnTheServicePageMakesItsUserAnExecutor()
+        {
+            var name = "escpage" + Guid.NewGuid().ToString("N")[..8];
+            int taskId, userId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var u = new User { Name = name, Login = name, Email = name + "@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
+                dc.Users.Add(u);
+                var t = NewTask(dc, name);
+                t.ResolutionOverdue = true;
+                dc.SaveChanges();
+                (taskId, userId) = (t.Id, u.Id);
+            }
+            var c = await web.SignedIn();
+            var form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/0?serviceid=1");
+            Assert.Contains($"<option value=\"{userId}\">{name}</option>", form);
+            var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name))
+                .Append(("escalationuids", userId.ToString())).Append(("escalationmemberuserexecutors", userId.ToString()));
+            await c.PostAsync("/serviceescalationrule.ivp/saveescalationrulename", PageForms.Form(fields.ToArray()));
+            using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Contains(check.TaskEscalations, e => e.TaskId == taskId && e.ServiceEscalationRule.Name == name);
+            Assert.Contains(check.TaskExecutors, e => e.TaskId == taskId && e.UserId == userId);
+        }
+
+        [Fact]
         public async Task RepeatRuleMakesItsTask()
         {
             int ruleId;

@@ -378,6 +378,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task EscalationRuleIsMadeEditedAndDeletedFromTheServicePage()
+        {
+            var c = await web.SignedIn();
+            var name = "Esc" + Key();
+            const string save = "serviceescalationrule.ivp/saveescalationrulename";
+            var list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "href=\"(serviceescalationrule\\.ivp/[^\"]+)\"").Groups[1].Value);
+            var form = await c.GetStringAsync("/" + Regex.Match(list, "href=\"(serviceescalationrule\\.ivp/editableform/[^\"]+)\">Create<").Groups[1].Value);
+            // Administrator joins as an executor; the Executor role and the task's opener are told.
+            var fields = BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name))
+                .Append(("escalationuids", "1")).Append(("escalationmemberuserexecutors", "1")).Append(("escalationrids", "2")).Append(("escalationtrids", "-1"));
+            list = await (await c.PostAsync("/" + save, Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            form = await c.GetStringAsync("/" + Regex.Match(list, "href=\"(serviceescalationrule\\.ivp/editableform/\\d+)\">" + name + "<").Groups[1].Value);
+            // Edited from its own form: renamed and the role taken off, the other members kept as the form shows them.
+            fields = BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename" && f.Item1 != "escalationrids").Append(("escalationrulename", name + "b"));
+            list = await (await c.PostAsync("/" + save, Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            using (var dc = new AlraNixDataContext())
+            {
+                var rule = dc.ServiceEscalationRules.Single(r => r.Name == name + "b");
+                Assert.Equal(new[] { "1 True", "-1 False" }, rule.ServiceEscalationRuleUsers.Select(u => (u.UserId ?? u.RoleId ?? u.RoleOnTaskId) + " " + u.IsExecutor).OrderByDescending(m => m));
+                fields = BrowserFields(list, "serviceescalationrule.ivp/deleteescalationrules").Append(("ids[]", rule.Id.ToString())).ToList();
+            }
+            await c.PostAsync("/serviceescalationrule.ivp/deleteescalationrules", Form(fields.ToArray()));
+            using (var dc = new AlraNixDataContext()) Assert.False(dc.ServiceEscalationRules.Any(r => r.Name == name + "b"));
+        }
+
+        [Fact]
         public async Task ExportTemplateIsSavedWithItsFileAndReadBack()
         {
             var c = await web.SignedIn();
