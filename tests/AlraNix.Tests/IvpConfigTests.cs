@@ -502,5 +502,53 @@ namespace AlraNix.Tests
             Assert.Contains("Cr" + k, select);
             Assert.Contains("Cc" + k, select);
         }
+
+        /// <summary>A new service level and a new task type (a copy of type 1, in the services of type 1) for a service level rule of the test.</summary>
+        private static async Task<(int level, int type)> LevelAndType(HttpClient c, string name)
+        {
+            var level = await Save(c, "servicelevel", Form("id", "", "Name", name, "Description", name, "SortOrder", "1"));
+            var copy = await c.PostAsync("/TaskType/Copy", Form("TypeId", "1", "Name", name, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"));
+            return (level, int.Parse(copy.Headers.Location!.ToString().Split('/', '?')[^1]));
+        }
+
+        [Fact]
+        public async Task ServiceLevelRuleMadeOnItsFormGivesItsLevelToNewTasksOfItsServiceAndTaskType()
+        {
+            var c = await web.SignedIn();
+            var name = "Sl" + Key();
+            var (level, type) = await LevelAndType(c, name);
+            var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/servicelevelrule.ivp/list"), "href=\"(servicelevelrule\\.ivp/create)\"").Groups[1].Value);
+            // Service 1 and the new type ticked (the seeded ServiceLevelDefinitionRule is Service,TaskType).
+            Assert.Contains("name=\"ListServicePath\" value=\"1\"", form);
+            Assert.Contains($"name=\"ListTaskType\" value=\"{type}\"", form);
+            Assert.Contains($"<option value=\"{level}\">", form);
+            await Save(c, "servicelevelrule", Form(BrowserFields(form, "servicelevelrule.ivp/save").Where(f => f.Item1 != "ServiceLevelId")
+                .Concat(new[] { ("ServiceLevelId", level.ToString()), ("ListServicePath", "1"), ("ListTaskType", type.ToString()) }).ToArray()));
+            static int Id(HttpResponseMessage r) => int.Parse(r.Headers.Location!.ToString().Split('/').Last());
+            var bound = Id(await SaveTask(c, 0, new Dictionary<string, string> { ["Name"] = name, ["TypeId"] = type.ToString() }, null, $"/Task/Create?serviceId=1&typeId={type}"));
+            var other = Id(await SaveTask(c, 0, new Dictionary<string, string> { ["Name"] = name + " type 1" }));
+            using var dc = new AlraNixDataContext();
+            Assert.Equal(level, dc.Tasks.Find(bound)!.ServiceLevelId);
+            Assert.NotEqual(level, dc.Tasks.Find(other)!.ServiceLevelId);
+        }
+
+        [Fact]
+        public async Task ServiceLevelRuleCheckPageListsTheRulesOfAServiceAndTaskType()
+        {
+            var c = await web.SignedIn();
+            var name = "Sc" + Key();
+            var (level, type) = await LevelAndType(c, name);
+            var rule = new ServiceLevelRule { ServiceLevelId = level, Weight = 100 };
+            rule.ServiceLevelRuleServices.Add(new ServiceLevelRuleService { ServiceId = 1 });
+            rule.ServiceLevelRuleTaskTypes.Add(new ServiceLevelRuleTaskType { TaskTypeId = type });
+            using (var dc = new AlraNixDataContext()) { dc.ServiceLevelRules.Add(rule); dc.SaveChanges(); }
+            var check = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/servicelevelrule.ivp/list"), "href=\"([^\"]+)\">Check rules<").Groups[1].Value);
+            Assert.Contains($"<option value=\"{type}\">", check);
+            var fields = BrowserFields(check, "servicelevelrule.ivp/checkrule").Where(f => f.Item1 != "ServicePath" && f.Item1 != "taskTypeId");
+            var result = await (await c.PostAsync("/servicelevelrule.ivp/checkrule", Form(fields.Concat(new[] { ("ServicePath", "1"), ("taskTypeId", type.ToString()) }).ToArray()))).Content.ReadAsStringAsync();
+            // The rule of the service and the type is listed with its level (a link to the rule) and its task type.
+            Assert.Contains($"<a href=\"servicelevelrule.ivp/view/{rule.Id}\">{name}</a>", result);
+            Assert.Contains($"<td>{name}</td>", result);
+        }
     }
 }
