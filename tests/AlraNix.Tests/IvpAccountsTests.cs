@@ -474,5 +474,17 @@ namespace AlraNix.Tests
             Assert.Equal(1, sheet.LastRowNum);
             Assert.Contains(">Contract " + id + "</a>", sheet.GetRow(1).GetCell(0).StringCellValue);
         }
+
+        [Fact]
+        public async Task User_saved_from_its_page_keeps_its_password_unless_a_new_one_is_typed()
+        {
+            var c = await web.SignedIn();
+            var login = "pw" + U();
+            var page = "/user.ivp/view/" + IdFrom(await SaveUser(c, login, 3));
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/user.ivp/save", FormOf(await c.GetStringAsync(page), "user.ivp/save", ("Position", "Clerk")))).StatusCode);
+            await web.SignedIn(login, "Pw12345678");
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/user.ivp/save", FormOf(await c.GetStringAsync(page), "user.ivp/save", ("password", "New12345678")))).StatusCode);
+            await web.SignedIn(login, "New12345678");
+        }
     }
 }

@@ -86,6 +86,11 @@ namespace AlraNix.Mvc.Controllers
                 }
                 user.Password = RequestHelper.MD5Encode(pass);
             }
+            else
+            {
+                // пустое поле пароля сохраняет прежний пароль
+                user.Password = dc.Entry(user).Property(u => u.Password).OriginalValue;
+            }
 
             int[] availableRolesForCreateIds = RequestHelper.GetIdsFromString(role.AvailableRolesForCreate);
 
