@@ -486,5 +486,21 @@ namespace AlraNix.Tests
             Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/user.ivp/save", FormOf(await c.GetStringAsync(page), "user.ivp/save", ("password", "New12345678")))).StatusCode);
             await web.SignedIn(login, "New12345678");
         }
+
+        [Fact]
+        public async Task User_services_page_names_each_service_and_role_and_its_links_open_them()
+        {
+            var c = await web.SignedIn();
+            var url = Link(await c.GetStringAsync("/user.ivp/view/" + IdFrom(await SaveUser(c, "sv" + U(), 3))), "Services");
+            var html = await c.GetStringAsync(url);
+            var at = new Uri(new Uri(c.BaseAddress!, url), Regex.Match(html, "<base href=\"([^\"]*)\"").Groups[1].Value);
+            var links = Regex.Matches(html, "<a href=\"([^\"]+)\">([^<]+)</a>").Select(m => (new Uri(at, m.Groups[1].Value).PathAndQuery, m.Groups[2].Value)).ToList();
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.Contains(("/service.ivp/view/1", WebUtility.HtmlEncode(dc.Services.Find(1)!.Name)), links);
+            Assert.Contains(("/role.ivp/view/3", "Client"), links);
+            foreach (var (href, text) in links)
+                Assert.Contains(text, await c.GetStringAsync(href));
+            Assert.DoesNotContain("view/0\"", html);
+        }
     }
 }
