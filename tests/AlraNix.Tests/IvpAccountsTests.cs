@@ -502,5 +502,23 @@ namespace AlraNix.Tests
                 Assert.Contains(text, await c.GetStringAsync(href));
             Assert.DoesNotContain("view/0\"", html);
         }
+
+        [Fact]
+        public async Task User_photo_is_deleted_from_the_user_form()
+        {
+            var c = await web.SignedIn();
+            var uid = IdFrom(await SaveUser(c, "ph" + U(), 3));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                // as the Active Directory sync brings it
+                dc.Users.Find(uid)!.Photo = new byte[] { 1 };
+                dc.SaveChanges();
+            }
+            var page = await c.GetStringAsync("/user.ivp/view/" + uid);
+            var box = Regex.Match(page, "<input[^>]*name=\"delphoto\"[^>]*>").Value;
+            await c.PostAsync("/user.ivp/save", FormOf(page, "user.ivp/save", ("delphoto", PageForms.Attr(box, "value"))));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.Null(dc.Users.Find(uid)!.Photo);
+        }
     }
 }
