@@ -474,5 +474,51 @@ namespace AlraNix.Tests
             Assert.Equal(1, sheet.LastRowNum);
             Assert.Contains(">Contract " + id + "</a>", sheet.GetRow(1).GetCell(0).StringCellValue);
         }
+
+        [Fact]
+        public async Task User_saved_from_its_page_keeps_its_password_unless_a_new_one_is_typed()
+        {
+            var c = await web.SignedIn();
+            var login = "pw" + U();
+            var page = "/user.ivp/view/" + IdFrom(await SaveUser(c, login, 3));
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/user.ivp/save", FormOf(await c.GetStringAsync(page), "user.ivp/save", ("Position", "Clerk")))).StatusCode);
+            await web.SignedIn(login, "Pw12345678");
+            Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync("/user.ivp/save", FormOf(await c.GetStringAsync(page), "user.ivp/save", ("password", "New12345678")))).StatusCode);
+            await web.SignedIn(login, "New12345678");
+        }
+
+        [Fact]
+        public async Task User_services_page_names_each_service_and_role_and_its_links_open_them()
+        {
+            var c = await web.SignedIn();
+            var url = Link(await c.GetStringAsync("/user.ivp/view/" + IdFrom(await SaveUser(c, "sv" + U(), 3))), "Services");
+            var html = await c.GetStringAsync(url);
+            var at = new Uri(new Uri(c.BaseAddress!, url), Regex.Match(html, "<base href=\"([^\"]*)\"").Groups[1].Value);
+            var links = Regex.Matches(html, "<a href=\"([^\"]+)\">([^<]+)</a>").Select(m => (new Uri(at, m.Groups[1].Value).PathAndQuery, m.Groups[2].Value)).ToList();
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.Contains(("/service.ivp/view/1", WebUtility.HtmlEncode(dc.Services.Find(1)!.Name)), links);
+            Assert.Contains(("/role.ivp/view/3", "Client"), links);
+            foreach (var (href, text) in links)
+                Assert.Contains(text, await c.GetStringAsync(href));
+            Assert.DoesNotContain("view/0\"", html);
+        }
+
+        [Fact]
+        public async Task User_photo_is_deleted_from_the_user_form()
+        {
+            var c = await web.SignedIn();
+            var uid = IdFrom(await SaveUser(c, "ph" + U(), 3));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                // as the Active Directory sync brings it
+                dc.Users.Find(uid)!.Photo = new byte[] { 1 };
+                dc.SaveChanges();
+            }
+            var page = await c.GetStringAsync("/user.ivp/view/" + uid);
+            var box = Regex.Match(page, "<input[^>]*name=\"delphoto\"[^>]*>").Value;
+            await c.PostAsync("/user.ivp/save", FormOf(page, "user.ivp/save", ("delphoto", PageForms.Attr(box, "value"))));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.Null(dc.Users.Find(uid)!.Photo);
+        }
     }
 }
