@@ -371,6 +371,33 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task SmsGoesThroughTheGatewaySavedOnItsPage()
+        {
+            var log = Path.GetTempFileName();
+            using var stub = Python("sms_stub.py", "SMS_STUB_LOG", log, 18081);
+            using var dc = new AlraNixDataContext(cs);
+            var enabled = dc.SmsGateways.Where(g => !g.Disabled).Select(g => g.Id).ToList();
+            try
+            {
+                var c = await web.SignedIn();
+                var page = await c.GetStringAsync("/smsgateway.ivp/view");
+                var box = PageForms.Attr(Regex.Match(page, "<input[^>]*name=\"selectedgateway\"[^>]*>").Value, "value");
+                await c.PostAsync("/smsgateway.ivp/save", new FormUrlEncodedContent(PageForms.FieldsOf(page, "GatewayURL", "http://127.0.0.1:18081/", "FromPhone", "paged", "UserName", "u", "Password", "pw", "selectedgateway", box)));
+                var body = "sms " + Guid.NewGuid();
+                dc.Notifications.Add(new Notification { Recipient = "+79990001122", Subject = "s", Title = "s", Body = body, IsSms = true, InsertDate = DateTime.Now });
+                dc.SaveChanges();
+                using (var agent = await Agent()) Assert.True(agent.SendSmsNotification(3));
+                Assert.Contains("naming=paged&login=&password=pw", File.ReadAllLines(log).Single(l => l.Contains(body)));
+            }
+            finally
+            {
+                stub.Kill();
+                File.Delete(log);
+                dc.SmsGateways.ExecuteUpdate(s => s.SetProperty(g => g.Disabled, g => !enabled.Contains(g.Id)));
+            }
+        }
+
+        [Fact]
         public async Task SmsReachesTheGateway()
         {
             var log = Path.GetTempFileName();

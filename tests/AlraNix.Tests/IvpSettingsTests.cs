@@ -81,6 +81,24 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task CheckBoxListSettingsAreChangedOnTheirPages()
+        {
+            var c = await web.SignedIn();
+            foreach (var key in new[] { "WorkflowDefinitionRule", "ServiceLevelDefinitionRule" })
+            {
+                var (id, before) = Db(dc => dc.Settings.Where(s => s.Key == key).Select(s => Tuple.Create(s.Id, s.Value)).First());
+                var page = await c.GetStringAsync($"/settings.ivp/view/{id}");
+                Assert.Contains("name=\"ListCheckBox\" value=\"Category\"", page);
+                try
+                {
+                    await c.PostAsync("/settings.ivp/save", Form([.. BrowserFields(page).Where(f => f.Item2 != "TaskType"), ("ListCheckBox", "Category")]));
+                    Assert.Equal("Service,Category", Db(dc => dc.Settings.First(s => s.Id == id).Value));
+                }
+                finally { await c.PostAsync("/settings.ivp/save", Form([("id", id + ""), .. before.Split(',').Select(v => ("ListCheckBox", v))])); }
+            }
+        }
+
+        [Fact]
         public async Task WatermarkImageIsStoredAndServed()
         {
             var c = await web.SignedIn();

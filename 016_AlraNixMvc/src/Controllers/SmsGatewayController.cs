@@ -14,14 +14,14 @@ namespace AlraNix.Mvc.Controllers
     class SmsGatewayController : EntityListController<SmsGateway, AlraNixDataContext>
     {
         /// <summary>
-        /// Opens the first stored gateway; with no gateways at all, a separate page is shown
-        /// instead of an empty form.
+        /// Opens the enabled gateway, else the first stored one; with no gateways at all, a separate
+        /// page is shown instead of an empty form.
         /// </summary>
         public void View()
         {
             using (var dc = new AlraNixDataContext())
             {
-            	var id = dc.SmsGateways.FirstOrDefault();
+            	var id = dc.SmsGateways.OrderBy(s => s.Disabled).ThenBy(s => s.Id).FirstOrDefault();
             	if (id == null)
             	{
             		NoGateways();
