@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -6,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using AlraNix.Domain.Models;
+using OfficeOpenXml;
 
 namespace AlraNix.Tests
 {
@@ -44,6 +46,14 @@ namespace AlraNix.Tests
                         .DefaultIfEmpty(m.Value.Contains("multiple") || !m.Groups[2].Value.Contains("<option") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, WebUtility.HtmlDecode(v)))))
                 .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
                 .Where(f => f.Item1 != "").ToList();
+        }
+
+        /// <summary>The cell texts of an Excel file's first sheet, row by row (the first row: the headers).</summary>
+        public static List<string[]> Sheet(byte[] xlsx)
+        {
+            using var xls = new ExcelPackage(new MemoryStream(xlsx));
+            var ws = xls.Workbook.Worksheets.First();
+            return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col].Text).ToArray()).ToList();
         }
 
         /// <summary>The value of a tag's attribute, empty when it has none.</summary>

@@ -197,6 +197,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TypeFieldColumnsShowADriversBookingsValuesInTheListAndItsExcelAndSortByThem()
+        {
+            var client = await web.SignedIn();
+            var tag = "vtd" + Guid.NewGuid().ToString("N")[..8];
+            var type = await CustomType(client, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
+            var page = await Ok(client.GetAsync($"/Drivers/Create?serviceId=1&typeId={type}"));
+            // Passengers a, then b: newest first b comes first, by the passenger (F8) a.
+            foreach (var (passenger, date) in new[] { ("a", "2026-12-21T10:00"), ("b", "2026-12-20T10:00") })
+                Assert.Equal(HttpStatusCode.Redirect, (await client.PostAsync("/Drivers/Save/0", new FormUrlEncodedContent(FieldsOf(page, "customfield7", date, "customfield8", tag + passenger)))).StatusCode);
+            await Ok(client.GetAsync($"/Task/Index?reset=true&tb_search={tag}&tb_islikesearch=true"));
+            var sort = WebUtility.HtmlDecode(Regex.Match(await Ok(client.GetAsync("/Task/List")), "href=\"([^\"]+)\">F8</a>").Groups[1].Value);
+            var index = await Ok(client.GetAsync(sort));
+            var list = await Ok(client.GetAsync(Regex.Match(index, "href=\"([^\"]+)\">Show list<").Groups[1].Value));
+            Assert.Equal(new[] { tag + "a", tag + "b" }, Regex.Matches(list, ">(" + tag + "[ab])<").Select(m => m.Groups[1].Value));
+            var rows = Sheet(await client.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(index, "href=\"([^\"]+)\">Excel<").Groups[1].Value)));
+            Assert.Equal(new[] { tag + "a", tag + "b" }, rows.Skip(1).Select(r => r[Array.IndexOf(rows[0], "F8")]));
+            Assert.StartsWith("21.12.2026", rows[1][Array.IndexOf(rows[0], "F7")]);
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
         public async Task CreatorAndExecutorLinksOpenThoseUsers()
         {
             var client = await web.SignedIn();

@@ -78,21 +78,68 @@ namespace AlraNix.Domain.Services
 			{ "CategoriesCache", "Categories" }, { "AssetsCache", "Assets" }, { "ResolutionDate", "Deadline" }
 		};
 
-		/// <summary>Orders by "Column dir, Column dir"; unknown columns are skipped, by default newest first.</summary>
+		/// <summary>Orders by "Column dir, Column dir"; a task type field column, by its SortAlias (field{id}, mergedfield{title}), orders
+		/// by the field's value; unknown columns are skipped, by default newest first.</summary>
 		public IQueryable<Task> Sorting(AlraNixDataContext dc, IQueryable<Task> query, string order, IAlraNixIdentity identity, TaskCustomColumn[] columns = null)
 		{
 			var props = typeof(Task).GetProperties().Where(p => p.PropertyType.IsValueType || p.PropertyType == typeof(string))
 				.ToDictionary(p => p.Name, p => p.Name, StringComparer.OrdinalIgnoreCase);
 			var terms = new List<string>();
+			var keys = new List<object>();
 			foreach (var term in (order ?? string.Empty).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
 			{
 				var parts = term.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				var desc = parts.Length > 1 && parts[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
 				if (SortColumns.TryGetValue(parts[0], out var path) || props.TryGetValue(parts[0], out path))
 					terms.Add(path + (desc ? " descending" : ""));
+				else if (columns?.FirstOrDefault(c => parts[0].Equals(c.SortAlias, StringComparison.OrdinalIgnoreCase)) is TaskCustomColumn column)
+				{
+					// The field's key is given to the ordering as a lambda it invokes on the task: @N(it).
+					keys.Add(FieldSortKey(dc, column, identity.Language));
+					terms.Add("@" + (keys.Count - 1) + "(it)" + (desc ? " descending" : ""));
+				}
 			}
 			if (terms.Count == 0) return query.OrderByDescending(t => t.Id);
-			return query.OrderBy(string.Join(", ", terms) + ", Id descending");
+			return query.OrderBy(string.Join(", ", terms) + ", Id descending", keys.ToArray());
+		}
+
+		/// <summary>The task type fields of a column: its own field, or those of each type a merged column stands for.</summary>
+		private static List<(int TypeId, int FieldId, FieldType FieldType)> ColumnFields(TaskCustomColumn column) =>
+			(column.MergedFields.Count > 0 ? column.MergedFields : new Dictionary<int, Dictionary<int, FieldType>> { [column.TaskTypeId] = new Dictionary<int, FieldType> { [column.TaskTypeFieldId] = column.FieldType } })
+				.SelectMany(t => t.Value.Select(f => (t.Key, f.Key, f.Value))).ToList();
+
+		/// <summary>A field column's sort key: the date of Date fields, the number of Numeric fields, else the text (a list item's name);
+		/// each task takes the field of its type.</summary>
+		private static LambdaExpression FieldSortKey(AlraNixDataContext dc, TaskCustomColumn column, string lang)
+		{
+			var fields = ColumnFields(column);
+			if (fields.All(f => f.FieldType == FieldType.Date))
+				return FieldSortKey<DateTime?>(fields, (t, type, field) => t.TypeId == type ? dc.uf_GetDateTaskAttribute(t.Id, field) : null);
+			if (fields.All(f => f.FieldType == FieldType.Numeric))
+				return FieldSortKey<float?>(fields, (t, type, field) => t.TypeId == type ? dc.uf_GetNumericTaskAttribute(t.Id, field) : null);
+			return FieldSortKey<string>(fields, (t, type, field) => dc.uf_GetTaskAttribute(t.Id, t.TypeId, type, field, lang));
+		}
+
+		/// <summary>The first value of the fields that the task has (null for the fields of other types).</summary>
+		private static Expression<Func<Task, T>> FieldSortKey<T>(List<(int TypeId, int FieldId, FieldType FieldType)> fields, Expression<Func<Task, int, int, T>> value)
+		{
+			var task = Expression.Parameter(typeof(Task), "t");
+			var body = fields.Select(f => (Expression)Expression.Invoke(value, task, Expression.Constant(f.TypeId), Expression.Constant(f.FieldId))).Aggregate(Expression.Coalesce);
+			return Expression.Lambda<Func<Task, T>>(body, task).Expand();
+		}
+
+		/// <summary>A field's value as the list shows it: a date in a culture-free form, a flag as True/False, a list item by its name.</summary>
+		private static string FieldValue(TaskFieldValues value, FieldType type)
+		{
+			if (value == null) return null;
+			switch (type)
+			{
+				case FieldType.Date: return value.DateValue?.ToString("s", System.Globalization.CultureInfo.InvariantCulture) ?? value.Value;
+				case FieldType.Bool: return value.BitValue?.ToString() ?? value.Value;
+				case FieldType.Numeric: return value.NumericValue?.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture) ?? value.Value;
+				case FieldType.Select: return value.TaskTypeComboBox?.Name ?? value.Value;
+				default: return value.Value;
+			}
 		}
 
 		public async Task<List<TaskDetails>> ConvertTasksToTaskDetailsAsync(AlraNixDataContext dc, IQueryable<Task> taskQuery, IEnumerable<string> columns,
@@ -112,6 +159,11 @@ namespace AlraNix.Domain.Services
 			if (rows.Count == 0) return rows;
 			var ids = rows.Select(r => r.Id).ToList();
 			var visited = dc.VisitedTasks.Where(v => v.UserId == identity.Id && ids.Contains(v.TaskId)).Select(v => new { v.TaskId, v.NewComments }).ToList();
+			// The task type field columns' values, for TaskTableService.GenerateExtendedFields: the actual TaskFieldValues row, else the Data.
+			var fields = (customColumns ?? new TaskCustomColumn[0]).SelectMany(c => ColumnFields(c).Select(f => (c.Id, f.TypeId, f.FieldId, f.FieldType))).ToList();
+			var fieldIds = fields.Select(f => f.FieldId).ToList();
+			var values = fields.Count == 0 ? null : dc.TaskFieldValues.Include(v => v.TaskTypeComboBox)
+				.Where(v => ids.Contains(v.TaskId) && fieldIds.Contains(v.FieldId) && !v.IsDeleted).ToList().ToLookup(v => v.TaskId);
 			var executors = wanted.Contains("Executors") || wanted.Contains("NoExecutors") || wanted.Contains("CacheExecutors")
 				? dc.TaskExecutors.Where(e => ids.Contains(e.TaskId)).Select(e => new { e.TaskId, e.UserId, e.User.Name }).ToList().ToLookup(e => e.TaskId)
 				: null;
@@ -125,6 +177,11 @@ namespace AlraNix.Domain.Services
 					r.Executors = !executors[r.Id].Any() ? string.Empty : new XElement("r", executors[r.Id].OrderBy(e => e.Name).Select(e => new XElement("u", new XAttribute("Id", e.UserId), new XAttribute("Name", e.Name)))).ToString();
 					r.NoExecutors = !executors[r.Id].Any();
 				}
+				if (values != null)
+					r.TaskTypeFields = fields.Where(f => f.TypeId == r.TypeId).Select(f => new TaskDetailsTypeField
+					{
+						ColumnId = f.Id, FieldId = f.FieldId, FieldType = f.FieldType, Value = FieldValue(values[r.Id].FirstOrDefault(v => v.FieldId == f.FieldId), f.FieldType) ?? r.GetAttribute(f.FieldId)
+					}).ToArray();
 				r.HasAttachment = !string.IsNullOrEmpty(r.Files);
 				r.HoursMinutes = r.Hours.HasValue ? r.Hours.HoursToHoursMinutes() : null;
 				r.RowClass = r.StatusIsFinal ? "closed" : r.ResolutionOverdue == true ? "overdue" : r.Visited ? string.Empty : "unread";
