@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -10,7 +9,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Task = System.Threading.Tasks.Task;
 using AlraNix.Domain.Models;
-using OfficeOpenXml;
 using Xunit;
 
 namespace AlraNix.Tests
@@ -71,9 +69,7 @@ namespace AlraNix.Tests
             HttpResponseMessage excel = null;
             for (var i = 0; i < 50 && excel?.StatusCode != HttpStatusCode.OK; i++, await Task.Delay(200))
                 excel = await c.GetAsync($"/{report}/Excel?tokenreport={token}");
-            using var xls = new ExcelPackage(new MemoryStream(await excel!.Content.ReadAsByteArrayAsync()));
-            var ws = xls.Workbook.Worksheets.First();
-            return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col].Text).ToArray()).ToList();
+            return PageForms.Sheet(await excel!.Content.ReadAsByteArrayAsync());
         }
 
         /// <summary>The row that holds the given name, as header title → cell text (a drill-down cell ends in its count
@@ -401,6 +397,15 @@ namespace AlraNix.Tests
             }
         }
 
+        /// <summary>A count of an .ivp report page: posts the tasks' ids through the page's detalization form; returns the
+        /// reference list it opens.</summary>
+        private static async Task<string> CountsList(HttpClient c, params int[] ids)
+        {
+            var detalization = Regex.Match(await c.GetStringAsync("/statuschangereport.ivp/list"), "<form id=\"detalization\"[^>]*>.*?</form>", RegexOptions.Singleline).Value;
+            var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + string.Join(",", ids)) : f).ToArray();
+            return await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+        }
+
         [Fact]
         public async Task ACountListsExactlyItsTasksAfterAnEarlierDrillDown()
         {
@@ -412,11 +417,26 @@ namespace AlraNix.Tests
             // An earlier drill-down: the creator report's count of the New tasks opens the reference list with that filter.
             var link = WebUtility.HtmlDecode(Regex.Match(await IvpReport(c, "creatorreport", mark), "href=\"(task/report\\?[^\"]*fltstatusid=1)\">2<").Groups[1].Value);
             Assert.Equal(2, Regex.Matches(await c.GetStringAsync("/" + link), "href=\"Task/view/(\\d+)\"").Select(m => m.Value).Distinct().Count());
-            // Then a count of an .ivp report page posts its ids (the In progress task) through the page's detalization form.
-            var detalization = Regex.Match(await c.GetStringAsync("/statuschangereport.ivp/list"), "<form id=\"detalization\"[^>]*>.*?</form>", RegexOptions.Singleline).Value;
-            var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + id) : f).ToArray();
-            var listed = await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
+            // Then a count (the In progress task) lists only it.
+            var listed = await CountsList(c, id);
             Assert.Equal(new[] { id.ToString() }, Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct());
+        }
+
+        [Fact]
+        public async Task ACountsListExcelHoldsTheTasksOfEveryServiceThePageLists()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            var other = int.Parse(Regex.Match((await Card(c, 0, 1, "Name", mark + " default")).Headers.Location!.ToString(), @"View/(\d+)").Groups[1].Value);
+            int[] ids;
+            using (var dc = new AlraNixDataContext())
+                ids = dc.Tasks.Where(t => t.ServiceId == service.Id).Select(t => t.Id).Take(2).ToList().Append(other).OrderBy(x => x).ToArray();
+            // A count of tasks in the new service and in the administrator's default service (1); its Excel link as the page shows it.
+            var listed = await CountsList(c, ids);
+            Assert.Equal(ids.Select(x => x.ToString()), Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct().OrderBy(int.Parse));
+            var rows = PageForms.Sheet(await c.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(listed, "href=\"([^\"]+)\">Excel<").Groups[1].Value)));
+            var no = Array.IndexOf(rows[0], "No.");
+            Assert.Equal(ids.Select(x => x.ToString()), rows.Skip(1).Select(r => r[no]).OrderBy(int.Parse));
         }
 
         [Fact]

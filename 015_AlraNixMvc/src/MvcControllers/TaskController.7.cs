@@ -331,7 +331,8 @@ namespace AlraNix.Mvc.MvcControllers
             { //Справка по заявкам - если указать фильтр "Показывать в справке по заявкам", то заявки в этом списке исключаются из общего списка заявок, т.е. будут считаться еще и как справочные.
                 //Заявки для справки по заявкам: все заявки пользователя кроме заявок в статусах из свойства Отображать в работе и не показывать на первой странице (Вернулась на доработку, В работу). 
                 //Если пользователь не имеет права работать с заявкой, в его списке отображаться не должна.
-                var excel = await _taskTableService.ExcelAsync(tableState, principal);
+                // The reference list is built with no default service (Report), so its Excel is too.
+                var excel = await _taskTableService.ExcelAsync(tableState, principal, isNeedDefaultService: false);
                 if (tableState.SaveFromPopup) // из выбора колонок сохраняем измененный TableState при Excel
                 {
                     _tableStateService.SaveState(_dc, tableState.SaveFilterParams, tableState, principal);

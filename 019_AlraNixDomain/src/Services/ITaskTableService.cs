@@ -150,12 +150,14 @@ public interface ITaskTableService
 	/// <param name="principal">Объект аутентификации и авторизации пользователя</param>
 	/// <param name="tokenModel">Признак асинхронного вызова и ее токен</param>
 	/// <param name="connString">Строка подключения для БД</param>
+	/// <param name="isNeedDefaultService">Признак, что без выбранной услуги берется услуга пользователя по умолчанию (как у страницы списка)</param>
 	/// <returns>Создает поток с поведением Excel</returns>
 	Task<MemoryStream> ExcelAsync(
 		TableState tableState,
 		IAlraNixPrincipal principal,
 		ExcelTokenViewModel tokenModel = null,
-		string connString = null);
+		string connString = null,
+		bool isNeedDefaultService = true);
 
 	/// <summary>
 	/// Возвращает дополнительный фильтр по имени, если имя не найдено тогда возвращается "реальный" фильтр

@@ -127,7 +127,7 @@ namespace AlraNix.Domain.Services
             return res;
         }
 
-        public async Task<MemoryStream> ExcelAsync(TableState tableState, IAlraNixPrincipal principal, ExcelTokenViewModel tokenModel = null, string connString = null)
+        public async Task<MemoryStream> ExcelAsync(TableState tableState, IAlraNixPrincipal principal, ExcelTokenViewModel tokenModel = null, string connString = null, bool isNeedDefaultService = true)
         {
             using (AlraNixDataContext dc = connString is null ? new AlraNixDataContext() : new AlraNixDataContext(connString))
             {
@@ -136,8 +136,10 @@ namespace AlraNix.Domain.Services
                 dc.Database.SetCommandTimeout(0);
                 IAlraNixIdentity identity = (IAlraNixIdentity)principal.Identity;
                 // GetServiceId resolves the "tb_serviceid" state value; 0 or less means no
-                // concrete service and a stub Service with Id 0 is used.
-                int serviceId = GetServiceId(dc, tableState.State["tb_serviceid"], false, identity);
+                // concrete service and a stub Service with Id 0 is used. Without the default-service
+                // lookup the value is read as GetTaskIndexViewModelAsync reads it for its page.
+                int serviceId = isNeedDefaultService ? GetServiceId(dc, tableState.State["tb_serviceid"], false, identity)
+                    : (String.IsNullOrEmpty(tableState.State["tb_serviceid"]) ? 0 : Convert.ToInt32(tableState.State["tb_serviceid"].Replace(")", "")));
                 Service service = null;
                 if (serviceId > 0)
                 {
