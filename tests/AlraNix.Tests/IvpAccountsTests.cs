@@ -403,6 +403,33 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task Company_and_user_fields_are_filled_on_their_forms_kept_through_later_saves_and_shown_again()
+        {
+            var (c, id, _) = await CompanyPage();
+            var n = "Fv" + U();
+            foreach (var designer in new[] { "companydesignerfield", "userdesignerfield" })
+                await c.PostAsync($"/{designer}.ivp/save", FormOf(await c.GetStringAsync($"/{designer}.ivp/create"), $"{designer}.ivp/save", ("Name", n), ("FieldTypeId", "1")));
+            var uid = IdFrom(await SaveUser(c, "fu" + U(), 3));
+            async Task<string> Save(string form, string action, params (string, string)[] filled)
+            {
+                await c.PostAsync("/" + action, FormOf(await c.GetStringAsync(form), action, filled));
+                return await c.GetStringAsync(form);
+            }
+            string Field(string html) => Regex.Match(html, "<label for=\"(field\\d+)\">" + n + "<").Groups[1].Value;
+            // A client company's form offers every company field; saved as another type (whose form offers only the
+            // fields that stand for main attributes) and back, it keeps the value.
+            var co = "/company.ivp/view/" + id;
+            var field = Field(await Save(co, "company.ivp/save", ("TypeId", "3")));
+            await Save(co, "company.ivp/save", (field, "c" + n));
+            await Save(co, "company.ivp/save", ("TypeId", "1"));
+            Assert.Equal("c" + n, PageForms.Val(await Save(co, "company.ivp/save", ("TypeId", "3")), field));
+            var user = "/user.ivp/view/" + uid;
+            field = Field(await c.GetStringAsync(user));
+            await Save(user, "user.ivp/save", (field, "u" + n));
+            Assert.Equal("u" + n, PageForms.Val(await Save(user, "user.ivp/save"), field));
+        }
+
+        [Fact]
         public async Task Company_document_rule_list_shows_the_rules_document_services_and_counts()
         {
             var (c, id, page) = await CompanyPage();

@@ -183,7 +183,7 @@ namespace AlraNix.Domain.Models
             return string.Join(" ", parts.Where(p => !string.IsNullOrEmpty(p))).ToLower();
         }
 
-        /// <summary>Reads the posted user form: custom fields ("field" + id, dates to server time, files into UserFiles) and the search strings.</summary>
+        /// <summary>Reads the posted user form: custom fields ("field" + id, dates to server time, files into UserFiles; a field the form does not hold keeps its value) and the search strings.</summary>
         public void Submit(HttpRequest request, string timeZoneId, AlraNixDataContext dc)
         {
             UserData ??= new UserData();
@@ -191,7 +191,9 @@ namespace AlraNix.Domain.Models
             UserData.Data = new XElement("data", fields.Where(f => f.FieldType != FieldType.File).Select(f =>
                 {
                     var value = RequestHelper.QueryForm(request, "field" + f.Id);
-                if (f.FieldType == FieldType.Date && !string.IsNullOrEmpty(value) && DateTime.TryParse(value, out var date) && !string.IsNullOrEmpty(timeZoneId))
+                if (value == null)
+                    value = GetAttribute(f.Id);
+                else if (f.FieldType == FieldType.Date && !string.IsNullOrEmpty(value) && DateTime.TryParse(value, out var date) && !string.IsNullOrEmpty(timeZoneId))
                     value = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.FindSystemTimeZoneById(timeZoneId), TimeZoneInfo.Local).ToString();
                 return new XElement("field", new XAttribute("id", f.Id), new XText(value ?? string.Empty));
             }));

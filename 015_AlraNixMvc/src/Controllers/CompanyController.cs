@@ -752,6 +752,7 @@ namespace AlraNix.Mvc.Controllers
 
             ViewData["companyFields"] = sortField;
             ViewData["allCompanyFields"] = listCompanyFields;
+            ViewData["CurrentTimeZoneId"] = Identity.TimeZoneId;
         }
 
         protected override void BeforeSubmit(AlraNixDataContext dc, Company entity)
