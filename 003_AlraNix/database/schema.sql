@@ -2259,7 +2259,7 @@ CREATE TABLE public."Task" (
     CONSTRAINT "FK_Task_ServiceLevel_ServiceLevelId" FOREIGN KEY ("ServiceLevelId") REFERENCES public."ServiceLevel" ("Id"),
     CONSTRAINT "FK_Task_Service_ServiceId" FOREIGN KEY ("ServiceId") REFERENCES public."Service" ("Id") ON DELETE CASCADE,
     CONSTRAINT "FK_Task_Status_StatusId" FOREIGN KEY ("StatusId") REFERENCES public."Status" ("Id") ON DELETE CASCADE,
-    CONSTRAINT "FK_Task_TaskRepeatRule_TaskRepeatRuleId" FOREIGN KEY ("TaskRepeatRuleId") REFERENCES public."TaskRepeatRule" ("Id"),
+    CONSTRAINT "FK_Task_TaskRepeatRule_TaskRepeatRuleId" FOREIGN KEY ("TaskRepeatRuleId") REFERENCES public."TaskRepeatRule" ("Id") ON DELETE SET NULL,
     CONSTRAINT "FK_Task_TaskType_TypeId" FOREIGN KEY ("TypeId") REFERENCES public."TaskType" ("Id") ON DELETE CASCADE,
     CONSTRAINT "FK_Task_Task_ParentId" FOREIGN KEY ("ParentId") REFERENCES public."Task" ("Id"),
     CONSTRAINT "FK_Task_User_CreatorId" FOREIGN KEY ("CreatorId") REFERENCES public."User" ("Id") ON DELETE CASCADE,

@@ -485,6 +485,29 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task RepeatRuleThatMadeTasksIsDeletedFromItsListAndTheirTasksOnlyWhenTheListIsAskedTo()
+        {
+            var c = await web.SignedIn();
+            foreach (var withTasks in new[] { false, true })
+            {
+                // A rule made on its form from a task, and a task that it makes.
+                var task = Regex.Match((await SaveTask(c, 0, new() { ["Name"] = "Rt" + Key() })).Headers.Location!.ToString(), @"\d+$").Value;
+                var rule = await Save(c, "taskrepeat", Form(BrowserFields(await c.GetStringAsync("/taskrepeat.ivp/create")).Select(f => f.Item1 == "TemplateTaskId" ? (f.Item1, task) : f).ToArray()));
+                await c.GetAsync($"/taskrepeat.ivp/generatetasks?ruleid={rule}&count=1");
+                int[] made;
+                using (var dc = new AlraNixDataContext()) made = dc.Tasks.Where(t => t.TaskRepeatRuleId == rule).Select(t => t.Id).ToArray();
+                Assert.Equal(2, made.Length);
+                // Ticked in the list and deleted, with the list's box for their tasks ticked or not.
+                var list = await c.GetStringAsync("/taskrepeat.ivp/list");
+                var box = Regex.Match(list, "<input[^>]*name=\"deletetasks\"[^>]*>").Value;
+                var fields = BrowserFields(list, "taskrepeat.ivp/delete").Append(("id", rule.ToString()));
+                var left = await (await c.PostAsync("/taskrepeat.ivp/delete", Form((withTasks ? fields.Append(("deletetasks", Attr(box, "value"))) : fields).ToArray()))).Content.ReadAsStringAsync();
+                Assert.DoesNotContain($"taskrepeat.ivp/view/{rule}\"", left);
+                using (var dc = new AlraNixDataContext()) Assert.Equal(withTasks ? 0 : 2, dc.Tasks.Count(t => made.Contains(t.Id)));
+            }
+        }
+
+        [Fact]
         public async Task CategorySelectListsTheServiceCategoriesUnderTheirRoot()
         {
             var c = await web.SignedIn();
