@@ -95,9 +95,9 @@ INSERT INTO "RolePermission" ("RoleId", "PermissionId") SELECT 3, "Id" FROM "Per
 DELETE FROM "RolePermission" WHERE "RoleId" = 1 AND "PermissionId" IN (SELECT "Id" FROM "Permission" WHERE "Alias" IN ('editowncompanyusers', 'editownservices',
  'browseownassets', 'browseowncompanyassets', 'browseowndepartmentassets'));
 
--- the own company and the administrator
-INSERT INTO "Company" ("Id", "Name", "FullName", "Level", "TypeId", "IsArchive", "NotifyDirectorOnRegistration", "DefaultRoleId")
-VALUES (1, 'My company', 'My company', 0, 1, false, false, 3);
+-- the own company and the administrator; the company's service desk address is the SystemPath setting, as a company made through the API without one gets
+INSERT INTO "Company" ("Id", "Name", "FullName", "Level", "TypeId", "IsArchive", "NotifyDirectorOnRegistration", "DefaultRoleId", "ServiceDeskPath")
+VALUES (1, 'My company', 'My company', 0, 1, false, false, 3, (SELECT "Value" FROM "Settings" WHERE "Key" = 'SystemPath'));
 INSERT INTO "User" ("Id", "Name", "Login", "Password", "Email", "CompanyId", "RoleId", "DetectManagerRule", "IsArchive", "FailedAttempts", "CurrentLanguage", "SearchString")
 VALUES (1, 'Administrator', 'admin', md5('admin'), 'admin@localhost', 1, 1, 0, false, 0, 'en', 'administrator admin admin@localhost');
 INSERT INTO "UserData" ("UserId", "Data") VALUES (1, '<data/>');

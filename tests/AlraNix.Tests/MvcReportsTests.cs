@@ -60,8 +60,17 @@ namespace AlraNix.Tests
             return PageForms.SaveTask(c, id, fields, null, id == 0 ? $"/Task/Create?serviceId={serviceId}&typeId=1" : null);
         }
 
-        /// <summary>Opens the report page, sends its form (with the overrides) to the Excel button and returns the sheet's rows.</summary>
+        /// <summary>Opens the report page, sends its form (with the overrides) to the Excel button and returns the sheet's rows
+        /// (a linked cell as its link and its text).</summary>
         private static async Task<List<string[]>> Excel(HttpClient c, string report, params string[] kv)
+        {
+            var ws = await Sheet(c, report, kv);
+            return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col])
+                .Select(x => x.Hyperlink == null ? x.Text : x.Hyperlink.OriginalString + " " + x.Text).ToArray()).ToList();
+        }
+
+        /// <summary>The sheet the report page's Excel button gives for its form (with the overrides).</summary>
+        private static async Task<ExcelWorksheet> Sheet(HttpClient c, string report, params string[] kv)
         {
             var page = await c.GetStringAsync($"/{report}/Index");
             var form = PageForms.FieldsOf(page, kv);
@@ -71,9 +80,7 @@ namespace AlraNix.Tests
             HttpResponseMessage excel = null;
             for (var i = 0; i < 50 && excel?.StatusCode != HttpStatusCode.OK; i++, await Task.Delay(200))
                 excel = await c.GetAsync($"/{report}/Excel?tokenreport={token}");
-            using var xls = new ExcelPackage(new MemoryStream(await excel!.Content.ReadAsByteArrayAsync()));
-            var ws = xls.Workbook.Worksheets.First();
-            return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col].Text).ToArray()).ToList();
+            return new ExcelPackage(new MemoryStream(await excel!.Content.ReadAsByteArrayAsync())).Workbook.Worksheets.First();
         }
 
         /// <summary>The row that holds the given name, as header title → cell text (a drill-down cell ends in its count
@@ -319,6 +326,30 @@ namespace AlraNix.Tests
             var row = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).Select(r => r.Cells.Select(x => x.ToString()).ToList()).Single(r => r.Any(x => x.EndsWith(mark + " 2")));
             Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
             Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
+        }
+
+        [Fact]
+        public async Task ReportExcelNamesAndCountsAreLinkedToTheirTasks()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
+            // The .ivp task and expenses reports: the Name cell holds the name, linked to the task.
+            foreach (var report in new[] { "taskreport", "taskexpensesreport" })
+            {
+                var page = await IvpReport(c, report, mark);
+                var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, report + ".ivp/excel[^\"]*").Value)).GetSheetAt(0);
+                var name = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Single(x => x.ToString() == mark + " 2");
+                Assert.EndsWith("/redirect.htm?page=task/view/" + id, name.Hyperlink?.Address);
+            }
+            // The MVC executor report: a count is a number, linked to its task list.
+            var ws = await Sheet(c, "ExecutorReport", "fttname", "1", "fltname", mark);
+            var cells = ws.Cells[ws.Dimension.Address];
+            var total = ws.Cells[cells.Single(x => x.Text.Trim() == "Administrator").Start.Row, cells.First(x => x.Text == "Total big").Start.Column];
+            Assert.Equal(3d, total.Value);
+            Assert.Contains("/redirect.htm?page=", total.Hyperlink?.AbsoluteUri);
         }
 
         [Fact]
