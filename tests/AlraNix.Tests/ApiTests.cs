@@ -378,6 +378,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task RussianSpeakingUserCreatesAndUpdatesATaskWithADeadline()
+        {
+            // The administrator's language set to Russian by the menu's language link, and back.
+            var c = await web.SignedIn();
+            async Task Language(string lang)
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/language.ivp/change/" + lang);
+                r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
+                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+            }
+            await Language("ru");
+            try
+            {
+                var form = await NewTaskForm();
+                Assert.True(form.ContainsKey("Deadline"));
+                var id = (await Read(await api.PostAsync("/api/Task", Json(form)), HttpStatusCode.Created)).GetProperty("Task").GetProperty("Id").GetInt32();
+                await Read(await api.PutAsync($"/api/Task/{id}", Json(new { Deadline = "2026-12-21T10:00:00" })));
+                Assert.StartsWith("2026-12-21T10:00", (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("Deadline").GetString());
+            }
+            finally
+            {
+                await Language("en");
+            }
+        }
+
+        [Fact]
         public async Task CreatedTaskLocationGivesThatTask()
         {
             var created = await api.PostAsync("/api/Task", Json(await NewTaskForm()));

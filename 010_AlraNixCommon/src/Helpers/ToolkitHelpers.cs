@@ -50,6 +50,8 @@ namespace AlraNix.API.Toolkit.Helpers
 		/// <summary>The date (a DateTime or a text) moved from one time zone to another; null or empty gives null.</summary>
 		public static DateTime? DynamicToNullableDateTime(object value, string fromTimeZoneId, string toTimeZoneId)
 		{
+			// A JSON date or text of a dynamic body is a JValue, which prints a date in the current culture: take its value.
+			if (value is Newtonsoft.Json.Linq.JValue j) value = j.Value;
 			if (value == null || value is string s && string.IsNullOrWhiteSpace(s)) return null;
 			var date = value is DateTime d ? d : DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
 			return date.ConvertToTimeZone(fromTimeZoneId, toTimeZoneId);
