@@ -485,6 +485,24 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task NotificationTemplateSavedNoLongerDefaultHandsTheDefaultOn()
+        {
+            var c = await web.SignedIn();
+            var create = await c.GetStringAsync("/notificationtemplate.ivp/create");
+            // Two Telegram templates (type 18) made on the form, the first ticked as the default of its type.
+            Task<int> Make(params (string, string)[] over) => Save(c, "notificationtemplate", Form(BrowserFields(create, "notificationtemplate.ivp/save")
+                .Select(f => f.Item1 == "Name" ? (f.Item1, "Qd" + Key()) : f.Item1 == "TypeId" ? (f.Item1, "18") : f).Concat(over).ToArray()));
+            var first = await Make(("isDefault", "true"));
+            await Make();
+            // The first saved again with the box unticked.
+            var form = BrowserFields(await c.GetStringAsync($"/notificationtemplate.ivp/view/{first}"), "notificationtemplate.ivp/save");
+            Assert.Contains(("isDefault", "true"), form);
+            await Save(c, "notificationtemplate", Form(form.Where(f => f.Item1 != "isDefault").ToArray()));
+            using var dc = new AlraNixDataContext();
+            Assert.NotEqual(first, dc.NotificationTemplates.Single(t => t.TypeId == 18 && t.isDefault).Id);
+        }
+
+        [Fact]
         public async Task CategorySelectListsTheServiceCategoriesUnderTheirRoot()
         {
             var c = await web.SignedIn();
