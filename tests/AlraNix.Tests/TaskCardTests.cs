@@ -322,6 +322,52 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task DateAndBoolFieldsKeepTheirValuesThroughCardSavesInEnglishAndRussian()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Flags" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var (date, flag) = Db(dc =>
+            {
+                var d = new TaskTypeField { TypeId = type, FieldTypeId = 3, NameXml = new XElement("Language", new XElement("En", "Due" + n)) };
+                var b = new TaskTypeField { TypeId = type, FieldTypeId = 4, NameXml = new XElement("Language", new XElement("En", "Paid" + n)) };
+                dc.TaskTypeFields.AddRange(d, b);
+                dc.SaveChanges();
+                return (d.Id, b.Id);
+            });
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = type.ToString(), ["field" + date] = "2026-12-30T00:00", ["field" + flag] = "true" }, null, $"/Task/Create?serviceId=1&typeId={type}"));
+            var menu = await c.GetStringAsync("/status.ivp/list");
+            async System.Threading.Tasks.Task Language(string lang)
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                r.Headers.Referrer = new Uri(c.BaseAddress!, $"/Task/View/{id}");
+                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+            }
+            try
+            {
+                // Each language: the card's form posted as the browser does, twice; the values stay stored and shown.
+                foreach (var lang in new[] { "en", "ru" })
+                {
+                    await Language(lang);
+                    for (var i = 0; i < 2; i++)
+                    {
+                        var card = await c.GetStringAsync($"/Task/View/{id}");
+                        Assert.Matches($"name=\"field{date}\" value=\"2026-12-30T00:00\"", card);
+                        Assert.Matches($"name=\"field{flag}\"><option value=\"\"></option><option value=\"true\" selected", card);
+                        Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(PageForms.BrowserFields(card, $"/Task/Save/{id}").ToArray()))).StatusCode);
+                        var values = Db(dc => dc.TaskFieldValues.Where(v => v.TaskId == id && !v.IsDeleted).ToList());
+                        Assert.Equal((DateTime?)new DateTime(2026, 12, 30), values.Single(v => v.FieldId == date).DateValue);
+                        Assert.True(values.Single(v => v.FieldId == flag).BitValue);
+                    }
+                }
+            }
+            finally
+            {
+                await Language("en");
+            }
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task ManagerOfTheCreatorsParentCompanyMovesTheTaskByTheSeniorLeadersTransition()
         {
             var name = "senior " + Guid.NewGuid();
