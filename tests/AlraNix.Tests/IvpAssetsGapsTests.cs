@@ -315,6 +315,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ZabbixProfileKeepsItsChoiceNotToSynchronizeFieldsThroughSaves()
+        {
+            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
+            psi.Environment["ZABBIX_STUB_PORT"] = "18098";
+            using var stub = Process.Start(psi);
+            try
+            {
+                var c = await web.SignedIn();
+                Thread.Sleep(1000);
+                var id = ViewId(await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/Create"), [], ("Name", "Zabbix " + U()), ("Server", "127.0.0.1:18098"), ("Login", "Admin"), ("Password", "zabbix")));
+                bool[] Updates() { using var dc = new AlraNixDataContext(); return dc.AssetZabbixProfileTemplates.Where(t => t.ProfileId == id).Select(t => t.UpdateFields).ToArray(); }
+                // A template ticked with "Do not synchronize fields" as the page offers it (ticked), then saved again as it stands.
+                await Submit(c, (await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), []);
+                await Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id), []);
+                Assert.Equal([false], Updates());
+                // Unticked, the template's fields are synchronized again.
+                await Submit(c, (await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Replace("value=\"True\" checked=\"checked\"", "value=\"True\""), []);
+                Assert.Equal([true], Updates());
+            }
+            finally
+            {
+                stub.Kill();
+            }
+        }
+
+        [Fact]
         public async Task KnowledgeBaseArticlesInTheRootFolderAndInANewSubfolderAreListedAndFound()
         {
             var c = await web.SignedIn();
