@@ -485,6 +485,34 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task RecommendedActionIsMadeForTheRolesChosenOnItsForm()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var list = "/" + Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "recommendedaction.ivp/list[^\"]*").Value;
+            var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync(list), "recommendedaction.ivp/create[^\"]*").Value);
+            Assert.Equal(new[] { "0", "1", "2", "3" }, Regex.Matches(Regex.Match(form, "name=\"taskroletypesids\".*?</select>", RegexOptions.Singleline).Value, "value=\"(\\d)\"").Select(m => m.Groups[1].Value));
+            var fields = BrowserFields(form).Where(f => f.Item1 != "RecommendedAction").Concat(new[] { ("RecommendedAction", "Call " + k), ("taskroletypesids", "1"), ("taskroletypesids", "3") });
+            var page = await (await c.PostAsync("/recommendedaction.ivp/save", Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            var id = int.Parse(Val(page, "id"));
+            string Roles() { using var dc = new AlraNixDataContext(); return dc.WorkflowStatusRecommendedActions.Find(id)!.TaskRoleTypes; }
+            try
+            {
+                Assert.Equal("1,3", Roles());
+                // Saved again from its page as it stands, it keeps its roles; its workflow's list shows it.
+                await c.PostAsync("/recommendedaction.ivp/save", Form(BrowserFields(page).ToArray()));
+                Assert.Equal("1,3", Roles());
+                Assert.Contains("Call " + k, await c.GetStringAsync(list));
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext();
+                dc.WorkflowStatusRecommendedActions.Remove(dc.WorkflowStatusRecommendedActions.Find(id)!);
+                dc.SaveChanges();
+            }
+        }
+
+        [Fact]
         public async Task CategorySelectListsTheServiceCategoriesUnderTheirRoot()
         {
             var c = await web.SignedIn();

@@ -53,6 +53,8 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
             ViewData["recommendedactions"] = dc.WorkflowStatusRecommendedActions
                 .Where(a => a.WorkflowStatus.WorkflowId == workflow.Id).ToList();
         }
+        // The Create link gives the form the workflow whose statuses it offers.
+        ViewData["createurl"] = "recommendedaction.ivp/create?workflowid=" + WorkflowId;
 
         base.List();
     }
