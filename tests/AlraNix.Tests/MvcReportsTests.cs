@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -9,6 +10,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Task = System.Threading.Tasks.Task;
 using AlraNix.Domain.Models;
+using OfficeOpenXml;
 using Xunit;
 
 namespace AlraNix.Tests
