@@ -562,6 +562,37 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task RecommendedActionListDeletesTheTickedActionAndKeepsItsWorkflowAfterSearch()
+        {
+            var c = await web.SignedIn();
+            int[] ids;
+            using (var dc = new AlraNixDataContext())
+            {
+                var made = new[] { 4, 5 }.Select(s => new WorkflowStatusRecommendedAction { WorkflowStatusId = s, TaskRoleTypes = "3" }).ToList();
+                dc.WorkflowStatusRecommendedActions.AddRange(made);
+                dc.SaveChanges();
+                ids = made.Select(a => a.Id).ToArray();
+            }
+            try
+            {
+                var list = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/service.ivp/view/1"), "recommendedaction.ivp/list[^\"]*").Value);
+                var delete = Regex.Match(list, "action=\"(recommendedaction.ivp/delete[^\"]*)\"").Groups[1].Value;
+                var left = await (await c.PostAsync("/" + delete, Form(BrowserFields(list, delete).Append(("id", ids[0].ToString())).ToArray()))).Content.ReadAsStringAsync();
+                Assert.DoesNotContain($"recommendedaction.ivp/view/{ids[0]}\"", left);
+                Assert.Contains($"recommendedaction.ivp/view/{ids[1]}\"", left);
+                // Searched with an empty box, the list is still the workflow's.
+                var search = Regex.Match(left, "class=\"search\" method=\"get\" action=\"([^\"]*)\"").Groups[1].Value;
+                Assert.Contains($"recommendedaction.ivp/view/{ids[1]}\"", await c.GetStringAsync("/" + search + "?tb_search="));
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext();
+                dc.WorkflowStatusRecommendedActions.RemoveRange(dc.WorkflowStatusRecommendedActions.Where(a => ids.Contains(a.Id)));
+                dc.SaveChanges();
+            }
+        }
+
+        [Fact]
         public async Task NotificationTemplateSavedNoLongerDefaultHandsTheDefaultOn()
         {
             var c = await web.SignedIn();

@@ -36,13 +36,18 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
 
     public override void List()
     {
+        List(RequestHelper.QueryForm(Request, "tb_workflowid"));
+    }
+
+    // The list's own links (Search, sort headers, Columns and Filter's Apply) carry the workflow
+    // in the path, list/{workflow}; the service page's link carries it as tb_workflowid.
+    public void List(string id)
+    {
         LayoutPath = "none";
         TemplatePath = "~/views/workflow/recommendedactions.haml";
 
-        // Without a valid workflow id the list renders nothing, and WorkflowId keeps its earlier
-        // value.
-        if (string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "tb_workflowid")) ||
-            !int.TryParse(RequestHelper.QueryForm(Request, "tb_workflowid"), out WorkflowId))
+        // Without a valid workflow id the list renders nothing.
+        if (string.IsNullOrEmpty(id) || !int.TryParse(id, out WorkflowId))
             return;
 
         using (var dc = new AlraNixDataContext())
@@ -53,8 +58,7 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
             ViewData["recommendedactions"] = dc.WorkflowStatusRecommendedActions
                 .Where(a => a.WorkflowStatus.WorkflowId == workflow.Id).ToList();
         }
-        // The Create link gives the form the workflow whose statuses it offers.
-        ViewData["createurl"] = "recommendedaction.ivp/create?workflowid=" + WorkflowId;
+        ViewData["WorkflowId"] = WorkflowId;
 
         base.List();
     }
@@ -80,7 +84,7 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
         RegisterScript("jquery.multipleselect.js");
 
         // An existing record takes its statuses from its own workflow; a new one relies on
-        // WorkflowId from CustomInit or Create.
+        // WorkflowId from Create.
         if (entity.Id > 0)
         {
             ViewData["workflowstatuses"] = entity.WorkflowStatus.Workflow.WorkflowStatuses
@@ -93,12 +97,16 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
         }
     }
 
-    protected override void CustomInit(AlraNixDataContext dc)
+    public override void LoadColumns()
     {
-        // Restores the workflow id from saved state so filtering and the status list for new
-        // records stay scoped to one workflow.
-        if (!string.IsNullOrEmpty(State["tb_workflowid"]))
-            int.TryParse(State["tb_workflowid"], out WorkflowId);
+        ViewData["listurl"] = "recommendedaction.ivp/list/" + RequestHelper.QueryForm(Request, "workflowid");
+        base.LoadColumns();
+    }
+
+    public override void LoadFilter()
+    {
+        ViewData["listurl"] = "recommendedaction.ivp/list/" + RequestHelper.QueryForm(Request, "workflowid");
+        base.LoadFilter();
     }
 
     protected override IQueryable<WorkflowStatusRecommendedAction> CustomFilter(AlraNixDataContext dc,
@@ -109,7 +117,7 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
 
     public override void Delete()
     {
-        var ids = RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "ids[]"));
+        var ids = RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "id"));
         if (ids.Length != 0)
         {
             using (var dc = new AlraNixDataContext())
@@ -122,8 +130,8 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
             }
         }
 
-        // Re-renders the list after deleting instead of redirecting.
-        List();
+        // Re-renders the workflow's list after deleting instead of redirecting.
+        List(RequestHelper.QueryForm(Request, "workflowid"));
     }
 
     public override void Create()
