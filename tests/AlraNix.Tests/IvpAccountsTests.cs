@@ -408,14 +408,15 @@ namespace AlraNix.Tests
             var (c, id, _) = await CompanyPage();
             var n = "Fv" + U();
             foreach (var designer in new[] { "companydesignerfield", "userdesignerfield" })
-                await c.PostAsync($"/{designer}.ivp/save", FormOf(await c.GetStringAsync($"/{designer}.ivp/create"), $"{designer}.ivp/save", ("Name", n), ("FieldTypeId", "1")));
+                foreach (var (name, type) in new[] { (n, "1"), ("D" + n, "3") })
+                    await c.PostAsync($"/{designer}.ivp/save", FormOf(await c.GetStringAsync($"/{designer}.ivp/create"), $"{designer}.ivp/save", ("Name", name), ("FieldTypeId", type)));
             var uid = IdFrom(await SaveUser(c, "fu" + U(), 3));
             async Task<string> Save(string form, string action, params (string, string)[] filled)
             {
                 await c.PostAsync("/" + action, FormOf(await c.GetStringAsync(form), action, filled));
                 return await c.GetStringAsync(form);
             }
-            string Field(string html) => Regex.Match(html, "<label for=\"(field\\d+)\">" + n + "<").Groups[1].Value;
+            string Field(string html, string prefix = "") => Regex.Match(html, "<label for=\"(field\\d+)\">" + prefix + n + "<").Groups[1].Value;
             // A client company's form offers every company field; saved as another type (whose form offers only the
             // fields that stand for main attributes) and back, it keeps the value.
             var co = "/company.ivp/view/" + id;
@@ -427,6 +428,28 @@ namespace AlraNix.Tests
             field = Field(await c.GetStringAsync(user));
             await Save(user, "user.ivp/save", (field, "u" + n));
             Assert.Equal("u" + n, PageForms.Val(await Save(user, "user.ivp/save"), field));
+            // A Date field filled in English (as its date-time input posts it) shows the same date in Russian and
+            // keeps it through saves in both languages.
+            async Task Language(string page, string lang) =>
+                await c.SendAsync(new HttpRequestMessage(HttpMethod.Get, Link(await c.GetStringAsync(page), lang)) { Headers = { Referrer = new Uri(c.BaseAddress!, page) } });
+            try
+            {
+                foreach (var page in new[] { co, user })
+                {
+                    var action = page.Split('/')[1] + "/save";
+                    var date = Field(await c.GetStringAsync(page), "D");
+                    await Save(page, action, (date, "2026-11-05T10:00"));
+                    foreach (var lang in new[] { "Русский", "English" })
+                    {
+                        await Language(page, lang);
+                        Assert.Equal("2026-11-05T10:00", PageForms.Val(await Save(page, action), date));
+                    }
+                }
+            }
+            finally
+            {
+                await Language(co, "English");
+            }
         }
 
         [Fact]

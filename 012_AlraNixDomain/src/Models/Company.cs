@@ -103,7 +103,7 @@ namespace AlraNix.Domain.Models
                 : old?.Elements("field").FirstOrDefault(e => (string)e.Attribute("id") == f.Id.ToString())?.Value ?? string.Empty))));
         }
 
-        /// <summary>Reads the custom fields from the posted form ("field" + id) into Data; a field the form does not hold keeps its value.</summary>
+        /// <summary>Reads the custom fields from the posted form ("field" + id) into Data (a date in server time, as yyyy-MM-ddTHH:mm:ss, read in any language); a field the form does not hold keeps its value.</summary>
         public void SaveAttribute(HttpRequest request, string timeZoneId, AlraNixDataContext dc)
         {
             Data = new XElement("data", dc.CompanyFields.ToList().Select(f =>
@@ -112,7 +112,7 @@ namespace AlraNix.Domain.Models
                 if (value == null)
                     value = Data?.Elements("field").FirstOrDefault(e => (string)e.Attribute("id") == f.Id.ToString())?.Value;
                 else if (f.FieldType == FieldType.Date && !string.IsNullOrEmpty(value) && DateTime.TryParse(value, out var date) && !string.IsNullOrEmpty(timeZoneId))
-                    value = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.FindSystemTimeZoneById(timeZoneId), TimeZoneInfo.Local).ToString();
+                    value = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.FindSystemTimeZoneById(timeZoneId), TimeZoneInfo.Local).ToString("s");
                 return new XElement("field", new XAttribute("id", f.Id), new XText(value ?? string.Empty));
             }));
         }

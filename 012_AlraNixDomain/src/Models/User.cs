@@ -183,7 +183,7 @@ namespace AlraNix.Domain.Models
             return string.Join(" ", parts.Where(p => !string.IsNullOrEmpty(p))).ToLower();
         }
 
-        /// <summary>Reads the posted user form: custom fields ("field" + id, dates to server time, files into UserFiles; a field the form does not hold keeps its value) and the search strings.</summary>
+        /// <summary>Reads the posted user form: custom fields ("field" + id, dates to server time as yyyy-MM-ddTHH:mm:ss, read in any language, files into UserFiles; a field the form does not hold keeps its value) and the search strings.</summary>
         public void Submit(HttpRequest request, string timeZoneId, AlraNixDataContext dc)
         {
             UserData ??= new UserData();
@@ -194,7 +194,7 @@ namespace AlraNix.Domain.Models
                 if (value == null)
                     value = GetAttribute(f.Id);
                 else if (f.FieldType == FieldType.Date && !string.IsNullOrEmpty(value) && DateTime.TryParse(value, out var date) && !string.IsNullOrEmpty(timeZoneId))
-                    value = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.FindSystemTimeZoneById(timeZoneId), TimeZoneInfo.Local).ToString();
+                    value = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.FindSystemTimeZoneById(timeZoneId), TimeZoneInfo.Local).ToString("s");
                 return new XElement("field", new XAttribute("id", f.Id), new XText(value ?? string.Empty));
             }));
             if (request.HasFormContentType)
