@@ -656,6 +656,10 @@ namespace AlraNix.Tests
             using var dc = new AlraNixDataContext();
             Assert.Equal(level, dc.Tasks.Find(bound)!.ServiceLevelId);
             Assert.NotEqual(level, dc.Tasks.Find(other)!.ServiceLevelId);
+            // The list's Excel holds the rule's level and task type as text, not the links of the page.
+            var list = await c.GetStringAsync("/servicelevelrule.ivp/list");
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(list, "href=\"([^\"]+)\">Excel<").Groups[1].Value)).GetSheetAt(0);
+            Assert.Equal(name, Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).Single(r => r.GetCell(0).StringCellValue == name).GetCell(3).StringCellValue);
         }
 
         [Fact]

@@ -74,10 +74,11 @@ namespace AlraNix.Domain.Models
         /// </summary>
         /// <param name="listRelations">Список связей компонента</param>
         /// <param name="isMany">Указатель что связь 1:M(если да, то выводится список всех связанных объектов, иначе 1:1)</param>
-        public void SetRelationsLink(AlraNixDataContext dc, DataRow dr, string[] listRelations, bool isMany)
+        /// <param name="isExcel">Для Excel: текст без ссылки</param>
+        public void SetRelationsLink(AlraNixDataContext dc, DataRow dr, string[] listRelations, bool isMany, bool isExcel)
         {
             DataTable dt = dr.Table;
-            string formatLink = "<a class=\"openlink\" href=\"servicelevelrule.ivp/view/" + Id + "\">" + "{0}</a>";
+            string formatLink = isExcel ? "{0}" : "<a class=\"openlink\" href=\"servicelevelrule.ivp/view/" + Id + "\">" + "{0}</a>";
 
             // Only relations that exist as columns in the row's table are filled.
             foreach (var relation in listRelations.Where(relation => dt.Columns.Contains(relation)))

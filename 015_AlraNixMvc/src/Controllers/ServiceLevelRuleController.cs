@@ -66,10 +66,10 @@ namespace AlraNix.Mvc.Controllers
         protected override void RowAdded(AlraNixDataContext dc, object rawEntity, ref DataRow dr)
         {
             var entity = (ServiceLevelRule)rawEntity;
-            entity.SetRelationsLink(dc, dr, new[] { "ServiceLevelName" }, false);
+            entity.SetRelationsLink(dc, dr, new[] { "ServiceLevelName" }, false, ViewData.ContainsKey("excel"));
             // The setting value is a comma-separated list of relation kinds. With no setting, a
             // one-element array holding null is passed instead of an empty one.
-            entity.SetRelationsLink(dc, dr, (_currentSetting != null) && (_currentSetting.Value != null) ? _currentSetting.Value.Split(',') : new string[1], true);
+            entity.SetRelationsLink(dc, dr, (_currentSetting != null) && (_currentSetting.Value != null) ? _currentSetting.Value.Split(',') : new string[1], true, ViewData.ContainsKey("excel"));
         }
 
         protected override void CreateFilterConditions(AlraNixDataContext dc, bool render)
