@@ -344,6 +344,9 @@ namespace AlraNix.Tests
                 var name = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Single(x => x.ToString() == mark + " 2");
                 Assert.EndsWith("/redirect.htm?page=task/view/" + id, name.Hyperlink?.Address);
             }
+            // The MVC task report, the task list and the reference list: the Name cell too.
+            foreach (var tasks in await TaskSheets(c, service.Id, mark))
+                Assert.EndsWith("task/view/" + id, tasks.Cells[tasks.Dimension.Address].Single(x => x.Text == mark + " 2").Hyperlink?.OriginalString);
             // The MVC executor report: a count is a number, linked to its task list.
             var ws = await Sheet(c, "ExecutorReport", "fttname", "1", "fltname", mark);
             var cells = ws.Cells[ws.Dimension.Address];
@@ -409,15 +412,7 @@ namespace AlraNix.Tests
             int id;
             using (var dc = new AlraNixDataContext())
                 id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
-            // The menu's language links, as a browser follows them from the reports page.
-            var menu = await c.GetStringAsync("/choosereport.ivp/list");
-            async Task Language(string lang)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-                r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
-                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
-            }
-            await Language("ru");
+            await Language(c, "ru");
             try
             {
                 // Both Columns pages offer today's date (a day above 12) and their Apply reads it as given.
@@ -428,7 +423,54 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language("en");
+                await Language(c, "en");
+            }
+        }
+
+        /// <summary>Follows the menu's language link, as a browser does from the reports page.</summary>
+        private static async Task Language(HttpClient c, string lang)
+        {
+            var menu = await c.GetStringAsync("/choosereport.ivp/list");
+            var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+            r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
+            Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+        }
+
+        /// <summary>The sheets of the MVC task report's Excel (its form) and of the task list's and the reference list's Excel
+        /// (their pages' links, searching the service's tasks by the name part).</summary>
+        private static async Task<List<ExcelWorksheet>> TaskSheets(HttpClient c, int service, string mark)
+        {
+            var sheets = new List<ExcelWorksheet> { await Sheet(c, "TaskReport", "fttname", "1", "fltname", mark) };
+            foreach (var list in new[] { "Index", "Report" })
+            {
+                var page = await c.GetStringAsync($"/Task/{list}?reset=true&tb_serviceid={service}&tb_search={mark}&tb_islikesearch=true");
+                sheets.Add(new ExcelPackage(new MemoryStream(await c.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"]+)\">Excel<").Groups[1].Value)))).Workbook.Worksheets.First());
+            }
+            // Reset: the other tests read the report's Excel and the lists unfiltered.
+            foreach (var page in new[] { "/TaskReport/ExcelToken", "/Task/Index", "/Task/Report" })
+                await c.GetStringAsync(page + "?reset=true");
+            return sheets;
+        }
+
+        [Fact]
+        public async Task TaskListAndTaskReportExcelDatesAreDatesInRussian()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            await Language(c, "ru");
+            try
+            {
+                foreach (var ws in await TaskSheets(c, service.Id, mark))
+                {
+                    var row = ws.Cells[ws.Dimension.Address].Single(x => x.Text.EndsWith(mark + " 2")).Start.Row;
+                    var dates = ws.Cells[1, 1, 1, ws.Dimension.End.Column].Where(h => h.Text is "Created" or "Deadline").Select(h => ws.Cells[row, h.Start.Column].Value).ToList();
+                    Assert.NotEmpty(dates);
+                    Assert.All(dates, d => Assert.IsType<double>(d)); // a date cell (its serial number), not text
+                }
+            }
+            finally
+            {
+                await Language(c, "en");
             }
         }
 

@@ -190,10 +190,15 @@ namespace AlraNix.Tests
                 var create = await Ok(client.GetAsync(Regex.Match(list, "href=\"([^\"]+/create[^\"]*)\"").Groups[1].Value));
                 await Ok(client.PostAsync("/tasktypedesignerfield.ivp/save", Form(BrowserFields(create).Where(f => f.Item1 != "Name").Append(("Name", field)).ToArray())));
             }
-            var header = Regex.Match(await Ok(client.GetAsync("/Task/List?reset=true")), "<tr><th></th>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
+            // The page's Columns form, applied as offered, keeps the shared field's column.
+            var index = await Ok(client.GetAsync("/Task/Index?reset=true"));
+            var columns = BrowserFields(index.Substring(index.IndexOf("<summary>Columns</summary>")));
+            await Ok(client.GetAsync("/Task?" + string.Join("&", columns.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+            var header = Regex.Match(await Ok(client.GetAsync("/Task/List")), "<tr><th></th>(.*?)</tr>", RegexOptions.Singleline).Groups[1].Value;
             Assert.Single(Regex.Matches(header, field));
             await Ok(client.GetAsync("/Task/Report"));
             Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await client.GetByteArrayAsync("/Task/Excel"))[..2]));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
         }
 
         [Fact]

@@ -116,12 +116,12 @@ namespace AlraNix.Common.Helpers
 			return date.ToString("HH:mm", CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>Parses an invariant (MM/dd/yyyy) date text; an empty text is no date (MinValue).</summary>
+		/// <summary>Parses a dd.MM.yyyy date text (with seconds, as Russian prints a date), else an invariant (MM/dd/yyyy) one; an empty text is no date (MinValue).</summary>
 		public static DateTime ToDateTime(string value)
 		{
 			if (string.IsNullOrEmpty(value))
 				return DateTime.MinValue;
-			return DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(value, CultureInfo.InvariantCulture);
+			return DateTime.TryParseExact(value, new[] { DateFormat, "dd.MM.yyyy H:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(value, CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>Parses a Russian (dd.MM.yyyy) date text.</summary>

@@ -481,6 +481,8 @@ namespace AlraNix.Domain.Services
                     TotalCount = tableState.TotalCount,
                     Count = tableState.Count
                 };
+                // The page's Columns form offers the task type field columns too, as LoadColumns gives them.
+                InitTaskTableColumns(dc, tableState, principal);
             }
             else
             {
