@@ -405,6 +405,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TaskReportAndItsExcelShowTheTaskTypeFieldValuesTheCardSaved()
+        {
+            var c = await web.SignedIn();
+            var mark = "trf" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var type = int.Parse((await c.PostAsync("/TaskType/Copy", PageForms.Form("TypeId", "1", "Name", "Type " + mark, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"))).Headers.Location!.ToString().Split('/', '?')[^1]);
+            // A String, a Date and a Bool field, filled on the card (it keeps them in TaskFieldValues) and ticked on the Columns page.
+            var fields = new[] { 1, 3, 4 }.Select(t => new TaskTypeField { TypeId = type, FieldTypeId = t, NameXml = new XElement("Language", new XElement("En", "F" + t + mark)) }).ToList();
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.TaskTypeFields.AddRange(fields);
+                dc.SaveChanges();
+            }
+            await PageForms.SaveTask(c, 0, new() { ["Name"] = mark, ["TypeId"] = type.ToString(), ["field" + fields[0].Id] = "note", ["field" + fields[1].Id] = "2026-12-30T00:00", ["field" + fields[2].Id] = "true" }, null, $"/Task/Create?serviceId=1&typeId={type}");
+            await IvpReport(c, "taskreport", mark, async page =>
+            {
+                var columns = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadcolumns)\"").Groups[1].Value);
+                await c.GetStringAsync("/taskreport.ivp/list?" + string.Join("&", PageForms.BrowserFields(columns).Concat(fields.Select(f => ("tb_columns", "field" + f.Id))).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            });
+            var (_, cells) = await Screen(c, "TaskReport", "fttname", "1", "fltname", mark);
+            Assert.Equal(new[] { "note", "30.12.2026", "True" }, cells.Skip(cells.IndexOf(mark)).Where(x => x is "note" or "30.12.2026" or "True"));
+            var rows = await Excel(c, "TaskReport", "fttname", "1", "fltname", mark);
+            var row = rows.Single(r => r.Any(x => x.EndsWith(" " + mark)));
+            Assert.Equal(new[] { "note", "30.12.2026", "Yes" }, fields.Select(f => row[Array.IndexOf(rows[0], "F" + f.FieldTypeId + mark)]));
+        }
+
+        [Fact]
         public async Task PeriodReportsColumnsPagesOpenAndApplyInRussian()
         {
             var c = await web.SignedIn();

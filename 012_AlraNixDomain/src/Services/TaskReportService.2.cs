@@ -30,7 +30,8 @@ namespace AlraNix.Domain.Services
 
         private async Task GenerateExtendedFields(AlraNixDataContext dc, TaskDetails entity, string userTimeZoneId, DataRow dr)
         {
-
+            // The card keeps the values in TaskFieldValues: the actual row is read, as the task list reads it, else the Data.
+            var values = await dc.TaskFieldValues.Where(v => v.TaskId == entity.Id && !v.IsDeleted).ToListAsync();
             var tp = dc.GetTaskTypes().Where(s => s.Id == entity.TypeId);
             foreach (var t in tp)
             {
@@ -45,7 +46,9 @@ namespace AlraNix.Domain.Services
                     if (dr.Table.Columns.Contains(columnName) || dr.Table.Columns.Contains(mergedColumnName))
                     {
                         string taskFieldValue;
-
+                        // A Select field's row holds its option key, as the Data does.
+                        var actual = values.FirstOrDefault(v => v.FieldId == ttf.Id);
+                        var stored = (ttf.FieldType == FieldType.Select ? actual?.Value : TaskService.FieldValue(actual, ttf.FieldType)) ?? entity.GetAttribute(ttf.Id);
 
                         if (ttf.FieldType == FieldType.Select)
                         {
@@ -53,11 +56,11 @@ namespace AlraNix.Domain.Services
                             // The stored attribute is the option key and the row shows its label.
                             // If no key matches, FirstOrDefault gives a default pair, so the value
                             // is null.
-                            taskFieldValue = dictionary.FirstOrDefault(x => x.Key == entity.GetAttribute(ttf.Id)).Value;
+                            taskFieldValue = dictionary.FirstOrDefault(x => x.Key == stored).Value;
                         }
                         else
                         {
-                            taskFieldValue = entity.GetAttribute(ttf.Id);
+                            taskFieldValue = stored;
                         }
 
                         if (ttf.FieldType == FieldType.String || ttf.FieldType == FieldType.Text)

@@ -129,7 +129,7 @@ namespace AlraNix.Domain.Services
 		}
 
 		/// <summary>A field's value as the list shows it: a date in a culture-free form, a flag as True/False, a list item by its name.</summary>
-		private static string FieldValue(TaskFieldValues value, FieldType type)
+		internal static string FieldValue(TaskFieldValues value, FieldType type)
 		{
 			if (value == null) return null;
 			switch (type)
