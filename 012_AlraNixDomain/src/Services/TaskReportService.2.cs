@@ -30,8 +30,9 @@ namespace AlraNix.Domain.Services
 
         private async Task GenerateExtendedFields(AlraNixDataContext dc, TaskDetails entity, string userTimeZoneId, DataRow dr)
         {
-            // The card keeps the values in TaskFieldValues: the actual row is read, as the task list reads it, else the Data.
-            var values = await dc.TaskFieldValues.Where(v => v.TaskId == entity.Id && !v.IsDeleted).ToListAsync();
+            // The card keeps the values in TaskFieldValues: the actual row is read, as the task list reads it, else the Data;
+            // the rows are read once, for the first field column the report shows.
+            List<TaskFieldValues> values = null;
             var tp = dc.GetTaskTypes().Where(s => s.Id == entity.TypeId);
             foreach (var t in tp)
             {
@@ -46,6 +47,7 @@ namespace AlraNix.Domain.Services
                     if (dr.Table.Columns.Contains(columnName) || dr.Table.Columns.Contains(mergedColumnName))
                     {
                         string taskFieldValue;
+                        values ??= await dc.TaskFieldValues.Where(v => v.TaskId == entity.Id && !v.IsDeleted).ToListAsync();
                         // A Select field's row holds its option key, as the Data does.
                         var actual = values.FirstOrDefault(v => v.FieldId == ttf.Id);
                         var stored = (ttf.FieldType == FieldType.Select ? actual?.Value : TaskService.FieldValue(actual, ttf.FieldType)) ?? entity.GetAttribute(ttf.Id);
