@@ -180,12 +180,20 @@ namespace AlraNix.Tests
             Assert.EndsWith(".png", dc.AssetLinkTypes.Single(t => t.Id == link && t.Name == "Cable " + u).Image16);
         }
 
+        /// <summary>The Zabbix API stand-in started on the given port (on the given data file, else its own).</summary>
+        private static Process ZabbixStub(string port, string data = null)
+        {
+            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
+            psi.Environment["ZABBIX_STUB_PORT"] = port;
+            if (data != null)
+                psi.Environment["ZABBIX_STUB_DATA"] = data;
+            return Process.Start(psi);
+        }
+
         [Fact]
         public async Task ZabbixProfileSavedWithItsPasswordReadsTheTemplates()
         {
-            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
-            psi.Environment["ZABBIX_STUB_PORT"] = "18096";
-            using var stub = Process.Start(psi);
+            using var stub = ZabbixStub("18096");
             try
             {
                 var c = await web.SignedIn();
@@ -262,8 +270,7 @@ namespace AlraNix.Tests
             for (var i = 0; i < 2 && !page.Contains(name); i++)
                 page = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(page, "taskreport.ivp/list[^\"]*tb_orderby=Id[^\"]*").Value));
             Assert.Contains(name, page);
-            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
-            var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Select(x => x.ToString()).ToList();
+            var cells = (await IvpSheet(c, "/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).SelectMany(r => r).Select(x => x.ToString()).ToList();
             Assert.Contains(cells, x => x.Contains(name));
         }
 
@@ -290,10 +297,7 @@ namespace AlraNix.Tests
         {
             var data = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(data, "{\"templates\": [{\"templateid\": \"10001\", \"host\": \"Linux\", \"name\": \"Linux\"}, {\"templateid\": \"10002\", \"host\": \"Windows\", \"name\": \"Windows\"}], \"hosts\": [], \"items\": [], \"history\": []}");
-            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
-            psi.Environment["ZABBIX_STUB_PORT"] = "18097";
-            psi.Environment["ZABBIX_STUB_DATA"] = data;
-            using var stub = Process.Start(psi);
+            using var stub = ZabbixStub("18097", data);
             try
             {
                 var c = await web.SignedIn();
@@ -317,9 +321,7 @@ namespace AlraNix.Tests
         [Fact]
         public async Task ZabbixProfileKeepsItsChoiceNotToSynchronizeFieldsThroughSaves()
         {
-            var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
-            psi.Environment["ZABBIX_STUB_PORT"] = "18098";
-            using var stub = Process.Start(psi);
+            using var stub = ZabbixStub("18098");
             try
             {
                 var c = await web.SignedIn();

@@ -322,8 +322,7 @@ namespace AlraNix.Tests
             var (service, mark) = await ThreeTasks(c);
             var page = await IvpReport(c, "taskreport", mark);
             var screen = Regex.Matches(Regex.Match(page, $"<tr>(?:(?!</tr>).)*<td>{mark} 2</td>.*?</tr>", RegexOptions.Singleline).Value, "<td>([^<]*)</td>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
-            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).GetSheetAt(0);
-            var row = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).Select(r => r.Cells.Select(x => x.ToString()).ToList()).Single(r => r.Any(x => x.EndsWith(mark + " 2")));
+            var row = (await PageForms.IvpSheet(c, "/" + Regex.Match(page, "taskreport.ivp/excel[^\"]*").Value)).Select(r => r.Select(x => x.ToString()).ToList()).Single(r => r.Any(x => x.EndsWith(mark + " 2")));
             Assert.Equal(new[] { "In progress", "Service " + mark }, screen.Intersect(new[] { "In progress", "Service " + mark }));
             Assert.Equal(screen.Skip(2).Take(3), row.Skip(2).Take(3)); // status, priority and service, as on the screen
         }
@@ -340,8 +339,7 @@ namespace AlraNix.Tests
             foreach (var report in new[] { "taskreport", "taskexpensesreport" })
             {
                 var page = await IvpReport(c, report, mark);
-                var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync("/" + Regex.Match(page, report + ".ivp/excel[^\"]*").Value)).GetSheetAt(0);
-                var name = Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).SelectMany(r => r.Cells).Single(x => x.ToString() == mark + " 2");
+                var name = (await PageForms.IvpSheet(c, "/" + Regex.Match(page, report + ".ivp/excel[^\"]*").Value)).SelectMany(r => r).Single(x => x.ToString() == mark + " 2");
                 Assert.EndsWith("/redirect.htm?page=task/view/" + id, name.Hyperlink?.Address);
             }
             // The MVC task report, the task list and the reference list: the Name cell too.

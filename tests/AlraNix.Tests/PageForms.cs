@@ -56,6 +56,13 @@ namespace AlraNix.Tests
             return Enumerable.Range(1, ws.Dimension.End.Row).Select(r => Enumerable.Range(1, ws.Dimension.End.Column).Select(col => ws.Cells[r, col].Text).ToArray()).ToList();
         }
 
+        /// <summary>The rows of cells of the first sheet of the .ivp Excel file (xls) that the link answers.</summary>
+        public static async Task<List<List<NPOI.SS.UserModel.ICell>>> IvpSheet(HttpClient c, string link)
+        {
+            var sheet = new NPOI.HSSF.UserModel.HSSFWorkbook(await c.GetStreamAsync(link)).GetSheetAt(0);
+            return Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow).Where(r => r != null).Select(r => r.Cells).ToList();
+        }
+
         /// <summary>The value of a tag's attribute, empty when it has none.</summary>
         public static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value;
 
