@@ -36,18 +36,6 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         base.List();
     }
 
-    public override void LoadColumns()
-    {
-        ViewData["listurl"] = "companydocumentrule.ivp/list/" + Request.QueryForm("companyId");
-        base.LoadColumns();
-    }
-
-    public override void LoadFilter()
-    {
-        ViewData["listurl"] = "companydocumentrule.ivp/list/" + Request.QueryForm("companyId");
-        base.LoadFilter();
-    }
-
     public override void Excel()
     {
         int.TryParse(Request.QueryForm("companyId"), out CompanyId);
@@ -133,6 +121,8 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
 
     protected override void CustomInit(AlraNixDataContext dc)
     {
+        // The Columns and Filter pages end on the company's list (their links carry companyId).
+        ViewData["listurl"] = "companydocumentrule.ivp/list/" + Request.QueryForm("companyId");
         Role role = dc.Users.First(u => u.Id == Identity.Id).Role;
         ViewData["Readonlyform"] = !role.HasPermissionCache("editusers");
 

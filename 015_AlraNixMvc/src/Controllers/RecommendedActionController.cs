@@ -97,16 +97,10 @@ public class RecommendedActionController : TableController<AlraNixDataContext, W
         }
     }
 
-    public override void LoadColumns()
+    protected override void CustomInit(AlraNixDataContext dc)
     {
+        // The Columns and Filter pages end on the workflow's list (their links carry workflowid).
         ViewData["listurl"] = "recommendedaction.ivp/list/" + RequestHelper.QueryForm(Request, "workflowid");
-        base.LoadColumns();
-    }
-
-    public override void LoadFilter()
-    {
-        ViewData["listurl"] = "recommendedaction.ivp/list/" + RequestHelper.QueryForm(Request, "workflowid");
-        base.LoadFilter();
     }
 
     protected override IQueryable<WorkflowStatusRecommendedAction> CustomFilter(AlraNixDataContext dc,

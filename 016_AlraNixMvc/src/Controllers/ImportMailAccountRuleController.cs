@@ -37,16 +37,10 @@ namespace AlraNix.Mvc.Controllers
 			}
 		}
 
-		public override void LoadColumns()
+		protected override void CustomInit(AlraNixDataContext dc)
 		{
+			// The Columns and Filter pages end on the account's list (their links carry importmailaccountid).
 			base.ViewData["listurl"] = "importmailaccountrule.ivp/list/" + RequestHelper.QueryForm(base.Request, "importmailaccountid");
-			base.LoadColumns();
-		}
-
-		public override void LoadFilter()
-		{
-			base.ViewData["listurl"] = "importmailaccountrule.ivp/list/" + RequestHelper.QueryForm(base.Request, "importmailaccountid");
-			base.LoadFilter();
 		}
 
 		protected override IQueryable<IMAccountRule> CustomFilter(AlraNixDataContext dc, IQueryable<IMAccountRule> query)
