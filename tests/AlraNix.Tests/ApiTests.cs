@@ -370,7 +370,9 @@ namespace AlraNix.Tests
             var form = await NewTaskForm(("FileTokens", tokens), ("CategoryIds", categories));
             var task = (await Read(await api.PostAsync("/api/Task", Json(form)), HttpStatusCode.Created)).GetProperty("Task");
             var id = task.GetProperty("Id").GetInt32();
-            Assert.Equal(new[] { "a " + u, "b " + u }, await Task.WhenAll(task.GetProperty("FileIds").GetString().Split(',').Select(f => api.GetStringAsync($"/api/TaskFile/{f.Trim()}"))));
+            // The task's files come in no set order: both are attached, with their contents.
+            var contents = await Task.WhenAll(task.GetProperty("FileIds").GetString().Split(',').Select(f => api.GetStringAsync($"/api/TaskFile/{f.Trim()}")));
+            Assert.Equal(new[] { "a " + u, "b " + u }, contents.OrderBy(c => c));
             // The categories as the task list gives them, sent back with another change.
             var listed = (await Read(await api.GetAsync($"/api/Task?search=Api {u}"))).GetProperty("Tasks")[0].GetProperty("CategoryIds").GetString();
             await Read(await api.PutAsync($"/api/Task/{id}", Json(new { Name = "Put " + u, CategoryIds = listed })));
