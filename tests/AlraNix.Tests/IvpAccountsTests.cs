@@ -570,5 +570,23 @@ namespace AlraNix.Tests
             using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
                 Assert.Null(dc.Users.Find(uid)!.Photo);
         }
+
+        [Fact]
+        public async Task Client_saves_its_own_account_from_its_name_in_its_task_list()
+        {
+            var c = await web.SignedIn();
+            var login = "oa" + U();
+            var uid = IdFrom(await SaveUser(c, login, 3));
+            var other = IdFrom(await SaveUser(c, "ob" + U(), 3));
+            var n = "Own" + U();
+            var id = Regex.Match((await PageForms.SaveTask(c, 0, new() { ["Name"] = n, ["CreatorId"] = uid.ToString() })).Headers.Location!.ToString(), @"\d+$").Value;
+            var u = await web.SignedIn(login, "Pw12345678");
+            var row = Regex.Match(await u.GetStringAsync("/Task/List?reset=true"), "value=\"" + id + "\".*?</tr>", RegexOptions.Singleline).Value;
+            var page = await u.GetStringAsync("/" + Regex.Match(row, "href=\"(user\\.ivp/viewhash/[^\"]+)\"[^>]*>U " + login + "<").Groups[1].Value);
+            var r = await u.PostAsync("/user.ivp/saveownaccount", FormOf(page, "user.ivp/saveownaccount", ("comments", "Note " + n), ("password", "New12345678")));
+            Assert.Contains(">Note " + n + "</textarea>", await u.GetStringAsync(r.Headers.Location!.PathAndQuery));
+            await web.SignedIn(login, "New12345678");
+            Assert.Equal(HttpStatusCode.Forbidden, (await u.GetAsync("/user.ivp/view/" + other)).StatusCode);
+        }
     }
 }

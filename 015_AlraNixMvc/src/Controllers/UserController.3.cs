@@ -119,6 +119,8 @@ namespace AlraNix.Mvc.Controllers
 
                         ViewData["maxpermission"] = true;
                         ViewData["editpermission"] = "editmyaccount";
+                        // its own account's form posts to SaveOwnAccount, as Save takes only editusers and editowncompanyusers
+                        TemplatePath = "~/views/user/ownaccount.haml";
                         break;
 
                     default:
