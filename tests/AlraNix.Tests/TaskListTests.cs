@@ -10,6 +10,7 @@ using Category = AlraNix.Domain.Models.Category;
 using ServiceCategory = AlraNix.Domain.Models.ServiceCategory;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using DTask = AlraNix.Domain.Models.Task;
 using static AlraNix.Tests.PageForms;
@@ -175,6 +176,67 @@ namespace AlraNix.Tests
             Assert.Equal(2, dc.TaskCategories.Count(c => c.CategoryId == category.Id));
             await Ok(client.PostAsync("/Task/TasksUnsetCategories", Form(("tids", ids[0].ToString()), ("cids", category.Id.ToString()))));
             Assert.Equal(ids[1], dc.TaskCategories.Single(c => c.CategoryId == category.Id).TaskId);
+        }
+
+        [Fact]
+        public async Task FilterChoosesACategoryAnExecutorAndACreatorsCompanyFromTheirListsAddresses()
+        {
+            var tag = "vtq" + Guid.NewGuid().ToString("N")[..8];
+            var ids = NewTasks(tag, "1", "2", "3", "4");
+            using (var dc = Dc())
+            {
+                // Task 1 alone has the category Кошка, the administrator as executor and an opener of the company Ромашка.
+                var cats = new[] { "Кошка", "Собака" }.Select(n => new Category { NameXmlMapped = $"<Language><En>{tag}{n}</En><Ru>{tag}{n}</Ru></Language>", Path = "" }).ToArray();
+                var users = new[] { "Ромашка", "Лютик" }.Select(n => new AlraNix.Domain.Models.User { Name = tag + n, Login = tag + n, RoleId = dc.Roles.First(r => r.TypeId == 2).Id, Company = new AlraNix.Domain.Models.Company { Name = tag + n, FullName = tag + n, TypeId = 1, ParentId = 1 } }).ToArray();
+                dc.AddRange(cats);
+                dc.AddRange(users);
+                dc.SaveChanges();
+                dc.AddRange(cats.Select(c => new ServiceCategory { ServiceId = dc.Services.Min(s => s.Id), CategoryId = c.Id, UsageDate = DateTime.Now }));
+                dc.AddRange(users.Select(u => new AlraNix.Domain.Models.ServiceCompany { ServiceId = dc.Services.Min(s => s.Id), CompanyId = u.CompanyId }));
+                dc.AddRange(new[] { 0, 2, 3 }.Select(i => new AlraNix.Domain.Models.TaskCategory { TaskId = ids[i], CategoryId = cats[0].Id }).Append(new() { TaskId = ids[1], CategoryId = cats[1].Id }));
+                dc.AddRange(new[] { 0, 1, 3 }.Select(i => new AlraNix.Domain.Models.TaskExecutor { TaskId = ids[i], UserId = 1 }));
+                dc.Tasks.Where(t => ids.Contains(t.Id)).ExecuteUpdate(x => x.SetProperty(t => t.CreatorId, t => t.Id == ids[3] ? users[1].Id : users[0].Id));
+                dc.SaveChanges();
+            }
+            var client = await web.SignedIn();
+            async Task Language(string lang)
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(await Ok(client.GetAsync("/status.ivp/list")), $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                r.Headers.Referrer = new Uri(client.BaseAddress!, "/Task/Index");
+                Assert.Equal(HttpStatusCode.Redirect, (await client.SendAsync(r)).StatusCode);
+            }
+            try
+            {
+                foreach (var lang in new[] { "en", "ru" })
+                {
+                    await Language(lang);
+                    var index = await Ok(client.GetAsync("/Task/Index?reset=true"));
+                    var page = await Ok(client.PostAsync(Regex.Match(index, "action=\"([^\"]+)\"><button type=\"submit\">Show filter").Groups[1].Value, Form(new string[0])));
+                    var fields = BrowserFields(page);
+                    // The page's script fills the selects that have an acurl from that address.
+                    Assert.Contains("acurl", await Ok(client.GetAsync("/" + Regex.Match(page, "<script src=\"([^\"]+)\"").Groups[1].Value)));
+                    // Each list's select asks its acurl for the typed part as the page's script does, and the one entry found is chosen.
+                    foreach (var (column, part, type) in new[] { ("CategoryId", tag + "кошка", "1"), ("TaskExecutors", "dministrator", "3"), ("Creator_Company_Path", tag + "ромашка", "1") })
+                    {
+                        var acurl = WebUtility.HtmlDecode(Attr(Regex.Match(page, $"<select id=\"flt{column}\"[^>]*>").Value, "acurl"));
+                        var found = JObject.Parse(await Ok(client.GetAsync("/" + acurl + (acurl.Contains('?') ? "&" : "?") + "q=" + Uri.EscapeDataString(part)))).PropertyValues().OfType<JArray>().First();
+                        var entry = ((JObject)Assert.Single(found)).PropertyValues().ToList();
+                        var value = (entry.OfType<JObject>().FirstOrDefault()?.PropertyValues() ?? entry.Skip(1)).First().ToString();
+                        fields = fields.Where(f => f.Item1 != "ftt" + column).Append(("ftt" + column, type)).Append(("flt" + column, value)).ToList();
+                    }
+                    var filtered = await Ok(client.GetAsync("/Task/Index?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+                    var list = await Ok(client.GetAsync("/Task/List"));
+                    Assert.Equal(new[] { tag + "1" }, Regex.Matches(list, tag + "\\d(?=<)").Select(m => m.Value));
+                    // The filter page shows the chosen entries back as selected.
+                    var again = await Ok(client.PostAsync(Regex.Match(filtered, "action=\"([^\"]+)\"><button type=\"submit\">Show filter").Groups[1].Value, Form(new string[0])));
+                    Assert.Equal(new[] { tag + "Кошка", "Administrator", tag + "Ромашка" }, Regex.Matches(again, "<option value=\"[^\"]+\" selected=\"true\">([^<]+)<").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)));
+                }
+            }
+            finally
+            {
+                await Language("en");
+                await Ok(client.GetAsync("/Task/List?reset=true"));
+            }
         }
 
         [Fact]
