@@ -141,6 +141,28 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AssetSavedOnItsFormIsFoundByItsTypeFieldFilters()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = new AssetType { Name = "Filtered " + tag };
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.SaveChanges(); }
+            int Field(JsonElement j) => j.GetProperty("Id").GetInt32();
+            var memory = Field(await Save(c, "/AssetTypeDesignerField.ivp/Save?typeid=" + type.Id, ("TypeId", type.Id + ""), ("Name", "Memory"), ("FieldTypeId", "2"), ("SortOrder", "1|0"), ("ShowInList", "true")));
+            var model = Field(await Save(c, "/AssetTypeDesignerField.ivp/Save?typeid=" + type.Id, ("TypeId", type.Id + ""), ("Name", "Model"), ("FieldTypeId", "1"), ("SortOrder", "2|0"), ("ShowInList", "true")));
+            var saved = await (await Submit(c, await Page(c, "/asset.ivp/create?typeid=" + type.Id), ("field" + memory, "1777"), ("field" + model, "HP-" + tag), ("OwnerId", "1"))).Content.ReadAsStringAsync();
+            var asset = PageForms.Val(saved, "id");
+            var filter = await Page(c, "/" + Link(await Page(c, "/assettable.ivp/list"), "Filter"));
+            async Task<bool> Found(params (string, string)[] over) => (await Page(c, "/assettable.ivp/list?" + string.Join("&", PageForms.BrowserFields(filter).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over)
+                .Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))))).Contains($"assettable.ivp/view/{asset}\"");
+            var (greater, contains) = (new[] { ($"fttData_{type.Id}_{memory}", "2"), ($"flt1Data_{type.Id}_{memory}", "1000") }, new[] { ($"fttData_{type.Id}_{model}", "1"), ($"fltData_{type.Id}_{model}", "hp-" + tag) });
+            Assert.True(await Found(greater));
+            Assert.True(await Found(contains));
+            await Submit(c, await Page(c, "/asset.ivp/view/" + asset), ("field" + memory, "500"));
+            Assert.False(await Found(greater));
+        }
+
+        [Fact]
         public async Task KnowledgeBaseDocumentWithTagIsFoundAgain()
         {
             var c = await web.SignedIn();

@@ -134,7 +134,7 @@ public class Asset : EntityBase, IEntity
 
     public bool CanEdit(AlraNixDataContext dc, User user) => dc.RolePermissions.Any(rp => rp.RoleId == user.RoleId && rp.Permission.Alias.ToLower() == "editassets") && CanView(dc, user);
 
-    /// <summary>Takes the form fields "field{id}" (files too) into Data, stamps creator and editor, and regenerates name and search string.</summary>
+    /// <summary>Takes the form fields "field{id}" (files too) into Data and the typed values the field filters read (AssetFieldValues), stamps creator and editor, and regenerates name and search string.</summary>
     public void Submit(HttpRequest request, int userId, string timeZoneId)
     {
         var form = request.HasFormContentType ? request.Form : null;
@@ -162,6 +162,8 @@ public class Asset : EntityBase, IEntity
             data.Add(new XElement("field", new XAttribute("id", f.Id), new XText(AssetFiles.FirstOrDefault(af => af.FieldId == f.Id)?.Name ?? GetAttribute(f.Id))));
         }
         Data = data;
+        foreach (var fv in AlraNix.Domain.Services.AssetImportService.AssetFieldValues(this, Fields(null).ToList()).Where(fv => fv.Id == 0))
+            AssetFieldValues.Add(fv);
         if (Id == 0) { Created = DateTime.Now; CreatorId = userId; }
         Changed = DateTime.Now;
         EditorId = userId;

@@ -563,7 +563,7 @@ namespace AlraNix.Domain.Services
         /// </summary>
         /// <param name="asset">Актив по которому нужно создать</param>
         /// <param name="assetTypeFields">Поля типа актива</param>
-        public List<AssetFieldValue> AssetFieldValues(Asset asset, List<AssetTypeField> assetTypeFields)
+        public static List<AssetFieldValue> AssetFieldValues(Asset asset, List<AssetTypeField> assetTypeFields)
         {
             // AssetFieldValues builds the typed value rows for one asset from its Data XML.
             // Existing rows are reused per field, new rows are created for fields that have none,
