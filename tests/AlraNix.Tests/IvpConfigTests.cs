@@ -680,5 +680,23 @@ namespace AlraNix.Tests
             Assert.Contains($"<a href=\"servicelevelrule.ivp/view/{rule.Id}\">{name}</a>", result);
             Assert.Contains($"<td>{name}</td>", result);
         }
+
+        [Fact]
+        public async Task ServiceLevelTimesPerPriorityAreEnteredOnItsFormKeptAndShownAgain()
+        {
+            var c = await web.SignedIn();
+            var form = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/servicelevel.ivp/list"), "href=\"(servicelevel\\.ivp/create)\"").Groups[1].Value);
+            var p = Regex.Match(form, "name=\"reactiontime_(\\d+)\"").Groups[1].Value;
+            static (string, string)[] Over(string html, params (string, string)[] over) => BrowserFields(html).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over).ToArray();
+            var id = await Save(c, "servicelevel", Form(Over(form, ("Name", "Times" + Key()), ("reactiontime_" + p, "15"), ("resolutiontime_" + p, "120"))));
+            var view = await c.GetStringAsync($"/servicelevel.ivp/view/{id}");
+            Assert.Equal(("15", "120"), (Val(view, "reactiontime_" + p), Val(view, "resolutiontime_" + p)));
+            await Save(c, "servicelevel", Form(Over(view, ("reactiontime_" + p, "30"))));
+            Assert.Equal("30", Val(await c.GetStringAsync($"/servicelevel.ivp/view/{id}"), "reactiontime_" + p));
+            // The seeded level shows its stored times.
+            using var dc = new AlraNixDataContext();
+            var seeded = dc.ServiceLevelPriorities.First(x => x.ServiceLevelId == 1);
+            Assert.Equal(seeded.ResolutionTime + "", Val(await c.GetStringAsync("/servicelevel.ivp/view/1"), "resolutiontime_" + seeded.PriorityId));
+        }
     }
 }
