@@ -680,5 +680,27 @@ namespace AlraNix.Tests
             Assert.Contains($"<a href=\"servicelevelrule.ivp/view/{rule.Id}\">{name}</a>", result);
             Assert.Contains($"<td>{name}</td>", result);
         }
+
+        [Fact]
+        public async Task EachServicesCompaniesPageListsAddsAndDeletesItsOwnCompanies()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var company = await Save(c, "company", Form("id", "0", "Name", "Co" + k, "TypeId", "1"));
+            var services = new[] { await Save(c, "service", Form("id", "0", "Name", "Sa" + k, "Code", "Sa" + k)), await Save(c, "service", Form("id", "0", "Name", "Sb" + k, "Code", "Sb" + k)) };
+            async Task<string> Companies(int service) =>
+                await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync("/service.ivp/view/" + service), "href=\"(servicecompany\\.ivp/[^\"]+)\"").Groups[1].Value));
+            var fields = BrowserFields(await Companies(services[1]), "servicecompany.ivp/addcompanies").Append(("companyIds", company.ToString()));
+            Assert.Contains("\"IsOK\":true", await (await c.PostAsync("/servicecompany.ivp/addcompanies", Form(fields.ToArray()))).Content.ReadAsStringAsync());
+            var page = await Companies(services[1]);
+            Assert.Contains($"<input type=\"checkbox\" name=\"ids[]\" value=\"{company}\" />\n<a href=\"company.ivp/view/{company}\">Co{k}</a>", page);
+            Assert.DoesNotContain($"name=\"ids[]\" value=\"{company}\"", await Companies(services[0]));
+            fields = BrowserFields(page, "servicecompany.ivp/deletecompanies").Append(("ids[]", company.ToString()));
+            var r = await c.PostAsync("/servicecompany.ivp/deletecompanies", Form(fields.ToArray()));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            page = await c.GetStringAsync(r.Headers.Location);
+            Assert.Contains($"value=\"{services[1]}\"", page);
+            Assert.DoesNotContain($"name=\"ids[]\" value=\"{company}\"", page);
+        }
     }
 }

@@ -118,7 +118,7 @@ namespace AlraNix.Tests
                 "tasktypedesignerfield.ivp/list?typeid=", "companydesignerfield.ivp/list", "userdesignerfield.ivp/list", "servicelevel.ivp/list",
                 "servicelevelrule.ivp/list", "asset.ivp/tree", "assettype.ivp/list", "assetlinktype.ivp/list", "assetzabbixprofile.ivp/list", "importmailaccount.ivp/list",
                 "activedirectorysync.ivp/list", "smsgateway.ivp/view", "asteriskroute.ivp/list", "watermark.ivp/view", "extension.ivp/list", "updatesystem.ivp/view",
-                "servicecompany.ivp/list?serviceid=", "serviceasset.ivp/list/", "serviceescalationrule.ivp/list/", "workflowworkflowrule.ivp/list/", "recommendedaction.ivp/list?tb_workflowid=" })
+                "servicecompany.ivp/list?tb_serviceid=", "serviceasset.ivp/list/", "serviceescalationrule.ivp/list/", "workflowworkflowrule.ivp/list/", "recommendedaction.ivp/list?tb_workflowid=" })
             {
                 var link = links.FirstOrDefault(l => l.StartsWith(screen, StringComparison.OrdinalIgnoreCase));
                 Assert.True(link != null, screen + " is linked from no page the menu opens");

@@ -487,5 +487,24 @@ namespace AlraNix.Tests
                     Assert.Equal(HttpStatusCode.OK, (await c.GetAsync(image)).StatusCode);
             }
         }
+
+        [Fact]
+        public async Task ClientFollowingAnMvcMenuLinkItMayNotOpenGetsTheAccessDeniedPageWhoseMainPageLinkOpens()
+        {
+            var login = "cl" + U();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var c = await web.SignedIn(login, "p1");
+            var refused = new List<string>();
+            foreach (var link in Links(Regex.Match(await c.GetStringAsync("/Task/Index"), "<nav>.*?</nav>", RegexOptions.Singleline).Value).Where(l => !l.Contains("Logout")))
+            {
+                var r = await c.GetAsync("/" + link);
+                if (r.StatusCode != HttpStatusCode.Forbidden) continue;
+                refused.Add(link);
+                var main = Regex.Match(await r.Content.ReadAsStringAsync(), "href=\"([^\"]+)\">Main page<").Groups[1].Value;
+                Assert.Contains("<title>Tasks</title>", await c.GetStringAsync(main));
+            }
+            Assert.Contains("Category", refused);
+            Assert.Contains("Smtp/List", refused);
+        }
     }
 }

@@ -411,5 +411,23 @@ namespace AlraNix.Tests
             Assert.Equal(driver.ToString(), AlraNix.Common.Helpers.FormatHelper.DecodeRsa(link.Split("entityid=")[1]));
             Assert.Equal("trip " + n, await c.GetStringAsync("/" + link));
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task EachCardRowAndFullHistoryRowNamesTheUserWhoWroteIt()
+        {
+            var login = "writer" + Guid.NewGuid().ToString("N")[..8];
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var client = await web.SignedIn(login, "p1");
+            var creator = Db(dc => dc.Users.First(u => u.Login == login).Id).ToString();
+            var id = IdOf(await PageForms.SaveTask(client, 0, new() { ["Name"] = login, ["CreatorId"] = creator, ["ExecutorIds"] = "", ["ParticipantIds"] = "", ["CurrentComment"] = "client words" }));
+            var admin = await web.SignedIn();
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(admin, id, new() { ["CreatorId"] = creator, ["CurrentComment"] = "admin words" })).StatusCode);
+            foreach (var page in new[] { $"/Task/View/{id}", $"/Task/GetTaskLifeTimeFull/{id}" })
+            {
+                var html = await admin.GetStringAsync(page);
+                Assert.Matches($"<td>{login}</td><td>[^<]*</td><td>client words</td>", html);
+                Assert.Matches("<td>Administrator</td><td>[^<]*</td><td>admin words</td>", html);
+            }
+        }
     }
 }

@@ -47,7 +47,13 @@ services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
         o.LoginPath = "/Login/LogOn";
         o.LogoutPath = "/Login/Logout";
         o.Cookie.Name = ConfigurationHelper.AppSettings["FormsCookieName"] ?? ".ALRANIXAUTH";
-        o.Events.OnRedirectToAccessDenied = c => { c.Response.StatusCode = 403; return System.Threading.Tasks.Task.CompletedTask; };
+        // A refused page gets the access-denied page, as on the .ivp pages; the API keeps its bare 403.
+        o.Events.OnRedirectToAccessDenied = c =>
+        {
+            if (c.Request.Path.StartsWithSegments("/api")) c.Response.StatusCode = 403;
+            else HandleErrorFilterAttribute.ShowErrorStaticHtml(c.HttpContext, 403);
+            return System.Threading.Tasks.Task.CompletedTask;
+        };
     });
 services.AddOptions<CookieAuthenticationOptions>(CookieAuthenticationDefaults.AuthenticationScheme)
     .Configure<TicketStoreWrapper>((o, store) => o.SessionStore = store);

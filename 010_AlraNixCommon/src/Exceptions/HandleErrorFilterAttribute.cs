@@ -48,13 +48,14 @@ namespace AlraNix.Common.Exceptions
 
 		public static void ShowErrorStaticHtml(HttpContext context,int errorCode, string redirectAfterLoginUrl = null)
 		{
-			// For code 404 this reads ContentRootPath/wwwroot/errors/404.htm; a missing file
-			// leaves the body empty and only the status is set.
+			// For code 404 this reads ContentRootPath/wwwroot/errors/404.htm, replacing %MainPageUrl% as the
+			// .ivp handler does; a missing file leaves the body empty and only the status is set.
 			string fname = Path.Combine(AppServicesHelper.HostingEnvironment.ContentRootPath, string.Format(CultureInfo.InvariantCulture, "wwwroot/errors/{0}.htm", errorCode));
 			var errHtml = string.Empty;
 			if (File.Exists(fname)) {
 				var file = new System.IO.StreamReader(fname, System.Text.Encoding.UTF8);
 				errHtml = file.ReadToEnd();
+				errHtml = errHtml.Replace("%MainPageUrl%", $"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}/Task?reset=true");
 				file.Close();
 			}
 			ShowError(context, errorCode, errHtml, redirectAfterLoginUrl);

@@ -54,6 +54,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 ServiceId = Convert.ToInt32(State["tb_serviceid"]);
             }
+            ViewData["ServiceId"] = ServiceId;
         }
 
         protected override System.Linq.IQueryable<AlraNix.Domain.Models.ServiceCompany> CustomFilter(AlraNixDataContext dc, System.Linq.IQueryable<AlraNix.Domain.Models.ServiceCompany> query)
@@ -204,6 +205,7 @@ namespace AlraNix.Mvc.Controllers
             }
 
             ServiceId = _serviceId;
+            RedirectToAction("list?tb_serviceid=" + _serviceId);
         }
     }
 }
