@@ -42,7 +42,7 @@ namespace AlraNix.Tests
             return Regex.Matches(form, "<input[^>]*>").Select(m => m.Value).Where(i => !i.Contains("type=\"file\"") && (!Regex.IsMatch(i, "type=\"(radio|checkbox)\"") || i.Contains("checked")))
                 .Select(i => (Attr(i, "name"), WebUtility.HtmlDecode(Attr(i, "value"))))
                 .Concat(Regex.Matches(form, "<select[^>]*\\bname=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)
-                    .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Select(o => o.Groups[1].Value)
+                    .SelectMany(m => Regex.Matches(m.Groups[2].Value, "<option value=\"([^\"]*)\"\\s+selected").Select(o => o.Groups[1].Value)
                         .DefaultIfEmpty(m.Value.Contains("multiple") || !m.Groups[2].Value.Contains("<option") ? null : Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"").Groups[1].Value).Where(v => v != null).Select(v => (m.Groups[1].Value, WebUtility.HtmlDecode(v)))))
                 .Concat(Regex.Matches(form, "<textarea[^>]*\\bname=\"([^\"]+)\"[^>]*>([^<]*)</textarea>").Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))))
                 .Where(f => f.Item1 != "").ToList();

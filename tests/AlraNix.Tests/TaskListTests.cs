@@ -247,5 +247,38 @@ namespace AlraNix.Tests
             Assert.Contains("No name", await Ok(client.PostAsync("/Task/SaveState", Form(fields.ToArray()))));
             await Ok(client.GetAsync("/Task/List?reset=true"));
         }
+
+        [Fact]
+        public async Task FilterDatesTypedAsTheFilterShowsThemFilterTheListAgainWhenAppliedAsShownInEnglishAndRussian()
+        {
+            var tag = "vtd" + Guid.NewGuid().ToString("N")[..8];
+            var ids = NewTasks(tag, "in", "out");
+            using (var dc = Dc())
+            {
+                dc.Tasks.Find(ids[0])!.Deadline = new DateTime(2026, 12, 21, 10, 0, 0);
+                dc.Tasks.Find(ids[1])!.Deadline = new DateTime(2026, 12, 23, 10, 0, 0);
+                dc.SaveChanges();
+            }
+            var client = await web.SignedIn();
+            var menu = await Ok(client.GetAsync("/status.ivp/list"));
+            foreach (var lang in new[] { "en", "ru" })
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                r.Headers.Referrer = new Uri(client.BaseAddress!, "/status.ivp/list");
+                Assert.Equal(HttpStatusCode.Redirect, (await client.SendAsync(r)).StatusCode);
+                // Deadline from 21.12.2026 to 22.12.2026 as typed, then the filter's form posted again as it shows them.
+                var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !f.Item1.EndsWith("deadline")).Concat(new[] { ("fttdeadline", "2"), ("flt1deadline", "21.12.2026"), ("flt2deadline", "22.12.2026") });
+                for (var i = 0; i < 2; i++)
+                {
+                    await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+                    var list = await Ok(client.GetAsync("/Task/List?tb_pagesize=200"));
+                    Assert.Contains(tag + "in", list);
+                    Assert.DoesNotContain(tag + "out", list);
+                    fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0]))));
+                }
+                Assert.Contains(("flt1deadline", "21.12.2026 00:00"), fields);
+            }
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
     }
 }

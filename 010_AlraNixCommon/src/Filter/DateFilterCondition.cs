@@ -255,17 +255,16 @@ namespace AlraNix.Common.Filter
         /// </summary>
         public void Init(System.Collections.Specialized.NameValueCollection req)
         {
-            CultureInfo ci = CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req["flt1" + _column]))
             {
-                // Dates are parsed with the invariant format; a failed parse sets the bound back
-                // to MinValue.
-                DateTime.TryParse(req["flt1" + _column], ci.DateTimeFormat, DateTimeStyles.None, out Date1);
+                // Dates are read as the input shows them, else in the invariant form of the links;
+                // a failed parse sets the bound back to MinValue.
+                Date1 = FormatHelper.ToFilterDate(req["flt1" + _column]);
             }
 
             if (!string.IsNullOrEmpty(req["flt2" + _column]))
             {
-                DateTime.TryParse(req["flt2" + _column], ci.DateTimeFormat, DateTimeStyles.None, out Date2);
+                Date2 = FormatHelper.ToFilterDate(req["flt2" + _column]);
             }
 
             if (!string.IsNullOrEmpty(req["ftt" + _column]))

@@ -124,6 +124,14 @@ namespace AlraNix.Common.Helpers
 			return DateTime.TryParseExact(value, new[] { DateFormat, "dd.MM.yyyy H:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(value, CultureInfo.InvariantCulture);
 		}
 
+		/// <summary>A filter's date as its input shows it (dd.MM.yyyy, with or without the time), else the invariant (MM/dd/yyyy) form of its links; MinValue when it is no date.</summary>
+		public static DateTime ToFilterDate(string value)
+		{
+			if (!DateTime.TryParseExact(value, new[] { "d.M.yyyy", "d.M.yyyy H:mm", "d.M.yyyy H:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+				DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out d);
+			return d;
+		}
+
 		/// <summary>Parses a Russian (dd.MM.yyyy) date text.</summary>
 		public static DateTime ToDateTimeRu(string value)
 		{

@@ -214,11 +214,10 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            var culture = CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req["flt1" + _column]))
-                DateTime.TryParse(req["flt1" + _column], culture.DateTimeFormat, DateTimeStyles.None, out _date1);
+                _date1 = FormatHelper.ToFilterDate(req["flt1" + _column]);
             if (!string.IsNullOrEmpty(req["flt2" + _column]))
-                DateTime.TryParse(req["flt2" + _column], culture.DateTimeFormat, DateTimeStyles.None, out _date2);
+                _date2 = FormatHelper.ToFilterDate(req["flt2" + _column]);
             if (!string.IsNullOrEmpty(req["ftt" + _column])) int.TryParse(req["ftt" + _column], out _type);
         }
         #endregion

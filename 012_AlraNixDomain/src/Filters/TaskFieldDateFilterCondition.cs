@@ -241,16 +241,15 @@ namespace AlraNix.Domain.Filters
         public void Init(NameValueCollection req)
         {
             NameValueCollection query = req;
-            CultureInfo invariant = CultureInfo.InvariantCulture;
             if (!String.IsNullOrEmpty(query["flt1" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()]))
             {
-                // Parsed with invariant culture so the value ToString writes reads back the same
-                // on any server culture.
-                DateTime.TryParse(query["flt1" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()], invariant.DateTimeFormat, DateTimeStyles.None, out _date1);
+                // Read as the input shows the date, else in the invariant form that ToString writes,
+                // the same on any server culture.
+                _date1 = FormatHelper.ToFilterDate(query["flt1" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()]);
             }
             if (!String.IsNullOrEmpty(query["flt2" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()]))
             {
-                DateTime.TryParse(query["flt2" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()], invariant.DateTimeFormat, DateTimeStyles.None, out _date2);
+                _date2 = FormatHelper.ToFilterDate(query["flt2" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()]);
             }
             if (!String.IsNullOrEmpty(query["ftt" + _column + "_" + _taskTypeId.ToString() + "_" + _fieldId.ToString()]))
             {

@@ -304,17 +304,16 @@ namespace AlraNix.Domain.Filters
 
         /// <summary>
         /// Reads the three posted fields, named by prefix plus field name: flt1 and flt2 for the
-        /// dates and ftt for the type. Dates are parsed with the invariant culture. A field that is
-        /// missing, empty or fails to parse leaves the current value in place, and TryParse failure
-        /// on a date writes MinValue.
+        /// dates and ftt for the type. Dates are read as the inputs show them, else in the
+        /// invariant form. A field that is missing, empty or fails to parse leaves the current
+        /// value in place, and a failed parse of a date writes MinValue.
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            var ci = CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req["flt1" + _fieldName]))
-                DateTime.TryParse(req["flt1" + _fieldName], ci.DateTimeFormat, DateTimeStyles.None, out Date1);
+                Date1 = FormatHelper.ToFilterDate(req["flt1" + _fieldName]);
             if (!string.IsNullOrEmpty(req["flt2" + _fieldName]))
-                DateTime.TryParse(req["flt2" + _fieldName], ci.DateTimeFormat, DateTimeStyles.None, out Date2);
+                Date2 = FormatHelper.ToFilterDate(req["flt2" + _fieldName]);
             if (!string.IsNullOrEmpty(req["ftt" + _fieldName]))
                 int.TryParse(req["ftt" + _fieldName], out Type);
         }

@@ -228,17 +228,13 @@ namespace AlraNix.Domain.Filters
 
         public void Init(NameValueCollection req)
         {
-            var formatInfo = CultureInfo.InvariantCulture;
-
-            // A failed TryParse sets the field to MinValue, so an unparsable date reads as "not
+            // A failed parse sets the field to MinValue, so an unparsable date reads as "not
             // entered". An empty or missing key leaves the current value unchanged.
             if (!string.IsNullOrEmpty(req["flt1" + _column + "_" + _taskTypeId + "_" + _fieldId]))
-                DateTime.TryParse(req["flt1" + _column + "_" + _taskTypeId + "_" + _fieldId], formatInfo.DateTimeFormat,
-                                  DateTimeStyles.None, out _date1);
+                _date1 = FormatHelper.ToFilterDate(req["flt1" + _column + "_" + _taskTypeId + "_" + _fieldId]);
 
             if (!string.IsNullOrEmpty(req["flt2" + _column + "_" + _taskTypeId + "_" + _fieldId]))
-                DateTime.TryParse(req["flt2" + _column + "_" + _taskTypeId + "_" + _fieldId], formatInfo.DateTimeFormat,
-                                  DateTimeStyles.None, out _date2);
+                _date2 = FormatHelper.ToFilterDate(req["flt2" + _column + "_" + _taskTypeId + "_" + _fieldId]);
 
             // A missing or empty key leaves the previous type. An unparsable one sets it to 0.
             if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId]))

@@ -165,7 +165,8 @@ namespace AlraNix.Domain.Services
 			var changed = false;
 			foreach (var f in fields.Where(f => values.ContainsKey(f.Id)))
 			{
-				var value = values[f.Id];
+				// A number typed with a decimal comma is stored with a point, as the user field save does.
+				var value = f.FieldType == FieldType.Numeric ? FormatHelper.ToInvariantNumber(values[f.Id]) : values[f.Id];
 				var old = task.TaskFieldValues.FirstOrDefault(v => v.FieldId == f.Id && !v.IsDeleted);
 				// A File field's input posts an empty value when no file is chosen: the field keeps the names of its files.
 				if (old?.Value == value || (old == null || f.FieldType == FieldType.File) && string.IsNullOrEmpty(value)) continue;
