@@ -245,20 +245,15 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            // Dates are parsed with invariant-culture patterns, to match what InvariantFormat
+            // Dates are read as the input shows them, else in the invariant form that InvariantFormat
             // writes.
-            var f = System.Globalization.CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req["flt1" + _column+"_"+_assetTypeId+"_"+_fieldId]))
             {
-                DateTime.TryParse(req["flt1" + _column + "_" + _assetTypeId + "_" + _fieldId],
-                                  f.DateTimeFormat,
-                                  System.Globalization.DateTimeStyles.None, out _date1);
+                _date1 = FormatHelper.ToFilterDate(req["flt1" + _column + "_" + _assetTypeId + "_" + _fieldId]);
             }
             if (!string.IsNullOrEmpty(req["flt2" + _column + "_" + _assetTypeId + "_" + _fieldId]))
             {
-                DateTime.TryParse(req["flt2" + _column + "_" + _assetTypeId + "_" + _fieldId],
-                                  f.DateTimeFormat,
-                                  System.Globalization.DateTimeStyles.None, out _date2);
+                _date2 = FormatHelper.ToFilterDate(req["flt2" + _column + "_" + _assetTypeId + "_" + _fieldId]);
             }
             if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _assetTypeId + "_" + _fieldId]))
             {
