@@ -156,10 +156,18 @@ namespace AlraNix.Tests
             async Task<bool> Found(params (string, string)[] over) => (await Page(c, "/assettable.ivp/list?" + string.Join("&", PageForms.BrowserFields(filter).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over)
                 .Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))))).Contains($"assettable.ivp/view/{asset}\"");
             var (greater, contains) = (new[] { ($"fttData_{type.Id}_{memory}", "2"), ($"flt1Data_{type.Id}_{memory}", "1000") }, new[] { ($"fttData_{type.Id}_{model}", "1"), ($"fltData_{type.Id}_{model}", "hp-" + tag) });
-            Assert.True(await Found(greater));
-            Assert.True(await Found(contains));
-            await Submit(c, await Page(c, "/asset.ivp/view/" + asset), ("field" + memory, "500"));
-            Assert.False(await Found(greater));
+            try
+            {
+                Assert.True(await Found(greater));
+                Assert.True(await Found(contains));
+                await Submit(c, await Page(c, "/asset.ivp/view/" + asset), ("field" + memory, "500"));
+                Assert.False(await Found(greater));
+            }
+            finally
+            {
+                // The list keeps its filter for the user: the other tests see the whole list.
+                await Page(c, "/assettable.ivp/list?reset=true");
+            }
         }
 
         [Fact]
