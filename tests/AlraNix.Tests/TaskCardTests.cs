@@ -381,22 +381,33 @@ namespace AlraNix.Tests
                 return f.Id;
             });
             var menu = await c.GetStringAsync("/status.ivp/list");
-            var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, "href=\"(language.ivp/change/ru)\"").Groups[1].Value);
-            r.Headers.Referrer = new Uri(c.BaseAddress!, "/status.ivp/list");
-            Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
-            // 1,5 and 10: by the number, 1,5 sorts first.
-            var id = 0;
-            foreach (var (name, sum) in new[] { ("b", "10"), ("a", "1,5") })
-                id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = n + name, ["TypeId"] = type.ToString(), ["field" + field] = sum }, null, $"/Task/Create?serviceId=1&typeId={type}"));
-            Assert.Contains($"name=\"field{field}\" value=\"1.5\"", await c.GetStringAsync($"/Task/View/{id}"));
-            await c.GetStringAsync($"/Task/Index?reset=true&tb_search={n}&tb_islikesearch=true");
-            var index = await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync("/Task/List"), "href=\"([^\"]+)\">Sum" + n + "</a>").Groups[1].Value));
-            var list = await c.GetStringAsync("/Task/List");
-            Assert.Equal(new[] { n + "a", n + "b" }, Regex.Matches(list, "&nbsp;(" + n + "[ab])<").Select(m => m.Groups[1].Value));
-            Assert.Contains($"href=\"Task/view/{id}\">1.5</a>", list);
-            var rows = PageForms.Sheet(await c.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(index, "href=\"([^\"]+)\">Excel<").Groups[1].Value)));
-            Assert.Equal(new[] { "1.5", "10" }, rows.Skip(1).Select(x => x[Array.IndexOf(rows[0], "Sum" + n)]));
-            await c.GetStringAsync("/Task/List?reset=true");
+            async System.Threading.Tasks.Task Language(string lang)
+            {
+                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+                r.Headers.Referrer = new Uri(c.BaseAddress!, "/status.ivp/list");
+                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+            }
+            await Language("ru");
+            try
+            {
+                // 1,5 and 10: by the number, 1,5 sorts first.
+                var id = 0;
+                foreach (var (name, sum) in new[] { ("b", "10"), ("a", "1,5") })
+                    id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = n + name, ["TypeId"] = type.ToString(), ["field" + field] = sum }, null, $"/Task/Create?serviceId=1&typeId={type}"));
+                Assert.Contains($"name=\"field{field}\" value=\"1.5\"", await c.GetStringAsync($"/Task/View/{id}"));
+                await c.GetStringAsync($"/Task/Index?reset=true&tb_search={n}&tb_islikesearch=true");
+                var index = await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync("/Task/List"), "href=\"([^\"]+)\">Sum" + n + "</a>").Groups[1].Value));
+                var list = await c.GetStringAsync("/Task/List");
+                Assert.Equal(new[] { n + "a", n + "b" }, Regex.Matches(list, "&nbsp;(" + n + "[ab])<").Select(m => m.Groups[1].Value));
+                Assert.Contains($"href=\"Task/view/{id}\">1.5</a>", list);
+                var rows = PageForms.Sheet(await c.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(index, "href=\"([^\"]+)\">Excel<").Groups[1].Value)));
+                Assert.Equal(new[] { "1.5", "10" }, rows.Skip(1).Select(x => x[Array.IndexOf(rows[0], "Sum" + n)]));
+            }
+            finally
+            {
+                await Language("en");
+                await c.GetStringAsync("/Task/List?reset=true");
+            }
         }
 
         [Fact]

@@ -323,7 +323,7 @@ namespace AlraNix.Tests
             }
             var client = await web.SignedIn();
             var menu = await Ok(client.GetAsync("/status.ivp/list"));
-            foreach (var lang in new[] { "en", "ru" })
+            foreach (var lang in new[] { "ru", "en" })
             {
                 var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
                 r.Headers.Referrer = new Uri(client.BaseAddress!, "/status.ivp/list");
