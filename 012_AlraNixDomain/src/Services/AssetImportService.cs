@@ -621,7 +621,9 @@ namespace AlraNix.Domain.Services
                             }
                             break;
                         case FieldType.Date:
-                            assetFieldValue.DateValue = DateTime.TryParse(assetValue, out DateTime dtm) ? dtm : (DateTime?)null;
+                            // Data holds the import's dotted date or the asset form's invariant one, read alike in any language.
+                            var dtm = FormatHelper.ToFilterDate(assetValue);
+                            assetFieldValue.DateValue = dtm != DateTime.MinValue ? dtm : (DateTime?)null;
                             break;
                         case FieldType.Bool:
                             // The value is true when it contains "TRUE" or the localized "yes"
