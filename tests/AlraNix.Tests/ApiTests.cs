@@ -384,13 +384,7 @@ namespace AlraNix.Tests
         {
             // The administrator's language set to Russian by the menu's language link, and back.
             var c = await web.SignedIn();
-            async Task Language(string lang)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/language.ivp/change/" + lang);
-                r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
-                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
-            }
-            await Language("ru");
+            await PageForms.Language(c, "ru");
             try
             {
                 var form = await NewTaskForm();
@@ -401,7 +395,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language("en");
+                await PageForms.Language(c, "en");
             }
         }
 

@@ -436,7 +436,7 @@ namespace AlraNix.Tests
             int id;
             using (var dc = new AlraNixDataContext())
                 id = dc.Tasks.Single(t => t.Name == mark + " 2").Id;
-            await Language(c, "ru");
+            await PageForms.Language(c, "ru");
             try
             {
                 // Both Columns pages offer today's date (a day above 12) and their Apply reads it as given.
@@ -447,17 +447,8 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language(c, "en");
+                await PageForms.Language(c, "en");
             }
-        }
-
-        /// <summary>Follows the menu's language link, as a browser does from the reports page.</summary>
-        private static async Task Language(HttpClient c, string lang)
-        {
-            var menu = await c.GetStringAsync("/choosereport.ivp/list");
-            var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-            r.Headers.Referrer = new Uri(c.BaseAddress!, "/choosereport.ivp/list");
-            Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
         }
 
         /// <summary>The sheets of the MVC task report's Excel (its form) and of the task list's and the reference list's Excel
@@ -481,7 +472,7 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var (service, mark) = await ThreeTasks(c);
-            await Language(c, "ru");
+            await PageForms.Language(c, "ru");
             try
             {
                 foreach (var ws in await TaskSheets(c, service.Id, mark))
@@ -494,7 +485,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language(c, "en");
+                await PageForms.Language(c, "en");
             }
         }
 

@@ -14,6 +14,15 @@ namespace AlraNix.Tests
     /// <summary>What the screen tests share: a page's form as it is posted, the task card's save, and the custom task types.</summary>
     internal static class PageForms
     {
+        /// <summary>Follows the menu's language link, as a browser does from the reports page.</summary>
+        public static async System.Threading.Tasks.Task Language(HttpClient c, string lang)
+        {
+            var menu = await c.GetStringAsync("/choosereport.ivp/list");
+            var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
+            r.Headers.Referrer = new System.Uri(c.BaseAddress!, "/choosereport.ivp/list");
+            Xunit.Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
+        }
+
         /// <summary>A posted form of the given name/value pairs.</summary>
         public static FormUrlEncodedContent Form(params string[] kv) =>
             new(Enumerable.Range(0, kv.Length / 2).Select(i => new KeyValuePair<string, string>(kv[2 * i], kv[2 * i + 1])));

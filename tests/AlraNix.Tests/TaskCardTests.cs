@@ -336,19 +336,12 @@ namespace AlraNix.Tests
                 return (d.Id, b.Id);
             });
             var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = type.ToString(), ["field" + date] = "2026-12-30T00:00", ["field" + flag] = "true" }, null, $"/Task/Create?serviceId=1&typeId={type}"));
-            var menu = await c.GetStringAsync("/status.ivp/list");
-            async System.Threading.Tasks.Task Language(string lang)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-                r.Headers.Referrer = new Uri(c.BaseAddress!, $"/Task/View/{id}");
-                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
-            }
             try
             {
                 // Each language: the card's form posted as the browser does, twice; the values stay stored and shown.
                 foreach (var lang in new[] { "en", "ru" })
                 {
-                    await Language(lang);
+                    await PageForms.Language(c, lang);
                     for (var i = 0; i < 2; i++)
                     {
                         var card = await c.GetStringAsync($"/Task/View/{id}");
@@ -363,7 +356,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language("en");
+                await PageForms.Language(c, "en");
             }
         }
 
@@ -380,14 +373,7 @@ namespace AlraNix.Tests
                 dc.SaveChanges();
                 return f.Id;
             });
-            var menu = await c.GetStringAsync("/status.ivp/list");
-            async System.Threading.Tasks.Task Language(string lang)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-                r.Headers.Referrer = new Uri(c.BaseAddress!, "/status.ivp/list");
-                Assert.Equal(HttpStatusCode.Redirect, (await c.SendAsync(r)).StatusCode);
-            }
-            await Language("ru");
+            await PageForms.Language(c, "ru");
             try
             {
                 // 1,5 and 10: by the number, 1,5 sorts first.
@@ -405,7 +391,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language("en");
+                await PageForms.Language(c, "en");
                 await c.GetStringAsync("/Task/List?reset=true");
             }
         }

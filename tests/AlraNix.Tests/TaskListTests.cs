@@ -199,17 +199,11 @@ namespace AlraNix.Tests
                 dc.SaveChanges();
             }
             var client = await web.SignedIn();
-            async Task Language(string lang)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(await Ok(client.GetAsync("/status.ivp/list")), $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-                r.Headers.Referrer = new Uri(client.BaseAddress!, "/Task/Index");
-                Assert.Equal(HttpStatusCode.Redirect, (await client.SendAsync(r)).StatusCode);
-            }
             try
             {
                 foreach (var lang in new[] { "en", "ru" })
                 {
-                    await Language(lang);
+                    await Language(client, lang);
                     var index = await Ok(client.GetAsync("/Task/Index?reset=true"));
                     var page = await Ok(client.PostAsync(Regex.Match(index, "action=\"([^\"]+)\"><button type=\"submit\">Show filter").Groups[1].Value, Form(new string[0])));
                     var fields = BrowserFields(page);
@@ -234,7 +228,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Language("en");
+                await Language(client, "en");
                 await Ok(client.GetAsync("/Task/List?reset=true"));
             }
         }
@@ -322,12 +316,9 @@ namespace AlraNix.Tests
                 dc.SaveChanges();
             }
             var client = await web.SignedIn();
-            var menu = await Ok(client.GetAsync("/status.ivp/list"));
             foreach (var lang in new[] { "ru", "en" })
             {
-                var r = new HttpRequestMessage(HttpMethod.Get, "/" + Regex.Match(menu, $"href=\"(language.ivp/change/{lang})\"").Groups[1].Value);
-                r.Headers.Referrer = new Uri(client.BaseAddress!, "/status.ivp/list");
-                Assert.Equal(HttpStatusCode.Redirect, (await client.SendAsync(r)).StatusCode);
+                await Language(client, lang);
                 // Deadline from 21.12.2026 to 22.12.2026 as typed, then the filter's form posted again as it shows them.
                 var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !f.Item1.EndsWith("deadline")).Concat(new[] { ("fttdeadline", "2"), ("flt1deadline", "21.12.2026"), ("flt2deadline", "22.12.2026") });
                 for (var i = 0; i < 2; i++)
