@@ -355,5 +355,34 @@ namespace AlraNix.Tests
             var reset = await Page(c, "/" + Link(filter, "Reset"));
             Assert.True(reset.Contains("Own" + tag) && !reset.Contains("Other" + tag), reset);
         }
+
+        [Fact]
+        public async Task OwnerChangedOnTheAssetFormIsMailedWithTheInventoryNumberInItsSubject()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = new AssetType { Name = "Owned " + tag };
+            var owner = new User { Name = "O" + tag, Login = "o" + tag, Email = tag + "@example.com", RoleId = 3, CompanyId = 1 };
+            int setting;
+            using (var dc = new AlraNixDataContext()) { dc.AddRange(type, owner); dc.SaveChanges(); setting = dc.Settings.Single(s => s.Key == "NotifyAssetOwnerChange").Id; }
+            var off = await Page(c, "/settings.ivp/view/" + setting);
+            try
+            {
+                await Submit(c, off, ("Value", "true"));
+                var id = PageForms.Val(await (await Submit(c, await Page(c, "/asset.ivp/create?typeid=" + type.Id), ("OwnerId", "1"))).Content.ReadAsStringAsync(), "id");
+                foreach (var (lang, to) in new[] { ("ru", owner.Id), ("en", 1) })
+                {
+                    await PageForms.Language(c, lang);
+                    await Submit(c, await Page(c, "/asset.ivp/view/" + id), ("OwnerId", to + ""));
+                }
+                using var check = new AlraNixDataContext();
+                Assert.Equal(new[] { "Актив " + id, "Asset " + id }, check.Notifications.Where(n => n.Recipient == owner.Email).OrderBy(n => n.Id).Select(n => n.Subject));
+            }
+            finally
+            {
+                await PageForms.Language(c, "en");
+                await Submit(c, off);
+            }
+        }
     }
 }

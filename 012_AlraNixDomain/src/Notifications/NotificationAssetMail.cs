@@ -79,7 +79,15 @@ namespace AlraNix.Domain.Notifications
                         message = message.Replace("%comment%", asset.Comment);
                         message = message.Replace("%editor%", asset.Editor?.Name ?? "");
 
-                        Subject = tmpl.Subject;
+                        var subject = tmpl.Subject.Replace("%path%", serviceDeskPath);
+                        subject = subject.Replace("%assetid%", asset.Id.ToString());
+                        subject = subject.Replace("%owner%", asset.Owner?.Name ?? "");
+                        subject = subject.Replace("%oldowner%", oldOwner?.Name ?? "");
+                        subject = subject.Replace("%inventorynumber%", asset.InventoryNumber);
+                        subject = subject.Replace("%comment%", asset.Comment);
+                        subject = subject.Replace("%editor%", asset.Editor?.Name ?? "");
+
+                        Subject = subject;
                         Body = message;
                         Recipient = user?.Email;
                 }

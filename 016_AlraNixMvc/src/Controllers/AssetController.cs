@@ -295,7 +295,24 @@ namespace AlraNix.Mvc.Controllers
             if (isChanged)
                 dc.SubmitChanges();
 
+            if (oldOwnerId != entity.OwnerId &&
+                Common.Settings.GetFromDatabase("NotifyAssetOwnerChange").ToUpperInvariant() == "TRUE")
+            {
+                new AssetService().ProcessNotification(dc, entity, oldOwnerId);
+            }
             base.AfterSubmit(dc, entity);
+        }
+
+        private int? oldOwnerId;
+
+        protected override void BeforeEntityInitialized(AlraNixDataContext dc, Asset entity)
+        {
+            if (entity != null && entity.Id > 0)
+            {
+                oldOwnerId = entity.OwnerId;
+            }
+
+            base.BeforeEntityInitialized(dc, entity);
         }
 
         protected override void EntityLoaded(AlraNixDataContext dc, Asset entity)
