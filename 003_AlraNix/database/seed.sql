@@ -171,7 +171,7 @@ INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMess
  (16, 1, true, false, false, 0, pg_temp.l('Смена владельца актива', 'Asset owner change'), pg_temp.l('Актив %inventorynumber%', 'Asset %inventorynumber%'),
      pg_temp.l('Владелец: %oldowner% -> %owner%. %comment%', 'Owner: %oldowner% -> %owner%. %comment%')),
  (9, 1, true, false, false, 0, pg_temp.l('Низкая оценка', 'Low evaluation'), pg_temp.l('Низкая оценка', 'Low evaluation'),
-     pg_temp.l('Оценка %lowquestionnairemark%: %comments%', 'Evaluation %lowquestionnairemark%: %comments%')),
+     pg_temp.l('Оценка %lowquestionnairemark%', 'Evaluation %lowquestionnairemark%')),
  (12, 1, true, false, false, 0, pg_temp.l('Подтверждение расписания', 'Schedule confirmation'), pg_temp.l('Изменение расписания', 'Schedule change'),
      pg_temp.l('%username%: расписание изменено', '%username%: the schedule has changed')),
  (8, 1, true, false, false, 0, pg_temp.l('Подписка на фильтр', 'Filter subscription'), pg_temp.l('%pagename%: %filtername%', '%pagename%: %filtername%'),

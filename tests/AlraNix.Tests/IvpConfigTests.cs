@@ -720,5 +720,28 @@ namespace AlraNix.Tests
             Assert.Contains($"value=\"{services[1]}\"", page);
             Assert.DoesNotContain($"name=\"ids[]\" value=\"{company}\"", page);
         }
+
+        [Fact]
+        public async Task LowMarkMailOfARussianAndAnEnglishUserHoldsNoPlaceholder()
+        {
+            var c = await web.SignedIn();
+            var x = (string t) => new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", t));
+            var q = new Questionnaire { NameXml = x("Q"), MinimalMark = 3, Emails = "admin@localhost" };
+            var bad = new QuestionnaireAnswer { QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = x("How?") }, Mark = 1, AnswerXml = x("Bad") };
+            using (var dc = new AlraNixDataContext()) { dc.QuestionnaireAnswers.Add(bad); dc.SaveChanges(); }
+            try
+            {
+                foreach (var lang in new[] { "ru", "en" })
+                {
+                    await Language(c, lang);
+                    var tid = await RegisterPublicTask("L " + Key());
+                    using (var dc = new AlraNixDataContext()) { dc.Tasks.Single(t => t.Id == tid).CreatorId = 1; dc.SaveChanges(); }
+                    var page = await c.GetStringAsync("/questionnaire.ivp/questionnaire/" + AlraNix.Common.Helpers.FormatHelper.EncodeRsa($"{tid}|{q.Id}"));
+                    await c.PostAsync("/questionnaire.ivp/saveform", Form([.. BrowserFields(page), ("a" + bad.QuestionId, bad.Id + "")]));
+                    using (var dc = new AlraNixDataContext()) Assert.Matches(lang == "ru" ? "^Оценка <a [^%]*</a>$" : "^Evaluation <a [^%]*</a>$", dc.Notifications.Single(n => n.TaskId == tid).Body);
+                }
+            }
+            finally { await Language(c, "en"); }
+        }
     }
 }
