@@ -588,5 +588,38 @@ namespace AlraNix.Tests
             await web.SignedIn(login, "New12345678");
             Assert.Equal(HttpStatusCode.Forbidden, (await u.GetAsync("/user.ivp/view/" + other)).StatusCode);
         }
+
+        [Fact]
+        public async Task User_list_field_gets_its_entries_on_its_page_and_the_user_card_keeps_the_chosen_one()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var page = await (await c.PostAsync("/userdesignerfield.ivp/save", FormOf(await c.GetStringAsync("/userdesignerfield.ivp/create"), "userdesignerfield.ivp/save", ("FieldTypeId", "5"), ("Name", "Shift" + n)))).Content.ReadAsStringAsync();
+            var field = PageForms.Val(page, "id");
+            try
+            {
+                // The field's page: its last form adds an entry.
+                foreach (var entry in new[] { "Day" + n, "Night" + n })
+                {
+                    var view = await c.GetStringAsync("/userdesignerfield.ivp/view/" + field);
+                    var add = view.Substring(view.LastIndexOf("<form class=\"combobox\""));
+                    await c.PostAsync("/" + PageForms.Attr(add, "action"), FormOf(add, null, ("name", entry)));
+                }
+                var uid = IdFrom(await SaveUser(c, "sh" + n, 3));
+                var card = await c.GetStringAsync("/user.ivp/view/" + uid);
+                var night = Regex.Match(card, "<option value=\"(\\d+)\">Night" + n + "<").Groups[1].Value;
+                await c.PostAsync("/user.ivp/save", FormOf(card, "user.ivp/save", ("field" + field, night)));
+                for (var i = 0; i < 2; i++)
+                {
+                    card = await c.GetStringAsync("/user.ivp/view/" + uid);
+                    Assert.Contains("<option value=\"" + night + "\" selected=\"selected\">Night" + n + "<", card);
+                    await c.PostAsync("/user.ivp/save", FormOf(card, "user.ivp/save"));
+                }
+            }
+            finally
+            {
+                await c.PostAsync("/userdesignerfield.ivp/delete", FormOf(page, "userdesignerfield.ivp/delete"));
+            }
+        }
     }
 }

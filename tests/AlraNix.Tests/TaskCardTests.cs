@@ -458,5 +458,40 @@ namespace AlraNix.Tests
                 Assert.Matches("<td>Administrator</td><td>[^<]*</td><td>admin words</td>", html);
             }
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ListFieldGetsItsEntriesOnItsPageAndTheCardKeepsTheChosenOneInTheListColumn()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Lists" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var designer = await c.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
+            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "FieldTypeId" && f.Item1 != "Name").Append(("FieldTypeId", "5")).Append(("Name", "Color" + n));
+            var field = PageForms.Val(await (await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()))).Content.ReadAsStringAsync(), "id");
+            // The field's page: its last form adds an entry.
+            foreach (var entry in new[] { "Red" + n, "Blue" + n })
+            {
+                var page = await c.GetStringAsync($"/tasktypedesignerfield.ivp/view/{field}?typeid={type}");
+                var add = page.Substring(page.LastIndexOf("<form class=\"combobox\""));
+                await c.PostAsync("/" + PageForms.Attr(add, "action"), PageForms.Form(PageForms.BrowserFields(add).Select(f => f.Item1 == "name" ? (f.Item1, entry) : f).ToArray()));
+            }
+            var blue = Regex.Match(await c.GetStringAsync($"/Task/Create?serviceId=1&typeId={type}"), $"<select name=\"field{field}\"><option value=\"\"></option>\\s*<option value=\"\\d+\">Red{n}</option>\\s*<option value=\"(\\d+)\">Blue{n}</option>").Groups[1].Value;
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "T" + n, ["TypeId"] = type.ToString(), ["field" + field] = blue }, null, $"/Task/Create?serviceId=1&typeId={type}"));
+            for (var i = 0; i < 2; i++)
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                Assert.Contains($"<option value=\"{blue}\" selected=\"selected\">Blue{n}</option>", card);
+                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(PageForms.BrowserFields(card, $"/Task/Save/{id}").ToArray()))).StatusCode);
+            }
+            try
+            {
+                await c.GetStringAsync($"/Task/Index?reset=true&tb_search={n}&tb_islikesearch=true");
+                Assert.Contains($">Blue{n}</a>", await c.GetStringAsync("/Task/List"));
+            }
+            finally
+            {
+                await c.GetStringAsync("/Task/List?reset=true");
+            }
+        }
     }
 }

@@ -31,6 +31,8 @@ namespace AlraNix.Mvc.Controllers
 				field.TypeId = int.Parse(RequestHelper.QueryForm(Request, "typeid"));
 			}
 			base.EntityLoaded(dc, field);
+			// The entries of a task type's list field are kept by TaskTypeFieldController (EditCombo, RemoveComboValue).
+			ViewData["comboboxcontrollername"] = "tasktypefield.ivp";
 		}
 
 		protected override void BeforeDelete(DbSet<TaskTypeField> fieldsTable, int[] ids)

@@ -141,10 +141,11 @@ namespace AlraNix.Mvc.Controllers
 			ViewData["typefieldpermissions"] = entity.TaskTypeFieldPermissions.ToList();
 			ViewData["timezoneid"] = Identity.TimeZoneId;
 			ViewData["comboList"] = TaskTypeComboBox.GetActuals(entity.TaskTypeComboBoxes.AsQueryable()).Where(x => x.ParentId == null).OrderBy(x => x.SortOrder).ToList();
+			ViewData["comboboxcontrollername"] = "tasktypefield.ivp";
 
 			LayoutPath = "~/views/layouts/popup.haml";
 			RegisterStylesheet("tasktype/field.css");
-			RegisterScript("jquery.elastic.js", "jquery-ui.min.js");
+			RegisterScript("jquery.elastic.js", "jquery-ui.min.js", "fieldcombobox.js");
 			base.EntityLoaded(dc, entity);
 		}
 
