@@ -333,5 +333,35 @@ namespace AlraNix.Tests
             }
             await Ok(client.GetAsync("/Task/List?reset=true"));
         }
+
+        [Fact]
+        public async Task FirstViewListsWhatItsServiceSelectShowsAndSoDoesItsExcel()
+        {
+            var tag = "vsl" + Guid.NewGuid().ToString("N")[..8];
+            using (var dc = Dc())
+            {
+                var service = new AlraNix.Domain.Models.Service { NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", tag)), FullName = tag, BreadCrumbs = "", IsPublic = true, DefaultPriorityId = 2 };
+                dc.Services.Add(service);
+                dc.SaveChanges();
+                dc.Tasks.Find(NewTasks(tag, "x")[0])!.ServiceId = service.Id;
+                dc.SaveChanges();
+            }
+            var client = await web.SignedIn();
+            try
+            {
+                // The first view (no saved state), then the service its select shows chosen on its form.
+                var select = Regex.Match(await Ok(client.GetAsync("/Task?reset=true")), "<option value=\"(-?\\d+)\" selected").Groups[1].Value;
+                var first = Regex.Match(await Ok(client.GetAsync("/Task/List")), @"(\d+) tasks").Value;
+                var excel = Sheet(await client.GetByteArrayAsync("/Task/Excel?actionKey=list")).Count - 1;
+                await Ok(client.GetAsync("/Task?tb_serviceid=" + select));
+                var chosen = Regex.Match(await Ok(client.GetAsync("/Task/List")), @"(\d+) tasks").Value;
+                Assert.Equal(chosen, first);
+                Assert.Equal(chosen, excel + " tasks");
+            }
+            finally
+            {
+                await Ok(client.GetAsync("/Task?reset=true"));
+            }
+        }
     }
 }

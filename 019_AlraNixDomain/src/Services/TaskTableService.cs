@@ -293,12 +293,13 @@ namespace AlraNix.Domain.Services
         {
             var model = new TaskIndexViewModel();
             var identity = (IAlraNixIdentity)principal.Identity;
-            // An empty value becomes "0", and ")" characters are stripped before the value is
-            // parsed as a number.
+            // Without the default-service lookup an empty value becomes "0", and ")" characters are
+            // stripped before the value is parsed as a number.
             var serviceStateValues = String.IsNullOrEmpty(tableState.State["tb_serviceid"]) ? "0" : tableState.State["tb_serviceid"].Replace(")", "");
-            // Without the default-service lookup the raw value is parsed directly, so a
-            // non-numeric value throws here.
-            var serviceId = isNeedDefaultService ? GetServiceId(dc, serviceStateValues, false, identity) : (serviceStateValues != null ? Convert.ToInt32(serviceStateValues) : 0);
+            // With it, the value is read as the list (GetTaskTableViewModelAsync) and its Excel read it:
+            // no value gives the user's default service, so the select shows the service the list lists.
+            // Without it the value is parsed directly, so a non-numeric value throws here.
+            var serviceId = isNeedDefaultService ? GetServiceId(dc, tableState.State["tb_serviceid"], false, identity) : (serviceStateValues != null ? Convert.ToInt32(serviceStateValues) : 0);
             Service service;
             if (serviceId <= 0)
             {
