@@ -458,5 +458,21 @@ namespace AlraNix.Tests
                 Assert.Matches("<td>Administrator</td><td>[^<]*</td><td>admin words</td>", html);
             }
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task FullHistoryShowsARowForAPriorityChangeAndOneForADeadlineChange()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "versions " + Guid.NewGuid());
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["PriorityId"] = "3" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["PriorityId"] = "3", ["Deadline"] = "2031-05-07T09:30" })).StatusCode);
+            // Newest on top: the deadline's row, the priority's row, then the creation's (status, service, normal priority).
+            var rows = Regex.Matches(await c.GetStringAsync($"/Task/GetTaskLifeTimeFull/{id}"), "<tr id=.*?</tr>", RegexOptions.Singleline).Select(m => m.Value).ToList();
+            Assert.Equal(3, rows.Count);
+            Assert.Matches(@"<td>High</td><td>[^<]*2031[^<]*</td>", rows[0]);
+            Assert.Matches(@"<td>General support</td>\s*<td>High</td>", rows[1]);
+            Assert.DoesNotContain("2031", rows[1]);
+            Assert.Contains("<td>Normal</td>", rows[2]);
+        }
     }
 }

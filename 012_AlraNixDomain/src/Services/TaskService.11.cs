@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
@@ -364,7 +365,28 @@ namespace AlraNix.Domain.Services
 					Comments = l.Comments, UserName = l.User.Name, Date = l.Date, Changed = l.Date, Creator = l.Creator, TaskCoordinationListsId = l.CoordinationListId,
 					UserId = l.EditorId, Files = l.Files, HasLifeTime = true, Color = l.Status.Color
 				}).ToList();
-			return new TaskLifeTimeViewModel { TaskLifeTimes = items, LastOnTop = true, RoleType = isExecutor ? RoleType.Executor : RoleType.Client, IsFullLifeCycle = true };
+			// Each version of the task (TaskHistory) gives its service, priority, deadline and categories to the row of the lifetime
+			// record written with it; a version written without one (a change of these) gets its own row when GetTaskLifeTime finds
+			// a change against the version before.
+			TaskHistory previous = null;
+			foreach (var h in dc.TaskHistories.Include(h => h.Service).Include(h => h.Priority).Include(h => h.Creator).Include(h => h.Editor).Include(h => h.ExecutorGroup)
+				.Where(h => h.TaskId == id).OrderBy(h => h.Id).ToList())
+			{
+				var item = items.FirstOrDefault(l => l.HasLifeTime && l.TaskLifeTimeId == h.TaskLifetimeId) ?? new TaskLifetimeFullView
+				{
+					TaskId = id, Name = h.Name, Description = h.Description, Executors = h.Executors, ExecutorsGroup = h.ExecutorGroup?.Name ?? string.Empty, Participants = h.Participants,
+					StatusId = h.StatusId, Creator = h.Creator.Name, Files = h.Files, UserName = h.Editor?.Name, UserId = h.EditorId, Date = h.Changed, Changed = h.Changed
+				};
+				item.ServiceId = h.ServiceId;
+				item.ServiceNameXml = h.Service.NameXml;
+				item.PriorityId = h.PriorityId;
+				item.PriorityNameXml = h.Priority.NameXml;
+				item.Deadline = h.Deadline;
+				item.Categories = h.Categories;
+				if (h.TaskLifetimeId == null && previous != null && item.GetTaskLifeTime(new StringBuilder(), previous, false, (int)(isExecutor ? RoleType.Executor : RoleType.Client)) != "") items.Add(item);
+				previous = h;
+			}
+			return new TaskLifeTimeViewModel { TaskLifeTimes = items.OrderByDescending(l => l.Date).ToList(), LastOnTop = true, RoleType = isExecutor ? RoleType.Executor : RoleType.Client, IsFullLifeCycle = true };
 		}
 
 		public JsonMessage SearchParentTask(string search, int taskId, bool searchById, string[] columns, bool isFullTextSearch, AlraNixDataContext dc, IAlraNixPrincipal principal)
