@@ -158,9 +158,10 @@ INSERT INTO "ServiceCompany" ("ServiceId", "CompanyId") VALUES (1, 1);
 INSERT INTO "ServiceUser" ("ServiceId", "UserId", "RoleId", "IsDeleted", "DirectLink") VALUES (1, 1, 1, false, true);
 UPDATE "User" SET "DefaultServiceId" = 1 WHERE "Id" = 1;
 
--- notification templates, numbered as TemplateType: one default per type; 2, 4, 9, 12 and 17 (two-factor code) are read with First(), 8 and 11 by the agent
+-- notification templates, numbered as TemplateType: one default per type; 2, 4, 9, 12 and 17 (two-factor code) are read with First(), 8 and 11 by the agent;
+-- a task mail's subject puts "#"/"№" before %id%, where the mail import (SelfSystemNumberTemplateChecker) reads the task a reply comments on
 INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMessage", "SetAttachment", "AttachmentType", "NameXml", "SubjectXml", "MessageXml") VALUES
- (1, 1, true, false, false, 0, pg_temp.l('Уведомление по заявке', 'Task notification'), pg_temp.l('Заявка %id%: %name%', 'Task %id%: %name%'),
+ (1, 1, true, false, false, 0, pg_temp.l('Уведомление по заявке', 'Task notification'), pg_temp.l('Заявка №%id%: %name%', 'Task #%id%: %name%'),
      pg_temp.l('Заявка %id% «%name%»: статус %status%, приоритет %priority%, срок %deadline%, исполнители %executors%. %lastcomments% %systempath%',
                'Task %id% "%name%": status %status%, priority %priority%, deadline %deadline%, executors %executors%. %lastcomments% %systempath%')),
  (7, 1, true, false, false, 0, pg_temp.l('SMS', 'SMS'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
@@ -176,7 +177,7 @@ INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMess
      pg_temp.l('%username%: расписание изменено', '%username%: the schedule has changed')),
  (8, 1, true, false, false, 0, pg_temp.l('Подписка на фильтр', 'Filter subscription'), pg_temp.l('%pagename%: %filtername%', '%pagename%: %filtername%'),
      pg_temp.l('%user%, по подписке на фильтр «%filtername%»: %path%', '%user%, your subscription to the filter "%filtername%": %path%')),
- (11, 1, true, false, false, 0, pg_temp.l('Заявку нужно закрыть', 'Task must be closed'), pg_temp.l('Закройте заявку %id%', 'Please close task %id%'),
+ (11, 1, true, false, false, 0, pg_temp.l('Заявку нужно закрыть', 'Task must be closed'), pg_temp.l('Закройте заявку №%id%', 'Please close task #%id%'),
      pg_temp.l('Заявка %id% «%name%» решена. Закройте её, если всё в порядке: %systempath%', 'Task %id% "%name%" is resolved. Please close it if all is well: %systempath%')),
  (13, 1, true, false, false, 0, pg_temp.l('Push-уведомление', 'Push notification'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
  (17, 1, true, false, false, 0, pg_temp.l('Код входа', 'Sign-in code'), pg_temp.l('Код входа', 'Sign-in code'),

@@ -266,6 +266,8 @@ namespace AlraNix.Agent
                         }
                         foreach (var user in executors.Distinct().Where(u => task.TaskExecutors.All(e => e.UserId != u.Id)))
                             task.TaskExecutors.Add(new TaskExecutor(task, user));
+                        // The mails below name the executors from the task's cache of them.
+                        Domain.Helpers.TaskCacheHelper.CacheExecutors(task, _context);
                         _context.TaskEscalations.Add(new TaskEscalations { TaskId = task.Id, ServiceEscalationRuleId = rule.Id, Date = DateTime.Now });
                         task.Escalated = true;
                         task.CreateByAgent = true;

@@ -152,26 +152,29 @@ namespace AlraNix.Tests
         public async Task EscalationRuleMadeOnTheServicePageMakesItsUserAnExecutor()
         {
             var name = "escpage" + Guid.NewGuid().ToString("N")[..8];
-            int taskId, userId;
+            int taskId, userId, watcherId;
             using (var dc = new AlraNixDataContext(cs))
             {
                 var u = new User { Name = name, Login = name, Email = name + "@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
-                dc.Users.Add(u);
-                var t = NewTask(dc, name);
+                var w = new User { Name = "w" + name, Login = "w" + name, Email = "w" + name + "@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
+                dc.Users.AddRange(u, w);
+                var t = NewTask(dc, "task " + name);
                 t.ResolutionOverdue = true;
                 dc.SaveChanges();
-                (taskId, userId) = (t.Id, u.Id);
+                (taskId, userId, watcherId) = (t.Id, u.Id, w.Id);
             }
             var c = await web.SignedIn();
             var form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/0?serviceid=1");
             Assert.Contains($"<option value=\"{userId}\">{name}</option>", form);
             var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name))
-                .Append(("escalationuids", userId.ToString())).Append(("escalationmemberuserexecutors", userId.ToString()));
+                .Append(("escalationuids", userId.ToString())).Append(("escalationuids", watcherId.ToString())).Append(("escalationmemberuserexecutors", userId.ToString()));
             await c.PostAsync("/serviceescalationrule.ivp/saveescalationrulename", PageForms.Form(fields.ToArray()));
             using (var agent = await Agent()) await agent.CheckAutomaticEscalation();
             using var check = new AlraNixDataContext(cs);
             Assert.Contains(check.TaskEscalations, e => e.TaskId == taskId && e.ServiceEscalationRule.Name == name);
             Assert.Contains(check.TaskExecutors, e => e.TaskId == taskId && e.UserId == userId);
+            // The rule's other member is mailed the task, which names the executor the rule set.
+            Assert.Matches("executors [^.]*" + name, check.Notifications.Single(n => n.TaskId == taskId && n.Recipient.Contains("w" + name)).Body);
         }
 
         [Fact]
@@ -313,7 +316,7 @@ namespace AlraNix.Tests
                 dc.Users.Where(u => u.Id == 1).ExecuteUpdate(x => x.SetProperty(u => u.Email, "admin@localhost"));
             }
             Assert.True(Queued());
-            Assert.Contains(await SendQueued(), m => m.Contains($"Subject: Task {id}: {name}"));
+            Assert.Contains(await SendQueued(), m => m.Contains($"Subject: Task #{id}: {name}"));
 
             bool Queued()
             {
@@ -342,8 +345,17 @@ namespace AlraNix.Tests
                 Send(subject, "first mail");
                 var id = await Import(accountId, dc => dc.Tasks.Where(t => t.Name == subject).Select(t => t.Id).FirstOrDefault());
                 Assert.NotEqual(0, id);
-                Send($"RE: #{id} {subject}", "reply text");
-                Assert.NotEqual(0, await Import(accountId, dc => dc.TaskLifetimes.Count(c => c.TaskId == id && c.Comments.Contains("reply text"))));
+                // The client answers the task's notification mails, in English and in Russian, their subjects kept.
+                using (var dc = new AlraNixDataContext(cs))
+                {
+                    var readers = new[] { "en", "ru" }.Select(l => new User { Name = l + subject, Login = l + subject, Email = l + "@alranix.test", RoleId = Client(dc), Company = dc.Companies.First(), CurrentLanguage = l }).ToArray();
+                    dc.Users.AddRange(readers);
+                    dc.SaveChanges();
+                    NotificationSender.ProcessNotification(dc, dc.Tasks.Single(t => t.Id == id), "", NotificationEvent.TaskChanged, UpdatedColumns.None, readers, dc.NotificationTemplates.First(t => t.TypeId == (int)TemplateType.TaskNotification && t.isDefault), true);
+                    dc.SaveChanges();
+                    foreach (var mailed in dc.Notifications.Where(n => n.TaskId == id).Select(n => n.Subject).ToList()) Send("RE: " + mailed, "reply text");
+                }
+                Assert.NotEqual(0, await Import(accountId, dc => dc.TaskLifetimes.Count(c => c.TaskId == id && c.Comments.Contains("reply text")) / 2));
                 using var check = new AlraNixDataContext(cs);
                 check.ImportMailAccounts.Where(a => a.Id == accountId).ExecuteUpdate(s => s.SetProperty(a => a.Disable, true));
             }
@@ -549,18 +561,35 @@ namespace AlraNix.Tests
         [Fact]
         public async Task HourlyFilterSubscriptionIsMailed()
         {
-            var name = "subscriber " + Guid.NewGuid();
+            var name = "subscriber" + Guid.NewGuid().ToString("N")[..8];
+            int userId, filterId;
             using (var dc = new AlraNixDataContext(cs))
             {
                 var u = new User { Name = name, Login = name, Email = "subscriber@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id, CurrentLanguage = "en" };
-                var f = new Filter { Name = name, Page = "task", Action = "list?", SerializeFilter = "", User = u };
-                dc.FilterNotificationRule.Add(new FilterNotificationRule { Filter = f, User = u, PeriodId = (int)SubscribePeriod.Hour, SendEmpty = true });
+                dc.Users.Add(u);
                 dc.SaveChanges();
+                userId = u.Id;
             }
-            using (var agent = await Agent()) await agent.GenerateSubscribeNotifications("09:00", false, null, null, null, false);
-            using var check = new AlraNixDataContext(cs);
-            // The seeded subscription template names the filter.
-            Assert.Contains(check.Notifications, n => n.Recipient.Contains("subscriber@alranix.test") && n.Subject.Contains(name) && n.Body.Contains(name));
+            var c = await web.SignedIn();
+            try
+            {
+                // The task list searched, saved as a filter and subscribed to on the saved filters' Subscribe form.
+                var list = await c.GetStringAsync("/Task?tb_search=" + name);
+                await c.PostAsync("/Task/SaveState", PageForms.Form(PageForms.BrowserFields(list, "/Task/SaveState").Where(f => f.Item1 != "FilterName").Append(("FilterName", name)).ToArray()));
+                using (var dc = new AlraNixDataContext(cs)) filterId = dc.Filter.Single(f => f.Name == name).Id;
+                var form = await c.GetStringAsync("/filternotification.ivp/create");
+                await c.PostAsync("/filternotification.ivp/save", new FormUrlEncodedContent(PageForms.FieldsOf(form, "FilterId", filterId + "", "UserId", userId + "", "PeriodId", (int)SubscribePeriod.Hour + "")));
+                using (var agent = await Agent()) await agent.GenerateSubscribeNotifications("09:00", false, null, null, null, false);
+                using var check = new AlraNixDataContext(cs);
+                // The seeded subscription template names the filter and links the list that shows it.
+                var body = check.Notifications.Single(n => n.Recipient.Contains("subscriber@alranix.test") && n.Subject.Contains(name)).Body;
+                var link = new Uri(Regex.Match(body, @"http\S+").Value).PathAndQuery;
+                Assert.Equal($"/task/Index?stateid={filterId}", link);
+                var page = await c.GetStringAsync(link);
+                Assert.Contains($"name=\"tb_search\" value=\"{name}\"", page);
+                Assert.Contains($"name=\"OldFilterId\" value=\"{filterId}\"", page);
+            }
+            finally { await c.GetAsync("/Task?reset=True"); }
         }
 
         [Fact]
@@ -696,7 +725,7 @@ namespace AlraNix.Tests
                 Assert.Equal(change.Headers.Referrer, (await c.SendAsync(change)).Headers.Location);
             }
             await Language("ru");
-            Assert.StartsWith("Закройте заявку %id%", PageForms.Val(await Save("Закройте заявку %id%, " + k), "Subject"));
+            Assert.StartsWith("Закройте заявку", PageForms.Val(await Save("Закройте заявку %id%, " + k), "Subject"));
             // The link also keeps the administrator's own language: back to English.
             await Language("en");
             var en = ResolvedTaskOf("en " + k, "en" + k + "@alranix.test", "en");

@@ -21,13 +21,13 @@ namespace AlraNix.Domain.Notifications {
             string pageName = ResourceHelper.GeneralResource(@"PageName." + rule.Filter.Page) ?? rule.Filter.Page;
 
             User user = rule.User;
-            string systemPath = string.IsNullOrEmpty(user.ServiceDeskPath) ? user.Company.ServiceDeskPath : user.ServiceDeskPath;
+            string systemPath = (string.IsNullOrEmpty(user.ServiceDeskPath) ? user.Company.ServiceDeskPath : user.ServiceDeskPath)?.TrimEnd('/') + "/";
 
             var isTasks = rule.Filter.Page == "task";
             var reports = new List<string>() {"analyticalreport", "taskreport", "executoreport"};
 
             var actionUri = rule.Filter.Action != null
-                ? rule.Filter.Action.Split('?').Count() > 1 ? rule.Filter.Action + "&" : rule.Filter.Action
+                ? rule.Filter.Action.Split('?').Count() > 1 ? rule.Filter.Action + "&" : rule.Filter.Action + "?"
                 : "list?";
 
             if (isTasks && actionUri.StartsWith("list"))
