@@ -333,5 +333,40 @@ namespace AlraNix.Tests
             }
             await Ok(client.GetAsync("/Task/List?reset=true"));
         }
+
+        [Fact]
+        public async Task ARenamedCategoryShowsItsNewNameInTheListAndItsExcelAndADeletedOneIsNoLongerShown()
+        {
+            var tag = "vtr" + Guid.NewGuid().ToString("N")[..8];
+            var ids = NewTasks(tag, "1");
+            var category = new Category { NameXmlMapped = $"<Language><En>{tag}old</En></Language>", Path = "" };
+            using (var dc = Dc())
+            {
+                dc.Categories.Add(category);
+                dc.SaveChanges();
+                dc.ServiceCategories.Add(new ServiceCategory { ServiceId = dc.Services.Min(s => s.Id), CategoryId = category.Id, UsageDate = DateTime.Now });
+                dc.SaveChanges();
+            }
+            var client = await web.SignedIn();
+            await Ok(client.PostAsync("/Task/TasksSetCategories", Form(("tids", ids[0].ToString()), ("cids", category.Id.ToString()))));
+            try
+            {
+                var index = await Ok(client.GetAsync($"/Task?tb_columns=Id&tb_columns=Name&tb_columns=CategoriesCache&tb_search={tag}&tb_islikesearch=true"));
+                var view = await Ok(client.GetAsync($"/Category/View/{category.Id}"));
+                await client.PostAsync("/Category/Save", Form(BrowserFields(view, "/Category/Save").Where(f => f.Item1 != "Name").Append(("Name", tag + "new")).ToArray()));
+                Assert.Contains("&nbsp;" + tag + "new<", await Ok(client.GetAsync("/Task/List")));
+                var rows = Sheet(await client.GetByteArrayAsync(WebUtility.HtmlDecode(Regex.Match(index, "href=\"([^\"]+)\">Excel<").Groups[1].Value)));
+                Assert.Equal(tag + "new", rows[1][Array.IndexOf(rows[0], "Categories")]);
+                // Delete on the category list posts the ticked row as ids.
+                var list = await Ok(client.GetAsync("/Category/List"));
+                var fields = BrowserFields(list.Substring(list.IndexOf("<form method=\"post\"")));
+                Assert.Contains("\"IsOk\":true", await Ok(client.PostAsync("/Category/Delete", Form(fields.Append(("id", category.Id.ToString())).Append(("ids", category.Id.ToString())).ToArray()))));
+                Assert.DoesNotContain(tag + "new", await Ok(client.GetAsync("/Task/List")));
+            }
+            finally
+            {
+                await Ok(client.GetAsync("/Task/List?reset=true"));
+            }
+        }
     }
 }

@@ -176,6 +176,14 @@ namespace AlraNix.Domain.Services
             BeforeSubmit(model, submitModel, identity);
             await _dc.SubmitChangesAsync();
 
+            // The tasks that hold the category show its new name in the task list from their
+            // category cache.
+            foreach (var task in _dc.Tasks.Where(t => t.TaskCategories.Any(tc => tc.CategoryId == model.Id)))
+            {
+                TaskCacheHelper.CacheCategories(task, _dc);
+            }
+            await _dc.SubmitChangesAsync();
+
             // For a new category the Id is only known after the save.
             return model.Id;
         }
@@ -820,9 +828,18 @@ namespace AlraNix.Domain.Services
         /// <param name="ids">Массив id категорий</param>
         public override void Delete(int[] ids)
         {
+            // The tasks that held the categories are read first: their links go with the categories.
+            var tasks = _dc.Tasks.Where(t => t.TaskCategories.Any(tc => ids.Contains(tc.CategoryId))).ToList();
             _dc.ServiceLevelRuleCategories.RemoveRange(_dc.ServiceLevelRuleCategories.Where(sc => ids.Contains(sc.CategoryId)));
             _dc.Categories.RemoveRange(_dc.Categories.Where(e => ids.Contains(e.Id)));
 
+            _dc.SubmitChanges();
+
+            // The task list shows only the categories the tasks still hold.
+            foreach (var task in tasks)
+            {
+                TaskCacheHelper.CacheCategories(task, _dc);
+            }
             _dc.SubmitChanges();
         }
 
