@@ -720,5 +720,29 @@ namespace AlraNix.Tests
             Assert.Contains($"value=\"{services[1]}\"", page);
             Assert.DoesNotContain($"name=\"ids[]\" value=\"{company}\"", page);
         }
+
+        /// <summary>Tasks of the administrator on the service, with the priority and status given.</summary>
+        private static int[] NewTasks(int service, int priority, int status, int count)
+        {
+            using var dc = new AlraNixDataContext();
+            var tasks = Enumerable.Range(0, count).Select(i => new AlraNix.Domain.Models.Task { Name = "T" + i, CreatorId = 1, PriorityId = priority, StatusId = status, ServiceId = service, TypeId = 1, Created = DateTime.Now, Version = 1 }).ToList();
+            dc.Tasks.AddRange(tasks);
+            dc.SaveChanges();
+            return tasks.Select(t => t.Id).ToArray();
+        }
+
+        [Fact]
+        public async Task AServiceWithTasksIsDeletedFromItsPage()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var service = await Save(c, "service", Form("id", "0", "Name", "Sd" + k, "Code", "Sd" + k));
+            var tasks = NewTasks(service, 1, 1, 2);
+            var view = await c.GetStringAsync($"/service.ivp/view/{service}");
+            var list = await (await c.PostAsync("/service.ivp/delete", Form(BrowserFields(view, "service.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using var dc = new AlraNixDataContext();
+            Assert.False(dc.Services.Any(s => s.Id == service) || dc.Tasks.Any(t => tasks.Contains(t.Id)));
+        }
     }
 }

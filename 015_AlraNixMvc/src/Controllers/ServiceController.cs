@@ -158,23 +158,29 @@ namespace AlraNix.Mvc.Controllers
 		public void UnbindService(int id, AlraNixDataContext dc)
 		{
 			var task = dc.Tasks.Where(t => t.ServiceId == id);
-			// The ids are joined into a comma list for the raw IN clauses. It is only used when
-			// the task query returns at least one row, so an empty list never reaches the SQL.
-			string ids = string.Join(",", task.Select(t => t.Id));
+			// The raw IN clauses are run once per task id, each id passed as an integer parameter.
+			// They run only when the task query returns at least one row.
+			int[] ids = task.Select(t => t.Id).ToArray();
 			if (task.Any())
 			{
 				// Mail imports are detached from the service's tasks first, while the task ids
 				// still resolve, so their rows are kept with a null TaskId.
-				dc.ExecuteCommand("update \"ImportMails\" set \"TaskId\"=null  WHERE \"TaskId\" is not null and \"TaskId\" in({0})", ids);
+				foreach (int taskId in ids)
+				{
+					dc.ExecuteCommand("update \"ImportMails\" set \"TaskId\"=null  WHERE \"TaskId\" is not null and \"TaskId\" in({0})", taskId);
+				}
 			}
 			if (task.Any())
 			{
 				// History and lifetime rows are deleted before the tasks they reference. Parent
 				// links from other tasks are cleared too, so the final Task delete has no rows
 				// still pointing at it.
-				dc.ExecuteCommand("DELETE FROM \"TaskHistory\" WHERE \"TaskId\" in({0})", ids);
-				dc.ExecuteCommand("DELETE FROM \"TaskLifetime\" WHERE \"TaskId\" in({0})", ids);
-				dc.ExecuteCommand("update \"Task\" set \"ParentId\"=null where \"ParentId\" is not null and \"ParentId\" in({0})", ids);
+				foreach (int taskId in ids)
+				{
+					dc.ExecuteCommand("DELETE FROM \"TaskHistory\" WHERE \"TaskId\" in({0})", taskId);
+					dc.ExecuteCommand("DELETE FROM \"TaskLifetime\" WHERE \"TaskId\" in({0})", taskId);
+					dc.ExecuteCommand("update \"Task\" set \"ParentId\"=null where \"ParentId\" is not null and \"ParentId\" in({0})", taskId);
+				}
 				dc.ExecuteCommand("DELETE FROM \"Task\" where \"ServiceId\"={0}", id);
 			}
             // Users whose default service is this one are reset to none and saved with the
