@@ -744,5 +744,29 @@ namespace AlraNix.Tests
             using var dc = new AlraNixDataContext();
             Assert.False(dc.Services.Any(s => s.Id == service) || dc.Tasks.Any(t => tasks.Contains(t.Id)));
         }
+
+        [Fact]
+        public async Task APriorityOrStatusThatTasksHoldIsRefusedWithAMessageAndAnUnusedOneIsDeleted()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var priority = await Save(c, "priority", WithImage("file16", "id", "", "Name", "Pd" + k, "SortOrder", "90"));
+            var status = await Save(c, "status", WithImage("file16", "id", "", "Name", "Sd" + k, "SortOrder", "90", "Color", "#ff0000"));
+            var task = NewTasks(1, priority, status, 1)[0];
+            async Task<string> Delete(string screen, int id) => await (await c.PostAsync($"/{screen}.ivp/delete",
+                Form(BrowserFields(await c.GetStringAsync($"/{screen}.ivp/view/{id}"), $"{screen}.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains("FK_Task_Priority_PriorityId", await Delete("priority", priority));
+            Assert.Contains("FK_Task_Status_StatusId", await Delete("status", status));
+            using (var dc = new AlraNixDataContext())
+            {
+                Assert.True(dc.Tasks.Any(t => t.Id == task) && dc.Priorities.Any(p => p.Id == priority) && dc.Status.Any(s => s.Id == status));
+                dc.Tasks.Remove(dc.Tasks.Find(task)!);
+                dc.SaveChanges();
+            }
+            await Delete("priority", priority);
+            await Delete("status", status);
+            using (var dc = new AlraNixDataContext())
+                Assert.False(dc.Priorities.Any(p => p.Id == priority) || dc.Status.Any(s => s.Id == status));
+        }
     }
 }

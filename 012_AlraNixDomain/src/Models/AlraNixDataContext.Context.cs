@@ -68,6 +68,9 @@ namespace AlraNix.Domain.Models
             // User.AssetOwner/AssetLinks pair with Owner/SecondUser; without this EF cannot tell where Creator belongs.
             modelBuilder.Entity<Asset>().HasOne(a => a.Creator).WithMany().HasForeignKey(a => a.CreatorId);
             modelBuilder.Entity<AssetLink>().HasOne(a => a.Creator).WithMany().HasForeignKey(a => a.CreatorId);
+            // A priority or status that tasks hold is refused by the database (schema.sql), so its tasks are not deleted with it.
+            modelBuilder.Entity<Task>().HasOne(t => t.Priority).WithMany().HasForeignKey(t => t.PriorityId).OnDelete(DeleteBehavior.ClientNoAction);
+            modelBuilder.Entity<Task>().HasOne(t => t.Status).WithMany(s => s.Tasks).HasForeignKey(t => t.StatusId).OnDelete(DeleteBehavior.ClientNoAction);
             foreach (var t in new[] { typeof(SDF_SplitStringResult), typeof(NameOrderResult), typeof(KBTagValueOrderResult), typeof(TaskStatusTransitionResult), typeof(IdResult) })
                 modelBuilder.Entity(t).HasNoKey().ToTable((string)null);
 
