@@ -743,5 +743,53 @@ namespace AlraNix.Tests
             }
             finally { await Language(c, "en"); }
         }
+
+        /// <summary>Tasks of the administrator on the service, with the priority and status given.</summary>
+        private static int[] NewTasks(int service, int priority, int status, int count)
+        {
+            using var dc = new AlraNixDataContext();
+            var tasks = Enumerable.Range(0, count).Select(i => new AlraNix.Domain.Models.Task { Name = "T" + i, CreatorId = 1, PriorityId = priority, StatusId = status, ServiceId = service, TypeId = 1, Created = DateTime.Now, Version = 1 }).ToList();
+            dc.Tasks.AddRange(tasks);
+            dc.SaveChanges();
+            return tasks.Select(t => t.Id).ToArray();
+        }
+
+        [Fact]
+        public async Task AServiceWithTasksIsDeletedFromItsPage()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var service = await Save(c, "service", Form("id", "0", "Name", "Sd" + k, "Code", "Sd" + k));
+            var tasks = NewTasks(service, 1, 1, 2);
+            var view = await c.GetStringAsync($"/service.ivp/view/{service}");
+            var list = await (await c.PostAsync("/service.ivp/delete", Form(BrowserFields(view, "service.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using var dc = new AlraNixDataContext();
+            Assert.False(dc.Services.Any(s => s.Id == service) || dc.Tasks.Any(t => tasks.Contains(t.Id)));
+        }
+
+        [Fact]
+        public async Task APriorityOrStatusThatTasksHoldIsRefusedWithAMessageAndAnUnusedOneIsDeleted()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var priority = await Save(c, "priority", WithImage("file16", "id", "", "Name", "Pd" + k, "SortOrder", "90"));
+            var status = await Save(c, "status", WithImage("file16", "id", "", "Name", "Sd" + k, "SortOrder", "90", "Color", "#ff0000"));
+            var task = NewTasks(1, priority, status, 1)[0];
+            async Task<string> Delete(string screen, int id) => await (await c.PostAsync($"/{screen}.ivp/delete",
+                Form(BrowserFields(await c.GetStringAsync($"/{screen}.ivp/view/{id}"), $"{screen}.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.Contains("FK_Task_Priority_PriorityId", await Delete("priority", priority));
+            Assert.Contains("FK_Task_Status_StatusId", await Delete("status", status));
+            using (var dc = new AlraNixDataContext())
+            {
+                Assert.True(dc.Tasks.Any(t => t.Id == task) && dc.Priorities.Any(p => p.Id == priority) && dc.Status.Any(s => s.Id == status));
+                dc.Tasks.Remove(dc.Tasks.Find(task)!);
+                dc.SaveChanges();
+            }
+            await Delete("priority", priority);
+            await Delete("status", status);
+            using (var dc = new AlraNixDataContext())
+                Assert.False(dc.Priorities.Any(p => p.Id == priority) || dc.Status.Any(s => s.Id == status));
+        }
     }
 }
