@@ -791,5 +791,22 @@ namespace AlraNix.Tests
             using (var dc = new AlraNixDataContext())
                 Assert.False(dc.Priorities.Any(p => p.Id == priority) || dc.Status.Any(s => s.Id == status));
         }
+
+        [Fact]
+        public async Task AServiceATaskWasMovedOutOfIsDeletedFromItsPage()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var service = await Save(c, "service", Form("id", "0", "Name", "Sm" + k, "Code", "Sm" + k));
+            var task = NewTasks(service, 1, 1, 1)[0];
+            await c.PostAsync("/serviceuser.ivp/addusers", Form("serviceid", $"{service}", "uids", "1", "rids", "1"));
+            await SaveTask(c, task, new Dictionary<string, string> { ["ServiceId"] = "1" });
+            var view = await c.GetStringAsync($"/service.ivp/view/{service}");
+            var list = await (await c.PostAsync("/service.ivp/delete", Form(BrowserFields(view, "service.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using var dc = new AlraNixDataContext();
+            Assert.True(!dc.Services.Any(s => s.Id == service) && dc.Tasks.Any(t => t.Id == task && t.ServiceId == 1));
+        }
+
     }
 }

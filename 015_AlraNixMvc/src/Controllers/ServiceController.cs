@@ -183,6 +183,9 @@ namespace AlraNix.Mvc.Controllers
 				}
 				dc.ExecuteCommand("DELETE FROM \"Task\" where \"ServiceId\"={0}", id);
 			}
+			// Tasks moved to another service keep their history; its rows no longer name this
+			// service as the one they came from.
+			dc.ExecuteCommand("update \"TaskHistory\" set \"OldServiceId\"=null where \"OldServiceId\"={0}", id);
             // Users whose default service is this one are reset to none and saved with the
             // context's later SubmitChanges.
             foreach (var user in dc.Users.Where(u => u.DefaultServiceId != null && (int)u.DefaultServiceId == id))
