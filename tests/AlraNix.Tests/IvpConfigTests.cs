@@ -808,5 +808,14 @@ namespace AlraNix.Tests
             Assert.True(!dc.Services.Any(s => s.Id == service) && dc.Tasks.Any(t => t.Id == task && t.ServiceId == 1));
         }
 
+        [Fact]
+        public async Task TheListShownAfterADeleteSortsWithoutAnError()
+        {
+            var c = await web.SignedIn();
+            var priority = await Save(c, "priority", WithImage("file16", "id", "", "Name", "Pl" + Key(), "SortOrder", "90"));
+            var list = await (await c.PostAsync("/priority.ivp/delete", Form(BrowserFields(await c.GetStringAsync($"/priority.ivp/view/{priority}"), "priority.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            var sort = Regex.Match(list, "href=\"([^\"]*sort=Name)\"").Groups[1].Value;
+            Assert.DoesNotContain("class=\"errors\"", await c.GetStringAsync("/" + WebUtility.HtmlDecode(sort)));
+        }
     }
 }

@@ -410,7 +410,11 @@ namespace AlraNix.Web.Infrastructure.Controller
                     RenderJson(ar);
                 }
                 else
+                {
+                    // The list shown after a delete links its sort headers and pages to the list.
+                    ViewData["Action"] = "list";
                     List();
+                }
             }
         }
     }
