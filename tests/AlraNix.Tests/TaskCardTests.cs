@@ -509,5 +509,26 @@ namespace AlraNix.Tests
             Assert.DoesNotContain("2031", rows[1]);
             Assert.Contains("<td>Normal</td>", rows[2]);
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TaskTypeFieldPageBackToListListsTheFieldsOfItsType()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var designer = await c.GetStringAsync("/tasktypedesignerfield.ivp/create?typeid=1");
+            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "Name").Append(("Name", "Back" + n));
+            var saved = await (await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()))).Content.ReadAsStringAsync();
+            try
+            {
+                await c.GetStringAsync("/tasktypefield.ivp/list?reset=true");
+                var back = Regex.Match(await c.GetStringAsync("/tasktypefield.ivp/view/" + PageForms.Val(saved, "id")), "<a href=\"([^\"]*)\">Back to list<").Groups[1].Value;
+                Assert.Contains($">Back{n}</a>", await c.GetStringAsync("/" + WebUtility.HtmlDecode(back)));
+            }
+            finally
+            {
+                await c.GetStringAsync("/tasktypefield.ivp/list?reset=true");
+                await c.PostAsync("/tasktypedesignerfield.ivp/delete?typeid=1", PageForms.Form(PageForms.BrowserFields(saved, "tasktypedesignerfield.ivp/delete?typeid=1").ToArray()));
+            }
+        }
     }
 }
