@@ -621,6 +621,8 @@ namespace AlraNix.Tests
             var accountId = int.Parse(saved.Headers.Location!.ToString().Split('/')[^1]);
             var rules = await c.GetStringAsync("/" + Regex.Match(account, "importmailaccountrule.ivp/list[^\"]*").Value);
             var form = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(rules, "importmailaccountrule.ivp/create[^\"]*").Value));
+            // A browser posts the form's relative action against the page's base, as the tests do.
+            Assert.Contains("<base href=", form);
             string[] Options(string select) => Regex.Matches(Regex.Match(form, "name=\"" + select + "\".*?</select>", RegexOptions.Singleline).Value, "<option value=\"(\\d+)\"").Select(m => m.Groups[1].Value).ToArray();
             var priority = Options("PriorityId").Last();
             Assert.Matches("class=\"errors\">\\s*<li>abc is not", await (await Post(form, ("Weight", "abc"))).Content.ReadAsStringAsync());
