@@ -362,7 +362,7 @@ namespace AlraNix.Tests
             var c = await web.SignedIn();
             var tag = Guid.NewGuid().ToString("N")[..8];
             var type = new AssetType { Name = "Owned " + tag };
-            var owner = new User { Name = "O" + tag, Login = "o" + tag, Email = tag + "@example.com", RoleId = 3, CompanyId = 1 };
+            var owner = new User { Name = "O" + tag, Login = "o" + tag, Email = tag + "@example.com", RoleId = 3, CompanyId = 1, CurrentLanguage = "ru" };
             int setting;
             using (var dc = new AlraNixDataContext()) { dc.AddRange(type, owner); dc.SaveChanges(); setting = dc.Settings.Single(s => s.Key == "NotifyAssetOwnerChange").Id; }
             var off = await Page(c, "/settings.ivp/view/" + setting);
@@ -376,7 +376,8 @@ namespace AlraNix.Tests
                     await Submit(c, await Page(c, "/asset.ivp/view/" + id), ("OwnerId", to + ""));
                 }
                 using var check = new AlraNixDataContext();
-                Assert.Equal(new[] { "Актив " + id, "Asset " + id }, check.Notifications.Where(n => n.Recipient == owner.Email).OrderBy(n => n.Id).Select(n => n.Subject));
+                // The Russian owner reads both mails in Russian, whichever language the editor works in.
+                Assert.Equal(new[] { "Актив " + id, "Актив " + id }, check.Notifications.Where(n => n.Recipient == owner.Email).OrderBy(n => n.Id).Select(n => n.Subject));
             }
             finally
             {

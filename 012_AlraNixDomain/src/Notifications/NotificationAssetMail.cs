@@ -50,7 +50,10 @@ namespace AlraNix.Domain.Notifications
                         if (tmpl == null)
                                 return;
 
-                        tmpl.InitTextForCurrentLanguage();
+                        // In the recipient's language, as the task mails are, not in the editor's.
+                        var language = user.GetLanguage(dc);
+                        tmpl.Subject = tmpl.SubjectXml.GetCurrentLanguageText(language);
+                        tmpl.Message = tmpl.MessageXml.GetCurrentLanguageText(language);
 
                         string serviceDeskPath = "";
                         // Both user.Company and user are dereferenced here, so the later
