@@ -72,7 +72,15 @@ namespace AlraNix.Domain.Notifications
                         // separator after %path%.
                         serviceDeskPath = serviceDeskPath.Trim().TrimEnd('/');
 
-                        var message = tmpl.Message.Replace("%path%", serviceDeskPath);
+                        // The subject's placeholders are filled as the body's.
+                        Subject = ReplacePlaceholders(tmpl.Subject, asset, oldOwner, serviceDeskPath);
+                        Body = ReplacePlaceholders(tmpl.Message, asset, oldOwner, serviceDeskPath);
+                        Recipient = user?.Email;
+                }
+
+                private static string ReplacePlaceholders(string message, Asset asset, User oldOwner, string serviceDeskPath)
+                {
+                        message = message.Replace("%path%", serviceDeskPath);
                         message = message.Replace("%assetid%", asset.Id.ToString());
                         message = message.Replace("%owner%", asset.Owner?.Name ?? "");
                         message = message.Replace("%oldowner%", oldOwner?.Name ?? "");
@@ -81,18 +89,7 @@ namespace AlraNix.Domain.Notifications
                         message = message.Replace("%inventorynumber%", asset.InventoryNumber);
                         message = message.Replace("%comment%", asset.Comment);
                         message = message.Replace("%editor%", asset.Editor?.Name ?? "");
-
-                        var subject = tmpl.Subject.Replace("%path%", serviceDeskPath);
-                        subject = subject.Replace("%assetid%", asset.Id.ToString());
-                        subject = subject.Replace("%owner%", asset.Owner?.Name ?? "");
-                        subject = subject.Replace("%oldowner%", oldOwner?.Name ?? "");
-                        subject = subject.Replace("%inventorynumber%", asset.InventoryNumber);
-                        subject = subject.Replace("%comment%", asset.Comment);
-                        subject = subject.Replace("%editor%", asset.Editor?.Name ?? "");
-
-                        Subject = subject;
-                        Body = message;
-                        Recipient = user?.Email;
+                        return message;
                 }
         }
 }
