@@ -41,6 +41,18 @@ namespace AlraNix.Tests
             return int.Parse(Regex.Match(r.Headers.Location.ToString(), @"(?:View/|parentId=)(\d+)").Groups[1].Value);
         }
 
+        /// <summary>A copy of task type 1 with its field permissions, bound to its services; returns its id.</summary>
+        private static async Task<int> CopyType(HttpClient c, string name) =>
+            IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", name), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+
+        /// <summary>Saves a field of the type's designer create form with the field type and name given.</summary>
+        private static async Task<HttpResponseMessage> DesignField(HttpClient c, int type, string fieldType, string name)
+        {
+            var designer = await c.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
+            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "FieldTypeId" && f.Item1 != "Name").Append(("FieldTypeId", fieldType)).Append(("Name", name));
+            return await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()));
+        }
+
         private static FormUrlEncodedContent FormOf(string html, params (string, string)[] over) =>
             new(PageForms.FieldsOf(html, over.SelectMany(o => new[] { o.Item1, o.Item2 }).ToArray()));
 
@@ -164,7 +176,7 @@ namespace AlraNix.Tests
             Assert.Contains($"value=\"From{n}\"", view);
             Assert.Contains("value=\"2026-12-20T10:00\"", view);
 
-            var plain = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Plain" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var plain = await CopyType(c, "Plain" + n);
             var field = Db(dc =>
             {
                 var f = new TaskTypeField { TypeId = plain, FieldTypeId = 1, NameXml = new XElement("Language", new XElement("En", "Note" + n)) };
@@ -295,10 +307,8 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
-            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Files" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
-            var designer = await c.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
-            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "FieldTypeId" && f.Item1 != "Name").Append(("FieldTypeId", "6")).Append(("Name", "Scan" + n));
-            await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()));
+            var type = await CopyType(c, "Files" + n);
+            await DesignField(c, type, "6", "Scan" + n);
             var page = await c.GetStringAsync($"/Task/Create?serviceId=1&typeId={type}");
             var field = Regex.Match(page, "type=\"file\" name=\"(field\\d+)\"").Groups[1].Value;
             var form = new MultipartFormDataContent();
@@ -326,7 +336,7 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
-            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Flags" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var type = await CopyType(c, "Flags" + n);
             var (date, flag) = Db(dc =>
             {
                 var d = new TaskTypeField { TypeId = type, FieldTypeId = 3, NameXml = new XElement("Language", new XElement("En", "Due" + n)) };
@@ -365,7 +375,7 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
-            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Sums" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
+            var type = await CopyType(c, "Sums" + n);
             var field = Db(dc =>
             {
                 var f = new TaskTypeField { TypeId = type, FieldTypeId = 2, NameXml = new XElement("Language", new XElement("En", "Sum" + n), new XElement("Ru", "Sum" + n)) };
@@ -464,10 +474,8 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
-            var type = IdOf(await c.PostAsync("/TaskType/Copy", Form(("TypeId", 1), ("Name", "Lists" + n), ("IsCopyTypeMainFieldPermissions", true), ("IsBindToTypeServices", true))));
-            var designer = await c.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
-            var fields = PageForms.BrowserFields(designer).Where(f => f.Item1 != "FieldTypeId" && f.Item1 != "Name").Append(("FieldTypeId", "5")).Append(("Name", "Color" + n));
-            var field = PageForms.Val(await (await c.PostAsync("/tasktypedesignerfield.ivp/save", PageForms.Form(fields.ToArray()))).Content.ReadAsStringAsync(), "id");
+            var type = await CopyType(c, "Lists" + n);
+            var field = PageForms.Val(await (await DesignField(c, type, "5", "Color" + n)).Content.ReadAsStringAsync(), "id");
             // The field's page: its last form adds an entry.
             foreach (var entry in new[] { "Red" + n, "Blue" + n })
             {
