@@ -259,7 +259,7 @@ namespace AlraNix.Tests
         }
 
         /// <summary>Posts the rule page's form as its script does; the event named is ticked and given the template offered.</summary>
-        private static async Task PostRule(HttpClient c, string url, string tick, int templateId)
+        internal static async Task PostRule(HttpClient c, string url, string tick, int templateId)
         {
             var html = await c.GetStringAsync(url);
             var data = Regex.Match(html, "<form id=\"rule\"([^>]*)>").Groups[1].Value;

@@ -538,6 +538,37 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task Executor_who_saved_a_filter_and_was_given_a_folder_permission_is_deleted_from_the_user_list_with_them()
+        {
+            var c = await web.SignedIn();
+            var login = "fd" + U();
+            var uid = IdFrom(await SaveUser(c, login, 2));
+            var u = await web.SignedIn(login, "Pw12345678");
+            await u.PostAsync("/Task/SaveState", FormOf(await u.GetStringAsync("/Task/Index?reset=true"), "/Task/SaveState", ("FilterName", "Mine " + login)));
+            await c.PostAsync("/kbfolderpermission.ivp/save", FormOf(await c.GetStringAsync("/kbfolderpermission.ivp/create"), "kbfolderpermission.ivp/save", ("FolderId", "1"), ("PermissionId", "4"), ("UserId", uid.ToString())));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.True(dc.Filter.Any(f => f.UserId == uid) && dc.KBFolderPermissions.Any(p => p.UserId == uid));
+            var list = await (await c.PostAsync("/user.ivp/delete", FormOf(await c.GetStringAsync("/user.ivp/list"), "user.ivp/delete", ("id", uid.ToString())))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.False(dc.Users.Any(x => x.Id == uid) || dc.Filter.Any(f => f.UserId == uid) || dc.KBFolderPermissions.Any(p => p.UserId == uid));
+        }
+
+        [Fact]
+        public async Task Company_given_a_folder_permission_is_deleted_from_the_company_list_with_it()
+        {
+            var c = await web.SignedIn();
+            var id = IdFrom(await Post(c, "/company.ivp/save", ("name", "Kc" + U()), ("phone", "1")));
+            await c.PostAsync("/kbfolderpermission.ivp/save", FormOf(await c.GetStringAsync("/kbfolderpermission.ivp/create"), "kbfolderpermission.ivp/save", ("FolderId", "1"), ("PermissionId", "4"), ("CompanyId", id.ToString())));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.True(dc.KBFolderPermissions.Any(p => p.CompanyId == id));
+            var list = await (await c.PostAsync("/company.ivp/delete", FormOf(await c.GetStringAsync("/company.ivp/list"), "company.ivp/delete", ("id", id.ToString())))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.False(dc.Companies.Any(x => x.Id == id) || dc.KBFolderPermissions.Any(p => p.CompanyId == id));
+        }
+
+        [Fact]
         public async Task User_services_page_names_each_service_and_role_and_its_links_open_them()
         {
             var c = await web.SignedIn();

@@ -769,6 +769,23 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AServiceWithItsNotificationRuleAndFolderPermissionIsDeletedFromItsPageWithThem()
+        {
+            var c = await web.SignedIn();
+            var k = Key();
+            var service = await Save(c, "service", Form("id", "0", "Name", "Sr" + k, "Code", "Sr" + k));
+            var view = await c.GetStringAsync($"/service.ivp/view/{service}");
+            await AgentTests.PostRule(c, "/" + WebUtility.HtmlDecode(Regex.Match(view, "href=\"(NotificationRule/Edit[^\"]*)\">Notification rule: Executor<").Groups[1].Value), null, 0);
+            await Submit(c, "/kbfolderpermission.ivp/create", "/kbfolderpermission.ivp/save", "FolderId", "1", "PermissionId", "4", "ServiceId", $"{service}");
+            using (var dc = new AlraNixDataContext())
+                Assert.True(dc.NotificationRules.Any(r => r.ServiceId == service) && dc.KBFolderPermissions.Any(p => p.ServiceId == service));
+            var list = await (await c.PostAsync("/service.ivp/delete", Form(BrowserFields(view, "service.ivp/delete").ToArray()))).Content.ReadAsStringAsync();
+            Assert.DoesNotContain("class=\"errors\"", list);
+            using (var dc = new AlraNixDataContext())
+                Assert.False(dc.Services.Any(s => s.Id == service) || dc.NotificationRules.Any(r => r.ServiceId == service) || dc.KBFolderPermissions.Any(p => p.ServiceId == service));
+        }
+
+        [Fact]
         public async Task APriorityOrStatusThatTasksHoldIsRefusedWithAMessageAndAnUnusedOneIsDeleted()
         {
             var c = await web.SignedIn();

@@ -178,6 +178,8 @@ namespace AlraNix.Domain.Models
             dc.WorkflowRuleServices.RemoveRange(dc.WorkflowRuleServices.Where(x => x.ServiceId == Id));
             dc.ServiceLevelRuleServices.RemoveRange(dc.ServiceLevelRuleServices.Where(x => x.ServiceId == Id));
             dc.ExportTemplateTasks.RemoveRange(dc.ExportTemplateTasks.Where(x => x.ServiceId == Id));
+            dc.NotificationRules.RemoveRange(dc.NotificationRules.Where(x => x.ServiceId == Id));
+            dc.KBFolderPermissions.RemoveRange(dc.KBFolderPermissions.Where(x => x.ServiceId == Id));
         }
     }
 }

@@ -1722,6 +1722,7 @@ namespace AlraNix.Mvc.Controllers
                 }
 
                 dc.CompanyDocumentHistories.RemoveRange(dc.CompanyDocumentHistories.Where(s => ids.Contains(s.CompanyId)));
+                dc.KBFolderPermissions.RemoveRange(dc.KBFolderPermissions.Where(kp => kp.CompanyId != null && ids.Contains((int)kp.CompanyId)));
 
                 dc.SubmitChanges();
                 base.Delete();

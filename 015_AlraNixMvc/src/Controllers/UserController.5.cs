@@ -210,6 +210,12 @@ namespace AlraNix.Mvc.Controllers
 				// Удаление привязок почтового аккаунта IM
 				var IMAccountRuleUsers = dc.IMAccountRuleUsers.Where(u => u.UserId == user.Id);
 				dc.IMAccountRuleUsers.RemoveRange(IMAccountRuleUsers);
+				// Удаление сохранённых фильтров пользователя и доступов к чужим фильтрам
+				dc.Filter.RemoveRange(dc.Filter.Where(f => f.UserId == user.Id));
+				dc.FilterPermissions.RemoveRange(dc.FilterPermissions.Where(fp => fp.UserId == user.Id));
+				// Удаление правил уведомлений и прав на папки базы знаний
+				dc.NotificationRules.RemoveRange(dc.NotificationRules.Where(nr => nr.UserId == user.Id));
+				dc.KBFolderPermissions.RemoveRange(dc.KBFolderPermissions.Where(kp => kp.UserId == user.Id));
 
 				dc.Users.Remove(user);
 
