@@ -174,7 +174,7 @@ INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMess
  (9, 1, true, false, false, 0, pg_temp.l('Низкая оценка', 'Low evaluation'), pg_temp.l('Низкая оценка', 'Low evaluation'),
      pg_temp.l('Оценка %lowquestionnairemark%', 'Evaluation %lowquestionnairemark%')),
  (12, 1, true, false, false, 0, pg_temp.l('Подтверждение расписания', 'Schedule confirmation'), pg_temp.l('Изменение расписания', 'Schedule change'),
-     pg_temp.l('%username%: расписание изменено', '%username%: the schedule has changed')),
+     pg_temp.l('%username%: расписание изменено. %schedulelink{"Расписание"}% %confirmlink{"Подтвердить"}%', '%username%: the schedule has changed. %schedulelink{"Schedule"}% %confirmlink{"Confirm"}%')),
  (8, 1, true, false, false, 0, pg_temp.l('Подписка на фильтр', 'Filter subscription'), pg_temp.l('%pagename%: %filtername%', '%pagename%: %filtername%'),
      pg_temp.l('%user%, по подписке на фильтр «%filtername%»: %path%', '%user%, your subscription to the filter "%filtername%": %path%')),
  (11, 1, true, false, false, 0, pg_temp.l('Заявку нужно закрыть', 'Task must be closed'), pg_temp.l('Закройте заявку №%id%', 'Please close task #%id%'),

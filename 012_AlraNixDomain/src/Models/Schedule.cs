@@ -20,20 +20,10 @@ namespace AlraNix.Domain.Models
         [InverseProperty("Schedule")] public virtual ICollection<ScheduleDayException> ScheduleDayExceptions { get; set; } = new HashSet<ScheduleDayException>();
         [InverseProperty("Schedule")] public virtual ICollection<UserSchedule> UserSchedules { get; set; } = new HashSet<UserSchedule>();
 
-        /// <summary>A new schedule with the same periods, days and exceptions.</summary>
+        /// <summary>A new schedule with the same name, description and time zone; its caller (UserController.CreateSchedule) copies the periods, days and exceptions.</summary>
         public Schedule CopyObject()
         {
-            var copy = new Schedule { TimeZone = TimeZone, NameXml = NameXml, DescriptionXml = DescriptionXml, Name = Name, Description = Description };
-            foreach (var p in SchedulePeriods)
-            {
-                var period = new SchedulePeriod { Name = p.Name, DateStart = p.DateStart, TypeId = p.TypeId };
-                foreach (var d in p.ScheduleDays)
-                    period.ScheduleDays.Add(new ScheduleDay { Day = d.Day, TimeStart = d.TimeStart, TimeEnd = d.TimeEnd, BreakStart = d.BreakStart, BreakEnd = d.BreakEnd });
-                copy.SchedulePeriods.Add(period);
-            }
-            foreach (var e in ScheduleDayExceptions.Where(e => e.IsDeleted != true))
-                copy.ScheduleDayExceptions.Add(new ScheduleDayException { Date = e.Date, TimeStart = e.TimeStart, TimeEnd = e.TimeEnd, BreakStart = e.BreakStart, BreakEnd = e.BreakEnd, Changed = e.Changed });
-            return copy;
+            return new Schedule { TimeZone = TimeZone, NameXml = NameXml, DescriptionXml = DescriptionXml, Name = Name, Description = Description };
         }
 
         /// <summary>Working hours on the date (in the schedule's zone): the day's exception, else the day of the period in force; confirmedOnly skips changes waiting for confirmation.</summary>
