@@ -46,7 +46,7 @@ namespace AlraNix.Tests
             var preview = await (await Post(c, await Open(c, user, "User card"), card, ("password", "New12345"))).Content.ReadAsStringAsync();
             await Post(c, preview, "user.ivp/sendusercard");
             using (var dc = new AlraNixDataContext())
-                Assert.Contains(dc.Notifications.Where(n => n.Recipient == user.Email).Select(n => n.Subject), s => s.StartsWith("Profile"));
+                Assert.Contains(dc.Notifications.Where(n => n.Recipient == user.Email).Select(n => n.Body), b => b.Contains("password: New12345"));
             await web.SignedIn(user.Login, "New12345");
 
             int setting;
