@@ -429,7 +429,7 @@ namespace AlraNix.Mvc.Controllers
             {
                 // Parsing is deferred until the sequence is enumerated, so a bad id throws inside
                 // the query and is reported through the JSON error reply.
-                var ids = Request.QueryForm("ids").Split(',').Select(s => Int32.Parse(s));
+                var ids = (Request.QueryForm("ids") ?? Request.QueryForm("id")).Split(',').Select(s => Int32.Parse(s));
                 ViewData["ids"] = ids;
                 using (var dataContext = new AlraNixDataContext())
                 {

@@ -224,6 +224,13 @@ namespace AlraNix.Mvc.Controllers
 
                             savedUser.SearchString = savedUser.GenerateSearchString(dc, this.Identity.TimeZoneId);
                             savedUser.SearchStringComboBox = savedUser.GenerateSearchStringCombobox(dc);
+                            // The function has already moved or dropped the merged-away user's UserData
+                            // row, so the context must not delete it again with the user.
+                            if (deletedUser.UserData != null)
+                            {
+                                dc.Entry(deletedUser.UserData).State = EntityState.Detached;
+                            }
+
                             dc.Users.Remove(deletedUser);
                             dc.SubmitChanges();
                             scope.Commit();
