@@ -65,7 +65,7 @@ namespace AlraNix.Tests
             var list = await Users();
             Assert.Matches(name + " \\(client\\):\\s*<a href=\"NotificationRule/Edit\\?id=\\d+\">Opener<", list);
             var delete = $"service.ivp/deleteusernotificationrule/{service}";
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/" + delete, Form(BrowserFields(list, delete).ToArray()))).StatusCode);
+            Assert.EndsWith("service.ivp/loadnotificationruleforusers/" + service, (await c.PostAsync("/" + delete, Form(BrowserFields(list, delete).ToArray()))).Headers.Location.ToString());
             using (var dc = new AlraNixDataContext())
                 Assert.False(dc.NotificationRules.Any(r => r.ServiceId == service && r.UserId == client));
             Assert.DoesNotContain(name + " (client):", await Users());

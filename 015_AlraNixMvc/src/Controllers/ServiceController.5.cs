@@ -233,6 +233,12 @@ namespace AlraNix.Mvc.Controllers
 
 					iDC.SubmitChanges();
 				}
+
+				// A plain form post (the service's users list) goes back to that list.
+				if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
+				{
+					Response.Redirect(ViewData["Base"] + "service.ivp/loadnotificationruleforusers/" + sid);
+				}
 			}
 		}
 
