@@ -196,6 +196,8 @@ INSERT INTO "KBFolderPermission" ("FolderId", "PermissionId", "UserId") VALUES (
 
 INSERT INTO "ExportTemplateType" ("Id", "Name") VALUES (1, 'Tasks'), (2, 'Assets'), (3, 'Users'), (4, 'Companies');
 INSERT INTO "CompanyDocumentType" ("Id", "Name") VALUES (1, 'Document'), (2, 'Contract');
+-- AD sync exclusions: 1 a department or group left out at the wizard's directory step, 2 a user's group (AddExcludedGroup).
+INSERT INTO "ADSyncExcludedGroupType" ("Id", "Name") VALUES (1, 'Department'), (2, 'User group');
 
 -- SMS gateway: the settings screen picks and fills a stored gateway (none enabled until saved)
 INSERT INTO "SmsGateway" ("Name", "FromPhone", "UserName", "Password", "GatewayURL", "SiteURL", "Disabled") VALUES ('MTC', '', '', '', '', '', true);

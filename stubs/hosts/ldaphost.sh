@@ -2,7 +2,10 @@
 # Test directory for the AD sync: OpenLDAP slapd (Debian) with the Active Directory user schema
 # (msuser.schema) on ldap://127.0.0.1:${LDAP_PORT:-3890}, base dc=alranix,dc=test, bind
 # cn=admin,dc=alranix,dc=test / ${LDAP_PASSWORD:-admin}. It holds ou=IT with two users (ivanov, petrov)
-# and ou=Sales with one (sidorov), each with objectGUID, sAMAccountName, mail, displayName.
+# and ou=Sales with one (sidorov), each with objectGUID, sAMAccountName, mail, displayName; ivanov is a
+# member (memberOf) of the security group cn=Helpdesk,ou=IT. objectGUID matches in filters (msuser.schema
+# gives it no equality rule) and an empty search base means the base, as a global catalog answers: the
+# wizard's user lookup (GC://host) goes to port 3268, so start it with LDAP_PORT=3268 for that.
 # Usage: ldaphost.sh start|stop  (the AD sync profile: LDAPPath 127.0.0.1:3890/dc=alranix,dc=test,
 # UserLogin {sAMAccountName}, UserName {displayName}, UserEmail {mail}).
 set -e
@@ -17,13 +20,15 @@ guid() { printf '%s' "$1" | base64; }   # 16 bytes -> base64 for "objectGUID::"
 start() {
   stop
   rm -rf "$DIR/db"; mkdir -p "$DIR/db"
+  sed "s/NAME 'objectGUID'/& EQUALITY octetStringMatch/" /etc/ldap/schema/msuser.schema > "$DIR/msuser.schema"
   cat > "$DIR/slapd.conf" <<CONF
 include /etc/ldap/schema/core.schema
 include /etc/ldap/schema/cosine.schema
 include /etc/ldap/schema/inetorgperson.schema
 include /etc/ldap/schema/nis.schema
-include /etc/ldap/schema/msuser.schema
+include $DIR/msuser.schema
 pidfile $DIR/slapd.pid
+defaultsearchbase "$BASE"
 modulepath /usr/lib/ldap
 moduleload back_mdb
 database mdb
@@ -54,6 +59,18 @@ ou: Sales
 name: Sales
 distinguishedName: ou=Sales,$BASE
 objectGUID:: $(guid 'Sales-depart-002')
+
+dn: cn=Helpdesk,ou=IT,$BASE
+objectClass: group
+objectClass: extensibleObject
+cn: Helpdesk
+name: Helpdesk
+groupType: -2147483646
+instanceType: 4
+nTSecurityDescriptor:: AA==
+objectCategory: cn=Group,cn=Schema,$BASE
+distinguishedName: cn=Helpdesk,ou=IT,$BASE
+objectGUID:: $(guid 'Helpdesk-grp-004')
 LDIF
   for u in "ivanov:Ivan Ivanov:IT:ivanov-user-0001" "petrov:Petr Petrov:IT:petrov-user-0002" "sidorov:Sidor Sidorov:Sales:sidorov-user-003"; do
     login=${u%%:*}; rest=${u#*:}; name=${rest%%:*}; rest=${rest#*:}; ou=${rest%%:*}; g=${rest#*:}
@@ -75,6 +92,7 @@ objectCategory: cn=Person,cn=Schema,$BASE
 distinguishedName: cn=$name,ou=$ou,$BASE
 objectGUID:: $(guid "$g")
 LDIF
+    if [ "$login" = ivanov ]; then echo "memberOf: cn=Helpdesk,ou=IT,$BASE" >> "$DIR/data.ldif"; fi
   done
   /usr/sbin/slapadd -f "$DIR/slapd.conf" -l "$DIR/data.ldif"
   /usr/sbin/slapd -f "$DIR/slapd.conf" -h "ldap://127.0.0.1:$PORT/"

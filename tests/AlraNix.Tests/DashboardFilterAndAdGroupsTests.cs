@@ -1,0 +1,100 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using AlraNix.Domain.Models;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static AlraNix.Tests.PageForms;
+using Task = System.Threading.Tasks.Task;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The dashboard's gauge filter and the AD sync wizard's exclusion of a directory user's group.</summary>
+    [Collection("web")]
+    public class DashboardFilterAndAdGroupsTests
+    {
+        private readonly WebFixture web;
+
+        public DashboardFilterAndAdGroupsTests(WebFixture web) => this.web = web;
+
+        [Fact]
+        public async Task GaugeFilterOnOneServiceMakesTheGaugesCountOnlyItsTasks()
+        {
+            var c = await web.SignedIn();
+            var mark = "gf" + Guid.NewGuid().ToString("N")[..8];
+            var service = new Service { NameXml = new XElement("Language", new XElement("En", "Service " + mark)), FullName = "Service " + mark, BreadCrumbs = "", IsPublic = true, DefaultPriorityId = 2 };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.Services.Add(service);
+                dc.SaveChanges();
+                dc.ServiceUsers.Add(new ServiceUser { ServiceId = service.Id, UserId = 1, RoleId = 1, DirectLink = true });
+                // Closed today: the new service's task late and rated Bad (1), one of the first service in time and rated Excellent (4).
+                dc.Tasks.AddRange(new[] { (service.Id, 1, true), (1, 4, false) }.Select(x => new AlraNix.Domain.Models.Task { Name = mark, CreatorId = 1, PriorityId = 1, StatusId = 5, ServiceId = x.Item1,
+                    TypeId = 1, Created = DateTime.Now, Closed = DateTime.Now, Version = 1, EvaluationId = x.Item2, ResolutionOverdue = x.Item3, ReactionOverdue = x.Item3 }));
+                dc.SaveChanges();
+            }
+            // The figures of the dashboard's gauges: average evaluation, tickets in time, reaction in time.
+            async Task<double[]> Gauges()
+            {
+                var figures = new System.Collections.Generic.List<double>();
+                foreach (Match m in Regex.Matches(await c.GetStringAsync("/dashboard.ivp/default"), "<a href=\"(gauge\\.ivp/[a-z]+)\">"))
+                    figures.Add(JObject.Parse(await c.GetStringAsync("/" + m.Groups[1].Value)).Properties().Single().Value.Value<double>());
+                return figures.ToArray();
+            }
+            var open = Attr(Regex.Match(await c.GetStringAsync("/dashboard.ivp/default"), "<form[^>]*gauge\\.ivp/loadfilter[^>]*>").Value, "action");
+            var filter = await c.GetStringAsync("/" + open);
+            // The service list's script asks its acurl for the typed part; the one service found is chosen as "Equal or child" (1).
+            var acurl = Attr(Regex.Match(filter, "<select id=\"fltService_Path\"[^>]*>").Value, "acurl");
+            var path = JObject.Parse(await c.GetStringAsync("/" + acurl + "?q=" + mark))["Result"]!.Single()["Value"]!["path"]!.ToString();
+            var fields = BrowserFields(filter, "gauge.ivp/savefilter").Where(f => f.Item1 != "fttService_Path").Append(("fttService_Path", "1")).Append(("fltService_Path", path));
+            await c.PostAsync("/gauge.ivp/savefilter", Form(fields.ToArray()));
+            Assert.Equal(new[] { 1.0, 0, 0 }, await Gauges());
+            filter = await c.GetStringAsync("/" + open);
+            Assert.Contains("selected=\"true\">Service " + mark, filter);
+            await c.PostAsync("/gauge.ivp/deletefilter", Form(BrowserFields(filter, "gauge.ivp/deletefilter").ToArray()));
+            var all = await Gauges();
+            Assert.True(all[0] > 1 && all[1] > 0 && all[2] > 0, string.Join(", ", all));
+        }
+
+        [Fact]
+        public async Task DirectoryUsersGroupExcludedFromTheSyncIsListedAmongTheExcludedGroups()
+        {
+            // The user's groups are looked up through the global catalog (GC://host, port 3268).
+            var root = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../"));
+            void Ldap(string command)
+            {
+                var psi = new ProcessStartInfo("sh", root + "stubs/hosts/ldaphost.sh " + command) { RedirectStandardOutput = true };
+                psi.Environment["LDAPHOST_DIR"] = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alranix-ldap-gc");
+                psi.Environment["LDAP_PORT"] = "3268";
+                using var p = Process.Start(psi)!;
+                p.WaitForExit();
+            }
+            Ldap("start");
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var profile = new ADSyncProfile { Name = "gc" + Guid.NewGuid().ToString("N")[..8], Enabled = true, Step = 2, UseOU = true, LDAPPath = "127.0.0.1:3268/dc=alranix,dc=test",
+                SyncUserName = "cn=admin,dc=alranix,dc=test", SyncPassword = "admin", UserLogin = "{sAMAccountName}", UserName = "{displayName}", UserEmail = "{mail}" };
+            dc.ADSyncProfiles.Add(profile);
+            dc.SaveChanges();
+            try
+            {
+                var step2 = await c.GetStringAsync("/activedirectorysync.ivp/view/" + profile.Id);
+                var users = string.Concat(await Task.WhenAll(Regex.Matches(step2, "href=\"(activedirectorysync\\.ivp/loadadusers/[^\"]+)\"").Select(m => c.GetStringAsync("/" + m.Groups[1].Value))));
+                var user = await c.GetStringAsync("/" + Regex.Match(users, "Ivan Ivanov</td>.*?href=\"(activedirectorysync\\.ivp/getaduserinfo/[^\"]+)\"", RegexOptions.Singleline).Groups[1].Value);
+                var action = Attr(Regex.Match(user, "<form[^>]*>").Value, "action");
+                await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
+                var excluded = await c.GetStringAsync("/" + Regex.Match(user, "href=\"(activedirectorysync\\.ivp/getexcludedgroups/\\d+)\"").Groups[1].Value);
+                Assert.Contains("<td>Helpdesk</td>", excluded);
+            }
+            finally
+            {
+                dc.ADSyncProfiles.Remove(profile);
+                dc.SaveChanges();
+                Ldap("stop");
+            }
+        }
+    }
+}
