@@ -50,11 +50,11 @@ namespace AlraNix.Tests
             var acurl = Attr(Regex.Match(filter, "<select id=\"fltService_Path\"[^>]*>").Value, "acurl");
             var path = JObject.Parse(await c.GetStringAsync("/" + acurl + "?q=" + mark))["Result"]!.Single()["Value"]!["path"]!.ToString();
             var fields = BrowserFields(filter, "gauge.ivp/savefilter").Where(f => f.Item1 != "fttService_Path").Append(("fttService_Path", "1")).Append(("fltService_Path", path));
-            await c.PostAsync("/gauge.ivp/savefilter", Form(fields.ToArray()));
+            Assert.EndsWith("dashboard.ivp/default", (await c.PostAsync("/gauge.ivp/savefilter", Form(fields.ToArray()))).Headers.Location.ToString());
             Assert.Equal(new[] { 1.0, 0, 0 }, await Gauges());
             filter = await c.GetStringAsync("/" + open);
             Assert.Contains("selected=\"true\">Service " + mark, filter);
-            await c.PostAsync("/gauge.ivp/deletefilter", Form(BrowserFields(filter, "gauge.ivp/deletefilter").ToArray()));
+            Assert.EndsWith("dashboard.ivp/default", (await c.PostAsync("/gauge.ivp/deletefilter", Form(BrowserFields(filter, "gauge.ivp/deletefilter").ToArray()))).Headers.Location.ToString());
             var all = await Gauges();
             Assert.True(all[0] > 1 && all[1] > 0 && all[2] > 0, string.Join(", ", all));
         }

@@ -208,6 +208,18 @@ namespace AlraNix.Mvc.Controllers
         public void SaveFilter()
         {
             gs.SaveFilter(RequestHelper.QueryCollection(Request), Principal);
+            BackToDashboard();
+        }
+
+        /// <summary>
+        /// A plain form post (the filter page) goes back to the dashboard; script calls keep their empty answer.
+        /// </summary>
+        private void BackToDashboard()
+        {
+            if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
+            {
+                Response.Redirect(ViewData["Base"] + "dashboard.ivp/default");
+            }
         }
 
         public void CreatePersonalGauges()
@@ -229,6 +241,7 @@ namespace AlraNix.Mvc.Controllers
             }
 
             gs.DeleteFilter(cu.Id);
+            BackToDashboard();
         }
 
         public void LoadFilter()
