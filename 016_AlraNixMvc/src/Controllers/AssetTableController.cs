@@ -1150,11 +1150,12 @@ namespace AlraNix.Mvc.Controllers
         {
             try
             {
-                ViewData["ids"] = RequestHelper.QueryForm(Request, "ids");
+                // The asset list's button for the ticked rows sends them as id.
+                ViewData["ids"] = RequestHelper.QueryForm(Request, "ids") ?? RequestHelper.QueryForm(Request, "id");
 
                 using (var dc = new AlraNixDataContext())
                 {
-                    var typeIds = dc.Assets.Where(e => dc.SDF_SplitString(RequestHelper.QueryForm(Request, "ids"), ',').Any(ss => ss.part == e.Id.ToString()))
+                    var typeIds = dc.Assets.Where(e => dc.SDF_SplitString(Convert.ToString(ViewData["ids"]), ',').Any(ss => ss.part == e.Id.ToString()))
                         .Select(e => e.TypeId)
                         .Distinct()
                         .ToArray();

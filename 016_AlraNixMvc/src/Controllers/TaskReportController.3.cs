@@ -206,6 +206,8 @@ namespace AlraNix.Mvc.Controllers
                 // Groups are built from the unfiltered query, before tasks with a null group
                 // navigation are removed.
                 _fullGroups.AddRange( _groupColumn.IsDate ? GroupByDate(query) : GroupQuery(query));
+                // The page shows each group's title with its count and the totals chosen on the grouping form.
+                ViewData["groups"] = _fullGroups.Select(g => GenerateSummary(dc, g)).ToList();
                 var names = _groupColumn.GroupAlias.Split('.').ToList();
                 var name = "";
                 var conditions = new List<string>();

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using AlraNix.Domain.Models;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace AlraNix.Tests
+{
+    /// <summary>Changing fields of several assets at once from the asset list, and the task report's grouping.</summary>
+    [Collection("web")]
+    public class AssetFieldsAndReportGroupTests
+    {
+        private readonly WebFixture web;
+
+        public AssetFieldsAndReportGroupTests(WebFixture web) => this.web = web;
+
+        private static string Query(IEnumerable<(string, string)> fields) => string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)));
+
+        [Fact]
+        public async Task TickedAssetsOfOneTypeGetANewCommentAndTypeFieldValueAndKeepTheirOtherFields()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = new AssetType { Name = "Bulk " + tag };
+            AssetTypeField Field(string name, string order) => new AssetTypeField { AssetType = type, NameXml = new XElement("Language", new XElement("En", name)), FieldTypeId = 1, SortOrder = order, ShowInList = true };
+            var (serial, model) = (Field("Serial", "1|0"), Field("Model", "2|0"));
+            var assets = new[] { "a", "b" }.Select(n => new Asset { AssetType = type, Name = n + tag, Breadcrumbs = n + tag, Comment = "old " + n, OwnerId = 1, Created = DateTime.Now }).ToList();
+            var models = assets.Select(a => "M-" + a.Name).ToList();
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.AddRange(serial, model);
+                dc.SaveChanges();
+                foreach (var a in assets)
+                    a.Data = new XElement("data", new XElement("field", new XAttribute("id", serial.Id), "S-" + a.Name), new XElement("field", new XAttribute("id", model.Id), models[assets.IndexOf(a)]));
+                dc.Assets.AddRange(assets);
+                dc.SaveChanges();
+            }
+            try
+            {
+                var list = await c.GetStringAsync("/assettable.ivp/list?tb_search=" + tag);
+                var change = Regex.Match(list, "formaction=\"([^\"]+)\" formmethod=\"get\">Change fields<").Groups[1].Value;
+                var ticked = assets.Select(a => ("id", Regex.Match(list, $"name=\"id\" value=\"({a.Id})\"").Groups[1].Value));
+                var form = await c.GetStringAsync("/" + change + "?" + Query(ticked));
+                var action = "assettable.ivp/changefieldssubmit";
+                Assert.Contains("value=\"field" + serial.Id + "\"", form);
+                var fields = PageForms.BrowserFields(form, action).Where(f => f.Item1 != "comment" && f.Item1 != "field" + serial.Id)
+                    .Concat(new[] { ("displayedFields", "comment"), ("displayedFields", "field" + serial.Id), ("comment", "new " + tag), ("field" + serial.Id, "S-" + tag) });
+                Assert.Contains("Fields changed", await (await c.PostAsync("/" + action, PageForms.Form(fields.ToArray()))).Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                // The list keeps its search for the user: the other tests see the whole list.
+                await c.GetStringAsync("/assettable.ivp/list?reset=true");
+            }
+            using (var dc = new AlraNixDataContext())
+                foreach (var (a, m) in assets.Select(a => dc.Assets.Find(a.Id)).Zip(models))
+                {
+                    Assert.Equal(("new " + tag, 1), (a.Comment, a.OwnerId));
+                    Assert.Equal(new[] { "S-" + tag, m }, a.Data.Elements("field").Select(x => x.Value).ToArray());
+                }
+        }
+
+        [Fact]
+        public async Task TaskReportGroupedByStatusOnItsGroupingFormShowsEachStatusWithItsCount()
+        {
+            var c = await web.SignedIn();
+            var mark = "grp" + Guid.NewGuid().ToString("N")[..8];
+            var ids = new List<int>();
+            for (var i = 0; i < 3; i++)
+            {
+                var r = await PageForms.SaveTask(c, 0, new Dictionary<string, string> { ["Name"] = mark + " " + i });
+                ids.Add(int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"View/(\d+)").Groups[1].Value));
+            }
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.Tasks.Find(ids[0])!.StatusId = 1;
+                dc.Tasks.Find(ids[1])!.StatusId = 1;
+                dc.Tasks.Find(ids[2])!.StatusId = 2;
+                dc.SaveChanges();
+            }
+            try
+            {
+                var page = await c.GetStringAsync("/taskreport.ivp/list?reset=true");
+                var filter = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadfilter)\"").Groups[1].Value);
+                var action = "taskreport.ivp/list";
+                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f)));
+                var group = await c.GetStringAsync("/" + Regex.Match(page, "href=\"([^\"]+)\">Grouping<").Groups[1].Value);
+                Assert.Contains("<option value=\"Status\">", group);
+                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field").Append(("tb_group_field", "Status"))));
+                Assert.Equal(new[] { "New (Group total: 2)", "In progress (Group total: 1)" }, Regex.Matches(page, "<li>([^<]*\\(Group total[^<]*)</li>").Select(m => m.Groups[1].Value).ToArray());
+            }
+            finally
+            {
+                await c.GetStringAsync("/taskreport.ivp/list?reset=true");
+            }
+        }
+    }
+}
