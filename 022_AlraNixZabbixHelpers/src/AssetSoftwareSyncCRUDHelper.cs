@@ -33,6 +33,8 @@ namespace AlraNix.Zabbix.Helpers
             {
                 var asset = new Asset { AssetType = type, SoftwareId = s.Id, Created = DateTime.Now, Changed = DateTime.Now, LastSyncDate = DateTime.Now, Name = s.Name ?? s.ZabbixName };
                 asset.SearchString = asset.Name;
+                // The asset lists read the path (Breadcrumbs) of every asset; a software asset has no parent.
+                asset.Breadcrumbs = asset.Name;
                 dc.Assets.InsertOnSubmit(asset);
             }
             if (dc.GetChangeSet().Inserts.Count > 0) dc.SubmitChanges();
@@ -46,6 +48,7 @@ namespace AlraNix.Zabbix.Helpers
             foreach (var p in pairs.Where(p => p.a.Name != (p.s.Name ?? p.s.ZabbixName)))
             {
                 p.a.Name = p.s.Name ?? p.s.ZabbixName;
+                p.a.Breadcrumbs = p.a.Name;
                 p.a.Changed = p.a.LastSyncDate = DateTime.Now;
             }
             if (dc.GetChangeSet().Updates.Count > 0) dc.SubmitChanges();

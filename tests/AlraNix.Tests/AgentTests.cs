@@ -57,9 +57,9 @@ namespace AlraNix.Tests
             return p;
         }
 
-        private async Task<AlraNixAgent> Agent()
+        internal static async Task<AlraNixAgent> Agent()
         {
-            var agent = new AlraNixAgent(cs, NullLogger.Instance);
+            var agent = new AlraNixAgent(DataBaseHelper.GetConnectionString(), NullLogger.Instance);
             await agent.InitAsync();
             return agent;
         }

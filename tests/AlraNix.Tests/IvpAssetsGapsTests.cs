@@ -31,7 +31,7 @@ namespace AlraNix.Tests
 
         /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields), with the given fields over them
         /// (a name given twice posts both) and the given files.</summary>
-        private static async System.Threading.Tasks.Task<HttpResponseMessage> Submit(HttpClient c, string html, (string name, string file, byte[] data)[] files, params (string, string)[] over)
+        internal static async System.Threading.Tasks.Task<HttpResponseMessage> Submit(HttpClient c, string html, (string name, string file, byte[] data)[] files, params (string, string)[] over)
         {
             var fields = PageForms.BrowserFields(html).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over);
             var content = new MultipartFormDataContent();
@@ -42,7 +42,7 @@ namespace AlraNix.Tests
 
         private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
 
-        private static int ViewId(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location?.ToString() ?? "", @"view/(\d+)").Groups[1].Value);
+        internal static int ViewId(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location?.ToString() ?? "", @"view/(\d+)").Groups[1].Value);
 
         /// <summary>A mail import account of the given address, with a rule of each tag made from the Create form of its Rules
         /// list (the account page's link); the account's id and the list's address.</summary>
@@ -181,7 +181,7 @@ namespace AlraNix.Tests
         }
 
         /// <summary>The Zabbix API stand-in started on the given port (on the given data file, else its own).</summary>
-        private static Process ZabbixStub(string port, string data = null)
+        internal static Process ZabbixStub(string port, string data = null)
         {
             var psi = new ProcessStartInfo("python3", System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/hosts/zabbix_stub.py"));
             psi.Environment["ZABBIX_STUB_PORT"] = port;
