@@ -217,7 +217,8 @@ namespace AlraNix.Tests
             var c = await web.SignedIn();
             var number = "INV" + U();
             var type = new AssetType { Name = "Type" + number };
-            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.SaveChanges(); }
+            // An asset without a number, as a Zabbix sync makes for a type without a number prefix, is no match.
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.Assets.Add(new Asset { AssetType = type, Name = "Synced" + number, Created = DateTime.Now, Changed = DateTime.Now }); dc.SaveChanges(); }
             var template = await c.GetByteArrayAsync($"/AssetImport/GetTemplate/{type.Id}");
             var file = new MemoryStream();
             file.Write(template);

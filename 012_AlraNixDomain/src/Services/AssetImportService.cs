@@ -373,8 +373,9 @@ namespace AlraNix.Domain.Services
                                 bool isInsert = false;
 
                                 // An existing asset matches only when both the number, ignoring
-                                // case, and the asset type are the same.
-                                var a = assetIdInventoryNumbers.FirstOrDefault(x => x.InventoryNumber.ToLower() == r["InventoryNumber"].ToString().ToLower() && x.TypeId == assetType.Id);
+                                // case, and the asset type are the same; an asset synced without a
+                                // number (no prefix on its type) matches none.
+                                var a = assetIdInventoryNumbers.FirstOrDefault(x => x.InventoryNumber?.ToLower() == r["InventoryNumber"].ToString().ToLower() && x.TypeId == assetType.Id);
                                 isInsert = a == null;
 
                                 List<XElement> xmlFieldList = new List<XElement>();
