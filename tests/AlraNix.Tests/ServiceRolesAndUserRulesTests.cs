@@ -58,14 +58,14 @@ namespace AlraNix.Tests
             var query = BrowserFields(await Users(), add).Where(f => f.Item1 != "userId").Append(("userId", client.ToString()));
             var row = await c.GetStringAsync("/" + add + "?" + string.Join("&", query.Select(f => f.Item1 + "=" + f.Item2)));
             Assert.Contains(name + " (client):", row);
-            await AgentTests.PostRule(c, "/" + WebUtility.HtmlDecode(Regex.Match(row, "href=\"(NotificationRule/Edit[^\"]*)\">Opener<").Groups[1].Value), null, 0);
+            await AgentTests.PostRule(c, "/" + WebUtility.HtmlDecode(Regex.Match(row, "href=\"[^\"]*?(NotificationRule/Edit[^\"]*)\">Opener<").Groups[1].Value), null, 0);
             using (var dc = new AlraNixDataContext())
                 Assert.Equal(-1, dc.NotificationRules.Single(r => r.ServiceId == service && r.UserId == client).RoleId);
 
             var list = await Users();
-            Assert.Matches(name + " \\(client\\):\\s*<a href=\"NotificationRule/Edit\\?id=\\d+\">Opener<", list);
-            var delete = $"service.ivp/deleteusernotificationrule/{service}";
-            Assert.EndsWith("service.ivp/loadnotificationruleforusers/" + service, (await c.PostAsync("/" + delete, Form(BrowserFields(list, delete).ToArray()))).Headers.Location.ToString());
+            Assert.Matches(name + " \\(client\\):\\s*<a href=\"[^\"]*NotificationRule/Edit\\?id=\\d+\">Opener<", list);
+            var delete = Attr(Regex.Match(list, "<form[^>]*deleteusernotificationrule/" + service + "\"[^>]*>").Value, "action");
+            Assert.EndsWith("service.ivp/loadnotificationruleforusers/" + service, (await c.PostAsync(delete, Form(BrowserFields(list, delete).ToArray()))).Headers.Location.ToString());
             using (var dc = new AlraNixDataContext())
                 Assert.False(dc.NotificationRules.Any(r => r.ServiceId == service && r.UserId == client));
             Assert.DoesNotContain(name + " (client):", await Users());
