@@ -36,6 +36,8 @@ namespace AlraNix.Tests
             }
 
             var list = await c.GetStringAsync("/user.ivp/list?tb_search=" + tag);
+            // The list keeps its search for the user: the other tests see the whole list.
+            await c.GetStringAsync("/user.ivp/list?tb_search=");
             Assert.All(ids, id => Assert.Contains("name=\"id\" value=\"" + id + "\"", list));
             var merge = await c.GetStringAsync("/" + Regex.Match(list, "formaction=\"([^\"]*)\"[^>]*>Merge selected").Groups[1].Value + "?id=" + ids[0] + "&id=" + ids[1]);
             var answer = await c.PostAsync("/user.ivp/mergeusersformsubmit", Form(BrowserFields(merge, "user.ivp/mergeusersformsubmit").Append(("selectedUserId", ids[1].ToString())).ToArray()));
