@@ -218,7 +218,7 @@ namespace AlraNix.Tests
             var number = "INV" + U();
             var type = new AssetType { Name = "Type" + number };
             // An asset without a number, as a Zabbix sync makes for a type without a number prefix, is no match.
-            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.Assets.Add(new Asset { AssetType = type, Name = "Synced" + number, Created = DateTime.Now, Changed = DateTime.Now }); dc.SaveChanges(); }
+            using (var dc = new AlraNixDataContext()) { dc.AssetTypes.Add(type); dc.Assets.Add(new Asset { AssetType = type, Name = "Synced" + number, Breadcrumbs = "Synced" + number, SearchString = "Synced" + number, Created = DateTime.Now, Changed = DateTime.Now }); dc.SaveChanges(); }
             var template = await c.GetByteArrayAsync($"/AssetImport/GetTemplate/{type.Id}");
             var file = new MemoryStream();
             file.Write(template);
