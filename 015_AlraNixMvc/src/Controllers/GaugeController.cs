@@ -218,7 +218,7 @@ namespace AlraNix.Mvc.Controllers
         {
             if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
             {
-                Response.Redirect(ViewData["Base"] + "dashboard.ivp/default");
+                RedirectToAction("dashboard", "default", null);
             }
         }
 

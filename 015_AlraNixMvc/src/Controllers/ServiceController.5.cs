@@ -237,7 +237,7 @@ namespace AlraNix.Mvc.Controllers
 				// A plain form post (the service's users list) goes back to that list.
 				if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
 				{
-					Response.Redirect(ViewData["Base"] + "service.ivp/loadnotificationruleforusers/" + sid);
+					RedirectToAction("loadnotificationruleforusers", new[] { sid.ToString() });
 				}
 			}
 		}
