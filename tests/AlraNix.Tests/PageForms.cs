@@ -57,6 +57,10 @@ namespace AlraNix.Tests
                 .Where(f => f.Item1 != "").ToList();
         }
 
+        /// <summary>Posts the page's form with the given action as a browser does, with the given fields filled in.</summary>
+        public static Task<HttpResponseMessage> PostForm(HttpClient c, string html, string action, params (string, string)[] filled) =>
+            c.PostAsync("/" + action, Form(BrowserFields(html, action).Where(f => filled.All(x => x.Item1 != f.Item1)).Concat(filled).ToArray()));
+
         /// <summary>The cell texts of an Excel file's first sheet, row by row (the first row: the headers).</summary>
         public static List<string[]> Sheet(byte[] xlsx)
         {

@@ -33,18 +33,14 @@ namespace AlraNix.Tests
         private static async Task<string> Open(HttpClient c, User user, string text) =>
             await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync("/user.ivp/view/" + user.Id), "href=\"([^\"]+)\">" + Regex.Escape(text) + "<").Groups[1].Value));
 
-        /// <summary>Posts the page's form with the given action as a browser does, with the given fields filled in.</summary>
-        private static Task<HttpResponseMessage> Post(HttpClient c, string html, string action, params (string, string)[] filled) =>
-            c.PostAsync("/" + action, PageForms.Form(PageForms.BrowserFields(html, action).Where(f => filled.All(x => x.Item1 != f.Item1)).Concat(filled).ToArray()));
-
         [Fact]
         public async Task UserCardSetsTheNewPasswordAndIsMailedAndAWeakPasswordIsRefusedWithStrongPasswords()
         {
             var c = await web.SignedIn();
             var user = Client();
             var card = $"user.ivp/getusercard/{user.Id}";
-            var preview = await (await Post(c, await Open(c, user, "User card"), card, ("password", "New12345"))).Content.ReadAsStringAsync();
-            await Post(c, preview, "user.ivp/sendusercard");
+            var preview = await (await PageForms.PostForm(c, await Open(c, user, "User card"), card, ("password", "New12345"))).Content.ReadAsStringAsync();
+            await PageForms.PostForm(c, preview, "user.ivp/sendusercard");
             using (var dc = new AlraNixDataContext())
                 Assert.Contains(dc.Notifications.Where(n => n.Recipient == user.Email).Select(n => n.Body), b => b.Contains("password: New12345"));
             await web.SignedIn(user.Login, "New12345");
@@ -54,8 +50,8 @@ namespace AlraNix.Tests
             var off = await c.GetStringAsync("/settings.ivp/view/" + setting);
             try
             {
-                await Post(c, off, "settings.ivp/save", ("Value", "true"));
-                var refused = await (await Post(c, await Open(c, user, "User card"), card, ("password", "weak1"))).Content.ReadAsStringAsync();
+                await PageForms.PostForm(c, off, "settings.ivp/save", ("Value", "true"));
+                var refused = await (await PageForms.PostForm(c, await Open(c, user, "User card"), card, ("password", "weak1"))).Content.ReadAsStringAsync();
                 Assert.Contains("Password too weak", refused);
                 Assert.DoesNotContain("sendusercard", refused);
                 using var dc = new AlraNixDataContext();
@@ -63,7 +59,7 @@ namespace AlraNix.Tests
             }
             finally
             {
-                await Post(c, off, "settings.ivp/save");
+                await PageForms.PostForm(c, off, "settings.ivp/save");
             }
         }
 
@@ -73,7 +69,7 @@ namespace AlraNix.Tests
             var c = await web.SignedIn();
             var user = Client();
             var form = await Open(c, user, "Mobile application mail (Android)");
-            await Post(c, form, "user.ivp/sendmobileappemailform");
+            await PageForms.PostForm(c, form, "user.ivp/sendmobileappemailform");
             using var dc = new AlraNixDataContext();
             Assert.Contains(dc.Notifications.Where(n => n.Recipient == user.Email).Select(n => n.Body), b => b.Contains("mobile application for Android"));
         }

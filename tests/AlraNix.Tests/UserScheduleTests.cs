@@ -19,16 +19,12 @@ namespace AlraNix.Tests
 
         private static string Href(string html, string text) => "/" + WebUtility.HtmlDecode(Regex.Match(html, "<a href=\"([^\"]+)\">" + text + "</a>").Groups[1].Value);
 
-        /// <summary>Posts the page's form with the given action as a browser does, with the given fields filled in.</summary>
-        private static Task<HttpResponseMessage> Post(HttpClient c, string html, string action, params (string, string)[] filled) =>
-            c.PostAsync("/" + action, PageForms.Form(PageForms.BrowserFields(html, action).Where(f => !filled.Any(x => x.Item1 == f.Item1)).Concat(filled).ToArray()));
-
         [Fact]
         public async Task Users_schedule_copied_from_a_schedule_is_confirmed_by_the_manager_through_the_mailed_request()
         {
             var c = await web.SignedIn();
             var u = Guid.NewGuid().ToString("N")[..8];
-            async Task<int> Client(string login, params (string, string)[] more) => int.Parse(Regex.Match((await Post(c, await c.GetStringAsync("/user.ivp/create"), "user.ivp/save",
+            async Task<int> Client(string login, params (string, string)[] more) => int.Parse(Regex.Match((await PageForms.PostForm(c, await c.GetStringAsync("/user.ivp/create"), "user.ivp/save",
                 new[] { ("Name", login), ("Login", login), ("Email", login + "@x.io"), ("CompanyId", "1"), ("RoleId", "3"), ("password", "Pw12345678") }.Concat(more).ToArray())).Headers.Location!.ToString(), @"view/(\d+)").Groups[1].Value);
             var manager = await Client("m" + u);
             var employee = await Client("e" + u, ("ManagerId", manager.ToString()));
@@ -43,10 +39,10 @@ namespace AlraNix.Tests
 
             var form = await c.GetStringAsync(Href(await c.GetStringAsync("/user.ivp/view/" + employee), "Create schedule"));
             Assert.Contains($"<option value=\"{source}\">", form);
-            Assert.Equal(HttpStatusCode.Redirect, (await Post(c, form, "user.ivp/createschedule", ("copyFromScheduleId", source.ToString()))).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.PostForm(c, form, "user.ivp/createschedule", ("copyFromScheduleId", source.ToString()))).StatusCode);
             var schedule = await c.GetStringAsync(Href(await c.GetStringAsync("/user.ivp/view/" + employee), "Schedule"));
             var request = await c.GetStringAsync(Href(schedule, "Request confirmation"));
-            Assert.Contains("\"IsOK\":true", await (await Post(c, request, "schedule.ivp/senduserschedulecard")).Content.ReadAsStringAsync());
+            Assert.Contains("\"IsOK\":true", await (await PageForms.PostForm(c, request, "schedule.ivp/senduserschedulecard")).Content.ReadAsStringAsync());
 
             string body;
             using (var dc = new AlraNixDataContext())

@@ -22,8 +22,7 @@ namespace AlraNix.Tests
         /// script, js/zabbixsoftware.js) over its own; the answer.</summary>
         private static async System.Threading.Tasks.Task<string> Post(HttpClient c, string html, string action, params (string, string)[] over)
         {
-            var fields = BrowserFields(html, action).Where(f => over.All(o => o.Item1 != f.Item1)).Concat(over).ToArray();
-            return await (await c.PostAsync("/" + action, Form(fields))).Content.ReadAsStringAsync();
+            return await (await PostForm(c, html, action, over)).Content.ReadAsStringAsync();
         }
 
         [Fact]
