@@ -167,7 +167,7 @@ INSERT INTO "NotificationTemplate" ("TypeId", "SortOrder", "isDefault", "CutMess
  (7, 1, true, false, false, 0, pg_temp.l('SMS', 'SMS'), pg_temp.l('Заявка %id%', 'Task %id%'), pg_temp.l('Заявка %id%: %status%', 'Task %id%: %status%')),
  (2, 1, true, false, false, 0, pg_temp.l('Новый пользователь', 'New user'), pg_temp.l('Регистрация', 'Registration'),
      pg_temp.l('Адрес: %path%, логин: %user%, пароль: %password%', 'Address: %path%, login: %user%, password: %password%')),
- (4, 1, true, false, false, 0, pg_temp.l('Профиль пользователя', 'User profile'), pg_temp.l('Профиль %username%', 'Profile of %username%'),
+ (4, 1, true, false, false, 0, pg_temp.l('Профиль пользователя', 'User profile'), pg_temp.l('Ваш профиль', 'Your profile'),
      pg_temp.l('%username%, %email%, %phone%, %position%, %company%, %systemrole%. Адрес: %path%, логин: %user%, пароль: %password%',
                '%username%, %email%, %phone%, %position%, %company%, %systemrole%. Address: %path%, login: %user%, password: %password%')),
  (16, 1, true, false, false, 0, pg_temp.l('Смена владельца актива', 'Asset owner change'), pg_temp.l('Актив %inventorynumber%', 'Asset %inventorynumber%'),

@@ -65,6 +65,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AssetTreePageExportsTheAssetsOfTwoChosenTypesAsAListAndTheTree()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var assets = new[] { "a", "b", "c" }.Select(n => new Asset { AssetType = new AssetType { Name = n + "Type " + tag }, Name = n + tag, Breadcrumbs = n + tag, OwnerId = 1, Created = DateTime.Now, Data = new XElement("data") }).ToList();
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.Assets.AddRange(assets);
+                dc.SaveChanges();
+            }
+            var tree = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/choosereport.ivp/list"), "href=\"(asset.ivp/tree)\"").Groups[1].Value);
+            var action = "asset.ivp/excel";
+            var fields = PageForms.BrowserFields(tree, action).Where(f => f.Item1 != "excelformat").Append(("excelformat", "list"))
+                .Concat(assets.Take(2).Select(a => ("typeids", Regex.Match(tree, $"name=\"typeids\" value=\"({a.TypeId})\"").Groups[1].Value)));
+            var list = (await PageForms.IvpSheet(c, "/" + action + "?" + Query(fields))).SelectMany(r => r).Select(x => x.ToString().Trim()).ToList();
+            Assert.Equal(new[] { "a" + tag, "b" + tag }, list.Where(x => x.EndsWith(tag) && !x.Contains("Type")));
+            list = (await PageForms.IvpSheet(c, "/" + action + "?" + Query(PageForms.BrowserFields(tree, action)))).SelectMany(r => r).Select(x => x.ToString().Trim()).ToList();
+            Assert.Equal(assets.Select(a => a.Name), list.Where(x => x.EndsWith(tag)));
+        }
+
+        [Fact]
         public async Task TaskReportGroupedByStatusOnItsGroupingFormShowsEachStatusWithItsCount()
         {
             var c = await web.SignedIn();
@@ -92,6 +113,39 @@ namespace AlraNix.Tests
                 Assert.Contains("<option value=\"Status\">", group);
                 page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field").Append(("tb_group_field", "Status"))));
                 Assert.Equal(new[] { "New (Group total: 2)", "In progress (Group total: 1)" }, Regex.Matches(page, "<li>([^<]*\\(Group total[^<]*)</li>").Select(m => m.Groups[1].Value).ToArray());
+            }
+            finally
+            {
+                await c.GetStringAsync("/taskreport.ivp/list?reset=true");
+            }
+        }
+
+        [Fact]
+        public async Task TaskReportGroupedByCreatedPerWeekAndPerMonthShowsEachPeriodWithTasksAndItsCount()
+        {
+            var c = await web.SignedIn();
+            var mark = "grd" + Guid.NewGuid().ToString("N")[..8];
+            var days = new[] { new DateTime(2021, 3, 1, 12, 0, 0), new DateTime(2021, 3, 3, 12, 0, 0), new DateTime(2021, 3, 10, 12, 0, 0), new DateTime(2021, 4, 20, 12, 0, 0) };
+            foreach (var day in days)
+            {
+                var r = await PageForms.SaveTask(c, 0, new Dictionary<string, string> { ["Name"] = mark });
+                using var dc = new AlraNixDataContext();
+                dc.Tasks.Find(int.Parse(Regex.Match(r.Headers.Location!.ToString(), @"View/(\d+)").Groups[1].Value))!.Created = day;
+                dc.SaveChanges();
+            }
+            try
+            {
+                var page = await c.GetStringAsync("/taskreport.ivp/list?reset=true");
+                var filter = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadfilter)\"").Groups[1].Value);
+                var action = "taskreport.ivp/list";
+                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f)));
+                var group = await c.GetStringAsync("/" + Regex.Match(page, "href=\"([^\"]+)\">Grouping<").Groups[1].Value);
+                foreach (var (period, counts) in new[] { ("Week", new[] { "2", "1", "1" }), ("Month", new[] { "3", "1" }) })
+                {
+                    var code = Regex.Match(group, "<option value=\"(\\d+)\">" + period + "<").Groups[1].Value;
+                    page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field" && f.Item1 != "tb_date_group").Append(("tb_group_field", "Created")).Append(("tb_date_group", code))));
+                    Assert.Equal(counts, Regex.Matches(page, "<li>[^<]*\\(Group total: (\\d+)\\)</li>").Select(m => m.Groups[1].Value).ToArray());
+                }
             }
             finally
             {

@@ -64,6 +64,17 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task UserCardMailsSubjectHasNoPlaceholderLeft()
+        {
+            var c = await web.SignedIn();
+            var user = Client();
+            var preview = await (await PageForms.PostForm(c, await Open(c, user, "User card"), $"user.ivp/getusercard/{user.Id}", ("password", "New12345"))).Content.ReadAsStringAsync();
+            await PageForms.PostForm(c, preview, "user.ivp/sendusercard");
+            using var dc = new AlraNixDataContext();
+            Assert.DoesNotContain("%", dc.Notifications.Single(n => n.Recipient == user.Email).Subject);
+        }
+
+        [Fact]
         public async Task MobileApplicationMailIsQueuedToTheUserWithItsLinkText()
         {
             var c = await web.SignedIn();

@@ -59,9 +59,19 @@ namespace AlraNix.Tests
                 using (var agent = await AgentTests.Agent()) agent.ZabbixSync(true);
                 using (var dc = new AlraNixDataContext())
                     Assert.Equal([soft[1], soft[0]], dc.Assets.Where(a => a.SoftwareId != null && a.Name.EndsWith(u)).Select(a => a.Name).OrderBy(n => n).ToArray());
-                // The asset list finds them (then forgets the search, which it keeps for the user).
-                Assert.Contains("Records: 2", await c.GetStringAsync("/assettable.ivp/list?tb_search=" + u));
+                // The asset list finds them and shows each one's name, type and inventory number; its Excel button gives
+                // them, and so does the asset selector of the task filters (then both forget the search, which they keep).
+                var table = await c.GetStringAsync("/assettable.ivp/list?tb_search=" + u);
+                Assert.Contains("Records: 2", table);
+                Assert.Contains(">Inventory number<", table);
+                foreach (var name in soft.Take(2))
+                    Assert.Equal([name, "Software", ""], Regex.Matches(Regex.Match(table, "<tr>(?:(?!</tr>).)*&nbsp;" + name + "<.*?</tr>", RegexOptions.Singleline).Value, "&nbsp;([^<]*)</span>").Take(3).Select(m => m.Groups[1].Value));
+                var sheet = await IvpSheet(c, "/" + Regex.Match(table, "href=\"([^\"]+)\">Excel<").Groups[1].Value);
+                Assert.Equal(2, sheet.Count(r => r.Any(x => soft.Take(2).Contains(x.ToString()))));
+                var selector = Regex.Match(await c.GetStringAsync("/taskreport.ivp/loadfilter"), "selurl=\"(assettable.ivp/select)\"").Groups[1].Value;
+                Assert.Contains("&nbsp;" + soft[0] + "<", await c.GetStringAsync("/" + selector + "?tb_search=" + u));
                 await c.GetStringAsync("/assettable.ivp/list?reset=true");
+                await c.GetStringAsync("/assettable.ivp/select?reset=true");
 
                 // The other two ticked (their boxes' Zabbix names) go into a group, which the groups page lists with them.
                 list = await c.GetStringAsync(software);

@@ -64,6 +64,8 @@ namespace AlraNix.Mvc.Controllers
             RegisterScript("asset/treepage.js");
             RegisterScript("jquery.cookies.min.js");
             ViewData["mode"] = !String.IsNullOrEmpty(RequestHelper.QueryForm(Request, "mode")) ? RequestHelper.QueryForm(Request, "mode").ToUpperInvariant() : "NORMAL";
+            using (var dc = new AlraNixDataContext())
+                ViewData["assetTypes"] = dc.AssetTypes.Where(at => !at.IsArchive).OrderBy(at => at.SortOrder).ToList();
             RenderView();
         }
 
@@ -423,7 +425,7 @@ namespace AlraNix.Mvc.Controllers
 
                 qry = qry.Where(AssetSpecification.AssetByUser(dc, Identity.Id).Predicate);
 
-                var islist = RequestHelper.QueryForm(Request, "excelformat").ToUpperInvariant() == "LIST";
+                var islist = (RequestHelper.QueryForm(Request, "excelformat") ?? "").ToUpperInvariant() == "LIST";
 
                 if (islist)
                 {

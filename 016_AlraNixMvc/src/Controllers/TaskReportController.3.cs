@@ -26,7 +26,7 @@ namespace AlraNix.Mvc.Controllers
     {
         #region Group
         /// <summary>
-        /// Splits tasks into consecutive periods of "tb_date_group" days, from the day of the
+        /// Splits tasks into consecutive periods of the "tb_date_group" period code (DatePeriod), from the day of the
         /// earliest grouped date to the end of the day of the latest. Returns an empty list when
         /// the setting is empty or not positive, or when no task has a date.
         /// </summary>
@@ -51,7 +51,7 @@ namespace AlraNix.Mvc.Controllers
 
                         while (span.TotalSeconds >= 0)
                         {
-                            // The period ends after the configured number of days, or at the end
+                            // The period ends at the end of the configured period, or at the end
                             // of the last day when that would pass the latest date. The ">
                             // beginTime" test stops a non-advancing step from looping forever.
                             var end = (beginTime.Add(Convert.ToInt32(days)) < maxDate) && beginTime.Add(Convert.ToInt32(days)) > beginTime ? beginTime.Add(Convert.ToInt32(days)) : maxDate.EndOfDay();
