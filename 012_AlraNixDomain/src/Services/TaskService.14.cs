@@ -39,8 +39,17 @@ namespace AlraNix.Domain.Services
 				Executors = executors, Observers = observers, ExecutorGroup = group, Expenses = expenses,
 				Coordinators = new CoordinatorsRights { Add = has("assignotherexecutors"), Remove = has("assignotherexecutors") },
 				ChangeService = !vm.ReadOnly, ViewHistory = true, CanBeExecutor = has("execute"),
-				TaskTypeFields = (vm.TaskTypeFields ?? new List<TaskTypeField>()).ToDictionary(t => t.Id, t => new TaskFieldRights { DisplayType = vm.ReadOnly ? FieldDisplayType.View : FieldDisplayType.Edit })
+				TaskTypeFields = (vm.TaskTypeFields ?? new List<TaskTypeField>()).ToDictionary(t => t.Id, t => new TaskFieldRights { DisplayType = GetTaskTypeFieldDisplay(t, vm.ServiceRole?.Id, create, !vm.ReadOnly), Required = t.IsRequired })
 			};
+		}
+
+		/// <summary>A type field as the role's permission row (TaskTypeFieldPermission) gives it: without a row as the card; on creation editable with
+		/// "Input on creation"; else hidden with "No access" (CanEdit null), read-only with "View", editable with "Edit".</summary>
+		private static FieldDisplayType GetTaskTypeFieldDisplay(TaskTypeField field, int? roleId, bool create, bool canEdit)
+		{
+			var p = field.TaskTypeFieldPermissions.FirstOrDefault(x => x.RoleId == roleId);
+			if (p == null || create && p.CanInput) return canEdit ? FieldDisplayType.Edit : FieldDisplayType.View;
+			return p.CanEdit == null ? FieldDisplayType.None : p.CanEdit == true && canEdit && !create ? FieldDisplayType.Edit : FieldDisplayType.View;
 		}
 	}
 }

@@ -8,6 +8,7 @@ using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.Enums;
 using AlraNix.Domain.Exceptions;
+using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.Notifications;
 using AlraNix.Domain.ViewModels;
@@ -103,6 +104,12 @@ namespace AlraNix.Domain.Services
 				?? throw new ArgumentException(ResourceHelper.GeneralResource("Task.ServicesNotSpecified"));
 			bool FieldChanged(string block) => create || submitModel.BlocksChanged == null || submitModel.BlocksChanged.Contains(block);
 
+			// The main fields the role may not change are put back from the task; the statuses it may move to are read before the move.
+			var mainFields = dc.GetTaskTypeMainFieldPermissions(taskType.Id, serviceUser.RoleId);
+			if (!create)
+				TaskMappingHelper.ValidateSubmitModel(submitModel, task, Enum.GetValues<TaskMainFieldsEnum>().ToDictionary(f => (int)f, f => GetTaskFileRights(mainFields.FirstOrDefault(p => p.Field == f), false, true, false).DisplayType == FieldDisplayType.Edit),
+					oldStatus, identity, task.ServiceId == newServiceId && task.TypeId == taskType.Id, isFromApi);
+			var statuses = create ? null : GetWorkflowStatuses(dc, task.Id, 0, task.ServiceId, principal);
 			task.PropertyChanged += watch;
 			var comment = submitModel.CurrentComment;
 			task.Name = FormatHelper.RemoveTags(submitModel.Name);
@@ -153,6 +160,8 @@ namespace AlraNix.Domain.Services
 			var statusChanged = create || oldStatusId != task.StatusId;
 			task.Service = service;
 			task.CurrentStatus = task.Status = await dc.Status.FirstAsync(s => s.Id == task.StatusId);
+			if (statusChanged && statuses != null && !statuses.Any(s => s.Id == task.StatusId))
+				throw new ArgumentException(string.Format(ResourceHelper.GeneralResource("Task.StatusTransitionNotAllowed"), task.Status.Name));
 
 			if (FieldChanged(TaskSubmitEnums.categoryids) && submitModel.CategoryIds != null)
 				SaveCategories(dc, task, submitModel.CategoryIds, ref columns, ref events);
@@ -188,7 +197,7 @@ namespace AlraNix.Domain.Services
 				CheckCategoryRequired(dc, task, oldStatus, serviceUser.RoleId, taskType.TaskTypeMainFields.FirstOrDefault(f => f.MainField == (int)TaskMainFieldsEnum.Categories), workflow, oldStatusId);
 				CheckAssetRequired(dc, task, oldStatus, serviceUser.RoleId, taskType.TaskTypeMainFields.FirstOrDefault(f => f.MainField == (int)TaskMainFieldsEnum.Assets), workflow, oldStatusId);
 			}
-			if (submitModel.TaskTypeFieldValues != null) SaveAttributes(dc, task, submitModel.TaskTypeFieldValues, ref events);
+			if (submitModel.TaskTypeFieldValues != null) SaveAttributes(dc, task, submitModel.TaskTypeFieldValues, serviceUser.RoleId, ref events);
 			if (!create && deadlineChanged && service.DeadlineChangeLimit.HasValue
 				&& dc.TaskHistories.Where(h => h.TaskId == task.Id && h.Deadline.HasValue).Select(h => h.Deadline).Distinct().Count() > service.DeadlineChangeLimit)
 				throw new ArgumentException(ResourceHelper.GeneralResource("Task.DeadlineChangeLimitExceeded"));
@@ -196,6 +205,16 @@ namespace AlraNix.Domain.Services
 			var serviceLevel = task.GetServiceLevel(dc);
 			if (_fileTaskService != null && submitModel.FileTokens != null && submitModel.FileTokens.Any())
 				_fileTaskService.UploadFiles(dc, task, _settingsService?.GetFromDatabase<int>("maxfilesize") ?? 0, ref events, ref columns, identity, submitModel.FileTokens, false, !create && !string.IsNullOrEmpty(task.Files), true, oldBrowser);
+			// The type's required fields (TaskTypeListService's check) and those the transition into the new status requires must hold a value;
+			// a field the role can't edit is not asked for.
+			var fields = dc.TaskTypeFields.Where(f => f.TypeId == task.TypeId).ToList();
+			var filled = task.TaskFieldValues.Where(v => !v.IsDeleted && !string.IsNullOrEmpty(v.Value)).Select(v => v.FieldId).Concat(task.TaskFiles.Where(f => !f.IsDeleted && f.FieldId.HasValue).Select(f => f.FieldId.Value))
+				.Concat(fields.Where(f => GetTaskTypeFieldDisplay(f, serviceUser.RoleId, create, true) != FieldDisplayType.Edit).Select(f => f.Id)).ToList();
+			var transitionFields = workflow == null || !statusChanged || create ? new List<int>() : dc.WorkflowTransitionRequiredTaskTypeFields.Where(r => r.WorkflowStatusMatrix.WorkflowId == workflow.Id
+				&& r.WorkflowStatusMatrix.ToStatusId == task.StatusId && (r.WorkflowStatusMatrix.FromStatusId == null || r.WorkflowStatusMatrix.FromStatusId == oldStatusId) && r.TaskTypeField.TypeId == task.TypeId).Select(r => r.TaskTypeFieldId).ToList();
+			if (!new TaskTypeListService(_mapper).CheckTaskTypeRequiredFields(task.TypeId, false, true, identity, null, filled).AddFieldsValid || transitionFields.Any(f => !filled.Contains(f)))
+				throw new ArgumentException(string.Format(ResourceHelper.GeneralResource("Task.FieldRequired"),
+					string.Join(", ", fields.Where(f => !filled.Contains(f.Id) && (f.IsRequired || transitionFields.Contains(f.Id))).Select(f => f.Name))));
 			if (!create && !string.IsNullOrEmpty(submitModel.EditedComment) && submitModel.CommentEditedInTime > 0)
 				EditLastComment(dc, identity, task.Id, submitModel.EditedComment, task.Changed ?? DateTime.Now, task.Version, true);
 			if (!string.IsNullOrWhiteSpace(comment) && !IsSystemComment(comment)) events |= NotificationEvent.NewComments;

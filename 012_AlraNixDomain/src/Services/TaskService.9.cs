@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AlraNix.Common.Exceptions;
 using AlraNix.Common.Helpers;
+using AlraNix.Domain.Enums;
 using AlraNix.Domain.Exceptions;
 using AlraNix.Domain.Helpers;
 using AlraNix.Domain.Models;
@@ -159,11 +160,12 @@ namespace AlraNix.Domain.Services
 		}
 
 		/// <summary>Values of the task type's fields: one actual TaskFieldValues row per field, the old one marked deleted.</summary>
-		private void SaveAttributes(AlraNixDataContext dc, Task task, IDictionary<int, string> values, ref NotificationEvent notificationEvent)
+		private void SaveAttributes(AlraNixDataContext dc, Task task, IDictionary<int, string> values, int roleId, ref NotificationEvent notificationEvent)
 		{
 			var fields = dc.TaskTypeFields.Where(f => f.TypeId == task.TypeId).ToList();
 			var changed = false;
-			foreach (var f in fields.Where(f => values.ContainsKey(f.Id)))
+			// A field the role may only see, or not see, keeps its stored value whatever is posted.
+			foreach (var f in fields.Where(f => values.ContainsKey(f.Id) && GetTaskTypeFieldDisplay(f, roleId, task.Id == 0, true) == FieldDisplayType.Edit))
 			{
 				// A number typed with a decimal comma is stored with a point, as the user field save does.
 				var value = f.FieldType == FieldType.Numeric ? FormatHelper.ToInvariantNumber(values[f.Id]) : values[f.Id];
