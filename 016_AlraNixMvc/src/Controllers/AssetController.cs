@@ -359,6 +359,7 @@ namespace AlraNix.Mvc.Controllers
 
             ViewData["assetTypes"] = dc.AssetTypes.Where(at => !at.IsArchive).OrderBy(at => at.SortOrder).ToList();
             ViewData["timezoneid"] = Identity.TimeZoneId;
+            ViewData["isUniqueIdentifier"] = Common.Settings.GetFromDatabase("UniqueIdentificator").ToUpperInvariant() == "TRUE";
             ViewData["AssetLinkTypes"] = AssetLink.GetAssetLinkTypeEnumAsDictionary(Common.Settings.DBSettings);
 
             if (entity.ExternalId != null && entity.AssetType != null && !entity.IsArchive)

@@ -1,0 +1,13 @@
+// The asset form's inventory number with a uniqueurl (the UniqueIdentificator setting on): before the form is saved that
+// address is asked whether another asset holds the number (indetification, id; it answers false then), and the form is not saved then.
+document.querySelectorAll('input[uniqueurl]:not([uniqueurl=""])').forEach(function (i) {
+    i.form.addEventListener('submit', function (e) {
+        e.preventDefault();
+        fetch(i.getAttribute('uniqueurl') + '?indetification=' + encodeURIComponent(i.value) + '&id=' + i.form.elements['id'].value)
+            .then(function (r) { return r.json(); })
+            .then(function (unique) {
+                if (unique) i.form.submit();
+                else alert('The inventory number ' + i.value + ' is in use by another asset.');
+            });
+    });
+});
