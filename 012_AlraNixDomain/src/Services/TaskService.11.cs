@@ -341,8 +341,9 @@ namespace AlraNix.Domain.Services
 		{
 			var identity = (IAlraNixIdentity)principal.Identity;
 			var role = dc.ServiceUserSimplyViews.Where(su => su.ServiceId == serviceId && su.UserId == identity.Id).Select(su => su.Role).FirstOrDefault();
-			var views = GetLifetimeViews(dc, taskId, identity, true);
-			var last = views.FirstOrDefault(v => !string.IsNullOrEmpty(v.Comments));
+			var lastOnTop = _settingsService.GetFromDatabase<bool>("LastCommentsOnTop");
+			var views = GetLifetimeViews(dc, taskId, identity, lastOnTop);
+			var last = (lastOnTop ? views : views.AsEnumerable().Reverse()).FirstOrDefault(v => !string.IsNullOrEmpty(v.Comments));
 			var timeout = role?.CommentEditTimeout ?? 0;
 			if (last != null && last.UserId == identity.Id && timeout > 0 && last.Changed.AddMinutes(timeout) > DateTime.Now) last.IsCommentEditable = true;
 			return new TaskLifetimeShortView

@@ -308,6 +308,11 @@ namespace AlraNix.Mvc.MvcControllers
             submitModel.AssetIds = new int[] { };
             submitModel = (TaskSubmitModel) await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
 
+            // "Status on executor assignment": an executor assigned on the card of a task in its initial status moves it to that status.
+            if (!isNewTask && int.TryParse(_settingsService.GetFromDatabase("ChangeStatusWhenAssignExecutor"), out var assignStatusId) && task.Status.IsInitial
+                && submitModel.StatusId == task.StatusId && submitModel.ExecutorIds.Except(task.TaskExecutors.Select(e => e.UserId)).Any())
+                submitModel.StatusId = assignStatusId;
+
             //в новой заявке изначально записывается системное время.
             //при сохранении с формы перида сдвиг в фактическом времени или тоже системное время, но в другом часовом поясе.
             //сохранение формы без изменений времени на стороне клиента не должно запускать пересчет времени

@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace AlraNix.Tests
+{
+    /// <summary>The task card follows the card's settings, changed on the Settings page as the administrator does.</summary>
+    [Collection("web")]
+    public class TaskCardSettingsTests
+    {
+        private readonly WebFixture web;
+        public TaskCardSettingsTests(WebFixture web) => this.web = web;
+
+        private static int IdOf(HttpResponseMessage r) => int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value);
+
+        /// <summary>Opens the setting from the Settings list's pages, saves its form with the value given; returns the value it had.</summary>
+        private static async System.Threading.Tasks.Task<string> Set(HttpClient c, string key, string value)
+        {
+            var list = await c.GetStringAsync("/settings.ivp/list");
+            foreach (var more in Regex.Matches(list, "href=\"(settings.ivp/list\\?page=\\d+)\"").Select(m => m.Groups[1].Value).ToList())
+                list += await c.GetStringAsync("/" + more);
+            var page = await c.GetStringAsync("/" + Regex.Match(list, $"href=\"(settings.ivp/view/\\d+)\">Open</a>\\s*</td>\\s*<td>\\d+</td>\\s*<td>{key}</td>").Groups[1].Value);
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.PostForm(c, page, "settings.ivp/save", ("Value", value))).StatusCode);
+            return PageForms.Val(page, "Value");
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CommentsShowOldestFirstAndNewestFirstWithLastCommentsOnTop()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "order " + n, ["CurrentComment"] = "older " + n }));
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["CurrentComment"] = "newer " + n })).StatusCode);
+            var old = await Set(c, "LastCommentsOnTop", "false");
+            try
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                Assert.True(card.IndexOf("older " + n) < card.IndexOf("newer " + n));
+                await Set(c, "LastCommentsOnTop", "true");
+                card = await c.GetStringAsync($"/Task/View/{id}");
+                Assert.True(card.IndexOf("newer " + n) < card.IndexOf("older " + n));
+            }
+            finally
+            {
+                await Set(c, "LastCommentsOnTop", old);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ExecutorAssignedOnTheCardMovesANewTaskToTheSetStatus()
+        {
+            var c = await web.SignedIn();
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "assign " + Guid.NewGuid(), ["ExecutorIds"] = "" }));
+            var old = await Set(c, "ChangeStatusWhenAssignExecutor", "2");
+            try
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                var fields = PageForms.BrowserFields(card, $"/Task/Save/{id}").Where(f => f.Item1 != "ExecutorIds").Append(("ExecutorIds", "1"));
+                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(fields.ToArray()))).StatusCode);
+                using var scope = web.Services.CreateScope();
+                Assert.Equal(2, scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Find(id).StatusId);
+            }
+            finally
+            {
+                await Set(c, "ChangeStatusWhenAssignExecutor", old);
+            }
+        }
+    }
+}
