@@ -175,6 +175,8 @@ namespace AlraNix.Domain.Services
 				StartCoordination(dc, task, submitModel.CoordinatorIds ?? new int[0], identity, ref events);
 			else if (!create && submitModel.IsCoordinated && task.Status.IsConcurrence)
 				Coordinate(dc, task, identity, ref events);
+			else if (!create && task.Status.IsConcurrence && task.ActiveCoordinationList != null && submitModel.CoordinatorIds?.Length > 0 && _settingsService.GetFromDatabase<bool>("ChangeListOfCoordinatorsInCoordinationProcess"))
+				ChangeCoordinators(dc, task, submitModel.CoordinatorIds, ref events);
 			if (statusChanged && !task.Status.IsConcurrence && task.ActiveCoordinationListId.HasValue)
 			{
 				// The list that was left ends here; the key is cleared with the reference, which EF does not do for an unloaded one.

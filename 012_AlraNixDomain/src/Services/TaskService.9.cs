@@ -230,6 +230,19 @@ namespace AlraNix.Domain.Services
 			notificationEvent |= NotificationEvent.CoordinatorsChanged | NotificationEvent.CurrentCoordinatorsNotification;
 		}
 
+		/// <summary>During a coordination (setting ChangeListOfCoordinatorsInCoordinationProcess): the chosen coordinators replace those who have not answered.</summary>
+		private void ChangeCoordinators(AlraNixDataContext dc, Task task, int[] coordinatorIds, ref NotificationEvent notificationEvent)
+		{
+			var list = task.ActiveCoordinationList;
+			var ids = coordinatorIds.Where(i => i > 0).Distinct().ToList();
+			foreach (var c in list.Coordinators.Where(c => !c.IsIncluded && !ids.Contains(c.UserId)).ToList()) list.Coordinators.Remove(c);
+			var order = list.Coordinators.Max(c => c.SortOrder) ?? 0;
+			foreach (var id in ids.Where(i => !list.Coordinators.Any(c => c.UserId == i))) list.Coordinators.Add(new Coordinator { CoordinationList = list, Task = task, UserId = id, SortOrder = ++order });
+			ids = list.Coordinators.Select(c => c.UserId).ToList();
+			task.Coordinators = string.Join(", ", dc.Users.Where(u => ids.Contains(u.Id)).Select(u => u.Name));
+			notificationEvent |= NotificationEvent.CoordinatorsChanged | NotificationEvent.CurrentCoordinatorsNotification;
+		}
+
 		/// <summary>The current user agrees; when all have agreed the list is closed.</summary>
 		private void Coordinate(AlraNixDataContext dc, Task task, IAlraNixIdentity identity, ref NotificationEvent notificationEvent)
 		{
