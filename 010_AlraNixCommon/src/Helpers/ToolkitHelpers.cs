@@ -42,6 +42,8 @@ namespace AlraNix.API.Toolkit.Helpers
 
 		public static int? DynamicToNullableInt32(object value)
 		{
+			// A JSON number or null of a dynamic body is a JValue: take its value.
+			if (value is Newtonsoft.Json.Linq.JValue j) value = j.Value;
 			if (value == null) return null;
 			if (value is string s) return s.ToInteger();
 			return Convert.ToInt32(value, CultureInfo.InvariantCulture);
