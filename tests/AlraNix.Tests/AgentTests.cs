@@ -303,15 +303,21 @@ namespace AlraNix.Tests
             var name = "cm" + Guid.NewGuid().ToString("N")[..8];
             // The administrator is the executor; his seeded address is no mail address the job sends to.
             using (var dc = new AlraNixDataContext(cs)) dc.Users.Where(u => u.Id == 1).ExecuteUpdate(x => x.SetProperty(u => u.Email, "executor@alranix.test"));
+            // He comments himself: the editor of a change is mailed only with EditorTaskNotificationEvent TRUE.
+            int setting;
+            using (var dc = new AlraNixDataContext(cs)) setting = dc.Settings.Single(s => s.Key == "EditorTaskNotificationEvent").Id;
+            var off = await c.GetStringAsync("/settings.ivp/view/" + setting);
             int id;
             try
             {
+                await PageForms.PostForm(c, off, "settings.ivp/save", ("Value", "TRUE"));
                 id = await Card(c, 0, name, null);
                 await Card(c, id, name, "comment " + name);
                 for (var i = 0; i < 60 && !Queued(); i++) await Task.Delay(500);
             }
             finally
             {
+                await PageForms.PostForm(c, off, "settings.ivp/save");
                 using var dc = new AlraNixDataContext(cs);
                 dc.Users.Where(u => u.Id == 1).ExecuteUpdate(x => x.SetProperty(u => u.Email, "admin@localhost"));
             }

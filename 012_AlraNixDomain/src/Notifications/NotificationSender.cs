@@ -21,7 +21,7 @@ namespace AlraNix.Domain.Notifications
         public static void ProcessNotification(AlraNixDataContext dc, Task task, string lastComments, NotificationEvent events, UpdatedColumns updatedColumns)
         {
             var users = task.GetRelatedUsers(dc, events, false, false).ToList();
-            foreach (var user in users)
+            foreach (var user in users.Where(u => NotificationRequired(dc, u, task, events, false)))
             {
                 // The full user list is passed for each recipient so message macros can refer to
                 // the other participants.

@@ -119,7 +119,7 @@ namespace AlraNix.Domain.Services
 			task.ReactionDateFact = submitModel.ReactionDateFact ?? task.ReactionDateFact;
 			task.ResolutionDateFact = submitModel.ResolutionDateFact ?? task.ResolutionDateFact;
 			task.CompletionStatus = submitModel.CompletionStatus;
-			task.EvaluationId = submitModel.EvaluationId ?? task.EvaluationId;
+			var evaluationId = submitModel.EvaluationId ?? task.EvaluationId;
 			task.MassIncidents = submitModel.MassIncidents;
 			task.ExecutorGroupId = submitModel.ExecutorGroupId;
 			task.Escalated = submitModel.Escalated ?? task.Escalated;
@@ -201,6 +201,8 @@ namespace AlraNix.Domain.Services
 			if (!string.IsNullOrWhiteSpace(comment) && !IsSystemComment(comment)) events |= NotificationEvent.NewComments;
 			task.Comment = string.IsNullOrWhiteSpace(comment) ? task.Comment : comment;
 			if (!string.IsNullOrWhiteSpace(comment)) task.DateComment = task.Now;
+			if (!create) events |= task.ChangesObserver.NotificationEvent;
+			if (!create) columns |= task.ChangesObserver.UpdatedColumns;
 			AddLifetime(dc, task, oldStatus, identity, comment, submitModel.PrivateComment, ref changes, ref events, false, oldFiles);
 			if (submitModel.AddExpenses != null || submitModel.Expenses != null)
 				SaveExpenses(dc, task, submitModel.Expenses, submitModel.AddExpenses, serviceUser.Role?.Rate ?? editor.Rate, identity, ref columns, ref events);
@@ -237,6 +239,7 @@ namespace AlraNix.Domain.Services
 				var t = await dc.Tasks.AsNoTracking().Where(x => x.Id == task.Id).Select(x => new { x.Editor.Name, x.Changed }).FirstAsync();
 				throw new ConcurrentTaskException(string.Format(ResourceHelper.GeneralResource("Task.ConcurrentTaskException"), t.Name ?? "AlraNix", t.Changed.ConvertToTimeZone(identity.TimeZoneId).ToDateString()));
 			}
+			if (evaluationId.HasValue && evaluationId != task.EvaluationId) EvaluateTask(dc, task, evaluationId.Value, null, identity);
 			TaskChildSyncronization(dc, task, create, submitModel.HasComment && submitModel.CommentToAllChild, settings.StatusChildDependOnStatusParent && statusChanged,
 				settings.DeadlineChildDependOnDeadlineParent && oldDeadline != task.Deadline, editor, serviceUser.RoleId, identity, comment, submitModel.PrivateComment, events);
 			if (!dc.VisitedTasks.Any(v => v.TaskId == task.Id && v.UserId == identity.Id))

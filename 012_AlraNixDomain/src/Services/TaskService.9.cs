@@ -74,10 +74,11 @@ namespace AlraNix.Domain.Services
 			lt.Executors = task.Executors;
 			lt.Participants = task.Participants;
 			lt.ExecutorsGroup = task.ExecutorGroup?.Name ?? (task.ExecutorGroupId.HasValue ? dc.ExecutorGroups.Where(g => g.Id == task.ExecutorGroupId).Select(g => g.Name).FirstOrDefault() : null);
-			lt.OldExecutorsIds = string.Join(",", task.TaskExecutors.Select(e => e.UserId));
-			lt.OldParticipantsIds = string.Join(",", task.TaskParticipants.Select(e => e.UserId));
-			lt.OldExecutorGroupMembersIds = string.Join(",", task.GetExecutorGroupMembersIds(dc));
-			lt.OldExecutorGroupOperatorIds = string.Join(",", task.GetExecutorGroupOperatorIds(dc));
+			// The old ids are read from the database, which holds the task as it was before this change is saved.
+			lt.OldExecutorsIds = string.Join(",", dc.uf_GetTaskExecutors(task.Id).ToXElement().GetUsers().Select(u => u.Id));
+			lt.OldParticipantsIds = string.Join(",", dc.uf_GetTaskObservers(task.Id).ToXElement().GetUsers().Select(u => u.Id));
+			lt.OldExecutorGroupMembersIds = string.Join(",", dc.uf_GetTaskExecutorGroupMembers(task.Id).ToXElement().GetUsers().Select(u => u.Id));
+			lt.OldExecutorGroupOperatorIds = string.Join(",", dc.uf_GetTaskExecutorGroupOperator(task.Id).ToXElement().GetUsers().Select(u => u.Id));
 			lt.Files = task.Files;
 			lt.AddedFiles = addedFiles.Count == 0 ? null : string.Join(",", addedFiles.Select(f => f.Key + "| " + f.Value));
 		}
