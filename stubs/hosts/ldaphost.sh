@@ -3,9 +3,10 @@
 # (msuser.schema) on ldap://127.0.0.1:${LDAP_PORT:-3890}, base dc=alranix,dc=test, bind
 # cn=admin,dc=alranix,dc=test / ${LDAP_PASSWORD:-admin}. It holds ou=IT with two users (ivanov, petrov)
 # and ou=Sales with one (sidorov), each with objectGUID, sAMAccountName, mail, displayName; ivanov is a
-# member (memberOf) of the security group cn=Helpdesk,ou=IT. objectGUID matches in filters (msuser.schema
-# gives it no equality rule) and an empty search base means the base, as a global catalog answers: the
-# wizard's user lookup (GC://host) goes to port 3268, so start it with LDAP_PORT=3268 for that.
+# member of the security group cn=Helpdesk,ou=IT (its member, his memberOf). objectGUID and groupType
+# match in filters (msuser.schema gives them no equality rule) and an empty search base means the base,
+# as a global catalog answers: the wizard's user lookup (GC://host) goes to port 3268, so start it with
+# LDAP_PORT=3268 for that.
 # Usage: ldaphost.sh start|stop  (the AD sync profile: LDAPPath 127.0.0.1:3890/dc=alranix,dc=test,
 # UserLogin {sAMAccountName}, UserName {displayName}, UserEmail {mail}).
 set -e
@@ -20,7 +21,7 @@ guid() { printf '%s' "$1" | base64; }   # 16 bytes -> base64 for "objectGUID::"
 start() {
   stop
   rm -rf "$DIR/db"; mkdir -p "$DIR/db"
-  sed "s/NAME 'objectGUID'/& EQUALITY octetStringMatch/" /etc/ldap/schema/msuser.schema > "$DIR/msuser.schema"
+  sed "s/NAME 'objectGUID'/& EQUALITY octetStringMatch/; s/NAME 'groupType'/& EQUALITY integerMatch/" /etc/ldap/schema/msuser.schema > "$DIR/msuser.schema"
   cat > "$DIR/slapd.conf" <<CONF
 include /etc/ldap/schema/core.schema
 include /etc/ldap/schema/cosine.schema
@@ -71,6 +72,7 @@ nTSecurityDescriptor:: AA==
 objectCategory: cn=Group,cn=Schema,$BASE
 distinguishedName: cn=Helpdesk,ou=IT,$BASE
 objectGUID:: $(guid 'Helpdesk-grp-004')
+member: cn=Ivan Ivanov,ou=IT,$BASE
 LDIF
   for u in "ivanov:Ivan Ivanov:IT:ivanov-user-0001" "petrov:Petr Petrov:IT:petrov-user-0002" "sidorov:Sidor Sidorov:Sales:sidorov-user-003"; do
     login=${u%%:*}; rest=${u#*:}; name=${rest%%:*}; rest=${rest#*:}; ou=${rest%%:*}; g=${rest#*:}

@@ -478,7 +478,7 @@ namespace AlraNix.Tests
                 using var check = new AlraNixDataContext(cs);
                 var user = check.Users.Include(u => u.Company).FirstOrDefault(u => u.Login == "ivanov");
                 Assert.Equal("ivanov@alranix.test", user?.Email);
-                Assert.Equal("IT", user.Company.Name);
+                Assert.Equal("Helpdesk", user.Company.Name);
                 Assert.Contains(check.Users, u => u.Login == "sidorov");
             }
             finally { Run("ldaphost.sh", "stop"); }

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using AlraNix.Domain.Models;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static AlraNix.Tests.PageForms;
@@ -59,19 +60,20 @@ namespace AlraNix.Tests
             Assert.True(all[0] > 1 && all[1] > 0 && all[2] > 0, string.Join(", ", all));
         }
 
+        // The user's groups are looked up through the global catalog (GC://host, port 3268).
+        private static void Ldap(string command)
+        {
+            var root = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../"));
+            var psi = new ProcessStartInfo("sh", root + "stubs/hosts/ldaphost.sh " + command) { RedirectStandardOutput = true };
+            psi.Environment["LDAPHOST_DIR"] = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alranix-ldap-gc");
+            psi.Environment["LDAP_PORT"] = "3268";
+            using var p = Process.Start(psi)!;
+            p.WaitForExit();
+        }
+
         [Fact]
         public async Task DirectoryUsersGroupExcludedFromTheSyncIsListedAmongTheExcludedGroups()
         {
-            // The user's groups are looked up through the global catalog (GC://host, port 3268).
-            var root = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../"));
-            void Ldap(string command)
-            {
-                var psi = new ProcessStartInfo("sh", root + "stubs/hosts/ldaphost.sh " + command) { RedirectStandardOutput = true };
-                psi.Environment["LDAPHOST_DIR"] = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alranix-ldap-gc");
-                psi.Environment["LDAP_PORT"] = "3268";
-                using var p = Process.Start(psi)!;
-                p.WaitForExit();
-            }
             Ldap("start");
             var c = await web.SignedIn();
             using var dc = new AlraNixDataContext();
@@ -88,6 +90,47 @@ namespace AlraNix.Tests
                 await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
                 var excluded = await c.GetStringAsync("/" + Regex.Match(user, "href=\"(activedirectorysync\\.ivp/getexcludedgroups/\\d+)\"").Groups[1].Value);
                 Assert.Contains("<td>Helpdesk</td>", excluded);
+            }
+            finally
+            {
+                dc.ADSyncProfiles.Remove(profile);
+                dc.SaveChanges();
+                Ldap("stop");
+            }
+        }
+
+        [Fact]
+        public async Task MembersOfAGroupExcludedInTheWizardAreLeftOutOfTheAgentsSync()
+        {
+            Ldap("start");
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var profile = new ADSyncProfile { Name = "ex" + Guid.NewGuid().ToString("N")[..8], Enabled = true, Step = 2, LDAPPath = "127.0.0.1:3268/dc=alranix,dc=test", UserRoleId = dc.Roles.First(r => r.TypeId == 2).Id,
+                SyncUserName = "cn=admin,dc=alranix,dc=test", SyncPassword = "admin", UserLogin = "{sAMAccountName}", UserName = "{displayName}", UserEmail = "{mail}", ManualSyncRequired = true };
+            dc.ADSyncProfiles.Add(profile);
+            dc.SaveChanges();
+            // Runs the agent's sync and reads the directory's users it brought in (changed by it, not archived).
+            async Task<string[]> Sync()
+            {
+                var start = DateTime.Now;
+                using (var agent = await AgentTests.Agent()) agent.SynchronizeWithActiveDirectory(false);
+                using var check = new AlraNixDataContext();
+                return check.Users.Where(u => u.ADGuid != null && !u.IsArchive && u.Changed >= start).Select(u => u.Login).OrderBy(l => l).ToArray();
+            }
+            try
+            {
+                var step2 = await c.GetStringAsync("/activedirectorysync.ivp/view/" + profile.Id);
+                var users = string.Concat(await Task.WhenAll(Regex.Matches(step2, "href=\"(activedirectorysync\\.ivp/loadadusers/[^\"]+)\"").Select(m => c.GetStringAsync("/" + m.Groups[1].Value))));
+                var user = await c.GetStringAsync("/" + Regex.Match(users, "Ivan Ivanov</td>.*?href=\"(activedirectorysync\\.ivp/getaduserinfo/[^\"]+)\"", RegexOptions.Singleline).Groups[1].Value);
+                var action = Attr(Regex.Match(user, "<form[^>]*>").Value, "action");
+                await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
+                Assert.Equal(new[] { "petrov", "sidorov" }, await Sync());
+                var excluded = await c.GetStringAsync("/" + Regex.Match(user, "href=\"(activedirectorysync\\.ivp/getexcludedgroups/\\d+)\"").Groups[1].Value);
+                action = Attr(Regex.Match(excluded, "<form[^>]*>").Value, "action");
+                await c.PostAsync("/" + action, Form(BrowserFields(excluded, action).ToArray()));
+                dc.ADSyncProfiles.Where(p => p.Id == profile.Id).ExecuteUpdate(s => s.SetProperty(p => p.ManualSyncRequired, true));
+                Assert.Equal(new[] { "ivanov", "petrov", "sidorov" }, await Sync());
+                Assert.Equal("Helpdesk", dc.Users.Where(u => u.Login == "ivanov" && u.ADGuid != null).Select(u => u.Company.Name).Single());
             }
             finally
             {

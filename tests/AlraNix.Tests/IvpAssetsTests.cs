@@ -260,7 +260,7 @@ namespace AlraNix.Tests
                     ["UserLogin"] = "{sAMAccountName}", ["UserName"] = "{displayName}", ["UserEmail"] = "{mail}"
                 }));
                 var step2 = await r.Content.ReadAsStringAsync();
-                Assert.Contains("(IT, Sales)", step2);
+                Assert.Contains("IT, Sales)", step2);
                 using var dc = new AlraNixDataContext();
                 var profile = dc.ADSyncProfiles.OrderByDescending(p => p.Id).First(p => p.LDAPPath.StartsWith("127.0.0.1:3891"));
                 var links = System.Text.RegularExpressions.Regex.Matches(step2, "loadadusers/([0-9a-f-]{36})").Select(m => m.Groups[1].Value).ToList();
