@@ -254,7 +254,9 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var form = await c.GetStringAsync("/taskrepeat.ivp/create");
-            Assert.Contains("<option value=\"" + TimeZoneInfo.Local.Id + "\" selected", form);
+            // The administrator has no zone of his own: his is the program's time zone.
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+                Assert.Contains("<option value=\"" + dc.Settings.Single(s => s.Key == "TimeZone").Value + "\" selected", form);
             var r = await c.PostAsync("/taskrepeat.ivp/save", FormOf(form, "taskrepeat.ivp/save"));
             Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
             Assert.Contains("taskrepeat.ivp/view/" + IdFrom(r) + "\"", await c.GetStringAsync("/taskrepeat.ivp/list"));

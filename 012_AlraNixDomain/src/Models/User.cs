@@ -91,13 +91,15 @@ namespace AlraNix.Domain.Models
             return !string.IsNullOrEmpty(setting?.Value) ? setting.Value : "ru";
         }
 
-        /// <summary>User's time zone, else the nearest company's, else the server's.</summary>
+        /// <summary>User's time zone, else the nearest company's, else the TimeZone setting, else the server's.</summary>
         public TimeZoneInfo GetTimeZone(AlraNixDataContext dc)
         {
             var zone = TimeZone;
             if (string.IsNullOrEmpty(zone))
                 foreach (var id in CompanyChain(dc))
                     if (!string.IsNullOrEmpty(zone = dc.Companies.Where(c => c.Id == id).Select(c => c.TimeZone).FirstOrDefault())) break;
+            if (string.IsNullOrEmpty(zone))
+                zone = dc.Settings.Where(s => s.Key == "TimeZone").Select(s => s.Value).FirstOrDefault();
             try { return string.IsNullOrEmpty(zone) ? TimeZoneInfo.Local : TimeZoneInfo.FindSystemTimeZoneById(zone); }
             catch (TimeZoneNotFoundException) { return TimeZoneInfo.Local; }
         }
