@@ -211,7 +211,8 @@ namespace AlraNix.Tests
         {
             var c = await web.SignedIn();
             var name = "Inventory " + Guid.NewGuid().ToString("N")[..8];
-            await Save(c, "/TaskTypeField.ivp/Save", ("TypeId", "1"), ("Name", name), ("FieldTypeId", "1"), ("SortOrder", "90|0"));
+            var designer = await Page(c, "/tasktypedesignerfield.ivp/create?typeid=1");
+            await PageForms.PostForm(c, designer, "tasktypedesignerfield.ivp/save", ("Name", name), ("FieldTypeId", "1"), ("SortOrder", "90|0"));
             Assert.Contains(name, await Page(c, "/Task/Create?serviceId=1&typeId=1"));
             Assert.Equal("/TaskType/", (await c.GetAsync("/TaskType.ivp/List")).Headers.Location?.OriginalString);
         }

@@ -287,6 +287,7 @@ namespace AlraNix.Tests
             var fields = PageForms.BrowserFields(detalization).Select(f => f.Item1 == "tb_taskIds" ? (f.Item1, "," + id) : f).ToArray();
             var listed = await (await c.PostAsync("/" + PageForms.Attr(detalization, "action"), PageForms.Form(fields))).Content.ReadAsStringAsync();
             Assert.Equal(new[] { id.ToString() }, Regex.Matches(listed, "href=\"Task/view/(\\d+)\"").Select(m => m.Groups[1].Value).Distinct());
+            LeaveSeat(service.Id);
 
             var q = new Questionnaire { NameXml = new XElement("Language", new XElement("En", "Questionnaire " + mark)), MinimalMark = 0 };
             var answer = new QuestionnaireAnswer { Mark = 5, AnswerXml = new XElement("Language", new XElement("En", "Good")), QuestionnaireQuestion = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new XElement("Language", new XElement("En", "Question " + mark)) } };
@@ -400,6 +401,7 @@ namespace AlraNix.Tests
             var changes = await IvpReport(c, "statuschangereport", mark, ApplyColumns(c, "statuschangereport"));
             var byPeriod = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(changes, "href=\"(statuschangereport.ivp/list\\?[^\"]*tb_orderby=Interval9%20asc)\"").Groups[1].Value));
             Assert.Matches("<td>New -> In progress</td>(\\s*<td>0</td>)*\\s*<td><a [^>]*>1</a>", byPeriod);
+            LeaveSeat(service.Id);
         }
 
         [Fact]
@@ -487,6 +489,14 @@ namespace AlraNix.Tests
             {
                 await PageForms.Language(c, "en");
             }
+        }
+
+        /// <summary>The executor given to the service leaves its seat of the Free plan.</summary>
+        private static void LeaveSeat(int serviceId)
+        {
+            using var dc = new AlraNixDataContext();
+            dc.ServiceUsers.RemoveRange(dc.ServiceUsers.Where(su => su.ServiceId == serviceId && su.UserId != 1));
+            dc.SaveChanges();
         }
 
         /// <summary>A count of an .ivp report page: posts the tasks' ids through the page's detalization form; returns the

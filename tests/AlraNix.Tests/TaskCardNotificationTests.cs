@@ -34,7 +34,7 @@ namespace AlraNix.Tests
         }
 
         /// <summary>Archives the executors made, so that they leave their seats of the Free plan.</summary>
-        private static async Task Archive(HttpClient c, params int[] users)
+        internal static async Task Archive(HttpClient c, params int[] users)
         {
             var token = Regex.Match(await c.GetStringAsync("/user.ivp/create"), "name=\"AntiForgeryToken\" value=\"([^\"]*)\"").Groups[1].Value;
             foreach (var id in users.Where(u => u > 0))
@@ -163,8 +163,10 @@ namespace AlraNix.Tests
                 var opener = await web.SignedIn("c" + k, "Pw12345678");
                 var id = await Save(opener, 0, service, ("Name", "T" + k));
                 await Save(c, id, service, ("ExecutorIds", executor + ""));
-                var good = Regex.Match(await opener.GetStringAsync($"/Task/View/{id}"), "<option value=\"(\\d+)\">Good<").Groups[1].Value;
-                await Save(opener, id, service, ("EvaluationId", good));
+                var card = await opener.GetStringAsync($"/Task/View/{id}");
+                var good = Regex.Match(card, "<option value=\"(\\d+)\">Good<").Groups[1].Value;
+                var evaluate = $"/Task/EvaluateTask/{id}";
+                Assert.Contains("\"IsOk\":true", await (await opener.PostAsync(evaluate, Form(BrowserFields(card, evaluate).Where(f => f.Item1 != "evaluateId").Append(("evaluateId", good)).ToArray()))).Content.ReadAsStringAsync());
                 Assert.Equal(1, await Mails(id, "e" + k, 1));
                 Assert.Contains("Evaluation: Good", await opener.GetStringAsync($"/Task/View/{id}"));
                 await Save(opener, id, service, ("CurrentComment", "no change " + k));

@@ -15,10 +15,16 @@ namespace AlraNix.Tests
 {
     /// <summary>The task card as the task type and its workflow allow each role: a client and an executor on a service of their own.</summary>
     [Collection("web")]
-    public class TaskRightsTests
+    public class TaskRightsTests : IAsyncLifetime
     {
         private readonly WebFixture web;
+        private int executor;
         public TaskRightsTests(WebFixture web) => this.web = web;
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        /// <summary>The test's executor leaves its seat of the Free plan.</summary>
+        public async Task DisposeAsync() => await TaskCardNotificationTests.Archive(await web.SignedIn(), executor);
 
         private T Db<T>(Func<AlraNixDataContext, T> read)
         {
@@ -28,18 +34,17 @@ namespace AlraNix.Tests
 
         private record Card(HttpClient Admin, HttpClient Client, HttpClient Executor, int Service, int Type, int Field, string N);
 
-        /// <summary>A service with the administrator, a new client and the one executor these tests share (a Free plan seat), a copy of
+        /// <summary>A service with the administrator, a new client and a new executor (a Free plan seat until the test ends), a copy of
         /// the standard type on it and a text field made on the type designer's form.</summary>
         private async Task<Card> Setup()
         {
             var n = Guid.NewGuid().ToString("N")[..8];
             var admin = await web.SignedIn();
             var api = web.Api();
-            var executor = Db(dc => dc.Users.FirstOrDefault(u => u.Login == "rightsexecutor")?.Id);
-            if (executor == null)
-                await Stub.Read(await api.PostAsync("/api/User", Stub.Json(new { Name = "Rights executor", Login = "rightsexecutor", Password = "p1", Email = "rightsexecutor@x.local", CompanyId = 1, RoleId = 2 })), HttpStatusCode.Created);
+            await Stub.Read(await api.PostAsync("/api/User", Stub.Json(new { Name = "executor" + n, Login = "executor" + n, Password = "p1", Email = "e" + n + "@x.local", CompanyId = 1, RoleId = 2 })), HttpStatusCode.Created);
             await Stub.Read(await api.PostAsync("/api/User", Stub.Json(new { Name = "client" + n, Login = "client" + n, Password = "p1", Email = n + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
-            var (e, cl) = Db(dc => (dc.Users.First(u => u.Login == "rightsexecutor").Id, dc.Users.First(u => u.Login == "client" + n).Id));
+            var (e, cl) = Db(dc => (dc.Users.First(u => u.Login == "executor" + n).Id, dc.Users.First(u => u.Login == "client" + n).Id));
+            executor = e;
             var service = int.Parse(Regex.Match((await admin.PostAsync("/service.ivp/save", PageForms.Form("Name", "Rights" + n, "Code", "R" + n, "Enabled", "true", "ParentId", ""))).Headers.Location.ToString(), @"\d+$").Value);
             Assert.True((await api.PostAsync("/api/ServiceUser", Stub.Json(new { ServiceId = service, AddUsers = new[] { new { UserId = 1, RoleId = 1 }, new { UserId = e, RoleId = 2 }, new { UserId = cl, RoleId = 3 } } }))).IsSuccessStatusCode);
             var copy = await admin.PostAsync("/TaskType/Copy", PageForms.Form("TypeId", "1", "Name", "Rights" + n, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"));
@@ -47,7 +52,7 @@ namespace AlraNix.Tests
             var designer = await admin.GetStringAsync($"/tasktypedesignerfield.ivp/create?typeid={type}");
             var saved = await PageForms.PostForm(admin, designer, "tasktypedesignerfield.ivp/save", ("Name", "Note" + n));
             var field = int.Parse(PageForms.Val(await saved.Content.ReadAsStringAsync(), "id"));
-            return new Card(admin, await web.SignedIn("client" + n, "p1"), await web.SignedIn("rightsexecutor", "p1"), service, type, field, n);
+            return new Card(admin, await web.SignedIn("client" + n, "p1"), await web.SignedIn("executor" + n, "p1"), service, type, field, n);
         }
 
         /// <summary>The field's page posted with the given rows over its own (an input box named is unticked).</summary>
