@@ -80,8 +80,11 @@ namespace AlraNix.Tests
                     var page = await c.GetStringAsync(Link(list));
                     Assert.Contains(type + n + "<", page);
                     Assert.Contains(type + n, await c.GetStringAsync("/" + Regex.Match(page, "href=\"(company.ivp/view/" + Regex.Match(r.Headers.Location!.ToString(), "\\d+$").Value + ")\"").Groups[1].Value));
+                    Assert.Contains((await IvpSheet(c, "/" + Regex.Match(page, "href=\"([^\"]+)\">Excel<").Groups[1].Value)).SelectMany(x => x), x => x.ToString().EndsWith(" " + type + n));
                 }
-                Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/company.ivp/list")).StatusCode);
+                // The menu's Companies entry shows the own structure again, not the list opened last.
+                var own = await c.GetStringAsync("/" + WebUtility.HtmlDecode(Regex.Match(companies, "href=\"([^\"]*)\">Companies</a>").Groups[1].Value));
+                Assert.DoesNotContain("ExternalContractors" + n, own);
             }
             finally
             {
