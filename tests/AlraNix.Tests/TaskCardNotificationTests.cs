@@ -166,7 +166,7 @@ namespace AlraNix.Tests
                 var card = await opener.GetStringAsync($"/Task/View/{id}");
                 var good = Regex.Match(card, "<option value=\"(\\d+)\">Good<").Groups[1].Value;
                 var evaluate = $"/Task/EvaluateTask/{id}";
-                Assert.Contains("\"IsOk\":true", await (await opener.PostAsync(evaluate, Form(BrowserFields(card, evaluate).Where(f => f.Item1 != "evaluateId").Append(("evaluateId", good)).ToArray()))).Content.ReadAsStringAsync());
+                Assert.Equal(HttpStatusCode.Redirect, (await opener.PostAsync(evaluate, Form(BrowserFields(card, evaluate).Where(f => f.Item1 != "evaluateId").Append(("evaluateId", good)).ToArray()))).StatusCode);
                 Assert.Equal(1, await Mails(id, "e" + k, 1));
                 Assert.Contains("Evaluation: Good", await opener.GetStringAsync($"/Task/View/{id}"));
                 await Save(opener, id, service, ("CurrentComment", "no change " + k));

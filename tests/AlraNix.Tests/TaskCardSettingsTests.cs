@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -47,6 +48,53 @@ namespace AlraNix.Tests
             finally
             {
                 await Set(c, "LastCommentsOnTop", old);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TheFullLifecycleShowsCommentsInTheOrderSet()
+        {
+            var c = await web.SignedIn();
+            var n = Guid.NewGuid().ToString("N")[..8];
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "full " + n, ["CurrentComment"] = "older " + n }));
+            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["CurrentComment"] = "newer " + n })).StatusCode);
+            var full = await Set(c, "FullInfoInLifeCycle", "true");
+            var old = await Set(c, "LastCommentsOnTop", "false");
+            try
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                Assert.Contains("<h2>History</h2>", card);
+                Assert.True(card.IndexOf("older " + n) < card.IndexOf("newer " + n));
+                await Set(c, "LastCommentsOnTop", "true");
+                card = await c.GetStringAsync($"/Task/View/{id}");
+                Assert.True(card.IndexOf("newer " + n) < card.IndexOf("older " + n));
+            }
+            finally
+            {
+                await Set(c, "LastCommentsOnTop", old);
+                await Set(c, "FullInfoInLifeCycle", full);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ExecutorAssignedIsKeptAndTheTaskStaysNewWhenTheRoleMayNotMoveToTheSetStatus()
+        {
+            var c = await web.SignedIn();
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "assign closed " + Guid.NewGuid(), ["ExecutorIds"] = "" }));
+            var old = await Set(c, "ChangeStatusWhenAssignExecutor", "5");
+            try
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                var fields = PageForms.BrowserFields(card, $"/Task/Save/{id}").Where(f => f.Item1 != "ExecutorIds").Append(("ExecutorIds", "1"));
+                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(fields.ToArray()))).StatusCode);
+                using var scope = web.Services.CreateScope();
+                var task = scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Include(t => t.TaskExecutors).First(t => t.Id == id);
+                Assert.Equal(1, task.StatusId);
+                Assert.Equal(new[] { 1 }, task.TaskExecutors.Select(e => e.UserId));
+            }
+            finally
+            {
+                await Set(c, "ChangeStatusWhenAssignExecutor", old);
             }
         }
 

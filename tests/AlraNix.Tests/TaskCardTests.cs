@@ -225,7 +225,7 @@ namespace AlraNix.Tests
             var id = await Create(c, "eval " + Guid.NewGuid());
             var changed = PageForms.Val(await c.GetStringAsync($"/Task/View/{id}"), "Changed");
             var r = await c.PostAsync("/Task/EvaluateTask", Form(("id", id), ("evaluateId", 3), ("comment", "well done"), ("changed", changed)));
-            Assert.Contains("\"IsOk\":true", await r.Content.ReadAsStringAsync());
+            Assert.Equal($"/Task/View/{id}", r.Headers.Location?.ToString());
             Assert.Equal(3, Db(dc => dc.Tasks.First(x => x.Id == id).EvaluationId));
             Assert.Contains("well done", await c.GetStringAsync($"/Task/View/{id}"));
 

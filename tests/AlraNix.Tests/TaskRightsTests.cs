@@ -107,6 +107,8 @@ namespace AlraNix.Tests
             var page = await card.Client.GetStringAsync($"/Task/View/{id}");
             Assert.Matches("name=\"PriorityId\" disabled=\"disabled\"", page);
             Assert.Matches("name=\"Deadline\" value=\"[^\"]*\" disabled=\"disabled\"", page);
+            Assert.Matches("name=\"Name\" value=\"[^\"]*\" size=\"80\" disabled=\"disabled\"", page);
+            Assert.Contains("name=\"Description\" rows=\"6\" cols=\"80\" disabled=\"disabled\"", page);
             var before = Db(dc => dc.Tasks.AsNoTracking().Where(t => t.Id == id).Select(t => new { t.PriorityId, t.Deadline }).First());
             Assert.Equal(HttpStatusCode.Redirect, (await Save(card.Client, card, id, ("PriorityId", "3"), ("Deadline", "2031-05-07T09:30"))).StatusCode);
             Assert.Equal(before, Db(dc => dc.Tasks.AsNoTracking().Where(t => t.Id == id).Select(t => new { t.PriorityId, t.Deadline }).First()));

@@ -101,6 +101,8 @@ namespace AlraNix.Domain.Services
 			{
 				vm.TaskLifetimeView = GetLifetimeShortView(dc, dbTask.Id, vm.CanEdit, dbTask.ServiceId, principal);
 				vm.TaskLifetimeViewFull = GetTaskLifeTimeFull(dbTask.Id, dc, principal);
+				// The card's full lifecycle lists the comments in the order set (LastCommentsOnTop); the Full history page keeps the newest on top.
+				if (!vm.TaskConfigutation.LastCommentsOnTop) vm.TaskLifetimeViewFull.TaskLifeTimes = vm.TaskLifetimeViewFull.TaskLifeTimes.Reverse().ToList();
 				TaskHelper.MarkAsRead(dbTask.Id, dc, identity);
 			}
 			return vm;

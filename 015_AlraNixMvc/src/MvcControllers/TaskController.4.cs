@@ -308,7 +308,7 @@ namespace AlraNix.Mvc.MvcControllers
         }
 
         [HttpPost]
-        public JsonResult EvaluateTask(int id, int evaluateId, string comment, DateTime changed, [FromServices] IAlraNixPrincipal principal)
+        public ActionResult EvaluateTask(int id, int evaluateId, string comment, DateTime changed, [FromServices] IAlraNixPrincipal principal)
         {
             var identity = principal.Identity as IAlraNixIdentity;
             var uiChanged = changed;
@@ -324,6 +324,12 @@ namespace AlraNix.Mvc.MvcControllers
             // The rating is saved whether or not the timestamps match; the comparison only decides
             // which timestamp the client sees.
             var lastChanged = Math.Abs((oldTaskChanged.Value - uiChanged).TotalSeconds) > 1 ? oldTaskChanged : dbChanged;
+
+            // A plain form post (the card's evaluation form) goes back to the task.
+            if (Request.Headers["X-Requested-With"] != "XMLHttpRequest")
+            {
+                return RedirectToAction("View", new { id });
+            }
 
             return Json(new JsonMessage { IsOk = true, Data = FormatHelper.ConvertToTimeZone(lastChanged.Value, identity.TimeZoneId).ToString("G") });
         }

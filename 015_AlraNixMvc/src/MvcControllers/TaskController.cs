@@ -308,9 +308,10 @@ namespace AlraNix.Mvc.MvcControllers
             submitModel.AssetIds = new int[] { };
             submitModel = (TaskSubmitModel) await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
 
-            // "Status on executor assignment": an executor assigned on the card of a task in its initial status moves it to that status.
+            // "Status on executor assignment": an executor assigned on the card of a task in its initial status moves it to that status, when the role may move there.
             if (!isNewTask && int.TryParse(_settingsService.GetFromDatabase("ChangeStatusWhenAssignExecutor"), out var assignStatusId) && task.Status.IsInitial
-                && submitModel.StatusId == task.StatusId && submitModel.ExecutorIds.Except(task.TaskExecutors.Select(e => e.UserId)).Any())
+                && submitModel.StatusId == task.StatusId && submitModel.ExecutorIds.Except(task.TaskExecutors.Select(e => e.UserId)).Any()
+                && _taskService.GetWorkflowStatuses(_dc, task.Id, 0, task.ServiceId, principal).Any(s => s.Id == assignStatusId))
                 submitModel.StatusId = assignStatusId;
 
             //в новой заявке изначально записывается системное время.
