@@ -112,6 +112,10 @@ namespace AlraNix.Tests
             var opener = await User(c, "c" + k, 3);
             var service = await Service(c, new[] { 1, opener }, ("Opener", "TaskChanged"));
             var id = await Save(await web.SignedIn("c" + k, "Pw12345678"), 0, service, ("Name", "T" + k));
+            // The service level's deadline has seconds, which the card shows to the minute.
+            await Save(c, id, service, ("CurrentComment", "no change " + k));
+            await Task.Delay(3000);
+            Assert.Equal(0, await Mails(id, "c" + k, 0));
             await Save(c, id, service, ("Name", "Renamed" + k), ("PriorityId", "1"), ("Deadline", "2031-01-02T10:00"));
             Assert.Equal(1, await Mails(id, "c" + k, 1));
             await Save(c, id, service, ("CurrentComment", "no change " + k));
@@ -135,7 +139,10 @@ namespace AlraNix.Tests
                     .Concat(new[] { ("Name", "G" + k), ("eids", member + ""), ("eids", operatorId + ""), ("groupoperators", operatorId + "") }).ToArray()));
                 int group;
                 using (var dc = new AlraNixDataContext()) group = dc.ExecutorGroups.Single(g => g.Name == "G" + k).Id;
-                await c.PostAsync("/serviceexecutorgroup.ivp/addgroups", Form("groupsids", group + "", "serviceid", service + ""));
+                // The service page's "Executor groups" answers a fragment: its base resolves its forms' actions.
+                var groups = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync("/service.ivp/view/" + service), "href=\"(serviceexecutorgroup[^\"]*)\"").Groups[1].Value);
+                Assert.Contains("<base href=", groups);
+                await PostForm(c, groups, "serviceexecutorgroup.ivp/addgroups", ("groupsids", group + ""));
                 var id = await Save(c, 0, service, ("Name", "T" + k));
                 Assert.Contains($"<option value=\"{group}\">G{k}<", await c.GetStringAsync($"/Task/View/{id}"));
                 await Save(c, id, service, ("ExecutorGroupId", group + ""));

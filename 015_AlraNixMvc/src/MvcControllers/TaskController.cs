@@ -327,6 +327,9 @@ namespace AlraNix.Mvc.MvcControllers
                     submitModel.BlocksChanged = "deadline";
                 }
             }
+            // The card shows a task's deadline to the minute: posted back unchanged, it is the stored one (a service level's has seconds).
+            else if (submitModel.Deadline == task.Deadline?.AddTicks(-(task.Deadline.Value.Ticks % TimeSpan.TicksPerMinute)))
+                submitModel.Deadline = task.Deadline;
 
             try
             {
