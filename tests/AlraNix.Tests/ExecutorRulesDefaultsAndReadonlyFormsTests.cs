@@ -104,6 +104,55 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ACategoryChosenOnAClientsTaskFormBringsTheExecutorOfItsRuleMadeOnTheServicePage()
+        {
+            var c = await web.SignedIn();
+            var n = "ec" + U();
+            var service = int.Parse(Regex.Match((await c.PostAsync("/service.ivp/save", Form("Name", n, "Code", n, "Enabled", "true", "ParentId", ""))).Headers.Location.ToString(), @"\d+$").Value);
+            var client = (await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = n, Login = n, Password = "p1", Email = n + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created)).GetProperty("Id").GetInt32();
+            Assert.Contains("\"IsOK\":true", await (await c.PostAsync("/serviceuser.ivp/addusers", Form("serviceid", service.ToString(), "uids", "1," + client, "rids", "1,3"))).Content.ReadAsStringAsync());
+            var category = Regex.Match((await Post(c, await c.GetStringAsync("/Category/Create"), "/Category/Save", ("Name", "Cat " + n))).Headers.Location.ToString(), @"\d+$").Value;
+            var page = await c.GetStringAsync($"/service.ivp/view/{service}");
+            await Post(c, await Follow(c, page, "ServiceCategory/List\\?serviceid=\\d+"), "/ServiceCategory/AddCategories", ("ids", category));
+
+            var rules = await Follow(c, page, "service.ivp/loadexecutorrules/\\d+\\?type=category");
+            rules = await (await Post(c, rules, "service.ivp/createexecutorrule", ("id", Regex.Match(rules, "<option value=\"(\\d+)\">Cat " + n + "<").Groups[1].Value), ("userids", "1"))).Content.ReadAsStringAsync();
+            Assert.Contains("Cat " + n + ": executor Administrator", rules);
+            Assert.Contains("action=\"service.ivp/save\"", await Follow(c, rules, "service.ivp/view/\\d+"));
+
+            var you = await web.SignedIn(n, "p1");
+            var form = await you.GetStringAsync($"/Task/Create?serviceId={service}&typeId=1");
+            var chosen = Regex.Match(form, "<select name=\"CategoryIds\"[^>]*>.*?<option value=\"(\\d+)\">Cat " + n + "<", RegexOptions.Singleline).Groups[1].Value;
+            var r = await Post(you, form, "/Task/Save/0", ("Name", "categorised " + n), ("CategoryIds", chosen));
+            Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            Assert.Equal("1", Of(int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value)).Executors);
+        }
+
+        [Fact]
+        public async Task ATypesDefaultNameSetInRussianOnlyFillsARussianUsersFormAfterAnEnglishUserOpenedIt()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var type = int.Parse(Regex.Match((await c.PostAsync("/TaskType/Copy", Form("TypeId", "1", "Name", "Ru" + n, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"))).Headers.Location.ToString(), @"(\d+)[^\d]*$").Groups[1].Value);
+            var field = await Follow(c, await c.GetStringAsync($"/TaskTypeMainField/List?tasktypeid={type}"), "[^\"]+(?=\">Name<)");
+            // The main fields are read once per language: an English user's form first, then the Russian user's.
+            await PageForms.Language(c, "ru");
+            try
+            {
+                Assert.Contains("\"IsOk\":true", await (await Post(c, field, "/TaskTypeMainField/Save", ("DefaultValue", "Имя " + n))).Content.ReadAsStringAsync());
+                await (await web.SignedIn()).GetStringAsync($"/Task/Create?serviceId=1&typeId={type}");
+                var r = await Post(c, await c.GetStringAsync($"/Task/Create?serviceId=1&typeId={type}"), "/Task/Save/0");
+                Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+                using var dc = new AlraNixDataContext();
+                Assert.Equal("Имя " + n, dc.Tasks.Find(int.Parse(Regex.Match(r.Headers.Location.ToString(), @"View/(\d+)").Groups[1].Value)).Name);
+            }
+            finally
+            {
+                await PageForms.Language(c, "en");
+            }
+        }
+
+        [Fact]
         public async Task TheApisNewTaskTemplateFilledAndPostedBackMakesTheTask()
         {
             var api = web.Api();

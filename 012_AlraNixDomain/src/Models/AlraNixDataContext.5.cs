@@ -64,9 +64,10 @@ namespace AlraNix.Domain.Models
 
         internal List<TaskMainFieldsPermissionView> _getTaskTypeMainFieldPermission(int taskTypeId, int serviceRoleId)
         {
-            // The cache holds main fields for all task types under one key; taskTypeId and
-            // serviceRoleId only filter the copy returned, so they must not be part of the key.
-            return memoryCache.GetOrCreate("taskTypeMainFieldPermission", entry =>
+            // The cache holds main fields for all task types under one key per language (their names,
+            // hints and defaults are read in it); taskTypeId and serviceRoleId only filter the copy
+            // returned, so they must not be part of the key.
+            return memoryCache.GetOrCreate("taskTypeMainFieldPermission" + System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName, entry =>
             {
                 // Храним 1 час начиная от первоначальной записи в кеш
                 entry.AbsoluteExpiration = DateTimeOffset.UtcNow.AddHours(1);

@@ -333,7 +333,7 @@ namespace AlraNix.Domain.Models
 
         public void ClearCacheTaskTypeFieldPermissions() => memoryCache.Remove("taskTypeFieldPermission");
 
-        public void ClearCacheTaskMainFieldsPermissions() => memoryCache.Remove("taskTypeMainFieldPermission");
+        public void ClearCacheTaskMainFieldsPermissions() => Enum.GetNames(typeof(LanguageEnum)).ToList().ForEach(l => memoryCache.Remove("taskTypeMainFieldPermission" + l.ToLowerInvariant()));
 
         /// <summary>The two-factor code last sent to this user, or null.</summary>
         public User2FaView GetUser2Fa(int userId) => GetCacheByCacheKey<User2FaView>("user2fa_" + userId);
