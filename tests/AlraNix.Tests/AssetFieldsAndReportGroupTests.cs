@@ -85,6 +85,16 @@ namespace AlraNix.Tests
             Assert.Equal(assets.Select(a => a.Name), list.Where(x => x.EndsWith(tag)));
         }
 
+        /// <summary>The task report reset, filtered on its Filter page to the tasks named with the mark; returns the Grouping form it links.</summary>
+        private static async System.Threading.Tasks.Task<string> GroupingOfTheReport(HttpClient c, string mark)
+        {
+            var page = await c.GetStringAsync("/taskreport.ivp/list?reset=true");
+            var filter = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadfilter)\"").Groups[1].Value);
+            var action = "taskreport.ivp/list";
+            page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f)));
+            return await c.GetStringAsync("/" + Regex.Match(page, "href=\"([^\"]+)\">Grouping<").Groups[1].Value);
+        }
+
         [Fact]
         public async Task TaskReportGroupedByStatusOnItsGroupingFormShowsEachStatusWithItsCount()
         {
@@ -105,13 +115,10 @@ namespace AlraNix.Tests
             }
             try
             {
-                var page = await c.GetStringAsync("/taskreport.ivp/list?reset=true");
-                var filter = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadfilter)\"").Groups[1].Value);
                 var action = "taskreport.ivp/list";
-                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f)));
-                var group = await c.GetStringAsync("/" + Regex.Match(page, "href=\"([^\"]+)\">Grouping<").Groups[1].Value);
+                var group = await GroupingOfTheReport(c, mark);
                 Assert.Contains("<option value=\"Status\">", group);
-                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field").Append(("tb_group_field", "Status"))));
+                var page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field").Append(("tb_group_field", "Status"))));
                 Assert.Equal(new[] { "New (Group total: 2)", "In progress (Group total: 1)" }, Regex.Matches(page, "<li>([^<]*\\(Group total[^<]*)</li>").Select(m => m.Groups[1].Value).ToArray());
             }
             finally
@@ -135,15 +142,12 @@ namespace AlraNix.Tests
             }
             try
             {
-                var page = await c.GetStringAsync("/taskreport.ivp/list?reset=true");
-                var filter = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(taskreport.ivp/loadfilter)\"").Groups[1].Value);
                 var action = "taskreport.ivp/list";
-                page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(filter, action).Select(f => f.Item1 == "fttname" ? (f.Item1, "1") : f.Item1 == "fltname" ? (f.Item1, mark) : f)));
-                var group = await c.GetStringAsync("/" + Regex.Match(page, "href=\"([^\"]+)\">Grouping<").Groups[1].Value);
+                var group = await GroupingOfTheReport(c, mark);
                 foreach (var (period, counts) in new[] { ("Week", new[] { "2", "1", "1" }), ("Month", new[] { "3", "1" }) })
                 {
                     var code = Regex.Match(group, "<option value=\"(\\d+)\">" + period + "<").Groups[1].Value;
-                    page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field" && f.Item1 != "tb_date_group").Append(("tb_group_field", "Created")).Append(("tb_date_group", code))));
+                    var page = await c.GetStringAsync("/" + action + "?" + Query(PageForms.BrowserFields(group, action).Where(f => f.Item1 != "tb_group_field" && f.Item1 != "tb_date_group").Append(("tb_group_field", "Created")).Append(("tb_date_group", code))));
                     Assert.Equal(counts, Regex.Matches(page, "<li>[^<]*\\(Group total: (\\d+)\\)</li>").Select(m => m.Groups[1].Value).ToArray());
                 }
             }

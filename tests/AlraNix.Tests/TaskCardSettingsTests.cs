@@ -29,6 +29,26 @@ namespace AlraNix.Tests
             return PageForms.Val(page, "Value");
         }
 
+        /// <summary>A new task without an executor; with "Status on executor assignment" set to the status given, the administrator
+        /// is assigned on its card as the browser posts it; the setting is set back. Returns the task.</summary>
+        private async System.Threading.Tasks.Task<int> AdministratorAssignedOnTheCard(string status)
+        {
+            var c = await web.SignedIn();
+            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "assign " + Guid.NewGuid(), ["ExecutorIds"] = "" }));
+            var old = await Set(c, "ChangeStatusWhenAssignExecutor", status);
+            try
+            {
+                var card = await c.GetStringAsync($"/Task/View/{id}");
+                var fields = PageForms.BrowserFields(card, $"/Task/Save/{id}").Where(f => f.Item1 != "ExecutorIds").Append(("ExecutorIds", "1"));
+                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(fields.ToArray()))).StatusCode);
+            }
+            finally
+            {
+                await Set(c, "ChangeStatusWhenAssignExecutor", old);
+            }
+            return id;
+        }
+
         [Fact]
         public async System.Threading.Tasks.Task CommentsShowOldestFirstAndNewestFirstWithLastCommentsOnTop()
         {
@@ -79,43 +99,19 @@ namespace AlraNix.Tests
         [Fact]
         public async System.Threading.Tasks.Task ExecutorAssignedIsKeptAndTheTaskStaysNewWhenTheRoleMayNotMoveToTheSetStatus()
         {
-            var c = await web.SignedIn();
-            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "assign closed " + Guid.NewGuid(), ["ExecutorIds"] = "" }));
-            var old = await Set(c, "ChangeStatusWhenAssignExecutor", "5");
-            try
-            {
-                var card = await c.GetStringAsync($"/Task/View/{id}");
-                var fields = PageForms.BrowserFields(card, $"/Task/Save/{id}").Where(f => f.Item1 != "ExecutorIds").Append(("ExecutorIds", "1"));
-                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(fields.ToArray()))).StatusCode);
-                using var scope = web.Services.CreateScope();
-                var task = scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Include(t => t.TaskExecutors).First(t => t.Id == id);
-                Assert.Equal(1, task.StatusId);
-                Assert.Equal(new[] { 1 }, task.TaskExecutors.Select(e => e.UserId));
-            }
-            finally
-            {
-                await Set(c, "ChangeStatusWhenAssignExecutor", old);
-            }
+            var id = await AdministratorAssignedOnTheCard("5");
+            using var scope = web.Services.CreateScope();
+            var task = scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Include(t => t.TaskExecutors).First(t => t.Id == id);
+            Assert.Equal(1, task.StatusId);
+            Assert.Equal(new[] { 1 }, task.TaskExecutors.Select(e => e.UserId));
         }
 
         [Fact]
         public async System.Threading.Tasks.Task ExecutorAssignedOnTheCardMovesANewTaskToTheSetStatus()
         {
-            var c = await web.SignedIn();
-            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "assign " + Guid.NewGuid(), ["ExecutorIds"] = "" }));
-            var old = await Set(c, "ChangeStatusWhenAssignExecutor", "2");
-            try
-            {
-                var card = await c.GetStringAsync($"/Task/View/{id}");
-                var fields = PageForms.BrowserFields(card, $"/Task/Save/{id}").Where(f => f.Item1 != "ExecutorIds").Append(("ExecutorIds", "1"));
-                Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync($"/Task/Save/{id}", PageForms.Form(fields.ToArray()))).StatusCode);
-                using var scope = web.Services.CreateScope();
-                Assert.Equal(2, scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Find(id).StatusId);
-            }
-            finally
-            {
-                await Set(c, "ChangeStatusWhenAssignExecutor", old);
-            }
+            var id = await AdministratorAssignedOnTheCard("2");
+            using var scope = web.Services.CreateScope();
+            Assert.Equal(2, scope.ServiceProvider.GetRequiredService<Domain.Models.AlraNixDataContext>().Tasks.Find(id).StatusId);
         }
     }
 }
