@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -71,6 +72,18 @@ namespace AlraNix.Tests
             p.WaitForExit();
         }
 
+        /// <summary>The wizard's step 2 of the profile, its users, Ivan Ivanov's groups and their "Exclude from the sync" form
+        /// posted as shown; returns Ivan Ivanov's groups page.</summary>
+        private static async Task<string> ExcludeIvanIvanovsGroup(HttpClient c, int profileId)
+        {
+            var step2 = await c.GetStringAsync("/activedirectorysync.ivp/view/" + profileId);
+            var users = string.Concat(await Task.WhenAll(Regex.Matches(step2, "href=\"(activedirectorysync\\.ivp/loadadusers/[^\"]+)\"").Select(m => c.GetStringAsync("/" + m.Groups[1].Value))));
+            var user = await c.GetStringAsync("/" + Regex.Match(users, "Ivan Ivanov</td>.*?href=\"(activedirectorysync\\.ivp/getaduserinfo/[^\"]+)\"", RegexOptions.Singleline).Groups[1].Value);
+            var action = Attr(Regex.Match(user, "<form[^>]*>").Value, "action");
+            await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
+            return user;
+        }
+
         [Fact]
         public async Task DirectoryUsersGroupExcludedFromTheSyncIsListedAmongTheExcludedGroups()
         {
@@ -83,11 +96,7 @@ namespace AlraNix.Tests
             dc.SaveChanges();
             try
             {
-                var step2 = await c.GetStringAsync("/activedirectorysync.ivp/view/" + profile.Id);
-                var users = string.Concat(await Task.WhenAll(Regex.Matches(step2, "href=\"(activedirectorysync\\.ivp/loadadusers/[^\"]+)\"").Select(m => c.GetStringAsync("/" + m.Groups[1].Value))));
-                var user = await c.GetStringAsync("/" + Regex.Match(users, "Ivan Ivanov</td>.*?href=\"(activedirectorysync\\.ivp/getaduserinfo/[^\"]+)\"", RegexOptions.Singleline).Groups[1].Value);
-                var action = Attr(Regex.Match(user, "<form[^>]*>").Value, "action");
-                await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
+                var user = await ExcludeIvanIvanovsGroup(c, profile.Id);
                 var excluded = await c.GetStringAsync("/" + Regex.Match(user, "href=\"(activedirectorysync\\.ivp/getexcludedgroups/\\d+)\"").Groups[1].Value);
                 Assert.Contains("<td>Helpdesk</td>", excluded);
             }
@@ -119,14 +128,10 @@ namespace AlraNix.Tests
             }
             try
             {
-                var step2 = await c.GetStringAsync("/activedirectorysync.ivp/view/" + profile.Id);
-                var users = string.Concat(await Task.WhenAll(Regex.Matches(step2, "href=\"(activedirectorysync\\.ivp/loadadusers/[^\"]+)\"").Select(m => c.GetStringAsync("/" + m.Groups[1].Value))));
-                var user = await c.GetStringAsync("/" + Regex.Match(users, "Ivan Ivanov</td>.*?href=\"(activedirectorysync\\.ivp/getaduserinfo/[^\"]+)\"", RegexOptions.Singleline).Groups[1].Value);
-                var action = Attr(Regex.Match(user, "<form[^>]*>").Value, "action");
-                await c.PostAsync("/" + action, Form(BrowserFields(user, action).ToArray()));
+                var user = await ExcludeIvanIvanovsGroup(c, profile.Id);
                 Assert.Equal(new[] { "petrov", "sidorov" }, await Sync());
                 var excluded = await c.GetStringAsync("/" + Regex.Match(user, "href=\"(activedirectorysync\\.ivp/getexcludedgroups/\\d+)\"").Groups[1].Value);
-                action = Attr(Regex.Match(excluded, "<form[^>]*>").Value, "action");
+                var action = Attr(Regex.Match(excluded, "<form[^>]*>").Value, "action");
                 await c.PostAsync("/" + action, Form(BrowserFields(excluded, action).ToArray()));
                 dc.ADSyncProfiles.Where(p => p.Id == profile.Id).ExecuteUpdate(s => s.SetProperty(p => p.ManualSyncRequired, true));
                 Assert.Equal(new[] { "ivanov", "petrov", "sidorov" }, await Sync());

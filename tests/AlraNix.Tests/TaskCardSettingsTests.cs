@@ -49,10 +49,10 @@ namespace AlraNix.Tests
             return id;
         }
 
-        [Fact]
-        public async System.Threading.Tasks.Task CommentsShowOldestFirstAndNewestFirstWithLastCommentsOnTop()
+        /// <summary>A task with two comments: the card shows the text given (if any), and the comments oldest first with LastCommentsOnTop
+        /// off and newest first with it on; the setting is set back.</summary>
+        private static async System.Threading.Tasks.Task CommentsFollowLastCommentsOnTop(HttpClient c, string shown)
         {
-            var c = await web.SignedIn();
             var n = Guid.NewGuid().ToString("N")[..8];
             var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "order " + n, ["CurrentComment"] = "older " + n }));
             Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["CurrentComment"] = "newer " + n })).StatusCode);
@@ -60,6 +60,7 @@ namespace AlraNix.Tests
             try
             {
                 var card = await c.GetStringAsync($"/Task/View/{id}");
+                if (shown != null) Assert.Contains(shown, card);
                 Assert.True(card.IndexOf("older " + n) < card.IndexOf("newer " + n));
                 await Set(c, "LastCommentsOnTop", "true");
                 card = await c.GetStringAsync($"/Task/View/{id}");
@@ -72,26 +73,22 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task CommentsShowOldestFirstAndNewestFirstWithLastCommentsOnTop()
+        {
+            await CommentsFollowLastCommentsOnTop(await web.SignedIn(), null);
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task TheFullLifecycleShowsCommentsInTheOrderSet()
         {
             var c = await web.SignedIn();
-            var n = Guid.NewGuid().ToString("N")[..8];
-            var id = IdOf(await PageForms.SaveTask(c, 0, new() { ["Name"] = "full " + n, ["CurrentComment"] = "older " + n }));
-            Assert.Equal(HttpStatusCode.Redirect, (await PageForms.SaveTask(c, id, new() { ["CurrentComment"] = "newer " + n })).StatusCode);
             var full = await Set(c, "FullInfoInLifeCycle", "true");
-            var old = await Set(c, "LastCommentsOnTop", "false");
             try
             {
-                var card = await c.GetStringAsync($"/Task/View/{id}");
-                Assert.Contains("<h2>History</h2>", card);
-                Assert.True(card.IndexOf("older " + n) < card.IndexOf("newer " + n));
-                await Set(c, "LastCommentsOnTop", "true");
-                card = await c.GetStringAsync($"/Task/View/{id}");
-                Assert.True(card.IndexOf("newer " + n) < card.IndexOf("older " + n));
+                await CommentsFollowLastCommentsOnTop(c, "<h2>History</h2>");
             }
             finally
             {
-                await Set(c, "LastCommentsOnTop", old);
                 await Set(c, "FullInfoInLifeCycle", full);
             }
         }
