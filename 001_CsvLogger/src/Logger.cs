@@ -115,9 +115,9 @@ namespace CsvLogger
                     return;
                 }
                 TimeSpan difference = date2 - date1;
-                // Only the minutes, seconds and milliseconds parts are written. Hours are dropped
-                // and parts are not zero-padded, so 1h 2m 5.007s becomes "2:5.7".
-                AddEntry(connectionString, writeColumnName, $"{difference.Minutes}:{difference.Seconds}.{difference.Milliseconds}");
+                // Total minutes, seconds and zero-padded milliseconds are written, so 1h 2m 5.007s
+                // becomes "62:5.007".
+                AddEntry(connectionString, writeColumnName, $"{(int)difference.TotalMinutes}:{difference.Seconds}.{difference.Milliseconds:D3}");
             }
         }
         #region AddEntry
