@@ -313,7 +313,7 @@ public partial class ADCheck : System.Web.UI.Page
                             DirectoryEntry de = null;
                             try
                             {
-                                de = ActiveDirectoryHelper.GetDirectoryEntry(path, profile);
+                                de = ActiveDirectoryHelper.GetDirectoryEntry(path, p);
                             }
                             catch
                             {
