@@ -61,7 +61,8 @@ namespace AlraNix.Filters
 
             if (!HttpContext.Current.IsDebuggingEnabled)
             {
-                var userId = ((IAlraNixIdentity) context.User.Identity).Id;
+                var identity = context.User != null ? context.User.Identity as IAlraNixIdentity : null;
+                object userId = identity != null ? (object)identity.Id : null;
 
                 var logInfo = new LogEventInfo()
                 {
