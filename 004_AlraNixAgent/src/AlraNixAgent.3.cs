@@ -63,9 +63,10 @@ public partial class AlraNixAgent : IDisposable
                         }).ToListAsync();
                     break;
                 case (int)AutoTransitionType.Deadline:
-                    // A BeforeDeadline task qualifies only once its deadline is at or before the
-                    // cut-off, and tasks without a deadline never qualify.
-                    datesTasks_1 = await tasks.Where(t => t.Deadline.HasValue && t.Deadline.Value <= dateTransaction)
+                    // A BeforeDeadline task qualifies once its deadline is no more than the rule's
+                    // time away from now, and tasks without a deadline never qualify.
+                    DateTime deadlineTransaction = now.AddMinutes((int)transition.Time);
+                    datesTasks_1 = await tasks.Where(t => t.Deadline.HasValue && t.Deadline.Value <= deadlineTransaction)
                         .Select(s => new IdIdDate
                         {
                             Id = s.Id, Id_1 = s.ServiceId, Date_1 = s.Deadline
