@@ -99,10 +99,10 @@ namespace AlraNix.Agent
                                         EventLogType.Error,
                                         _connectionString
                                     );
-                                // A bad EmailFrom ends the whole batch and returns true. The
-                                // current and remaining rows keep IsSent==null and are retried on
-                                // the next pass, so this row is logged every time.
-                                return true;
+                                // A bad EmailFrom closes the row without sending, so the
+                                // IsSent==null query never picks it up again.
+                                notification.IsSent = false;
+                                continue;
                             }
 
 
