@@ -171,8 +171,9 @@ namespace AlraNix.Agent
 
             var tasks = _context.Tasks.Where(t => taskIds.Contains(t.Id)).ToList();
 
-            foreach (var task in tasks)
+            foreach (var loadedTask in tasks)
             {
+                var task = _context.Tasks.First(t => t.Id == loadedTask.Id);
                 var triggerToExecute = task.Status.Triggers.FirstOrDefault(t => t.Name == "AutomaticStatuses");
                 // Pending changes are saved first so that the trigger's own changes are saved on
                 // their own.
@@ -309,6 +310,7 @@ namespace AlraNix.Agent
                     if (servicelevel != null)
                     {
                         task.ServiceLevelId = servicelevel.Id;
+                        task.ServiceLevel = _context.ServiceLevels.Find(servicelevel.Id);
                     }
                     else
                     {
