@@ -624,12 +624,12 @@ namespace AlraNix.Agent
                 return false;
             }
 
-            // Any one configured pattern that matches is enough. An empty From or Subject gives a
-            // null input here.
+            // Any one configured pattern that matches is enough. An empty From or Subject does not
+            // match its pattern.
             return
-                (senderEmailRegEx is not null && senderEmailRegEx.IsMatch(senderEmail)) ||
-                (senderNameRegEx is not null && senderNameRegEx.IsMatch(senderName)) ||
-                (subjectRegEx is not null && subjectRegEx.IsMatch(subject));
+                (senderEmailRegEx is not null && senderEmail is not null && senderEmailRegEx.IsMatch(senderEmail)) ||
+                (senderNameRegEx is not null && senderName is not null && senderNameRegEx.IsMatch(senderName)) ||
+                (subjectRegEx is not null && subject is not null && subjectRegEx.IsMatch(subject));
         }
 
         public string GetLog()
