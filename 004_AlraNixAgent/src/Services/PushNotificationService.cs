@@ -407,7 +407,21 @@ namespace AlraNix.Agent.Services
 
             // SendEachAsync returns one response per message in input order, so Responses[i]
             // belongs to messages[i].
-            var responses = await fcm.SendEachAsync(messages.Select(x => x.Item2));
+            BatchResponse responses;
+            try
+            {
+                responses = await fcm.SendEachAsync(messages.Select(x => x.Item2));
+            }
+            catch
+            {
+                // Rows already saved as 7 go back to 1 so that they are retried on the next run.
+                foreach (var message in messages)
+                {
+                    message.Item1.Status = 1;
+                }
+                await _dc.SubmitChangesAsync();
+                throw;
+            }
 
             for (int i = 0; i < messages.Count; i++)
             {
