@@ -790,7 +790,7 @@ namespace AlraNix.Agent
                 var taskType = await _context.TaskTypes.FirstOrDefaultAsync(tt => tt.Id == task.TypeId);
                 var scategoryIds = (service == null ? new[] { 0 } : service.GetCategories(_context).Select(c => c.Id));
 
-                var categories = await _context.TaskCategories.Where(c => c.TaskId == task.Id && scategoryIds.Contains(c.Id))
+                var categories = await _context.TaskCategories.Where(c => c.TaskId == task.Id && scategoryIds.Contains(c.CategoryId))
                                         .Select(s => s.Category).ToListAsync();
 
                 var assetIds = new int[] { };
@@ -1247,7 +1247,7 @@ namespace AlraNix.Agent
                 List<Category> categories;
                 if (closedTaskId != null && task != null)
                 {
-                    categories = await dc.TaskCategories.Where(c => c.TaskId == task.Id && scategoryIds.Contains(c.Id))
+                    categories = await dc.TaskCategories.Where(c => c.TaskId == task.Id && scategoryIds.Contains(c.CategoryId))
                                             .Select(s => s.Category).ToListAsync();
 
                     assetIds = await dc.TaskAssets.Where(c => c.TaskId == task.Id && (!c.Asset.IsArchive)).Select(s => s.AssetId).ToArrayAsync();
