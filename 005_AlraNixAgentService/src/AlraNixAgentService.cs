@@ -125,6 +125,9 @@ namespace AlraNix.Agent.Service {
         }
 
         private void StopThreads() {
+            if (_shutdownEvent == null) {
+                return;
+            }
 
             // Setting the event makes each loop's WaitOne return true, so a loop ends at its next
             // check; a thread sleeping inside a step only sees it when it wakes.
@@ -927,7 +930,7 @@ namespace AlraNix.Agent.Service {
 
                                                 var mail = new System.Net.Mail.MailMessage();
                                                 mail.To.Add(email);
-                                                mail.Subject = mail.Subject = String.Format("Warning from AlraNix Agent v.{2} thread on server {0}{1}", Environment.MachineName, connection != null ? $" with connection {connection.Name} database {connection.ConnectionString}" : "", _version);
+                                                mail.Subject = mail.Subject = String.Format("Warning from AlraNix Agent v.{2} thread on server {0}{1}", Environment.MachineName, connection != null ? $" with connection {connection.Name}" : "", _version);
                                                 mail.Body = "В логе событий обнаружено большое количество сообщений об ошибках. Это может говорить о проблемах в системе. Проверьте системный лог, при необходимости обратитесь в поддержку.";
                                                 var smtpClient = new System.Net.Mail.SmtpClient();
                                                 smtpClient.Send(mail);
@@ -1023,11 +1026,9 @@ namespace AlraNix.Agent.Service {
                     logData += ". ";
                     try {
                         // The gate to send: always when SleepTime is 0; otherwise when the
-                        // database has no state yet (IsActive null), is active and still before
-                        // DateForNextCheck, or is asleep and past DateForWakeUp. An active
-                        // database past DateForNextCheck never matches any branch, so it stops
-                        // being sent for.
-                        if (sleepTimeSeconds == 0 || (updateDateNotifications[currentNumberOfConnectionString].IsActive == null || (updateDateNotifications[currentNumberOfConnectionString].IsActive == true && DateTime.Now < updateDateNotifications[currentNumberOfConnectionString].DateForNextCheck) || (updateDateNotifications[currentNumberOfConnectionString].IsActive == false && DateTime.Now > updateDateNotifications[currentNumberOfConnectionString].DateForWakeUp))) {
+                        // database has no state yet (IsActive null), is active, or is asleep and
+                        // past DateForWakeUp.
+                        if (sleepTimeSeconds == 0 || (updateDateNotifications[currentNumberOfConnectionString].IsActive == null || updateDateNotifications[currentNumberOfConnectionString].IsActive == true || (updateDateNotifications[currentNumberOfConnectionString].IsActive == false && DateTime.Now > updateDateNotifications[currentNumberOfConnectionString].DateForWakeUp))) {
                             currentConnectionString = _connectionStrings[currentNumberOfConnectionString].ConnectionString;
                             logData += "Send messages... ";
                             using (AlraNixAgent alraNixAgent = new AlraNixAgent(currentConnectionString, logger)) {
@@ -1082,8 +1083,8 @@ namespace AlraNix.Agent.Service {
                                                 if (mailResult || smsResult) {
                                                     updateDateNotifications[currentNumberOfConnectionString].IsActive = true;
                                                     updateDateNotifications[currentNumberOfConnectionString].DateForWakeUp = null;
-                                                    // A database that sent something stays active for
-                                                    // one day before it leaves the send gate.
+                                                    // A database that sent something stays active;
+                                                    // DateForNextCheck is set one day ahead.
                                                     var nextCheckDate = DateTime.Now.AddDays(1);
                                                     updateDateNotifications[currentNumberOfConnectionString].DateForNextCheck = nextCheckDate;
                                                     logData += $"Were sent. DateForNextCheck= {nextCheckDate.ToString("dd.MM.yyyy hh:mm:ss")}. ";
@@ -1323,7 +1324,7 @@ namespace AlraNix.Agent.Service {
 
                 var mail = new System.Net.Mail.MailMessage();
                 mail.To.Add(email);
-                mail.Subject = String.Format("Warning from AlraNix Agent v.{2} with {3} thread on server {0}{1}", Environment.MachineName, connectionStringSettings != null ? $" with connection {connectionStringSettings.Name} database {connectionStringSettings.ConnectionString}" : "", _version, threadName);
+                mail.Subject = String.Format("Warning from AlraNix Agent v.{2} with {3} thread on server {0}{1}", Environment.MachineName, connectionStringSettings != null ? $" with connection {connectionStringSettings.Name}" : "", _version, threadName);
                 mail.Body = body;
                 var smtpClient = new System.Net.Mail.SmtpClient();
                 smtpClient.Send(mail);
