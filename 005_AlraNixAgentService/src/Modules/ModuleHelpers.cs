@@ -15,18 +15,30 @@ namespace AlraNix.Agent.Service.Modules
             // each library is loaded at most once.
             var loadedDll = AppDomain.CurrentDomain.GetAssemblies().Select(dll => dll.ManifestModule.Name).ToArray();
 
-            // GetAssemblyName throws on a file that is not a managed assembly, which aborts the
-            // whole load.
+            // Files that are not managed assemblies are skipped.
             var dllsToLoad = root.GetFiles()
                                 .Where(f => f.Extension.ToLowerInvariant() == ".dll"
                                             && !loadedDll.Contains(f.Name))
                                 .ToArray()
                                 .Select(f => f.FullName)
-                                .Select(AssemblyName.GetAssemblyName);
+                                .Select(TryGetAssemblyName)
+                                .Where(n => n != null);
 
             foreach (var dllToLoad in dllsToLoad)
             {
                 System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(root.FullName, dllToLoad.Name + ".dll"));
+            }
+        }
+
+        private static AssemblyName TryGetAssemblyName(string path)
+        {
+            try
+            {
+                return AssemblyName.GetAssemblyName(path);
+            }
+            catch (BadImageFormatException)
+            {
+                return null;
             }
         }
 
