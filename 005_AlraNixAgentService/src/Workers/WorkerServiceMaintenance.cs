@@ -24,8 +24,9 @@ namespace AlraNix.Agent.Service.Workers
                 {
                     await RunServiceMaintenance(stoppingToken);
                 }
-                catch
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
+                    _logger.LogError(ex, "ServiceMaintenance error");
                 }
 
                 await Task.Delay(1000, stoppingToken);
@@ -185,7 +186,7 @@ namespace AlraNix.Agent.Service.Workers
                             }
                             catch (Exception ex)
                             {
-                                string msg = $"ConnectionString: {ConnectionString} \n\nException: {ex.Message} \n\nStack: {ex.StackTrace}";
+                                string msg = $"Database index: {connectionStringIndex} \n\nException: {ex.Message} \n\nStack: {ex.StackTrace}";
                                 _logger.LogError(msg);
                             }
                             finally
@@ -196,7 +197,7 @@ namespace AlraNix.Agent.Service.Workers
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError($"Database: {ConnectionString} service maintenance error: {ex.Message}");
+                        _logger.LogError($"Database index: {connectionStringIndex} service maintenance error: {ex.Message}");
                         SendErrorEmail(ex.Message, _connectionStrings[connectionStringIndex], "service maintenance");
                         await Task.Delay(new TimeSpan(0, 1, 0));
                     }
