@@ -132,12 +132,15 @@ namespace AlraNix.API.Asterisk
                 {
                     // Non-200 replies and thrown errors such as timeouts or 4xx/5xx statuses both
                     // become 400 with the exchange's message.
-                    var response = (HttpWebResponse)req.GetResponse();
-                    if (response.StatusCode != HttpStatusCode.OK)
-                        return BadRequest(response.StatusDescription);
+                    using (var response = (HttpWebResponse)req.GetResponse())
+                    {
+                        if (response.StatusCode != HttpStatusCode.OK)
+                            return BadRequest(response.StatusDescription);
+                    }
                 }
                 catch (Exception ex)
                 {
+                    (ex as WebException)?.Response?.Dispose();
                     return BadRequest(ex.Message);
                 }
             }
