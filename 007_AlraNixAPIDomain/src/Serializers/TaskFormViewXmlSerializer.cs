@@ -42,8 +42,8 @@ namespace AlraNix.API.Domain.Serializers
             var concreteGraph = (TaskFormView)graph;
             if (concreteGraph == null) { return; }
 
-            // Keys listed here are written as CDATA instead of sanitized text, so long or
-            // markup-heavy text such as Description keeps its characters as written.
+            // Keys listed here are written as CDATA instead of escaped text, so long or
+            // markup-heavy text such as Description keeps its markup characters as written.
             var cstProperties = new string[] { "Description" };
 
             // Task must be an ExpandoObject at runtime, otherwise the cast throws; its keys become
@@ -62,7 +62,10 @@ namespace AlraNix.API.Domain.Serializers
                     writer.WriteStartElement(taskProperty.Key);
 
                     // A null value gives an empty CDATA section, not a missing element.
-                    writer.WriteCData(taskProperty.Value != null ? taskProperty.Value.ToString() : String.Empty); 
+                    var cdataText = taskProperty.Value != null ? XmlHelper.SanitizeXmlString(taskProperty.Value.ToString()) : String.Empty;
+                    var cdataParts = cdataText.Split(new[] { "]]>" }, StringSplitOptions.None);
+                    for (var i = 0; i < cdataParts.Length; i++)
+                        writer.WriteCData((i > 0 ? ">" : String.Empty) + cdataParts[i] + (i < cdataParts.Length - 1 ? "]]" : String.Empty));
 
                     writer.WriteEndElement();
                 }
