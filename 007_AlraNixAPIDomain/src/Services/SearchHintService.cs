@@ -64,7 +64,7 @@ namespace AlraNix.API.Domain.Services
             // Matches day-and-month with an optional year of 2 to 4 digits. Either '.' or '/' may
             // separate the parts. The pattern does not check ranges, so the parse below can still
             // fail.
-            Regex regex = new Regex(@"^[0-9]{1,2}[./][0-9]{1,2}[/.]([0-9]{2,4})?$");
+            Regex regex = new Regex(@"^[0-9]{1,2}[./][0-9]{1,2}([/.]([0-9]{2,4})?)?$");
             if(regex.IsMatch(search.Trim()))
             {
                 try
