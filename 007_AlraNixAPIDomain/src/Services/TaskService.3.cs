@@ -277,7 +277,7 @@ namespace AlraNix.API.Domain.Services
 
             if (updateResolutionFactDate)
             {
-                ObjectHelpers.DynamicToNullableDateTime(taskEdit.ResolutionDateFact,
+                submitTaskModel.ResolutionDateFact = ObjectHelpers.DynamicToNullableDateTime(taskEdit.ResolutionDateFact,
                     userIdentity.TimeZoneId, TimeZoneInfo.Local.Id);
             }
 
