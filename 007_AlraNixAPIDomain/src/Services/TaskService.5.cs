@@ -134,7 +134,7 @@ namespace AlraNix.API.Domain.Services
                 CategoryIds = ObjectHelpers.DynamicToInt32Array(taskEdit.CategoryIds),
                 CompletionStatus = taskEdit.CompletionStatus,
                 CoordinatorIds = ObjectHelpers.DynamicToInt32Array(taskEdit.CoordinatorIds),
-                CreatorIP = AppServicesHelper.HttpContext_Current.Request.Host.Host,
+                CreatorIP = AppServicesHelper.HttpContext_Current.Connection.RemoteIpAddress?.ToString(),
                 CreatorId = ((!isUserSpecified && taskEdit.CreatorId != null) ? taskEdit.CreatorId : identity.Id),
                 CurrentComment = taskEdit.Comment,
                 Deadline = ObjectHelpers.DynamicToNullableDateTime(taskEdit.Deadline, identity2.TimeZoneId, TimeZoneInfo.Local.Id),
