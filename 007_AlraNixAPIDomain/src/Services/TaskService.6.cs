@@ -68,11 +68,11 @@ namespace AlraNix.API.Domain.Services
                 taskSubmitModel.AssetIds = dbTask.TaskAssets.Select(s => s.AssetId).ToArray();
                 taskSubmitModel.CreatorId = dbTask.CreatorId;
                 taskSubmitModel.TaskTypeFieldValues = new Dictionary<int, string>();
-                // Only actual field values are carried over. The dictionary is keyed by the value
-                // row's Id, and a repeated key keeps the last value.
+                // Only actual field values are carried over. The dictionary is keyed by the field
+                // id, and a repeated key keeps the last value.
                 foreach (var taskFieldValue in dbTask.TaskFieldValues.Where(f => f.IsActual))
                 {
-                    taskSubmitModel.TaskTypeFieldValues[taskFieldValue.Id] = taskFieldValue.Value;
+                    taskSubmitModel.TaskTypeFieldValues[taskFieldValue.FieldId] = taskFieldValue.Value;
                 }
             }
 
