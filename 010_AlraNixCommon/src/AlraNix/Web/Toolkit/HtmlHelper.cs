@@ -249,9 +249,9 @@ namespace AlraNix.Web.Toolkit {
             sb.Append("</select>");
 
             string shortAdd = "";
-            if (classes.IndexOf("inline-block", StringComparison.Ordinal) != -1) { shortAdd += " inline"; }
+            if (classes != null && classes.IndexOf("inline-block", StringComparison.Ordinal) != -1) { shortAdd += " inline"; }
 
-            if (classes.IndexOf("nolink", StringComparison.Ordinal) < 0) {
+            if (classes == null || classes.IndexOf("nolink", StringComparison.Ordinal) < 0) {
                 var selCaption = (selectedList.Count > 0) ? string.Join(", ", selectedList.ToArray()) : isAll ? Resource("Common", "All", "Все") : Resource("Common", "Select", "Выбрать");
                 if (selCaption.Length > 90) selCaption = selCaption.Substring(0, 90) + "...";
                 selCaption = HttpUtility.HtmlEncode(selCaption);
