@@ -171,7 +171,7 @@ namespace AlraNix.Web.Toolkit
 					// Otherwise, get a random character group.
 		        else
 			        nextLeftGroupsOrderPos = RandomNumberGenerator.GetInt32(0,
-			                                             nextLeftGroupsOrderIdx);
+			                                             nextLeftGroupsOrderIdx + 1);
 
 		        // This is the actual index of the character group from which we
 		        // will grab the next character.
