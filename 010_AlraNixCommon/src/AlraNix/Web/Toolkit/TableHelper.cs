@@ -27,8 +27,8 @@ namespace AlraNix.Web.Toolkit
         {
             string val = "&nbsp;";
             // Null and DBNull render as a non-breaking space so the cell keeps its height. Other
-            // values are inserted without HTML encoding.
-            if (value != null && value != System.DBNull.Value) val = value.ToString();
+            // values are HTML-encoded before insertion.
+            if (value != null && value != System.DBNull.Value) val = System.Net.WebUtility.HtmlEncode(value.ToString());
 
             // The class attribute is emitted only when classes is not empty; otherwise the tag
             // keeps a trailing space.
