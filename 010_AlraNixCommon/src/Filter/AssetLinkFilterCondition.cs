@@ -248,7 +248,7 @@ namespace AlraNix.Common.Filter
 
                             case 4:
                                 {
-                                    return $"([t0].{_column} = NULL AND [t0].SecondAssetId = NULL)";
+                                    return $"([t0].{_column} IS NULL AND [t0].SecondAssetId IS NULL)";
                                 }
                         }
                     }
