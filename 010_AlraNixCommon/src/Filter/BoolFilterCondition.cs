@@ -58,8 +58,7 @@ namespace AlraNix.Common.Filter
         /// </summary>
         public void Init(System.Collections.Specialized.NameValueCollection req)
         {
-            // Init reads the safe name, but ToString writes the raw column, so for a dotted column
-            // the pair in the query string is not the key read back here.
+            // Init reads the safe name, which is the same key that ToString writes to the query string.
             if (!string.IsNullOrEmpty(req["ftt" + SafeColumn]))
             {
                 int.TryParse(req["ftt" + SafeColumn], out _type);
@@ -106,7 +105,7 @@ namespace AlraNix.Common.Filter
         {
             if (_type > 0)
             {
-                return string.Format("ftt{0}={1}", _column, _type);
+                return string.Format("ftt{0}={1}", SafeColumn, _type);
             }
 
             return string.Empty;
