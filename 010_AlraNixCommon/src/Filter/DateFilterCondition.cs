@@ -36,11 +36,10 @@ namespace AlraNix.Common.Filter
         }
 
         /// <summary>
-        /// With no dates entered, types 4 and 5 still count as inactive here, although Filter
-        /// applies them.
+        /// Types 4 and 5 count as active without dates, as Filter applies them.
         /// </summary>
         public bool Active => Type > 0
-                              && (Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
+                              && (Type == 4 || Type == 5 || Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
 
         /// <summary>
         /// Создание условия фильтрации периода дат
@@ -138,9 +137,8 @@ namespace AlraNix.Common.Filter
                     {
                         if (isDate1Time)
                         {
-                            // This compares against Date1 without the time zone conversion, unlike
-                            // the other branches.
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), Date1);
+                            // This compares against the converted rDate1, like the other branches.
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), rDate1);
                         }
 
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate1.AddDays(1));
@@ -175,7 +173,7 @@ namespace AlraNix.Common.Filter
                     {
                         if (isDate1Time)
                         {
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), rDate1);
                         }
 
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate1.AddDays(1));
@@ -304,6 +302,8 @@ namespace AlraNix.Common.Filter
 
         public string ToSQLString()
         {
+            DateTime Date1 = this.Date1;
+            DateTime Date2 = this.Date2;
             if (Type == 4)
             {
                 return string.Format("[t0].{0} IS NOT NULL", _column);
@@ -322,8 +322,7 @@ namespace AlraNix.Common.Filter
             bool isDate1Time = Date1.Hour > 0 || Date1.Minute > 0;
             bool isDate2Time = Date2.Hour > 0 || Date2.Minute > 0;
 
-            // This overwrites the fields, so calling ToSQLString again converts the dates a second
-            // time and changes them.
+            // This converts local copies, so the fields keep the user's values between calls.
             if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 Date1 = FormatHelper.ConvertToTimeZone(Date1, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
