@@ -30,9 +30,9 @@ namespace AlraNix.Common.Filter
 
         public bool Active
         {
-            // True only when a type is chosen and at least one date is set; DateTime.MinValue
-            // marks an unset date.
-            get { return _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); }
+            // True for the set and not set types, or when a type is chosen and at least one date
+            // is set; DateTime.MinValue marks an unset date.
+            get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
         }
 
         private DateTime _date1 = DateTime.MinValue,
@@ -80,11 +80,11 @@ namespace AlraNix.Common.Filter
             var nullableValue = _nullable ? ".Value" : "";
             if (_type == 4)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nullableValue));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             }
             if (_type == 5)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nullableValue));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             }
             // With no dates, types 1–3 leave the query unchanged.
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue)
