@@ -129,9 +129,15 @@ namespace AlraNix.Common.Filter
                 int.TryParse(req["ftt"+ SafeColumn], out _type);
             }
 
-            if (!string.IsNullOrEmpty(req["flt" + SafeColumn]))
+            string flt = req["flt" + SafeColumn];
+            if (string.IsNullOrEmpty(flt))
             {
-                Guid.TryParse(req["flt" + SafeColumn], out _value1);
+                flt = req["flt1" + SafeColumn];
+            }
+
+            if (!string.IsNullOrEmpty(flt))
+            {
+                Guid.TryParse(flt, out _value1);
             }
         }
 
@@ -167,7 +173,7 @@ namespace AlraNix.Common.Filter
 
             if (_type == (int)GuidFilterTypes.Equal)
             {
-                return string.Format("[t0].{0} = {1}", _column, _value1);
+                return string.Format("[t0].{0} = '{1}'", _column, _value1);
             }
             return string.Empty;
         }
