@@ -151,7 +151,7 @@ namespace AlraNix.Common.Filter
             }
             result.Append("</label></td>");
             result.Append(string.Format(CultureInfo.InvariantCulture, "<td><textarea class=\"form-control manualfilter\" id=\"flt{0}\" name=\"flt{0}\">{1}</textarea></td></tr></table></div>",
-                                                _column, Value));
+                                                _column, System.Net.WebUtility.HtmlEncode(Value)));
 
             return result.ToString();
         }
