@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Linq.Dynamic.Core;
+using System.Net;
 using System.Text;
 using AlraNix.Common.Helpers;
 
@@ -86,12 +87,12 @@ namespace AlraNix.Common.Filter
 
             if (_type == (int)NumericFilterTypes.Defined)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nullableOp));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             }
 
             if (_type == (int)NumericFilterTypes.Undefined)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nullableOp));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             }
 
             switch (_type)
@@ -104,6 +105,10 @@ namespace AlraNix.Common.Filter
                     return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nullableOp), _value1);
                 case (int) NumericFilterTypes.IsIn:
                     int[] ids = RequestHelper.GetIdsFromString(_values);
+                    if (ids.Length == 0)
+                    {
+                        return list.Where(e => false);
+                    }
                     StringBuilder idsIn = new StringBuilder();
                     foreach (int i in ids)
                     {
@@ -138,7 +143,7 @@ namespace AlraNix.Common.Filter
                                                  _type != (int)NumericFilterTypes.Undefined &&
                                                  _type != (int)NumericFilterTypes.IsIn
                                                      ? _value1.ToString(CultureInfo.InvariantCulture)
-                                                     : _type == (int)NumericFilterTypes.IsIn ? _values : "",
+                                                     : _type == (int)NumericFilterTypes.IsIn ? WebUtility.HtmlEncode(_values) : "",
                                                  _type == (int)NumericFilterTypes.Between
                                                      ? _value2.ToString(CultureInfo.InvariantCulture)
                                                      : "",
@@ -213,6 +218,10 @@ namespace AlraNix.Common.Filter
                     return string.Format("[t0].{0} < {1}", _column, _value1);
                 case (int)NumericFilterTypes.IsIn:
                     int[] ids = RequestHelper.GetIdsFromString(_values);
+                    if (ids.Length == 0)
+                    {
+                        return "(1=0)";
+                    }
                     StringBuilder idsIn = new StringBuilder();
                     foreach (int i in ids)
                     {
