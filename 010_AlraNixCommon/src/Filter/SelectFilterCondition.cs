@@ -210,6 +210,10 @@ public class SelectFilterCondition<TEntity> : BaseFilterCondition, IFilterCondit
             sb.Append(sb.Length > 0 ? lo : "(");
             sb.Append("[t0].").Append(_column).Append(cmp).Append(id);
         }
+        if (_type == 2)
+        {
+            sb.Append(" OR [t0].").Append(_column).Append(" IS NULL");
+        }
         sb.Append(")");
         return sb.ToString();
     }
