@@ -144,7 +144,7 @@ namespace AlraNix.Common.Filter
                 }
                 if (options.Length > 0)
                 {
-                    options.Append("&& IsSubstitute");
+                    options.Insert(0, "(").Append(")&& IsSubstitute");
                 }
                 else
                 {
@@ -241,11 +241,11 @@ namespace AlraNix.Common.Filter
             }
             if (_type == 7)
             {
-                return string.Format("EXISTS(SELECT NULL FROM {0} AS [ru0] WHERE [ru0].{1} = [t0].[Id])", tableName, _parentColumn);
+                return string.Format("EXISTS(SELECT NULL FROM {0} AS [ru0] WHERE [ru0].{1} = [t0].[Id] AND [ru0].IsSubstitute = 1)", tableName, _parentColumn);
             }
             if (_type == 8)
             {
-                return string.Format("NOT EXISTS(SELECT NULL FROM {0} AS [ru0] WHERE [ru0].{1} = [t0].[Id])", tableName, _parentColumn);
+                return string.Format("NOT EXISTS(SELECT NULL FROM {0} AS [ru0] WHERE [ru0].{1} = [t0].[Id] AND [ru0].IsSubstitute = 1)", tableName, _parentColumn);
             }
 
             string condition = "";
@@ -256,10 +256,10 @@ namespace AlraNix.Common.Filter
                 switch (_type)
                 {
                     case 1:
-                        condition = string.Format(CultureInfo.InvariantCulture, "={0} AND (SELECT COUNT(0) FROM {1} AS [ru0] WHERE ru0.{2} = [t0].[Id]) = {0}", selectedIds.Length, tableName, _parentColumn);
+                        condition = string.Format(CultureInfo.InvariantCulture, "={0} AND (SELECT COUNT(0) FROM {1} AS [ru0] WHERE ru0.{2} = [t0].[Id] AND ru0.IsSubstitute = 1) = {0}", selectedIds.Length, tableName, _parentColumn);
                         break;
                     case 2:
-                        condition = string.Format(CultureInfo.InvariantCulture, "<{0} OR (SELECT COUNT(0) FROM {1} AS [ru0] WHERE ru0.{2} = [t0].[Id]) > {0}", selectedIds.Length, tableName, _parentColumn);
+                        condition = string.Format(CultureInfo.InvariantCulture, "<{0} OR (SELECT COUNT(0) FROM {1} AS [ru0] WHERE ru0.{2} = [t0].[Id] AND ru0.IsSubstitute = 1) > {0}", selectedIds.Length, tableName, _parentColumn);
                         break;
                     case 3:
                         condition = ">0";
@@ -284,7 +284,7 @@ namespace AlraNix.Common.Filter
                 }
                 // A correlated count joined through _parentColumn to the outer [t0] row. The
                 // condition follows the count, mirroring the meaning of each type in Filter.
-                return string.Format(CultureInfo.InvariantCulture, "(SELECT COUNT(0) FROM {0} WHERE ({1}) AND {3} = [t0].Id) {2}", tableName, options, condition, _parentColumn);
+                return string.Format(CultureInfo.InvariantCulture, "(SELECT COUNT(0) FROM {0} WHERE ({1}) AND IsSubstitute = 1 AND {3} = [t0].Id) {2}", tableName, options, condition, _parentColumn);
             }
             return string.Empty;
         }
