@@ -47,8 +47,6 @@ namespace AlraNix.Common.Filter
 		{
 			_value = req[("flt" + _column)];
 
-			_value = _value != null ? HttpUtility.HtmlEncode(_value) : _value;
-				
 			if (!string.IsNullOrEmpty(req[("ftt" + _column)]))
 			{
 				int.TryParse(req[("ftt" + _column)], out _type);
@@ -98,7 +96,7 @@ namespace AlraNix.Common.Filter
 				result.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i + 1, _types[i], _type == i + 1 ? " selected" : ""));
 			}
 			result.Append("</select></td>");
-            result.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {2}\" id=\"flt{0}\" name=\"flt{0}\" value=\"{1}\"/></td></tr></table></div>", _column, _value, _type == 7 || _type == 8 ? "hidden" : ""));
+            result.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {2}\" id=\"flt{0}\" name=\"flt{0}\" value=\"{1}\"/></td></tr></table></div>", _column, HttpUtility.HtmlEncode(_value), _type == 7 || _type == 8 ? "hidden" : ""));
 			return result.ToString();
 		}
 
@@ -107,7 +105,7 @@ namespace AlraNix.Common.Filter
 			if (_type <= 0)
 				return String.Empty;
 
-			return string.Format("ftt{0}={1}&flt{0}={2}", _column, _type, _value);
+			return string.Format("ftt{0}={1}&flt{0}={2}", _column, _type, HttpUtility.HtmlEncode(_value));
 		}
 
 		public string ToSQLString()
@@ -116,7 +114,7 @@ namespace AlraNix.Common.Filter
 				return string.Format("LEN([t0].{0}) > 0", _column);
 
 			if (_type == 8)
-				return string.Format("LEN([t0].{0}) = 0", _column);
+				return string.Format("([t0].{0} IS NULL OR LEN([t0].{0}) = 0)", _column);
 
 			if (string.IsNullOrEmpty(_value))
 				return string.Empty;
