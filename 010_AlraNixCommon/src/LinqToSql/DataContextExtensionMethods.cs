@@ -95,8 +95,8 @@ namespace AlraNix.Common.LinqToSql
                 }
             }
             // Also reached after a successful retry, so the conflict messages gathered in the
-            // catch are not returned.
-            return new List<string>();
+            // catch are returned as well.
+            return results;
         }
 
 
