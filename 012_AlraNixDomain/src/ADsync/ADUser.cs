@@ -98,10 +98,9 @@ public static class ADUser
                         department.Employees = (withUsers ? GetDepartmentUsers(childEntry, pathBegin, profile, excludedGroups) : null);
                         department.IsArchive = IsDepartmentBlocked(childEntry);
                         department.Children = new List<ADDepartment>();
-                        // ForExclude and GroupType come from the parent entry here, not from
-                        // childEntry, unlike the search branch below.
-                        department.ForExclude = DistributionGroupTypeIds.Contains(ParseFieldTemplate("{groupType}", entry)) && profile.UseOU;
-                        department.GroupType = !int.TryParse(ParseFieldTemplate("{groupType}", entry), out _) ? null : (int?) Convert.ToInt32(ParseFieldTemplate("{groupType}", entry));
+                        // ForExclude and GroupType come from childEntry, as in the search branch below.
+                        department.ForExclude = DistributionGroupTypeIds.Contains(ParseFieldTemplate("{groupType}", childEntry)) && profile.UseOU;
+                        department.GroupType = !int.TryParse(ParseFieldTemplate("{groupType}", childEntry), out _) ? null : (int?) Convert.ToInt32(ParseFieldTemplate("{groupType}", childEntry));
                         var departmentModel = department;
                         _departmentsGraph.Add(new ADDepartmentLeaf(level, parent, departmentModel));
                         var childViewObject = GetChildrenDepartments(profile, childEntry, pathBegin, withUsers,
@@ -198,7 +197,7 @@ public static class ADUser
 						if(childEntry.Properties["objectClass"].Size() > 0 && childEntry.Properties["objectClass"].StringValueArray.Contains("user") && childEntry.Properties["objectClass"].StringValueArray.Contains("person") && !childEntry.Properties["objectClass"].StringValueArray.Contains("computer"))
 						{
 							bool isChildExcludedGroup = false;
-							if(excludedGroups != null && excludedGroups.Count > 0)
+							if(childEntry.Properties["memberOf"] != null && excludedGroups != null && excludedGroups.Count > 0)
 							{
 								// A user in any excluded group is dropped. Each memberOf group is
 								// looked up separately, so this costs one directory read per
@@ -242,8 +241,7 @@ public static class ADUser
                 try
                 {
                     bool isChildExcludedGroup = false;
-					// memberOf is null-checked here, whereas the non-OU branch relies on the catch
-					// around it.
+					// memberOf is null-checked here, as in the non-OU branch.
 					if(subEmployee.Properties["memberOf"] != null && excludedGroups != null && excludedGroups.Count > 0)
 					{
 						foreach(object obj in subEmployee.Properties["memberOf"].StringValueArray)
