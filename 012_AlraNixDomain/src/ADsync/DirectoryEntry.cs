@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using static AlraNix.Domain.ADsync.DirectoryEntry;
 
 namespace AlraNix.Domain.ADsync
@@ -37,10 +38,10 @@ namespace AlraNix.Domain.ADsync
                 if (!_useSsl && value)
                 {
                     _useSsl = value;
-                    // The search path is rewritten to the LDAPS scheme so the rebuilt URL carries
-                    // the secure port.
-                    _searchPath = _searchPath?.Replace("LDAP:", "LDAPS:");
-                    _ldapUrl = new LdapUrl(_searchPath);
+                    // An LDAP search path is rewritten to the LDAPS scheme, and a global catalog path
+                    // is read as LDAPS, so the rebuilt URL carries the secure port.
+                    _searchPath = _searchPath == null ? null : Regex.Replace(_searchPath, "^LDAP:", "LDAPS:", RegexOptions.IgnoreCase);
+                    _ldapUrl = new LdapUrl(Regex.Replace(_searchPath, "^GC:", "LDAPS:", RegexOptions.IgnoreCase));
                     // The global catalog port 3268 becomes 3269 under SSL; any other port is taken
                     // from the rewritten URL.
                     _port = _port == 3268 ? 3269 : _ldapUrl.Port;
@@ -74,7 +75,7 @@ namespace AlraNix.Domain.ADsync
             if(searchPath.ToUpper().StartsWith("GC:"))
             {
                 _port = 3268;
-                _ldapUrl = new LdapUrl(searchPath.Replace("GC:", "LDAP:"));
+                _ldapUrl = new LdapUrl(Regex.Replace(searchPath, "^GC:", "LDAP:", RegexOptions.IgnoreCase));
             }
             else
             {
@@ -136,7 +137,7 @@ namespace AlraNix.Domain.ADsync
             var result = new List<DirectoryEntry>();
             // Once the properties are loaded, the path is rebuilt from the distinguished name, so
             // the search starts at this entry.
-            var searchPath = Path.Contains("GC:") ? _ldapUrl : new LdapUrl(Path);
+            var searchPath = Path.ToUpper().Contains("GC:") ? _ldapUrl : new LdapUrl(Path);
             using (var conn = new LdapConnection
             {
                 SecureSocketLayer = searchPath.Secure || UseSSL,
@@ -181,7 +182,7 @@ namespace AlraNix.Domain.ADsync
         public List<DirectoryEntry> SearcherDG(string filter, int scope, params string[] attributes)
         {
             var result = new List<DirectoryEntry>();
-            var searchPath = Path.Contains("GC:") ? _ldapUrl : new LdapUrl(Path);
+            var searchPath = Path.ToUpper().Contains("GC:") ? _ldapUrl : new LdapUrl(Path);
             using (var conn = new LdapConnection
             {
                 SecureSocketLayer = searchPath.Secure || UseSSL,
