@@ -158,8 +158,8 @@ namespace AlraNix.Common.Filter
                     // its type.
                     sb.Append("(").Append(Column).Append(ct).Append(id);
                     sb.Append(cpart);
-                    sb.Append("(SecondAssetId>0&&SecondAsset.TypeId")
-                        .Append(ct).Append(id).Append("))");
+                    sb.Append(_type == 1 ? "(" : "!(").Append("SecondAssetId>0&&SecondAsset.TypeId==")
+                        .Append(id).Append("))");
                 }
 
                 // The predicate is parsed by System.Linq.Dynamic.Core, so Column and
