@@ -52,7 +52,7 @@ namespace AlraNix.Common.Filter
         {
             get
             {
-                bool ret = (_type > 0) && (!String.IsNullOrEmpty(_value));
+                bool ret = (_type > 0) && (_type == 7 || _type == 8 || !String.IsNullOrEmpty(_value));
                 return ret;
             }
         }
