@@ -59,7 +59,8 @@ namespace AlraNix.Domain.Binders {
 							await propertyBinder.BindModelAsync(bindingContext);
 							modelBindingResult = bindingContext.Result;
 						}
-						property.PropertySetter(bindingContext.Model, modelBindingResult.Model);
+						if (modelBindingResult.IsModelSet)
+							property.PropertySetter(bindingContext.Model, modelBindingResult.Model);
 						bindedPropertyNames.Add(keyName.ToLower());
 					}
 				}
