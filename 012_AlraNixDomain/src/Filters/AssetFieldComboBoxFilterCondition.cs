@@ -146,7 +146,7 @@ namespace AlraNix.Domain.Filters
             {
                 sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>",
                                         Convert.ToString(row["Path"]), 
-                                        Convert.ToString(row["FullName"]),                                       
+                                        HttpUtility.HtmlEncode(Convert.ToString(row["FullName"])),
                                         (selectedValues != null && selectedValues.Contains(Convert.ToString(row["Path"])) ? "selected=\"true\"" : "")));
             }
             sb.Append("</select></div></td></tr></table></div>");
