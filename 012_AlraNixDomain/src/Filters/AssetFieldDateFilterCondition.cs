@@ -79,6 +79,8 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public IQueryable<Asset> Filter(IQueryable<Asset> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             if (_type == 4)
             {
                 return list.Where(p => p.AssetFieldValues.Any(pp =>pp.FieldId ==_fieldId && pp.DateValue.HasValue == true)); 
@@ -104,8 +106,8 @@ namespace AlraNix.Domain.Filters
             // are worked out before this conversion, so they reflect the time the user typed.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
             switch (_type)
             {
@@ -306,19 +308,21 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public string ToSQLString()
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             if (_type == 4)
             {
                 return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != ''", _assetTypeId, _fieldId); 
             }
             if (_type == 5)
             {
-                return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != ''", _assetTypeId, _fieldId);
+                return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) = ''", _assetTypeId, _fieldId);
             }
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // Here, unlike in Filter, converted dates are cut to midnight.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                // Here, unlike in Filter, only dates that carry a time are converted.
+                _date1 = (_date1.Hour > 0 || _date1.Minute > 0) ? _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id) : _date1;
+                _date2 = (_date2.Hour > 0 || _date2.Minute > 0) ? _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id) : _date2;
                 
             }
 
@@ -340,7 +344,7 @@ namespace AlraNix.Domain.Filters
                     return string.Format(
                         "TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
                                 " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) = 0",
-                        _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date1);                    
+                        _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date1.ToSqlDate());                    
                 case 2:
                     if (_date1 == _date2)
                     {
@@ -353,14 +357,14 @@ namespace AlraNix.Domain.Filters
                     {
                         return string.Format(
                             "TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) <= 0",
+                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0",
                             _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return string.Format(
                             "TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) >= 0",
+                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0",
                             _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date1.ToSqlDate());
                     }
                     return string.Format( 
@@ -381,14 +385,14 @@ namespace AlraNix.Domain.Filters
                     {
                         return string.Format(
                             "TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) < 0",
+                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0",
                             _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return string.Format(
                             "TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) > 0",
+                                    " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0",
                             _assetTypeId, _fieldId, dateWithTime1 ? "n" : "dd", _date1.ToSqlDate());
                     }
                     return string.Format(
