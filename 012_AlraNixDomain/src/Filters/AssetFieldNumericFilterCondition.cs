@@ -179,7 +179,7 @@ namespace AlraNix.Domain.Filters
         public override string ToString() =>
             _type <= 0 ? string.Empty : 
             _type == 4 ? string.Format("ftt{0}_{3}_{4}={1}&flt1{0}_{3}_{4}={2}", SafeColumn, _type, _values, _assetTypeId, _fieldId) :
-            string.Format("ftt{0}_{4}_{5}={1}&flt1{0}_{4}_{5}={2}&flt2{0}_{4}_{5}={3}", SafeColumn, _type, _value1, _value2, _assetTypeId, _fieldId);
+            string.Format(CultureInfo.InvariantCulture, "ftt{0}_{4}_{5}={1}&flt1{0}_{4}_{5}={2}&flt2{0}_{4}_{5}={3}", SafeColumn, _type, _value1, _value2, _assetTypeId, _fieldId);
 
         public string ToSQLString()
         {
@@ -191,13 +191,12 @@ namespace AlraNix.Domain.Filters
             switch (_type)
             {
                 case 1: 
-                    // The stored text is cast to int here, while Filter compares decimals, so
-                    // fractional values can match differently.
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) = {2}", _assetTypeId, _fieldId, _value1);
+                    // The stored text is cast to float here, so fractional values are kept.
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) = {2}", _assetTypeId, _fieldId, _value1);
                 case 2: 
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) > {2}", _assetTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) > {2}", _assetTypeId, _fieldId, _value1);
                 case 3: 
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) < {2}", _assetTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) < {2}", _assetTypeId, _fieldId, _value1);
                 case 4:
 
                     var inputIds = CommonHelper.GetIdsFromString(_values);
@@ -211,19 +210,19 @@ namespace AlraNix.Domain.Filters
                     foreach (var id in inputIds)
                     {
                         sb.Append(sb.Length > prefixLength ? " OR " : "(");
-                        sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as int)={1}", _fieldId, id);
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as float)={1}", _fieldId, id);
                     }
 
-                    // The closing parenthesis is always added, so with no ids the text ends in
-                    // "AND )".
+                    // With no ids only the asset type condition is returned.
+                    if (sb.Length == prefixLength)
+                        return string.Format(CultureInfo.InvariantCulture, "TypeId={0}", _assetTypeId);
                     sb.Append(")");
 
                     return sb.ToString();
                     
                 case 5: 
-                    // Unlike the other codes this uses the column directly with strict bounds,
-                    // while Filter's "between" includes both ends.
-                    return string.Format("[t0].{0} > {1} AND [t0].{0} < {2}", _column, _value1, _value2);
+                    // Like Filter's "between", both ends are included.
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) >= {2} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) <= {3}", _assetTypeId, _fieldId, _value1, _value2);
                 default: return string.Empty;
             }
         }
