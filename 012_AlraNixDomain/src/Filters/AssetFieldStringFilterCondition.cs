@@ -37,9 +37,9 @@ namespace AlraNix.Domain.Filters
         }
 
         /// <summary>
-        /// Codes 7 and 8 need no text, yet count as active only when a value was posted too.
+        /// Codes 7 and 8 need no text, so they count as active without a posted value.
         /// </summary>
-        public bool Active => _type > 0 && !string.IsNullOrEmpty(_value);
+        public bool Active => _type == 7 || _type == 8 || (_type > 0 && !string.IsNullOrEmpty(_value));
 
         public AssetFieldStringFilterCondition(AlraNixDataContext dc, string column, string caption)
               :this(dc,column, caption, "")
@@ -83,11 +83,7 @@ namespace AlraNix.Domain.Filters
         public void Init(NameValueCollection req)
         {
             _value = req["flt" + _column + "_" + _assetTypeId + "_" + _fieldId];
-            // From here on the value is held HTML-encoded ("a&b" becomes "a&amp;b"). Render,
-            // Filter, ToString and ToSQLString all use the encoded text.
-            _value = _value != null
-                ? System.Web.HttpUtility.HtmlEncode(_value)
-                : _value;
+            // The value is held as posted. Render HTML-encodes it when writing it into the page.
 	        // The type changes only when its key is present. A failed parse sets it to 0, meaning
 	        // no condition.
 	        if (!string.IsNullOrEmpty(req["ftt"+_column+"_"+_assetTypeId+"_"+_fieldId]))
@@ -175,7 +171,7 @@ namespace AlraNix.Domain.Filters
 
             output.Append("</select></td>");
             // Codes 7 and 8 hide the text box because it is not used.
-            output.Append(string.Format(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {2}\" id=\"flt{0}_{3}_{4}\" name=\"flt{0}_{3}_{4}\" value=\"{1}\"/></td></tr></table></div>", _column, _value,_type==7||_type== 8?"hidden":"",_assetTypeId,_fieldId));
+            output.Append(string.Format(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {2}\" id=\"flt{0}_{3}_{4}\" name=\"flt{0}_{3}_{4}\" value=\"{1}\"/></td></tr></table></div>", _column, System.Web.HttpUtility.HtmlEncode(_value),_type==7||_type== 8?"hidden":"",_assetTypeId,_fieldId));
             return output.ToString();
         }
         
