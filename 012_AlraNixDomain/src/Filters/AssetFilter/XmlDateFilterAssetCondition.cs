@@ -58,6 +58,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
 
         public IQueryable<Asset> Filter(IQueryable<Asset> list)
         {
+            DateTime _date1 = this._date1, _date2 = this._date2;
             // Type codes follow the option values Render writes: 1 equal, 2 between inclusive, 3
             // between exclusive, 4 set, 5 not set, 0 none. Types 4 and 5 ignore both dates, so
             // they are handled before the empty-date check.
@@ -85,8 +86,8 @@ namespace AlraNix.Domain.Filters.AssetFilter
             // Zone ids are compared case-insensitively.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                if (_date1 != DateTime.MinValue) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                if (_date2 != DateTime.MinValue) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
@@ -143,7 +144,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     {
                         if (withTime1)
                             return list.Where(l => l.TypeId == _assetTypeId && _dc.uf_GetDateAssetAttribute(l.Id, _fieldId) > _date1);
-                        return list.Where(l => l.TypeId == _assetTypeId && _dc.uf_GetDateAssetAttribute(l.Id, _fieldId) > _date1);
+                        return list.Where(l => l.TypeId == _assetTypeId && _dc.uf_GetDateAssetAttribute(l.Id, _fieldId) >= _date1.AddDays(1));
                     }
                     if (withTime1 || withTime2)
                         return list.Where(x => x.TypeId == _assetTypeId).Select(x => new { task = x, attribute = _dc.uf_GetDateAssetAttribute(x.Id, _fieldId) }).Where(x => x.attribute > _date1 && x.attribute < _date2).Select(x => x.task);
@@ -258,8 +259,8 @@ namespace AlraNix.Domain.Filters.AssetFilter
             {
                 // Converted dates are cut to midnight here, so after a zone change the comparison
                 // below is by days.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                if (_date1.TimeOfDay != TimeSpan.Zero) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                if (_date2.TimeOfDay != TimeSpan.Zero) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
             }
 
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
@@ -271,7 +272,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                 case 1:
                     if (_date1 == DateTime.MinValue) return string.Empty;
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) = 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1);
+                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) = 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1.ToSqlDate());
                 case 2:
                     if (_date1 == _date2)
                     {
