@@ -282,13 +282,13 @@ public class XmlNumericFilterAssetCondition : BaseFilterCondition, IFilterCondit
             case 1:
                 // Here the stored text is cast to int, while Filter compares it as a float, so
                 // fractional values can match differently in the two paths.
-                return string.Format(@"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) = {2}",
+                return string.Format(CultureInfo.InvariantCulture, @"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) = {2}",
                     _assetTypeId, _fieldId, _value1);
             case 2:
-                return string.Format(@"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) > {2}",
+                return string.Format(CultureInfo.InvariantCulture, @"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) > {2}",
                     _assetTypeId, _fieldId, _value1);
             case 3:
-                return string.Format(@"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) < {2}",
+                return string.Format(CultureInfo.InvariantCulture, @"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) < {2}",
                     _assetTypeId, _fieldId, _value1);
             case 4:
                 var ids = RequestHelper.GetIdsFromString(_values);
@@ -302,14 +302,13 @@ public class XmlNumericFilterAssetCondition : BaseFilterCondition, IFilterCondit
                     builder.Append(builder.Length > prefixLength ? " OR " : "(" );
                     builder.AppendFormat(CultureInfo.InvariantCulture, @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])') AS nvarchar(max)) as int)={1}", _fieldId, id);
                 }
-                // When the list is empty the result ends in "AND )".
-                builder.Append(")");
+                // When the list is empty the result ends in "AND 1=0", so no row matches.
+                builder.Append(builder.Length > prefixLength ? ")" : "1=0");
                 return builder.ToString();
             case 5:
-                // Unlike the other cases this compares the column named by _column directly and
-                // uses strict bounds, where Filter includes both ends.
-                return string.Format(@"[t0].{0} > {1} AND [t0].{0} < {2}",
-                    _column, _value1, _value2);
+                // Both bounds are inclusive, as in Filter.
+                return string.Format(CultureInfo.InvariantCulture, @"TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) >= {2} AND CAST(CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) as int) <= {3}",
+                    _assetTypeId, _fieldId, _value1, _value2);
             default:
                 return string.Empty;
         }
