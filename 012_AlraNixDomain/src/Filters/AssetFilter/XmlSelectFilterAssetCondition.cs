@@ -40,9 +40,9 @@ namespace AlraNix.Domain.Filters.AssetFilter
 
         public bool Active
         {
-            // Active also needs a selected value, so types 3 and 4 report inactive even though
-            // Filter and ToSQLString still apply them.
-            get { return _type > 0 && !String.IsNullOrEmpty(_value); }
+            // Types 1 and 2 also need a selected value. Types 3 and 4 use no values, so they are
+            // active on their own.
+            get { return _type == 3 || _type == 4 || (_type > 0 && !String.IsNullOrEmpty(_value)); }
         }
 
         public XmlSelectFilterAssetCondition(AlraNixDataContext dc, string column, string caption, string[] dictionary)
