@@ -222,10 +222,9 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         // The first term opens the parenthesis and every later term is joined with
                         // the separator. The closing parenthesis is added after the loop.
                         sb.Append(sb.Length > 0 ? separator : "(");
-                        // Each id is compared with its dictionary text, not with the id itself. An
-                        // id that is not in _dictionary throws KeyNotFoundException. With ids 3
-                        // and 7 and type 1, this gives "(X=text3 OR X=text7)".
-                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append(_dictionary[selectId]);
+                        // Each id is compared, as quoted text, with the stored field value, as
+                        // Filter does. With ids 3 and 7 and type 1, this gives "(X='3' OR X='7')".
+                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append('\'').Append(selectId.ToString(CultureInfo.InvariantCulture)).Append('\'');
                     }
                     sb.Append(")");
                     return sb.ToString();
