@@ -61,8 +61,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
-            // "Set" and "unset" both need a CompanyFieldValues row for this field. A company with
-            // no such row matches neither.
+            // "Set" needs a CompanyFieldValues row for this field. A company with no such row
+            // matches "unset".
             if (_type == 3)
             {
                 // указано
@@ -71,7 +71,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             if (_type == 4)
             {
                 // не указано
-                return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.ComboboxId == null));
+                return list.Where(p => !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.ComboboxId != null));
             }
             if (_type == 1 && !string.IsNullOrEmpty(_value))
             {
@@ -202,10 +202,19 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     var separator = (_type == 1) ? " OR " : " AND ";
                     foreach (int selectId in selectIds)
                     {
+                        string text;
+                        if (!_dictionary.TryGetValue(selectId, out text))
+                        {
+                            continue;
+                        }
                         sb.Append(sb.Length > 0 ? separator : "(");
                         // Compares the dictionary text for each id. An id missing from _dictionary
-                        // throws KeyNotFoundException.
-                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append(_dictionary[selectId]);
+                        // is skipped.
+                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append("N'").Append((text ?? string.Empty).Replace("'", "''")).Append("'");
+                    }
+                    if (sb.Length == 0)
+                    {
+                        return _type == 1 ? "1=0" : string.Empty;
                     }
                     sb.Append(")");
                     return sb.ToString();
