@@ -72,7 +72,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                 return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
 
             if (_type == 5)
-                return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
+                return list.Where(p => !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
 
             // From here on, at least one bound is set. Any branch below that tests one bound for
             // MinValue therefore treats it as open-ended.
@@ -262,7 +262,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             if (_type == 4)
                 return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != ''", _fieldId);
             if (_type == 5)
-                return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != ''", _fieldId);
+                return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) = ''", _fieldId);
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 // Unlike Filter, this keeps only the date part after shifting, so converted bounds
@@ -284,7 +284,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) = 0",
                             _fieldId,
                             isExactTime ? "n" : "dd",
-                            _date1);
+                            _date1.ToSqlDate());
             }
             // между включительно
             if (_type == 2)
@@ -295,11 +295,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 if (_date1 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) <= 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) >= 0",
                             _fieldId, isExactTime ? "n" : "dd", _date2.ToSqlDate());
                 if (_date2 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) >= 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) <= 0",
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 // The stored value must be on or before the second bound and on or after the
                 // first.
