@@ -193,15 +193,14 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 		    switch (_type)
 			{
 				case 1:
-					// The stored text is cast to int, so a fractional _value1 is compared against
-					// a whole number.
-					return string.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) = {1}", _fieldId, _value1);
+					// The stored text is cast to float, so fractional values compare as numbers.
+					return string.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as float) = {1}", _fieldId, _value1);
 				    
 				case 2:
-			        return string.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) > {1}", _fieldId, _value1);
+			        return string.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as float) > {1}", _fieldId, _value1);
 				
 				case 3:
-			        return string.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) < {1}", _fieldId, _value1);
+			        return string.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as float) < {1}", _fieldId, _value1);
 				    
 				case 4:
 					// This path reads ids from _values, while Filter reads floats from it, so the
@@ -215,13 +214,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 							"CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as int)={1}",
 							_fieldId, id);
 					}
-					// With no ids parsed only ")" is returned.
+					// With no ids parsed the condition matches nothing.
+					if (sb.Length == 0) return "1=0";
 					sb.Append(")");
 					return sb.ToString();
 				case 5:
-					// Unlike Filter, this compares a table column with strict bounds, so values
-					// equal to either end are left out.
-					return string.Format("[t0].{0} > {1} AND [t0].{0} < {2}", _column, _value1, _value2);
+					// Like Filter, this compares the stored field value and includes both ends.
+					return string.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as float) >= {1} AND CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as float) <= {2}", _fieldId, _value1, _value2);
             }
 
 			return string.Empty;
