@@ -24,8 +24,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         }
         public bool Active
         {
-            // Active also needs a value, though types 7 and 8 filter without one.
-            get { return _type > 0 && !string.IsNullOrEmpty(_value); }
+            // Types 7 and 8 are active without a value; the rest also need one.
+            get { return _type > 0 && (_type == 7 || _type == 8 || !string.IsNullOrEmpty(_value)); }
         }
         private readonly string _caption;
         private string _value;
