@@ -56,12 +56,17 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public void Init(NameValueCollection req)
 		{
-			// Keys use _column here while Render uses SafeColumn; they only agree when the column
-			// has no dots.
-			if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _fieldId.ToString()]))
+			// The key is read with SafeColumn as Render names it, falling back to _column as
+			// ToString writes it.
+			var key = "ftt" + SafeColumn + "_" + _fieldId.ToString();
+			if (string.IsNullOrEmpty(req[key]))
+			{
+			    key = "ftt" + _column + "_" + _fieldId.ToString();
+			}
+			if (!string.IsNullOrEmpty(req[key]))
 			{
 			    // A value that does not parse sets _type to 0 and turns the filter off.
-			    int.TryParse(req["ftt" + _column + "_" + _fieldId.ToString()], out _type);
+			    int.TryParse(req[key], out _type);
 			}
 		}
         public string GroupName { get; set; }
