@@ -69,7 +69,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         /// Активен ли фильтр
         /// </summary>
         public bool Active
-        { get { return _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); } }
+        { get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); } }
 
         private DateTime _date1 = DateTime.MinValue;
         private DateTime _date2 = DateTime.MinValue;
@@ -324,7 +324,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     }
                     return String.Format(
                         "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) = 0", _fieldId,
-                        firstTime ? "n" : "dd", _date1);
+                        firstTime ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                 case 2:
                     if (_date1 == _date2)
                     {
@@ -335,13 +335,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date2));
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date1));
                     }
                     // DATEDIFF(unit, value, bound) is positive when the bound lies after the
@@ -360,13 +360,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date2));
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date1));
                     }
                     // The same layout with strict comparisons, so both end days (or end minutes)
