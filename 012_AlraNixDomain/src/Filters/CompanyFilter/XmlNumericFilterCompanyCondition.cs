@@ -238,25 +238,26 @@ namespace AlraNix.Domain.Filters.CompanyFilter {
                 case 1:
                     // The SQL casts the field to int, so fractional values differ from the float
                     // comparison in Filter.
-                    return String.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) = {1}", _fieldId, _value1);
+                    return String.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) = {1}", _fieldId, _value1);
                 case 2:
-                    return String.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) > {1}", _fieldId, _value1);
+                    return String.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) > {1}", _fieldId, _value1);
                 case 3:
-                    return String.Format("CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) < {1}", _fieldId, _value1);
+                    return String.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) < {1}", _fieldId, _value1);
                 case 4: {
-                        // Each id becomes one OR term inside parentheses. With no ids only ")" is
-                        // returned.
+                        // Each id becomes one OR term inside parentheses. With no ids a condition
+                        // that matches nothing is returned.
                         var inputIds = RequestHelper.GetIdsFromString(_values);
                         var sb = new StringBuilder();
                         foreach (int inputId in inputIds) {
                             sb.Append(sb.Length > 0 ? " OR " : "(");
                             sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as int)={1}", _fieldId, inputId);
                         }
+                        if (sb.Length == 0) return "1 = 0";
                         sb.Append(")");
                         return sb.ToString();
                     }
                 case 5:
-                    return String.Format("[t0].{0} > {1} AND [t0].{0} < {2}", _column, _value1, _value2);
+                    return String.Format(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) >= {1} AND CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) as int) <= {2}", _fieldId, _value1, _value2);
                 default:
                     return String.Empty;
             }
