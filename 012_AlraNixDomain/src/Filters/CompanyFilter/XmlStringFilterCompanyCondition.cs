@@ -45,7 +45,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public bool Active
         {
-            get { return _type > 0 && !string.IsNullOrEmpty(_value); }
+            get { return _type == 7 || _type == 8 || (_type > 0 && !string.IsNullOrEmpty(_value)); }
         }
 
         /// <summary>
