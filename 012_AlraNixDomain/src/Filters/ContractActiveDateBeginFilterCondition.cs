@@ -124,7 +124,7 @@ namespace AlraNix.Domain.Filters
                         // date1.
                         return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive != null && cd.IsActive.Value && cd.DateBegin > date1));
                     }
-                    return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive != null && cd.IsActive.Value && cd.DateBegin >= date1.AddDays(1) && cd.DateBegin < date2.AddDays(1)));
+                    return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive != null && cd.IsActive.Value && cd.DateBegin >= date1.AddDays(1) && cd.DateBegin < date2));
                 default:
                     return list;
             }
