@@ -84,9 +84,8 @@ namespace AlraNix.Domain.Filters
                     if (_date2 == DateTime.MinValue)
                         return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive == true && cd.DateEnd > date1));
                     // Both days are excluded: date1 01.03 and date2 05.03 keep DateEnd from 02.03
-                    // 00:00 up to 05.03 23:59:59 and later values before 06.03, so date2's day is
-                    // still kept here.
-                    return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive == true && cd.DateEnd >= date1.AddDays(1) && cd.DateEnd < date2.AddDays(1)));
+                    // 00:00 up to but not including 05.03 00:00, so date2's day is not kept.
+                    return list.Where(t => t.CompanyDocuments.Any(cd => cd.IsActive == true && cd.DateEnd >= date1.AddDays(1) && cd.DateEnd < date2));
                 default: return list;
             }
         }
