@@ -80,7 +80,7 @@ namespace AlraNix.Domain.Filters.ServiceFilter
         public void Init(NameValueCollection req)
         {
             _value = req["flt" + _column];
-            _value = _value != null ? HttpUtility.HtmlEncode(_value) : _value;
+
             if (!String.IsNullOrEmpty(req["ftt" + _column]))
                 Int32.TryParse(req["ftt" + _column], out _type);
 
@@ -142,7 +142,7 @@ namespace AlraNix.Domain.Filters.ServiceFilter
 
             sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                     "<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {2}\" id=\"flt{0}\" name=\"flt{0}\" value=\"{1}\"/></td></tr></table></div>",
-                                    _column, _value, _type == 7 || _type == 8 ? "hidden" : ""));
+                                    _column, HttpUtility.HtmlEncode(_value), _type == 7 || _type == 8 ? "hidden" : ""));
 
             return sb.ToString();
         }
