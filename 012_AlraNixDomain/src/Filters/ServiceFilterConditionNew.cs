@@ -136,7 +136,7 @@ public class ServiceFilterConditionNew<TEntity> : BaseFilterCondition,IFilterCon
         var ids = !string.IsNullOrEmpty(_value) ? _value.Split(',') : new string[0];
         // The dictionary is only queried when paths were posted; otherwise an empty table keeps
         // the value list empty.
-        var dataSource = ids.Length == 0 ? new DataTable() : _dictionary
+        var dataSource = ids.Length == 0 || _dictionary == null ? new DataTable() : _dictionary
             .Where(x => ids.Contains(x.Path))
             .Select(s => new { s.Path, s.Id, s.FullName })
             .EvalDataSource(_displayField, _valueField);
