@@ -160,9 +160,9 @@ namespace AlraNix.Domain.Filters
                             result.Append(" IN (");
                             break;
                     }
-                    foreach (var temp in tempValues)
+                    foreach (var temp in (_type < 3 ? tempValues.Take(1) : tempValues))
                     {
-                        result.Append(" '" + temp.Replace("'", "''") + "',");
+                        result.Append(" '" + temp.Replace("'", "''") + (_type == 2 ? "%" : "") + "',");
                     }
                     if (result.Length > 0)
                     {
