@@ -96,7 +96,7 @@ public abstract class ServiceLevelRuleFilterCondition : BaseFilterCondition, IFi
         {
             result.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>",
                 Convert.ToString(row[_valueField], CultureInfo.InvariantCulture),
-                Convert.ToString(row[_displayField], CultureInfo.InvariantCulture),
+                HttpUtility.HtmlEncode(Convert.ToString(row[_displayField], CultureInfo.InvariantCulture)),
                 valarray != null && valarray.Contains(Convert.ToString(row[_valueField], CultureInfo.InvariantCulture)) ? "selected=\"true\"" : ""));
         }
         result.Append("</select></div></td></tr></table></div>");
@@ -138,7 +138,7 @@ public abstract class ServiceLevelRuleFilterCondition : BaseFilterCondition, IFi
                 {
                     var container = "(SELECT NULL AS [EMPTY] FROM [dbo].[ServiceLevelRule"
                         + _entity + "] AS [tc]INNER JOIN [dbo].[" + _entity
-                        + "] AS [c] ON [c].[Id] = [tc].[" + _entity + "Id] WHERE ([c].[Path]";
+                        + "] AS [c] ON [c].[Id] = [tc].[" + _entity + "Id] WHERE ([c].[" + _valueField + "]";
                     // Codes 1 to 3 require a matching link, while 4 (not in) requires that none
                     // exists.
                     if (_type < 4)
@@ -174,7 +174,7 @@ public abstract class ServiceLevelRuleFilterCondition : BaseFilterCondition, IFi
                     if (sb.Length > 0)
                     {
                         // This drops the trailing comma. For example, Value "a,b" with code 3
-                        // gives "[c].[Path] IN ( 'a', 'b')) AND ...".
+                        // gives "[c].[<value field>] IN ( 'a', 'b')) AND ...".
                         sb.Remove(sb.Length - 1, 1);
                         // The subquery is tied to the outer query through the alias [t0], so the
                         // surrounding SQL must use that alias for ServiceLevelRule.
@@ -193,6 +193,7 @@ public class ServiceLevelRuleTaskTypeFilterCondition : ServiceLevelRuleFilterCon
     public ServiceLevelRuleTaskTypeFilterCondition(string column, string caption, IQueryable dictionary)
         : base(column, caption, dictionary, "Id", "Name")
     {
+        Entity = "TaskType";
     }
     
     public ServiceLevelRuleTaskTypeFilterCondition(string column, string caption, IQueryable dictionary, string valuefield, string displayfield)
@@ -203,10 +204,7 @@ public class ServiceLevelRuleTaskTypeFilterCondition : ServiceLevelRuleFilterCon
 
     public override IQueryable<ServiceLevelRule> Filter(IQueryable<ServiceLevelRule> list)
     {
-        // Codes 3 and 4 ignore the selected values here and only test whether the rule has any
-        // linked task type at all.
-        if (Type == 3) { return list.Where(t => t.ServiceLevelRuleTaskTypes.Count > 0); }
-        if (Type == 4) { return list.Where(t => t.ServiceLevelRuleTaskTypes.Count == 0); }
+        // Codes 3 and 4 test whether any linked task type is among the selected values.
         if (Type < 1 || string.IsNullOrEmpty(Value)) { return list; }
         var criteria = RequestHelper.GetIdsFromString(Value);
         if (criteria != null && criteria.Length > 0)
@@ -222,6 +220,14 @@ public class ServiceLevelRuleTaskTypeFilterCondition : ServiceLevelRuleFilterCon
                     {
                         return list.Where(t => t.ServiceLevelRuleTaskTypes.Select(tt => tt.TaskTypeId).Contains(criteria[0]));
                     }
+                case 3:
+                    {
+                        return list.Where(t => t.ServiceLevelRuleTaskTypes.Any(tt => criteria.Contains(tt.TaskTypeId)));
+                    }
+                case 4:
+                    {
+                        return list.Where(t => !t.ServiceLevelRuleTaskTypes.Any(tt => criteria.Contains(tt.TaskTypeId)));
+                    }
                 default:
                     break;
             }
@@ -234,6 +240,7 @@ public class ServiceLevelRuleAssetTypeFilterCondition : ServiceLevelRuleFilterCo
     public ServiceLevelRuleAssetTypeFilterCondition(string column, string caption, IQueryable dictionary)
         : base(column, caption, dictionary, "Id", "Name")
     {
+        Entity = "AssetType";
     }
 
     public ServiceLevelRuleAssetTypeFilterCondition(string column, string caption, IQueryable dictionary, string valuefield, string displayfield)
@@ -243,10 +250,8 @@ public class ServiceLevelRuleAssetTypeFilterCondition : ServiceLevelRuleFilterCo
     }
     public override IQueryable<ServiceLevelRule> Filter(IQueryable<ServiceLevelRule> list)
     {
-        // As with task types, codes 3 and 4 only test whether any asset type link exists,
-        // regardless of the selected values.
-        if (Type == 3) { return list.Where(t => t.ServiceLevelRuleAssetTypes.Count > 0); }
-        if (Type == 4) { return list.Where(t => t.ServiceLevelRuleAssetTypes.Count == 0); }
+        // As with task types, codes 3 and 4 test whether any linked asset type is among the
+        // selected values.
         if (Type < 1 || string.IsNullOrEmpty(Value)) { return list; }
         var criteria = RequestHelper.GetIdsFromString(Value);
         if (criteria != null && criteria.Length > 0)
@@ -261,6 +266,14 @@ public class ServiceLevelRuleAssetTypeFilterCondition : ServiceLevelRuleFilterCo
                 case 2:
                     {
                         return list.Where(t => t.ServiceLevelRuleAssetTypes.Select(tt => tt.AssetTypeId).Contains(criteria[0]));
+                    }
+                case 3:
+                    {
+                        return list.Where(t => t.ServiceLevelRuleAssetTypes.Any(tt => criteria.Contains(tt.AssetTypeId)));
+                    }
+                case 4:
+                    {
+                        return list.Where(t => !t.ServiceLevelRuleAssetTypes.Any(tt => criteria.Contains(tt.AssetTypeId)));
                     }
                 default:
                     break;
