@@ -177,11 +177,11 @@ namespace AlraNix.Domain.Filters
                         case 4: sql.Append(" IN ("); break; // Не входит
                     }
 
-                    foreach (var id in ids)
+                    foreach (var id in Type < 3 ? ids.Take(1) : ids)
                     {
                         // Each value becomes a quoted literal, with single quotes doubled. For
                         // example, O'Neil becomes 'O''Neil'.
-                        sql.Append($" '{id.Replace("'", "''")}',");
+                        sql.Append($" '{id.Replace("'", "''")}{(Type == 2 ? "%" : "")}',");
                     }
 
                     // Удаляем последнюю ","
