@@ -63,10 +63,10 @@ namespace AlraNix.Domain.Filters
 
         public IQueryable<User> Filter(IQueryable<User> list)
         {
-            // Type 3 returns the list unchanged. Type 4 returns an empty result. Both ignore the
-            // selected roles.
-            if (_type == 3) { return list; }
-            if (_type == 4) { return list.Where(r => false); }
+            // Type 3 keeps users holding any role in the service. Type 4 keeps users holding none.
+            // Both ignore the selected roles.
+            if (_type == 3) { return list.Where(r => r.ServiceUserSimplyViews.Any(su => su.ServiceId == _serviceId)); }
+            if (_type == 4) { return list.Where(r => !r.ServiceUserSimplyViews.Any(su => su.ServiceId == _serviceId)); }
             if (_type < 1 || string.IsNullOrEmpty(_value)) { return list; }
 
             var ids = RequestHelper.GetIdsFromString(_value);
@@ -79,9 +79,9 @@ namespace AlraNix.Domain.Filters
                     return list.Where(r => r.ServiceUserSimplyViews.Any(su => su.ServiceId == _serviceId && ids.Contains(su.RoleId)));
                 }
 
-                // This keeps users holding at least one role in the service that is not listed. A
-                // user who holds a listed role and also an unlisted one still passes.
-                return list.Where(r => r.ServiceUserSimplyViews.Any(su => su.ServiceId == _serviceId && !ids.Contains(su.RoleId)));
+                // This keeps users holding no listed role in the service, including users with no
+                // role there at all.
+                return list.Where(r => !r.ServiceUserSimplyViews.Any(su => su.ServiceId == _serviceId && ids.Contains(su.RoleId)));
             }
 
             return list;
