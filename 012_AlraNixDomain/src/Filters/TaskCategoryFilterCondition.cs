@@ -274,13 +274,30 @@ namespace AlraNix.Domain.Filters
         /// <returns></returns>
         public string ToSQLString()
         {
+            // "Defined" and "undefined" need no selected values, as in Filter.
+            switch (_type)
+            {
+                case 5:
+                    return "(EXISTS(SELECT NULL AS [EMPTY] FROM [dbo].[TaskCategory] AS [tc] WHERE ([tc].[TaskId] = [t0].[Id])))";
+                case 6:
+                    return "(NOT EXISTS(SELECT NULL AS [EMPTY] FROM [dbo].[TaskCategory] AS [tc] WHERE ([tc].[TaskId] = [t0].[Id])))";
+            }
+            if (_type < 1 || _type > 4)
+                return string.Empty;
+
             var sb = new StringBuilder();
             if (_value != null)
             {
                 var ids = _value.Split(',');
                 if (ids.Length > 0)
                 {
-                    // Types 1 to 3 need a matching category link (EXISTS). Type 4 requires that
+                    if (_type == 1)
+                    {
+                        // The task's categories must be exactly the chosen set, as in Filter.
+                        var pathList = string.Join(",", ids.Select(id => "'" + id.Replace("'", "''") + "'"));
+                        return $"((SELECT COUNT(*) FROM [dbo].[TaskCategory] AS [tc] INNER JOIN [dbo].[Category] AS [c] ON [c].[Id] = [tc].[CategoryId] WHERE [c].[Path] IN ({pathList}) AND [tc].[TaskId] = [t0].[Id]) = {ids.Length} AND (SELECT COUNT(*) FROM [dbo].[TaskCategory] AS [tc] WHERE [tc].[TaskId] = [t0].[Id]) = {ids.Length})";
+                    }
+                    // Types 2 and 3 need a matching category link (EXISTS). Type 4 requires that
                     // none exists (NOT EXISTS).
                     if (_type < 4)
                     {
@@ -299,8 +316,9 @@ namespace AlraNix.Domain.Filters
                             sb.Append(" = (");
                             break;
                         case 2: // Равно или дочернее
-                            sb.Append(" LIKE (");
-                            break;
+                            sb.Append(" LIKE ").Append(string.Join(" OR [c].[Path] LIKE ", ids.Select(id => "'" + id.Replace("'", "''") + "%'")));
+                            sb.Append(") AND ([tc].[TaskId] = [t0].[Id])))");
+                            return sb.ToString();
                         case 3: // Входит в
                             sb.Append(" IN (");
                             break;
