@@ -42,7 +42,7 @@ namespace AlraNix.Domain.Filters
         /// <summary>
         /// Признак активного фильтра
         /// </summary>
-        public bool Active => (_type > 0) && !string.IsNullOrEmpty(_value);
+        public bool Active => _type == 3 || _type == 4 || ((_type > 0) && !string.IsNullOrEmpty(_value));
 
         #endregion
 
@@ -137,6 +137,7 @@ namespace AlraNix.Domain.Filters
         public TaskEscalationFilterCondition(string column, string caption, IQueryable dictionary, string valuefield, string displayfield, string classes) : base(classes)
         {
             _column = column;
+            _columnId = column?.Replace('.', '_');
             _caption = caption;
             _dictionary = dictionary;
             _valueField = valuefield;
@@ -219,7 +220,7 @@ namespace AlraNix.Domain.Filters
             {
                 // Each rule is shown with its service name, and rules already in the value are
                 // preselected.
-                sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<option value=\"{0}\" {3}>{1} ({2})</option>", x.Id, x.Name, x.ServiceName, arr != null && arr.Contains(x.Id) ? "selected=\"true\"" : ""));
+                sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<option value=\"{0}\" {3}>{1} ({2})</option>", x.Id, HttpUtility.HtmlEncode(x.Name), HttpUtility.HtmlEncode(x.ServiceName), arr != null && arr.Contains(x.Id) ? "selected=\"true\"" : ""));
             }
 
             sb.Append("</select></div></td></tr></table></div>");
@@ -276,26 +277,32 @@ namespace AlraNix.Domain.Filters
                 var ids = RequestHelper.GetIdsFromString(_value);
                 if (ids.Length > 0)
                 {
-                    // Types below 4 require a matching escalation link. Type 4 requires that none
-                    // exists.
-                    if (_type < 4)
+                    // Types 1 and 3 require a matching escalation link. Type 2 requires links to all
+                    // chosen rules. Type 4 requires that none exists.
+                    if (_type == 2)
+                    {
+                        sb.Append("(").Append(ids.Distinct().Count().ToString(System.Globalization.CultureInfo.InvariantCulture))
+                            .Append(" = (SELECT COUNT(DISTINCT [tc].[ServiceEscalationRuleId]) FROM [dbo].[TaskEscalation] AS [tc]")
+                            .Append(" WHERE ([tc].[ServiceEscalationRuleId]");
+                    }
+                    else if (_type < 4)
                     {
                         sb.Append("(EXISTS").Append("(SELECT NULL AS [EMPTY] FROM [dbo].[TaskEscalation] AS [tc]")
-                            .Append(" WHERE ([c].[ServiceEscalationRuleId]");
+                            .Append(" WHERE ([tc].[ServiceEscalationRuleId]");
                     }
                     else
                     {
                         // отдельно обрабатываем Нет
                         sb.Append("(NOT EXISTS").Append("(SELECT NULL AS [EMPTY] FROM [dbo].[TaskEscalation] AS [tc]")
-                            .Append(" WHERE ([c].[ServiceEscalationRuleId]");
+                            .Append(" WHERE ([tc].[ServiceEscalationRuleId]");
                     }
                     switch (_type)
                     {
                         case 1: // Одно из
-                            sb.Append(" = (");
+                            sb.Append(" IN (");
                             break;
                         case 2: // Все из
-                            sb.Append(" LIKE (");
+                            sb.Append(" IN (");
                             break;
                         case 3: // Да
                             sb.Append(" IN (");
