@@ -64,11 +64,14 @@ public class TaskFieldBoolFilterCondition : BaseFilterCondition,IFilterCondition
 
     public void Init(NameValueCollection req)
     {
-        // The request key is built from the parsed name plus both ids, the same key Render emits
-        // and ToString writes.
-        if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId]))
+        // The request key is built from the parsed name plus both ids; the key Render emits is
+        // tried first, then the key ToString writes.
+        var value = req["ftt" + SafeColumn + "_" + _taskTypeId + "_" + _fieldId];
+        if (string.IsNullOrEmpty(value))
+            value = req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId];
+        if (!string.IsNullOrEmpty(value))
         {
-            int.TryParse(req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId], out _type);
+            int.TryParse(value, out _type);
         }
     }
 
