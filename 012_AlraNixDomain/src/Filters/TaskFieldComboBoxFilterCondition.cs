@@ -25,7 +25,7 @@ public class TaskFieldComboBoxFilterCondition : BaseFilterCondition, IFilterCond
         set => _column = value;
     }
 
-    public bool Active => _type > 0 && !string.IsNullOrEmpty(_value);
+    public bool Active => _type == 5 || _type == 6 || (_type > 0 && !string.IsNullOrEmpty(_value));
 
     readonly string[] _types = new string[]
     {
