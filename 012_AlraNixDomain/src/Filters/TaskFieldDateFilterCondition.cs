@@ -32,9 +32,9 @@ namespace AlraNix.Domain.Filters
         public string Column { get => _column; set => _column = value; }
 
         /// <summary>
-        /// Types 4 and 5 need no date, yet this stays false for them unless a date is also set.
+        /// Types 4 and 5 need no date and are active without one; other types need a date.
         /// </summary>
-        public bool Active { get => _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); }
+        public bool Active { get => _type == 4 || _type == 5 || _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); }
 
         public TaskFieldDateFilterCondition(AlraNixDataContext dc, string column, string caption, TimeZoneInfo userTimeZoneInfo, String classes) : base(classes)
         {
@@ -54,6 +54,9 @@ namespace AlraNix.Domain.Filters
 
         public IQueryable<Task> Filter(IQueryable<Task> list)
         {
+            // Local copies, so the time-zone shift below leaves the fields as the user entered them.
+            DateTime _date1 = this._date1;
+            DateTime _date2 = this._date2;
             // Set and not set ignore both dates and are answered before the empty-date check
             // below.
             if (_type == 4)
@@ -85,9 +88,8 @@ namespace AlraNix.Domain.Filters
             // Надо привести к часовому поясу сервера
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // The converted values are written back into the fields, so Render, ToString and
-                // any later call on this instance see server-time dates rather than what the user
-                // entered.
+                // The converted values go into the local copies, so the fields keep the dates the
+                // user entered.
                 _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
                 _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
@@ -297,6 +299,9 @@ namespace AlraNix.Domain.Filters
 
         public string ToSQLString()
         {
+            // Local copies, so the time-zone shift below leaves the fields as the user entered them.
+            DateTime _date1 = this._date1;
+            DateTime _date2 = this._date2;
             if (_type == 4)
             {
                 // Defined and undefined are tested on the text of the field node in the task's XML
@@ -348,11 +353,11 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
                     return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 case 3:
@@ -362,11 +367,11 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
                     return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 default:
@@ -376,6 +381,9 @@ namespace AlraNix.Domain.Filters
 
         public ISpecification<Task> OrFilter()
         {
+            // Local copies, so the time-zone shift below leaves the fields as the user entered them.
+            DateTime _date1 = this._date1;
+            DateTime _date2 = this._date2;
             if (_type == 4)
             {
                 return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue.HasValue == true));
@@ -415,92 +423,92 @@ namespace AlraNix.Domain.Filters
                     }
                     if (haveDate1Time)
                     {
-                        // The lambdas read this._date1 and this._date2 as fields, not copies, so
-                        // the values used are those held when the query is translated.
-                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == this._date1));
+                        // The lambdas read the local copies, so the values used are the converted
+                        // ones while the fields keep what the user entered.
+                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == _date1));
                     }
                     else
                     {
-                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1 && pp.DateValue < this._date1.AddDays(1)));
+                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1 && pp.DateValue < _date1.AddDays(1)));
                     }
                 case 2:
                     if (_date1 == _date2)
                     {
                         if (haveDate1Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == _date1));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1 && pp.DateValue < this._date1.AddDays(1)));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1 && pp.DateValue < _date1.AddDays(1)));
                         }
                     }
                     if (_date1 == DateTime.MinValue)
                     {
                         if (haveDate2Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue <= this._date2));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue <= _date2));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < this._date2.AddDays(1)));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < _date2.AddDays(1)));
                         }
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         if (haveDate1Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1));
                         }
                     }
                     if (haveDate1Time | haveDate2Time)
                     {
-                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1 && pp.DateValue <= this._date2));
+                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1 && pp.DateValue <= _date2));
                     }
-                    return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1 && pp.DateValue < this._date2.AddDays(1)));
+                    return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1 && pp.DateValue < _date2.AddDays(1)));
                 case 3:
                     if (_date1 == _date2)
                     {
                         if (haveDate1Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue == _date1));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1 && pp.DateValue < this._date1.AddDays(1)));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1 && pp.DateValue < _date1.AddDays(1)));
                         }
                     }
                     if (_date1 == DateTime.MinValue)
                     {
                         if (haveDate2Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < this._date2));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < _date2));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < this._date2));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue < _date2));
                         }
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         if (haveDate1Time)
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > _date1));
                         }
                         else
                         {
-                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > this._date1));
+                            return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > _date1));
                         }
                     }
                     if (haveDate1Time | haveDate2Time)
                     {
-                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > this._date1 && pp.DateValue < this._date2));
+                        return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue > _date1 && pp.DateValue < _date2));
                     }
-                    return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= this._date1.AddDays(1) && pp.DateValue < this._date2));
+                    return new Specification<Task>(p => p.TaskFieldValues.Any(pp => pp.FieldId == this._fieldId && pp.DateValue >= _date1.AddDays(1) && pp.DateValue < _date2));
                 default:
                     return null;
             }
