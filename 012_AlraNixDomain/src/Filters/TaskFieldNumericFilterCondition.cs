@@ -188,10 +188,10 @@ namespace AlraNix.Domain.Filters
 			if (_type <= 0) return string.Empty;
 			// For field 12 of type 3 on column Price, "greater than 5" gives
 			// "fttPrice_3_12=2&flt1Price_3_12=5&flt2Price_3_12=0". The decimals are formatted with
-			// the current culture.
+			// the invariant culture.
 			return _type == 4
 				? string.Format("ftt{0}_{3}_{4}={1}&flt1{0}_{3}_{4}={2}", SafeColumn, _type, _values, _taskTypeId, _fieldId)
-				: string.Format("ftt{0}_{4}_{5}={1}&flt1{0}_{4}_{5}={2}&flt2{0}_{4}_{5}={3}", SafeColumn, _type, _value1, _value2, _taskTypeId, _fieldId);
+				: string.Format(CultureInfo.InvariantCulture, "ftt{0}_{4}_{5}={1}&flt1{0}_{4}_{5}={2}&flt2{0}_{4}_{5}={3}", SafeColumn, _type, _value1, _value2, _taskTypeId, _fieldId);
 		}
 
 		public string ToSQLString()
@@ -209,11 +209,11 @@ namespace AlraNix.Domain.Filters
 			switch (_type)
 			{
                 case 1:
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) = {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) = {2}", _taskTypeId, _fieldId, _value1);
                 case 2:
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) > {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) > {2}", _taskTypeId, _fieldId, _value1);
                 case 3:
-                    return string.Format("TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) < {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) < {2}", _taskTypeId, _fieldId, _value1);
                 case 4:
                     var inputIds = RequestHelper.GetIdsFromString(_values);
                     var sb = new StringBuilder();
@@ -232,7 +232,7 @@ namespace AlraNix.Domain.Filters
 
                     return sb.ToString();
                 case 5:
-                    return string.Format("[t0].{0} > {1} AND [t0].{0} < {2}", _column, _value1, _value2);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) >= {2} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) <= {3}", _taskTypeId, _fieldId, _value1, _value2);
 			}
 			return string.Empty;
 		}
