@@ -121,7 +121,7 @@ namespace AlraNix.Domain.Filters
 
         public override string ToString()
         {
-            return _type > 0 ? string.Format("ftt{0}_{3}_{4}={1}&flt{0}={2}", _column, _type, _value, _taskTypeId, _fieldId) : string.Empty;
+            return _type > 0 ? string.Format("ftt{0}_{3}_{4}={1}&flt{0}_{3}_{4}={2}", _column, _type, _value, _taskTypeId, _fieldId) : string.Empty;
         }
 
         public string ToSQLString()
@@ -408,6 +408,8 @@ namespace AlraNix.Domain.Filters
             if (!string.IsNullOrEmpty(req["ftt" + _childProperty]))
             {
                 int.TryParse(req["ftt" + _childProperty], out _type);
+                if (_type == 2) _type = 7;
+                else if (_type == 3) _type = 8;
             }
         }
 
