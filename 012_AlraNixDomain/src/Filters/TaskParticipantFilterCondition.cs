@@ -45,15 +45,15 @@ namespace AlraNix.Domain.Filters
             {
                 // Zero or negative ids stand for the current user. For example, "0,5" with _userId
                 // 12 becomes 12,5.
-                ids = ids.Select(s => s > 0 ? s : _userId).ToArray();
+                ids = ids.Select(s => s > 0 ? s : _userId).Distinct().ToArray();
                 var sbOr = new StringBuilder();
 
                 switch (_type)
                 {
                     case 1:
                         // The number of matching participants must equal the number of ids, and so
-                        // must the total participant count. Repeated ids raise ids.Length above
-                        // the number of distinct users.
+                        // must the total participant count. Repeated ids are removed above, so
+                        // ids.Length is the number of distinct users.
                         cond = $"=={ids.Length} && {_childProperty}.Count() == {ids.Length}";
                         break;
                     case 2:
