@@ -49,9 +49,9 @@ namespace AlraNix.Domain.Filters.UserFilter
         /// </summary>
         public bool Active
         {
-            // As with the task filter, types 3 and 4 count as inactive while no value is given,
-            // though Filter and ToSQLString still apply them.
-            get { return _type > 0 && !string.IsNullOrEmpty(_value); }
+            // Types 3 and 4 take no value, so they count as active on their own, as Filter and
+            // ToSQLString apply them.
+            get { return _type == 3 || _type == 4 || (_type > 0 && !string.IsNullOrEmpty(_value)); }
         }
 
         public UserComboBoxFolterCondition(AlraNixDataContext dc, string column, string caption, Dictionary<int, string> dictionary)
