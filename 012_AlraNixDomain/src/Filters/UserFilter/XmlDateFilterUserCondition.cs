@@ -25,9 +25,9 @@ namespace AlraNix.Domain.Filters.UserFilter
         }
         public bool Active
         {
-            // Set and not set (4 and 5) also count as active only when a date is present, because
+            // Set and not set (4 and 5) count as active without a date, because
             // they ignore the dates.
-            get { return _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); }
+            get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
         }
 
         private readonly string _caption;
@@ -97,8 +97,8 @@ namespace AlraNix.Domain.Filters.UserFilter
             // or ToString shows the converted values.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
             switch (_type)
             {
@@ -272,8 +272,8 @@ namespace AlraNix.Domain.Filters.UserFilter
             {
                 // After conversion the time of day is dropped, so only the date part takes part in
                 // the comparison.
-                _date1 = FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date1 = _date1 == DateTime.MinValue ? _date1 : FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date2 = _date2 == DateTime.MinValue ? _date2 : FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
             }
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue)
                 return string.Empty;
@@ -302,13 +302,13 @@ namespace AlraNix.Domain.Filters.UserFilter
                     {
                         return
                             string.Format(
-                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, useTime1 ? "n" : "dd", _date2.ToSqlDate());
+                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, useTime1 ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return
                             string.Format(
-                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, useTime1 ? "n" : "dd", _date1.ToSqlDate());
+                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, useTime1 ? "n" : "dd", _date1.ToSqlDate());
                     }
                     // Format slot {3} holds _date1 and slot {2} holds _date2, the reverse of their
                     // argument order.
@@ -326,13 +326,13 @@ namespace AlraNix.Domain.Filters.UserFilter
                     {
                         return
                             string.Format(
-                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, useTime1 ? "n" : "dd", _date2.ToSqlDate());
+                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, useTime1 ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return
                             string.Format(
-                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, useTime1 ? "n" : "dd", _date1.ToSqlDate());
+                                "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, useTime1 ? "n" : "dd", _date1.ToSqlDate());
                     }
                     return
                         string.Format(
