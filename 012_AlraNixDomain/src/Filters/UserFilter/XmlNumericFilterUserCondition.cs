@@ -242,17 +242,17 @@ namespace AlraNix.Domain.Filters.UserFilter
             {
                 case 1:
                     {
-                        // Types 1 to 3 cast the field to int. The float is formatted with the
-                        // current culture, so a fraction may be written with a comma.
-                        return string.Format(@"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as int) = {1}", _fieldId, _value1);
+                        // Types 1 to 3 cast the field to float. The value is formatted with the
+                        // invariant culture, so a fraction is written with a point.
+                        return string.Format(CultureInfo.InvariantCulture, @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as float) = {1}", _fieldId, _value1);
                     }
                 case 2:
                     {
-                        return string.Format(@"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as int) > {1}", _fieldId, _value1);
+                        return string.Format(CultureInfo.InvariantCulture, @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as float) > {1}", _fieldId, _value1);
                     }
                 case 3:
                     {
-                        return string.Format(@"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as int) < {1}", _fieldId, _value1);
+                        return string.Format(CultureInfo.InvariantCulture, @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as float) < {1}", _fieldId, _value1);
                     }
                 case 4:
                     {
@@ -261,19 +261,19 @@ namespace AlraNix.Domain.Filters.UserFilter
                         foreach (int id in ids)
                         {
                             // The first id opens a parenthesis and each later id adds " OR ",
-                            // giving "(a=1 OR a=2)". An empty list gives just ")".
+                            // giving "(a=1 OR a=2)". An empty list gives "(1=0)", matching no rows.
                             sb.Append((sb.Length > 0) ? " OR " : "(");
                             sb.AppendFormat(CultureInfo.InvariantCulture,
                                 @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])') AS nvarchar(max)) as int)={1}", _fieldId, id);
                         }
-                        sb.Append(")");
+                        sb.Append(sb.Length > 0 ? ")" : "(1=0)");
                         return sb.ToString();
                     }
                 case 5:
                     {
-                        // Type 5 uses strict bounds on [t0].column here, while Filter uses
-                        // inclusive bounds on the attribute.
-                        return string.Format(@"[t0].{0} > {1} AND [t0].{0} < {2}", _column, _value1, _value2);
+                        // Type 5 uses inclusive bounds on the XML field, as Filter does on the
+                        // attribute.
+                        return string.Format(CultureInfo.InvariantCulture, @"CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as float) >= {1} AND CAST(CAST(Data.query('data(/data/field[@id=""{0}""])')AS nvarchar(max)) as float) <= {2}", _fieldId, _value1, _value2);
                     }
             }
             return string.Empty;
