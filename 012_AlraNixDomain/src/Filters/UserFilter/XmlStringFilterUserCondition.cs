@@ -36,7 +36,7 @@ namespace AlraNix.Domain.Filters.UserFilter
         /// <summary>
         /// Активно ли условие
         /// </summary>
-        public bool Active { get { return _type > 0 && !String.IsNullOrEmpty(_value); } }
+        public bool Active { get { return _type == 7 || _type == 8 || (_type > 0 && !String.IsNullOrEmpty(_value)); } }
 
         private readonly AlraNixDataContext _dc;
 
