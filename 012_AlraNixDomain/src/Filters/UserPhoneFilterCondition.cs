@@ -110,10 +110,9 @@ namespace AlraNix.Domain.Filters
 					return list.Where(s => !s.UserPhones.Any(ss => ss.Phone.Contains(_value)));
 				case 3:
 					return list.Where(s => s.UserPhones.Any(ss => ss.Phone == _value));
-				// A user matches when any one of their phones differs from the value, so a user
-				// with the value plus another number still passes.
+				// A user matches only when none of their phones equals the value.
 				case 4:
-					return list.Where(s => s.UserPhones.Any(ss => ss.Phone != _value));
+					return list.Where(s => !s.UserPhones.Any(ss => ss.Phone == _value));
 				case 5:
 					return list.Where(s => s.UserPhones.Any(ss => ss.Phone.StartsWith(_value)));
 				case 6:
@@ -148,9 +147,9 @@ namespace AlraNix.Domain.Filters
 				case 3:
 					return list.Where(s => s.UserPhones.Any(ss => ss.IsMain != null && ss.IsMain == true && ss.Phone == _value));
 				case 4:
-					// Like the unflagged case, one main phone differing from the value is enough
-					// for a match.
-					return list.Where(s => s.UserPhones.Any(ss => ss.IsMain != null && ss.IsMain == true && ss.Phone != _value));
+					// Like the unflagged case, a user matches only when no main phone equals the
+					// value.
+					return list.Where(s => !s.UserPhones.Any(ss => ss.IsMain != null && ss.IsMain == true && ss.Phone == _value));
 				case 5:
 					return list.Where(s => s.UserPhones.Any(ss => ss.IsMain != null && ss.IsMain == true && ss.Phone.StartsWith(_value)));
 				case 6:
@@ -183,7 +182,7 @@ namespace AlraNix.Domain.Filters
 				case 3:
 					return list.Where(s => s.UserPhones.Any(ss => ss.IsMobile != null && ss.IsMobile == true && ss.Phone == _value));
 				case 4:
-					return list.Where(s => s.UserPhones.Any(ss => ss.IsMobile != null && ss.IsMobile == true && ss.Phone != _value));
+					return list.Where(s => !s.UserPhones.Any(ss => ss.IsMobile != null && ss.IsMobile == true && ss.Phone == _value));
 				case 5:
 					return list.Where(s => s.UserPhones.Any(ss => ss.IsMobile != null && ss.IsMobile == true && ss.Phone.StartsWith(_value)));
 				case 6:
@@ -219,9 +218,9 @@ namespace AlraNix.Domain.Filters
 				return string.Empty;
 			}
 
-			// The value is placed without URL encoding; with type 3 on column "Phone" and value
+			// The value is URL encoded; with type 3 on column "Phone" and value
 			// 123 the result is "ftt=3&flt=123" with "Phone" after each prefix.
-			return string.Format("ftt{0}={1}&flt{0}={2}", _column, _type, _value);
+			return string.Format("ftt{0}={1}&flt{0}={2}", _column, _type, HttpUtility.UrlEncode(HttpUtility.HtmlDecode(_value)));
 		}
 
 		/// <summary>
