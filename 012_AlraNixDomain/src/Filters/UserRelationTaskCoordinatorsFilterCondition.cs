@@ -131,7 +131,7 @@ namespace AlraNix.Domain.Filters
                 case 3:
                     return list.Where(x => x.TaskLifetimes.Any(cl => cl.CoordinationList.Coordinators.Any(c => userIds.Contains(c.UserId))));
                 case 4:
-                    return list.Where(x => x.TaskLifetimes.Any(cl => cl.CoordinationList.Coordinators.All(c => !userIds.Contains(c.UserId))));
+                    return list.Where(x => x.TaskLifetimes.Any(cl => cl.CoordinationListId.HasValue && cl.CoordinationList.Coordinators.All(c => !userIds.Contains(c.UserId))));
                 case 5:
                     // Contains all: extra coordinators are allowed, unlike option 1.
                     return list.Where(x => x.TaskLifetimes.Any(cl => cl.CoordinationList.Coordinators.Count(c => userIds.Contains(c.UserId)) == userIds.Count));
