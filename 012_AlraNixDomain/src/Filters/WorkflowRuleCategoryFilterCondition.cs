@@ -183,7 +183,7 @@ namespace AlraNix.Domain.Filters
                             builder.Append(" = (");
                             break;
                         case 2:
-                            // LIKE receives the literal path as given, with no wildcard appended.
+                            // LIKE receives the path with a trailing wildcard, so child paths match too.
                             builder.Append(" LIKE (");
                             break;
                         case 3:
@@ -193,11 +193,11 @@ namespace AlraNix.Domain.Filters
                             builder.Append(" IN (");
                             break;
                     }
-                    foreach (var id in ids)
+                    foreach (var id in (this.Type == 1 || this.Type == 2) ? ids.Take(1) : ids)
                     {
                         // Single quotes are doubled so each path stays one SQL string literal.
                         // Each path is followed by a comma.
-                        builder.Append(" '" + id.Replace("'", "''") + "',");
+                        builder.Append(" '" + id.Replace("'", "''") + (this.Type == 2 ? "%" : "") + "',");
                     }
                     if (builder.Length > 0)
                     {
