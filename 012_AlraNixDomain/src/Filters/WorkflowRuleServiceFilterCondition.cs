@@ -243,7 +243,7 @@ namespace AlraNix.Domain.Filters
 
                     foreach (var id in ids)
                     {
-                        sb.Append(" '" + id.Replace("'", "''") + "',");
+                        sb.Append(" '" + id.Replace("'", "''") + (this.Type == 2 ? "%" : string.Empty) + "',");
                     }
 
                     if (sb.Length > 0)
