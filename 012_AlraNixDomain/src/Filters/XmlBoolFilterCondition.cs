@@ -48,8 +48,11 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId]))
-                int.TryParse(req["ftt" + _column + "_" + _taskTypeId + "_" + _fieldId], out _type);
+            string key = "ftt" + SafeColumn + "_" + _taskTypeId + "_" + _fieldId;
+            if (string.IsNullOrEmpty(req[key]))
+                key = "ftt" + _column + "_" + _taskTypeId + "_" + _fieldId;
+            if (!string.IsNullOrEmpty(req[key]))
+                int.TryParse(req[key], out _type);
         }
 
         public string GroupName { get; set; }
