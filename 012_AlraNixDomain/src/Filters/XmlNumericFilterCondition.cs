@@ -182,7 +182,7 @@ public class XmlNumericFilterCondition : BaseFilterCondition, IFilterCondition<T
         // raw list text, and the others write both values.
         return _type <= 0 ? string.Empty : _type == 4 ? 
             $"ftt{SafeColumn}_{_taskTypeId}_{_fieldId}={_type}&flt1{SafeColumn}_{_taskTypeId}_{_fieldId}={_values}" : 
-            $"ftt{SafeColumn}_{_taskTypeId}_{_fieldId}={_type}&flt1{SafeColumn}_{_taskTypeId}_{_fieldId}={_value1}&flt2{SafeColumn}_{_taskTypeId}_{_fieldId}={_value2}";
+            $"ftt{SafeColumn}_{_taskTypeId}_{_fieldId}={_type}&flt1{SafeColumn}_{_taskTypeId}_{_fieldId}={_value1.ToString(CultureInfo.InvariantCulture)}&flt2{SafeColumn}_{_taskTypeId}_{_fieldId}={_value2.ToString(CultureInfo.InvariantCulture)}";
     }
 
     public string ToSQLString()
@@ -196,11 +196,11 @@ public class XmlNumericFilterCondition : BaseFilterCondition, IFilterCondition<T
             case 7:
                 return $"TypeId={_taskTypeId} AND CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) = ''";
             case 1: // equal
-                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as int) = {_value1}";
+                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as float) = {_value1.ToString(CultureInfo.InvariantCulture)}";
             case 2: // greater
-                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as int) > {_value1}";
+                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as float) > {_value1.ToString(CultureInfo.InvariantCulture)}";
             case 3: // lower
-                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as int) < {_value1}";
+                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as float) < {_value1.ToString(CultureInfo.InvariantCulture)}";
             case 4: // [1,2,4,6]
                 var ids = RequestHelper.GetIdsFromString(_values);
                 var sb = new StringBuilder();
@@ -213,10 +213,10 @@ public class XmlNumericFilterCondition : BaseFilterCondition, IFilterCondition<T
                     sb.Append(sb.Length > start ? " OR " : "(");
                     sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as int)={1}", _fieldId, id);
                 }
-                sb.Append(")");
+                sb.Append(sb.Length > start ? ")" : "1=0");
                 return sb.ToString();
             case 5: // between
-                return $"[t0].{_column} > {_value1} AND [t0].{_column} < {_value2}";
+                return $"TypeId={_taskTypeId} AND CAST(CAST(Data.query('data(/data/field[@id=\"{_fieldId}\"])')AS nvarchar(max)) as float) BETWEEN {_value1.ToString(CultureInfo.InvariantCulture)} AND {_value2.ToString(CultureInfo.InvariantCulture)}";
             default:
                 return "";
         }
