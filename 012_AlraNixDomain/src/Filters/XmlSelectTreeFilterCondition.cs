@@ -32,7 +32,7 @@ public class XmlSelectTreeFilterCondition : BaseFilterCondition, IFilterConditio
     /// </summary>
     public bool Active
     {
-        get { return _type > 0 && !string.IsNullOrEmpty(_value); }
+        get { return _type == 5 || _type == 6 || (_type > 0 && !string.IsNullOrEmpty(_value)); }
     }
 
     /// <summary>
@@ -240,8 +240,8 @@ public class XmlSelectTreeFilterCondition : BaseFilterCondition, IFilterConditio
             builder.Append(string.Format(
                 CultureInfo.InvariantCulture,
                 "<option value=\"{0}\" {2}>{1}</option>",
-                Convert.ToString(row["Path"], CultureInfo.InvariantCulture),
-                Convert.ToString(row["FullName"], CultureInfo.InvariantCulture),
+                System.Web.HttpUtility.HtmlEncode(Convert.ToString(row["Path"], CultureInfo.InvariantCulture)),
+                System.Web.HttpUtility.HtmlEncode(Convert.ToString(row["FullName"], CultureInfo.InvariantCulture)),
                 strings != null && strings.Contains(Convert.ToString(row["Path"], CultureInfo.InvariantCulture)) ? "selected=\"true\"" : ""));
         }
         builder.Append("</select></div></td>")
