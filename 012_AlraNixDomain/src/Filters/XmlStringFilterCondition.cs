@@ -46,9 +46,8 @@ namespace AlraNix.Domain.Filters
         /// </summary>
         public bool Active
         {
-            // Types 7 and 8 need no value, yet this still reports them inactive while the value is
-            // empty, even though Filter and ToSQLString act on them.
-            get { return _type > 0 && !string.IsNullOrEmpty(_value); }
+            // Types 7 and 8 need no value, so they are active even while the value is empty.
+            get { return _type == 7 || _type == 8 || (_type > 0 && !string.IsNullOrEmpty(_value)); }
         }
 
         /// <summary>
@@ -215,7 +214,7 @@ namespace AlraNix.Domain.Filters
         {
             // Produces the same key names that Init reads, so a saved query string restores this
             // condition; empty when no type is chosen.
-            return _type > 0 ? string.Format("ftt{0}_{3}_{4}={1}&flt{0}_{3}_{4}={2}", _column, _type, _value, _taskTypeId, _fieldId) : string.Empty;
+            return _type > 0 ? string.Format("ftt{0}_{3}_{4}={1}&flt{0}_{3}_{4}={2}", _column, _type, System.Web.HttpUtility.UrlEncode(System.Web.HttpUtility.HtmlDecode(_value)), _taskTypeId, _fieldId) : string.Empty;
         }
 
         public string ToSQLString()
