@@ -50,6 +50,10 @@ namespace AlraNix.Domain.Helpers
             /// </summary>
             public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
             {
+                if (!IsEnabled(logLevel))
+                {
+                    return;
+                }
                 try
                 {
                     // With an empty connection string nothing is written and no exception is
