@@ -31,6 +31,11 @@ namespace AlraNix.Domain.Helpers
 
             public void Log<TState> (LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
             {
+                if (!IsEnabled(logLevel))
+                {
+                    return;
+                }
+
                 // Any failure, including no HttpContext or an unreachable database, is swallowed
                 // so logging never throws into the caller.
                 try
