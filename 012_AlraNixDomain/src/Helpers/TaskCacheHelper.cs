@@ -189,7 +189,7 @@ namespace AlraNix.Domain.Helpers
             else
             {
                 dc.ExecuteCommand("ALTER SEQUENCE \"TaskFile_Id_sec\" RESTART WITH 1");
-                lastFieldID = 1;
+                lastFieldID = 0;
             }
 
             // Заполняем кэш, содержащий имя файла
