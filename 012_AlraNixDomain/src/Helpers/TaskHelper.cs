@@ -26,7 +26,7 @@ namespace AlraNix.Domain.Helpers
         {
             VisitedTask visitedTask;
             // The first query only checks existence; a second query loads the row when it exists.
-            // With more than one row for the user and task, SingleOrDefault throws.
+            // With more than one row for the user and task, the first one is updated.
             if (!dc.VisitedTasks.Any(vt => vt.TaskId == task.Id && vt.UserId == user.Id))
             {
                 visitedTask = new VisitedTask
@@ -41,7 +41,7 @@ namespace AlraNix.Domain.Helpers
             }
             else
             {
-                visitedTask = dc.VisitedTasks.SingleOrDefault(vt => vt.TaskId == task.Id && vt.UserId == user.Id);
+                visitedTask = dc.VisitedTasks.FirstOrDefault(vt => vt.TaskId == task.Id && vt.UserId == user.Id);
                 if (visitedTask == null)
                 {
                     return;
