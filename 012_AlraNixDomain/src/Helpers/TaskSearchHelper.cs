@@ -286,7 +286,7 @@ public static class TaskSearchHelper
                         f => f.Id, (s, f) => new { s, f })
                         .Where(x => !x.s.IsArchive &&
                                     x.f.CurrentName.ToLower().Contains(searchTerm) &&
-                                    sId.Any(p => EF.Functions.ILike(p.Path, x.s.Path + "%")))
+                                    sId.Any(p => EF.Functions.ILike(x.s.Path, p.Path + "%")))
                         .OrderBy(x => x.s.OrderNumber)
                         .Select(x => new NewSearchResult
                         {
