@@ -64,8 +64,8 @@ public static class TaskTimeHelper
 
         foreach (var item in statusDurationResult)
         {
-            // A lifetime row with no start date is measured from DateTime.MinValue. The interval
-            // argument is passed through but not used to clip the span.
+            // A lifetime row with no start date is measured from DateTime.MinValue. The span is
+            // clipped to the interval before it is measured.
             var statusDuration =
                 GetStatusDuration(interval, item.Schedule,
                     new Interval<DateTime>(item.OldStatusDate ?? DateTime.MinValue, item.NewStatusDate));
@@ -101,9 +101,11 @@ public static class TaskTimeHelper
     private static TimeSpan GetStatusDuration(Interval<DateTime> interval, Schedule? schedule,
         Interval<DateTime> statusDuration)
     {
+        var min = statusDuration.Min > interval.Min ? statusDuration.Min : interval.Min;
+        var max = statusDuration.Max < interval.Max ? statusDuration.Max : interval.Max;
         var result = schedule != null
-            ? schedule.GetEstimatedTime(statusDuration.Min, statusDuration.Max)
-            : statusDuration.Max - statusDuration.Min;
+            ? schedule.GetEstimatedTime(min, max)
+            : max - min;
         // A schedule that yields null, or a status that ended before it began, adds nothing
         // instead of a negative span.
         return result is null or { TotalMinutes: <= 0 } ? new TimeSpan(0) : result.Value;
