@@ -15,7 +15,8 @@ namespace AlraNix.Domain.Helpers
         {
             // Matches by Path prefix, so the current task is included; throws if currentTaskId is
             // absent.
-            return list.Where(x => x.Path.StartsWith(list.First(t => t.Id == currentTaskId).Path))
+            return list.Where(x => x.Path == list.First(t => t.Id == currentTaskId).Path
+                    || x.Path.StartsWith(list.First(t => t.Id == currentTaskId).Path + "/"))
                 .Select(x => x).ToList();
         }
         public static List<TaskTreeView> GetParentTasks(this List<TaskTreeView> list, int currentTaskId)
