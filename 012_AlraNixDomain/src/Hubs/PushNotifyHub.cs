@@ -39,6 +39,7 @@ namespace AlraNix.Domain.Hubs
 
         public void AddNotify(int identityId, string notifyText, string excludeUubId)
         {
+            if (identityId.ToString() != Context.GetHttpContext().Request.Query["tokenreport"].ToString()) return;
             Clients.Group(identityId.ToString()).SendAsync("shownotify", new 
             {
                 notifyText = notifyText,
@@ -48,6 +49,7 @@ namespace AlraNix.Domain.Hubs
 
         public void SendData(string method, string token, object obj)
         {
+            if (token != Context.GetHttpContext().Request.Query["tokenreport"].ToString()) return;
             Clients.Group(token).SendAsync(method, obj);
         }
     }
