@@ -207,6 +207,8 @@ namespace AlraNix.Domain.Hubs
 
         public static void LockTaskFormByUser(IHubContext<TaskFormHub> _hubContext, int taskId, string connectionId, IAlraNixIdentity identity)
         {
+            var header = AppServicesHelper.GetDbNameFromXHeader();
+
             Task.Run(() => {
                 try
                 {
@@ -219,7 +221,7 @@ namespace AlraNix.Domain.Hubs
 
                         string date = FormatHelper.ToDateString(FormatHelper.ConvertToTimeZone(DateTime.Now, identity.TimeZoneId));
 
-                        getGroup(_hubContext, taskId, connectionId, false).SendAsync("lockForm", identity.Id, identity.Name, date);
+                        getGroup(_hubContext, header + taskId.ToString(), connectionId, true).SendAsync("lockForm", identity.Id, identity.Name, date);
                     }
                 }
                 catch { }
