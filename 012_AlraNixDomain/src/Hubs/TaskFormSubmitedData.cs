@@ -283,9 +283,9 @@ namespace AlraNix.Domain.Hubs
                         v = task.GetAttribute(ttf.Id, ttf).ToLower();
                         break;
                     case FieldType.Date:
-                        // Dates need the user's time zone, so this path requires a non-null
-                        // identity.
-                        v = task.GetAttribute(ttf.Id, ttf, identity.TimeZoneId);
+                        // Dates are shifted into the user's time zone when an identity is given;
+                        // otherwise the stored value is formatted as is.
+                        v = task.GetAttribute(ttf.Id, ttf, identity?.TimeZoneId);
                         break;
                     default:
                         v = task.GetAttribute(ttf.Id, ttf);
