@@ -49,13 +49,13 @@ public class ElvetixSmtpClient : IDisposable
 
     public class RuEnException : Exception
     {
-        public string MessageRu => Message;
+        public string MessageRu { get; private set; }
 
         public string MessageEn { get; private set; }
 
-        public RuEnException(string ru, string en) : base(en) => MessageEn = en;
+        public RuEnException(string ru, string en) : base(en) { MessageEn = en; MessageRu = ru; }
 
-        public RuEnException(string ru, string en, Exception ex) : base(en, ex) => MessageEn = en;
+        public RuEnException(string ru, string en, Exception ex) : base(en, ex) { MessageEn = en; MessageRu = ru; }
     }
 
     public class SmtpNotDefineException : RuEnException
@@ -308,6 +308,8 @@ public class ElvetixSmtpClient : IDisposable
         catch (Exception e)
         {
             var ex = e;
+            Clients.Remove(smtp.Id);
+            client.Mailer.Dispose();
             smtp.CountFailedConnection = (smtp.CountFailedConnection == null ? 1 : (smtp.CountFailedConnection == null ? null : smtp.CountFailedConnection + 1));
             await dc.SubmitChangesAsync();
 
