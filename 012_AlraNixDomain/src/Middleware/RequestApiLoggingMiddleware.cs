@@ -166,7 +166,10 @@ namespace AlraNix.Domain.Middleware
             var logId = 0;
             try
             {
-                var credentialsArray = UserPassword(((string)context.Request.Headers["Authorization"])?.Substring("Basic ".Length).Trim());
+                var authHeader = (string)context.Request.Headers["Authorization"];
+                var credentialsArray = authHeader != null && authHeader.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)
+                    ? UserPassword(authHeader.Substring("Basic ".Length).Trim())
+                    : null;
                 user = credentialsArray?.Item1 ?? "";
 
                 // проверка 
@@ -224,7 +227,14 @@ After exceeding the limit, access is blocked for {(blockMinutes == 60 ? "1 hour"
         {
             if (credentials != null)
             {
-                credentials = Encoding.UTF8.GetString(Convert.FromBase64String(credentials));
+                try
+                {
+                    credentials = Encoding.UTF8.GetString(Convert.FromBase64String(credentials));
+                }
+                catch (FormatException)
+                {
+                    return null;
+                }
                 int separator = credentials.IndexOf(':');
                 if (separator > 0)
                 {
