@@ -241,7 +241,7 @@ namespace AlraNix.Domain.Models
                     new List<string>
                     {
                         FormatHelper.RemoveTags(user.Name), user.Login, user.Email, user.MobilePhone + user.Phone,
-                        user.Role.Name, user.Position
+                        user.Role != null ? user.Role.Name : "", user.Position
                     }).ToList());
                 _list.Add("companyuserstr", GetRows(companyServices));
             }
@@ -401,9 +401,8 @@ namespace AlraNix.Domain.Models
             if (serviceUser == null) throw new Exception("пользователя нет на сервисе");
 
             var taskTypeMainField = dc.TaskTypeMainFields.FirstOrDefault(x => x.TaskTypeId == task.TypeId && x.MainField == (Byte)TaskMainFieldsEnum.Description && x.TaskTypeId == task.TypeId);
-            // taskTypeMainField is dereferenced without a null check. A task type with no
-            // Description main field throws here.
-            var commentMainFieldPermission = taskTypeMainField.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == serviceUser.RoleId);
+            // A task type with no Description main field leaves the permission null.
+            var commentMainFieldPermission = taskTypeMainField?.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == serviceUser.RoleId);
             // The comment history is shown only when CanEdit is exactly true. Null or false counts
             // as no access, and the history is then filtered to non-internal entries further down.
             var canViewComment = commentMainFieldPermission != null && commentMainFieldPermission.CanEdit == true;
@@ -450,7 +449,7 @@ namespace AlraNix.Domain.Models
                     "taskcreator", task.Creator != null ? task.Creator.Name : ""
                 },
                 {
-                    "creatorcompany", task.Creator != null ? task.Creator.Company.FullName : ""
+                    "creatorcompany", task.Creator != null && task.Creator.Company != null ? task.Creator.Company.FullName : ""
                 },
                 {
                     "creatorphone", task.Creator != null ? task.Creator.Phone : ""
@@ -590,9 +589,9 @@ namespace AlraNix.Domain.Models
                         Field = (TaskMainFieldsEnum)(s.MainField),
                         FiedlRolePermision = s.TaskTypeMainFieldPermissions.FirstOrDefault(c => c.RoleId == serviceUser.Role.Id)
                     }
-                ).First(x => x.Field == TaskMainFieldsEnum.Assets);
+                ).FirstOrDefault(x => x.Field == TaskMainFieldsEnum.Assets);
 
-            if (assetFieldPermissions.FiedlRolePermision.CanEdit == true)
+            if (assetFieldPermissions?.FiedlRolePermision?.CanEdit == true)
             {
                 _macros.Add("taskassets", GetList(task.TaskAssets.Select(m => m.Asset.Name).ToList()));
             }
@@ -958,8 +957,14 @@ namespace AlraNix.Domain.Models
                 if (currentParametricTaskMacros.Replacer != null)
                 {
                     // The parametric result is already table XML, so unlike the other branches it
-                    // is inserted without HTML encoding.
+                    // is not HTML encoded. In a paragraph it is placed as a table after it.
                     val = currentParametricTaskMacros.Replacer(macros, currentParametricTaskMacros.DataContext, currentParametricTaskMacros.Task);
+                    var parametricTbl = new Table { InnerXml = val }.GetFirstChild<Table>();
+                    if (element.LocalName == "p" && parametricTbl != null)
+                    {
+                        element.InsertAfterSelf(parametricTbl.CloneNode(true));
+                        val = string.Empty;
+                    }
                 }
             }
             else if (string.IsNullOrEmpty(val) && _additionalFieldMacrossesList != null && _additionalFieldMacrossesList.Count > 0)
