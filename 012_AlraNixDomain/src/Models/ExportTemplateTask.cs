@@ -91,14 +91,14 @@ namespace AlraNix.Domain.Models
             string userTimeZoneId, int id)
         {
             var exportTemplateMacros = SetMacroses(dc, entityId, userTimeZoneId, id);
-            exportTemplateMacros.ReplaceMacroses(body);
+            exportTemplateMacros?.ReplaceMacroses(body);
         }
 
         public void GetExportExcelFile(SharedStringTable sharedStringTable, AlraNixDataContext dc, int entityId,
             ExportTemplate template, string userTimeZoneId, int id)
         {
             var exportTemplateMacros = SetMacroses(dc, entityId, userTimeZoneId, id);
-            exportTemplateMacros.ReplaceInnerXml(sharedStringTable);
+            exportTemplateMacros?.ReplaceInnerXml(sharedStringTable);
         }
 
         private static ExportTemplateMacros SetMacroses(AlraNixDataContext dc, int entityId, string userTimeZoneId,
