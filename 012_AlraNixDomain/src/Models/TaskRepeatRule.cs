@@ -64,9 +64,9 @@ namespace AlraNix.Domain.Models
 
         public void InitRule(AlraNixDataContext dc)
         {
-            // A missing or unset template yields an empty Task rather than null, so later null
-            // checks on TemplateTask always pass.
-            TemplateTask = TemplateTaskId > 0 && dc.Tasks.Any(t => t.Id == TemplateTaskId) ? dc.Tasks.FirstOrDefault(t => t.Id == TemplateTaskId) : new Task();
+            // A missing or unset template yields null, so later null checks on TemplateTask
+            // report it.
+            TemplateTask = TemplateTaskId > 0 && dc.Tasks.Any(t => t.Id == TemplateTaskId) ? dc.Tasks.FirstOrDefault(t => t.Id == TemplateTaskId) : null;
             TemplateName = TemplateTask != null && !string.IsNullOrEmpty(TemplateTask.Name) ? string.Format("{0}. {1}", TemplateTaskId, TemplateTask.Name) : ResourceHelper.GeneralResource("TaskRepeat.TemplateNotExist");
             ServiceName = TemplateTask != null && TemplateTask.ServiceId > 0 ? (dc.Services.Where(s => s.Id == TemplateTask.ServiceId).Select(s => s.Name).FirstOrDefault() ?? "") : "";
             PausedHint = Paused ? ResourceHelper.GeneralResource("TaskRepeat.Paused") : ResourceHelper.GeneralResource("TaskRepeat.Active");
@@ -208,11 +208,11 @@ namespace AlraNix.Domain.Models
 
             if (NextCreateDate != null)
             {
-                // This is a final guard. If the converted date is already in the past, one day is
-                // added. It does not re-check the weekly, monthly or annual pattern.
-                if (NextCreateDate.Value < DateTime.Now || date > NextCreateDate)
+                // This is a final guard. If the converted date falls before the input date, the
+                // schedule is advanced again from it, following the rule's pattern.
+                if (date > NextCreateDate)
                 {
-                    NextCreateDate = NextCreateDate.Value.AddDays(1);
+                    RecalculateNextCreateDate(NextCreateDate.Value);
                 }
             }
         }
@@ -262,6 +262,7 @@ namespace AlraNix.Domain.Models
                     throw new TaskRepeatException(string.Format("Правило №{0} просрочено.", Id), string.Format("The rule №{0} is overdue.", Id), EventLogType.InternalError, Id);
 
                 dc.Tasks.Add(task);
+                task.TaskRepeatRule = this;
 
                 task.Name = TemplateTask.Name;
                 task.IssuerId = TemplateTask.IssuerId;
@@ -286,8 +287,6 @@ namespace AlraNix.Domain.Models
                     task.TaskFieldValues.AddRange(TemplateTask.TaskFieldValues.Select(s => new TaskFieldValues { BitValue = s.BitValue, ComboboxId = s.ComboboxId, DateValue = s.DateValue, DeleteDate = s.DeleteDate, FieldId = s.FieldId, NumericValue = s.NumericValue, Value = s.Value }));
                 }
                 task.MassIncidents = TemplateTask.MassIncidents;
-
-                task.TaskRepeatRule = this;
 
                 task.Parent = TemplateTask.Parent;
                 task.ParentId = TemplateTask.ParentId;
@@ -445,10 +444,6 @@ namespace AlraNix.Domain.Models
                     task.Changed = createDate;
                     task.Priority = parentTask.Priority;
 
-                    // Each sub-ticket is linked as a child of the generated ticket and takes its
-                    // issuer, creator and priority.
-                    parentTask.Tasks.Add(task);
-
                     TaskHelper.GetNextBatchNumber(dc, task);
 
                     var templateWorkflow = task.GetWorkflow(dc);
@@ -503,6 +498,10 @@ namespace AlraNix.Domain.Models
                     task.LastStatusChangedDate = DateTime.Now;
                     task.SetStatusAndEditorToLifetime(status.Id, TemplateTask.Creator);
                     task.SaveUsersToLifetime();
+
+                    // Each sub-ticket is linked as a child of the generated ticket and takes its
+                    // issuer, creator and priority.
+                    parentTask.Tasks.Add(task);
 
                     dc.Tasks.Add(task);
                 }
@@ -582,6 +581,9 @@ namespace AlraNix.Domain.Models
                 }
                 catch (Exception e)
                 {
+                    // A ticket that failed half-way is taken out of the context, so the save below
+                    // stores only the finished ones.
+                    dc.Tasks.RemoveRange(dc.Tasks.Local.Where(t => t.Id == 0 && t.TaskRepeatRuleId == Id && !tasks.Contains(t)).ToList());
                     errors.Add(new TaskRepeatException(e.Message, e.Message, EventLogType.InternalError, Id));
                 }
             }
