@@ -419,10 +419,10 @@ namespace AlraNix.Domain.Notifications
                     ? GetEmailOrName(_task.Creator)
                     : _task.Creator?.Name : "";
                 testerEmailLink = message.Contains("%creatoremaillink%") ? GetEmailOrName(_task.Creator, true) : "";
-                tester2 = messageSubject.Contains("%tester%") ? _task.Creator.Name : "";
-                testerDepartment = message.Contains("%creatordepartment%") || messageSubject.Contains("%creatordepartment%") ? _task.Creator.Company.Name : "";
-                testerPosition = message.Contains("%creatorposition%") || messageSubject.Contains("%creatorposition%") ? _task.Creator.Position : "";
-                testerPhone = message.Contains("%creatorphone%") || messageSubject.Contains("%creatorphone%") ? _task.Creator.Phone : "";
+                tester2 = messageSubject.Contains("%tester%") ? _task.Creator?.Name : "";
+                testerDepartment = message.Contains("%creatordepartment%") || messageSubject.Contains("%creatordepartment%") ? _task.Creator?.Company.Name : "";
+                testerPosition = message.Contains("%creatorposition%") || messageSubject.Contains("%creatorposition%") ? _task.Creator?.Position : "";
+                testerPhone = message.Contains("%creatorphone%") || messageSubject.Contains("%creatorphone%") ? _task.Creator?.Phone : "";
             }
 
             var editor = template.TypeId != 13 ? GetEmailOrName(_task.Editor) : _task.Editor?.Name;
@@ -505,7 +505,7 @@ namespace AlraNix.Domain.Notifications
                     }
 
                     // добавлем комментарий 
-                    string commentInSystem = ClearComment(lifetime.Comments);
+                    string commentInSystem = ClearComment(template.TypeId != 13 ? lifetime.Comments?.Replace("<", "&#60;").Replace(">", "&#62;") : lifetime.Comments);
                     if (commentInSystem != null && !(!lifetime.IsPublic && isClient))
                     {
                         taskHistoryRow += ResourceHelper.GeneralResource("Task", "CommentsAdded", "Добавлен комментарий") + ". ";
@@ -714,6 +714,7 @@ namespace AlraNix.Domain.Notifications
                     }
                     catch { }
 
+                    message = message.Replace("%confirmationforcreator%", links.ToString());
                 }
 
 
@@ -1238,7 +1239,7 @@ namespace AlraNix.Domain.Notifications
                     var temp = FormatHelper.XorStrings($"{value}|{_task.Id}|{_user.Id}", null);
                     var smtp = _task.Service.Smtp ?? _dc.Smtps.Where(s => s.IsDefault).FirstOrDefault();
                     var emailFrom = _task.Service.EmailFrom ?? (smtp != null ? smtp.EmailFrom : null);
-                    var subject = $"{ResourceHelper.GeneralResource("Task", "Evaluation", "Оценка заявки")} #{_task.Id} setEv:{System.Net.WebUtility.UrlEncode(temp)}";
+                    var subject = $"{ResourceHelper.GeneralResource("Task", "Evaluation", "Оценка заявки")} %23{_task.Id} setEv:{System.Net.WebUtility.UrlEncode(temp)}";
                     result = sb.Append($"<a href=\"mailto:{emailFrom}?subject={subject}\">{name}</a>").ToString();
                 }
                 catch { }
