@@ -327,7 +327,7 @@ namespace AlraNix.Domain.Notifications
             }
 
             var secondWhere = query.Where(u => u.NotificationRules.FirstOrDefault(r => r.ServiceId == task.ServiceId) == null).OrderBy(u => u.Id)
-                .Select(u => dc.NotificationRules.FirstOrDefault(r => r.ServiceId == task.ServiceId && u.ServiceUserSimplyViews.Any(su => su.ServiceId == service.Id && su.RoleId == r.RoleId))).ToList();
+                .Select(u => dc.NotificationRules.FirstOrDefault(r => r.ServiceId == task.ServiceId && !r.UserId.HasValue && u.ServiceUserSimplyViews.Any(su => su.ServiceId == service.Id && su.RoleId == r.RoleId))).ToList();
             var secondWhereIds = sendUserRules.Where(x => x.Value == null).Select(x => x.Key).ToList();
             for (var i = 0; i < secondWhereIds.Count; i++)
             {
@@ -492,10 +492,10 @@ namespace AlraNix.Domain.Notifications
                 msg += ResourceHelper.GeneralResource("Task", "Executor");
             }
 
-            // This condition is an OR, so a group member or operator is listed even when the
-            // executor group did not change in the last lifetime.
-            if (!string.IsNullOrEmpty(lastLifeTime.ExecutorsGroup) || task.GetExecutorGroupMembersIds(dc).Contains(user.Id)
-                                                                   || task.GetExecutorGroupOperatorIds(dc).Contains(user.Id)) //Executors group operator and members
+            // A group member or operator is listed only when the executor group changed in the
+            // last lifetime.
+            if (!string.IsNullOrEmpty(lastLifeTime.ExecutorsGroup) && (task.GetExecutorGroupMembersIds(dc).Contains(user.Id)
+                                                                   || task.GetExecutorGroupOperatorIds(dc).Contains(user.Id))) //Executors group operator and members
             {
                 if (!isAdd) isAdd = true;
                 else msg += ", ";
