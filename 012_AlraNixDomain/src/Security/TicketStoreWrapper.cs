@@ -23,33 +23,36 @@ namespace AlraNix.Domain.Security
             _serviceProvider = serviceProvider;
         }
 
-        private ITicketStore GetTicketStore()
+        public async Task<string> StoreAsync(AuthenticationTicket ticket)
         {
-            // Each call opens a new scope, so a store with scoped dependencies gets fresh
-            // instances for that one operation. GetRequiredService throws if no ITicketStore is
-            // registered.
-            return _serviceProvider.CreateScope().ServiceProvider
-                .GetRequiredService<ITicketStore>();
+            using (var scope = _serviceProvider.CreateScope())
+            {
+                return await scope.ServiceProvider.GetRequiredService<ITicketStore>().StoreAsync(ticket);
+            }
         }
 
-        public Task<string> StoreAsync(AuthenticationTicket ticket)
+        public async Task RenewAsync(string key, AuthenticationTicket ticket)
         {
-            return GetTicketStore().StoreAsync(ticket);
+            using (var scope = _serviceProvider.CreateScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<ITicketStore>().RenewAsync(key, ticket);
+            }
         }
 
-        public Task RenewAsync(string key, AuthenticationTicket ticket)
+        public async Task<AuthenticationTicket> RetrieveAsync(string key)
         {
-            return GetTicketStore().RenewAsync(key, ticket);
+            using (var scope = _serviceProvider.CreateScope())
+            {
+                return await scope.ServiceProvider.GetRequiredService<ITicketStore>().RetrieveAsync(key);
+            }
         }
 
-        public Task<AuthenticationTicket> RetrieveAsync(string key)
+        public async Task RemoveAsync(string key)
         {
-            return GetTicketStore().RetrieveAsync(key);
-        }
-
-        public Task RemoveAsync(string key)
-        {
-            return GetTicketStore().RemoveAsync(key);
+            using (var scope = _serviceProvider.CreateScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<ITicketStore>().RemoveAsync(key);
+            }
         }
     }
 }
