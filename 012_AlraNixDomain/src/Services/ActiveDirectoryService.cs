@@ -246,13 +246,20 @@ namespace AlraNix.Domain.Services
             }
             // The photo's orientation is reset first, then it is scaled to 140x140 and re-encoded
             // as PNG. The stream is rewound because the reset may leave it positioned at the end.
-            using var stream = ImageHelper.ResetImageOrientation(new MemoryStream(photoBytes));
-            stream.Position = 0;
-            var img = ImageHelper.ScaleImage(stream, 140, 140);
-            using var ms = new MemoryStream();
-            ImageHelper.Save(img, ms, ImageFormat.Png);
-            photoBytes = ms.ToArray();
-            return photoBytes;
+            try
+            {
+                using var stream = ImageHelper.ResetImageOrientation(new MemoryStream(photoBytes));
+                stream.Position = 0;
+                var img = ImageHelper.ScaleImage(stream, 140, 140);
+                using var ms = new MemoryStream();
+                ImageHelper.Save(img, ms, ImageFormat.Png);
+                photoBytes = ms.ToArray();
+                return photoBytes;
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         public static bool IsUserBlocked(LdapEntry userEntry)
