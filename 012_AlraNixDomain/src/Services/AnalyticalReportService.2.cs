@@ -145,11 +145,11 @@ namespace AlraNix.Domain.Services
                     var time__ = Math.Round((double)
                         GetIndicatorQueryByName(dc, indicatorName, tasks, interval).DefaultIfEmpty()
                         .Average(t => t == null ? 0 : t.ResolutionTimeFact), 1);
-                    // Here the averaged value is treated as hours, not minutes, so 25.5 becomes 1
+                    // The averaged value is in minutes, so 1530 becomes 1
                     // day, 01 hour and 30 minutes.
-                    var timeWork__ = TimeSpan.FromHours(time__);
+                    var timeWork__ = TimeSpan.FromMinutes(time__);
 
-                    if (time__ > 24)
+                    if (timeWork__.TotalHours > 24)
                     {
                         return Tuple.Create((object)time__,
                             ((int)timeWork__.TotalDays).ToString() + " д. "
@@ -183,7 +183,7 @@ namespace AlraNix.Domain.Services
                     if (totalReaction != 0)
                     {
                         percentInTime = decimal.Round(100 * (
-                            GetIndicatorQueryByName(dc, indicatorName, PreFilterData(tasks, interval, ReportTypeEnum.CompletedOnTime), interval).Count()
+                            totalReaction - PreFilterData(tasks, interval, ReportTypeEnum.OverdueReaction).Count()
                         ) / totalReaction, 2);
                     }
                     return Tuple.Create((object)percentInTime, string.Concat(percentInTime, " %"));
@@ -235,7 +235,7 @@ namespace AlraNix.Domain.Services
                     if (totalReOpen != 0)
                     {
                         percentReOpen = decimal.Round(100 * (
-                            GetIndicatorQueryByName(dc, indicatorName, PreFilterData(tasks, interval, ReportTypeEnum.CompletedOnTime), interval).Count()
+                            GetIndicatorQueryByName(dc, "ReOpen", tasks, interval).Count()
                         ) / totalReOpen, 2);
                     }
                     return Tuple.Create((object)percentReOpen, string.Concat(percentReOpen, " %"));
