@@ -120,21 +120,21 @@ namespace AlraNix.Domain.Services
             // value on the close time.
             if (vm.Param.DatesFilter == 1)
             {
-                // Both bounds go through EndDay, so the start bound is the end of its day as well
-                // as the end bound.
-                query = query.Where(u => vm.Param.FilterStart == null || u.CreateDate >= vm.Param.FilterStart.EndDay())
+                // The start bound is the start of its day and the end bound goes through EndDay,
+                // so both whole days are included.
+                query = query.Where(u => vm.Param.FilterStart == null || u.CreateDate >= vm.Param.FilterStart.GetValueOrDefault().Date)
                         .Where(u => vm.Param.FilterEnd == null || u.CreateDate <= vm.Param.FilterEnd.EndDay());
             }
             else if (vm.Param.DatesFilter == 2)
             {
                 // PerformDate.Value is read inside the query expression, so this comparison is
                 // translated to SQL rather than run in memory.
-                query = query.Where(u => vm.Param.FilterStart == null || u.PerformDate.Value.Date >= vm.Param.FilterStart.EndDay())
+                query = query.Where(u => vm.Param.FilterStart == null || u.PerformDate.Value.Date >= vm.Param.FilterStart.GetValueOrDefault().Date)
                     .Where(u => vm.Param.FilterEnd == null || u.PerformDate.Value.Date <= vm.Param.FilterEnd.EndDay());
             }
             else
             {
-                query = query.Where(u => vm.Param.FilterStart == null || u.CloseDateTime >= vm.Param.FilterStart.EndDay())
+                query = query.Where(u => vm.Param.FilterStart == null || u.CloseDateTime >= vm.Param.FilterStart.GetValueOrDefault().Date)
                     .Where(u => vm.Param.FilterEnd == null || u.CloseDateTime <= vm.Param.FilterEnd.EndDay());
             }
             query = Filter(query, vm.SimpleFilter);
@@ -188,17 +188,17 @@ namespace AlraNix.Domain.Services
                     .Select(s => s.Id).Intersect(services).Any())));
             if (vm.Param.DatesFilter == 1)
             {
-                filterContainers.Add(new FilterContainer<Models.Task>(false, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.CreateDate >= vm.Param.FilterStart.EndDay())
+                filterContainers.Add(new FilterContainer<Models.Task>(false, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.CreateDate >= vm.Param.FilterStart.GetValueOrDefault().Date)
                     .Where(u => vm.Param.FilterEnd == null || u.CreateDate <= vm.Param.FilterEnd.EndDay()))); 
             }
             else if (vm.Param.DatesFilter == 2)
             {
-                filterContainers.Add(new FilterContainer<Models.Task>(false, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.PerformDate.Value.Date >= vm.Param.FilterStart.EndDay())
+                filterContainers.Add(new FilterContainer<Models.Task>(false, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.PerformDate.Value.Date >= vm.Param.FilterStart.GetValueOrDefault().Date)
                     .Where(u => vm.Param.FilterEnd == null || u.PerformDate.Value.Date <= vm.Param.FilterEnd.EndDay())));
             }
             else
             {
-                filterContainers.Add(new FilterContainer<Models.Task>(true, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.CloseDateTime >= vm.Param.FilterStart.EndDay())
+                filterContainers.Add(new FilterContainer<Models.Task>(true, dc.Tasks.Where(u => vm.Param.FilterStart == null || u.CloseDateTime >= vm.Param.FilterStart.GetValueOrDefault().Date)
                     .Where(u => vm.Param.FilterEnd == null || u.CloseDateTime <= vm.Param.FilterEnd.EndDay())));
             }
             
