@@ -216,7 +216,7 @@ namespace AlraNix.Domain.Services
                                     {
                                         // The chart button goes in the column after the last
                                         // interval, at index intervals.Count + 2.
-                                        await OnProgressing(dt.Rows.Count + 1, i + 2, string.Format("<a class=\"button\" href='#' onclick=\"return showChart(this);\"><span class=\"icon-chart\" style=\"margin:0\"></span></a>", colparams, rowparams.TrimEnd('|')), false);
+                                        await OnProgressing(dt.Rows.Count + 1, i + 2, string.Format("<a class=\"button\" href='#' onclick=\"return showChart(this);\" data-cols='{0}' data-rows='{1}'><span class=\"icon-chart\" style=\"margin:0\"></span></a>", colparams, rowparams.TrimEnd('|')), false);
                                     }
                                 }
 
@@ -367,7 +367,7 @@ namespace AlraNix.Domain.Services
                                     {
                                         if (vm.Param.WithZeroValues | noZeroValues)
                                         {
-                                            await OnProgressing(dt.Rows.Count + 1, i + 2, string.Format("<a class=\"button\" href='#' onclick=\"return showChart(this);\"><span class=\"icon-chart\" style=\"margin:0\"></span></a>", colparams, name.TrimEnd('|')), false);
+                                            await OnProgressing(dt.Rows.Count + 1, i + 2, string.Format("<a class=\"button\" href='#' onclick=\"return showChart(this);\" data-cols='{0}' data-rows='{1}'><span class=\"icon-chart\" style=\"margin:0\"></span></a>", colparams, name.TrimEnd('|')), false);
                                         }
                                     }
 
