@@ -287,7 +287,7 @@ namespace AlraNix.Domain.Services
 
                             if (lst.Any())
                             {
-                                foreach (var r in details.Rows.Where(s => s["InventoryNumber"] != null && lst.Contains(s["InventoryNumber"].ToString())).ToList())
+                                foreach (var r in details.Rows.Where(s => s["InventoryNumber"] != null && lst.Contains(s["InventoryNumber"].ToString().ToLower())).ToList())
                                 {
                                     r[MessageColumnNameConst] = ResourceHelper.GeneralResource("Asset.ImportNotUniqueId");
                                     if (r["Status"]?.ToString() != "error")
@@ -358,7 +358,7 @@ namespace AlraNix.Domain.Services
                             #endregion
                         }
 
-                        foreach (var r in details.Rows.Where(s => s["Status"]?.ToString() != "error").ToList())
+                        foreach (var r in details.Rows.Where(s => string.IsNullOrEmpty(s["Status"]?.ToString())).ToList())
                         {
                             details.Npp++;
                             // Once EndAt is set, the loop stops, and the last partial batch is not
@@ -514,13 +514,13 @@ namespace AlraNix.Domain.Services
                             catch (Exception ex)
                             {
                                 // при любой ошибке добавляем сообщение и не импортируем
-                                insertAssets.ForEach(s =>
-                                            {
-                                                s.Row[MessageColumnNameConst] = ex.Message;
-                                                s.Row["Status"] = "error";
-                                            });
-                                details.ErrorCnt += insertAssets.Count;
-                                insertAssets.Clear();
+                                insertAssets.RemoveAll(s => s.Row == r);
+                                r[MessageColumnNameConst] = ex.Message;
+                                if (r["Status"]?.ToString() != "error")
+                                {
+                                    details.ErrorCnt++;
+                                }
+                                r["Status"] = "error";
                             }
                         }
 
@@ -744,7 +744,7 @@ namespace AlraNix.Domain.Services
                     insertUpdateAssets.RemoveAll(s => insertR.Contains(s));
                 }
 
-                var up = insertUpdateAssets.Where(s => s.IsInsert).ToList();
+                var up = insertUpdateAssets.Where(s => s.IsUpdate).ToList();
                 if (up.Count == 1)
                 {
                     up.ForEach(s =>
@@ -753,7 +753,7 @@ namespace AlraNix.Domain.Services
                            s.Row["Status"] = "error";
                        });
                     details.ErrorCnt += up.Count;
-                    insertUpdateAssets.RemoveAll(s => insertR.Contains(s));
+                    insertUpdateAssets.RemoveAll(s => up.Contains(s));
                 }
             }
             finally
