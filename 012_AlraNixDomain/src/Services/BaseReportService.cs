@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using AlraNix.Common;
@@ -134,12 +135,20 @@ namespace AlraNix.Domain.Services
 
         protected virtual IQueryable<TEntity> Order(IQueryable<TEntity> query, TableState tableState)
         {
-            if (string.IsNullOrEmpty(tableState.State["tb_orderby"]))
+            if (string.IsNullOrEmpty(tableState.State["tb_orderby"])
+                || !tableState.State["tb_orderby"].Split(',').All(IsPlainOrderField))
                 return query;
 
             var orderQuery = query.OrderBy(tableState.State["tb_orderby"]);
 
             return orderQuery;
+        }
+
+        private static bool IsPlainOrderField(string field)
+        {
+            return Regex.IsMatch(field,
+                @"^\s*[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*(\s+(ASC|DESC|ASCENDING|DESCENDING))?\s*$",
+                RegexOptions.IgnoreCase);
         }
 
         protected virtual IQueryable OrderAfterConvertToResult(IQueryable query, TableState tableState)
