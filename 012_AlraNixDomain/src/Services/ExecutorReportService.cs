@@ -423,6 +423,8 @@ namespace AlraNix.Domain.Services
             var primaryKeys = state.PrimaryKey;
 
             var total = new Dictionary<string, decimal>();
+            decimal evaluationSum = 0;
+            int evaluationCount = 0;
 
             try
             {
@@ -526,7 +528,9 @@ namespace AlraNix.Domain.Services
 
                                     if (value is not null)
                                     {
-                                        total[key] = total.ContainsKey(key) ? ((total[key] + Math.Round(avgEvaluation.Value, 2)) / 2) : Math.Round(avgEvaluation.Value, 2);
+                                        evaluationSum += Math.Round(avgEvaluation.Value, 2);
+                                        evaluationCount++;
+                                        total[key] = evaluationSum / evaluationCount;
                                     }
                                     break;
                                 case "hours":
@@ -686,7 +690,7 @@ namespace AlraNix.Domain.Services
 
                                     if (key == "reactionintimepercent")
                                     {
-                                        var reactionoverdue = tasks.Count(t => Statuses.Any(s => s.Id == t.StatusId && s.IsFixed) && t.ReactionOverdue == true);
+                                        var reactionoverdue = tasks.Count(t => completedtotalIds.Contains(t.Id) && t.ReactionOverdue == true);
                                         var percent = completedtotalRealCount == 0 ? 0d : ((double)completedtotalRealCount - reactionoverdue) / completedtotalRealCount.Value;
                                         value = $"{Math.Round(percent * 100, 2)}%";
                                     }
