@@ -194,7 +194,9 @@ namespace AlraNix.Domain.Services
                     var groups = new List<Guid>();
                     var userDistributionGroups = new List<Guid>();
                     var userOuGuid = new Guid(searchResult.Properties["objectguid"].ByteValueArray[0]);
-                    foreach (string userGroup in filterresult.Properties["memberOf"].StringValueArray)
+                    var memberOfAttribute = filterresult.Properties["memberOf"];
+                    if (memberOfAttribute != null)
+                    foreach (string userGroup in memberOfAttribute.StringValueArray)
                     {
                         const string protocol = "LDAP://";
                         var fullLdapPath = protocol + profile.LDAPPathBegin + "/" + userGroup;
@@ -221,6 +223,8 @@ namespace AlraNix.Domain.Services
                     if (company != null)
                     {
                         var adDepartmentUser = ADUser.GetAdDepartmentUserByDirectoryEntry(searchResult, profile);
+                        if (_dc.Users.Any(u => u.ADGuid == adDepartmentUser.Guid))
+                            return new WindowsAuthorizationResult(AuthorizationErrorType.WINDOWS_AUTHENTICATION_FAILED, ResourceHelper.GeneralResource("Login.ErrorWindowsAuthentication"));
 
                         var newUser = new User
                         {
