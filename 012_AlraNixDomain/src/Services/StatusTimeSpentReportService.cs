@@ -395,15 +395,15 @@ namespace AlraNix.Domain.Services
                                             // reaches today. Otherwise it is counted to the end of
                                             // the period.
                                             var minDate = interval.Max.Date >= DateTime.Now.Date ? DateTime.Now : interval.Max;
-                                            // A duration that is already set is reused. This keeps
-                                            // the same transition from being recomputed when it
-                                            // also matched as a closed stay.
-                                            lastTransitionToStatus.StatusDuration = lastTransitionToStatus.StatusDuration ?? GetStatusDuration(new Interval<DateTime>(interval.Min, minDate),
+                                            // The open stay is measured on its own from the last
+                                            // entry, apart from any closed-stay duration already
+                                            // set on that transition.
+                                            var openStayDuration = GetStatusDuration(new Interval<DateTime>(interval.Min, minDate),
                                                 dicServices[serviceId].Schedule,
                                                 new Interval<DateTime>(lastTransitionToStatus.EndStatusDate, minDate),
                                                 userTimeZoneInfo);
 
-                                            taskDuration += lastTransitionToStatus.StatusDuration.Value;
+                                            taskDuration += openStayDuration;
                                         }
 
                                         dr[i] = new ElvetixTableColumnData() { Value = TimeFormatter(taskDuration) };
