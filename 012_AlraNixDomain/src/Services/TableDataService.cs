@@ -44,7 +44,7 @@ namespace AlraNix.Domain.Services
 			foreach(var column in syscolumns)  dataTable.Columns.Add(column.Id, type);
 
 			if(!string.IsNullOrEmpty(quotedPrimaryKey) && columns.All(vc => vc.Id != quotedPrimaryKey)) {
-				dataTable.Columns.Add(quotedPrimaryKey);
+				dataTable.Columns.Add(quotedPrimaryKey, type);
 			}
 
       if(tableState.HasRowClass) dataTable.Columns.Add("RowClass");
@@ -140,6 +140,7 @@ namespace AlraNix.Domain.Services
 					}
 
 					object val = prop != null ? prop.GetValue(ent, null) : dt.Rows[i][col.Id];
+					if(val is ElvetixTableColumnData cellData) val = cellData.Value;
 					if (val != null && val != DBNull.Value)
 					{
 						sum += Convert.ToDecimal(val);
