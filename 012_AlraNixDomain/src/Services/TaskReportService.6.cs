@@ -17,8 +17,8 @@ namespace AlraNix.Domain.Services {
     public partial class TaskReportService : BaseReportService<Models.Task, TaskReportParam> {
         /// <summary>
         /// Fills one report row in place from the lookup lists and returns the same instance; each
-        /// lookup is expected to find a match, because the fields it supplies are read below
-        /// without a null check.
+        /// lookup other than the task type is expected to find a match, because the fields it
+        /// supplies are read below without a null check.
         /// </summary>
         private async Task<TaskReportViewModel> FillRowAsync(TaskReportViewModel t, IAlraNixPrincipal principal, AlraNixDataContext dc, List<IdNameParentId> services, List<Priority> priorities, ReportViewModel<TaskReportParam> vm, string deskPath) {
             var identity = principal.Identity as IAlraNixIdentity;
@@ -62,8 +62,8 @@ namespace AlraNix.Domain.Services {
             t.StatusIcon = status.Image16;
             t.PriorityIcon = priority.Image16;
             t.ServiceName = service.Name;
-            t.TypeName = type.Name;
-            t.TypeIcon = type.Image16 ?? "withouttype.gif";
+            t.TypeName = type?.Name;
+            t.TypeIcon = type?.Image16 ?? "withouttype.gif";
             t.Lifetime = "";
             t.ReactionDateFact = t.ReactionDateFact.ConvertToTimeZone(identity.TimeZoneId);
             t.ResolutionDateFact = t.ResolutionDateFact.ConvertToTimeZone(identity.TimeZoneId);
