@@ -73,7 +73,7 @@ public partial class TaskReportService : BaseReportService<Models.Task, TaskRepo
         // example 0.3 becomes 1, while exactly 0 stays 0.
         minutes = minutes > 1 ? minutes : minutes > 0 ? 1 : 0; // минимальное значение для продолжительности в минутах(1)
             
-        return !isAverage ? Convert.ToInt64(minutes) : (long)(minutes / query.Count()) ;
+        return !isAverage ? Convert.ToInt64(minutes) : (long)(minutes / durations.Count) ;
     }
 
     #endregion
