@@ -62,7 +62,7 @@ namespace AlraNix.Domain.Services
                 // When copying, the copied task's service is adopted only if the form sent none
                 // and the loaded service matches the copy's service; otherwise ServiceId stays
                 // null and the default-service block below is skipped because copyTask is set.
-                if (!submitModel.ServiceId.HasValue && service.Id.Equals(copyTask.ServiceId))
+                if (!submitModel.ServiceId.HasValue && service is not null && service.Id.Equals(copyTask.ServiceId))
                     submitModel.ServiceId = service.Id;
                 // The copy's single ExecutorId is attached only when the new task has no active
                 // executor, so copying never stacks a second primary executor onto an existing
