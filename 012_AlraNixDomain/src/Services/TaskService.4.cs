@@ -218,7 +218,7 @@ public partial class TaskService : ITaskService
             ResolutionOverdue = dbTask.ResolutionOverdue,
             ReactionOverdue = dbTask.ReactionOverdue,
             Now = DateTime.Now.ConvertToTimeZone(userTimeZoneId).ToDateString(),
-            IsCoordinator = dc.Coordinators.Any(tc => tc.UserId == identity.Id),
+            IsCoordinator = dc.Coordinators.Any(tc => tc.UserId == identity.Id && tc.CoordinationListId == dbTask.ActiveCoordinationListId),
             CompletionStatus = dbTask.CompletionStatus,
             CoordinationListIds = concurrences
         };
@@ -284,7 +284,7 @@ public partial class TaskService : ITaskService
                 (model.CoordinatorIds!.Contains(su.UserId) ||
                  model.ObserverIds!.Contains(su.UserId) ||
                  su.UserId == model.CreatorId));
-        model.ClientUsers = clientIds.Select(su => new UserDto { Id = su.Id, Name = su.User.Name }).ToList();
+        model.ClientUsers = clientIds.Select(su => new UserDto { Id = su.UserId, Name = su.User.Name }).ToList();
 
         IncrementLog("клиенты на заявке");
 
