@@ -84,7 +84,7 @@ namespace AlraNix.Domain.Services
 				IsFinal = wsm.ToStatus.IsFinal,
 				IsInitial = wsm.ToStatus.IsInitial,
 				IsFixed = wsm.ToStatus.IsFixed,
-				IsCommentRequired = wsm.ToStatus.IsCommentRequired || (wsm.FunctionalRoleClassName == null && (taskId > 0 && wsm.IsCommentRequired.HasValue && !wsm.UserId.HasValue && !dc.WorkflowStatusMatrixes.Any(wsu => wsu.WorkflowId == wsm.WorkflowId && wsu.FromStatusId == wsm.FromStatusId && wsu.ToStatusId == wsm.ToStatusId && wsu.UserId == identity.Id))),
+				IsCommentRequired = wsm.ToStatus.IsCommentRequired || (wsm.FunctionalRoleClassName == null && (taskId > 0 && wsm.IsCommentRequired == true && !wsm.UserId.HasValue && !dc.WorkflowStatusMatrixes.Any(wsu => wsu.WorkflowId == wsm.WorkflowId && wsu.FromStatusId == wsm.FromStatusId && wsu.ToStatusId == wsm.ToStatusId && wsu.UserId == identity.Id))),
 			}).ToList();
 
 			// A target status can appear on several matrix rows, only some of which carry a
