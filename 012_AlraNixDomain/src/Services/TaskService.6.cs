@@ -45,7 +45,7 @@ public partial class TaskService : ITaskService, ITaskCoordinationService, ITask
         // taskQuery is run again for the owner and performer ids. The list can hold the same id
         // more than once, and it gets performer ids after owner ids.
         var usersId = taskQuery.Select(t => t.OwnerId).ToList();
-        usersId.AddRange(taskQuery.Select(t => t.PerformerId).ToList());
+        usersId.AddRange(taskQuery.Where(t => t.PerformerId.HasValue).Select(t => t.PerformerId.Value).ToList());
 
         var users = await helperService.GetUsers(dc, identity, usersId.ToArray());
 
