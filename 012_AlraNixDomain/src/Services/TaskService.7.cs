@@ -249,7 +249,7 @@ public partial class TaskService : ITaskService, ITaskCoordinationService, ITask
 			task.IssuerId = identity.Id;
 		}
 
-		var tisConcurrentCoordination = tnotificationEvent.HasFlag(NotificationEvent.StatusChanged);
+		var tisConcurrentCoordination = oldStatusId != task.StatusId;
 		var flag4 = create && CanEdit(dc, identity, task.Id, task.CreatorId, task.ExecutorGroupId, task.ServiceId, editor, true);
 		if (create && !flag4)
 		{
@@ -542,7 +542,10 @@ public partial class TaskService : ITaskService, ITaskCoordinationService, ITask
 								task.ParentId = task5.ParentId;
 							}
 
-							task5.ParentId = task.Id;
+							if (task5 != null)
+							{
+								task5.ParentId = task.Id;
+							}
 						}
 
 						BeforeTaskTransactionCommit(dc, task, access, role, editor, workflow, tServiceLevel, principal);
