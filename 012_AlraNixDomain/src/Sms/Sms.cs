@@ -280,18 +280,20 @@ public static class Sms
         catch (WebException e)
         {
             // Only protocol errors carry a gateway body. Timeouts, DNS failures and similar
-            // problems fall through to the general handler, which reports e.Message.
+            // problems are reported at the end of this handler with e.Message.
             if (e.Status == WebExceptionStatus.ProtocolError)
             {
                 WebResponse? errorResponse = e.Response;
                 if (errorResponse != null)
                 {
                     // The error body is expected to be JSON with a numeric code and a message. A
-                    // body that deserialises to null rethrows the WebException, which the general
-                    // handler below then wraps.
+                    // body that deserialises to null is reported with the WebException's message.
                     var errorResponseDto = JsonConvert.DeserializeObject<ErrorResponseDto>(new StreamReader(errorResponse.GetResponseStream()).ReadToEnd());
                     if (errorResponseDto == null)
-                        throw;
+                        throw new SmsException(
+                            $"Ошибка отправки SMS уведомления №{notification.Id}. ошибка {e.Message}",
+                            $"Error sending SMS notification №{notification.Id}. Error: {e.Message}",
+                            EventLogType.SendingSMSError);
                     // 802 and 803 both mean bad credentials. For 602, the English text forwards
                     // the gateway's own message, because that message names the missing parameter.
                     switch (errorResponseDto.code)
@@ -344,6 +346,10 @@ public static class Sms
                     }
                 }
             }
+            throw new SmsException(
+                $"Ошибка отправки SMS уведомления №{notification.Id}. ошибка {e.Message}",
+                $"Error sending SMS notification №{notification.Id}. Error: {e.Message}",
+                EventLogType.SendingSMSError);
         }
         catch (Exception e)
         {
@@ -475,6 +481,10 @@ public static class Sms
                     }
                 }
             }
+            throw new SmsException(
+                $"Ошибка отправки SMS уведомления №{notification.Id}. ошибка {e.Message}",
+                $"Error sending SMS notification №{notification.Id}. Error: {e.Message}",
+                EventLogType.SendingSMSError);
         }
         catch (Exception e)
         {
