@@ -55,11 +55,11 @@ namespace AlraNix.Domain.Specifications
                 .First();
             var userCompanyPath = user.path;
 
-            // The alias is lowercased before it is compared with the list, but the selected alias
-            // keeps its stored case.
+            // The alias is lowercased before it is compared with the list, and the selected alias
+            // is lowercased too.
             permissions = dc.RolePermissions
                 .Where(x => x.RoleId == user.roleId && permissions.Contains(x.Permission.Alias.ToLower()))
-                .Select(x => x.Permission.Alias)
+                .Select(x => x.Permission.Alias.ToLower())
                 .ToArray();
 
             // The order of the checks in the private overload decides which permission wins.
@@ -90,7 +90,7 @@ namespace AlraNix.Domain.Specifications
 
             permissions = dc.RolePermissions
                     .Where(x => x.RoleId == user.RoleId && permissions.Contains(x.Permission.Alias.ToLower()))
-                    .Select(x => x.Permission.Alias)
+                    .Select(x => x.Permission.Alias.ToLower())
                     .ToArray();
 
             return AssetByUser(permissions, user.Id, userCompanyPath);
