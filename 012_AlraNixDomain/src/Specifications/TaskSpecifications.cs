@@ -21,16 +21,16 @@ namespace AlraNix.Domain.Specifications
                 return new Specification<Task>(t => true);
             }
 
-            // The words are lowercased and joined with " OR ". The joined text is then searched as
-            // one literal substring, so "a b" looks for "a OR b" in the column.
+            // The words are lowercased and each is searched on its own, so "a b" matches a column
+            // containing "a" or "b".
             var items = search.ToLower().Trim().Split(' ').Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
-            var searchCondition = string.Join(" OR ", items);
 
 
             // The criteria start out null and are combined with Or. Unknown column names are
             // skipped, so if none match, null is returned.
             ISpecification<Task> criteria = null;
             foreach (var column in columns)
+            foreach (var searchCondition in items)
             {
                 switch (column.ToUpper())
                 {
