@@ -64,10 +64,10 @@ namespace AlraNix.Domain.ViewModels
                 return "";
             }
             // Scans all descendant elements for the first one whose "id" attribute equals the
-            // field id in invariant form. An element without an "id" attribute would throw here.
+            // field id in invariant form. An element without an "id" attribute is skipped.
             XElement el = Data.DescendantNodes()
                 .Select(n => new { n, xElement = n as XElement })
-                .Where(a => a.xElement != null && a.xElement.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                .Where(a => a.xElement != null && a.xElement.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString(System.Globalization.CultureInfo.InvariantCulture))
                 .Select(a => a.n)
                 .FirstOrDefault() as XElement;
             if (el == null)
