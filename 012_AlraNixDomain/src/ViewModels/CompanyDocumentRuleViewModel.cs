@@ -68,8 +68,8 @@ namespace AlraNix.Domain.ViewModels
 			// editor has a row to show.
 			if (IsAllTaskType && entity.CompanyDocumentRuleTaskTypes != null)
 			{
-				// Only the first row without a TaskTypeId is used; further such rows are ignored.
-				AllTaskTypeDetails = new CompanyDocumentRuleDetails(entity.CompanyDocumentRuleTaskTypes.FirstOrDefault(m => !m.TaskTypeId.HasValue));
+				// Only the first row without a TaskTypeId and not marked IsNoneTaskType is used; further such rows are ignored.
+				AllTaskTypeDetails = new CompanyDocumentRuleDetails(entity.CompanyDocumentRuleTaskTypes.FirstOrDefault(m => !m.TaskTypeId.HasValue && !m.IsNoneTaskType));
 				Details = new List<CompanyDocumentRuleDetails> { new CompanyDocumentRuleDetails() };
 			}
 			else if (entity.CompanyDocumentRuleTaskTypes != null)
