@@ -249,9 +249,9 @@ namespace AlraNix.Domain.ViewModels
 						result.Insert(0, q);
 						for (int i = 1; i < Quantity; i++)
 						{
-							// Shifting the end by three months can give a short end, e.g. 30 Jun
-							// gives 30 Mar, not 31; later quarters keep that end.
-							q = new Interval<DateTime>(q.Min.AddMonths(-3), q.Max.AddMonths(-3));
+							// Each earlier quarter is built whole from the date three months
+							// before the previous quarter's start, so its end is the true last day.
+							q = GetQuarterInterval(GetQuerter(q.Min.AddMonths(-3)), q.Min.AddMonths(-3).Year);
 							result.Insert(0, q);
 						}
 					}
