@@ -168,9 +168,9 @@ namespace AlraNix.Domain.ViewModels
             if (Data == null) return string.Empty;
             // This walks every descendant element in document order and takes the first one whose
             // "id" attribute equals the id. The id is formatted with the invariant culture so the
-            // text does not depend on the current locale. Each element visited before the match
-            // must carry an "id" attribute, because Attribute("id").Value is read without a check.
-            var node = Data.ToXElement().DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
+            // text does not depend on the current locale. Elements without an "id" attribute are
+            // skipped.
+            var node = Data.ToXElement().DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
             if (node is null) return string.Empty;
             // Value joins the text of the element and all its descendants.
             return node.Value;
@@ -183,9 +183,9 @@ namespace AlraNix.Domain.ViewModels
         public string GetUserAttribute(int id)
         {
             if (CreatorData == null) return string.Empty;
-            // The same precondition applies here: every element visited before the match must have
-            // an "id" attribute.
-            var node = CreatorData.ToXElement().DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
+            // The same rule applies here: elements without an "id" attribute are
+            // skipped.
+            var node = CreatorData.ToXElement().DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
             if (node is null) return string.Empty;
             return node.Value;
         }
