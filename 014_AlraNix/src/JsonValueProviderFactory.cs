@@ -27,7 +27,8 @@ public class JsonValueProviderFactory : IValueProviderFactory
             {
                 var jsonBody = await reader.ReadToEndAsync();
 
-                var valueProviderResultValuesDictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonBody);
+                var jsonToken = JsonConvert.DeserializeObject<JToken>(jsonBody);
+                var valueProviderResultValuesDictionary = (jsonToken as JObject)?.ToObject<Dictionary<string, object>>();
 
                 // Rewind the request stream so it can be read again
                 context.ActionContext.HttpContext.Request.Body.Seek(0, SeekOrigin.Begin);
