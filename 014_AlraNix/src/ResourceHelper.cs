@@ -15,6 +15,8 @@ namespace AlraNix
 			classKey = classKey.ToUpperInvariant();
 			assemblyName = assemblyName.ToUpperInvariant();
 			ResourceData[] resources;
+			lock (AssemblyResources)
+			{
 			if (!AssemblyResources.ContainsKey(assemblyName))
 			{
 				var assembly = Assembly.Load(assemblyName);
@@ -24,6 +26,7 @@ namespace AlraNix
 			else
 			{
 				resources = AssemblyResources[assemblyName];
+			}
 			}
 			var resource = resources.SingleOrDefault(x => x.Path.EndsWith("." + classKey));
 			if (resource == null)
@@ -222,7 +225,7 @@ namespace AlraNix
         {
             values.Add(this);
             values.Sort(SorterByMin);
-            var current = this;
+            var current = values[0];
             var result = new List<Interval<T>>(values.Count);
             var isFinish = false;
             foreach (var interval in values)
@@ -261,20 +264,26 @@ namespace AlraNix
         public List<Interval<T>> Exclude(List<Interval<T>> values)
         {
             var result = new List<Interval<T>>(values.Count);
+            result.Add(this);
             foreach (var interval in values)
             {
-                if (IsIntersection(interval))
+                var next = new List<Interval<T>>(result.Count);
+                foreach (var piece in result)
                 {
-                    var subResult = Exclude(interval);
-                    if (subResult != null)
+                    if (piece.IsIntersection(interval))
                     {
-                        result.AddRange(subResult);
+                        var subResult = piece.Exclude(interval);
+                        if (subResult != null)
+                        {
+                            next.AddRange(subResult);
+                        }
+                    }
+                    else
+                    {
+                        next.Add(piece);
                     }
                 }
-                else
-                {
-                    result.Add(interval);
-                }
+                result = next;
             }
             return result;
         }
