@@ -12,8 +12,8 @@ namespace AlraNix.Specifications
                 return rightHand ?? leftHand;
             }
 
-            var invokedExpression = Expression.Invoke(rightHand.Predicate, leftHand.Predicate.Parameters);
-            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.AndAlso, leftHand.Predicate.Body, invokedExpression), leftHand.Predicate.Parameters));
+            var invokedExpression = Expression.Invoke(leftHand.Predicate, rightHand.Predicate.Parameters);
+            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.AndAlso, rightHand.Predicate.Body, invokedExpression), rightHand.Predicate.Parameters));
         }
 
         public static ISpecification<T> Or<T>(this ISpecification<T> rightHand, ISpecification<T> leftHand)
