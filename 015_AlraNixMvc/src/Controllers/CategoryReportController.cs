@@ -86,13 +86,14 @@ namespace AlraNix.Mvc.Controllers
 				_tasks = _taskFilter.ApplyFilter(_tasks);
 
 				int[] cids = _tasks.SelectMany(x => x.TaskCategories).Select(x => x.CategoryId).Distinct().ToArray();
+				IQueryable<Category> allCategories = query;
 				query = query.Where(c => cids.Contains(c.Id));
 
 				int[] rootCategories = query
 					.SelectMany(c => dc.SDF_SplitString(c.Path, '|').Select(p => int.Parse(p.part)))
 					.Distinct().ToArray();
 
-				query = query.Where(c => rootCategories.Contains(c.Id));
+				query = allCategories.Where(c => rootCategories.Contains(c.Id));
 				return query;
 			}
 			else
