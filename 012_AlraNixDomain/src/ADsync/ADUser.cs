@@ -322,7 +322,7 @@ public static class ADUser
 
     /// <summary>
     /// Returns null when there is no thumbnailPhoto. Otherwise the photo is re-oriented, scaled to
-    /// fit 140×140 and re-encoded as PNG. Decode errors are not caught.
+    /// fit 140×140 and re-encoded as PNG. A photo that can't be decoded gives null too.
     /// </summary>
     public static byte[] GetUserPhoto(DirectoryEntry userEntry)
     {
@@ -337,19 +337,19 @@ public static class ADUser
             {
                 return null;
             }
+
+            var ms = ImageHelper.ResetImageOrientation(new MemoryStream(photoBytes));
+            ms.Position = 0;
+            var image = ImageHelper.ScaleImage(ms, 140, 140);
+            using (var streamEd = new MemoryStream())
+            {
+                ImageHelper.Save(image, streamEd, ImageFormat.Png);
+                photoBytes = streamEd.ToArray();
+            }
         }
         catch
         {
             return null;
-        }
-
-        var ms = ImageHelper.ResetImageOrientation(new MemoryStream(photoBytes));
-        ms.Position = 0;
-        var image = ImageHelper.ScaleImage(ms, 140, 140);
-        using (var streamEd = new MemoryStream())
-        {
-            ImageHelper.Save(image, streamEd, ImageFormat.Png);
-            photoBytes = streamEd.ToArray();
         }
 
         return photoBytes;
