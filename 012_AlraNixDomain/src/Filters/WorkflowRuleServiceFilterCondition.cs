@@ -241,7 +241,7 @@ namespace AlraNix.Domain.Filters
                             break;
                     }
 
-                    foreach (var id in ids)
+                    foreach (var id in (this.Type == 1 || this.Type == 2) ? ids.Take(1) : ids)
                     {
                         sb.Append(" '" + id.Replace("'", "''") + (this.Type == 2 ? "%" : string.Empty) + "',");
                     }
