@@ -158,7 +158,7 @@ namespace AlraNix.Domain.Filters.UserFilter
         {
             if (_type <= 0)
                 return string.Empty;
-            return string.Format("ftt{0}_{3}={1}&flt{0}_{3}={2}", _column, _type, _value, _fieldId);
+            return string.Format("ftt{0}_{3}={1}&flt{0}_{3}={2}", _column, _type, HttpUtility.UrlEncode(HttpUtility.HtmlDecode(_value)), _fieldId);
         }
 
         /// <summary>
