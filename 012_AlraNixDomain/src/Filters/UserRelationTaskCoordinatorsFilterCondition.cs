@@ -117,6 +117,7 @@ namespace AlraNix.Domain.Filters
                 userIds = roles.Where(x => x != 0).ToList();
                 userIds.Add(_userId);
             }
+            userIds = userIds.Distinct().ToList();
 
             switch (_type)
             {
