@@ -88,8 +88,8 @@ namespace AlraNix.Domain.Filters
             // against the shifted values.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
@@ -289,8 +289,8 @@ namespace AlraNix.Domain.Filters
                 // .Date drops the time of day after the shift. Whenever this branch runs,
                 // date1IsTime below is therefore false and every DATEDIFF compares by days ("dd"),
                 // not minutes ("n").
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
             }
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue)
                 return string.Empty;
@@ -317,12 +317,12 @@ namespace AlraNix.Domain.Filters
                     if (_date1 == DateTime.MinValue && _date2 != DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
                     }
                     // DATEDIFF(field, date2) <= 0 means field <= date2, and DATEDIFF(field, date1)
                     // >= 0 means field >= date1. Note that argument {4} is _date1 and {3} is
@@ -343,12 +343,12 @@ namespace AlraNix.Domain.Filters
                     if (_date1 == DateTime.MinValue && _date2 != DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
                     }
                     // The same as the inclusive case with strict comparisons. For days 1–3, only
                     // rows on day 2 match.
