@@ -675,15 +675,15 @@ namespace AlraNix.Domain.ReportModels
                         if (Data == null)
                                 return string.Empty;
 
-                        // Ids are compared as invariant-culture strings, and every element in Data
-                        // is expected to have an "id" attribute; one without it throws on .Value.
+                        // Ids are compared as invariant-culture strings; an element in Data without
+                        // an "id" attribute is skipped.
                         var element = Data.DescendantNodes().Select(n => new
                         {
                                 n,
                                 xElement = n as XElement,
                         }).Where(a => a.xElement != null &&
                             a.n.NodeType == XmlNodeType.Element &&
-                            a.xElement.Attribute("id").Value == id.ToString(CultureInfo.InvariantCulture))
+                            (string)a.xElement.Attribute("id") == id.ToString(CultureInfo.InvariantCulture))
                                 .Select(a => a.n).FirstOrDefault() as XElement;
 
                         if (element == null)
@@ -696,7 +696,7 @@ namespace AlraNix.Domain.ReportModels
 
                 /// <summary>
                 /// Same lookup as the Data fallback in GetAttribute, but over the creator's user
-                /// data, with the same need for an "id" attribute on each element.
+                /// data, skipping elements without an "id" attribute in the same way.
                 /// </summary>
                 public string GetUserAttribute(int id)
                 {
@@ -707,7 +707,7 @@ namespace AlraNix.Domain.ReportModels
                         {
                                 n,
                                 xElement = n as XElement
-                        }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
+                        }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n).FirstOrDefault() as XElement;
 
                         if (element == null)
                                 return string.Empty;
