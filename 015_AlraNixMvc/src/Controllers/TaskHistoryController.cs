@@ -334,12 +334,11 @@ public class TaskHistoryController : TableController<AlraNixDataContext, TaskHis
                 break;
 
             // Searches all descendants, not only direct children, and takes the first element
-            // whose id matches. An element with no id attribute throws NullReferenceException
-            // here.
+            // whose id matches. An element with no id attribute is skipped.
             var element = data.DescendantNodes()
                 .Select(n => new { n, xElement = n as XElement })
                 .Where(a => a.xElement != null && a.n.NodeType == System.Xml.XmlNodeType.Element
-                                               && a.xElement.Attribute("id").Value == taskTypeField.Id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n)
+                                               && (string)a.xElement.Attribute("id") == taskTypeField.Id.ToString(CultureInfo.InvariantCulture)).Select(a => a.n)
                 .FirstOrDefault() as XElement;
 
             var fieldValue = element?.Value ?? string.Empty;
