@@ -261,9 +261,9 @@ namespace AlraNix.Zabbix.Helpers
         private static String GetAttribute(int id, XContainer data)
         {
             if (data == null) return "";
-            // Finds the first element at any depth whose id attribute equals the field id. Every
-            // element in the data must carry an id attribute, or reading Value fails.
-            XElement el = data.DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString()).Select(a => a.n).FirstOrDefault() as XElement;
+            // Finds the first element at any depth whose id attribute equals the field id. An
+            // element without an id attribute is skipped.
+            XElement el = data.DescendantNodes().Select(n => new { n, xElement = n as XElement }).Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString()).Select(a => a.n).FirstOrDefault() as XElement;
             // A field absent from the old data yields an empty string rather than null.
             if (el == null) return "";
             return el.Value;
