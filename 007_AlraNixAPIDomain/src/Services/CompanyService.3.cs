@@ -101,7 +101,7 @@ namespace AlraNix.API.Domain.Services
             if (id == 0) return "";
             var el = data.DescendantNodes()
                 .Select(n => new { n, xElement = n as XElement })
-                .Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && a.xElement.Attribute("id").Value == id.ToString(CultureInfo.InvariantCulture))
+                .Where(a => a.xElement != null && a.n.NodeType == XmlNodeType.Element && (string)a.xElement.Attribute("id") == id.ToString(CultureInfo.InvariantCulture))
                 .Select(a => a.n).FirstOrDefault() as XElement;
             if (el != null)
             {
