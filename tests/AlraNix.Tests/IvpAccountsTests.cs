@@ -493,6 +493,28 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task User_list_phone_not_equal_filter_drops_a_user_who_has_that_phone_and_another()
+        {
+            var c = await web.SignedIn();
+            var uid = IdFrom(await SaveUser(c, "ph" + U(), 3));
+            var (phone, mobile) = ("71" + Random.Shared.Next(10000000, 99999999), "72" + Random.Shared.Next(10000000, 99999999));
+            using (var dc = new AlraNix.Domain.Models.AlraNixDataContext())
+            {
+                dc.UserPhones.Add(new AlraNix.Domain.Models.UserPhone { UserId = uid, Phone = phone, IsMain = false });
+                dc.UserPhones.Add(new AlraNix.Domain.Models.UserPhone { UserId = uid, Phone = mobile, IsMobile = true });
+                dc.SaveChanges();
+            }
+            var filter = await c.GetStringAsync(Link(await c.GetStringAsync("/user.ivp/list"), "Filter"));
+            Func<(string, string)[], Task<string>> list = set => c.GetStringAsync("/user.ivp/list?" + string.Join("&", PageForms.BrowserFields(filter, "user.ivp/list")
+                .Where(f => !set.Any(s => s.Item1 == f.Item1)).Concat(set).Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            var byMobile = await list(new[] { ("fttMobilePhone", "3"), ("fltMobilePhone", mobile) });
+            var notPhone = await list(new[] { ("fttMobilePhone", "3"), ("fltMobilePhone", mobile), ("fttPhone", "4"), ("fltPhone", phone) });
+            await c.GetStringAsync(Link(filter, "Reset"));
+            Assert.Contains("name=\"id\" value=\"" + uid + "\"", byMobile);
+            Assert.DoesNotContain("name=\"id\" value=\"" + uid + "\"", notPhone);
+        }
+
+        [Fact]
         public async Task Company_document_rule_list_Columns_Apply_ends_on_the_company_list()
         {
             var (c, id, page) = await CompanyPage();
