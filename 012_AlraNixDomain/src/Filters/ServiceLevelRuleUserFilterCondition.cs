@@ -12,7 +12,9 @@ namespace AlraNix.Domain.Filters
     {
         public ServiceLevelRuleUserFilterCondition(string column, string caption, IQueryable dictionary)
             : base(column, caption, dictionary, "Id", "Name")
-        { }
+        {
+            Entity = "User";
+        }
 
         public ServiceLevelRuleUserFilterCondition(string column, string caption, IQueryable dictionary, string valuefield, string displayfield)
             : base(column, caption, dictionary, valuefield, displayfield)
@@ -21,18 +23,16 @@ namespace AlraNix.Domain.Filters
         }
 
         /// <summary>
-        /// Types 3 and 4 test only whether any users are assigned and ignore Value. Types 1 and 2
-        /// need Value to parse to at least one id.
+        /// Types 3 and 4 test whether any linked user is among the selected ids. All types need
+        /// Value to parse to at least one id.
         /// </summary>
         public override IQueryable<ServiceLevelRule> Filter(IQueryable<ServiceLevelRule> list)
         {
-            // Checked before the Value test, so these types take effect even when no ids were
-            // sent.
-            if (Type == 3) { return list.Where(t => t.ServiceLevelRuleUsers.Count != 0); }
-            if (Type == 4) { return list.Where(t => t.ServiceLevelRuleUsers.Count == 0); }
             if (Type < 1 || string.IsNullOrEmpty(Value)) { return list; }
             var ids = RequestHelper.GetIdsFromString(Value);
             if (ids == null || ids.Length == 0) { return list; }
+            if (Type == 3) { return list.Where(t => t.ServiceLevelRuleUsers.Any(tt => ids.Contains(tt.UserId))); }
+            if (Type == 4) { return list.Where(t => !t.ServiceLevelRuleUsers.Any(tt => ids.Contains(tt.UserId))); }
 
             if (Type == 1)
             {
