@@ -70,5 +70,19 @@ namespace AlraNix.Tests
                 Assert.False(dc.NotificationRules.Any(r => r.ServiceId == service && r.UserId == client));
             Assert.DoesNotContain(name + " (client):", await Users());
         }
+
+        [Fact]
+        public async Task TheUserListsServiceRoleFilterNotInAndUndefinedKeepAUserWithNoRoleInTheService()
+        {
+            var c = await web.SignedIn();
+            var (service, client, name) = await ServiceWithClient(c);
+            var other = (await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = name + "x", Login = name + "x", Password = "p1", Email = name + "x@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created)).GetProperty("Id").GetInt32();
+            foreach (var type in new[] { "2", "4" })
+            {
+                var list = await c.GetStringAsync($"/user.ivp/list?tb_serviceid={service}&fttName=1&fltName={name}&fttRoleId={type}&fltRoleId=3");
+                Assert.Contains("name=\"id\" value=\"" + other + "\"", list);
+                Assert.DoesNotContain("name=\"id\" value=\"" + client + "\"", list);
+            }
+        }
     }
 }
