@@ -53,7 +53,7 @@ public class TaskExecutorFilterCondition : UserRelationFilterCondition<Task, Use
         }
 
         var result = string.Empty;
-        var ids = RequestHelper.GetIdsFromString(_value)?.Select(s => s > 0 ? s : _userId).ToArray();
+        var ids = RequestHelper.GetIdsFromString(_value)?.Select(s => s > 0 ? s : _userId).Distinct().ToArray();
         if (ids == null || ids.Length == 0)
         {
             return list;
