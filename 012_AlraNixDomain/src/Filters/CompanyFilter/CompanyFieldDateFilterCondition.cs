@@ -68,6 +68,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             if (_type == 4)
                 return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
 
@@ -86,11 +88,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // This overwrites the parsed fields, so the query and any later Render or ToString
-                // see the server-local values. A whole day becomes the user's day expressed in
-                // server time.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                // Only the local copies are converted, so a later Render or ToString still sees
+                // the user's values. A whole day becomes the user's day expressed in server time;
+                // an empty date stays empty.
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
             // равно
             if (_type == 1)
