@@ -102,6 +102,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         /// <returns></returns>
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             // Types 4 and 5 ignore the dates entirely; the attribute function is compared against
             // 1900-01-01, which it returns when the attribute has no value.
             if (_type == 4)
@@ -125,13 +127,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             var firstTime = _date1.Hour > 0 || _date1.Minute > 0;
             var secondTime = _date2.Hour > 0 || _date2.Minute > 0;
 
-            // This converts the fields themselves, so calling Filter a second time (or ToSQLString
-            // after Filter) converts the dates again. The time flags are taken before conversion
-            // because a shift can give a date-only value a nonzero hour.
+            // Only local copies are converted, so the fields keep the user's dates, and an empty
+            // date stays empty. The time flags are taken before conversion because a shift can
+            // give a date-only value a nonzero hour.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
