@@ -181,7 +181,7 @@ namespace AlraNix.Domain.Filters
                         {
                             return list.Where(p => p.AssetFieldValues.Any(pp =>pp.FieldId==_fieldId && pp.DateValue > _date1));
                         }
-                        return list.Where(p => p.AssetFieldValues.Any(pp =>pp.FieldId==_fieldId && pp.DateValue > _date1));
+                        return list.Where(p => p.AssetFieldValues.Any(pp =>pp.FieldId==_fieldId && pp.DateValue >= _date1.AddDays(1)));
                     }
                     // Exclusive bounds. With times, both comparisons are strict.
                     if (dateWithTime1 | dateWithTime2)
