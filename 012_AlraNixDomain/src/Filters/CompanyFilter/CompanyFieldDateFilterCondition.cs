@@ -162,7 +162,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if ((_date1 != DateTime.MinValue) && isExactTime1)
                         return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue > _date1));
 
-                    return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue > _date1));
+                    return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue >= _date1.AddDays(1)));
                 }
                 // If either bound carries a time, both bounds are compared as exact moments and
                 // neither endpoint matches.
