@@ -213,7 +213,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         {
                             return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) > _date1);
                         }
-                        return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) > _date1);
+                        return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) >= _date1.AddDays(1));
                     }
                     if (firstTime || secondTime)
                     {
