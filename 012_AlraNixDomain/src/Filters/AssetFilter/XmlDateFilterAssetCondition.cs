@@ -282,12 +282,12 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) <= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1.ToSqlDate());
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND " +
@@ -301,12 +301,12 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) < 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date1.ToSqlDate());
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND " +
