@@ -319,11 +319,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 if (_date1 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) < 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) > 0",
                             _fieldId, isExactTime ? "n" : "dd", _date2.ToSqlDate());
                 if (_date2 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) > 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) < 0",
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 // Exclusive bounds require strictly negative and positive day differences, so both
                 // boundary days are left out, as in Filter.
