@@ -77,7 +77,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 			{
 				return
 					list.Where(
-						p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.NumericValue.HasValue == false));
+						p => !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.NumericValue.HasValue == true));
 			}
 
 			switch (_type)
