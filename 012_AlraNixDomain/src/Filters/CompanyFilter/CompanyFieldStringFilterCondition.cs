@@ -97,7 +97,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                 return
                     list.Where(
                         p =>
-                            p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.Value == ""));
+                            !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.Value != ""));
             }
             // Types 1 to 6 with no value leave the list unfiltered.
             if (string.IsNullOrEmpty(_value)) return list;
