@@ -64,9 +64,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         public void Init(NameValueCollection req)
         {
             _value = req["flt" + _column + "_" + _fieldId.ToString()];
-            // The value is HTML-encoded as soon as it is read, so Filter and ToSQLString compare
-            // the encoded text; e.g. "A&B" is searched as "A&amp;B".
-            _value = _value != null ? System.Web.HttpUtility.HtmlEncode(_value) : _value;
+            // The value is held as posted. Render HTML-encodes it when writing it into the page.
             if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _fieldId.ToString()]))
             {
                 // A value that does not parse sets _type to 0 and turns the filter off.
@@ -133,9 +131,9 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             }
 
             res.Append(@"</select></td>");
-            // The value is placed into the attribute as already encoded by Init. The box is hidden
-            // for defined and undefined.
-            res.Append(string.Format(CultureInfo.InvariantCulture, @"<td class=""tdvalue""><input type=""text"" class=""form-control flttext {2}"" id=""flt{0}_{3}"" name=""flt{0}_{3}"" value=""{1}""/></td></tr></table></div>", _column, _value, _type == 7 || _type == 8 ? "hidden" : "", _fieldId));
+            // The value is HTML-encoded into the attribute. The box is hidden for defined and
+            // undefined.
+            res.Append(string.Format(CultureInfo.InvariantCulture, @"<td class=""tdvalue""><input type=""text"" class=""form-control flttext {2}"" id=""flt{0}_{3}"" name=""flt{0}_{3}"" value=""{1}""/></td></tr></table></div>", _column, System.Web.HttpUtility.HtmlEncode(_value), _type == 7 || _type == 8 ? "hidden" : "", _fieldId));
 
             return res.ToString();
         }
