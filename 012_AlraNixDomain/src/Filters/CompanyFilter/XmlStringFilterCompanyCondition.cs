@@ -94,7 +94,6 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         public void Init(NameValueCollection req)
         {
             _value = req["flt" + _column + "_" + _fieldId];
-            _value = _value != null ? HttpUtility.HtmlEncode(_value) : _value;
 
             if (!string.IsNullOrEmpty(req["ftt" + _column + "_" + _fieldId]))
             {
@@ -165,7 +164,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                 sb.Append($"<option value=\"{i + 1}\" {(_type == i + 1 ? " selected" : "")}>{_types[i]}</option>");
             }
             sb.Append("</select></td>");
-            sb.Append($"<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {((_type==7||_type==8) ? "hidden" : "")}\" id=\"flt{_column}_{_fieldId}\" name=\"flt{_column}_{_fieldId}\" value=\"{_value}\"/></td></tr></table></div>");
+            sb.Append($"<td class=\"tdvalue\"><input type=\"text\" class=\"form-control flttext {((_type==7||_type==8) ? "hidden" : "")}\" id=\"flt{_column}_{_fieldId}\" name=\"flt{_column}_{_fieldId}\" value=\"{HttpUtility.HtmlEncode(_value)}\"/></td></tr></table></div>");
             return sb.ToString();
         }
 
