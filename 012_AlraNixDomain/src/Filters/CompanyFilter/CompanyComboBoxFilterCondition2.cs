@@ -140,7 +140,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             sb.AppendFormat(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><div {2}><select id=\"flt{0}_{3}\" name=\"flt{0}_{3}\" multiple=\"multiple\" title=\"{1}\" class=\"fltselect multipleselect\">", _column, FormatHelper.RemoveTags(_caption), (_type == 3 || _type == 4) ? "class=\"hidden\"" : "", _fieldId);
             foreach (int i in _dictionary.Keys)
             {
-                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, _dictionary[i], (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, HttpUtility.HtmlEncode(_dictionary[i]), (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
             }
             sb.Append("</select></div></td></tr></table></div>");
             return sb.ToString();
