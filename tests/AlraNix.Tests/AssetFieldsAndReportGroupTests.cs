@@ -1,16 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using AlraNix.Domain;
+using AlraNix.Domain.Filters;
 using AlraNix.Domain.Models;
 using Xunit;
 using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Tests
 {
-    /// <summary>Changing fields of several assets at once from the asset list, and the task report's grouping.</summary>
+    /// <summary>Changing fields of several assets at once from the asset list, its field filters, and the task report's grouping.</summary>
     [Collection("web")]
     public class AssetFieldsAndReportGroupTests
     {
@@ -83,6 +86,43 @@ namespace AlraNix.Tests
             Assert.Equal(new[] { "a" + tag, "b" + tag }, list.Where(x => x.EndsWith(tag) && !x.Contains("Type")));
             list = (await PageForms.IvpSheet(c, "/" + action + "?" + Query(PageForms.BrowserFields(tree, action)))).SelectMany(r => r).Select(x => x.ToString().Trim()).ToList();
             Assert.Equal(assets.Select(a => a.Name), list.Where(x => x.EndsWith(tag)));
+        }
+
+        [Fact]
+        public void AssetDateFieldBetweenWithOnlyAStartDateFindsTheLaterAssetForAUserWestOfTheServer()
+        {
+            var (asset, key) = AssetWithFieldValue(FieldType.Date, new AssetFieldValue { DateValue = new DateTime(2024, 3, 5) });
+            using var dc = new AlraNixDataContext();
+            var condition = new AssetFieldDateFilterCondition(dc, key, "Date", TimeZoneInfo.FindSystemTimeZoneById("Etc/GMT+12"), "additional assettype");
+            condition.Init(new NameValueCollection { ["ftt" + key] = "2", ["flt1" + key] = "01.03.2024" });
+            Assert.Equal(new[] { asset }, condition.Filter(dc.Assets).Select(a => a.Id).ToArray());
+        }
+
+        [Fact]
+        public void AssetStringFieldContainingTextWithAnAmpersandFindsTheAssetHoldingIt()
+        {
+            var (asset, key) = AssetWithFieldValue(FieldType.String, new AssetFieldValue { Value = "R&D lab" });
+            using var dc = new AlraNixDataContext();
+            var condition = new AssetFieldStringFilterCondition(dc, key, "Text", "additional assettype");
+            condition.Init(new NameValueCollection { ["ftt" + key] = "1", ["flt" + key] = "R&D" });
+            Assert.Equal(new[] { asset }, condition.Filter(dc.Assets).Select(a => a.Id).ToArray());
+        }
+
+        /// <summary>A new asset type with one field of the given type and an asset holding the value in it; returns the asset's id and the field's filter key as the asset list builds it.</summary>
+        private (int, string) AssetWithFieldValue(FieldType type, AssetFieldValue value)
+        {
+            // The program's start sets the connection string.
+            _ = web.Services;
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var field = new AssetTypeField { AssetType = new AssetType { Name = "Field " + tag }, NameXml = new XElement("Language", new XElement("En", "F" + tag)), FieldTypeId = (int)type, SortOrder = "1|0" };
+            value.AssetTypeField = field;
+            var asset = new Asset { AssetType = field.AssetType, Name = tag, Breadcrumbs = tag, OwnerId = 1, Created = DateTime.Now, Data = new XElement("data"), AssetFieldValues = { value } };
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.Assets.Add(asset);
+                dc.SaveChanges();
+            }
+            return (asset.Id, "Data_" + asset.TypeId + "_" + field.Id);
         }
 
         /// <summary>The task report reset, filtered on its Filter page to the tasks named with the mark; returns the Grouping form it links.</summary>
