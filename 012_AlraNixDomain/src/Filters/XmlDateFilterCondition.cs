@@ -65,6 +65,8 @@ namespace AlraNix.Domain.Filters
 
         public IQueryable<Task> Filter(IQueryable<Task> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             // Types 4 and 5 ("set" / "not set") ignore both dates. 1900-01-01 is the value this
             // code treats as "no value" from uf_GetDateTaskAttribute.
             if (_type == 4)
@@ -84,8 +86,9 @@ namespace AlraNix.Domain.Filters
 
 
             // Only when the user's zone differs from the server zone are both dates shifted into
-            // server-local time. This overwrites the fields, so every later branch compares
-            // against the shifted values.
+            // server-local time. Only local copies are shifted, so every later branch compares
+            // against the shifted values while the fields keep the user's. An empty date stays
+            // empty.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
