@@ -169,7 +169,7 @@ namespace AlraNix.Domain.Filters
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         if (date1IsTime) return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) > _date1);
-                        return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) > _date1);
+                        return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) >= _date1.AddDays(1));
                     }
                     if (date1IsTime || date2IsTime)
                         return (from task in list.Select(l => new
