@@ -24,8 +24,9 @@ namespace AlraNix.Agent.Service.Workers
                     await SendPushNotifications(stoppingToken);
 
                 }
-                catch
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
+                    _logger.LogError(ex, "PushNotifications error");
                 }
 
                 await Task.Delay(1000, stoppingToken);
