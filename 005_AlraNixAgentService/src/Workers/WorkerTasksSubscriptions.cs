@@ -15,7 +15,7 @@ namespace AlraNix.Agent.Service.Workers
     {
         public WorkerTasksSubscriptions(ILogger<WorkerTasksSubscriptions> logger, IEventLogger eventLogger) : base(logger, eventLogger) {}
         /// <summary>
-        /// Any exception escaping the inner loop is swallowed and the loop restarts after one
+        /// Any exception escaping the inner loop is logged and the loop restarts after one
         /// second, which resets all per-database timestamps.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -26,7 +26,10 @@ namespace AlraNix.Agent.Service.Workers
                 {
                     await RepeatTasksSubscriptions(stoppingToken);
                 }
-                catch { }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                {
+                    _logger.LogError(ex, "TasksSubscriptions error");
+                }
                 await Task.Delay(1000, stoppingToken);
             }
         }
@@ -50,7 +53,7 @@ namespace AlraNix.Agent.Service.Workers
 
             DateTime cycleStart = DateTime.Now;
             // Parsed once per restart; a missing or non-numeric setting throws before the loop and
-            // is swallowed by the outer catch.
+            // is logged by the outer catch.
             int maxCycleDuration = int.Parse(_appSettings["MaxCycleDuration"]);
 
             for (int x = 0; x < _connectionStrings.Count; x++)
