@@ -44,10 +44,10 @@ namespace AlraNix.Agent.Service.Workers
         /// <summary>Mails an error of the agent to ErrorEmails; not between 04:55 and 05:20.</summary>
         protected void SendErrorEmail(string body, string connectionString, string threadName)
         {
-            _logger.LogError("{Thread} {Database}: {Body}", threadName, connectionString, body);
+            var database = connectionString == null ? "" : new Npgsql.NpgsqlConnectionStringBuilder(connectionString).Database;
+            _logger.LogError("{Thread} {Database}: {Body}", threadName, database, body);
             var now = DateTime.Now.TimeOfDay;
             if (now > new TimeSpan(4, 55, 0) && now < new TimeSpan(5, 20, 0)) return;
-            var database = connectionString == null ? "" : new Npgsql.NpgsqlConnectionStringBuilder(connectionString).Database;
             SendMail(_appSettings["ErrorEmails"], $"Error from AlraNix Agent thread {threadName} on server {Environment.MachineName} database {database}", body);
         }
 
