@@ -166,10 +166,12 @@ namespace AlraNix.Web.API.Controllers
                     // GetResponse already throws a WebException for most error statuses, and that
                     // lands in the general catch; the status check only covers responses that come
                     // back without an error.
-                    HttpWebResponse response1 = (HttpWebResponse)req.GetResponse();
-                    if (response1.StatusCode != HttpStatusCode.OK)
+                    using (HttpWebResponse response1 = (HttpWebResponse)req.GetResponse())
                     {
-                        throw new HttpResponseException(HttpStatusCode.BadRequest, response1.StatusDescription);
+                        if (response1.StatusCode != HttpStatusCode.OK)
+                        {
+                            throw new HttpResponseException(HttpStatusCode.BadRequest, response1.StatusDescription);
+                        }
                     }
                 }
                 catch (HttpResponseException)
@@ -178,6 +180,7 @@ namespace AlraNix.Web.API.Controllers
                 }
                 catch (Exception e)
                 {
+                    (e as WebException)?.Response?.Dispose();
                     throw new HttpResponseException(HttpStatusCode.BadRequest, e.Message);
                 }
             }
