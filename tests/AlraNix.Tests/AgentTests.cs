@@ -565,6 +565,43 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task BeforeDeadlineTransitionMovesATaskWhoseDeadlineIsWithinTheRuleTime()
+        {
+            int id, toId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var from = new Status { NameXmlMapped = "<Language><En>from</En></Language>" };
+                var to = new Status { NameXmlMapped = "<Language><En>to</En></Language>" };
+                dc.Status.AddRange(from, to);
+                dc.SaveChanges();
+                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)AutoTransitionType.Deadline, Time = 60 });
+                var t = NewTask(dc, "before deadline " + Guid.NewGuid());
+                t.StatusId = from.Id;
+                t.Deadline = DateTime.Now.AddMinutes(10);
+                dc.SaveChanges();
+                (id, toId) = (t.Id, to.Id);
+            }
+            using (var agent = await Agent()) await agent.UpdateTransactions();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+        }
+
+        [Fact]
+        public async Task AutomaticStatusChangeGivesATaskWithoutALevelTheTermsOfTheFoundLevel()
+        {
+            int id;
+            using (var dc = new AlraNixDataContext(cs)) id = NewTask(dc, "level " + Guid.NewGuid()).Id;
+            using (var agent = await Agent()) await agent.AutomaticStatusChange();
+            using var check = new AlraNixDataContext(cs);
+            var task = check.Tasks.First(t => t.Id == id);
+            // The seeded level applies to everything; its terms are minutes per priority.
+            var norm = check.ServiceLevelPriorities.Single(p => p.ServiceLevelId == 1 && p.PriorityId == task.PriorityId);
+            Assert.Equal(1, task.ServiceLevelId);
+            Assert.Equal(norm.ResolutionTime, task.ResolutionDuration);
+            Assert.NotNull(task.Deadline);
+        }
+
+        [Fact]
         public async Task HourlyFilterSubscriptionIsMailed()
         {
             var name = "subscriber" + Guid.NewGuid().ToString("N")[..8];
