@@ -40,7 +40,7 @@ namespace AlraNix.API.Domain.Security
                 var adUser = context.Request.Headers["ADUser"];
 
                 if (!AuthenticateUser(
-                       authHeader.Substring("Basic ".Length).Trim(), adUser))
+                       authHeader.Substring("Basic".Length).Trim(), adUser))
                 {
                     // Return authentication error
                     context.Response.Headers
