@@ -195,6 +195,26 @@ namespace AlraNix.Tests
             Assert.True(check.TaskRepeatRule.First(r => r.Id == ruleId).NextCreateDate > DateTime.Now);
         }
 
+        [Fact]
+        public async Task WeeklyRuleCatchesUpOnItsOwnDay()
+        {
+            // A weekly rule on today's day of the week, stopped since two weeks ago.
+            int ruleId;
+            var today = DateTime.Today;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "weekly " + Guid.NewGuid());
+                var rule = new TaskRepeatRule { TemplateTaskId = t.Id, PeriodicityType = 2, PeriodicityValue = ((int)today.DayOfWeek).ToString(), RepeatTime = "00:00", StartDate = today.AddDays(-21), Active = true, NextCreateDate = today.AddDays(-14), CopyDetails = true, TimeZone = TimeZoneInfo.Local.Id };
+                dc.TaskRepeatRule.Add(rule);
+                dc.SaveChanges();
+                ruleId = rule.Id;
+            }
+            using (var agent = await Agent()) agent.GenerateRepeatedTasks();
+            // Each missed week is made on the rule's day, none on the day after.
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(new[] { today.AddDays(-14), today.AddDays(-7), today }, check.Tasks.Where(t => t.TaskRepeatRuleId == ruleId).OrderBy(t => t.Created).Select(t => t.Created).ToArray());
+        }
+
         /// <summary>Sends what is queued, as the agent's mail job does, through the mail host; returns the maildir's mails.</summary>
         private async Task<string[]> SendQueued()
         {
