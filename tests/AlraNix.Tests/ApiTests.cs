@@ -98,6 +98,15 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AnotherAuthorizationSchemeIsRefusedAsUnsigned()
+        {
+            // A Bearer header, which the API does not take, is answered as a call without credentials.
+            var c = web.Client();
+            c.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "x");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/User?getcurrentuserinfo=true")).StatusCode);
+        }
+
+        [Fact]
         public async Task UsersAndUserFields()
         {
             var (id, login) = await NewUser();
