@@ -658,7 +658,7 @@ public partial class TaskService : ITaskService
             // This loads the ticket, its descendants (all tasks whose path starts with this
             // ticket's path) and its direct parent, all from the same root, ordered by path.
             var relatedTasks = await (from t in dc.Tasks.Where(t => t.RootId == dbTask.RootId &&
-                                                                   (EF.Functions.ILike(t.Path, dbTask.Path + "%") ||
+                                                                   (t.Path == dbTask.Path || EF.Functions.ILike(t.Path, dbTask.Path + "/%") ||
                                                                     dbTask.ParentId.HasValue &&
                                                                     t.Id == dbTask.ParentId))
                                       orderby t.Path
