@@ -89,9 +89,7 @@ namespace AlraNix.Common.Filter
 
             if (Type == 5)
             {
-                // nullVar is passed but not placed in this format, and a not-null guard here would
-                // contradict the == null test.
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, str, nullVar));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             }
 
             if (Date1 == DateTime.MinValue && Date2 == DateTime.MinValue)
