@@ -84,12 +84,12 @@ namespace AlraNix.Domain.Filters
         public IQueryable<Models.Task> Filter(IQueryable<Models.Task> list)
         {
             // With a nullable column the dynamic expression compares through .Value. Types 4 and 5
-            // below also append it to the null test.
+            // below test the column itself for null.
             var nu = Nullable ? ".Value" : "";
             if (Type == 4)
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nu));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             if (Type == 5)
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nu));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             // Only types 4 and 5 work without any date, so every other type with both dates unset
             // leaves the query unchanged.
             if (Date1 == DateTime.MinValue && Date2 == DateTime.MinValue)
@@ -171,9 +171,9 @@ namespace AlraNix.Domain.Filters
         {
             var nu = Nullable ? ".Value" : "";
             if (Type == 4)
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nu));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             if (Type == 5)
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nu));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             if (Date1 == DateTime.MinValue && Date2 == DateTime.MinValue)
                 return list;
 
