@@ -73,9 +73,9 @@ namespace AlraNix.Mvc.FilterConditions
             // format strings work for both column kinds.
             var value = Nullable ? ".Value" : "";
             if (Type == 4)
-                return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, value));
+                return list.Where(String.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             if (Type == 5)
-                return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, value));
+                return list.Where(String.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
 
             // Any type other than 4 or 5 needs at least one date; with none, the list is returned
             // unfiltered.
