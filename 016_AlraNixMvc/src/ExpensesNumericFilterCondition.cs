@@ -121,8 +121,8 @@ namespace AlraNix.Mvc
         public IQueryable<TaskExpensePair> Filter(IQueryable<TaskExpensePair> list)
         {
             string nullablePostfix = _nullable ? ".Value" : "";
-            if (_type == 6) return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} != null", _column, nullablePostfix));
-            if (_type == 7) return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == null", _column, nullablePostfix));
+            if (_type == 6) return list.Where(String.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
+            if (_type == 7) return list.Where(String.Format(CultureInfo.InvariantCulture, "{0} == null", _column));
             switch (_type)
             {
                 case 1:
