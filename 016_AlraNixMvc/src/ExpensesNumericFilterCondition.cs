@@ -133,6 +133,10 @@ namespace AlraNix.Mvc
                     return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nullablePostfix), Value1);
                 case 4:
                     int[] ids = RequestHelper.GetIdsFromString(_values);
+                    if (ids.Length == 0)
+                    {
+                        return list.Where(e => false);
+                    }
                     StringBuilder sb = new StringBuilder();
                     foreach (int id in ids)
                     {
@@ -232,6 +236,10 @@ namespace AlraNix.Mvc
                     return $"[t0].{_column} < {Value1}";
                 case 4:
                     int[] ids = RequestHelper.GetIdsFromString(_values);
+                    if (ids.Length == 0)
+                    {
+                        return "(1=0)";
+                    }
                     StringBuilder sb = new StringBuilder();
                     foreach (int id in ids)
                     {
