@@ -335,6 +335,30 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task NameFilterFindsANameWithAnAmpersand()
+        {
+            var tag = "vta" + Guid.NewGuid().ToString("N")[..8];
+            NewTasks(tag, " Smith & Sons", " Smith and Sons");
+            var client = await web.SignedIn();
+            var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => f.Item1 != "fttname" && f.Item1 != "fltname").Concat(new[] { ("fttname", "1"), ("fltname", tag + " Smith & Sons") });
+            await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+            var list = await Ok(client.GetAsync("/Task/List?tb_pagesize=200"));
+            Assert.Equal(new[] { tag + " Smith &amp; Sons" }, Regex.Matches(list, tag + "[^<]*").Select(m => m.Value).Distinct());
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
+        public async Task HoursIsInWithNoNumbersListsNoTask()
+        {
+            NewTasks("vth", "1");
+            var client = await web.SignedIn();
+            var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !f.Item1.EndsWith("hours")).Concat(new[] { ("ftthours", "4"), ("flt1hours", "") });
+            await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+            Assert.Contains("<p>0 tasks</p>", await Ok(client.GetAsync("/Task/List")));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
         public async Task FirstViewListsWhatItsServiceSelectShowsAndSoDoesItsExcel()
         {
             var tag = "vsl" + Guid.NewGuid().ToString("N")[..8];
