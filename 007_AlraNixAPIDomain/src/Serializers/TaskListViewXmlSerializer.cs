@@ -38,8 +38,8 @@ namespace AlraNix.API.Domain.Serializers
 
             // * Tasks 
             writer.WriteStartElement("Tasks");
-            // Description is written as CDATA, not sanitized text, so it keeps its characters as
-            // written.
+            // Description is written as CDATA, not escaped text, so it keeps its markup characters
+            // as written.
             var cstProperties = new string[] { "Description" };
             foreach (var item in concreteGraph.Tasks)
             {
@@ -55,7 +55,10 @@ namespace AlraNix.API.Domain.Serializers
                     {
                         writer.WriteStartElement(taskProperty.Key);
 
-                        writer.WriteCData(taskProperty.Value != null ? taskProperty.Value.ToString() : String.Empty);
+                        var cdataText = taskProperty.Value != null ? XmlHelper.SanitizeXmlString(taskProperty.Value.ToString()) : String.Empty;
+                        var cdataParts = cdataText.Split(new[] { "]]>" }, StringSplitOptions.None);
+                        for (var i = 0; i < cdataParts.Length; i++)
+                            writer.WriteCData((i > 0 ? ">" : String.Empty) + cdataParts[i] + (i < cdataParts.Length - 1 ? "]]" : String.Empty));
 
                         writer.WriteEndElement();
                     }
