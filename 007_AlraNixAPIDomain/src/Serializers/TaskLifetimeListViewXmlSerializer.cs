@@ -38,7 +38,7 @@ namespace AlraNix.API.Domain.Serializers
 
             // * TaskLifetimes
             writer.WriteStartElement("TaskLifetimes");
-            // Comments is written as CDATA, not sanitized text, so it keeps its characters as
+            // Comments is written as CDATA, not escaped text, so it keeps its markup characters as
             // written.
             var cstProperties = new string[] { "Comments" };
             foreach (var item in concreteGraph.TaskLifetimes)
@@ -57,7 +57,10 @@ namespace AlraNix.API.Domain.Serializers
 
                         // A null comment gives an empty CDATA section rather than a missing
                         // element.
-                        writer.WriteCData(taskProperty.Value != null ? taskProperty.Value.ToString() : String.Empty);
+                        var cdataText = taskProperty.Value != null ? XmlHelper.SanitizeXmlString(taskProperty.Value.ToString()) : String.Empty;
+                        var cdataParts = cdataText.Split(new[] { "]]>" }, StringSplitOptions.None);
+                        for (var i = 0; i < cdataParts.Length; i++)
+                            writer.WriteCData((i > 0 ? ">" : String.Empty) + cdataParts[i] + (i < cdataParts.Length - 1 ? "]]" : String.Empty));
 
                         writer.WriteEndElement();
                     }
