@@ -166,6 +166,7 @@ namespace AlraNix.Domain.Models
                 var results = ResolveConflicts(ex);
                 try { SubmitChanges(); }
                 catch (DbUpdateConcurrencyException) { results.Add(ResourceHelper.GeneralResource("Errors.ConflictRepeated")); return results; }
+                return results;
             }
             return new List<string>();
         }
@@ -178,6 +179,7 @@ namespace AlraNix.Domain.Models
                 var results = ResolveConflicts(ex);
                 try { await SubmitChangesAsync(); }
                 catch (DbUpdateConcurrencyException) { results.Add(ResourceHelper.GeneralResource("Errors.ConflictRepeated")); return results; }
+                return results;
             }
             return new List<string>();
         }
