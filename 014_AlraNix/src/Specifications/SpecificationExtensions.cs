@@ -23,8 +23,8 @@ namespace AlraNix.Specifications
                 return rightHand ?? leftHand;
             }
 
-            var invokedExpression = Expression.Invoke(rightHand.Predicate, leftHand.Predicate.Parameters);
-            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.OrElse, leftHand.Predicate.Body, invokedExpression), leftHand.Predicate.Parameters));
+            var invokedExpression = Expression.Invoke(leftHand.Predicate, rightHand.Predicate.Parameters);
+            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.OrElse, rightHand.Predicate.Body, invokedExpression), rightHand.Predicate.Parameters));
         }
     }
 }
