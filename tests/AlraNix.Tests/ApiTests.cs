@@ -409,6 +409,14 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TaskKeepsTheResolutionDateSentByAnEdit()
+        {
+            var id = await NewTask("Resolved " + u);
+            await Read(await api.PutAsync($"/api/Task/{id}", Json(new { ResolutionDateFact = "2026-12-21T10:00:00" })));
+            Assert.StartsWith("2026-12-21T10:00", (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("ResolutionDateFact").GetString());
+        }
+
+        [Fact]
         public async Task CreatedTaskLocationGivesThatTask()
         {
             var created = await api.PostAsync("/api/Task", Json(await NewTaskForm()));
