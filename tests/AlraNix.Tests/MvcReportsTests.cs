@@ -317,6 +317,25 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task CategoryReportListsTheParentOfACategoryItCounts()
+        {
+            var c = await web.SignedIn();
+            var (_, mark) = await ThreeTasks(c);
+            using (var dc = new AlraNixDataContext())
+            {
+                var parent = dc.Categories.Add(new Category { NameXml = new XElement("Language", new XElement("En", "Parent " + mark)) }).Entity;
+                dc.SaveChanges();
+                var child = dc.Categories.Add(new Category { ParentId = parent.Id, NameXml = new XElement("Language", new XElement("En", "Child " + mark)) }).Entity;
+                dc.SaveChanges();
+                dc.TaskCategories.Add(new TaskCategory { TaskId = dc.Tasks.Single(t => t.Name == mark + " 0").Id, CategoryId = child.Id });
+                dc.SaveChanges();
+            }
+            var categories = await IvpReport(c, "categoryreport", mark);
+            Assert.Contains("Child " + mark, categories);
+            Assert.Contains("Parent " + mark, categories);
+        }
+
+        [Fact]
         public async Task TaskReportExcelHoldsTheStatusPriorityAndServiceNames()
         {
             var c = await web.SignedIn();
