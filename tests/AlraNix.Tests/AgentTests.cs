@@ -195,6 +195,26 @@ namespace AlraNix.Tests
             Assert.True(check.TaskRepeatRule.First(r => r.Id == ruleId).NextCreateDate > DateTime.Now);
         }
 
+        [Fact]
+        public async Task WeeklyRuleCatchesUpOnItsOwnDay()
+        {
+            // A weekly rule on today's day of the week, stopped since two weeks ago.
+            int ruleId;
+            var today = DateTime.Today;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var t = NewTask(dc, "weekly " + Guid.NewGuid());
+                var rule = new TaskRepeatRule { TemplateTaskId = t.Id, PeriodicityType = 2, PeriodicityValue = ((int)today.DayOfWeek).ToString(), RepeatTime = "00:00", StartDate = today.AddDays(-21), Active = true, NextCreateDate = today.AddDays(-14), CopyDetails = true, TimeZone = TimeZoneInfo.Local.Id };
+                dc.TaskRepeatRule.Add(rule);
+                dc.SaveChanges();
+                ruleId = rule.Id;
+            }
+            using (var agent = await Agent()) agent.GenerateRepeatedTasks();
+            // Each missed week is made on the rule's day, none on the day after.
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(new[] { today.AddDays(-14), today.AddDays(-7), today }, check.Tasks.Where(t => t.TaskRepeatRuleId == ruleId).OrderBy(t => t.Created).Select(t => t.Created).ToArray());
+        }
+
         /// <summary>Sends what is queued, as the agent's mail job does, through the mail host; returns the maildir's mails.</summary>
         private async Task<string[]> SendQueued()
         {
@@ -562,6 +582,43 @@ namespace AlraNix.Tests
             using (var agent = await Agent()) await agent.UpdateTransactions();
             using var check = new AlraNixDataContext(cs);
             Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+        }
+
+        [Fact]
+        public async Task BeforeDeadlineTransitionMovesATaskWhoseDeadlineIsWithinTheRuleTime()
+        {
+            int id, toId;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                var from = new Status { NameXmlMapped = "<Language><En>from</En></Language>" };
+                var to = new Status { NameXmlMapped = "<Language><En>to</En></Language>" };
+                dc.Status.AddRange(from, to);
+                dc.SaveChanges();
+                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)AutoTransitionType.Deadline, Time = 60 });
+                var t = NewTask(dc, "before deadline " + Guid.NewGuid());
+                t.StatusId = from.Id;
+                t.Deadline = DateTime.Now.AddMinutes(10);
+                dc.SaveChanges();
+                (id, toId) = (t.Id, to.Id);
+            }
+            using (var agent = await Agent()) await agent.UpdateTransactions();
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+        }
+
+        [Fact]
+        public async Task AutomaticStatusChangeGivesATaskWithoutALevelTheTermsOfTheFoundLevel()
+        {
+            int id;
+            using (var dc = new AlraNixDataContext(cs)) id = NewTask(dc, "level " + Guid.NewGuid()).Id;
+            using (var agent = await Agent()) await agent.AutomaticStatusChange();
+            using var check = new AlraNixDataContext(cs);
+            var task = check.Tasks.First(t => t.Id == id);
+            // The seeded level applies to everything; its terms are minutes per priority.
+            var norm = check.ServiceLevelPriorities.Single(p => p.ServiceLevelId == 1 && p.PriorityId == task.PriorityId);
+            Assert.Equal(1, task.ServiceLevelId);
+            Assert.Equal(norm.ResolutionTime, task.ResolutionDuration);
+            Assert.NotNull(task.Deadline);
         }
 
         [Fact]

@@ -98,6 +98,15 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AnotherAuthorizationSchemeIsRefusedAsUnsigned()
+        {
+            // A Bearer header, which the API does not take, is answered as a call without credentials.
+            var c = web.Client();
+            c.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "x");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/User?getcurrentuserinfo=true")).StatusCode);
+        }
+
+        [Fact]
         public async Task UsersAndUserFields()
         {
             var (id, login) = await NewUser();
@@ -397,6 +406,14 @@ namespace AlraNix.Tests
             {
                 await PageForms.Language(c, "en");
             }
+        }
+
+        [Fact]
+        public async Task TaskKeepsTheResolutionDateSentByAnEdit()
+        {
+            var id = await NewTask("Resolved " + u);
+            await Read(await api.PutAsync($"/api/Task/{id}", Json(new { ResolutionDateFact = "2026-12-21T10:00:00" })));
+            Assert.StartsWith("2026-12-21T10:00", (await Read(await api.GetAsync($"/api/Task/{id}"))).GetProperty("Task").GetProperty("ResolutionDateFact").GetString());
         }
 
         [Fact]

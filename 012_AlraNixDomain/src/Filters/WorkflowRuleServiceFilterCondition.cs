@@ -241,9 +241,9 @@ namespace AlraNix.Domain.Filters
                             break;
                     }
 
-                    foreach (var id in ids)
+                    foreach (var id in (this.Type == 1 || this.Type == 2) ? ids.Take(1) : ids)
                     {
-                        sb.Append(" '" + id.Replace("'", "''") + "',");
+                        sb.Append(" '" + id.Replace("'", "''") + (this.Type == 2 ? "%" : string.Empty) + "',");
                     }
 
                     if (sb.Length > 0)

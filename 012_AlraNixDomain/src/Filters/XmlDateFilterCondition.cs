@@ -65,6 +65,8 @@ namespace AlraNix.Domain.Filters
 
         public IQueryable<Task> Filter(IQueryable<Task> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             // Types 4 and 5 ("set" / "not set") ignore both dates. 1900-01-01 is the value this
             // code treats as "no value" from uf_GetDateTaskAttribute.
             if (_type == 4)
@@ -84,12 +86,13 @@ namespace AlraNix.Domain.Filters
 
 
             // Only when the user's zone differs from the server zone are both dates shifted into
-            // server-local time. This overwrites the fields, so every later branch compares
-            // against the shifted values.
+            // server-local time. Only local copies are shifted, so every later branch compares
+            // against the shifted values while the fields keep the user's. An empty date stays
+            // empty.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
@@ -166,7 +169,7 @@ namespace AlraNix.Domain.Filters
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         if (date1IsTime) return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) > _date1);
-                        return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) > _date1);
+                        return list.Where(l => l.TypeId == _taskTypeId && _dc.uf_GetDateTaskAttribute(l.Id, _fieldId) >= _date1.AddDays(1));
                     }
                     if (date1IsTime || date2IsTime)
                         return (from task in list.Select(l => new
@@ -289,8 +292,8 @@ namespace AlraNix.Domain.Filters
                 // .Date drops the time of day after the shift. Whenever this branch runs,
                 // date1IsTime below is therefore false and every DATEDIFF compares by days ("dd"),
                 // not minutes ("n").
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
             }
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue)
                 return string.Empty;
@@ -317,12 +320,12 @@ namespace AlraNix.Domain.Filters
                     if (_date1 == DateTime.MinValue && _date2 != DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
                     }
                     // DATEDIFF(field, date2) <= 0 means field <= date2, and DATEDIFF(field, date1)
                     // >= 0 means field >= date1. Note that argument {4} is _date1 and {3} is
@@ -343,12 +346,12 @@ namespace AlraNix.Domain.Filters
                     if (_date1 == DateTime.MinValue && _date2 != DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date1 != DateTime.MinValue && _date2 == DateTime.MinValue)
                     {
                         return string.Format(@"TypeId={0} AND CAST(Data.query('data(/data/field[@id=""{1}""])')AS nvarchar(max)) != '' AND " +
-                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
+                                             @" DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=""{1}""])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, date1IsTime ? "n" : "dd", _date1.ToSqlDate());
                     }
                     // The same as the inclusive case with strict comparisons. For days 1–3, only
                     // rows on day 2 match.

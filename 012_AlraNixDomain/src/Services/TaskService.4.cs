@@ -218,7 +218,7 @@ public partial class TaskService : ITaskService
             ResolutionOverdue = dbTask.ResolutionOverdue,
             ReactionOverdue = dbTask.ReactionOverdue,
             Now = DateTime.Now.ConvertToTimeZone(userTimeZoneId).ToDateString(),
-            IsCoordinator = dc.Coordinators.Any(tc => tc.UserId == identity.Id),
+            IsCoordinator = dc.Coordinators.Any(tc => tc.UserId == identity.Id && tc.CoordinationListId == dbTask.ActiveCoordinationListId),
             CompletionStatus = dbTask.CompletionStatus,
             CoordinationListIds = concurrences
         };
@@ -284,7 +284,7 @@ public partial class TaskService : ITaskService
                 (model.CoordinatorIds!.Contains(su.UserId) ||
                  model.ObserverIds!.Contains(su.UserId) ||
                  su.UserId == model.CreatorId));
-        model.ClientUsers = clientIds.Select(su => new UserDto { Id = su.Id, Name = su.User.Name }).ToList();
+        model.ClientUsers = clientIds.Select(su => new UserDto { Id = su.UserId, Name = su.User.Name }).ToList();
 
         IncrementLog("клиенты на заявке");
 
@@ -658,7 +658,7 @@ public partial class TaskService : ITaskService
             // This loads the ticket, its descendants (all tasks whose path starts with this
             // ticket's path) and its direct parent, all from the same root, ordered by path.
             var relatedTasks = await (from t in dc.Tasks.Where(t => t.RootId == dbTask.RootId &&
-                                                                   (EF.Functions.ILike(t.Path, dbTask.Path + "%") ||
+                                                                   (t.Path == dbTask.Path || EF.Functions.ILike(t.Path, dbTask.Path + "/%") ||
                                                                     dbTask.ParentId.HasValue &&
                                                                     t.Id == dbTask.ParentId))
                                       orderby t.Path

@@ -154,7 +154,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             sb.AppendFormat(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><div {2}><select id=\"flt{0}_{3}\" name=\"flt{0}_{3}\" multiple=\"multiple\" title=\"{1}\" class=\"fltselect multipleselect\">", _column, FormatHelper.RemoveTags(_caption), (_type == 3 || _type == 4) ? "class=\"hidden\"" : "", _fieldId);
             foreach (int i in _dictionary.Keys)
             {
-                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, _dictionary[i], (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, HttpUtility.HtmlEncode(_dictionary[i]), (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
             }
             sb.Append("</select></div></td></tr></table></div>");
             return sb.ToString();
@@ -222,10 +222,9 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         // The first term opens the parenthesis and every later term is joined with
                         // the separator. The closing parenthesis is added after the loop.
                         sb.Append(sb.Length > 0 ? separator : "(");
-                        // Each id is compared with its dictionary text, not with the id itself. An
-                        // id that is not in _dictionary throws KeyNotFoundException. With ids 3
-                        // and 7 and type 1, this gives "(X=text3 OR X=text7)".
-                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append(_dictionary[selectId]);
+                        // Each id is compared, as quoted text, with the stored field value, as
+                        // Filter does. With ids 3 and 7 and type 1, this gives "(X='3' OR X='7')".
+                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append('\'').Append(selectId.ToString(CultureInfo.InvariantCulture)).Append('\'');
                     }
                     sb.Append(")");
                     return sb.ToString();

@@ -61,8 +61,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
-            // "Set" and "unset" both need a CompanyFieldValues row for this field. A company with
-            // no such row matches neither.
+            // "Set" needs a CompanyFieldValues row for this field. A company with no such row
+            // matches "unset".
             if (_type == 3)
             {
                 // указано
@@ -71,7 +71,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             if (_type == 4)
             {
                 // не указано
-                return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.ComboboxId == null));
+                return list.Where(p => !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.ComboboxId != null));
             }
             if (_type == 1 && !string.IsNullOrEmpty(_value))
             {
@@ -140,7 +140,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             sb.AppendFormat(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><div {2}><select id=\"flt{0}_{3}\" name=\"flt{0}_{3}\" multiple=\"multiple\" title=\"{1}\" class=\"fltselect multipleselect\">", _column, FormatHelper.RemoveTags(_caption), (_type == 3 || _type == 4) ? "class=\"hidden\"" : "", _fieldId);
             foreach (int i in _dictionary.Keys)
             {
-                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, _dictionary[i], (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", i, HttpUtility.HtmlEncode(_dictionary[i]), (itemIds != null && itemIds.Contains(i)) ? "selected=\"true\"" : ""));
             }
             sb.Append("</select></div></td></tr></table></div>");
             return sb.ToString();
@@ -202,10 +202,19 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     var separator = (_type == 1) ? " OR " : " AND ";
                     foreach (int selectId in selectIds)
                     {
+                        string text;
+                        if (!_dictionary.TryGetValue(selectId, out text))
+                        {
+                            continue;
+                        }
                         sb.Append(sb.Length > 0 ? separator : "(");
                         // Compares the dictionary text for each id. An id missing from _dictionary
-                        // throws KeyNotFoundException.
-                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append(_dictionary[selectId]);
+                        // is skipped.
+                        sb.AppendFormat("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max))", _fieldId).Append(column).Append("N'").Append((text ?? string.Empty).Replace("'", "''")).Append("'");
+                    }
+                    if (sb.Length == 0)
+                    {
+                        return _type == 1 ? "1=0" : string.Empty;
                     }
                     sb.Append(")");
                     return sb.ToString();

@@ -68,11 +68,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             if (_type == 4)
                 return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
 
             if (_type == 5)
-                return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
+                return list.Where(p => !p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue.HasValue == true));
 
             // From here on, at least one bound is set. Any branch below that tests one bound for
             // MinValue therefore treats it as open-ended.
@@ -86,11 +88,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
 
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // This overwrites the parsed fields, so the query and any later Render or ToString
-                // see the server-local values. A whole day becomes the user's day expressed in
-                // server time.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                // Only the local copies are converted, so a later Render or ToString still sees
+                // the user's values. A whole day becomes the user's day expressed in server time;
+                // an empty date stays empty.
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
             // равно
             if (_type == 1)
@@ -160,7 +162,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if ((_date1 != DateTime.MinValue) && isExactTime1)
                         return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue > _date1));
 
-                    return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue > _date1));
+                    return list.Where(p => p.CompanyFieldValues.Any(pp => pp.FieldId == _fieldId && pp.DateValue >= _date1.AddDays(1)));
                 }
                 // If either bound carries a time, both bounds are compared as exact moments and
                 // neither endpoint matches.
@@ -262,7 +264,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             if (_type == 4)
                 return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != ''", _fieldId);
             if (_type == 5)
-                return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != ''", _fieldId);
+                return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) = ''", _fieldId);
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 // Unlike Filter, this keeps only the date part after shifting, so converted bounds
@@ -284,7 +286,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) = 0",
                             _fieldId,
                             isExactTime ? "n" : "dd",
-                            _date1);
+                            _date1.ToSqlDate());
             }
             // между включительно
             if (_type == 2)
@@ -295,11 +297,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 if (_date1 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) <= 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) >= 0",
                             _fieldId, isExactTime ? "n" : "dd", _date2.ToSqlDate());
                 if (_date2 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) >= 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) <= 0",
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 // The stored value must be on or before the second bound and on or after the
                 // first.
@@ -317,11 +319,11 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 if (_date1 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) < 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) > 0",
                             _fieldId, isExactTime ? "n" : "dd", _date2.ToSqlDate());
                 if (_date2 == DateTime.MinValue)
                     return string.Format("CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND " +
-                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) > 0",
+                        " DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) < 0",
                             _fieldId, isExactTime ? "n" : "dd", _date1.ToSqlDate());
                 // Exclusive bounds require strictly negative and positive day differences, so both
                 // boundary days are left out, as in Filter.

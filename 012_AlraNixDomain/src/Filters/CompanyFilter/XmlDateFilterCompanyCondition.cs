@@ -69,7 +69,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         /// Активен ли фильтр
         /// </summary>
         public bool Active
-        { get { return _type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue); } }
+        { get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); } }
 
         private DateTime _date1 = DateTime.MinValue;
         private DateTime _date2 = DateTime.MinValue;
@@ -102,6 +102,8 @@ namespace AlraNix.Domain.Filters.CompanyFilter
         /// <returns></returns>
         public IQueryable<Company> Filter(IQueryable<Company> list)
         {
+            var _date1 = this._date1;
+            var _date2 = this._date2;
             // Types 4 and 5 ignore the dates entirely; the attribute function is compared against
             // 1900-01-01, which it returns when the attribute has no value.
             if (_type == 4)
@@ -125,13 +127,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             var firstTime = _date1.Hour > 0 || _date1.Minute > 0;
             var secondTime = _date2.Hour > 0 || _date2.Minute > 0;
 
-            // This converts the fields themselves, so calling Filter a second time (or ToSQLString
-            // after Filter) converts the dates again. The time flags are taken before conversion
-            // because a shift can give a date-only value a nonzero hour.
+            // Only local copies are converted, so the fields keep the user's dates, and an empty
+            // date stays empty. The time flags are taken before conversion because a shift can
+            // give a date-only value a nonzero hour.
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : FormatHelper.ConvertToTimeZone(_date1, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : FormatHelper.ConvertToTimeZone(_date2, _userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
@@ -211,7 +213,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                         {
                             return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) > _date1);
                         }
-                        return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) > _date1);
+                        return list.Where(l => _dc.uf_GetDateCompanyAttribute(l.Id, _fieldId) >= _date1.AddDays(1));
                     }
                     if (firstTime || secondTime)
                     {
@@ -324,7 +326,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     }
                     return String.Format(
                         "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) = 0", _fieldId,
-                        firstTime ? "n" : "dd", _date1);
+                        firstTime ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                 case 2:
                     if (_date1 == _date2)
                     {
@@ -335,13 +337,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date2));
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) >= 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) <= 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date1));
                     }
                     // DATEDIFF(unit, value, bound) is positive when the bound lies after the
@@ -360,13 +362,13 @@ namespace AlraNix.Domain.Filters.CompanyFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date2));
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format(
-                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) > 0", _fieldId, firstTime ? "n" : "dd",
+                            "CAST(Data.query('data(/data/field[@id=\"{0}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({1},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{2}',103)) < 0", _fieldId, firstTime ? "n" : "dd",
                             FormatHelper.ToSqlDate(_date1));
                     }
                     // The same layout with strict comparisons, so both end days (or end minutes)

@@ -36,7 +36,7 @@ namespace AlraNix.Domain.Filters.UserFilter
         /// <summary>
         /// Активно ли условие
         /// </summary>
-        public bool Active { get { return _type > 0 && !String.IsNullOrEmpty(_value); } }
+        public bool Active { get { return _type == 7 || _type == 8 || (_type > 0 && !String.IsNullOrEmpty(_value)); } }
 
         private readonly AlraNixDataContext _dc;
 
@@ -158,7 +158,7 @@ namespace AlraNix.Domain.Filters.UserFilter
         {
             if (_type <= 0)
                 return string.Empty;
-            return string.Format("ftt{0}_{3}={1}&flt{0}_{3}={2}", _column, _type, _value, _fieldId);
+            return string.Format("ftt{0}_{3}={1}&flt{0}_{3}={2}", _column, _type, HttpUtility.UrlEncode(HttpUtility.HtmlDecode(_value)), _fieldId);
         }
 
         /// <summary>
