@@ -57,10 +57,7 @@ namespace AlraNix.API.Domain.Serializers
 
                         // A null comment gives an empty CDATA section rather than a missing
                         // element.
-                        var cdataText = taskProperty.Value != null ? XmlHelper.SanitizeXmlString(taskProperty.Value.ToString()) : String.Empty;
-                        var cdataParts = cdataText.Split(new[] { "]]>" }, StringSplitOptions.None);
-                        for (var i = 0; i < cdataParts.Length; i++)
-                            writer.WriteCData((i > 0 ? ">" : String.Empty) + cdataParts[i] + (i < cdataParts.Length - 1 ? "]]" : String.Empty));
+                        XmlHelper.WriteCData(writer, taskProperty.Value != null ? taskProperty.Value.ToString() : null);
 
                         writer.WriteEndElement();
                     }

@@ -25,6 +25,14 @@ namespace AlraNix.API.Toolkit.Helpers
 				if (XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)) sb.Append(c);
 			return sb.ToString();
 		}
+
+		/// <summary>Writes the text as CDATA: characters XML 1.0 does not allow are left out, and a "]]>" in it is split across two sections.</summary>
+		public static void WriteCData(XmlWriter writer, string value)
+		{
+			var parts = (value != null ? SanitizeXmlString(value) : String.Empty).Split(new[] { "]]>" }, StringSplitOptions.None);
+			for (var i = 0; i < parts.Length; i++)
+				writer.WriteCData((i > 0 ? ">" : String.Empty) + parts[i] + (i < parts.Length - 1 ? "]]" : String.Empty));
+		}
 	}
 
 	/// <summary>Conversions of API input that may come as a number, a text or a list.</summary>
