@@ -565,27 +565,17 @@ namespace AlraNix.Tests
         [Fact]
         public async Task TimedTransitionChangesTheStatus()
         {
-            int id, toId;
-            using (var dc = new AlraNixDataContext(cs))
-            {
-                var from = new Status { NameXmlMapped = "<Language><En>from</En></Language>" };
-                var to = new Status { NameXmlMapped = "<Language><En>to</En></Language>" };
-                dc.Status.AddRange(from, to);
-                dc.SaveChanges();
-                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)AutoTransitionType.Status, Time = 1 });
-                var t = NewTask(dc, "transition " + Guid.NewGuid());
-                t.StatusId = from.Id;
-                t.LastStatusChangedDate = DateTime.Now.AddMinutes(-10);
-                dc.SaveChanges();
-                (id, toId) = (t.Id, to.Id);
-            }
-            using (var agent = await Agent()) await agent.UpdateTransactions();
-            using var check = new AlraNixDataContext(cs);
-            Assert.Equal(toId, check.Tasks.First(t => t.Id == id).StatusId);
+            await TransitionMovesTheTask(AutoTransitionType.Status, 1, t => t.LastStatusChangedDate = DateTime.Now.AddMinutes(-10));
         }
 
         [Fact]
         public async Task BeforeDeadlineTransitionMovesATaskWhoseDeadlineIsWithinTheRuleTime()
+        {
+            await TransitionMovesTheTask(AutoTransitionType.Deadline, 60, t => t.Deadline = DateTime.Now.AddMinutes(10));
+        }
+
+        // A workflow rule of this type and time moves a task of its from-status, set as given, to its to-status.
+        private async Task TransitionMovesTheTask(AutoTransitionType type, int time, Action<DomainTask> set)
         {
             int id, toId;
             using (var dc = new AlraNixDataContext(cs))
@@ -594,10 +584,10 @@ namespace AlraNix.Tests
                 var to = new Status { NameXmlMapped = "<Language><En>to</En></Language>" };
                 dc.Status.AddRange(from, to);
                 dc.SaveChanges();
-                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)AutoTransitionType.Deadline, Time = 60 });
-                var t = NewTask(dc, "before deadline " + Guid.NewGuid());
+                dc.WorkflowStatusMatrixes.Add(new WorkflowStatusMatrix { WorkflowId = dc.Workflows.First().Id, FromStatusId = from.Id, ToStatusId = to.Id, AutoTransitionType = (int)type, Time = time });
+                var t = NewTask(dc, "transition " + Guid.NewGuid());
                 t.StatusId = from.Id;
-                t.Deadline = DateTime.Now.AddMinutes(10);
+                set(t);
                 dc.SaveChanges();
                 (id, toId) = (t.Id, to.Id);
             }

@@ -340,8 +340,7 @@ namespace AlraNix.Tests
             var tag = "vta" + Guid.NewGuid().ToString("N")[..8];
             NewTasks(tag, " Smith & Sons", " Smith and Sons");
             var client = await web.SignedIn();
-            var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => f.Item1 != "fttname" && f.Item1 != "fltname").Concat(new[] { ("fttname", "1"), ("fltname", tag + " Smith & Sons") });
-            await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+            await ApplyFilter(client, f => f == "fttname" || f == "fltname", ("fttname", "1"), ("fltname", tag + " Smith & Sons"));
             var list = await Ok(client.GetAsync("/Task/List?tb_pagesize=200"));
             Assert.Equal(new[] { tag + " Smith &amp; Sons" }, Regex.Matches(list, tag + "[^<]*").Select(m => m.Value).Distinct());
             await Ok(client.GetAsync("/Task/List?reset=true"));
@@ -352,10 +351,16 @@ namespace AlraNix.Tests
         {
             NewTasks("vth", "1");
             var client = await web.SignedIn();
-            var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !f.Item1.EndsWith("hours")).Concat(new[] { ("ftthours", "4"), ("flt1hours", "") });
-            await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+            await ApplyFilter(client, f => f.EndsWith("hours"), ("ftthours", "4"), ("flt1hours", ""));
             Assert.Contains("<p>0 tasks</p>", await Ok(client.GetAsync("/Task/List")));
             await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        // Applies the task filter's form as it shows, with the given fields in place of those the predicate picks.
+        private async Task ApplyFilter(HttpClient client, Func<string, bool> replaced, params (string, string)[] set)
+        {
+            var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !replaced(f.Item1)).Concat(set);
+            await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
         }
 
         [Fact]
