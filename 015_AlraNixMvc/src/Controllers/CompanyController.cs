@@ -321,6 +321,7 @@ namespace AlraNix.Mvc.Controllers
         /// <summary>
         /// Добавляет указанные услуги к компании
         /// </summary>
+        [AllowedRole("editusers")]
         public void AddSelectedServices()
         {
             int cid;
@@ -384,6 +385,7 @@ namespace AlraNix.Mvc.Controllers
         /// <summary>
         /// Удаляет указанные услуги из компании
         /// </summary>
+        [AllowedRole("editusers")]
         public void DeleteByServiceId()
         {
             int cid;
@@ -492,7 +494,7 @@ namespace AlraNix.Mvc.Controllers
                         }
                         else
                         {
-                            var ff = dc.Filter.Single(f => f.Id == oldFilterId);
+                            var ff = dc.Filter.Single(f => f.Id == oldFilterId && (f.UserId == Identity.Id || f.UserId == null && filter.UserId == null));
                             ff.Name = filter.Name;
                             ff.Page = filter.Page;
                             ff.UserId = filter.UserId;
@@ -948,7 +950,7 @@ namespace AlraNix.Mvc.Controllers
             if (CompanyTypeId != Convert.ToString(3) && !ActionKey.Contains("select")) return;
 
             var excel = ViewData.ContainsKey("excel");
-            foreach (var field in dc.CompanyFields)
+            foreach (var field in dc.CompanyFields.ToList())
             {
                 if (!dt.Columns.Contains("field" + field.Id))
                 {
@@ -1429,7 +1431,7 @@ namespace AlraNix.Mvc.Controllers
                                 Id = dr.GetInt32(0),
                                 Name = dr[2] != DBNull.Value
                                                     ? dr.GetString(1)
-                                                    : (dr.GetString(4) == null ? "name doesn't exist" : LINQHelper.GetCurrentLanguageText(XElement.Parse(dr.GetString(4)))),
+                                                    : (dr[4] == DBNull.Value ? "name doesn't exist" : LINQHelper.GetCurrentLanguageText(XElement.Parse(dr.GetString(4)))),
                                 UserId = dr[2] == DBNull.Value ? (int?)null : dr.GetInt32(2),
                                 Public = dr[2] == DBNull.Value,
                                 Default = dr.GetBoolean(3)
@@ -1538,6 +1540,19 @@ namespace AlraNix.Mvc.Controllers
                 TemplatePath = "~/views/company/formviewhash.haml";
                 ViewData["CanEdit"] = Principal.IsInRole("editusers");
 
+            }
+            if (!Principal.IsInRole("showusersall"))
+            {
+                using (var dc = new AlraNixDataContext())
+                {
+                    int entid;
+                    int.TryParse(id, out entid);
+                    var path = dc.Companies.Single(c => c.Id == Identity.CompanyId).Path;
+                    if (!dc.Companies.Any(c => c.Id == entid && c.Path.StartsWith(path)))
+                    {
+                        throw new AlraNixWebException(403);
+                    }
+                }
             }
             base.View(id);
 
@@ -1714,7 +1729,7 @@ namespace AlraNix.Mvc.Controllers
 
                 foreach (var id in ids)
                 {
-                    foreach (var sl in dc.ServiceLevelRuleCompanies.Where(wrtt => wrtt.CompanyId == id).Select(wrtt => wrtt.ServiceLevelRule))
+                    foreach (var sl in dc.ServiceLevelRuleCompanies.Where(wrtt => wrtt.CompanyId == id).Select(wrtt => wrtt.ServiceLevelRule).ToList())
                     {
                         sl.DeleteRule(dc, sl.ServiceLevelRuleCompanies.Count);
                         dc.ServiceLevelRuleCompanies.RemoveRange(sl.ServiceLevelRuleCompanies.Where(wrtt => wrtt.CompanyId == id));
