@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net;
 using AlraNix.Domain.Models;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Security;
@@ -68,14 +69,14 @@ public class CompanyDocumentRuleController : TableController<AlraNixDataContext,
         string result = "";
         switch (relation)
         {
-            case "Document": result = $"{entity.CompanyDocument.NameFromUser}"; break;
+            case "Document": result = $"{WebUtility.HtmlEncode(entity.CompanyDocument.NameFromUser)}"; break;
             case "Services":
-                result = entity.CompanyDocumentRuleServices.Select(m => m.Service.Name)
+                result = entity.CompanyDocumentRuleServices.Select(m => WebUtility.HtmlEncode(m.Service.Name))
                     .Aggregate(result, (current, name) => current + ", " + name);
                 result = string.IsNullOrEmpty(result) ? allString : result.Substring(2, result.Length - 2);
                 break;
             case "TaskTypes":
-                result = entity.CompanyDocumentRuleTaskTypes.Select(m => m.TaskType != null ? m.TaskType.Name
+                result = entity.CompanyDocumentRuleTaskTypes.Select(m => m.TaskType != null ? WebUtility.HtmlEncode(m.TaskType.Name)
                                                                          : (m.IsNoneTaskType ? isNoneTaskType : allTypesString)).
                     Aggregate(result, (current, name) => current + name + "<br/>");
                 if (string.IsNullOrEmpty(result))
