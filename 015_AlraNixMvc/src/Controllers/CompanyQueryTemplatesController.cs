@@ -76,6 +76,10 @@ namespace AlraNix.Mvc.Controllers
             }
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
+                if (!dc.Users.First(u => u.Id == Identity.Id).Role.HasPermissionCache("editusers"))
+                {
+                    return;
+                }
                 Company company = dc.Companies.SingleOrDefault(s => s.Id == companyid);
                 if (company == null)
                 {
@@ -113,6 +117,10 @@ namespace AlraNix.Mvc.Controllers
             }
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
+                if (!dc.Users.First(u => u.Id == Identity.Id).Role.HasPermissionCache("editusers"))
+                {
+                    return;
+                }
                 dc.CompanyQueryTemplates.RemoveRange(dc.CompanyQueryTemplates.Where(cqt => cqt.CompanyId == companyid && ids.Contains(cqt.Id)));
                 if (dc.GetChangeSet().Deletes.Any())
                 {
