@@ -195,7 +195,7 @@ namespace AlraNix.Mvc.Controllers
                 int[] availableRoleIds = RequestHelper.GetIdsFromString(dc.Users.First(x => x.Id == currUserId).Role.AvailableRolesForCreate);
                 if (availableRoleIds.Length != 0)
                 {
-                    if (!availableRoleIds.Contains(user.RoleId))
+                    if (!availableRoleIds.Contains(user.RoleId) || !availableRoleIds.Contains(rid))
                         throw new Exception(ResourceHelper.GeneralResource("User.CantChangeRole"));
                 }
 
