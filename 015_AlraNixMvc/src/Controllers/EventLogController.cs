@@ -106,6 +106,7 @@ namespace AlraNix.Mvc.Controllers
 		{
 			base.Excel();
 		}
+		[AllowedRole("vieweventlog")]
 		public void ErrorDetails([NotNull] string errorid)
 		{
 			using (var dc = new AlraNixDataContext())
