@@ -47,7 +47,6 @@ namespace AlraNix.Mvc.Controllers
 				var backup = LINQHelper.CopyObject(templateWorkbook);
 
 				var sheet = templateWorkbook.GetSheet("Sheet1");
-				sheet.GetRow(4).GetCell(0).SetCellValue(77);
 
 				var headerRow = sheet.GetRow(0);
 
@@ -93,6 +92,7 @@ namespace AlraNix.Mvc.Controllers
 			}
 			catch
 			{
+				throw;
 			}
         }
 
