@@ -101,8 +101,9 @@ namespace AlraNix.Mvc.Controllers
                         model =>
                             model.ExportTemplateTypeId ==
                             Convert.ToInt32(RequestHelper.QueryForm(Request, "typeId")) && model.IsDefault == true);
-                if (exportTemplate != null)
-                    _typeId = Convert.ToInt32(exportTemplate.ExportTemplateTypeId);
+                if (exportTemplate == null)
+                    return;
+                _typeId = Convert.ToInt32(exportTemplate.ExportTemplateTypeId);
                 var exportType = SetEntityType(exportTemplate);
                 var timeZone = AlraNix.Common.Settings.DBSettings["TimeZone"];
                 string tzId = Identity.TimeZoneId ?? timeZone;
