@@ -65,9 +65,9 @@ namespace AlraNix.Mvc.Controllers
             }
             catch (Exception e)
             {
-                // On failure this error result is rendered, and the success result below is
-                // rendered as well.
+                // On failure only this error result is rendered.
                 RenderJson(new AJAXResult(e));
+                return;
             }
 
             RenderJson(new AJAXResult());
