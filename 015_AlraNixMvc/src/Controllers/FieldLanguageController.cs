@@ -152,7 +152,7 @@ namespace AlraNix.Mvc.Controllers
                             else
                             {
                                 var sanitized = sanitizer.Sanitize(text).Replace("{ }", "");
-                                string pattern = @"<a (href=.?"".*.?"")>";
+                                string pattern = @"<a (href=.?""[^>]*?.?"")>";
                                 string res = Regex.Replace(WebUtility.HtmlDecode(sanitized), pattern, linkDecoder, RegexOptions.IgnoreCase);
                                 val = sanitizer.Sanitize(res).Replace("{ }", "");
                             }
@@ -211,7 +211,7 @@ namespace AlraNix.Mvc.Controllers
 
         private static string HrefDecoder(Match match)
         {
-            return HttpUtility.UrlDecode(match.Groups[1].Value);
+            return "<a " + HttpUtility.UrlDecode(match.Groups[1].Value) + ">";
         }
     }
 
