@@ -100,6 +100,8 @@ namespace AlraNix.Mvc.Controllers
             using (var dc = new AlraNixDataContext())
             {
                 var filter = dc.Filter.First(f => f.Id == id);
+                if (filter.UserId != Identity.Id && (Principal == null || !Principal.IsInRole("editfilters")))
+                    throw new AlraNixWebException(403);
                 if (!filter.UserId.HasValue)
                     filter.NameXml = LINQHelper.SetCurrentLanguageText(name, filter.NameXml);
                 filter.Name = name;
@@ -113,6 +115,8 @@ namespace AlraNix.Mvc.Controllers
             using (var dc = new AlraNixDataContext())
             {
                 var filter = dc.Filter.First(f => f.Id == id);
+                if (filter.UserId != Identity.Id && (Principal == null || !Principal.IsInRole("editfilters")))
+                    throw new AlraNixWebException(403);
                 filter.IsDefault = true;
                 dc.SubmitChanges();
             }
