@@ -41,7 +41,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (parameters != null && parameters.Any())
             {
-                string suffix = string.Join("&", parameters.Select(x => string.Format("{0}={1}", x.Key, x.Value)).ToArray()).Trim();
+                string suffix = string.Join("&", parameters.Select(x => string.Format("{0}={1}", HttpUtility.UrlEncode(x.Key), HttpUtility.UrlEncode(x.Value))).ToArray()).Trim();
                 Response.Redirect(String.Format("{0}?{1}", url, suffix));
             }
             else
