@@ -158,8 +158,9 @@ public class NotificationTemplateController : EntityListController<NotificationT
         }
         catch (Exception ex)
         {
-            // No return after this, so the success result is rendered too after an error.
+            // After an error only the error result is rendered.
             RenderJson(new AJAXResult(ex));
+            return;
         }
         RenderJson(new AJAXResult());
     }
