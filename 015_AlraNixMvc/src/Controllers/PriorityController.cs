@@ -111,9 +111,9 @@ namespace AlraNix.Mvc.Controllers
             }
             catch (Exception err)
             {
-                // After an error the success result is still rendered below, so the client gets
-                // two JSON results.
+                // After an error only the error result is rendered.
                 RenderJson(new AJAXResult(err));
+                return;
             }
 
             RenderJson(new AJAXResult());
