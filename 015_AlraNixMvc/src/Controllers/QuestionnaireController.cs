@@ -118,9 +118,9 @@ namespace AlraNix.Mvc.Controllers
                 question.QuestionXml = question.Question.SetCurrentLanguageText(question.QuestionXml);
                 var marks = new List<int>();
 
-                // Prefix "aq{qid}" also matches other questions whose id starts with the same
-                // digits, e.g. aq1 matches aq12_a3.
-                foreach (var answerKey in Request.Form.Keys.Where(a => a.StartsWith(string.Format("aq{0}", qid))))
+                // Prefix "aq{qid}_" matches only this question's answers, e.g. aq1_ does not
+                // match aq12_a3.
+                foreach (var answerKey in Request.Form.Keys.Where(a => a.StartsWith(string.Format("aq{0}_", qid))))
                 {
                     int aid = Convert.ToInt32(answerKey.Split('_')[1].Replace("a", ""));
                     QuestionnaireAnswer answer = isCreate || question.QuestionnaireAnswers.All(q => q.Id != aid) ? new QuestionnaireAnswer() : question.QuestionnaireAnswers.First(q => q.Id == aid);
