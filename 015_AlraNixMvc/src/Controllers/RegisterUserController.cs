@@ -163,6 +163,7 @@ namespace AlraNix.Mvc.Controllers {
 			if (company != null) {
 			    entity.CompanyId = company.Id;
 				if (company.DefaultRoleId.HasValue) entity.RoleId = company.DefaultRoleId.Value;
+				else entity.RoleId = default;
 			} else {
 				throw new ArgumentException(ResourceHelper.GeneralResource("User.CompanyCodeNotFoundRefine"));
 			}
