@@ -307,7 +307,8 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
         int? inProgressOverdue = 0;
         if (dt.Columns.Contains("completedontime") || dt.Columns.Contains("completedtotal") ||
             dt.Columns.Contains("inprogressoverdue") || dt.Columns.Contains("servicequality") ||
-            dt.Columns.Contains("averagecompletetime") || dt.Columns.Contains("completedontimepercent"))
+            dt.Columns.Contains("averagecompletetime") || dt.Columns.Contains("completedontimepercent") ||
+            dt.Columns.Contains("reactionintimepercent"))
         {
             // SingleOrDefault throws if more than one active period condition on
             // ResolutionDateFact is present. None found means no date narrowing is applied below.
@@ -331,7 +332,7 @@ public class ReportBaseController<TDataContext, TEntity> : TableController<TData
         }
 
         if (dt.Columns.Contains("completedtotal") || dt.Columns.Contains("servicequality") ||
-            dt.Columns.Contains("completedontimepercent"))
+            dt.Columns.Contains("completedontimepercent") || dt.Columns.Contains("reactionintimepercent"))
         {
             var completedTasks = tasks.Where(t => Statuses.Any(s => s.Id == t.StatusId && s.IsFixed));
             if (dateFilterCondition != null) completedTasks = dateFilterCondition.CustomFilter(completedTasks.AsQueryable());
