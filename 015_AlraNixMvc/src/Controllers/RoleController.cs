@@ -191,9 +191,9 @@ namespace AlraNix.Mvc.Controllers
 			}
 			catch (Exception ex)
 			{
-				// On failure an error result is rendered and then the success result is rendered
-				// too, since there is no return after the catch.
+				// On failure only the error result is rendered.
 				RenderJson(new AJAXResult(ex));
+				return;
 			}
 
 			RenderJson(new AJAXResult());
