@@ -61,6 +61,7 @@ namespace AlraNix.Mvc.Controllers
             }
         }
 
+        [AllowedRole(new[] {"editfilters"})]
         public void SetCommon()
         {
             try
@@ -159,6 +160,7 @@ namespace AlraNix.Mvc.Controllers
             RenderView();
         }
 
+        [AllowedRole(new[] {"editfilters"})]
         public override void Save()
         {
             try
