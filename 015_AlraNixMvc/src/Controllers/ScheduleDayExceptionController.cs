@@ -50,7 +50,7 @@ namespace AlraNix.Mvc.Controllers
                     {
                         throw new Exception("Исключение не может быть не привязано к расписанию");
                     }
-                    if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "date")) && !DateTime.TryParse(RequestHelper.QueryForm(Request, "date"), out date) && date != DateTime.MinValue)
+                    if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "date")) && (!DateTime.TryParse(RequestHelper.QueryForm(Request, "date"), out date) || date == DateTime.MinValue))
                     {
                         throw new Exception("Исключение не может быть не привязано к дате");
                     }
@@ -156,7 +156,8 @@ namespace AlraNix.Mvc.Controllers
                 }
 
 
-                EntityLoaded(dc, entity);
+                if (entity != null)
+                    EntityLoaded(dc, entity);
 
                 if (ViewData.Exceptions.Count == 0)
                 {
