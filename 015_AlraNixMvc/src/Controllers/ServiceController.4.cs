@@ -187,6 +187,8 @@ namespace AlraNix.Mvc.Controllers
                         using (var db = new DC())
                         {
                             var service = GetEntity(db, RequestHelper.QueryForm(Request, "serviceid"));
+                            if (service == null)
+                                return;
 
                             if (!Principal.IsInRole("editservices") && !service.ServiceOwners.Any(x =>
                                     x.UserId == Identity.Id))
@@ -288,6 +290,8 @@ namespace AlraNix.Mvc.Controllers
                         using (var db = new DC())
                         {
                             var service = GetEntity(db, RequestHelper.QueryForm(Request, "serviceid"));
+                            if (service == null)
+                                return;
 
                             if (!Principal.IsInRole("editservices") && !service.ServiceOwners.Any(x =>
                                     x.UserId == Identity.Id))
