@@ -229,6 +229,10 @@ namespace AlraNix.Mvc.Controllers
 			{
 				using (AlraNixDataContext iDC = new AlraNixDataContext())
 				{
+					if (!this.Principal.IsInRole("editservices"))
+						if (!iDC.ServiceOwners.Any(x => x.ServiceId == sid && x.UserId == this.Identity.Id))
+							throw new AlraNixWebException(403);
+
 					iDC.NotificationRules.RemoveRange(iDC.NotificationRules.Where(nr => nr.ServiceId == sid && nr.UserId == uid));
 
 					iDC.SubmitChanges();
