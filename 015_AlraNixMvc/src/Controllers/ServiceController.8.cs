@@ -387,8 +387,9 @@ namespace AlraNix.Mvc.Controllers
 				//Определяем родителя
 				if (!isCopy)
 				{
-					// On a move, the new service is placed under the original service.
-					copy.ParentId = originalId;
+					// A child service goes under the given new parent (a nested copy), else under
+					// the original service.
+					copy.ParentId = parentId ?? originalId;
 				}
 				else
 				{
