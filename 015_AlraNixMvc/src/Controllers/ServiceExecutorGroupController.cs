@@ -40,6 +40,9 @@ namespace AlraNix.Mvc.Controllers
                 if (service == null)
                     return;
 
+                if (!Principal.IsInRole("editservices") && service.ServiceOwners.All(x => x.UserId != Identity.Id))
+                    throw new AlraNixWebException(HttpStatusCode.Forbidden);
+
                 var groups = service.ServiceExecutorGroups.Select(x => x.ExecutorGroup);
 
                 ViewData["groups"] = groups;
