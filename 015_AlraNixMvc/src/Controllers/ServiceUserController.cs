@@ -271,7 +271,7 @@ namespace AlraNix.Mvc.Controllers
                 using (var dc = new AlraNixDataContext())
                 {
                     var credentials = dc.Services.SingleOrDefault(s => s.Id == serviceId);
-                    if (!Principal.IsInRole("editservices") || (Principal.IsInRole("editownservices") && !credentials.ServiceOwners.Any(x => x.UserId == Identity.Id)))
+                    if (!Principal.IsInRole("editservices") || (Principal.IsInRole("editownservices") && credentials != null && !credentials.ServiceOwners.Any(x => x.UserId == Identity.Id)))
                         throw new AlraNixWebException(403);
                     var countExecutors = 0;
                     if (credentials != null)
