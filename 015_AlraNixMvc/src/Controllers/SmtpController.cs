@@ -143,7 +143,7 @@ namespace AlraNix.Mvc.Controllers
 					{
 						case 1:
 							smtpServer.SslMode = SslStartupMode.UseStartTls;
-							smtpServer.SslProtocol = SecurityProtocol.Ssl3;
+							smtpServer.SslProtocol = SecurityProtocol.Tls12;
 							break;
 						case 2:
 							smtpServer.SslMode = SslStartupMode.UseStartTls;
@@ -171,7 +171,7 @@ namespace AlraNix.Mvc.Controllers
 							try
 							{
 								mail.SmtpServers[0].SslMode = SslStartupMode.UseStartTls;
-								mail.SmtpServers[0].SslProtocol = SecurityProtocol.Ssl2;
+								mail.SmtpServers[0].SslProtocol = SecurityProtocol.Tls1|SecurityProtocol.Tls11|SecurityProtocol.Tls12;
 								mail.Connect();
 							}
 							catch (Exception ex)
