@@ -174,11 +174,11 @@ public class TaskHistoryController : TableController<AlraNixDataContext, TaskHis
             CompletionStatus = t.CompletionStatus
         }).ToList();
 
-        // Ids of history rows created more than 14 days ago that the current user has not visited;
-        // a row created on the 1st qualifies from the 15th onward. The view reads them from
+        // Ids of history rows created within the last 14 days that the current user has not visited;
+        // a row created on the 1st qualifies until the 15th. The view reads them from
         // ViewData.
         ViewData["newtasks"] = query.Where(q =>
-            q.Created.AddDays(14) < DateTime.Now && !dc.VisitedTasks.Where(vt => vt.UserId == _User.Id).Select(vt => vt.TaskId).Contains(q.Id)).Select(q => q.Id).ToList().ToArray();
+            q.Created.AddDays(14) > DateTime.Now && !dc.VisitedTasks.Where(vt => vt.UserId == _User.Id).Select(vt => vt.TaskId).Contains(q.Id)).Select(q => q.Id).ToList().ToArray();
 
         return list.AsQueryable();
     }
