@@ -720,15 +720,16 @@ namespace AlraNix.Mvc.Controllers
                         }
                         else
                         {
-                            command.CommandText = "UPDATE Filter SET UserId=@UserId,Name=@Name,Filter=@Filter,IsDefault=@IsDefault, Action = @Action, NameXml=@NameXml WHERE Id=@Id AND Page=@Page SELECT @Id";
+                            command.CommandText = "UPDATE Filter SET UserId=@UserId,Name=@Name,Filter=@Filter,IsDefault=@IsDefault, Action = @Action, NameXml=@NameXml WHERE Id=@Id AND Page=@Page AND (UserId IS NULL OR UserId=@OwnerId) SELECT @Id";
                             LINQHelper.AddWithValue(command.Parameters, "@Id", id);
+                            LINQHelper.AddWithValue(command.Parameters, "@OwnerId", Identity.Id);
                         }
                     }
                     else
                     {
                         DbCommand command2 = dc.Database.GetDbConnection().CreateCommand();
 
-                        command2.CommandText = "SELECT TOP 1 Id FROM Filter WHERE Name LIKE @Name AND Page LIKE @Page AND UserId = @UserId AND Action LIKE @Action";
+                        command2.CommandText = "SELECT TOP 1 Id FROM Filter WHERE Name LIKE @Name AND Page LIKE @Page AND (UserId = @UserId OR (UserId IS NULL AND @UserId IS NULL)) AND Action LIKE @Action";
                         LINQHelper.AddWithValue(command2.Parameters, "@Name", filterName);
                         LINQHelper.AddWithValue(command2.Parameters, "@Page", this.Name);
                         LINQHelper.AddWithValue(command2.Parameters, "@Action", "select");
@@ -758,6 +759,10 @@ namespace AlraNix.Mvc.Controllers
                     {
                         
                         TableState.StateId = id>0? id:newId;
+                    }
+                    else
+                    {
+                        TableState.StateId = newId;
                     }
                 }
             }
