@@ -87,10 +87,10 @@ namespace AlraNix.Mvc.Controllers
                         {
                             var executor = taskMainFieldsPermissionViewList.First(x => x.Field == TaskMainFieldsEnum.Executors);
                             // The executor field decides edit rights: true when the role has no
-                            // permission row for it, or when that row has CanEdit set (either
-                            // value); false only when a row exists with CanEdit null. First()
+                            // permission row for it, or when that row has CanEdit set to true;
+                            // false when a row exists with CanEdit null or false. First()
                             // throws if the task type has no Executor main field.
-                            editPermision = executor.FiedlRolePermision != null && !executor.FiedlRolePermision.CanEdit.HasValue ? false : true;
+                            editPermision = executor.FiedlRolePermision != null && !(executor.FiedlRolePermision.CanEdit ?? false) ? false : true;
                             // Add throws on a duplicate task id; each task appears in exactly one
                             // service/type group, so every id is added once.
                             fieldPermissions.Add(task.Id, editPermision);
@@ -264,7 +264,7 @@ namespace AlraNix.Mvc.Controllers
                 foreach (var id in ids)
                 {
                     // A missing id gives a null entity; the assignment then throws inside the try
-                    // and the generic handler reports it, where entity.Name would throw again.
+                    // and the generic handler reports it using the id instead of the name.
                     var entity = dataContext.Users.SingleOrDefault(u => u.Id == id);
                     try
                     {
@@ -297,7 +297,7 @@ namespace AlraNix.Mvc.Controllers
                             new Exception(
                             string.Format(
                                 ResourceHelper.GeneralResource("User.UnblockError"),
-                                entity.Name,
+                                entity?.Name ?? id.ToString(),
                                 exception.Message)));
                     }
                 }
