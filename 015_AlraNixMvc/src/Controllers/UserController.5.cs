@@ -126,11 +126,17 @@ namespace AlraNix.Mvc.Controllers
 					{
 						ViewData.Exceptions.Add(new Exception(string.Format(ResourceHelper.GeneralResource("User.DeleteError"), user.Name, e.Message)));
 					}
+					finally
+					{
+						dc.ChangeTracker.Clear();
+					}
 				}
 
 				if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "json")))
 				{
-					AJAXResult ajaxResult = new AJAXResult { Id = RequestHelper.QueryForm(Request, "id") };
+					AJAXResult ajaxResult = ViewData.Exceptions.Count > 0
+						? new AJAXResult(ViewData.Exceptions.First())
+						: new AJAXResult { Id = RequestHelper.QueryForm(Request, "id") };
 					RenderJson(ajaxResult);
 					return;
 				}
