@@ -61,6 +61,7 @@ public partial class UserController : TableController<AlraNixDataContext, User>
         catch (Exception exception)
         {
             RenderJson(new AJAXResult(exception));
+            return;
         }
 
         RenderJson(new AJAXResult());
