@@ -59,11 +59,10 @@ namespace AlraNix.Mvc.Controllers
             Filter.Conditions.Add(new NumericFilterCondition<User>("Id", "Id"));
             Filter.Conditions.Add(new StringFilterCondition<User>("Name", ResourceHelper.GeneralResource("User.Name")));
             Filter.Conditions.Add(new StringFilterCondition<User>("Login", ResourceHelper.GeneralResource("User.Login")));
-            if (serviceId > 0)
+            // When serviceId refers to no existing service, the system role list is offered.
+            var service = serviceId > 0 ? dc.Services.SingleOrDefault(s => s.Id == serviceId) : null;
+            if (service != null)
             {
-                // Nothing further checks that the service exists, so serviceId must refer to an
-                // existing service.
-                var service = dc.Services.SingleOrDefault(s => s.Id == serviceId);
                 Filter.Conditions.Add(
                     new ServiceRoleFilterCondition("RoleId", ResourceHelper.GeneralResource("User.ServiceRole"),
                     service.GetWorkflowRoles(service.GetListWorkflow(dc)).Select(w => w.Role).AsQueryable(), serviceId));
