@@ -125,12 +125,14 @@ namespace AlraNix.Mvc.MvcControllers
 
 				var columns = (tableState.State["tb_columns"] ?? "").Split(',').ToList();
 
+				columns.Remove(columnId);
+
 				var newcolumns = new List<string>();
-				for (var i = 0; i < columns.Count; i++)
+				for (var i = 0; i <= columns.Count; i++)
 				{
 					if (i == newindex)
 						newcolumns.Add(columnId);
-					if (columns[i] != columnId)
+					if (i < columns.Count)
 						newcolumns.Add(columns[i]);
 				}
 
