@@ -313,6 +313,7 @@ namespace AlraNix.Mvc.MvcControllers.CustomReports
         public PaginatedList(List<T> items, int count, int pageIndex, int pageSize)
         {
             PageIndex = pageIndex;
+            TotalPages = (int)Math.Ceiling(count / (double)pageSize);
     
             this.AddRange(items);
         }
