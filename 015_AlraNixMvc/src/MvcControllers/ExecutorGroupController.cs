@@ -141,6 +141,7 @@ namespace AlraNix.Mvc.MvcControllers
             return Json(new { d = _service.GetObserversList(id) });
         }
 
+        [PermissionAuthorize(Roles = "editusers,viewusers")]
         public string GetGroupExecutorHash(string id)
         {
             return FormatHelper.EncodeRsa(id);
