@@ -25,7 +25,7 @@ namespace AlraNix.Mvc.MvcControllers
 {
 	public partial class TaskController : Controller
 	{
-		[HttpGet]
+		[HttpPost]
 		public async Task<ActionResult> Copy(int id)
 		{
 			var oldTask = _dc.Tasks.First(t => t.Id == id);
