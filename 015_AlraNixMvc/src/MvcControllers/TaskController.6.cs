@@ -139,6 +139,10 @@ namespace AlraNix.Mvc.MvcControllers
             var sb = new StringBuilder();
             // An empty first option lets the select show no choice.
             sb.AppendLine($"<option value=''></option>");
+            if (statusViews.Length == 0)
+            {
+                return Json(new { success = true, options = sb.ToString(), forceSubmit = false });
+            }
 
             // Submission is forced when only one status is available, or when the first status is
             // a concurrence status.
