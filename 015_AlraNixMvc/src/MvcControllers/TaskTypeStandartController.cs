@@ -8,6 +8,7 @@ using AlraNix.Mvc.MvcControllers;
 using AlraNix.Security;
 using LinqKit;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +21,7 @@ namespace AlraNix.Mvc.MvcControllers
     {
         protected readonly AlraNixDataContext _dc;
         protected readonly ITaskTypeListService TaskTypeService;
+        private readonly object _extensions;
 
         public TaskTypeStandartController(AlraNixDataContext dc, ITaskTypeListService taskTypeService)
         {
@@ -27,20 +29,28 @@ namespace AlraNix.Mvc.MvcControllers
             TaskTypeService = taskTypeService;
 
             // Distinct before ToDictionary matters because one controller may appear in several
-            // extension rows; two different names for one controller would still throw on the
-            // duplicate key.
+            // extension rows; when one controller has two different names, the first name is kept.
             var controllers = _dc.Extensions.Select(x => new
             {
                 x.Controller,
                 x.Name
             })
                 .Distinct()
-                .ToDictionary(x => x.Controller, x => x.Name);
+                .AsEnumerable()
+                .GroupBy(x => x.Controller)
+                .ToDictionary(g => g.Key, g => g.First().Name);
 
             // ViewBag.Extensions stays unset when there are no extensions, so views must check it
             // for null.
             if (controllers.Count > 0)
-                ViewBag.Extensions = controllers;
+                _extensions = controllers;
+        }
+
+        public override void OnActionExecuting(ActionExecutingContext context)
+        {
+            if (_extensions != null)
+                ViewBag.Extensions = _extensions;
+            base.OnActionExecuting(context);
         }
 
         [HttpGet]
