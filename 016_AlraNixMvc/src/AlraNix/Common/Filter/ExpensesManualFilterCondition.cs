@@ -86,13 +86,14 @@ namespace AlraNix.Common.Filter
                 return list;
             }
 
-            if (!String.IsNullOrEmpty(Value))
+            string expression = Value;
+            if (!String.IsNullOrEmpty(expression))
             {
-                Value = ReplaceFieldNames(Value);
-                Value = ReplaceTaskMacroses(Value);
+                expression = ReplaceFieldNames(expression);
+                expression = ReplaceTaskMacroses(expression);
             }
 
-            return !String.IsNullOrEmpty(Value) ? list.Where(Value) : list;
+            return !String.IsNullOrEmpty(expression) ? list.Where(expression) : list;
         }
 
         /// <summary>
