@@ -128,9 +128,9 @@ namespace AlraNix.Mvc.Controllers
         protected override void CreateColumns(AlraNixDataContext dc)
         {
             base.CreateColumns(dc);
-            // First throws when the asset does not exist, unlike the SingleOrDefault in
-            // CustomInit.
-            var fields = dc.Assets.First(a => a.Id == AssetId).AssetType.AssetTypeFields;
+            // A missing asset yields no field columns, like the null asset in CustomInit.
+            var popupAsset = dc.Assets.FirstOrDefault(a => a.Id == AssetId);
+            var fields = popupAsset == null ? Enumerable.Empty<AssetTypeField>() : popupAsset.AssetType.AssetTypeFields.AsEnumerable();
             foreach (var field in fields)
             {
                 // The name "field{Id}" must match the key built in RowAdded. SortAlias is null
@@ -176,11 +176,11 @@ namespace AlraNix.Mvc.Controllers
                 else
                 {
                     //остальные типы полей берем их ранее вычисленных значений
-                    var value = entity.FieldsComputed[field.Id];
                     // The column check keeps a field added after the columns were built from
                     // failing the row.
-                    if (dr.Table.Columns.Contains(fieldName))
+                    if (dr.Table.Columns.Contains(fieldName) && entity.FieldsComputed.ContainsKey(field.Id))
                     {
+                        var value = entity.FieldsComputed[field.Id];
                         dr[fieldName] = value;
                     }
                 }
