@@ -216,6 +216,7 @@ namespace AlraNix.Mvc.Controllers
 					foreach (System.Data.DataRow r in dt.Rows)
 					{
 						var isNew = false;
+						string rowError = null;
 
 						try
 						{
@@ -226,9 +227,10 @@ namespace AlraNix.Mvc.Controllers
 								if (db.Assets.Any(a => a.InventoryNumber.Equals(r["InventoryNumber"])) || inventoryNumbers.Any(aa => aa.Equals(r["InventoryNumber"])))
 								{
 									r[MessageColumnName] = ResourceHelper.GeneralResource("Asset.ImportNotUniqueId");
-									// A duplicate fails the row before any lookup or save, so it
-									// never reaches inventoryNumbers and is not shielded from the
-									// archive and delete passes below.
+									// A duplicate fails the row before any lookup or save; its
+									// number is still recorded so the archive and delete passes
+									// below treat it as present in the file.
+									inventoryNumbers.Add(r["InventoryNumber"].ToString());
 									counterror++;
 									r["Status"] = "error";
 									continue;
@@ -295,19 +297,19 @@ namespace AlraNix.Mvc.Controllers
 
 								db.Assets.Add(asset);
 							}
-							else if (asset.Data?.ToString() != xml.ToString())
+							else if (isupdate && asset.Data?.ToString() != xml.ToString())
 							{
 								asset.Data = xml;
 							}
 
 							// Описание актива
-							if (dt.Columns.Contains("Description"))
+							if ((isNew || isupdate) && dt.Columns.Contains("Description"))
 							{
 								asset.Comment = r["Description"].ToString();
 							}
 
 							// Текущий пользователь актива
-							if (dt.Columns.Contains("Owner"))
+							if ((isNew || isupdate) && dt.Columns.Contains("Owner"))
 							{
 								// An owner name that matches no user leaves the current owner
 								// unchanged instead of clearing it.
@@ -319,7 +321,7 @@ namespace AlraNix.Mvc.Controllers
 							}
 
 							// Родительский актив
-							if (dt.Columns.Contains("Position"))
+							if ((isNew || isupdate) && dt.Columns.Contains("Position"))
 							{
 								// Parent is found by comparing breadcrumbs with tags removed, both
 								// normalised by ReplaceSlash, so "A/B" matches "A / B".
@@ -336,8 +338,7 @@ namespace AlraNix.Mvc.Controllers
 							inventoryNumbers.Add(asset.InventoryNumber);
 
 							// Without the update flag an existing record is reported unchanged and
-							// nothing is saved for it, though its fields were already set on the
-							// tracked entity above.
+							// nothing is saved for it; its fields are left untouched above.
 							if (!isNew && !isupdate)
 							{
 								r[MessageColumnName] = ResourceHelper.GeneralResource("Asset.Unchanged");
@@ -371,6 +372,7 @@ namespace AlraNix.Mvc.Controllers
 						}
 						catch (Exception ex)
 						{
+							rowError = ex.Message;
 							exceptionMessage = ex.Message;
 							counterror++;
 						}
@@ -378,10 +380,9 @@ namespace AlraNix.Mvc.Controllers
 						{
 							if (Tran != null)
 							{
-								// exceptionMessage is declared outside the loop and never reset,
-								// so after the first failing row every later row takes this branch
-								// too.
-								if (isnotimport || !string.IsNullOrEmpty(exceptionMessage))
+								// rowError belongs to the current row only, so a failing row does
+								// not roll back later rows.
+								if (isnotimport || !string.IsNullOrEmpty(rowError))
 								{
 									Tran.Rollback();
 								}
@@ -399,12 +400,23 @@ namespace AlraNix.Mvc.Controllers
 							}
 						}
 
-						// A row that failed keeps the first exception text seen, because the
-						// message persists across iterations.
-						if (!string.IsNullOrEmpty(exceptionMessage))
+						// A row that failed keeps its own exception text.
+						if (!string.IsNullOrEmpty(rowError))
 						{
-							r[MessageColumnName] = exceptionMessage;
+							r[MessageColumnName] = rowError;
 							r["Status"] = "error";
+
+							// The failed row's unsaved changes are dropped, so the next row's save
+							// does not carry them and fail again.
+							foreach (var entry in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).ToList())
+							{
+								entry.State = EntityState.Detached;
+							}
+
+							foreach (var entry in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Modified).ToList())
+							{
+								entry.Reload();
+							}
 						}
 						else if (isNew)
 						{
@@ -498,8 +510,20 @@ namespace AlraNix.Mvc.Controllers
 							db.Assets.RemoveRange(assetsToDelete);
 							db.SubmitChanges();
 						}
-						catch
+						catch (Exception ex)
 						{
+							exceptionMessage = ex.Message;
+							foreach (System.Data.DataRow dr in dt.Rows)
+							{
+								if (dr["Status"].ToString() == "deleted")
+								{
+									dr[MessageColumnName] = ex.Message;
+									dr["Status"] = "error";
+								}
+							}
+
+							counterror += countdeleted;
+							countdeleted = 0;
 						}
 						finally
 						{
