@@ -87,9 +87,9 @@ namespace AlraNix.Mvc.Controllers
             string searchExpression = LINQHelper.GenerateSearchString(typeof(AssetLink));
             searchExpression += "||";
             searchExpression += LINQHelper.GenerateSearchString(typeof(Asset), "FirstAsset");
-            searchExpression += "||(FirstAsset.Owner.Company!=null&&(FirstAsset.Owner.Company.Name.Contains(@0)||FirstAsset.Owner.Name.Contains(@0)))";
+            searchExpression += "||(FirstAsset.Owner.Company!=null&&(FirstAsset.Owner.Company.Name.ToLower().Contains(@0)||FirstAsset.Owner.Name.ToLower().Contains(@0)))";
             string[] search = State["tb_search"].ToLower().Trim().Replace("\"", "").Split(' ');
-            var parameters = new List<object> { State["tb_search"] };
+            var parameters = new List<object> { State["tb_search"].ToLower() };
             if (search.Length > 1)
             {
                 foreach (string word in search.Where(w => w.Length > 2))
@@ -147,13 +147,15 @@ namespace AlraNix.Mvc.Controllers
             AssetList();
         }
 
+        [AllowedRole("editassets")]
         public void DeleteLinksFromForm()
         {
             Action = "assetlist";
 
             using (var dc = new AlraNixDataContext())
             {
-                foreach (var link in RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "id")).Select(id => dc.AssetLinks.FirstOrDefault(x => x.Id == id)).Where(link => link != null))
+                var user = dc.Users.First(u => u.Id == Identity.Id);
+                foreach (var link in RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "id")).Select(id => AssetLink.CanView(dc.AssetLinks, dc, user).FirstOrDefault(x => x.Id == id)).Where(link => link != null))
                     dc.AssetLinks.Remove(link);
 
                 dc.SubmitChanges();
@@ -596,11 +598,11 @@ namespace AlraNix.Mvc.Controllers
                                 break;
 
                             case SecondObjectType.User:
-                                dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"assetlink.ivp/view/{2}\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
+                                dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"assetlink.ivp/view/{2}\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), System.Net.WebUtility.HtmlEncode(entity.SecondObject), entity.Id);
                                 break;
 
                             case SecondObjectType.Department:
-                                dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\"><span class=\"aslink\" onclick=\"return companyDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
+                                dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\"><span class=\"aslink\" onclick=\"return companyDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), System.Net.WebUtility.HtmlEncode(entity.SecondObject), entity.Id);
                                 break;
                         }
                     }
@@ -635,11 +637,11 @@ namespace AlraNix.Mvc.Controllers
                             break;
 
                         case SecondObjectType.User:
-                            dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
+                            dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return userDetails('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), System.Net.WebUtility.HtmlEncode(entity.SecondObject), entity.Id);
                             break;
 
                         case SecondObjectType.Department:
-                            dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return companyDetailsHash('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), entity.SecondObject, entity.Id);
+                            dr["SecondObject"] = string.Format("<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {2})\"><span class=\"aslink\" onclick=\"return companyDetailsHash('{0}');\">{1}</span></a>", FormatHelper.EncodeRsa(entity.SecondObjectId.ToString()), System.Net.WebUtility.HtmlEncode(entity.SecondObject), entity.Id);
                             break;
                     }
                 }
