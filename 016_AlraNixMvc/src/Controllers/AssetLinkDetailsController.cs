@@ -16,6 +16,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
+using System.Net;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -124,13 +125,13 @@ namespace AlraNix.Mvc.Controllers
                 if (VisibleColumns.Any(c => c.Id == "Asset"))
                 {
                     dr["Asset"] =
-                        $"<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {entity.Id})\"><span class=\"aslink\" onclick=\"return assetDescription(event, {entity.AssetId})\">{entity.Asset}</span></a>";
+                        $"<a class=\"openlink\" href=\"#\" onclick=\"return openAssetLinkPanel(this, {entity.Id})\"><span class=\"aslink\" onclick=\"return assetDescription(event, {entity.AssetId})\">{WebUtility.HtmlEncode(entity.Asset)}</span></a>";
                 }
             }
             else
             { if (VisibleColumns.Any(c => c.Id == "Asset"))
                 {
-                    dr["Asset"] = $"<span class=\"aslink\" onclick=\"return assetDescription(event, {entity.AssetId})\">{entity.Asset}</span>";
+                    dr["Asset"] = $"<span class=\"aslink\" onclick=\"return assetDescription(event, {entity.AssetId})\">{WebUtility.HtmlEncode(entity.Asset)}</span>";
                 }
             }
 
@@ -322,6 +323,11 @@ namespace AlraNix.Mvc.Controllers
 
         public void DeleteLinksFromForm()
         {
+            if (!Principal.IsInRole("editassets"))
+            {
+                List();
+                return;
+            }
             using (var dc = new AlraNixDataContext())
             {
                 var ids = RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "id"));
@@ -339,11 +345,19 @@ namespace AlraNix.Mvc.Controllers
 
         public void test1()
         {
+            if (!Principal.IsInRole("editassets"))
+            {
+                return;
+            }
             IAlraNixIdentity iden = Identity;
             AssetLink link = null;
             using (var dc = new AlraNixDataContext())
             {
                 link = dc.AssetLinks.FirstOrDefault(p => p.FirstAssetId == 1386);
+            }
+            if (link == null)
+            {
+                return;
             }
             for (int i = 0; i < 100000; i++)
             {
