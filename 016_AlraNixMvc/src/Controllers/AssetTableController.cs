@@ -1259,7 +1259,7 @@ namespace AlraNix.Mvc.Controllers
 
                         if (displayedFields.Contains("comment"))
                         {
-                            asset.Comment = RequestHelper.QueryForm(Request, "comment");
+                            asset.Comment = Common.Helpers.XSSHelper.ClearXXS(RequestHelper.QueryForm(Request, "comment"));
                         }
 
                         #region сохраняем выбранные доп. поля
