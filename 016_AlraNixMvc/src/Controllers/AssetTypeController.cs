@@ -90,7 +90,7 @@ namespace AlraNix.Mvc.Controllers
 
 		/// <summary>
 		/// Clears each field's style, renumbers its sort order as "0|", "1|", … in enumeration
-		/// order, and removes fields whose TypeId is 9.
+		/// order, and removes plain HTML fields (FieldTypeId 9).
 		/// </summary>
 		public void ResetSettings(string tid)
 		{
@@ -104,13 +104,12 @@ namespace AlraNix.Mvc.Controllers
 				var i = 0;
 				foreach (var field in assetType.AssetTypeFields)
 				{
-					if (field.TypeId == 9)
+					if (field.FieldTypeId == 9)
                     {
 						del.Add(field.Id);
-						// This returns from the whole action rather than skipping one field, so
-						// the removal and SubmitChanges below are not reached once such a field is
-						// met.
-						return;
+						// A plain HTML field is only collected for removal below; its style and
+						// sort order are left untouched.
+						continue;
 					}
 					
 					var el = new XElement("style");
@@ -230,9 +229,9 @@ namespace AlraNix.Mvc.Controllers
 
 			catch(Exception e)
             {
-				// After an error the success result is still rendered, so the response carries
-				// both results.
+				// After an error only the error result is rendered.
 				RenderJson(new AJAXResult(e));
+				return;
             }
 			
 			RenderJson(new AJAXResult());
