@@ -60,7 +60,7 @@ namespace AlraNix.Mvc.Controllers
         public void Create(string assettypeid)
         {
             int.TryParse(assettypeid, out AssetTypeId);
-            base.Create();
+            Create();
         }
         
         public override void Create()
@@ -274,9 +274,9 @@ namespace AlraNix.Mvc.Controllers
             }
             catch (Exception exception)
             {
-                // After an error the JSON error result is rendered, and execution then falls
-                // through to the success result below as well.
+                // After an error only the JSON error result is rendered.
                 RenderJson(new AJAXResult(exception));
+                return;
             }
 
             RenderJson(new AJAXResult());
