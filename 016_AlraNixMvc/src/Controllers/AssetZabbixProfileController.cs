@@ -293,7 +293,7 @@ namespace AlraNix.Mvc.Controllers
 						.OrderByDescending(zs=> zs.IsGroup)
 						.ThenByDescending(zs => zs.IsAsset)
 						.ThenBy(sz => sz.Name == "" ? sz.ZabbixName : sz.Name);
-				var ids = software.Select(s => s.Id).ToArray(); 
+				var ids = software.Where(s => s.Parent == null).Select(s => s.Id).ToArray(); 
 
 				// Page count and page size come from top-level rows only. For example, 2500 such
 				// rows give 3 pages, and the last page holds 2500 % 1000 = 500 rows.
@@ -307,8 +307,8 @@ namespace AlraNix.Mvc.Controllers
 
 				int counter = pageindex == pagecount ? maxcount % 1000 : 1000;
 				var zabbixSoftware = new List<AssetZabbixProfileSoftware>();
-				// Page rows are consecutive entries of ids, which covers every row in the sort
-				// order. Page 2, for example, starts at index 1000.
+				// Page rows are consecutive entries of ids, which covers every top-level row in the
+				// sort order. Page 2, for example, starts at index 1000.
 				int startingNumber = (pageindex - 1) * 1000;
 				for (int i = 0; i < counter; i++)
 				{
