@@ -147,7 +147,7 @@ namespace AlraNix.Mvc.Controllers
 				string tag = RequestHelper.QueryForm(base.Request, "tag").Trim();
 				if (tag.Length > 1)
 				{
-					string search = string.Format("%{0}%", tag.Replace(' ', '%'));
+					string search = tag;
 					IEnumerable<IMTag> tags = this.FindTags(search);
 					ajaxresult.Entities = (from t in tags
 						select new KbTagAJAXResult
@@ -166,7 +166,7 @@ namespace AlraNix.Mvc.Controllers
 			using (AlraNixDataContext dc = new AlraNixDataContext())
 			{
 				List<IMTag> tags = (from t in dc.IMTags
-					where t.Value.ToLower().Contains(search.ToLower()) || search.Length > 5
+					where t.Value.ToLower().Contains(search.ToLower())
 					select t).Take(5).ToList<IMTag>();
 				result = tags;
 			}
@@ -283,7 +283,7 @@ namespace AlraNix.Mvc.Controllers
 			{
 				if (!(column.Id == "Id"))
 				{
-					dr[column.Id] = string.Format(link, ImportMailAccountRuleController.GetColumnValue(column.Id, importMailRule));
+					dr[column.Id] = string.Format(link, System.Net.WebUtility.HtmlEncode(ImportMailAccountRuleController.GetColumnValue(column.Id, importMailRule)));
 				}
 			}
 		}
