@@ -25,7 +25,7 @@ namespace AlraNix.Mvc.Controllers
 				Task task = (from s in dc.ImportMails
 					where s.MailFileId != null && s.MailFileId == fid
 					select s.Task).FirstOrDefault<Task>();
-				if (task != null && !task.CanView(dc, base.Identity))
+				if (task == null || !task.CanView(dc, base.Identity))
 				{
 					throw new AlraNixWebException(403);
 				}
