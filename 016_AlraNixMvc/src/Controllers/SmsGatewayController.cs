@@ -58,6 +58,7 @@ namespace AlraNix.Mvc.Controllers
                 SmsGateway result = dc.SmsGateways.SingleOrDefault(s => s.Id == id);
                 if (result == null)
                     return;
+                result.Password = string.Empty;
                 RenderJson(result);
             }
         }
@@ -151,8 +152,10 @@ namespace AlraNix.Mvc.Controllers
                     RenderJson(new AJAXResult { IsOK = false, Description = string.Format(ResourceHelper.GeneralResource("Sms.ErrorSending"), Language == "RU" ? ex.ExceptionMessageRu : ex.ExceptionMessageEn) });
                     return;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    RenderJson(new AJAXResult { IsOK = false, Description = string.Format(ResourceHelper.GeneralResource("Sms.ErrorSending"), ex.Message) });
+                    return;
                 }
                 RenderJson(new AJAXResult { IsOK = true, Description = ResourceHelper.GeneralResource("Sms.SmsSend") });
             }
