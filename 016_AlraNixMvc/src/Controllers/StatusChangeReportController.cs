@@ -714,13 +714,16 @@ namespace AlraNix.Mvc.Controllers
                     // The row built just above is replaced here, and only the CalculateRow result
                     // is added.
                     modelRows = CalculateRow(rGroup, null, null);
-                    grouppedRow.ChildRows.Add(modelRows);
+                    if (_displayRowsWithZeroValues || !IsEmptyRow(modelRows))
+                        grouppedRow.ChildRows.Add(modelRows);
                 }
 
                 rows.Add(grouppedRow);
             }
             //root row
             CalculateRootParameters(rows);
+            if (!_displayRowsWithZeroValues)
+                rows.RemoveAll(IsEmptyRow);
 
             // A period column's header (tb_orderby "Interval0 asc") sorts the executors, and the
             // transitions under each, by their count in that period.
