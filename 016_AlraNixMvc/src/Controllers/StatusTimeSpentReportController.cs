@@ -544,9 +544,9 @@ namespace AlraNix.Mvc.Controllers
 			    {
 				    var taskTransitionsGroup = etg;
 
-					// Selected by task id only, not by the current user, so each executor of the
-					// same task is given the same per-status times.
-					var transition = tTransitions.Where(x => x.TaskId == taskTransitionsGroup.Key).ToList();
+					// Only this executor's transitions of the task are taken, so other executors'
+					// copies of the same records are not counted again.
+					var transition = taskTransitionsGroup.ToList();
 
 				    var r = new StatusTimeSpentReportTableRow();
 
