@@ -3,6 +3,7 @@ namespace AlraNix.Mvc.Controllers
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Linq.Dynamic.Core;
@@ -908,7 +909,7 @@ namespace AlraNix.Mvc.Controllers
                                         cell.SetCellType(CellType.Numeric);
                                         if (v.Contains('.'))
                                         {
-                                            v = v.Replace('.', ',');
+                                            v = v.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                         }
                                         cell.SetCellValue(!string.IsNullOrEmpty(v) ? Convert.ToDouble(v) : Convert.ToDouble(0));
                                         cell.CellStyle = cellStyles.Numeric;
@@ -1064,7 +1065,7 @@ namespace AlraNix.Mvc.Controllers
                                         cell.SetCellType(CellType.Numeric);
                                         if (v.Contains('.'))
                                         {
-                                            v = v.Replace('.', ',');
+                                            v = v.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                         }
                                         cell.SetCellValue(!string.IsNullOrEmpty(v) ? Convert.ToDouble(v) : Convert.ToDouble(0));
                                         cell.CellStyle = cellStyles.Money;
@@ -1073,7 +1074,7 @@ namespace AlraNix.Mvc.Controllers
                                         cell.SetCellType(CellType.Numeric);
                                         if (v.Contains('.'))
                                         {
-                                            v = v.Replace('.', ',');
+                                            v = v.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                         }
                                         if (!string.IsNullOrEmpty(v))
                                         {
@@ -1132,7 +1133,7 @@ namespace AlraNix.Mvc.Controllers
                                     cell.SetCellType(CellType.Numeric);
                                     if (v.Contains('.'))
                                     {
-                                        v = v.Replace('.', ',');
+                                        v = v.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                     }
                                     cell.SetCellValue(!string.IsNullOrEmpty(v) ? Convert.ToDouble(v) : Convert.ToDouble(0));
                                     cell.CellStyle = cellStyles.TotalMoney;
