@@ -48,9 +48,9 @@ namespace AlraNix.Mvc.Controllers
 				// moment.
 				var currentDate = DateTime.Now;
 
-				// The permission query stays deferred, so each Single call below runs it again.
-				// Each task's TypeId must match exactly one ServicePath main-field row, or Single
-				// throws. When the role has no permission row, FiedlRolePermision is null.
+				// The permission query stays deferred, so each lookup below runs it again.
+				// A task whose TypeId matches no ServicePath main-field row gets a null permission.
+				// When the role has no permission row, FiedlRolePermision is null.
 				var mfs = dc.TaskTypeMainFields
                            .Where(p => (int)p.MainField == (int)TaskMainFieldsEnum.Assets)
                            .Select(s => new
@@ -118,7 +118,7 @@ namespace AlraNix.Mvc.Controllers
                             ReactionOverdue = task.ReactionOverdue,
                             ResolutionOverdue = task.ResolutionOverdue,
                             Escalated = task.Escalated,
-                            Assets = IsCanViewAssets(mfs.Single(x => x.TaskTypeId == task.TypeId).FiedlRolePermision)
+                            Assets = IsCanViewAssets(mfs.FirstOrDefault(x => x.TaskTypeId == task.TypeId)?.FiedlRolePermision)
                                         ? task.Assets
                                         : null,
                             HasAttachment = !string.IsNullOrEmpty(task.Files),
