@@ -301,8 +301,13 @@ namespace AlraNix.Mvc.Controllers
 										val = val.Replace(href, "");
 								}
 
-								// The text left after removing the URL is written as an integer.
-								cell_value.SetCellValue(Convert.ToInt32(val));
+								// The text left after removing the URL is written as an integer
+								// when it is one, otherwise as text.
+								int id_val;
+								if (int.TryParse(val, out id_val))
+									cell_value.SetCellValue(id_val);
+								else
+									cell_value.SetCellValue(val.Trim());
 								cell_value.CellStyle = href.Length < 255
 									? CellStyle.LinkInt
 									: CellStyle.Default;
