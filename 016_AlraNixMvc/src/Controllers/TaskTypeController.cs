@@ -72,6 +72,7 @@ namespace AlraNix.Mvc.Controllers
 			catch (Exception ex)
 			{
 				RenderJson(new AJAXResult(ex));
+				return;
 			}
 			RenderJson(new AJAXResult());
 		}
