@@ -334,7 +334,7 @@ namespace AlraNix.Mvc.Controllers
 				}
 				dataContext.SubmitChanges();
 
-				var list = dataContext.TaskTypeFields.Where(s => s.ContainerId != null && !dataContext.TaskTypeFields.Select(ss => ss.Id).Contains(s.ContainerId.Value)).ToList();
+				var list = dataContext.TaskTypeFields.Where(s => s.ContainerId != null && !ids.Contains(s.Id) && (ids.Contains(s.ContainerId.Value) || !dataContext.TaskTypeFields.Select(ss => ss.Id).Contains(s.ContainerId.Value))).ToList();
 
 				foreach (var fields in list)
 				{
@@ -354,6 +354,7 @@ namespace AlraNix.Mvc.Controllers
 
 		#endregion Удаление полей
 
+		[AllowedRole("edittasktypes")]
 		public void SaveOrder()
 		{
 			var ids = RequestHelper.GetIdsFromString(RequestHelper.QueryForm(Request, "ids[]"));
@@ -377,6 +378,7 @@ namespace AlraNix.Mvc.Controllers
 			catch (Exception ex)
 			{
 				RenderJson(new AJAXResult(ex));
+				return;
 			}
 			RenderJson(new AJAXResult());
 		}
@@ -384,6 +386,7 @@ namespace AlraNix.Mvc.Controllers
 		/// <summary>
 		/// Сохранить опцию списка
 		/// </summary>
+		[AllowedRole("edittasktypes")]
 		public void EditCombo()
 		{
 			int id;
@@ -447,6 +450,7 @@ namespace AlraNix.Mvc.Controllers
 		/// <summary>
 		/// Выбрать значение по умолчанию
 		/// </summary>
+		[AllowedRole("edittasktypes")]
 		public void DefaultComboValue()
 		{
 			var value = RequestHelper.QueryForm(Request, "id");
@@ -477,6 +481,7 @@ namespace AlraNix.Mvc.Controllers
 		/// <summary>
 		/// Удаление опции списка
 		/// </summary>
+		[AllowedRole("edittasktypes")]
 		public void RemoveComboValue()
 		{
 			int id;
@@ -495,7 +500,7 @@ namespace AlraNix.Mvc.Controllers
 					item.IsArchive = true;
 				dataContext.SubmitChanges();
 
-				if (!dataContext.TaskTypeComboBoxes.Any(x => x.Id.ToString().Equals(field.DefaultValue)))
+				if (!dataContext.TaskTypeComboBoxes.Any(x => x.IsArchive != true && x.Id.ToString().Equals(field.DefaultValue)))
 				{
 					field.DefaultValue = "";
 					dataContext.SubmitChanges();
