@@ -90,7 +90,7 @@ namespace AlraNix.Mvc
 
         public bool Active
         {
-            get { return (_type > 0) && !String.IsNullOrEmpty(_value); }
+            get { return _type == 3 || _type == 4 || ((_type > 0) && !String.IsNullOrEmpty(_value)); }
         }
 
         public ExpensesExecutorFilterCondition(string column, string caption, IQueryable dictionary, int userid, string acurl, string selurl, string classes):
@@ -192,7 +192,7 @@ namespace AlraNix.Mvc
                 int val = Convert.ToInt32(row[_valueField], CultureInfo.InvariantCulture);
                 bool is_selected = values.Contains(val);
                 if (!is_autocomplete || is_selected)
-                    sb.Append(String.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", Convert.ToString(row[_valueField], CultureInfo.InvariantCulture), Convert.ToString(row[_displayField], CultureInfo.InvariantCulture), (is_selected ? "selected=\"true\"" : "")));
+                    sb.Append(String.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", Convert.ToString(row[_valueField], CultureInfo.InvariantCulture), System.Net.WebUtility.HtmlEncode(Convert.ToString(row[_displayField], CultureInfo.InvariantCulture)), (is_selected ? "selected=\"true\"" : "")));
             }
 
             sb.Append("</select></div></td></tr></table></div>");
