@@ -110,7 +110,7 @@ namespace AlraNix.Mvc.FilterConditions
                     if (Date1 == Date2)
                     {
                         if (d1time)
-                            return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, value), Date1);
+                            return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, value), date1);
                         return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, value), date1, date1.AddDays(1));
                     }
                     if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
@@ -134,7 +134,7 @@ namespace AlraNix.Mvc.FilterConditions
                     if (Date1 == Date2)
                     {
                         if (d1time)
-                            return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, value), Date1);
+                            return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, value), date1);
                         return list.Where(String.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, value), date1, date1.AddDays(1));
                     }
                     if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
