@@ -45,7 +45,7 @@ namespace AlraNix.Mvc.ViewHelpers
 
                 if (!assetZabbixProfileSoftware.IsGroup)
                     sb.AppendFormat("<input type=\"checkbox\" class=\"attacher\" zabbixname=\"{0}\">",
-                        assetZabbixProfileSoftware.ZabbixName);
+                        HtmlHelper.EscapeQuotes(assetZabbixProfileSoftware.ZabbixName));
                 if (assetZabbixProfileSoftware.IsGroup || !assetZabbixProfileSoftware.ParentId.HasValue)
                 {
                     sb.Append("<a href=\"#\" class=\"p-right5\">");
