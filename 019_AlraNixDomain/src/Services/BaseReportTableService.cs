@@ -145,6 +145,7 @@ namespace AlraNix.Domain.Services
             // being alive.
             var conString = AlraNixDataContext.ConnectionString;
             var prefixFromXHeader = AppServicesHelper.GetDbNameFromXHeader();
+            var reportToken = _reportViewModel.TokenData;
 
             // Runs in the background, so Table returns the current TableData at once. The task is
             // not awaited, and failures reach the caller only through the hub and
@@ -190,9 +191,9 @@ namespace AlraNix.Domain.Services
                     
                     // Excel runs keep the cached model, because Excel(token) reads it back later
                     // and clears it after the stream is built.
-                    if (_reportViewModel.TokenData != null && !isExcel)
+                    if (reportToken != null && !isExcel)
                     {
-                        ClearViewModelCache(_reportViewModel.TokenData);
+                        ClearViewModelCache(reportToken);
                     }
                 }
 });
@@ -220,7 +221,7 @@ namespace AlraNix.Domain.Services
 
         public virtual async Task<Filter<TEntity>> GetInitFilter(TableState tableState, IAlraNixPrincipal principal, bool isEmpty = false)
         {
-            return await _service.GetInitFilter(_dc, tableState, principal, false);
+            return await _service.GetInitFilter(_dc, tableState, principal, isEmpty);
 
         }
 
