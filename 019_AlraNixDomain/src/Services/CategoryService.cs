@@ -140,7 +140,8 @@ namespace AlraNix.Domain.Services
             // category's own Id, so a category may keep its current name. SystemFields only serves
             // as a row source for the scalar call, and First requires that table to have at least
             // one row.
-            if (_dc.SystemFields.Select(s => _dc.uf_IsCategoryNameExist(categoryName, model.Id, identity.Language)).First())
+            var language = char.ToUpper(identity.Language[0]) + identity.Language.Substring(1);
+            if (_dc.SystemFields.Select(s => _dc.uf_IsCategoryNameExist(categoryName, model.Id, language)).First())
             {
                 throw new Exception(ResourceHelper.GeneralResource("Category.CategorySameName"));
             }
