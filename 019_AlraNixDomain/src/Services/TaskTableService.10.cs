@@ -69,6 +69,7 @@ namespace AlraNix.Domain.Services
 
             var dc2 = new AlraNixDataContext(Db.Get(connString).ConnectionString);
             TaskTableData result;
+            List<int> tablePageIds;
             try
             {
                 result = await GetTaskTableDataAsync(dc2, tableState, service, role, true, true, userTimeZoneId, identity, currUser, filter);
@@ -78,16 +79,16 @@ namespace AlraNix.Domain.Services
 
                 if (result.ViewableIds.Length == 0)
                     throw new AlraNixException("Table does not contains selected rows to export to excel!");
+
+                var idsQuery = dc2.Tasks.Where(r => result.ViewableIds.Contains(r.Id));
+                // CurrentPage is zero-based. For example, page 2 with 25 items per page skips 50 ids
+                // and takes the next 25.
+                tablePageIds = idsQuery.Skip(tableState.CurrentPage * tableState.PageItems).Take(tableState.PageItems).Select(r => r.Id).ToList();
             }
             finally
             {
                 dc2.Dispose();
             }
-
-            var idsQuery = dc2.Tasks.Where(r => result.ViewableIds.Contains(r.Id));
-            // CurrentPage is zero-based. For example, page 2 with 25 items per page skips 50 ids
-            // and takes the next 25.
-            var tablePageIds = idsQuery.Skip(tableState.CurrentPage * tableState.PageItems).Take(tableState.PageItems).Select(r => r.Id).ToList();
 
             var calendarConfig = currUser.GetServiceCalendarConfig(service);
 
@@ -155,19 +156,12 @@ namespace AlraNix.Domain.Services
             var perms = currUser.GetUserTaskPerms(service, role);
             Filter<Task> filter = CreateViewFilter(tableState, perms, currUser, taskTypeView);
 
-            var dc2 = new AlraNixDataContext(Db.Get(connString).ConnectionString);
+            using var dc2 = new AlraNixDataContext(Db.Get(connString).ConnectionString);
             TaskTableData result;
             // The user's default view decides whether tree fields (parent, child and permission
             // data) are computed for the rows.
             var tree = TaskHelper.IsTreeView(currUser.UserDefaultView);
-            try
-            {
-                result = await GetTaskTableDataAsync(dc2, tableState, service, role, false, tree, userTimeZoneId, identity, currUser, filter);
-            }
-            finally
-            {
-                dc2.Dispose();
-            }
+            result = await GetTaskTableDataAsync(dc2, tableState, service, role, false, tree, userTimeZoneId, identity, currUser, filter);
 
             var idsQuery = dc2.Tasks.Where(r => result.ViewableIds.Contains(r.Id));
             var tablePageIds = idsQuery.Skip(tableState.CurrentPage * tableState.PageItems).Take(tableState.PageItems).Select(r => r.Id).ToList();
@@ -222,14 +216,14 @@ namespace AlraNix.Domain.Services
                 // "Created desc" sorts descending.
                 var desc = orderProperty.EndsWith("DESC", StringComparison.InvariantCultureIgnoreCase);
                 var resultQuery = AlraNixTable.GetSortedSelectedRowsQuery(dc2, out var qIds, tableState, orderProperty, tablePageIds, desc);
-                var attnmntCntQuery = resultQuery.Select(t => (int?)t.Attachments.Count());
+                var attnmntCntQuery = resultQuery.Select(t => new { t.Id, Count = (int?)t.Attachments.Count() });
                 var attnmntCntArray = await attnmntCntQuery.ToArrayAsync();
-                // Attachment counts are copied by position. This assumes resultQuery returns the
-                // page rows in the same order as rows, so it has to run before the sort below
-                // reorders them.
+                // Attachment counts are matched to rows by task id, so they do not depend on the
+                // order of resultQuery or of rows.
                 for (var i = 0; i < rows.Count; i++)
                 {
-                    rows[i].AttachmentCount = attnmntCntArray[i];
+                    var rowId = rows[i].Id;
+                    rows[i].AttachmentCount = attnmntCntArray.FirstOrDefault(a => a.Id == rowId)?.Count;
                 }
 
                 // Rows are reordered to follow the id order of the sorted query. An id that is
@@ -386,6 +380,8 @@ namespace AlraNix.Domain.Services
                                             select r;
 
                     var productTable = queryProductTable.FirstOrDefault();
+                    if (productTable == null)
+                        return null;
                     var service = dc.Services.FirstOrDefault(x => x.Id == productTable.ServiceId);
                     if (service.AllowView(user))
                     {
@@ -399,6 +395,8 @@ namespace AlraNix.Domain.Services
                                             select r;
 
                     var productTable = queryProductTable.FirstOrDefault();
+                    if (productTable == null)
+                        return null;
                     var service = dc.Services.FirstOrDefault(x => x.Id == productTable.ServiceId);
                     if (service.AllowView(user))
                     {
@@ -444,6 +442,7 @@ namespace AlraNix.Domain.Services
 
             var dc2 = new AlraNixDataContext(Db.Get(connString).ConnectionString);
             TaskTableData result;
+            List<int> tablePageIds;
             try
             {
                 result = await GetTaskTableDataAsync(dc2, tableState, service, role, true, false, userTimeZoneId, identity, currUser, filter);
@@ -453,14 +452,14 @@ namespace AlraNix.Domain.Services
 
                 if (result.ViewableIds.Length == 0)
                     throw new AlraNixException(this.resourceService.GetResource("[Info]Table_PdfNotContainsSelectedRows", currUser.Language.GetLocaleString(), false));
+
+                var idsQuery = dc2.Tasks.Where(r => result.ViewableIds.Contains(r.Id));
+                tablePageIds = idsQuery.Skip(tableState.CurrentPage * tableState.PageItems).Take(tableState.PageItems).Select(r => r.Id).ToList();
             }
             finally
             {
                 dc2.Dispose();
             }
-
-            var idsQuery = dc2.Tasks.Where(r => result.ViewableIds.Contains(r.Id));
-            var tablePageIds = idsQuery.Skip(tableState.CurrentPage * tableState.PageItems).Take(tableState.PageItems).Select(r => r.Id).ToList();
 
             var calendarConfig = currUser.GetServiceCalendarConfig(service);
 
@@ -634,7 +633,7 @@ namespace AlraNix.Domain.Services
             var nestedTask = queryHasNested.FirstOrDefault();
 
             // A row counts as nested when its task has more than one service mapping row.
-            var hasNested = nestedTask.Count > 1;
+            var hasNested = nestedTask?.Count > 1;
 
             int[] forbiddenIds = null;
             var where = filter.ToClause();
@@ -645,8 +644,8 @@ namespace AlraNix.Domain.Services
             else
                 taskService.SubProductCount = hasNested ? 1 : 0;
 
-            int[] treeViewableIds = null;
-            int[] hasChildViewableIds = null;
+            int[] treeViewableIds = Array.Empty<int>();
+            int[] hasChildViewableIds = Array.Empty<int>();
 
             if (tree)
             {
@@ -669,9 +668,9 @@ namespace AlraNix.Domain.Services
             }
 
             var fields = hasNested ? TaskHelper.GetServiceFieldSelectList(context) : null;
-            if (excel)
+            if (fields != null && excel)
                 dataTable.SetField(TaskField.TaskServiceClsName, FormatHelper.RemoveTags(LINQHelper.GetCurrentLanguageText(fields.OfType<dynamic>().FirstOrDefault(p => ((ServiceFieldsSelectItem)p).Id == rowId)).NameXml));
-            else
+            else if (fields != null)
                 taskService.TaskServiceClsName = FormatHelper.RemoveTags(LINQHelper.GetCurrentLanguageText(fields.OfType<dynamic>().FirstOrDefault(p => ((ServiceFieldsSelectItem)p).Id == rowId)).NameXml);
 
             if (excel)
