@@ -62,7 +62,10 @@ namespace AlraNix.Domain.Services
                         i++;
                     }
 
-                    childDr["RowClass"] = childEntity.RowClass;
+                    if (dt.Columns.Contains("RowClass"))
+                    {
+                        childDr["RowClass"] = new ElvetixTableColumnData { Value = childEntity.RowClass };
+                    }
 
                     if ((dt.Columns.Contains("EditorName") || dt.Columns.Contains("Executors") || dt.Columns.Contains("CreatorName") || (dt.Columns.Contains("ExecutorGroup") && childEntity.ExecutorGroupId != 0)) && !excel)
                     {
