@@ -241,9 +241,9 @@ public partial class TaskTableService : ITaskTableService
 					// A chosen service whose OrderNumber lies beyond the first page would be
 					// missing from the capped list, so it is appended here to keep the current
 					// selection visible.
-					if (service.OrderNumber > TAKE_CHOSEN_SERVICE)
+					if (service.OrderNumber > TAKE_CHOSEN_SERVICE && servicesAll.Any(a => a.Id == service.Id))
 					{
-						// Throws if the chosen service is not among this user's available
+						// Only reached when the chosen service is among this user's available
 						// services.
 						var x = servicesAll.First(x => x.Id == service.Id);
 						result.Add(new ActionSelectListItem
