@@ -123,7 +123,18 @@ namespace AlraNix.Domain.Services
             // once and polls or listens on the hub group named by the token. The connection string
             // is captured here so the background work opens its own context instead of using the
             // request-scoped one.
-            Task.Factory.StartNew(async () => await ExcelAsync(tableState, principal, res, cs));
+            Task.Factory.StartNew(async () =>
+            {
+                try
+                {
+                    await ExcelAsync(tableState, principal, res, cs);
+                }
+                catch (Exception ex)
+                {
+                    res.Exception = ex;
+                    await OnExcelProgress(res);
+                }
+            });
             return res;
         }
 
