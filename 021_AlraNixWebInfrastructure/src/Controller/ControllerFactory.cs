@@ -63,7 +63,8 @@ namespace AlraNix.Web.Infrastructure.Controller
 				return null;
 
 			// Сохраняем тип контроллера в кэш
-			cache[key] = tp;
+			lock (cache)
+				cache[key] = tp;
 
 			// Создаем корректный экземпляр контроллера
 			return Activator.CreateInstance(tp) as IController;
@@ -115,7 +116,8 @@ namespace AlraNix.Web.Infrastructure.Controller
 					continue;
 
 				// Если мы здесь - имя действия совпало, кол-во параметров устраивает
-				cache[key] = method;
+				lock (cache)
+					cache[key] = method;
 
 				return method;
 			}
