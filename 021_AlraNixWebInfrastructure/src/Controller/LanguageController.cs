@@ -25,6 +25,28 @@ public class LanguageController : ControllerBase
 
 		Response.Cookies.Append(cookieName, "lang=" + lang, new CookieOptions { Expires = DateTime.Now.AddYears(1) });
 
-		Response.Redirect(returnURL);
+		Response.Redirect(IsLocalUrl(returnURL) ? returnURL : Request.PathBase + "/");
+	}
+
+	private bool IsLocalUrl(string url)
+	{
+		if (string.IsNullOrEmpty(url))
+		{
+			return false;
+		}
+
+		// The page's own address (the Referer) is this site's: it is kept when its host is this one.
+		Uri uri;
+		if (Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+		{
+			return string.Equals(uri.Authority, Request.Host.ToString(), StringComparison.OrdinalIgnoreCase);
+		}
+
+		if (url.StartsWith("~/", StringComparison.Ordinal))
+		{
+			url = url.Substring(1);
+		}
+
+		return url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'));
 	}
 }
