@@ -1082,11 +1082,12 @@ namespace AlraNix.Web.Infrastructure.Controller
                 int stateId = 0;
                 Int32.TryParse(rawStateId, out stateId);
                 CreateFilterConditions(dc, true);
-                var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId);
+                var currentUserId = Identity != null ? Identity.Id : 0;
+                var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == currentUserId));
                 var filterContent = filter?.SerializeFilter ?? string.Empty;
                 NameValueCollection state = StateHelper.DeserializeState(filterContent);
                 Filter.Init(state);
-                ViewData["FilterName"] = HtmlHelper.EscapeQuotes((dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId))?.Name ?? string.Empty);
+                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
                 ViewData["Filter"] = Filter;
                 ViewData["EditFilterId"] = stateId;
                 var commonFilter = filter != null ? filter.UserId == null : true;
@@ -1111,7 +1112,8 @@ namespace AlraNix.Web.Infrastructure.Controller
                 string rawStateId = Request.QueryForm("stateid");
                 int stateId = 0;
                 Int32.TryParse(rawStateId, out stateId);
-                var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId);
+                var currentUserId = Identity != null ? Identity.Id : 0;
+                var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == currentUserId));
                 var filterContent = filter?.SerializeFilter ?? String.Empty;
                 string[] excKeys = FilterIndependentKeys != null ? FilterIndependentKeys.Select(x => x.Trim()).ToArray() : null;
                 TableState = _tableStateService.GetConfiguredTableState(ConfiguratorPath, Name, ActionKey, excKeys);
@@ -1258,6 +1260,10 @@ namespace AlraNix.Web.Infrastructure.Controller
                         else
                         {
                             var oldFilter = dc.Filter.Single(f => f.Id == oldFilterId);
+                            if (!(oldFilter.UserId == Identity.Id || (oldFilter.UserId == null && hasEditPermission)))
+                            {
+                                throw new ArgumentException("Недостаточно прав для изменения фильтра.");
+                            }
                             oldFilter.Name = filter.Name;
                             oldFilter.Page = filter.Page;
                             oldFilter.UserId = filter.IsPublic ? (int?)null : filter.UserId;
@@ -1370,9 +1376,11 @@ namespace AlraNix.Web.Infrastructure.Controller
                     }
                     using (var cmd = connection.CreateCommand())
                     {
-                        cmd.CommandText = @"DELETE FROM ""FilterNotificationRule"" WHERE ""FilterId""=@Id; DELETE FROM ""Filter"" WHERE ""Id""=@Id AND ""Page""=@Page;";
+                        cmd.CommandText = @"DELETE FROM ""FilterNotificationRule"" WHERE ""FilterId"" IN (SELECT ""Id"" FROM ""Filter"" WHERE ""Id""=@Id AND ""Page""=@Page AND (""UserId""=@UserId OR (""UserId"" IS NULL AND @CanEdit=1))); DELETE FROM ""Filter"" WHERE ""Id""=@Id AND ""Page""=@Page AND (""UserId""=@UserId OR (""UserId"" IS NULL AND @CanEdit=1));";
                         LINQHelper.AddWithValue(cmd.Parameters, "@Id", filterId);
                         LINQHelper.AddWithValue(cmd.Parameters, "@Page", Name);
+                        LINQHelper.AddWithValue(cmd.Parameters, "@UserId", Identity != null ? Identity.Id : 0);
+                        LINQHelper.AddWithValue(cmd.Parameters, "@CanEdit", Principal.IsInRole("editfilters") ? 1 : 0);
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -1502,7 +1510,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             string appliedValue = string.Join(",", appliedValues.ToArray());
 
             var defaultValue = string.Join(",",
-                                            DefaultState.AllKeys.Where(k => k.ToUpperInvariant().StartsWith("FLT") || k.ToUpperInvariant().StartsWith("FTT")).OrderBy(k => k).Select(k => state[k]).ToArray()
+                                            DefaultState.AllKeys.Where(k => k.ToUpperInvariant().StartsWith("FLT") || k.ToUpperInvariant().StartsWith("FTT")).OrderBy(k => k).Select(k => DefaultState[k]).ToArray()
                                         );
 
             return appliedValue != defaultValue;
