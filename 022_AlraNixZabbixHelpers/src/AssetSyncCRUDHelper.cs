@@ -148,12 +148,12 @@ namespace AlraNix.Zabbix.Helpers
 
                                     DateTime? lastSyncDate = ZabbixModelHelper.GetLastZabbixSyncDate(items);
                                     // The write is skipped only when the data is unchanged, the
-                                    // asset is not archived and the monitoring date is newer. If
+                                    // asset is not archived and the monitoring date is not newer. If
                                     // either date is null the comparison is false, so the asset is
                                     // rewritten.
                                     if (asset.Data.Value.Equals(data.Value) && !asset.IsArchive)
                                     {
-                                        if (lastSyncDate > asset.LastSyncDate)
+                                        if (lastSyncDate <= asset.LastSyncDate)
                                         {
                                             continue;
                                         }
