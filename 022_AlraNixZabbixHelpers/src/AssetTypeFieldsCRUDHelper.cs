@@ -187,9 +187,8 @@ namespace AlraNix.Zabbix.Helpers
 		public static string GetSortOrder(AssetType assetType)
 		{
 			string sortOrder = "0|0";
-			// Ordering is by string, so "10|0" sorts before "9|0" and the result comes from the
-			// string-greatest value.
-			var lastItem = assetType.AssetTypeFields.OrderBy(atf => atf.SortOrder).LastOrDefault();
+			// Ordering is by the numeric major part, so "10|0" sorts after "9|0".
+			var lastItem = assetType.AssetTypeFields.Where(atf => atf.SortOrder != null).OrderBy(atf => Convert.ToInt32(atf.SortOrder.Split('|')[0])).LastOrDefault();
 			if (lastItem?.SortOrder != null)
 			{
 				sortOrder = string.Format("{0}|0", Convert.ToInt32(lastItem.SortOrder.Split('|')[0]) + 1);
