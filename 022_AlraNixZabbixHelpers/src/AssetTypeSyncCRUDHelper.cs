@@ -185,8 +185,8 @@ namespace AlraNix.Zabbix.Helpers
 					db.SubmitChanges();
 				}
 
-				// Types whose template is still in the profile are taken out of the archive.
-				db.AssetTypes.Where(a => a.ExternalId != null && existIds.Contains((int)a.ExternalId) && a.IsArchive).ToList().ForEach(a => a.IsArchive = false);
+				// Types whose template is still in the profile and on the server are taken out of the archive.
+				db.AssetTypes.Where(a => a.ExternalId != null && existIds.Contains((int)a.ExternalId) && !deleteIds.Contains((int)a.ExternalId) && a.IsArchive).ToList().ForEach(a => a.IsArchive = false);
 				db.SubmitChanges();
 			}
 		}
