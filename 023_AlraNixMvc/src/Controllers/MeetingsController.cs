@@ -94,7 +94,7 @@ namespace AlraNix.Mvc.Controllers
                         start = zzz.ToString(CultureInfo.InvariantCulture),
                         parentid = task.Id,
                         serviceId = hwServiceId,
-                        comment = ResourceHelper.GeneralResource("Errors.MeetingWarning"),
+                        comment = comment,
                         typeId = task.TypeId,
                     });
                 }
