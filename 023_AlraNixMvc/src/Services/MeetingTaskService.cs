@@ -309,7 +309,7 @@ namespace AlraNix.Mvc.Services {
 							x => x.Id
 						);
 						tasks.Add(new SheduleItem(FormatHelper.ToDateTimeRu(GetTaskTime(keyst, task, identity)),
-							int.Parse(task.GetCustomAttribute(2)), task.Id, task.GetCustomAttribute(3), task.GetCustomAttribute(4), task.GetCustomAttribute(5)));
+							bookedDuration ?? 1, task.Id, task.GetCustomAttribute(3), task.GetCustomAttribute(4), task.GetCustomAttribute(5)));
 					}
 				}
 			}
@@ -376,7 +376,7 @@ namespace AlraNix.Mvc.Services {
 			var descr = task.Description;
 			var startTimeString = GetTaskTime(keys, task, identity);
 			var startTime = FormatHelper.ToTimeString(FormatHelper.ToDateTimeRu(startTimeString));
-			var endTime = FormatHelper.ToTimeString(FormatHelper.ToDateTimeRu(AddTimeString(startTimeString, int.Parse(task.GetCustomAttribute(2)))));
+			var endTime = FormatHelper.ToTimeString(FormatHelper.ToDateTimeRu(AddTimeString(startTimeString, FormatHelper.ToInteger(task.GetCustomAttribute(2)) ?? 1)));
 			var taskName = task.GetCustomAttribute(4);
 
 			return $"{startTime}-{endTime} {taskName} \n\r{descr}";
