@@ -94,16 +94,15 @@ namespace AlraNix.Mvc.Helpers
                             ids.AddRange(taskExpenseExecutorIds);
 
                             // Ids from executors and expense users are concatenated and may
-                            // repeat. InRange receives 2000 and the id array; the result stays a
-                            // deferred query, unlike the other branches, which materialize their
-                            // groups.
+                            // repeat. InRange receives 2000 and the id array; as in the other
+                            // branches, groups are materialized and Tasks is assigned afterwards.
                             var query = dc.Users.InRange(u => u.Id, 2000, ids.ToArray()).Select(e => new GroupInRowModel
                             {
                                 Id = e.Id,
                                 GroupProperty = ReportGroupProperty.Executors,
-                                Name = e.Name,
-                                Tasks = taskQuery.Where(t =>t.TaskExecutors.Any(x => x.UserId == e.Id) || t.TaskExpenses.Any(te => te.UserId == e.Id))
-                            }).OrderBy(x => x.Name);
+                                Name = e.Name
+                            }).OrderBy(x => x.Name).ToList();
+                            query.ForEach(e => { e.Tasks = taskQuery.Where(t =>t.TaskExecutors.Any(x => x.UserId == e.Id) || t.TaskExpenses.Any(te => te.UserId == e.Id)); });
                             return query.AsQueryable();
                         }
                     case ReportGroupProperty.ExecutorsGroup:
