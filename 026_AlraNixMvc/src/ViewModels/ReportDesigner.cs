@@ -74,9 +74,8 @@ namespace AlraNix.Mvc.ViewModels
             get
             {
                 // A date that was never parsed stays at DateTime.MinValue. It is reported as
-                // DateTime.MaxValue instead, so the periods count back from the latest
-                // representable day.
-                return _reportPeriodStartDate == DateTime.MinValue ? DateTime.MaxValue : _reportPeriodStartDate;
+                // today's date instead, so the periods count back from the current day.
+                return _reportPeriodStartDate == DateTime.MinValue ? DateTime.Today : _reportPeriodStartDate;
             }
             set
             {
