@@ -104,7 +104,7 @@ namespace AlraNix.Mvc.Controllers
                         }
                         else
                         {
-                            Filter oldFilter = dc.Filter.SingleOrDefault(f => f.Id == oldFilterId);
+                            Filter oldFilter = dc.Filter.SingleOrDefault(f => f.Id == oldFilterId && (f.UserId == Identity.Id || f.UserId == null && filter.UserId == null));
                             if (oldFilter != null)
                             {
                                 oldFilter.Name = filter.Name;
