@@ -537,6 +537,7 @@ namespace AlraNix.Mvc.Controllers
             catch (Exception ex)
             {
                 RenderJson(new AJAXResult(ex));
+                return;
             }
             RenderJson(new AJAXResult());
         }
