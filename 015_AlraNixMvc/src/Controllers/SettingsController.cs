@@ -274,7 +274,8 @@ public class SettingsController : EntityListController<Settings, AlraNixDataCont
 
             // Rebuilds the form ViewData on both the success path and the error path, since the
             // view may be rendered below.
-            EntityLoaded(dc, entity);
+            if (entity != null)
+                EntityLoaded(dc, entity);
             if (ViewData.Exceptions.Count == 0)
             {
                 if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "closeaftersave")))
