@@ -34,6 +34,7 @@ namespace AlraNix.Mvc.Controllers
 				using (AlraNixDataContext iDC = new AlraNixDataContext())
 				{
 					Service service = GetEntity(iDC, RequestHelper.QueryForm(Request, "serviceid"));
+					if (service == null) return;
 					if (!this.Principal.IsInRole("editservices") && !service.ServiceOwners.Any(x => x.UserId == this.Identity.Id))
 						throw new AlraNixWebException(403);
 
