@@ -433,14 +433,14 @@ namespace AlraNix.Mvc.Controllers
 
             smtp.SmtpServers.Add(smtpSrv);
             smtp.SmtpServers[0].SmtpOptions = ExtendedSmtpOptions.ClassicSmtpMode;
-            // The stored authorization mode chooses the SSL setup: 1 is manual SSL3, 2 is manual
+            // The stored authorization mode chooses the SSL setup: 1 is manual TLS 1.2, 2 is manual
             // TLS 1.0, 3 is SSL on connect with protocol auto-selected, and 4 is SSL on connect
             // with TLS 1.2. Mode 0 and any other value keep the defaults, with no SSL.
             switch (authorizationMode)
             {
                 case 1:
                     smtp.SmtpServers[0].SslMode = SslStartupMode.Manual;
-                    smtp.SmtpServers[0].SslProtocol = SecurityProtocol.Ssl3;
+                    smtp.SmtpServers[0].SslProtocol = SecurityProtocol.Tls12;
                     break;
                 case 2:
                     smtp.SmtpServers[0].SslMode = SslStartupMode.Manual;
