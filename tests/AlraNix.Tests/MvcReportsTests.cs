@@ -336,6 +336,26 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ReactionInTimeColumnAloneCountsTheResolvedTasks()
+        {
+            var c = await web.SignedIn();
+            var (service, mark) = await ThreeTasks(c);
+            int id;
+            using (var dc = new AlraNixDataContext())
+                id = dc.Tasks.Single(t => t.Name == mark + " 0").Id;
+            await Card(c, id, service.Id, "StatusId", "4");
+            // The Columns page with only the reaction-in-time percent ticked.
+            var report = await IvpReport(c, "creatorreport", mark, async page =>
+            {
+                var columns = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(creatorreport.ivp/loadcolumns)\"").Groups[1].Value);
+                Assert.Contains("value=\"reactionintimepercent\"", columns);
+                var fields = PageForms.BrowserFields(columns).Where(f => f.Item1 != "tb_columns" || f.Item2 == "Name").Append(("tb_columns", "reactionintimepercent"));
+                await c.GetStringAsync("/creatorreport.ivp/list?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            });
+            Assert.Contains("100%", report); // one resolved task, reacted to in time
+        }
+
+        [Fact]
         public async Task TaskReportExcelHoldsTheStatusPriorityAndServiceNames()
         {
             var c = await web.SignedIn();
