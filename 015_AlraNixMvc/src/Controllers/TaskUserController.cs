@@ -50,9 +50,9 @@ namespace AlraNix.Mvc.Controllers
             Filter.Conditions.Add(new NumericFilterCondition<User>("Id", "Id"));
             Filter.Conditions.Add(new StringFilterCondition<User>("Name", ResourceHelper.GeneralResource("User.Name")));
             Filter.Conditions.Add(new StringFilterCondition<User>("Login", ResourceHelper.GeneralResource("User.Login")));
-            if (serviceId > 0)
+            var service = serviceId > 0 ? dc.Services.SingleOrDefault(s => s.Id == serviceId) : null;
+            if (service != null)
             {     
-                var service = dc.Services.SingleOrDefault(s => s.Id == serviceId);
                 Filter.Conditions.Add(new ServiceRoleFilterCondition("RoleId", ResourceHelper.GeneralResource("User.ServiceRole"), (service.GetWorkflowRoles( service.GetListWorkflow(dc))).Select(m => m.Role).AsQueryable(), serviceId));
             }
             else
