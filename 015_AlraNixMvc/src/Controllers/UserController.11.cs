@@ -302,14 +302,16 @@ namespace AlraNix.Mvc.Controllers
                     }
                 }
 
-                // The JSON reply echoes the raw id string and reports success even when some users
-                // failed; errors only show in ViewData for the list view.
+                // The JSON reply echoes the raw id string, or reports the first error when some
+                // users failed.
                 if (!string.IsNullOrEmpty(Request.QueryForm("json")))
                 {
-                    var ajaxResult = new AJAXResult
-                    {
-                        Id = Request.QueryForm("id"),
-                    };
+                    var ajaxResult = ViewData.Exceptions.Count > 0
+                        ? new AJAXResult(ViewData.Exceptions.First())
+                        : new AJAXResult
+                        {
+                            Id = Request.QueryForm("id"),
+                        };
 
                     RenderJson(ajaxResult);
                 }
