@@ -1328,10 +1328,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                     // внесение изменений в БД
                     dc.SubmitChanges();
 
-                    if (saveFromPopup)
-                    {
-                        TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
-                    }
+                    TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
                 }
             }
             catch (Exception ex)
