@@ -137,6 +137,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ApiLogLinksThePageAfterTheFirstHundredRecords()
+        {
+            var c = await web.SignedIn();
+            var config = (Microsoft.Extensions.Configuration.IConfiguration)web.Services.GetService(typeof(Microsoft.Extensions.Configuration.IConfiguration))!;
+            var user = "api" + U();
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.ApiLogging.AddRange(Enumerable.Range(0, 101).Select(i => new ApiLogging { Date = DateTime.Now, UserName = user, StatusCode = "200", Query = "/api/task" }));
+                dc.SaveChanges();
+            }
+            config["appSettings:apiRateLimit:sitePrefix"] = "last";
+            config["appSettings:apiRateLimit:logConnectionString"] = AlraNixDataContext.ConnectionString;
+            try
+            {
+                var page = await c.GetStringAsync("/ApiLogging/Index");
+                var search = string.Join("&", FieldsOf(page, "groupBy", "All", "searchString", user).Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value)));
+                Assert.Contains("pageNumber=2\"", await c.GetStringAsync("/ApiLogging/Index?" + search));
+            }
+            finally
+            {
+                config["appSettings:apiRateLimit:sitePrefix"] = null;
+                config["appSettings:apiRateLimit:logConnectionString"] = null;
+            }
+        }
+
+        [Fact]
         public async Task SqlEditorRunsASelectOnlyWhenItsExtensionAllowsIt()
         {
             var c = await web.SignedIn();
