@@ -747,7 +747,7 @@ namespace AlraNix.Web.Infrastructure.Controller
 
                                     if (rowValue.Contains("."))
                                     {
-                                        rowValue = rowValue.Replace('.', ',');
+                                        rowValue = rowValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                     }
 
                                     cell.SetCellValue(!string.IsNullOrEmpty(rowValue)
@@ -904,7 +904,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                                     cell.SetCellType(CellType.Numeric);
                                     if (rowValue.Contains("."))
                                     {
-                                        rowValue = rowValue.Replace('.', ',');
+                                        rowValue = rowValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                     }
 
                                     cell.SetCellValue(!string.IsNullOrEmpty(rowValue)
@@ -917,7 +917,7 @@ namespace AlraNix.Web.Infrastructure.Controller
                                     cell.SetCellType(CellType.Numeric);
                                     if (rowValue.Contains("."))
                                     {
-                                        rowValue = rowValue.Replace('.', ',');
+                                        rowValue = rowValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                     }
 
                                     if (!string.IsNullOrEmpty(rowValue))
@@ -986,7 +986,7 @@ namespace AlraNix.Web.Infrastructure.Controller
 
                                     if (totalCalValue.Contains("."))
                                     {
-                                        totalCalValue = totalCalValue.Replace('.', ',');
+                                        totalCalValue = totalCalValue.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                                     }
 
                                     tmpTotalValueCell.SetCellValue(!string.IsNullOrEmpty(totalCalValue)
