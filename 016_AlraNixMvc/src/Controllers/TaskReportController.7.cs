@@ -164,7 +164,7 @@ namespace AlraNix.Mvc.Controllers
 								{
 									if (val.Contains('.'))
 									{
-										val = val.Replace('.', ',');
+										val = val.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 									}
 									cell_value.SetCellType(CellType.Numeric);
 									cell_value.SetCellValue(!String.IsNullOrEmpty(val) ? Convert.ToDouble(val) : 0d);
