@@ -107,6 +107,21 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AssetLinkListSearchFindsTheLinkedAssetByItsName()
+        {
+            var c = await web.SignedIn();
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            var type = (await SaveWithIcon(c, "/AssetType.ivp/Save", ("Name", "Printer " + tag))).GetProperty("Id").GetInt32();
+            var field = (await Save(c, "/AssetTypeDesignerField.ivp/Save?typeid=" + type, ("TypeId", type + ""), ("Name", "Serial"), ("FieldTypeId", "1"), ("SortOrder", "1|0"), ("ShowInList", "true"))).GetProperty("Id").GetInt32();
+            var linkType = (await SaveWithIcon(c, "/AssetLinkType.ivp/Save", ("TypeId", "1"), ("Name", "Cable " + tag))).GetProperty("Id").GetInt32();
+            var a = (await Save(c, "/Asset.ivp/Save", ("TypeId", type + ""), ("field" + field, "A-" + tag), ("OwnerId", "1"))).GetProperty("Id").GetInt32();
+            var b = (await Save(c, "/Asset.ivp/Save", ("TypeId", type + ""), ("field" + field, "B-" + tag), ("OwnerId", "1"))).GetProperty("Id").GetInt32();
+            var link = (await Save(c, "/AssetLink.ivp/Save", ("FirstAssetId", a + ""), ("LinkTypeId", linkType + ""), ("secondobject", b + "|1"))).GetProperty("Id").GetInt32();
+            // The list's search box, with the second asset's name as it is written (a capital B).
+            Assert.Contains("assetlink.ivp/view/" + link + "\"", await Page(c, "/assetlink.ivp/list?tb_search=B-" + tag));
+        }
+
+        [Fact]
         public async Task AssetTypeFieldAndAssetAreMadeFromThePagesAndOpened()
         {
             var c = await web.SignedIn();
