@@ -191,7 +191,7 @@ namespace AlraNix.Common.Filter
             {
                 sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>",
                     Convert.ToString(r[_valueField], CultureInfo.InvariantCulture),
-                    Convert.ToString(r[_displayField], CultureInfo.InvariantCulture),
+                    System.Net.WebUtility.HtmlEncode(Convert.ToString(r[_displayField], CultureInfo.InvariantCulture)),
                     "selected=\"true\""));
             }
             sb.Append("</select></div></td></tr></table></div>");
