@@ -175,7 +175,7 @@ namespace AlraNix.Domain.Filters
 				// Every looked-up row is marked selected because rows are only loaded for ids
 				// already in the value.
 				sb.Append(string.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>", Convert.ToString(row[_valueField], CultureInfo.InvariantCulture),
-				Convert.ToString(row[_displayField], CultureInfo.InvariantCulture), "selected=\"true\""));
+				System.Net.WebUtility.HtmlEncode(Convert.ToString(row[_displayField], CultureInfo.InvariantCulture)), "selected=\"true\""));
 			}
 			sb.Append("</select></div></td></tr></table></div>");
 			return sb.ToString();
