@@ -250,7 +250,7 @@ namespace AlraNix.Mvc
                     sb.Append(")");
                     return sb.ToString();
                 case 5:
-                    return $"[t0].{_column} > {Value1} AND [t0].{_column} < {Value2}";
+                    return $"[t0].{_column} >= {Value1} AND [t0].{_column} <= {Value2}";
                 default:
                     return string.Empty;
             }
