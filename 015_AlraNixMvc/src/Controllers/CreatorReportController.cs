@@ -454,10 +454,10 @@ namespace AlraNix.Mvc.Controllers
                 int stateId = 0;
                 Int32.TryParse(stateIdStr, out stateId);
                 CreateFilterConditions(dc, true);
-                Filter currentFilter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId);
+                Filter currentFilter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                 NameValueCollection tmpTableState = StateHelper.DeserializeState(currentFilter?.SerializeFilter ?? string.Empty);
                 _taskFilter.Init(tmpTableState);
-                ViewData["FilterName"] = (dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty).EscapeQuotes();
+                ViewData["FilterName"] = (currentFilter?.Name ?? string.Empty).EscapeQuotes();
                 ViewData["Filter"] = _taskFilter;
                 ViewData["EditFilterId"] = stateId;
 
