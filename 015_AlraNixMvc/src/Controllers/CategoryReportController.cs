@@ -422,12 +422,12 @@ namespace AlraNix.Mvc.Controllers
 
 				CreateFilterConditions(dc, true);
 				Filter filter = dc.Set<Filter>()
-							.FirstOrDefault(f => f.Id == stateId);
+							.FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
 				NameValueCollection state = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
 
 				_taskFilter.Init(state);
 
-				ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+				ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
 
 				ViewData["Filter"] = _taskFilter;
 				ViewData["EditFilterId"] = stateId;
