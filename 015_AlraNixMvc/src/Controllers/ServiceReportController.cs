@@ -492,11 +492,11 @@ namespace AlraNix.Mvc.Controllers
 				int.TryParse(stateIdStr, out stateId);
 
 				CreateFilterConditions(dc, true);
-				var state = dc.Filters.FirstOrDefault(f => f.Id == stateId);
+				var state = dc.Filters.FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
 				var serializedState = (state != null ? state.SerializeFilter : string.Empty) ?? string.Empty;
 				var filterState = StateHelper.DeserializeState(serializedState);
 				_taskFilter.Init(filterState);
-				ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Filters.FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+				ViewData["FilterName"] = HtmlHelper.EscapeQuotes(state?.Name ?? string.Empty);
 				ViewData["Filter"] = _taskFilter;
 				ViewData["EditFilterId"] = stateId;
 				var userIdNotEmpty = state == null || state.UserId == null;
