@@ -635,13 +635,13 @@ namespace AlraNix.Mvc.Controllers
 
                 CreateFilterConditions(dc, true);
 
-                Domain.Models.Filter? filter = dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId);
+                Domain.Models.Filter? filter = dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
 
                 NameValueCollection filterCollection = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
 
                 _taskFilter.Init(filterCollection);
 
-                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
                 ViewData["Filter"] = _taskFilter;
                 ViewData["EditFilterId"] = stateId;
 
