@@ -453,10 +453,10 @@ namespace AlraNix.Mvc.Controllers
                 CreateFilterConditions(dc, true);
 
                 var filter = dc.Set<Domain.Models.Filter>()
-                .FirstOrDefault(f => f.Id == stateId);
+                .FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                 NameValueCollection filterCollection = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
                 _taskFilter.Init(filterCollection);
-                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? String.Empty);
+                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? String.Empty);
                 ViewData["Filter"] = _taskFilter;
                 ViewData["EditFilterId"] = stateId;
                 var isCommonFilter = filter != null ? !filter.UserId.HasValue : true;
