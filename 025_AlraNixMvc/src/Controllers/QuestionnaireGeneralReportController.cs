@@ -313,7 +313,7 @@ namespace AlraNix.Mvc.Controllers
 
                 CreateFilterConditions(dc, true);
 
-                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId);
+                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                 string currentSettings = filter?.SerializeFilter ?? string.Empty;
 
                 NameValueCollection col = StateHelper.DeserializeState(currentSettings);
@@ -322,9 +322,8 @@ namespace AlraNix.Mvc.Controllers
                 // request state.
                 _taskFilter.Init(col);
 
-                // This looks up the same filter a second time. The name is quote-escaped for the
-                // view and is empty when there is no filter.
-                this.ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Filters.FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+                // The name is quote-escaped for the view and is empty when there is no filter.
+                this.ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
                 this.ViewData["Filter"] = _taskFilter;
                 this.ViewData["EditFilterId"] = stateId;
                 // If there is no saved filter, it counts as common. Saving a common filter also
