@@ -474,8 +474,9 @@ namespace AlraNix.Web.Infrastructure.Controller
                 }
                 else
                 {
-                    cmd.CommandText = @"UPDATE ""Filter"" SET ""Name""=@Name, ""Filter""=@Filter,""IsDefault""=@IsDefault WHERE ""Id""=@Id AND ""Page""=@Page RETURNING ""Id""";
+                    cmd.CommandText = @"UPDATE ""Filter"" SET ""Name""=@Name, ""Filter""=@Filter,""IsDefault""=@IsDefault WHERE ""Id""=@Id AND ""Page""=@Page AND (""UserId"" IS NULL OR ""UserId""=@OwnerId) RETURNING ""Id""";
                     cmd.Parameters.AddWithValue("@Id", fid);
+                    cmd.Parameters.AddWithValue("@OwnerId", Identity.Id);
                 }
                 int filterId = Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
 
@@ -558,9 +559,11 @@ namespace AlraNix.Web.Infrastructure.Controller
                 {
                     dc.Database.GetDbConnection().Open();
                     DbCommand cmd = dc.Database.GetDbConnection().CreateCommand();
-                    cmd.CommandText = @"DELETE FROM ""Filter"" WHERE ""Id"" = @Id AND ""Page"" = @Page";
+                    cmd.CommandText = @"DELETE FROM ""Filter"" WHERE ""Id"" = @Id AND ""Page"" = @Page AND (""UserId"" = @UserId OR (""UserId"" IS NULL AND @CanEdit = 1))";
                     cmd.Parameters.AddWithValue("@Id", fid);
                     cmd.Parameters.AddWithValue("@Page", Name);
+                    cmd.Parameters.AddWithValue("@UserId", Identity == null ? 0 : Identity.Id);
+                    cmd.Parameters.AddWithValue("@CanEdit", Principal.IsInRole("editfilters") ? 1 : 0);
                     cmd.ExecuteNonQuery();
                     AJAXResult res = new AJAXResult(true) { Id = id };
                     RenderJson(res);
