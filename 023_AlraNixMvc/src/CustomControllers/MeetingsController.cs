@@ -80,7 +80,7 @@ namespace AlraNix.Mvc.CustomControllers
                                        : DateTime.MinValue;
                     var itsmAdmServiceId = _settingsService.GetFromDatabase<int>("hwserviceid");
 
-                    string.Format(HtmlHelper.Resource("Task.EquipmentRequest"),
+                    var comment = string.Format(HtmlHelper.Resource("Task.EquipmentRequest"),
                                          taskDate,
                                          (FormatHelper.ToDateTimeRu(FormatHelper.ToDateString(taskDate)).AddMinutes(int.Parse(task.GetCustomAttribute((int)Fields.Duration))).ToTimeString()),
                                          sb);
@@ -91,7 +91,7 @@ namespace AlraNix.Mvc.CustomControllers
                     // The task is created by redirecting to the task form, not by saving it here.
                     // parentId links the new request back to this meeting.
                     return RedirectToAction("Create", "Task", new { equipmentMeetingDate = beforeMeeting.ToString(CultureInfo.InvariantCulture),
-                                                                    parentId = task.Id, serviceId = itsmAdmServiceId,
+                                                                    parentId = task.Id, serviceId = itsmAdmServiceId, description = comment,
                                                                     warningText = ResourceHelper.GeneralResource("Errors.MeetingWarning"), typeId = task.TypeId});
                 }
             }
