@@ -205,6 +205,20 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(before, r => r.Any(x => x.Trim() == "Administrator") && Count(Row(before, "Administrator")["Total big"]) == "3");
         }
 
+        [Fact]
+        public async Task StatusChangeReportByMonthsOpensWithTheLastPeriodDateLeftEmpty()
+        {
+            var c = await web.SignedIn();
+            await ThreeTasks(c);
+            var page = await c.GetStringAsync("/choosereport.ivp/list");
+            page = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(statuschangereport.ivp/list)\"").Groups[1].Value);
+            var columns = await c.GetStringAsync("/" + Regex.Match(page, "href=\"(statuschangereport.ivp/loadcolumns)\"").Groups[1].Value);
+            var fields = PageForms.BrowserFields(columns).Select(f => f.Item1 == "tb_period_type" ? (f.Item1, "Months") : f.Item1 == "tb_startreportdate" ? (f.Item1, "") : f);
+            var r = await c.GetAsync("/statuschangereport.ivp/list?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            Assert.Contains("<table", await r.Content.ReadAsStringAsync());
+        }
+
         /// <summary>The .ivp report reached from the reports menu: its Filter page's Reset link, then the page's choices (if
         /// any), then the Filter page's Apply with "Name contains mark".</summary>
         private static async Task<string> IvpReport(HttpClient c, string report, string mark, Func<string, Task> choose = null)
