@@ -160,10 +160,7 @@ namespace AlraNix.Mvc.Controllers
                     }
                     dc.SubmitChanges();
 
-                    if (saveFromPopup)
-                    {
-                        TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
-                    }
+                    TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
                 }
             }
             catch (Exception ex)
