@@ -271,7 +271,7 @@ namespace AlraNix.Mvc.Controllers
                 int.TryParse(stateIdHeader, out stateId);
 
                 CreateFilterConditions(dc, true);
-                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId);
+                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                 // A missing or zero stateid deserializes an empty string, so the editor opens with
                 // empty state.
                 State = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
@@ -283,7 +283,7 @@ namespace AlraNix.Mvc.Controllers
                     ViewData["FilterApplied"] = true;
                 }
 
-                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Filters.FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
                 ViewData["Filter"] = _taskFilter;
                 ViewData["EditFilterId"] = stateId;
                 // A filter without an owner, or one that does not exist, is treated as common.
