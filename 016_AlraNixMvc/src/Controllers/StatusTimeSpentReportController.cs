@@ -716,7 +716,7 @@ namespace AlraNix.Mvc.Controllers
 
 				CreateFilterConditions(dc, true);
 
-				var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId);
+				var filter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
 				var state = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
 				_taskFilter.Init(state);
 
@@ -728,7 +728,7 @@ namespace AlraNix.Mvc.Controllers
 				}
 
 				ViewData["FilterName"] =
-					(dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty).EscapeQuotes();
+					(filter?.Name ?? string.Empty).EscapeQuotes();
 				ViewData["Filter"] = _taskFilter;
 				ViewData["EditFilterId"] = stateId;
 				// A filter with no owner, or no saved filter at all, counts as common. Saving
