@@ -419,11 +419,11 @@ namespace AlraNix.Mvc.Controllers
     
                     CreateFilterConditions(dc, true);
     
-                    var currentfilter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId);
+                    var currentfilter = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                     var filterState = StateHelper.DeserializeState(currentfilter?.SerializeFilter ?? string.Empty);
                     _taskFilter.Init(filterState);
                     _taskExpensesFilter.Init(filterState);
-                    ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+                    ViewData["FilterName"] = HtmlHelper.EscapeQuotes(currentfilter?.Name ?? string.Empty);
                     ViewData["Filter"] = _taskFilter;
                     ViewData["ExpensesFilter"] = _taskExpensesFilter;
                     ViewData["EditFilterId"] = stateId;
