@@ -251,7 +251,7 @@ namespace AlraNix.Mvc.Controllers
 
                 // A missing or non-numeric stateid leaves the id at 0. When no saved filter has
                 // that id, the state falls back to empty.
-                string state = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId)?.SerializeFilter;
+                string state = dc.Set<Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id))?.SerializeFilter;
 
                 //Если filter IS NULL, то задаём пустое значение
                 if (state == null)
