@@ -213,7 +213,7 @@ public class QuestionnaireTaskReportController : ReportBaseController<AlraNixDat
 
 		// If stateid is missing or not a number it becomes 0. If no row matches, an empty
 		// serialized string is deserialized into the state.
-		var filterStateData = dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId);
+		var filterStateData = dc.Set<Domain.Models.Filter>().FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
 		var filterData = filterStateData?.SerializeFilter;
 
 		if (filterData == null)
