@@ -104,7 +104,7 @@ namespace AlraNix.Mvc.Controllers
                         }
                         else
                         {
-                            Filter oldFilter = dc.Filter.SingleOrDefault(f => f.Id == oldFilterId);
+                            Filter oldFilter = dc.Filter.SingleOrDefault(f => f.Id == oldFilterId && (f.UserId == Identity.Id || f.UserId == null && filter.UserId == null));
                             if (oldFilter != null)
                             {
                                 oldFilter.Name = filter.Name;
@@ -160,10 +160,7 @@ namespace AlraNix.Mvc.Controllers
                     }
                     dc.SubmitChanges();
 
-                    if (saveFromPopup)
-                    {
-                        TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
-                    }
+                    TableState.StateId = oldFilterId > 0 ? oldFilterId : filter.Id;
                 }
             }
             catch (Exception ex)

@@ -34,6 +34,7 @@ namespace AlraNix.Mvc.Controllers
 				using (AlraNixDataContext iDC = new AlraNixDataContext())
 				{
 					Service service = GetEntity(iDC, RequestHelper.QueryForm(Request, "serviceid"));
+					if (service == null) return;
 					if (!this.Principal.IsInRole("editservices") && !service.ServiceOwners.Any(x => x.UserId == this.Identity.Id))
 						throw new AlraNixWebException(403);
 
@@ -229,6 +230,10 @@ namespace AlraNix.Mvc.Controllers
 			{
 				using (AlraNixDataContext iDC = new AlraNixDataContext())
 				{
+					if (!this.Principal.IsInRole("editservices"))
+						if (!iDC.ServiceOwners.Any(x => x.ServiceId == sid && x.UserId == this.Identity.Id))
+							throw new AlraNixWebException(403);
+
 					iDC.NotificationRules.RemoveRange(iDC.NotificationRules.Where(nr => nr.ServiceId == sid && nr.UserId == uid));
 
 					iDC.SubmitChanges();

@@ -271,7 +271,7 @@ namespace AlraNix.Mvc.Controllers
                 int.TryParse(stateIdHeader, out stateId);
 
                 CreateFilterConditions(dc, true);
-                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId);
+                var filter = dc.Filters.FirstOrDefault(f => f.Id == stateId && (f.UserId == null || f.UserId == Identity.Id));
                 // A missing or zero stateid deserializes an empty string, so the editor opens with
                 // empty state.
                 State = StateHelper.DeserializeState(filter?.SerializeFilter ?? string.Empty);
@@ -283,7 +283,7 @@ namespace AlraNix.Mvc.Controllers
                     ViewData["FilterApplied"] = true;
                 }
 
-                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(dc.Filters.FirstOrDefault(f => f.Id == stateId)?.Name ?? string.Empty);
+                ViewData["FilterName"] = HtmlHelper.EscapeQuotes(filter?.Name ?? string.Empty);
                 ViewData["Filter"] = _taskFilter;
                 ViewData["EditFilterId"] = stateId;
                 // A filter without an owner, or one that does not exist, is treated as common.
@@ -714,13 +714,16 @@ namespace AlraNix.Mvc.Controllers
                     // The row built just above is replaced here, and only the CalculateRow result
                     // is added.
                     modelRows = CalculateRow(rGroup, null, null);
-                    grouppedRow.ChildRows.Add(modelRows);
+                    if (_displayRowsWithZeroValues || !IsEmptyRow(modelRows))
+                        grouppedRow.ChildRows.Add(modelRows);
                 }
 
                 rows.Add(grouppedRow);
             }
             //root row
             CalculateRootParameters(rows);
+            if (!_displayRowsWithZeroValues)
+                rows.RemoveAll(IsEmptyRow);
 
             // A period column's header (tb_orderby "Interval0 asc") sorts the executors, and the
             // transitions under each, by their count in that period.

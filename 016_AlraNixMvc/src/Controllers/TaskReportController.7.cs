@@ -164,7 +164,7 @@ namespace AlraNix.Mvc.Controllers
 								{
 									if (val.Contains('.'))
 									{
-										val = val.Replace('.', ',');
+										val = val.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 									}
 									cell_value.SetCellType(CellType.Numeric);
 									cell_value.SetCellValue(!String.IsNullOrEmpty(val) ? Convert.ToDouble(val) : 0d);
@@ -301,8 +301,13 @@ namespace AlraNix.Mvc.Controllers
 										val = val.Replace(href, "");
 								}
 
-								// The text left after removing the URL is written as an integer.
-								cell_value.SetCellValue(Convert.ToInt32(val));
+								// The text left after removing the URL is written as an integer
+								// when it is one, otherwise as text.
+								int id_val;
+								if (int.TryParse(val, out id_val))
+									cell_value.SetCellValue(id_val);
+								else
+									cell_value.SetCellValue(val.Trim());
 								cell_value.CellStyle = href.Length < 255
 									? CellStyle.LinkInt
 									: CellStyle.Default;
