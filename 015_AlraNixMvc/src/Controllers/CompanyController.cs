@@ -1538,12 +1538,22 @@ namespace AlraNix.Mvc.Controllers
                 ViewData["CanEdit"] = Principal.IsInRole("editusers");
 
             }
+            CheckCompanyInOwnTree(id);
+            base.View(id);
+
+        }
+
+        /// <summary>
+        /// Без права showusersall открывается только компания из дерева своей компании
+        /// </summary>
+        private void CheckCompanyInOwnTree(string entityid)
+        {
             if (!Principal.IsInRole("showusersall"))
             {
                 using (var dc = new AlraNixDataContext())
                 {
                     int entid;
-                    int.TryParse(id, out entid);
+                    int.TryParse(entityid, out entid);
                     var path = dc.Companies.Single(c => c.Id == Identity.CompanyId).Path;
                     if (!dc.Companies.Any(c => c.Id == entid && c.Path.StartsWith(path)))
                     {
@@ -1551,8 +1561,6 @@ namespace AlraNix.Mvc.Controllers
                     }
                 }
             }
-            base.View(id);
-
         }
 
         public void GetCompanyHash()
@@ -1574,19 +1582,7 @@ namespace AlraNix.Mvc.Controllers
             RegisterScript("company/companyusers.js", "jquery.color.js", "jquery.alerts.js");
             RegisterStylesheet("alerts/jquery.alerts.css");
 
-            if (!Principal.IsInRole("showusersall"))
-            {
-                using (var dc = new AlraNixDataContext())
-                {
-                    int entid;
-                    int.TryParse(entityid, out entid);
-                    var path = dc.Companies.Single(c => c.Id == Identity.CompanyId).Path;
-                    if (!dc.Companies.Any(c => c.Id == entid && c.Path.StartsWith(path)))
-                    {
-                        throw new AlraNixWebException(403);
-                    }
-                }
-            }
+            CheckCompanyInOwnTree(entityid);
 
             if (!string.IsNullOrEmpty(AlraNix.Common.Helpers.RequestHelper.QueryForm(Request, "popup")))
             {
