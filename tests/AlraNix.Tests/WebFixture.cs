@@ -11,7 +11,7 @@ namespace AlraNix.Tests
 {
     /// <summary>
     /// The web program, started once for all tests (AppServicesHelper.Services can be set only once),
-    /// on the database that .ci/run makes with 003_AlraNix/database/create-database.sh.
+    /// on the database that .ci/run makes with AlraNix/database/create-database.sh.
     /// </summary>
     public class WebFixture : WebApplicationFactory<Program>
     {
