@@ -173,7 +173,7 @@ namespace AlraNix.Domain.Services
             return tasks;
         }
 
-        // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; parts .5/.6/.3/.7/.9 fill the rows.
+        // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; TaskReportService.PrepareQuery.cs, .FillRow.cs, .GroupValue.cs, .FillDataTable.cs and .RowAdded.cs fill the rows.
 #if TASKREPORT_OTHER_MODEL
         protected async override System.Threading.Tasks.Task FillDataTable(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, IQueryable query)
         {
