@@ -121,44 +121,44 @@ namespace AlraNix.Domain.Services
                         .Average(t => t == null ? 0 : t.ReactionTimeFact), 2);
                     return Tuple.Create((object)result, string.Concat(result, " мин."));
                 case "ResolutionTimeFact":
-                    var time_ = decimal.Round((decimal)
+                    var resolutionTime = decimal.Round((decimal)
                         GetIndicatorQueryByName(dc, indicatorName, tasks, interval).DefaultIfEmpty()
                             .Average(t => t == null ? 0 : t.ResolutionTimeFact), 2);
-                    if (time_ > 1440)
+                    if (resolutionTime > 1440)
                     {
-                        decimal days = Math.Floor(time_ / 1440);
-                        decimal hours = Math.Floor((time_ - days * 1440) / 60);
-                        decimal minutes = time_ - days * 1440 - hours * 60;
-                        return Tuple.Create((object)time_, days + "д. " + hours + " ч. " + minutes + " мин.");
+                        decimal days = Math.Floor(resolutionTime / 1440);
+                        decimal hours = Math.Floor((resolutionTime - days * 1440) / 60);
+                        decimal minutes = resolutionTime - days * 1440 - hours * 60;
+                        return Tuple.Create((object)resolutionTime, days + "д. " + hours + " ч. " + minutes + " мин.");
                     }
-                    if (time_ > 60)
+                    if (resolutionTime > 60)
                     {
-                        decimal hours = Math.Floor(time_ / 60);
-                        decimal minutes = time_ - hours * 60;
-                        return Tuple.Create((object)time_, string.Concat(hours, " ч. ", minutes, " мин."));
+                        decimal hours = Math.Floor(resolutionTime / 60);
+                        decimal minutes = resolutionTime - hours * 60;
+                        return Tuple.Create((object)resolutionTime, string.Concat(hours, " ч. ", minutes, " мин."));
                     }
-                    return Tuple.Create((object)time_, string.Concat(time_, " мин."));
+                    return Tuple.Create((object)resolutionTime, string.Concat(resolutionTime, " мин."));
                 case "TotalExecuted":
                     int total = GetIndicatorQueryByName(dc, indicatorName, tasks, interval).Count();
                     return Tuple.Create(total as object, total + " ч.");
                 case "AverageTimeFact":
-                    var time__ = Math.Round((double)
+                    var averageTime = Math.Round((double)
                         GetIndicatorQueryByName(dc, indicatorName, tasks, interval).DefaultIfEmpty()
                         .Average(t => t == null ? 0 : t.ResolutionTimeFact), 1);
                     // The averaged value is in minutes, so 1530 becomes 1
                     // day, 01 hour and 30 minutes.
-                    var timeWork__ = TimeSpan.FromMinutes(time__);
+                    var averageTimeSpan = TimeSpan.FromMinutes(averageTime);
 
-                    if (timeWork__.TotalHours > 24)
+                    if (averageTimeSpan.TotalHours > 24)
                     {
-                        return Tuple.Create((object)time__,
-                            ((int)timeWork__.TotalDays).ToString() + " д. "
-                                + string.Format("{0:D2}", timeWork__.Hours) + " ч. "
-                                + string.Format("{0:D2}", timeWork__.Minutes) + " м.");
+                        return Tuple.Create((object)averageTime,
+                            ((int)averageTimeSpan.TotalDays).ToString() + " д. "
+                                + string.Format("{0:D2}", averageTimeSpan.Hours) + " ч. "
+                                + string.Format("{0:D2}", averageTimeSpan.Minutes) + " м.");
                     }
 
-                    return Tuple.Create((object)time__, string.Concat((int)timeWork__.TotalHours, " ч. ",
-                        string.Format("{0:D2}", (int)timeWork__.Minutes), " м."));
+                    return Tuple.Create((object)averageTime, string.Concat((int)averageTimeSpan.TotalHours, " ч. ",
+                        string.Format("{0:D2}", (int)averageTimeSpan.Minutes), " м."));
                 case "OverdueExecution":
                     int overdueCount = GetIndicatorQueryByName(dc, indicatorName, tasks, interval).Count();
                     return Tuple.Create(overdueCount as object, string.Concat(overdueCount, " шт."));
@@ -167,11 +167,11 @@ namespace AlraNix.Domain.Services
                     return Tuple.Create(onTimeCount as object, string.Concat(onTimeCount, " шт."));
                 case "CompletedOnTimePercent":
                     decimal percent = 100;
-                    int total_ = GetIndicatorQueryByName(dc, indicatorName, tasks, interval).Count();
-                    if (total_ != 0)
+                    int executedCount = GetIndicatorQueryByName(dc, indicatorName, tasks, interval).Count();
+                    if (executedCount != 0)
                     {
                         percent = decimal.Round(100 * (
-                             GetIndicatorQueryByName(dc, indicatorName, PreFilterData(tasks, interval, ReportTypeEnum.CompletedOnTime), interval).Count()) / total_, 2);
+                             GetIndicatorQueryByName(dc, indicatorName, PreFilterData(tasks, interval, ReportTypeEnum.CompletedOnTime), interval).Count()) / executedCount, 2);
                     }
                     return Tuple.Create((object)percent, string.Concat(percent, " %"));
                 case "OverdueReaction":
