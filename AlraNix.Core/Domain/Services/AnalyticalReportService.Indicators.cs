@@ -158,7 +158,7 @@ namespace AlraNix.Domain.Services
                     }
 
                     return Tuple.Create((object)averageTime, string.Concat((int)averageTimeSpan.TotalHours, " ч. ",
-                        string.Format("{0:D2}", (int)averageTimeSpan.Minutes), " м."));
+                        string.Format("{0:D2}", averageTimeSpan.Minutes), " м."));
                 case "OverdueExecution":
                     int overdueCount = GetIndicatorQueryByName(dc, indicatorName, tasks, interval).Count();
                     return Tuple.Create(overdueCount as object, string.Concat(overdueCount, " шт."));

@@ -154,7 +154,7 @@ namespace AlraNix.Domain.Services
 					i++;
 				}
 				if (col.Id != "averageevaluation")
-							total[((string) col.Id)] = sum;
+							total[col.Id] = sum;
 						else {
 							// averageevaluation gets the mean of its non-null values, e.g. 4, 5
 							// and null give 9 / 2 = 4.5. With no values it gets 0.

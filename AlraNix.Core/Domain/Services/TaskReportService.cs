@@ -91,7 +91,7 @@ namespace AlraNix.Domain.Services
             // every task that matches the period.
             if (principal.IsInRole("browsedatawithrightsinreports"))
                 // фильтруем заявки по доступам к количеству работ
-                res = ((ITaskListService)_taskService).FilterTasksByUser(dc, res, principal.Identity as IAlraNixIdentity, 0, false, null, 100);
+                res = _taskService.FilterTasksByUser(dc, res, principal.Identity as IAlraNixIdentity, 0, false, null, 100);
 
             #endregion // Фильтр по пользователю
 
@@ -119,7 +119,7 @@ namespace AlraNix.Domain.Services
                                         }).ToList()
                 }).ToList();
 
-            return ((ITaskListService)_taskService).GetTaskFilter(dc, null, taskTypes, principal, true);
+            return _taskService.GetTaskFilter(dc, null, taskTypes, principal, true);
         }
 
 

@@ -185,7 +185,7 @@ namespace AlraNix.Domain.Services
 				r.HasAttachment = !string.IsNullOrEmpty(r.Files);
 				r.HoursMinutes = r.Hours.HasValue ? r.Hours.HoursToHoursMinutes() : null;
 				r.RowClass = r.StatusIsFinal ? "closed" : r.ResolutionOverdue == true ? "overdue" : r.Visited ? string.Empty : "unread";
-				if (r.StatusIsPaused && r.ResolutionTimeLeft.HasValue) r.LeftOrDead = ((double?)r.ResolutionTimeLeft).GetDateTimeString();
+				if (r.StatusIsPaused && r.ResolutionTimeLeft.HasValue) r.LeftOrDead = r.ResolutionTimeLeft.GetDateTimeString();
 				if (!string.IsNullOrEmpty(userTimeZoneId))
 				{
 					r.Created = r.Created.ConvertToTimeZone(userTimeZoneId);

@@ -374,7 +374,7 @@ namespace AlraNix.Domain.Services
                     }
                     entity.Price = dc.TaskExpenses.Where(x => x.TaskId == entity.Id).Where(expanses).Sum(e => ((decimal?)e.Minutes * e.Rate) / ((decimal?)60));
                 }
-                var price = GenerateEntity(dr["price"]); price.Value = (decimal?)(entity.Price > 0 ? entity.Price : 0);
+                var price = GenerateEntity(dr["price"]); price.Value = entity.Price > 0 ? entity.Price : 0;
             }
             GenerateExtendedFields(dc, entity, userTimeZoneId, excel, ref dr);
         }

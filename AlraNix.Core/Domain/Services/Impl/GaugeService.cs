@@ -243,7 +243,7 @@ namespace AlraNix.Domain.Services.Impl
             Filter<Task> filter = FilterEngine.GetTaskFilter(dc, null, types, principal, true);
             filter.Init(req);
 
-            if (!(((IAlraNixPrincipal)principal).Identity is IAlraNixIdentity identity))
+            if (!(principal.Identity is IAlraNixIdentity identity))
             {
                 return;
             }
@@ -342,9 +342,9 @@ namespace AlraNix.Domain.Services.Impl
 
             Filter<Task> filter = GetFilter(principal);
 
-            var identity = ((IAlraNixPrincipal)principal).Identity as IAlraNixIdentity;
+            var identity = principal.Identity as IAlraNixIdentity;
 
-            IQueryable<Task> pTasks = ((IAlraNixPrincipal)principal).IsInRole("browsedatawithrightsinreports")
+            IQueryable<Task> pTasks = principal.IsInRole("browsedatawithrightsinreports")
                 ? this.tls.FilterTasksByUser(dc, tasks, identity, 0, false, null, 100)
                 : tasks;
 
@@ -356,7 +356,7 @@ namespace AlraNix.Domain.Services.Impl
         public Filter<Task> GetFilter(IAlraNixPrincipal principal)
         {
             // Assumes the identity is an IAlraNixIdentity; otherwise identity.Id below throws.
-            var identity = ((IAlraNixPrincipal)principal).Identity as IAlraNixIdentity;
+            var identity = principal.Identity as IAlraNixIdentity;
 
             var types = new List<TaskTypeView>();
             var nvc = new NameValueCollection();
