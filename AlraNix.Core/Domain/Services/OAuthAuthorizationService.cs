@@ -221,10 +221,10 @@ namespace AlraNix.Domain.Services
         {
             switch (account.TypeId)
             {
-                case 4:
-                case 5:
-                case 6:
-                case 7:
+                case (int)MailConnectType.Yandex:
+                case (int)MailConnectType.Google:
+                case (int)MailConnectType.MailRu:
+                case (int)MailConnectType.Microsoft365:
                     {
                         if (oauthtoken != null && !string.IsNullOrWhiteSpace(clientId))
                         {
@@ -238,12 +238,12 @@ namespace AlraNix.Domain.Services
                             account.ExpiresToken = DateTime.Now.AddSeconds(oauthtoken.expires_in);
                             account.ClientId = clientId;
                             account.Password = clientSecret;
-                            account.Server = account.TypeId == 4 ? "imap.yandex.ru" :
-                                            account.TypeId == 5 ? "imap.gmail.com" :
-                                            account.TypeId == 6 ? "imap.mail.ru" :
+                            account.Server = account.TypeId == (int)MailConnectType.Yandex ? "imap.yandex.ru" :
+                                            account.TypeId == (int)MailConnectType.Google ? "imap.gmail.com" :
+                                            account.TypeId == (int)MailConnectType.MailRu ? "imap.mail.ru" :
                                             "outlook.office365.com";
                             account.Port = 993;
-                            account.AuthorizationMode = 2;
+                            account.AuthorizationMode = (int)SmtpAuthorizationMode.TLS1;
                         }
                         if (account.AccessToken == null || account.ExpiresToken == null || account.ExpiresToken < DateTime.Now) throw new Exception("Ошибка OAuth");
 
@@ -257,10 +257,10 @@ namespace AlraNix.Domain.Services
         {
             switch (smtp.SmtpTypeId)
             {
-                case 4:
-                case 5:
-                case 6:
-                case 7:
+                case (int)SmtpTypeEnum.Yandex:
+                case (int)SmtpTypeEnum.Google:
+                case (int)SmtpTypeEnum.MailRu:
+                case (int)SmtpTypeEnum.Microsoft365:
                     {
                         if (oauthtoken != null && !string.IsNullOrWhiteSpace(clientId))
                         {
@@ -274,12 +274,12 @@ namespace AlraNix.Domain.Services
                             smtp.ExpiresToken = DateTime.Now.AddSeconds(oauthtoken.expires_in);
                             smtp.ClientId = clientId;
                             smtp.Password = clientSecret;
-                            smtp.Server = smtp.SmtpTypeId == 4 ? "smtp.yandex.ru" :
-                                            smtp.SmtpTypeId == 5 ? "smtp.gmail.com" :
-                                            smtp.SmtpTypeId == 6 ? "smtp.mail.ru" :
+                            smtp.Server = smtp.SmtpTypeId == (int)SmtpTypeEnum.Yandex ? "smtp.yandex.ru" :
+                                            smtp.SmtpTypeId == (int)SmtpTypeEnum.Google ? "smtp.gmail.com" :
+                                            smtp.SmtpTypeId == (int)SmtpTypeEnum.MailRu ? "smtp.mail.ru" :
                                             "smtp-mail.outlook.com";
-                            smtp.Port = smtp.SmtpTypeId == 7 ? 587 : 465;
-                            smtp.AuthorizationMode = 2;
+                            smtp.Port = smtp.SmtpTypeId == (int)SmtpTypeEnum.Microsoft365 ? 587 : 465;
+                            smtp.AuthorizationMode = (int)SmtpAuthorizationMode.TLS1;
                         }
                         if (smtp.AccessToken == null || smtp.ExpiresToken == null || smtp.ExpiresToken < DateTime.Now) throw new Exception("Ошибка OAuth");
 
@@ -297,7 +297,7 @@ namespace AlraNix.Domain.Services
                 {
                     switch (account.TypeId)
                     {
-                        case 4:
+                        case (int)MailConnectType.Yandex:
                             var yxRes = await RefreshTokenYandex(account);
                             if (yxRes != null)
                             {
@@ -307,7 +307,7 @@ namespace AlraNix.Domain.Services
                                 account.ExpiresToken = DateTime.Now.AddSeconds(yxRes.expires_in);
                             }
                             break;
-                        case 6:
+                        case (int)MailConnectType.MailRu:
                             var mRes = await RefreshTokenMailRu(account);
                             if (mRes != null)
                             {
@@ -317,7 +317,7 @@ namespace AlraNix.Domain.Services
                                 account.ExpiresToken = DateTime.Now.AddSeconds(mRes.expires_in);
                             }
                             break;
-                        case 5:
+                        case (int)MailConnectType.Google:
                             var gRes = await RefreshTokenGoogle(account);
                             if (gRes != null)
                             {
@@ -327,7 +327,7 @@ namespace AlraNix.Domain.Services
                                 account.ExpiresToken = DateTime.Now.AddSeconds(gRes.expires_in);
                             }
                             break;
-                        case 7:
+                        case (int)MailConnectType.Microsoft365:
                             var m65Res = await RefreshTokenMicrosoft365(account);
                             if (m65Res != null)
                             {
@@ -354,7 +354,7 @@ namespace AlraNix.Domain.Services
                 {
                     switch (smtp.SmtpTypeId)
                     {
-                        case 4:
+                        case (int)SmtpTypeEnum.Yandex:
                             var yxRes = await RefreshTokenYandex(smtp);
                             if (yxRes != null)
                             {
@@ -364,7 +364,7 @@ namespace AlraNix.Domain.Services
                                 smtp.ExpiresToken = DateTime.Now.AddSeconds(yxRes.expires_in);
                             }
                             break;
-                        case 6:
+                        case (int)SmtpTypeEnum.MailRu:
                             var mRes = await RefreshTokenMailRu(smtp);
                             if (mRes != null)
                             {
@@ -374,7 +374,7 @@ namespace AlraNix.Domain.Services
                                 smtp.ExpiresToken = DateTime.Now.AddSeconds(mRes.expires_in);
                             }
                             break;
-                        case 5:
+                        case (int)SmtpTypeEnum.Google:
                             var gRes = await RefreshTokenGoogle(smtp);
                             if (gRes != null)
                             {
@@ -384,7 +384,7 @@ namespace AlraNix.Domain.Services
                                 smtp.ExpiresToken = DateTime.Now.AddSeconds(gRes.expires_in);
                             }
                             break;
-                        case 7:
+                        case (int)SmtpTypeEnum.Microsoft365:
                             var m65Res = await RefreshTokenMicrosoft365(smtp);
                             if (m65Res != null)
                             {

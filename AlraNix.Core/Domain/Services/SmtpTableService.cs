@@ -154,7 +154,7 @@ namespace AlraNix.Domain.Services
                 case SmtpTypeEnum.Microsoft365:
                     // The numeric ids must match the enum values of the four provider cases; any
                     // other id in this branch falls through to Microsoft365.
-                    string smtpName = submitModel.SmtpTypeId==4?"Yandex":submitModel.SmtpTypeId==5?"Google":submitModel.SmtpTypeId==6?"MailRu":"Microsoft365";
+                    string smtpName = submitModel.SmtpTypeId==(int)SmtpTypeEnum.Yandex?"Yandex":submitModel.SmtpTypeId==(int)SmtpTypeEnum.Google?"Google":submitModel.SmtpTypeId==(int)SmtpTypeEnum.MailRu?"MailRu":"Microsoft365";
                     var smtpClientId = ConfigurationHelper.Configuration.GetSection($"AppSettings:SmtpOAuth:{smtpName}")["ClientId"];
                     var smtpClientSecret = ConfigurationHelper.Configuration.GetSection($"AppSettings:SmtpOAuth:{smtpName}")["ClientSecret"];
                     var memoryCache = AppServicesHelper.Services.GetService<IMemoryCache>();
