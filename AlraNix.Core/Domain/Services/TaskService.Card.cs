@@ -184,7 +184,7 @@ namespace AlraNix.Domain.Services
 		{
 			if (dc.vw_TaskUsers.Any(tu => tu.TaskId == taskId && tu.UserId == dbUser.Id)) return true;
 			var serviceId = dc.Tasks.Where(t => t.Id == taskId).Select(t => t.ServiceId).FirstOrDefault();
-			return dc.ServiceUserSimplyViews.Any(su => su.ServiceId == serviceId && su.UserId == dbUser.Id && !su.IsDeleted && (massIncidents || su.Role.TypeId == 1));
+			return dc.ServiceUserSimplyViews.Any(su => su.ServiceId == serviceId && su.UserId == dbUser.Id && !su.IsDeleted && (massIncidents || su.Role.TypeId == (int)Role.Types.Executor));
 		}
 
 		public TaskPossiblePriorities GetPossiblePriorities(AlraNixDataContext dc, int taskId, IAlraNixPrincipal principal)
@@ -328,7 +328,7 @@ namespace AlraNix.Domain.Services
 		private List<TaskLifetimeView> GetLifetimeViews(AlraNixDataContext dc, int taskId, IAlraNixIdentity identity, bool lastOnTop)
 		{
 			var serviceId = dc.Tasks.Where(t => t.Id == taskId).Select(t => t.ServiceId).FirstOrDefault();
-			var isClient = !dc.ServiceUserSimplyViews.Any(su => su.UserId == identity.Id && su.ServiceId == serviceId && su.Role.TypeId == 1);
+			var isClient = !dc.ServiceUserSimplyViews.Any(su => su.UserId == identity.Id && su.ServiceId == serviceId && su.Role.TypeId == (int)Role.Types.Executor);
 			var q = dc.TaskLifetimes.Where(l => l.TaskId == taskId && (!isClient || l.IsPublic));
 			q = lastOnTop ? q.OrderByDescending(l => l.Date).ThenByDescending(l => l.Id) : q.OrderBy(l => l.Date).ThenBy(l => l.Id);
 			return q.Select(l => new TaskLifetimeView
@@ -359,7 +359,7 @@ namespace AlraNix.Domain.Services
 			var identity = (IAlraNixIdentity)principal.Identity;
 			var task = dc.Tasks.Find(id);
 			if (task == null || !task.CanView(dc, identity)) throw new AlraNixWebException(403);
-			var isExecutor = dc.ServiceUserSimplyViews.Any(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && su.Role.TypeId == 1);
+			var isExecutor = dc.ServiceUserSimplyViews.Any(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && su.Role.TypeId == (int)Role.Types.Executor);
 			var items = dc.TaskLifetimes.Where(l => l.TaskId == id && (isExecutor || l.IsPublic)).OrderByDescending(l => l.Date).ThenByDescending(l => l.Id)
 				.Select(l => new TaskLifetimeFullView
 				{

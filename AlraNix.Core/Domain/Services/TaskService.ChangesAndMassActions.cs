@@ -38,7 +38,7 @@ namespace AlraNix.Domain.Services
 			if (!string.IsNullOrWhiteSpace(comment)) { task.Comment = comment; task.DateComment = task.Now; events |= NotificationEvent.NewComments; }
 			CheckTaskState(dc, task, workflow, false, false, false, !string.IsNullOrWhiteSpace(comment), identity, role, oldStatus?.Id ?? 0, task.TypeId, ref events);
 			var settings = new TaskTypeCommonSettigs(dc, task.TypeId);
-			SetDeadlineAndReactionDuration(dc, task, task.GetServiceLevel(dc), true, false, false, false, role?.TypeId == 1,
+			SetDeadlineAndReactionDuration(dc, task, task.GetServiceLevel(dc), true, false, false, false, role?.TypeId == (int)Role.Types.Executor,
 				settings.ResetReactionResolutionOnInitialStatus, (int)settings.ResetReactionResolutionOnServiceChange, oldStatus);
 			if (toStatus.IsFinal) task.Closed = task.Now;
 			else if (oldStatus?.IsFinal == true) task.Closed = null;

@@ -210,7 +210,7 @@ namespace AlraNix.Domain.Services
 
 			// Executor companies come from users whose role type is 1, filtered by the same
 			// visibility rule as applicant units.
-			var companies = serviceUserViews.Where(e => e.Role.TypeId == 1).Select(e => e.User.Company).Where(CompanySpecifications.AvailableUserCompanies(dc, me, principal).Predicate).OrderBy(e => e.FullName);
+			var companies = serviceUserViews.Where(e => e.Role.TypeId == (int)Role.Types.Executor).Select(e => e.User.Company).Where(CompanySpecifications.AvailableUserCompanies(dc, me, principal).Predicate).OrderBy(e => e.FullName);
 
 			filter.Conditions.Add(new TaskEscalationFilterCondition("EscalationRuleId", ResourceHelper.GeneralResource("Filter.TaskEscalation"), render ? escalationRules : null, "Id", "Name", "additional"));
 

@@ -44,7 +44,7 @@ namespace AlraNix.Domain.Services
 		{
 			SetServicesRoles(dc, identity, serviceId, archive);
 			var userId = identity.Id;
-			var executorServices = dc.ServiceUserSimplyViews.Where(su => su.UserId == userId && !su.IsDeleted && su.Role.TypeId == 1).Select(su => su.ServiceId);
+			var executorServices = dc.ServiceUserSimplyViews.Where(su => su.UserId == userId && !su.IsDeleted && su.Role.TypeId == (int)Role.Types.Executor).Select(su => su.ServiceId);
 			var myServices = dc.ServiceUserSimplyViews.Where(su => su.UserId == userId && !su.IsDeleted).Select(su => su.ServiceId);
 			query = query.Where(t => dc.vw_TaskUsers.Any(tu => tu.TaskId == t.Id && tu.UserId == userId)
 				|| executorServices.Contains(t.ServiceId)
@@ -65,7 +65,7 @@ namespace AlraNix.Domain.Services
 			searchWords = searchWords.Trim().TrimStart('#');
 			if (int.TryParse(searchWords, out var id)) return query.Where(t => t.Id == id);
 			if (isLikeSearch) return query.LikeSearchQuery(searchWords);
-			var isNotClient = dc.ServiceUserSimplyViews.Any(su => su.UserId == identity.Id && su.Role.TypeId == 1);
+			var isNotClient = dc.ServiceUserSimplyViews.Any(su => su.UserId == identity.Id && su.Role.TypeId == (int)Role.Types.Executor);
 			var found = dc.Tasks.FullTextSearchQuery(dc, searchWords, isNotClient).Select(t => t.Id).Take(taskIssuanceOfSearch > 0 ? taskIssuanceOfSearch : 100);
 			return query.Where(t => found.Contains(t.Id));
 		}

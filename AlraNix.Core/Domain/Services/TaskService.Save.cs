@@ -229,7 +229,7 @@ namespace AlraNix.Domain.Services
 				SaveExpenses(dc, task, submitModel.Expenses, submitModel.AddExpenses, serviceUser.Role?.Rate ?? editor.Rate, identity, ref columns, ref events);
 			CheckExpendituresRequired(task, settings.ExpendituresRequired && statusChanged && task.Status.IsFinal);
 			if (recalculateFromApi) { deadlineChanged = false; reactionChanged = false; }
-			SetDeadlineAndReactionDuration(dc, task, serviceLevel, statusChanged, serviceChanged || typeChanged, deadlineChanged, reactionChanged, serviceUser.Role?.TypeId == 1,
+			SetDeadlineAndReactionDuration(dc, task, serviceLevel, statusChanged, serviceChanged || typeChanged, deadlineChanged, reactionChanged, serviceUser.Role?.TypeId == (int)Role.Types.Executor,
 				settings.ResetReactionResolutionOnInitialStatus, (int)settings.ResetReactionResolutionOnServiceChange, oldStatus, typeChanged);
 			if (workflow != null) task.SetWorkflowAndServiceLevelChanged(dc, workflow.Id, serviceLevel?.Id ?? 0);
 			CheckTaskState(dc, task, workflow, create, serviceChanged, deadlineChanged, submitModel.HasComment, identity, serviceUser.Role, oldStatusId, oldTypeId, ref events);

@@ -126,7 +126,7 @@ namespace AlraNix.Domain.Services
 			var service = dc.Services.Find(serviceId);
 			var isExecutor = taskId > 0 && dc.TaskExecutors.Any(e => e.TaskId == taskId && e.UserId == identity.Id);
 			var inGroup = executorGroupId.HasValue && dc.ExecutorGroupExecutors.Any(e => e.ExecutorGroupId == executorGroupId && e.UserId == identity.Id);
-			return CanEdit(dc, identity, create, taskId, creatorId, service, dbUser, isExecutor, inGroup, permissions) || !create && su.TypeId == 1;
+			return CanEdit(dc, identity, create, taskId, creatorId, service, dbUser, isExecutor, inGroup, permissions) || !create && su.TypeId == (int)Role.Types.Executor;
 		}
 
 		public bool CanEdit(AlraNixDataContext dc, IAlraNixIdentity identity, bool create, int taskId, int creatorId, Service service, User dbUser, bool isInTaskExecutor,
