@@ -146,7 +146,7 @@ namespace AlraNix.Domain.Services
             if (task.TypeId > 0)
             {
                 foreach (var taskTypeField in dc.TaskTypeFields.Where(ttf => ttf.TypeId == task.TypeId
-                                                                            && ttf.FieldTypeId == 6))
+                                                                            && ttf.FieldTypeId == (int)FieldType.File))
                 {
                     string key = "field" + taskTypeField.Id.ToString();
                     for (int i = 0; i < request.Form.Files.Count; i++)

@@ -30,7 +30,7 @@ namespace AlraNix.Domain.Services
             mainfield.HintXml = mainfieldView.Hint.SetOnlyCurrentLanguageText(mainfield.HintXml);
             // Main field 17 keeps its default value through SetCurrentLanguageText, while every
             // other field uses SetOnlyCurrentLanguageText.
-            mainfield.DefaultValueXml = mainfield.MainField != 17
+            mainfield.DefaultValueXml = mainfield.MainField != (int)TaskMainFieldsEnum.IsCommentHiddenForClient
                 ? mainfieldView.DefaultValue.SetOnlyCurrentLanguageText(mainfield.DefaultValueXml)
                 : mainfieldView.DefaultValue.SetCurrentLanguageText(mainfield.DefaultValueXml);
 
