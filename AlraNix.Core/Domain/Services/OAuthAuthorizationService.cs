@@ -206,14 +206,14 @@ namespace AlraNix.Domain.Services
         JObject GetPayloadByIdToken(string response)
         {
             var jObject = JObject.Parse(response);
-            var andContinueWithThisImportantPiece = jObject.Value<string>("id_token").Split('.')[1].Replace("-", "+").Replace("_", "/");
-            switch (andContinueWithThisImportantPiece.Length % 4)
+            var payload = jObject.Value<string>("id_token").Split('.')[1].Replace("-", "+").Replace("_", "/");
+            switch (payload.Length % 4)
             {
                 case 0: break;
-                case 2: andContinueWithThisImportantPiece += "=="; break;
-                case 3: andContinueWithThisImportantPiece += "="; break;
+                case 2: payload += "=="; break;
+                case 3: payload += "="; break;
             }
-            var bytes = Convert.FromBase64String(andContinueWithThisImportantPiece);
+            var bytes = Convert.FromBase64String(payload);
             string result = System.Text.Encoding.UTF8.GetString(bytes);
             return JObject.Parse(result);
         }
