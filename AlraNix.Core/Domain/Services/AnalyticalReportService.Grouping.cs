@@ -277,9 +277,9 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                     var idsI = dc.Users.AsQueryable();
                     // Initiators always come from the filtered tasks, whatever WithZeroValues
                     // says, so zero-task initiators never appear.
-                    var queryInit1 = query.Select(t => t.CreatorId).Distinct();
+                    var creatorIdsQuery = query.Select(t => t.CreatorId).Distinct();
 
-                    var ids = await queryInit1.ToListAsync();
+                    var ids = await creatorIdsQuery.ToListAsync();
                     idsI = idsI.Where(s => ids.Contains(s.Id));
 
                     var queryInit = idsI.OrderBy(x => x.Name).Select(x => new AnalyticalReportViewModel() { NameXml = x.Name, Path = x.Id + "|", Id = x.Id });
@@ -350,13 +350,13 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         idsQat = idsQat.Where(s => taskAssetIds.Contains(s.Id));
                     }
 
-                    var queryAss1 = idsQat.OrderBy(x => x.Name).Select(x => new AnalyticalReportViewModel() { NameXml = x.Name, Path = x.Id + "|", Id = x.Id });
-                    var resultAss1 = await queryAss1.ToListAsync();
+                    var queryAssetTypes = idsQat.OrderBy(x => x.Name).Select(x => new AnalyticalReportViewModel() { NameXml = x.Name, Path = x.Id + "|", Id = x.Id });
+                    var resultAssetTypes = await queryAssetTypes.ToListAsync();
 
-                    foreach (var x in resultAss1)
+                    foreach (var x in resultAssetTypes)
                         x.Tasks = query.Where(s => s.TaskAssets.Any(a => a.Asset.TypeId == x.Id));
 
-                    return resultAss1.AsQueryable();
+                    return resultAssetTypes.AsQueryable();
                     #endregion
                 }
             case ViewModels.AnalyticalReportParam.GroupFieldEnum.ServiceOwner:
@@ -393,7 +393,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                     #region Услуги
                     var idsS = dc.Services.AsQueryable();
                     // All service paths are loaded up front for the in-memory descendant lookup.
-                    var queryServices0 = await idsS.Select(s => new { s.Id, s.Path }).ToListAsync();
+                    var allServicePaths = await idsS.Select(s => new { s.Id, s.Path }).ToListAsync();
 
                     if (!vm.Param.WithZeroValues)
                     {
@@ -423,7 +423,7 @@ public partial class AnalyticalReportService : BaseReportService<Models.Task, An
                         // Each service's tasks include those of every sub-service in the full
                         // tree, found by path prefix. Path includes the trailing separator, so
                         // "1|" does not also match "12|".
-                        var ids = queryServices0.Where(s => s.Path.StartsWith(x.Path)).Select(s => s.Id).ToList();
+                        var ids = allServicePaths.Where(s => s.Path.StartsWith(x.Path)).Select(s => s.Id).ToList();
                         x.Tasks = query.Where(s => ids.Contains(s.ServiceId));
                     }
                     return result.AsQueryable();

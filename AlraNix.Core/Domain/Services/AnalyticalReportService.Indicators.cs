@@ -205,13 +205,13 @@ namespace AlraNix.Domain.Services
                     // hours (120 minutes) and an average of 60, the result is (1 - 60/120) * 100 =
                     // 50. Only an average of exactly 0 yields 100, which is the only value shown
                     // as satisfied.
-                    var result1 = factualTimeGreatly > 0
+                    var itilPercent = factualTimeGreatly > 0
                         ? decimal.Round((decimal)(1 - factualTimeGreatly / (double)(60 * target)) * 100, 2)
                         : factualTimeGreatly == 0
                             ? 100
                             : 0;
 
-                    return Tuple.Create((object)result1, result1 == 100 ? ResourceHelper.GeneralResource("Reports.ITILSatisfies") : ResourceHelper.GeneralResource("Reports.ITILNotSatisfies"));
+                    return Tuple.Create((object)itilPercent, itilPercent == 100 ? ResourceHelper.GeneralResource("Reports.ITILSatisfies") : ResourceHelper.GeneralResource("Reports.ITILNotSatisfies"));
 
                 case "QualityOfService":
                     var target1 = (await dc.Indicators.FirstAsync(i => i.Keyword == "QualityOfService")).Target;

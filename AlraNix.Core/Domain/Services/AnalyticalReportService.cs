@@ -549,7 +549,7 @@ namespace AlraNix.Domain.Services
                 return num.ToString("G29");
             };
 
-            Func<object, object> numberFormatter2 = (object rawobject) =>
+            Func<object, object> linkedNumberFormatter = (object rawobject) =>
             {
                 if (rawobject == null)
                 {
@@ -597,7 +597,7 @@ namespace AlraNix.Domain.Services
 
             // Time indicators get the time formatter, listed numeric ones the linked number, and
             // any other name a plain rounded number.
-            return timeindicators.Contains(indicatorName) ? timeFormatter : numindicators.Contains(indicatorName) ? numberFormatter2 : numberFormatter;
+            return timeindicators.Contains(indicatorName) ? timeFormatter : numindicators.Contains(indicatorName) ? linkedNumberFormatter : numberFormatter;
         }
     }
 }
