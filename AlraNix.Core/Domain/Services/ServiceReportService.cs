@@ -284,15 +284,15 @@ namespace AlraNix.Domain.Services
                                         total[ul] = total.ContainsKey(ul) ? (total[ul] + Math.Round(avg.Value, 2)) / 2 : Math.Round(avg.Value, 2);
                                     break;
                                 case "hours":
-                                    var isExp = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
+                                    var hoursManualFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
                                     var expenseDateFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "expensesdate" && c.Active) as TaskExpensesDateFilterCondition;
 
                                     decimal? val2 = null;
 
-                                    if (isExp?.IsExpanses == true)
+                                    if (hoursManualFilter?.IsExpanses == true)
                                     {
                                         var exIds = tasks.Select(s => s.Id).ToList();
-                                        var userExpenses = isExp.GetValue().Replace("TaskExpenses.Any(", "");
+                                        var userExpenses = hoursManualFilter.GetValue().Replace("TaskExpenses.Any(", "");
                                         if (userExpenses[userExpenses.Length - 1] == ')') userExpenses = userExpenses.Substring(0, userExpenses.Length - 1);
 
                                         val2 = await dc.TaskExpenses
@@ -323,15 +323,15 @@ namespace AlraNix.Domain.Services
                                     value = val2 > 0 ? time : "0";
                                     break;
                                 case "money":
-                                    var isExp2 = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
-                                    var expenseDateFilter2 = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "expensesdate" && c.Active) as TaskExpensesDateFilterCondition;
+                                    var moneyManualFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
+                                    var moneyExpenseDateFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "expensesdate" && c.Active) as TaskExpensesDateFilterCondition;
 
                                     decimal? val3 = null;
 
-                                    if (isExp2?.IsExpanses == true)
+                                    if (moneyManualFilter?.IsExpanses == true)
                                     {
                                         var TaskIds = tasks.Select(s => s.Id).ToList();
-                                        var userExpenses = isExp2.GetValue().Replace("TaskExpenses.Any(", "");
+                                        var userExpenses = moneyManualFilter.GetValue().Replace("TaskExpenses.Any(", "");
                                         if (userExpenses[userExpenses.Length - 1] == ')') userExpenses = userExpenses.Substring(0, userExpenses.Length - 1);
 
                                         val3 = await dc.TaskExpenses
@@ -339,11 +339,11 @@ namespace AlraNix.Domain.Services
                                             .Where(userExpenses)
                                             .SumAsync(e => (decimal?)e.Minutes * e.Rate / 60);
                                     }
-                                    else if (expenseDateFilter2 != null)
+                                    else if (moneyExpenseDateFilter != null)
                                     {
                                         var dateIds = tasks.Select(s => s.Id).ToList();
 
-                                        val3 = await expenseDateFilter2.FilterExpenses(dc.TaskExpenses.Where(x => dateIds.Contains(x.TaskId)))
+                                        val3 = await moneyExpenseDateFilter.FilterExpenses(dc.TaskExpenses.Where(x => dateIds.Contains(x.TaskId)))
                                             .SumAsync(e => (decimal?)e.Minutes * e.Rate / 60);
                                     }
                                     else
