@@ -110,11 +110,11 @@ namespace AlraNix.Domain.Services
                     var onTimeOverdueReactionCount = PreFilterData(tasks, interval, ReportTypeEnum.OverdueReaction).Count();
 
                     tasks = GetIndicatorQueryByName(dc, indicatorName, tasks, interval);
-                    var tasksIds2 = await tasks.Select(s => s.Id).ToListAsync();
-                    taskIds = string.Join(",", tasksIds2);
+                    var reactionTaskIds = await tasks.Select(s => s.Id).ToListAsync();
+                    taskIds = string.Join(",", reactionTaskIds);
 
                     return Tuple.Create<object, string>(
-                        tasksIds2.Count > 0 ? (((double)tasksIds2.Count - (double)onTimeOverdueReactionCount) / ((double)tasksIds2.Count) * 100) : 0, taskIds);
+                        reactionTaskIds.Count > 0 ? (((double)reactionTaskIds.Count - (double)onTimeOverdueReactionCount) / ((double)reactionTaskIds.Count) * 100) : 0, taskIds);
 
                 case "ITIL":
                     var executedTasks = await PreFilterData(tasks, interval, ReportTypeEnum.TotalExecuted).Select(s => s.Id).

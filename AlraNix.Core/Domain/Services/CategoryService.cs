@@ -223,9 +223,9 @@ namespace AlraNix.Domain.Services
 
             var sortExpressions = tbOrderby.Split(',')[0].Trim().Split(' ');
             var sortExpression = sortExpressions[0] ?? string.Empty;
-            var sortExpression2 = sortExpressions.Length == 2 ? (sortExpressions[1] ?? "asc") : "asc";
+            var sortDirection = sortExpressions.Length == 2 ? (sortExpressions[1] ?? "asc") : "asc";
             // Any direction other than the exact string "asc" counts as descending.
-            var sortType = sortExpression2 == "asc";
+            var sortType = sortDirection == "asc";
 
             var nameColumn = tableState.Columns.FirstOrDefault(x => x.Id == "Name");
             var usageDateColumn = tableState.Columns.FirstOrDefault(x => x.Id == "UsageDate");

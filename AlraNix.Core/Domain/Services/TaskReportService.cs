@@ -546,7 +546,7 @@ namespace AlraNix.Domain.Services
                 // merged column whose id is "_merged_column['Key']".
                 if (cols.Count > 1)
                 {
-                    var columns2 = cols.Select(s => s.ExcelDataType).Distinct().ToList();
+                    var excelDataTypes = cols.Select(s => s.ExcelDataType).Distinct().ToList();
 
                     foreach (var col in cols.Take(1))
                     {
@@ -559,9 +559,9 @@ namespace AlraNix.Domain.Services
                         columns.Add(mergedCol);
                         // The merged column gets an Excel data type only when every field in the
                         // group has the same one.
-                        if (columns2.Count == 1)
+                        if (excelDataTypes.Count == 1)
                         {
-                            mergedCol.ExcelDataType = columns2[0];
+                            mergedCol.ExcelDataType = excelDataTypes[0];
                         }
                     }
                 }

@@ -90,12 +90,12 @@ namespace AlraNix.Domain.Services
 			// A target status can appear on several matrix rows, only some of which carry a
 			// button. Copying the button flag and name onto every row with the same Id means the
 			// later DistinctBy(Id) keeps the button, whichever row survives.
-			foreach (var toStatus2 in toStatusViews.Where(v => v.IsButton).DistinctBy(v => v.Id).OrderBy(v => v.SortOrder))
+			foreach (var buttonStatus in toStatusViews.Where(v => v.IsButton).DistinctBy(v => v.Id).OrderBy(v => v.SortOrder))
 			{
-				foreach (var toOld in toStatusViews.Where(v => v.Id == toStatus2.Id))
+				foreach (var toOld in toStatusViews.Where(v => v.Id == buttonStatus.Id))
 				{
 					toOld.IsButton = true;
-					toOld.ButtonNameXml = toStatus2.ButtonNameXml;
+					toOld.ButtonNameXml = buttonStatus.ButtonNameXml;
 				}
 			}
 
