@@ -169,8 +169,7 @@ namespace AlraNix.Domain.Services
 
         public async override Task<IQueryable> ConvertQueryToResult(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IQueryable<Task> query, IAlraNixPrincipal principal)
         {
-            var tasks = await PrepareQuery(dc, vm, query, principal);
-            return tasks;
+            return await PrepareQuery(dc, vm, query, principal);
         }
 
         // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; TaskReportService.PrepareQuery.cs, .FillRow.cs, .GroupValue.cs, .FillDataTable.cs and .RowAdded.cs fill the rows.
