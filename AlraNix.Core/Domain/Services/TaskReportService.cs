@@ -91,7 +91,7 @@ namespace AlraNix.Domain.Services
             // every task that matches the period.
             if (principal.IsInRole("browsedatawithrightsinreports"))
                 // фильтруем заявки по доступам к количеству работ
-                res = ((ITaskListService)_taskService).FilterTasksByUser(dc, res, principal.Identity as IAlraNixIdentity, 0, false, null, 100);
+                res = _taskService.FilterTasksByUser(dc, res, principal.Identity as IAlraNixIdentity, 0, false, null, 100);
 
             #endregion // Фильтр по пользователю
 
@@ -119,7 +119,7 @@ namespace AlraNix.Domain.Services
                                         }).ToList()
                 }).ToList();
 
-            return ((ITaskListService)_taskService).GetTaskFilter(dc, null, taskTypes, principal, true);
+            return _taskService.GetTaskFilter(dc, null, taskTypes, principal, true);
         }
 
 
@@ -169,11 +169,10 @@ namespace AlraNix.Domain.Services
 
         public async override Task<IQueryable> ConvertQueryToResult(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IQueryable<Task> query, IAlraNixPrincipal principal)
         {
-            var tasks = await PrepareQuery(dc, vm, query, principal);
-            return tasks;
+            return await PrepareQuery(dc, vm, query, principal);
         }
 
-        // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; parts .5/.6/.3/.7/.9 fill the rows.
+        // Written against another task model (TaskUserField, DayCounts, PerformerType, ListOfTaskTypeFields): out of the build; TaskReportService.PrepareQuery.cs, .FillRow.cs, .GroupValue.cs, .FillDataTable.cs and .RowAdded.cs fill the rows.
 #if TASKREPORT_OTHER_MODEL
         protected async override System.Threading.Tasks.Task FillDataTable(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IAlraNixPrincipal principal, IQueryable query)
         {
@@ -546,7 +545,7 @@ namespace AlraNix.Domain.Services
                 // merged column whose id is "_merged_column['Key']".
                 if (cols.Count > 1)
                 {
-                    var columns2 = cols.Select(s => s.ExcelDataType).Distinct().ToList();
+                    var excelDataTypes = cols.Select(s => s.ExcelDataType).Distinct().ToList();
 
                     foreach (var col in cols.Take(1))
                     {
@@ -559,9 +558,9 @@ namespace AlraNix.Domain.Services
                         columns.Add(mergedCol);
                         // The merged column gets an Excel data type only when every field in the
                         // group has the same one.
-                        if (columns2.Count == 1)
+                        if (excelDataTypes.Count == 1)
                         {
-                            mergedCol.ExcelDataType = columns2[0];
+                            mergedCol.ExcelDataType = excelDataTypes[0];
                         }
                     }
                 }
