@@ -86,7 +86,7 @@ namespace AlraNix.Domain.Notifications
             var isClient = (su != null ? su.Role.TypeId : user.Role.TypeId) == 2;
             var isPublicComment = !privateComment;
             _isExternal = isExternal;
-            if (lastComments != null && template.TypeId != 13)
+            if (lastComments != null && template.TypeId != (int)NotificationType.Push)
             {
                 lastComments = lastComments.Replace("<", "&#60;").Replace(">", "&#62;").Replace("\r\n", "<br/>").Replace("\n", "<br/>");
             }
@@ -241,12 +241,12 @@ namespace AlraNix.Domain.Notifications
             var projectCode = _task.Service.Code;
             var taskFullId = $"{projectCode}-{id}";
             var name = _task.Name;
-            var descriptionClosed = dClosedFields.ContainsKey(2) ? "" : (!string.IsNullOrEmpty(_task.Description) ? _task.Description : ResourceHelper.GeneralResource("Notificationrule", "None", "Отсутствует"));
-            if (!string.IsNullOrEmpty(descriptionClosed) && template.TypeId != 13)
+            var descriptionClosed = dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Description) ? "" : (!string.IsNullOrEmpty(_task.Description) ? _task.Description : ResourceHelper.GeneralResource("Notificationrule", "None", "Отсутствует"));
+            if (!string.IsNullOrEmpty(descriptionClosed) && template.TypeId != (int)NotificationType.Push)
             {
                 descriptionClosed = descriptionClosed.Replace("<", "&#60;").Replace(">", "&#62;").Replace("\r\n", "<br/>").Replace("\n", "<br/>");
             }
-            var priorityClosed = dClosedFields.ContainsKey(4) ? "" : _task.Priority.NameXml.GetCurrentLanguageText();
+            var priorityClosed = dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Priority) ? "" : _task.Priority.NameXml.GetCurrentLanguageText();
             var status = _task.Status.NameXml.GetCurrentLanguageText();
             var project = _task.Service.NameXml.GetCurrentLanguageText();
             var type = _task.TypeId > 0 ? _task.TaskType.NameXml.GetCurrentLanguageText() : "";
@@ -254,7 +254,7 @@ namespace AlraNix.Domain.Notifications
             #region executor
 
             var executorClosed = "";
-            if (!dClosedFields.ContainsKey(13))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Executors))
             {
                 executorClosed = _task.Executors;
                 if (string.IsNullOrEmpty(executorClosed))
@@ -268,7 +268,7 @@ namespace AlraNix.Domain.Notifications
             #region participant
 
             var participantClosed = "";
-            if (!dClosedFields.ContainsKey(15))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Participants))
             {
                 participantClosed = _task.Participants;
                 if (string.IsNullOrEmpty(participantClosed))
@@ -304,7 +304,7 @@ namespace AlraNix.Domain.Notifications
             var tagExecutorGroupName = (messageSubject.Contains("%executorgroupname%") || message.Contains("%executorgroupname%"));
             var tagExecutorGroupLeader = (messageSubject.Contains("%executorgroupleader%") || message.Contains("%executorgroupleader%"));
 
-            if (!dClosedFields.ContainsKey(14) && (tagExecutorGroup | tagExecutorGroupName | tagExecutorGroupLeader))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.ExecutorGroups) && (tagExecutorGroup | tagExecutorGroupName | tagExecutorGroupLeader))
             {
                 executorGroup = executorGroupName = ResourceHelper.GeneralResource("Notificationrule", "None", "Отсутствует");
                 executorGroupLeader = ResourceHelper.GeneralResource("Notificationrule", "None", "Отсутствует");
@@ -342,7 +342,7 @@ namespace AlraNix.Domain.Notifications
             #region category
 
             var categoryClosed = "";
-            if (!dClosedFields.ContainsKey(6))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Categories))
             {
                 categoryClosed = _task.Categories;
                 if (string.IsNullOrEmpty(categoryClosed))
@@ -356,7 +356,7 @@ namespace AlraNix.Domain.Notifications
             #region assets
 
             string assets = "";
-            if (!dClosedFields.ContainsKey(8) &&
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Assets) &&
                 (message.Contains("%assets%") || messageSubject.Contains("%assets%")))
             {
                 var assetPaths = _dc.TaskAssets.Where(s => s.TaskId == task.Id).Select(s => s.Asset).OrderBy(s => s.Path);
@@ -373,7 +373,7 @@ namespace AlraNix.Domain.Notifications
             #region lastComments
 
             var lastCommentsClosed = "";
-            if (!dClosedFields.ContainsKey(10) &&
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Lifetime) &&
                 events.Exists(NotificationEvent.NewComments))
             {
                 if (isPublicComment || !isClient)
@@ -389,7 +389,7 @@ namespace AlraNix.Domain.Notifications
             #region deadline
 
             var deadlineClosed = "";
-            if (!dClosedFields.ContainsKey(5))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Deadline))
             {
                 if (!_task.Deadline.HasValue)
                 {
@@ -413,9 +413,9 @@ namespace AlraNix.Domain.Notifications
             string testerPosition = "";
             string testerPhone = "";
 
-            if (!dClosedFields.ContainsKey(12))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Creator))
             {
-                tester = message.Contains("%tester%") ? template.TypeId != 13
+                tester = message.Contains("%tester%") ? template.TypeId != (int)NotificationType.Push
                     ? GetEmailOrName(_task.Creator)
                     : _task.Creator?.Name : "";
                 testerEmailLink = message.Contains("%creatoremaillink%") ? GetEmailOrName(_task.Creator, true) : "";
@@ -425,11 +425,11 @@ namespace AlraNix.Domain.Notifications
                 testerPhone = message.Contains("%creatorphone%") || messageSubject.Contains("%creatorphone%") ? _task.Creator?.Phone : "";
             }
 
-            var editor = template.TypeId != 13 ? GetEmailOrName(_task.Editor) : _task.Editor?.Name;
+            var editor = template.TypeId != (int)NotificationType.Push ? GetEmailOrName(_task.Editor) : _task.Editor?.Name;
 
             var timeLossClosed = $"({ResourceHelper.GeneralResource("Notificationrule", "NotHaveViewLabor", $"у вас нет прав на просмотр трудозатрат")})";
             var laborCostsClosed = $"({ResourceHelper.GeneralResource("Notificationrule", "NotHaveViewLabor", $"у вас нет прав на просмотр трудозатрат")})";
-            if (!dClosedFields.ContainsKey(11))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Expenses))
             {
                 timeLossClosed = FormatHelper.FormatNumber(_task.Hours);
                 laborCostsClosed = FormatHelper.FormatNumber(_task.Price);
@@ -467,7 +467,7 @@ namespace AlraNix.Domain.Notifications
 
             var taskLifetime = "";
 
-            if (!dClosedFields.ContainsKey(10) && message.Contains("%lifetime%"))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Lifetime) && message.Contains("%lifetime%"))
             {
                 var result = new StringBuilder();
                 var noBack = _dc.Settings.FirstOrDefault(s => s.Key == "LastCommentsOnTop");
@@ -505,7 +505,7 @@ namespace AlraNix.Domain.Notifications
                     }
 
                     // добавлем комментарий 
-                    string commentInSystem = ClearComment(template.TypeId != 13 ? lifetime.Comments?.Replace("<", "&#60;").Replace(">", "&#62;") : lifetime.Comments);
+                    string commentInSystem = ClearComment(template.TypeId != (int)NotificationType.Push ? lifetime.Comments?.Replace("<", "&#60;").Replace(">", "&#62;") : lifetime.Comments);
                     if (commentInSystem != null && !(!lifetime.IsPublic && isClient))
                     {
                         taskHistoryRow += ResourceHelper.GeneralResource("Task", "CommentsAdded", "Добавлен комментарий") + ". ";
@@ -525,7 +525,7 @@ namespace AlraNix.Domain.Notifications
                         // добавляем комментарий
                         if (commentInSystem != null)
                         {
-                            if (template.TypeId != 13)
+                            if (template.TypeId != (int)NotificationType.Push)
                             {
                                 commentInSystem = commentInSystem.Replace("\r\n", "<br/>");
                             }
@@ -558,7 +558,7 @@ namespace AlraNix.Domain.Notifications
 
             var filesClosed = "";
 
-            if (!dClosedFields.ContainsKey(7))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.Files))
             {
                 if (message.Contains("%attachments%") || messageSubject.Contains("%attachments%"))
                 {
@@ -600,7 +600,7 @@ namespace AlraNix.Domain.Notifications
             #region reactionDate
 
             var reactionDateClosed = "";
-            if (!dClosedFields.ContainsKey(16))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.SystemFields))
             {
                 if (!_task.ReactionDate.HasValue)
                 {
@@ -647,7 +647,7 @@ namespace AlraNix.Domain.Notifications
 
             var evaluateValue = " ";
 
-            if (!dClosedFields.ContainsKey(16))
+            if (!dClosedFields.ContainsKey((int)TaskMainFieldsEnum.SystemFields))
             {
                 if (message.Contains("%evaluationvalue%"))
                 {
@@ -1349,7 +1349,7 @@ namespace AlraNix.Domain.Notifications
                     var fields = _dc.TaskTypeFields.FirstOrDefault(ttf => ttf.Id == fieldId && ttf.TypeId == _task.TypeId);
                     if (fields != null)
                     {
-                        if (fields.FieldTypeId == 6)
+                        if (fields.FieldTypeId == (int)FieldType.File)
                         {
                             var res = _dc.TaskFiles.Where(f => f.TaskId == _task.Id && f.FieldId == fieldId && !f.IsDeleted).Select(f => new { Id = f.Id, Name = f.Name }).ToList();
                             if (!res.Any())
@@ -1399,7 +1399,7 @@ namespace AlraNix.Domain.Notifications
                         Name_RU = "Ошибка",
                         Description_RU = $"Ошибка при получении значения дополнительного поля. FieldId = {fieldId}, TaskId = {_task.Id}",
                         Description_EN = $"Error in getting value of addditional field. FieldId = {fieldId}, TaskId = {_task.Id}",
-                        TypeId = 15
+                        TypeId = (int)EventLogType.CreateNotificationError
                     };
                     try
                     {
@@ -1417,7 +1417,7 @@ namespace AlraNix.Domain.Notifications
                 Name_RU = "Ошибка",
                 Description_RU = $"Ошибка в формате макроса дополнительного поля при генерации уведомления для заявки №{_task.Id}",
                 Description_EN = $"Error in template macros for extended field when generating a notification for the application # {_task.Id}",
-                TypeId = 15
+                TypeId = (int)EventLogType.CreateNotificationError
             };
             try
             {

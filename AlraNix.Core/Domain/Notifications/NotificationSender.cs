@@ -884,16 +884,16 @@ namespace AlraNix.Domain.Notifications
                     switch (template.Key)
                     {
                         case NotificationTemplateType.Email:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 1 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Email && x.isDefault);
                             break;
                         case NotificationTemplateType.Push:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                         case NotificationTemplateType.Telegram:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                         case NotificationTemplateType.Whatsapp:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                     }
                 }
