@@ -218,7 +218,7 @@ namespace AlraNix.Domain.Models
         {
             if (identity == null) return false;
             if (Id == 0 || dc.vw_TaskUsers.Any(tu => tu.TaskId == Id && tu.UserId == identity.Id)) return true;
-            return dc.ServiceUserSimplyViews.Any(su => su.ServiceId == ServiceId && su.UserId == identity.Id && (MassIncidents || su.Role.TypeId == 1));
+            return dc.ServiceUserSimplyViews.Any(su => su.ServiceId == ServiceId && su.UserId == identity.Id && (MassIncidents || su.Role.TypeId == (int)RoleType.Executor));
         }
 
         public static int[] AddDefaultServiceExecutors(AlraNixDataContext dc, Task task) =>
@@ -394,7 +394,7 @@ namespace AlraNix.Domain.Models
             NotificationSender.ProcessNotification(dc, this, comment ?? string.Empty, events, ChangesObserver.UpdatedColumns);
         }
 
-        private static bool SeesPrivate(User user) => user?.Role != null && user.Role.TypeId == 1;
+        private static bool SeesPrivate(User user) => user?.Role != null && user.Role.TypeId == (int)RoleType.Executor;
 
         private static string LifetimeLine(TaskLifetime l, string timeZoneId) =>
             $"{FormatHelper.ConvertToTimeZone(l.Date, timeZoneId):dd.MM.yyyy HH:mm} {l.User?.Name ?? "AlraNix"}: {FormatHelper.RemoveTags(l.Comments)}";

@@ -83,7 +83,7 @@ namespace AlraNix.Domain.Notifications
             EmailFrom = task.Service.EmailFrom;
             SmtpId = task.Service.SmtpId;
             _timeZoneId = _user.GetTimeZone(dc).Id;
-            var isClient = (su != null ? su.Role.TypeId : user.Role.TypeId) == 2;
+            var isClient = (su != null ? su.Role.TypeId : user.Role.TypeId) == (int)Enums.RoleType.Client;
             var isPublicComment = !privateComment;
             _isExternal = isExternal;
             if (lastComments != null && template.TypeId != (int)NotificationType.Push)

@@ -162,7 +162,7 @@ namespace AlraNix.Domain.Notifications
             var serviceViewRole = dc.ServiceUserSimplyViews.Where(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId).Select(s => s.Role).FirstOrDefault()
                 ?? user.Role;
             // Role type 2 marks an agent; agents are held back from some comment notifications.
-            var isUserAgent = serviceViewRole.TypeId == 2;
+            var isUserAgent = serviceViewRole.TypeId == (int)RoleType.Client;
             // The flag holds the inverse of privateComment, so true here means the comment is
             // public.
             var isPrivatComment = !privateComment;
@@ -424,7 +424,7 @@ namespace AlraNix.Domain.Notifications
                 return GetTemplateByRule(dc, task, user, NotificationEvent.ReactionReached, isEmail);
             if (events.Exists(NotificationEvent.TaskEvaluated) && sendRule.TaskEvaluated)
                 return GetTemplateByRule(dc, task, user, NotificationEvent.TaskEvaluated, isEmail);
-            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == 2);
+            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == (int)RoleType.Client);
             // Holds the IsPublic value of the newest lifetime, so true means a public comment
             // despite the name; with no lifetimes it is false.
             var isPrivatComment = task.TaskLifetimes.Where(tl => tl.TaskId == task.Id).OrderByDescending(tl => tl.Id).Select(tl => tl.IsPublic).FirstOrDefault();
@@ -702,7 +702,7 @@ namespace AlraNix.Domain.Notifications
                     return templates;
             }
 
-            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == 2);
+            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == (int)RoleType.Client);
             var isPrivatComment = task.TaskLifetimes.Where(tl => tl.TaskId == task.Id).OrderByDescending(tl => tl.Id).Select(tl => tl.IsPublic).FirstOrDefault();
             // Agents get comment notifications only for public comments.
             if (events.Exists(NotificationEvent.NewComments) && sendRules.Any(r => r.NewComments) && (!isUserAgent || isPrivatComment))

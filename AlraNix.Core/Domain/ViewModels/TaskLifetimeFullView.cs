@@ -365,11 +365,11 @@ public class TaskLifetimeFullView : IEntity, ITaskLifetimeView
             // Comments tagged "[INTERNAL]" are shown only to role type 1, and the tag is stripped
             // before output.
             if (Comments.IndexOf("[INTERNAL]", StringComparison.Ordinal) == -1
-                || (Comments.IndexOf("[INTERNAL]", StringComparison.Ordinal) != -1 && userRoleType == 1))
+                || (Comments.IndexOf("[INTERNAL]", StringComparison.Ordinal) != -1 && userRoleType == (int)Enums.RoleType.Executor))
             {
                 // Other role types see the comment only when the previous lifetime entry is
                 // missing, has no comment, or is public.
-                if (userRoleType == 1 || previous.TaskLifetime?.Comments == null || (previous.TaskLifetime?.IsPublic ?? true))
+                if (userRoleType == (int)Enums.RoleType.Executor || previous.TaskLifetime?.Comments == null || (previous.TaskLifetime?.IsPublic ?? true))
                 {
                     data.Append(Comments.Replace("[INTERNAL]", "") + "|");
                 }

@@ -48,9 +48,9 @@ namespace AlraNix.Domain.Filters.UserFilter
                 case 1:
                     // Archived or deleted role rows do not count, so "No" also keeps users whose
                     // only executor roles are archived.
-                    return list.Where(x => x.ServiceUserSimplyViews.Any(s => !s.IsArchive && !s.IsDeleted && s.RoleType == 1));
+                    return list.Where(x => x.ServiceUserSimplyViews.Any(s => !s.IsArchive && !s.IsDeleted && s.RoleType == (int)Enums.RoleType.Executor));
                 case 2:
-                    return list.Where(x => !x.ServiceUserSimplyViews.Any(s => !s.IsArchive && !s.IsDeleted && s.RoleType == 1));
+                    return list.Where(x => !x.ServiceUserSimplyViews.Any(s => !s.IsArchive && !s.IsDeleted && s.RoleType == (int)Enums.RoleType.Executor));
             }
             return list;
         }
