@@ -400,13 +400,13 @@ public static class TaskSearchHelper
                     {
                         string resourceKeyCompanyType;
                         // Company type 3, type 2 and any other type each get their own label.
-                        if (company.Type == 3)
+                        if (company.Type == (int)CompanyType.Clients)
                         {
                             resourceKeyCompanyType = (string)ResourceHelper.GeneralResource("Company.Client");
                         }
                         else
                         {
-                            resourceKeyCompanyType = company.Type == 2
+                            resourceKeyCompanyType = company.Type == (int)CompanyType.ExternalContractors
                                 ? (string)ResourceHelper.GeneralResource("Company.ExternalContractor")
                                 : (string)ResourceHelper.GeneralResource("Company.IssuerDeparment");
                         }

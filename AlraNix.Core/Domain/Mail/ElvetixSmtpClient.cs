@@ -183,7 +183,7 @@ public class ElvetixSmtpClient : IDisposable
         client.EmailFromName = ToSafeEmailName(smtp.EmailFromName);
         client.Server = smtp.Server;
         client.Port = smtp.Port ?? 25;
-        client.IsMSGraph = smtp.SmtpTypeId == 3;
+        client.IsMSGraph = smtp.SmtpTypeId == (int)Enums.SmtpTypeEnum.MSGraph;
         client.IsDefault = smtp.IsDefault;
 
         client.AccountName = !string.IsNullOrEmpty(smtp.Account) ? smtp.Account : null;
@@ -209,7 +209,7 @@ public class ElvetixSmtpClient : IDisposable
 
         SaslMechanism mechanism = new SaslMechanismAnonymous(smtp.EmailFrom);
 
-        if (smtp.SmtpTypeId == 4 || smtp.SmtpTypeId == 5 || smtp.SmtpTypeId == 6 || smtp.SmtpTypeId == 7)
+        if (smtp.SmtpTypeId == (int)Enums.SmtpTypeEnum.Yandex || smtp.SmtpTypeId == (int)Enums.SmtpTypeEnum.Google || smtp.SmtpTypeId == (int)Enums.SmtpTypeEnum.MailRu || smtp.SmtpTypeId == (int)Enums.SmtpTypeEnum.Microsoft365)
         {
             if (smtp.RefreshToken != null && smtp.ExpiresToken != null &&
                 smtp.ExpiresToken.Value.AddMinutes(-5) < DateTime.Now)

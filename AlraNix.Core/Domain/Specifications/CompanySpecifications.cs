@@ -24,7 +24,7 @@ namespace AlraNix.Domain.Specifications
         {
             // Only companies with TypeId 2 that are linked to the given request through
             // ServiceCompanies match.
-            return new Specification<Company>(c => c.TypeId == 2 && c.ServiceCompanies.Any(sc=>sc.ServiceId == serviceId));
+            return new Specification<Company>(c => c.TypeId == (int)CompanyType.ExternalContractors && c.ServiceCompanies.Any(sc=>sc.ServiceId == serviceId));
         }
 
         public static ISpecification<Company> SearchCompany(string search)
