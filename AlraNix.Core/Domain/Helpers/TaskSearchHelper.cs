@@ -333,11 +333,11 @@ public static class TaskSearchHelper
             {
                 case "status":
                     query = dc.Status.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Status");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Status");
                     break;
                 case "category":
                     query = dc.Categories.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Common.Category");
+                    resourceKey = ResourceHelper.GeneralResource("Common.Category");
 
                     var listCategoryValues = new List<CategoryValueDetail>();
                     foreach (var val in value.Value)
@@ -358,23 +358,23 @@ public static class TaskSearchHelper
                     continue;
                 case "creator":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Opener");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Opener");
                     break;
                 case "executor":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Executor");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Executor");
                     break;
                 case "observer":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Observer");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Observer");
                     break;
                 case "executorgroup":
                     query = dc.ExecutorGroups.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.ExecutorGroup");
+                    resourceKey = ResourceHelper.GeneralResource("Task.ExecutorGroup");
                     break;
                 case "tasktype":
                     query = dc.TaskTypes.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Common.TaskType");
+                    resourceKey = ResourceHelper.GeneralResource("Common.TaskType");
                     break;
                 case "service":
                     // Service values are turned back from "-" to "|" form to match stored paths
@@ -402,13 +402,13 @@ public static class TaskSearchHelper
                         // Company type 3, type 2 and any other type each get their own label.
                         if (company.Type == (int)CompanyType.Clients)
                         {
-                            resourceKeyCompanyType = (string)ResourceHelper.GeneralResource("Company.Client");
+                            resourceKeyCompanyType = ResourceHelper.GeneralResource("Company.Client");
                         }
                         else
                         {
                             resourceKeyCompanyType = company.Type == (int)CompanyType.ExternalContractors
-                                ? (string)ResourceHelper.GeneralResource("Company.ExternalContractor")
-                                : (string)ResourceHelper.GeneralResource("Company.IssuerDeparment");
+                                ? ResourceHelper.GeneralResource("Company.ExternalContractor")
+                                : ResourceHelper.GeneralResource("Company.IssuerDeparment");
                         }
                         result.Add(new SearchTaskTempModel { Id = company.Id, Name = company.Name, Type = value.Key.ToLower(), FullName = string.Format("{0} ({1})", company.Name, resourceKeyCompanyType) });
                     }
