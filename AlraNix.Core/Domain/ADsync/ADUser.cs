@@ -45,8 +45,7 @@ public static class ADUser
     public static IEnumerable<ADDepartment> FillOrganizationStructure(ADSyncProfile profile, bool withUsers, List<Guid> excludedGroups)
     {
         var service = new ActiveDirectoryService(profile);
-        var departments = service.GetActiveDirectoryStructureAsync(withUsers, excludedGroups).GetAwaiter().GetResult();
-        return departments;
+        return service.GetActiveDirectoryStructureAsync(withUsers, excludedGroups).GetAwaiter().GetResult();
     }
 
     /// <summary>

@@ -67,11 +67,9 @@ namespace AlraNix.Domain.Helpers
         {
             // When the task has no creator, the asking user stands in as the creator.
             var taskCreator = task.Creator ?? user;
-            var result = GetAllInterfaceImplementations().SelectMany(x => 
+            return GetAllInterfaceImplementations().SelectMany(x => 
                 x.UsersInRoleQuery(dc, task, taskCreator).Where(u => u.Id == user.Id).Select(u => x.GetType().Name)
             ).Distinct();
-
-            return result;
         }
 
         public static List<AlraNix.Domain.Models.FunctonalRoles.IFunctionalRole> GetRolesByNames(string[] names)

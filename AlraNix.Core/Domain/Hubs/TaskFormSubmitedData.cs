@@ -66,7 +66,7 @@ namespace AlraNix.Domain.Hubs
             AddAction(TaskSubmitEnums.statusid, (AlraNixDataContext dc, TaskFormSubmitedData tfsd, Models.Task t, IEnumerable<TaskHistory> ths, IAlraNixIdentity submitIdentity) => {
                 // Status is sent as a snapshot object rather than an id so the form can redraw the
                 // badge without another request.
-                var ts = new
+                return new
                 {
                     t.Status.Id,
                     t.Status.Name,
@@ -79,7 +79,6 @@ namespace AlraNix.Domain.Hubs
                     t.Status.IsExternal,
                     Image24 = "img/statuses/" + t.Status.Image24
                 };
-                return ts;
             });
             AddAction(TaskSubmitEnums.priorityid, (AlraNixDataContext dc, TaskFormSubmitedData tfsd, Models.Task t, IEnumerable<TaskHistory> ths, IAlraNixIdentity submitIdentity) => new IdName() { Id = t.Priority.Id, Name = t.Priority.Name });
             // A ticket without a creator yields null for this block instead of throwing.

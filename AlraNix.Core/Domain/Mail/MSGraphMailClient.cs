@@ -164,9 +164,7 @@ namespace AlraNix.Domain.Mail
 
             GraphServiceClient graphServiceClient = new GraphServiceClient(new BearerTokenProvider(token));
 
-            var count = await mailsAsyncCount(graphServiceClient, mail);
-
-            return count;
+            return await mailsAsyncCount(graphServiceClient, mail);
         }
         public async Task<int> mailsAsyncCount(GraphServiceClient graphServiceClient,string mail)
         {

@@ -219,8 +219,7 @@ namespace AlraNix.Domain.Notifications
 
         public static List<User> GetTaskUserList(AlraNixDataContext dc, Task task)
         {
-            var users = task.GetRelatedUsers(dc).ToList();
-            return users;
+            return task.GetRelatedUsers(dc).ToList();
         }
 
         public static bool CreatorExistsInService(Task task, User user)
@@ -656,9 +655,7 @@ namespace AlraNix.Domain.Notifications
                 rolesAssign = new List<Task.UserRoleOnTask>();
             else
                 rolesAssign = GetUserAssignedRolesToTask(dc, task, user, userRolesOnTask, events);
-            var templates = NewGetTemplates(dc, user, task, sendRules, userRolesOnTask, rolesAssign, events);
-
-            return templates;
+            return NewGetTemplates(dc, user, task, sendRules, userRolesOnTask, rolesAssign, events);
         }
 
         /// <summary>

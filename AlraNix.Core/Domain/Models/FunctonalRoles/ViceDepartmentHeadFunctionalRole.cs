@@ -19,7 +19,7 @@ namespace AlraNix.Domain.Models.FunctonalRoles
         {
             // Filtering happens in the database; the Any over ServiceUserSimplyViews becomes a
             // subquery, so a manager who is not a user of the service is excluded.
-            var users = dc.CompanyManagers.Where(cm =>
+            return dc.CompanyManagers.Where(cm =>
                     (cm.IsSubstitute) &&
                     cm.CompanyId == creator.CompanyId &&
                     dc.ServiceUserSimplyViews.Any(su =>
@@ -27,7 +27,6 @@ namespace AlraNix.Domain.Models.FunctonalRoles
                         su.UserId == cm.UserId))
                 .Select(cm => cm.UserId)
                 .ToList();
-            return users;
         }
 
         /// <summary>
@@ -36,14 +35,13 @@ namespace AlraNix.Domain.Models.FunctonalRoles
         /// </summary>
         public IQueryable<User> UsersInRoleQuery(AlraNixDataContext dc, Task task, User creator)
         {
-            var users = dc.CompanyManagers.Where(cm =>
+            return dc.CompanyManagers.Where(cm =>
                     (cm.IsSubstitute) &&
                     cm.CompanyId == creator.CompanyId &&
                     dc.ServiceUserSimplyViews.Any(su =>
                         su.ServiceId == task.ServiceId &&
                         su.UserId == cm.UserId))
                 .Select(cm => cm.User);
-            return users;
         }
 
         public bool IsUserInRole(AlraNixDataContext dc, int userId, Task task, User creator, bool checkInServiceUser = true)
@@ -54,14 +52,13 @@ namespace AlraNix.Domain.Models.FunctonalRoles
             {
                 return dc.CompanyManagers.Any(cm => cm.UserId == userId && cm.IsSubstitute && cm.CompanyId == creator.CompanyId);
             }
-            var res = dc.CompanyManagers.Any(cm =>
+            return dc.CompanyManagers.Any(cm =>
                     cm.UserId == userId &&
                     cm.IsSubstitute &&
                     cm.CompanyId == creator.CompanyId &&
                     dc.ServiceUserSimplyViews.Any(su =>
                         su.ServiceId == task.ServiceId &&
                         su.UserId == cm.UserId));
-            return res;
         }
     }
 }

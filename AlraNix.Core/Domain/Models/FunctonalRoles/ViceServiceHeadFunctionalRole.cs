@@ -18,19 +18,17 @@ namespace AlraNix.Domain.Models.FunctonalRoles
         {
             // Unlike the department role, no company filter applies, so substitutes from any
             // company are returned.
-            var users = dc.ServiceOwners.Where(so =>
+            return dc.ServiceOwners.Where(so =>
                     so.ServiceId == task.ServiceId && so.IsSubstitute)
                 .Select(so => so.User.Id)
                 .ToList();
-            return users;
         }
 
         public IQueryable<User> UsersInRoleQuery(AlraNixDataContext dc, Task task, User creator)
         {
-            var users = dc.ServiceOwners.Where(so =>
+            return dc.ServiceOwners.Where(so =>
                     so.ServiceId == task.ServiceId && so.IsSubstitute)
                 .Select(so=>so.User);
-            return users;
         }
 
         /// <summary>
@@ -38,9 +36,8 @@ namespace AlraNix.Domain.Models.FunctonalRoles
         /// </summary>
         public bool IsUserInRole(AlraNixDataContext dc, int userId, Task task, User creator, bool checkInServiceUser = true)
         {
-            var res = dc.ServiceOwners.Any(so =>
+            return dc.ServiceOwners.Any(so =>
                 so.ServiceId == task.ServiceId && so.IsSubstitute && so.UserId == userId);
-            return res;
         }
     }
 }
