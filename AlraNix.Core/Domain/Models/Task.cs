@@ -22,7 +22,7 @@ namespace AlraNix.Domain.Models
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private void S<T>(ref T field, T value, [CallerMemberName] string name = null)
+        private void SetField<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
@@ -47,82 +47,82 @@ namespace AlraNix.Domain.Models
         private decimal? _hours, _price;
         private bool _massIncidents, _createByAgent, _isFromMail, _isFromBot, _isFromAgent;
 
-        [Required] public string Name { get => _name; set => S(ref _name, value); }
-        public string Description { get => _description; set => S(ref _description, value); }
+        [Required] public string Name { get => _name; set => SetField(ref _name, value); }
+        public string Description { get => _description; set => SetField(ref _description, value); }
         /// <summary>Path of parent ids and its own, "1/5/9".</summary>
-        public string Path { get => _path; set => S(ref _path, value); }
-        public int CreatorId { get => _creatorId; set => S(ref _creatorId, value); }
-        public int? EditorId { get => _editorId; set => S(ref _editorId, value); }
-        public int? IssuerId { get => _issuerId; set => S(ref _issuerId, value); }
-        public int PriorityId { get => _priorityId; set => S(ref _priorityId, value); }
-        public int StatusId { get => _statusId; set => S(ref _statusId, value); }
-        public int ServiceId { get => _serviceId; set => S(ref _serviceId, value); }
-        public int TypeId { get => _typeId; set => S(ref _typeId, value); }
-        public int? ParentId { get => _parentId; set => S(ref _parentId, value); }
-        public int? EvaluationId { get => _evaluationId; set => S(ref _evaluationId, value); }
-        public int? ExecutorGroupId { get => _executorGroupId; set => S(ref _executorGroupId, value); }
-        public int? ServiceLevelId { get => _serviceLevelId; set => S(ref _serviceLevelId, value); }
-        public int? TaskRepeatRuleId { get => _taskRepeatRuleId; set => S(ref _taskRepeatRuleId, value); }
-        public int? ActiveCoordinationListId { get => _activeCoordinationListId; set => S(ref _activeCoordinationListId, value); }
-        public int? TimeToDoStatusId { get => _timeToDoStatusId; set => S(ref _timeToDoStatusId, value); }
-        public DateTime Created { get => _created; set => S(ref _created, value); }
-        public DateTime? Changed { get => _changed; set => S(ref _changed, value); }
-        public DateTime? Closed { get => _closed; set => S(ref _closed, value); }
-        public DateTime? Opened { get => _opened; set => S(ref _opened, value); }
-        public DateTime? Deadline { get => _deadline; set => S(ref _deadline, value); }
-        public DateTime? ReactionDate { get => _reactionDate; set => S(ref _reactionDate, value); }
-        public DateTime? ReactionDateFact { get => _reactionDateFact; set => S(ref _reactionDateFact, value); }
-        public DateTime? ResolutionDateFact { get => _resolutionDateFact; set => S(ref _resolutionDateFact, value); }
-        public DateTime? LastStatusChangedDate { get => _lastStatusChangedDate; set => S(ref _lastStatusChangedDate, value); }
-        public DateTime? TimeToDoStatusEstimatedStartDate { get => _timeToDoEstimated; set => S(ref _timeToDoEstimated, value); }
-        public DateTime? TimeToDoStatusRealStartDate { get => _timeToDoReal; set => S(ref _timeToDoReal, value); }
-        public string CommentBeforeTimeToDoFillStatus { get => _commentBeforeTimeToDo; set => S(ref _commentBeforeTimeToDo, value); }
-        public double? ResolutionTimeLeft { get => _resolutionTimeLeft; set => S(ref _resolutionTimeLeft, value); }
-        public int? CompletionStatus { get => _completionStatus; set => S(ref _completionStatus, value); }
-        public bool MassIncidents { get => _massIncidents; set => S(ref _massIncidents, value); }
-        public string CreatorIP { get => _creatorIP; set => S(ref _creatorIP, value); }
+        public string Path { get => _path; set => SetField(ref _path, value); }
+        public int CreatorId { get => _creatorId; set => SetField(ref _creatorId, value); }
+        public int? EditorId { get => _editorId; set => SetField(ref _editorId, value); }
+        public int? IssuerId { get => _issuerId; set => SetField(ref _issuerId, value); }
+        public int PriorityId { get => _priorityId; set => SetField(ref _priorityId, value); }
+        public int StatusId { get => _statusId; set => SetField(ref _statusId, value); }
+        public int ServiceId { get => _serviceId; set => SetField(ref _serviceId, value); }
+        public int TypeId { get => _typeId; set => SetField(ref _typeId, value); }
+        public int? ParentId { get => _parentId; set => SetField(ref _parentId, value); }
+        public int? EvaluationId { get => _evaluationId; set => SetField(ref _evaluationId, value); }
+        public int? ExecutorGroupId { get => _executorGroupId; set => SetField(ref _executorGroupId, value); }
+        public int? ServiceLevelId { get => _serviceLevelId; set => SetField(ref _serviceLevelId, value); }
+        public int? TaskRepeatRuleId { get => _taskRepeatRuleId; set => SetField(ref _taskRepeatRuleId, value); }
+        public int? ActiveCoordinationListId { get => _activeCoordinationListId; set => SetField(ref _activeCoordinationListId, value); }
+        public int? TimeToDoStatusId { get => _timeToDoStatusId; set => SetField(ref _timeToDoStatusId, value); }
+        public DateTime Created { get => _created; set => SetField(ref _created, value); }
+        public DateTime? Changed { get => _changed; set => SetField(ref _changed, value); }
+        public DateTime? Closed { get => _closed; set => SetField(ref _closed, value); }
+        public DateTime? Opened { get => _opened; set => SetField(ref _opened, value); }
+        public DateTime? Deadline { get => _deadline; set => SetField(ref _deadline, value); }
+        public DateTime? ReactionDate { get => _reactionDate; set => SetField(ref _reactionDate, value); }
+        public DateTime? ReactionDateFact { get => _reactionDateFact; set => SetField(ref _reactionDateFact, value); }
+        public DateTime? ResolutionDateFact { get => _resolutionDateFact; set => SetField(ref _resolutionDateFact, value); }
+        public DateTime? LastStatusChangedDate { get => _lastStatusChangedDate; set => SetField(ref _lastStatusChangedDate, value); }
+        public DateTime? TimeToDoStatusEstimatedStartDate { get => _timeToDoEstimated; set => SetField(ref _timeToDoEstimated, value); }
+        public DateTime? TimeToDoStatusRealStartDate { get => _timeToDoReal; set => SetField(ref _timeToDoReal, value); }
+        public string CommentBeforeTimeToDoFillStatus { get => _commentBeforeTimeToDo; set => SetField(ref _commentBeforeTimeToDo, value); }
+        public double? ResolutionTimeLeft { get => _resolutionTimeLeft; set => SetField(ref _resolutionTimeLeft, value); }
+        public int? CompletionStatus { get => _completionStatus; set => SetField(ref _completionStatus, value); }
+        public bool MassIncidents { get => _massIncidents; set => SetField(ref _massIncidents, value); }
+        public string CreatorIP { get => _creatorIP; set => SetField(ref _creatorIP, value); }
         /// <summary>Comment of the last change, copied into the lifetime.</summary>
-        public string Comment { get => _comment; set => S(ref _comment, value); }
+        public string Comment { get => _comment; set => SetField(ref _comment, value); }
         /// <summary>Author and date of the last comment.</summary>
-        public string UserComment { get => _userComment; set => S(ref _userComment, value); }
-        public DateTime? DateComment { get => _dateComment; set => S(ref _dateComment, value); }
-        public bool? Escalated { get => _escalated; set => S(ref _escalated, value); }
-        public bool? ReactionOverdue { get => _reactionOverdue; set => S(ref _reactionOverdue, value); }
-        public bool? ResolutionOverdue { get => _resolutionOverdue; set => S(ref _resolutionOverdue, value); }
+        public string UserComment { get => _userComment; set => SetField(ref _userComment, value); }
+        public DateTime? DateComment { get => _dateComment; set => SetField(ref _dateComment, value); }
+        public bool? Escalated { get => _escalated; set => SetField(ref _escalated, value); }
+        public bool? ReactionOverdue { get => _reactionOverdue; set => SetField(ref _reactionOverdue, value); }
+        public bool? ResolutionOverdue { get => _resolutionOverdue; set => SetField(ref _resolutionOverdue, value); }
         /// <summary>Planned reaction / resolution time, minutes.</summary>
-        public int? ReactionTime { get => _reactionTime; set => S(ref _reactionTime, value); }
-        public int? ResolutionTime { get => _resolutionTime; set => S(ref _resolutionTime, value); }
+        public int? ReactionTime { get => _reactionTime; set => SetField(ref _reactionTime, value); }
+        public int? ResolutionTime { get => _resolutionTime; set => SetField(ref _resolutionTime, value); }
         /// <summary>Actual reaction / resolution time, minutes.</summary>
-        public int? ReactionTimeFact { get => _reactionTimeFact; set => S(ref _reactionTimeFact, value); }
-        public int? ResolutionTimeFact { get => _resolutionTimeFact; set => S(ref _resolutionTimeFact, value); }
-        public int? ClientReactionTimeFact { get => _clientReactionTimeFact; set => S(ref _clientReactionTimeFact, value); }
+        public int? ReactionTimeFact { get => _reactionTimeFact; set => SetField(ref _reactionTimeFact, value); }
+        public int? ResolutionTimeFact { get => _resolutionTimeFact; set => SetField(ref _resolutionTimeFact, value); }
+        public int? ClientReactionTimeFact { get => _clientReactionTimeFact; set => SetField(ref _clientReactionTimeFact, value); }
         /// <summary>Reaction / resolution norm of the service level for the priority, minutes.</summary>
-        public int? ReactionDuration { get => _reactionDuration; set => S(ref _reactionDuration, value); }
-        public int? ResolutionDuration { get => _resolutionDuration; set => S(ref _resolutionDuration, value); }
+        public int? ReactionDuration { get => _reactionDuration; set => SetField(ref _reactionDuration, value); }
+        public int? ResolutionDuration { get => _resolutionDuration; set => SetField(ref _resolutionDuration, value); }
         /// <summary>Sum of expenses, hours.</summary>
-        public decimal? Hours { get => _hours; set => S(ref _hours, value); }
-        public decimal? Price { get => _price; set => S(ref _price, value); }
+        public decimal? Hours { get => _hours; set => SetField(ref _hours, value); }
+        public decimal? Price { get => _price; set => SetField(ref _price, value); }
         /// <summary>Cached names: executors, observers, coordinators, categories, assets.</summary>
-        public string Executors { get => _executors; set => S(ref _executors, value); }
-        public string Participants { get => _participants; set => S(ref _participants, value); }
-        public string Coordinators { get => _coordinators; set => S(ref _coordinators, value); }
-        public string Categories { get => _categories; set => S(ref _categories, value); }
-        public string Assets { get => _assets; set => S(ref _assets, value); }
+        public string Executors { get => _executors; set => SetField(ref _executors, value); }
+        public string Participants { get => _participants; set => SetField(ref _participants, value); }
+        public string Coordinators { get => _coordinators; set => SetField(ref _coordinators, value); }
+        public string Categories { get => _categories; set => SetField(ref _categories, value); }
+        public string Assets { get => _assets; set => SetField(ref _assets, value); }
         /// <summary>Cached files, "id| name,id| name".</summary>
-        public string Files { get => _files; set => S(ref _files, value); }
+        public string Files { get => _files; set => SetField(ref _files, value); }
         /// <summary>Cached files of the additional fields, "fieldId|name,...".</summary>
-        public string AdditionalFiles { get => _additionalFiles; set => S(ref _additionalFiles, value); }
-        public bool CreateByAgent { get => _createByAgent; set => S(ref _createByAgent, value); }
-        public bool IsFromMail { get => _isFromMail; set => S(ref _isFromMail, value); }
-        public bool IsFromBot { get => _isFromBot; set => S(ref _isFromBot, value); }
-        public bool IsFromAgent { get => _isFromAgent; set => S(ref _isFromAgent, value); }
+        public string AdditionalFiles { get => _additionalFiles; set => SetField(ref _additionalFiles, value); }
+        public bool CreateByAgent { get => _createByAgent; set => SetField(ref _createByAgent, value); }
+        public bool IsFromMail { get => _isFromMail; set => SetField(ref _isFromMail, value); }
+        public bool IsFromBot { get => _isFromBot; set => SetField(ref _isFromBot, value); }
+        public bool IsFromAgent { get => _isFromAgent; set => SetField(ref _isFromAgent, value); }
         /// <summary>Id of the root task of the tree (Id itself without a parent); kept by the database.</summary>
         [DatabaseGenerated(DatabaseGeneratedOption.Computed)] public int RootId { get; set; }
         /// <summary>Raised on every save; the task form compares it to detect concurrent edits.</summary>
         public int Version { get; set; }
 
         [Column("Data", TypeName = "xml")]
-        public string DataMapped { get => _dataMapped; set => S(ref _dataMapped, value); }
+        public string DataMapped { get => _dataMapped; set => SetField(ref _dataMapped, value); }
 
         /// <summary>Values of the additional fields, &lt;data&gt;&lt;field id=""&gt;...</summary>
         [NotMapped]
@@ -158,15 +158,15 @@ namespace AlraNix.Domain.Models
         private ExecutorGroup _executorGroup;
         private Evaluation _evaluation;
 
-        [ForeignKey("CreatorId")] public virtual User Creator { get => _creator; set => S(ref _creator, value); }
-        [ForeignKey("EditorId")] public virtual User Editor { get => _editor; set => S(ref _editor, value); }
-        [ForeignKey("IssuerId")] public virtual User Issuer { get => _issuer; set => S(ref _issuer, value); }
-        [ForeignKey("ServiceId")] public virtual Service Service { get => _service; set => S(ref _service, value); }
-        [ForeignKey("StatusId"), InverseProperty("Tasks")] public virtual Status Status { get => _status; set => S(ref _status, value); }
-        [ForeignKey("PriorityId")] public virtual Priority Priority { get => _priority; set => S(ref _priority, value); }
-        [ForeignKey("TypeId")] public virtual TaskType TaskType { get => _taskType; set => S(ref _taskType, value); }
-        [ForeignKey("ExecutorGroupId")] public virtual ExecutorGroup ExecutorGroup { get => _executorGroup; set => S(ref _executorGroup, value); }
-        [ForeignKey("EvaluationId")] public virtual Evaluation Evaluation { get => _evaluation; set => S(ref _evaluation, value); }
+        [ForeignKey("CreatorId")] public virtual User Creator { get => _creator; set => SetField(ref _creator, value); }
+        [ForeignKey("EditorId")] public virtual User Editor { get => _editor; set => SetField(ref _editor, value); }
+        [ForeignKey("IssuerId")] public virtual User Issuer { get => _issuer; set => SetField(ref _issuer, value); }
+        [ForeignKey("ServiceId")] public virtual Service Service { get => _service; set => SetField(ref _service, value); }
+        [ForeignKey("StatusId"), InverseProperty("Tasks")] public virtual Status Status { get => _status; set => SetField(ref _status, value); }
+        [ForeignKey("PriorityId")] public virtual Priority Priority { get => _priority; set => SetField(ref _priority, value); }
+        [ForeignKey("TypeId")] public virtual TaskType TaskType { get => _taskType; set => SetField(ref _taskType, value); }
+        [ForeignKey("ExecutorGroupId")] public virtual ExecutorGroup ExecutorGroup { get => _executorGroup; set => SetField(ref _executorGroup, value); }
+        [ForeignKey("EvaluationId")] public virtual Evaluation Evaluation { get => _evaluation; set => SetField(ref _evaluation, value); }
         [ForeignKey("ServiceLevelId")] public virtual ServiceLevel ServiceLevel { get; set; }
         [ForeignKey("TaskRepeatRuleId"), InverseProperty("Task")] public virtual TaskRepeatRule TaskRepeatRule { get; set; }
         [ForeignKey("ActiveCoordinationListId")] public virtual CoordinationList ActiveCoordinationList { get; set; }
