@@ -78,11 +78,11 @@ namespace AlraNix.Domain.Binders {
 			string[] keys = request.Form.Keys.Where(x => x.StartsWith("field")).ToArray();
 			foreach (string key in keys)
 			{
-				string num = key.Replace("field", "");
-				int result = 0;
-				if (int.TryParse(num, out result))
+				string fieldNumber = key.Replace("field", "");
+				int fieldId = 0;
+				if (int.TryParse(fieldNumber, out fieldId))
 				{
-					fieldValues.Add(result, request.Form[key]);
+					fieldValues.Add(fieldId, request.Form[key]);
 				}
 			}
 
@@ -91,11 +91,11 @@ namespace AlraNix.Domain.Binders {
 				select s).ToArray();
 			foreach (string fileName in fileNames)
 			{
-				string num2 = fileName.Replace("field", "");
-				int result2 = 0;
-				if (int.TryParse(num2, out result2))
+				string fileFieldNumber = fileName.Replace("field", "");
+				int fileFieldId = 0;
+				if (int.TryParse(fileFieldNumber, out fileFieldId))
 				{
-					if (fieldValues.ContainsKey(result2))
+					if (fieldValues.ContainsKey(fileFieldId))
 					{
 						for (int j = 0; j < request.Form.Files.Count; j++)
 						{
@@ -103,7 +103,7 @@ namespace AlraNix.Domain.Binders {
 							{
 								// File names are appended to an existing text value with commas,
 								// e.g. "note" plus a.pdf gives "note,a.pdf".
-								fieldValues[result2] += $",{request.Form.Files[j].FileName}";
+								fieldValues[fileFieldId] += $",{request.Form.Files[j].FileName}";
 							}
 						}
 
@@ -122,7 +122,7 @@ namespace AlraNix.Domain.Binders {
 					// Drops the leading comma. At least one file has this name, since the name
 					// came from the file list, so the string is never empty here.
 					filesNames = filesNames.Remove(0, 1);
-					fieldValues.Add(result2, filesNames);
+					fieldValues.Add(fileFieldId, filesNames);
 				}
 			}
 

@@ -144,8 +144,8 @@ namespace AlraNix.Domain.Filters
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
             // A non-zero hour or minute makes the bound an exact moment, compared by minute,
             // instead of a whole day.
-            var bof1 = _date1.Hour > 0 || _date1.Minute > 0;
-            var bof2 = _date2.Hour > 0 || _date2.Minute > 0;
+            var isExactTime1 = _date1.Hour > 0 || _date1.Minute > 0;
+            var isExactTime2 = _date2.Hour > 0 || _date2.Minute > 0;
             switch (_type)
             {
                 case 1:
@@ -153,17 +153,17 @@ namespace AlraNix.Domain.Filters
 
                     // Minute-level DATEDIFF: the column must be at or after the day's start (diff
                     // <= 0) and strictly before the next day's start (diff > 0).
-                    return bof1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
+                    return isExactTime1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
                 case 2:
                     if (_date1 == _date2)
                     {
-                        return bof1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
+                        return isExactTime1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
                     }
                     if (_date1 == DateTime.MinValue)
                     {
                         // Without a time, the end bound moves to the next midnight so date2's
                         // whole day is kept.
-                        return bof2 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) >= 0", "n", _column, FormatHelper.ToSqlDate(_date2)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2.AddDays(1)));
+                        return isExactTime2 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) >= 0", "n", _column, FormatHelper.ToSqlDate(_date2)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2.AddDays(1)));
                     }
                     if (_date2 == DateTime.MinValue)
                     {
@@ -172,20 +172,20 @@ namespace AlraNix.Domain.Filters
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) <= 0", "n", _column, FormatHelper.ToSqlDate(_date1));
                     }
 
-                    return (bof1 | bof2) ?
+                    return (isExactTime1 | isExactTime2) ?
                                 string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) >= 0", "n", _column, FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1)) :
                                 string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2.AddDays(1)), FormatHelper.ToSqlDate(_date1));
                 case 3:
                     if (_date1 == _date2)
                     {
-                        return bof1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
+                        return isExactTime1 ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column, FormatHelper.ToSqlDate(_date1)) : string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date1.AddDays(1)), FormatHelper.ToSqlDate(_date1));
                     }
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2));
                     }
                     if (_date2 == DateTime.MinValue) return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) < 0", "n", _column, FormatHelper.ToSqlDate(_date1));
-                    return (bof1 | bof2) ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) < 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1)) :
+                    return (isExactTime1 | isExactTime2) ? string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) < 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1)) :
                         string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column, FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1.AddDays(1)));
                 default:
                     return string.Empty;

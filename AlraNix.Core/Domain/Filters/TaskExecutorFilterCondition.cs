@@ -84,22 +84,22 @@ public class TaskExecutorFilterCondition : UserRelationFilterCondition<Task, Use
                 break;
         }
 
-        var ss = new StringBuilder();
+        var idConditions = new StringBuilder();
         foreach (var id in ids)
         {
-            if (ss.Length > 0)
+            if (idConditions.Length > 0)
             {
-                ss.Append("||");
+                idConditions.Append("||");
             }
             // The ids were already mapped to _userId, so this check only repeats that mapping.
-            ss.Append(_parentField).Append("==").Append(id > 0 ? id : _userId);
+            idConditions.Append(_parentField).Append("==").Append(id > 0 ? id : _userId);
         }
 
-        var s2 = $"{_childProperty}.Where({ss}).Count() {result}";
+        var predicate = $"{_childProperty}.Where({idConditions}).Count() {result}";
 
         // The predicate is a System.Linq.Dynamic.Core string built from integer ids and the
         // configured property names.
-        return list.Where(s2);
+        return list.Where(predicate);
     }
 
     public IQueryable<TaskExpense> Filter(IQueryable<TaskExpense> list)

@@ -447,10 +447,10 @@ namespace AlraNix.Domain.Models
 
             foreach (var item in result)
             {
-                bool flag = true;
+                bool isFirstId = true;
                 foreach (int id in listId)
                 {
-                    if (flag)
+                    if (isFirstId)
                     {
                         item[pos] = id;
                     }
@@ -470,7 +470,7 @@ namespace AlraNix.Domain.Models
                         }
                         newItems.Add(newItem);
                     }
-                    flag = false;
+                    isFirstId = false;
                 }
             }
 
