@@ -84,10 +84,10 @@ namespace AlraNix.Domain.Models
                 periodic = periodic.Replace(",", ", ");
                 switch (PeriodicityType)
                 {
-                    case 1:
+                    case (int)PeriodType.Daily:
                         sb.Append(RepeatTime);
                         break;
-                    case 2:
+                    case (int)PeriodType.Weekly:
                         periodic = periodic.Replace("1", ResourceHelper.GeneralResource("TaskRepeat.Monday"))
                                            .Replace("2", ResourceHelper.GeneralResource("TaskRepeat.Tuesday"))
                                            .Replace("3", ResourceHelper.GeneralResource("TaskRepeat.Wednesday"))
@@ -97,8 +97,8 @@ namespace AlraNix.Domain.Models
                                            .Replace("0", ResourceHelper.GeneralResource("TaskRepeat.Sunday"));
                         sb.AppendFormat("{0} {1}", periodic, RepeatTime);
                         break;
-                    case 3:
-                    case 4:
+                    case (int)PeriodType.Monthly:
+                    case (int)PeriodType.Annually:
                         sb.AppendFormat("{0} {1}", periodic, RepeatTime);
                         break;
                 }
@@ -112,13 +112,13 @@ namespace AlraNix.Domain.Models
         {
             switch (PeriodicityType)
             {
-                case 1:
+                case (int)PeriodType.Daily:
                     return ResourceHelper.GeneralResource("TaskRepeat.Daily");
-                case 2:
+                case (int)PeriodType.Weekly:
                     return ResourceHelper.GeneralResource("TaskRepeat.Weekly");
-                case 3:
+                case (int)PeriodType.Monthly:
                     return ResourceHelper.GeneralResource("TaskRepeat.Monthly");
-                case 4:
+                case (int)PeriodType.Annually:
                     return ResourceHelper.GeneralResource("TaskRepeat.Annually");
                 default:
                     return "";
@@ -144,7 +144,7 @@ namespace AlraNix.Domain.Models
 
             switch (PeriodicityType)
             {
-                case 1:
+                case (int)PeriodType.Daily:
                     // Once a NextCreateDate exists, the next date is always at least one day
                     // later, so a rule never fires twice on the same day. On the first run it
                     // stays today only if RepeatTime has not yet passed.
@@ -153,7 +153,7 @@ namespace AlraNix.Domain.Models
                         recalculatededDate = recalculatededDate.AddDays(1);
                     }
                     break;
-                case 2:
+                case (int)PeriodType.Weekly:
                     var days = PeriodicityValue.Split(',').Select(int.Parse).ToList();
                     // Week days are stored as DayOfWeek numbers, 0 for Sunday through 6 for
                     // Saturday, e.g. "1,3,5" for Monday, Wednesday and Friday.
@@ -168,7 +168,7 @@ namespace AlraNix.Domain.Models
                         }
                     }
                     break;
-                case 3:
+                case (int)PeriodType.Monthly:
                     days = PeriodicityValue.Split(',').Select(int.Parse).ToList();
                     // Monthly values are days of the month. A day such as 31 is simply skipped in
                     // shorter months, because the loop steps one day at a time until a matching
@@ -182,7 +182,7 @@ namespace AlraNix.Domain.Models
                         }
                     }
                     break;
-                case 4:
+                case (int)PeriodType.Annually:
                     // Annual values are "day.month" pairs, e.g. "29.2,1.9". A 29 February entry is
                     // matched only in leap years, so the loop can run up to four years ahead.
                     var annualDates = PeriodicityValue.Split(',').Select(x => new { Day = int.Parse(x.Split('.')[0]), Month = int.Parse(x.Split('.')[1]) }).ToList();
@@ -253,12 +253,12 @@ namespace AlraNix.Domain.Models
 
                 // For EndType 3, MaxRepeats counts the remaining runs and is decremented after
                 // each generated ticket. At zero the rule stops generating.
-                if (EndType == 3 && MaxRepeats == 0)
+                if (EndType == (int)EndPeriodType.ByMaxRepeatsCount && MaxRepeats == 0)
                     throw new TaskRepeatException(string.Format("Число повторений правила №{0} исчерпано.", Id), string.Format("The number of repeats in rule №{0} exhausted.", Id), EventLogType.InternalError, Id);
 
                 // For EndType 2, a scheduled time after EndDate ends the rule. A null EndDate
                 // never compares greater, so it does not stop the rule.
-                if (EndType == 2 && createDate > EndDate)
+                if (EndType == (int)EndPeriodType.ByDate && createDate > EndDate)
                     throw new TaskRepeatException(string.Format("Правило №{0} просрочено.", Id), string.Format("The rule №{0} is overdue.", Id), EventLogType.InternalError, Id);
 
                 dc.Tasks.Add(task);
@@ -395,7 +395,7 @@ namespace AlraNix.Domain.Models
                 // is worked through one occurrence per call.
                 RecalculateNextCreateDate(createDate);
 
-                if (EndType == 3)
+                if (EndType == (int)EndPeriodType.ByMaxRepeatsCount)
                     MaxRepeats -= 1;
 
                 task.LastStatusChangedDate = DateTime.Now;
@@ -637,24 +637,24 @@ namespace AlraNix.Domain.Models
         {
             switch (PeriodicityType)
             {
-                case 1:
+                case (int)PeriodType.Daily:
                     if (DateTime.Now < date) return true;
                     break;
-                case 2:
+                case (int)PeriodType.Weekly:
                     var days = PeriodicityValue.Split(',').Select(int.Parse).ToList();
                     if (days.Contains((int)date.DayOfWeek))
                     {
                         if (DateTime.Now < date) return true;
                     }
                     break;
-                case 3:
+                case (int)PeriodType.Monthly:
                     days = PeriodicityValue.Split(',').Select(int.Parse).ToList();
                     if (days.Contains(date.Day))
                     {
                         if (DateTime.Now < date) return true;
                     }
                     break;
-                case 4:
+                case (int)PeriodType.Annually:
                     var annualDates = PeriodicityValue.Split(',').Select(x => new { Day = int.Parse(x.Split('.')[0]), Month = int.Parse(x.Split('.')[1]) }).ToList();
                     if (annualDates.Any(d => d.Day == date.Day && d.Month == date.Month))
                     {
@@ -669,7 +669,7 @@ namespace AlraNix.Domain.Models
         public bool ValidatePeriodicityValue()
         {
             // Only annual rules are validated; other types always pass.
-            if (PeriodicityType != 4)
+            if (PeriodicityType != (int)PeriodType.Annually)
                 return true;
 
             var values = new List<string>();
