@@ -908,11 +908,11 @@ namespace AlraNix.Domain.Notifications
                     ICollection<Tuple<string, byte[]>> files = null;
                     if (template.Key == NotificationTemplateType.Email && column.SetAttachment)
                     {
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             files = task.GetFiles(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             // With attachment type 1, files are sent only when this change touched
                             // the file list or a file field, and only the changed files.
@@ -923,11 +923,11 @@ namespace AlraNix.Domain.Notifications
 
                     if (template.Key == NotificationTemplateType.Telegram && column.SetAttachment)
                     {
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             files = task.GetFiles(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             if ((updatedColumns.Exists(UpdatedColumns.FileListChanged) || updatedColumns.Exists(UpdatedColumns.AdditionalFieldFileChanged)))
                                 files = task.GetFiles(true);
@@ -940,11 +940,11 @@ namespace AlraNix.Domain.Notifications
                         // attachment name with empty data and are later put into an access token.
                         List<int> filesId = new List<int>();
                     
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             filesId = task.GetFileIds(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             if ((updatedColumns.Exists(UpdatedColumns.FileListChanged) || updatedColumns.Exists(UpdatedColumns.AdditionalFieldFileChanged)))
                                 filesId = task.GetFileIds(true);
