@@ -112,14 +112,14 @@ public class TaskFieldComboBoxFilterCondition : BaseFilterCondition, IFilterCond
         sb.Append("</select></td>");
 
         // Used to pre-select the options whose Path appears in the current value.
-        var zeventBlockIds = !string.IsNullOrEmpty(_value) ? _value.Split(',') : null;
+        var selectedPaths = !string.IsNullOrEmpty(_value) ? _value.Split(',') : null;
 
         var dictionary = GenerateDictionary();
 
         sb.AppendFormat(CultureInfo.InvariantCulture, "<td class=\"tdvalue\"><div><select id=\"flt{0}_{2}_{3}\" name=\"flt{0}_{2}_{3}\" multiple=\"multiple\" title=\"{1}\" class=\"flttree multipleselect form-control multitree\">", Column, FormatHelper.RemoveTags(_caption), _taskTypeId, _fieldId);
         foreach (DataRow dr in dictionary.Rows) {
             sb.Append(String.Format(CultureInfo.InvariantCulture, "<option value=\"{0}\" {2}>{1}</option>",
-                Convert.ToString(dr["Path"], CultureInfo.InvariantCulture), Convert.ToString(dr["FullName"], CultureInfo.InvariantCulture), zeventBlockIds != null && zeventBlockIds.Contains(Convert.ToString(dr["Path"], CultureInfo.InvariantCulture)) ? "selected=\"true\"" : ""));
+                Convert.ToString(dr["Path"], CultureInfo.InvariantCulture), Convert.ToString(dr["FullName"], CultureInfo.InvariantCulture), selectedPaths != null && selectedPaths.Contains(Convert.ToString(dr["Path"], CultureInfo.InvariantCulture)) ? "selected=\"true\"" : ""));
         }
 
         sb.Append("</select></div></td></tr></table></div>");

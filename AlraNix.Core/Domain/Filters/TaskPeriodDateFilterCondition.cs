@@ -85,7 +85,7 @@ namespace AlraNix.Domain.Filters
         {
             // With a nullable column the dynamic expression compares through .Value. Types 4 and 5
             // below test the column itself for null.
-            var nu = Nullable ? ".Value" : "";
+            var valueAccessor = Nullable ? ".Value" : "";
             if (Type == 4)
                 return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             if (Type == 5)
@@ -117,51 +117,51 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == DateTime.MinValue)
                         return list;
                     if (!date1TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                 case 2:
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
                         // Both ends on the same date with no time means that whole day. The upper
                         // bound is the next midnight, taken exclusive.
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
                     }
 
                     if (Date1 == DateTime.MinValue)
                     {
                         if (date2TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} <= @0", _column, nu), date2);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} <= @0", _column, valueAccessor), date2);
                         // With only an upper date and no time, the whole upper day is included by
                         // comparing against the next midnight, exclusive.
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nu), date2.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, valueAccessor), date2.AddDays(1.0));
                     }
 
                     if (Date2 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0", _column, nu), date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0", _column, valueAccessor), date1);
                     if (date1TimeDefined || date2TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} <= @1", _column, nu), date1, date2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} <= @1", _column, valueAccessor), date1, date2);
                     // Two plain dates on the inclusive path run from the first midnight up to the
                     // midnight after the second date. For example, D1..D3 becomes [D1, D3+1).
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date2.AddDays(1.0));
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date2.AddDays(1.0));
                 case 3:
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), Date1);
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
                     }
 
                     if (Date1 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nu), date2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, valueAccessor), date2);
                     if (Date2 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0", _column, nu), date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0", _column, valueAccessor), date1);
                     if (date1TimeDefined || date2TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, nu), date1, date2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, valueAccessor), date1, date2);
                     // Two plain dates on the exclusive path start after the first day ends, so
                     // D1..D3 keeps values after D1+1 and before D3.
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, nu), date1.AddDays(1.0), date2);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, valueAccessor), date1.AddDays(1.0), date2);
             }
 
             return list;
@@ -169,7 +169,7 @@ namespace AlraNix.Domain.Filters
 
         public IQueryable<Models.Task> CustomFilter(IQueryable<Models.Task> list)
         {
-            var nu = Nullable ? ".Value" : "";
+            var valueAccessor = Nullable ? ".Value" : "";
             if (Type == 4)
                 return list.Where(string.Format(CultureInfo.InvariantCulture, "{0} != null", _column));
             if (Type == 5)
@@ -190,7 +190,7 @@ namespace AlraNix.Domain.Filters
 
             // On a nullable column, rows without a value are removed first so that the later
             // .Value comparisons only see rows that have one.
-            if (!string.IsNullOrEmpty(nu))
+            if (!string.IsNullOrEmpty(valueAccessor))
             {
                 list = list.Where($"{_column}.HasValue");
             }
@@ -201,45 +201,45 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == DateTime.MinValue)
                         return list;
                     if (date1TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), date1);
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
                 case 2:
                     if (Date1 == Date2)
                     {
                         if (!date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
                     {
                         if (!date2TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nu), date2.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} <= @0", _column, nu), date2);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, valueAccessor), date2.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} <= @0", _column, valueAccessor), date2);
                     }
 
                     if (Date2 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0", _column, nu), date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0", _column, valueAccessor), date1);
                     if (date1TimeDefined || date2TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} <= @1", _column, nu), date1, date2);
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date2.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} <= @1", _column, valueAccessor), date1, date2);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date2.AddDays(1.0));
                 case 3:
                     if (Date1 == Date2)
                     {
                         if (!date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, nu), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, nu), date2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} < @0", _column, valueAccessor), date2);
                     if (Date2 == DateTime.MinValue)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0", _column, nu), date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0", _column, valueAccessor), date1);
                     if (date1TimeDefined || date2TimeDefined)
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, nu), date1, date2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} > @0 && {0}{1} < @1", _column, valueAccessor), date1, date2);
                     // Here the lower bound is D1+1 inclusive, so a value at exactly the midnight
                     // ending the first day is kept.
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, nu), date1.AddDays(1.0), date2);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1.AddDays(1.0), date2);
             }
 
             return list;

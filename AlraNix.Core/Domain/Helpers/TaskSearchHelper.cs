@@ -505,10 +505,10 @@ public static class TaskSearchHelper
             var expression = Regex.Replace(searchWord.Replace("\"", ""), @"\s+", " ").Split(' ');
             if (expression.Length > 0)
             {
-                var fomart = "'{0}'";
+                var format = "'{0}'";
                 foreach (var item in expression)
                 {
-                    result.Add(string.Format(fomart, item));
+                    result.Add(string.Format(format, item));
                 }
             }
         }

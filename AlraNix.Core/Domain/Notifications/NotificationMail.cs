@@ -1262,10 +1262,10 @@ namespace AlraNix.Domain.Notifications
                 {
                     stateId = regex.Matches(g.Value)[0].Groups[1].Value;
                 }
-                var gege = new Regex("(\".*?\")\\s*,\\s*(\\d*)\\s*");
-                if (gege.IsMatch(gg.Value))
+                var nameAndValueRegex = new Regex("(\".*?\")\\s*,\\s*(\\d*)\\s*");
+                if (nameAndValueRegex.IsMatch(gg.Value))
                 {
-                    var gr = gege.Matches(gg.Value)[0].Groups;
+                    var gr = nameAndValueRegex.Matches(gg.Value)[0].Groups;
                     name = gr[1].Value.Replace('"', ' ').Trim();
                     value = gr[2].Value;
                 }
