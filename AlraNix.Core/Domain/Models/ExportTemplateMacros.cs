@@ -1128,10 +1128,10 @@ namespace AlraNix.Domain.Models
                         {
                             if (int.TryParse(element.Value, out int val))
                             {
-                                var taskField2 = taskComboFields.FirstOrDefault(model => model.Id == val);
-                                if (taskField2 != null)
+                                var comboBoxItem = taskComboFields.FirstOrDefault(model => model.Id == val);
+                                if (comboBoxItem != null)
                                 {
-                                    lifetimeServices.Add(new List<string> { taskField.Name, taskField2.Name });
+                                    lifetimeServices.Add(new List<string> { taskField.Name, comboBoxItem.Name });
                                 }
                             }
                             else
@@ -1186,10 +1186,10 @@ namespace AlraNix.Domain.Models
                             {
                                 if (int.TryParse(element.Value, out int val))
                                 {
-                                    var taskField2 = taskComboFields.FirstOrDefault(model => model.Id == val);
-                                    if (taskField2 != null)
+                                    var comboBoxItem = taskComboFields.FirstOrDefault(model => model.Id == val);
+                                    if (comboBoxItem != null)
                                     {
-                                        additionalFieldValues.Add(id, taskField2.Name);
+                                        additionalFieldValues.Add(id, comboBoxItem.Name);
                                     }
                                 }
                                 else
