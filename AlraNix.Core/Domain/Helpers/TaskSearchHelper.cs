@@ -333,11 +333,11 @@ public static class TaskSearchHelper
             {
                 case "status":
                     query = dc.Status.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Status");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Status");
                     break;
                 case "category":
                     query = dc.Categories.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Common.Category");
+                    resourceKey = ResourceHelper.GeneralResource("Common.Category");
 
                     var listCategoryValues = new List<CategoryValueDetail>();
                     foreach (var val in value.Value)
@@ -358,23 +358,23 @@ public static class TaskSearchHelper
                     continue;
                 case "creator":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Opener");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Opener");
                     break;
                 case "executor":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Executor");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Executor");
                     break;
                 case "observer":
                     query = dc.Users.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.Observer");
+                    resourceKey = ResourceHelper.GeneralResource("Task.Observer");
                     break;
                 case "executorgroup":
                     query = dc.ExecutorGroups.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Task.ExecutorGroup");
+                    resourceKey = ResourceHelper.GeneralResource("Task.ExecutorGroup");
                     break;
                 case "tasktype":
                     query = dc.TaskTypes.AsQueryable();
-                    resourceKey = (string)ResourceHelper.GeneralResource("Common.TaskType");
+                    resourceKey = ResourceHelper.GeneralResource("Common.TaskType");
                     break;
                 case "service":
                     // Service values are turned back from "-" to "|" form to match stored paths
@@ -400,15 +400,15 @@ public static class TaskSearchHelper
                     {
                         string resourceKeyCompanyType;
                         // Company type 3, type 2 and any other type each get their own label.
-                        if (company.Type == 3)
+                        if (company.Type == (int)CompanyType.Clients)
                         {
-                            resourceKeyCompanyType = (string)ResourceHelper.GeneralResource("Company.Client");
+                            resourceKeyCompanyType = ResourceHelper.GeneralResource("Company.Client");
                         }
                         else
                         {
-                            resourceKeyCompanyType = company.Type == 2
-                                ? (string)ResourceHelper.GeneralResource("Company.ExternalContractor")
-                                : (string)ResourceHelper.GeneralResource("Company.IssuerDeparment");
+                            resourceKeyCompanyType = company.Type == (int)CompanyType.ExternalContractors
+                                ? ResourceHelper.GeneralResource("Company.ExternalContractor")
+                                : ResourceHelper.GeneralResource("Company.IssuerDeparment");
                         }
                         result.Add(new SearchTaskTempModel { Id = company.Id, Name = company.Name, Type = value.Key.ToLower(), FullName = string.Format("{0} ({1})", company.Name, resourceKeyCompanyType) });
                     }
@@ -505,10 +505,10 @@ public static class TaskSearchHelper
             var expression = Regex.Replace(searchWord.Replace("\"", ""), @"\s+", " ").Split(' ');
             if (expression.Length > 0)
             {
-                var fomart = "'{0}'";
+                var format = "'{0}'";
                 foreach (var item in expression)
                 {
-                    result.Add(string.Format(fomart, item));
+                    result.Add(string.Format(format, item));
                 }
             }
         }
