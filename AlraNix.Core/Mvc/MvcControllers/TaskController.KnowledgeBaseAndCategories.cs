@@ -97,13 +97,13 @@ namespace AlraNix.Mvc.MvcControllers
 
             ViewBag.IsSlaAndWorkflowSettings = slaWorkflowSettings.Item1.Contains(TaskFieldEnum.Category) || slaWorkflowSettings.Item2.Contains(TaskFieldEnum.Category);
 
-            var tmp = getChooseCategoryExtendData(taskIds, identity);
-            ViewBag.tasksSuccess = tmp.Item1;
-            ViewBag.canEditTaskTypes = tmp.Item2;
+            var chooseCategoryData = getChooseCategoryExtendData(taskIds, identity);
+            ViewBag.tasksSuccess = chooseCategoryData.Item1;
+            ViewBag.canEditTaskTypes = chooseCategoryData.Item2;
 
 
             List<TaskListUnsetCategoryViewModel> cats = _dc.TaskCategories
-                 .Where(p => tmp.Item1.Contains(p.TaskId))
+                 .Where(p => chooseCategoryData.Item1.Contains(p.TaskId))
                  .Select(s => s.Category)
                  .GroupBy(p => p.Id)
                  .Select(
@@ -111,7 +111,7 @@ namespace AlraNix.Mvc.MvcControllers
                         {
                             Id = s.First().Id,
                             Name = s.First().Name,
-                            TaskIds = s.SelectMany(ss => ss.TaskCategories.Where(p => tmp.Item1.Contains(p.TaskId)).Select(sss => sss.TaskId)).Distinct()
+                            TaskIds = s.SelectMany(ss => ss.TaskCategories.Where(p => chooseCategoryData.Item1.Contains(p.TaskId)).Select(sss => sss.TaskId)).Distinct()
                         }
                         ).ToList();
             return View("ListChooseCategories/TasksUnsetCategoriesDialog", cats);
@@ -131,9 +131,9 @@ namespace AlraNix.Mvc.MvcControllers
 
             ViewBag.IsSlaAndWorkflowSettings = slaWorkflowSettings.Item1.Contains(TaskFieldEnum.Category) || slaWorkflowSettings.Item2.Contains(TaskFieldEnum.Category);
 
-            var tmp = getChooseCategoryExtendData(taskIds, identity);
-            ViewBag.tasksSuccess = tmp.Item1;
-            ViewBag.canEditTaskTypes = tmp.Item2;
+            var chooseCategoryData = getChooseCategoryExtendData(taskIds, identity);
+            ViewBag.tasksSuccess = chooseCategoryData.Item1;
+            ViewBag.canEditTaskTypes = chooseCategoryData.Item2;
 
             return View("ListChooseCategories/TasksSetCategoriesDialog");
         }

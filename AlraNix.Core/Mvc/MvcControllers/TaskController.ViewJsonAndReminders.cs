@@ -42,21 +42,21 @@ namespace AlraNix.Mvc.MvcControllers
             // category is searched.
             if (serviceId > 0 && !identity.HasPermissionOnService(Privilegies.CanAddCategoryToService, _dc, serviceId.Value))
             {
-                var q_p = _dc.ServiceCategories.Where(p => p.ServiceId == serviceId && !p.IsArchive);
+                var serviceCategoryQuery = _dc.ServiceCategories.Where(p => p.ServiceId == serviceId && !p.IsArchive);
                 if (!string.IsNullOrEmpty(fs.FindQ))
                 {
                     // Both sides are lower-cased so the match ignores case, whatever the database
                     // collation is.
-                    q_p = q_p.Where(x => EF.Functions.Like(Convert.ToString(x.Category.NameXmlMapped).ToLower(), sq.ToLower()));
+                    serviceCategoryQuery = serviceCategoryQuery.Where(x => EF.Functions.Like(Convert.ToString(x.Category.NameXmlMapped).ToLower(), sq.ToLower()));
 
                 }
                 // Puts the most recently used categories first, so the top 10 taken below are the
                 // most relevant.
-                var q_p_s = q_p.OrderByDescending(c => c.UsageDate);
+                var orderedServiceCategories = serviceCategoryQuery.OrderByDescending(c => c.UsageDate);
 
                 // Each suggestion has a display value plus the category id. The flags tell the
                 // client the category is already on this service.
-                var data_p = q_p_s.Select(sc => new
+                var serviceSuggestions = orderedServiceCategories.Select(sc => new
                 {
                     value = (string.Format("{0}{1}",
                         sc.Category.FullName,
@@ -69,17 +69,17 @@ namespace AlraNix.Mvc.MvcControllers
                     }
                 }).Take(10).ToArray();
 
-                results.AddRange(data_p);
+                results.AddRange(serviceSuggestions);
             }
             else
             {
-                var q_c = _dc.Categories.AsQueryable();
+                var categoryQuery = _dc.Categories.AsQueryable();
                 if (!string.IsNullOrEmpty(fs.FindQ))
                 {
-                    q_c = q_c.Where(x => EF.Functions.Like(Convert.ToString(x.NameXmlMapped).ToLower(), sq.ToLower()));
+                    categoryQuery = categoryQuery.Where(x => EF.Functions.Like(Convert.ToString(x.NameXmlMapped).ToLower(), sq.ToLower()));
                 }
 
-                var q_s = q_c;
+                var q_s = categoryQuery;
 
                 // No ordering is applied here, so which 10 categories come back is up to the
                 // database.

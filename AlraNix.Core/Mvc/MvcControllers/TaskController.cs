@@ -371,12 +371,12 @@ namespace AlraNix.Mvc.MvcControllers
                     }
                 }
 
-                var createVm2 = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, error: true, maxExecutors: maxExecutors, maxObservers: maxParticipants);
+                var errorVm = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, error: true, maxExecutors: maxExecutors, maxObservers: maxParticipants);
                 if (ResourceHelper.GeneralResource("Task.DeadlineChangeLimitExceeded") == ex.Message)
-                    createVm2.Deadline = _dc.TaskHistories.Where(tsk => tsk.TaskId == task.Id).OrderByDescending(x => x.Id).First().Deadline;
+                    errorVm.Deadline = _dc.TaskHistories.Where(tsk => tsk.TaskId == task.Id).OrderByDescending(x => x.Id).First().Deadline;
 
-                createVm2.StatusId = NewStatusId;
-                return View("TaskView", createVm2);
+                errorVm.StatusId = NewStatusId;
+                return View("TaskView", errorVm);
             }
 
             if (returnAfterSave == true)
