@@ -79,11 +79,9 @@ namespace AlraNix.Mvc.MvcControllers
                     categoryQuery = categoryQuery.Where(x => EF.Functions.Like(Convert.ToString(x.NameXmlMapped).ToLower(), sq.ToLower()));
                 }
 
-                var q_s = categoryQuery;
-
                 // No ordering is applied here, so which 10 categories come back is up to the
                 // database.
-                var data = q_s
+                var data = categoryQuery
                     .Select(s => new { value = s.FullName ?? "", data = new { cid = s.Id } })
                     .Take(10).ToArray();
 
