@@ -185,7 +185,7 @@ namespace AlraNix.Mvc.MvcControllers
                 .Include(s => s.Creator)
                 .FirstOrDefaultAsync(t => t.Id == id);
 
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             if (task == null)
             {
@@ -212,7 +212,7 @@ namespace AlraNix.Mvc.MvcControllers
             var maxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5;
 
             var result = await _taskService.GetTaskInfoViewModelAsync(_dc, task, serviceRoleId, null,
-                taskSubmitModel, editTokenObject, identity, false, maxExecutors, maxParticipants, debug);
+                taskSubmitModel, editTokenObject, principal, false, maxExecutors, maxParticipants, debug);
 
             return this.Json(result);
         }
@@ -220,7 +220,7 @@ namespace AlraNix.Mvc.MvcControllers
         [HttpPost]
         public async Task<JsonResult> ViewInfoWorkfowJson(int id, int serviceRoleId, int taskTypeId, string editToken = null, bool debug = false)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             // Same token handling as in ViewInfoJson: decode only when given, otherwise use an
             // empty model.
@@ -231,13 +231,13 @@ namespace AlraNix.Mvc.MvcControllers
             }
             editTokenObject = editTokenObject ?? new EditTokenViewModel();
 
-            var result = await _taskService.GetTaskInfoWorkflowViewModelAsync(_dc, id, taskTypeId, serviceRoleId, editTokenObject, identity, debug);
+            var result = await _taskService.GetTaskInfoWorkflowViewModelAsync(_dc, id, taskTypeId, serviceRoleId, editTokenObject, principal, debug);
             return this.Json(result);
         }
 
         public async Task<string> ViewJson(int id, int? tostatus, int? LifeTimeId, bool IsShort = true)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             ViewData["IsShort"] = IsShort;
 
@@ -260,7 +260,7 @@ namespace AlraNix.Mvc.MvcControllers
             var maxExecutors = _settingsService.GetFromConfiguration<int?>("maxExecutors") ?? 5;
             var maxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5;
             var model = await _taskService.GetTaskViewModelAsync(_dc, task, null,
-                taskSubmitModel, identity, false, maxExecutors, maxParticipants);
+                taskSubmitModel, principal, false, maxExecutors, maxParticipants);
 
             // The link lifetime id goes onto the short view or the full view, depending on
             // IsShort.
@@ -322,7 +322,7 @@ namespace AlraNix.Mvc.MvcControllers
 
             // The principal is cast to IPrincipal to reach its identity's Id. IsCreator is then
             // derived by comparing that Id with the task creator.
-            model.identityId = (((System.Security.Principal.IPrincipal)identity).Identity as IAlraNixIdentity).Id;
+            model.identityId = (((System.Security.Principal.IPrincipal)principal).Identity as IAlraNixIdentity).Id;
             model.IsCreator = model.CreatorId == model.identityId;
 
             // The model is serialized with DerivedClassContractResolver, which is configured for
@@ -339,8 +339,8 @@ namespace AlraNix.Mvc.MvcControllers
 
         public string Test()
         {
-            var identity = this.User as IAlraNixPrincipal;
-            return "Test - " + DateTime.Now.ToString() + " - " + identity.Identity.Name;
+            var principal = this.User as IAlraNixPrincipal;
+            return "Test - " + DateTime.Now.ToString() + " - " + principal.Identity.Name;
         }
 
         public string Test2([FromServices] IAlraNixPrincipal principal)
@@ -350,9 +350,9 @@ namespace AlraNix.Mvc.MvcControllers
 
         public string Test3(int id, int serviceRoleId, int taskTypeId, string editToken = null)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
-            return $"Test3 - {DateTime.Now.ToString()}  - {identity.Identity.Name} - {id} - {serviceRoleId} - {taskTypeId} - {editToken}";
+            return $"Test3 - {DateTime.Now.ToString()}  - {principal.Identity.Name} - {id} - {serviceRoleId} - {taskTypeId} - {editToken}";
         }
     }
 
