@@ -320,9 +320,9 @@ namespace AlraNix.Mvc.MvcControllers
                 ViewBag.CleanAndTotalTime = string.Format(ResourceHelper.GeneralResource("Task.NetTimeTotalTime"), taskResultTimeTotal, taskResultTime);
             }
 
-            // The principal is cast to IPrincipal to reach its identity's Id. IsCreator is then
+            // The Id of the principal's identity is read. IsCreator is then
             // derived by comparing that Id with the task creator.
-            model.identityId = (((System.Security.Principal.IPrincipal)principal).Identity as IAlraNixIdentity).Id;
+            model.identityId = (principal.Identity as IAlraNixIdentity).Id;
             model.IsCreator = model.CreatorId == model.identityId;
 
             // The model is serialized with DerivedClassContractResolver, which is configured for

@@ -70,18 +70,18 @@ namespace AlraNix.Mvc.MvcControllers
             }
             catch (Exception ex)
             {
-                return View("EvaluateFromMail", (object)ex.Message);
+                return View("EvaluateFromMail", ex.Message);
             }
 
             string result = this._taskService.ChangeStatusSetMark(id, comment);
-            return View("EvaluateFromMail", (object)result);
+            return View("EvaluateFromMail", result);
         }
 
         [AllowAnonymous]
         public ActionResult EditComment(string id)
         {
             ViewData["InvolveEvaluation"] = this._taskService.IsEvaluationInvolved(id);
-            return View("EvaluationEditComment", (object)id);
+            return View("EvaluationEditComment", id);
         }
 
         [HttpGet]
@@ -306,7 +306,7 @@ namespace AlraNix.Mvc.MvcControllers
             submitModel.CoordinatorIds = new int[] { };
             submitModel.CategoryIds = new int[] { };
             submitModel.AssetIds = new int[] { };
-            submitModel = (TaskSubmitModel) await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
+            submitModel = await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
 
             // "Status on executor assignment": an executor assigned on the card of a task in its initial status moves it to that status, when the role may move there.
             if (!isNewTask && int.TryParse(_settingsService.GetFromDatabase("ChangeStatusWhenAssignExecutor"), out var assignStatusId) && task.Status.IsInitial
