@@ -458,11 +458,11 @@ namespace AlraNix.Mvc.MvcControllers
             var model = _taskService.GetTaskHintView(id, false, dcContext, identity);
 
             // Only entries with comments are kept: public ones, or all of them when the role type
-            // id is 1. The newest 10 are returned, with the "[SYSTEM]" marker removed and the time
+            // is Executor. The newest 10 are returned, with the "[SYSTEM]" marker removed and the time
             // converted to the user's time zone.
             return Json(model?.TaskLifetimeView?.TaskLifetimes?
                 .Where(s => !string.IsNullOrWhiteSpace(s.Comments) &&
-                            (s.IsPublic || model.TaskLifetimeView.RoleTypeId == 1))
+                            (s.IsPublic || model.TaskLifetimeView.RoleTypeId == (int)Domain.Enums.RoleType.Executor))
                 .OrderByDescending(s => s.Changed).Take(10)
                 .Select(s => new {
                     text = s.Comments.Replace("[SYSTEM]", ""),

@@ -127,7 +127,7 @@ namespace AlraNix.Mvc.MvcControllers
             // Archived users are left out. Candidates must belong to the chosen company and hold a
             // role of the given type on this service.
             IQueryable<User> query = _dc.ServiceUserSimplyViews
-                .Where(su => su.ServiceId == id && su.Role.TypeId == 1 &&
+                .Where(su => su.ServiceId == id && su.Role.TypeId == (int)RoleType.Executor &&
                     su.User.CompanyId == companyId && !su.User.IsArchive)
                 .Select(su => su.User)
                 .Where(UserSpecification.Search(q).Predicate)
