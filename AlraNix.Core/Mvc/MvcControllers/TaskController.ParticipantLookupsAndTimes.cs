@@ -258,7 +258,7 @@ namespace AlraNix.Mvc.MvcControllers
         public JsonResult ValidateTaskTimeField
             (int taskId, int serviceId, [ToLocalDateTimeZone]DateTime? date, string field, [FromServices] IAlraNixPrincipal principal)
         {
-            // The date arrives already converted to server-local time by ToLocalTimeZone. The
+            // The date arrives already converted to server-local time by ToLocalDateTimeZone. The
             // returned message is passed through as is.
             string msg = _taskService.ValidateTaskTimeField(taskId, serviceId, date, field, _dc, principal);
             return Json(new { msg });
@@ -269,7 +269,7 @@ namespace AlraNix.Mvc.MvcControllers
             [ToLocalDateTimeZone]DateTime? reactionFact, [ToLocalDateTimeZone]DateTime? deadline, 
             [ToLocalDateTimeZone]DateTime? deadlineFact, [FromServices] IAlraNixPrincipal principal)
         {
-            // All date inputs are shifted to server-local time by ToLocalTimeZone before the
+            // All date inputs are shifted to server-local time by ToLocalDateTimeZone before the
             // calculation. Durations are formatted as time strings.
             var timeInfo = _taskService.GetTaskTimeInfo(taskId, serviceId, statusId, reactionPlan, reactionFact, deadline, deadlineFact, _dc, principal);
             return Json(new
