@@ -106,8 +106,8 @@ namespace AlraNix.Mvc.Helpers
                             return query.AsQueryable();
                         }
                     case ReportGroupProperty.ExecutorsGroup:
-                        var executorGroups1 = dc.ExecutorGroups;
-                        var res = executorGroups1.Select(e => new GroupInRowModel
+                        var allExecutorGroups = dc.ExecutorGroups;
+                        var res = allExecutorGroups.Select(e => new GroupInRowModel
                         {
                             Id = e.Id,
                             GroupProperty = ReportGroupProperty.ExecutorsGroup,
@@ -131,8 +131,8 @@ namespace AlraNix.Mvc.Helpers
                     case ReportGroupProperty.IssuersUser:
                         // Creators are drawn from all tasks, not from taskQuery, so groups may
                         // exist with no matching tasks.
-                        var creatorIds2 = dc.Tasks.Select(x => x.Creator).Distinct();
-                        var result = creatorIds2.Select(e => new GroupInRowModel
+                        var creators = dc.Tasks.Select(x => x.Creator).Distinct();
+                        var result = creators.Select(e => new GroupInRowModel
                         {
                             Id = e.Id,
                             GroupProperty = ReportGroupProperty.IssuersUser,
@@ -163,14 +163,14 @@ namespace AlraNix.Mvc.Helpers
                             Tasks = taskQuery.Where(t => t.TaskAssets.Any(a => a.Asset.TypeId == at.Id))
                         }).OrderBy(x => x.Name).AsQueryable();
                     case ReportGroupProperty.ServiceOwner:
-                        var users1 = dc.Users.Where(x => x.ServiceOwners.Any(so => !so.IsSubstitute))
+                        var serviceOwners = dc.Users.Where(x => x.ServiceOwners.Any(so => !so.IsSubstitute))
                             .OrderBy(u => u.Name);
 
                         // Service ids are materialized per owner before building groups, so each
                         // Tasks filter uses a local list. Owners with only substitute links are
                         // excluded by the earlier filter, but their substitute service links still
                         // count in serviceIds.
-                        return users1
+                        return serviceOwners
                             .Select(s => new { s.Id, s.Name, serviceIds = s.ServiceOwners.Select(ss => ss.ServiceId).ToList() })
                             .ToList()
                             .Select(x => new GroupInRowModel

@@ -467,7 +467,7 @@ namespace AlraNix.Mvc.MvcControllers
                     // Reads FullName while the data context is still open, because callers use
                     // FullName after the context is disposed. Removing this loop moves that access
                     // outside the using block.
-                    var p1 = p.FullName;
+                    var fullName = p.FullName;
                 }
             }
             return searchResult;

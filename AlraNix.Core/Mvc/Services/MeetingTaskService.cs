@@ -215,20 +215,20 @@ namespace AlraNix.Mvc.Services {
 
 		public MeetingViewModel GetMeetingViewModel(ITaskViewModel model, AlraNixDataContext dc, IAlraNixIdentity identity) {
 
-			var model1 = new MeetingViewModel();
+			var meetingModel = new MeetingViewModel();
 			var keys = dc.TaskTypeFields.Where(x => x.TypeId == model.TypeId && x.CustomFieldId != null).ToDictionary(
 				x => x.CustomFieldId,
 				x => x.Id
 			);
 
-			model1.Time = GetTime(keys, model, identity);
+			meetingModel.Time = GetTime(keys, model, identity);
 			var duration = GetDuration(keys, model);
-			model1.EndTime = AddTimeString(model1.Time, duration);
-			model1.Meetings = GetAllMeetings(model);
-			model1.CheckBoxes = GetCheckboxes(model);
-			model1.StartTime = model1.Time;
-			model1.StartTimeDefValue = GetDefaultTime(model, identity);
-			model1.Fields = Enum.GetValues(typeof(Fields)).Cast<Fields>().ToDictionary(x => x.ToString().ToLower(), x => (int)x);
+			meetingModel.EndTime = AddTimeString(meetingModel.Time, duration);
+			meetingModel.Meetings = GetAllMeetings(model);
+			meetingModel.CheckBoxes = GetCheckboxes(model);
+			meetingModel.StartTime = meetingModel.Time;
+			meetingModel.StartTimeDefValue = GetDefaultTime(model, identity);
+			meetingModel.Fields = Enum.GetValues(typeof(Fields)).Cast<Fields>().ToDictionary(x => x.ToString().ToLower(), x => (int)x);
 
 			var timeServerFieldId = keys[1];
 			var meetingFiledId = keys[3];
@@ -237,8 +237,8 @@ namespace AlraNix.Mvc.Services {
 			// Existing bookings need CanEdit, and new ones CanInput, on the start, duration and
 			// room fields. With no permission rows for the role, All() is true and the schedule is
 			// shown.
-			model1.CanViewShedule = model.Id > 0 ? permissions.All(p => p.CanEdit == true) : permissions.All(p => p.CanInput);
-			model1.NowTime = FormatHelper.ToDateString(FormatHelper.ToCustomTime(FormatHelper.ConvertToTimeZone(DateTime.Now, TimeZoneInfo.Local.Id, identity.TimeZoneId), "0:0"));
+			meetingModel.CanViewShedule = model.Id > 0 ? permissions.All(p => p.CanEdit == true) : permissions.All(p => p.CanInput);
+			meetingModel.NowTime = FormatHelper.ToDateString(FormatHelper.ToCustomTime(FormatHelper.ConvertToTimeZone(DateTime.Now, TimeZoneInfo.Local.Id, identity.TimeZoneId), "0:0"));
 
 			var hwServiceId = _settingsService.GetFromDatabase<int>("hwserviceid");
 			if (hwServiceId > 0) {
@@ -249,11 +249,11 @@ namespace AlraNix.Mvc.Services {
 
 					// The user's role in the hardware service must allow createtask. That service
 					// must also be unarchived and have no child services.
-					model1.HasPermissionHardware = hardwarePermissions && !hardwareService.IsArchive && !hardwareService.Services.Any();
+					meetingModel.HasPermissionHardware = hardwarePermissions && !hardwareService.IsArchive && !hardwareService.Services.Any();
 				}
 			}
 			
-			return model1;
+			return meetingModel;
 		}
 
 		public SheduleViewModel GetSheduleViewModel(AlraNixDataContext dc, DateTime date, int serviceId, string controllerName, IAlraNixPrincipal principal) {

@@ -29,8 +29,8 @@ namespace AlraNix.Mvc.ViewHelpers
             // happens only at the top level.
             var avaliableTypesIds = tids as int[] ?? tids.ToArray();
             var serviceIds = sids as int[] ?? sids.ToArray();
-            var builder2 = new StringBuilder();
-            builder2.Append("<ul class=\"services\">");
+            var builder = new StringBuilder();
+            builder.Append("<ul class=\"services\">");
             
             // рекурсивный рендер сервисов
             foreach (Service currentService in serviceList.Where(s => s.ParentId == parentId))
@@ -70,23 +70,23 @@ namespace AlraNix.Mvc.ViewHelpers
                 {
 
                     if (avaliableTypes.Count() != 1)
-                        builder2.AppendFormat("<li data-service-id=\"{0}\" class=\"{1}\"><div>", currentService.Id, cssClass);
+                        builder.AppendFormat("<li data-service-id=\"{0}\" class=\"{1}\"><div>", currentService.Id, cssClass);
                     else
-                        builder2.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{2}\" class=\"{1}\"><div>", currentService.Id, cssClass, avaliableTypes.First().Id);
+                        builder.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{2}\" class=\"{1}\"><div>", currentService.Id, cssClass, avaliableTypes.First().Id);
 
                     if (hasExpand)
-                        builder2.Append("<i></i>");
-                    builder2.Append("<h3 title=\"").Append(QuoteText(currentService.Name)).Append("\">").Append(WebUtility.HtmlEncode(currentService.Name)).Append("</h3>")
+                        builder.Append("<i></i>");
+                    builder.Append("<h3 title=\"").Append(QuoteText(currentService.Name)).Append("\">").Append(WebUtility.HtmlEncode(currentService.Name)).Append("</h3>")
                         .Append("<p title=\"").Append(QuoteText(currentService.Description)).Append("\">").Append(WebUtility.HtmlEncode(currentService.Description)).Append("</p>");
 
-                    builder2.Append(childs);
-                    builder2.Append(types);
+                    builder.Append(childs);
+                    builder.Append(types);
 
-                    builder2.Append("</div></li>");
+                    builder.Append("</div></li>");
                 }
             }
-            builder2.Append("</ul>");
-            return builder2.ToString();
+            builder.Append("</ul>");
+            return builder.ToString();
         }
 
 
@@ -97,8 +97,8 @@ namespace AlraNix.Mvc.ViewHelpers
         public static string RenderServices_old(IEnumerable<Service> services, int userId, IEnumerable<int> sids, IEnumerable<int> tids)
         {
             if ((services == null) || (!services.Any())) return "";
-            var builder2 = new StringBuilder();
-            builder2.Append("<ul class=\"services\">");
+            var builder = new StringBuilder();
+            builder.Append("<ul class=\"services\">");
             foreach (Service service in services)
             {
                 IEnumerable<TaskType> types = service.Services.Any()
@@ -117,22 +117,22 @@ namespace AlraNix.Mvc.ViewHelpers
                 string cssClass = "service " + (hasExpand ? "" : " endpoint");
 
                 if (types.Count() != 1)
-                    builder2.AppendFormat("<li data-service-id=\"{0}\" class=\"{1}\"><div>", service.Id, cssClass);
+                    builder.AppendFormat("<li data-service-id=\"{0}\" class=\"{1}\"><div>", service.Id, cssClass);
                 else
-                    builder2.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{2}\" class=\"{1}\"><div>", service.Id, cssClass, types.First().Id);
+                    builder.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{2}\" class=\"{1}\"><div>", service.Id, cssClass, types.First().Id);
 
                 if (hasExpand)
-                    builder2.Append("<i></i>");
-                builder2.Append("<h3 title=\"").Append(QuoteText(service.Name)).Append("\">").Append(WebUtility.HtmlEncode(service.Name)).Append("</h3>")
+                    builder.Append("<i></i>");
+                builder.Append("<h3 title=\"").Append(QuoteText(service.Name)).Append("\">").Append(WebUtility.HtmlEncode(service.Name)).Append("</h3>")
                     .Append("<p title=\"").Append(QuoteText(service.Description)).Append("\">").Append(WebUtility.HtmlEncode(service.Description)).Append("</p>");
 
-                builder2.Append(childs);
-                builder2.Append(tsk);
+                builder.Append(childs);
+                builder.Append(tsk);
 
-                builder2.Append("</div></li>");
+                builder.Append("</div></li>");
             }
-            builder2.Append("</ul>");
-            return builder2.ToString();
+            builder.Append("</ul>");
+            return builder.ToString();
         }
 
         /// <summary>
@@ -156,61 +156,61 @@ namespace AlraNix.Mvc.ViewHelpers
         {
             if ((types == null) || (!types.Any()))
                 return "";
-            var builder2 = new StringBuilder();
-            builder2.Append("<ul class=\"types\">");
+            var builder = new StringBuilder();
+            builder.Append("<ul class=\"types\">");
             foreach (TaskType type in types)
-                builder2.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{1}\" class=\"endpoint tasktype\"><div>",
+                builder.AppendFormat("<li data-service-id=\"{0}\" data-type-id=\"{1}\" class=\"endpoint tasktype\"><div>",
                         serviceId, type.Id)
                     .Append("<h3 title=\"").Append(QuoteText(type.Name)).Append("\">").Append(WebUtility.HtmlEncode(type.Name)).Append("</h3>")
                     .Append("<p title=\"").Append(QuoteText(type.Description)).Append("\">").Append(WebUtility.HtmlEncode(type.Description)).Append("</p>").Append("</div></li>");
-            builder2.Append("</ul>");
-            return builder2.ToString();
+            builder.Append("</ul>");
+            return builder.ToString();
         }
 
         public static string RenderTreeServices(IEnumerable<Service> services, IEnumerable<int> expandedIds)
         {
             if (services == null || !services.Any())
                 return "";
-            var builder2 = new StringBuilder();
+            var builder = new StringBuilder();
             // The set counts as root when its first service has no parent; only non-root sets get
             // a wrapping ol, since the caller supplies the outer list.
             bool isroot = services.Any() ? services.First().ParentId.HasValue ? false : true : false;
 
             if (!isroot)
-            builder2.AppendFormat("<ol parentid=\"{0}\" class=\"{1}\">", services.First().ParentId,
+            builder.AppendFormat("<ol parentid=\"{0}\" class=\"{1}\">", services.First().ParentId,
                 expandedIds.Contains(services.First().ParentId.Value) ? "" : "hidden");
             foreach (Service service in services.OrderBy(s => s.OrderNumber))
             {
                 var childs = RenderTreeServices(service.Services.OrderBy(s => s.OrderNumber), expandedIds);
                 // Marked expanded only if it is in expandedIds and also has children, so an
                 // expanded leaf gets no class.
-                builder2.AppendFormat("<li id=\"list_{0}\" class=\"{1}\" serviceid=\"{0}\"><div class=\"sholder\">",
+                builder.AppendFormat("<li id=\"list_{0}\" class=\"{1}\" serviceid=\"{0}\"><div class=\"sholder\">",
                     service.Id, (expandedIds.Contains(service.Id) && service.HasChildren) ? "expanded" : "");
-                builder2.Append("<span class=\"icons hover\">");
-                builder2.AppendFormat("<img class=\"handle\" src=\"img/sort.gif\" title=\"{0}\">",
+                builder.Append("<span class=\"icons hover\">");
+                builder.AppendFormat("<img class=\"handle\" src=\"img/sort.gif\" title=\"{0}\">",
                     ResourceHelper.GeneralResource("Service.Handle"));
-                builder2.AppendFormat(
+                builder.AppendFormat(
                     "<a href=\"service.ivp/delete?id={1}\" onclick=\"return confirm('{2}');\"><img src=\"img/trash.gif\" title=\"{0}\"></a>",
                     ResourceHelper.GeneralResource("Common.Delete"), service.Id,
                     ResourceHelper.GeneralResource("Service.SureDeleteService"));
-                builder2.Append("</span><div class=\"serviceholder\">");
+                builder.Append("</span><div class=\"serviceholder\">");
                 if (service.HasChildren)
                 {
-                    builder2.AppendFormat("<a class=\"expand\" onclick=\"return expand({0})\">", service.Id).AppendFormat(
+                    builder.AppendFormat("<a class=\"expand\" onclick=\"return expand({0})\">", service.Id).AppendFormat(
                         "<img src=\"img/tree/{0}\" class=\"expandico\">",
                         expandedIds.Contains(service.Id) ? "minus.gif" : "plus.gif").Append("</a>");
                 }
-                builder2.AppendFormat(
+                builder.AppendFormat(
                         "<a class=\"servicename\" onclick=\"window.location=base + 'service.ivp/view/{0}'\" href=\"service.ivp/view/{0}\" rel=\"service.ivp/getdescription?id={0}\">",
                         service.Id).AppendFormat(
                         "<span class=\"{0}\">", (service.IsArchive ? "archive" : ""))
                     .Append(WebUtility.HtmlEncode(service.Name)).Append(" (").Append(WebUtility.HtmlEncode(service.Code)).Append(")").Append("</span></a></div></div>");
-                builder2.Append(childs);
-                builder2.Append("</li>");
+                builder.Append(childs);
+                builder.Append("</li>");
             }
             if (!isroot)
-                builder2.Append("</ol>");
-            return builder2.ToString();
+                builder.Append("</ol>");
+            return builder.ToString();
         }
 
         internal class ServiceGraphPoint
@@ -285,11 +285,11 @@ namespace AlraNix.Mvc.ViewHelpers
                 }
             }
 
-            var builder2 = new StringBuilder();
+            var builder = new StringBuilder();
             bool isroot = services.Any() ? services.First().ParentId.HasValue ? false : true : false;
 
             if (!isroot)
-            builder2.AppendFormat("<ol parentid=\"{0}\" class=\"{1}\">", services.First().ParentId,
+            builder.AppendFormat("<ol parentid=\"{0}\" class=\"{1}\">", services.First().ParentId,
                 expandedIds.Contains(services.First().ParentId.Value) ? "" : "hidden");
 
             foreach (Service service in services.OrderBy(s => s.OrderNumber))
@@ -304,22 +304,22 @@ namespace AlraNix.Mvc.ViewHelpers
 
                     var childs = RenderCustomTreeServices(service.Services.OrderBy(s => s.OrderNumber), expandedIds, editOwnServices, userId);
                     //Рекурсия и сбор ее результатов
-                    builder2.AppendFormat("<li id=\"list_{0}\" class=\"{1}\" serviceid=\"{0}\" myparentid=\"{2}\"><div class=\"sholder relative\">",
+                    builder.AppendFormat("<li id=\"list_{0}\" class=\"{1}\" serviceid=\"{0}\" myparentid=\"{2}\"><div class=\"sholder relative\">",
                         service.Id, (expandedIds.Contains(service.Id) && service.HasChildren) ? "expanded" : "",
                         service.ParentId.HasValue ? service.ParentId : 0);
-                    builder2.Append("<span class=\"icons\">");
-                    builder2.AppendFormat("<span class=\"handle icon-move\" title=\"{0}\"></span>", ResourceHelper.GeneralResource("Service.Handle"));
+                    builder.Append("<span class=\"icons\">");
+                    builder.AppendFormat("<span class=\"handle icon-move\" title=\"{0}\"></span>", ResourceHelper.GeneralResource("Service.Handle"));
                     // The icons span is closed inside this string, so a grey row closes it at the
                     // later Append instead and the markup stays balanced.
                     if (!isGray)
-                        builder2.AppendFormat(
+                        builder.AppendFormat(
                             "</span><span class=\"absolute right18\"><a href=\"service.ivp/delete?id={1}\" onclick=\"return deleteService({1});\"><span class=\"icon-x\" title=\"{0}\"></span></a>",
                             ResourceHelper.GeneralResource("Common.Delete"), service.Id,
                             ResourceHelper.GeneralResource("Service.SureDeleteService"));
-                    builder2.Append("</span><div class=\"serviceholder\">");
+                    builder.Append("</span><div class=\"serviceholder\">");
                     if (service.HasChildren)
                     {
-                        builder2.AppendFormat("<a class=\"expand\" onclick=\"return expand({0})\">", service.Id).AppendFormat(
+                        builder.AppendFormat("<a class=\"expand\" onclick=\"return expand({0})\">", service.Id).AppendFormat(
                             "<span class=\"expandico blue icon-{0}\"></span>",
                             expandedIds.Contains(service.Id) ? "minus" : "plus").Append("</a>");
                     }
@@ -327,26 +327,26 @@ namespace AlraNix.Mvc.ViewHelpers
                     // Grey rows get an anchor with no link, so the name is shown but cannot be
                     // opened.
                     if (!isGray)
-                        builder2.AppendFormat(
+                        builder.AppendFormat(
                             "<a class=\"servicename " + (service.HasChildren ? "padding0" : "") + "\" onclick=\"window.location=base + 'service.ivp/view/{0}'\" href=\"service.ivp/view/{0}\" rel=\"service.ivp/getdescription?id={0}\">",
                             service.Id).AppendFormat(
                                 "<span class=\"{0}\">", (service.IsArchive ? "archive" : ""))
                             .Append(WebUtility.HtmlEncode(service.Name)).Append(" (").Append(WebUtility.HtmlEncode(service.Code)).Append(")").Append("</span></a></div></div>");
                     else
-                        builder2.AppendFormat(
+                        builder.AppendFormat(
                                 "<a class=\"grey servicename\" >",
                                 service.Id).AppendFormat(
                                 "<span class=\"{0}\">", (service.IsArchive ? "archive" : ""))
                             .Append(WebUtility.HtmlEncode(service.Name)).Append(" (").Append(WebUtility.HtmlEncode(service.Code)).Append(")").Append("</span></a></div></div>");
 
                     
-                    builder2.Append(childs);
-                    builder2.Append("</li>");
+                    builder.Append(childs);
+                    builder.Append("</li>");
                 }
             }
             if (!isroot)
-                builder2.Append("</ol>");
-            return builder2.ToString();
+                builder.Append("</ol>");
+            return builder.ToString();
         }
 
 

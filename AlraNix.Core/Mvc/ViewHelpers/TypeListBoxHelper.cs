@@ -23,31 +23,31 @@ namespace AlraNix.Mvc.ViewHelpers
       var sb = new StringBuilder();
       // HACK wrap in ul beause recursion
       sb.Append("<ul class=\"combobox sortable\">");
-      foreach (TaskTypeComboBox vlist in treeList)
+      foreach (TaskTypeComboBox node in treeList)
       {
         int itemId;
         // A non-numeric defaultValue leaves itemId at 0, so no item is bolded unless one has id 0.
         int.TryParse(defaultValue, out itemId);
 
-        var tmp = RenderListBox(vlist.TaskTypeComboBoxes.Where(p => !p.IsArchive).OrderBy((TaskTypeComboBox s) => s.SortOrder), defaultValue);
+        var childrenHtml = RenderListBox(node.TaskTypeComboBoxes.Where(p => !p.IsArchive).OrderBy((TaskTypeComboBox s) => s.SortOrder), defaultValue);
 
-        sb.AppendFormat("<li id=\"{0}\" data-id=\"{0}\">", vlist.Id)
+        sb.AppendFormat("<li id=\"{0}\" data-id=\"{0}\">", node.Id)
             .Append("<div class=\"handlewrapper\">")
             .Append("<img src=\"img/sort.gif\" class=\"handle\"/>")
             .Append("</div>");
         sb.Append("<span id=\"text\">");
-        if (itemId == vlist.Id)
+        if (itemId == node.Id)
         {
           sb.Append("<b>");
         }
-        sb.Append(WebUtility.HtmlEncode(vlist.Name));
-        if (itemId == vlist.Id)
+        sb.Append(WebUtility.HtmlEncode(node.Name));
+        if (itemId == node.Id)
         {
           sb.Append("</b>");
         }
         sb.Append("</span>");
         sb.Append("<a class=\"context\" href=\"#\"><img src=\"img/contextmenu.gif\"/></a>");
-        sb.Append(tmp);
+        sb.Append(childrenHtml);
         sb.Append("</li>");
 
       }
