@@ -4,7 +4,7 @@ namespace AlraNix.Mvc.MvcControllers
     using System.Text;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.AspNetCore.Mvc;
-    using ConfigurationManager = AlraNix.Helpers.ConfigurationHelper;
+    using AlraNix.Helpers;
     using Common.Exceptions;
 
     /// <summary>
@@ -25,11 +25,11 @@ namespace AlraNix.Mvc.MvcControllers
             var text = System.IO.File.ReadAllText(path);
             // An absent setting replaces its placeholder with an empty string, so the script is
             // still served.
-            text = text.Replace("{apiKey}", ConfigurationManager.AppSettings["ApiKey"]);
-            text = text.Replace("{projectId}", ConfigurationManager.AppSettings["ProjectId"]);
-            text = text.Replace("{storageBucket}", ConfigurationManager.AppSettings["StorageBucket"]);
-            text = text.Replace("{messagingSenderId}", ConfigurationManager.AppSettings["MessagingSenderId"]);
-            text = text.Replace("{appId}", ConfigurationManager.AppSettings["AppId"]);
+            text = text.Replace("{apiKey}", ConfigurationHelper.AppSettings["ApiKey"]);
+            text = text.Replace("{projectId}", ConfigurationHelper.AppSettings["ProjectId"]);
+            text = text.Replace("{storageBucket}", ConfigurationHelper.AppSettings["StorageBucket"]);
+            text = text.Replace("{messagingSenderId}", ConfigurationHelper.AppSettings["MessagingSenderId"]);
+            text = text.Replace("{appId}", ConfigurationHelper.AppSettings["AppId"]);
             // Sent as UTF-8 JavaScript so the browser accepts it as a worker script.
             return File(Encoding.UTF8.GetBytes(text), "application/javascript; charset=utf-8");
         }
