@@ -237,7 +237,7 @@ namespace AlraNix.Mvc.Helpers
                             {
                                 isSubstitute = dc.ServiceUserSimplyViews.Any(su =>su.ServiceId == stop.ServiceId &&
                                      su.UserId == stop.EditorId &&
-                                     su.Role.TypeId == (int)RoleTypeEnum.Substitutе);
+                                     su.Role.TypeId == (int)RoleTypeEnum.Substitute);
                                 serviceUserIdSupps[serviceUserIdStr] = isSubstitute;
                             }
                             else
