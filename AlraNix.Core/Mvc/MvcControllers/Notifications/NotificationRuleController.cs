@@ -21,7 +21,7 @@ public class NotificationRuleController : Controller
         if (fromTaskList == true)
         {
             userId = ((IAlraNixIdentity)User.Identity).Id;
-            var submitter = _dc.Users.First(u => u.Id == userId).Role.TypeId == 1 ? 2 : 1;
+            var submitter = _dc.Users.First(u => u.Id == userId).Role.TypeId == (int)Domain.Enums.RoleType.Executor ? 2 : 1;
 
             var rule = _dc.NotificationRules.FirstOrDefault(e => e.UserId == userId && e.ServiceId == serviceId);
             if (rule == null)
