@@ -137,10 +137,10 @@ namespace AlraNix.Mvc.CustomControllers
                 var fieldsValues = Enum.GetValues(typeof(AlraNix.Mvc.Fields));
                 foreach (int fieldId in fieldsValues)
                 {
-                    var fieldInt = (int)fieldId;
+                    var fieldInt = fieldId;
                     // Every value of Fields must have a configured task type field for this type,
                     // or the dictionary lookup throws.
-                    var taskTypeId = dictionary[(int)fieldId];
+                    var taskTypeId = dictionary[fieldId];
                     if (fieldId == (int)Fields.Duration)
                     {
                         // Durations under 5 minutes are rejected before anything is written into
