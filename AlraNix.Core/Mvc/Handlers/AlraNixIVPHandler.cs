@@ -59,7 +59,7 @@ namespace AlraNix.Mvc.Handlers
                         db.EventLog.Add(new EventLog
                         {
                             Date            = DateTime.Now
-                            , TypeId        = 13
+                            , TypeId        = (int)Domain.EventLogType.InternalError
                             , Name_EN       = "Deadlock"
                             , Name_RU       = "Deadlock"
                             , Description_EN = $"{sqlex.Message}. {sqlex.StackTrace}"
