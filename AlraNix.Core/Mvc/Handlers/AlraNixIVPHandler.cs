@@ -11,7 +11,7 @@ using Microsoft.Extensions.Configuration;
 namespace AlraNix.Mvc.Handlers
 {
     /// <summary>
-    /// Runs the base request processing, logs SQL Server deadlocks to the event log, then rethrows.
+    /// Runs the base request processing, logs PostgreSQL deadlocks to the event log, then rethrows.
     /// </summary>
     public sealed class AlraNixIVPHandler : IVPHandler
     {
