@@ -501,9 +501,9 @@ namespace AlraNix.Mvc.Services {
 			// If the converted end hour falls before the start hour, the day wraps past midnight
 			// and the whole day 00:00–23:00 is shown. For example, hours of 09:00–18:00 shifted
 			// six hours later become 15:00–00:00, and end hour 0 is less than 15.
-			var amIcross12 = maxTime.Hours < minTime.Hours;
-			var min = date + (amIcross12 ? new TimeSpan() : minTime);
-			var max = date + (amIcross12 ? new TimeSpan(23, 0, 0) : maxTime);
+			var crossesMidnight = maxTime.Hours < minTime.Hours;
+			var min = date + (crossesMidnight ? new TimeSpan() : minTime);
+			var max = date + (crossesMidnight ? new TimeSpan(23, 0, 0) : maxTime);
 
 			return new Interval<DateTime>(min, max);
 		}
