@@ -70,18 +70,18 @@ namespace AlraNix.Mvc.MvcControllers
             }
             catch (Exception ex)
             {
-                return View("EvaluateFromMail", (object)ex.Message);
+                return View("EvaluateFromMail", ex.Message);
             }
 
             string result = this._taskService.ChangeStatusSetMark(id, comment);
-            return View("EvaluateFromMail", (object)result);
+            return View("EvaluateFromMail", result);
         }
 
         [AllowAnonymous]
         public ActionResult EditComment(string id)
         {
             ViewData["InvolveEvaluation"] = this._taskService.IsEvaluationInvolved(id);
-            return View("EvaluationEditComment", (object)id);
+            return View("EvaluationEditComment", id);
         }
 
         [HttpGet]
@@ -306,7 +306,7 @@ namespace AlraNix.Mvc.MvcControllers
             submitModel.CoordinatorIds = new int[] { };
             submitModel.CategoryIds = new int[] { };
             submitModel.AssetIds = new int[] { };
-            submitModel = (TaskSubmitModel) await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
+            submitModel = await PopulateTaskSubmitModelAsync(_dc, (TaskSubmitModel) submitModel);
 
             // "Status on executor assignment": an executor assigned on the card of a task in its initial status moves it to that status, when the role may move there.
             if (!isNewTask && int.TryParse(_settingsService.GetFromDatabase("ChangeStatusWhenAssignExecutor"), out var assignStatusId) && task.Status.IsInitial
@@ -371,12 +371,12 @@ namespace AlraNix.Mvc.MvcControllers
                     }
                 }
 
-                var createVm2 = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, error: true, maxExecutors: maxExecutors, maxObservers: maxParticipants);
+                var errorVm = await _taskService.GetTaskViewModelAsync(_dc, task, null, submitModel, principal, error: true, maxExecutors: maxExecutors, maxObservers: maxParticipants);
                 if (ResourceHelper.GeneralResource("Task.DeadlineChangeLimitExceeded") == ex.Message)
-                    createVm2.Deadline = _dc.TaskHistories.Where(tsk => tsk.TaskId == task.Id).OrderByDescending(x => x.Id).First().Deadline;
+                    errorVm.Deadline = _dc.TaskHistories.Where(tsk => tsk.TaskId == task.Id).OrderByDescending(x => x.Id).First().Deadline;
 
-                createVm2.StatusId = NewStatusId;
-                return View("TaskView", createVm2);
+                errorVm.StatusId = NewStatusId;
+                return View("TaskView", errorVm);
             }
 
             if (returnAfterSave == true)

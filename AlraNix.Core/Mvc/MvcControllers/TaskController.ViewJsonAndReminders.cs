@@ -42,21 +42,21 @@ namespace AlraNix.Mvc.MvcControllers
             // category is searched.
             if (serviceId > 0 && !identity.HasPermissionOnService(Privilegies.CanAddCategoryToService, _dc, serviceId.Value))
             {
-                var q_p = _dc.ServiceCategories.Where(p => p.ServiceId == serviceId && !p.IsArchive);
+                var serviceCategoryQuery = _dc.ServiceCategories.Where(p => p.ServiceId == serviceId && !p.IsArchive);
                 if (!string.IsNullOrEmpty(fs.FindQ))
                 {
                     // Both sides are lower-cased so the match ignores case, whatever the database
                     // collation is.
-                    q_p = q_p.Where(x => EF.Functions.Like(Convert.ToString(x.Category.NameXmlMapped).ToLower(), sq.ToLower()));
+                    serviceCategoryQuery = serviceCategoryQuery.Where(x => EF.Functions.Like(Convert.ToString(x.Category.NameXmlMapped).ToLower(), sq.ToLower()));
 
                 }
                 // Puts the most recently used categories first, so the top 10 taken below are the
                 // most relevant.
-                var q_p_s = q_p.OrderByDescending(c => c.UsageDate);
+                var orderedServiceCategories = serviceCategoryQuery.OrderByDescending(c => c.UsageDate);
 
                 // Each suggestion has a display value plus the category id. The flags tell the
                 // client the category is already on this service.
-                var data_p = q_p_s.Select(sc => new
+                var serviceSuggestions = orderedServiceCategories.Select(sc => new
                 {
                     value = (string.Format("{0}{1}",
                         sc.Category.FullName,
@@ -69,21 +69,19 @@ namespace AlraNix.Mvc.MvcControllers
                     }
                 }).Take(10).ToArray();
 
-                results.AddRange(data_p);
+                results.AddRange(serviceSuggestions);
             }
             else
             {
-                var q_c = _dc.Categories.AsQueryable();
+                var categoryQuery = _dc.Categories.AsQueryable();
                 if (!string.IsNullOrEmpty(fs.FindQ))
                 {
-                    q_c = q_c.Where(x => EF.Functions.Like(Convert.ToString(x.NameXmlMapped).ToLower(), sq.ToLower()));
+                    categoryQuery = categoryQuery.Where(x => EF.Functions.Like(Convert.ToString(x.NameXmlMapped).ToLower(), sq.ToLower()));
                 }
-
-                var q_s = q_c;
 
                 // No ordering is applied here, so which 10 categories come back is up to the
                 // database.
-                var data = q_s
+                var data = categoryQuery
                     .Select(s => new { value = s.FullName ?? "", data = new { cid = s.Id } })
                     .Take(10).ToArray();
 
@@ -187,7 +185,7 @@ namespace AlraNix.Mvc.MvcControllers
                 .Include(s => s.Creator)
                 .FirstOrDefaultAsync(t => t.Id == id);
 
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             if (task == null)
             {
@@ -214,7 +212,7 @@ namespace AlraNix.Mvc.MvcControllers
             var maxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5;
 
             var result = await _taskService.GetTaskInfoViewModelAsync(_dc, task, serviceRoleId, null,
-                taskSubmitModel, editTokenObject, identity, false, maxExecutors, maxParticipants, debug);
+                taskSubmitModel, editTokenObject, principal, false, maxExecutors, maxParticipants, debug);
 
             return this.Json(result);
         }
@@ -222,7 +220,7 @@ namespace AlraNix.Mvc.MvcControllers
         [HttpPost]
         public async Task<JsonResult> ViewInfoWorkfowJson(int id, int serviceRoleId, int taskTypeId, string editToken = null, bool debug = false)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             // Same token handling as in ViewInfoJson: decode only when given, otherwise use an
             // empty model.
@@ -233,13 +231,13 @@ namespace AlraNix.Mvc.MvcControllers
             }
             editTokenObject = editTokenObject ?? new EditTokenViewModel();
 
-            var result = await _taskService.GetTaskInfoWorkflowViewModelAsync(_dc, id, taskTypeId, serviceRoleId, editTokenObject, identity, debug);
+            var result = await _taskService.GetTaskInfoWorkflowViewModelAsync(_dc, id, taskTypeId, serviceRoleId, editTokenObject, principal, debug);
             return this.Json(result);
         }
 
         public async Task<string> ViewJson(int id, int? tostatus, int? LifeTimeId, bool IsShort = true)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
             ViewData["IsShort"] = IsShort;
 
@@ -262,7 +260,7 @@ namespace AlraNix.Mvc.MvcControllers
             var maxExecutors = _settingsService.GetFromConfiguration<int?>("maxExecutors") ?? 5;
             var maxParticipants = _settingsService.GetFromConfiguration<int?>("maxParticipants") ?? 5;
             var model = await _taskService.GetTaskViewModelAsync(_dc, task, null,
-                taskSubmitModel, identity, false, maxExecutors, maxParticipants);
+                taskSubmitModel, principal, false, maxExecutors, maxParticipants);
 
             // The link lifetime id goes onto the short view or the full view, depending on
             // IsShort.
@@ -322,9 +320,9 @@ namespace AlraNix.Mvc.MvcControllers
                 ViewBag.CleanAndTotalTime = string.Format(ResourceHelper.GeneralResource("Task.NetTimeTotalTime"), taskResultTimeTotal, taskResultTime);
             }
 
-            // The principal is cast to IPrincipal to reach its identity's Id. IsCreator is then
+            // The Id of the principal's identity is read. IsCreator is then
             // derived by comparing that Id with the task creator.
-            model.identityId = (((System.Security.Principal.IPrincipal)identity).Identity as IAlraNixIdentity).Id;
+            model.identityId = (principal.Identity as IAlraNixIdentity).Id;
             model.IsCreator = model.CreatorId == model.identityId;
 
             // The model is serialized with DerivedClassContractResolver, which is configured for
@@ -341,8 +339,8 @@ namespace AlraNix.Mvc.MvcControllers
 
         public string Test()
         {
-            var identity = this.User as IAlraNixPrincipal;
-            return "Test - " + DateTime.Now.ToString() + " - " + identity.Identity.Name;
+            var principal = this.User as IAlraNixPrincipal;
+            return "Test - " + DateTime.Now.ToString() + " - " + principal.Identity.Name;
         }
 
         public string Test2([FromServices] IAlraNixPrincipal principal)
@@ -352,9 +350,9 @@ namespace AlraNix.Mvc.MvcControllers
 
         public string Test3(int id, int serviceRoleId, int taskTypeId, string editToken = null)
         {
-            var identity = this.User as IAlraNixPrincipal;
+            var principal = this.User as IAlraNixPrincipal;
 
-            return $"Test3 - {DateTime.Now.ToString()}  - {identity.Identity.Name} - {id} - {serviceRoleId} - {taskTypeId} - {editToken}";
+            return $"Test3 - {DateTime.Now.ToString()}  - {principal.Identity.Name} - {id} - {serviceRoleId} - {taskTypeId} - {editToken}";
         }
     }
 
