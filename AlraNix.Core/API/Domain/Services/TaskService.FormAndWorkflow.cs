@@ -77,20 +77,20 @@ namespace AlraNix.API.Domain.Services
                 // parts that were not recalculated.
                 if (workflowAndSLA.CalculateSLAData)
                 {
-                    taskPartialView.ReactionDate = (DateTime?)workflowAndSLA.SLAData?.ReactionTime;
-                    taskPartialView.Deadline = (DateTime?)workflowAndSLA.SLAData?.ResolutionTime;
+                    taskPartialView.ReactionDate = workflowAndSLA.SLAData?.ReactionTime;
+                    taskPartialView.Deadline = workflowAndSLA.SLAData?.ResolutionTime;
                 }
                 if (workflowAndSLA.CalculateWorkflowData)
                 {
                     // When WorkflowData is null, StatusId, Statuses and WorkflowId all stay null
                     // even though the flag is set.
-                    taskPartialView.StatusId = workflowAndSLA.WorkflowData != null ? (int?)workflowAndSLA.WorkflowData.SelectedStatusId : new int?();
-                    taskPartialView.Statuses = workflowAndSLA.WorkflowData?.Statuses.Select<StatusView, IdName>((Func<StatusView, IdName>)(x => new IdName()
+                    taskPartialView.StatusId = workflowAndSLA.WorkflowData != null ? workflowAndSLA.WorkflowData.SelectedStatusId : new int?();
+                    taskPartialView.Statuses = workflowAndSLA.WorkflowData?.Statuses.Select(x => new IdName()
                     {
                         Id = x.Id,
                         Name = x.Name
-                    })).ToArray();
-                    taskPartialView.WorkflowId = workflowAndSLA.WorkflowData != null ? (int?)workflowAndSLA.WorkflowData.WorkflowId : new int?();
+                    }).ToArray();
+                    taskPartialView.WorkflowId = workflowAndSLA.WorkflowData != null ? workflowAndSLA.WorkflowData.WorkflowId : new int?();
                 }
                 return taskPartialView;
             }
