@@ -185,7 +185,7 @@ namespace AlraNix.API.Domain.Services
             if (taskEdit.Name == null)
             {
                 TaskTypeMainField taskTypeMainField = dc.TaskTypeMainFields.FirstOrDefault(x =>
-                    x.TaskTypeId == typeId && x.MainField == 1);
+                    x.TaskTypeId == typeId && x.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Name);
                 if (taskTypeMainField != null && !string.IsNullOrEmpty(taskTypeMainField.DefaultValue))
                 {
                     submitTaskModel.Name = taskTypeMainField.DefaultValue;
@@ -194,7 +194,7 @@ namespace AlraNix.API.Domain.Services
             if (taskEdit.Description == null)
             {
                 TaskTypeMainField taskTypeMainField2 = dc.TaskTypeMainFields.FirstOrDefault(x =>
-                    x.TaskTypeId == typeId && x.MainField == 2);
+                    x.TaskTypeId == typeId && x.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Description);
                 if (taskTypeMainField2 != null && !string.IsNullOrEmpty(taskTypeMainField2.DefaultValue))
                 {
                     submitTaskModel.Description = taskTypeMainField2.DefaultValue;

@@ -52,16 +52,16 @@ namespace AlraNix.API.Domain.Services
             TaskFieldEnum byField;
             switch (field)
             {
-                case 1:
+                case (int)TaskFieldEnum.Priority:
                     byField = (TaskFieldEnum)field;
                     break;
-                case 2:
+                case (int)TaskFieldEnum.User:
                     byField = (TaskFieldEnum)field;
                     break;
-                case 3:
+                case (int)TaskFieldEnum.AssetType:
                     byField = (TaskFieldEnum)field;
                     break;
-                case 4:
+                case (int)TaskFieldEnum.Category:
                     byField = (TaskFieldEnum)field;
                     break;
                 default:
