@@ -219,7 +219,7 @@ namespace AlraNix.Agent
             var executorIds = _context.ServiceUserSimplyViews
                 .Where(u =>
                     u.ServiceId == service.Id
-                    && u.Role.TypeId == 1 // 1 - исполнитель
+                    && u.Role.TypeId == (int)AlraNix.Domain.Enums.RoleType.Executor // 1 - исполнитель
                     && !string.IsNullOrEmpty(u.User.Email)
                     && addresses.Contains(u.User.Email.Trim().ToLower())
                     && !u.IsArchive
@@ -1591,8 +1591,8 @@ namespace AlraNix.Agent
         /// <param name="name">Имя прикрепляемого файла.</param>
         public async Task<ImportMail> SaveMailToDb(EmailReader emailReader, MimeMessage email, DateTime dateOlder, string name = "Оригинал письма.")
         {
-            var usePop3 = _account.TypeId == 1;
-            var useMSGraph = _account.TypeId == 3;
+            var usePop3 = _account.TypeId == (int)MailConnectType.POP3;
+            var useMSGraph = _account.TypeId == (int)MailConnectType.MSGraph;
             var useImap = (!usePop3 && !useMSGraph);
             var elvetixEmail = (ElvetixMimeMessage)email;
             var mailFile = new ImportMailMessageFile();

@@ -248,7 +248,7 @@ namespace AlraNix.API.Domain.Services
                 EditorId = identity.Id,
                 OwnerId = !principal.IsInRole("viewusers") ? identity.Id : ObjectHelpers.DynamicToNullableInt32(assetEdit.OwnerId) ?? identity.Id,
                 Data = new XElement("data",
-                    assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != 6).Select(f =>
+                    assetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.File).Select(f =>
                         new XElement("field",
                             new XAttribute("id", f.Id),
                             new XText(!assetTypeFieldValues.ContainsKey(f.Id) ? "" :
@@ -390,7 +390,7 @@ namespace AlraNix.API.Domain.Services
                 if (asset.Data == null)
                 {
                     asset.Data = new XElement("data",
-                        asset.AssetType.AssetTypeFields.Where(atf => atf.FieldTypeId != 6).Select(f =>
+                        asset.AssetType.AssetTypeFields.Where(atf => atf.FieldTypeId != (int)FieldType.File).Select(f =>
                             new XElement("field",
                                 new XAttribute("id", f.Id),
                                 new XText(!assetTypeFieldValues.ContainsKey(f.Id) ? "" :

@@ -180,7 +180,7 @@ namespace AlraNix.API.Domain.Services
                     // copied as is by the final branch.
                     var fieldItem = loadFields.SingleOrDefault(x => x.Id == fieldId);
                     if (fieldItem != null &&
-                        fieldItem.FieldTypeId == 3)
+                        fieldItem.FieldTypeId == (int)FieldType.Date)
                     {
                         // Type 3 values are shifted into the caller's time zone; text that does
                         // not parse becomes an empty string, not an exception.

@@ -40,7 +40,7 @@ namespace AlraNix.API.Domain.Services
             // A missing field permission row means no restriction when viewing. Only an existing
             // row whose CanEdit is null blocks access, so viewing is stricter here than in Create
             // and Update, which need an explicit true.
-            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUserRoleId && x.TaskTypeMainField.TaskTypeId == expense.Task.TypeId && x.TaskTypeMainField.MainField == 11/*"Expenses"*/);
+            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUserRoleId && x.TaskTypeMainField.TaskTypeId == expense.Task.TypeId && x.TaskTypeMainField.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Expenses);
             if (perm != null && perm.CanEdit == null)
             {
                 throw new Exception("У вас нет прав просматривать трудозатраты.");
@@ -78,7 +78,7 @@ namespace AlraNix.API.Domain.Services
             {
                 throw new ArgumentException("Вы не назначены на сервис");
             }
-            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUserRoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == 11/*"Expenses"*/);
+            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUserRoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Expenses);
             if (perm != null && perm.CanEdit == null)
             {
                 throw new Exception("У вас нет прав просматривать трудозатраты.");
@@ -177,7 +177,7 @@ namespace AlraNix.API.Domain.Services
             var allExecutorIds = executorIds.Union(groupExecutorIds);
             if(allExecutorIds.Contains(userId) == false)
             {
-                var executor = dc.ServiceUserSimplyViews.Where(p => p.ServiceId == task.ServiceId && p.UserId == userId && p.Role.TypeId == 1).FirstOrDefault();
+                var executor = dc.ServiceUserSimplyViews.Where(p => p.ServiceId == task.ServiceId && p.UserId == userId && p.Role.TypeId == (int)AlraNix.Domain.Enums.RoleType.Executor).FirstOrDefault();
                 if (executor == null)
                 {
                     throw new Exception("Вы пытаетесь списать трудозатраты для пользователя, который не может быть исполнителем на заявке.");
@@ -192,7 +192,7 @@ namespace AlraNix.API.Domain.Services
                 throw new ArgumentException("Вы не назначены на сервис");
             }
 
-            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == 11/*"Expenses"*/);
+            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Expenses);
             // Adding requires an explicit permission row with CanEdit == true. A missing row
             // refuses, unlike in Get.
             if (perm == null || perm.CanEdit != true) throw new Exception("У вас нет прав добавлять трудозатраты.");
@@ -296,7 +296,7 @@ namespace AlraNix.API.Domain.Services
                     throw new ArgumentException("Вы не назначены на сервис");
                 }
 
-                var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == 11/*"Expenses"*/);
+                var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Expenses);
                 if (perm == null || perm.CanEdit != true) throw new Exception("У вас нет прав изменять трудозатраты.");
 
                 var rolePermissions = dc.RolePermissions
@@ -324,7 +324,7 @@ namespace AlraNix.API.Domain.Services
                     // Reassignment follows the same eligibility rule as Create.
                     if (allExecutorIds.Contains((int)expenseEdit.UserId) == false)
                     {
-                        var executor = dc.ServiceUserSimplyViews.Where(p => p.ServiceId == task.ServiceId && p.UserId == expenseEdit.UserId && p.Role.TypeId == 1).FirstOrDefault();
+                        var executor = dc.ServiceUserSimplyViews.Where(p => p.ServiceId == task.ServiceId && p.UserId == expenseEdit.UserId && p.Role.TypeId == (int)AlraNix.Domain.Enums.RoleType.Executor).FirstOrDefault();
                         if (executor == null)
                         {
                             throw new Exception("Вы пытаетесь списать трудозатраты для пользователя, который не может быть исполнителем на заявке.");
@@ -390,7 +390,7 @@ namespace AlraNix.API.Domain.Services
                 throw new ArgumentException("Вы не назначены на сервис.");
             }
 
-            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == 11/*"Expenses"*/);
+            var perm = dc.TaskTypeMainFieldPermissions.FirstOrDefault(x => x.RoleId == serviceUser.RoleId && x.TaskTypeMainField.TaskTypeId == task.TypeId && x.TaskTypeMainField.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Expenses);
             if (perm == null || perm.CanEdit != true) throw new Exception("У вас нет прав изменять трудозатраты.");
 
             // The owner may always delete their own record, subject to the field permission.

@@ -33,7 +33,7 @@ namespace AlraNix.API.Domain.Services
             if (task == null || !task.CanView(dc, identity))
                 throw new Exception($"Нет заявки с ID = {taskid} или у вас недостаточно прав для её просмотра");
 
-            var isExecutor = dc.ServiceUserSimplyViews.Any(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && !su.IsDeleted && su.Role.TypeId == 1);
+            var isExecutor = dc.ServiceUserSimplyViews.Any(su => su.ServiceId == task.ServiceId && su.UserId == identity.Id && !su.IsDeleted && su.Role.TypeId == (int)AlraNix.Domain.Enums.RoleType.Executor);
             var query = dc.TaskLifetimes.Where(l => l.TaskId == taskid && (isExecutor || l.IsPublic));
             query = lastcommentsontop == true ? query.OrderByDescending(l => l.Date).ThenByDescending(l => l.Id) : query.OrderBy(l => l.Date).ThenBy(l => l.Id);
 

@@ -120,7 +120,7 @@ namespace AlraNix.Web.API.Controllers
                 var role = dc.Roles.FirstOrDefault(r => r.Id == identity.RoleId);
                 // Only roles whose TypeId is 1 may start calls; a missing role row makes role null
                 // and this line throws.
-                if (role.TypeId != 1)
+                if (role.TypeId != (int)AlraNix.Domain.Enums.RoleType.Executor)
                     return StatusCode(403);
 
                 var settings = dc.Asterisks.FirstOrDefault();
