@@ -126,20 +126,20 @@ public partial class AlraNixAgent : IDisposable
                     {
                         try
                         {
-                            var rule2 = await _context.ServiceStatusRules.Where(s => s.ServiceId == task.ServiceId)
+                            var serviceStatusRule = await _context.ServiceStatusRules.Where(s => s.ServiceId == task.ServiceId)
                                 .FirstOrDefaultAsync(s => s.StatusId == toStatus.Id);
 
-                            bool removeExecutorsWhenReceive =
+                            bool removeParticipantsOnInitialStatus =
                                 SettingsHelper.GetCurrentBoolSetting(_context, "RemoveParticipantsOnInitialStatus",
                                     task.TypeId, task.TaskType);
-                            bool removeExecuntorWhenServiceChange =
+                            bool removeExecutorsOnServiceChange =
                                 SettingsHelper.GetCurrentBoolSetting(_context, "RemoveExecutorsOnServiceChange",
                                     task.TypeId, task.TaskType);
                             // The task is always in the workflow map here because its id was taken
                             // from that map.
                             ChangeStatus(task, toStatus, comment, objEvaluation, intervalSettings,
-                                workflows.First(t => t.Key == task.Id).Value, rule2,
-                                removeExecuntorWhenServiceChange, removeExecutorsWhenReceive, 0);
+                                workflows.First(t => t.Key == task.Id).Value, serviceStatusRule,
+                                removeExecutorsOnServiceChange, removeParticipantsOnInitialStatus, 0);
                             // Detaching after each change keeps a failed or finished task from
                             // being tracked again when the next task is changed.
                             _context.Entry(task).State = EntityState.Detached;
