@@ -210,7 +210,7 @@ namespace AlraNix.Agent
             // The database lookback goes one day before the search date. For example, date
             // 2024-03-10 keeps stored mails dated 03-09 or later. This covers messages near the
             // day boundary that the day-based server search can still return.
-            var date1 = date.AddDays(-1);
+            var lookbackDate = date.AddDays(-1);
 
             string[] existentEmails;
 
@@ -218,13 +218,13 @@ namespace AlraNix.Agent
             {
                 existentEmails = dc.ImportMails.
                  Where(m => (m.Processed ?? false) && m.MailAccountId == _account.Id
-                                && m.MSGraphMailId != null && m.Date != null && m.Date.Value >= date1.Date).Select(m => m.MSGraphMailId).ToArray();
+                                && m.MSGraphMailId != null && m.Date != null && m.Date.Value >= lookbackDate.Date).Select(m => m.MSGraphMailId).ToArray();
             }
             else
             {
                 existentEmails = dc.ImportMails.
                    Where(m => (m.Processed ?? false) && m.MailAccountId == _account.Id
-                                    && (_imap != null && m.ImapMailId != null) && m.Date != null && m.Date.Value >= date1.Date).Select(m => _imap != null ? m.ImapMailId : m.Serial).ToArray();
+                                    && (_imap != null && m.ImapMailId != null) && m.Date != null && m.Date.Value >= lookbackDate.Date).Select(m => _imap != null ? m.ImapMailId : m.Serial).ToArray();
             }
 
             if (_account.TypeId == (int)MailConnectType.MSGraph)
@@ -462,21 +462,21 @@ namespace AlraNix.Agent
                             case 2:
                                 var newString = match.ToString();
                                 //Removing li styles
-                                var regexp2 = new System.Text.RegularExpressions.Regex(@"<li[^>]*>");
-                                if (regexp2.IsMatch(match.ToString()))
+                                var liOpenTagRegex = new System.Text.RegularExpressions.Regex(@"<li[^>]*>");
+                                if (liOpenTagRegex.IsMatch(match.ToString()))
                                 {
                                     // Each opening li tag becomes a tab, a bullet entity and two
                                     // spaces. Each closing tag later becomes CRLF.
-                                    newString = regexp2.Matches(match.ToString()).Cast<object>().Aggregate(newString, (current, style) => current.Replace(style.ToString(), "\t&#149;&nbsp;&nbsp;"));
+                                    newString = liOpenTagRegex.Matches(match.ToString()).Cast<object>().Aggregate(newString, (current, style) => current.Replace(style.ToString(), "\t&#149;&nbsp;&nbsp;"));
                                 }
                                 taskBody = taskBody.Replace(match.ToString(), newString.Replace("</li>", "\r\n"));
                                 break;
                             case 3:
                                 var series = 0;
-                                var regexp3 = new System.Text.RegularExpressions.Regex(@"<(li)[^>]*>((?:(?!</\1>).)*)</\1>", RegexOptions.IgnoreCase);
-                                if (regexp3.IsMatch(match.ToString()))
+                                var liElementRegex = new System.Text.RegularExpressions.Regex(@"<(li)[^>]*>((?:(?!</\1>).)*)</\1>", RegexOptions.IgnoreCase);
+                                if (liElementRegex.IsMatch(match.ToString()))
                                 {
-                                    var matches2 = regexp3.Matches(match.ToString());
+                                    var matches2 = liElementRegex.Matches(match.ToString());
                                     var newString2 = "";
                                     foreach (var match2 in matches2)
                                     {
@@ -569,12 +569,12 @@ namespace AlraNix.Agent
 
             var html = ParseGoogleDriveLinkHtmlBody(email.HtmlBody) ?? "";
             var mailRuLink = ParseMailRuLinkHtmlBody(html);
-            var regex3 = new System.Text.RegularExpressions.Regex(@"alt=""[^""]+""");
-            if (regex3.IsMatch(html))
+            var altAttributeRegex = new System.Text.RegularExpressions.Regex(@"alt=""[^""]+""");
+            if (altAttributeRegex.IsMatch(html))
             {
                 // Alt attributes are removed so that image alt text is not carried into the
                 // extracted plain text.
-                html = regex3.Replace(html, "");
+                html = altAttributeRegex.Replace(html, "");
             }
             var taskBody = await html.GetTextBody(email.TextBody, isReply);
             // The cloud-link block is appended only for replies, and only when the body does not
