@@ -272,11 +272,11 @@ namespace AlraNix.Agent
                     if (workflowMatrixFromDb.Count == 0)
                     {
                         // Falls back to the base rules table when the view has no row.
-                        var workflowMatrixFromDb2 = await _context.WorkflowRules.Where(n => n.TaskTypeId == wMatrixTask.Key.Split('_')[0] && n.StatusId == Convert.ToInt32(wMatrixTask.Key.Split('_')[1]))
+                        var workflowRulesFromTable = await _context.WorkflowRules.Where(n => n.TaskTypeId == wMatrixTask.Key.Split('_')[0] && n.StatusId == Convert.ToInt32(wMatrixTask.Key.Split('_')[1]))
                             .Where(n => n.Precondition == null || n.Precondition == "")
                             .Where(n => n.ConditionsDescription == null || n.ConditionsDescription == "")
                             .Where(n => n.ApproverGroupId == 0).ToListAsync();
-                        if (workflowMatrixFromDb2.Count != 0)
+                        if (workflowRulesFromTable.Count != 0)
                         {
                             foreach (var task in wMatrixTask)
                             {

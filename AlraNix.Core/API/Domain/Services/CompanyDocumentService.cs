@@ -174,13 +174,13 @@ public class CompanyDocumentService: BaseService, ICompanyDocumentService
 
         Paginate(Count, pagesize, page);
 
-        var result2 = result
+        var pageItems = result
             .Skip((Page - 1) * PageSize)
             .Take(PageSize);
 
         var docs = new List<dynamic>();
 
-        foreach (var item in result2)
+        foreach (var item in pageItems)
         {
             dynamic res = new System.Dynamic.ExpandoObject();
             res.Id = item.Id;

@@ -193,11 +193,11 @@ namespace AlraNix.API.Domain.Services
             }
             if (taskEdit.Description == null)
             {
-                TaskTypeMainField taskTypeMainField2 = dc.TaskTypeMainFields.FirstOrDefault(x =>
+                TaskTypeMainField descriptionMainField = dc.TaskTypeMainFields.FirstOrDefault(x =>
                     x.TaskTypeId == typeId && x.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Description);
-                if (taskTypeMainField2 != null && !string.IsNullOrEmpty(taskTypeMainField2.DefaultValue))
+                if (descriptionMainField != null && !string.IsNullOrEmpty(descriptionMainField.DefaultValue))
                 {
-                    submitTaskModel.Description = taskTypeMainField2.DefaultValue;
+                    submitTaskModel.Description = descriptionMainField.DefaultValue;
                 }
             }
             if (taskEdit.CategoryIds == null)

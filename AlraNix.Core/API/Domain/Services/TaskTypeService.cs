@@ -87,12 +87,12 @@ namespace AlraNix.API.Domain.Services
             useFields.Add("Id");
             useFields = useFields.Distinct().ToList();
 
-            IQueryable<dynamic> query2 = sql.OrderBy(x => x.SortOrder).SelectDynamic(useFields).Cast<dynamic>();
+            IQueryable<dynamic> orderedQuery = sql.OrderBy(x => x.SortOrder).SelectDynamic(useFields).Cast<dynamic>();
 
             // Paginate must run before Skip/Take, because it sets Page and PageSize from the total
             // count of the filtered query.
             Paginate(sql.Count(), pagesize, page);
-            var query3 = query2.Skip((Page - 1) * PageSize).Take(PageSize);
+            var pageQuery = orderedQuery.Skip((Page - 1) * PageSize).Take(PageSize);
 
             var typeList = new List<dynamic>();
             string taskTypesImageFolderUrl = ApiUrlHelper.GetTaskTypesImageFolderUrl(baseUrl);
@@ -104,7 +104,7 @@ namespace AlraNix.API.Domain.Services
                 permittedServices = Service.GetTaskTypesByUserId(AuthHelper.GetIdentityId(), serviceid, dc).Select(x => x.Id).ToArray(); ;
             }
 
-            foreach (var type in query3)
+            foreach (var type in pageQuery)
             {
                 // Only rows actually returned on this page are counted.
                 CountOnPage++;
