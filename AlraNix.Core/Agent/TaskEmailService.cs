@@ -137,8 +137,7 @@ namespace AlraNix.Agent
         /// <param name="email">Email пользователя.</param>
         public async Task<User> GetUserByEmailSender(string email)
         {
-            var user = await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && (!u.IsArchive));
-            return user;
+            return await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && (!u.IsArchive));
         }
 
         /// <summary>
@@ -150,8 +149,7 @@ namespace AlraNix.Agent
         /// <returns>Пользователь с указанным email или пользователья по умолчанию.</returns>
         private async Task<User> GetUserByEmailSender(ImportMailAccount account, Task task, string email)
         {
-            var user = await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && !u.IsArchive) ?? account.DefaultUser;
-            return user;
+            return await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && !u.IsArchive) ?? account.DefaultUser;
         }
         /// <summary>
         /// Проверяет возможность создания задачи/коментирования.

@@ -320,14 +320,12 @@ namespace AlraNix.Web.Toolkit {
             var dynId = id + (value != null ? value.ToString() : null);
             var selClasses = string.IsNullOrEmpty(classes) ? "" : "class=\"" + classes + "\"";
             var selSelected = selected ? " checked" : "";
-            string res = string.Format("<input type=\"checkbox\" id=\"{0}\" name=\"{1}\" value=\"{2}\" {3} {4} {5}/>", multiple ? dynId : id, id, HttpUtility.HtmlEncode(Convert.ToString(value)), selClasses, selSelected, addparams);
-            return res;
+            return string.Format("<input type=\"checkbox\" id=\"{0}\" name=\"{1}\" value=\"{2}\" {3} {4} {5}/>", multiple ? dynId : id, id, HttpUtility.HtmlEncode(Convert.ToString(value)), selClasses, selSelected, addparams);
         }
 
         public static string CheckboxWithLabel(string id, object value, string lable, string classes, bool? selected, bool multiple, string addparams) {
             var checkbox = Checkbox(id, value, classes, selected ?? false, multiple, addparams);
-            var res = $"{checkbox}<label for=\"{id}\" class=\"center-label user-select-none \">{lable}</label>";
-            return res;
+            return $"{checkbox}<label for=\"{id}\" class=\"center-label user-select-none \">{lable}</label>";
         }
 
         public static string Button(string type, string id, string onclick, string text, string classes) {

@@ -46,8 +46,7 @@ namespace AlraNix.Web.API.Controllers
             {
                 // Arguments go through in the same order as declared, so a new parameter must be
                 // added in both places.
-                var result = Service.GetTasks(DataContext, principal, searchCondition, fields, sort, include, search, serviceid, filterid, archive, pagesize, page, isLikeSearch, count, taskFilter);
-                return result;
+                return Service.GetTasks(DataContext, principal, searchCondition, fields, sort, include, search, serviceid, filterid, archive, pagesize, page, isLikeSearch, count, taskFilter);
             }
             catch (Exception ex)
             {
