@@ -74,7 +74,7 @@ namespace AlraNix.Agent
         {
             _context?.Dispose();
             _adSyncContext?.Dispose();
-            _adSyncContext2?.Dispose();
+            _adSyncProfileContext?.Dispose();
         }
 
         /// <summary>Writes a row of the event log of the given database and returns its id (0 if it failed).</summary>
@@ -431,10 +431,10 @@ namespace AlraNix.Agent
                         }
                         _adSyncContext.SaveChanges();
                     }
-                    var p = _adSyncContext2.ADSyncProfiles.First(x => x.Id == profile.Id);
+                    var p = _adSyncProfileContext.ADSyncProfiles.First(x => x.Id == profile.Id);
                     p.LastScheduleSync = now;
                     p.ManualSyncRequired = false;
-                    _adSyncContext2.SaveChanges();
+                    _adSyncProfileContext.SaveChanges();
                     Log("Синхронизация с AD завершена", "AD synchronization is finished",
                         $"Профиль \"{profile.Name}\": подразделений добавлено {_insertDeparments}, обновлено {_updateDeparments}; пользователей добавлено {_insertUsers}, обновлено {_updateUsers}, в архиве {_archiveUsers}",
                         $"Profile \"{profile.Name}\": departments added {_insertDeparments}, updated {_updateDeparments}; users added {_insertUsers}, updated {_updateUsers}, archived {_archiveUsers}",

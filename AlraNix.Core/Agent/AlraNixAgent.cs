@@ -55,7 +55,7 @@ namespace AlraNix.Agent
 
         private readonly AlraNixDataContext _adSyncContext;
 
-        private readonly AlraNixDataContext _adSyncContext2;
+        private readonly AlraNixDataContext _adSyncProfileContext;
 
         private readonly string _connectionString;
 
@@ -101,7 +101,7 @@ namespace AlraNix.Agent
                 _context = new AlraNixDataContext(connectionString, enableRetryOnFailure);
                 _logger = logger;
                 _adSyncContext = new AlraNixDataContext(connectionString, enableRetryOnFailure);
-                _adSyncContext2 = new AlraNixDataContext(connectionString, enableRetryOnFailure);
+                _adSyncProfileContext = new AlraNixDataContext(connectionString, enableRetryOnFailure);
                 _connectionString = connectionString;
                 _settingsService = new AgentSettingsService(_context);
                 _taskFileService = new TaskFileService();
