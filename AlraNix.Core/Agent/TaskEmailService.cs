@@ -137,8 +137,7 @@ namespace AlraNix.Agent
         /// <param name="email">Email пользователя.</param>
         public async Task<User> GetUserByEmailSender(string email)
         {
-            var user = await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && (!u.IsArchive));
-            return user;
+            return await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && (!u.IsArchive));
         }
 
         /// <summary>
@@ -150,8 +149,7 @@ namespace AlraNix.Agent
         /// <returns>Пользователь с указанным email или пользователья по умолчанию.</returns>
         private async Task<User> GetUserByEmailSender(ImportMailAccount account, Task task, string email)
         {
-            var user = await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && !u.IsArchive) ?? account.DefaultUser;
-            return user;
+            return await _context.Users.FirstOrDefaultAsync(u => (u.Email != null) && (u.Email != "") && (u.Email.ToUpper() == email.ToUpper()) && !u.IsArchive) ?? account.DefaultUser;
         }
         /// <summary>
         /// Проверяет возможность создания задачи/коментирования.
@@ -219,7 +217,7 @@ namespace AlraNix.Agent
             var executorIds = _context.ServiceUserSimplyViews
                 .Where(u =>
                     u.ServiceId == service.Id
-                    && u.Role.TypeId == 1 // 1 - исполнитель
+                    && u.Role.TypeId == (int)AlraNix.Domain.Enums.RoleType.Executor // 1 - исполнитель
                     && !string.IsNullOrEmpty(u.User.Email)
                     && addresses.Contains(u.User.Email.Trim().ToLower())
                     && !u.IsArchive
@@ -1591,8 +1589,8 @@ namespace AlraNix.Agent
         /// <param name="name">Имя прикрепляемого файла.</param>
         public async Task<ImportMail> SaveMailToDb(EmailReader emailReader, MimeMessage email, DateTime dateOlder, string name = "Оригинал письма.")
         {
-            var usePop3 = _account.TypeId == 1;
-            var useMSGraph = _account.TypeId == 3;
+            var usePop3 = _account.TypeId == (int)MailConnectType.POP3;
+            var useMSGraph = _account.TypeId == (int)MailConnectType.MSGraph;
             var useImap = (!usePop3 && !useMSGraph);
             var elvetixEmail = (ElvetixMimeMessage)email;
             var mailFile = new ImportMailMessageFile();
