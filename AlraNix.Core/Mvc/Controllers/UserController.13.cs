@@ -1,6 +1,0 @@
-namespace AlraNix.Mvc.Controllers
-{
-    public partial class UserController
-    {
-    }
-}
