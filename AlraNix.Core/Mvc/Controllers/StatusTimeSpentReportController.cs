@@ -536,7 +536,7 @@ namespace AlraNix.Mvc.Controllers
 			    var userGroup = grr;
 
 			    var row = new StatusTimeSpentReportTableRow();
-			    // One zero total per column, so the join at 509 always finds a partner and keeps
+			    // One zero total per column, so the join below always finds a partner and keeps
 			    // this list's order.
 			    var taskGroupRows = columns.Select(x => new { IndicatorId = x.IndicatorId, TimeDuration = new TimeSpan(0)}).ToList();
 
@@ -595,8 +595,8 @@ namespace AlraNix.Mvc.Controllers
 					    row.ChildRows.Add(r);
 					}
 				}
-			    // Child rows are sorted within each executor; executors themselves are sorted at
-			    // 574.
+			    // Child rows are sorted within each executor; executors themselves are sorted further
+			    // down.
 			    if (rebuild)
 			    {
 				    row.ChildRows = Order(row.ChildRows.ToList(), order);
