@@ -8,7 +8,6 @@ using AlraNix.Web.Infrastructure.Controller;
 using TableController = AlraNix.Web.Infrastructure.Controller.TableController<AlraNix.Domain.Models.AlraNixDataContext, AlraNix.Domain.Models.Service>;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.ViewModels;
-using DC = AlraNix.Domain.Models.AlraNixDataContext;
 using AlraNix.Common.ActionResult;
 using AlraNix.Domain.Helpers;
 using AlraNix.Common.Exceptions;
@@ -33,7 +32,7 @@ namespace AlraNix.Mvc.Controllers
                 return;
             }
 
-            using (var db = new DC())
+            using (var db = new AlraNixDataContext())
             {
                 var service = GetEntity(db, serviceid);
                 if (service == null)
@@ -85,7 +84,7 @@ namespace AlraNix.Mvc.Controllers
 
             var roles = new List<Role>();
 
-            using (var db = new DC())
+            using (var db = new AlraNixDataContext())
             {
                 foreach (var serviceId in serviceIds)
                 {
@@ -132,7 +131,7 @@ namespace AlraNix.Mvc.Controllers
                 return;
             }
 
-            using (var db = new DC())
+            using (var db = new AlraNixDataContext())
             {
                 var service = GetEntity(db, serviceid);
                 if (service == null)
@@ -184,7 +183,7 @@ namespace AlraNix.Mvc.Controllers
                     if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "id")) &&
                         int.TryParse(RequestHelper.QueryForm(Request, "id"), out categoryId))
                     {
-                        using (var db = new DC())
+                        using (var db = new AlraNixDataContext())
                         {
                             var service = GetEntity(db, RequestHelper.QueryForm(Request, "serviceid"));
                             if (service == null)
@@ -287,7 +286,7 @@ namespace AlraNix.Mvc.Controllers
                     if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "id")) &&
                         int.TryParse(RequestHelper.QueryForm(Request, "id"), out categoryId))
                     {
-                        using (var db = new DC())
+                        using (var db = new AlraNixDataContext())
                         {
                             var service = GetEntity(db, RequestHelper.QueryForm(Request, "serviceid"));
                             if (service == null)

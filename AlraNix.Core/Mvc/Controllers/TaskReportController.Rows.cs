@@ -26,16 +26,14 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Web;
 using Settings = AlraNix.Common.Settings;
-using RAContext = AlraNix.Domain.Models.AlraNixDataContext;
-using RAEntity = AlraNix.Domain.ViewModels.TaskDetails;
 
 namespace AlraNix.Mvc.Controllers
 {
-	internal partial class TaskReportController : ReportController<RAContext, Task>
+	internal partial class TaskReportController : ReportController<AlraNixDataContext, Task>
 	{
-        protected override void RowAdded(RAContext dc, object _entity, ref DataRow dr)
+        protected override void RowAdded(AlraNixDataContext dc, object _entity, ref DataRow dr)
         {
-            RAEntity entity = (TaskDetails)_entity;
+            TaskDetails entity = (TaskDetails)_entity;
             string globalTimeZoneId = Settings.DBSettings["TimeZone"];
             string UserTimeZoneId = base.Identity.TimeZoneId ?? globalTimeZoneId;
 
@@ -80,7 +78,7 @@ namespace AlraNix.Mvc.Controllers
             GenerateExtendedUserFields(UserFields, entity, UserTimeZoneId, ref dr);
         }
 
-        private void GenerateExtendedFields(IEnumerable<TaskType> taskTypes, RAEntity entity, string userTimeZoneId, ref DataRow dr)
+        private void GenerateExtendedFields(IEnumerable<TaskType> taskTypes, TaskDetails entity, string userTimeZoneId, ref DataRow dr)
         {
             foreach (var taskType in taskTypes)
             {
@@ -139,7 +137,7 @@ namespace AlraNix.Mvc.Controllers
             }
         }
 
-        private void GenerateExtendedUserFields(IEnumerable<UserField> userField, RAEntity entity, string userTimeZoneId, ref DataRow dr)
+        private void GenerateExtendedUserFields(IEnumerable<UserField> userField, TaskDetails entity, string userTimeZoneId, ref DataRow dr)
         {
             foreach (var field in userField)
             {
@@ -181,7 +179,7 @@ namespace AlraNix.Mvc.Controllers
             }
         }
 
-        protected override IQueryable<Task> Order(RAContext dc, IQueryable<Task> query)
+        protected override IQueryable<Task> Order(AlraNixDataContext dc, IQueryable<Task> query)
         {
             if (_groupColumn != null)
             {
@@ -236,7 +234,7 @@ namespace AlraNix.Mvc.Controllers
             }
         }
 
-        protected override void PrepareDataTable(RAContext dc, ref DataTable dt)
+        protected override void PrepareDataTable(AlraNixDataContext dc, ref DataTable dt)
         {
             base.PrepareDataTable(dc, ref dt);
             if (OrderField != null && dt.Columns.Contains(OrderField))
