@@ -5,7 +5,6 @@ using System.Linq;
 using AlraNix.Domain.Models;
 using AlraNix.Security;
 using AlraNix.Web.Infrastructure.Controller;
-using TableController = AlraNix.Web.Infrastructure.Controller.TableController<AlraNix.Domain.Models.AlraNixDataContext, AlraNix.Domain.Models.Service>;
 using AlraNix.Common.Helpers;
 using AlraNix.Domain.ViewModels;
 using AlraNix.Common.ActionResult;
