@@ -147,7 +147,7 @@ namespace AlraNix.Mvc.Controllers
 		{
 			var userAdditionalFieldValues = new List<UserAdditionalFieldValueView>();
 			// Only user fields of type 1, 2, 3, 4 or 7 can be mapped, in their sort order.
-			foreach (var field in dc.UserFields.Where(f => f.FieldTypeId == 1 || f.FieldTypeId == 2 || f.FieldTypeId == 3 || f.FieldTypeId == 4 || f.FieldTypeId == 7).OrderBy(f => f.SortOrder))
+			foreach (var field in dc.UserFields.Where(f => f.FieldTypeId == (int)Domain.FieldType.String || f.FieldTypeId == (int)Domain.FieldType.Numeric || f.FieldTypeId == (int)Domain.FieldType.Date || f.FieldTypeId == (int)Domain.FieldType.Bool || f.FieldTypeId == (int)Domain.FieldType.Text).OrderBy(f => f.SortOrder))
 			{
 				// A field with no saved mapping shows as an empty string, never null.
 				var fieldValue = dc.ADSyncUserFields.Where(f => f.ADSyncProfileId == profileId && f.UserFieldId == field.Id).Select(f => f.Value).FirstOrDefault() ?? "";

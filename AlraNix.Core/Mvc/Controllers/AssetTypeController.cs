@@ -104,7 +104,7 @@ namespace AlraNix.Mvc.Controllers
 				var i = 0;
 				foreach (var field in assetType.AssetTypeFields)
 				{
-					if (field.FieldTypeId == 9)
+					if (field.FieldTypeId == (int)Domain.FieldType.CustomHtml)
                     {
 						del.Add(field.Id);
 						// A plain HTML field is only collected for removal below; its style and

@@ -1754,7 +1754,7 @@ namespace AlraNix.Mvc.Controllers
             var permissions = dc.CompanyFieldPermissions.Where(x => x.RoleId == curentUserRole.Id).ToList();
 
             foreach (var f in dc.CompanyFields.ToList().Where(x =>
-                (permissions.All(p => p.FieldId != x.Id) || permissions.Any(p => p.FieldId == x.Id && !p.Deny)) && x.FieldTypeId != 9))
+                (permissions.All(p => p.FieldId != x.Id) || permissions.Any(p => p.FieldId == x.Id && !p.Deny)) && x.FieldTypeId != (int)FieldType.CustomHtml))
             {
                 int width;
                 switch (f.CustomFieldId)

@@ -50,7 +50,7 @@ namespace AlraNix.Mvc.Controllers
             // fields the order is "5|0".
             if (entity.Id == 0)
             {
-                entity.FieldTypeId = 1;
+                entity.FieldTypeId = (int)FieldType.String;
                 entity.SortOrder = string.Format("{0}|0", (dc.CompanyFields.Count() + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             NameValueCollection options = CompanyField.Options;

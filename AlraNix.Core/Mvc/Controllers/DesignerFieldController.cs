@@ -69,7 +69,7 @@ namespace AlraNix.Mvc.Controllers
             // fields give "4|0".
             if (field.Id == 0)
             {
-                field.FieldTypeId = 1;
+                field.FieldTypeId = (int)FieldType.String;
                 string containerId = RequestHelper.QueryForm(Request, "ContainerId");
                 if (!string.IsNullOrEmpty(containerId))
                 {

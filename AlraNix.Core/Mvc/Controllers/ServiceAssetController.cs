@@ -123,7 +123,7 @@ namespace AlraNix.Mvc.Controllers
                                 var assettypefield = dc.AssetTypeFields.SingleOrDefault(f => f.Id == fieldid);
                                 if (assettypefield != null)
                                 {
-                                    if (assettypefield.FieldTypeId == 2)
+                                    if (assettypefield.FieldTypeId == (int)Domain.FieldType.Numeric)
                                     {
                                         System.Linq.Expressions.Expression<Func<Asset, float?>> keySelector =
                                             a => dc.uf_GetNumericAssetAttribute(a.Id, fieldid);

@@ -332,7 +332,7 @@ namespace AlraNix.Mvc.Controllers
 
             var curentUserRole = dc.Users.First(u => u.Id == Identity.Id).Role;
             var permissions = dc.UserFieldPermissions.Where(x => x.RoleId == curentUserRole.Id).ToList();
-            foreach (var field in dc.UserFields.ToList().Where(x => (permissions.All(p => p.FieldId != x.Id) || permissions.Any(p => p.FieldId == x.Id && !p.Deny)) && x.FieldTypeId != 9))
+            foreach (var field in dc.UserFields.ToList().Where(x => (permissions.All(p => p.FieldId != x.Id) || permissions.Any(p => p.FieldId == x.Id && !p.Deny)) && x.FieldTypeId != (int)FieldType.CustomHtml))
             {
                 var newColumn = new Column
                 {
