@@ -138,7 +138,7 @@ namespace AlraNix.Mvc.Controllers
                     var user = dc.Users.SingleOrDefault(u => u.Id == creatorId);
                     if (user != null)
                     {
-                        isService = dc.ServiceUserViews.Any(su => su.UserId == user.Id && su.ServiceId == entity.ServiceId && su.RoleType == 1);
+                        isService = dc.ServiceUserViews.Any(su => su.UserId == user.Id && su.ServiceId == entity.ServiceId && su.RoleType == (int)Domain.Enums.RoleType.Executor);
                         UploadFiles(dc, entity, user);
                         AddDefaultServiceExecutor(dc, entity, user);
                     }
@@ -207,7 +207,7 @@ namespace AlraNix.Mvc.Controllers
                     entity.Description += "\nНомер заказа: " + RequestHelper.QueryForm(Request, "requestnumber");
                 }
 
-                isService = dc.ServiceUserViews.FirstOrDefault(su => su.UserId == user.Id && su.ServiceId == entity.ServiceId)?.RoleType == 1;
+                isService = dc.ServiceUserViews.FirstOrDefault(su => su.UserId == user.Id && su.ServiceId == entity.ServiceId)?.RoleType == (int)Domain.Enums.RoleType.Executor;
 
                 entity.CreatorId = user.Id;
                 entity.IssuerId = entity.CreatorId;

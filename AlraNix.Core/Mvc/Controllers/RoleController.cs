@@ -305,11 +305,11 @@ namespace AlraNix.Mvc.Controllers
 
 				// Type 1 roles may not hold editowncompanyusers and type 2 roles may not hold
 				// editusers; the rights are stripped here even if the form posted them.
-				if (ownedituser != null && role.TypeId == 1 && ids.Contains(ownedituser.Id))
+				if (ownedituser != null && role.TypeId == (int)Domain.Enums.RoleType.Executor && ids.Contains(ownedituser.Id))
 				{
 					ids = ids.Where(i => i != ownedituser.Id).ToArray();
 				}
-				if (edituser != null && role.TypeId == 2 && ids.Contains(edituser.Id))
+				if (edituser != null && role.TypeId == (int)Domain.Enums.RoleType.Client && ids.Contains(edituser.Id))
 				{
 					ids = ids.Where(i => i != edituser.Id).ToArray();
 				}
@@ -319,7 +319,7 @@ namespace AlraNix.Mvc.Controllers
 				if (ids.Length == 0)
 				{
 					dc.RolePermissions.RemoveRange(role.RolePermissions);
-					role.AvailableRolesForCreate = role.TypeId == 1 ? Request.QueryForm("arid") : Request.QueryForm("ownarid");
+					role.AvailableRolesForCreate = role.TypeId == (int)Domain.Enums.RoleType.Executor ? Request.QueryForm("arid") : Request.QueryForm("ownarid");
 				}
 				else
 				{

@@ -543,7 +543,7 @@ namespace AlraNix.Mvc.Controllers
                     : TaskService.FilterTasksByUser(dc, dc.Tasks, Identity);
 
                 // Keeps only tasks whose service has a service-user link with Role.TypeId 1.
-                IQueryable<int> services = dc.ServiceUserSimplyViews.Where(su => su.Role.TypeId == 1).Select(su => su.ServiceId);
+                IQueryable<int> services = dc.ServiceUserSimplyViews.Where(su => su.Role.TypeId == (int)Domain.Enums.RoleType.Executor).Select(su => su.ServiceId);
 
                 _baseQuery = _baseQuery.Where(t => services.Contains(t.ServiceId));
 

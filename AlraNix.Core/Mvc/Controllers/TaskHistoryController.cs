@@ -225,7 +225,7 @@ public class TaskHistoryController : TableController<AlraNixDataContext, TaskHis
         // A comment is kept only if it is non-empty and either the user's role on the ticket's
         // service has TypeId 1 or the text does not end with the [INTERNAL] marker; the marker is
         // then stripped. For other users an internal comment becomes an empty string.
-        var clearComment = !string.IsNullOrEmpty(comment) && (role != null && role.TypeId == 1 || !comment.EndsWith("[INTERNAL]"))
+        var clearComment = !string.IsNullOrEmpty(comment) && (role != null && role.TypeId == (int)Domain.Enums.RoleType.Executor || !comment.EndsWith("[INTERNAL]"))
             ? comment.Replace("[INTERNAL]", "")
             : "";
 

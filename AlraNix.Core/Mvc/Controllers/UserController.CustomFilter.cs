@@ -270,7 +270,7 @@ namespace AlraNix.Mvc.Controllers
 						&& (suw.UserId == q.Id)
 						&& (!suw.IsArchive)
 						&& (!suw.IsDeleted)
-						&& (suw.Role.TypeId == 1))
+						&& (suw.Role.TypeId == (int)Domain.Enums.RoleType.Executor))
 						.Any())
 						&& (q.CompanyId == companyId));
 					} 
