@@ -90,7 +90,7 @@ namespace AlraNix.Mvc.Controllers
                 entity.StartDate = entity.StartDate.ConvertToTimeZone(entity.TimeZone);
                 // EndDate holds a value only for EndType 2 (by date), so it is converted only
                 // then.
-                if (entity.EndType == 2) entity.EndDate = entity.EndDate.ConvertToTimeZone(entity.TimeZone);
+                if (entity.EndType == (int)EndPeriodType.ByDate) entity.EndDate = entity.EndDate.ConvertToTimeZone(entity.TimeZone);
             }
             else
             {
@@ -212,7 +212,7 @@ namespace AlraNix.Mvc.Controllers
             // server-local time; EntityLoaded converts them back for display, so both directions
             // must change together.
             entity.StartDate = entity.StartDate.ConvertToTimeZone(entity.TimeZone, TimeZoneInfo.Local.Id);
-            if (entity.EndType == 2) entity.EndDate = entity.EndDate.ConvertToTimeZone(entity.TimeZone, TimeZoneInfo.Local.Id);
+            if (entity.EndType == (int)EndPeriodType.ByDate) entity.EndDate = entity.EndDate.ConvertToTimeZone(entity.TimeZone, TimeZoneInfo.Local.Id);
 
             // The first call's result is discarded; only the second call, made for non-daily
             // rules, decides whether saving is refused for an empty day selection.
@@ -259,10 +259,10 @@ namespace AlraNix.Mvc.Controllers
         {
             // Rules are split into one table per periodicity type; the daily table is returned to
             // the base class as the main table.
-            var dailyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == 1);
-            var weeklyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == 2);
-            var monthlyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == 3);
-            var annuallyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == 4);
+            var dailyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == (int)PeriodType.Daily);
+            var weeklyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == (int)PeriodType.Weekly);
+            var monthlyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == (int)PeriodType.Monthly);
+            var annuallyquery = dc.TaskRepeatRule.Where(r => r.PeriodicityType == (int)PeriodType.Annually);
             ViewData["dailyRules"] = base.CreateDataTable(dc, dailyquery);
             ViewData["weeklyRules"] = base.CreateDataTable(dc, weeklyquery);
             ViewData["monthlyRules"] = base.CreateDataTable(dc, monthlyquery);
