@@ -739,7 +739,7 @@ namespace AlraNix.Mvc.Controllers
             /** Отображение кастомных полей **/
             var listCompanyFields = dc.CompanyFields.OrderBy(tf => tf.SortOrder).ToList().Where(x =>
                 permissions.All(p => p.FieldId != x.Id) || permissions.Any(p => p.FieldId == x.Id && !p.Deny)).ToList();
-            if (company.TypeId != 3)
+            if (company.TypeId != (int)Domain.CompanyType.Clients)
                 listCompanyFields = listCompanyFields.Where(cf => cf.CustomFieldId != null).ToList();
 
             if (listCompanyFields.Any())
@@ -847,7 +847,7 @@ namespace AlraNix.Mvc.Controllers
                         }
                         else
                         {
-                            disabled = company.TypeId == 1;
+                            disabled = company.TypeId == (int)Domain.CompanyType.MyCompany;
                         }
 
                         if (disabled)
@@ -1014,7 +1014,7 @@ namespace AlraNix.Mvc.Controllers
 
             if (AlraNix.Common.Settings.GetFromDatabase("SupportForExternalClients").ToUpperInvariant() != "TRUE")
             {
-                query = query.Where(q => q.TypeId != 3 || q.TypeId == null);
+                query = query.Where(q => q.TypeId != (int)Domain.CompanyType.Clients || q.TypeId == null);
             }
 
             var mode = State["tb_custom_mode"] != null ? State["tb_custom_mode"].ToUpperInvariant() : "NONE";
@@ -1039,7 +1039,7 @@ namespace AlraNix.Mvc.Controllers
 
                     var serviceId = Convert.ToInt32(sid);
                     ViewData["DefaulTableParams"] = JsonConvert.SerializeObject(new { sid = serviceId, mode });
-                    query = query.Where(q => q.TypeId == 2 && q.ServiceCompanies.Any(sc => sc.ServiceId == serviceId));
+                    query = query.Where(q => q.TypeId == (int)Domain.CompanyType.ExternalContractors && q.ServiceCompanies.Any(sc => sc.ServiceId == serviceId));
                     break;
                 case "NOTARCHIVE":
                     query = query.Where(x => true);
@@ -1047,7 +1047,7 @@ namespace AlraNix.Mvc.Controllers
                 case "CLIENTS":
                     if (Principal.IsInRole("showusersall"))
                     {
-                        return query.Where(q => q.TypeId == 3 && !q.IsArchive);
+                        return query.Where(q => q.TypeId == (int)Domain.CompanyType.Clients && !q.IsArchive);
                     }
 
                     var clientTypeId = Convert.ToInt32(CompanyTypeId);
@@ -1210,7 +1210,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     ViewData["Readonlyform"] = false;
                 }
-                ViewData["myCompanyId"] = dc.Companies.Where(c => c.TypeId == 1).OrderBy(s => s.Path).Select(c => c.Id).FirstOrDefault();
+                ViewData["myCompanyId"] = dc.Companies.Where(c => c.TypeId == (int)Domain.CompanyType.MyCompany).OrderBy(s => s.Path).Select(c => c.Id).FirstOrDefault();
             }
 
             if (!ViewData.Contains("excel") && !string.IsNullOrEmpty(AlraNix.Common.Helpers.RequestHelper.QueryForm(Request, "nolayout")))
@@ -1369,12 +1369,12 @@ namespace AlraNix.Mvc.Controllers
             else
             {
                 CompanyTypeId = companyType.ToString();
-                if (companyType == 2)
+                if (companyType == (int)Domain.CompanyType.ExternalContractors)
                 {
                     ExternalCompany();
                     return;
                 }
-                else if (companyType == 3)
+                else if (companyType == (int)Domain.CompanyType.Clients)
                 {
                     ClientsCompany();
                     return;
