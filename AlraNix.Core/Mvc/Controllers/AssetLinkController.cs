@@ -186,7 +186,7 @@ namespace AlraNix.Mvc.Controllers
             RegisterScript("assetlink/assetlink.js", "jquery.autocomplete.js");
             RegisterStylesheet("autocomplete/autocomplete.css");
 
-            ViewData["linkTypes"] = entity.Id == 0 ? dc.AssetLinkTypes.Where(x => x.TypeId == 1 && !x.IsArchive).ToList() : dc.AssetLinkTypes.Where(x => x.TypeId == entity.AssetLinkType.TypeId && (!x.IsArchive || x.Id == entity.LinkTypeId)).ToList();
+            ViewData["linkTypes"] = entity.Id == 0 ? dc.AssetLinkTypes.Where(x => x.TypeId == (int)AssetLinkTypeEnum.AssetAsset && !x.IsArchive).ToList() : dc.AssetLinkTypes.Where(x => x.TypeId == entity.AssetLinkType.TypeId && (!x.IsArchive || x.Id == entity.LinkTypeId)).ToList();
 
             if (!String.IsNullOrEmpty(RequestHelper.QueryForm(Request, "oldlinkid")))
             {
