@@ -167,14 +167,14 @@ namespace AlraNix.Mvc.Controllers
 				if (expensesDateFilter != null)
 				{
 					IQueryable<TaskExpense> taskExpenses = expensesDateFilter.FilterExpenses(tasks.SelectMany(x => x.TaskExpenses).AsQueryable());
-					spentHours = taskExpenses.Sum(x => ((int)x.Minutes) / (decimal)60);
+					spentHours = taskExpenses.Sum(x => x.Minutes / (decimal)60);
 				}
 				if (timeFilter != null && timeFilter.IsExpanses)
 				{
 					string taskExpressions = timeFilter.GetValue().Replace("TaskExpenses.Any(", "");
 					if (taskExpressions[taskExpressions.Length - 1] == ')') taskExpressions = taskExpressions.Substring(0, taskExpressions.Length - 1);
 					IQueryable<TaskExpense> taskExpenses = tasks.SelectMany(x => x.TaskExpenses).AsQueryable().Where(taskExpressions);
-					spentHours = taskExpenses.Sum(x => ((int)x.Minutes) / (decimal)60);
+					spentHours = taskExpenses.Sum(x => x.Minutes / (decimal)60);
 
 				}
 				string formatHours = GetTimeFormat(spentHours);
@@ -190,14 +190,14 @@ namespace AlraNix.Mvc.Controllers
 				if (expensesDateFilter != null)
 				{
 					IQueryable<TaskExpense> taskExpenses = expensesDateFilter.FilterExpenses(tasks.SelectMany(x => x.TaskExpenses).AsQueryable());
-					spentMoney = taskExpenses.Sum(x => ((int)x.Minutes) * x.Rate / (decimal)60);
+					spentMoney = taskExpenses.Sum(x => x.Minutes * x.Rate / (decimal)60);
 				}
 				if (moneyFilter != null && moneyFilter.IsExpanses)
 				{
 					string taskExpressions = moneyFilter.GetValue().Replace("TaskExpenses.Any(", "");
 					if (taskExpressions[taskExpressions.Length - 1] == ')') taskExpressions = taskExpressions.Substring(0, taskExpressions.Length - 1);
 					IQueryable<TaskExpense> taskExpenses = tasks.SelectMany(x => x.TaskExpenses).AsQueryable().Where(taskExpressions);
-					spentMoney = taskExpenses.Sum(x => ((int)x.Minutes) * x.Rate / (decimal)60);
+					spentMoney = taskExpenses.Sum(x => x.Minutes * x.Rate / (decimal)60);
 				}
 				dr["money"] = spentMoney > (decimal)0 ? spentMoney : (decimal)0;
 			}

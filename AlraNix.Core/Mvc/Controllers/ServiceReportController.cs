@@ -221,7 +221,7 @@ namespace AlraNix.Mvc.Controllers
 				decimal? hours = tasks.Where(x => x.Hours.HasValue).Sum(x => x.Hours ?? 0);
 				if (ef != null)
 				{
-					hours = ef.FilterExpenses(dc.TaskExpenses.Where(te => dc.SDF_SplitString(stids, ',').Contains(new SDF_SplitStringResult { part = te.TaskId.ToString() }))).Sum(e => (decimal?)((decimal?)e.Minutes/60));
+					hours = ef.FilterExpenses(dc.TaskExpenses.Where(te => dc.SDF_SplitString(stids, ',').Contains(new SDF_SplitStringResult { part = te.TaskId.ToString() }))).Sum(e => (decimal?)e.Minutes/60);
 				}
 
 				string time;
@@ -233,7 +233,7 @@ namespace AlraNix.Mvc.Controllers
 						val = val.Substring(0, val.Length - 1);
 					}
 
-					hours = dc.TaskExpenses.Where(te => dc.SDF_SplitString(stids, ',').Contains(new SDF_SplitStringResult { part = te.TaskId.ToString() })).Where(val).Sum(e => (decimal?)((decimal?)e.Minutes/60));
+					hours = dc.TaskExpenses.Where(te => dc.SDF_SplitString(stids, ',').Contains(new SDF_SplitStringResult { part = te.TaskId.ToString() })).Where(val).Sum(e => (decimal?)e.Minutes/60);
 				}
 
 				time = GetTimeFormat(hours);

@@ -52,7 +52,7 @@ namespace AlraNix.Mvc.Controllers
 				// A task whose TypeId matches no ServicePath main-field row gets a null permission.
 				// When the role has no permission row, FiedlRolePermision is null.
 				var mfs = dc.TaskTypeMainFields
-                           .Where(p => (int)p.MainField == (int)TaskMainFieldsEnum.Assets)
+                           .Where(p => p.MainField == (int)TaskMainFieldsEnum.Assets)
                            .Select(s => new
                                         {
                                             s.TaskTypeId,

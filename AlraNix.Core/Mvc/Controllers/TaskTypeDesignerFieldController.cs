@@ -53,8 +53,8 @@ namespace AlraNix.Mvc.Controllers
 		{
 			foreach (var role in dc.Roles.ToList())
 			{
-				string rvalue = RequestHelper.QueryForm(Request, (string)$"r_role_{role.Id}");
-				string ivalue = RequestHelper.QueryForm(Request, (string)$"r_irole_{role.Id}");
+				string rvalue = RequestHelper.QueryForm(Request, $"r_role_{role.Id}");
+				string ivalue = RequestHelper.QueryForm(Request, $"r_irole_{role.Id}");
 				// CanEdit is three-valued: a missing value or "null" gives null, "True" gives
 				// true, and any other value gives false.
 				bool? r = !string.IsNullOrEmpty(rvalue)

@@ -183,7 +183,7 @@ namespace AlraNix.Mvc.Controllers
                 var userRoleType = (serviceUser == null ? roleId : serviceUser.Role.TypeId) == 2 ? (int)Task.UserRoleOnTask.Executor : (int)Task.UserRoleOnTask.Author;// если нет в ServiceUserRoles, значит он есть, как редактор, так как удалять из базы мы юзеров не можем
 
                 userRule.RoleId = userRoleType;
-                dc.NotificationRules.InsertOnSubmit((NotificationRule)userRule);
+                dc.NotificationRules.InsertOnSubmit(userRule);
             }
 
             dc.SubmitChanges();
