@@ -122,10 +122,10 @@ namespace AlraNix.Mvc.Controllers
             {
                 // The search runs on the text of the XML holding every language's value, so a
                 // match in any language is returned.
-                var dIm = "Convert.ToString(ValueXmlMapped).Contains(@0)";
+                var searchExpression = "Convert.ToString(ValueXmlMapped).Contains(@0)";
                 // The search text goes in as parameter @0 rather than as part of the expression
                 // string.
-                query = query.Where(dIm, this.State["tb_search"]);
+                query = query.Where(searchExpression, this.State["tb_search"]);
             }
 
             return query;

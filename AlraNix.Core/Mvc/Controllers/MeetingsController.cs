@@ -87,11 +87,11 @@ namespace AlraNix.Mvc.Controllers
                         equipmentRequest);
                     // The linked request starts 15 minutes before the meeting, so a meeting at
                     // 10:00 gives 09:45.
-                    var zzz = dt.AddMinutes(-15);
+                    var requestStart = dt.AddMinutes(-15);
 
                     return RedirectToAction("Create", "Task", new
                     {
-                        start = zzz.ToString(CultureInfo.InvariantCulture),
+                        start = requestStart.ToString(CultureInfo.InvariantCulture),
                         parentid = task.Id,
                         serviceId = hwServiceId,
                         comment = comment,

@@ -251,10 +251,10 @@ namespace AlraNix.Mvc.Controllers
                     int.TryParse(State["fttIsArchive"], out i);
                     IsArchive = i > 0;
                 }
-                var spe1 = IsArchive
+                var availablePredicate = IsArchive
                         ? ServiceSpecification.AvailableForViewWithArchive(dc, Identity.Id).Predicate
                         : ServiceSpecification.AvailableForView(dc, Identity.Id).Predicate;
-                return query.Where(spe1);
+                return query.Where(availablePredicate);
             }
 
 

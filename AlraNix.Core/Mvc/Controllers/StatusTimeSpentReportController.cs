@@ -1198,12 +1198,12 @@ namespace AlraNix.Mvc.Controllers
 
 			foreach (DataRow dtrow in table.Rows)
 			{
-				var some = sheet.CreateRow(j);
+				var excelRow = sheet.CreateRow(j);
 
 				// Runs from the name column through one cell per visible column.
 				for (int z = 2; z < colCount + 3; z++)
 				{
-					var cell = some.CreateCell(z - 2);
+					var cell = excelRow.CreateCell(z - 2);
 
 					var content = dtrow[z] != null ? dtrow[z].ToString() : string.Empty;
 					cell.SetCellType(CellType.String);
