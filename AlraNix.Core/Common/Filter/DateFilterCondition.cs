@@ -80,11 +80,11 @@ namespace AlraNix.Common.Filter
         public IQueryable<TEntity> Filter(IQueryable<TEntity> list)
         {
             // For a nullable column, comparisons go through .Value behind a null guard.
-            string str = Nullable ? ".Value" : string.Empty;
+            string nullableOp = Nullable ? ".Value" : string.Empty;
             string nullVar = Nullable ? _column + " != null && " : string.Empty;
             if (Type == 4)
             {
-                return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} != null", _column, str, nullVar));
+                return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} != null", _column, nullableOp, nullVar));
             }
 
             if (Type == 5)
@@ -125,10 +125,10 @@ namespace AlraNix.Common.Filter
                     if (!isDate1Time)
                     {
                         // A date without a time matches the whole local day: [d, d+1).
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate1.AddDays(1));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1, rDate1.AddDays(1));
                     }
 
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), rDate1);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, nullableOp, nullVar), rDate1);
 
                 case 2:
                     if (Date1 == Date2)
@@ -136,67 +136,67 @@ namespace AlraNix.Common.Filter
                         if (isDate1Time)
                         {
                             // This compares against the converted rDate1, like the other branches.
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), rDate1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, nullableOp, nullVar), rDate1);
                         }
 
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate1.AddDays(1));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1, rDate1.AddDays(1));
                     }
 
                     if (Date1 == DateTime.MinValue)
                     {
                         if (isDate2Time)
                         {
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} <= @0", _column, str, nullVar), rDate2);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} <= @0", _column, nullableOp, nullVar), rDate2);
                         }
 
                         // An upper bound without a time includes its whole day, so the limit is
                         // the start of the next day.
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} < @0", _column, str, nullVar), rDate2.AddDays(1));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} < @0", _column, nullableOp, nullVar), rDate2.AddDays(1));
                     }
 
                     if (Date2 == DateTime.MinValue)
                     {
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0", _column, str, nullVar), rDate1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0", _column, nullableOp, nullVar), rDate1);
                     }
 
                     if (isDate1Time || isDate2Time)
                     {
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} <= @1", _column, str, nullVar), rDate1, rDate2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} <= @1", _column, nullableOp, nullVar), rDate1, rDate2);
                     }
 
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate2.AddDays(1));
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1, rDate2.AddDays(1));
 
                 case 3:
                     if (Date1 == Date2)
                     {
                         if (isDate1Time)
                         {
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, str, nullVar), rDate1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} == @0", _column, nullableOp, nullVar), rDate1);
                         }
 
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate1.AddDays(1));
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1, rDate1.AddDays(1));
                     }
 
                     if (Date1 == DateTime.MinValue)
                     {
                         // For the exclusive range, an open lower end compares only against rDate2
                         // and ignores the time flag.
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} < @0", _column, str, nullVar), rDate2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} < @0", _column, nullableOp, nullVar), rDate2);
                     }
 
                     if (Date2 == DateTime.MinValue)
                     {
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} > @0", _column, str, nullVar), rDate1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} > @0", _column, nullableOp, nullVar), rDate1);
                     }
 
                     if (isDate1Time || isDate2Time)
                     {
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} > @0 && {0}{1} < @1", _column, str, nullVar), rDate1, rDate2);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} > @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1, rDate2);
                     }
 
                     // An exclusive range of whole days drops both end days: from 1 to 4 March
                     // matches 2 and 3 March only.
-                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, str, nullVar), rDate1.AddDays(1), rDate2);
+                    return list.Where(string.Format(CultureInfo.InvariantCulture, "{2}{0}{1} >= @0 && {0}{1} < @1", _column, nullableOp, nullVar), rDate1.AddDays(1), rDate2);
             }
 
             return list;
