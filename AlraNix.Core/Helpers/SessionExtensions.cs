@@ -16,8 +16,8 @@ namespace AlraNix.Helpers
         {
             // Matches with ordinal, case-sensitive string equality over the key names the session
             // enumerates.
-            return ((IEnumerable<string>)((IEnumerable<string>)session.Keys)
-              .ToArray<string>()).Any<string>((Func<string, bool>)(k => k == key));
+            return session.Keys
+              .ToArray().Any(k => k == key);
         }
     }
 }
