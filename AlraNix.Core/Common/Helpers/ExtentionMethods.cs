@@ -15,7 +15,7 @@ namespace AlraNix.Common.Helpers
         /// </summary>
         public static DateTime GetFirstDate(this DateTime date, int period)
         {
-            switch (Convert.ToInt32(period))
+            switch (period)
             {
                 case (int)DatePeriod.Week:
                     // Sunday is 0 in DayOfWeek, so it goes back six days to Monday. Thursday (4)
@@ -52,7 +52,7 @@ namespace AlraNix.Common.Helpers
         /// </summary>
         public static DateTime GetLastDate(this DateTime date, int period)
         {
-            switch (Convert.ToInt32(period))
+            switch (period)
             {
                 case (int)DatePeriod.Week:
                     // Wednesday (3) moves four days ahead to Sunday.
@@ -188,7 +188,7 @@ namespace AlraNix.Common.Helpers
         /// </summary>
         public static DateTime Add(this DateTime date, int period)
         {
-            switch (Convert.ToInt32(period))
+            switch (period)
             {
                 case (int)DatePeriod.Day:
                     return date.EndOfDay();
