@@ -227,11 +227,11 @@ namespace AlraNix
             values.Sort(SorterByMin);
             var current = values[0];
             var result = new List<Interval<T>>(values.Count);
-            var isFinish = false;
+            var combines = false;
             foreach (var interval in values)
             {
-                isFinish = current.IsCombination(interval);
-                if (isFinish)
+                combines = current.IsCombination(interval);
+                if (combines)
                 {
                     current = current.Combine(interval);
                 }
