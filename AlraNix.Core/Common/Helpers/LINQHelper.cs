@@ -114,8 +114,8 @@ namespace AlraNix.Common.Helpers
             // Picks the two-argument Enumerable.Contains(source, value) overload so the predicate
             // reads block.Contains(selector(row)), which query providers can turn into an IN list.
             MethodInfo method = typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public)
-                .Where(tmp => tmp.Name == "Contains" && tmp.IsGenericMethodDefinition && tmp.GetParameters().Length == 2)
-                .Select(tmp => tmp.MakeGenericMethod(typeof(TValue))).FirstOrDefault();
+                .Where(m => m.Name == "Contains" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2)
+                .Select(m => m.MakeGenericMethod(typeof(TValue))).FirstOrDefault();
 
             if (method == null)
             {
@@ -149,8 +149,8 @@ namespace AlraNix.Common.Helpers
             // The same Contains lookup as the IQueryable overload, but here the lambda is compiled
             // and evaluated in memory.
             MethodInfo method = typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public)
-                .Where(tmp => tmp.Name == "Contains" && tmp.IsGenericMethodDefinition && tmp.GetParameters().Length == 2)
-                .Select(tmp => tmp.MakeGenericMethod(typeof(TValue))).FirstOrDefault();
+                .Where(m => m.Name == "Contains" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2)
+                .Select(m => m.MakeGenericMethod(typeof(TValue))).FirstOrDefault();
 
             if (method == null)
             {
@@ -226,7 +226,7 @@ namespace AlraNix.Common.Helpers
             var stringProperties = t.GetProperties()
                 .Where(prop => prop.CanRead && prop.CanWrite && (prop.PropertyType == typeof(string) &&
                                                                  prop.GetCustomAttributes(typeof(NotMappedAttribute), true).Length == 0));
-            var searhString = new StringBuilder();
+            var searchString = new StringBuilder();
             foreach (var prop in stringProperties)
             {
                 // Columns declared with the xml type are skipped, because a per-language XML
@@ -235,15 +235,15 @@ namespace AlraNix.Common.Helpers
                 {
                     continue;
                 }
-                if (searhString.Length > 0)
+                if (searchString.Length > 0)
                 {
-                    searhString.Append("||");
+                    searchString.Append("||");
                 }
 
                 // Builds a System.Linq.Dynamic.Core expression with placeholder @0, for example
                 // "Name.ToLower().Contains(@0)||Code.ToLower().Contains(@0)". The caller must pass
                 // the search text, lower-cased, as argument 0.
-                searhString.Append(
+                searchString.Append(
                     $"{(relatedObject != null ? relatedObject + "." : "")}{prop.Name}.ToLower().Contains(@0)");
             }
 
@@ -251,20 +251,20 @@ namespace AlraNix.Common.Helpers
             {
                 foreach (var prop in include)
                 {
-                    if (searhString.Length > 0)
+                    if (searchString.Length > 0)
                     {
-                        searhString.Append("||");
+                        searchString.Append("||");
                     }
 
                     // Extra include paths are appended as given, with no check that they exist or
                     // are strings.
-                    searhString.Append($"{prop}.ToLower().Contains(@0)");
+                    searchString.Append($"{prop}.ToLower().Contains(@0)");
                 }
             }
 
             // Returns an empty string when the type has no matching property and nothing is
             // included.
-            return searhString.ToString();
+            return searchString.ToString();
         }
 
         /// <summary>
