@@ -132,18 +132,18 @@ namespace CsvLogger
                 // One row per title: a later entry for the same title and column overwrites the
                 // earlier value.
                 DataRow row = _dt.Rows.Find(title);
-                bool rowExist = false;
+                bool isNewRow = false;
                 if (row == null)
                 {
                     row = _dt.NewRow();
                     row["Title"] = title;
-                    // Despite its name this flag marks a new row; the row is added only after its
-                    // value is set, while existing rows are edited in place.
-                    rowExist = true;
+                    // A new row is added only after its value is set, while existing rows are
+                    // edited in place.
+                    isNewRow = true;
                 }
 
                 row[columnName] = entry;
-                if (rowExist)
+                if (isNewRow)
                 {
                     _dt.Rows.Add(row);
                 }

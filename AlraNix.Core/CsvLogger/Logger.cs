@@ -162,17 +162,17 @@ namespace CsvLogger
             lock (_padlock)
             {
                 var row = _dt.Rows.Find(connectionString);
-                bool rowExist = false;
+                bool isNewRow = false;
                 if (row == null)
                 {
                     row = _dt.NewRow();
                     row["ConnectionString"] = connectionString;
-                    rowExist = true;
+                    isNewRow = true;
                 }
 
                 // A second write to the same row and column replaces the earlier value.
                 row[columnName] = entry;
-                if (rowExist)
+                if (isNewRow)
                 {
                     _dt.Rows.Add(row);
                 }
