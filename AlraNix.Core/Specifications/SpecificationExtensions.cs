@@ -5,26 +5,26 @@ namespace AlraNix.Specifications
 {
     public static class SpecificationExtensions
     {
-        public static ISpecification<T> And<T>(this ISpecification<T> rightHand, ISpecification<T> leftHand)
+        public static ISpecification<T> And<T>(this ISpecification<T> leftHand, ISpecification<T> rightHand)
         {
-            if (rightHand == null || leftHand == null)
+            if (leftHand == null || rightHand == null)
             {
-                return rightHand ?? leftHand;
+                return leftHand ?? rightHand;
             }
 
-            var invokedExpression = Expression.Invoke(leftHand.Predicate, rightHand.Predicate.Parameters);
-            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.AndAlso, rightHand.Predicate.Body, invokedExpression), rightHand.Predicate.Parameters));
+            var invokedExpression = Expression.Invoke(rightHand.Predicate, leftHand.Predicate.Parameters);
+            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.AndAlso, leftHand.Predicate.Body, invokedExpression), leftHand.Predicate.Parameters));
         }
 
-        public static ISpecification<T> Or<T>(this ISpecification<T> rightHand, ISpecification<T> leftHand)
+        public static ISpecification<T> Or<T>(this ISpecification<T> leftHand, ISpecification<T> rightHand)
         {
-            if (rightHand == null || leftHand == null)
+            if (leftHand == null || rightHand == null)
             {
-                return rightHand ?? leftHand;
+                return leftHand ?? rightHand;
             }
 
-            var invokedExpression = Expression.Invoke(leftHand.Predicate, rightHand.Predicate.Parameters);
-            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.OrElse, rightHand.Predicate.Body, invokedExpression), rightHand.Predicate.Parameters));
+            var invokedExpression = Expression.Invoke(rightHand.Predicate, leftHand.Predicate.Parameters);
+            return new Specification<T>(Expression.Lambda<Func<T, bool>>(Expression.MakeBinary(ExpressionType.OrElse, leftHand.Predicate.Body, invokedExpression), leftHand.Predicate.Parameters));
         }
     }
 }
