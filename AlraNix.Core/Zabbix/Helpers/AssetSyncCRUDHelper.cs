@@ -50,7 +50,7 @@ namespace AlraNix.Zabbix.Helpers
                                     LastSyncDate = ZabbixModelHelper.GetLastZabbixSyncDate(items),
                                     ExternalId = Convert.ToInt32(host.hostid),
                                     Data = new XElement("data", assetType.AssetTypeFields
-                                                                .Where(atf => atf.FieldTypeId != 6).Select(f =>
+                                                                .Where(atf => atf.FieldTypeId != (int)Domain.FieldType.File).Select(f =>
                                                                         new XElement("field",
                                                                         new XAttribute("id", f.Id),
                                                                         new XText(GenerateXml(f, host, items, null, true))
@@ -140,7 +140,7 @@ namespace AlraNix.Zabbix.Helpers
                                 if (asset == null) return;
                                 {
                                     XElement data = new XElement("data", assetType.AssetTypeFields
-                                                                    .Where(atf => atf.FieldTypeId != 6).Select(f =>
+                                                                    .Where(atf => atf.FieldTypeId != (int)Domain.FieldType.File).Select(f =>
                                                                             new XElement("field",
                                                                             new XAttribute("id", f.Id),
                                                                             new XText(GenerateXml(f, host, items, asset.Data, false))

@@ -205,13 +205,13 @@ namespace AlraNix.Zabbix.Helpers
 			switch (item.value_type)
 			{
 				case 1:
-					elvetixFieldTypeId = 1;
+					elvetixFieldTypeId = (int)Domain.FieldType.String;
 					break;
 				case 4:
-					elvetixFieldTypeId = 7;
+					elvetixFieldTypeId = (int)Domain.FieldType.Text;
 					break;
 				default:
-					elvetixFieldTypeId = 1;
+					elvetixFieldTypeId = (int)Domain.FieldType.String;
 					break;
 			}
 			return elvetixFieldTypeId;
