@@ -47,8 +47,7 @@ namespace AlraNix.Common.Filter
             {
                 // Both the condition code and the selection must be present. A type code with no
                 // ids, or ids with type 0, leaves the filter inactive.
-                bool ret = (_type > 0) && (!String.IsNullOrEmpty(_value));
-                return ret;
+                return (_type > 0) && (!String.IsNullOrEmpty(_value));
             }
         }
 

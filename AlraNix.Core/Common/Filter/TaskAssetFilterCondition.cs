@@ -52,8 +52,7 @@ namespace AlraNix.Common.Filter
         {
             get
             {
-                bool ret = (_type > 0) && (_type == 7 || _type == 8 || !String.IsNullOrEmpty(_value));
-                return ret;
+                return (_type > 0) && (_type == 7 || _type == 8 || !String.IsNullOrEmpty(_value));
             }
         }
 
