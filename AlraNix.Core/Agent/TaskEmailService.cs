@@ -355,7 +355,7 @@ namespace AlraNix.Agent
         /// </summary>
         /// <param name="subject">Тема письма.</param>
         /// <returns>Номер из темы письма. В случае отсутствия - null.</returns>
-        [Obsolete("устарело, новая система по заявке #95454", true)]
+        [Obsolete("устарело, новая система", true)]
         private int? GetTaskIdFromMail(string subject, bool isFullMacros = false)
         {
             if (string.IsNullOrEmpty(subject) || (!subject.Contains('#') && !subject.Contains('№')))

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace AlraNix.Tests
 {
-    /// <summary>The MVC executor, service and analytical reports (issue 20) on three tasks of one new service.</summary>
+    /// <summary>The MVC executor, service and analytical reports on three tasks of one new service.</summary>
     [Collection("web")]
     public class MvcReportsTests
     {

@@ -16,7 +16,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
     /// The true flag turns any reference to this class into a compile error. The class stays only
     /// for reference.
     /// </summary>
-    [Obsolete("Switched to Combobox table, task #79026", true)]
+    [Obsolete("Switched to Combobox table", true)]
     public class XmlSelectFilterAssetCondition : BaseFilterCondition, IFilterCondition<Asset>
     {
         private string _column;

@@ -12,7 +12,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter {
     /// <summary>
     /// Фильтр заявок по полям списков
     /// </summary>
-    [Obsolete("Switched to Combobox table, task #79026", true)]
+    [Obsolete("Switched to Combobox table", true)]
     public class XmlSelectFilterCompanyCondition : BaseFilterCondition, IFilterCondition<Company> {
         /// <summary>
         /// Имя поля БД

@@ -15,7 +15,7 @@ namespace AlraNix.Domain.Filters.UserFilter
 	/// Obsolete with error set to true, so any code that still refers to this class will not
 	/// compile.
 	/// </summary>
-	[Obsolete("Switched to Combobox table, task #79026", true)]
+	[Obsolete("Switched to Combobox table", true)]
 	public class XmlSelectFilterUserCondition : BaseFilterCondition, IFilterCondition<User>
     {
         #region Properties
