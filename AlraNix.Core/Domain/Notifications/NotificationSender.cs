@@ -162,7 +162,7 @@ namespace AlraNix.Domain.Notifications
             var serviceViewRole = dc.ServiceUserSimplyViews.Where(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId).Select(s => s.Role).FirstOrDefault()
                 ?? user.Role;
             // Role type 2 marks an agent; agents are held back from some comment notifications.
-            var isUserAgent = serviceViewRole.TypeId == 2;
+            var isUserAgent = serviceViewRole.TypeId == (int)RoleType.Client;
             // The flag holds the inverse of privateComment, so true here means the comment is
             // public.
             var isPrivatComment = !privateComment;
@@ -219,8 +219,7 @@ namespace AlraNix.Domain.Notifications
 
         public static List<User> GetTaskUserList(AlraNixDataContext dc, Task task)
         {
-            var users = task.GetRelatedUsers(dc).ToList();
-            return users;
+            return task.GetRelatedUsers(dc).ToList();
         }
 
         public static bool CreatorExistsInService(Task task, User user)
@@ -424,7 +423,7 @@ namespace AlraNix.Domain.Notifications
                 return GetTemplateByRule(dc, task, user, NotificationEvent.ReactionReached, isEmail);
             if (events.Exists(NotificationEvent.TaskEvaluated) && sendRule.TaskEvaluated)
                 return GetTemplateByRule(dc, task, user, NotificationEvent.TaskEvaluated, isEmail);
-            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == 2);
+            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == (int)RoleType.Client);
             // Holds the IsPublic value of the newest lifetime, so true means a public comment
             // despite the name; with no lifetimes it is false.
             var isPrivatComment = task.TaskLifetimes.Where(tl => tl.TaskId == task.Id).OrderByDescending(tl => tl.Id).Select(tl => tl.IsPublic).FirstOrDefault();
@@ -656,9 +655,7 @@ namespace AlraNix.Domain.Notifications
                 rolesAssign = new List<Task.UserRoleOnTask>();
             else
                 rolesAssign = GetUserAssignedRolesToTask(dc, task, user, userRolesOnTask, events);
-            var templates = NewGetTemplates(dc, user, task, sendRules, userRolesOnTask, rolesAssign, events);
-
-            return templates;
+            return NewGetTemplates(dc, user, task, sendRules, userRolesOnTask, rolesAssign, events);
         }
 
         /// <summary>
@@ -702,7 +699,7 @@ namespace AlraNix.Domain.Notifications
                     return templates;
             }
 
-            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == 2);
+            var isUserAgent = user.ServiceUserSimplyViews.Any(su => !su.IsDeleted && su.UserId == user.Id && su.ServiceId == task.ServiceId && su.Role.TypeId == (int)RoleType.Client);
             var isPrivatComment = task.TaskLifetimes.Where(tl => tl.TaskId == task.Id).OrderByDescending(tl => tl.Id).Select(tl => tl.IsPublic).FirstOrDefault();
             // Agents get comment notifications only for public comments.
             if (events.Exists(NotificationEvent.NewComments) && sendRules.Any(r => r.NewComments) && (!isUserAgent || isPrivatComment))
@@ -884,16 +881,16 @@ namespace AlraNix.Domain.Notifications
                     switch (template.Key)
                     {
                         case NotificationTemplateType.Email:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 1 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Email && x.isDefault);
                             break;
                         case NotificationTemplateType.Push:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                         case NotificationTemplateType.Telegram:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                         case NotificationTemplateType.Whatsapp:
-                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == 13 && x.isDefault);
+                            column = dc.NotificationTemplates.FirstOrDefault(x => x.TypeId == (int)NotificationType.Push && x.isDefault);
                             break;
                     }
                 }
@@ -911,11 +908,11 @@ namespace AlraNix.Domain.Notifications
                     ICollection<Tuple<string, byte[]>> files = null;
                     if (template.Key == NotificationTemplateType.Email && column.SetAttachment)
                     {
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             files = task.GetFiles(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             // With attachment type 1, files are sent only when this change touched
                             // the file list or a file field, and only the changed files.
@@ -926,11 +923,11 @@ namespace AlraNix.Domain.Notifications
 
                     if (template.Key == NotificationTemplateType.Telegram && column.SetAttachment)
                     {
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             files = task.GetFiles(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             if ((updatedColumns.Exists(UpdatedColumns.FileListChanged) || updatedColumns.Exists(UpdatedColumns.AdditionalFieldFileChanged)))
                                 files = task.GetFiles(true);
@@ -943,11 +940,11 @@ namespace AlraNix.Domain.Notifications
                         // attachment name with empty data and are later put into an access token.
                         List<int> filesId = new List<int>();
                     
-                        if (column.AttachmentType == 0)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.All)
                         {
                             filesId = task.GetFileIds(false);
                         }
-                        if (column.AttachmentType == 1)
+                        if (column.AttachmentType == (int)NotificationTemplateAttachmentType.OnlyNew)
                         {
                             if ((updatedColumns.Exists(UpdatedColumns.FileListChanged) || updatedColumns.Exists(UpdatedColumns.AdditionalFieldFileChanged)))
                                 filesId = task.GetFileIds(true);

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Configuration;
 namespace AlraNix.Mvc.Handlers
 {
     /// <summary>
-    /// Runs the base request processing, logs SQL Server deadlocks to the event log, then rethrows.
+    /// Runs the base request processing, logs PostgreSQL deadlocks to the event log, then rethrows.
     /// </summary>
     public sealed class AlraNixIVPHandler : IVPHandler
     {
@@ -59,7 +59,7 @@ namespace AlraNix.Mvc.Handlers
                         db.EventLog.Add(new EventLog
                         {
                             Date            = DateTime.Now
-                            , TypeId        = 13
+                            , TypeId        = (int)Domain.EventLogType.InternalError
                             , Name_EN       = "Deadlock"
                             , Name_RU       = "Deadlock"
                             , Description_EN = $"{sqlex.Message}. {sqlex.StackTrace}"
