@@ -28,9 +28,9 @@ namespace AlraNix.Domain.Models
             // stale until the next load.
             Name = NameXml.GetOnlyCurrentLanguageText();
             Hint = HintXml.GetOnlyCurrentLanguageText();
-            // MainField 17 uses GetCurrentLanguageText for its default, while every other field
+            // IsCommentHiddenForClient uses GetCurrentLanguageText for its default, while every other field
             // uses GetOnlyCurrentLanguageText.
-            DefaultValue = MainField == 17 ? DefaultValueXml.GetCurrentLanguageText() : DefaultValueXml.GetOnlyCurrentLanguageText();
+            DefaultValue = MainField == (int)TaskMainFieldsEnum.IsCommentHiddenForClient ? DefaultValueXml.GetCurrentLanguageText() : DefaultValueXml.GetOnlyCurrentLanguageText();
         }
 
         public TaskTypeMainField()

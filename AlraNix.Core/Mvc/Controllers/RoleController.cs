@@ -61,10 +61,10 @@ namespace AlraNix.Mvc.Controllers
                 }
                 else
                 {
-                    // Without a base role: MainField 1 fields are creatable and required,
-                    // MainField 2 creatable but optional, all other main fields and every custom
+                    // Without a base role: the Name fields are creatable and required,
+                    // the Description fields creatable but optional, all other main fields and every custom
                     // field get no rights.
-                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField == 1))
+                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Name))
                     {
                         dc.TaskTypeMainFieldPermissions.Add(
                             new TaskTypeMainFieldPermission
@@ -76,7 +76,7 @@ namespace AlraNix.Mvc.Controllers
                                 TaskTypeMainField = f
                             });
                     }
-                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField == 2))
+                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField == (int)AlraNix.Domain.TaskMainFieldsEnum.Description))
                     {
                         dc.TaskTypeMainFieldPermissions.Add(
                             new TaskTypeMainFieldPermission
@@ -88,7 +88,7 @@ namespace AlraNix.Mvc.Controllers
                                 TaskTypeMainField = f
                             });
                     }
-                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField != 1 && f.MainField != 2))
+                    foreach (var f in dc.TaskTypeMainFields.Where(f => f.MainField != (int)AlraNix.Domain.TaskMainFieldsEnum.Name && f.MainField != (int)AlraNix.Domain.TaskMainFieldsEnum.Description))
                     {
                         dc.TaskTypeMainFieldPermissions.Add(
                             new TaskTypeMainFieldPermission
