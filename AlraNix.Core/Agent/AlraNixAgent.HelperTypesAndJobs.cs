@@ -216,7 +216,7 @@ namespace AlraNix.Agent
                     if (gateway.Name == "MTC")
                         Sms.PostSms(Sms.GeneratePostDataForMts(notification, gateway), gateway, notification);
                     else if (gateway.Name == "MTC Маркетолог")
-                        Sms.PostSms2(Sms.GeneratePostDataForMtsMarketolog(notification, gateway), gateway, notification);
+                        Sms.PostSmsAsJson(Sms.GeneratePostDataForMtsMarketolog(notification, gateway), gateway, notification);
                     else
                         Sms.PostSmsXml(Sms.GenerateFromXml(notification, System.IO.Path.Combine(AppContext.BaseDirectory, "xml", "sms"), gateway), gateway, notification);
                     notification.IsSent = true;

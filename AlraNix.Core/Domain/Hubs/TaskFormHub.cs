@@ -326,7 +326,7 @@ namespace AlraNix.Domain.Hubs
             });
         }
 
-        public static async Task<CanSubmitTaskFormResult> CanSubmitTaskForm2(AlraNixDataContext dc, int taskId, string connectionId, int formVersion, IAlraNixIdentity identity)
+        public static async Task<CanSubmitTaskFormResult> CanSubmitTaskFormWithChanges(AlraNixDataContext dc, int taskId, string connectionId, int formVersion, IAlraNixIdentity identity)
         {
             var result = new CanSubmitTaskFormResult()
             {

@@ -249,7 +249,7 @@ public static class Sms
     /// Posts a JSON body, which is expected from GeneratePostDataForMtsMarketolog, using Basic
     /// authentication.
     /// </summary>
-    public static void PostSms2(string postData, SmsGateway gateway, Notification notification)
+    public static void PostSmsAsJson(string postData, SmsGateway gateway, Notification notification)
     {
         try
         {

@@ -138,7 +138,7 @@ namespace AlraNix.Mvc.Controllers
                     }
                     else if (gateway.Name == "MTC Маркетолог")
                     {
-                        Sms.PostSms2(Sms.GeneratePostDataForMtsMarketolog(notification, gateway), gateway, notification);
+                        Sms.PostSmsAsJson(Sms.GeneratePostDataForMtsMarketolog(notification, gateway), gateway, notification);
                     }
                     else
                     {

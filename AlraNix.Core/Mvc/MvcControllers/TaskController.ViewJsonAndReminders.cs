@@ -107,7 +107,7 @@ namespace AlraNix.Mvc.MvcControllers
         {
             // The hub check decides whether the given form version from this connection may still
             // be submitted.
-            var canSubmitTaskFormResult = await TaskFormHub.CanSubmitTaskForm2(_dc, taskId, connectionId, formVersion, identity);
+            var canSubmitTaskFormResult = await TaskFormHub.CanSubmitTaskFormWithChanges(_dc, taskId, connectionId, formVersion, identity);
 
             // A fresh antiforgery request token goes back with the result, so the client can post
             // the form right after this check.
