@@ -33,7 +33,7 @@ public class SettingsController : EntityListController<Settings, AlraNixDataCont
         if (entity.Key == "TimeZone")
             ViewData["timezones"] = TimeZoneInfo.GetSystemTimeZones();
 
-        if (entity.FieldTypeId == 4) // List of checkboxes
+        if (entity.FieldTypeId == (int)AlraNix.Domain.Enums.SettingsType.ListCheckBox)
         {
             // Условие на парсинг свойства Value в сущности настроек
             var typerule = entity.Key.Substring(0, entity.Key.IndexOf("DefinitionRule", StringComparison.Ordinal));
@@ -55,7 +55,7 @@ public class SettingsController : EntityListController<Settings, AlraNixDataCont
 
     protected override void BeforeSubmit(AlraNixDataContext dc, Settings settings)
     {
-        if (settings.FieldTypeId == 4) // List of checkboxes
+        if (settings.FieldTypeId == (int)AlraNix.Domain.Enums.SettingsType.ListCheckBox)
         {
             // An empty checkbox list is rejected, so a setting of this field type can never be
             // saved with no options chosen.
