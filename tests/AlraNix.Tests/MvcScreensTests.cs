@@ -16,7 +16,7 @@ using static AlraNix.Tests.PageForms;
 
 namespace AlraNix.Tests
 {
-    /// <summary>The MVC screens beside the task card (issue 12), through the web program.</summary>
+    /// <summary>The MVC screens beside the task card, through the web program.</summary>
     [Collection("web")]
     public class MvcScreensTests
     {
