@@ -124,8 +124,8 @@ namespace AlraNix.Tests
             Assert.Equal("Co2 " + u, (await Read(await api.GetAsync($"/api/Company/{cid}"))).GetProperty("Name").GetString());
             await Read(await api.GetAsync("/api/CompanyFields"));
             var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("doc " + u)), "f", "f.txt" }, { new StringContent("contract"), "fName" } };
-            var temp = int.Parse((await Read(await api.PostAsync("/api/CompanyDocumentFile", form))).GetProperty("Data").GetString());
-            var doc = await Read(await api.PostAsync("/api/CompanyDocument", Json(new { CompanyId = cid, FileId = temp, TypeId = 1 })), HttpStatusCode.Created);
+            var fileId = int.Parse((await Read(await api.PostAsync("/api/CompanyDocumentFile", form))).GetProperty("Data").GetString());
+            var doc = await Read(await api.PostAsync("/api/CompanyDocument", Json(new { CompanyId = cid, FileId = fileId, TypeId = 1 })), HttpStatusCode.Created);
             Assert.Equal("doc " + u, await api.GetStringAsync($"/api/CompanyDocumentFile/{doc.GetProperty("FileId").GetInt32()}"));
             await Read(await api.PutAsync($"/api/CompanyDocument/{doc.GetProperty("Id").GetInt32()}", Json(new { NameFromUser = "n" + u })));
             Assert.Equal("n" + u, (await Read(await api.GetAsync($"/api/CompanyDocument/{doc.GetProperty("Id").GetInt32()}"))).GetProperty("NameFromUser").GetString());

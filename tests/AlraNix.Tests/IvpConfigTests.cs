@@ -197,8 +197,8 @@ namespace AlraNix.Tests
         {
             var tid = await RegisterPublicTask("Q " + Key());
             var q = new Questionnaire { Name = "Q", NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "Q")), MinimalMark = 3, Emails = "Boss@Example.com" };
-            var qq = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "How?")) };
-            QuestionnaireAnswer Answer(int mark) => new() { QuestionnaireQuestion = qq, Mark = mark, AnswerXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "m" + mark)) };
+            var question = new QuestionnaireQuestion { Questionnaire = q, QuestionXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "How?")) };
+            QuestionnaireAnswer Answer(int mark) => new() { QuestionnaireQuestion = question, Mark = mark, AnswerXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "m" + mark)) };
             var (good, bad) = (Answer(5), Answer(1));
             using (var dc = new AlraNixDataContext())
             {
@@ -208,8 +208,8 @@ namespace AlraNix.Tests
             }
             var c = await web.SignedIn();
             var page = await c.GetStringAsync("/questionnaire.ivp/questionnaire/" + AlraNix.Common.Helpers.FormatHelper.EncodeRsa($"{tid}|{q.Id}"));
-            Assert.Contains($"name=\"a{qq.Id}\" value=\"{bad.Id}\"", page);
-            var form = Form("id", tid.ToString(), "a" + qq.Id, bad.Id.ToString());
+            Assert.Contains($"name=\"a{question.Id}\" value=\"{bad.Id}\"", page);
+            var form = Form("id", tid.ToString(), "a" + question.Id, bad.Id.ToString());
             Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/questionnaire.ivp/saveform", form)).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await c.PostAsync("/questionnaire.ivp/saveform", form)).StatusCode);
             using (var dc = new AlraNixDataContext())
