@@ -240,7 +240,7 @@ namespace AlraNix.Tests
             using var dc = new AlraNixDataContext();
             var defaults = dc.Smtps.Where(s => s.IsDefault).Select(s => s.Id).ToList();
             dc.Smtps.Where(s => s.IsDefault).ExecuteUpdate(s => s.SetProperty(x => x.IsDefault, false));
-            var smtp = new Smtp { Name = "2fa" + u, Server = "127.0.0.1", Port = 2537, EmailFrom = "desk@x.local", IsDefault = true, SmtpTypeId = 1 };
+            var smtp = new Smtp { Name = "2fa" + u, Server = "127.0.0.1", Port = 2537, EmailFrom = "desk@x.local", IsDefault = true, SmtpTypeId = (int)SmtpTypeEnum.Local };
             dc.Smtps.Add(smtp);
             dc.Settings.Where(s => s.Key == "twofactorauth").ExecuteUpdate(s => s.SetProperty(x => x.Value, "true"));
             AppServicesHelper.Application.TryRemove("dbsettings" + AppServicesHelper.GetDbNameFromXHeader(), out _);

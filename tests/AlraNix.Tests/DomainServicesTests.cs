@@ -143,7 +143,7 @@ namespace AlraNix.Tests
             InScope((sp, dc, p) =>
             {
                 var http = sp.GetRequiredService<IHttpContextAccessor>();
-                var field = new TaskTypeField { TypeId = 1, FieldTypeId = 6 };
+                var field = new TaskTypeField { TypeId = 1, FieldTypeId = (int)Domain.FieldType.File };
                 dc.TaskTypeFields.Add(field);
                 dc.SubmitChanges();
                 try

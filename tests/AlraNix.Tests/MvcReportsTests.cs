@@ -430,7 +430,7 @@ namespace AlraNix.Tests
             var (service, mark) = await ThreeTasks(c);
             // A text field on a copy of the standard type, given on three more tasks.
             var type = int.Parse((await c.PostAsync("/TaskType/Copy", PageForms.Form("TypeId", "1", "Name", "Type " + mark, "IsCopyTypeMainFieldPermissions", "true", "IsBindToTypeServices", "true"))).Headers.Location!.ToString().Split('/', '?')[^1]);
-            var field = new TaskTypeField { TypeId = type, FieldTypeId = 1, NameXml = new XElement("Language", new XElement("En", "Note " + mark)) };
+            var field = new TaskTypeField { TypeId = type, FieldTypeId = (int)Domain.FieldType.String, NameXml = new XElement("Language", new XElement("En", "Note " + mark)) };
             using (var dc = new AlraNixDataContext())
             {
                 dc.TaskTypeFields.Add(field);

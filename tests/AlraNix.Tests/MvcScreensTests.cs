@@ -224,7 +224,7 @@ namespace AlraNix.Tests
         public async Task FieldComboBoxOptionsAreAddedAndRemovedWithTheirChildren()
         {
             var c = await web.SignedIn();
-            var field = new UserField { FieldTypeId = 5, SortOrder = "1" };
+            var field = new UserField { FieldTypeId = (int)Domain.FieldType.Select, SortOrder = "1" };
             using (var dc = new AlraNixDataContext()) { dc.Set<UserField>().Add(field); dc.SaveChanges(); }
             async Task<string> Edit(int parent, string name) => Regex.Match(await (await c.PostAsync("/UserFieldComboBox/EditCombo",
                 Form("id", "0", "fieldId", field.Id.ToString(), "parentId", parent.ToString(), "name", name))).Content.ReadAsStringAsync(), "\"id\":(\\d+)").Groups[1].Value;

@@ -90,7 +90,7 @@ namespace AlraNix.Tests
             using var dc = Dc();
             var defaults = dc.Smtps.Where(s => s.IsDefault).ToList();
             defaults.ForEach(s => s.IsDefault = false);
-            var smtp = new Smtp { Name = "vtl", Server = "127.0.0.1", Port = 2531, IsDefault = true, SmtpTypeId = 1, EmailFrom = "desk@alranix.test" };
+            var smtp = new Smtp { Name = "vtl", Server = "127.0.0.1", Port = 2531, IsDefault = true, SmtpTypeId = (int)Domain.Enums.SmtpTypeEnum.Local, EmailFrom = "desk@alranix.test" };
             dc.Smtps.Add(smtp);
             var login = "vt2" + Guid.NewGuid().ToString("N")[..8];
             NewUser(dc, login, "pw", u => u.Email = login + "@alranix.test");

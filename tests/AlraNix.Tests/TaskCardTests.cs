@@ -179,7 +179,7 @@ namespace AlraNix.Tests
             var plain = await CopyType(c, "Plain" + n);
             var field = Db(dc =>
             {
-                var f = new TaskTypeField { TypeId = plain, FieldTypeId = 1, NameXml = new XElement("Language", new XElement("En", "Note" + n)) };
+                var f = new TaskTypeField { TypeId = plain, FieldTypeId = (int)Domain.FieldType.String, NameXml = new XElement("Language", new XElement("En", "Note" + n)) };
                 dc.TaskTypeFields.Add(f);
                 dc.SaveChanges();
                 return f.Id;
@@ -339,8 +339,8 @@ namespace AlraNix.Tests
             var type = await CopyType(c, "Flags" + n);
             var (date, flag) = Db(dc =>
             {
-                var d = new TaskTypeField { TypeId = type, FieldTypeId = 3, NameXml = new XElement("Language", new XElement("En", "Due" + n)) };
-                var b = new TaskTypeField { TypeId = type, FieldTypeId = 4, NameXml = new XElement("Language", new XElement("En", "Paid" + n)) };
+                var d = new TaskTypeField { TypeId = type, FieldTypeId = (int)Domain.FieldType.Date, NameXml = new XElement("Language", new XElement("En", "Due" + n)) };
+                var b = new TaskTypeField { TypeId = type, FieldTypeId = (int)Domain.FieldType.Bool, NameXml = new XElement("Language", new XElement("En", "Paid" + n)) };
                 dc.TaskTypeFields.AddRange(d, b);
                 dc.SaveChanges();
                 return (d.Id, b.Id);
@@ -378,7 +378,7 @@ namespace AlraNix.Tests
             var type = await CopyType(c, "Sums" + n);
             var field = Db(dc =>
             {
-                var f = new TaskTypeField { TypeId = type, FieldTypeId = 2, NameXml = new XElement("Language", new XElement("En", "Sum" + n), new XElement("Ru", "Sum" + n)) };
+                var f = new TaskTypeField { TypeId = type, FieldTypeId = (int)Domain.FieldType.Numeric, NameXml = new XElement("Language", new XElement("En", "Sum" + n), new XElement("Ru", "Sum" + n)) };
                 dc.TaskTypeFields.Add(f);
                 dc.SaveChanges();
                 return f.Id;
@@ -444,7 +444,7 @@ namespace AlraNix.Tests
             var type = await PageForms.CustomType(c, "Drivers", new[] { (7, 3), (8, 1), (9, 1), (10, 1), (11, 1), (12, 5), (13, 5) }, (13, "Volvo"));
             var page = await c.GetStringAsync($"/Drivers/Create?serviceId=1&typeId={type}");
             var driver = IdOf(await c.PostAsync("/Drivers/Save/0", FormOf(page, ("customfield7", "2026-12-20T10:00"), ("customfield8", "P" + n))));
-            Db(dc => { dc.ExportTemplates.Add(new ExportTemplate { ExportTemplateTypeId = 1, Description = "Trip " + n, FileName = "trip.txt", ContentType = "text/plain", BlobData = System.Text.Encoding.UTF8.GetBytes("trip " + n) }); return dc.SaveChanges(); });
+            Db(dc => { dc.ExportTemplates.Add(new ExportTemplate { ExportTemplateTypeId = (int)Domain.ExportTemplateTypeEnum.Tasks, Description = "Trip " + n, FileName = "trip.txt", ContentType = "text/plain", BlobData = System.Text.Encoding.UTF8.GetBytes("trip " + n) }); return dc.SaveChanges(); });
             // The card links the template with the task's id encoded; the link answers the template's file.
             var link = WebUtility.HtmlDecode(Regex.Match(await c.GetStringAsync($"/Drivers/View/{driver}"), "href=\"([^\"]+)\">Trip " + n + "<").Groups[1].Value);
             Assert.Equal(driver.ToString(), AlraNix.Common.Helpers.FormatHelper.DecodeRsa(link.Split("entityid=")[1]));
