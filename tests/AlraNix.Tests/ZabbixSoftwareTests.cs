@@ -34,7 +34,7 @@ namespace AlraNix.Tests
             System.IO.File.WriteAllText(data, "{\"templates\": [{\"templateid\": \"10001\", \"host\": \"Linux\", \"name\": \"Linux\"}], \"hosts\": [{\"hostid\": \"10199\", \"host\": \"pc\", \"name\": \"pc\", \"status\": \"0\", \"templateids\": [\"10001\"]}], "
                 + "\"items\": [{\"itemid\": \"21999\", \"hostid\": \"10199\", \"name\": \"Software\", \"key_\": \"system.sw.packages\", \"value_type\": \"4\", \"status\": \"0\"}], "
                 + "\"history\": [{\"itemid\": \"21999\", \"clock\": \"1700000000\", \"value\": \"" + string.Join("\\n", soft) + "\"}]}");
-            using var stub = IvpAssetsGapsTests.ZabbixStub("18099", data);
+            using var stub = IvpScreensTests.ZabbixStub("18099", data);
             try
             {
                 var c = await web.SignedIn();
@@ -46,9 +46,9 @@ namespace AlraNix.Tests
                     dc.SaveChanges();
                 }
                 Thread.Sleep(1000);
-                var id = IvpAssetsGapsTests.ViewId(await IvpAssetsGapsTests.Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/Create"), [], ("Name", "Zabbix " + u), ("Server", "127.0.0.1:18099"),
+                var id = IvpScreensTests.ViewId(await IvpScreensTests.Submit(c, await c.GetStringAsync("/AssetZabbixProfile.ivp/Create"), [], ("Name", "Zabbix " + u), ("Server", "127.0.0.1:18099"),
                     ("Login", "Admin"), ("Password", "zabbix"), ("Enabled", "true"), ("ScheduleTime", DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss")), ("SoftwareKey", "system.sw.packages")));
-                await IvpAssetsGapsTests.Submit(c, (await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), []);
+                await IvpScreensTests.Submit(c, (await c.GetStringAsync("/AssetZabbixProfile.ivp/View/" + id)).Replace("name=\"templatesids\"", "checked=\"checked\" name=\"templatesids\""), []);
                 using (var agent = await AgentTests.Agent()) agent.ZabbixSync(false);
 
                 // The profile's page opens its software; the first two programs are marked (a click on a row's mark).

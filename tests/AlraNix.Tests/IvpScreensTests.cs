@@ -22,12 +22,12 @@ namespace AlraNix.Tests
     /// <summary>Asset link filter, asset history columns, SMS gateway screen, asset visibility by company, coordination print;
     /// asset and link types, Zabbix profile, knowledge base, mail rules, task type fields, task report Excel, AD wizard, site check.</summary>
     [Collection("web")]
-    public class IvpAssetsGapsTests
+    public class IvpScreensTests
     {
         private readonly WebFixture web;
         private static string U() => Guid.NewGuid().ToString("N")[..8];
 
-        public IvpAssetsGapsTests(WebFixture web) => this.web = web;
+        public IvpScreensTests(WebFixture web) => this.web = web;
 
         /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields), with the given fields over them
         /// (a name given twice posts both) and the given files.</summary>
