@@ -32,8 +32,7 @@ namespace AlraNix
                             x => x.Login.ToUpper() == loginParameter.ToUpper() && x.Password == passParameter);
                         if (user == null && ldapAuthentication)
                         {
-                            user = context.Users.FirstOrDefault(
-                                x => x.Login.ToUpper() == loginParameter.ToUpper() && x.ADGuid != null && !x.IsArchive);
+                            user = new Domain.Services.LoginService(context, new Domain.Services.SettingsService(), null).GetLdapUser(loginParameter, passParameter);
                         }
 
                         if (user == null)

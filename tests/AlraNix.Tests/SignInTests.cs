@@ -154,6 +154,8 @@ namespace AlraNix.Tests
                 Assert.Equal(HttpStatusCode.Redirect, (await LogOn(web.Client(), login, "ldap-pw")).StatusCode);
                 dc.Entry(user).Reload();
                 Assert.Equal(RequestHelper.MD5Encode("ldap-pw"), user.Password);
+                Assert.StartsWith("Status: wrong password", await web.Client().GetStringAsync($"/CheckSite.aspx?login={login}&password=wrong-pw"));
+                Assert.StartsWith("Status: OK", await web.Client().GetStringAsync($"/CheckSite.aspx?login={login}&password=ldap-pw"));
             }
             finally
             {

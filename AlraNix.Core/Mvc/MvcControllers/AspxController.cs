@@ -71,7 +71,7 @@ namespace AlraNix.Mvc.MvcControllers
                         var user = await dc.Users.FirstOrDefaultAsync(x => x.Login.ToUpper() == name.ToUpper() && x.Password == password);
                         if (user == null && ldapAuthentication)
                         {
-                            user = await dc.Users.FirstOrDefaultAsync(x => x.Login.ToUpper() == name.ToUpper() && x.ADGuid != null && !x.IsArchive);
+                            user = _loginService.GetLdapUser(name, password);
                         }
                         if (user == null)
                         {
