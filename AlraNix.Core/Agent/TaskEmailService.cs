@@ -254,7 +254,7 @@ namespace AlraNix.Agent
                     throw new ArgumentException(ResourceHelper.GeneralResource("User.UniqueLogin"));
             }
 
-            var password = PasswordGenerator.Generate(5);
+            var password = PasswordGenerator.Generate();
 
             var users = _context.Companies.Where(c => c.Domain != null && _context.SDF_SplitString(c.Domain, ',').Any(d => d.part.Trim().ToUpper() == emailDomain.Trim().ToUpper()));
 
