@@ -50,7 +50,7 @@ namespace AlraNix.Mvc.Controllers
                 int taskid;
                 int.TryParse(RequestHelper.QueryForm(Request, "taskid"), out taskid);
                 var task = dc.Tasks.SingleOrDefault(t => t.Id == taskid);
-                if (task != null)
+                if (task != null && task.CanView(dc, Identity))
                 {
                     ViewData["task"] = task;
                     entity.Name = task.Name;
@@ -572,7 +572,7 @@ namespace AlraNix.Mvc.Controllers
                 using (var dc = new AlraNixDataContext())
                 {
                     Task task = dc.Tasks.FirstOrDefault(t => t.Id == id);
-                    if (task != null)
+                    if (task != null && task.CanView(dc, Identity))
                     {
                         StringBuilder comments = new StringBuilder();
                         foreach (TaskLifetime lifetime in task.TaskLifetimes.OrderBy(t => t.Date))
