@@ -225,6 +225,39 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task KnowledgeBaseDocumentTakesNothingFromATaskTheUserMayNotView()
+        {
+            var login = "kb" + U();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var name = "Private " + U();
+            int taskId, fileId;
+            using (var scope = web.Services.CreateScope())
+            {
+                var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
+                var admin = dc.Users.First(x => x.Id == 1);
+                var task = new Domain.Models.Task();
+                await scope.ServiceProvider.GetRequiredService<Domain.Services.ITaskService>().UpdateTask(dc, task, TaskSubmitEnums.SubmitFrom.Mail, new TaskSubmitModel
+                {
+                    Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
+                }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
+                var file = new TaskFile { TaskId = task.Id, Name = "private.txt", Data = System.Text.Encoding.UTF8.GetBytes("private"), Created = DateTime.Now, CreatorId = 1 };
+                dc.TaskFiles.Add(file);
+                dc.SaveChanges();
+                (taskId, fileId) = (task.Id, file.Id);
+            }
+            // A client that is not on the administrator's task gets neither its text nor its files.
+            var c = await web.SignedIn(login, "p1");
+            Assert.DoesNotContain(name, await c.GetStringAsync("/KBDocument.ivp/ImportTask/" + taskId));
+            var form = await c.GetStringAsync("/KBDocument.ivp/Create?parentid=1&taskid=" + taskId);
+            Assert.DoesNotContain(name, form);
+            await Submit(c, form, [], ("Name", "Doc " + login), ("Description", "<p>x</p>"), ("tfid", fileId + ""));
+            using (var dc = new AlraNixDataContext())
+                Assert.Equal(1, dc.KBDocuments.Count(d => d.Name == "Doc " + login));
+            using (var dc = new AlraNixDataContext())
+                Assert.False(dc.KBDocumentFiles.Any(f => f.KBDocument.Name == "Doc " + login));
+        }
+
+        [Fact]
         public async Task MailRuleStoresEachTagAndShowsItsOptionLabels()
         {
             var c = await web.SignedIn();

@@ -611,7 +611,7 @@ namespace AlraNix.Mvc.Controllers
                 {
                     int fileId = tfid[i];
                     TaskFile file = dc.TaskFiles.SingleOrDefault(f => f.Id == fileId);
-                    if (file != null)
+                    if (file != null && file.Task != null && file.Task.CanView(dc, Identity))
                     {
                         KBDocumentFile cf = new KBDocumentFile {Data = file.Data, CreatorId = Identity.Id, Name = file.Name};
                         doc.KBDocumentFiles.Add(cf);
