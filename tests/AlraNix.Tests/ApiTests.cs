@@ -117,6 +117,22 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task OwnAccountUserReadsThroughATaskOnlyTheUsersOnIt()
+        {
+            var (client, login) = await NewUser();
+            var (other, _) = await NewUser();
+            var task = await NewTask("Users " + u);
+            using (var dc = new AlraNixDataContext())
+            {
+                dc.TaskParticipants.Add(new TaskParticipant { TaskId = task, UserId = client });
+                dc.SaveChanges();
+            }
+            var own = web.Api(login, "p1");
+            Assert.Equal(1, (await Read(await own.GetAsync($"/api/User/1?taskId={task}"))).GetProperty("Id").GetInt32());
+            Assert.Equal(HttpStatusCode.BadRequest, (await own.GetAsync($"/api/User/{other}?taskId={task}")).StatusCode);
+        }
+
+        [Fact]
         public async Task CompaniesFieldsDocumentsAndFiles()
         {
             var cid = (await Read(await api.PostAsync("/api/Company", Json(new { Name = "Co " + u, TypeId = 1 })), HttpStatusCode.Created)).GetProperty("Id").GetInt32();

@@ -28,7 +28,7 @@ namespace AlraNix.API.Domain.Services
         if (taskId > 0)
         {
           var task = alraNixDataContext.Tasks.FirstOrDefault(s => s.Id == taskId);
-          isTaskViewer = task != null && task.CanView(alraNixDataContext, identity);
+          isTaskViewer = task != null && task.CanView(alraNixDataContext, identity) && alraNixDataContext.vw_TaskUsers.Any(tu => tu.TaskId == task.Id && tu.UserId == id);
 
           if (!isTaskViewer)
           {
