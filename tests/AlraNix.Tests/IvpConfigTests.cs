@@ -44,7 +44,7 @@ namespace AlraNix.Tests
         private static string Key() => Guid.NewGuid().ToString("N")[..8];
 
         /// <summary>Registers a task through the public page with the token of an outside site.</summary>
-        private async Task<int> RegisterPublicTask(string name)
+        private async Task<int> RegisterPublicTask(string name, string roleid = "3")
         {
             var admin = await web.SignedIn();
             using (var dc = new AlraNixDataContext())
@@ -55,7 +55,7 @@ namespace AlraNix.Tests
             var email = Key() + "@example.com";
             var token = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("Visitor" + email + key))).ToLowerInvariant();
             return await Save(web.Client(), "registertask", Form("name", "Visitor", "email", email, "token", token, "serviceid", "1",
-                "companyid", "1", "roleid", "3", "taskname", name, "description", "help"));
+                "companyid", "1", "roleid", roleid, "taskname", name, "description", "help"));
         }
 
         [Fact]
@@ -190,6 +190,15 @@ namespace AlraNix.Tests
                 var r = await anon.PostAsync("/registertask.ivp/save", f);
                 Assert.NotEqual(HttpStatusCode.Redirect, r.StatusCode);
             }
+        }
+
+        [Fact]
+        public async Task NewVisitorOnThePublicPageTakesItsCompanyDefaultRoleAndNotThePostedOne()
+        {
+            var id = await RegisterPublicTask("Role " + Key(), "1");
+            using var dc = new AlraNixDataContext();
+            var creatorId = dc.Tasks.Single(t => t.Id == id).CreatorId;
+            Assert.Equal(3, dc.Users.Single(u => u.Id == creatorId).RoleId);
         }
 
         [Fact]

@@ -181,7 +181,7 @@ namespace AlraNix.Mvc.Controllers
                 if (user == null)
                 {
                     var companyid = RequestHelper.QueryForm(Request, "companyid");
-                    var roleid = RequestHelper.QueryForm(Request, "roleid");
+                    var roleid = Convert.ToString(dc.Companies.Where(c => c.Id.ToString() == companyid).Select(c => c.DefaultRoleId).FirstOrDefault());
                     if (string.IsNullOrEmpty(companyid) || string.IsNullOrEmpty(roleid))
                     {
                         throw new ArgumentException("Ошибка авторизации");
