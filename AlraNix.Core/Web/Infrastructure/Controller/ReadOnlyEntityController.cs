@@ -51,7 +51,7 @@ public class ReadOnlyEntityController<TEntity, TDataContext> : ControllerBase
 
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "where")))
 			{
-				query = query.Where(RequestHelper.QueryForm(Request, "where"));
+				query = WhereEquals(query, RequestHelper.QueryForm(Request, "where"));
 			}
 
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "search")))
@@ -60,7 +60,7 @@ public class ReadOnlyEntityController<TEntity, TDataContext> : ControllerBase
 			}
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "orderby")))
 			{
-				query = query.OrderBy(RequestHelper.QueryForm(Request, "orderby"));
+				query = query.OrderBy(CheckOrderBy(RequestHelper.QueryForm(Request, "orderby")));
 			}
 
 			query = CustomFilter(dc, query);
@@ -79,7 +79,7 @@ public class ReadOnlyEntityController<TEntity, TDataContext> : ControllerBase
 			}
 			if (!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "orderby")))
 			{
-				query = query.OrderBy(RequestHelper.QueryForm(Request, "orderby"));
+				query = query.OrderBy(CheckOrderBy(RequestHelper.QueryForm(Request, "orderby")));
 			}
 
 			query = CustomFilter(dc, query);
@@ -190,6 +190,37 @@ public class ReadOnlyEntityController<TEntity, TDataContext> : ControllerBase
 	protected virtual IQueryable<TEntity> CustomFilter(TDataContext dc, IQueryable<TEntity> query)
 	{
 		return query;
+	}
+
+	/// <summary>
+	/// Условие запроса "Поле==значение": поле - свойство сущности, значение передаётся параметром
+	/// </summary>
+	protected static IQueryable<TEntity> WhereEquals(IQueryable<TEntity> query, string where)
+	{
+		string[] condition = where.Split(new[] { "==" }, 2, StringSplitOptions.None);
+		if (condition.Length < 2 || typeof(TEntity).GetProperty(condition[0].Trim()) == null)
+		{
+			throw new ArgumentException("Неправильное условие отбора.");
+		}
+
+		return query.Where(condition[0].Trim() + " == @0", condition[1].Trim());
+	}
+
+	/// <summary>
+	/// Порядок сортировки запроса "Поле [asc|desc], ...": каждое поле - свойство сущности
+	/// </summary>
+	protected static string CheckOrderBy(string orderby)
+	{
+		foreach (string s in orderby.Split(','))
+		{
+			string[] f = s.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+			if (f.Length == 0 || f.Length > 2 || typeof(TEntity).GetProperty(f[0]) == null || (f.Length == 2 && f[1].ToLower() != "asc" && f[1].ToLower() != "desc"))
+			{
+				throw new ArgumentException("Неправильный порядок сортировки.");
+			}
+		}
+
+		return orderby;
 	}
 
 	public virtual void RegisterTableScripts()
