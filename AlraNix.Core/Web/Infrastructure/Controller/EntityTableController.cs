@@ -94,9 +94,9 @@ namespace AlraNix.Web.Infrastructure.Controller
                 if (!string.IsNullOrEmpty(Request.QueryForm("json")))
                 {
                     IQueryable<TEntity> list = dc.Set<TEntity>();
-                    if (!string.IsNullOrEmpty(Request.QueryForm("where"))) list = list.Where(Request.QueryForm("where"));
+                    if (!string.IsNullOrEmpty(Request.QueryForm("where"))) list = WhereEquals(list, Request.QueryForm("where"));
                     if (!string.IsNullOrEmpty(Request.QueryForm("search"))) list = list.Where(LINQHelper.GenerateSearchString(typeof(TEntity)), Request.QueryForm("search")?.ToLower().Trim());
-                    if (!string.IsNullOrEmpty(Request.QueryForm("orderby"))) list = list.OrderBy(Request.QueryForm("orderby"));
+                    if (!string.IsNullOrEmpty(Request.QueryForm("orderby"))) list = list.OrderBy(CheckOrderBy(Request.QueryForm("orderby")));
                     TEntity[] res = list.ToArray();
                     RenderJson(res);
                     return;
@@ -317,7 +317,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             string orderby = Convert.ToString(Session.GetString(Name + "_orderby"), CultureInfo.InvariantCulture);
             ViewData["orderby"] = orderby;
             if (!string.IsNullOrEmpty(orderby))
-                list = list.OrderBy(orderby);
+                list = list.OrderBy(CheckOrderBy(orderby));
             return list;
         }
         /// <summary>
