@@ -251,7 +251,7 @@ namespace AlraNix.Mvc.MvcControllers
 			StringBuilder lateLoadingFilter = new StringBuilder();
 			foreach (IFilterCondition condition in conditions)
 			{
-				lateLoadingFilter.Append(WebUtility.HtmlDecode(condition.Render()).Replace("class=\"filterfield additional", "class=\"filterfield"));
+				lateLoadingFilter.Append(condition.Render().Replace("class=\"filterfield additional", "class=\"filterfield"));
 			}
 			return lateLoadingFilter.ToString();
 		}

@@ -58,7 +58,7 @@ namespace AlraNix.Mvc.MvcControllers
             var sb = new StringBuilder();
             foreach (var r in res)
             {
-                sb.Append(System.Net.WebUtility.HtmlDecode(r.Render()).Replace("class=\"filterfield additional", "class=\"filterfield"));
+                sb.Append(r.Render().Replace("class=\"filterfield additional", "class=\"filterfield"));
             }
             return sb.ToString();
         }
