@@ -189,6 +189,17 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AFilterValueWithQuotesAndAnglesShowsAsTypedOnTheReportForm()
+        {
+            var c = await web.SignedIn();
+            var typed = "24\" <monitor> & stand";
+            var form = PageForms.FieldsOf(await c.GetStringAsync("/ExecutorReport/Index"), "fttname", "1", "fltname", typed);
+            var page = await c.GetStringAsync("/ExecutorReport/Index?" + string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value ?? ""))));
+            await c.GetStringAsync(WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"]*)\">Reset</a>").Groups[1].Value));
+            Assert.Equal(typed, PageForms.Val(page, "fltname"));
+        }
+
+        [Fact]
         public async Task TheReportsCoverTheDatesAndPeriodsChosenOnTheirForm()
         {
             var c = await web.SignedIn();
