@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
+using AlraNix.Common.Exceptions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
@@ -41,6 +42,10 @@ namespace AlraNix.Mvc.Controllers
             using( var dc = new AlraNixDataContext() )
             {
                 var mFilter = dc.Filter.First(f => f.Id == mId);
+                if( mFilter.UserId != User.Id && (mFilter.UserId.HasValue || !Principal.IsInRole("editfilters")) )
+                {
+                    throw new AlraNixWebException(403);
+                }
                 if( !mFilter.UserId.HasValue )
                 {
                     mFilter.NameXml = mValue.SetCurrentLanguageText(mFilter.NameXml);
