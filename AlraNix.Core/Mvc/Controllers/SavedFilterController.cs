@@ -259,8 +259,9 @@ namespace AlraNix.Mvc.Controllers
                         throw new ArgumentException(ResourceHelper.GeneralResource("Task.InvalidIdentifier"));
                     }
                 }
-                var mDeletedFilters = dc.Filter.Where(f => mIds.Contains(f.Id));
-                dc.FilterNotificationRule.RemoveRange(dc.FilterNotificationRule.Where(r => mIds.Contains(r.FilterId)));
+                bool mCanEditCommon = Principal.IsInRole("editfilters");
+                var mDeletedFilters = dc.Filter.Where(f => mIds.Contains(f.Id) && (f.UserId == User.Id || (!f.UserId.HasValue && mCanEditCommon)));
+                dc.FilterNotificationRule.RemoveRange(dc.FilterNotificationRule.Where(r => mDeletedFilters.Any(f => f.Id == r.FilterId)));
                 dc.Filter.RemoveRange(mDeletedFilters);
                 dc.SubmitChanges();
                 if(!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "json")))
