@@ -117,6 +117,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task CommonFilterIsNotRenamedMadeDefaultOrDeletedByAClient()
+        {
+            var c = await web.SignedIn();
+            var name = "F" + Key();
+            await c.PostAsync("/Task/SaveState", Form("FilterName", name, "CommonFilter", "true", "fltname", "hello"));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.Filter.Single(f => f.Name == name).Id;
+            var login = "fc" + Key();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var client = await web.SignedIn(login, "p1");
+            await client.PostAsync("/savedfilter.ivp/rename", Form("id", id.ToString(), "name", name + "x"));
+            await client.PostAsync("/savedfilter.ivp/setdefault", Form("id", id.ToString()));
+            await client.PostAsync("/savedfilter.ivp/deletesavedstates", Form("id", id.ToString()));
+            using (var dc = new AlraNixDataContext())
+            {
+                var f = dc.Filter.Single(x => x.Id == id);
+                Assert.Equal((name, false), (f.Name, f.IsDefault));
+            }
+        }
+
+        [Fact]
         public async Task NotificationTemplateIsEdited()
         {
             var c = await web.SignedIn();

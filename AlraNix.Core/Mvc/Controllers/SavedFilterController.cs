@@ -61,6 +61,10 @@ namespace AlraNix.Mvc.Controllers
             using( var dc = new AlraNixDataContext() )
             {
                 var mFilter = dc.Filter.First(f => f.Id == mId);
+                if( mFilter.UserId != User.Id && (mFilter.UserId.HasValue || !Principal.IsInRole("editfilters")) )
+                {
+                    throw new AlraNixWebException(403);
+                }
                 mFilter.IsDefault = !mFilter.IsDefault;
                 dc.SubmitChanges();
             }
