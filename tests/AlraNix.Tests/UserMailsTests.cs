@@ -84,5 +84,16 @@ namespace AlraNix.Tests
             using var dc = new AlraNixDataContext();
             Assert.Contains(dc.Notifications.Where(n => n.Recipient == user.Email).Select(n => n.Body), b => b.Contains("mobile application for Android"));
         }
+
+        [Fact]
+        public async Task AClientQueuesNoUserCardMail()
+        {
+            var login = "mc" + Guid.NewGuid().ToString("N")[..8];
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.io", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var c = await web.SignedIn(login, "p1");
+            await c.PostAsync("/user.ivp/sendusercard", PageForms.Form("Recipient", "to" + login + "@x.io", "Subject", "s", "Body", "b"));
+            using var dc = new AlraNixDataContext();
+            Assert.False(dc.Notifications.Any(n => n.Recipient == "to" + login + "@x.io"));
+        }
     }
 }

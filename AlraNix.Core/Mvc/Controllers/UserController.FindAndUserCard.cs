@@ -195,6 +195,7 @@ namespace AlraNix.Mvc.Controllers
         /// <summary>
         /// Отправка инфо о пользователе.
         /// </summary>
+        [AllowedRole("editusers")]
         public void SendUserCard()
         {
             try
