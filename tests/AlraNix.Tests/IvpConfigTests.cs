@@ -425,6 +425,23 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task EscalationRuleIsNotChangedByAClient()
+        {
+            var c = await web.SignedIn();
+            var name = "Esc" + Key();
+            const string save = "serviceescalationrule.ivp/saveescalationrulename";
+            var form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/0?serviceid=1");
+            await c.PostAsync("/" + save, Form(BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name)).ToArray()));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.ServiceEscalationRules.Single(r => r.Name == name).Id;
+            var login = "ec" + Key();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/" + id);
+            await (await web.SignedIn(login, "p1")).PostAsync("/" + save, Form(BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name + "x")).ToArray()));
+            using (var dc = new AlraNixDataContext()) Assert.Equal(name, dc.ServiceEscalationRules.Single(r => r.Id == id).Name);
+        }
+
+        [Fact]
         public async Task ExportTemplateIsSavedWithItsFileAndReadBack()
         {
             var c = await web.SignedIn();

@@ -306,6 +306,12 @@ namespace AlraNix.Mvc.Controllers
 
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
+                if (!Principal.IsInRole("editservices"))
+                {
+                    bool hasAccess = dc.ServiceOwners.Any(x => x.ServiceId == serviceid && x.UserId == Identity.Id);
+                    if (!hasAccess)
+                        throw new AlraNixWebException(403);
+                }
                 ServiceEscalationRule escalationRule;
 
                 if (id == 0)
@@ -315,7 +321,7 @@ namespace AlraNix.Mvc.Controllers
                 }
                 else
                 {
-                    escalationRule = dc.ServiceEscalationRules.FirstOrDefault(ser => ser.Id == id);
+                    escalationRule = dc.ServiceEscalationRules.FirstOrDefault(ser => ser.Id == id && ser.ServiceId == serviceid);
                     if (escalationRule == null)
                         return;
                     else
