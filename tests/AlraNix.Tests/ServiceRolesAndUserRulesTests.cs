@@ -49,6 +49,20 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AClientClearsNoTaskTypeRolesThroughTheEscalationRuleScreen()
+        {
+            var c = await web.SignedIn();
+            var (service, _, name) = await ServiceWithClient(c);
+            var types = await c.GetStringAsync("/" + Regex.Match(await c.GetStringAsync($"/service.ivp/view/{service}"), "href=\"(servicetasktype.ivp/list/\\d+)\"").Groups[1].Value);
+            var roles = await c.GetStringAsync("/" + Regex.Match(types, "href=\"(servicetasktype.ivp/getroles/\\d+)\"").Groups[1].Value);
+            var executor = Regex.Match(roles, "name=\"workflowroleids\\[\\]\" value=\"(\\d+)\" />\\s*Executor\\s*<").Groups[1].Value;
+            await c.PostAsync("/servicetasktype.ivp/saveroles", Form(BrowserFields(roles, "servicetasktype.ivp/saveroles").Append(("workflowroleids[]", executor)).ToArray()));
+            await (await web.SignedIn(name, "p1")).PostAsync("/serviceescalationrule.ivp/saveroles", Form(BrowserFields(roles, "servicetasktype.ivp/saveroles").ToArray()));
+            using var dc = new AlraNixDataContext();
+            Assert.True(dc.ServiceTaskTypeWorkflowRoles.Any(r => r.ServiceTaskType.ServiceId == service));
+        }
+
+        [Fact]
         public async Task AUsersOwnNotificationRuleIsMadeListedAndRemovedFromTheServicePage()
         {
             var c = await web.SignedIn();

@@ -158,6 +158,14 @@ namespace AlraNix.Mvc.Controllers
 
             using (AlraNixDataContext dc = new AlraNixDataContext())
             {
+                if (!Principal.IsInRole("editservices"))
+                {
+                    bool hasAccess = dc.ServiceOwners.Any(x => x.ServiceId == serviceid && x.UserId == Identity.Id);
+                    if (!hasAccess)
+                        throw new AlraNixWebException(403);
+                }
+                if (!dc.ServiceTaskTypes.Any(stt => stt.Id == servicetasktypeid && stt.ServiceId == serviceid))
+                    return;
                 if (workflowroleids.Length == 0)
                     dc.ServiceTaskTypeWorkflowRoles.RemoveRange(dc.ServiceTaskTypeWorkflowRoles.Where(sttwr => sttwr.ServiceTaskTypeId == servicetasktypeid));
                 else
