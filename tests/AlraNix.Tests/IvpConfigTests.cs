@@ -117,6 +117,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task CommonFilterIsNotRenamedMadeDefaultOrDeletedByAClient()
+        {
+            var c = await web.SignedIn();
+            var name = "F" + Key();
+            await c.PostAsync("/Task/SaveState", Form("FilterName", name, "CommonFilter", "true", "fltname", "hello"));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.Filter.Single(f => f.Name == name).Id;
+            var login = "fc" + Key();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            var client = await web.SignedIn(login, "p1");
+            await client.PostAsync("/savedfilter.ivp/rename", Form("id", id.ToString(), "name", name + "x"));
+            await client.PostAsync("/savedfilter.ivp/setdefault", Form("id", id.ToString()));
+            await client.PostAsync("/savedfilter.ivp/deletesavedstates", Form("id", id.ToString()));
+            using (var dc = new AlraNixDataContext())
+            {
+                var f = dc.Filter.Single(x => x.Id == id);
+                Assert.Equal((name, false), (f.Name, f.IsDefault));
+            }
+        }
+
+        [Fact]
         public async Task NotificationTemplateIsEdited()
         {
             var c = await web.SignedIn();
@@ -410,6 +431,23 @@ namespace AlraNix.Tests
             }
             await c.PostAsync("/serviceescalationrule.ivp/deleteescalationrules", Form(fields.ToArray()));
             using (var dc = new AlraNixDataContext()) Assert.False(dc.ServiceEscalationRules.Any(r => r.Name == name + "b"));
+        }
+
+        [Fact]
+        public async Task EscalationRuleIsNotChangedByAClient()
+        {
+            var c = await web.SignedIn();
+            var name = "Esc" + Key();
+            const string save = "serviceescalationrule.ivp/saveescalationrulename";
+            var form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/0?serviceid=1");
+            await c.PostAsync("/" + save, Form(BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name)).ToArray()));
+            int id;
+            using (var dc = new AlraNixDataContext()) id = dc.ServiceEscalationRules.Single(r => r.Name == name).Id;
+            var login = "ec" + Key();
+            await Stub.Read(await web.Api().PostAsync("/api/User", Stub.Json(new { Name = login, Login = login, Password = "p1", Email = login + "@x.local", CompanyId = 1, RoleId = 3 })), HttpStatusCode.Created);
+            form = await c.GetStringAsync("/serviceescalationrule.ivp/editableform/" + id);
+            await (await web.SignedIn(login, "p1")).PostAsync("/" + save, Form(BrowserFields(form, save).Where(f => f.Item1 != "escalationrulename").Append(("escalationrulename", name + "x")).ToArray()));
+            using (var dc = new AlraNixDataContext()) Assert.Equal(name, dc.ServiceEscalationRules.Single(r => r.Id == id).Name);
         }
 
         [Fact]

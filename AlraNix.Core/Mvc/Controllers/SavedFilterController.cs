@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using AutoMapper;
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
+using AlraNix.Common.Exceptions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.State;
@@ -41,6 +42,10 @@ namespace AlraNix.Mvc.Controllers
             using( var dc = new AlraNixDataContext() )
             {
                 var mFilter = dc.Filter.First(f => f.Id == mId);
+                if( mFilter.UserId != User.Id && (mFilter.UserId.HasValue || !Principal.IsInRole("editfilters")) )
+                {
+                    throw new AlraNixWebException(403);
+                }
                 if( !mFilter.UserId.HasValue )
                 {
                     mFilter.NameXml = mValue.SetCurrentLanguageText(mFilter.NameXml);
@@ -56,6 +61,10 @@ namespace AlraNix.Mvc.Controllers
             using( var dc = new AlraNixDataContext() )
             {
                 var mFilter = dc.Filter.First(f => f.Id == mId);
+                if( mFilter.UserId != User.Id && (mFilter.UserId.HasValue || !Principal.IsInRole("editfilters")) )
+                {
+                    throw new AlraNixWebException(403);
+                }
                 mFilter.IsDefault = !mFilter.IsDefault;
                 dc.SubmitChanges();
             }
@@ -254,8 +263,9 @@ namespace AlraNix.Mvc.Controllers
                         throw new ArgumentException(ResourceHelper.GeneralResource("Task.InvalidIdentifier"));
                     }
                 }
-                var mDeletedFilters = dc.Filter.Where(f => mIds.Contains(f.Id));
-                dc.FilterNotificationRule.RemoveRange(dc.FilterNotificationRule.Where(r => mIds.Contains(r.FilterId)));
+                bool mCanEditCommon = Principal.IsInRole("editfilters");
+                var mDeletedFilters = dc.Filter.Where(f => mIds.Contains(f.Id) && (f.UserId == User.Id || (!f.UserId.HasValue && mCanEditCommon)));
+                dc.FilterNotificationRule.RemoveRange(dc.FilterNotificationRule.Where(r => mDeletedFilters.Any(f => f.Id == r.FilterId)));
                 dc.Filter.RemoveRange(mDeletedFilters);
                 dc.SubmitChanges();
                 if(!string.IsNullOrEmpty(RequestHelper.QueryForm(Request, "json")))
