@@ -29,6 +29,18 @@ namespace AlraNix.Tests
 
         public IvpScreensTests(WebFixture web) => this.web = web;
 
+        /// <summary>A task of the administrator in service 1, made as the mail import makes one.</summary>
+        private static async System.Threading.Tasks.Task<Domain.Models.Task> AdminTask(IServiceScope scope, AlraNixDataContext dc, string name)
+        {
+            var admin = dc.Users.First(x => x.Id == 1);
+            var task = new Domain.Models.Task();
+            await scope.ServiceProvider.GetRequiredService<Domain.Services.ITaskService>().UpdateTask(dc, task, TaskSubmitEnums.SubmitFrom.Mail, new TaskSubmitModel
+            {
+                Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
+            }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
+            return task;
+        }
+
         /// <summary>Posts the page's first form as the browser does (PageForms.BrowserFields), with the given fields over them
         /// (a name given twice posts both) and the given files.</summary>
         internal static async System.Threading.Tasks.Task<HttpResponseMessage> Submit(HttpClient c, string html, (string name, string file, byte[] data)[] files, params (string, string)[] over)
@@ -149,12 +161,7 @@ namespace AlraNix.Tests
             using (var scope = web.Services.CreateScope())
             {
                 var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
-                var admin = dc.Users.First(x => x.Id == 1);
-                var task = new Domain.Models.Task();
-                await scope.ServiceProvider.GetRequiredService<Domain.Services.ITaskService>().UpdateTask(dc, task, TaskSubmitEnums.SubmitFrom.Mail, new TaskSubmitModel
-                {
-                    Name = "print " + U(), CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
-                }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
+                var task = await AdminTask(scope, dc, "print " + U());
                 var list = new CoordinationList { TaskId = task.Id, Created = DateTime.Now, Coordinators = { new Coordinator { UserId = 1, IsCoordinated = true, IsIncluded = true }, new Coordinator { UserId = 1, IsIncluded = true } } };
                 dc.CoordinationLists.Add(list);
                 dc.SaveChanges();
@@ -234,12 +241,7 @@ namespace AlraNix.Tests
             using (var scope = web.Services.CreateScope())
             {
                 var dc = scope.ServiceProvider.GetRequiredService<AlraNixDataContext>();
-                var admin = dc.Users.First(x => x.Id == 1);
-                var task = new Domain.Models.Task();
-                await scope.ServiceProvider.GetRequiredService<Domain.Services.ITaskService>().UpdateTask(dc, task, TaskSubmitEnums.SubmitFrom.Mail, new TaskSubmitModel
-                {
-                    Name = name, CreatorId = 1, ServiceId = 1, TypeId = 1, StatusId = 1, PriorityId = 2, CategoryIds = [], ExecutorIds = [], ParticipantIds = []
-                }, new AlraNixPrincipal(new AlraNixIdentity(admin, dc), admin.GetPermissions(dc)));
+                var task = await AdminTask(scope, dc, name);
                 var file = new TaskFile { TaskId = task.Id, Name = "private.txt", Data = System.Text.Encoding.UTF8.GetBytes("private"), Created = DateTime.Now, CreatorId = 1 };
                 dc.TaskFiles.Add(file);
                 dc.SaveChanges();
@@ -252,9 +254,10 @@ namespace AlraNix.Tests
             Assert.DoesNotContain(name, form);
             await Submit(c, form, [], ("Name", "Doc " + login), ("Description", "<p>x</p>"), ("tfid", fileId + ""));
             using (var dc = new AlraNixDataContext())
+            {
                 Assert.Equal(1, dc.KBDocuments.Count(d => d.Name == "Doc " + login));
-            using (var dc = new AlraNixDataContext())
                 Assert.False(dc.KBDocumentFiles.Any(f => f.KBDocument.Name == "Doc " + login));
+            }
         }
 
         [Fact]
