@@ -519,6 +519,16 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task WorkflowJsonGivesTheWorkflowAndStatusesOfATask()
+        {
+            var c = await web.SignedIn();
+            var id = await Create(c, "workflow " + Guid.NewGuid());
+            var r = await c.PostAsync("/Task/ViewInfoWorkfowJson", Form(("id", id), ("serviceRoleId", 1), ("taskTypeId", 1)));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            Assert.Contains("\"Workflow\":{\"Id\":1", await r.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task TaskTypeFieldPageBackToListListsTheFieldsOfItsType()
         {
             var c = await web.SignedIn();

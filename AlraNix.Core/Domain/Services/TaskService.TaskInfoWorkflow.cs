@@ -282,7 +282,7 @@ namespace AlraNix.Domain.Services
 
 
 
-			var templateType = dc.ExportTemplateTypes.FirstOrDefault(model => model.Name.ToLower() == "task");
+			var templateType = dc.ExportTemplateTypes.FirstOrDefault(model => model.Id == (int)ExportTemplateTypeEnum.Tasks);
 			result.ListExportTemplates = Models.ExportTemplate.GetListTemplates(dc, templateType.Id, dbTask.Id)?.Select(x => new IdName { Id = x.Key, Name = x.Value }).ToList();
 			result.ListExportTemplateTypeId = templateType.Id;
 			result.EncodedId = FormatHelper.EncodeRsa(dbTask.Id);
