@@ -529,6 +529,16 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task WorkflowJsonOfATaskBeingCreatedGivesTheStatusesItMayBeCreatedIn()
+        {
+            var c = await web.SignedIn();
+            var r = await c.PostAsync("/Task/ViewInfoWorkfowJson", Form(("id", 0), ("serviceRoleId", 1), ("taskTypeId", 1)));
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            // The seeded workflow creates a task in its initial status New.
+            Assert.Contains("\"Statuses\":[{\"Id\":1,\"Name\":\"New\"", await r.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task TaskTypeFieldPageBackToListListsTheFieldsOfItsType()
         {
             var c = await web.SignedIn();

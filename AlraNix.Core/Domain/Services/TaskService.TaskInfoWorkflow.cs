@@ -46,7 +46,8 @@ namespace AlraNix.Domain.Services
 
 			Log("user");
 
-			var dbTask = await dc.Tasks.FirstOrDefaultAsync(s => s.Id == taskId);
+			// A ticket being created (no row yet) is matched as a new ticket of the passed type.
+			var dbTask = await dc.Tasks.FirstOrDefaultAsync(s => s.Id == taskId) ?? new Task { TypeId = TaskTypeId };
 			Log("dbTask");
 			var assetIds = await dc.TaskAssets.Where(s => s.TaskId == dbTask.Id).Select(s => s.AssetId).ToArrayAsync();
 			Log("assetIds");
@@ -340,8 +341,11 @@ namespace AlraNix.Domain.Services
 			Log("Рекомендованное действие");
 
 			// Marking as read is saved by the SubmitChanges that follows. Everything before it
-			// only reads.
-			TaskHelper.MarkAsRead(dbTask, dc, identity);
+			// only reads. A ticket being created has no row to mark.
+			if (!isCreate)
+			{
+				TaskHelper.MarkAsRead(dbTask, dc, identity);
+			}
 			Log("MarkAsRead");
 			dc.SubmitChanges();
 
