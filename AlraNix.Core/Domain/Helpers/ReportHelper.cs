@@ -36,11 +36,13 @@ namespace AlraNix.Domain.Helpers
 				var loadedDll = AppDomain.CurrentDomain.GetAssemblies().Select(dll => dll.ManifestModule.Name).ToArray();
 				// Files whose name matches an already loaded module are skipped to avoid loading
 				// the same assembly twice.
-				var dlls = WalkDirectoryTree(di).Where(f => !loadedDll.Contains(f.Name)).Select(f => f.FullName).Select(AssemblyName.GetAssemblyName);
+				var dlls = WalkDirectoryTree(di).Where(f => !loadedDll.Contains(f.Name)).Select(f => f.FullName);
 
+				// Each file is loaded by its path, as the loader does not probe this folder for a
+				// name.
 				foreach (var dll in dlls)
 				{
-					AppDomain.CurrentDomain.Load(dll);
+					System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(dll);
 				}
 			}
 		}
