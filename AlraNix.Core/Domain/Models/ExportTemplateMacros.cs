@@ -753,14 +753,14 @@ namespace AlraNix.Domain.Models
                 };
                 taskLifeTime.StatusId = t.StatusId;
                 taskLifeTime.StatusIsConcurrence = t.Status != null && t.Status.IsConcurrence;
-                taskLifeTime.NameXml = t.Status != null ? t.Status.NameXml : new XElement("");
+                taskLifeTime.NameXml = t.Status != null ? t.Status.NameXml : new XElement("Language");
                 taskLifeTime.Participants = t.Participants;
                 taskLifeTime.TaskId = t.TaskId;
                 taskLifeTime.Description = t.Description;
                 taskLifeTime.ServiceId = t.ServiceId;
-                taskLifeTime.ServiceNameXml = t.Service != null ? t.Service.NameXml : new XElement("");
+                taskLifeTime.ServiceNameXml = t.Service != null ? t.Service.NameXml : new XElement("Language");
                 taskLifeTime.PriorityId = t.PriorityId;
-                taskLifeTime.PriorityNameXml = t.Priority != null ? t.Priority.NameXml : new XElement("");
+                taskLifeTime.PriorityNameXml = t.Priority != null ? t.Priority.NameXml : new XElement("Language");
                 taskLifeTime.Deadline = t.Deadline == null
                     ? null
                     : FormatHelper.ConvertToTimeZone(t.Deadline, userTimeZoneId);
