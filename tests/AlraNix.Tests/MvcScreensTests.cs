@@ -301,6 +301,16 @@ namespace AlraNix.Tests
             Assert.Contains($"Blue room</a></td><td>{requester}</td>", schedule);
         }
 
+        [Fact]
+        public async Task ComplexOrderTaskTypeCheckReportsAnErrorOnlyForATypeNotLinkedToTheService()
+        {
+            var c = await web.SignedIn();
+            var unlinked = IdFrom(await c.PostAsync("/TaskType/Copy", Form("TypeId", "1", "Name", "Type" + U(), "IsCopyTypeMainFieldPermissions", "true")));
+            async Task<string> Check(int typeId) => await (await c.PostAsync("/ComplexOrderCommon/ValidateComplexOrderTaskTypeEx", Form("taskTypeId", typeId.ToString(), "serviceId", "1"))).Content.ReadAsStringAsync();
+            Assert.Contains("\"IsError\":false", await Check(1));
+            Assert.Contains("\"IsError\":true", await Check(unlinked));
+        }
+
         private static List<string> Links(string html) => Regex.Matches(html, "href=\"/?([^\"#]+)\"").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
 
         [Fact]

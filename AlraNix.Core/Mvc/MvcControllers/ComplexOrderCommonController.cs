@@ -68,8 +68,8 @@ namespace AlraNix.Mvc.MvcControllers {
 
             using (AlraNixDataContext dc = new AlraNixDataContext()) {
                 if (!dc.ServiceTaskTypes.Any(p => p.ServiceId == serviceId && p.TaskTypeId == taskTypeId))
-                    return Json(new { IsError = false, Message = ResourceHelper.GeneralResource("ComplexOrder.Error1") });
-                return Json(new { IsError = true });
+                    return Json(new { IsError = true, Message = ResourceHelper.GeneralResource("ComplexOrder.Error1") });
+                return Json(new { IsError = false });
             }
         }
 
