@@ -14,7 +14,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Tests
 {
-    /// <summary>The dashboard's gauge filter and the AD sync wizard's exclusion of a directory user's group.</summary>
+    /// <summary>The dashboard's gauge filter and settings, and the AD sync wizard's excluded groups.</summary>
     [Collection("web")]
     public class DashboardFilterAndAdGroupsTests
     {
@@ -59,6 +59,29 @@ namespace AlraNix.Tests
             Assert.EndsWith("dashboard.ivp/default", (await c.PostAsync("/gauge.ivp/deletefilter", Form(BrowserFields(filter, "gauge.ivp/deletefilter").ToArray()))).Headers.Location.ToString());
             var all = await Gauges();
             Assert.True(all[0] > 1 && all[1] > 0 && all[2] > 0, string.Join(", ", all));
+        }
+
+        [Fact]
+        public async Task GaugeSavedAsTheUsersOwnIsShownOnTheDashboardAsItsSettingsSay()
+        {
+            var c = await web.SignedIn();
+            // The average evaluation gauge's settings, saved as the user's own gauge (defpersswitch 1); returns the names of the user's gauges on the dashboard.
+            async Task<string> Save(string showOnDashboard)
+            {
+                await c.PostAsync("/gauge.ivp/savegaugesettings", Form("name", "Reports.AverageEvaluation", "action", "gauge.ivp/averageevaluation", "defpersswitch", "1", "ticks", "5",
+                    "targetvalue", "3", "maxvalue", "4", "suffix", "", "greenrangestart", "3", "greenrangeend", "4", "yellowrangestart", "2", "yellowrangeend", "3",
+                    "redrangestart", "0", "redrangeend", "2", "showorder", "1", "showondashboard", showOnDashboard));
+                return await (await c.PostAsync("/gauge.ivp/getgaugesjson", Form("defpersswitch", "1"))).Content.ReadAsStringAsync();
+            }
+            try
+            {
+                Assert.DoesNotContain("Reports.AverageEvaluation", await Save("false"));
+                Assert.Contains("Reports.AverageEvaluation", await Save("true"));
+            }
+            finally
+            {
+                await c.PostAsync("/gauge.ivp/deletepersonalgauges", null);
+            }
         }
 
         // The user's groups are looked up through the global catalog (GC://host, port 3268).

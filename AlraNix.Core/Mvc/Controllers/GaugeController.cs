@@ -202,7 +202,7 @@ namespace AlraNix.Mvc.Controllers
             gs.SetGauge(name, action, id, ticks, target, max
                 , suffix, greenrangestart, greenrangeend, yellowrangestart
                 , yellowrangeend, redrangestart, redrangeend, uid
-                , showOrder, defpers);
+                , showOrder, defpers, showondashboard);
         }
 
         public void SaveFilter()

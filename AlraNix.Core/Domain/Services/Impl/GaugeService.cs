@@ -162,7 +162,7 @@ namespace AlraNix.Domain.Services.Impl
         /// defpersswitch 0 always writes the shared gauge even when a valid uid is given; the gauge
         /// is matched by name plus owner.
         /// </summary>
-        public void SetGauge(string name, string action, int id, int ticks, decimal targetvalue, decimal maxvalue, string suffix, decimal greenrangestart, decimal greenrangeend, decimal yellowrangestart, decimal yellowrangeend, decimal redrangestart, decimal redrangeend, int? uid, int showorder, int defpersswitch)
+        public void SetGauge(string name, string action, int id, int ticks, decimal targetvalue, decimal maxvalue, string suffix, decimal greenrangestart, decimal greenrangeend, decimal yellowrangestart, decimal yellowrangeend, decimal redrangestart, decimal redrangeend, int? uid, int showorder, int defpersswitch, bool showondashboard)
         {
             var user = dc.Users.FirstOrDefault(x => x.Id == uid);
 
@@ -183,8 +183,7 @@ namespace AlraNix.Domain.Services.Impl
 
             if (gauge != null)
             {
-                // Updating leaves Action, ShowOrder and ShowOnDashBoard untouched; those are set
-                // only on creation.
+                // Updating leaves Action and ShowOrder untouched; those are set only on creation.
                 gauge.Ticks = ticks;
                 gauge.TargetValue = targetvalue;
                 gauge.MaxValue = maxvalue;
@@ -195,6 +194,7 @@ namespace AlraNix.Domain.Services.Impl
                 gauge.YellowRangeEnd = yellowrangeend;
                 gauge.RedRangeStart = redrangestart;
                 gauge.RedRangeEnd = redrangeend;
+                gauge.ShowOnDashBoard = showondashboard;
                 dc.SubmitChanges();
             }
             else
@@ -213,7 +213,7 @@ namespace AlraNix.Domain.Services.Impl
                     YellowRangeEnd = yellowrangeend,
                     RedRangeStart = redrangestart,
                     RedRangeEnd = redrangeend,
-                    ShowOnDashBoard = true,
+                    ShowOnDashBoard = showondashboard,
                     UserId = userId,
                     ShowOrder = showorder,
                 };
