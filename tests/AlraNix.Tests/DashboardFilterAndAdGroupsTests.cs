@@ -84,6 +84,30 @@ namespace AlraNix.Tests
             }
         }
 
+        [Fact]
+        public async Task ProfileSavedWithMoreThan2000ExcludedGroupsKeepsThemAll()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var profile = new ADSyncProfile { Name = "eg" + Guid.NewGuid().ToString("N")[..8], Step = 5 };
+            dc.ADSyncProfiles.Add(profile);
+            dc.SaveChanges();
+            var groups = Enumerable.Range(0, 2001).Select(i => new ADSyncExcludedGroup { ProfileId = profile.Id, Guid = Guid.NewGuid(), Name = "g" + i, TypeId = 1 }).ToList();
+            dc.ADSyncExcludedGroups.AddRange(groups);
+            dc.SaveChanges();
+            try
+            {
+                // The profile saved again with its excluded groups as they stand.
+                await c.PostAsync("/ActiveDirectorySync.ivp/Save", Form("Id", profile.Id.ToString(), "Name", profile.Name, "Step", "5",
+                    "excludedgroupsguids", string.Join(",", groups.Select(g => g.Guid)), "excludedgroupsnames", string.Join(",", groups.Select(g => g.Name)), "excludedgroupstypes", string.Join(",", groups.Select(g => 1))));
+                Assert.Equal(2001, dc.ADSyncExcludedGroups.Count(g => g.ProfileId == profile.Id));
+            }
+            finally
+            {
+                dc.ADSyncProfiles.Where(p => p.Id == profile.Id).ExecuteDelete();
+            }
+        }
+
         // The user's groups are looked up through the global catalog (GC://host, port 3268).
         private static void Ldap(string command)
         {

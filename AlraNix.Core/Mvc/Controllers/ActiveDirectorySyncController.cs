@@ -252,15 +252,18 @@ namespace AlraNix.Mvc.Controllers
 					}
 				}
 				
-				// Deletes type 1 excluded groups whose GUID is not among the posted GUIDs, in
-				// batches of 2000 to keep the list sent to the database bounded. For example, 4500
-				// posted GUIDs give Math.Ceiling(2.25) = 3 passes, over positions 0–1999,
+				// Deletes type 1 excluded groups whose GUID is not among the posted GUIDs. The
+				// posted GUIDs are checked in batches of 2000 to keep each list sent to the
+				// database bounded, and a group goes only when no batch holds it. For example,
+				// 4500 posted GUIDs give Math.Ceiling(2.25) = 3 batches, over positions 0–1999,
 				// 2000–3999 and 4000–4499.
+				IQueryable<ADSyncExcludedGroup> excluded = dc.ADSyncExcludedGroups.Where(g => g.ProfileId == entity.Id && g.TypeId == 1);
 				for (var i = 0 ; i < Math.Ceiling(guids.Length / 2000d); i++)
 				{
-					IQueryable<ADSyncExcludedGroup> excluded = dc.ADSyncExcludedGroups.Where(g => g.ProfileId == entity.Id && g.TypeId == 1 && !guids.ToArray().Skip(i * 2000).Take(2000).Contains(g.Guid.ToString()));
-					dc.ADSyncExcludedGroups.RemoveRange(excluded);
+					var batch = guids.Skip(i * 2000).Take(2000).ToArray();
+					excluded = excluded.Where(g => !batch.Contains(g.Guid.ToString()));
 				}
+				dc.ADSyncExcludedGroups.RemoveRange(excluded);
 			}
 
 			if (RequestHelper.AllKeys(Request).Any(k => k.StartsWith("userfield_")))
