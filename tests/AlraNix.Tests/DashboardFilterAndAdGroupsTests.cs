@@ -14,7 +14,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace AlraNix.Tests
 {
-    /// <summary>The dashboard's gauge filter and the AD sync wizard's exclusion of a directory user's group.</summary>
+    /// <summary>The dashboard's gauge filter and settings, and the AD sync wizard's excluded groups.</summary>
     [Collection("web")]
     public class DashboardFilterAndAdGroupsTests
     {
@@ -59,6 +59,53 @@ namespace AlraNix.Tests
             Assert.EndsWith("dashboard.ivp/default", (await c.PostAsync("/gauge.ivp/deletefilter", Form(BrowserFields(filter, "gauge.ivp/deletefilter").ToArray()))).Headers.Location.ToString());
             var all = await Gauges();
             Assert.True(all[0] > 1 && all[1] > 0 && all[2] > 0, string.Join(", ", all));
+        }
+
+        [Fact]
+        public async Task GaugeSavedAsTheUsersOwnIsShownOnTheDashboardAsItsSettingsSay()
+        {
+            var c = await web.SignedIn();
+            // The average evaluation gauge's settings, saved as the user's own gauge (defpersswitch 1); returns the names of the user's gauges on the dashboard.
+            async Task<string> Save(string showOnDashboard)
+            {
+                await c.PostAsync("/gauge.ivp/savegaugesettings", Form("name", "Reports.AverageEvaluation", "action", "gauge.ivp/averageevaluation", "defpersswitch", "1", "ticks", "5",
+                    "targetvalue", "3", "maxvalue", "4", "suffix", "", "greenrangestart", "3", "greenrangeend", "4", "yellowrangestart", "2", "yellowrangeend", "3",
+                    "redrangestart", "0", "redrangeend", "2", "showorder", "1", "showondashboard", showOnDashboard));
+                return await (await c.PostAsync("/gauge.ivp/getgaugesjson", Form("defpersswitch", "1"))).Content.ReadAsStringAsync();
+            }
+            try
+            {
+                Assert.DoesNotContain("Reports.AverageEvaluation", await Save("false"));
+                Assert.Contains("Reports.AverageEvaluation", await Save("true"));
+            }
+            finally
+            {
+                await c.PostAsync("/gauge.ivp/deletepersonalgauges", null);
+            }
+        }
+
+        [Fact]
+        public async Task ProfileSavedWithMoreThan2000ExcludedGroupsKeepsThemAll()
+        {
+            var c = await web.SignedIn();
+            using var dc = new AlraNixDataContext();
+            var profile = new ADSyncProfile { Name = "eg" + Guid.NewGuid().ToString("N")[..8], Step = 5 };
+            dc.ADSyncProfiles.Add(profile);
+            dc.SaveChanges();
+            var groups = Enumerable.Range(0, 2001).Select(i => new ADSyncExcludedGroup { ProfileId = profile.Id, Guid = Guid.NewGuid(), Name = "g" + i, TypeId = 1 }).ToList();
+            dc.ADSyncExcludedGroups.AddRange(groups);
+            dc.SaveChanges();
+            try
+            {
+                // The profile saved again with its excluded groups as they stand.
+                await c.PostAsync("/ActiveDirectorySync.ivp/Save", Form("Id", profile.Id.ToString(), "Name", profile.Name, "Step", "5",
+                    "excludedgroupsguids", string.Join(",", groups.Select(g => g.Guid)), "excludedgroupsnames", string.Join(",", groups.Select(g => g.Name)), "excludedgroupstypes", string.Join(",", groups.Select(g => 1))));
+                Assert.Equal(2001, dc.ADSyncExcludedGroups.Count(g => g.ProfileId == profile.Id));
+            }
+            finally
+            {
+                dc.ADSyncProfiles.Where(p => p.Id == profile.Id).ExecuteDelete();
+            }
         }
 
         // The user's groups are looked up through the global catalog (GC://host, port 3268).
