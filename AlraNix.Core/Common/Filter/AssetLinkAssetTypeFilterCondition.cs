@@ -291,10 +291,11 @@ namespace AlraNix.Common.Filter
                     sb.Append(sb.Length > 0 ? cpart : "(");
                     sb.Append("([t0].").Append(Column).Append(ct).Append(id);
                     sb.Append(cpart);
-                    // The second-asset clause keeps the C#-style "&&" and an unqualified
-                    // SecondAsset.TypeId, unlike the SQL keywords around it.
-                    sb.Append("([t0].SecondAssetId>0&&SecondAsset.TypeId")
-                        .Append(ct).Append(id).Append("))");
+                    // The second asset's type is read from its Asset row, as Filter reads
+                    // SecondAsset.TypeId; "not in" negates the whole clause, as Filter does.
+                    sb.Append(_type == 1 ? "EXISTS" : "NOT EXISTS")
+                        .Append("(SELECT NULL FROM [dbo].[Asset] AS [a] WHERE [t0].SecondAssetId>0 AND [a].[Id] = [t0].SecondAssetId AND [a].TypeId=")
+                        .Append(id).Append("))");
                 }
                 sb.Append(")");
 
