@@ -362,13 +362,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) <= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) <= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
@@ -385,13 +385,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) < 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) < 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
@@ -429,12 +429,12 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) <= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) <= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) <= 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0",
@@ -448,12 +448,12 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) < 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) < 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date1));
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) < 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0",
