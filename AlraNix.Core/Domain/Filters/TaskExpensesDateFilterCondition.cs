@@ -338,9 +338,10 @@ namespace AlraNix.Domain.Filters
             // callers must treat empty as "no condition".
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
 
-            // Only _date1 decides between minutes ("n") and days ("dd"), even in branches where
-            // only _date2 is compared.
+            // As in Filter, the compared date decides between minutes ("n") and days ("dd"), and
+            // with two dates a time on either compares both by minutes.
             var isTime1 = _date1.Hour > 0 || _date1.Minute > 0;
+            var isTime2 = _date2.Hour > 0 || _date2.Minute > 0;
             switch (_type)
             {
                 case 1:
@@ -362,7 +363,7 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
@@ -373,7 +374,7 @@ namespace AlraNix.Domain.Filters
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) <= 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0",
-                                    isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
+                                    isTime1 || isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
                     sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                     return sb.ToString();
                 case 3:
@@ -385,7 +386,7 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                         return sb.ToString();
                     }
@@ -396,7 +397,7 @@ namespace AlraNix.Domain.Filters
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) < 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0",
-                                    isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
+                                    isTime1 || isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
                     sb.Append("AND [te].[TaskId] = [t0].[Id])))");
                     return sb.ToString();
                 default:
@@ -415,6 +416,7 @@ namespace AlraNix.Domain.Filters
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
 
             var isTime1 = _date1.Hour > 0 || _date1.Minute > 0;
+            var isTime2 = _date2.Hour > 0 || _date2.Minute > 0;
             switch (_type)
             {
                 case 1:
@@ -429,7 +431,7 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0", isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
@@ -438,7 +440,7 @@ namespace AlraNix.Domain.Filters
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) <= 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) >= 0",
-                                    isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
+                                    isTime1 || isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
                     return sb.ToString();
                 case 3:
                     if (_date1 == _date2)
@@ -448,7 +450,7 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
+                        sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0", isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2));
                         return sb.ToString();
                     }
                     if (_date2 == DateTime.MinValue)
@@ -457,7 +459,7 @@ namespace AlraNix.Domain.Filters
                         return sb.ToString();
                     }
                     sb.AppendFormat("DATEDIFF({0},[te].[Date],CONVERT(datetime,'{2}',103)) < 0 AND DATEDIFF({0},[te].[Date],CONVERT(datetime,'{1}',103)) > 0",
-                                    isTime1 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
+                                    isTime1 || isTime2 ? "n" : "dd", FormatHelper.ToSqlDate(_date2), FormatHelper.ToSqlDate(_date1));
                     return sb.ToString();
                 default:
                     return string.Empty;
