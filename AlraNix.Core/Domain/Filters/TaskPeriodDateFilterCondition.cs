@@ -372,12 +372,14 @@ namespace AlraNix.Domain.Filters
             var date1TimeDefined = (Date1.Hour > 0 || Date1.Minute > 0);
             var date2TimeDefined = (Date2.Hour > 0 || Date2.Minute > 0);
 
-            // Unlike Filter, this overwrites the stored Date1 and Date2 fields with the local-zone
-            // values. Any later call on the same instance sees the shifted dates.
+            // As in Filter, the local-zone values go into locals, so the stored Date1 and Date2
+            // keep the user's dates for later calls.
+            var date1 = Date1;
+            var date2 = Date2;
             if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                Date1 = FormatHelper.ConvertToTimeZone(Date1, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                Date2 = FormatHelper.ConvertToTimeZone(Date2, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                date1 = FormatHelper.ConvertToTimeZone(Date1, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                date2 = FormatHelper.ConvertToTimeZone(Date2, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (Type)
@@ -391,18 +393,18 @@ namespace AlraNix.Domain.Filters
                     if (!date1TimeDefined)
                         return string.Format(
                             "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                            "n", _column, FormatHelper.ToSqlDate(Date1.AddDays(1.0)), FormatHelper.ToSqlDate(Date1));
+                            "n", _column, FormatHelper.ToSqlDate(date1.AddDays(1.0)), FormatHelper.ToSqlDate(date1));
                     return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column,
-                        FormatHelper.ToSqlDate(Date1));
+                        FormatHelper.ToSqlDate(date1));
                 case 2:
                     if (Date1 == Date2)
                     {
                         if (!date1TimeDefined)
                             return string.Format(
                                 "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                                "n", _column, FormatHelper.ToSqlDate(Date1.AddDays(1.0)), FormatHelper.ToSqlDate(Date1));
+                                "n", _column, FormatHelper.ToSqlDate(date1.AddDays(1.0)), FormatHelper.ToSqlDate(date1));
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date1));
+                            FormatHelper.ToSqlDate(date1));
                     }
 
                     if (Date1 == DateTime.MinValue)
@@ -412,51 +414,51 @@ namespace AlraNix.Domain.Filters
                         if (!date2TimeDefined)
                             return
                                 string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column,
-                                    FormatHelper.ToSqlDate(Date2.AddDays(1.0)));
+                                    FormatHelper.ToSqlDate(date2.AddDays(1.0)));
                         // With a time given, ">= 0" keeps values at or before that minute.
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) >= 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date2));
+                            FormatHelper.ToSqlDate(date2));
                     }
 
                     // "<= 0" keeps values at or after the lower date.
                     if (Date2 == DateTime.MinValue)
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) <= 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date1));
+                            FormatHelper.ToSqlDate(date1));
                     if (date1TimeDefined || date2TimeDefined)
                         return string.Format(
                             "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) >= 0",
-                            "n", _column, FormatHelper.ToSqlDate(Date2), FormatHelper.ToSqlDate(Date1));
+                            "n", _column, FormatHelper.ToSqlDate(date2), FormatHelper.ToSqlDate(date1));
                     return string.Format(
                         "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                        "n", _column, FormatHelper.ToSqlDate(Date2.AddDays(1.0)), FormatHelper.ToSqlDate(Date1));
+                        "n", _column, FormatHelper.ToSqlDate(date2.AddDays(1.0)), FormatHelper.ToSqlDate(date1));
                 case 3:
                     if (Date1 == Date2)
                     {
                         if (!date1TimeDefined)
                             return string.Format(
                                 "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                                "n", _column, FormatHelper.ToSqlDate(Date1.AddDays(1.0)), FormatHelper.ToSqlDate(Date1));
+                                "n", _column, FormatHelper.ToSqlDate(date1.AddDays(1.0)), FormatHelper.ToSqlDate(date1));
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) = 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date1));
+                            FormatHelper.ToSqlDate(date1));
                     }
 
                     // Exclusive with only an upper date: "> 0" keeps values strictly before it.
                     if (Date1 == DateTime.MinValue)
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date2));
+                            FormatHelper.ToSqlDate(date2));
                     // Exclusive with only a lower date: "< 0" keeps values strictly after it.
                     if (Date2 == DateTime.MinValue)
                         return string.Format("DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) < 0", "n", _column,
-                            FormatHelper.ToSqlDate(Date1));
+                            FormatHelper.ToSqlDate(date1));
                     if (date1TimeDefined || date2TimeDefined)
                         return string.Format(
                             "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) < 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                            "n", _column, FormatHelper.ToSqlDate(Date2), FormatHelper.ToSqlDate(Date1));
+                            "n", _column, FormatHelper.ToSqlDate(date2), FormatHelper.ToSqlDate(date1));
                     // Two plain dates exclusive: values from the midnight ending the first day up
                     // to, but not including, the second date.
                     return string.Format(
                         "DATEDIFF({0},[t0].{1},CONVERT(datetime,'{3}',103)) <= 0 AND DATEDIFF({0},[t0].{1},CONVERT(datetime,'{2}',103)) > 0",
-                        "n", _column, FormatHelper.ToSqlDate(Date2), FormatHelper.ToSqlDate(Date1.AddDays(1.0)));
+                        "n", _column, FormatHelper.ToSqlDate(date2), FormatHelper.ToSqlDate(date1.AddDays(1.0)));
             }
 
             return string.Empty;
