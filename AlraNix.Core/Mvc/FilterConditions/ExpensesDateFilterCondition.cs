@@ -259,59 +259,61 @@ namespace AlraNix.Mvc.FilterConditions
             var d1time = Date1.Hour > 0 || Date1.Minute > 0;
             var d2time = Date2.Hour > 0 || Date2.Minute > 0;
 
-            // This assigns the converted values to the fields themselves, so later calls on this
-            // instance see server-local dates.
+            // As in Filter, the server-local values go into locals, so the stored Date1 and Date2
+            // keep the user's dates for later calls.
+            var date1 = Date1;
+            var date2 = Date2;
             if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                Date1 = FormatHelper.ConvertToTimeZone(Date1, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                Date2 = FormatHelper.ConvertToTimeZone(Date2, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                date1 = FormatHelper.ConvertToTimeZone(Date1, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                date2 = FormatHelper.ConvertToTimeZone(Date2, UserTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (Type)
             {
                 case 1:
-                    if (Date1 == DateTime.MinValue)
+                    if (date1 == DateTime.MinValue)
                         return string.Empty;
                     // если время не задано, то интервал от 00:00 до 00:00 следующего дня
                     if (!d1time)
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.AddDays(1).ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
                     // "= 0" matches any value within the same minute as Date1, not the exact
                     // instant.
-                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) = 0";
+                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                 case 2:
-                    if (Date1 == Date2)
+                    if (date1 == date2)
                     {
                         if (!d1time)
-                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.AddDays(1).ToSqlDate()}',103)) > 0";
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) = 0";
+                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
+                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
                     {
                         if (!d2time)
-                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.AddDays(1).ToSqlDate()}',103)) > 0";
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.ToSqlDate()}',103)) >= 0";
+                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.AddDays(1).ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
                     }
-                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0";
+                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0";
                     if (d1time | d2time)
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.ToSqlDate()}',103)) >= 0";
-                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.AddDays(1).ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
+                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.AddDays(1).ToSqlDate()}',103)) > 0";
                 case 3:
-                    if (Date1 == Date2)
+                    if (date1 == date2)
                     {
                         if (!d1time)
-                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.AddDays(1).ToSqlDate()}',103)) > 0";
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) = 0";
+                            return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.ToSqlDate()}',103)) > 0";
-                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) < 0";
+                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
+                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0";
                     if (d1time | d2time)
-                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.ToSqlDate()}',103)) < 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.ToSqlDate()}',103)) > 0";
+                        return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
                     // With whole days, the exclusive range runs from the midnight after Date1 up
                     // to but not including Date2, the same as Filter.
-                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date1.AddDays(1).ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{Date2.ToSqlDate()}',103)) > 0";
+                    return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
             }
 
             return string.Empty;
