@@ -581,6 +581,17 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task RepeatRuleGivenALaterStartDateOnItsFormIsNextDueFromThatDate()
+        {
+            var c = await web.SignedIn();
+            var rule = await Save(c, "taskrepeat", Form(BrowserFields(await c.GetStringAsync("/taskrepeat.ivp/create")).ToArray()));
+            var start = DateTime.Today.AddMonths(2);
+            await Save(c, "taskrepeat", Form(BrowserFields(await c.GetStringAsync($"/taskrepeat.ivp/view/{rule}")).Select(f => f.Item1 == "StartDate" ? (f.Item1, start.ToString("yyyy-MM-dd HH:mm:ss")) : f).ToArray()));
+            using var dc = new AlraNixDataContext();
+            Assert.True(dc.TaskRepeatRule.Single(r => r.Id == rule).NextCreateDate > start.AddDays(-1));
+        }
+
+        [Fact]
         public async Task RecommendedActionIsMadeForTheRolesChosenOnItsForm()
         {
             var c = await web.SignedIn();

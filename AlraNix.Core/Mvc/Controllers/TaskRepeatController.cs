@@ -220,8 +220,9 @@ namespace AlraNix.Mvc.Controllers
             if (Request.QueryForm("periodicitytype") != "1")
                 if (!entity.ValidatePeriodicityValue()) throw new ArgumentException(GeneralResource("TaskRepeat.DaysNotSelected"));
 
-            // An edit that leaves time, periodicity, template task and time zone unchanged keeps
-            // the stored NextCreateDate, so pausing or renaming does not shift the schedule.
+            // An edit that leaves start date, time, periodicity, template task and time zone
+            // unchanged keeps the stored NextCreateDate, so pausing or renaming does not shift the
+            // schedule.
             bool recalcNecessary = true;
             if (entity.Id > 0)
             {
@@ -230,7 +231,7 @@ namespace AlraNix.Mvc.Controllers
                 using (var dc2 = new AlraNixDataContext())
                 {
                     var oldentity = dc2.TaskRepeatRule.First(r => r.Id == entity.Id);
-                    if (oldentity.RepeatTime == entity.RepeatTime && oldentity.PeriodicityType == entity.PeriodicityType &&
+                    if (oldentity.StartDate == entity.StartDate && oldentity.RepeatTime == entity.RepeatTime && oldentity.PeriodicityType == entity.PeriodicityType &&
                         oldentity.PeriodicityValue == entity.PeriodicityValue && oldentity.TemplateTaskId == entity.TemplateTaskId && oldentity.TimeZone == entity.TimeZone)
                         recalcNecessary = false;
 
