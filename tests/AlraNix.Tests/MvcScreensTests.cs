@@ -59,6 +59,18 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task CategoryFormRefusedForATakenNameKeepsWhatWasTyped()
+        {
+            var c = await web.SignedIn();
+            var n = U();
+            var root = IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Root" + n)));
+            var page = await (await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync($"/Category/CreateChild?parentid={root}"), "Name", "Root" + n, "Description", "Typed" + n))).Content.ReadAsStringAsync();
+            Assert.Contains("Category same name", page);
+            Assert.Equal(new[] { "Root" + n, root.ToString() }, new[] { Val(page, "Name"), Val(page, "ParentId") });
+            Assert.Contains("Typed" + n + "</textarea>", page);
+        }
+
+        [Fact]
         public async Task ExecutorGroupIsMadeAndAttachedToAService()
         {
             var c = await web.SignedIn();

@@ -145,10 +145,14 @@ namespace AlraNix.Mvc.MvcControllers
             catch (Exception ex)
             {
                 // Any failure while saving is shown to the user on the edit page instead of being
-                // thrown. The model is reloaded from the stored record by Id, so the values that
-                // were submitted are not shown again.
+                // thrown. The model is reloaded from the stored record by Id, and the submitted
+                // name, description and parent are put back so the user's input is not lost.
                 ModelState.AddModelError("Global", ex.Message);
-                ViewData.Model = _service.View(submitModel.Id, identity);
+                var model = _service.View(submitModel.Id, identity);
+                model.Name = submitModel.Name;
+                model.Description = submitModel.Description;
+                model.ParentId = submitModel.ParentId;
+                ViewData.Model = model;
                 if (isTree)
                 {
                     ViewBag.IsTreeMode = true;
