@@ -71,6 +71,27 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task MergedCategorysChildGoesUnderTheMainCategoryOrToTheRootWhenUnbound()
+        {
+            var c = await web.SignedIn();
+            foreach (var unbind in new[] { false, true })
+            {
+                var n = U();
+                var main = IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Main" + n)));
+                var merged = IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Merged" + n)));
+                var child = IdFrom(await c.PostAsync("/Category/Save", FormOf(await c.GetStringAsync("/Category/Create"), "Name", "Child" + n, "ParentId", merged.ToString())));
+                var dialog = await (await c.PostAsync("/Category/MergeCategoriesDialog", Form("categoryids", main.ToString(), "categoryids", merged.ToString()))).Content.ReadAsStringAsync();
+                var fields = BrowserFields(dialog, "/Category/MergeCategories").Append(("maincategoryId", main.ToString()));
+                var box = Regex.Match(dialog, "<input[^>]*name=\"isUnbindChilds\"[^>]*>").Value;
+                var result = await c.PostAsync("/Category/MergeCategories", Form((unbind ? fields.Append(("isUnbindChilds", Attr(box, "value"))) : fields).ToArray()));
+                Assert.Contains("true", await result.Content.ReadAsStringAsync());
+                using var dc = new AlraNixDataContext();
+                Assert.Null(dc.Categories.Find(merged));
+                Assert.Equal(unbind ? (int?)null : main, dc.Categories.Find(child)!.ParentId);
+            }
+        }
+
+        [Fact]
         public async Task ExecutorGroupIsMadeAndAttachedToAService()
         {
             var c = await web.SignedIn();

@@ -655,7 +655,7 @@ namespace AlraNix.Domain.Services
         /// </summary>
         /// <param name="maincategoryId">id категории в которую мерджим</param>
         /// <param name="categoryids">массив id мерджящихся категорий</param>
-        /// <param name="isUnbindChilds">удалять ли дочерние категории</param>
+        /// <param name="isUnbindChilds">отвязывать ли дочерние категории (иначе они переходят к главной категории)</param>
         /// <param name="identity"></param>
         /// <returns>Статус выполнения транзакции</returns>
         public object MergeCategories(int maincategoryId, int[] categoryids, bool isUnbindChilds, IAlraNixIdentity identity)
@@ -794,6 +794,14 @@ namespace AlraNix.Domain.Services
 
                 // The merged categories are removed last in the change set.
                 _dc.Categories.RemoveRange(_dc.Categories.Where(x => deletedCategories.Contains(x.Id)));
+
+                // Their children go to the root when the user chose to unbind them, else under the
+                // main category; a child whose branch holds the main category goes to the root.
+                var mainCategoryPath = _dc.Categories.Where(x => x.Id == maincategoryId).Select(x => x.Path).FirstOrDefault() ?? string.Empty;
+                foreach (var child in _dc.Categories.Where(x => x.ParentId != null && deletedCategories.Contains(x.ParentId.Value) && !deletedCategories.Contains(x.Id)).ToList())
+                {
+                    child.ParentId = isUnbindChilds || mainCategoryPath.StartsWith(child.Path) ? (int?)null : maincategoryId;
+                }
                 
                 var changes = _dc.GetChangeSet();
                 // Nothing is sent to the database when the merge found nothing to change.
