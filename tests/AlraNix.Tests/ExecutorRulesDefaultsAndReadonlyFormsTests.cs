@@ -129,6 +129,23 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ACategoryWithAnExecutorRuleMadeOnTheServicePageIsMergedAndItsRuleGoesToTheMainCategory()
+        {
+            var c = await web.SignedIn();
+            var n = "mc" + U();
+            var service = int.Parse(Regex.Match((await c.PostAsync("/service.ivp/save", Form("Name", n, "Code", n, "Enabled", "true", "ParentId", ""))).Headers.Location.ToString(), @"\d+$").Value);
+            var merged = Regex.Match((await Post(c, await c.GetStringAsync("/Category/Create"), "/Category/Save", ("Name", "Cat " + n))).Headers.Location.ToString(), @"\d+$").Value;
+            var main = Regex.Match((await Post(c, await c.GetStringAsync("/Category/Create"), "/Category/Save", ("Name", "Main " + n))).Headers.Location.ToString(), @"\d+$").Value;
+            var page = await c.GetStringAsync($"/service.ivp/view/{service}");
+            await Post(c, await Follow(c, page, "ServiceCategory/List\\?serviceid=\\d+"), "/ServiceCategory/AddCategories", ("ids", merged));
+            await Post(c, await Follow(c, page, "service.ivp/loadexecutorrules/\\d+\\?type=category"), "service.ivp/createexecutorrule", ("id", merged), ("userids", "1"));
+
+            var result = await c.PostAsync("/Category/MergeCategories", Form("maincategoryId", main, "categoryids", main, "categoryids", merged));
+            Assert.Contains("true", await result.Content.ReadAsStringAsync());
+            Assert.Contains("Main " + n + ": executor Administrator", await Follow(c, page, "service.ivp/loadexecutorrules/\\d+\\?type=category"));
+        }
+
+        [Fact]
         public async Task ATypesDefaultNameSetInRussianOnlyFillsARussianUsersFormAfterAnEnglishUserOpenedIt()
         {
             var c = await web.SignedIn();

@@ -745,6 +745,12 @@ namespace AlraNix.Domain.Services
                                 { ServiceId = serviceId, CategoryId = maincategoryId, ObserverId = x }));
                 }
 
+                // The merged categories' own executor rules are removed, as their copies are queued;
+                // the group rule moved to the main category above stays.
+                _dc.ServiceExecutorRules.RemoveRange(_dc.ServiceExecutorRules
+                    .Where(x => x.CategoryId != null && deletedCategories.Contains(x.CategoryId.Value)).ToList()
+                    .Where(x => x.CategoryId != maincategoryId));
+
                 //Проверка наличия категории у правил почты и обновление таблиц правил почты
                 _dc.IMAccountRuleCategories.AddRange(_dc.IMAccountRuleCategories
                     .Where(x => deletedCategories.Contains(x.CategoryId) &&
