@@ -322,6 +322,32 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AssetLinkFormShowsOnlyALinkOfAnAssetTheUserSees()
+        {
+            var u = Guid.NewGuid().ToString("N")[..8];
+            var admin = await web.SignedIn();
+            var form = await Page(admin, "/role.ivp/create");
+            string Pid(string alias) => System.Text.RegularExpressions.Regex.Match(form, "value=\"(\\d+)\" />\\s*" + alias + "\\s*<").Groups[1].Value;
+            var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "Name" && f.Item1 != "TypeId").Concat(new[] { ("Name", "R" + u), ("TypeId", "2"), ("pid", Pid("editassets")), ("pid", Pid("viewassets")), ("pid", Pid("browseowncompanyassets")) });
+            var saved = await admin.PostAsync("/role.ivp/save", PageForms.Form(fields.ToArray()));
+            var role = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+            AssetLink own, other;
+            using (var dc = new AlraNixDataContext())
+            {
+                var root = new Company { Name = "R" + u, TypeId = 1 };
+                User Usr(Company co, string login) => new() { Name = login, Login = login, Password = AlraNix.Common.Helpers.RequestHelper.MD5Encode("p1"), RoleId = role, Company = co };
+                AssetLink Lnk(string name, Company co) => new() { FirstAsset = new Asset { Name = name, Breadcrumbs = name, AssetType = new AssetType { Name = "T" + u }, Owner = Usr(co, name), Created = DateTime.Now }, AssetLinkType = new AssetLinkType { TypeId = 3, Name = "K" + name }, SecondDepartmentId = 1, Description = "D" + name, Created = DateTime.Now };
+                (own, other) = (Lnk("own" + u, root), Lnk("other" + u, new Company { Name = "O" + u, TypeId = 1 }));
+                dc.AddRange(Usr(root, "me" + u), own, other);
+                dc.SaveChanges();
+            }
+            var me = await web.SignedIn("me" + u, "p1");
+            Assert.Contains("Down" + u + " new", await Page(me, "/assetlink.ivp/create?oldlinkid=" + own.Id));
+            foreach (var url in new[] { "/assetlink.ivp/create?oldlinkid=", "/assetlink.ivp/view/", $"/assetlink.ivp/createfromform?from=asset&linkassetid={own.FirstAssetId}&linkid=" })
+                Assert.DoesNotContain("Dother" + u, await (await me.GetAsync(url + other.Id)).Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task AssetAndCompanyPagesListTheirLinksToOpenSortAndDelete()
         {
             var c = await web.SignedIn();

@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 
 using AlraNix.Common;
 using AlraNix.Common.ActionResult;
+using AlraNix.Common.Exceptions;
 using AlraNix.Common.Filter;
 using AlraNix.Common.Helpers;
 using AlraNix.Common.Table;
@@ -183,6 +184,11 @@ namespace AlraNix.Mvc.Controllers
 
         protected override void EntityLoaded(AlraNixDataContext dc, AssetLink entity)
         {
+            var user = dc.Users.First(u => u.Id == Identity.Id);
+
+            if (entity.Id > 0 && !AssetLink.CanView(dc.AssetLinks, dc, user).Any(l => l.Id == entity.Id))
+                throw new AlraNixWebException(403);
+
             RegisterScript("assetlink/assetlink.js", "jquery.autocomplete.js");
             RegisterStylesheet("autocomplete/autocomplete.css");
 
@@ -191,6 +197,8 @@ namespace AlraNix.Mvc.Controllers
             if (!String.IsNullOrEmpty(RequestHelper.QueryForm(Request, "oldlinkid")))
             {
                 AssetLink oldLink = dc.AssetLinks.First(a => a.Id == Int32.Parse(RequestHelper.QueryForm(Request, "oldlinkid")));
+                if (!AssetLink.CanView(dc.AssetLinks, dc, user).Any(l => l.Id == oldLink.Id))
+                    throw new AlraNixWebException(403);
                 entity.LinkTypeId = oldLink.LinkTypeId;
                 entity.AssetLinkType = oldLink.AssetLinkType;
                 entity.Creator = oldLink.Creator;
@@ -453,7 +461,7 @@ namespace AlraNix.Mvc.Controllers
 
             using (var dc = new AlraNixDataContext())
             {
-                var link = linkId > 0 ? dc.AssetLinks.FirstOrDefault(x => x.Id == linkId) : new AssetLink();
+                var link = linkId > 0 ? AssetLink.CanView(dc.AssetLinks, dc, dc.Users.First(u => u.Id == Identity.Id)).FirstOrDefault(x => x.Id == linkId) : new AssetLink();
 
                 if (link == null) return;
 
