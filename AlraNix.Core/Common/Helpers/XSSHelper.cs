@@ -38,14 +38,12 @@ namespace AlraNix.Common.Helpers
         }
 
         /// <summary>
-        /// A fresh random salt is appended on every call and not returned, so the same input gives
-        /// a different hash each time.
+        /// The same token always gives the same hash, so a stored hash matches the token presented later.
         /// </summary>
         public static string HashToken(this string str)
         {
             using (SHA256 sha256 = SHA256.Create())
             {
-                str = str + "|" + GenerateSecureToken(16);
                 byte[] bytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(str));
                 return Convert.ToHexString(bytes).ToLowerInvariant();
             }
