@@ -306,7 +306,7 @@ namespace AlraNix.Agent
                 {
                     // If no level is found, only a warning is logged, and the deadline step below
                     // still runs with a null level.
-                    var servicelevel = task.GetServiceLevel(_context, currentSetting);
+                    var servicelevel = task.GetServiceLevel(_context, serviceSetting);
                     if (servicelevel != null)
                     {
                         task.ServiceLevelId = servicelevel.Id;

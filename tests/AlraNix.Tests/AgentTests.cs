@@ -612,6 +612,42 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AutomaticStatusChangeFindsALevelByTheServiceLevelDefinitionRule()
+        {
+            var name = "bylevelrule" + Guid.NewGuid().ToString("N")[..8];
+            int id, ruleId;
+            string before;
+            using (var dc = new AlraNixDataContext(cs))
+            {
+                // A heavier rule bound to another user than the creator; the service level setting also
+                // ticks User, the workflow setting does not.
+                var other = new User { Name = name, Login = name, Email = name + "@alranix.test", RoleId = Client(dc), CompanyId = dc.Companies.First().Id };
+                var rule = new ServiceLevelRule { ServiceLevel = new ServiceLevel { Name = name, Description = name }, Weight = 1000 };
+                rule.ServiceLevelRuleUsers.Add(new ServiceLevelRuleUser { User = other });
+                dc.ServiceLevelRules.Add(rule);
+                var setting = dc.Settings.First(s => s.Key == "ServiceLevelDefinitionRule");
+                before = setting.Value;
+                setting.Value = before + ",User";
+                dc.SaveChanges();
+                (id, ruleId) = (NewTask(dc, name).Id, rule.Id);
+            }
+            try
+            {
+                using (var agent = await Agent()) await agent.AutomaticStatusChange();
+            }
+            finally
+            {
+                using var dc = new AlraNixDataContext(cs);
+                // The rule would take every other task, as the seeded setting leaves users out.
+                dc.Settings.First(s => s.Key == "ServiceLevelDefinitionRule").Value = before;
+                dc.ServiceLevelRules.Remove(dc.ServiceLevelRules.Include(r => r.ServiceLevelRuleUsers).First(r => r.Id == ruleId));
+                dc.SaveChanges();
+            }
+            using var check = new AlraNixDataContext(cs);
+            Assert.Equal(1, check.Tasks.First(t => t.Id == id).ServiceLevelId);
+        }
+
+        [Fact]
         public async Task HourlyFilterSubscriptionIsMailed()
         {
             var name = "subscriber" + Guid.NewGuid().ToString("N")[..8];
