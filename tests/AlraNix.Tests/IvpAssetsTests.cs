@@ -294,16 +294,22 @@ namespace AlraNix.Tests
             finally { using var s = Start("sh", Root + "stubs/hosts/ldaphost.sh stop", env); s.WaitForExit(); }
         }
 
+        // A client role with the given permission aliases, made on the role form by the administrator.
+        private async Task<int> ClientRole(string name, params string[] aliases)
+        {
+            var admin = await web.SignedIn();
+            var form = await Page(admin, "/role.ivp/create");
+            string Pid(string alias) => System.Text.RegularExpressions.Regex.Match(form, "value=\"(\\d+)\" />\\s*" + alias + "\\s*<").Groups[1].Value;
+            var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "Name" && f.Item1 != "TypeId").Concat(new[] { ("Name", name), ("TypeId", "2") }).Concat(aliases.Select(a => ("pid", Pid(a))));
+            var saved = await admin.PostAsync("/role.ivp/save", PageForms.Form(fields.ToArray()));
+            return int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+        }
+
         [Fact]
         public async Task ClientSeesTheAssetsOfItsOwnCompanyTreeOnly()
         {
             var u = Guid.NewGuid().ToString("N")[..8];
-            var admin = await web.SignedIn();
-            var form = await Page(admin, "/role.ivp/create");
-            string Pid(string alias) => System.Text.RegularExpressions.Regex.Match(form, "value=\"(\\d+)\" />\\s*" + alias + "\\s*<").Groups[1].Value;
-            var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "Name" && f.Item1 != "TypeId").Concat(new[] { ("Name", "R" + u), ("TypeId", "2"), ("pid", Pid("viewassets")), ("pid", Pid("browseowncompanyassets")) });
-            var saved = await admin.PostAsync("/role.ivp/save", PageForms.Form(fields.ToArray()));
-            var role = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+            var role = await ClientRole("R" + u, "viewassets", "browseowncompanyassets");
             Asset own, other;
             using (var dc = new AlraNixDataContext())
             {
@@ -325,12 +331,7 @@ namespace AlraNix.Tests
         public async Task AssetLinkFormShowsOnlyALinkOfAnAssetTheUserSees()
         {
             var u = Guid.NewGuid().ToString("N")[..8];
-            var admin = await web.SignedIn();
-            var form = await Page(admin, "/role.ivp/create");
-            string Pid(string alias) => System.Text.RegularExpressions.Regex.Match(form, "value=\"(\\d+)\" />\\s*" + alias + "\\s*<").Groups[1].Value;
-            var fields = PageForms.BrowserFields(form).Where(f => f.Item1 != "Name" && f.Item1 != "TypeId").Concat(new[] { ("Name", "R" + u), ("TypeId", "2"), ("pid", Pid("editassets")), ("pid", Pid("viewassets")), ("pid", Pid("browseowncompanyassets")) });
-            var saved = await admin.PostAsync("/role.ivp/save", PageForms.Form(fields.ToArray()));
-            var role = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+            var role = await ClientRole("R" + u, "editassets", "viewassets", "browseowncompanyassets");
             AssetLink own, other;
             using (var dc = new AlraNixDataContext())
             {
