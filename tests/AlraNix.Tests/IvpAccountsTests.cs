@@ -91,7 +91,7 @@ namespace AlraNix.Tests
         public async Task Screens_open_by_controller_name_without_action()
         {
             var c = await web.SignedIn();
-            foreach (var s in new[] { "role", "status", "priority", "asset", "company", "user", "service", "role.ivp/list?pagesize=0" })
+            foreach (var s in new[] { "role", "status", "priority", "asset", "company", "user", "service", "role.ivp/list?pagesize=0", "role.ivp/list?clearfilter=1" })
                 Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/" + (s.Contains('/') ? s : s + ".ivp"))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/nosuchscreen.ivp")).StatusCode);
         }

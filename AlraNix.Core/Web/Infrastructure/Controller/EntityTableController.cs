@@ -301,7 +301,7 @@ namespace AlraNix.Web.Infrastructure.Controller
             string orderkey = Name + "_orderby";
             if (!string.IsNullOrEmpty(Request.QueryForm("clearfilter")))
             {
-                Session.SetString(orderkey, DefaultOrderBy);
+                Session.Remove(orderkey);
             }
             else if (!string.IsNullOrEmpty(Request.QueryForm("fltorderby")))
             {
