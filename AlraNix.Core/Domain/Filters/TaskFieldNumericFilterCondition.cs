@@ -209,13 +209,13 @@ namespace AlraNix.Domain.Filters
 			switch (_type)
 			{
                 case 1:
-                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) = {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) = {2}", _taskTypeId, _fieldId, _value1);
                 case 2:
-                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) > {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) > {2}", _taskTypeId, _fieldId, _value1);
                 case 3:
-                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) < {2}", _taskTypeId, _fieldId, _value1);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) < {2}", _taskTypeId, _fieldId, _value1);
                 case 4:
-                    var inputIds = RequestHelper.GetIdsFromString(_values);
+                    var inputIds = RequestHelper.GetNumberDecimalFromString(_values);
                     var sb = new StringBuilder();
                     sb.AppendFormat("TypeId={0} AND ", _taskTypeId);
                     // Lets the loop tell the first item, which opens the bracket, from the later
@@ -226,13 +226,13 @@ namespace AlraNix.Domain.Filters
                     foreach (var inputId in inputIds)
                     {
                         sb.Append(sb.Length > prefixLength ? " OR " : "(");
-                        sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as int)={1}", _fieldId, inputId);
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "CAST(CAST(Data.query('data(/data/field[@id=\"{0}\"])') AS nvarchar(max)) as float)={1}", _fieldId, inputId);
                     }
                     sb.Append(")");
 
                     return sb.ToString();
                 case 5:
-                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) >= {2} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as int) <= {3}", _taskTypeId, _fieldId, _value1, _value2);
+                    return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) >= {2} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) <= {3}", _taskTypeId, _fieldId, _value1, _value2);
 			}
 			return string.Empty;
 		}
