@@ -59,6 +59,7 @@ namespace AlraNix.Domain.Filters.CompanyFilter
             _caption = caption;
             DataColumn = data;
             _dc = dc;
+            ParseInitialData(column);
         }
 
         public void Init(NameValueCollection req)
