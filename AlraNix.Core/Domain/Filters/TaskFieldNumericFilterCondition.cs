@@ -216,8 +216,6 @@ namespace AlraNix.Domain.Filters
                     return string.Format(CultureInfo.InvariantCulture, "TypeId={0} AND CAST(CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) as float) < {2}", _taskTypeId, _fieldId, _value1);
                 case 4:
                     var inputIds = RequestHelper.GetNumberDecimalFromString(_values);
-                    // With no parseable numbers there is no condition, as in Filter.
-                    if (inputIds.Length == 0) return string.Empty;
                     var sb = new StringBuilder();
                     sb.AppendFormat("TypeId={0} AND ", _taskTypeId);
                     // Lets the loop tell the first item, which opens the bracket, from the later
