@@ -75,7 +75,7 @@ namespace AlraNix.Mvc.Controllers
                 var serviceDeskPath = entity.GetServiceDeskPath();
                 var userSdPath = !string.IsNullOrEmpty(serviceDeskPath)
                     ? serviceDeskPath
-                    : dc.Settings.FirstOrDefault(x => x.Key.ToLower() == "defaultlanguage")?.Value;
+                    : dc.Settings.FirstOrDefault(x => x.Key.ToLower() == "systempath")?.Value;
                 ViewData["userSdPath"] = userSdPath?.Replace("http://", "").Replace("https://", "").TrimEnd('/');
             }
 
