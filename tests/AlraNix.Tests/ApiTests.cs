@@ -117,6 +117,20 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task UserMadeAnExecutorBeyondTheExecutorLimitIsToldOfTheLimit()
+        {
+            // The Free plan seats three executors; the executors of company 1 take seats on its service.
+            var ids = new System.Collections.Generic.List<int>();
+            using (var dc = new AlraNixDataContext())
+                for (var i = SecurityHelper.GetCountOfExecutors(dc); i < 3; i++)
+                    ids.Add((await Read(await api.PostAsync("/api/User", Json(new { Name = "x" + i + u, Login = "x" + i + u, Password = "p1", Email = "x" + i + u + "@x.local", CompanyId = 1, RoleId = 2 })), HttpStatusCode.Created)).GetProperty("Id").GetInt32());
+            var (id, _) = await NewUser();
+            var r = await api.PutAsync($"/api/User/{id}", Json(new { RoleId = 2 }));
+            await api.PutAsync("/api/Archive/Users", Json(new { Ids = ids, IsArchive = true }));
+            Assert.Contains("Exceeded limit of executors", await r.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task OwnAccountUserReadsThroughATaskOnlyTheUsersOnIt()
         {
             var (client, login) = await NewUser();

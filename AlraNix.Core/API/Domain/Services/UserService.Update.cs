@@ -166,6 +166,10 @@ namespace AlraNix.API.Domain.Services
                 alraNixDataContext.SubmitChanges();
                 return true;
             }
+            catch (ArgumentException)
+            {
+                throw;
+            }
             catch (Exception)
             {
                 return false;
