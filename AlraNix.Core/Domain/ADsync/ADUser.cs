@@ -111,6 +111,7 @@ public static class ADUser
                 }
                 catch
                 {
+                    throw;
                 }
             }
         }
@@ -149,6 +150,7 @@ public static class ADUser
             }
             catch
             {
+                throw;
             }
         }
         #endregion
