@@ -160,6 +160,18 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TreeListShowsARootOnceWhenSeveralOfItsTasksMatch()
+        {
+            var tag = "vtt" + Guid.NewGuid().ToString("N")[..8];
+            var ids = NewTasks(tag, "root", "a", "b");
+            var client = await web.SignedIn();
+            await Ok(client.PostAsync("/Task/SetParent", Form(("ids", ids[1].ToString()), ("ids", ids[2].ToString()), ("parentId", ids[0].ToString()))));
+            var list = await Ok(client.GetAsync($"/Task/List?reset=true&tb_mode=tree&tb_search={tag}&tb_islikesearch=true"));
+            Assert.Equal(ids, Regex.Matches(list, "name=\"taskIds\" value=\"(\\d+)\"").Select(m => int.Parse(m.Groups[1].Value)).OrderBy(i => i));
+            await Ok(client.GetAsync("/Task/List?reset=true"));
+        }
+
+        [Fact]
         public async Task CategoriesAreSetAndRemoved()
         {
             var ids = NewTasks("vtc", "1", "2");

@@ -59,11 +59,10 @@ namespace AlraNix.Domain.Services
             {
                 IQueryable<Models.Task> ids = query;
 
-                // Roots are found by joining every matching task's RootId to tasks with no parent,
-                // so a child that matches still brings in its root. The join keeps duplicates: two
-                // matching tasks under one root give that root twice.
-                rootTasks = dc.Tasks.Where(t => t.ParentId == null)
-                    .Join(ids.Select(s => s.RootId), t => t.Id, s => s, (a, b) => a);
+                // Roots are the tasks with no parent that some matching task names as its RootId,
+                // so a child that matches still brings in its root, and a root comes once however
+                // many of its tasks match.
+                rootTasks = dc.Tasks.Where(t => t.ParentId == null && ids.Any(s => s.RootId == t.Id));
 
                 rootTasks = _taskListService.Sorting(dc, rootTasks, orderby, identity, customColumns);
             }
@@ -88,8 +87,7 @@ namespace AlraNix.Domain.Services
                         .Take(tableData.PageSize * numberOfPages + 1);
 
                 var rootIds = rootTasks.Select(x => x.RootId).ToList();
-                // PageCount here holds the number of root rows fetched, taken before Distinct, so
-                // duplicate roots from the join are counted too.
+                // PageCount here holds the number of root rows fetched.
                 tableData.PageCount = rootIds.Count;
 
                 rootIds = rootIds.Distinct().ToList();
