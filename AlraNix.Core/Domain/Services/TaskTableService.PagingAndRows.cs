@@ -288,9 +288,8 @@ namespace AlraNix.Domain.Services
                                           : depth * 15) +
                                       "\" height=\"1\" />" +
                                       "<img src=\"img/children.png\"/>";
-                                // Child rows use column.Format with no {@Name} fallback, unlike
-                                // root rows.
-                                result[column.Id] = offset + column.Format;
+                                // Child rows fall back to the {@Name} placeholder as root rows do.
+                                result[column.Id] = offset + (column.Format ?? "{@" + column.Id + "}");
                             }
                             else
                             {
