@@ -593,8 +593,8 @@ namespace AlraNix.Domain.Services
                 TaskTypeFieldId = field.Id,
                 FieldType = field.FieldType
             };
-            // Excel types are set only for export, and in upper case here, unlike the lower-case
-            // types used for user field columns.
+            // Excel types are set only for export, in lower case as for user field columns, since
+            // RowAdded compares a merged column's type with the lower-case names.
             if (_isExcel)
             {
                 switch (field.FieldType)
@@ -603,13 +603,13 @@ namespace AlraNix.Domain.Services
                         column.CssClass = "text";
                         break;
                     case FieldType.Date:
-                        column.ExcelDataType = "DATETIME";
+                        column.ExcelDataType = "datetime";
                         break;
                     case FieldType.Numeric:
-                        column.ExcelDataType = "NUMERIC";
+                        column.ExcelDataType = "numeric";
                         break;
                     case FieldType.Bool:
-                        column.ExcelDataType = "BOOLEAN";
+                        column.ExcelDataType = "boolean";
                         break;
                 }
             }
