@@ -778,8 +778,8 @@ namespace AlraNix.Domain.Services
             {
                 // This runs after all values are written. Columns hidden in both the grid and
                 // Excel are removed from the row's table, but only user-defined and merged
-                // columns.
-                if (((column.ShowInGrid || column.ShowInExcel) == false) && (isUserDefinedField(column.Id) || column.Id.StartsWith("_merged_column")))
+                // columns, and only on the first row, as the later rows share that table.
+                if (((column.ShowInGrid || column.ShowInExcel) == false) && (isUserDefinedField(column.Id) || column.Id.StartsWith("_merged_column")) && dr.Table.Columns.Contains(column.Id))
                     dr.Table.Columns.Remove(column.Id);
             }
 
