@@ -156,6 +156,23 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ServiceReportTotalsTheAverageEvaluationAsTheMeanOfItsServices()
+        {
+            var c = await web.SignedIn();
+            var mark = "eva" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var dc = new AlraNixDataContext())
+            {
+                // Three top-level services, each with a closed task rated Bad (1), Fair (2) and Excellent (4).
+                foreach (var evaluation in new[] { 1, 2, 4 })
+                    dc.Tasks.Add(new Domain.Models.Task { Name = mark, CreatorId = 1, PriorityId = 1, StatusId = 5, TypeId = 1, Created = DateTime.Now, Closed = DateTime.Now, Version = 1, EvaluationId = evaluation,
+                        Service = new Service { NameXml = new XElement("Language", new XElement("En", "Service " + mark + evaluation)), FullName = "Service " + mark + evaluation, BreadCrumbs = "", IsPublic = true, DefaultPriorityId = 2 } });
+                dc.SaveChanges();
+            }
+            var rows = await Excel(c, "ServiceReport", "fttname", "1", "fltname", mark);
+            Assert.Equal("2.33", rows[^1][Array.IndexOf(rows[0], "Average evaluation")]);
+        }
+
+        [Fact]
         public async Task ACountInEachMvcReportListsExactlyItsTasks()
         {
             var c = await web.SignedIn();

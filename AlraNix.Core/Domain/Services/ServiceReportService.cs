@@ -199,6 +199,8 @@ namespace AlraNix.Domain.Services
             var pkColumn = tableState.PrimaryKey;
 
             var total = new Dictionary<string, decimal>();
+            decimal evaluationSum = 0;
+            int evaluationCount = 0;
 
             var identity = principal.Identity as IAlraNixIdentity;
 
@@ -281,7 +283,11 @@ namespace AlraNix.Domain.Services
                                         avg = tasks.Where(x => x.EvaluationId.HasValue).Average(x => evaluations[x.EvaluationId.Value]);
                                     value = avg > 0 ? (object)Math.Round(avg.Value, 2) : null;
                                     if (value != null && entity.Level < 1)
-                                        total[ul] = total.ContainsKey(ul) ? (total[ul] + Math.Round(avg.Value, 2)) / 2 : Math.Round(avg.Value, 2);
+                                    {
+                                        evaluationSum += Math.Round(avg.Value, 2);
+                                        evaluationCount++;
+                                        total[ul] = Math.Round(evaluationSum / evaluationCount, 2);
+                                    }
                                     break;
                                 case "hours":
                                     var hoursManualFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
