@@ -173,6 +173,24 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task AnalyticalReportRatesItilAndQualityOfServiceByTheTasksClosedInEachDay()
+        {
+            var c = await web.SignedIn();
+            var mark = "itl" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var dc = new AlraNixDataContext())
+            {
+                // Closed yesterday after 4 hours and today after 1 hour; the seeded target of both indicators is 8 hours.
+                foreach (var (closed, minutes) in new[] { (DateTime.Today.AddHours(-12), 240), (DateTime.Now, 60) })
+                    dc.Tasks.Add(new Domain.Models.Task { Name = mark, CreatorId = 1, PriorityId = 1, StatusId = 5, ServiceId = 1, TypeId = 1, Created = closed.AddMinutes(-minutes),
+                        Opened = closed.AddMinutes(-minutes), Closed = closed, ResolutionTimeFact = minutes, ReactionTimeFact = minutes, Version = 1 });
+                dc.SaveChanges();
+            }
+            var rows = await Excel(c, "AnalyticalReport", "fttname", "1", "fltname", mark, "tb_period_type", "Days", "tb_report_type", "1");
+            var (itil, quality) = (Row(rows, "ITIL"), Row(rows, "Quality of service"));
+            Assert.Equal(new[] { "50", "87.5", "50", "12.5" }, new[] { itil[rows[0][2]], itil[rows[0][3]], quality[rows[0][2]], quality[rows[0][3]] });
+        }
+
+        [Fact]
         public async Task ACountInEachMvcReportListsExactlyItsTasks()
         {
             var c = await web.SignedIn();

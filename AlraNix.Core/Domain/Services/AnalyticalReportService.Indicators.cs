@@ -51,9 +51,9 @@ namespace AlraNix.Domain.Services
                 case "OverdueCount":
                     return PreFilterData(tasks, interval, ReportTypeEnum.OverdueCount);
                 case "ITIL":
-                    return tasks;
+                    return PreFilterData(tasks, interval, ReportTypeEnum.ResolutionTimeFact);
                 case "QualityOfService":
-                    return tasks;
+                    return PreFilterData(tasks, interval, ReportTypeEnum.ResolutionTimeFact);
                 case "ReOpen":
                     // A task counts as reopened when it was closed and fixed in the interval and
                     // at least one lifetime entry went from a status that is neither final nor
