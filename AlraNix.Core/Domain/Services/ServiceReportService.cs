@@ -430,7 +430,7 @@ namespace AlraNix.Domain.Services
                                     if (ul == "reactionintimepercent")
                                     {
                                         var reactionOverdueCompletedTask = tasks
-                                            .Where(t => statuses.Any(s => s.Id == t.StatusId && s.IsFixed) && t.ReactionOverdue == true).Count();
+                                            .Where(t => completedtotalIds.Contains(t.Id) && t.ReactionOverdue == true).Count();
 
                                         double percent = completedtotal == 0 ? 0 : ((double)completedtotal.Value - (double)reactionOverdueCompletedTask) / completedtotal.Value;
                                         value = string.Format("{0}%", Math.Round(percent * 100, 2));
