@@ -173,5 +173,22 @@ namespace AlraNix.Tests
                 Assert.Null(sp.GetRequiredService<IDetectDeviceOSService>().GetDeviceOS());
             });
         }
+
+        [Fact]
+        public void SourceReportGroupOfAServiceOwnerHoldsOnlyTheTasksOfTheServicesHeOwns()
+        {
+            InScope((sp, dc, p) =>
+            {
+                // The owner of one service who is a substitute on another, each with a task.
+                var mark = "own" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var owner = new User { Name = "O" + mark, Login = "o" + mark, RoleId = 3, CompanyId = 1 };
+                foreach (var substitute in new[] { false, true })
+                    dc.Tasks.Add(new Domain.Models.Task { Name = mark, CreatorId = 1, PriorityId = 1, StatusId = 1, TypeId = 1, Created = DateTime.Now, Version = 1, Service = new Service { BreadCrumbs = "", DefaultPriorityId = 2,
+                        NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", mark)), ServiceOwners = { new ServiceOwner { User = owner, IsSubstitute = substitute } } } });
+                dc.SaveChanges();
+                var groups = Mvc.Helpers.SourceReportHelper.GenerateQuery(dc, dc.Tasks.Where(t => t.Name == mark), Mvc.Enums.ReprotType.GroupInTheRows, Mvc.Enums.ReportGroupProperty.ServiceOwner);
+                Assert.Equal(1, groups.Single(g => g.Id == owner.Id).Tasks.Count());
+            });
+        }
     }
 }

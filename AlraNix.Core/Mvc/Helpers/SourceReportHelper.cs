@@ -168,10 +168,10 @@ namespace AlraNix.Mvc.Helpers
 
                         // Service ids are materialized per owner before building groups, so each
                         // Tasks filter uses a local list. Owners with only substitute links are
-                        // excluded by the earlier filter, but their substitute service links still
+                        // excluded by the earlier filter, and substitute service links do not
                         // count in serviceIds.
                         return serviceOwners
-                            .Select(s => new { s.Id, s.Name, serviceIds = s.ServiceOwners.Select(ss => ss.ServiceId).ToList() })
+                            .Select(s => new { s.Id, s.Name, serviceIds = s.ServiceOwners.Where(ss => !ss.IsSubstitute).Select(ss => ss.ServiceId).ToList() })
                             .ToList()
                             .Select(x => new GroupInRowModel
                             {
