@@ -199,6 +199,8 @@ namespace AlraNix.Domain.Services
             var pkColumn = tableState.PrimaryKey;
 
             var total = new Dictionary<string, decimal>();
+            decimal evaluationSum = 0;
+            int evaluationCount = 0;
 
             var identity = principal.Identity as IAlraNixIdentity;
 
@@ -281,7 +283,11 @@ namespace AlraNix.Domain.Services
                                         avg = tasks.Where(x => x.EvaluationId.HasValue).Average(x => evaluations[x.EvaluationId.Value]);
                                     value = avg > 0 ? (object)Math.Round(avg.Value, 2) : null;
                                     if (value != null && entity.Level < 1)
-                                        total[ul] = total.ContainsKey(ul) ? (total[ul] + Math.Round(avg.Value, 2)) / 2 : Math.Round(avg.Value, 2);
+                                    {
+                                        evaluationSum += Math.Round(avg.Value, 2);
+                                        evaluationCount++;
+                                        total[ul] = Math.Round(evaluationSum / evaluationCount, 2);
+                                    }
                                     break;
                                 case "hours":
                                     var hoursManualFilter = _taskFilter.Conditions.SingleOrDefault(c => c.Column == "manual" && c.Active) as ReportsManualFilter<Models.Task>;
@@ -424,7 +430,7 @@ namespace AlraNix.Domain.Services
                                     if (ul == "reactionintimepercent")
                                     {
                                         var reactionOverdueCompletedTask = tasks
-                                            .Where(t => statuses.Any(s => s.Id == t.StatusId && s.IsFixed) && t.ReactionOverdue == true).Count();
+                                            .Where(t => completedtotalIds.Contains(t.Id) && t.ReactionOverdue == true).Count();
 
                                         double percent = completedtotal == 0 ? 0 : ((double)completedtotal.Value - (double)reactionOverdueCompletedTask) / completedtotal.Value;
                                         value = string.Format("{0}%", Math.Round(percent * 100, 2));
