@@ -335,6 +335,42 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task TypeDateFieldFromADayListsTheTaskAfterItForAUserWestOfTheServer()
+        {
+            var tag = "vtz" + Guid.NewGuid().ToString("N")[..8];
+            var client = await web.SignedIn();
+            var type = int.Parse((await client.PostAsync("/TaskType/Copy", Form(("TypeId", "1"), ("Name", tag), ("IsBindToTypeServices", "true")))).Headers.Location!.ToString().Split('/', '?')[^1]);
+            var id = NewTasks(tag, "row")[0];
+            string key;
+            using (var dc = Dc())
+            {
+                var field = new AlraNix.Domain.Models.TaskTypeField { TypeId = type, FieldTypeId = (int)AlraNix.Domain.FieldType.Date, NameXml = new System.Xml.Linq.XElement("Language", new System.Xml.Linq.XElement("En", "F" + tag)) };
+                dc.Tasks.Find(id)!.TypeId = type;
+                dc.TaskFieldValues.Add(new AlraNix.Domain.Models.TaskFieldValues { TaskId = id, TaskTypeField = field, DateValue = new DateTime(2024, 3, 5) });
+                dc.Users.Single(u => u.Login == "admin").TimeZone = "America/New_York";
+                dc.SaveChanges();
+                key = "Data_" + type + "_" + field.Id;
+            }
+            try
+            {
+                // The zone is taken at sign-in; the field between, inclusive, from 01.03.2024 with no upper date.
+                client = await web.SignedIn();
+                var fields = BrowserFields(await Ok(client.PostAsync("/Task/LoadFilter", Form(new string[0])))).Where(f => !f.Item1.EndsWith(key)).Concat(new[] { ("ftt" + key, "2"), ("flt1" + key, "01.03.2024") });
+                await Ok(client.GetAsync("/Task?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2)))));
+                Assert.Contains(tag + "row", await Ok(client.GetAsync("/Task/List?tb_pagesize=200")));
+            }
+            finally
+            {
+                using (var dc = Dc())
+                {
+                    dc.Users.Single(u => u.Login == "admin").TimeZone = null;
+                    dc.SaveChanges();
+                }
+                await Ok(client.GetAsync("/Task/List?reset=true"));
+            }
+        }
+
+        [Fact]
         public async Task NameFilterFindsANameWithAnAmpersand()
         {
             var tag = "vta" + Guid.NewGuid().ToString("N")[..8];
