@@ -123,7 +123,7 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                         // Both ends on the same date with no time means that whole day. The upper
                         // bound is the next midnight, taken exclusive.
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
@@ -149,7 +149,7 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
                     }
 
