@@ -208,7 +208,7 @@ namespace AlraNix.Domain.Filters
                     {
                         if (!date1TimeDefined)
                             return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
@@ -228,7 +228,7 @@ namespace AlraNix.Domain.Filters
                     {
                         if (!date1TimeDefined)
                             return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
