@@ -272,7 +272,7 @@ namespace AlraNix.Mvc.FilterConditions
             switch (Type)
             {
                 case 1:
-                    if (date1 == DateTime.MinValue)
+                    if (Date1 == DateTime.MinValue)
                         return string.Empty;
                     // если время не задано, то интервал от 00:00 до 00:00 следующего дня
                     if (!d1time)
@@ -287,13 +287,13 @@ namespace AlraNix.Mvc.FilterConditions
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
+                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
                     {
                         if (!d2time)
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
                     }
-                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0";
                     if (d1time | d2time)
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
@@ -305,9 +305,9 @@ namespace AlraNix.Mvc.FilterConditions
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
+                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
-                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0";
                     if (d1time | d2time)
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
