@@ -31,12 +31,12 @@ namespace AlraNix.Domain.Filters.AssetFilter
         }
 
         /// <summary>
-        /// A type alone is not enough. At least one date must be set for the filter to count as
-        /// active.
+        /// Set and not set (4 and 5) are active without a date, as Filter applies them so; the
+        /// other types need at least one date.
         /// </summary>
         public bool Active
         {
-            get { return (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
+            get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
         }
 
         public XmlDateFilterAssetCondition(AlraNixDataContext dc, string column, string caption, TimeZoneInfo userTimeZoneInfo, string classes)
