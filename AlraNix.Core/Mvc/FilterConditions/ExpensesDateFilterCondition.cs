@@ -227,19 +227,11 @@ namespace AlraNix.Mvc.FilterConditions
             // Type 0 means no filter, so nothing is added to the query string.
             if (Type <= 0) return string.Empty;
 
-            var date1 = Date1;
-            var date2 = Date2;
-            // This converts in the opposite direction to Filter, from server local time back to
-            // the user's zone. A query string built here then reads back through Init as the dates
-            // the user typed.
-            if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
-            {
-                date1 = FormatHelper.ConvertToTimeZone(Date1, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-                date2 = FormatHelper.ConvertToTimeZone(Date2, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-            }
-            // Both dates are always written, including unset ones, using the invariant format that
-            // Init parses.
-            return $"ftt{_column}={Type}&flt1{_column}={date1.ToDateStringInvariant()}&flt2{_column}={date2.ToDateStringInvariant()}";
+            // Date1 and Date2 hold the dates in the user's zone, as Init read them (Filter and
+            // ToSQLString move copies to the server's zone), so a query string built here reads
+            // back through Init as the dates the user typed. Both dates are always written,
+            // including unset ones, using the invariant format that Init parses.
+            return $"ftt{_column}={Type}&flt1{_column}={Date1.ToDateStringInvariant()}&flt2{_column}={Date2.ToDateStringInvariant()}";
         }
 
         /// <summary>
