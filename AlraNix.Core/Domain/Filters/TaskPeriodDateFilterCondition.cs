@@ -331,8 +331,8 @@ namespace AlraNix.Domain.Filters
 
         /// <summary>
         /// Serialises the condition as query-string pairs keyed by the column, not the field name.
-        /// The dates are converted from local time back to the user's zone, the reverse of Filter,
-        /// so the string can be posted again.
+        /// The dates are written as they are, in the user's zone as Init read them (Filter moves
+        /// copies to the server's zone), so the string posted again carries the dates typed.
         /// </summary>
         public string CustomToString()
         {
@@ -340,18 +340,9 @@ namespace AlraNix.Domain.Filters
             if (Type <= 0)
                 return string.Empty;
 
-            var date1 = Date1;
-            var date2 = Date2;
-
-            if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
-            {
-                date1 = FormatHelper.ConvertToTimeZone(Date1, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-                date2 = FormatHelper.ConvertToTimeZone(Date2, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-            }
-
             return string.Format("ftt{0}={1}&flt1{0}={2}&flt2{0}={3}", _column, Type,
-                FormatHelper.ToDateStringInvariant(date1),
-                FormatHelper.ToDateStringInvariant(date2));
+                FormatHelper.ToDateStringInvariant(Date1),
+                FormatHelper.ToDateStringInvariant(Date2));
         }
 
         /// <summary>
