@@ -318,12 +318,15 @@ namespace AlraNix.Domain.Filters
             // Но фильтр производим на основе часового пояса пользователя...
             // Надо привести к часовому поясу сервера
 
+            // Only _date1 decides the DATEDIFF unit for every branch, including those that compare
+            // against _date2. As in Filter, it is taken from what the user typed, before the shift.
+            bool haveDate1Time = _date1.Hour > 0 || _date1.Minute > 0;
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // Here the converted dates are cut to midnight, so when the zones differ
-                // haveDate1Time below is always false and DATEDIFF always works in days.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                // A date with a time moves to the server's zone with its time, to be compared by
+                // minutes; a whole day, compared by days, and an unset date stay as typed.
+                _date1 = _date1.TimeOfDay == TimeSpan.Zero ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2.TimeOfDay == TimeSpan.Zero ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             // The conversion runs before this check here, unlike in Filter and OrFilter.
@@ -332,9 +335,6 @@ namespace AlraNix.Domain.Filters
                 return String.Empty;
             }
 
-            // Only _date1 decides the DATEDIFF unit for every branch, including those that compare
-            // against _date2.
-            bool haveDate1Time = _date1.Hour > 0 || _date1.Minute > 0;
             switch (_type)
             {
                 case 1:
