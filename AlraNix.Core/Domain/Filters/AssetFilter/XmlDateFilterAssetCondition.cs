@@ -245,6 +245,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
         /// </summary>
         public string ToSQLString()
         {
+            DateTime _date1 = this._date1, _date2 = this._date2;
             if (_type == 4)
             {
                 // An empty string from the XML query counts as not set.
@@ -255,18 +256,18 @@ namespace AlraNix.Domain.Filters.AssetFilter
                 return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) = ''", _assetTypeId, _fieldId);
             }
 
+            // DATEDIFF runs in minutes ("n") when a time was given and in days ("dd") otherwise.
+            // Only the start date decides which one, as the user typed it, before the shift.
+            bool withTime = (_date1.Hour > 0 || _date1.Minute > 0);
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // Converted dates are cut to midnight here, so after a zone change the comparison
-                // below is by days.
-                if (_date1.TimeOfDay != TimeSpan.Zero) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                if (_date2.TimeOfDay != TimeSpan.Zero) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                // A date with a time moves to the server's zone with its time, into the local
+                // copies, so the fields keep what the user entered; a whole day stays as typed.
+                if (_date1.TimeOfDay != TimeSpan.Zero) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                if (_date2.TimeOfDay != TimeSpan.Zero) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
-            // DATEDIFF runs in minutes ("n") when a time was given and in days ("dd") otherwise.
-            // Only the start date decides which one.
-            bool withTime = (_date1.Hour > 0 || _date1.Minute > 0);
             switch (_type)
             {
                 case 1:
