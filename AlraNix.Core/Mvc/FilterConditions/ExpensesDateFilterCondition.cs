@@ -202,18 +202,17 @@ namespace AlraNix.Mvc.FilterConditions
         }
 
         /// <summary>
-        /// Values are parsed with the invariant culture. When TryParse fails, it still writes its
-        /// default to the field, so a bad value resets the date to MinValue or the type to 0.
-        /// Absent or empty keys leave the current values untouched.
+        /// Dates are read as the inputs show them, else in the invariant form ToString writes. A
+        /// value that fails to parse resets the date to MinValue or the type to 0. Absent or empty
+        /// keys leave the current values untouched.
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            var culture = CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req[$"flt1{_column}"]))
-                DateTime.TryParse(req[$"flt1{_column}"], culture.DateTimeFormat, DateTimeStyles.None, out Date1);
+                Date1 = FormatHelper.ToFilterDate(req[$"flt1{_column}"]);
 
             if (!string.IsNullOrEmpty(req[$"flt2{_column}"]))
-                DateTime.TryParse(req[$"flt2{_column}"], culture.DateTimeFormat, DateTimeStyles.None, out Date2);
+                Date2 = FormatHelper.ToFilterDate(req[$"flt2{_column}"]);
 
             if (!string.IsNullOrEmpty(req[$"ftt{_column}"]))
                 int.TryParse(req[$"ftt{_column}"], out Type);
