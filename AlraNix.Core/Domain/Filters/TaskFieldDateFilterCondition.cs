@@ -318,9 +318,11 @@ namespace AlraNix.Domain.Filters
             // Но фильтр производим на основе часового пояса пользователя...
             // Надо привести к часовому поясу сервера
 
-            // Only _date1 decides the DATEDIFF unit for every branch, including those that compare
-            // against _date2. As in Filter, it is taken from what the user typed, before the shift.
+            // As in Filter, the compared date decides between minutes ("n") and days ("dd"), and
+            // with two dates a time on either compares both by minutes; the flags are taken from
+            // what the user typed, before the shift.
             bool haveDate1Time = _date1.Hour > 0 || _date1.Minute > 0;
+            bool haveDate2Time = _date2.Hour > 0 || _date2.Minute > 0;
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 // A date with a time moves to the server's zone with its time, to be compared by
@@ -353,13 +355,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate2Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
-                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
+                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time || haveDate2Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 case 3:
                     if (_date1 == _date2)
                     {
@@ -367,13 +369,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate2Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
-                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
+                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time || haveDate2Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 default:
                     return String.Empty;
             }
