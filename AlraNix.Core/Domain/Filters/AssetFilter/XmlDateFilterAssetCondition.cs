@@ -256,9 +256,11 @@ namespace AlraNix.Domain.Filters.AssetFilter
                 return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) = ''", _assetTypeId, _fieldId);
             }
 
-            // DATEDIFF runs in minutes ("n") when a time was given and in days ("dd") otherwise.
-            // Only the start date decides which one, as the user typed it, before the shift.
+            // DATEDIFF runs in minutes ("n") when the compared date was given a time and in days
+            // ("dd") otherwise; with two dates a time on either compares both by minutes. The flags
+            // are taken from what the user typed, before the shift.
             bool withTime = (_date1.Hour > 0 || _date1.Minute > 0);
+            bool withTime2 = (_date2.Hour > 0 || _date2.Minute > 0);
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 // A date with a time moves to the server's zone with its time, into the local
@@ -283,7 +285,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime2 ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
@@ -292,7 +294,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND " +
-                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
+                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime || withTime2 ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
                 case 3:
                     if (_date1 == _date2)
                     {
@@ -302,7 +304,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime2 ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
@@ -311,7 +313,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND " +
-                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
+                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime || withTime2 ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
                 default:
                     return string.Empty;
             }
