@@ -41,10 +41,10 @@ namespace AlraNix.Domain.Filters
         }
 
         /// <summary>
-        /// Types 4 and 5 need no dates, yet they still count as inactive here unless a date was
-        /// also posted.
+        /// Types 4 and 5 need no dates and count as active without one, as Filter and CustomFilter
+        /// apply them so; the other types need a date.
         /// </summary>
-        public bool Active => Type > 0 && (Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
+        public bool Active => Type > 0 && (Type == 4 || Type == 5 || Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
 
         public TaskPeriodDateFilterCondition(string fieldName, string column, string caption,
             TimeZoneInfo userTimeZoneInfo, bool nullable, string classes)
