@@ -20,11 +20,11 @@ namespace AlraNix.Mvc.FilterConditions
         public string Column { get => _column; set => _column = value; }
 
         /// <summary>
-        /// Types 4 and 5 count as active only if a date was also posted, although they never use
-        /// the dates.
+        /// Types 4 and 5 never use the dates and count as active without one, as Filter applies
+        /// them so; the other types need a date.
         /// </summary>
         public bool Active => Type > 0
-                                       && (Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
+                                       && (Type == 4 || Type == 5 || Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
 
         protected string _column;
         protected readonly string Caption;
