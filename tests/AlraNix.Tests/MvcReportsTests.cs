@@ -156,6 +156,31 @@ namespace AlraNix.Tests
         }
 
         [Fact]
+        public async Task ServiceReportLinksCarryTheCreatedDateAsAUserWestOfTheServerTypedIt()
+        {
+            var c = await web.SignedIn();
+            var (_, mark) = await ThreeTasks(c);
+            void Zone(string zone)
+            {
+                using var dc = new AlraNixDataContext();
+                dc.Users.Single(u => u.Login == "admin").TimeZone = zone;
+                dc.SaveChanges();
+            }
+            Zone("America/New_York");
+            try
+            {
+                // The zone is taken at sign-in.
+                c = await web.SignedIn();
+                var rows = await Excel(c, "ServiceReport", "fttname", "1", "fltname", mark, "fttcreated", "2", "flt1created", "01.03.2024");
+                Assert.Contains("flt1created%3D" + Uri.EscapeDataString("03/01/2024 00:00"), Row(rows, "Service " + mark)["New"]);
+            }
+            finally
+            {
+                Zone(null);
+            }
+        }
+
+        [Fact]
         public async Task ACountInEachMvcReportListsExactlyItsTasks()
         {
             var c = await web.SignedIn();

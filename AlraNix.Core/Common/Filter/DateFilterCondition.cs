@@ -285,17 +285,9 @@ namespace AlraNix.Common.Filter
                 return string.Empty;
             }
 
-            DateTime dat1 = Date1;
-            DateTime dat2 = Date2;
-            // This converts the other way, from local time back to the user's zone, so the link
-            // holds the user's values.
-            if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
-            {
-                dat1 = FormatHelper.ConvertToTimeZone(Date1, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-                dat2 = FormatHelper.ConvertToTimeZone(Date2, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-            }
-
-            return string.Format("ftt{0}={1}&flt1{0}={2}&flt2{0}={3}", _column, Type, FormatHelper.ToDateStringInvariant(dat1), FormatHelper.ToDateStringInvariant(dat2));
+            // Date1 and Date2 hold the user's values as Init read them (Filter and ToSQLString move
+            // copies to the server's zone), so the link holds them as they are.
+            return string.Format("ftt{0}={1}&flt1{0}={2}&flt2{0}={3}", _column, Type, FormatHelper.ToDateStringInvariant(Date1), FormatHelper.ToDateStringInvariant(Date2));
         }
 
         public string ToSQLString()
