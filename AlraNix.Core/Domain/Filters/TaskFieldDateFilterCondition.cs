@@ -89,9 +89,9 @@ namespace AlraNix.Domain.Filters
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
                 // The converted values go into the local copies, so the fields keep the dates the
-                // user entered.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                // user entered; an unset date stays MinValue, as the checks below expect.
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)
@@ -318,12 +318,17 @@ namespace AlraNix.Domain.Filters
             // Но фильтр производим на основе часового пояса пользователя...
             // Надо привести к часовому поясу сервера
 
+            // As in Filter, the compared date decides between minutes ("n") and days ("dd"), and
+            // with two dates a time on either compares both by minutes; the flags are taken from
+            // what the user typed, before the shift.
+            bool haveDate1Time = _date1.Hour > 0 || _date1.Minute > 0;
+            bool haveDate2Time = _date2.Hour > 0 || _date2.Minute > 0;
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // Here the converted dates are cut to midnight, so when the zones differ
-                // haveDate1Time below is always false and DATEDIFF always works in days.
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                // A date with a time moves to the server's zone with its time, to be compared by
+                // minutes; a whole day, compared by days, and an unset date stay as typed.
+                _date1 = _date1.TimeOfDay == TimeSpan.Zero ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2.TimeOfDay == TimeSpan.Zero ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             // The conversion runs before this check here, unlike in Filter and OrFilter.
@@ -332,9 +337,6 @@ namespace AlraNix.Domain.Filters
                 return String.Empty;
             }
 
-            // Only _date1 decides the DATEDIFF unit for every branch, including those that compare
-            // against _date2.
-            bool haveDate1Time = _date1.Hour > 0 || _date1.Minute > 0;
             switch (_type)
             {
                 case 1:
@@ -353,13 +355,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate2Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) <= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
-                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
+                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _taskTypeId, _fieldId, haveDate1Time || haveDate2Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 case 3:
                     if (_date1 == _date2)
                     {
@@ -367,13 +369,13 @@ namespace AlraNix.Domain.Filters
                     }
                     if (_date1 == DateTime.MinValue)
                     {
-                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate());
+                        return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate2Time ? "n" : "dd", _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
                         return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) ,103),CONVERT(datetime,'{3}',103)) < 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date1.ToSqlDate());
                     }
-                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
+                    return String.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND  DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _taskTypeId, _fieldId, haveDate1Time || haveDate2Time ? "n" : "dd", _date2.ToSqlDate(), _date1.ToSqlDate());
                 default:
                     return String.Empty;
             }
@@ -410,8 +412,8 @@ namespace AlraNix.Domain.Filters
             // Надо привести к часовому поясу сервера
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
-                _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date1 = _date1 == DateTime.MinValue ? _date1 : _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                _date2 = _date2 == DateTime.MinValue ? _date2 : _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             switch (_type)

@@ -41,10 +41,10 @@ namespace AlraNix.Domain.Filters
         }
 
         /// <summary>
-        /// Types 4 and 5 need no dates, yet they still count as inactive here unless a date was
-        /// also posted.
+        /// Types 4 and 5 need no dates and count as active without one, as Filter and CustomFilter
+        /// apply them so; the other types need a date.
         /// </summary>
-        public bool Active => Type > 0 && (Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
+        public bool Active => Type > 0 && (Type == 4 || Type == 5 || Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
 
         public TaskPeriodDateFilterCondition(string fieldName, string column, string caption,
             TimeZoneInfo userTimeZoneInfo, bool nullable, string classes)
@@ -123,7 +123,7 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                         // Both ends on the same date with no time means that whole day. The upper
                         // bound is the next midnight, taken exclusive.
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
@@ -149,7 +149,7 @@ namespace AlraNix.Domain.Filters
                     if (Date1 == Date2)
                     {
                         if (date1TimeDefined)
-                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                            return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                         return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
                     }
 
@@ -208,7 +208,7 @@ namespace AlraNix.Domain.Filters
                     {
                         if (!date1TimeDefined)
                             return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
@@ -228,7 +228,7 @@ namespace AlraNix.Domain.Filters
                     {
                         if (!date1TimeDefined)
                             return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} >= @0 && {0}{1} < @1", _column, valueAccessor), date1, date1.AddDays(1.0));
-                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), Date1);
+                        return list.Where(string.Format(CultureInfo.InvariantCulture, "{0}{1} == @0", _column, valueAccessor), date1);
                     }
 
                     if (Date1 == DateTime.MinValue)
@@ -331,8 +331,8 @@ namespace AlraNix.Domain.Filters
 
         /// <summary>
         /// Serialises the condition as query-string pairs keyed by the column, not the field name.
-        /// The dates are converted from local time back to the user's zone, the reverse of Filter,
-        /// so the string can be posted again.
+        /// The dates are written as they are, in the user's zone as Init read them (Filter moves
+        /// copies to the server's zone), so the string posted again carries the dates typed.
         /// </summary>
         public string CustomToString()
         {
@@ -340,18 +340,9 @@ namespace AlraNix.Domain.Filters
             if (Type <= 0)
                 return string.Empty;
 
-            var date1 = Date1;
-            var date2 = Date2;
-
-            if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
-            {
-                date1 = FormatHelper.ConvertToTimeZone(Date1, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-                date2 = FormatHelper.ConvertToTimeZone(Date2, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-            }
-
             return string.Format("ftt{0}={1}&flt1{0}={2}&flt2{0}={3}", _column, Type,
-                FormatHelper.ToDateStringInvariant(date1),
-                FormatHelper.ToDateStringInvariant(date2));
+                FormatHelper.ToDateStringInvariant(Date1),
+                FormatHelper.ToDateStringInvariant(Date2));
         }
 
         /// <summary>

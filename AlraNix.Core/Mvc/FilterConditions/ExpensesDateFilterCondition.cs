@@ -20,11 +20,11 @@ namespace AlraNix.Mvc.FilterConditions
         public string Column { get => _column; set => _column = value; }
 
         /// <summary>
-        /// Types 4 and 5 count as active only if a date was also posted, although they never use
-        /// the dates.
+        /// Types 4 and 5 never use the dates and count as active without one, as Filter applies
+        /// them so; the other types need a date.
         /// </summary>
         public bool Active => Type > 0
-                                       && (Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
+                                       && (Type == 4 || Type == 5 || Date1 != DateTime.MinValue || Date2 != DateTime.MinValue);
 
         protected string _column;
         protected readonly string Caption;
@@ -202,18 +202,17 @@ namespace AlraNix.Mvc.FilterConditions
         }
 
         /// <summary>
-        /// Values are parsed with the invariant culture. When TryParse fails, it still writes its
-        /// default to the field, so a bad value resets the date to MinValue or the type to 0.
-        /// Absent or empty keys leave the current values untouched.
+        /// Dates are read as the inputs show them, else in the invariant form ToString writes. A
+        /// value that fails to parse resets the date to MinValue or the type to 0. Absent or empty
+        /// keys leave the current values untouched.
         /// </summary>
         public void Init(NameValueCollection req)
         {
-            var culture = CultureInfo.InvariantCulture;
             if (!string.IsNullOrEmpty(req[$"flt1{_column}"]))
-                DateTime.TryParse(req[$"flt1{_column}"], culture.DateTimeFormat, DateTimeStyles.None, out Date1);
+                Date1 = FormatHelper.ToFilterDate(req[$"flt1{_column}"]);
 
             if (!string.IsNullOrEmpty(req[$"flt2{_column}"]))
-                DateTime.TryParse(req[$"flt2{_column}"], culture.DateTimeFormat, DateTimeStyles.None, out Date2);
+                Date2 = FormatHelper.ToFilterDate(req[$"flt2{_column}"]);
 
             if (!string.IsNullOrEmpty(req[$"ftt{_column}"]))
                 int.TryParse(req[$"ftt{_column}"], out Type);
@@ -227,19 +226,11 @@ namespace AlraNix.Mvc.FilterConditions
             // Type 0 means no filter, so nothing is added to the query string.
             if (Type <= 0) return string.Empty;
 
-            var date1 = Date1;
-            var date2 = Date2;
-            // This converts in the opposite direction to Filter, from server local time back to
-            // the user's zone. A query string built here then reads back through Init as the dates
-            // the user typed.
-            if (UserTimeZoneInfo != null && UserTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
-            {
-                date1 = FormatHelper.ConvertToTimeZone(Date1, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-                date2 = FormatHelper.ConvertToTimeZone(Date2, TimeZoneInfo.Local.Id, UserTimeZoneInfo.Id);
-            }
-            // Both dates are always written, including unset ones, using the invariant format that
-            // Init parses.
-            return $"ftt{_column}={Type}&flt1{_column}={date1.ToDateStringInvariant()}&flt2{_column}={date2.ToDateStringInvariant()}";
+            // Date1 and Date2 hold the dates in the user's zone, as Init read them (Filter and
+            // ToSQLString move copies to the server's zone), so a query string built here reads
+            // back through Init as the dates the user typed. Both dates are always written,
+            // including unset ones, using the invariant format that Init parses.
+            return $"ftt{_column}={Type}&flt1{_column}={Date1.ToDateStringInvariant()}&flt2{_column}={Date2.ToDateStringInvariant()}";
         }
 
         /// <summary>
@@ -272,7 +263,7 @@ namespace AlraNix.Mvc.FilterConditions
             switch (Type)
             {
                 case 1:
-                    if (date1 == DateTime.MinValue)
+                    if (Date1 == DateTime.MinValue)
                         return string.Empty;
                     // если время не задано, то интервал от 00:00 до 00:00 следующего дня
                     if (!d1time)
@@ -287,13 +278,13 @@ namespace AlraNix.Mvc.FilterConditions
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
+                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
                     {
                         if (!d2time)
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
                     }
-                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0";
                     if (d1time | d2time)
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) >= 0";
@@ -305,9 +296,9 @@ namespace AlraNix.Mvc.FilterConditions
                             return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) <= 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.AddDays(1).ToSqlDate()}',103)) > 0";
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) = 0";
                     }
-                    if (date1 == DateTime.MinValue) // date2 <> DateTime.MinValue
+                    if (Date1 == DateTime.MinValue) // Date2 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";
-                    if (date2 == DateTime.MinValue) // date1 <> DateTime.MinValue
+                    if (Date2 == DateTime.MinValue) // Date1 <> DateTime.MinValue
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0";
                     if (d1time | d2time)
                         return $"DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date1.ToSqlDate()}',103)) < 0 AND DATEDIFF(n,[t0].{_column},CONVERT(datetime,'{date2.ToSqlDate()}',103)) > 0";

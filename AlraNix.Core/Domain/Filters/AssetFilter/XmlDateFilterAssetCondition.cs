@@ -31,12 +31,12 @@ namespace AlraNix.Domain.Filters.AssetFilter
         }
 
         /// <summary>
-        /// A type alone is not enough. At least one date must be set for the filter to count as
-        /// active.
+        /// Set and not set (4 and 5) are active without a date, as Filter applies them so; the
+        /// other types need at least one date.
         /// </summary>
         public bool Active
         {
-            get { return (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
+            get { return _type == 4 || _type == 5 || (_type > 0 && (_date1 != DateTime.MinValue || _date2 != DateTime.MinValue)); }
         }
 
         public XmlDateFilterAssetCondition(AlraNixDataContext dc, string column, string caption, TimeZoneInfo userTimeZoneInfo, string classes)
@@ -245,6 +245,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
         /// </summary>
         public string ToSQLString()
         {
+            DateTime _date1 = this._date1, _date2 = this._date2;
             if (_type == 4)
             {
                 // An empty string from the XML query counts as not set.
@@ -255,18 +256,20 @@ namespace AlraNix.Domain.Filters.AssetFilter
                 return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) = ''", _assetTypeId, _fieldId);
             }
 
+            // DATEDIFF runs in minutes ("n") when the compared date was given a time and in days
+            // ("dd") otherwise; with two dates a time on either compares both by minutes. The flags
+            // are taken from what the user typed, before the shift.
+            bool withTime = (_date1.Hour > 0 || _date1.Minute > 0);
+            bool withTime2 = (_date2.Hour > 0 || _date2.Minute > 0);
             if (_userTimeZoneInfo != null && _userTimeZoneInfo.Id.ToLower() != TimeZoneInfo.Local.Id.ToLower())
             {
-                // Converted dates are cut to midnight here, so after a zone change the comparison
-                // below is by days.
-                if (_date1.TimeOfDay != TimeSpan.Zero) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
-                if (_date2.TimeOfDay != TimeSpan.Zero) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id).Date;
+                // A date with a time moves to the server's zone with its time, into the local
+                // copies, so the fields keep what the user entered; a whole day stays as typed.
+                if (_date1.TimeOfDay != TimeSpan.Zero) _date1 = _date1.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
+                if (_date2.TimeOfDay != TimeSpan.Zero) _date2 = _date2.ConvertToTimeZone(_userTimeZoneInfo.Id, TimeZoneInfo.Local.Id);
             }
 
             if (_date1 == DateTime.MinValue && _date2 == DateTime.MinValue) return string.Empty;
-            // DATEDIFF runs in minutes ("n") when a time was given and in days ("dd") otherwise.
-            // Only the start date decides which one.
-            bool withTime = (_date1.Hour > 0 || _date1.Minute > 0);
             switch (_type)
             {
                 case 1:
@@ -282,7 +285,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime2 ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
@@ -291,7 +294,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) <= 0 AND " +
-                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
+                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) >= 0", _assetTypeId, _fieldId, (withTime || withTime2 ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
                 case 3:
                     if (_date1 == _date2)
                     {
@@ -301,7 +304,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     if (_date1 == DateTime.MinValue)
                     {
                         return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])')AS nvarchar(max)) != '' AND " +
-                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate());
+                                             " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max))  ,103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime2 ? "n" : "dd"), _date2.ToSqlDate());
                     }
                     if (_date2 == DateTime.MinValue)
                     {
@@ -310,7 +313,7 @@ namespace AlraNix.Domain.Filters.AssetFilter
                     }
                     return string.Format("TypeId={0} AND CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)) != '' AND " +
                                          " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{4}',103)) < 0 AND " +
-                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
+                                         " DATEDIFF({2},CONVERT(datetime, CAST(Data.query('data(/data/field[@id=\"{1}\"])') AS nvarchar(max)), 103),CONVERT(datetime,'{3}',103)) > 0", _assetTypeId, _fieldId, (withTime || withTime2 ? "n" : "dd"), _date2.ToSqlDate(), _date1.ToSqlDate());
                 default:
                     return string.Empty;
             }
