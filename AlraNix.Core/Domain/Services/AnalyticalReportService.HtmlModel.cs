@@ -17,7 +17,7 @@ using AlraNix.Security;
 
 namespace AlraNix.Domain.Services
 {
-    public class AnalyticalReportService : BaseReportService<Models.Task, AnalyticalReportParam>
+    public partial class AnalyticalReportService : BaseReportService<Models.Task, AnalyticalReportParam>
     {
         public override async Task<Tuple<dynamic, string>> GenerateHtmlModel(ReportViewModel<AnalyticalReportParam> vm, IAlraNixPrincipal principal)
         {

@@ -11,7 +11,7 @@ namespace AlraNix.Domain.Services
     /// Report source over work items: each Task in the incoming query becomes one
     /// TaskReportViewModel row, with related names flattened into text columns.
     /// </summary>
-    public class TaskReportService : BaseReportService<Task, TaskReportParam>
+    public partial class TaskReportService : BaseReportService<Task, TaskReportParam>
     {
         public override async System.Threading.Tasks.Task<IQueryable> GetQueryAsync(AlraNixDataContext dc, ReportViewModel<TaskReportParam> vm, IQueryable<Task> query, Security.IAlraNixPrincipal principal)
         {
